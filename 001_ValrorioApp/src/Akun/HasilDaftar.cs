@@ -1,0 +1,16 @@
+namespace Valrorio.App.Akun;
+
+/// <summary>
+/// Possible outcomes of registering this unit.
+/// </summary>
+public enum HasilDaftar
+{
+    Selesai,
+    Jaringan,
+    ButuhProfil,
+    ButuhMasuk,
+    UnitLain,
+    BelumTersetor,
+    Gagal,
+    LisensiKode
+}

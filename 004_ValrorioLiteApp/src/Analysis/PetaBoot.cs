@@ -1,0 +1,1086 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Text.RegularExpressions;
+
+namespace Valrorio.Lite.App.Analysis {
+    public static class PetaBoot
+        {
+        public sealed class Entitas { public string Kunci = ""; public string Nama = ""; public string Sub = ""; public string Masuk = ""; public int Kolom; }
+
+        public sealed class Stasiun {
+            public int No;
+            public string Net = ""; public string NetAsli = ""; public string Label = "";
+            public int Tahap; public char Jenis = 'v'; public char Arah = 'r';
+            public string Src; public string Dst;
+            public string Konsep = ""; public string Nilai = ""; public string JenisDaya = ""; public string Aktif = "";
+            public string Dioda = ""; public string Tp = "";
+            public string TpCatatan = ""; public string PinDst = ""; public string Catatan = ""; public string Juga = "";
+            public bool Mem; public string MemKe = ""; public bool Redup; public bool Belum; public string Urut = "";
+            public List<string> Anggota;
+            }
+
+        public sealed class Hasil {
+            /// <summary>
+            /// The stage count is at least the count defined for the stage set, and grows if any
+            /// station carries a higher stage after mapping.
+            /// </summary>
+            public int JumlahTahap { get { int e = TahapKategori.Jumlah(Set); foreach (var g in Stasiun) if (g != null && g.Tahap > e) e = g.Tahap; return e; } }
+            public readonly Dictionary<string, Entitas> Entitas = new(StringComparer.Ordinal);
+            public readonly List<Stasiun> Stasiun = new();
+            public int MasukSoc, MasukMem, Belum, Redup, UrutDatasheet, UrutUmum;
+            public string Set = "";
+            internal Func<string, string, string> Localizer;
+            }
+
+        public static Hasil Susun(BerkasPmic.BoardDocument isi) {
+            // Null is returned when the document lacks ICs or rows, or when no IC matches an
+            // anchor class; callers must handle a null map.
+            if (isi is null || isi.Ic is null || isi.Baris is null) return null;
+            var b = new MapBuilder(isi);
+            if (b.socRef is null) return null;
+            var h = b.Build();
+            // The stage set is copied after building so an absent set becomes an empty string,
+            // never null.
+            if (h != null) h.Set = isi.SetTahap ?? "";
+            return h;
+            }
+
+        private static readonly HashSet<string> bootFaults = SetOf("mati_total", "bootloop", "hidup_mati");
+        private static readonly HashSet<string> genericSignals = SetOf("interupsi", "enable", "gpio", "reset-periferal", "deteksi", "bus-kendali-umum", "kaki-komponen", "modem-link", "sinyal-diferensial", "clock-umum", "debug-jtag", "bus-i2c", "uart", "adc");
+        private static readonly HashSet<string> strapConcepts = SetOf("boot-mode", "hw-id");
+        private static readonly HashSet<string> chargerControlConcepts = SetOf("charger-kendali", "power-path", "enable", "suhu-baterai", "id-baterai", "sense-baterai", "termistor-papan", "usb-cc", "deteksi-charger", "vbus", "ovp", "referensi", "baterai");
+        private static readonly HashSet<string> keyConcepts = SetOf("tombol-power", "resin", "tombol-lain");
+        private static readonly HashSet<string> sourceRailConcepts = SetOf("vbus", "ovp", "pmid-otg", "baterai", "rail-sistem");
+        private static readonly HashSet<string> busConcepts = SetOf("bus-dram", "bus-storage", "bus-pmic", "bus-pcie");
+        private static readonly HashSet<string> memoryBracketConcepts = SetOf("reset-dram", "reset-storage", "bus-dram", "bus-storage");
+        private static readonly HashSet<string> ifpmOutputConcepts = SetOf("pmid-otg", "bypass", "lx", "flycap", "id-baterai", "sense-baterai", "vbus", "ovp");
+
+        private static readonly Regex peripheralNet = new("WLAN|WIFI|WL_|_BT|BT_|CAM|TOUCH|TSP|NFC|GPS|GNSS|AUDIO|AUD_|AU_|DISP|LCD|LCM|SENSOR|RIGEL|UWB|SIM|SD_|MSDC1|FP_|SPK|MIC|_BB_|BB_|MODEM|CODEC|HAPTIC|VIB|LED|WBG|WCN|CONN_|GRIP|SAR", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        private static readonly Regex calibrationNet = new("ZQ|RREF|REXT|RCAL|_EXTR$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        private static readonly Regex unconnectedNet = new("^(NC|GND|DNC|DNU|NO_?CONNECT)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        private static readonly Regex anonymousNet = new(@"^(NET|N\$|\$\$\$)?\d+$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        private static readonly Regex systemRailNet = new("^(VPH_PWR|VSYS|PP_VDD_MAIN|VBAT|VBATT|V_BAT|VBAT_SYS)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        private static readonly Regex crystalDesignator = new(@"^[XY]\d", RegexOptions.CultureInvariant);
+        private static readonly Regex powerKeyName = new("KEY|PWR|PON|ON", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+        private static bool IsAnchorClass(string set, string kelas) {
+            if (string.IsNullOrEmpty(kelas)) return false;
+            foreach (var j in TahapKategori.Jangkar(set))
+                if (string.Equals(j, kelas, StringComparison.OrdinalIgnoreCase)) return true;
+            return false;
+            }
+
+        internal static string Localize(string e, string f)
+            => Bahasa.Inggris ? f : e;
+
+        private static readonly Dictionary<string, int> conceptPriority = new(StringComparer.Ordinal) {
+            { "rtc", 1 }, { "bypass", 2 }, { "referensi", 3 }, { "rail-xo", 5 }, { "mtk-vs", 10 }, { "pmic-masuk", 11 }, { "rail-core-soc", 20 },
+            { "rail-sram", 22 }, { "rail-cpu", 24 }, { "rail-gpu", 26 }, { "rail-modem", 27 }, { "rail-io18", 30 }, { "apple-rail", 31 }, { "rail-analog", 32 },
+            { "rail-io28", 33 }, { "rail-dram", 40 }, { "rail-storage", 45 }, { "rail-usb", 50 }, { "rail-efuse", 52 } };
+
+        private static readonly Dictionary<string, string> classColumn = new(StringComparer.Ordinal) {
+            { "SoC", "SOC" }, { "Flash", "MEM" }, { "RAM", "MEM" }, { "Main PMIC", "PMIC" }, { "Companion PMIC", "SUB" }, { "Source Power / IF PM", "IFPM" }, { "OVP / Load Switch", "OVP" }, { "USB / Lightning Controller", "OVP" }, { "External Regulator", "EXT" } };
+
+        public static string LabelTangga(int i)
+            { try { return TanggaBoot.Butir(ladderSteps[i]).Label; } catch (System.Exception) { return ""; } }
+
+        private static readonly AnakTangga[] ladderSteps = { AnakTangga.BromEdl, AnakTangga.Preloader, AnakTangga.Bootloader, AnakTangga.Sistem, AnakTangga.Android };
+
+        /// <summary>
+        /// Maps a legacy stage number (1..7) onto the five ladder steps; e.g. stages 2 and 3 both
+        /// land on index 1. Anything else gives -1 and is ignored by the caller.
+        /// </summary>
+        private static int LadderIndex(int e) {
+            switch (e) {
+                case 1: return 0;
+                case 2 or 3: return 1;
+                case 4: return 2;
+                case 5 or 6: return 3;
+                case 7: return 4;
+                }
+            return -1;
+            }
+
+        /// <summary>
+        /// Merges diagnostic marks into station, ladder and stage highlights. Where several marks
+        /// hit the same target, the one with the higher RailPeta.Pangkat wins, so order of input
+        /// does not matter.
+        /// </summary>
+        public static Sorotan Terjemahkan(Hasil h, KeadaanDiagram k) {
+            var s = new Sorotan();
+            if (h is null || k is null) return s;
+            var b = new Dictionary<string, BlockState>(StringComparer.Ordinal);
+            var q = new Dictionary<string, BlockState>(StringComparer.Ordinal);
+            var c = LoadRailGroups();
+            if (k.Peran != null)
+                foreach (var en in k.Peran) {
+                    if (string.IsNullOrEmpty(en.Key) || !IsMarked(en.Value)) continue;
+                    // Keys may be new rail ids or legacy keys; legacy keys are converted first,
+                    // and keys that map to no known rail group fall back to the legacy ladder
+                    // position.
+                    var e = RailPeta.AdalahRail(en.Key) ? en.Key : RailPeta.RailDariLama(en.Key);
+                    if (!string.IsNullOrEmpty(e) && c.TryGetValue(e, out var a)) {
+                        // q keeps the strongest mark per rail group, used later for groups with no
+                        // wired station on this board.
+                        if (!q.TryGetValue(e, out var aw) || RailPeta.Pangkat(en.Value) > RailPeta.Pangkat(aw)) q[e] = en.Value;
+                        // Every concept in the group takes the mark, so one rail finding lights
+                        // all stations whose concept belongs to that group.
+                        foreach (var g in a.Members) if (!b.TryGetValue(g, out var j) || RailPeta.Pangkat(en.Value) > RailPeta.Pangkat(j)) b[g] = en.Value;
+                        }
+                    else { var p = LadderIndex(RailPeta.TanggaLama(en.Key)); if (p >= 0 && RailPeta.Pangkat(en.Value) > RailPeta.Pangkat(s.Tangga[p])) s.Tangga[p] = en.Value; }
+                    }
+            if (k.Tangga != null)
+                for (int i = 0; i < ladderSteps.Length; i++)
+                    if (k.Tangga.TryGetValue(RantaiBoot.IdTangga(ladderSteps[i]), out var bs) && IsMarked(bs) && RailPeta.Pangkat(bs) > RailPeta.Pangkat(s.Tangga[i])) s.Tangga[i] = bs;
+            // Ladder slots that ended with no marked state are normalised to Unknown so HasAny
+            // treats them as empty.
+            for (int i = 0; i < s.Tangga.Length; i++) if (!IsMarked(s.Tangga[i])) s.Tangga[i] = BlockState.Unknown;
+            foreach (var st in h.Stasiun) {
+                if (!string.IsNullOrEmpty(st.Konsep) && b.TryGetValue(st.Konsep, out var a)) {
+                    s.Stasiun[st.No] = a;
+                    // Any marked state other than Suspect or Imbas is counted as proven. Pertama
+                    // records the first suspect station by number, which relies on stations being
+                    // visited in ascending No.
+                    if (a == BlockState.Suspect) { s.Tersangka++; if (s.Pertama == 0) s.Pertama = st.No; } else if (a == BlockState.Imbas) s.Imbas++; else s.Terbukti++;
+                    }
+                }
+            var z = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var st in h.Stasiun) if (!string.IsNullOrEmpty(st.Konsep)) z.Add(st.Konsep);
+            // A marked group whose members appear on no station is shown at stage level and listed
+            // as unwired, so the finding is not silently lost. Proven groups are left out of this
+            // list.
+            foreach (var r in q) {
+                var g = c[r.Key];
+                bool o = false;
+                foreach (var m in g.Members) if (z.Contains(m)) { o = true; break; }
+                if (o || r.Value == BlockState.Proven) continue;
+                var l = TahapKategori.Petakan(h.Set, g.Level);
+                // Group levels use the phone numbering and are mapped into the active stage set
+                // before being stored.
+                if (!s.Tahap.TryGetValue(l, out var j) || RailPeta.Pangkat(r.Value) > RailPeta.Pangkat(j)) s.Tahap[l] = r.Value;
+                var rm = RailPeta.Untuk(r.Key);
+                s.TanpaKawat.Add(rm != null && !string.IsNullOrEmpty(rm.Pendek) ? rm.Pendek : r.Key);
+                }
+            foreach (var td in s.Tahap)
+                if (td.Value == BlockState.Suspect && (s.TahapPertama == 0 || td.Key < s.TahapPertama)) s.TahapPertama = td.Key;
+            return s;
+            }
+
+        private static bool IsMarked(BlockState e) {
+            switch (e) {
+                case BlockState.Suspect or BlockState.Imbas or BlockState.Proven: return true;
+                default: return false;
+                }
+            }
+
+        /// <summary>
+        /// Built once and cached in a static field. Two threads racing here each build an equal
+        /// dictionary, and the last assignment wins.
+        /// </summary>
+        private static Dictionary<string, RailGroup> LoadRailGroups() {
+            var cache = railGroups;
+            if (cache is not null) return cache;
+            cache = new Dictionary<string, RailGroup>(StringComparer.Ordinal);
+            // Registering the same rail id twice overwrites the earlier group.
+            void Register(string f, int g, int h, string[] i) => cache[RailPeta.IdRail(f, g)] = new RailGroup { Level = h, Members = i };
+            Register("Charger", 1, 1, new[] { "vbus", "ovp", "pmid-otg" });
+            Register("Charger", 2, 1, new[] { "deteksi-charger" });
+            Register("Charger", 3, 1, new[] { "usb-cc" });
+            Register("Charger", 4, 1, new[] { "sense-baterai" });
+            Register("Battery", 1, 1, new[] { "baterai" });
+            Register("Battery", 2, 1, new[] { "rail-sistem", "power-path" });
+            Register("Battery", 3, 1, new[] { "id-baterai" });
+            Register("Battery", 4, 1, new[] { "suhu-baterai" });
+            Register("Battery", 5, 2, new[] { "rtc" });
+            Register("Reset & Power Sequence", 1, 3, new[] { "tombol-power", "resin", "kendali-power-on" });
+            Register("Reset & Power Sequence", 2, 6, new[] { "power-hold" });
+            Register("Reset & Power Sequence", 3, 6, new[] { "reset-pmic", "reset-hangat" });
+            Register("Reset & Power Sequence", 4, 6, new[] { "bus-pmic" });
+            Register("Reset & Power Sequence", 5, 5, new[] { "xtal", "rail-xo", "clock-buffer", "clock-32k", "clock-request" });
+            Register("SoC Rail", 1, 4, new[] { "lx", "mtk-vs", "pmic-masuk" });
+            Register("SoC Rail", 2, 4, new[] { "rail-core-soc", "rail-cpu", "rail-sram", "rail-gpu" });
+            Register("SoC Rail", 3, 4, new[] { "rail-dram", "reset-dram", "bus-dram" });
+            Register("SoC Rail", 4, 4, new[] { "rail-io18" });
+            Register("SoC Rail", 5, 4, new[] { "rail-storage", "reset-storage", "bus-storage" });
+            return railGroups = cache;
+            }
+        private static Dictionary<string, RailGroup> railGroups;
+        private static HashSet<string> SetOf(params string[] isi)
+            => new HashSet<string>(isi, StringComparer.Ordinal);
+
+        private sealed class RailGroup { public int Level; public string[] Members; }
+        /// <summary>
+        /// Tangga always has five slots, one per entry of ladderSteps; Stasiun is keyed by station
+        /// No, which starts at 1.
+        /// </summary>
+        public sealed class Sorotan { public int Tersangka, Imbas, Terbukti, Pertama, TahapPertama; public readonly Dictionary<int, BlockState> Stasiun = new(); public readonly BlockState[] Tangga = new BlockState[5]; public readonly Dictionary<int, BlockState> Tahap = new(); public readonly List<string> TanpaKawat = new(); public bool HasAny { get { if (Stasiun.Count > 0 || Tahap.Count > 0) return true; foreach (var x in Tangga) if (x != BlockState.Unknown) return true; return false; } } }
+
+        /// <summary>
+        /// Builds stations in fixed phases: sources, always-on PMIC outputs and keys, processor and
+        /// memory rails, clocks, processor signals, memory brackets. Each net is claimed by the
+        /// first phase that places it, so phase order decides which stage a shared net appears in.
+        /// </summary>
+        private sealed class MapBuilder {
+            private readonly BerkasPmic.BoardDocument doc;
+            public readonly string socRef;
+            private readonly string pmicRef;
+            private readonly string flashRef;
+            private readonly string ramRef;
+            private readonly Hasil result = new();
+            private readonly Dictionary<string, List<BerkasPmic.Baris>> rowsByNet = new(StringComparer.Ordinal);
+            private readonly Dictionary<string, BerkasPmic.Rail> railsByNet = new(StringComparer.Ordinal);
+            private readonly Dictionary<string, string> classByRef = new(StringComparer.Ordinal);
+            private readonly Dictionary<string, string> partByRef = new(StringComparer.Ordinal);
+            private readonly Dictionary<string, BerkasPmic.Regulator> regulatorsByRef = new(StringComparer.Ordinal);
+            private readonly Dictionary<string, string> sourceKind = new(StringComparer.Ordinal);
+            private readonly List<string> sourceNets = new();
+            private readonly HashSet<string> batteryPads = new(StringComparer.Ordinal);
+            private readonly HashSet<string> usedNets = new(StringComparer.Ordinal);
+            private readonly HashSet<string> expanded = new(StringComparer.Ordinal);
+            private readonly string usbRef = "";
+            private readonly string batteryRef = "";
+            private string crystalName = "";
+            public MapBuilder(BerkasPmic.BoardDocument g) {
+                doc = g;
+                foreach (var i in g.Baris) {
+                    if (i is null) continue;
+                    var j = i.Netname ?? "";
+                    if (!rowsByNet.TryGetValue(j, out var k)) rowsByNet[j] = k = new List<BerkasPmic.Baris>();
+                    k.Add(i);
+                    }
+                if (g.Rail is not null)
+                    foreach (var m in g.Rail)
+                        if (m is not null && !string.IsNullOrEmpty(m.Net)) railsByNet[m.Net] = m;
+                foreach (var o in g.Ic) {
+                    if (o is null || string.IsNullOrEmpty(o.Ref)) continue;
+                    classByRef[o.Ref] = o.Kelas ?? "";
+                    partByRef[o.Ref] = o.Part ?? "";
+                    // The first IC whose class is an anchor class for the stage set becomes the
+                    // processor; later matches are ignored. Same rule for the first "Main PMIC".
+                    if (socRef is null && IsAnchorClass(g.SetTahap, o.Kelas)) socRef = o.Ref;
+                    if (pmicRef is null && o.Kelas == "Main PMIC") pmicRef = o.Ref;
+                    }
+                if (g.Regulator is not null)
+                    foreach (var q in g.Regulator)
+                        if (q is not null && !string.IsNullOrEmpty(q.Ref)) regulatorsByRef[q.Ref] = q;
+                if (g.Memori is not null) {
+                    flashRef = g.Memori.Flash is not null && !string.IsNullOrEmpty(g.Memori.Flash.Ic) ? g.Memori.Flash.Ic : null;
+                    ramRef = g.Memori.Ram is not null && !string.IsNullOrEmpty(g.Memori.Ram.Ic) ? g.Memori.Ram.Ic : null;
+                    }
+                if (g.Sumber is not null)
+                    foreach (var s in g.Sumber) {
+                        if (s is null || s.Net is null) continue;
+                        var jt = string.Equals(s.Jenis, "USB", StringComparison.OrdinalIgnoreCase) ? "USB" : "BAT";
+                        foreach (var nm in s.Net)
+                            if (!string.IsNullOrEmpty(nm) && !sourceKind.ContainsKey(nm)) { sourceKind[nm] = jt; sourceNets.Add(nm); }
+                        }
+                if (g.Luar is not null) {
+                    if (g.Luar.Usb is not null && g.Luar.Usb.Count > 0 && g.Luar.Usb[0] is not null) usbRef = g.Luar.Usb[0].Ref ?? "";
+                    if (g.Luar.Baterai is not null) {
+                        if (g.Luar.Baterai.Count > 0 && g.Luar.Baterai[0] is not null) batteryRef = g.Luar.Baterai[0].Ref ?? "";
+                        foreach (var t in g.Luar.Baterai)
+                            if (t is not null && t.Pad is not null)
+                                foreach (var p in t.Pad)
+                                    if (p is not null && !string.IsNullOrEmpty(p.Net)) batteryPads.Add(p.Net);
+                        }
+                    }
+                // The map exposes the pin lookup so views can find the pin of a net on an entity
+                // after building.
+                result.Localizer = PinAt;
+                }
+
+            /// <summary>
+            /// Returns null for refs that have no drawable column, so callers treat them as unknown
+            /// ends. An IC of class SoC that is not the chosen processor also gets null, so there
+            /// is only one SOC entity.
+            /// </summary>
+            private string EntityKey(string g) {
+                if (string.IsNullOrEmpty(g)) return null;
+                if (g == "usb") return "USB";
+                if (g == "battery") return "BAT";
+                if (g == socRef) return "SOC";
+                // A ref that is both flash and RAM yields one MEM entity; EnsureEntity then names
+                // it "RAM + FLASH".
+                if (g == flashRef || g == ramRef) return "MEM:" + g;
+                if (!classByRef.TryGetValue(g, out var kelas) || !classColumn.TryGetValue(kelas, out var kind)) return null;
+                if (kind == "SOC") return null;
+                return kind + ":" + g;
+                }
+
+            private static string KindOf(string g) {
+                int h = g.IndexOf(':');
+                return h >= 0 ? g.Substring(0, h) : g;
+                }
+
+            private static string RefOf(string g) {
+                int h = g.IndexOf(':');
+                return h >= 0 ? g.Substring(h + 1) : g;
+                }
+
+            /// <summary>
+            /// Columns run left to right from external sources (0) to the processor (5); memory and
+            /// unknown kinds land in column 6.
+            /// </summary>
+            private static int Column(string g) {
+                switch (KindOf(g)) {
+                    case "USB": case "BAT": case "KEY": case "XTAL": return 0;
+                    case "OVP": return 1;
+                    case "IFPM": return 2;
+                    case "PMIC": return 3;
+                    case "SUB": case "EXT": return 4;
+                    case "SOC": return 5;
+                    default: return 6;
+                    }
+                }
+
+            private void EnsureEntity(string g) {
+                if (result.Entitas.ContainsKey(g)) return;
+                var h = new Entitas { Kunci = g, Kolom = Column(g) };
+                string kind = KindOf(g);
+                string j = RefOf(g);
+                partByRef.TryGetValue(j, out var part);
+                part ??= "";
+                switch (kind) {
+                    case "SOC":
+                        h.Nama = "SoC";
+                        h.Sub = socRef + (doc.Chipset != null && !string.IsNullOrEmpty(doc.Chipset.Nama) ? " · " + doc.Chipset.Nama : "");
+                        break;
+                    case "USB":
+                        h.Nama = "USB";
+                        h.Sub = usbRef;
+                        break;
+                    case "BAT":
+                        h.Nama = Localize("BATERAI", "BATTERY");
+                        h.Sub = batteryRef;
+                        break;
+                    case "KEY":
+                        h.Nama = Localize("TOMBOL", "KEYS");
+                        h.Sub = "power · volume";
+                        break;
+                    case "XTAL":
+                        h.Nama = Localize("KRISTAL", "CRYSTAL");
+                        h.Sub = crystalName;
+                        break;
+                    case "MEM": {
+                        string flashName = j == flashRef && doc.Memori != null && doc.Memori.Flash != null ? doc.Memori.Flash.Nama : null;
+                        string ramName = j == ramRef && doc.Memori != null && doc.Memori.Ram != null ? doc.Memori.Ram.Nama : null;
+                        classByRef.TryGetValue(j, out var kelas);
+                        // When neither memory slot names this ref, its IC class decides; with no
+                        // matching class the name falls back to "RAM".
+                        bool isFlash = j == flashRef || j != ramRef && kelas == "Flash";
+                        bool isRam = j == ramRef || j != flashRef && kelas == "RAM";
+                        h.Nama = isFlash && isRam ? "RAM + FLASH" : isFlash ? "FLASH" : "RAM";
+                        var names = new List<string>();
+                        if (!string.IsNullOrEmpty(flashName)) names.Add(flashName);
+                        if (!string.IsNullOrEmpty(ramName)) names.Add(ramName);
+                        h.Sub = j + (names.Count > 0 ? " · " + string.Join(" + ", names) : "");
+                        break;
+                        }
+                    case "SUB":
+                    case "PMIC":
+                        h.Nama = j == pmicRef ? "MAIN PMIC" : "SUB PMIC";
+                        h.Sub = j + (part.Length > 0 ? " · " + part : "");
+                        break;
+                    case "IFPM":
+                        h.Nama = "SOURCE POWER / IF PM";
+                        h.Sub = j + (part.Length > 0 ? " · " + part : "");
+                        break;
+                    case "OVP": {
+                        classByRef.TryGetValue(j, out var kelas);
+                        h.Nama = kelas == "OVP / Load Switch" ? "OVP" : "USB CONTROLLER";
+                        h.Sub = j;
+                        break;
+                        }
+                    default: {
+                        regulatorsByRef.TryGetValue(j, out var reg);
+                        h.Nama = j;
+                        string jenis = reg != null ? (string.IsNullOrEmpty(reg.Jenis) ? reg.Tipe ?? "" : reg.Jenis) : "";
+                        h.Sub = (jenis.Length > 0 ? jenis : "regulator").ToLowerInvariant();
+                        break;
+                        }
+                    }
+                result.Entitas[g] = h;
+                }
+
+            private List<BerkasPmic.Baris> RowsOnNet(string g, string h) {
+                var i = new List<BerkasPmic.Baris>();
+                if (g == null || !rowsByNet.TryGetValue(g, out var j)) return i;
+                // A null IC filter returns every row on the net.
+                foreach (var l in j) if (h == null || l.Ic == h) i.Add(l);
+                return i;
+                }
+
+            /// <summary>
+            /// A null group matches all groups; no function list matches all functions.
+            /// </summary>
+            private List<BerkasPmic.Baris> PinsOf(string g, string h, params string[] fungsi) {
+                var i = new List<BerkasPmic.Baris>();
+                foreach (var k in doc.Baris) {
+                    if (k == null || k.Ic != g) continue;
+                    if (h != null && k.Kelompok != h) continue;
+                    if (fungsi == null || fungsi.Length == 0 || Array.IndexOf(fungsi, k.Fungsi) >= 0) i.Add(k);
+                    }
+                return i;
+                }
+
+            private BerkasPmic.Rail RailOf(string g)
+                => g != null && railsByNet.TryGetValue(g, out var h) ? h : null;
+
+            private static string FirstOf(List<string> g)
+                => g == null || g.Count <= 0 || g[0] == null ? "" : g[0];
+
+            private static string PinHead(string g) {
+                if (string.IsNullOrEmpty(g)) return "";
+                int h = g.IndexOf(" / ", StringComparison.Ordinal);
+                return h >= 0 ? g.Substring(0, h) : g;
+                }
+
+            private KamusNet.Konsep ConceptOf(string g, BerkasPmic.Baris h) {
+                string i = g ?? "";
+                // Anonymous nets give no name to look up, so the pin name before " / " is used as
+                // the lookup key instead.
+                if (anonymousNet.IsMatch(i) && h != null && !string.IsNullOrEmpty(h.Pin)) i = PinHead(h.Pin);
+                return KamusNet.Cari(i, h?.Fungsi, h?.Jenis, out KamusNet.Asal _);
+                }
+
+            private static string IdOf(KamusNet.Konsep g)
+                => g?.Id ?? "";
+
+            private static bool IsBootCritical(KamusNet.Konsep g) {
+                if (g == null || g.Keluhan == null) return false;
+                foreach (var i in g.Keluhan) if (i != null && bootFaults.Contains(i)) return true;
+                return false;
+                }
+
+            /// <summary>
+            /// A concept counts only if it is tied to a boot fault and is neither a generic signal
+            /// class nor the reference concept.
+            /// </summary>
+            private static bool IsRelevant(KamusNet.Konsep g)
+                => g != null && !genericSignals.Contains(IdOf(g)) && IdOf(g) != "referensi" && IsBootCritical(g);
+
+            private static bool IsIgnoredNet(string g)
+                => string.IsNullOrEmpty(g) || unconnectedNet.IsMatch(g) || calibrationNet.IsMatch(g) || peripheralNet.IsMatch(g);
+
+            private List<BerkasPmic.Baris> Neighbours(BerkasPmic.Baris g) {
+                var h = new List<BerkasPmic.Baris>();
+                foreach (var j in RowsOnNet(g.Netname, null)) if (j.Ic != g.Ic) h.Add(j);
+                // A row with a series part (Seri[0]) also reaches the net beyond it (Seri[1]), so
+                // rows there count as neighbours too.
+                if (g.Seri != null && g.Seri.Count >= 2)
+                    foreach (var k in RowsOnNet(g.Seri[1], null)) if (k.Ic != g.Ic) h.Add(k);
+                return h;
+                }
+
+            private static string ViaNote(BerkasPmic.Baris g, string h) {
+                if (g != null && g.Seri != null && g.Seri.Count >= 2) return "← " + g.Seri[1] + Localize(" lewat ", " via ") + g.Seri[0];
+                return h;
+                }
+
+            private static string EndsNote(BerkasPmic.Baris g, int h) {
+                if (g == null || g.Ujung == null || g.Ujung.Count == 0) return "← ?";
+                var i = new List<string>();
+                for (int j = 0; j < g.Ujung.Count && j < h; j++) i.Add(g.Ujung[j]);
+                return "← " + string.Join(" / ", i);
+                }
+
+            private static char KindChar(string g) {
+                switch (g ?? "") {
+                    case "POWER": return 'v';
+                    case "DATA": return 'd';
+                    case "CLOCK": return 'c';
+                    default: return 'k';
+                    }
+                }
+
+            private string PinAt(string g, string h) {
+                if (string.IsNullOrEmpty(h)) return "";
+                string i = KindOf(h);
+                // External sources, keys and the crystal have no IC rows, so they have no pin to
+                // report.
+                if (i == "USB" || i == "BAT" || i == "KEY" || i == "XTAL") return "";
+                string j = i == "SOC" ? socRef : RefOf(h);
+                foreach (var l in RowsOnNet(g, j)) if (!string.IsNullOrEmpty(l.Pin)) return l.Pin;
+                return "";
+                }
+
+            private Stasiun AddStation(int tahap, string net, string src, string dst, char jenis, BerkasPmic.Baris row, KamusNet.Konsep konsep = null, string catatan = "", string juga = "", string tpCatatan = "", string label = null, char arah = 'r', bool mem = false, bool redup = false, bool belum = false, string memKe = "", string urut = "", string pinDst = "", bool ulang = false, List<string> anggota = null) {
+                // A net already placed is skipped unless ulang is set; grouped stations (bus,
+                // crystal, charger detect) pass ulang because they mark their member nets used
+                // themselves and key the station by a suffixed net such as "#bus".
+                if (usedNets.Contains(net) && !ulang) return null;
+                usedNets.Add(net);
+                // Two entities in the same column would draw a horizontal link inside one column,
+                // so the target is dropped and named in the test-point note instead, e.g. "→
+                // U3000".
+                if (src != null && dst != null && src != dst && Column(src) == Column(dst)) {
+                    if (string.IsNullOrEmpty(tpCatatan)) tpCatatan = "→ " + RefOf(dst);
+                    dst = null;
+                    }
+                // A self-loop has no drawable end, so the station keeps only its source.
+                if (src != null && dst != null && src == dst) dst = null;
+                if (src != null) EnsureEntity(src);
+                if (dst != null) EnsureEntity(dst);
+                string asli = net;
+                // Suffixes after '#' only make the station key unique; lookups for rows, rail data
+                // and concept use the net name before it. A '#' at position 0 is left in place.
+                int cut = asli.IndexOf('#');
+                if (cut > 0) asli = asli.Substring(0, cut);
+                if (row == null) { var rows = RowsOnNet(asli, null); if (rows.Count > 0) row = rows[0]; }
+                konsep ??= ConceptOf(asli, row);
+                var rail = RailOf(asli);
+                var st = new Stasiun {
+                    Tahap = tahap, Net = net, NetAsli = asli, Label = label ?? asli,
+                    Src = src, Dst = dst, Jenis = jenis, Arah = arah, Konsep = IdOf(konsep),
+                    Nilai = rail != null && !string.IsNullOrEmpty(rail.Nilai) ? rail.Nilai : row?.Nilai ?? "",
+                    JenisDaya = rail != null && !string.IsNullOrEmpty(rail.Jenis) ? rail.Jenis : row?.Jenis ?? "",
+                    Aktif = rail != null && !string.IsNullOrEmpty(rail.Aktif) ? rail.Aktif : row?.Aktif ?? "",
+                    Dioda = row != null ? FirstOf(row.Dioda) : "",
+                    Tp = row != null ? FirstOf(row.Ujung) : "",
+                    TpCatatan = tpCatatan ?? "", PinDst = pinDst ?? "", Catatan = catatan ?? "", Juga = juga ?? "",
+                    Mem = mem, MemKe = memKe ?? "", Redup = redup, Belum = belum, Urut = urut ?? "", Anggota = anggota };
+                // Anonymous nets such as "NET123" say nothing to the reader, so the label leads
+                // with the pin name, e.g. "VREG_S1 (NET123)".
+                if (label == null && anonymousNet.IsMatch(asli) && row != null && !string.IsNullOrEmpty(row.Pin)) st.Label = PinHead(row.Pin) + " (" + asli + ")";
+                result.Stasiun.Add(st);
+                return st;
+                }
+
+            private void SortByStage() {
+                string g = doc.SetTahap ?? "";
+                // With the phone stage set, stage numbers are already final and insertion order is
+                // kept.
+                if (TahapKategori.SamaPonsel(g)) return;
+                var h = new List<KeyValuePair<int, Stasiun>>();
+                for (int i = 0; i < result.Stasiun.Count; i++) {
+                    var j = result.Stasiun[i];
+                    j.Tahap = TahapKategori.Petakan(g, j.Tahap);
+                    h.Add(new KeyValuePair<int, Stasiun>(i, j));
+                    }
+                // Stable order: stations with equal mapped stage keep their insertion order
+                // through the original index key.
+                h.Sort(SortComparers.CompareStation);
+                result.Stasiun.Clear();
+                foreach (var l in h) result.Stasiun.Add(l.Value);
+                }
+
+            public Hasil Build() {
+                var g = new List<string>(); var h = new List<string>();
+                foreach (var m in doc.Ic) { if (m is null || string.IsNullOrEmpty(m.Ref)) continue; if (m.Kelas != null && classColumn.TryGetValue(m.Kelas, out var n) && n == "OVP") g.Add(m.Ref); if (m.Kelas == "Source Power / IF PM") h.Add(m.Ref); }
+                // Memory placed inside the processor ref is not treated separately; a ref named as
+                // both flash and RAM is added once.
+                var i = new List<string>(); if (flashRef != null && flashRef != socRef) i.Add(flashRef); if (ramRef != null && ramRef != socRef && ramRef != flashRef) i.Add(ramRef);
+                var j = pmicRef is null ? null : "PMIC:" + pmicRef;
+                AddSources(g, h, j);
+                if (j != null) { AddPmicOutputs(j, i); AddPowerControls(j); }
+                var k = AddSocRails(i);
+                AddClocks(j);
+                AddSocSignals();
+                AddMemoryBrackets();
+                SortByStage();
+                // Numbers are assigned only after sorting, so No follows display order from 1.
+                for (int o = 0; o < result.Stasiun.Count; o++) result.Stasiun[o].No = o + 1;
+                // Counts rails feeding the processor and rails feeding at least one memory part,
+                // each rail counted once per side.
+                foreach (var q in k) { if (q.Value.Contains("SOC")) result.MasukSoc++; foreach (var ab in q.Value) if (ab.StartsWith("MEM:", StringComparison.Ordinal)) { result.MasukMem++; break; } }
+                foreach (var w in result.Stasiun) { if (w.Belum) result.Belum++; if (w.Redup) result.Redup++; if (w.Urut == "datasheet") result.UrutDatasheet++; if (w.Urut == "umum") result.UrutUmum++; }
+                return result;
+                }
+
+            private void AddSources(List<string> g, List<string> h, string i) {
+                foreach (var l in sourceNets) {
+                    if (sourceKind[l] != "USB") continue;
+                    foreach (var n in RowsOnNet(l, null)) {
+                        var p = EntityKey(n.Ic);
+                        if (p is null) continue;
+                        // Only the first row on a USB source net that belongs to an OVP or IF PM
+                        // part creates the station.
+                        if (KindOf(p) == "OVP" || KindOf(p) == "IFPM") { AddStation(1, l, "USB", p, 'v', n); break; }
+                        }
+                    }
+                foreach (var c in g)
+                    foreach (var n in PinsOf(c, "POWER", "Output")) {
+                        string e = n.Netname ?? "";
+                        string fb = FindUpstream(e, c, "IFPM");
+                        string via = "";
+                        // When the protection output reaches the IF PM through a series part, the
+                        // note shows the IF PM pin (or net if no pin) and that part.
+                        if (fb is not null) { var bf = SeriesRow(e, RefOf(fb)); if (bf is not null) via = (string.IsNullOrEmpty(bf.Pin) ? bf.Netname : bf.Pin) + Localize(" (lewat ", " (via ") + bf.Seri[0] + ")"; }
+                        AddStation(1, e, "OVP:" + c, fb, 'v', n, pinDst: via);
+                        }
+                foreach (var d in h) {
+                    var ad = "IFPM:" + d;
+                    foreach (var n in PinsOf(d, "POWER", "Input")) {
+                        string e = n.Netname ?? "";
+                        // System rails are skipped here because they are placed as outputs further
+                        // down.
+                        if (usedNets.Contains(e) || systemRailNet.IsMatch(e) || unconnectedNet.IsMatch(e)) continue;
+                        var rm = RailOf(e);
+                        string fb = EntityKey(rm?.Dari);
+                        bool fa = n.Seri != null && n.Seri.Count >= 2;
+                        var k = ConceptOf(e, n);
+                        // An input with no known source, no series part and no source concept is
+                        // dropped as noise.
+                        if (fb is null && !fa && !sourceRailConcepts.Contains(IdOf(k))) continue;
+                        // Only a source to the left is drawn as a link; other sources are written
+                        // as a note to keep arrows left-to-right.
+                        if (fb != null && fb != ad && Column(fb) < Column(ad)) AddStation(1, e, fb, ad, 'v', n);
+                        else if (fb != null && fb != ad) AddStation(1, e, null, ad, 'v', n, catatan: ("← " + RefOf(fb) + " " + PinAt(e, fb)).Trim());
+                        else AddStation(1, e, null, ad, 'v', n, catatan: ViaNote(n, "← ?"));
+                        }
+                    foreach (var n in PinsOf(d, "POWER", "Output", "Switching node", "Bypass / internal LDO")) {
+                        string e = n.Netname ?? "";
+                        if (usedNets.Contains(e) || IsIgnoredNet(e)) continue;
+                        var k = ConceptOf(e, n);
+                        if (!ifpmOutputConcepts.Contains(IdOf(k)) || n.Aktif == "On Demand" || n.Jenis == "System Rail") continue;
+                        string cat = n.Seri != null && n.Seri.Count >= 2 ? n.Seri[0] + " → " + n.Seri[1] : "";
+                        AddStation(1, e, ad, null, 'v', n, k, tpCatatan: cat);
+                        }
+                    foreach (var n in PinsOf(d, null)) {
+                        if (n.Kelompok != "ENABLE & CONTROL" && n.Kelompok != "POWER") continue;
+                        if (n.Kelompok == "POWER" && n.Fungsi != "Feedback & sense") continue;
+                        string e = n.Netname ?? "";
+                        if (usedNets.Contains(e) || unconnectedNet.IsMatch(e)) continue;
+                        var k = ConceptOf(e, n); string a = IdOf(k);
+                        if (!chargerControlConcepts.Contains(a) && !keyConcepts.Contains(a)) continue;
+                        // Pins the IF PM drives out are not power-up inputs and are skipped.
+                        if (n.Arah == "out") continue;
+                        if (keyConcepts.Contains(a)) { AddStation(1, e, "KEY", ad, 'k', n, k); continue; }
+                        if (batteryPads.Contains(e) || a == "suhu-baterai" || a == "id-baterai" || a == "sense-baterai") { AddStation(1, e, "BAT", ad, KindChar(n.Kelompok), n, k); continue; }
+                        BerkasPmic.Baris ao = null;
+                        foreach (var iw in Neighbours(n)) if (iw.Arah == "out") { ao = iw; break; }
+                        string kn = ao is null ? null : EntityKey(ao.Ic);
+                        // Note priority: series part, then the driving neighbour's IC and pin,
+                        // then the first test point.
+                        string ro = n.Seri != null && n.Seri.Count >= 2 ? ViaNote(n, "") : ao != null ? ("← " + ao.Ic + " " + ao.Pin).Trim() : EndsNote(n, 1);
+                        if (kn is null || kn == "SOC" || kn == ad) AddStation(1, e, null, ad, KindChar(n.Kelompok), n, k, ro);
+                        else AddStation(1, e, kn, ad, KindChar(n.Kelompok), n, k);
+                        }
+                    foreach (var e in sourceNets) {
+                        if (sourceKind[e] != "BAT") continue;
+                        var pv = RowsOnNet(e, d);
+                        if (pv.Count > 0) AddStation(1, e, "BAT", ad, 'v', pv[0]);
+                        }
+                    foreach (var n in PinsOf(d, "POWER", "Output")) {
+                        string e = n.Netname ?? "";
+                        // The system rail is only placed when a main PMIC exists to carry it to.
+                        if (IsIgnoredNet(e) || i == null) continue;
+                        var k = ConceptOf(e, n);
+                        if (IdOf(k) == "rail-sistem" || n.Jenis == "System Rail" && systemRailNet.IsMatch(e)) {
+                            var lk = new SortedSet<string>(StringComparer.Ordinal);
+                            foreach (var lw in RowsOnNet(e, null)) { if (lw.Ic != d && lw.Ic != pmicRef && !string.IsNullOrEmpty(lw.Ic)) lk.Add(lw.Ic); }
+                            string fn = "";
+                            // Lists at most four other ICs on the rail in ordinal order, with "…"
+                            // when there are more.
+                            if (lk.Count > 0) { var ks = new List<string>(); foreach (var v in lk) { if (ks.Count == 4) break; ks.Add(v); } fn = Localize("juga ke ", "also to ") + string.Join(" · ", ks) + (lk.Count > 4 ? " …" : ""); }
+                            if (RowsOnNet(e, pmicRef).Count > 0) AddStation(1, e, ad, i, 'v', n, k, juga: fn);
+                            else AddStation(1, e, ad, null, 'v', n, k, juga: fn);
+                            }
+                        }
+                    }
+                // Without a main PMIC the remaining source stations have no target.
+                if (i is null) return;
+
+                foreach (var n in PinsOf(pmicRef, "POWER", "Input", "Battery", "Feedback & sense")) {
+                    string e = n.Netname ?? "";
+                    if (usedNets.Contains(e)) continue;
+                    var k = ConceptOf(e, n);
+                    string a = IdOf(k);
+                    if (a != "rail-sistem" && a != "pmic-masuk" && a != "vbus" && a != "baterai" && a != "sense-baterai" && !sourceKind.ContainsKey(e)) continue;
+                    if (sourceKind.ContainsKey(e)) { AddStation(1, e, sourceKind[e], i, 'v', n, k); continue; }
+                    if (batteryPads.Contains(e)) { AddStation(1, e, "BAT", i, 'v', n, k); continue; }
+                    var rl = RailOf(e);
+                    var puna = EntityKey(rl?.Dari);
+                    // A source is drawn only from columns left of the PMIC (0..2); others become a
+                    // note.
+                    if (puna != null && puna != i && Column(puna) < 3) AddStation(1, e, puna, i, 'v', n, k);
+                    else AddStation(1, e, null, i, 'v', n, k, ViaNote(n, "← ?"));
+                    }
+                foreach (var n in PinsOf(pmicRef, "ENABLE & CONTROL")) {
+                    string e = n.Netname ?? "";
+                    var k = ConceptOf(e, n);
+                    if (IdOf(k) == "id-baterai" || batteryPads.Contains(e)) { AddStation(1, e, "BAT", i, 'k', n, k); continue; }
+                    if (IdOf(k) != "charger-kendali" || n.Arah == "out") continue;
+                    AddStation(1, e, null, i, 'k', n, k, ViaNote(n, EndsNote(n, 2)));
+                    }
+                var dc = new List<BerkasPmic.Baris>();
+                foreach (var n in PinsOf(pmicRef, "DATA")) if (IdOf(ConceptOf(n.Netname, n)) == "deteksi-charger") dc.Add(n);
+                if (dc.Count > 0) {
+                    var l2 = new List<string>();
+                    // All charger-detect nets are claimed but only the first two are named in the
+                    // label; the station key gets "#dc" to stay distinct.
+                    foreach (var n in dc) { if (l2.Count < 2) l2.Add(n.Netname); usedNets.Add(n.Netname ?? ""); }
+                    AddStation(1, dc[0].Netname + "#dc", i, null, 'd', dc[0], tpCatatan: "↔ SoC", label: string.Join(" / ", l2), ulang: true);
+                    }
+                }
+
+            private BerkasPmic.Baris SeriesRow(string g, string h) {
+                foreach (var l in rowsByNet.Values)
+                    foreach (var n in l)
+                        if (n.Ic == h && n.Seri != null && n.Seri.Count >= 2 && n.Seri[1] == g)
+                            return n;
+                return null;
+                }
+
+            private string FindUpstream(string g, string h, string i) {
+                foreach (var s in rowsByNet.Values)
+                    foreach (var l in s) {
+                        if (l.Seri is null || l.Seri.Count < 2 || l.Seri[1] != g || l.Ic == h) continue;
+                        var m = EntityKey(l.Ic);
+                        if (m != null && KindOf(m) == i) return m;
+                        }
+                foreach (var n in RowsOnNet(g, null)) { var o = EntityKey(n.Ic); if (n.Ic != h && o != null && KindOf(o) == i) return o; }
+                foreach (var n in RowsOnNet(g, null)) { var o = EntityKey(n.Ic); if (n.Ic != h && o != null) return o; }
+                return null;
+                }
+
+            private void AddPmicOutputs(string g, List<string> h) {
+                foreach (var j in PinsOf(pmicRef, "POWER", "Output", "Bypass / internal LDO", "Reference")) {
+                    string k = j.Netname ?? "";
+                    if (usedNets.Contains(k) || IsIgnoredNet(k)) continue;
+                    var l = RailOf(k);
+                    var m = l?.Ke ?? new List<string>();
+                    // Rails feeding the processor or memory are left for the rail phase.
+                    if (m.Contains(socRef)) continue;
+                    bool n = false; foreach (var r in h) if (m.Contains(r)) { n = true; break; }
+                    if (n) continue;
+                    var o = ConceptOf(k, j);
+                    var oa = IdOf(o);
+                    // Only always-on outputs and the RTC, bypass, reference and always-on
+                    // regulator concepts belong in this early stage; the rail's Aktif overrides
+                    // the row's when set.
+                    if ((l is not null && !string.IsNullOrEmpty(l.Aktif) ? l.Aktif : j.Aktif) != "Always On" && oa != "rtc" && oa != "bypass" && oa != "referensi" && oa != "rail-ldo-always-on" && oa != "rail-buck-always-on") continue;
+                    if (j.Arah == "in") AddStation(2, k, null, g, 'v', j, o, EndsNote(j, 1));
+                    else AddStation(2, k, g, null, 'v', j, o);
+                    }
+                }
+
+            private void AddPowerControls(string g) {
+                foreach (var n in PinsOf(pmicRef, "ENABLE & CONTROL")) {
+                    string e = n.Netname ?? "";
+                    if (usedNets.Contains(e) || n.Arah == "out") continue;
+                    var k = ConceptOf(e, n);
+                    var a = IdOf(k);
+                    // A power-on control counts as a key input only when it does not reach the
+                    // processor.
+                    bool lk = a == "kendali-power-on" && !TouchesSoc(n);
+                    if (!keyConcepts.Contains(a) && !lk) continue;
+                    // Without a key-like name in pin plus net, the source is unknown and a
+                    // test-point note is shown instead of a KEY link.
+                    if (lk && !powerKeyName.IsMatch(n.Pin + e)) AddStation(3, e, null, g, 'k', n, k, EndsNote(n, 1));
+                    else AddStation(3, e, "KEY", g, 'k', n, k);
+                    }
+                }
+
+            private bool TouchesSoc(BerkasPmic.Baris g) {
+                foreach (var j in Neighbours(g)) if (j.Ic == socRef) return true;
+                return false;
+                }
+
+            private Dictionary<string, List<string>> AddSocRails(List<string> g) {
+                var h = new Dictionary<string, RailNode>(StringComparer.Ordinal);
+                var i = new List<RailNode>();
+                var j = new List<KeyValuePair<string, string>> { new(socRef, "SOC") };
+                foreach (var q in g) j.Add(new KeyValuePair<string, string>(q, "MEM:" + q));
+                foreach (var s in j)
+                    foreach (var u in PinsOf(s.Key, "POWER", "Input", "Reference")) {
+                        string v = u.Netname ?? "";
+                        var w = RailOf(v);
+                        // A rail is known to have a producer if the row or the rail record names
+                        // one.
+                        bool x = !string.IsNullOrEmpty(u.Dari) || w != null && !string.IsNullOrEmpty(w.Dari);
+                        // Reference pins with no producer are only internal references and are
+                        // skipped.
+                        if (u.Fungsi == "Reference" && !x) continue;
+                        if (unconnectedNet.IsMatch(v)) continue;
+                        if (!x && IdOf(ConceptOf(v, u)) == "bypass") continue;
+                        if (!h.TryGetValue(v, out var y)) { y = new RailNode { Net2 = v, Row = u }; h[v] = y; i.Add(y); }
+                        if (!y.Sources.Contains(s.Value)) y.Sources.Add(s.Value);
+                        }
+                foreach (var aa in i) {
+                    var ab = RailOf(aa.Net2);
+                    string ac = !string.IsNullOrEmpty(aa.Row.Dari) ? aa.Row.Dari : ab?.Dari;
+                    aa.Owner = EntityKey(ac);
+                    aa.Concept = ConceptOf(aa.Net2, aa.Row);
+                    string ad = ab != null && !string.IsNullOrEmpty(ab.Aktif) ? ab.Aktif : aa.Row.Aktif ?? "";
+                    // Forced means the rail is not needed for boot: conditional activity or a
+                    // concept with no boot fault. Forced rails are drawn dimmed.
+                    aa.IsForced = ad == "On Demand" || ad == "RF Active" || ad == "Charging" || aa.Concept != null && !IsBootCritical(aa.Concept);
+                    aa.IsUnresolved = aa.Owner == null || aa.Concept == null;
+                    aa.IsBuck = ab != null && !string.IsNullOrEmpty(ab.Jenis) && ab.Jenis.IndexOf("buck", StringComparison.OrdinalIgnoreCase) >= 0;
+                    // A rail order from the datasheet beats the concept priority table; unknown
+                    // concepts get priority 60, after every table entry.
+                    if (ab?.Urutan is double urutan) { aa.Tier = 0; aa.Priority = urutan; }
+                    else { aa.Tier = 1; aa.Priority = conceptPriority.TryGetValue(IdOf(aa.Concept), out var af) ? af : 60; }
+                    // Datasheet-ordered rails all take rank 0 so only their order value sorts
+                    // them.
+                    aa.Rank = aa.Tier == 0 ? 0 : ad == "Always On" ? 0 : ad == "Boot" ? 1 : 2;
+                    }
+                i.Sort(SortComparers.CompareNode);
+                string k = pmicRef == null ? "" : "PMIC:" + pmicRef;
+                var l = new Dictionary<string, List<RailNode>>(StringComparer.Ordinal);
+                var m = new List<object>();
+                foreach (var ag in i) {
+                    // Rails from the main PMIC, forced or unresolved rails stay in sorted
+                    // position; others are grouped under their owner at the owner's first
+                    // appearance, so one regulator's rails sit together.
+                    string ah = ag.Owner != null && ag.Owner != k && !ag.IsForced && !ag.IsUnresolved ? ag.Owner : null;
+                    if (ah == null) { m.Add(ag); continue; }
+                    if (!l.TryGetValue(ah, out var ai)) { ai = new List<RailNode>(); l[ah] = ai; m.Add(ah); }
+                    ai.Add(ag);
+                    }
+                var n = new List<RailNode>();
+                foreach (var ak in m) {
+                    if (ak is string al) n.AddRange(l[al]);
+                    else if (ak is RailNode node) n.Add(node);
+                    }
+                foreach (var am in n) {
+                    string an = am.Owner;
+                    // Each external or companion regulator is expanded once, before its first
+                    // rail, so its inputs and enables appear ahead of its outputs.
+                    if (an != null && an != k && KindOf(an) != "SOC" && Column(an) >= 2 && Column(an) <= 4 && !expanded.Contains(an)) { expanded.Add(an); ExpandRegulator(an); }
+                    // A rail feeding the processor is drawn to it; otherwise to the first
+                    // consumer, which is memory here.
+                    string ao = am.Sources.Contains("SOC") ? "SOC" : am.Sources[0];
+                    string ap = "";
+                    foreach (var at in am.Sources) if (at.StartsWith("MEM:", StringComparison.Ordinal)) { ap = at; break; }
+                    if (ap.Length > 0) EnsureEntity(ap);
+                    bool aq = ap.Length > 0;
+                    string ar = am.Row.Seri != null && am.Row.Seri.Count >= 2 ? Localize("lewat ", "via ") + am.Row.Seri[0] + Localize(" dari ", " from ") + am.Row.Seri[1] : "";
+                    string urut = am.Tier == 0 ? "datasheet" : "umum";
+                    // No known producer: the station is flagged as not yet resolved.
+                    if (an == null) AddStation(4, am.Net2, null, ao == "SOC" ? "SOC" : null, 'v', am.Row, am.Concept, Localize("penghasil ?", "source ?"), mem: aq, belum: true, memKe: ap);
+                    else if (ao != "SOC") AddStation(4, am.Net2, an, null, 'v', am.Row, am.Concept, juga: ar, mem: true, redup: am.IsForced, memKe: ap, urut: urut);
+                    else AddStation(4, am.Net2, an, "SOC", 'v', am.Row, am.Concept, juga: ar, mem: aq, redup: am.IsForced, belum: am.Concept == null, memKe: ap, urut: urut);
+                    }
+                var o = new Dictionary<string, List<string>>(StringComparer.Ordinal);
+                foreach (var au in i) o[au.Net2] = au.Sources;
+                return o;
+                }
+
+            /// <summary>
+            /// Recursive: an upstream EXT or SUB regulator is expanded before the current one, and
+            /// the expanded set stops cycles.
+            /// </summary>
+            private void ExpandRegulator(string g) {
+                string h = RefOf(g);
+                var i = new List<string>();
+                foreach (var k in PinsOf(h, "POWER", "Input")) {
+                    string l = k.Netname ?? "";
+                    var m = RailOf(l);
+                    string n = EntityKey(m?.Dari);
+                    // Inputs that are system rails, have no known producer, loop to itself or are
+                    // already placed are only listed in the entity's input note.
+                    if (systemRailNet.IsMatch(l) || n == null || n == g || usedNets.Contains(l)) {
+                        if (!i.Contains(l)) i.Add(l);
+                        continue;
+                        }
+                    if ((KindOf(n) == "EXT" || KindOf(n) == "SUB") && !expanded.Contains(n)) { expanded.Add(n); ExpandRegulator(n); }
+                    if (Column(n) < Column(g)) AddStation(4, l, n, g, 'v', k);
+                    else if (Column(n) == Column(g)) AddStation(4, l, n, null, 'v', k, tpCatatan: "→ " + h);
+                    else if (!i.Contains(l)) i.Add(l);
+                    }
+                if (i.Count > 0) {
+                    EnsureEntity(g);
+                    // The input note shows at most three nets.
+                    var o = i.Count > 3 ? i.GetRange(0, 3) : i;
+                    result.Entitas[g].Masuk = Localize("masuk: ", "in: ") + string.Join(" · ", o);
+                    }
+                foreach (var p in PinsOf(h, "ENABLE & CONTROL", "Enable", "Mode / select")) {
+                    string q = p.Netname ?? "";
+                    if (usedNets.Contains(q)) continue;
+                    var r = new List<BerkasPmic.Baris>();
+                    foreach (var y in Neighbours(p)) if (y.Ic != h) r.Add(y);
+                    var s = new List<BerkasPmic.Baris>();
+                    // Candidates are ordered by proximity rank 0, then 1, then 2, keeping
+                    // neighbour order within a rank; the first becomes the driver.
+                    for (int z = 0; z < 3; z++)
+                        foreach (var aa in r) if (ProximityRank(aa) == z) s.Add(aa);
+                    string t = s.Count > 0 ? EntityKey(s[0].Ic) : null;
+                    var u = new SortedSet<string>(StringComparer.Ordinal);
+                    foreach (var ab in r) {
+                        var ac = EntityKey(ab.Ic);
+                        if (ac != null && (KindOf(ac) == "EXT" || KindOf(ac) == "SUB")) u.Add(ab.Ic);
+                        }
+                    string v = u.Count > 0 ? Localize("juga ke ", "also to ") + string.Join(" · ", u) : "";
+                    var w = ConceptOf(q, p);
+                    // Regulators driving other regulators' enables are noted under "also to"
+                    // rather than drawn as the source.
+                    if (t != null && t != g && t != "SOC" && KindOf(t) != "EXT" && KindOf(t) != "SUB") AddStation(4, q, t, g, 'k', p, w, juga: v);
+                    else if (t == "SOC") AddStation(4, q, null, g, 'k', p, w, ("← SoC " + s[0].Pin).Trim(), v);
+                    else AddStation(4, q, null, g, 'k', p, w, EndsNote(p, 1), v);
+                    }
+                }
+
+            private sealed class RailNode { public string Net2; public BerkasPmic.Baris Row; public List<string> Sources = new(); public string Owner; public KamusNet.Konsep Concept; public bool IsForced; public bool IsUnresolved; public int Tier; public double Priority; public int Rank; public bool IsBuck; }
+            private static class SortComparers {
+                internal static int CompareStation(KeyValuePair<int, Stasiun> g, KeyValuePair<int, Stasiun> h) { int i = g.Value.Tahap.CompareTo(h.Value.Tahap); return i == 0 ? g.Key.CompareTo(h.Key) : i; }
+                internal static int CompareNode(RailNode g, RailNode h) {
+                    // Sort order: buck rails first, then not forced, resolved, datasheet tier,
+                    // priority, rank, and finally net name so the order is total and repeatable.
+                    int i = (!g.IsBuck).CompareTo(!h.IsBuck);
+                    if (i != 0) return i;
+                    i = g.IsForced.CompareTo(h.IsForced);
+                    if (i != 0) return i;
+                    i = g.IsUnresolved.CompareTo(h.IsUnresolved);
+                    if (i != 0) return i;
+                    i = g.Tier.CompareTo(h.Tier);
+                    if (i != 0) return i;
+                    i = g.Priority.CompareTo(h.Priority);
+                    if (i != 0) return i;
+                    i = g.Rank.CompareTo(h.Rank);
+                    if (i != 0) return i;
+                    return string.CompareOrdinal(g.Net2, h.Net2);
+                    }
+                }
+
+            /// <summary>
+            /// 0 for a driving pin, 1 for processor and PMIC-side parts, 2 for all others.
+            /// </summary>
+            private int ProximityRank(BerkasPmic.Baris g) {
+                if (g.Arah == "out") return 0;
+                string kb = EntityKey(g.Ic) ?? "";
+                return kb == "SOC" || kb.StartsWith("PMIC:", StringComparison.Ordinal) || kb.StartsWith("SUB:", StringComparison.Ordinal) || kb.StartsWith("IFPM:", StringComparison.Ordinal) ? 1 : 2;
+                }
+
+            private void AddClocks(string g) {
+                if (g != null) {
+                    foreach (var j in PinsOf(pmicRef, "POWER", "Output"))
+                        if (IdOf(ConceptOf(j.Netname, j)) == "rail-xo" && !usedNets.Contains(j.Netname ?? "")) AddStation(5, j.Netname ?? "", g, null, 'v', j);
+                    var h = new List<BerkasPmic.Baris>();
+                    foreach (var k in PinsOf(pmicRef, "CLOCK")) {
+                        if (k.Ujung == null) continue;
+                        foreach (var m in k.Ujung)
+                            if (m != null && crystalDesignator.IsMatch(m)) { if (h.Count == 0) crystalName = m; h.Add(k); break; }
+                        }
+                    if (h.Count > 0) {
+                        var n = new List<string>();
+                        foreach (var o in h) { if (n.Count < 2) n.Add(o.Netname); usedNets.Add(o.Netname ?? ""); }
+                        AddStation(5, h[0].Netname + "#x", "XTAL", g, 'c', h[0], label: string.Join(" / ", n), arah: 'b', ulang: true);
+                        }
+                    }
+                foreach (var p in PinsOf(socRef, "CLOCK")) {
+                    string q = p.Netname ?? "";
+                    if (usedNets.Contains(q) || IsIgnoredNet(q)) continue;
+                    var r = ConceptOf(q, p);
+                    if (!IsRelevant(r)) continue;
+                    // Output clocks from the processor are skipped except clock requests, which
+                    // are boot inputs to the PMIC side.
+                    if (p.Arah == "out" && IdOf(r) != "clock-request") continue;
+                    AddSocPin(5, p, 'c', r);
+                    }
+                }
+
+            private void AddSocSignals() {
+                var g = new Dictionary<string, List<BerkasPmic.Baris>>(StringComparer.Ordinal);
+                var h = new List<string>();
+                foreach (var j in PinsOf(socRef, null)) {
+                    if (j.Kelompok != "ENABLE & CONTROL" && j.Kelompok != "DATA") continue;
+                    string k = j.Netname ?? "";
+                    if (usedNets.Contains(k) || IsIgnoredNet(k)) continue;
+                    var l = ConceptOf(k, j);
+                    string m = IdOf(l);
+                    // Memory-bracket concepts are left for the last phase and external enable for
+                    // regulator expansion.
+                    if (!IsRelevant(l) || memoryBracketConcepts.Contains(m) || m == "ext-pmic-en") continue;
+                    if (busConcepts.Contains(m) || strapConcepts.Contains(m)) {
+                        if (!g.TryGetValue(m, out var n)) { n = new List<BerkasPmic.Baris>(); g[m] = n; h.Add(m); }
+                        n.Add(j);
+                        }
+                    else AddSocPin(6, j, KindChar(j.Kelompok), l);
+                    }
+                foreach (var p in h) AddBus(6, p, g[p]);
+                }
+
+            private void AddMemoryBrackets() {
+                var g = new Dictionary<string, List<BerkasPmic.Baris>>(StringComparer.Ordinal);
+                var h = new List<string>();
+                foreach (var j in PinsOf(socRef, null)) {
+                    string k = j.Netname ?? "";
+                    if (usedNets.Contains(k) || unconnectedNet.IsMatch(k) || calibrationNet.IsMatch(k)) continue;
+                    var l = ConceptOf(k, j);
+                    string m = IdOf(l);
+                    if (!memoryBracketConcepts.Contains(m)) continue;
+                    if (m.StartsWith("bus-", StringComparison.Ordinal)) {
+                        if (!g.TryGetValue(m, out var o)) { o = new List<BerkasPmic.Baris>(); g[m] = o; h.Add(m); }
+                        o.Add(j);
+                        }
+                    else {
+                        // The reset pin is drawn to the first memory part among its neighbours, or
+                        // to nothing when none is found.
+                        string n = null;
+                        foreach (var q in Neighbours(j)) {
+                            var r = EntityKey(q.Ic);
+                            if (r != null && r.StartsWith("MEM:", StringComparison.Ordinal)) { n = r; break; }
+                            }
+                        AddStation(7, k, "SOC", n, 'k', j, l);
+                        }
+                    }
+                foreach (var t in h) AddBus(7, t, g[t]);
+                }
+
+            private void AddSocPin(int g, BerkasPmic.Baris h, char i, KamusNet.Konsep j) {
+                string k = h.Netname ?? "";
+                string l = null;
+                // The first neighbour with a drawable entity is taken as the far end.
+                foreach (var n in Neighbours(h)) { l = EntityKey(n.Ic); if (l != null) break; }
+                if (l == null || l == "SOC") {
+                    if (h.Arah == "out") { AddStation(g, k, "SOC", null, i, h, j); return; }
+                    AddStation(g, k, null, "SOC", i, h, j, ViaNote(h, EndsNote(h, 2)));
+                    return;
+                    }
+                // The arrow points left when the far end sits left of the processor.
+                if (h.Arah == "out") { AddStation(g, k, "SOC", l, i, h, j, arah: Column(l) < 5 ? 'l' : 'r'); return; }
+                if (h.Arah == "in") { AddStation(g, k, l, "SOC", i, h, j); return; }
+                AddStation(g, k, l, "SOC", i, h, j, arah: 'b');
+                }
+
+            private void AddBus(int g, string h, List<BerkasPmic.Baris> i) {
+                var j = KamusNet.Per(h);
+                // One or two strap pins are drawn as single pins instead of a grouped bus.
+                if (strapConcepts.Contains(h) && i.Count <= 2) {
+                    foreach (var t in i) AddSocPin(g, t, KindChar(t.Kelompok), j);
+                    return;
+                    }
+                var k = new List<string>();
+                foreach (var u in i)
+                    foreach (var w in Neighbours(u)) {
+                        var x = EntityKey(w.Ic);
+                        if (x != null && x != "SOC") k.Add(x);
+                        }
+                string l = pmicRef == null ? "" : "PMIC:" + pmicRef;
+                string m = null;
+                // A bus touching the main PMIC is drawn to it, else to the first memory part, else
+                // to the first other entity.
+                if (k.Contains(l)) m = l;
+                else {
+                    foreach (var z in k) if (z.StartsWith("MEM:", StringComparison.Ordinal)) { m = z; break; }
+                    if (m == null && k.Count > 0) m = k[0];
+                    }
+                // Strap groups never link to an entity; they end in a strap note.
+                if (strapConcepts.Contains(h)) m = null;
+                var n = new List<string>();
+                foreach (var aa in i) { n.Add(aa.Netname ?? ""); usedNets.Add(aa.Netname ?? ""); }
+                string o;
+                switch (h) {
+                    case "bus-dram": o = "bus LPDDR"; break;
+                    case "bus-storage": o = "bus Flash"; break;
+                    case "bus-pmic": o = "bus PMIC"; break;
+                    case "bus-pcie": o = "bus PCIe"; break;
+                    case "boot-mode": o = Localize("mode boot", "boot mode"); break;
+                    case "hw-id": o = Localize("ID papan", "board ID"); break;
+                    default: o = h; break;
+                    }
+                // More than two members show a count, e.g. "bus LPDDR ×12"; up to two show their
+                // net names.
+                string p = i.Count > 2 ? o + " ×" + i.Count.ToString(CultureInfo.InvariantCulture) : string.Join(" / ", n);
+                char q = busConcepts.Contains(h) ? 'd' : 'k';
+                string r = i[0].Netname + "#bus";
+                if (m != null && Column(m) < 5) { AddStation(g, r, m, "SOC", q, i[0], j, label: p, arah: 'b', ulang: true, anggota: n); return; }
+                if (m != null) { AddStation(g, r, "SOC", m, q, i[0], j, label: p, arah: 'b', ulang: true, anggota: n); return; }
+                AddStation(g, r, null, "SOC", q, i[0], j, Localize("← strap / resistor", "← strap / resistor"), label: p, ulang: true, anggota: n);
+                }
+            }
+        }
+}

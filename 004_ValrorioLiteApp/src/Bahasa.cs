@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+
+namespace Valrorio.Lite.App;
+
+public static partial class Bahasa
+{
+    private const string LanguageKey = "valrorio.bahasa";
+    private static BahasaKind currentKind;
+    private static readonly Dictionary<string, string> translations;
+    public static BahasaKind Kini
+    {
+        get => currentKind;
+        // Only code inside Bahasa can change the current language; other callers can only read
+        // Kini.
+        private set => currentKind = value;
+    }
+}

@@ -1,0 +1,139 @@
+#pragma warning disable
+namespace Valrorio.Lite.App.Multilayer
+{
+    public partial class MultilayerView : global::Microsoft.Maui.Controls.ContentView
+    {
+        private void SelectComponent(Component n)
+        {
+            this.SelectComponent(n, false);
+            this.UpdateInfoNetPanel(null);
+        }
+
+        private void ApplyBodyVisibility()
+        {
+            // Bodies are hidden whenever a single layer is soloed and shown again once no layer is
+            // soloed.
+            this.boardView.ShowBodies = !this.boardView.SoloLayer.HasValue;
+            this.RefreshNetLayerStyles();
+            this.SyncControls();
+        }
+
+        private void ShowCustomLabel()
+        {
+            this.customLabel.Text = "Custom";
+        }
+
+        private void SetViewMode(View3D n)
+        {
+            this.ApplyView3D(n);
+        }
+
+        private void ResetToIsometric()
+        {
+            this.ApplyView3D(View3D.Isometric);
+        }
+
+        private void PositionTagDock(object n, global::System.EventArgs o)
+        {
+            this.RefreshSelectionInfo();
+            var _boardView = this.boardView;
+            var _layerStack = this.layerStack;
+            // The tag is placed 8 units below the bottom edge of the layer panel and aligned with
+            // its left margin, so it reads the panel's margin and height at the moment the event
+            // fires.
+            _boardView.TagDock = new global::Microsoft.Maui.Graphics.Point(_layerStack.Margin.Left, _layerStack.Margin.Top + _layerStack.Height + 8);
+            this.boardView.InvalidateSurface();
+            this.RefreshHoverState();
+        }
+
+        private void OnSelectionChanged(object n, global::System.EventArgs o)
+        {
+            this.RefreshSelectionInfo();
+        }
+
+        private void OnPageAppearing(object n, global::System.EventArgs o)
+        {
+            this.RefreshSelectionInfo();
+        }
+
+        private void OnVisibleChanged(object n, global::System.EventArgs o)
+        {
+            this.RefreshHoverState();
+        }
+
+        private void OnPropertyChanged(object n, global::System.ComponentModel.PropertyChangedEventArgs o)
+        {
+            if (o.PropertyName == "IsVisible") 
+            {
+                this.RefreshHoverState();
+            }
+        }
+
+        private void RestoreLastView()
+        {
+            var _n = this.boardView.LastView;
+            // The view label is only updated when the last view is a View3D preset; the controls
+            // are synced in either case.
+            if (_n is View3D n0) 
+            {
+                this.UpdateViewLabel(n0);
+            }
+            this.SyncControls();
+        }
+
+        /// <summary>
+        /// Hides the detail panel, clears the list selection and the net highlights, then restyles
+        /// the net layers so no highlight from the old selection stays drawn.
+        /// </summary>
+        private void ClearSelection2()
+        {
+            this.detailBorder.IsVisible = false;
+            this.layerList.SelectedItem = null;
+            this.boardView.NetSorot.Clear();
+            this.ClearSelection();
+            this.RefreshNetLayerStyles();
+        }
+
+        /// <summary>
+        /// Ranks how well n matches the query o, ignoring case: 0 for an exact match, 1 when n
+        /// starts with o, 2 otherwise. Lower ranks sort first, so "R12" searched as "r12" ranks 0,
+        /// "R120" ranks 1 and "CR12" ranks 2. An empty query ranks 1 for every non-empty name.
+        /// </summary>
+        internal static int CompareMatch(
+        string n,
+        string o
+        )
+        {
+            // The equality test must come first, because an exact match also passes StartsWith and
+            // would otherwise rank 1.
+            if (!(n.Equals(o, global::System.StringComparison.OrdinalIgnoreCase)))
+            {
+                if (!(n.StartsWith(o, global::System.StringComparison.OrdinalIgnoreCase)))
+                {
+                    return 2;
+                }
+                return 1;
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// Ranks n against o exactly as CompareMatch does, with the same 0, 1 and 2 values.
+        /// </summary>
+        internal static int CompareMatch2(
+        string n,
+        string o
+        )
+        {
+            if (!(n.Equals(o, global::System.StringComparison.OrdinalIgnoreCase)))
+            {
+                if (!(n.StartsWith(o, global::System.StringComparison.OrdinalIgnoreCase)))
+                {
+                    return 2;
+                }
+                return 1;
+            }
+            return 0;
+        }
+    }
+}

@@ -1,0 +1,201 @@
+using System.ComponentModel;
+using Valrorio.App.Konten;
+using Valrorio.App.Services;
+using Valrorio.Lite.App.Analysis;
+using Valrorio.Lite.App.BoardViewer;
+using Valrorio.Lite.App.Consent;
+using Valrorio.Lite.App.Controls;
+using Valrorio.Lite.App.Services;
+using Valrorio.Lite.App.Multilayer;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui;
+using Microsoft.Maui.Graphics;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Storage;
+namespace Valrorio.Lite.App.Pages;
+
+public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJedaSiap
+{
+    /// <summary>Satu baris di panel tengah.</summary>
+    public sealed partial class Baris : INotifyPropertyChanged
+    {
+        public string Kunci              = "";
+        public string Merek              = "";
+        public string Tipe               = "";
+        public string Model              = "";
+        private string subtitle          = "";
+        private string label             = "";
+        private Color  color             = Colors.White;
+        private Color  background        = Colors.Transparent;
+        /// <summary>
+        /// Setting an equal colour raises no change event, so bindings do not redraw for nothing.
+        /// </summary>
+        public Color  Latar               { get => background; set { if (ColorsEqual(background, value)) return; background = value; RaisePropertyChanged(nameof(Latar)); } }
+        /// <summary>
+        /// The left margin grows by 16 per level, for example level 2 gives 10 + 2 × 16 = 42.
+        /// </summary>
+        public Thickness Sela            => new(10 + Tingkat * 16, 0, 8, 0);
+        public double Ukuran             => Tingkat == 0 ? 14 : 13;
+        public FontAttributes Tebal      => Tingkat == 0 ? FontAttributes.Bold : FontAttributes.None;
+
+        /// <summary>
+        /// Colours are compared by their channel values, so two separate instances with the same
+        /// RGBA count as equal.
+        /// </summary>
+        private static bool ColorsEqual(Color a, Color b)
+        {
+            if (ReferenceEquals(a, b)) return true;
+            if (a is null || b is null) return false;
+            return a.Red == b.Red && a.Green == b.Green && a.Blue == b.Blue && a.Alpha == b.Alpha;
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged
+        {
+            add    => propertyChanged += value;
+            remove => propertyChanged -= value;
+        }
+        private void RaisePropertyChanged(string nama) => propertyChanged?.Invoke(this, new PropertyChangedEventArgs(nama));
+    }
+
+    private sealed class NetEntry
+    {
+        public Border  border;
+        public WebView webView;
+        public bool    isLoaded;
+        public bool    hasError;
+        public bool    isVisible;
+        public string  url = "";
+    }
+
+    private sealed class BoardEntry
+    {
+        public PaketPapan      package;
+        public MultilayerView  multilayerView;
+        public PaketPapan      secondaryPackage;
+        public object          payload;
+        public BoardData       boardData;
+        public bool            isReady;
+        public int             columns;
+        public int             rows;
+        public bool            isLocked;
+        public float           scaleX;
+        public float           scaleY;
+        public float           zoom;
+        public double          offsetX;
+        public double          offsetY;
+        public double          spacing;
+        public bool            showGrid;
+        public bool            showLabels;
+        public int             selectedIndex;
+        public int             pageIndex;
+        public List<string>    names;
+        public List<NetEntry>  previews;
+        public NetEntry        selectedPreview;
+        public string          Title    = "";
+        public string          Subtitle = "";
+        public string          Code     = "";
+        public string          Detail   = "";
+        public string          Summary  = "";
+        public int             layer    = 1;
+        public string          Note     = "";
+        /// <summary>
+        /// These four arrays are parallel, with one slot per index from 0 to 2.
+        /// </summary>
+        public readonly bool[]   enabled = new bool[3];
+        public readonly double[] xs      = new double[3];
+        public readonly double[] ys      = new double[3];
+        public readonly double[] weights = new double[3];
+    }
+
+    private async void ActivateTab(BoardEntry target)
+    {
+        if (target == null || !openTabs.Contains(target)) return;
+
+        bool isActive = target == activeTab;
+        // This is a re-selection of the tab already shown at the same path, so it only redraws and
+        // reloads, without saving state or switching the active tab.
+        if (isActive && string.Equals(highlightedPath, target.Code, StringComparison.OrdinalIgnoreCase)
+            && (string.Equals(focusKey, target.Code, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(lastKey, target.Code, StringComparison.OrdinalIgnoreCase)
+                || (activePinIndex == layoutStep && string.Equals(lastSearchText, target.Code, StringComparison.OrdinalIgnoreCase))))
+        {
+            RebuildTabs();
+            UpdateLayout();
+            RefreshAsync();
+            if (target.Detail.Length > 0) LoadItemAsync(target);
+            return;
+        }
+
+        if (isActive)
+        {
+            SaveActiveTabState();
+        }
+        else
+        {
+            // Each switch to another tab takes a new generation number, which makes any activation
+            // still waiting on the preview refresh drop out when it resumes.
+            int generation = ++resultCount;
+            scrollOffset++;
+            await RefreshPreviewAsync();
+            // The await above lets other activations run, so a newer generation or a closed tab
+            // means this call has been overtaken and must stop before it touches state.
+            if (generation != resultCount || !openTabs.Contains(target)) return;
+            SaveActiveTabState();
+        }
+
+        activeTab = target;
+        RebuildTabs();
+        // An empty Detail marks a whole-board tab; otherwise the tab points at one item on a
+        // board.
+        if (target.Detail.Length == 0) ApplyBoardAsync(target.Title, target.Subtitle);
+        else SelectItem(target);
+        UpdateLayout();
+        RefreshAsync();
+    }
+
+    private async void StartProbeAsync(bool usePassiveMethod)
+    {
+        // The board and current selection are released before the measuring panel takes over.
+        DetachBoard();
+        PilihanSolusi.Lepas();
+        PushNetSelection();
+        try
+        {
+            var services = App.Services;
+            // Without a service provider the method returns with no alert shown.
+            if (services == null) return;
+
+            // The docked panel is built lazily the first time a probe opens.
+            if (bannerBorder == null) BuildDetailPanel();
+
+            if (usePassiveMethod && pmicPage == null)
+            {
+                pmicPage = new PasiveMethodPage(services.GetRequiredService<ProbeService>(), services.GetRequiredService<ProbeReferenceCatalog>());
+                AttachHeightListener(pmicPage);
+            }
+            if (!usePassiveMethod && rfPage == null)
+            {
+                rfPage = new ActiveMethodPage(services.GetRequiredService<ProbeService>(), services.GetRequiredService<ProbeReferenceCatalog>());
+                AttachHeightListener(rfPage);
+            }
+
+            // Each mode page is created once and reused on later opens, so the panel shows the
+            // same instance each time.
+            ContentPage page = usePassiveMethod ? pmicPage : rfPage;
+            bannerView = page.Content;
+            kamusPage = page;
+            // The page content is detached before it goes into the docked panel, because a MAUI
+            // view can have only one parent at a time.
+            page.Content = null;
+            bannerContent.Content = bannerView;
+            bannerLabel.Text = usePassiveMethod ? "DIODE MODE" : "VOLT METER";
+            ApplyPanelHeight(page);
+            bannerBorder.IsVisible = true;
+            NotifyAppearing(kamusPage);
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert(Bahasa.Translate("Alat ukur tidak terbuka"), ex.Message, "OK");
+        }
+    }
+}

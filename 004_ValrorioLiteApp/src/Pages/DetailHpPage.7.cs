@@ -1,0 +1,481 @@
+using Valrorio.App.Konten;
+using Valrorio.Lite.App.Analysis;
+using Valrorio.Lite.App.BoardViewer;
+using Valrorio.Lite.App.Controls;
+using Valrorio.Lite.App.Services;
+using Microsoft.Maui.Controls;
+using System;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Valrorio.Lite.App.Pages;
+
+public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJedaSiap
+{
+	private async void OpenReferenceAsync(string? group, string? item)
+	{
+		if (string.IsNullOrEmpty(group) || string.IsNullOrEmpty(item))
+		{
+			return;
+		}
+		string text = group + "/" + item;
+		// Tab and view state are reset only when switching to a different path; re-opening the
+		// highlighted path keeps them.
+		if (!string.Equals(text, highlightedPath, StringComparison.OrdinalIgnoreCase))
+		{
+			ParkActiveTab();
+			SetProgress(false, "");
+			if (viewMode != 1 && blockDiagramTab != null)
+			{
+				SetViewMode(1);
+			}
+			pendingPmicFile = null;
+			currentTypeName = null;
+		}
+		if (detailCache.TryGetValue(text, out var cached))
+		{
+			pendingSubKey = group;
+			pendingExtra = item;
+			// Bumping loadVersion makes any uncached load still running for another type discard
+			// its result when it resumes.
+			loadVersion++;
+			lastKey = "";
+			highlightedPath = text;
+			RememberRecentBoard(text);
+			RebuildRows();
+			LoadPmicFile(cached);
+			UpdateSchematicAvailability(text, GetTabPackage(text));
+			// The board is reloaded only when the one shown is not already this path's board.
+			if (!string.Equals(focusKey, text, StringComparison.OrdinalIgnoreCase))
+			{
+				ReloadBoardAsync(group, item, text);
+			}
+			RestoreTabState(text);
+			return;
+		}
+		// lastKey is set only while an uncached load for this path is running, so a second tap on
+		// the same type during that load is ignored instead of starting a duplicate.
+		if (string.Equals(text, lastKey, StringComparison.OrdinalIgnoreCase))
+		{
+			return;
+		}
+		lastKey = text;
+		highlightedPath = text;
+		pendingSubKey = group;
+		pendingExtra = item;
+		RebuildRows();
+		// Each new load bumps loadVersion and keeps its own copy in num; after every await, a
+		// mismatch means a newer selection has started and this one must stop touching the UI.
+		int num = (loadVersion = loadVersion + 1);
+		layoutStep++;
+		BerkasPmic.BoardDocument? value = null;
+		BerkasRf.Isi? value2 = null;
+		BoardData? value3 = null;
+		bool hasNoDetail = false;
+		try
+		{
+			if (contentRoot != null)
+			{
+				contentRoot.IsVisible = false;
+			}
+			RefreshVisibility();
+			emptyStatePanel.IsVisible = true;
+			hintLabel.IsVisible = true;
+			hintLabel.Text = Bahasa.Translate("Menyiapkan uraian pin…");
+			busyBar.Progress = 0.0;
+			busyBar.IsVisible = true;
+			PaketPapan paketPapan = await LoadPackageAsync(group, item);
+			if (num != loadVersion)
+			{
+				return;
+			}
+			UpdateSchematicAvailability(group + "/" + item, paketPapan);
+			if (paketPapan == null)
+			{
+				hintLabel.IsVisible = true;
+				string k = KatalogPapan.Masalah;
+				// KatalogPapan.Masalah holds the catalog's reason for the failure; when it is
+				// empty a generic retry hint is shown instead.
+				hintLabel.Text = ((k.Length > 0) ? (Bahasa.Translate("Papan ini tidak dapat diunduh: ") + k) : Bahasa.Translate("Papan ini tidak dapat diunduh. Periksa sambungan, lalu ketuk tipenya sekali lagi."));
+				busyBar.IsVisible = false;
+				highlightedPath = "";
+				pendingSubKey = "";
+				pendingExtra = "";
+				layoutStep++;
+				focusKey = "";
+				ClearBoard();
+				RebuildRows();
+				return;
+			}
+			string text2 = SumberKonten.TeksPmic(paketPapan);
+			if (string.IsNullOrEmpty(text2))
+			{
+				hasNoDetail = true;
+			}
+			else
+			{
+				string a2 = SumberKonten.TeksPmicSunting(paketPapan);
+				string a3 = SumberKonten.TeksRf(paketPapan);
+				var jsonPapan = SumberKonten.BoardJson(paketPapan);
+				hintLabel.Text = Bahasa.Translate("Menyusun halaman…");
+				busyBar.Progress = 0.75;
+				string idPapan = group + " " + item;
+				// Parsing runs off the UI thread; it returns null when the pin description cannot
+				// be parsed, and then the board and RF parts are skipped as well.
+				object[]? obj = await Task.Run(() =>
+				{
+					BerkasPmic.BoardDocument isi = BerkasPmic.Proses(text2, a2);
+					if (isi == null)
+					{
+						return null;
+					}
+					BoardData boardData = BoardData.Parse(jsonPapan, a3);
+					boardData.BagikanKeBoardView(idPapan);
+					return new object[3]
+					{
+						isi,
+						boardData,
+						BerkasRf.Proses(a3)
+					};
+				}).ConfigureAwait(continueOnCapturedContext: true);
+				if (obj == null)
+				{
+					hasNoDetail = true;
+				}
+				else
+				{
+					value = (BerkasPmic.BoardDocument)obj[0];
+					value3 = (BoardData)obj[1];
+					value2 = (BerkasRf.Isi)obj[2];
+					if (value == null)
+					{
+						hasNoDetail = true;
+					}
+				}
+			}
+		}
+		catch (Exception ex)
+		{
+			if (num != loadVersion)
+			{
+				return;
+			}
+			hintLabel.Text = Bahasa.Translate("Uraian pin tidak dapat dibuka: ") + ex.Message;
+			busyBar.IsVisible = false;
+			return;
+		}
+		finally
+		{
+			// Clearing lastKey here, even on error or early return, lets a later tap on the same
+			// type try again.
+			if (string.Equals(text, lastKey, StringComparison.OrdinalIgnoreCase))
+			{
+				lastKey = "";
+			}
+		}
+		// Results are stored even when the load has been superseded, so the work is not lost; only
+		// the UI updates below check loadVersion.
+		if (hasNoDetail)
+		{
+			// Paths with no pin description are collected here so the row drops out of the list on
+			// Refresh.
+			favoriteTypes.Add(text);
+		}
+		else if (value != null && FindTabByKey(text) != null)
+		{
+			detailCache[text] = value;
+			recentRf[text] = value2;
+			RememberRecentBoard(text);
+			CacheBoard(text, value3);
+		}
+		if (num != loadVersion)
+		{
+			return;
+		}
+		busyBar.IsVisible = false;
+		if (hasNoDetail)
+		{
+			hintLabel.IsVisible = true;
+			hintLabel.Text = Bahasa.Translate("Papan ini belum punya uraian pin — barisnya dilepas dari daftar.");
+			highlightedPath = "";
+			pendingSubKey = "";
+			pendingExtra = "";
+			layoutStep++;
+			focusKey = "";
+			ClearBoard();
+			Refresh();
+			return;
+		}
+		LoadPmicFile(value);
+		layoutStep++;
+		focusKey = text;
+		ShowBoard(value3);
+		ApplyTabState(text);
+		RestoreTabState(text);
+	}
+
+	/// <summary>
+	/// Each schematic chip owns one WebView, created on first use and added to leftGrid, and only
+	/// the selected chip's view is visible. isLoaded stops the schematic from being prepared twice.
+	/// </summary>
+	private async Task LoadNetAsync(NetEntry entry)
+	{
+		if (entry == null || !groupChips.Contains(entry))
+		{
+			return;
+		}
+		string key = currentTabName + "/" + currentTabSubtitle;
+		pendingChip = entry;
+		RefreshNetItemStyles();
+		if (entry.webView == null)
+		{
+			entry.webView = new WebView();
+			entry.webView.Navigated += delegate
+			{
+				entry.isLoaded = true;
+				SetProgress(false, "");
+			};
+			entry.webView.Navigating += OnWebNavigating;
+			leftGrid.Add(entry.webView);
+		}
+		for (int i = 0; i < groupChips.Count; i++)
+		{
+			if (groupChips[i].webView != null)
+			{
+				groupChips[i].webView.IsVisible = groupChips[i] == entry;
+			}
+		}
+		if (entry.isLoaded)
+		{
+			SetProgress(false, "");
+			return;
+		}
+		try
+		{
+			SetProgress(true, Bahasa.Translate("Menyiapkan skema…"));
+			diagramStatusLabel.Text = Bahasa.Translate("Menyiapkan skema…");
+			PaketPapan paket = ((currentTabName.Length <= 0 || currentTabSubtitle.Length <= 0) ? SumberKonten.Paket : (await LoadPackageAsync(currentTabName, currentTabSubtitle).ConfigureAwait(continueOnCapturedContext: true)));
+			// The check after the await drops the result when another chip has been picked
+			// meanwhile, or when this chip's isVisible is set.
+			if (entry.isVisible || entry != pendingChip)
+			{
+				return;
+			}
+			if (paket == null)
+			{
+				SetProgress(false, "");
+				diagramStatusLabel.Text = Bahasa.Translate("Berkas skema ini tidak dapat dibuka.");
+				return;
+			}
+			string address = "";
+			byte[] content = SumberKonten.IsiSkema(paket, entry.url);
+			// The registration key combines board path and file url, so the same file name on
+			// different boards stays separate. An empty result means it was not registered.
+			string registration = PenampilSkema.Daftarkan(key + "|" + entry.url, content);
+			bool ready = registration.Length > 0 && await PenampilSkema.SiapkanAsync().ConfigureAwait(continueOnCapturedContext: true);
+			if (ready)
+			{
+				ready = await CheckNetAvailableAsync(entry).ConfigureAwait(continueOnCapturedContext: true);
+			}
+			if (ready)
+			{
+				// Whether the short file name contains "schem" decides the second argument passed
+				// to Alamat.
+				address = PenampilSkema.Alamat(registration, ShortNetName(entry.url).IndexOf("schem", StringComparison.OrdinalIgnoreCase) >= 0, kompak: false);
+			}
+			if (entry.isVisible)
+			{
+				return;
+			}
+			bool isCurrent = entry == pendingChip;
+			if (address.Length == 0)
+			{
+				if (isCurrent)
+				{
+					SetProgress(false, "");
+					diagramStatusLabel.Text = Bahasa.Translate("Berkas skema ini tidak dapat dibuka.");
+				}
+				return;
+			}
+			entry.webView.Source = new UrlWebViewSource
+			{
+				Url = address
+			};
+			entry.isLoaded = true;
+			if (isCurrent)
+			{
+				diagramStatusLabel.Text = "";
+			}
+		}
+		catch (Exception ex)
+		{
+			if (entry == pendingChip)
+			{
+				SetProgress(false, "");
+				diagramStatusLabel.Text = Bahasa.Translate("Skema tidak dapat dibuka: ") + ex.Message;
+			}
+		}
+	}
+
+	private async void ResolveRefAsync(string? fallback, string? name)
+	{
+		if (!isHandlingLink && viewMode == 2 && pendingChip != null)
+		{
+			// flag is true for files whose short name does not contain "schem". For those, the
+			// name is searched and no component is passed. For schematics, fallback is searched
+			// and name is passed as the component.
+			bool flag = ShortNetName(pendingChip.url).IndexOf("schem", StringComparison.OrdinalIgnoreCase) < 0;
+			string text = ((flag && name.Length > 0) ? name : ((fallback.Length > 0) ? fallback : name));
+			string text2 = (flag ? "" : name);
+			if (text.Length != 0 && pendingChip.webView != null)
+			{
+				try
+				{
+					// If the page script has not defined cariNet yet, the request is parked in
+					// globalThis.__netTertunda for the page to pick up. Script errors are ignored,
+					// because the search is only a convenience.
+					await pendingChip.webView.EvaluateJavaScriptAsync("(function(n,k){if(typeof cariNet==='function')cariNet(n,k);else globalThis.__netTertunda={net:n,komp:k};})(" + QuoteJsString(text) + "," + QuoteJsString(text2) + ")");
+				}
+				catch (Exception)
+				{
+				}
+			}
+		}
+	}
+
+	private async void LoadItemAsync(BoardEntry item)
+	{
+		if (item == null || item.Detail.Length == 0)
+		{
+			return;
+		}
+		string pPmic = item.Title + "/" + item.Subtitle;
+		if (detailCache.TryGetValue(pPmic, out var cached) && cached != null)
+		{
+			if (activeTab == item)
+			{
+				LoadPmicFile(cached);
+			}
+			return;
+		}
+		LayananKonten layanan = SumberKonten.Layanan;
+		if (layanan == null)
+		{
+			return;
+		}
+		// hoverColumn works as a request counter here: a newer call, or a change of active tab,
+		// makes this one discard its result after each await.
+		int num = ++hoverColumn;
+		PaketPapan paket;
+		try
+		{
+			paket = await layanan.AmbilPaketLepasAsync(item.Title, item.Subtitle, KelompokPaket.UraianPin, CancellationToken.None, OnProgressChanged).ConfigureAwait(continueOnCapturedContext: true);
+		}
+		catch (Exception)
+		{
+			return;
+		}
+		if (num != hoverColumn || item != activeTab || paket == null)
+		{
+			return;
+		}
+		string tPmic = SumberKonten.TeksPmic(paket);
+		if (string.IsNullOrEmpty(tPmic))
+		{
+			return;
+		}
+		string tPmicSunting = SumberKonten.TeksPmicSunting(paket);
+		string tRf = SumberKonten.TeksRf(paket);
+		object[]? obj = await Task.Run(() =>
+		{
+			BerkasPmic.BoardDocument isi = BerkasPmic.Proses(tPmic, tPmicSunting);
+			return (isi != null) ? new object[2]
+			{
+				isi,
+				BerkasRf.Proses(tRf)
+			} : null;
+		}).ConfigureAwait(continueOnCapturedContext: true);
+		if (num != hoverColumn || item != activeTab || obj == null)
+		{
+			return;
+		}
+		BerkasPmic.BoardDocument value2 = (BerkasPmic.BoardDocument)obj[0];
+		BerkasRf.Isi value = (BerkasRf.Isi)obj[1];
+		detailCache[pPmic] = value2;
+		if (value != null)
+		{
+			recentRf[pPmic] = value;
+		}
+		LoadPmicFile(value2);
+	}
+
+	private async void ReloadBoardAsync(string group, string item, string boardKey)
+	{
+		// A reload for the same board that is already running is skipped; activePinIndex matches
+		// layoutStep only while that reload is still the newest.
+		if (activePinIndex == layoutStep && string.Equals(boardKey, lastSearchText, StringComparison.OrdinalIgnoreCase))
+		{
+			return;
+		}
+		int step = ++layoutStep;
+		try
+		{
+			lastSearchText = boardKey;
+			activePinIndex = step;
+			focusKey = "";
+			ClearBoard();
+			BoardData board = GetCachedBoard(boardKey);
+			if (board != null)
+			{
+				UpdateSchematicAvailability(boardKey, GetTabPackage(boardKey));
+			}
+			else
+			{
+				diagramStatusLabel.Text = Bahasa.Translate("Mengambil papan…");
+				PaketPapan paket = await LoadPackageAsync(group, item);
+				if (step != layoutStep)
+				{
+					return;
+				}
+				UpdateSchematicAvailability(group + "/" + item, paket);
+				if (paket == null)
+				{
+					diagramStatusLabel.Text = Bahasa.Translate("Papan tidak dapat diunduh. Ketuk tipenya sekali lagi.");
+					return;
+				}
+				var boardBytes = SumberKonten.BoardJson(paket);
+				string boardName = group + " " + item;
+				board = await Task.Run(() => ParseBoardBytes(boardBytes, boardName)).ConfigureAwait(continueOnCapturedContext: true);
+				// The parsed board is cached before the staleness check, so later visits reuse it
+				// even if this reload was superseded.
+				CacheBoard(boardKey, board);
+				if (step != layoutStep)
+				{
+					return;
+				}
+			}
+			focusKey = boardKey;
+			ShowBoard(board);
+			ApplyTabState(boardKey);
+		}
+		catch (Exception ex)
+		{
+			if (step == layoutStep)
+			{
+				diagramStatusLabel.Text = Bahasa.Translate("Papan tidak dapat dibaca: ") + ex.Message;
+			}
+		}
+		finally
+		{
+			// The in-flight markers are cleared only by the newest reload, so an older one
+			// finishing cannot unblock a duplicate of the current one.
+			if (step == layoutStep)
+			{
+				lastSearchText = "";
+				activePinIndex = -1;
+			}
+		}
+	}
+}

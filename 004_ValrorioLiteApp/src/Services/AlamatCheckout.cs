@@ -1,0 +1,18 @@
+namespace Valrorio.Lite.App.Services;
+
+/// <summary>
+/// Alamat situs checkout.
+/// </summary>
+public static class AlamatCheckout
+{
+    /// <summary>
+    /// Alamat situs checkout.
+    /// </summary>
+    public const string Alamat =
+        "https://app.shop.example";
+
+    /// <summary>
+    /// Alamat situs checkout.
+    /// </summary>
+    public static string Url => Alamat;
+}

@@ -1,0 +1,18 @@
+namespace Valrorio.Core.PhoneInspector.Abstractions.Models;
+
+/// <summary>
+/// Vendor, platform and each service mode carry their own Evidence.
+/// </summary>
+public sealed record VendorInfo(Evidence<VendorKind> Vendor, Evidence<string> Platform,
+    Evidence<IReadOnlyList<ServiceModeInfo>> ServiceModes, VendorSpecificData Extra);
+
+public sealed record ServiceModeInfo(Evidence<string> ModeName, Evidence<Availability> Availability, Evidence<string> Notes);
+
+public sealed record VendorSpecificData(IReadOnlyDictionary<string, Evidence<string>> Fields)
+{
+    /// <summary>
+    /// Shared instance backed by an empty dictionary, so callers never see a null Fields when a
+    /// vendor has no extra data.
+    /// </summary>
+    public static VendorSpecificData Empty { get; } = new(new Dictionary<string, Evidence<string>>());
+}
