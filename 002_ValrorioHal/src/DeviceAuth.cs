@@ -1,7 +1,7 @@
 using System;
 using System.Security.Cryptography;
 using Valrorio.Hal.Protocol;
-using Valrorio.Hal.Protocol.Payloads;
+using static Valrorio.Hal.Protocol.Payloads;
 
 namespace Valrorio.Hal
 {

@@ -347,7 +347,7 @@ namespace Valrorio.Hal
             LatchStatus(flags);
             // Counts STATUS frames carrying either ADC fault bit, one per frame, so a fault
             // reported in three frames counts three.
-            if ((flags & (ProbeStatusFlags.AdcOverrun | ProbeStatusFlags.AdcMisconfigured)) != 0)
+            if ((flags & (ProbeStatusFlags.BufferOverrun | ProbeStatusFlags.AdcMisconfigured)) != 0)
                 Interlocked.Increment(ref _overrunEvents);
             RaiseStatus(flags);
         }

@@ -42,7 +42,7 @@ public sealed class TextProbeSource : ProbeSourceBase
 		ProbeCapabilities lCapabilities = new ProbeCapabilities();
 		lCapabilities.CurrentWave = true;
 		lCapabilities.DiodeMode = false;
-		lCapabilities.DiodeUnavailable = DiodeUnavailableReason.RawCountOnlyModule;
+		lCapabilities.DiodeUnavailable = DiodeUnavailableReason.NotSupportedBySource;
 		lCapabilities.MaxSampleRateSps = TextProbeSource.NominalSampleRateSps;
 		lCapabilities.ProvidesDeviceTime = false;
 		lCapabilities.ProvidesRawCounts = false;

@@ -14,12 +14,6 @@ public static class ValrorioRefPolicy {
     public static readonly bool AllowPlaintext;
 }
 
-/// <summary>Reads packed reference bytes from a source.</summary>
-public interface IValrorioPackSource {
-    /// <summary>Returns bytes from an offset.</summary>
-    byte[] Read(uint offset, int count);
-}
-
 /// <summary>Provides reference keys for a packed source.</summary>
 public interface IReferenceKeyProvider {
     /// <summary>Whether the key provider is ready.</summary>

@@ -24,6 +24,7 @@ public partial class App : Application
     {
         InitializeComponent();                        // menjalankan file App.xaml — bawaan .NET
         Theme.Use(Theme.Tersimpan);
+        Bahasa.Pakai(Bahasa.Tersimpan);               // pilihan bahasa berlaku saat dibuka lagi
         Theme.Publish(Resources);
         Resources["InverseBool"]  = new InverseBoolConverter();
         Resources["AvailColor"]   = new AvailabilityColorConverter();

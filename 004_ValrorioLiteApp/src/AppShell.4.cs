@@ -153,7 +153,7 @@ public partial class AppShell : Shell
     private sealed class HistoryPanelContext
     {
         private const int PageSize = 30;
-        private const string UpdateListUrl = "https://license.vendor.example/onion/update-list";
+        private static readonly string UpdateListUrl = (Environment.GetEnvironmentVariable("VALRORIO_SERVER") is { Length: > 0 } s ? s.TrimEnd('/') : "https://license.vendor.example") + "/onion/update-list";
 
         public List<HistoryEntry> Items;
         public int PageIndex;

@@ -83,7 +83,7 @@ public partial class AppShell
 		}
 	}
 
-	private async Task SetProgressValue(double value)
+	private async Task SetLeftProgressAsync(double value)
 	{
 		if (leftProgress != null)
 		{

@@ -17,7 +17,7 @@ namespace Valrorio.Lite.App;
 
 public static partial class Bahasa
 {
-    private static readonly Dictionary<string, string> translations;
+    private static readonly Dictionary<string, string> translations = BuatTabel();
 
     public static bool Inggris => Kini == BahasaKind.Inggris;
 

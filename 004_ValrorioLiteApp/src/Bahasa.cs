@@ -6,7 +6,6 @@ public static partial class Bahasa
 {
     private const string LanguageKey = "valrorio.bahasa";
     private static BahasaKind currentKind;
-    private static readonly Dictionary<string, string> translations;
     public static BahasaKind Kini
     {
         get => currentKind;

@@ -52,7 +52,7 @@ namespace Valrorio.Lite.App
         private FirmwareManifest? firmwareManifest;
         private FirmwarePackage? firmwarePackage;
         private bool isDownloading;
-        private const string UpdateListUrl = "https://updates.vendor.example/onion/update-list";
+        private static readonly string UpdateListUrl = (Environment.GetEnvironmentVariable("VALRORIO_SERVER") is { Length: > 0 } s ? s.TrimEnd('/') : "https://updates.vendor.example") + "/onion/update-list";
         private const int UpdateTimeoutSeconds = 30;
         private static readonly HttpClient SecureHttpClient;
         private const double PanelMaxWidth = 350.0;

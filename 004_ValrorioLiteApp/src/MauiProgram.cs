@@ -222,4 +222,23 @@ public sealed class Palette
     public Color ScopeCh1;
 
     public Color ScopeCh2;
+
+    /// <summary>Warna status tombol: memakai warna vonis yang sudah ada.</summary>
+    public Color StatusOk => VerdictWithin;
+    public Color StatusWarning => WarnAccent;
+    public Color StatusAlert => Danger;
+
+    /// <summary>
+    /// Lets a page or a shell item follow this palette: page background, and the shell item's bar
+    /// and title colours. A null argument is skipped.
+    /// </summary>
+    public void Biarkan(ContentPage? page, ShellItem? item)
+    {
+        if (page is not null) page.BackgroundColor = PageBg;
+        if (item is null) return;
+        Shell.SetBackgroundColor(item, Surface);
+        Shell.SetForegroundColor(item, TextPrimary);
+        Shell.SetTitleColor(item, TextPrimary);
+        Shell.SetUnselectedColor(item, TextDim);
+    }
 }

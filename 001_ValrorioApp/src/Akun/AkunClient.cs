@@ -11,8 +11,8 @@ public sealed class AkunClient : IAkunAuth
     /// <summary>
     /// Endpoint names such as "signUp" or "lookup" are appended directly after the colon.
     /// </summary>
-    private const string IdentityBaseUrl = "https://identitytoolkit.googleapis.com/v1/accounts:";
-    private const string TokenUrl = "https://securetoken.googleapis.com/v1/token";
+    private static readonly string IdentityBaseUrl = (Environment.GetEnvironmentVariable("VALRORIO_SERVER") is { Length: > 0 } s ? s.TrimEnd('/') + "/identitytoolkit" : "https://identitytoolkit.googleapis.com") + "/v1/accounts:";
+    private static readonly string TokenUrl = (Environment.GetEnvironmentVariable("VALRORIO_SERVER") is { Length: > 0 } s ? s.TrimEnd('/') + "/securetoken" : "https://securetoken.googleapis.com") + "/v1/token";
 
     /// <summary>
     /// One client is shared by every instance that gets no client of its own. The 20-second timeout

@@ -12,5 +12,6 @@ public enum HasilDaftar
     UnitLain,
     BelumTersetor,
     Gagal,
-    LisensiKode
+    LisensiKode,
+    ServerSibuk
 }

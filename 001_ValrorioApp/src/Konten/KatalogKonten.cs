@@ -1,5 +1,3 @@
-using Valrorio.App.Models;
-using Valrorio.App.Util;
 
 namespace Valrorio.App.Konten;
 
@@ -88,7 +86,7 @@ public sealed class KatalogKonten
     /// <param name="unitId">The unit's configured default.</param>
     /// <param name="kunci">The device's signing key.</param>
     /// <param name="cancel">Cancels the whole exchange.</param>
-    public async Task<bool> SegarkanAsync(string unitId, Security.KunciDevice kunci, CancellationToken cancel)
+    public async Task<bool> SegarkanAsync(string unitId, KunciDevice kunci, CancellationToken cancel)
     {
         // Every per-call result is cleared first, so a failure never shows flags or a licence left
         // over from the previous call.

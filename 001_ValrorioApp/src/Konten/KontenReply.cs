@@ -1,4 +1,3 @@
-using Valrorio.App.Lokal;
 
 using System;
 

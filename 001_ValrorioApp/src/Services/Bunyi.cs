@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 using Valrorio.Hal;
-using Valrorio.Hal.Protocol.Payloads;
+using static Valrorio.Hal.Protocol.Payloads;
 using Microsoft.Maui.Storage;
 
 namespace Valrorio.App.Services;

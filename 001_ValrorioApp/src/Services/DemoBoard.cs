@@ -344,7 +344,7 @@ namespace Valrorio.App.Services
                 _powerKeyHeld = false;
 
             if (_powerKeyHeld)
-                flags |= ProbeStatusFlags.PowerKeyHeld;
+                flags |= ProbeStatusFlags.PowerKeyPressed;
 
             return flags;
         }
@@ -475,7 +475,7 @@ namespace Valrorio.App.Services
             {
                 CurrentWave = true,
                 DiodeMode = false,
-                DiodeUnavailable = DiodeUnavailableReason.NoBoardPath,
+                DiodeUnavailable = DiodeUnavailableReason.NotSupportedBySource,
                 ModuleHardwareRevision = "-",
                 ModuleSerial = "-",
                 MaxSampleRateSps = 2000,
@@ -490,7 +490,7 @@ namespace Valrorio.App.Services
                 ProbeHardwareRevision = "SIMULATED",
                 FirmwareVersion = "demo-1.0",
                 Capabilities = capabilities,
-                Polarity = ProbePolarity.Normal,
+                Polarity = ProbePolarity.SourceToTip,
                 TestCurrentMicroAmps = 0,
                 MainBoardCalibrationChecksum = 3543161361u,
                 ModuleCalibrationChecksum = 0u

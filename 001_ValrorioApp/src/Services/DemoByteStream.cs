@@ -64,7 +64,7 @@ namespace Valrorio.App.Services
             Frame request = null;
             // One write may hold several whole frames or only part of one; the parser keeps any
             // partial frame for the next write.
-            while (_outgoing.TryReadFrame( ref request ))
+            while (_outgoing.TryReadFrame( out request ))
             {
                 _board.Receive( request );
             }

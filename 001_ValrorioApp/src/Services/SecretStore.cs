@@ -1,4 +1,3 @@
-using Valrorio.App.Models;
 
 namespace Valrorio.App.Services;
 

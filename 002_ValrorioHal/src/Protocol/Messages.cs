@@ -308,14 +308,14 @@ namespace Valrorio.Hal.Protocol
 
         /// <summary>
         /// Creates a result message with empty (never null) <see cref="RawReadings"/> and
-        /// <see cref="PgaRange.g2"/> as the default range.
+        /// <see cref="PgaRange.Fs2048mV"/> as the default range.
         /// </summary>
         public PointResultMessage()
         {
             // RawReadings starts as a zero-length array, so Length can be read without a null
             // check until someone assigns null through the setter.
             RawReadings = new short[0];
-            Pga = PgaRange.g2;
+            Pga = PgaRange.Fs2048mV;
         }
     }
 

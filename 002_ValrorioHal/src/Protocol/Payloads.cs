@@ -70,7 +70,7 @@ public static partial class Payloads
         // The reverse case, no diode bit but reason None, gets ModuleMissing, so an unavailable
         // diode mode always carries a reason other than None.
         if (!caps.DiodeMode && caps.DiodeUnavailable == DiodeUnavailableReason.None)
-            caps.DiodeUnavailable = DiodeUnavailableReason.ModuleMissing;
+            caps.DiodeUnavailable = DiodeUnavailableReason.ModuleAbsent;
         return message;
     }
 

@@ -25,7 +25,7 @@ public sealed class SetModeRequest
         ReadPeriodMicroseconds = 500,
         ConversionTimeMicroseconds = 332,
         Averaging = 1,
-        Pga = PgaRange.X8,
+        Pga = PgaRange.Fs512mV,
         AdcDataRateSps = 128,
         PreTriggerMilliseconds = 500,
         ReadingsPerPin = 16,
@@ -40,7 +40,7 @@ public sealed class SetModeRequest
     public static SetModeRequest DiodeModeDefault()
     {
         var request = CurrentWaveDefault();
-        request.Tool = ToolKind.DiodeMeasurement;
+        request.Tool = ToolKind.DiodeMode;
         return request;
     }
 }

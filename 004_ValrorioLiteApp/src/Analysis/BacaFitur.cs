@@ -75,8 +75,8 @@ public static class BacaFitur
         // rather than being omitted.
         if (wifiOn.Length > 0 || btOn.Length > 0)
         {
-            TambahBaris(h, "Wi-Fi", wifi ? Bahasa.T("menyala") : Bahasa.T("mati"), wifi);
-            TambahBaris(h, "Bluetooth", bt ? Bahasa.T("menyala") : Bahasa.T("mati"), bt);
+            TambahBaris(h, "Wi-Fi", wifi ? Bahasa.Translate("menyala") : Bahasa.Translate("mati"), wifi);
+            TambahBaris(h, "Bluetooth", bt ? Bahasa.Translate("menyala") : Bahasa.Translate("mati"), bt);
             // One enabled radio is enough to prove the shared Wi-Fi/Bluetooth part.
             if (wifi || bt) BuktikanPeran(h, "kon_wifi_bt");
         }
@@ -101,7 +101,7 @@ public static class BacaFitur
             // name containing one of these words counts, e.g. "ts_" or "goodix".
             var touchOk = Berisi(input, "touch") || Berisi(input, "ts_") || Berisi(input, "goodix")
                           || Berisi(input, "synaptics") || Berisi(input, "focaltech") || Berisi(input, "novatek");
-            TambahBaris(h, "Touchscreen", touchOk ? Bahasa.T("terdaftar di kernel") : Bahasa.T("tidak terdaftar"), touchOk);
+            TambahBaris(h, "Touchscreen", touchOk ? Bahasa.Translate("terdaftar di kernel") : Bahasa.Translate("tidak terdaftar"), touchOk);
             if (touchOk) BuktikanPeran(h, "perif_sentuh");
 
             // Unlike the touchscreen, no row is added when no fingerprint device is found.
@@ -109,7 +109,7 @@ public static class BacaFitur
                         || Berisi(input, "uinput-fpc");
             if (fpOk)
             {
-                TambahBaris(h, "Fingerprint", Bahasa.T("terdaftar di kernel"), true);
+                TambahBaris(h, "Fingerprint", Bahasa.Translate("terdaftar di kernel"), true);
                 BuktikanPeran(h, "ui_sidik_jari");
             }
         }
@@ -122,12 +122,12 @@ public static class BacaFitur
             // check is for sensor presence only, not temperature.
             if (Berisi(therm, "SKIN") || Berisi(therm, "skin"))
             {
-                TambahBaris(h, Bahasa.T("Sensor suhu papan"), Bahasa.T("terbaca"), true);
+                TambahBaris(h, Bahasa.Translate("Sensor suhu papan"), Bahasa.Translate("terbaca"), true);
                 BuktikanPeran(h, "sen_suhu_papan");
             }
             if (Berisi(therm, "CPU") || Berisi(therm, "cpu") || Berisi(therm, "SOC") || Berisi(therm, "soc"))
             {
-                TambahBaris(h, Bahasa.T("Sensor suhu SoC"), Bahasa.T("terbaca"), true);
+                TambahBaris(h, Bahasa.Translate("Sensor suhu SoC"), Bahasa.Translate("terbaca"), true);
                 BuktikanPeran(h, "soc_tsens");
             }
         }
@@ -139,7 +139,7 @@ public static class BacaFitur
             // A card counts only when the output mentions both a public volume and a mounted state
             // anywhere, not necessarily on the same line.
             var sdOk = Berisi(volumes, "public") && Berisi(volumes, "mounted");
-            TambahBaris(h, "Memory Card", sdOk ? Bahasa.T("terpasang & ter-mount") : Bahasa.T("tidak ada kartu"), sdOk);
+            TambahBaris(h, "Memory Card", sdOk ? Bahasa.Translate("terpasang & ter-mount") : Bahasa.Translate("tidak ada kartu"), sdOk);
             if (sdOk) BuktikanPeran(h, "perif_sd");
         }
 
@@ -164,7 +164,7 @@ public static class BacaFitur
         // The word is searched in the whole dump, so it can match in any part of it, not only the
         // sensor list.
         var ada = Berisi(dump, kata);
-        TambahBaris(h, label, ada ? Bahasa.T("terdaftar") : Bahasa.T("tidak terdaftar"), ada);
+        TambahBaris(h, label, ada ? Bahasa.Translate("terdaftar") : Bahasa.Translate("tidak terdaftar"), ada);
         if (ada) BuktikanPeran(h, peran);
     }
 

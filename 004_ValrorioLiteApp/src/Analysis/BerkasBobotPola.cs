@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Text.Json;
-using Valrorio.App.Shared;
 using Microsoft.Maui.Storage;
 
 namespace Valrorio.Lite.App.Analysis

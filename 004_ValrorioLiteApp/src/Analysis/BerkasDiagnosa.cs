@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text.Json;
-using Valrorio.App.Shared;
 using Microsoft.Maui.Storage;
 
 namespace Valrorio.Lite.App.Analysis

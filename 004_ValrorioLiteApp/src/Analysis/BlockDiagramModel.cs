@@ -1,6 +1,3 @@
-using Valrorio.App.Shared;
-using Valrorio.Core.Analysis.RfDiagram;
-using Valrorio.Core.Protocols;
 using Valrorio.Hal;
 
 namespace Valrorio.Lite.App.Analysis;

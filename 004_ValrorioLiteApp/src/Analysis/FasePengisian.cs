@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Valrorio.App.Shared;
 
 namespace Valrorio.Lite.App.Analysis {
 
@@ -428,7 +427,7 @@ namespace Valrorio.Lite.App.Analysis {
 
                     // The candidate is the first unproven Gol X role in route order, with the
                     // charge pump excluded.
-                    if (blok != null && blok.Gol == Gol.X) { calon = p; break; }
+                    if (blok != null && blok.Gol == GolonganPeran.Alpha) { calon = p; break; }
 
                 }
 
@@ -443,7 +442,7 @@ namespace Valrorio.Lite.App.Analysis {
                 // Roles outside the charging route keep their existing state untouched.
                 if (!Analisa.Anggota(b, "charging") && !PeranKahatrantai(rute, b.Id)) continue;
 
-                if (b.Gol != Gol.X) { b.State = BlockState.NotMeasured; continue; }   // harap periksa / bukan-X bukan tuduhan
+                if (b.Gol != GolonganPeran.Alpha) { b.State = BlockState.NotMeasured; continue; }   // harap periksa / bukan-X bukan tuduhan
 
                 if (dibuktikan.IndexOf("|" + b.Id + "|", System.StringComparison.Ordinal) >= 0) { b.State = BlockState.Proven; continue; }
 

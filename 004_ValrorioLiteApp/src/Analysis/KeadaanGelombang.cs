@@ -286,7 +286,7 @@ namespace Valrorio.Lite.App.Analysis
             }
         }
 
-        private static PeranBlok[] JalurDaya()
+        internal static PeranBlok[] JalurDaya()
         {
             // Each role's Phase must match the phase numbering that BootPhaseMap uses; only Alpha
             // roles are ever judged by StateOf.

@@ -1,4 +1,3 @@
-using Valrorio.App.Shared;
 using Valrorio.Core;
 
 namespace Valrorio.Lite.App.Analysis;

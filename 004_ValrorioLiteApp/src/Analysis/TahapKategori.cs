@@ -1,5 +1,4 @@
 using System;
-using Valrorio.Core.PhoneInspector.CircuitMap;
 
 namespace Valrorio.Lite.App.Analysis
 {

@@ -174,7 +174,7 @@ namespace Valrorio.Lite.App.Analysis
                 if (string.IsNullOrEmpty(p.Id)) continue;
                 // Rails default to the rung of their power-on phase, other roles default to never
                 // provable; an entry in PeranTangga overrides either default.
-                AnakTangga b = p.Gol == GolonganBlok.Rail ? DariFase(p.Phase) : DiLuarTangga;
+                AnakTangga b = p.Gol == GolonganPeran.Alpha ? DariFase(p.Phase) : DiLuarTangga;
                 for (int i = 0; i < PeranTangga.Length; i++)
                     if (string.Equals(PeranTangga[i].Key, p.Id, StringComparison.OrdinalIgnoreCase)) { b = PeranTangga[i].Value; break; }
 
@@ -183,7 +183,7 @@ namespace Valrorio.Lite.App.Analysis
                 if (a >= b) k.Peran[p.Id] = BlockState.Proven;
                 else if (p.Id == peranCuriga) k.Peran[p.Id] = BlockState.Suspect;
                 else if (p.Id == peranImbas) k.Peran[p.Id] = BlockState.Imbas;
-                else if (p.Gol == GolonganBlok.Rail && b != DiLuarTangga) k.Peran[p.Id] = BlockState.Untested;
+                else if (p.Gol == GolonganPeran.Alpha && b != DiLuarTangga) k.Peran[p.Id] = BlockState.Untested;
             }
 
             // ---------------------------------------------- lajur tangga

@@ -1,7 +1,8 @@
 using System.Numerics;
 using System.Text.RegularExpressions;
-using Valrorio.Lite.App.Analysis.BerkasGuide;
+using static Valrorio.Lite.App.Analysis.BerkasGuide;
 using Microsoft.Maui.Graphics;
+using IImage = Microsoft.Maui.Graphics.IImage;
 using Microsoft.Maui.Graphics.Text;
 
 namespace Valrorio.Lite.App.Controls;
@@ -108,9 +109,9 @@ public sealed class GuideDrawable : IDrawable
                 daftarAdegan.Add(new SceneEntry
                 {
                     Side = nama,
-                    SourceWidth = foto.Width,
-                    SourceHeight = foto.Height,
-                    ScaledWidth = foto.Width / foto.Height * TinggiAdegan,
+                    SourceWidth = foto.W,
+                    SourceHeight = foto.H,
+                    ScaledWidth = foto.W / foto.H * TinggiAdegan,
                     Image = ambilGambar?.Invoke(foto.Berkas),
                 });
             }

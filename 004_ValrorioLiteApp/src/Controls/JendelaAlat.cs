@@ -83,8 +83,8 @@ public sealed class JendelaAlat : Grid
         akar.Add(this, 0, 0);
         // The span covers every row and column so the backdrop fills the whole root. Max(1, …)
         // keeps the span valid when the Grid defines no rows or columns.
-        SetRowSpan(this, Math.Max(1, akar.RowDefinitions.Count));
-        SetColumnSpan(this, Math.Max(1, akar.ColumnDefinitions.Count));
+        SetRowSpan((BindableObject)this, Math.Max(1, akar.RowDefinitions.Count));
+        SetColumnSpan((BindableObject)this, Math.Max(1, akar.ColumnDefinitions.Count));
     }
 
     public void Tampilkan() => IsVisible = true;

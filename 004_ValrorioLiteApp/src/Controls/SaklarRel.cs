@@ -89,8 +89,8 @@ public sealed class SaklarRel : HorizontalStackLayout
 
             ProbeStatusFlags f = probe.LastStatus;
 
-            if ((f & ProbeStatusFlags.CannotCarryOut) != 0 ||
-                (f & ProbeStatusFlags.OutputBlocked) != 0)
+            if ((f & ProbeStatusFlags.VsetMismatch) != 0 ||
+                (f & ProbeStatusFlags.HeartbeatLost) != 0)
             {
                 return true;
             }
@@ -320,7 +320,7 @@ public sealed class SaklarRel : HorizontalStackLayout
             return;
         }
 
-        bool papanMasih = ((probe!.LastStatus) & ProbeStatusFlags.OutputOn) != 0;
+        bool papanMasih = ((probe!.LastStatus) & ProbeStatusFlags.RailOn) != 0;
 
         double mv = MilliVoltRel;
         Hidup = !double.IsNaN(mv) && mv >= AmbangRelMv;
@@ -357,7 +357,7 @@ public sealed class SaklarRel : HorizontalStackLayout
 
         Valrorio.Core.Ports.ProbeStatusFlags f = probe.LastStatus;
 
-        if ((f & ProbeStatusFlags.CannotCarryOut) != 0)
+        if ((f & ProbeStatusFlags.VsetMismatch) != 0)
         {
             string? nak = probe.LastNakText;
 
@@ -370,7 +370,7 @@ public sealed class SaklarRel : HorizontalStackLayout
             return;
         }
 
-        if ((f & ProbeStatusFlags.OutputBlocked) != 0)
+        if ((f & ProbeStatusFlags.HeartbeatLost) != 0)
         {
             TulisCatatan(
                 Bahasa.Translate(

@@ -61,10 +61,10 @@ public sealed class SkemaLihat : Grid
 
         // All three layers share row 1, and a later child draws above an earlier one. The busy
         // layer therefore covers the views, and the views cover the message.
-        Add(wadah, 0, 0);
-        Add(messageLabel, 0, 1);       // lapis pesan
-        Add(viewHost, 0, 1);           // lapis penampil: semua WebView ada di sini, hanya yang aktif kelihatan
-        Add(busyLayer, 0, 1);          // lapis isyarat: penyiapan pertama sebuah skema
+        this.Add(wadah, 0, 0);
+        this.Add(messageLabel, 0, 1);       // lapis pesan
+        this.Add(viewHost, 0, 1);           // lapis penampil: semua WebView ada di sini, hanya yang aktif kelihatan
+        this.Add(busyLayer, 0, 1);          // lapis isyarat: penyiapan pertama sebuah skema
     }
 
     /// <summary>Kunci skema yang sedang tampil; kosong bila belum ada.</summary>

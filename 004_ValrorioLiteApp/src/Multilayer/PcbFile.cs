@@ -1,14 +1,6 @@
 namespace Valrorio.Lite.App.Multilayer;
 
-/// <summary>Which face of the board a component's footprint is drawn on.</summary>
-public enum BoardSide
-{
-    /// <summary>component on the board's top face</summary>
-    Top,
-
-    /// <summary>component on the board's bottom face</summary>
-    Bottom
-}
+// BoardSide: one declaration, in PcbModel.cs (this copy repeated it without Unknown and Both).
 
 /// <summary>A placed component — a RefDes, its footprint, and the pads that belong to it.</summary>
 public sealed class Component

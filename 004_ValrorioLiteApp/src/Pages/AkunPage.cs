@@ -101,7 +101,7 @@ public sealed class AkunPage : ContentPage
         // reads the session as stored at that moment rather than one captured here.
         var keadaanResi = new KeadaanResiUnit(bundle.receiptStore, bundle.unitStore, () => sesi.MuatAsync().GetAwaiter().GetResult()?.Uid ?? "");
         bundle.gateway = new GerbangAkun(bundle.client, bundle.sessionStore, keadaanResi);
-        bundle.registration = new AlurRegistrasi(new KlienKonten(Services.LicenseServer.Url), new DaftarClient("https://daftar.example"), bundle.receiptStore);
+        bundle.registration = new AlurRegistrasi(new KlienKonten(Services.LicenseServer.Url), new DaftarClient(LayananAkun.UrlDaftar), bundle.receiptStore);
         return bundle;
     }
 

@@ -142,7 +142,7 @@ public sealed class BayarPage : ContentPage
             hasil = await AlurCheckout.BukaAsync(
                 new SimpananSesi(_store),
                 new AkunClient("YOUR_API_KEY", null),
-                new DaftarClient("https://daftar.example", null),
+                new DaftarClient(LayananAkun.UrlDaftar, null),
                 layanan, _checkout, _tokenReseller, batas.Token).ConfigureAwait(true);
         }
         catch (OperationCanceledException)

@@ -1,7 +1,7 @@
 using PmicDiagram;
 using Valrorio.App.Konten;
 using Valrorio.Lite.App.Analysis;
-using Valrorio.Lite.App.Analysis.BerkasRf;
+using static Valrorio.Lite.App.Analysis.BerkasRf;
 using Valrorio.Lite.App.Controls;
 using Valrorio.Lite.App.Services;
 using Microsoft.Maui;

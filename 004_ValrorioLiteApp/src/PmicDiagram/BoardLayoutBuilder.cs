@@ -81,7 +81,7 @@ internal static class BoardLayoutBuilder
         // from the UI entries.
         var diagram = DiagramLayout.RenderLayout(BuildLayout(rf ?? new BerkasRf.Isi(), pmic, summary));
         DrawHeader(diagram, rf, pmic, summary);
-        return PmicRenderer.BuildPage($"{(HasText(pmic.Tipe) ? pmic.Tipe : rf?.Tipe ?? "")} · RF · {diagram.BoxesByName.Count} {Bahasa.Translate("kartu")} · {diagram.JumlahKabel} {Bahasa.Translate("kabel")}", diagram.A(Palette));
+        return PmicRenderer.BuildPage($"{(HasText(pmic.Tipe) ? pmic.Tipe : rf?.Tipe ?? "")} · RF · {diagram.BoxesByName.Count} {Bahasa.Translate("kartu")} · {diagram.JumlahKabel} {Bahasa.Translate("kabel")}", diagram.RenderSvg(Palette));
     }
 
     /// <summary>

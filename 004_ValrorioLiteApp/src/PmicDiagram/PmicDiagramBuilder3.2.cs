@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using App.Analysis.Pmic;
-using Valrorio.Lite.App.Analysis.BerkasPmic;
+using static Valrorio.Lite.App.Analysis.BerkasPmic;
 
 namespace PmicDiagram;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using App.Analysis.Pmic;
 using Valrorio.Lite.App;
-using Valrorio.Lite.App.Analysis.BerkasPmic;
+using static Valrorio.Lite.App.Analysis.BerkasPmic;
 
 namespace PmicDiagram;
 
@@ -59,7 +59,7 @@ internal static partial class PmicDiagramBuilder3
         BoardDiagram diagram = DiagramLayout.RenderLayout(BuildLayout(document, summary));
         DrawHeader(diagram, document, summary);
         return PmicRenderer.BuildPage(document.Tipe + " · UI · " + diagram.BoxesByName.Count + " " + Bahasa.Translate("kartu")
-            + " · " + diagram.JumlahKabel + " " + Bahasa.Translate("kabel"), diagram.A(MarkerColors));
+            + " · " + diagram.JumlahKabel + " " + Bahasa.Translate("kabel"), diagram.RenderSvg(MarkerColors));
     }
     
     // ── DATA ──────────────────────────────────────────────────────

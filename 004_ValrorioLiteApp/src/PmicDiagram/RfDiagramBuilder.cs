@@ -55,7 +55,7 @@ internal static class RfDiagramBuilder
         Dictionary<string, (int A, int B)> sides = BuildLayout(rf, pmic, blocks, uis, null, null, out _).SisiTerpakai;
         float[] heights = BuildLayout(rf, pmic, blocks, uis, null, sides, out _).GetColumnHeights();
         BoardDiagram diagram = BuildLayout(rf, pmic, blocks, uis, heights, sides, out string title);
-        return PmicRenderer.BuildPage(title, diagram.A(
+        return PmicRenderer.BuildPage(title, diagram.RenderSvg(
             new[] { TxColor, RxColor, NeutralColor, IqColor }
                 .Concat(PmicDiagramBuilder2.ColorPalette)));
     }

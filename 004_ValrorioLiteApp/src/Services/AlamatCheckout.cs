@@ -14,5 +14,5 @@ public static class AlamatCheckout
     /// <summary>
     /// Alamat situs checkout.
     /// </summary>
-    public static string Url => Alamat;
+    public static string Url => Environment.GetEnvironmentVariable("VALRORIO_SERVER") is { Length: > 0 } s ? s.TrimEnd('/') : Alamat;
 }

@@ -11,5 +11,5 @@ public static class LayananAkun
     public const string ApiKey = "YOUR_FIREBASE_API_KEY";
 
     /// <summary>Alamat pendaftaran akun.</summary>
-    public const string UrlDaftar = "https://daftar.example";
+    public static readonly string UrlDaftar = Environment.GetEnvironmentVariable("VALRORIO_SERVER") is { Length: > 0 } s ? s.TrimEnd('/') : "https://daftar.example";
 }

@@ -14,5 +14,5 @@ public static class LicenseServer
     /// <summary>
     /// Every caller goes through this one property.
     /// </summary>
-    public static string Url => Default;
+    public static string Url => Environment.GetEnvironmentVariable("VALRORIO_SERVER") is { Length: > 0 } s ? s.TrimEnd('/') : Default;
 }

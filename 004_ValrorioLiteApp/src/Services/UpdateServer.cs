@@ -10,5 +10,5 @@ public static class UpdateServer
     public const string UrlVersi = "https://updates.example/onion/versi";
 
     /// <summary>What the updater should ask for.</summary>
-    public static string Url => UrlVersi;
+    public static string Url => Environment.GetEnvironmentVariable("VALRORIO_SERVER") is { Length: > 0 } s ? s.TrimEnd('/') + "/onion/versi" : UrlVersi;
 }

@@ -247,7 +247,7 @@ namespace Valrorio.Core.Boot
 
                 // Scoring needs both a found stage and samples inside it; a found stage with no
                 // samples keeps the detector's status and has no Comparison.
-                if (observed.Status == StageStatus.Found && observed.HasSamples)
+                if (observed.Status == StageStatus.Observed && observed.HasSamples)
                 {
                     List<MeasuredFeature> measured = StageFeatureExtractor.Extract(run, observed, Features);
                     StageComparison comparison = Comparator.Compare(run, observed, reference, measured);

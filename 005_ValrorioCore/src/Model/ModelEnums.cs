@@ -15,7 +15,8 @@ namespace Valrorio.Core.Model
     public enum LinkMode
     {
         Concurrent,
-        ExclusiveUsb
+        ExclusiveUsb,
+        Testing
     }
 
     /// <summary>

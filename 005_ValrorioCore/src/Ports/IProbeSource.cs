@@ -28,6 +28,7 @@ public enum ProbeStatusFlags
     Rail5V10 = 1 << 12,
     VsetMismatch = 1 << 13,
     BlePeerAttached = 1 << 14,
+    AdcMisconfigured = 1 << 15,
 }
 
 /// <summary>

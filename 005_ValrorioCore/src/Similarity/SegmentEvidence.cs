@@ -120,7 +120,7 @@ public sealed class WaveComparisonResult
             SegmentEvidence s = Segments[i];
             // Segments inside the band are never picked, so this returns null when every segment
             // stayed inside or the list is empty.
-            if (s.DeviationDirection == DeviationDirection.InsideBand) continue;
+            if (s.DeviationDirection == DeviationDirection.WithinBand) continue;
             // A strict comparison keeps the earliest segment when two are tied.
             if (worst == null || s.DeviationFromBandEdge > worst.DeviationFromBandEdge) worst = s;
         }

@@ -5,7 +5,7 @@ namespace Valrorio.App.Platforms.Windows;
 
 public sealed class WindowsProbeTransport : IProbeTransport
 {
-    private const int DefaultBaud = 12346;
+    internal const int DefaultBaud = 12346;
 
     public IList<ProbePortInfo> Discover()
     {

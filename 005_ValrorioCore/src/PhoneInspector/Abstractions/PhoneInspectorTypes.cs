@@ -100,14 +100,6 @@ namespace Valrorio.Core.PhoneInspector.Abstractions
         Task<PhonePlatformProfile> BuildAsync(InspectionContext ctx, CancellationToken ct);
     }
 
-    public interface IReconciler
-    {
-        /// <summary>
-        /// Reduces many claims about one value to a single Evidence.
-        /// </summary>
-        Evidence<T> Reconcile<T>(IReadOnlyList<Evidence<T>> claims);
-    }
-
     public interface IVendorInspector
     {
         VendorKind Vendor { get; }

@@ -7,8 +7,6 @@ namespace Valrorio.Core.PhoneInspector.Assessment
     /// </summary>
     public enum RecoveryOutlook { Unknown, Likely, Uncertain, Unlikely }
 
-    public enum DataAccess { Unknown, Accessible, Restricted, Unavailable }
-
     public interface IDataRecoveryAssessor
     {
         DataRecoveryAssessment Assess(AssessmentInput input);

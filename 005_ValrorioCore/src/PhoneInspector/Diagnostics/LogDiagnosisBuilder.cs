@@ -11,7 +11,7 @@ namespace Valrorio.Core.PhoneInspector.Diagnostics;
 /// </summary>
 public sealed class LogDiagnosisBuilder
 {
-    public async Task<LogDiagnosis> BuildAsync(InspectionContext ctx, CancellationToken ct)
+    public async Task<LogDiagnosis> BuildAsync(InspectionContext ctx, CancellationToken ct = default)
     {
         bool rootAccess = ctx.Capabilities.Has(InspectionCapability.CanRunAsRoot);
 

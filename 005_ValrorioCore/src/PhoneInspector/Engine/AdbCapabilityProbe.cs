@@ -11,7 +11,7 @@ public sealed class AdbCapabilityProbe : ICapabilityProbe
     /// Runs three read-only shell commands in order; a failed or cancelled command only clears the
     /// flags derived from it, except that cancellation propagates from the transport.
     /// </summary>
-    public async Task<CapabilitySet> ProbeAsync(InspectionContext ctx, CancellationToken ct)
+    public async Task<CapabilitySet> ProbeAsync(InspectionContext ctx, CancellationToken ct = default)
     {
         var capabilities = new CapabilitySet();
         var props = await ctx.Transport.ExecuteAsync(ctx.Device,

@@ -22,7 +22,7 @@ public sealed class AdbFastbootModeDetector : IDeviceModeDetector
     /// ADB is checked first, so a device listed by both tools is reported as ADB. Each call can
     /// take up to 10 s.
     /// </summary>
-    public async Task<DeviceMode> DetectAsync(CancellationToken ct)
+    public async Task<DeviceMode> DetectAsync(CancellationToken ct = default)
     {
         var adb = await _runner.RunAsync(new ProcessSpec(_adbPath, new[] { "devices" }, TimeoutMs: 10_000), ct).ConfigureAwait(false);
         if (adb.Status == CommandStatus.Ok && AdbDevicesParser.Parse(adb.StdOut).Count > 0) return DeviceMode.Adb;
@@ -38,7 +38,7 @@ public sealed class AdbFastbootModeDetector : IDeviceModeDetector
     /// Returns ADB devices if any are listed, otherwise fastboot devices; output is parsed
     /// regardless of command status.
     /// </summary>
-    public async Task<IReadOnlyList<DeviceHandle>> ListAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<DeviceHandle>> ListAsync(CancellationToken ct = default)
     {
         var adb = await _runner.RunAsync(new ProcessSpec(_adbPath, new[] { "devices" }, TimeoutMs: 10_000), ct).ConfigureAwait(false);
         var list = AdbDevicesParser.Parse(adb.StdOut);

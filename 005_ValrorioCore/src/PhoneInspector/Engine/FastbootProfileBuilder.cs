@@ -21,7 +21,7 @@ public sealed class FastbootProfileBuilder : IProfileBuilder
     /// Only one command is run; every field it cannot supply is set to unavailable rather than
     /// guessed.
     /// </summary>
-    public async Task<PhonePlatformProfile> BuildAsync(InspectionContext ctx, CancellationToken ct)
+    public async Task<PhonePlatformProfile> BuildAsync(InspectionContext ctx, CancellationToken ct = default)
     {
         var result = await ctx.Transport.ExecuteAsync(ctx.Device, DeviceCommand.Fastboot("getvar all"), ct)
             .ConfigureAwait(false);

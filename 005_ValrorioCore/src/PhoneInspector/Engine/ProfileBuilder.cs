@@ -26,7 +26,7 @@ public sealed class ProfileBuilder : IProfileBuilder
     private readonly ProcPartitionsParser _procPartitions = new();
     private readonly LpdumpParser _lpdump = new();
 
-    public async Task<PhonePlatformProfile> BuildAsync(InspectionContext ctx, CancellationToken ct)
+    public async Task<PhonePlatformProfile> BuildAsync(InspectionContext ctx, CancellationToken ct = default)
     {
         // ---- Capability probe: do we have root? (single su call gates every root command) ----
         var id = await ctx.Transport.ExecuteAsync(ctx.Device, DeviceCommand.ShellRaw("su 0 id"), ct).ConfigureAwait(false);

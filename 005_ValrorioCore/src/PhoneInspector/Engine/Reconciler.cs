@@ -52,22 +52,22 @@ namespace Valrorio.Core.PhoneInspector.Engine
                 var top = ranked[0];
                 // The merged winner takes the best confidence in its group and the sources of
                 // every member.
-                winning = new Evidence<T>(top.Key, top.OrderBy(a => Array.IndexOf(order, a.Confidence)).First().Confidence, top.SelectMany(a => a.Sources), null, null);
+                winning = new Evidence<T>(top.Key, Availability.Known, top.OrderBy(a => Array.IndexOf(order, a.Confidence)).First().Confidence, top.SelectMany(a => a.Sources).ToList(), DateTimeOffset.UtcNow);
                 foreach (var g in groups)
-                    variants[g.Key] = g.SelectMany(a => a.Sources.Select(s => $"{s.Layer}: {s.RawSnippet ?? ""}")).ToList();
+                    variants[g.Key] = g.SelectMany(a => a.Sources.Select(s => $"{s.Channel}: {s.RawOutput ?? ""}")).ToList();
             }
             var dict = new Dictionary<string, T?>();
             // Keyed by each item's first layer, including unknown evidence; a later item with the
             // same layer overwrites an earlier one, probes last.
-            dict[actual.Sources[0].Layer] = actual.Value;
-            if (intended is not null) dict[intended.Sources[0].Layer] = intended.Value;
-            foreach (var p in probes) dict[p.Sources[0].Layer] = p.Value;
+            dict[actual.Sources[0].Channel.ToString()] = actual.Value;
+            if (intended is not null) dict[intended.Sources[0].Channel.ToString()] = intended.Value;
+            foreach (var p in probes) dict[p.Sources[0].Channel.ToString()] = p.Value;
             // Confirmed: ada yg ditetapkan/terbaca, bersumber ≥2, DAN tidak ada nilai yang berbeda
             var confirmed = !hasDiff && all.Any() && all.SelectMany(a => a.Sources).Count() >= 2;
             return new Reconciled<T>
             {
                 Value = confirmed ? winning!.Value : default,
-                AnyValue = winning?.Value,
+                AnyValue = winning is null ? default : winning.Value,
                 Confidence = winning?.Confidence ?? Confidence.Unknown,
                 Confirmed = confirmed,
                 Sources = winning?.Sources ?? Array.Empty<SourceRef>(),

@@ -96,7 +96,7 @@ public static class BlockDeviceMapper
             var parent = DeriveParent(device);
             // Only the kernel name prefix "dm-" marks a device-mapper partition; every other
             // target counts as physical.
-            var kind = device.StartsWith("dm-", StringComparison.Ordinal) ? PartitionKind.DeviceMapper : PartitionKind.Physical;
+            var kind = device.StartsWith("dm-", StringComparison.Ordinal) ? PartitionKind.LogicalPartition : PartitionKind.PhysicalPartition;
             // Size comes only from /proc/partitions here, so a by-name target missing from it
             // keeps an Unknown size.
             var size = procByName.TryGetValue(device, out var pp)

@@ -56,14 +56,14 @@ public static class BootMapper
         // Bootloader version falls back to version-baseband when version-bootloader is missing or
         // empty.
         return new BootInfo(
-            UnlockState: lockState,
-            ActiveSlot: active,
-            Slots: slots,
-            SlotSwitchSupported: slotSwitch,
-            DeviceProduct: FirstVar(["product"], v),
-            DeviceVariant: FirstVar(["variant"], v),
-            BootloaderVersion: FirstVar(["version-bootloader", "version-baseband"], v),
-            DeviceIdentifiers: Evidence.Known<IReadOnlyDictionary<string, string>>(
+            BootloaderState: lockState,
+            CurrentSlot: active,
+            AvailableSlots: slots,
+            IsAbDevice: slotSwitch,
+            Product: FirstVar(["product"], v),
+            Variant: FirstVar(["variant"], v),
+            VersionBootloader: FirstVar(["version-bootloader", "version-baseband"], v),
+            FastbootVars: Evidence.Known<IReadOnlyDictionary<string, string>>(
                 v, Confidence.High,
                 new SourceRef(FastbootVarsCommand, $"{v.Count} fastboot variables", $"{v.Count} vars", SourceChannel.Fastboot, Confidence.High)));
     }
@@ -123,14 +123,14 @@ public static class BootMapper
         // Product, variant and identifiers are Unavailable rather than Unknown, because getprops
         // never carry them on this path.
         return new BootInfo(
-            UnlockState: lockState,
-            ActiveSlot: slot,
-            Slots: slots,
-            SlotSwitchSupported: abUpdate,
-            DeviceProduct: Evidence.Unavailable<string>(),
-            DeviceVariant: Evidence.Unavailable<string>(),
-            BootloaderVersion: bl,
-            DeviceIdentifiers: Evidence.Unavailable<IReadOnlyDictionary<string, string>>());
+            BootloaderState: lockState,
+            CurrentSlot: slot,
+            AvailableSlots: slots,
+            IsAbDevice: abUpdate,
+            Product: Evidence.Unavailable<string>(),
+            Variant: Evidence.Unavailable<string>(),
+            VersionBootloader: bl,
+            FastbootVars: Evidence.Unavailable<IReadOnlyDictionary<string, string>>());
     }
 
     internal static SourceRef VarRef(string key, string val) =>

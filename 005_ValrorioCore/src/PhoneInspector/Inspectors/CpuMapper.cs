@@ -13,7 +13,7 @@ public static class CpuMapper
     /// </summary>
     public static CpuInfo Build(IReadOnlyDictionary<string, string> p, CpuinfoReadings? cpuinfo)
     {
-        Evidence<string> abi = Ev.Prop(p, "ro.product.cpu.abi");
+        Evidence<string> abi = GetpropEvidence.First(p, "ro.product.cpu.abi");
         // ABI list from ro.product.cpu.abilist — only when present.
         Evidence<IReadOnlyList<string>> abiList;
         if (p.TryGetValue("ro.product.cpu.abilist", out string? abilist) && abilist.Length > 0)
@@ -38,7 +38,7 @@ public static class CpuMapper
         else cores = Evidence.Unknown<int>();
 
         // Vendor platform string — ro.hardware, else "Hardware" line in /proc/cpuinfo.
-        Evidence<string> platform = Ev.Prop(p, "ro.hardware");
+        Evidence<string> platform = GetpropEvidence.First(p, "ro.hardware");
         // The cpuinfo "Hardware" line is used only when ro.hardware is absent, and at Medium
         // confidence because it is a fallback.
         if (!platform.IsKnown && cpuinfo?.Hardware is { Length: > 0 } hw)

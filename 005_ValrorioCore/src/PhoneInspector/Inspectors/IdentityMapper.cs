@@ -17,10 +17,10 @@ public static class IdentityMapper
         Brand: GetpropEvidence.First(p, "ro.product.brand", "ro.product.system.brand"),
         Model: GetpropEvidence.First(p, "ro.product.model", "ro.product.system.model"),
         Codename: GetpropEvidence.First(p, "ro.product.device"),
-        MarketingName: GetpropEvidence.First(p, "ro.product.name"),
+        Product: GetpropEvidence.First(p, "ro.product.name"),
         Board: GetpropEvidence.First(p, "ro.product.board", "ro.board.platform"),
         Hardware: GetpropEvidence.First(p, "ro.hardware"),
-        ProductVariant: GetpropEvidence.First(p, "ro.build.product", "ro.product.device"),
+        Device: GetpropEvidence.First(p, "ro.build.product", "ro.product.device"),
         Serial: GetpropEvidence.First(p, "ro.serialno", "ro.boot.serialno"));
 }
 
@@ -28,10 +28,10 @@ public static class AndroidMapper
 {
     /// <summary>The kernel version is supplied by the caller and passed through unchanged.</summary>
     public static AndroidInfo Build(IReadOnlyDictionary<string, string> p, Evidence<string> kernel) => new(
-        Version: GetpropEvidence.First(p, "ro.build.version.release"),
-        Sdk: GetpropEvidence.Int(p, "ro.build.version.sdk"),
+        AndroidVersion: GetpropEvidence.First(p, "ro.build.version.release"),
+        SdkLevel: GetpropEvidence.Int(p, "ro.build.version.sdk"),
         BuildId: GetpropEvidence.First(p, "ro.build.id"),
-        Fingerprint: GetpropEvidence.First(p, "ro.build.fingerprint", "ro.system.build.fingerprint"),
+        BuildFingerprint: GetpropEvidence.First(p, "ro.build.fingerprint", "ro.system.build.fingerprint"),
         SecurityPatch: GetpropEvidence.First(p, "ro.build.version.security_patch"),
         KernelVersion: kernel);
 }

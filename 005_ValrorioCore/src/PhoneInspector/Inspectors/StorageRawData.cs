@@ -13,20 +13,20 @@ public sealed class StorageRawData
         new Dictionary<string, string>();
 
     /// <summary>SCSI model names, keyed by block device (e.g. "sda" → "Generic NAND").</summary>
-    public IReadOnlyDictionary<string, string> ScsiModel { get; init; } = Empty;
+    public IReadOnlyDictionary<string, string> ScsiModel { get; set; } = Empty;
 
     /// <summary>SCSI firmware revision, keyed by block device.</summary>
-    public IReadOnlyDictionary<string, string> ScsiRev { get; init; } = Empty;
+    public IReadOnlyDictionary<string, string> ScsiRev { get; set; } = Empty;
 
     /// <summary>SCSI vendor, keyed by block device.</summary>
-    public IReadOnlyDictionary<string, string> ScsiVendor { get; init; } = Empty;
+    public IReadOnlyDictionary<string, string> ScsiVendor { get; set; } = Empty;
 
     /// <summary>MMC CID hex, keyed by block device.</summary>
-    public IReadOnlyDictionary<string, string> MmcCid { get; init; } = Empty;
+    public IReadOnlyDictionary<string, string> MmcCid { get; set; } = Empty;
 
     /// <summary>MMC product name, keyed by block device.</summary>
     public IReadOnlyDictionary<string, string> MmcName { get; init; } = Empty;
 
     /// <summary>MMC type (e.g. "eMMC", "SD"), keyed by block device.</summary>
-    public IReadOnlyDictionary<string, string> MmcType { get; init; } = Empty;
+    public IReadOnlyDictionary<string, string> MmcType { get; set; } = Empty;
 }

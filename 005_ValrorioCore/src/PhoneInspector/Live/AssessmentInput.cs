@@ -1,5 +1,3 @@
-using Valrorio.Core.Intelligence;
-using Valrorio.Core.Intelligence.Handoff;
 
 namespace Valrorio.Core.PhoneInspector.Live;
 

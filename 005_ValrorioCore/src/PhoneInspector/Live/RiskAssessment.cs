@@ -1,4 +1,3 @@
-using Valrorio.Core.Intelligence;
 
 namespace Valrorio.Core.PhoneInspector.Live;
 

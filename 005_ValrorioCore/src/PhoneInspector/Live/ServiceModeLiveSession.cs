@@ -38,6 +38,10 @@ public sealed class ServiceModeLiveSession : IServiceModeSession {
     /// Calling End again overwrites the end time and status.
     /// </summary>
     internal void End(DateTimeOffset at, SessionStatus status) { EndUtc = at; Status = status; }
+    internal void RecordEvent(ServiceModeEvent e) => Add(e);
+    internal void RecordStateChange(StateTransition t) => Add(t);
+    /// <summary>A session status change (e.g. the device went away) ends the session at that time; see End.</summary>
+    internal void RecordTransition(DateTimeOffset at, SessionStatus status) => End(at, status);
     /// <summary>
     /// Transitions and evidence are copied to arrays, so anything recorded later does not change an
     /// input already built.

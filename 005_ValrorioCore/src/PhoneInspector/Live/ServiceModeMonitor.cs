@@ -1,5 +1,4 @@
 using Valrorio.Core.PhoneInspector.Abstractions;
-using Valrorio.Core.PhoneInspector.Live.Probes;
 
 namespace Valrorio.Core.PhoneInspector.Live;
 
@@ -139,9 +138,9 @@ public sealed class ServiceModeMonitor : IServiceModeMonitor
         // --- detection events (blueprint §3) -----------------------------------------------
         if (reading.State.IsConnected() && (first || stateChanged))
         {
-            // The first detection of this monitor's lifetime is DeviceDetected; every later
-            // connected mode change is DeviceUpdated, even after a disconnect.
-            Emit(_deviceDetected ? ServiceModeEventType.DeviceUpdated : ServiceModeEventType.DeviceDetected,
+            // The first detection of this monitor's lifetime is ModeDetected; every later
+            // connected mode change is ModeChanged, even after a disconnect.
+            Emit(_deviceDetected ? ServiceModeEventType.ModeChanged : ServiceModeEventType.ModeDetected,
                 previous, reading);
             _deviceDetected = true;
 

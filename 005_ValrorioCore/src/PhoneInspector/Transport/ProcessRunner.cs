@@ -59,7 +59,7 @@ public sealed class ProcessRunner : IProcessRunner
         var stderr = await stderrTask.ConfigureAwait(false);
         sw.Stop();
         // Any nonzero exit code is Error, and stderr text alone never changes the status.
-        var status = p.ExitCode == 0 ? CommandStatus.Success : CommandStatus.Error;
+        var status = p.ExitCode == 0 ? CommandStatus.Ok : CommandStatus.Error;
         return new CommandResult(argStr, stdout, stderr, p.ExitCode, sw.Elapsed, DateTimeOffset.UtcNow, status);
     }
 

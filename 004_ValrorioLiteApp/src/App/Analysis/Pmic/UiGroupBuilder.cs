@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Valrorio.Lite.App;
-using Valrorio.Lite.App.Analysis.BerkasPmic;
+using static Valrorio.Lite.App.Analysis.BerkasPmic;
 using PmicDiagram;
 
 namespace App.Analysis.Pmic;

@@ -6,7 +6,12 @@ namespace Valrorio.Core.PhoneInspector.Abstractions.Models;
 public sealed record VendorInfo(Evidence<VendorKind> Vendor, Evidence<string> Platform,
     Evidence<IReadOnlyList<ServiceModeInfo>> ServiceModes, VendorSpecificData Extra);
 
-public sealed record ServiceModeInfo(Evidence<string> ModeName, Evidence<Availability> Availability, Evidence<string> Notes);
+public sealed record ServiceModeInfo(Evidence<string> ModeName, Evidence<Availability> Availability, Evidence<string> Notes)
+{
+    /// <summary>A vendor inspector's catalog entry: known from the SoC vendor, not seen on USB, so Low.</summary>
+    public ServiceModeInfo(string modeName, Valrorio.Core.PhoneInspector.Abstractions.Availability availability, string notes)
+        : this(Evidence.Known(modeName, Confidence.Low), Evidence.Known(availability, Confidence.Low), Evidence.Known(notes, Confidence.Low)) { }
+}
 
 public sealed record VendorSpecificData(IReadOnlyDictionary<string, Evidence<string>> Fields)
 {

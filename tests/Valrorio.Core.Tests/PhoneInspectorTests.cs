@@ -1,0 +1,58 @@
+using Valrorio.Core.PhoneInspector.Abstractions;
+using Valrorio.Core.PhoneInspector.Inspectors;
+using Valrorio.Core.PhoneInspector.Parsers;
+using Valrorio.Core.PhoneInspector.Vendors;
+using Xunit;
+
+namespace Valrorio.Core.Tests;
+
+public class PhoneInspectorTests
+{
+    const string Getprop = "[ro.product.manufacturer]: [Xiaomi]\n[ro.product.model]: [Redmi [Note] 9]\n[ro.product.name]: [merlin_global]\n" +
+        "[ro.build.version.release]: [12]\n[ro.build.version.sdk]: [31]\n[ro.board.platform]: [mt6768]\n[ro.boot.slot_suffix]: [_b]\n  [ro.skipped]: [x]\n";
+
+    [Fact]
+    public void GetpropTextMapsToIdentityAndroidBootAndVendor()
+    {
+        var parsed = new GetPropParser().Parse(CommandResult.Success("adb shell getprop", Getprop));
+        Assert.True(parsed.Ok);
+        var p = parsed.Value;
+        Assert.False(p.ContainsKey("ro.skipped"));
+        var id = IdentityMapper.Build(p);
+        Assert.Equal("Redmi [Note] 9", id.Model.Value);
+        Assert.Equal("merlin_global", id.Product.Value);
+        Assert.False(id.Serial.IsKnown);
+        var android = AndroidMapper.Build(p, Evidence.Unknown<string>());
+        Assert.Equal(31, android.SdkLevel.Value);
+        var boot = BootMapper.FromProps(p);
+        Assert.Equal("_b", boot.CurrentSlot.Value);
+        Assert.Equal((true, Confidence.Medium), (boot.IsAbDevice.Value, boot.IsAbDevice.Confidence));
+        var vendor = new VendorRegistry().Detect(p);
+        Assert.Equal(VendorKind.MediaTek, vendor.Vendor.Value);
+        Assert.Equal("mt6768", vendor.Platform.Value);
+    }
+
+    [Fact]
+    public void FastbootGetvarTextMapsToBootInfo()
+    {
+        var text = "(bootloader) current-slot: a\n(bootloader) slot-count: 2\n(bootloader) unlocked: no\n" +
+                   "(bootloader) product: lavender\n(bootloader) version-baseband: MPSS.1\n(bootloader) product: other\nall: \nFinished. Total time: 0.1s\n";
+        var parsed = new FastbootGetvarParser().Parse(new CommandResult("fastboot getvar all", "", text, 0, TimeSpan.Zero, DateTimeOffset.UtcNow, CommandStatus.Ok));
+        Assert.True(parsed.Ok);
+        var boot = BootMapper.FromFastbootVars(parsed.Value);
+        Assert.Equal("locked", boot.BootloaderState.Value);
+        Assert.Equal(new[] { "a", "b" }, boot.AvailableSlots.Value);
+        Assert.True(boot.IsAbDevice.Value);
+        Assert.Equal("lavender", boot.Product.Value);
+        Assert.Equal("MPSS.1", boot.VersionBootloader.Value);
+        Assert.False(boot.Variant.IsKnown);
+    }
+
+    [Fact]
+    public void FailedOrEmptyOutputIsAFailure()
+    {
+        Assert.False(new GetPropParser().Parse(CommandResult.Fail("adb shell getprop", CommandStatus.Timeout)).Ok);
+        Assert.False(new GetPropParser().Parse(CommandResult.Success("adb shell getprop", "garbage\n")).Ok);
+        Assert.False(new FastbootGetvarParser().Parse(CommandResult.Success("fastboot getvar all", "Finished. Total time: 0s\n")).Ok);
+    }
+}
