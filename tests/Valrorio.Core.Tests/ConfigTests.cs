@@ -18,6 +18,7 @@ public class ConfigFileTests
         Assert.Equal(config.ConfigFingerprint(), read.ComputedFingerprint);
         Assert.Equal(read.StoredFingerprint, read.ComputedFingerprint);
         Assert.Empty(read.MissingKeys);
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
 
     [Fact]

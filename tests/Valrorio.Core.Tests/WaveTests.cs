@@ -74,5 +74,6 @@ public class WaveComparatorTests
         Assert.Contains("Line 6", Assert.Throws<InvalidDataException>(() => ReferenceProfileFile.Load(path)).Message);
         File.WriteAllText(path, "SOMETHING-ELSE 1\n");
         Assert.Throws<InvalidDataException>(() => ReferenceProfileFile.Load(path));
+        File.Delete(path);
     }
 }

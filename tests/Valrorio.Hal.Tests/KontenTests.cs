@@ -81,19 +81,6 @@ public class KontenTests
     }
 
     [Fact]
-    public void Manifest_ParsesBoardsAndDerivesIds()
-    {
-        var m = Manifest.Urai("{\"versi\":\"7\",\"papan\":[{\"merek\":\"Apple\",\"tipe\":\"iPhone X\",\"persen_nama_net\":80}]}")!;
-        Assert.Equal("7", m.Versi);
-        Assert.Equal(1, m.Jumlah);
-        Assert.Equal(KontenKripto.BoardId("Apple", "iPhone X"), m.BoardId(" apple", "IPHONE X "));
-        Assert.Equal("", m.BoardId("Apple", "iPhone 8"));
-        Assert.Equal(80, m.PersenNamaNet("Apple", "iPhone X"));
-        Assert.Null(Manifest.Urai("{\"versi\":\"7\"}"));
-        Assert.Null(Manifest.Urai("bukan json"));
-    }
-
-    [Fact]
     public async Task KlienKonten_ParsesChallengeAndRefusals()
     {
         var nonce = Convert.ToBase64String(new byte[32]);

@@ -17,7 +17,6 @@ internal sealed class RahasiaMemori : ISecretStore
     public string Describe() => "memory";
 }
 
-[Collection("demo")]
 public class ProbeTests
 {
     private static T Tunggu<T>(Func<T> ambil, Func<T, bool> cukup, int ms = 3000)

@@ -8,9 +8,9 @@ namespace Valrorio.Lite.Tests;
 /// <summary>Analisa, peta PMIC/boot dan papan, lewat papan contoh di stubs/Server/content.</summary>
 public class AnalisaTests
 {
-    static string Contoh(string jalur)
+    static string Contoh(string jalur, [System.Runtime.CompilerServices.CallerFilePath] string sumber = "")
     {
-        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        var d = new DirectoryInfo(Path.GetDirectoryName(sumber)!);
         while (d != null && !File.Exists(Path.Combine(d.FullName, "Valrorio.sln"))) d = d.Parent;
         return Path.Combine(d!.FullName, "stubs/Server/content/boards/8dca7fe985c36d4702a5245c", jalur);
     }

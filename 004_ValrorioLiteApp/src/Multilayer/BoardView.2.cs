@@ -240,7 +240,7 @@ public sealed partial class BoardView : ContentView
         return hitTargets = state.Regions;
     }
 
-    private bool IsComponentVisible2(Component component)
+    private bool IsComponentVisible(Component component)
     {
         if (component.Side == default)
             return false;
@@ -711,7 +711,7 @@ public sealed partial class BoardView : ContentView
         else
         {
             PadScale = scale;
-            CenterBoardAt(pivotOffset, center.X, center.Y);
+            AnchorAt(pivotOffset, center.X, center.Y);
         }
         InvalidateSurface();
     }

@@ -278,7 +278,7 @@ public sealed partial class BoardView : ContentView
     private bool IsOnFarSide(Pad pad)
     {
         if (pad.Owner.Side == default(BoardSide)) return false;
-        if (!Is3DActive) return IsComponentVisible2(pad.Owner);
+        if (!Is3DActive) return IsComponentVisible(pad.Owner);
         return !IsOnVisibleSide(pad.Owner);
     }
 
@@ -542,13 +542,13 @@ public sealed partial class BoardView : ContentView
 
     private void OnLayoutRefresh(object sender, EventArgs e)
     {
-        if (glView != null && !gpuActive) ScheduleGpuRetry();
-        else if (glView == null) RebuildSurface();
+        if (glView != null && !gpuActive) ArmGpuWatchdog();
+        else if (glView == null) EnsureRenderer();
     }
 
     private bool AdvanceAnimation()
     {
-        if (!AnimateNet || !HasNetToHighlight() || !IsEffectivelyVisible())
+        if (!AnimateNet || !ConnEstablished() || !IsEffectivelyVisible())
         {
             animating = false; cachedImage?.Dispose(); cachedImage = null;
             return false;
@@ -570,7 +570,7 @@ public sealed partial class BoardView : ContentView
         // the timer continues.
         if (Moving || animationStopwatch.ElapsedMilliseconds < 150) return true;
         hasPending = false;
-        if (layerImage == null && IsEffectivelyVisible()) BuildLayerCache();
+        if (layerImage == null && IsEffectivelyVisible()) ComposeSnapshot();
         return false;
     }
 

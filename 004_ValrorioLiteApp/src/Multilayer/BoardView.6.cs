@@ -373,7 +373,7 @@ public sealed partial class BoardView : ContentView
             // of waiting out its own retries.
             if (GpuFailed)
             {
-                Owner.FallBackFromGpu("GPU failed in another view");
+                Owner.FallBackToCpu("GPU failed in another view");
                 return false;
             }
 
@@ -385,7 +385,7 @@ public sealed partial class BoardView : ContentView
                 return true;
             }
 
-            Owner.FallBackFromGpu("no frame from the GPU");
+            Owner.FallBackToCpu("no frame from the GPU");
             return false;
         }
     }
@@ -494,7 +494,7 @@ public sealed partial class BoardView : ContentView
             // The checks run in order: the first visibility test gives alpha 30, the second gives
             // 60, and only then does the dimmed state apply.
             if (Owner.IsComponentVisible(component)) return 30;
-            if (Owner.IsComponentVisible2(component)) return 60;
+            if (Owner.IsComponentVisible(component)) return 60;
             return IsDimmed ? (byte)120 : (byte)255;
         }
     }

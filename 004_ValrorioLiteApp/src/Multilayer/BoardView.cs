@@ -561,9 +561,9 @@ namespace Valrorio.Lite.App.Multilayer;
             }
         }
 
-        private float ScreenX(float x, float y) => StretchX * RotatePoint(x, y).Item1 * PadScale + PanX;
+        private float ComputeScreenX(float x, float y) => StretchX * RotatePoint(x, y).Item1 * PadScale + PanX;
 
-        private float ScreenY(float x, float y) => StretchY * RotatePoint(x, y).Item2 * PadScale + PanY;
+        private float ComputeScreenY(float x, float y) => StretchY * RotatePoint(x, y).Item2 * PadScale + PanY;
 
         /// <summary>
         /// Inverse of ScreenX/ScreenY; StretchX, StretchY and PadScale must be non-zero.
@@ -649,7 +649,7 @@ namespace Valrorio.Lite.App.Multilayer;
             // no pads.
             List<(float, float)> points = Board.Pads.Select(p => (p.X, p.Y))
                 .Concat(Board.Traces.Select(t => (t.X1, t.Y1)))
-                .Concat(Board.Components.Where(c => c.Pads.Count == 0).Select(c => (c.X, c.Y)))
+                .Concat(Board.Components.Where(c => c.Pads.Count == 0).Select(c => (c.CenterX, c.CenterY)))
                 .ToList();
             if (points.Count == 0)
                 return;
@@ -867,7 +867,7 @@ namespace Valrorio.Lite.App.Multilayer;
             {
                 stroke.Color = SKColors.White;
                 stroke.StrokeWidth = 2f * lineScale;
-                canvas.DrawCircle(ScreenX(via.X, via.Y), ScreenY(via.X, via.Y), Math.Max(via.Size / 2f * PadScale, 1.2f * lineScale) + 2f * lineScale, stroke);
+                canvas.DrawCircle(ComputeScreenX(via.X, via.Y), ComputeScreenY(via.X, via.Y), Math.Max(via.Size / 2f * PadScale, 1.2f * lineScale) + 2f * lineScale, stroke);
                 stroke.StrokeWidth = lineScale;
             }
             AccumulateTiming(6);

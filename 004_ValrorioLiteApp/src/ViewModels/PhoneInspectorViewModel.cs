@@ -199,16 +199,16 @@ public sealed class PhoneInspectorViewModel : INotifyPropertyChanged
     /// </summary>
     private static string Describe(RecoveryOutlook o) => o switch
     {
-        RecoveryOutlook.Promising => Bahasa.Translate("BERPELUANG DISELAMATKAN"),
+        RecoveryOutlook.Likely => Bahasa.Translate("BERPELUANG DISELAMATKAN"),
         RecoveryOutlook.Uncertain => Bahasa.Translate("TIDAK PASTI"),
-        RecoveryOutlook.Small => Bahasa.Translate("KECIL"),
+        RecoveryOutlook.Unlikely => Bahasa.Translate("KECIL"),
         _ => Bahasa.Translate("TIDAK DIKETAHUI"),
     };
 
     private static string Describe(global::Valrorio.Core.PhoneInspector.Assessment.DataAccess d) => d switch
     {
-        global::Valrorio.Core.PhoneInspector.Assessment.DataAccess.Readable => Bahasa.Translate("DAPAT DIBACA"),
-        global::Valrorio.Core.PhoneInspector.Assessment.DataAccess.Limited => Bahasa.Translate("TERBATAS"),
+        global::Valrorio.Core.PhoneInspector.Assessment.DataAccess.Accessible => Bahasa.Translate("DAPAT DIBACA"),
+        global::Valrorio.Core.PhoneInspector.Assessment.DataAccess.Restricted => Bahasa.Translate("TERBATAS"),
         global::Valrorio.Core.PhoneInspector.Assessment.DataAccess.Unavailable => Bahasa.Translate("TIDAK TERSEDIA"),
         _ => Bahasa.Translate("TIDAK DIKETAHUI"),
     };
@@ -256,16 +256,16 @@ public sealed class PhoneInspectorViewModel : INotifyPropertyChanged
             var detector = new AdbFastbootModeDetector(runner, adbPath, fastbootPath);
             var mode = await detector.DetectAsync();
 
-            if (mode == DeviceMode.AdbMissing || mode == DeviceMode.NoDevice)
+            if (mode == DeviceMode.Unknown || mode == DeviceMode.DeviceNotConnected)
             {
                 // USB service-mode enumeration runs only when ADB found no device or is missing. A
                 // hit shows its own sections and assessment, so the NoDevice assessment and
                 // message below must be skipped.
                 if (ScanUsbModes()) { return; }
-                IsiPenilaianDariInputan(global::Valrorio.Core.PhoneInspector.Live.ServiceModeState.NoDevice, null);
+                IsiPenilaianDariInputan(global::Valrorio.Core.PhoneInspector.Live.ServiceModeState.Disconnected, null);
                 // Each status message names the actual cause. A missing adb.exe gets the bundle
                 // folder suggestion, and an empty device list gets the authorization hint.
-                StatusText = mode == DeviceMode.AdbMissing
+                StatusText = mode == DeviceMode.Unknown
                     ? string.Format(Bahasa.Translate("adb.exe tidak ditemukan. Taruh adb.exe + AdbWinApi.dll + AdbWinUsbApi.dll di:\n{0}\n(atau set env CALNETIA_ADB, atau tambah platform-tools ke PATH), lalu Pindai lagi."), AdbLocator.SuggestedBundleFolder())
                     : Bahasa.Translate("Tidak ada perangkat terhubung (ADB/Fastboot/mode servis). Aktifkan USB debugging & setujui komputer ini.");
                 return;
@@ -315,7 +315,7 @@ public sealed class PhoneInspectorViewModel : INotifyPropertyChanged
             {
                 // The detector reported ADB mode, but no device was listed. This is treated as an
                 // unauthorized session, so debugging is passed as false rather than unknown.
-                IsiPenilaianDariInputan(global::Valrorio.Core.PhoneInspector.Live.ServiceModeState.Android, false);
+                IsiPenilaianDariInputan(global::Valrorio.Core.PhoneInspector.Live.ServiceModeState.Adb, false);
                 StatusText = Bahasa.Translate("Perangkat ADB terdeteksi tetapi belum authorized. Setujui prompt di layar HP.");
                 return;
             }
@@ -324,7 +324,7 @@ public sealed class PhoneInspectorViewModel : INotifyPropertyChanged
             StatusText = string.Format(Bahasa.Translate("Membaca perangkat {0}…"), handle.Serial);
             // A listed ADB device means debugging is on and authorized. The serial lets the
             // assessor tie the result to this handle.
-            IsiPenilaianDariInputan(global::Valrorio.Core.PhoneInspector.Live.ServiceModeState.Android, true, handle.Serial);
+            IsiPenilaianDariInputan(global::Valrorio.Core.PhoneInspector.Live.ServiceModeState.Adb, true, handle.Serial);
             var transport = AdbLocator.CreateAdbTransport();
             var collector = new EvidenceCollector();
             // The capability probe runs first with an empty set. The profile builder then gets the
@@ -340,7 +340,7 @@ public sealed class PhoneInspectorViewModel : INotifyPropertyChanged
             // profile sections.
             await EnrichAsync(transport, handle, profile);
 
-            var root = profile.Capabilities.Has(InspectionCapability.RootAvailable)
+            var root = profile.Capabilities.Has(InspectionCapability.CanRunAsRoot)
                 ? Bahasa.Translate("root: ya")
                 : Bahasa.Translate("root: tidak");
             // Ringkasan eksekutif — langsung terlihat tanpa scroll.
@@ -354,7 +354,7 @@ public sealed class PhoneInspectorViewModel : INotifyPropertyChanged
 
             StatusText = string.Format(Bahasa.Translate("Selesai — {0} {1} · {2} · {3} jejak evidence."),
                                   OrEmpty(profile.Identity.Manufacturer), OrEmpty(profile.Identity.Model),
-                                  profile.Capabilities.Has(InspectionCapability.RootAvailable) ? Bahasa.Translate("root: ya (ukuran & GPT terbaca)") : Bahasa.Translate("root: tidak (sebagian Restricted)"),
+                                  profile.Capabilities.Has(InspectionCapability.CanRunAsRoot) ? Bahasa.Translate("root: ya (ukuran & GPT terbaca)") : Bahasa.Translate("root: tidak (sebagian Restricted)"),
                                   profile.AllEvidence.Count);
         }
         catch (Exception ex)
@@ -417,7 +417,7 @@ public sealed class PhoneInspectorViewModel : INotifyPropertyChanged
             // afterwards contains the log diagnosis, not the device profile.
             ApplyDiagnosis(diag);
 
-            var withRoot = caps.Has(InspectionCapability.RootAvailable);
+            var withRoot = caps.Has(InspectionCapability.CanRunAsRoot);
             StatusText = string.Format(Bahasa.Translate("Diagnosa selesai — {0} kritis · {1} error · {2} peringatan{3}"),
                 diag.CriticalCount, diag.ErrorCount, diag.WarningCount,
                 withRoot ? Bahasa.Translate(" · root: ya") : Bahasa.Translate(" · root: tidak (log kernel dalam terbatas)"));
@@ -584,8 +584,8 @@ public sealed class PhoneInspectorViewModel : INotifyPropertyChanged
         if (p.Partitions.Count == 0)
         {
             // An empty partition list is labelled Restricted only when the by-name lookup reported
-            // InsufficientPermission. Every other cause shows as NotAvailable.
-            var st = p.PartitionMap is { ByNameToDevNode.Availability: Availability.InsufficientPermission } ? RowStatus.Restricted : RowStatus.NotAvailable;
+            // Restricted. Every other cause shows as NotAvailable.
+            var st = p.PartitionMap is { ByNameToDevNode.Availability: Availability.Restricted } ? RowStatus.Restricted : RowStatus.NotAvailable;
             partRows.Add(InspectorRow.Plain("Partitions (by-name)", st == RowStatus.Restricted ? Bahasa.Translate("Terbatas (butuh root)") : Bahasa.Translate("Tidak tersedia"), st));
         }
         else
@@ -707,7 +707,7 @@ public sealed class PhoneInspectorViewModel : INotifyPropertyChanged
 
         // default for bool? is null, so debugging is passed to the assessor as unknown in service
         // mode.
-        IsiPenilaianDariInputan(global::Valrorio.Core.PhoneInspector.Live.ServiceModeState.ServiceMode, default);
+        IsiPenilaianDariInputan(global::Valrorio.Core.PhoneInspector.Live.ServiceModeState.VendorService, default);
 
         // The ADB/fastboot path found nothing, so only the USB hits are shown.
         Sections.Clear();

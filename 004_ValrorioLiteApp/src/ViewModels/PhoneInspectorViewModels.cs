@@ -59,15 +59,15 @@ public sealed class InspectorRow
             (string text, RowStatus status) = ev.Availability switch
             {
                 // We tried; the phone said no.
-                Availability.Denied => (Bahasa.Translate("Tidak tersedia"), RowStatus.NotAvailable),
+                Availability.Unavailable => (Bahasa.Translate("Tidak tersedia"), RowStatus.NotAvailable),
                 // We tried; the phone gave us a worthless answer.
                 Availability.Restricted => (Bahasa.Translate("Terbatas"), RowStatus.Restricted),
                 // Declared so no UI layer can pretend there is a reason.
-                Availability.Unsupported => (Bahasa.Translate("Tidak didukung"), RowStatus.NotSupported),
+                Availability.NotSupported => (Bahasa.Translate("Tidak didukung"), RowStatus.NotSupported),
                 // Nobody could even ask.
                 _ => (Bahasa.Translate("Tidak diketahui"), RowStatus.Unknown),
             };
-            // The badge comes from BadgeFor, so a Denied reading shows "N/A" as its badge while
+            // The badge comes from BadgeFor, so an Unavailable reading shows "N/A" as its badge while
             // its value carries the translated text; both must stay in step with the status, not
             // the availability.
             return new InspectorRow(label, text, status, BadgeFor(status));

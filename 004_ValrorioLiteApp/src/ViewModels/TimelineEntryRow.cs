@@ -42,17 +42,17 @@ public sealed class TimelineEntryRow
         // Errors are always shown in the danger colour, whatever their confidence. Other types are
         // coloured by confidence, and anything unlisted falls back to the dim colour.
         Color warna = e.Type is
-            ServiceModeEventType.ErrorOccurred
+            ServiceModeEventType.Error
             ? Theme.Current.Danger
             : e.Confidence switch
             {
-                Confidence.Confirmed
+                Confidence.Verified
                     => Theme.Current.DummyGood,
-                Confidence.Strong
+                Confidence.High
                     => Theme.Current.DummyGood,
-                Confidence.Possible
+                Confidence.Medium
                     => Theme.Current.Accent,
-                Confidence.Weak
+                Confidence.Low
                     => Theme.Current.WarnAccent,
                 _ => Theme.Current.TextDim
             };
@@ -67,9 +67,9 @@ public sealed class TimelineEntryRow
         // readable.
         string inti = e.Type switch
         {
-            ServiceModeEventType.UsbDeviceConnected
+            ServiceModeEventType.DeviceConnected
                 => Bahasa.Translate("Perangkat terhubung"),
-            ServiceModeEventType.UsbDeviceDisconnected
+            ServiceModeEventType.DeviceDisconnected
                 => Bahasa.Translate("Perangkat dicabut"),
             ServiceModeEventType.ModeDetected
                 => string.Format(
@@ -84,13 +84,13 @@ public sealed class TimelineEntryRow
                 => "ADB authorized",
             ServiceModeEventType.AdbUnauthorized
                 => "ADB unauthorized",
-            ServiceModeEventType.FastbootDetected
+            ServiceModeEventType.BootloaderDetected
                 => Bahasa.Translate("Bootloader/Fastboot terdeteksi"),
             ServiceModeEventType.RecoveryDetected
                 => Bahasa.Translate("Recovery terdeteksi"),
             ServiceModeEventType.DeviceIdentityChanged
                 => Bahasa.Translate("Identitas perangkat berubah"),
-            ServiceModeEventType.ErrorOccurred
+            ServiceModeEventType.Error
                 => Bahasa.Translate("Kesalahan: ") + e.Detail,
             ServiceModeEventType.Warning
                 => Bahasa.Translate("Peringatan: ") + e.Detail,

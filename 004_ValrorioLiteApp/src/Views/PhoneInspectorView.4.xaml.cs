@@ -13,49 +13,49 @@ public partial class PhoneInspectorView : ContentView
     /// context is an InspectorSection.
     /// </summary>
     internal static BindingBase CreateSectionGlyphBinding(BindingExtension extension) =>
-        Binding.Create((InspectorSection section) => section.Glyph);
+        Binding.Create(static (InspectorSection section) => section.Glyph);
 
     internal static BindingBase CreateSectionTitleBinding(BindingExtension extension) =>
-        Binding.Create((InspectorSection section) => section.Title);
+        Binding.Create(static (InspectorSection section) => section.Title);
 
     internal static BindingBase CreateSectionRowCountBinding(BindingExtension extension) =>
-        Binding.Create((InspectorSection section) => section.RowCount);
+        Binding.Create(static (InspectorSection section) => section.RowCount);
 
     internal static BindingBase CreateSectionChevronBinding(BindingExtension extension) =>
-        Binding.Create((InspectorSection section) => section.ChevronGlyph);
+        Binding.Create(static (InspectorSection section) => section.ChevronGlyph);
 
     internal static BindingBase CreateSectionExpandedBinding(BindingExtension extension) =>
-        Binding.Create((InspectorSection section) => section.IsExpanded);
+        Binding.Create(static (InspectorSection section) => section.IsExpanded);
 
     internal static BindingBase CreateSectionRowsBinding(BindingExtension extension) =>
-        Binding.Create((InspectorSection section) => section.Rows);
+        Binding.Create(static (InspectorSection section) => section.Rows);
 
     internal static BindingBase CreateRowLabelBinding(BindingExtension extension) =>
-        Binding.Create((InspectorRow row) => row.Label);
+        Binding.Create(static (InspectorRow row) => row.Label);
 
     internal static BindingBase CreateRowHasBadgeBinding(BindingExtension extension) =>
-        Binding.Create((InspectorRow row) => row.HasBadge);
+        Binding.Create(static (InspectorRow row) => row.HasBadge);
 
     /// <summary>
     /// Only the converter is taken from the markup extension. Its other settings, such as mode or
     /// fallback value, are dropped, so changing them in XAML has no effect here.
     /// </summary>
     internal static BindingBase CreateRowStatusBinding(BindingExtension extension) =>
-        Binding.Create((InspectorRow row) => row.Status, converter: extension.Converter);
+        Binding.Create(static (InspectorRow row) => row.Status, converter: extension.Converter);
 
     internal static BindingBase CreateRowBadgeBinding(BindingExtension extension) =>
-        Binding.Create((InspectorRow row) => row.Badge);
+        Binding.Create(static (InspectorRow row) => row.Badge);
 
     /// <summary>
     /// Same body as CreateRowStatusBinding; the two differ only by the converter each XAML use
     /// supplies.
     /// </summary>
     internal static BindingBase CreateRowStatusConvertedBinding(BindingExtension extension) =>
-        Binding.Create((InspectorRow row) => row.Status, converter: extension.Converter);
+        Binding.Create(static (InspectorRow row) => row.Status, converter: extension.Converter);
 
     internal static BindingBase CreateRowValueBinding(BindingExtension extension) =>
-        Binding.Create((InspectorRow row) => row.Value);
+        Binding.Create(static (InspectorRow row) => row.Value);
 
     internal static BindingBase CreateRowAvailabilityBinding(BindingExtension extension) =>
-        Binding.Create((InspectorRow row) => row.IsAvailable, converter: extension.Converter);
+        Binding.Create(static (InspectorRow row) => row.IsAvailable, converter: extension.Converter);
 }

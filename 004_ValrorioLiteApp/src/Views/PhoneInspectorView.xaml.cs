@@ -23,6 +23,7 @@ public partial class PhoneInspectorView : ContentView
     {
         BuildView();
         BindingContext = viewModel;
+        Kini = this;
 
         // Both layouts share the handlers, and each handler tells them apart by reference against
         // the fields.

@@ -1,9 +1,6 @@
 using System;
 using System.Globalization;
-using Valrorio.App.Shared.Services;
 using Valrorio.Hal;
-using Valrorio.Lite.App.Hal;
-using Valrorio.Lite.App.State;
 using Valrorio.Lite.App.ViewModels;
 using Valrorio.Lite.App.Views;
 using Microsoft.Maui;
