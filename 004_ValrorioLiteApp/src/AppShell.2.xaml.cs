@@ -92,7 +92,7 @@ public partial class AppShell : Shell
 
     private void RefreshFlyout()
     {
-        Form form = this.FindForm(AppShell.currentRoute);
+        Form form = FindForm(AppShell.currentRoute);
         if (form == null) return;
         // Forms that use the rail keep the flyout locked open. All other forms disable it. With no
         // form for the current route, nothing changes.

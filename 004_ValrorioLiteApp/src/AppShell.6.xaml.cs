@@ -148,7 +148,7 @@ public partial class AppShell
 
 	private async void OnRegisterClicked(object? sender, EventArgs e)
 	{
-		await RunVerificationAsync().ConfigureAwait(true);
+		await RegisterBoardAsync().ConfigureAwait(true);
 	}
 
 	private async void OnConnectClicked(object? sender, EventArgs e)

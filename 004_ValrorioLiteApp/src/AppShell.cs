@@ -429,7 +429,7 @@ namespace Valrorio.Lite.App
             // A page with no content gets a placeholder view instead. For "scope", that
             // placeholder is also kept in a static field.
             if (view == null) {
-                view = this.CreateUnavailableView(s);
+                view = CreateUnavailableView(s);
                 if (string.Equals(s, "scope", System.StringComparison.Ordinal)) {
                     AppShell.currentView = view;
                 }
@@ -477,11 +477,11 @@ namespace Valrorio.Lite.App
                 }
                 verticalStackLayout.Add((Microsoft.Maui.IView)border);
             }
-            verticalStackLayout.Add((Microsoft.Maui.IView)this.CreateDivider());
-            verticalStackLayout.Add((Microsoft.Maui.IView)this.BuildToggle("SHORT\nKILLER", false, (System.Action)null));
-            verticalStackLayout.Add((Microsoft.Maui.IView)this.BuildToggle("RFFE", false, (System.Action)null));
-            verticalStackLayout.Add((Microsoft.Maui.IView)this.BuildToggle("I2C", false, (System.Action)null));
-            verticalStackLayout.Add((Microsoft.Maui.IView)this.CreateDivider());
+            verticalStackLayout.Add((Microsoft.Maui.IView)CreateDivider());
+            verticalStackLayout.Add((Microsoft.Maui.IView)BuildToggle("SHORT\nKILLER", false, (System.Action)null));
+            verticalStackLayout.Add((Microsoft.Maui.IView)BuildToggle("RFFE", false, (System.Action)null));
+            verticalStackLayout.Add((Microsoft.Maui.IView)BuildToggle("I2C", false, (System.Action)null));
+            verticalStackLayout.Add((Microsoft.Maui.IView)CreateDivider());
             verticalStackLayout.Add((Microsoft.Maui.IView)this.CreateUsbIndicator());
             Microsoft.Maui.Controls.Label menuLabel = new Microsoft.Maui.Controls.Label();
             menuLabel.Text = "◀\nMENU";
@@ -570,7 +570,7 @@ namespace Valrorio.Lite.App
             }
             // Runs after the row is recorded, so the new page takes the current rail layout at
             // once.
-            this.ApplySidebarLayout();
+            ApplySidebarLayout();
             contentPage.Content = (Microsoft.Maui.Controls.View)layoutGrid;
             // The page is marked as wrapped only after its content has been replaced.
             this.addedPages.Add(page);

@@ -63,7 +63,7 @@ walletButton.Clicked += (_, _) => OnPrizeClicked(store);
 accountGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
 accountGrid.Add(walletButton, 1, 2);
 // Loading starts only after the labels and handlers exist, so the results have controls to fill.
-StartLoadAccount(store);
+ReloadAccount(store);
 var stack = new VerticalStackLayout { Spacing = 7 };
 stack.Add(brand);
 stack.Add(accountGrid);

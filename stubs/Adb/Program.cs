@@ -57,7 +57,7 @@ public static class Program
                 return 0;
             case "getvar" when a.Count > 1:
                 if (!fbMode || (serial != null && serial != phone.Serial)) return Fail(1, "fastboot: error: no devices found");
-                var vars = phone.Read("getvar.txt");
+                var vars = string.Concat(phone.Read("getvar.txt").Split('\n').Where(l => l.Length > 0 && !l.StartsWith('#')).Select(l => l + "\n"));
                 if (a[1] == "all") { Console.Error.Write(vars); }
                 else
                 {

@@ -68,9 +68,10 @@ public class AnalisaTests
         string ui = PmicDiagramBuilder3.RenderDiagram(doc);
         Assert.Contains("</body>", ui);
 
-        // Papan bukan "lapis": peta umum per tab.
+        // Papan bukan "lapis": peta umum per tab; tab tanpa baris memberi halaman pesan.
         doc.Mesin = "";
         Assert.Contains("data-net=\"VPROC\"", PowerMapBuilder.BuildSvg(doc));
+        Assert.Contains("class=\"pesan\"", PmicRenderer.RenderBoard(doc, "rf"));
     }
 
     [Fact]
@@ -84,7 +85,9 @@ public class AnalisaTests
         // Suntingan rusak dilewati; dokumen tetap.
         BerkasPmic.Terap(doc, BerkasPmic.UraiSunting("{rusak"));
         Assert.Single(doc.Baris);
-        Assert.Throws<FileNotFoundException>(() => File.ReadAllText(Contoh("ringan/PmicFiles/TidakAda.pmic.json")));
+        // Berkas data yang tidak ada: daftar kosong dan alasannya.
+        Assert.Empty(CsvRingkas.Baca(Contoh("tidak-ada.csv"), out string masalah));
+        Assert.NotEmpty(masalah);
     }
 
     [Fact]

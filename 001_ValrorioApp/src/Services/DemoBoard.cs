@@ -34,6 +34,9 @@ namespace Valrorio.App.Services
         // Set from the mode byte of a main-board test current request.
         private bool _polarityRailOn;
 
+        // The tool of the last SET_MODE; any tool but CurrentWave puts the tip on the bus.
+        private ToolKind _tool = ToolKind.CurrentWave;
+
         // The device's own clock, started when the board is created.
         private readonly Stopwatch _deviceClock = Stopwatch.StartNew();
 
@@ -259,8 +262,8 @@ namespace Valrorio.App.Services
             try
             {
                 var reader = frame.OpenPayload();
-                // Skips the payload's first byte before the period.
-                reader.ReadByte();
+                // The payload's first byte is the tool, then the period.
+                _tool = (ToolKind) reader.ReadByte();
                 uint period = reader.ReadUInt32();
                 // A period outside 100..100,000 µs is ignored without a NAK; the acknowledgement
                 // is still sent.
@@ -525,13 +528,14 @@ namespace Valrorio.App.Services
             double supply = _polarityRailOn ? SimulatedCurrent.Bus( now ) : 0.0;
             var conditions = new ConditionsMessage();
             conditions.TimeMicroseconds = NowMicroseconds;
-            conditions.BusValid = false;
+            // The tip tools read the simulated bus drive on the bus channel.
+            conditions.BusValid = _tool != ToolKind.CurrentWave;
             conditions.TemperatureValid = true;
             conditions.BusIsTip = true;
             conditions.TipMeasuring = true;
             conditions.CurrentWaveRailPresent = true;
             conditions.CurrentWaveRailSaturated = false;
-            conditions.RawBus = 0;
+            conditions.RawBus = conditions.BusValid ? (short) Math.Round( SimulatedCurrent.Bus( now ) / 1.25 ) : (short) 0;
             conditions.RawTemperature = 2500;
             conditions.CurrentWaveRailMilliVolts = BoundedMillivolts( supply / 2.0 );
             conditions.CurrentWaveRailRawCounts = conditions.CurrentWaveRailMilliVolts;

@@ -173,6 +173,9 @@ public static class BerkasRf
         [JsonPropertyName("ke")] public List<string>? Ke { get; set; }
     }
 
+    /// <summary>Berkas RF tidak punya suntingan: sama dengan <see cref="Urai"/>.</summary>
+    public static Isi? Proses(string json) => Urai(json);
+
     /// <summary>Urai teks berkas; null bila kosong atau gagal urai.</summary>
     public static Isi? Urai(string json)
     {

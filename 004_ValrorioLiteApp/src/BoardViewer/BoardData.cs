@@ -26,6 +26,25 @@ public sealed class BoardData
     public double Width => MaxX - MinX;
     public double Height => MaxY - MinY;
 
+    /// <summary>Papan terakhir yang dibagikan ke halaman Board View, dengan kuncinya.</summary>
+    public static BoardData? Terbagi { get; private set; }
+    public static string IdTerbagi { get; private set; } = "";
+
+    /// <summary>Urai board.json (byte) menjadi papan; tanpa isi = papan kosong bernama itu.</summary>
+    public static BoardData Parse(byte[]? json, string nama)
+    {
+        if (json == null || json.Length == 0) return new BoardData { Name = nama ?? "BOARD" };
+        using var ms = new System.IO.MemoryStream(json, false);
+        return BoardLoader.LoadBoardJson(ms, nama ?? "BOARD");
+    }
+
+    /// <summary>Bagikan papan ini ke halaman Board View supaya tidak diurai ulang.</summary>
+    public void BagikanKeBoardView(string id)
+    {
+        Terbagi = this;
+        IdTerbagi = id ?? "";
+    }
+
     internal void Rebuild()
     {
         foreach (ComponentInfo c in Components.Values)

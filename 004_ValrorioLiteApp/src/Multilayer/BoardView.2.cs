@@ -507,7 +507,7 @@ public sealed partial class BoardView : ContentView
                 fillPaint.Color = IsOnFarSide(pad) ? color.WithAlpha(FarAlpha) : color;
                 float width = pad.SizeA > 0f ? Math.Max(pad.SizeA * PadScale, minSize) : minSize;
                 float height = pad.SizeB > 0f ? Math.Max(pad.SizeB * PadScale, minSize) : minSize;
-                DrawPad(canvas, pad, ComputeScreenX(pad.X, pad.Y), ComputeScreenY(pad.X, pad.Y), width, height, fillPaint);
+                DrawPadShape(canvas, pad, ComputeScreenX(pad.X, pad.Y), ComputeScreenY(pad.X, pad.Y), width, height, fillPaint);
             }
         }
     }
@@ -531,12 +531,12 @@ public sealed partial class BoardView : ContentView
             float height = pad.SizeB > 0f ? Math.Max(pad.SizeB * PadScale, minSize) : minSize;
 
             fillPaint.Color = pad.IsGnd ? silverColor : amberColor;
-            DrawPad(canvas, pad, x, y, width, height, fillPaint);
+            DrawPadShape(canvas, pad, x, y, width, height, fillPaint);
 
             bool selected = ReferenceEquals(pad, SelectedPad);
             strokePaint.Color = selected ? alertRedColor : SKColors.White;
             strokePaint.StrokeWidth = selected ? 2.5f * lineScale : lineScale;
-            DrawPad(canvas, pad, x, y, width, height, strokePaint);
+            DrawPadShape(canvas, pad, x, y, width, height, strokePaint);
 
             if (PadScale > 4f * lineScale && SelectedPad == null)
                 canvas.DrawText(pad.Number, x + width / 2f + 3f * lineScale, y + 4f * lineScale, SKTextAlign.Left, boldLargeFont, textPaint);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using Valrorio.App.Shared.Controls;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using SkiaSharp;

@@ -497,6 +497,21 @@ public sealed partial class BoardView : ContentView
             if (Owner.IsComponentVisible(component)) return 60;
             return IsDimmed ? (byte)120 : (byte)255;
         }
+
+        /// <summary>Badan komponen (garis OUTLINE-nya, atau kotak padnya) di sisi yang tampak, dalam koordinat papan.</summary>
+        internal void Draw(SKCanvas canvas)
+        {
+            using SKPaint fill = new() { IsAntialias = true, Style = SKPaintStyle.Fill };
+            using SKPaint outline = new() { IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = Owner.lineScale / Threshold };
+            var target = new DrawTarget { Canvas = canvas, FillPaint = fill, OutlinePaint = outline };
+            foreach (Component component in Owner.Board.Components)
+            {
+                if (component.Pads.Count == 0 || Owner.IsHiddenBySide(component)) continue;
+                var (x1, y1, x2, y2) = component.Body ?? (component.Pads.Min(p => p.X - p.SizeA / 2), component.Pads.Min(p => p.Y - p.SizeB / 2),
+                    component.Pads.Max(p => p.X + p.SizeA / 2), component.Pads.Max(p => p.Y + p.SizeB / 2));
+                DrawRectWithOutline(x1, y1, x2, y2, graphiteColor, (byte)(ComputeAlpha(component) * 0.6f), true, ref target);
+            }
+        }
     }
 
     private sealed class HiddenSourceState

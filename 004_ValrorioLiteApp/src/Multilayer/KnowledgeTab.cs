@@ -1,4 +1,5 @@
 using SkiaSharp;
+using SkiaSharp.Views.Maui;
 using SkiaSharp.Views.Maui.Controls;
 
 namespace Valrorio.Lite.App.Multilayer;

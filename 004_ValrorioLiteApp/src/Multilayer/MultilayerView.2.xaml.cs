@@ -35,7 +35,7 @@ public partial class MultilayerView : ContentView
 
         int traceCount = _board.NetTraces.TryGetValue(name, out var tr) ? tr.Count : 0;
         _detailLabel.Text = $"Pins        {pads.Count}\n"
-                          + $"Components  {pads.Select(p => p.Com).Distinct().Count()}\n"
+                          + $"Components  {pads.Select(p => p.Owner).Distinct().Count()}\n"
                           + $"Traces      {traceCount}";
 
         _arahBtn.IsVisible = false;
@@ -47,7 +47,7 @@ public partial class MultilayerView : ContentView
         boardView.SorotPadSaja = false;
         SetInfoRows("Pin", "Component", "X", "Y", "");
         // The list is capped at 1500 pads; the Pins count above still reports the full number.
-        SetResults(pads.Take(1500).Select(p => new RowItem(p.Key, $"{p.Com}.{p.Pin}", $"{p.X:0.00}", $"{p.Y:0.00}", LayerText(p.Side), p)));
+        SetResults(pads.Take(1500).Select(p => new RowItem { Column1 = p.Number, Column2 = $"{p.Owner.RefDes}.{p.Number}", Column3 = $"{p.X:0.00}", Column4 = $"{p.Y:0.00}", Column5 = LayerText(p.Owner.Side), Tag = p }));
     }
 
     void SelectVia(Via v)
@@ -127,7 +127,7 @@ public partial class MultilayerView : ContentView
     void RebuildCategoryFilter(List<RowItem> all)
     {
         _fullList = all;
-        var counts = all.GroupBy(r => r.C5).ToDictionary(g => g.Key, g => g.Count());
+        var counts = all.GroupBy(r => r.Column5).ToDictionary(g => g.Key, g => g.Count());
         var tags = counts.OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key).Select(kv => kv.Key).ToList();
         // A filter picked earlier may have no rows in the new list. It is still added, with a
         // count of 0, so the picker can keep showing it as selected.
@@ -168,7 +168,7 @@ public partial class MultilayerView : ContentView
     void ApplyFilters()
     {
         // With no filter the list shown is the same _fullList instance, not a copy.
-        var rows = _catFilter is null ? _fullList : _fullList.Where(r => r.C5 == _catFilter).ToList();
+        var rows = _catFilter is null ? _fullList : _fullList.Where(r => r.Column5 == _catFilter).ToList();
         FillResultList(rows);
         // The selected pad is found by reference, so only rows built from that same Pad object
         // match. If no row matches, the selection is cleared to null.

@@ -41,7 +41,7 @@ public partial class MultilayerView : ContentView
             VisualStateManager.GetVisualStateGroups(grid).Add(commonStates);
 
             var c1 = new Label();
-            c1.SetBinding(Label.TextProperty, MultilayerView.BindC1Text(new BindingExtension { Path = "C1" }));
+            c1.SetBinding(Label.TextProperty, MultilayerView.BindC1Text(new BindingExtension { Path = "Column1" }));
             // The style is set after the binding. A null lookup leaves the label unstyled rather
             // than failing.
             c1.Style = LookupStyle("Mono");
@@ -49,21 +49,21 @@ public partial class MultilayerView : ContentView
 
             var c2 = new Label();
             Grid.SetColumn(c2, 1);
-            c2.SetBinding(Label.TextProperty, MultilayerView.BindC2Text(new BindingExtension { Path = "C2" }));
+            c2.SetBinding(Label.TextProperty, MultilayerView.BindC2Text(new BindingExtension { Path = "Column2" }));
             c2.Style = LookupStyle("Mono");
             c2.SetDynamicResource(Label.TextColorProperty, "Accent");
             grid.Children.Add(c2);
 
             var c3 = new Label();
             Grid.SetColumn(c3, 2);
-            c3.SetBinding(Label.TextProperty, MultilayerView.BindC3Text(new BindingExtension { Path = "C3" }));
+            c3.SetBinding(Label.TextProperty, MultilayerView.BindC3Text(new BindingExtension { Path = "Column3" }));
             c3.Style = LookupStyle("Mono");
             c3.IsVisible = false;
             grid.Children.Add(c3);
 
             var c4 = new Label();
             Grid.SetColumn(c4, 3);
-            c4.SetBinding(Label.TextProperty, MultilayerView.BindC4Text(new BindingExtension { Path = "C4" }));
+            c4.SetBinding(Label.TextProperty, MultilayerView.BindC4Text(new BindingExtension { Path = "Column4" }));
             c4.Style = LookupStyle("Mono");
             c4.IsVisible = false;
             grid.Children.Add(c4);
@@ -93,7 +93,7 @@ public partial class MultilayerView : ContentView
                 FontSize = 10,
                 VerticalOptions = LayoutOptions.Center,
             };
-            c5.SetBinding(Label.TextProperty, MultilayerView.BindC5Text(new BindingExtension { Path = "C5" }));
+            c5.SetBinding(Label.TextProperty, MultilayerView.BindC5Text(new BindingExtension { Path = "Column5" }));
             // The label text is colored with the same net color as the swatch, so the two always
             // match.
             c5.SetBinding(Label.TextColorProperty, MultilayerView.BindC5ColorSwatch(new BindingExtension { Path = "C5Color" }));

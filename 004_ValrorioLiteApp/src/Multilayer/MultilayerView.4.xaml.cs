@@ -21,13 +21,13 @@ public partial class MultilayerView : ContentView
                 Padding = new Thickness(4, 3),
             };
 
-            c1Label.SetBinding(Label.TextProperty, BindC1Label(new BindingExtension { Path = "C1" }));
+            c1Label.SetBinding(Label.TextProperty, BindC1Label(new BindingExtension { Path = "Column1" }));
             c1Label.SetDynamicResource(VisualElement.StyleProperty, "Mono");
             c1Label.SetDynamicResource(Label.TextColorProperty, "Accent");
             grid.Children.Add(c1Label);
 
             Grid.SetColumn(c2Label, 1);
-            c2Label.SetBinding(Label.TextProperty, BindC2Label(new BindingExtension { Path = "C2" }));
+            c2Label.SetBinding(Label.TextProperty, BindC2Label(new BindingExtension { Path = "Column2" }));
             c2Label.SetDynamicResource(VisualElement.StyleProperty, "Mono");
             grid.Children.Add(c2Label);
             return grid;

@@ -1,12 +1,7 @@
 using System;
 using System.Linq;
-using Valrorio.App.Shared.Pdk;
 using Valrorio.Lite.App.BoardViewer;
-using Valrorio.Lite.App.Fab;
-using Valrorio.Lite.App.Layout;
-using Valrorio.Lite.App.Model;
 using Valrorio.Lite.App.Analysis;
-using Valrorio.Lite.App.Admin;
 using Image = Microsoft.Maui.Controls.Image;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -312,7 +307,7 @@ public partial class MultilayerView : ContentView
         layerList.ItemsSource = board.Nets
             .OrderByDescending(kv => kv.Value.Count)
             .Take(400)
-            .Select(kv => new RowItem { Col1 = kv.Key, Col2 = kv.Value.Count.ToString() })
+            .Select(kv => new RowItem { Column1 = kv.Key, Column2 = kv.Value.Count.ToString(), Tag = kv.Key })
             .ToList();
     }
 
@@ -627,7 +622,7 @@ public partial class MultilayerView : ContentView
         if (hasil.Count == 0) return c != null && PilihKomponenDariLuar(refdes);   // fallback
         // PilihNetBanyak does not set SorotPadSaja, so the mode is copied to the canvas before the
         // nets are drawn.
-        boardView.SorotPadSaja = SorotPadSaja;
+        boardView.SorotPadSaja = _bolehJalur;
         PilihNetBanyak(hasil);             // SelectedNet=null + NetSorot isi semua warna
         // PilihNetBanyak clears SelectedComponent, so it is set again afterwards.
         boardView.SelectedComponent = c;
@@ -667,7 +662,7 @@ public partial class MultilayerView : ContentView
         tlBody.Text = c.DisplayName;
         tlNetInfo.IsVisible = false;
         infoText = $"Footprint  {(c.Footprint.Length > 0 ? c.Footprint : "—")}\n" +
-                   (c.Side != ComponentSide.Top ? $"Side       {c.Side}\n" : "") +
+                   (c.Side != BoardSide.Top ? $"Side       {c.Side}\n" : "") +
                    $"Center     {c.CenterX:0.00}, {c.CenterY:0.00} mm\n" +
                    $"Pins       {c.Pads.Count}";
         tlNet.Text = infoText;
@@ -676,9 +671,9 @@ public partial class MultilayerView : ContentView
         SetInfoRows("Pin", "Net", "X", "Y", "Kategori");
         SetResults(c.Pads.Select(p => new RowItem
         {
-            LayerColor = new WBrush(ApiColor.FromRgba(p.Owner.Side == ComponentSide.Top ? 0xff00ffff : 0xffff00ff)),
-            Col1 = p.Number, Col2 = ShortNet(p.Net),
-            Col3 = p.X.ToString("0.0"), Col4 = p.Y.ToString("0.0"), Col5 = p.Owner!.Footprint,
+            C5Color = Color.FromUint(p.Owner.Side == BoardSide.Top ? 0xff00ffffu : 0xffff00ffu),
+            Column1 = p.Number, Column2 = ShortNet(p.Net),
+            Column3 = p.X.ToString("0.0"), Column4 = p.Y.ToString("0.0"), Column5 = p.Owner!.Footprint,
         }).ToList());
         traceButton.IsEnabled = false;
         copyNameButton.IsEnabled = true;
@@ -742,7 +737,7 @@ public partial class MultilayerView : ContentView
         // in the net list.
         guardNetList = true;
         netListView.SelectedItem = (netListView.ItemsSource as List<RowItem>)?
-            .FirstOrDefault(r => r.Col1 == p.Net);
+            .FirstOrDefault(r => r.Column1 == p.Net);
         guardNetList = false;
     }
 

@@ -1,4 +1,5 @@
 using SkiaSharp;
+using SkiaSharp.Views.Maui;
 using SkiaSharp.Views.Maui.Controls;
 
 namespace Valrorio.Lite.App.Multilayer;
@@ -171,5 +172,25 @@ public sealed class RotateIcon : SKCanvasView
         }
 
         AnimateIcon.A(canvas, cx, cy, radius, 305f, dotPaint, radius);
+    }
+}
+
+/// <summary>Penanda ujung busur ikon: segitiga kecil di titik sudut <c>derajat</c> pada lingkaran, menunjuk searah jarum jam.</summary>
+internal static class AnimateIcon
+{
+    public static void A(SKCanvas canvas, float cx, float cy, float radius, float derajat, SKPaint paint, float ukuran)
+    {
+        float a = derajat * MathF.PI / 180f;
+        var ujung = new SKPoint(cx + radius * MathF.Cos(a), cy + radius * MathF.Sin(a));
+        // Tangent of a clockwise (Skia) arc at angle a, and the outward normal.
+        var arah = new SKPoint(-MathF.Sin(a), MathF.Cos(a));
+        var luar = new SKPoint(MathF.Cos(a), MathF.Sin(a));
+        float s = ukuran * 0.45f;
+        using var path = new SKPath();
+        path.MoveTo(ujung.X + arah.X * s, ujung.Y + arah.Y * s);
+        path.LineTo(ujung.X + luar.X * s * 0.8f, ujung.Y + luar.Y * s * 0.8f);
+        path.LineTo(ujung.X - luar.X * s * 0.8f, ujung.Y - luar.Y * s * 0.8f);
+        path.Close();
+        canvas.DrawPath(path, paint);
     }
 }

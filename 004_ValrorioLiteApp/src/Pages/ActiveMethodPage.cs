@@ -22,7 +22,7 @@ public sealed class ActiveMethodPage : MemoryMeterPage
     private static MeterSpec BuildSpec(ProbeService probe)
     {
         var spec = new MeterSpec();
-        spec.TipTool = ToolKind.ActiveMethodTest;
+        spec.TipTool = ToolKind.VoltMeter;
         spec.ToolTitle = "Active Methode";
         spec.NoticeTitle = Bahasa.Translate("ANGKA INI VBUS DI TIP, DENGAN SUMBER UJI PADAM");
         spec.NoticeBody =
@@ -100,7 +100,7 @@ public sealed class ActiveMethodPage : MemoryMeterPage
             IsVisible = false,
         };
 
-        var rel = new Valrorio.Lite.App.Controls.SaklarRel(probe);
+        var rel = new Valrorio.Lite.App.Controls.SaklarRel(probe, null);
         rel.Margin = new Thickness(0, 4, 0, 0);
         rel.HorizontalOptions = LayoutOptions.Center;
         // The relay control is started and stopped with the page, through the header's appearing

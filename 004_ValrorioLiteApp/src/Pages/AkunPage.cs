@@ -36,7 +36,7 @@ public sealed class AkunPage : ContentPage
     private readonly ActivityIndicator busyIndicator = new ActivityIndicator();
     private readonly Label spamHintLabel = new Label(), ownedElsewhereLabel = new Label();
     private readonly Button helpButton = new Button();
-    private KeadaanGerbang keadaan = KeadaanGerbang.Masuk;
+    private KeadaanGerbang keadaan = KeadaanGerbang.ButuhMasuk;
 
     public AkunPage(ISecretStore store, AkunClient akun, GerbangAkun gerbang, AlurRegistrasi alur, SimpananSesi sesi, SimpananResi resi, SimpananUnit unit)
     {
@@ -262,14 +262,14 @@ public sealed class AkunPage : ContentPage
         if (brandHead != null) brandHead.Sibuk = sibuk;
         busyIndicator.IsVisible = sibuk;
         busyIndicator.IsRunning = sibuk;
-        spamHintLabel.IsVisible = keadaan == KeadaanGerbang.EmailBelumTervalidasi;
+        spamHintLabel.IsVisible = keadaan == KeadaanGerbang.ButuhVerifikasi;
         ownedElsewhereLabel.IsVisible = ownedElsewhere;
         helpView.IsVisible = helpOpen;
         formScroll.IsEnabled = !helpOpen;
         // All inputs hide while busy, so the text cannot change under an operation that is reading
         // it.
-        bool masuk = keadaan == KeadaanGerbang.Masuk && !sibuk;
-        bool daftarkan = keadaan == KeadaanGerbang.Daftarkan && !sibuk;
+        bool masuk = keadaan == KeadaanGerbang.ButuhMasuk && !sibuk;
+        bool daftarkan = keadaan == KeadaanGerbang.ButuhDaftar && !sibuk;
         emailEntry.IsVisible = masuk;
         passwordEntry.IsVisible = masuk;
         namaEntry.IsVisible = daftarkan || (masuk && signUpMode);
@@ -281,7 +281,7 @@ public sealed class AkunPage : ContentPage
 
         switch (keadaan)
         {
-            case KeadaanGerbang.Masuk:
+            case KeadaanGerbang.ButuhMasuk:
                 titleLabel.Text = signUpMode ? Bahasa.TranslateAlways("DAFTAR AKUN BARU") : Bahasa.TranslateAlways("MASUK");
                 Picu(primaryButton, signUpMode ? Bahasa.TranslateAlways("Buat akun") : Bahasa.TranslateAlways("Masuk"), !sibuk);
                 // The sign-up switch is hidden when the unit belongs to another account, to steer
@@ -289,13 +289,13 @@ public sealed class AkunPage : ContentPage
                 Picu(secondaryButton, ownedElsewhere ? "" : (signUpMode ? Bahasa.TranslateAlways("Sudah punya akun") : Bahasa.TranslateAlways("Daftar akun baru")), !sibuk);
                 Picu(tertiaryButton, signUpMode ? "" : Bahasa.TranslateAlways("Lupa sandi"), !sibuk);
                 break;
-            case KeadaanGerbang.EmailBelumTervalidasi:
+            case KeadaanGerbang.ButuhVerifikasi:
                 titleLabel.Text = Bahasa.TranslateAlways("VERIFIKASI EMAIL");
                 Picu(primaryButton, Bahasa.TranslateAlways("Sudah saya buka"), !sibuk);
                 Picu(secondaryButton, Bahasa.TranslateAlways("Kirim ulang email"), !sibuk);
                 Picu(tertiaryButton, Bahasa.TranslateAlways("Keluar"), !sibuk);
                 break;
-            case KeadaanGerbang.Daftarkan:
+            case KeadaanGerbang.ButuhDaftar:
                 titleLabel.Text = Bahasa.TranslateAlways("DAFTARKAN UNIT");
                 Picu(primaryButton, resiPending ? Bahasa.TranslateAlways("Coba lagi") : Bahasa.TranslateAlways("Daftarkan"), !sibuk);
                 Picu(secondaryButton, "", false);
@@ -348,10 +348,10 @@ public sealed class AkunPage : ContentPage
         if (busy) return;
         switch (keadaan)
         {
-            case KeadaanGerbang.Daftarkan:
+            case KeadaanGerbang.ButuhDaftar:
                 await RunGuarded(resiPending ? SubmitPendingAsync() : RegisterUnitAsync()).ConfigureAwait(true);
                 break;
-            case KeadaanGerbang.Masuk:
+            case KeadaanGerbang.ButuhMasuk:
                 await RunGuarded(signUpMode ? CreateAccountAsync() : LoginAsync()).ConfigureAwait(true);
                 break;
             default:
@@ -363,7 +363,7 @@ public sealed class AkunPage : ContentPage
     private async void OnSecondaryClicked(object sender, EventArgs e)
     {
         if (busy) return;
-        if (keadaan == KeadaanGerbang.Masuk)
+        if (keadaan == KeadaanGerbang.ButuhMasuk)
         {
             signUpMode = !signUpMode;
             // The trial wording is shown only when the ticket contract is active.
@@ -375,16 +375,16 @@ public sealed class AkunPage : ContentPage
             Refresh();
             return;
         }
-        if (keadaan == KeadaanGerbang.EmailBelumTervalidasi)
+        if (keadaan == KeadaanGerbang.ButuhVerifikasi)
             await RunGuarded(ResendVerificationAsync()).ConfigureAwait(true);
-        else if (keadaan == KeadaanGerbang.KeadaanTidakJelas)
+        else if (keadaan == KeadaanGerbang.TerkunciLuring)
             await RunGuarded(LogoutAsync()).ConfigureAwait(true);
     }
 
     private async void OnTertiaryClicked(object sender, EventArgs e)
     {
         if (busy) return;
-        if (keadaan == KeadaanGerbang.Masuk)
+        if (keadaan == KeadaanGerbang.ButuhMasuk)
         {
             if (!signUpMode) await RunGuarded(ForgotPasswordAsync()).ConfigureAwait(true);
             return;
@@ -400,11 +400,11 @@ public sealed class AkunPage : ContentPage
         {
             // A thrown gateway error is shown as an unclear state without re-login, so only "try
             // again" remains.
-            hasil = await gerbang.PeriksaAsync().ConfigureAwait(true);
+            hasil = await gerbang.PeriksaAsync(CancellationToken.None).ConfigureAwait(true);
         }
         catch (Exception)
         {
-            keadaan = KeadaanGerbang.KeadaanTidakJelas;
+            keadaan = KeadaanGerbang.TerkunciLuring;
             canRelogin = false;
             formShown = true;
             SetBusy(false, Bahasa.TranslateAlways("Pemeriksaan akun gagal. Coba lagi."));
@@ -416,7 +416,7 @@ public sealed class AkunPage : ContentPage
         // for example after a restart.
         savedNama = sesi?.Nama; savedWa = sesi?.Wa; savedReferral = sesi?.Referral;
         alurRegistrasi.Referral = savedReferral;
-        if (keadaan == KeadaanGerbang.Terbuka)
+        if (keadaan == KeadaanGerbang.Boleh)
         {
             // A new-unit ticket is activated before the shell opens, and only when this page is
             // not a modal. ticketAutoTried allows one automatic attempt. Without it, a
@@ -424,7 +424,7 @@ public sealed class AkunPage : ContentPage
             // start registration again.
             if (newUnitTicket && !ticketActivated && Valrorio.App.Konten.KontrakTiket.Aktif && !IsModal())
             {
-                keadaan = KeadaanGerbang.Daftarkan;
+                keadaan = KeadaanGerbang.ButuhDaftar;
                 formShown = true;
                 if (ticketAutoTried)
                 {
@@ -472,7 +472,7 @@ public sealed class AkunPage : ContentPage
             }
             catch (Exception)
             {
-                keadaan = KeadaanGerbang.KeadaanTidakJelas;
+                keadaan = KeadaanGerbang.TerkunciLuring;
                 canRelogin = false;
                 formShown = true;
                 SetBusy(false, Bahasa.TranslateAlways("Aplikasi tidak bisa dibuka. Hubungi dukungan."));
@@ -483,7 +483,7 @@ public sealed class AkunPage : ContentPage
         SetBusy(false, hasil.Pesan);
         // Automatic registration runs at most once per page, and only when the saved or typed
         // profile already passes validation.
-        if (keadaan == KeadaanGerbang.Daftarkan && !autoRegisterTried && ProfilLengkap())
+        if (keadaan == KeadaanGerbang.ButuhDaftar && !autoRegisterTried && ProfilLengkap())
         {
             autoRegisterTried = true;
             await RegisterUnitAsync().ConfigureAwait(true);
@@ -504,13 +504,13 @@ public sealed class AkunPage : ContentPage
         else
         {
             SetBusy(true, Bahasa.TranslateAlways("Membuat akun…"));
-            var reply = await akunClient.BuatAkunAsync(email, sandi).ConfigureAwait(true);
+            var reply = await akunClient.BuatAkunAsync(email, sandi, CancellationToken.None).ConfigureAwait(true);
             string verr = null;
             // Verification mail is requested only if account creation returned a token. A send
             // failure does not stop the session from being saved.
             if (reply.Ok && !string.IsNullOrEmpty(reply.IdToken))
             {
-                var vr = await akunClient.KirimVerifikasiAsync(reply.IdToken).ConfigureAwait(true);
+                var vr = await akunClient.KirimVerifikasiAsync(reply.IdToken, CancellationToken.None).ConfigureAwait(true);
                 if (!vr.Ok) verr = vr.Describe();
             }
             await SaveSessionAsync(reply).ConfigureAwait(true);
@@ -529,7 +529,7 @@ public sealed class AkunPage : ContentPage
         else
         {
             SetBusy(true, Bahasa.TranslateAlways("Masuk…"));
-            var reply = await akunClient.MasukAsync(email, sandi).ConfigureAwait(true);
+            var reply = await akunClient.MasukAsync(email, sandi, CancellationToken.None).ConfigureAwait(true);
             await SaveSessionAsync(reply).ConfigureAwait(true);
         }
     }
@@ -571,7 +571,7 @@ public sealed class AkunPage : ContentPage
         else
         {
             SetBusy(true, Bahasa.TranslateAlways("Mengirim email verifikasi…"));
-            var reply = await akunClient.KirimVerifikasiAsync(idToken).ConfigureAwait(true);
+            var reply = await akunClient.KirimVerifikasiAsync(idToken, CancellationToken.None).ConfigureAwait(true);
             SetBusy(false, reply.Ok ? Bahasa.TranslateAlways("Email terkirim. Cek juga folder Spam dan tab Promosi. Buka tautannya, lalu tekan \"Sudah saya buka\".") : reply.Describe());
         }
     }
@@ -585,7 +585,7 @@ public sealed class AkunPage : ContentPage
             return;
         }
         SetBusy(true, Bahasa.TranslateAlways("Mengirim tautan reset…"));
-        AkunReply reply = await akunClient.KirimResetSandiAsync(email).ConfigureAwait(true);
+        AkunReply reply = await akunClient.KirimResetSandiAsync(email, CancellationToken.None).ConfigureAwait(true);
         // The same reply is given whether or not the email exists. Only network failures are
         // reported as such.
         SetBusy(false, reply.Jaringan ? reply.Describe() : Bahasa.TranslateAlways("Kalau email itu terdaftar, tautan resetnya sudah dikirim."));
@@ -617,8 +617,8 @@ public sealed class AkunPage : ContentPage
         if (Valrorio.App.Konten.KontrakTiket.Aktif && (string.IsNullOrEmpty(unitId) || (newUnitTicket && !ticketActivated)))
         {
             SetBusy(true, Bahasa.TranslateAlways("Menyiapkan lisensi…"));
-            LaporDaftar tiket = await alurRegistrasi.AktivasiTiketAsync(unitStore, kunci, idToken, await UidHashAsync().ConfigureAwait(true), Valrorio.App.Konten.SidikMesin.Nilai).ConfigureAwait(true);
-            if (tiket.Hasil != HasilDaftar.Diterima)
+            LaporDaftar tiket = await alurRegistrasi.AktivasiTiketAsync(unitStore, kunci, idToken, await UidHashAsync().ConfigureAwait(true), Valrorio.App.Konten.SidikMesin.Nilai, CancellationToken.None).ConfigureAwait(true);
+            if (tiket.Hasil != HasilDaftar.Selesai)
             {
                 await ReportTicketResultAsync(tiket).ConfigureAwait(true);
                 return;
@@ -633,7 +633,7 @@ public sealed class AkunPage : ContentPage
         SetBusy(true, Bahasa.TranslateAlways("Mendaftarkan unit…"));
         // The timestamp is in Unix seconds, UTC.
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        LaporDaftar lapor = await alurRegistrasi.JalankanAsync(unitId, kunci, idToken, profil, await UidHashAsync().ConfigureAwait(true), now).ConfigureAwait(true);
+        LaporDaftar lapor = await alurRegistrasi.JalankanAsync(unitId, kunci, idToken, profil, await UidHashAsync().ConfigureAwait(true), now, CancellationToken.None).ConfigureAwait(true);
         await ReportRegisterResultAsync(lapor).ConfigureAwait(true);
     }
 
@@ -650,7 +650,7 @@ public sealed class AkunPage : ContentPage
         }
         SetBusy(true, Bahasa.TranslateAlways("Mengaktifkan konten…"));
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        LaporDaftar lapor = await alurRegistrasi.SetorTertundaAsync(unitId, kunci, uidHash, now).ConfigureAwait(true);
+        LaporDaftar lapor = await alurRegistrasi.SetorTertundaAsync(unitId, kunci, uidHash, now, CancellationToken.None).ConfigureAwait(true);
         // A null report means there is no pending receipt to submit. In that case the flag is
         // cleared and the full registration runs instead.
         if (lapor == null)
@@ -668,32 +668,32 @@ public sealed class AkunPage : ContentPage
     {
         switch (lapor.Hasil)
         {
-            case HasilDaftar.Diterima:
+            case HasilDaftar.Selesai:
                 resiPending = false;
                 SetBusy(false, "");
                 // On success the check runs again, and this normally opens the app.
                 await CheckAccountAsync().ConfigureAwait(true);
                 break;
-            case HasilDaftar.SesiKadaluarsa:
+            case HasilDaftar.ButuhMasuk:
                 SetBusy(false, Bahasa.TranslateAlways("Menyegarkan sesi…"));
                 await CheckAccountAsync().ConfigureAwait(true);
                 // If the refresh could not keep the session and the page fell back to login, the
                 // server's reason replaces the check's message.
-                if (keadaan == KeadaanGerbang.Masuk)
+                if (keadaan == KeadaanGerbang.ButuhMasuk)
                 {
                     ShowMessage(lapor.Pesan);
                 }
                 break;
-            case HasilDaftar.TidakTersambung:
-            case HasilDaftar.ServerSibuk:
-            case HasilDaftar.ResiTertunda:
+            case HasilDaftar.Jaringan:
+            case HasilDaftar.Gagal:
+            case HasilDaftar.BelumTersetor:
                 // Network and busy-server failures become a retryable pending state only if a
                 // receipt already exists, either reported by the server or left from an earlier
                 // attempt. Otherwise only the message is shown.
-                if (lapor.Hasil == HasilDaftar.ResiTertunda || resiPending)
+                if (lapor.Hasil == HasilDaftar.BelumTersetor || resiPending)
                 {
                     resiPending = true;
-                    keadaan = KeadaanGerbang.Daftarkan;
+                    keadaan = KeadaanGerbang.ButuhDaftar;
                     SetBusy(false, string.Format(Bahasa.TranslateAlways("{0} Resinya sudah ada — tekan Coba lagi."), lapor.Pesan));
                 }
                 else
@@ -750,18 +750,18 @@ public sealed class AkunPage : ContentPage
     {
         switch (lapor.Hasil)
         {
-            case HasilDaftar.TidakTersambung:
+            case HasilDaftar.Jaringan:
                 SetBusy(false, Bahasa.TranslateAlways("Tidak ada sambungan ke server. Periksa koneksi internet, lalu tekan Daftarkan lagi."));
                 break;
-            case HasilDaftar.ProdukBerubah:
+            case HasilDaftar.LisensiKode:
                 SetBusy(false, "");
                 // A changed product leaves this page for the activation page.
                 App.ShowPage(new AktivasiPage(secretStore, true));
                 break;
-            case HasilDaftar.SesiKadaluarsa:
+            case HasilDaftar.ButuhMasuk:
                 SetBusy(false, Bahasa.TranslateAlways("Menyegarkan sesi…"));
                 await CheckAccountAsync().ConfigureAwait(true);
-                if (keadaan == KeadaanGerbang.Daftarkan)
+                if (keadaan == KeadaanGerbang.ButuhDaftar)
                 {
                     ShowMessage(Bahasa.TranslateAlways("Sesi sudah disegarkan. Tekan Daftarkan lagi."));
                 }
@@ -773,7 +773,7 @@ public sealed class AkunPage : ContentPage
                 {
                     SetBusy(false, Bahasa.TranslateAlways("Menyegarkan sesi…"));
                     await CheckAccountAsync().ConfigureAwait(true);
-                    if (keadaan == KeadaanGerbang.Daftarkan)
+                    if (keadaan == KeadaanGerbang.ButuhDaftar)
                     {
                         ShowMessage(Bahasa.TranslateAlways("Sesi sudah disegarkan. Tekan Daftarkan lagi."));
                     }
@@ -825,7 +825,7 @@ public sealed class AkunPage : ContentPage
         idToken = null;
         // These flags are reset so that the next account starts from a plain login.
         resiPending = autoRegisterTried = licenseCheckPending = newUnitTicket = false;
-        keadaan = KeadaanGerbang.Masuk;
+        keadaan = KeadaanGerbang.ButuhMasuk;
         savedNama = savedWa = savedReferral = null;
         alurRegistrasi.Referral = null;
         emailEntry.Text = "";

@@ -717,7 +717,7 @@ public partial class CurrentScopePage : ContentPage
             {
                 try
                 {
-                    await BukaVonisSegera(tautAwal);
+                    await OpenVerdictAsync(tautAwal);
                     sumber.SetResult();
                 }
                 catch (Exception ex)
@@ -742,7 +742,7 @@ public partial class CurrentScopePage : ContentPage
             {
                 try
                 {
-                    await BukaJurnalSegera();
+                    await OpenJournalAsync();
                     sumber.SetResult();
                 }
                 catch (Exception ex)

@@ -110,7 +110,7 @@ public partial class CurrentScopePage : ContentPage
         }
         // This is reached only after a successful clipboard copy; a failed copy reports the error
         // and skips the save.
-        await SaveAnalysisAsync(promptText, prompt);
+        await WaitForAiAnswerAsync(prompt, promptText);
     }
 
     /// <summary>

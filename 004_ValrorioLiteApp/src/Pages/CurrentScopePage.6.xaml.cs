@@ -173,7 +173,7 @@ public partial class CurrentScopePage : ContentPage
         IsRecordingOnScreen = true;
         try
         {
-            await ReconnectAsync(false);
+            await SaveSealedCaptureAsync(false);
         }
         catch (Exception ex) { SetStatusMessage(Bahasa.T("SIMPAN GAGAL — ") + ex.Message); }
         finally { IsRecordingOnScreen = false; }

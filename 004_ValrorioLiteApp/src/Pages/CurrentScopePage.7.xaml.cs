@@ -40,7 +40,7 @@ public partial class CurrentScopePage : ContentPage
         }
         try
         {
-            string filePath = await SaveCaptureAsync("Sealed Valrorio capture", ".gamiwave", fingerprint.SuggestedFileName(TimestampNow()));
+            string filePath = await PickSaveFileAsync(fingerprint.SuggestedFileName(TimestampNow()), "Sealed Valrorio capture", ".gamiwave");
             // A null path means the save dialog was cancelled, which is not an error.
             if (filePath == null)
             {

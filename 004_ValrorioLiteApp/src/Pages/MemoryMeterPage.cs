@@ -32,7 +32,7 @@ public abstract class MemoryMeterPage : ContentPage, IJedaSiap
 {
     protected sealed class MeterSpec
     {
-        public Valrorio.Core.Model.ToolKind TipTool = Valrorio.Core.Model.ToolKind.Volt;
+        public Valrorio.Core.Model.ToolKind TipTool = Valrorio.Core.Model.ToolKind.VoltMeter;
         public string ToolTitle;
         public string NoticeTitle;
         public string NoticeBody;
@@ -493,7 +493,7 @@ public abstract class MemoryMeterPage : ContentPage, IJedaSiap
         };
     }
 
-    private bool PakaiContinuity => _spec.TipTool == Valrorio.Core.Model.ToolKind.Diode;
+    private bool PakaiContinuity => _spec.TipTool == Valrorio.Core.Model.ToolKind.DiodeMode;
 
     private void UpdateContinuityButton()
     {
@@ -1719,7 +1719,7 @@ public abstract class MemoryMeterPage : ContentPage, IJedaSiap
 
         if (_ble.AppliedTool != _spec.TipTool)
         {
-            if (_spec.TipTool != Valrorio.Core.Model.ToolKind.Diode)
+            if (_spec.TipTool != Valrorio.Core.Model.ToolKind.DiodeMode)
             {
                 return Bahasa.Translate("menunggu tool tip berpindah");
             }
@@ -2546,7 +2546,7 @@ public abstract class MemoryMeterPage : ContentPage, IJedaSiap
         }
 
         PointVerdict verdict = VerdictFor(index);
-        if (verdict == PointVerdict.None)
+        if (verdict == PointVerdict.NotCompared)
         {
             // Without a verdict, a stored value at or below the short limit shows a danger stroke
             // and text. The target accent still overrides the stroke.
@@ -2571,12 +2571,12 @@ public abstract class MemoryMeterPage : ContentPage, IJedaSiap
     {
         if (!_referenceMode || _reference == null)
         {
-            return PointVerdict.None;
+            return PointVerdict.NotCompared;
         }
 
         if (index < 0 || index >= SlotCount)
         {
-            return PointVerdict.None;
+            return PointVerdict.NotCompared;
         }
 
         // The verdict uses the selected tolerance pair. For example, index 1 passes 0.10 and 0.25,
@@ -3089,7 +3089,7 @@ public abstract class MemoryMeterPage : ContentPage, IJedaSiap
         string error = null;
         string text = _demoLoaded
             ? DemoReferenceCatalog.TextFor(_spec.ReferenceMethodFolder)
-            : source.ReadText(entry, ref error);
+            : source.ReadText(entry, out error);
         if (text == null)
         {
             _reference = null;
@@ -3099,7 +3099,7 @@ public abstract class MemoryMeterPage : ContentPage, IJedaSiap
         }
 
         // The parse is capped at SlotCount points, so it matches the most cells a grid can show.
-        ReferenceSet set = ReferenceSet.ParseText(entry.Name + ".dat", text, SlotCount, ref error);
+        ReferenceSet set = ReferenceSet.ParseText(entry.Name + ".dat", text, SlotCount, out error);
         if (set == null)
         {
             _reference = null;

@@ -23,7 +23,7 @@ public sealed class PasiveMethodPage : MemoryMeterPage
     private static MeterSpec BuildSpec()
     {
         MeterSpec s = new MeterSpec();
-        s.TipTool = ToolKind.PPO_A;
+        s.TipTool = ToolKind.DiodeMode;
         s.ToolTitle = "Pasive Methode";
         s.NoticeTitle = Bahasa.Translate("SUMBER THEVENIN — JATUH TEGANGAN MAJUNYA PADA ARUS YANG BERUBAH");
         s.NoticeBody = Bahasa.Translate(
@@ -136,7 +136,7 @@ public sealed class PasiveMethodPage : MemoryMeterPage
             // The derived ohms only hold for the PPO_A source actually applied by the probe, not
             // the one selected on this page, so a tip voltage read under any other applied tool is
             // shown as a dash instead of a value.
-            if (probe.AppliedTool != ToolKind.PPO_A)
+            if (probe.AppliedTool != ToolKind.DiodeMode)
             {
                 tipRead.Text = "—";
                 tipRead.TextColor = Theme.Current.TextDim;

@@ -1,5 +1,6 @@
 using Valrorio.Hal;
 using Microsoft.Maui.Controls.Shapes;
+using Microsoft.Maui.Layouts;
 
 namespace Valrorio.Lite.App.Pages;
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Valrorio.App.Konten;
-using Valrorio.App.Shared;
 using Valrorio.Lite.App.Analysis;
 using Valrorio.Lite.App.Controls;
 using Microsoft.Maui.Controls.Shapes;

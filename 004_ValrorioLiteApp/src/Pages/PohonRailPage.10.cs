@@ -62,7 +62,7 @@ namespace Valrorio.Lite.App.Pages
                 SetProgress(true, "Loading guide data…");
                 // A load exception is swallowed, and the flow still reaches the checks below with
                 // progress hidden.
-                await BuildGateCard(board.Brand, board.Series, ReportProgress).ConfigureAwait(true);
+                await LoadPageAsync(board.Brand, board.Series, ReportProgress).ConfigureAwait(true);
             }
             catch (Exception)
             {
@@ -121,7 +121,7 @@ namespace Valrorio.Lite.App.Pages
                 SetLoadingState(true, Bahasa.Translate("Menyiapkan peta blok…"));
                 if (!HasRailData(block.GroupKey, block.GroupNote))
                 {
-                    await BuildGateCard(block.GroupKey, block.GroupNote, ReportProgress2).ConfigureAwait(true);
+                    await LoadPageAsync(block.GroupKey, block.GroupNote, ReportProgress2).ConfigureAwait(true);
                     // The page or section changed during loading, so this result must not touch
                     // the view.
                     if (block != activePage || block.ActiveSection != item)
@@ -270,7 +270,7 @@ namespace Valrorio.Lite.App.Pages
             }
         }
 
-        async void SetMode(int mode)
+        async void ShowBlockAsync(int mode)
         {
             // Choosing the active mode again while not compact enters compact; any other choice
             // leaves it.
@@ -308,7 +308,7 @@ namespace Valrorio.Lite.App.Pages
         }
 
         // Ganti mode pada panel yang dilepas.
-        async void OnTabSelected(int mode)
+        async void SelectModeAsync(int mode)
         {
             // Only a detached panel switching to a different mode is handled.
             if (!PanelDilepas || activeMode == mode)

@@ -50,7 +50,7 @@ namespace Valrorio.Lite.App.Pages
             // already released there, and a second wait while holding it would never return. It
             // runs whenever the light package left no rail data, including when that attempt
             // threw.
-            await AddCardRow(brand, type, progress).ConfigureAwait(true);
+            await EnsureBoardPackageAsync(brand, type, progress).ConfigureAwait(true);
         }
 
         private async void LoadSelectedSchematics()

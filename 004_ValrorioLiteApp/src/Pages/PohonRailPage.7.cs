@@ -10,7 +10,6 @@ namespace Valrorio.Lite.App.Pages;
 
 public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJedaSiap
 {
-    [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW", SetLastError = true)] private static extern nint SetWindowLongPtr(nint hWnd, int index, nint value);
 
     private View BuildRowView(BoardInfo board)
     {
@@ -213,7 +212,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             // Row keys combine kind, brand, type and stage or net, so rows of different models or
             // stages never share a key.
             Baris row = GetOrCreateRow("TH|" + brand + "|" + type + "|" + stage.ToString(CultureInfo.InvariantCulture));
-            row.Jenis = expandable ? JenisBaris.TahapInduk : JenisBaris.Tahap;
+            row.Jenis = expandable ? JenisBaris.Stage : JenisBaris.Item;
             // Basic mode shifts tree levels up by two (GeserTingkat).
             row.Tingkat = 3 - GeserTingkat;
             row.Tahap = stage;

@@ -94,7 +94,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         {
             try
             {
-                await BuildGateCard(board.Brand, board.Series, ReportProgress2).ConfigureAwait(true);
+                await LoadPageAsync(board.Brand, board.Series, ReportProgress2).ConfigureAwait(true);
             }
             catch (Exception)
             {

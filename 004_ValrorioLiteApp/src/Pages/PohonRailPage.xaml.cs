@@ -6,8 +6,6 @@ namespace Valrorio.Lite.App.Pages
 {
     public sealed partial class PohonRailPage : Microsoft.Maui.Controls.ContentPage, ITuanRumahJendela, Services.IJedaSiap
     {
-        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW", SetLastError = true)]
-        private static extern nint SetWindowLongPtr(nint windowHandle, int index, nint newValue);
 
         private string GetSelectedItem()
         {

@@ -110,7 +110,14 @@ internal static class PmicRenderer
         var rows = PmicDiagramBuilder2.CollectRows(doc, tab);
         if (rows.Count == 0) return BuildErrorPage(Bahasa.Translate("Papan ini belum punya baris PMIC untuk tab ini."));
         var diagram = new BoardDiagram();
-        PmicDiagramBuilder2.DrawSocBlocks(diagram, doc, rows, 160f, 90f, 340f);
+        var chips = DiagramLayout.IndexIcByRef(doc);
+        float x = 160f;
+        // Satu kolom per golongan kelas, dari sumber daya ke beban.
+        foreach (var kolom in rows.GroupBy(r => PmicDiagramBuilder2.ColumnOf(BerkasPmic.Baru(chips.TryGetValue(r.Ic, out var c) ? c.Kelas : null))).OrderBy(g => g.Key))
+        {
+            PmicDiagramBuilder2.DrawSocBlocks(diagram, doc, kolom.ToList(), x, 90f, 340f);
+            x += 340f + 140f;
+        }
         PmicDiagramBuilder2.DrawConnections(diagram, doc, rows);
         int ics = rows.Select(r => r.Ic).Distinct(StringComparer.Ordinal).Count();
         string title = (doc.Tipe ?? "") + " · " + tab.ToUpperInvariant() + " · " + ics + " IC · " + rows.Count + " " + Bahasa.Translate("baris");
@@ -167,52 +174,36 @@ internal static class PmicDiagramBuilder2
     };
 
     /// <summary>
-    /// Kartu IC ("c:REF") disusun ke kanan per kolom: sumber daya dulu, lalu PMIC, lalu SoC dan
-    /// sisanya. Pin keluaran di kanan, masukan di kiri. Mengembalikan bawah kolom tertinggi.
+    /// Kartu IC ("c:REF") satu per IC baris, bertumpuk dalam satu kolom mulai (x, y); pin keluaran
+    /// di kanan, masukan di kiri. Mengembalikan bawah kartu terakhir.
     /// </summary>
     public static float DrawSocBlocks(BoardDiagram diagram, BerkasPmic.BoardDocument pmic, List<ConnectionRow> rows, float x, float y, float width)
     {
         var chips = DiagramLayout.IndexIcByRef(pmic);
         var order = new List<string>();
         foreach (var r in rows) if (!order.Contains(r.Ic)) order.Add(r.Ic);
-        var columns = new SortedDictionary<int, List<string>>();
         foreach (var ic in order)
         {
             chips.TryGetValue(ic, out var chip);
-            int col = ColumnOf(BerkasPmic.Baru(chip?.Kelas));
-            if (!columns.TryGetValue(col, out var list)) columns[col] = list = new List<string>();
-            list.Add(ic);
-        }
-        float bottom = y;
-        float cx = x;
-        foreach (var column in columns.Values)
-        {
-            float cy = y;
-            foreach (var ic in column)
+            var groups = new List<BoardDiagram.ComponentGroup>();
+            foreach (var part in rows.Where(r => r.Ic == ic).GroupBy(r => string.IsNullOrEmpty(r.Bagian) ? "LAIN" : r.Bagian))
             {
-                chips.TryGetValue(ic, out var chip);
-                var groups = new List<BoardDiagram.ComponentGroup>();
-                foreach (var part in rows.Where(r => r.Ic == ic).GroupBy(r => string.IsNullOrEmpty(r.Bagian) ? "LAIN" : r.Bagian))
-                {
-                    var group = new BoardDiagram.ComponentGroup { Title = part.Key };
-                    foreach (var r in part)
-                        group.Pins.Add(new BoardDiagram.NetPin
-                        {
-                            NetName = r.Net, Label = r.Net, Subtitle = string.IsNullOrEmpty(r.Nilai) ? null : r.Nilai + " V",
-                            Note = r.Fungsi ?? "", SideWeight = r.Arah == "out" ? 1 : -1,
-                        });
-                    groups.Add(group);
-                }
-                var box = diagram.AddComponent("c:" + ic, cx, cy, width, ic, chip?.Part ?? "", chip?.Kelas, groups, 40, null, null);
-                cy += box.Height + 22f;
+                var group = new BoardDiagram.ComponentGroup { Title = part.Key };
+                foreach (var r in part)
+                    group.Pins.Add(new BoardDiagram.NetPin
+                    {
+                        NetName = r.Net, Label = r.Net, Subtitle = string.IsNullOrEmpty(r.Nilai) ? null : r.Nilai + " V",
+                        Note = r.Fungsi ?? "", SideWeight = r.Arah == "out" ? 1 : -1,
+                    });
+                groups.Add(group);
             }
-            bottom = Math.Max(bottom, cy);
-            cx += width + 140f;
+            y += diagram.AddComponent("c:" + ic, x, y, width, ic, chip?.Part ?? "", chip?.Kelas, groups, 40, null, null).Height + 22f;
         }
-        return bottom;
+        return y;
     }
 
-    private static int ColumnOf(string kelas) => kelas switch
+    /// <summary>Kolom peta umum menurut kelas IC: sumber daya, PMIC, SoC, lainnya.</summary>
+    public static int ColumnOf(string kelas) => kelas switch
     {
         "Source Power / IF PM" or "OVP / Load Switch" or "USB / Lightning Controller" => 0,
         "Main PMIC" or "Companion PMIC" or "External Regulator" or "BB PMIC" => 1,
@@ -296,7 +287,18 @@ internal static class PmicDiagramBuilder
         var uis = document?.Ui?.Where(u => u != null && u.Tab != "rf").ToList() ?? new List<BerkasPmic.BlockUi>();
         if (uis.Count == 0) return PmicRenderer.BuildErrorPage(Bahasa.Translate("Papan ini belum punya uraian antarmuka. Bangun ulang .pmic.json-nya."));
         var diagram = new BoardDiagram();
+        // Baris tab ui, ditambah baris IC asal (Dari/Asal) yang netnya dipakai blok.
         var rows = PmicDiagramBuilder2.CollectRows(document, "ui");
+        var asal = new HashSet<string>(StringComparer.Ordinal);
+        var net = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var ui in uis)
+        {
+            foreach (var d in ui.Daya ?? new List<BerkasPmic.UiDaya>()) { if (d?.Dari != null) asal.Add(d.Dari); if (d?.Net != null) net.Add(d.Net); }
+            foreach (var k in ui.Kendali ?? new List<BerkasPmic.UiSinyal>()) { if (k?.Dari != null) asal.Add(k.Dari); if (k?.Net != null) net.Add(k.Net); }
+            foreach (var b in ui.Data ?? new List<BerkasPmic.UiBus>()) { if (b?.Dari != null) asal.Add(b.Dari); foreach (var n in b?.Net ?? new List<string>()) net.Add(n); }
+            foreach (var j in ui.Jalur ?? new List<BerkasPmic.UiJalur>()) { if (j?.Asal != null) asal.Add(j.Asal); if (j?.Net != null) net.Add(j.Net); }
+        }
+        rows.AddRange(PmicDiagramBuilder2.CollectRows(document, "soc").Where(r => asal.Contains(r.Ic) && net.Contains(r.Net)));
         float x = 160f;
         if (rows.Count > 0)
         {

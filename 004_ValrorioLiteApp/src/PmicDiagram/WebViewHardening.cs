@@ -22,7 +22,7 @@ internal static class WebViewHardening
         // keys, DevTools, the status bar, autofill and password saving.
         WebViewHandler.Mapper.AppendToMapping("PagarValrorio", (handler, view) =>
         {
-            var asli = handler.PlatformView;
+            var asli = handler.PlatformView as WebView2;
             // The native view may not exist yet; the next mapping run covers it.
             if (asli is null) return;
 

@@ -1,5 +1,6 @@
 using Valrorio.Lite.App;
 using Microsoft.Maui.Graphics;
+using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using WinRT.Interop;

@@ -1,5 +1,5 @@
 using Valrorio.App.Services;
-using Valrorio.Hal.Protocol.Payloads;
+using static Valrorio.Hal.Protocol.Payloads;
 using Valrorio.Reference;
 
 namespace Valrorio.Lite.App.Services;

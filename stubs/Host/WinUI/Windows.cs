@@ -141,7 +141,7 @@ namespace Windows.Storage.Pickers
 
 namespace Windows.ApplicationModel
 {
-    /// <summary>The app package. Headless the app runs unpackaged from its output folder.</summary>
+    /// <summary>The app package (004 only imports this namespace). Headless the app runs unpackaged from its output folder.</summary>
     public sealed class Package
     {
         public static Package Current { get; } = new();

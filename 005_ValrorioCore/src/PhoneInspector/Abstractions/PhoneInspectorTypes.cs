@@ -33,7 +33,7 @@ namespace Valrorio.Core.PhoneInspector.Abstractions
 
     public enum PartitionKind { PhysicalPartition, LogicalPartition, MountedFilesystem, Unknown }
 
-    public enum VendorKind { Qualcomm, MediaTek, Samsung, Unisoc, Other, Unknown }
+    public enum VendorKind { Qualcomm, MediaTek, Samsung, Unisoc, Other, Unknown, Xiaomi }
 
     /// <summary>
     /// Declared in ascending order, so ordinal comparison ranks confidence. Unknown is the default.
