@@ -250,7 +250,7 @@ namespace Valrorio.Lite.App.Pages
         {
             try
             {
-                await BuildGateCard(group, name, ScheduleNameUpdate).ConfigureAwait(true);
+                await LoadPageAsync(group, name, ScheduleNameUpdate).ConfigureAwait(true);
             }
             catch (Exception)
             {
