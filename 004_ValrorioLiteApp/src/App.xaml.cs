@@ -79,7 +79,7 @@ public partial class App : Application
         window.Height = latar;
         window.MinimumWidth  = WindowWidth;
         window.MinimumHeight = latar;
-        window.HandlerChanged += (sender, _) => WindowChrome.ApplyChrome(sender as Window);
+        window.HandlerChanged += (sender, _) => WindowChrome.Attach(sender as Window);
         return window;
     }
 

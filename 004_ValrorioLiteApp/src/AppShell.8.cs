@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.Maui.Controls.Shapes;
+using Valrorio.App.Security;
 using Valrorio.App.Services;
 using Valrorio.Core.Ports;
 using Valrorio.Lite.App.Analysis;

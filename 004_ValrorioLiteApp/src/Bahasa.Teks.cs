@@ -234,6 +234,17 @@ public static partial class Bahasa
         t.SetTranslation("pembelian pertama", "first purchase");
         t.SetTranslation("sejak", "since");
         t.SetTranslation("{0} Resinya sudah ada — tekan Coba lagi.", "{0} The receipt is already there — press Try again.");
+        t.SetTranslation("LISENSI", "LICENCE");
+        t.SetTranslation("Lisensi", "Licence");
+        t.SetTranslation("tanpa batas", "no end date");
+        t.SetTranslation("berakhir", "ended");
+        t.SetTranslation("berlaku sampai", "valid until");
+        t.SetTranslation("hari lagi", "days left");
+        t.SetTranslation("Masa coba", "Trial");
+        t.SetTranslation("Masa coba sudah berakhir", "The trial has ended");
+        t.SetTranslation("Pembayaran sedang diproses. Masa lisensi diperbarui sesudah pembayaran diterima.", "The payment is being processed. The licence period is updated once the payment is received.");
+        t.SetTranslation("Aplikasi terbuka lagi sesudah lisensinya berlaku.", "The app opens again once the licence is valid.");
+        t.SetTranslation("Ini versi beta. Sebagian layar masih disiapkan, dan hasil ukur perlu dicek ulang dengan alat lain sebelum papan dibongkar. Kalau menemukan masalah, laporkan ke admin beserta tipe papan dan langkahnya.", "This is a beta version. Some screens are still being prepared, and readings should be checked with another tool before a board is taken apart. If you find a problem, report it to the admin with the board type and the steps.");
         return t;
     }
 }

@@ -8,6 +8,7 @@ using Valrorio.App.Services;
 using Valrorio.Core.Model;
 using Valrorio.Core.Ports;
 using Valrorio.Hal;
+using Valrorio.Lite.App;
 using Valrorio.Lite.App.Analysis;
 using Valrorio.Lite.App.Pages;
 using Valrorio.Lite.App.Services;
@@ -50,10 +51,14 @@ public class InstrumenTests
         public string Describe() => "memori";
     }
 
-    static InstrumenTests() => DispatcherProvider.SetCurrent(new Pengirim());
+    // Penyedia dispatcher bersifat global; dipasang tiap tes, dan tiap halaman mengikat dispatcher-nya segera.
+    public InstrumenTests() => DispatcherProvider.SetCurrent(new Pengirim());
 
     static IEnumerable<T> Turunan<T>(IVisualTreeElement e) =>
         e.GetVisualChildren().SelectMany(c => (c is T t ? new[] { t } : Enumerable.Empty<T>()).Concat(Turunan<T>(c)));
+
+    static void Tampil(Page p, bool ya) =>
+        typeof(Page).GetMethod(ya ? "OnAppearing" : "OnDisappearing", BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!.Invoke(p, null);
 
     static double NilaiSel(MemoryMeterPage p, int i)
     {
@@ -70,9 +75,9 @@ public class InstrumenTests
     }
 
     /// <summary>Detakkan halaman setiap 50 ms sampai M1 terisi; kembalikan M1 dan rentang bacaan tip.</summary>
-    static (double m1, double min, double max) UkurM1(MemoryMeterPage page, ProbeService probe)
+    static (double m1, double min, double max, ToolKind alat) UkurM1(MemoryMeterPage page, ProbeService probe)
     {
-        ((IPageController)page).SendAppearing();
+        Tampil(page, true);
         var jam = Stopwatch.StartNew();
         double min = double.MaxValue, max = double.MinValue;
         while (double.IsNaN(NilaiSel(page, 0)) && jam.ElapsedMilliseconds < 8000)
@@ -81,8 +86,9 @@ public class InstrumenTests
             if (probe.HasTipReading) { min = Math.Min(min, probe.TipMilliVolts / 1000); max = Math.Max(max, probe.TipMilliVolts / 1000); }
             lock (Pengirim.Semua) foreach (var p in Pengirim.Semua.ToArray()) p.Detak();
         }
-        ((IPageController)page).SendDisappearing();
-        return (NilaiSel(page, 0), min, max);
+        var alat = probe.AppliedTool;
+        Tampil(page, false);
+        return (NilaiSel(page, 0), min, max, alat);
     }
 
     [Fact]
@@ -90,13 +96,13 @@ public class InstrumenTests
     {
         var probe = await ProbeDemo();
         var dioda = UkurM1(new PasiveMethodPage(probe, new ProbeReferenceCatalog(probe)), probe);
-        Assert.Equal(ToolKind.DiodeMode, probe.AppliedTool);
+        Assert.Equal(ToolKind.DiodeMode, dioda.alat);
         // Rata-rata jendela berada di dalam rentang bacaan tip dan memenuhi pemicu (di bawah 2.5 V).
         Assert.InRange(dioda.m1, dioda.min, dioda.max);
         Assert.True(dioda.m1 < 2.5);
 
         var volt = UkurM1(new ActiveMethodPage(probe, new ProbeReferenceCatalog(probe)), probe);
-        Assert.Equal(ToolKind.VoltMeter, probe.AppliedTool);
+        Assert.Equal(ToolKind.VoltMeter, volt.alat);
         Assert.InRange(volt.m1, volt.min, volt.max);
         Assert.True(volt.m1 > 0.10);
     }
@@ -114,9 +120,9 @@ public class InstrumenTests
 
     static double UkurM1Sekali(MemoryMeterPage page)
     {
-        ((IPageController)page).SendAppearing();
+        Tampil(page, true);
         lock (Pengirim.Semua) foreach (var p in Pengirim.Semua.ToArray()) p.Detak();
-        ((IPageController)page).SendDisappearing();
+        Tampil(page, false);
         return NilaiSel(page, 0);
     }
 
@@ -142,6 +148,7 @@ public class InstrumenTests
     {
         var alat = new PicoToolPalsu();
         var page = new PicoToolPage(alat);
+        Assert.NotNull(page.Dispatcher);
         var jtag = Turunan<Button>(page).First(b => b.Text == "JTAG / SWD");
         ((IButtonController)jtag).SendClicked();
         var jam = Stopwatch.StartNew();
@@ -165,7 +172,7 @@ public class InstrumenTests
         try
         {
             var page = new KamusNetnamePage();
-            ((IPageController)page).SendAppearing();
+            Tampil(page, true);
             var cari = Turunan<Entry>(page).First();
             var daftar = Turunan<CollectionView>(page).First();
             cari.Text = "VBAT_MAIN";

@@ -93,6 +93,8 @@ public sealed class BoardDrawable : IDrawable
     public bool ShowNetLines { get; set; }
     /// <summary>Hanya konektor yang digambar dan bisa disentuh.</summary>
     public bool HanyaKonektor { get; set; }
+    /// <summary>Warna ala penampil multilayer (latar gelap, kaki amber, GND perak).</summary>
+    public bool GayaMultilayer { get; set; }
     /// <summary>Net terpilih diberi warna masing-masing; false = semuanya satu warna.</summary>
     public bool SorotWarnaNet { get; set; } = true;
 
@@ -302,6 +304,24 @@ public sealed class BoardDrawable : IDrawable
         return terbaik;
     }
 
+    /// <summary>Komponen di titik layar (x, y): yang terkecil di antara yang kotak kakinya memuat titik itu; null bila tidak ada.</summary>
+    public ComponentInfo? KomponenDi(float x, float y)
+    {
+        if (board == null) return null;
+        var (wx, wy) = ScreenToWorld(x, y);
+        ComponentInfo? terbaik = null;
+        double luasTerbaik = double.MaxValue;
+        foreach (var k in board.Components.Values)
+        {
+            if (k.Pads.Count == 0 || (HanyaKonektor && ClassifyComponent(k.Name) != 6)) continue;
+            double tepi = k.PadRadius * 2;
+            if (wx < k.MinX - tepi || wx > k.MaxX + tepi || wy < k.MinY - tepi || wy > k.MaxY + tepi) continue;
+            double luas = (k.MaxX - k.MinX + 2 * tepi) * (k.MaxY - k.MinY + 2 * tepi);
+            if (luas < luasTerbaik) { luasTerbaik = luas; terbaik = k; }
+        }
+        return terbaik;
+    }
+
     #region Gambar
 
     static readonly Color WarnaLatarLayar = Color.FromArgb("#101418");
@@ -312,12 +332,13 @@ public sealed class BoardDrawable : IDrawable
 
     public void Draw(ICanvas canvas, RectF area)
     {
-        canvas.FillColor = WarnaLatarLayar;
+        canvas.FillColor = GayaMultilayer ? Color.FromArgb("#12161B") : WarnaLatarLayar;
         canvas.FillRectangle(area);
         if (board == null) return;
 
-        Color pcb = WarnaPcb, kaki = WarnaKaki;
-        if (WarnaPapan.Cari(board.Name, out var pcbAsli, out var padAsli)) { pcb = pcbAsli; kaki = padAsli ?? kaki; }
+        Color pcb = WarnaPcb, kaki = WarnaKaki, gnd = WarnaGnd;
+        if (GayaMultilayer) (pcb, kaki, gnd) = (Color.FromArgb("#1F4A36"), Color.FromArgb("#E8A838"), Color.FromArgb("#A8B0B8"));
+        else if (WarnaPapan.Cari(board.Name, out var pcbAsli, out var padAsli)) { pcb = pcbAsli; kaki = padAsli ?? kaki; }
 
         GambarPapan(canvas, pcb);
         if (latar != null && !Proyeksi3DAktif)
@@ -343,7 +364,7 @@ public sealed class BoardDrawable : IDrawable
         {
             if (!Tampak(p)) continue;
             Color w = warnaKaki.TryGetValue(p, out var wn) ? wn
-                : (p.Net?.IsGround == true ? WarnaGnd : kaki).WithAlpha(redup ? 0.35f : 1f);
+                : (p.Net?.IsGround == true ? gnd : kaki).WithAlpha(redup ? 0.35f : 1f);
             GambarKaki(canvas, p, w);
         }
 
@@ -449,7 +470,8 @@ public sealed class BoardDrawable : IDrawable
         {
             if (k.Pads.Count < 2 || (HanyaKonektor && ClassifyComponent(k.Name) != 6)) continue;
             double panjang = Math.Max(k.MaxX - k.MinX, k.MaxY - k.MinY) + k.PadRadius * 2;
-            double tinggi = Math.Clamp(panjang * 0.35, 0.1, 1.5);
+            // Tall parts stay below 4% of the board's longer side, whatever unit the board uses.
+            double tinggi = Math.Min(panjang * 0.35, Math.Max(board.Width, board.Height) * 0.04);
             canvas.FillColor = WarnaBadan.WithLuminosity(0.12f).WithAlpha(alfa);
             canvas.FillPath(Segi(k, 0, k.PadRadius));
             canvas.FillColor = (ClassifyComponent(k.Name) == 1 ? Color.FromArgb("#B08A5A") : WarnaBadan).WithAlpha(alfa);

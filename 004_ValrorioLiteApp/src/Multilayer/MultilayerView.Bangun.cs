@@ -21,6 +21,9 @@ public partial class MultilayerView : ContentView
     /// <summary>Kunci papan yang sedang terpasang (jalur berkas atau nama bundel); kosong bila belum ada.</summary>
     public string PapanTerpasang => _board is null ? "" : currentBoardPath ?? "";
 
+    /// <summary>Sudah ada papan yang terpasang.</summary>
+    public bool AdaPapan => _board is not null;
+
     // ----- kanvas dan alat -----
 
     readonly BoardView boardView = new();
@@ -172,18 +175,17 @@ public partial class MultilayerView : ContentView
         foreach (var v in new View[] { customLabel, _side3DBar, _viewPresets, _sectionBtn, _demoBtn, _explodeBtn, _rotateOrbitBtn, _rotateOpenBtn })
             _viewBar.Children.Add(v);
 
-        var bilah = new HorizontalStackLayout { Spacing = 4, Margin = new Thickness(8), HorizontalOptions = LayoutOptions.Start, VerticalOptions = LayoutOptions.End };
         foreach (var v in new View[] { _togPads, _togTraces, _togVias, _togOutline, _togLabels, _togView3D, _bodiesBox, _togMove, _togGpu, _togClick, _togXray, _boardFlipBar, _styleBtn, _xrayOverlay, _stylePrimer, _paletteOverlay })
             bilah.Children.Add(v);
         var bilah3D = new VerticalStackLayout { Spacing = 4, Margin = new Thickness(8, 0, 8, 52), HorizontalOptions = LayoutOptions.Start, VerticalOptions = LayoutOptions.End, Children = { _secOverlay, _viewBar } };
 
         // Handle panel di tepi kanan.
-        infoHandle = HandlePanel.Buat("Info", false, false, () => OnSidePanelToggled(null!, EventArgs.Empty), out infoToggle, "list");
+        infoHandle = HandlePanel.Buat("Info", false, false, () => OnSidePanelToggled(null!, EventArgs.Empty), out infoToggle, "info");
         infoHandle.Margin = new Thickness(0, 8, 0, 0);
         infoHandle.VerticalOptions = LayoutOptions.Start;
         _burgerBtn = infoToggle;
-        archHandle = HandlePanel.Buat("Arsitektur", false, false, () => OnKnowledgeClicked(null, EventArgs.Empty), out archToggle, "chip");
-        schematicHandle = HandlePanel.Buat("Skema", false, false, () => OnSchematicClicked(null, EventArgs.Empty), out schematicToggle, "doc");
+        archHandle = HandlePanel.Buat("Arsitektur", false, false, () => OnKnowledgeClicked(null, EventArgs.Empty), out archToggle, "block");
+        schematicHandle = HandlePanel.Buat("Skema", false, false, () => OnSchematicClicked(null, EventArgs.Empty), out schematicToggle, "schematic");
         guideHandle = HandlePanel.Buat("Guide", false, false, () => OnGuideClicked(null, EventArgs.Empty), out guideToggle, "guide");
         powerBootHandle = HandlePanel.Buat("Power", false, false, () => OnPowerBootClicked(null, EventArgs.Empty), out powerBootToggle, "power");
         foreach (var h in new[] { archHandle, schematicHandle, guideHandle, powerBootHandle }) { h.IsVisible = false; handleColumn.Children.Add(h); }
@@ -257,6 +259,16 @@ public partial class MultilayerView : ContentView
         PropertyChanged += OnPropertyChanged;
         ClearSelection();
         SyncControls();
+    }
+
+    /// <summary>Bilah alat 2D; bisa dipindah ke panel halaman (lihat <see cref="AmbilToolbar"/>).</summary>
+    readonly FlexLayout bilah = new() { Wrap = Microsoft.Maui.Layouts.FlexWrap.Wrap, Margin = new Thickness(8), HorizontalOptions = LayoutOptions.Start, VerticalOptions = LayoutOptions.End };
+
+    /// <summary>Lepas bilah alat dari kanvas supaya halaman bisa memasangnya di panelnya sendiri.</summary>
+    public View AmbilToolbar()
+    {
+        if (bilah.Parent is Layout induk) induk.Children.Remove(bilah);
+        return bilah;
     }
 
     static Button GayaTombol(Button b)

@@ -144,7 +144,7 @@ public sealed class AktivasiPage : ContentPage
                 return;
             }
 
-            KontenReply balasan = await new KlienKonten(LicenseServer.Url).AktivasiAsync(kode, SidikMesin.Nilai, kunci);
+            KontenReply balasan = await new KlienKonten(LicenseServer.Url).AktivasiAsync(kode, SidikMesin.Nilai, kunci, CancellationToken.None);
             // A reply marked Ok but carrying no unit id is treated as failure, since there is
             // nothing to store as the unit's identity.
             if (!balasan.Ok || string.IsNullOrEmpty(balasan.UnitId))

@@ -2,7 +2,6 @@ using Valrorio.Lite.App.BoardViewer;
 using Valrorio.App.Services;
 using Valrorio.Lite.App.Controls;
 using Valrorio.Lite.App.Services;
-using Valrorio.App.Shared;
 using Valrorio.Lite.App.Analysis;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
@@ -16,22 +15,6 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     void SubscribeHandlerChanged()
     {
         boardCanvas.HandlerChanged += AttachWheelHandler;
-    }
-
-    protected override async void OnAppearing()
-    {
-        base.OnAppearing();
-        TelahMunculSekali = true;
-        AcuanCiptaan = await MuatWaterMarkBgAsync("ConceptBoard.png", 120, 110);
-
-        PadaPerubahanNegara();
-        CoreHub.NegaraBerubah += PadaPerubahanNegara;
-        CoreHub.WarnaBerubah += PadaWarnaBerubah;
-
-        if (bilanganTertunda > 0)
-        {
-            BukaAktif();
-        }
     }
 
     void HighlightPadNet(BoardViewer.Pad pad)
@@ -272,41 +255,9 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
     async void OnPanelOpenedAsync(object sender, EventArgs e)
     {
-        const string TAJUK = "Replace the whole measurement list?";
-        const string ISI = "Everything in the Nets Measured panel will be cleared first, then the " +
-                           "intact values recorded in \"values.csv\" will be loaded.";
-        var teruskan = await ShowSoalAsync(TAJUK, "LOAD FROM FILE",
-            ISI,
-            "Apa guna dia bagi kita?", "Board View", "list.csv",
-            "LOAD FROM FILE  📥", Theme.Current.StatusOk);
-        if (!teruskan)
-        {
-            return;
-        }
-        MuatFailNilai();
-    }
-    
-    async Task<bool> PromptAsync()
-    {
-        // An empty board clears without asking and counts as confirmed.
-        if (boardData is null && lastNetText.Length == 0)
-        {
-            return true;
-        }
-        bool teruskan = await ShowSoalAsync(
-            "Clear the whole board and start over?",
-            "CLEAR & RESTART",
-            ISI_KOSONGKAN,
-            JALUR_PADA, HELAI_PADA,
-            JALUR_SUSUN, HELAI_SUSUN,
-            "CLEAR →", Theme.Current.StatusAlert);
-        if (!teruskan)
-        {
-            return false;
-        }
-
-        ResetBoardState();
-        return true;
+        // Another board was picked: reload it now if the page is on screen (PromptAsync returns at
+        // once otherwise, and OnAppearing loads it later).
+        await PromptAsync();
     }
 
     void ResetBoardState()
@@ -475,6 +426,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         componentByName.Clear();
 
         ApplyViewerState();
+        RebuildConditionPanel();
         // Board notes are pushed only while the page is on screen.
         isSyncing = true;
         if (isOnScreen)
@@ -487,7 +439,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         boardDrawable.SelectedPad = null;
         // Counts only the pads that carry a measurement. It is shown alongside the totals in the
         // title.
-        var bilUkur = papan.Pads.Count(p => p.HasMeasurement);
+        var bilUkur = papan.Pads.Count(p => p.NilaiUkur.Length > 0);
         titleLabel.Text = $"{papan.Components.Count} components · {papan.Nets.Count} nets · " +
                    $"{papan.Pads.Count} pads · {bilUkur} measured values";
         SetStatusText("Click a pad to see its net — every pad on that net lights up red.");

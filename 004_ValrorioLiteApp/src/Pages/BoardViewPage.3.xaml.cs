@@ -185,7 +185,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 			NetInfo? al = ah.Net;
 			if (al != null && !al.IsGround && al.Name.Length > 0)
 			{
-				InfoNet.TawarkanDi(boardGrid, e, null, al.Name, new Analysis.KamusNet.Konteks { Papan = boardData });
+				InfoNet.TawarkanDi(boardGrid, e, null, al.Name, new Analysis.KamusNet.Konteks { Papan = boardData }, SearchComponentOrNet);
 			}
 		}
 	}
@@ -193,8 +193,8 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 	static bool IsShiftHeld()
 	{
 		// Virtual key 16 is Shift; the high bit 0x8000 of GetKeyState is set while the key is held
-		// down.
-		return (GetKeyState(16) & 0x8000) != 0;
+		// down. user32 exists only on Windows; elsewhere Shift counts as not held.
+		return OperatingSystem.IsWindows() && (GetKeyState(16) & 0x8000) != 0;
 	}
 
 	static bool TambahNetBoleh => PilihanSolusi.Mode == 0;
@@ -695,7 +695,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
 		try
 		{
-			Dispatcher.Dispatch(StartRefreshAsync);
+			Dispatcher.Dispatch(StartLoadAsync);
 		}
 		catch (Exception)
 		{

@@ -10,8 +10,6 @@ namespace Valrorio.Lite.App.Pages;
 public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 {
     #region Fields
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    static extern short GetKeyState(int nVirtKey);
     static readonly Microsoft.Maui.Graphics.Color LabelTextColor = Theme.Current.Accent;
     static readonly Microsoft.Maui.Graphics.Color ghostTextColor = Theme.Current.TextGhost;
     static readonly Microsoft.Maui.Graphics.Color BorderBackground = Theme.Current.PageBg.WithAlpha(0.85f);

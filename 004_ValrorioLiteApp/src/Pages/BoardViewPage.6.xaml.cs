@@ -6,7 +6,6 @@ namespace Valrorio.Lite.App.Pages;
 
 public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 {
-#if WINDOWS
     private sealed class DragTracker
     {
         public Microsoft.UI.Xaml.UIElement Surface = null!;
@@ -88,11 +87,9 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
             Owner.isComponentHighlighted = false;
         }
     }
-#endif
 
 
 
-#if WINDOWS
     // ─── Middle Click: Orbit + Hover: Inspect ───
 
     private sealed class PanTracker
@@ -166,5 +163,4 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
             e.Handled = true;
         }
     }
-#endif
 }

@@ -52,7 +52,7 @@ public partial class BoardViewPage : IJedaSiap, ITuanRumahJendela
                 LayananKonten? svc = SumberKonten.Layanan;
                 if (svc != null)
                 {
-                    await svc.BukaPapanAsync(merek, tipe, KelompokPaket.TambahanBesar, CancellationToken.None, (fraksi, teks) => Sibuk.Kemajuan(fraksi, teks));
+                    await svc.BukaPapanAsync(merek, tipe, KelompokPaket.Bitmap | KelompokPaket.Ringan | KelompokPaket.Skema, CancellationToken.None, (fraksi, teks) => Sibuk.Kemajuan(fraksi, teks));
                 }
 
                 var data = SumberKonten.BoardJson();
@@ -70,7 +70,7 @@ public partial class BoardViewPage : IJedaSiap, ITuanRumahJendela
                 }
 
                 Sibuk.Kemajuan(0.92, "Parsing board…");
-                BoardData board = await Task.Run(() => BoardParser.Parse(data));
+                BoardData board = await Task.Run(() => BoardData.Parse(data, tipe));
 
                 // The selection can change while parsing runs off the UI thread. A stale result is
                 // dropped without drawing and without setting lastNetText.
@@ -137,7 +137,7 @@ public partial class BoardViewPage : IJedaSiap, ITuanRumahJendela
         LayananKonten? svc = SumberKonten.Layanan;
         // The solution needs a loaded board and an open solution package. Otherwise isTracking
         // defers it, and OnAppearing retries after PromptAsync.
-        if (boardData == null || svc == null || svc.Paket == null || !svc.PapanTerbuka(CurrentBoardBrand(), CurrentBoardType(), KelompokPaket.Solusi))
+        if (boardData == null || svc == null || svc.Paket == null || !svc.PapanTerbuka(CurrentBoardBrand(), CurrentBoardType(), KelompokPaket.Ringan))
         {
             isTracking = true;
             return;

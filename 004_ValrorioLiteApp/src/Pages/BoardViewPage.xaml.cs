@@ -12,6 +12,7 @@ using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Graphics;
 using Valrorio.Lite.App;
+using BoardData = Valrorio.Lite.App.BoardViewer.BoardData;
 
 namespace Valrorio.Lite.App.Pages;
 

@@ -110,7 +110,8 @@ public partial class CurrentScopePage : ContentPage
         ExportButton = CreateButton("EXPORT CSV", false);
         ClearButton = CreateButton("CLEAR", false);
         ReportButton = CreateButton("RESULT", false);
-        StopButton = CreateButton("OPEN CSV", false);
+        var buka = CreateButton("OPEN CSV", false);
+        buka.Clicked += OnOpenCsvClicked;
         AutoScaleCheck = new KotakCentang { Teks = Bahasa.Translate("TAMPILKAN SEMUA") };
         TraceList = new CollectionView { ItemTemplate = new DataTemplate(BuildContent), HeightRequest = 110 };
         ResetButton = CreateButton(Bahasa.Translate("SEGMEN"), true);
@@ -166,7 +167,7 @@ public partial class CurrentScopePage : ContentPage
         foreach (View v in new View[]
         {
             RunToggleButton, ModeToggle, TimeSelector, ZoomSelector, ManualScaleCheck, LegendGrid,
-            Row(SaveButton, ExportButton), Row(StopButton, ClearButton), Row(RunButton, ScaleSelector),
+            Row(SaveButton, ExportButton), Row(buka, ClearButton), Row(RunButton, ScaleSelector),
             AutoScaleCheck, TraceList, Row(ReportButton, ai), Row(vonis, jurnal), ModeStack,
             Row(ResetButton, ZeroButton), ringkasan, ResultStack, segmen, FooterStack,
         })
@@ -226,7 +227,6 @@ public partial class CurrentScopePage : ContentPage
         RunButton.Clicked += OnPlayClicked;
         SaveButton.Clicked += OnSaveClicked;
         ExportButton.Clicked += OnExportCsvClicked;
-        StopButton.Clicked += OnOpenCsvClicked;
         ClearButton.Clicked += OnClearClicked;
         ReportButton.Clicked += OnOpenResultClicked;
         ResetButton.Clicked += OnVerdictModeOff;

@@ -46,11 +46,12 @@ public partial class CurrentScopePage : ContentPage
             SetStatusMessage(StatusText());
             return;
         }
-        // The sweep closed itself (window or buffer full): the sequence ends and the capture goes
-        // to analysis.
+        // The sweep closed itself (window or buffer full): the sequence ends with the supply off, so
+        // the next RUN records a fresh power-on, and the capture goes to analysis.
         if (IsSequenceActive && CurrentPhase != CaptureLevel.Low)
         {
             IsSequenceActive = false;
+            RelaySwitch?.Padam();
             RunToggleButton.Text = "RUN";
             SetStatusMessage(StatusText());
             MaybeScheduleAnalysis();
@@ -198,12 +199,12 @@ public partial class CurrentScopePage : ContentPage
     static string TimestampNow() => DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
 
     /// <summary>
-    /// Documents\VALRORIO\Current Scope, made when missing; the app data folder stands in where
-    /// there is no documents folder.
+    /// Documents\VALRORIO\Current Scope, made when missing (the documents folder too); the app
+    /// data folder stands in where the system names no documents folder.
     /// </summary>
     static string GetCaptureFolder()
     {
-        string dokumen = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        string dokumen = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
         if (string.IsNullOrEmpty(dokumen)) dokumen = FileSystem.AppDataDirectory;
         string folder = Path.Combine(dokumen, "VALRORIO", "Current Scope");
         Directory.CreateDirectory(folder);

@@ -409,7 +409,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         baris.Add(tanda, 0, 0);
         baris.Add(teks, 1, 0);
         baris.Add(ket, 2, 0);
-        baris.SetBinding(Layout.PaddingProperty, "Sela");
+        baris.SetBinding(Microsoft.Maui.Controls.Layout.PaddingProperty, "Sela");
         baris.SetBinding(VisualElement.BackgroundColorProperty, "Latar");
 
         var ketuk = new TapGestureRecognizer();
@@ -452,7 +452,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         DetachBoard();
         InfoNet.TutupSemua();
         SetNetPapan.Kosongkan();
-        if (boardController != null) boardController.d();
+        if (boardController != null) boardController.HaltSpin();
         SetFlowAnimation(false);
         SumberKonten.KatalogBerubah -= OnCatalogChanged;
         if (animationTimer != null && animationTimer.IsRunning) animationTimer.Stop();

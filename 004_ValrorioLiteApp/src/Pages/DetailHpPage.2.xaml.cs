@@ -91,8 +91,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     /// <summary>Cari paket papan untuk kunci dan tag tertentu; <c>null</c> bila tidak ada yang cocok.</summary>
     private async Task<PaketPapan?> FindPackageAsync(string key, string tag)
     {
-        // No match from ResolveRefAsync means no package is read.
-        if (!await ResolveRefAsync(key, tag))
+        // No match from ApplyBoardAsync means no package is read.
+        if (!await ApplyBoardAsync(key, tag))
             return null;
 
         PaketPapan paket = SumberKonten.Paket;

@@ -481,7 +481,7 @@ public sealed partial class DetailHpPage
         boardDrawable.KartuTerpaku = null;
         boardDrawable.KomponenSorot = null;
         boardDrawable.PosisiKursor = null;
-        BuildNetSelection(null);
+        BuildNetSelection((IList<NetInfo>)null);
         // This is cleared so that a resize before a successful fit still triggers one.
         boardDirty = false;
 
@@ -511,7 +511,7 @@ public sealed partial class DetailHpPage
         if (hasPinout)
         {
             SelectNetByName(mrk, p);
-            OpenReferenceAsync(mrk ?? "", p ?? "");
+            ResolveRefAsync(mrk ?? "", p ?? "");
             return;
         }
         // The all-flags overlay is switched off before focusing, so the single target stands out.
@@ -524,7 +524,7 @@ public sealed partial class DetailHpPage
             }
         }
         SelectNetByName(mrk, p);
-        OpenReferenceAsync(mrk ?? "", p ?? "");
+        ResolveRefAsync(mrk ?? "", p ?? "");
         // A net name takes priority over a component designator when both are given.
         if (!string.IsNullOrEmpty(mrk))
         {
@@ -749,7 +749,7 @@ public sealed partial class DetailHpPage
             return;
         }
 
-        BuildNetSelection(null);
+        BuildNetSelection((IList<NetInfo>)null);
         boardDrawable.SelectedPad = null;
         boardDrawable.CabutPilIc();
 
@@ -796,7 +796,7 @@ public sealed partial class DetailHpPage
         if (boardData != null)
         {
             // Semua refdes yang punya pad di papan ini.
-            foreach (var rd in icPanel.d())
+            foreach (var rd in icPanel.EnumerateRefs())
             {
                 ComponentInfo komp;
                 if (boardData.Components.TryGetValue(rd, out komp) && komp.Pads.Count > 0)
@@ -1012,7 +1012,7 @@ public sealed partial class DetailHpPage
         // part.
         pendingTitle = pad.Component != null ? pad.Component.Name : "";
         SetHighlight(1, net.Name, null);
-        OpenReferenceAsync(pendingTitle, net.Name);
+        ResolveRefAsync(pendingTitle, net.Name);
         CheckNetSelectionChanged();
         boardView.Invalidate();
     }

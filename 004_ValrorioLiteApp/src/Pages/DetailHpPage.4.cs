@@ -4,6 +4,8 @@ using Valrorio.Lite.App.Analysis;
 using Valrorio.Lite.App.BoardViewer;
 using Valrorio.Lite.App.Controls;
 using Valrorio.Lite.App.Multilayer;
+using BoardData = Valrorio.Lite.App.BoardViewer.BoardData;
+using Pad = Valrorio.Lite.App.BoardViewer.Pad;
 using Valrorio.Lite.App.Services;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;

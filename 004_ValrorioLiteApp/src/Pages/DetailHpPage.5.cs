@@ -230,7 +230,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		TapGestureRecognizer tapGestureRecognizer = new TapGestureRecognizer();
 		// The close glyph has its own tap handler, separate from the handler on the whole tab
 		// border.
-		tapGestureRecognizer.Tapped += handler.OnSelected;
+		tapGestureRecognizer.Tapped += handler.OnDeselected;
 		((View)closeLabel).GestureRecognizers.Add((IGestureRecognizer)tapGestureRecognizer);
 		GridExtensions.Add(grid, (IView)iconLabel, 0, 0);
 		GridExtensions.Add(grid, (IView)titleLabel, 1, 0);
@@ -250,7 +250,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			}
 		};
 		TapGestureRecognizer tapGestureRecognizer2 = new TapGestureRecognizer();
-		tapGestureRecognizer2.Tapped += handler.OnDeselected;
+		tapGestureRecognizer2.Tapped += handler.OnSelected;
 		((View)border).GestureRecognizers.Add((IGestureRecognizer)tapGestureRecognizer2);
 		return border;
 	}
@@ -799,13 +799,13 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		UnparkTab(entry);
 		// The current chip set is moved onto the tab and its web views hidden. Clearing groupChips
 		// and raising loadGeneration keeps pending loads from writing into the parked chips.
-		entry.savedChips = new List<NetEntry>(groupChips);
+		entry.previews = new List<NetEntry>(groupChips);
 		entry.selectedPreview = pendingChip;
-		for (int i = 0; i < entry.savedChips.Count; i++)
+		for (int i = 0; i < entry.previews.Count; i++)
 		{
-			if (entry.savedChips[i].webView != null)
+			if (entry.previews[i].webView != null)
 			{
-				((VisualElement)entry.savedChips[i].webView).IsVisible = false;
+				((VisualElement)entry.previews[i].webView).IsVisible = false;
 			}
 		}
 		parkedTabs.Add(entry);
@@ -840,12 +840,12 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 
 	private NetEntry RestoreParkedTab(BoardEntry entry)
 	{
-		if (entry == null || entry.savedChips == null || entry.savedChips.Count == 0)
+		if (entry == null || entry.previews == null || entry.previews.Count == 0)
 		{
 			return null;
 		}
 		groupChips.Clear();
-		groupChips.AddRange(entry.savedChips);
+		groupChips.AddRange(entry.previews);
 		if (chipRow != null)
 		{
 			((Layout)chipRow).Clear();
@@ -860,7 +860,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		currentNetName = entry.Code;
 		currentTabName = entry.Title;
 		currentTabSubtitle = entry.Subtitle;
-		entry.savedChips = null;
+		entry.previews = null;
 		entry.selectedPreview = null;
 		parkedTabs.Remove(entry);
 		return result;
@@ -871,11 +871,11 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		if (entry != null)
 		{
 			// Saved chips are handed to BuildNetSelection before the reference is dropped.
-			if (entry.savedChips != null)
+			if (entry.previews != null)
 			{
-				BuildNetSelection(entry.savedChips);
+				BuildNetSelection(entry.previews);
 			}
-			entry.savedChips = null;
+			entry.previews = null;
 			entry.selectedPreview = null;
 			parkedTabs.Remove(entry);
 		}

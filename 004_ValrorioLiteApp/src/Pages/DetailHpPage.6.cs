@@ -3,10 +3,11 @@ using Valrorio.App.Konten;
 using Valrorio.App.Services;
 using Valrorio.Lite.App.Analysis;
 using Valrorio.Lite.App.BoardViewer;
-using Valrorio.Lite.App.Consent;
 using Valrorio.Lite.App.Controls;
 using Valrorio.Lite.App.Services;
 using Valrorio.Lite.App.Multilayer;
+using BoardData = Valrorio.Lite.App.BoardViewer.BoardData;
+using Pad = Valrorio.Lite.App.BoardViewer.Pad;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Graphics;
@@ -121,7 +122,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         {
             RebuildTabs();
             UpdateLayout();
-            RefreshAsync();
+            RefreshActiveMultilayer();
             if (target.Detail.Length > 0) LoadItemAsync(target);
             return;
         }
@@ -147,10 +148,10 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         RebuildTabs();
         // An empty Detail marks a whole-board tab; otherwise the tab points at one item on a
         // board.
-        if (target.Detail.Length == 0) ApplyBoardAsync(target.Title, target.Subtitle);
+        if (target.Detail.Length == 0) OpenReferenceAsync(target.Title, target.Subtitle);
         else SelectItem(target);
         UpdateLayout();
-        RefreshAsync();
+        RefreshActiveMultilayer();
     }
 
     private async void StartProbeAsync(bool usePassiveMethod)

@@ -131,7 +131,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 					{
 						return null;
 					}
-					BoardData boardData = BoardData.Parse(jsonPapan, a3);
+					BoardData boardData = BoardData.Parse(jsonPapan, idPapan);
 					boardData.BagikanKeBoardView(idPapan);
 					return new object[3]
 					{
@@ -283,7 +283,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			{
 				// Whether the short file name contains "schem" decides the second argument passed
 				// to Alamat.
-				address = PenampilSkema.Alamat(registration, ShortNetName(entry.url).IndexOf("schem", StringComparison.OrdinalIgnoreCase) >= 0, kompak: false);
+				address = PenampilSkema.Alamat(registration, ShortNetName(entry.url).IndexOf("schem", StringComparison.OrdinalIgnoreCase) >= 0, infoApp: false);
 			}
 			if (entry.isVisible)
 			{
@@ -371,7 +371,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		PaketPapan paket;
 		try
 		{
-			paket = await layanan.AmbilPaketLepasAsync(item.Title, item.Subtitle, KelompokPaket.UraianPin, CancellationToken.None, OnProgressChanged).ConfigureAwait(continueOnCapturedContext: true);
+			paket = await layanan.AmbilPaketLepasAsync(item.Title, item.Subtitle, KelompokPaket.Ringan, CancellationToken.None, OnProgressChanged).ConfigureAwait(continueOnCapturedContext: true);
 		}
 		catch (Exception)
 		{

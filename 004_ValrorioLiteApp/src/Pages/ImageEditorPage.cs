@@ -22,7 +22,7 @@ public sealed class ImageEditorPage : ContentPage
     /// <summary>
     /// Forwards the image, title and suggested name unchanged to the editor.
     /// </summary>
-    public void PasangGambar(IImage gambar, string judul, string namaUsul)
+    public void PasangGambar(Microsoft.Maui.Graphics.IImage? gambar, string judul, string namaUsul)
     {
         _editor.PasangGambar(gambar, judul, namaUsul);
     }

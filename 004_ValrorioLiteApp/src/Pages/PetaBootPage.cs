@@ -10,12 +10,14 @@ using Valrorio.Lite.App.Analysis;
 using Valrorio.Lite.App.BoardViewer;
 using Valrorio.Lite.App.Controls;
 using Valrorio.Lite.App.Multilayer;
+using BoardData = Valrorio.Lite.App.BoardViewer.BoardData;
+using Pad = Valrorio.Lite.App.BoardViewer.Pad;
 using Valrorio.Lite.App.Services;
 using Valrorio.Lite.App.ViewModels;
 using Valrorio.Lite.App.Views;
-using WinUI = Microsoft.UI.Xaml;
 
 namespace Valrorio.Lite.App.Pages;
+using WinUI = Microsoft.UI.Xaml;
 
 /// <summary>
 /// PETA BOOT — pane kiri memilih papan (merek, tipe) dan menampilkan hasil analisa, tengah peta boot bertahap,

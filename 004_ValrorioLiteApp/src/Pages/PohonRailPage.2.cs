@@ -6,6 +6,7 @@ using Microsoft.Maui.Graphics;
 using Valrorio.Lite.App.Analysis;
 using Valrorio.Lite.App.BoardViewer;
 using Valrorio.Lite.App.Multilayer;
+using Pad = Valrorio.Lite.App.BoardViewer.Pad;
 
 namespace Valrorio.Lite.App.Pages
 {

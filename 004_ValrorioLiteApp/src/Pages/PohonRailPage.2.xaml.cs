@@ -349,7 +349,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
                 return;
             }
             this.SetSchematicVisible(true);
-            this.LoadAsync();
+            this.RebuildTree();
             return;
         }
         if (this.HasWideLayout() && this.activeMode == 3)
@@ -381,7 +381,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             }
             this.ApplyPanelLayout();
             this.SetSchematicVisible(true);
-            this.RefreshSchematicsAsync();
+            this.LoadSelectedSchematics();
             return;
         }
         // A version 3 board counts only when the catalog matches its brand and series. Version 1
@@ -425,7 +425,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             this.RebuildStages();
             return;
         }
-        this.RefreshSchematicsAsync();
+        this.LoadSelectedSchematics();
     }
 
     private View BuildContentPanel()

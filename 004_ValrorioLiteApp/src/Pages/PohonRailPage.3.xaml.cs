@@ -66,11 +66,11 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             return;
         }
         this.parsedPmic = pmic;
-        this.icSelector.Load(pmic);
+        this.icSelector.LoadBoard(pmic);
         this.blokSelector.Load(rf, "");
-        this.modulSelector.Load(pmic);
-        this.pmicPanelB.Load(pmic);
-        this.pmicPanelC.Load(pmic);
+        this.modulSelector.LoadDiagram(pmic);
+        this.pmicPanelB.LoadBoard(pmic);
+        this.pmicPanelC.LoadBoard(pmic);
         this.toolbarGrid.IsVisible = false;
         this.UpdateTabVisibility2();
     }
@@ -92,7 +92,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             if (!this.HasRailData(papan.Brand, papan.Series)) {
                 try {
                     this.SetProgress(true, "Loading guide data…");
-                    await this.FetchGuidePackageAsync(papan.Brand, papan.Series, this.ReportProgress).ConfigureAwait(true);
+                    await this.LoadPageAsync(papan.Brand, papan.Series, this.ReportProgress).ConfigureAwait(true);
                 }
                 catch (Exception) { }
                 finally {
@@ -208,7 +208,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
                 LayananKonten? Mesin = Valrorio.Lite.App.Analysis.SumberKonten.Layanan;
                 PaketPapan? Pemasok = null;
                 if (Mesin != null) {
-                    Pemasok = await Mesin.AmbilPaketLepasAsync(papan.Brand, papan.Series, KelompokPaket.PakarSiap, CancellationToken.None, this.RunStatusOnMainThread);
+                    Pemasok = await Mesin.AmbilPaketLepasAsync(papan.Brand, papan.Series, KelompokPaket.Guide, CancellationToken.None, this.RunStatusOnMainThread);
                 }
                 GuideCache.Store(papan.Brand, papan.Series, Pemasok);
             } catch (Exception Ex) {
@@ -292,7 +292,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             LayananKonten? Mesin = Valrorio.Lite.App.Analysis.SumberKonten.Layanan;
             PaketPapan? Paket = null;
             if (Mesin != null) {
-                Paket = await Mesin.BukaPapanAsync(merek, tipe, KelompokPaket.Papan, CancellationToken.None, progres ?? new Action<double, string>(this.RunStatusOnMainThread));
+                Paket = await Mesin.BukaPapanAsync(merek, tipe, KelompokPaket.Bitmap | KelompokPaket.Ringan, CancellationToken.None, progres ?? new Action<double, string>(this.RunStatusOnMainThread));
             }
             // lastNet is cleared on failure and set to the key only after the package is cached.
             if (Paket == null) {

@@ -112,7 +112,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             // page rows appear on a later rebuild.
             if (row.Terbuka && bundle.Entries == null)
             {
-                this.LoadGuideAsync(brand, type);
+                this.LoadGuideEntriesAsync(brand, type);
             }
 
             this.AddPageRows(brand, type, bundle, depth);
@@ -131,7 +131,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // added now.
         if (bundle.Entries == null)
         {
-            this.LoadGuideAsync(brand, type);
+            this.LoadGuideEntriesAsync(brand, type);
             return;
         }
 
@@ -244,11 +244,11 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
                     // the entries are loaded.
                     if (GuideCache.FindBundle(row.Merek, row.Tipe) == null)
                     {
-                        this.RefreshRowAsync(row.Merek, row.Tipe, row.Kunci);
+                        this.LoadGuideline(row.Merek, row.Tipe, row.Kunci);
                     }
                     else
                     {
-                        this.LoadGuideAsync(row.Merek, row.Tipe);
+                        this.LoadGuideEntriesAsync(row.Merek, row.Tipe);
                     }
                 }
 
@@ -431,8 +431,8 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     {
         guideTopStack.VerticalOptions = LayoutOptions.Center;
         guideTopStack.IsVisible = false;
-        guideTopStack.Add(CreateIconButton("DIODE", ImageSource.FromFile("ic_diode.png"), Bahasa.Translate("Diode Mode — jendela di atas papan"), ExpandAllRows));
-        guideTopStack.Add(CreateIconButton("VOLT", ImageSource.FromFile("ic_voltmeter.png"), Bahasa.Translate("Volt Meter — jendela di atas papan"), CollapseAllRows));
+        guideTopStack.Add(CreateIconButton("DIODE", ImageSource.FromFile("ic_diode.png"), Bahasa.Translate("Diode Mode — jendela di atas papan"), () => OpenMeterPopup(true)));
+        guideTopStack.Add(CreateIconButton("VOLT", ImageSource.FromFile("ic_voltmeter.png"), Bahasa.Translate("Volt Meter — jendela di atas papan"), () => OpenMeterPopup(false)));
         guideTopStack.Add(CreateIconButton("ROTATE", new FontImageSource
         {
             FontFamily = "FluentUI",
@@ -562,7 +562,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // row.
         row.Add(divider, 0, 0);
         Grid.SetColumnSpan(divider, 4);
-        row.SetBinding(Layout.PaddingProperty, "Sela");
+        row.SetBinding(Microsoft.Maui.Controls.Layout.PaddingProperty, "Sela");
         row.SetBinding(VisualElement.BackgroundColorProperty, "Latar");
         TapGestureRecognizer tapGestureRecognizer = new();
         tapGestureRecognizer.Tapped += OnGuideTapped;

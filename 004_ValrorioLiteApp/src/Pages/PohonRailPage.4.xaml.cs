@@ -33,17 +33,17 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         bool cocok = string.Equals(mrek, PilihanPapan.Kini.Merek, StringComparison.OrdinalIgnoreCase)
                   && string.Equals(tipe, PilihanPapan.Kini.Tipe, StringComparison.OrdinalIgnoreCase);
         isDirty = false;
-        if (jana == loadCount) busyOverlay.IsVisible = false;
+        if (jana == loadCount) { busyOverlay.IsVisible = false; messageLabel.IsVisible = false; }
         // Proceeds when a newer call has started or the board still matches; the tree is rebuilt
         // only by the latest call.
         if (jana != loadCount || cocok)
         {
             if (jana == loadCount) { if (!galat) statusLabel.Text = ""; RebuildTree(); }
-            if (!galat && cocok && isSelecting) LoadBoardAsync();
+            if (!galat && cocok && isSelecting) LoadSelectedBoard();
         }
     }
 
-    private static async void OpenNetTabAsync(MapItem item, string name, string value)
+    private async void OpenNetTabAsync(MapItem item, string name, string value)
     {
         if (item is null || !item.IsBusy || item.DiagramView is null || !item.IsVisible) return;
         try

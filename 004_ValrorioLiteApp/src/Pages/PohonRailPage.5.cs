@@ -892,9 +892,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             && !HasRailData(papan.Brand, papan.Series))
         {
             if (PanelDilepas)
-                LoadTreeAsync();
+                LoadGuideData();
             else
-                LoadAsync();
+                RebuildTree();
         }
         else
             RebuildStages();
@@ -907,7 +907,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private IList<KatalogSolusi.ItemRail> GetRailItems2(string merek, string kode)
     {
         if (TryOpenCachedBoard(merek, kode))
-            return GetRailItems(merek, kode);
+            return KatalogSolusi.DaftarRail(merek, kode);
 
         NetLineIndex indeks = GetCachedRail(merek, kode);
         if (indeks != null && indeks.Rails != null)

@@ -6,6 +6,8 @@ using Valrorio.Lite.App.Multilayer;
 using Valrorio.Lite.App.Services;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
+using BoardData = Valrorio.Lite.App.BoardViewer.BoardData;
+using Pad = Valrorio.Lite.App.BoardViewer.Pad;
 
 namespace Valrorio.Lite.App.Pages;
 
@@ -30,7 +32,7 @@ public sealed partial class PohonRailPage : ContentPage,
         };
         footerLabelB = new Label
         {
-            Text = Bahasa.T("Belum ada pad terpilih"),
+            Text = Bahasa.Translate("Belum ada pad terpilih"),
             FontFamily = "Consolas",
             FontSize = 20,
             TextColor = Theme.C.TextPrimary
@@ -561,7 +563,7 @@ public sealed partial class PohonRailPage : ContentPage,
     {
         flagEntry = new Entry
         {
-            Placeholder = Bahasa.T("Cari netname…"),
+            Placeholder = Bahasa.Translate("Cari netname…"),
             FontSize = 12,
             HeightRequest = 36,
             TextColor = Theme.C.TextPrimary,
@@ -791,7 +793,7 @@ public sealed partial class PohonRailPage : ContentPage,
             return;
         }
         footerLabelA.Text = "SELECTION";
-        footerLabelB.Text = Bahasa.T("Belum ada pad terpilih");
+        footerLabelB.Text = Bahasa.Translate("Belum ada pad terpilih");
         currentComponent = null;
         this.SetActionsEnabled(false);
         isPinBusy = true;

@@ -1,8 +1,6 @@
 using System.IO.Compression;
 using System.Runtime.InteropServices;
 using Valrorio.App.Services;
-using Valrorio.App.Shared.Controls;
-using Valrorio.Lite.App.Rendering;
 using Valrorio.Lite.App.Analysis;
 using Valrorio.Lite.App.Services;
 using Valrorio.Lite.App.Controls;
@@ -449,7 +447,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
         internal void Run()
         {
-            this.Owner.HighlightNets(this.Name, this.Items);
+            this.Owner.HighlightNets(this.Name, new List<string>(this.Items));
         }
     }
 

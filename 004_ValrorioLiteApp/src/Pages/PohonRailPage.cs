@@ -36,7 +36,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
         imageBorder.StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 4 };
         imageBorder.Content = grid;
         var tap = new TapGestureRecognizer();
-        tap.Tapped += OnOpenToolFormTapped;
+        tap.Tapped += ClickHandlerCache.Instance.OnOpenToolFormTapped;
         imageBorder.GestureRecognizers.Add(tap);
         UpdateConnectionState(); return imageBorder;
     }
@@ -236,7 +236,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
         guideTopStack.IsVisible = m == 2;
         UpdateViewerVisibility(); UpdatePanelVisibility(); UpdateVisibility2();
         // The board is loaded only for mode 1, not for mode 3.
-        if (m == 1) LoadBoardAsync();
+        if (m == 1) LoadSelectedBoard();
         UpdateFlowTimer(); RefreshPinDescription();
         RefreshResultText();
     }

@@ -393,7 +393,7 @@ namespace Valrorio.Lite.App.Pages {
 
         private void TryAutoLoadBoard() {
             if (isRefreshing && viewMode == 1)
-                LoadBoardAsync();
+                LoadSelectedBoard();
         }
 
         private void AddBoardHistory(string brand, string series, string variant, string title) {
@@ -622,7 +622,7 @@ namespace Valrorio.Lite.App.Pages {
             // Version 2 entries restore their panel state and return before the measurement mode
             // is set.
             if (entry.Version == 2) {
-                ApplyPanelStateAsync(entry);
+                OpenGuidePageAsync(entry);
                 return;
             }
             SetMode(entry.Version);
@@ -702,7 +702,7 @@ namespace Valrorio.Lite.App.Pages {
             // A cache miss while isDirty is set opens nothing.
             if (isDirty)
                 return;
-            RefreshBoardAsync(brand, type);
+            RefreshBoard(brand, type);
         }
 
         private bool TryOpenCachedBoard(string brand, string type) {
@@ -713,7 +713,7 @@ namespace Valrorio.Lite.App.Pages {
             global::Valrorio.App.Konten.LayananKonten layananKonten = global::Valrorio.Lite.App.Analysis.SumberKonten.Layanan;
             if (layananKonten == null)
                 return false;
-            return layananKonten.PapanTerbuka(brand, type, global::Valrorio.App.Konten.KelompokPaket.Serial);
+            return layananKonten.PapanTerbuka(brand, type, global::Valrorio.App.Konten.KelompokPaket.Bitmap | global::Valrorio.App.Konten.KelompokPaket.Ringan);
         }
     }
 }

@@ -1,0 +1,217 @@
+using System.Collections;
+using System.Reflection;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Graphics;
+using Valrorio.App.Services;
+using Valrorio.Lite.App.Analysis;
+using Valrorio.Lite.App.BoardViewer;
+using Valrorio.Lite.App.Pages;
+using Valrorio.Lite.App.Services;
+using Xunit;
+
+namespace Valrorio.Lite.Tests;
+
+/// <summary>BoardViewPage pada papan contoh (stubs/Server/content): buka, ketuk pad, cari, sorot, 3D, solusi, alat ukur, potret.</summary>
+public class BoardViewTests
+{
+    sealed class Pengirim : IDispatcher, IDispatcherProvider
+    {
+        public bool IsDispatchRequired => false;
+        public bool Dispatch(Action a) { a(); return true; }
+        public bool DispatchDelayed(TimeSpan d, Action a) => true;
+        public IDispatcherTimer CreateTimer() => new Pewaktu();
+        public IDispatcher GetForCurrentThread() => this;
+    }
+
+    sealed class Pewaktu : IDispatcherTimer
+    {
+        public TimeSpan Interval { get; set; }
+        public bool IsRepeating { get; set; } = true;
+        public bool IsRunning { get; private set; }
+        public event EventHandler? Tick { add { } remove { } }
+        public void Start() => IsRunning = true;
+        public void Stop() => IsRunning = false;
+    }
+
+    static BoardViewTests()
+    {
+        if (Dispatcher.GetForCurrentThread() is null) DispatcherProvider.SetCurrent(new Pengirim());
+    }
+
+    const BindingFlags Semua = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+    static object? Panggil(object o, string nama, params object?[] a) =>
+        typeof(BoardViewPage).GetMethods(Semua).First(m => m.Name == nama && m.GetParameters().Length == a.Length).Invoke(o, a);
+    static T Medan<T>(object o, string nama) => (T)typeof(BoardViewPage).GetField(nama, Semua)!.GetValue(o)!;
+
+    static string Contoh(string jalur, [System.Runtime.CompilerServices.CallerFilePath] string sumber = "")
+    {
+        var d = new DirectoryInfo(Path.GetDirectoryName(sumber)!);
+        while (!File.Exists(Path.Combine(d!.FullName, "Valrorio.sln"))) d = d.Parent;
+        return Path.Combine(d.FullName, "stubs/Server/content/boards/8dca7fe985c36d4702a5245c", jalur);
+    }
+
+    /// <summary>Halaman dengan papan demo termuat, kanvas 800×600.</summary>
+    static (BoardViewPage page, BoardData papan, BoardDrawable gambar) Buka()
+    {
+        var page = new BoardViewPage();
+        var kanvas = Medan<GraphicsView>(page, "boardCanvas");
+        kanvas.Layout(new Rect(0, 0, 800, 600));
+        var papan = BoardData.Parse(File.ReadAllBytes(Contoh("bitmap/BitmapBoardFiles/PapanDemo.json")), "Papan Demo");
+        Panggil(page, "LoadBoard", papan);
+        return (page, papan, Medan<BoardDrawable>(page, "boardDrawable"));
+    }
+
+    static string Status(BoardViewPage p) => Medan<Label>(p, "percentLabel").Text;
+
+    [Fact]
+    public void OpenBoard_ThenTapPad_ShowsItsNet()
+    {
+        var (page, papan, gambar) = Buka();
+        Assert.Same(papan, gambar.Board);
+        Assert.StartsWith($"{papan.Components.Count} components · {papan.Nets.Count} nets · {papan.Pads.Count} pads", Medan<Label>(page, "titleLabel").Text);
+
+        // Ketuk tepat di atas pad J1000 pada BAT_ID: net itu terpilih dan dilaporkan.
+        var pad = papan.Pads.First(p => p.Component.Name == "J1000" && p.Net!.Name == "BAT_ID");
+        var layar = gambar.WorldToScreen(pad.X, pad.Y);
+        var kena = gambar.HitTest(layar.X, layar.Y, 22f);
+        Assert.Same(pad, kena);
+        Panggil(page, "SelectPad", kena, false);
+        Assert.Same(pad.Net, gambar.SelectedNet);
+        Assert.Contains("NET: BAT_ID", Status(page));
+        Assert.Equal(new[] { "BAT_ID" }, gambar.NetTerpilih.Select(n => n.Name));
+    }
+
+    [Fact]
+    public void Search_FindsPartsAndNets_AndReportsWhatIsMissing()
+    {
+        var (page, _, gambar) = Buka();
+        Panggil(page, "SearchComponentOrNet", "bat id");
+        Assert.Equal("BAT_ID", gambar.SelectedNet?.Name);
+        Panggil(page, "SearchComponentOrNet", "u3000");
+        Assert.Equal("U3000", gambar.SelectedComponent?.Name);
+        Panggil(page, "SearchComponentOrNet", "NO_SUCH_NET");
+        Assert.Contains("was not found", Status(page));
+
+        // Daftar hasil saat mengetik: komponen lalu net; kosong disembunyikan.
+        var entri = Medan<Entry>(page, "searchEntry");
+        entri.Text = "VBUS";
+        var hasil = (IList)Medan<CollectionView>(page, "componentList").ItemsSource;
+        Assert.Equal(2, hasil.Count);
+        Assert.True(Medan<Border>(page, "sidePanelBorder").IsVisible);
+        Panggil(page, "OnSearchSubmitted", null, EventArgs.Empty);
+        Assert.Equal("VBUS", gambar.SelectedNet?.Name);
+        entri.Text = "zzz";
+        Assert.False(Medan<Border>(page, "sidePanelBorder").IsVisible);
+    }
+
+    [Fact]
+    public void ShiftNets_BlinkAndSolo_LockAndClear()
+    {
+        var (page, papan, gambar) = Buka();
+        NetInfo Net(string n) => papan.Nets.Values.First(x => x.Name == n);
+        Panggil(page, "ToggleNetSelection", Net("VBAT"));
+        Panggil(page, "ToggleNetSelection", Net("VSYS"));
+        Assert.Equal(new[] { "VBAT", "VSYS" }, gambar.NetTerpilih.Select(n => n.Name));
+        Assert.True(Medan<Border>(page, "netListBorder").IsVisible);
+
+        Panggil(page, "BlinkNetPads", Net("VSYS"));
+        Assert.Same(Net("VSYS").Pads, gambar.PadKedip);
+        Assert.True(Medan<IDispatcherTimer>(page, "blinkTimer").IsRunning);
+
+        Panggil(page, "OnClearClicked", null, EventArgs.Empty);
+        Assert.Null(gambar.PadKedip);
+        Assert.False(Medan<Border>(page, "netListBorder").IsVisible);
+    }
+
+    [Fact]
+    public void ViewButtons_Tilt3D_Xray_Rotate90_AndSwing()
+    {
+        var (page, _, gambar) = Buka();
+        // A board opens tilted once the canvas has a size; the button flips between 2D and 3D.
+        Assert.True(gambar.Proyeksi3DAktif);
+        Panggil(page, "OnToggle3DClicked", null, EventArgs.Empty);
+        Assert.False(gambar.Proyeksi3DAktif);
+        Assert.Equal("3D VIEW", Medan<Button>(page, "zoomOutButton").Text);
+        Panggil(page, "OnToggle3DClicked", null, EventArgs.Empty);
+        Assert.True(gambar.Proyeksi3DAktif);
+
+        Panggil(page, "OnXrayClicked", null, EventArgs.Empty);
+        Assert.True(gambar.Xray > 0);
+        Panggil(page, "OnCanvasCentered", null, EventArgs.Empty);
+        Assert.Equal(1, gambar.Putaran);
+        Panggil(page, "OnRotateClicked", null, EventArgs.Empty);
+        Assert.True(gambar.LajuPutar > 0);
+    }
+
+    [Fact]
+    public void SolutionNets_ListedWithDiode_AndMissingNetsCounted()
+    {
+        var (page, _, gambar) = Buka();
+        var baris = KatalogSolusi.Baca(Contoh("ringan/BoardSolutionFiles/Battery/01 Battery input.txt"));
+        baris.Add(new BarisNet { Nama = "NO_SUCH_NET" });
+        Panggil(page, "ShowSolutionNets", baris, "01 Battery input");
+        var daftar = (IList)Medan<CollectionView>(page, "netList").ItemsSource;
+        Assert.Equal(2, daftar.Count);
+        Assert.Contains("1 missing", Medan<Label>(page, "detailLabel").Text);
+        Assert.Contains("2 NET", Medan<Label>(page, "pathLabel").Text);
+        Assert.Equal("0.38", daftar[0]!.GetType().GetProperty("Dioda")!.GetValue(daftar[0]));
+        // A row picked shows that net alone and locks the selection to it.
+        Panggil(page, "ShowSoloNet", daftar[1]);
+        Assert.Equal(new[] { "VSYS" }, gambar.NetTerpilih.Select(n => n.Name));
+        Assert.True(Medan<Border>(page, "netListBorder").IsVisible);
+    }
+
+    [Fact]
+    public async Task MeterTab_MountsTheToolInTheFloatingBox_AndClosesIt()
+    {
+        var probe = new ProbeService(new DemoProbeTransport(null), new ActivationService(new SimpananKosong()), null);
+        await probe.ConnectAsync(DemoMode.Port());
+        var (page, _, _) = Buka();
+        var alat = new PasiveMethodPage(probe, new ProbeReferenceCatalog(probe));
+        var isi = alat.Content;
+        Medan<ContentPage?[]>(page, "toolPages")[0] = alat;
+        var tab = Medan<Button>(page, "passiveTabButton");
+        Panggil(page, "OnToolTabClicked", tab, EventArgs.Empty);
+        Assert.Null(alat.Content);
+        Assert.Same(isi, Medan<ContentView>(page, "pageHost").Content);
+        Assert.True(Medan<Border>(page, "panTarget").IsVisible);
+        Panggil(page, "OnToolTabClicked", tab, EventArgs.Empty);
+        Assert.Same(isi, alat.Content);
+        Assert.False(Medan<Border>(page, "panTarget").IsVisible);
+    }
+
+    sealed class SimpananKosong : ISecretStore
+    {
+        public Task<string?> GetAsync(string key) => Task.FromResult<string?>(null);
+        public Task SetAsync(string key, string value) => Task.CompletedTask;
+        public Task RemoveAsync(string key) => Task.CompletedTask;
+        public string Describe() => "kosong";
+    }
+
+    [Fact]
+    public async Task Snapshot_OpensTheImageEditor_EvenWhenCaptureFails()
+    {
+        var (page, _, _) = Buka();
+        Panggil(page, "OnSnapshotClicked", null, EventArgs.Empty);
+        for (int i = 0; i < 100 && Medan<ImageEditorPage?>(page, "imageEditor") is null; i++) await Task.Delay(20);
+        Assert.NotNull(Medan<ImageEditorPage?>(page, "imageEditor"));
+    }
+
+    [Fact]
+    public async Task Load_RefusesWithoutBoardChoice_AndClearsWhenBoardJsonIsMissing()
+    {
+        var (page, _, gambar) = Buka();
+        typeof(BoardViewPage).GetField("isOnScreen", Semua)!.SetValue(page, true);
+        PilihanPapan.Kini.Pasang("", "");
+        Assert.False(await (Task<bool>)Panggil(page, "PromptAsync")!);
+        Assert.Null(gambar.Board);
+
+        // A chosen board whose content has no board.json: the change reloads, the page clears and waits on the alert.
+        Panggil(page, "LoadBoard", BoardData.Parse(File.ReadAllBytes(Contoh("bitmap/BitmapBoardFiles/PapanDemo.json")), "Papan Demo"));
+        PilihanPapan.Kini.Pasang("Sampel", "Tanpa Papan");
+        for (int i = 0; i < 100 && gambar.Board is not null; i++) await Task.Delay(20);
+        Assert.Null(gambar.Board);
+        PilihanPapan.Kini.Pasang("", "");
+    }
+}

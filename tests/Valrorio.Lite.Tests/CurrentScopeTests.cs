@@ -1,0 +1,187 @@
+using System.Diagnostics;
+using System.Reflection;
+using Microsoft.Maui.Dispatching;
+using Valrorio.App.Services;
+using Valrorio.Core.Ports;
+using Valrorio.Lite.App.Analysis;
+using Valrorio.Lite.App.Pages;
+using Valrorio.Lite.App.Services;
+using Valrorio.Reference;
+using Xunit;
+
+namespace Valrorio.Lite.Tests;
+
+/// <summary>CurrentScopePage on the demo probe: record, analyse, save, read back, export, journal; and its rules.</summary>
+public class CurrentScopeTests
+{
+    /// <summary>Dispatched work waits here until the test runs it, on the test's own thread.</summary>
+    sealed class Antrean : IDispatcherProvider, IDispatcher
+    {
+        readonly Queue<Action> kerja = new();
+        public bool IsDispatchRequired => false;
+        public bool Dispatch(Action a) { kerja.Enqueue(a); return true; }
+        public bool DispatchDelayed(TimeSpan d, Action a) => Dispatch(a);
+        public IDispatcherTimer CreateTimer() => throw new NotSupportedException("no timers in these tests");
+        public IDispatcher GetForCurrentThread() => this;
+        public void Jalankan() { while (kerja.Count > 0) kerja.Dequeue()(); }
+    }
+
+    sealed class Rahasia : ISecretStore
+    {
+        readonly Dictionary<string, string> isi = new();
+        public Task<string?> GetAsync(string key) => Task.FromResult(isi.TryGetValue(key, out var v) ? v : null);
+        public Task SetAsync(string key, string value) { isi[key] = value; return Task.CompletedTask; }
+        public Task RemoveAsync(string key) { isi.Remove(key); return Task.CompletedTask; }
+        public string Describe() => "memory";
+    }
+
+    readonly Antrean Dispatcher = new();
+    const BindingFlags Semua = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+    static object? Panggil(object? o, string nama, params object?[] a) => typeof(CurrentScopePage).GetMethod(nama, Semua)!.Invoke(o, a);
+    static T Baca<T>(object o, string nama) => (T)typeof(CurrentScopePage).GetField(nama, Semua)!.GetValue(o)!;
+    static void Tulis(object o, string nama, object? v) => typeof(CurrentScopePage).GetField(nama, Semua)!.SetValue(o, v);
+    static string Status(CurrentScopePage p) => Baca<Microsoft.Maui.Controls.Label>(p, "CaptureLabel").Text;
+
+    static ProbeService Probe() => new(new DemoProbeTransport(null), new ActivationService(new Rahasia()), null);
+
+    CurrentScopePage Halaman(ProbeService probe)
+    {
+        DispatcherProvider.SetCurrent(Dispatcher);
+        var page = new CurrentScopePage(probe);
+        Tulis(page, "WindowLength", 1.0);
+        return page;
+    }
+
+    /// <summary>Current samples 10 ms apart from t0.</summary>
+    static IList<ProbeSample> Arus(double t0, params double[] ma)
+        => ma.Select((v, i) => new ProbeSample { HostSeconds = t0 + i * 0.01, HasCurrent = true, CurrentMilliAmpsExact = v }).ToList();
+
+    [Fact]
+    public async Task RekamDariProbeDemo_AnalisaSimpanBukaEksporJurnal()
+    {
+        var probe = Probe();
+        await probe.ConnectAsync(DemoMode.Port());
+        Assert.True((await probe.PrepareSessionAsync(2000)).Ready);
+        var page = Halaman(probe);
+        Tulis(page, "IsPageVisible", true);
+
+        // RUN, then the page's own tick until the 1 s sweep closed and its analysis ran.
+        Panggil(page, "OnRunClickedAsync", null, EventArgs.Empty);
+        var jam = Stopwatch.StartNew();
+        while (Baca<JalankanAnalisa.Hasil?>(page, "LastAnalysisResult") == null && jam.ElapsedMilliseconds < 15000)
+        {
+            Panggil(page, "OnRefreshTick", null, EventArgs.Empty);
+            Dispatcher.Jalankan();
+            Thread.Sleep(40);
+        }
+        var hasil = Baca<JalankanAnalisa.Hasil?>(page, "LastAnalysisResult");
+        Assert.True(hasil is { Ok: true }, Status(page));
+        int n = Baca<int>(page, "RecordedCountA");
+        Assert.True(n > 50);
+        Assert.StartsWith("DIANALISA", Status(page));
+        Assert.Contains("SAMPLES", (string)Panggil(page, "BuildAiPrompt", new AiContext { Gejala = "HP mati total" })!);
+
+        // SAVE: the sealed form, with the identity kept from an earlier capture; read back and re-analysed.
+        Tulis(page, "LastFingerprint", new CaptureFingerprint { Brand = "Demo", Model = "Papan Uji", Condition = "mati_total" });
+        await (Task)Panggil(page, "SaveSealedCaptureAsync", true)!;
+        Assert.StartsWith("TERSIMPAN", Status(page));
+        string[] simpan = Status(page).Substring("TERSIMPAN — ".Length).Split(" · ");
+        string segel = Path.Combine(simpan[1], simpan[0]);
+        try
+        {
+            Assert.True(ValrorioCaptureFormat.LooksSealed(File.ReadAllBytes(segel)));
+            string teks = CaptureFile.ReadText(segel, out _)!;
+            Assert.Equal("Papan Uji", CaptureMeta.Read(teks).Model);
+            // Only the samples inside the view are saved; the sweep's last one may lie just past its edge.
+            Assert.InRange(CurrentCsv.Read(CaptureFile.AsStream(teks), 600000).Current.Count, n - 1, n);
+            var lagi = (JalankanAnalisa.Hasil)Panggil(null, "AnalyzeRecordingFile", new CurrentScopePage.CaptureTrace { Label = segel, Nama = simpan[0] })!;
+            Assert.True(lagi.Ok, lagi.Galat);
+
+            // EXPORT CSV: the same samples, plain.
+            Panggil(page, "OnExportCsvClicked", null, EventArgs.Empty);
+            string[] ekspor = Status(page).Substring("DIEKSPOR — ".Length).Split(" · ");
+            string csv = Path.Combine(ekspor[1], ekspor[0]);
+            Assert.EndsWith(".csv", csv);
+            Assert.StartsWith("# nx.schema", File.ReadAllText(csv));
+            Assert.InRange(CurrentCsv.Read(CaptureFile.AsStream(File.ReadAllText(csv)), 600000).Current.Count, n - 1, n);
+            File.Delete(csv);
+        }
+        finally { File.Delete(segel); }
+
+        // Quick verdict into the journal beside the analysed recording.
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        hasil.Folder = folder;
+        var laporan = Activator.CreateInstance(typeof(CurrentScopePage).GetNestedType("ReportData", Semua)!)!;
+        foreach (var (f, v) in new[] { ("Detail", "cap-1"), ("Footer", folder), ("Remark", "papan-1") })
+            laporan.GetType().GetField(f)!.SetValue(laporan, v);
+        Panggil(page, "SaveQuickVerdict", laporan);
+        var vonis = Assert.Single(JurnalVonisIO.Baca(folder).Berlaku);
+        Assert.Contains("cap-1", vonis.CaptureId);
+        Assert.Equal("tidak_tahu", vonis.Bentuk);
+    }
+
+    [Fact]
+    public void Aturan_TriggerPotongDesimasiPenomoran()
+    {
+        var page = Halaman(Probe());
+
+        // Trigger at 2 mA: the first sample at or above fires, the history before it lands at negative times.
+        Panggil(page, "StartArmed");
+        Panggil(page, "ProcessSamples", Arus(10.0, 0.5, 0.5, 0.5, 3.0, 4.0));
+        Assert.Equal(10.03, Baca<double>(page, "SequenceStartSeconds"), 9);
+        Assert.Equal(5, Baca<int>(page, "RecordedCountA"));
+        Assert.Equal(-0.03, Baca<double[]>(page, "CurrentTimes")[0], 9);
+        // Armed above the level, it waits for the current to fall first.
+        Panggil(page, "StartArmed");
+        Panggil(page, "ProcessSamples", Arus(20.0, 5.0, 1.0, 3.0));
+        Assert.Equal(20.02, Baca<double>(page, "SequenceStartSeconds"), 9);
+        // One window after the trigger the sweep closes and records nothing more.
+        Panggil(page, "ProcessSamples", Arus(21.5, 7.0, 7.0));
+        Assert.Equal("Medium", Baca<object>(page, "CurrentPhase").ToString());
+        Assert.Equal(4, Baca<int>(page, "RecordedCountA"));
+
+        // Trimming drops the oldest quarter and keeps the order.
+        var t = new double[] { 0, 1, 2, 3, 4, 5, 6, 7 };
+        var a = new object?[] { t, (double[])t.Clone(), 8 };
+        Panggil(null, "TrimSamples", a);
+        Assert.Equal(6, a[2]);
+        Assert.Equal(new double[] { 2, 3, 4, 5, 6, 7 }, t.Take(6));
+
+        // Decimation keeps at most 2000 points in time order, with the one-sample spike.
+        var xs = Enumerable.Range(0, 100000).Select(i => i * 1e-4).ToArray();
+        var ys = xs.Select((_, i) => i == 54321 ? 900.0 : 5.0).ToArray();
+        var d = new object?[] { xs, ys, 0, xs.Length, null, null };
+        Panggil(null, "DecimateForPlot", d);
+        var dx = (double[])d[4]!;
+        Assert.True(dx.Length <= 2000);
+        Assert.Contains(900.0, (double[])d[5]!);
+        Assert.Equal(dx.OrderBy(x => x), dx);
+        Assert.Equal(2, Panggil(null, "FirstIndexAtOrAbove", new double[] { 0, 1, 2, 3 }, 4, 1.5));
+        Assert.Equal(4, Panggil(null, "FirstIndexAtOrAbove", new double[] { 0, 1, 2, 3 }, 4, 9.0));
+
+        // A second AI answer in the same case gets the next number instead of overwriting the first.
+        string kasus = Directory.CreateTempSubdirectory().FullName;
+        Panggil(page, "WriteAnalysisMarkdown", "jawaban satu", kasus);
+        Panggil(page, "WriteAnalysisMarkdown", "jawaban dua", kasus);
+        Assert.Contains("jawaban satu", File.ReadAllText(Path.Combine(kasus, "jawaban-ai.md")));
+        Assert.Contains("jawaban dua", File.ReadAllText(Path.Combine(kasus, "jawaban-ai-2.md")));
+    }
+
+    [Fact]
+    public void BerkasBukanRekaman_DitolakDenganPesannya()
+    {
+        string berkas = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllText(berkas, "nama,alamat\nBudi,Jalan Mawar\n");
+            var hasil = (JalankanAnalisa.Hasil)Panggil(null, "AnalyzeRecordingFile", new CurrentScopePage.CaptureTrace { Label = berkas, Nama = "catatan.csv" })!;
+            Assert.False(hasil.Ok);
+            Assert.NotEmpty(hasil.Galat);
+            Assert.StartsWith("COLUMN HEADERS NOT RECOGNIZED", CurrentCsv.Read(File.OpenRead(berkas), 600000).Error);
+        }
+        finally { File.Delete(berkas); }
+        // The cached copy is gone: the page says so rather than rebuilding from the screen.
+        var hilang = (JalankanAnalisa.Hasil)Panggil(null, "AnalyzeRecordingFile", new CurrentScopePage.CaptureTrace { Label = berkas, Nama = "x.csv" })!;
+        Assert.Contains("OPEN CSV", hilang.Galat);
+    }
+}

@@ -1,0 +1,128 @@
+using System.IO.Compression;
+using System.Reflection;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Dispatching;
+using Valrorio.App.Konten;
+using Valrorio.App.Services;
+using Valrorio.Lite.App.Analysis;
+using Valrorio.Lite.App.Pages;
+using Xunit;
+
+namespace Valrorio.Lite.Tests;
+
+/// <summary>DetailHpPage, PetaBootPage dan BlockDiagramWebPage pada papan contoh di stubs/Server/content.</summary>
+public class HalamanPapanTests
+{
+    sealed class Pengirim : IDispatcher, IDispatcherProvider
+    {
+        public bool IsDispatchRequired => false;
+        public bool Dispatch(Action a) => true;
+        public bool DispatchDelayed(TimeSpan t, Action a) => true;
+        public IDispatcherTimer CreateTimer() => throw new NotSupportedException();
+        public IDispatcher GetForCurrentThread() => this;
+    }
+
+    sealed class Rahasia : ISecretStore
+    {
+        public Task<string> GetAsync(string k) => Task.FromResult<string>(null);
+        public Task SetAsync(string k, string v) => Task.CompletedTask;
+        public Task RemoveAsync(string k) => Task.CompletedTask;
+        public string Describe() => "kosong";
+    }
+
+    const BindingFlags Semua = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+    static object Panggil(object o, string nama, params object[] a) => o.GetType().GetMethod(nama, Semua)!.Invoke(o, a);
+    static T Baca<T>(object o, string nama) => (T)o.GetType().GetField(nama, Semua)!.GetValue(o);
+
+    static string Akar([System.Runtime.CompilerServices.CallerFilePath] string sumber = "")
+        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sumber)!, "../../stubs/Server/content/boards"));
+
+    /// <summary>Paket papan seperti yang dikirim pelayan: zip isi folder kelompoknya, ditambah berkas lain.</summary>
+    static PaketPapan Paket(string id, params (string Nama, string Isi)[] tambahan)
+    {
+        var ms = new MemoryStream();
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+        {
+            foreach (var k in Directory.GetDirectories(Path.Combine(Akar(), id)))
+                foreach (var f in Directory.GetFiles(k, "*", SearchOption.AllDirectories))
+                    using (var s = zip.CreateEntry(Path.GetRelativePath(k, f).Replace('\\', '/')).Open()) s.Write(File.ReadAllBytes(f));
+            foreach (var (nama, isi) in tambahan)
+                using (var s = new StreamWriter(zip.CreateEntry(nama).Open())) s.Write(isi);
+        }
+        return PaketPapan.Buka(ms.ToArray(), id);
+    }
+
+    /// <summary>Pasang layanan konten yang papan aktifnya paket ini (tanpa jaringan).</summary>
+    static void Layanan(string merek, string tipe, PaketPapan paket)
+    {
+        DispatcherProvider.SetCurrent(new Pengirim());
+        var l = new LayananKonten(new Rahasia(), "http://127.0.0.1:9");
+        typeof(LayananKonten).GetProperty("Paket")!.SetValue(l, paket);
+        typeof(LayananKonten).GetProperty("PapanAktif")!.SetValue(l,
+            typeof(LayananKonten).GetMethod("KunciPapan", Semua)!.Invoke(null, new object[] { merek, tipe }));
+        SumberKonten.Pasang(l);
+    }
+
+    static async Task Tunggu(Func<bool> syarat)
+    {
+        for (int i = 0; i < 300 && !syarat(); i++) await Task.Delay(50);
+        Assert.True(syarat());
+    }
+
+    [Fact]
+    public async Task DetailHp_PapanDemoMembukaRailPmicBlokRfDanPapannya()
+    {
+        string rf = File.ReadAllText(Path.Combine(Akar(), "d4287d1905e71d1f046cda8e/ringan/PmicFiles/S1.rf.json"));
+        Layanan("Contoh", "Papan Demo", Paket("8dca7fe985c36d4702a5245c", ("PmicFiles/PapanDemo.rf.json", rf)));
+        var page = new DetailHpPage();
+        Panggil(page, "OpenTab", "Contoh", "Papan Demo", "");
+        await Tunggu(() => Baca<object>(page, "boardData") != null);
+
+        var pmic = Baca<BerkasPmic.BoardDocument>(page, "pendingPmicFile");
+        Assert.NotEmpty(pmic.Baris);
+        Assert.NotEmpty((IEnumerable<string>)Panggil(Baca<object>(page, "icPanel"), "EnumerateRefs"));
+        Assert.True((bool)Panggil(Baca<object>(page, "rfSelector"), "HasBlock", "U1"));
+        // The board takes the board's name, not the RF text.
+        Assert.Equal("Contoh Papan Demo", ((Valrorio.Lite.App.BoardViewer.BoardData)Baca<object>(page, "boardData")).Name);
+    }
+
+    [Fact]
+    public async Task DetailHp_PapanTanpaPmicJsonDilepasDenganPesannya()
+    {
+        Layanan("Sampel", "S2", Paket("5cd74b14f8d2c2fd2566cc22"));
+        var page = new DetailHpPage();
+        Panggil(page, "OpenTab", "Sampel", "S2", "");
+        var hint = Baca<Label>(page, "hintLabel");
+        string pesan = Bahasa.Translate("Papan ini belum punya uraian pin — barisnya dilepas dari daftar.");
+        await Tunggu(() => hint.Text == pesan);
+        Assert.Contains("Sampel/S2", Baca<HashSet<string>>(page, "favoriteTypes"));
+        Assert.Null(Baca<object>(page, "pendingPmicFile"));
+    }
+
+    [Fact]
+    public async Task PetaBoot_PetaPapanDemoTersusun_PapanTanpaPmicDitolak()
+    {
+        Layanan("Contoh", "Papan Demo", Paket("8dca7fe985c36d4702a5245c"));
+        var page = new PetaBootPage();
+        var web = Baca<WebView>(page, "mapWeb");
+        Panggil(page, "OpenBoard", "Contoh", "Papan Demo", "");
+        await Tunggu(() => Baca<object>(page, "mapResult") != null);
+        Assert.Contains("<html", ((HtmlWebViewSource)web.Source).Html, StringComparison.OrdinalIgnoreCase);
+
+        Layanan("Sampel", "S2", Paket("5cd74b14f8d2c2fd2566cc22"));
+        Panggil(page, "OpenBoard", "Sampel", "S2", "");
+        await Tunggu(() => ((HtmlWebViewSource)web.Source).Html.Contains(".pmic.json"));
+        Assert.Null(Baca<object>(page, "mapResult"));
+    }
+
+    [Fact]
+    public void FaultMapping_DiagramBlokMasukWebViewSebagaiHtml()
+    {
+        DispatcherProvider.SetCurrent(new Pengirim());
+        var page = new BlockDiagramWebPage();
+        Panggil(page, "BuildDiagram");
+        string html = ((HtmlWebViewSource)Baca<WebView>(page, "webView").Source).Html;
+        Assert.Contains("<html", html, StringComparison.OrdinalIgnoreCase);
+        Assert.DoesNotContain("COULD NOT BE BUILT", html);
+    }
+}

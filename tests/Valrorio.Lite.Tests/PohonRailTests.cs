@@ -1,0 +1,145 @@
+using System.Collections;
+using System.Reflection;
+using System.Text;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Storage;
+using Valrorio.Lite.App;
+using Valrorio.Lite.App.Analysis;
+using Valrorio.Lite.App.BoardViewer;
+using Valrorio.Lite.App.Pages;
+using Xunit;
+
+namespace Valrorio.Lite.Tests;
+
+/// <summary>PohonRailPage in its three modes (Rail Check, Boardview, Board Exploration) and its rules.</summary>
+public class PohonRailTests
+{
+    sealed class Pengirim : IDispatcher, IDispatcherProvider
+    {
+        public bool IsDispatchRequired => false;
+        public bool Dispatch(Action a) => true;
+        public bool DispatchDelayed(TimeSpan d, Action a) => true;
+        public IDispatcherTimer CreateTimer() => new Pewaktu();
+        public IDispatcher GetForCurrentThread() => this;
+    }
+
+    sealed class Pewaktu : IDispatcherTimer
+    {
+        public TimeSpan Interval { get; set; }
+        public bool IsRepeating { get; set; } = true;
+        public bool IsRunning { get; private set; }
+        public event EventHandler? Tick { add { } remove { } }
+        public void Start() => IsRunning = true;
+        public void Stop() => IsRunning = false;
+    }
+
+    sealed class Pref : IPreferences
+    {
+        readonly Dictionary<string, object?> isi = new();
+        public bool ContainsKey(string key, string? sharedName = null) => isi.ContainsKey(key);
+        public void Remove(string key, string? sharedName = null) => isi.Remove(key);
+        public void Clear(string? sharedName = null) => isi.Clear();
+        public void Set<T>(string key, T value, string? sharedName = null) => isi[key] = value;
+        public T Get<T>(string key, T defaultValue, string? sharedName = null) => isi.TryGetValue(key, out var v) && v is T t ? t : defaultValue;
+    }
+
+    const BindingFlags Semua = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+    static object? Panggil(object o, string nama, params object?[] a) => typeof(PohonRailPage).GetMethods(Semua).First(m => m.Name == nama && m.GetParameters().Length == a.Length).Invoke(o, a);
+    static T Medan<T>(object o, string nama) => (T)typeof(PohonRailPage).GetField(nama, Semua)!.GetValue(o)!;
+
+    static PohonRailTests()
+    {
+        DispatcherProvider.SetCurrent(new Pengirim());
+        typeof(Preferences).GetMethods(BindingFlags.NonPublic | BindingFlags.Static).First(m => m.Name == "SetDefault").Invoke(null, new object[] { new Pref() });
+    }
+
+    static BoardData Papan() => BoardLoader.LoadBoardJson(new MemoryStream(Encoding.UTF8.GetBytes("""
+        {"nets":[{"netidnum":1,"netname":"VBAT"},{"netidnum":2,"netname":"GND"}],
+         "pads":[{"compname":"C1","pinnumber":1,"netid":1,"x":0,"y":0,"width1":500,"height":500},
+                 {"compname":"C1","pinnumber":2,"netid":2,"x":10000,"y":0,"width1":500,"height":500},
+                 {"compname":"U1","pinnumber":1,"netid":1,"x":0,"y":8000,"width1":500,"height":500}]}
+        """)), "T");
+
+    [Fact]
+    public void RailCheck_ListsRailItemsUnderStagesInCatalogOrder()
+    {
+        var page = new PohonRailPage();
+        Medan<HashSet<string>>(page, "expandedKeys").Add("A|T|Contoh|Papan Demo");
+        Medan<IList>(page, "BoardRowList").Clear();
+        Panggil(page, "AddTroubleshootingRow", "Contoh", "Papan Demo");
+        var baris = Medan<List<PohonRailPage.Baris>>(page, "BoardRowList");
+        Assert.Equal("TROUBLESHOOTING", baris[0].Teks);
+        var tahap = baris.Where(b => b.Jenis == PohonRailPage.JenisBaris.Stage).Select(b => b.Teks).ToArray();
+        Assert.Equal(KatalogSolusi.Stage, tahap);
+        // Every rail item sits one level under the stage row before it, in the stage's own order.
+        for (int i = 1; i < baris.Count; i++)
+            if (baris[i].Jenis == PohonRailPage.JenisBaris.Item)
+                Assert.Equal(baris.Last(b => baris.IndexOf(b) < i && b.Jenis == PohonRailPage.JenisBaris.Stage).Tingkat + 1, baris[i].Tingkat);
+        // Closed stages hide their items: only the root and the stage rows are drawn.
+        Panggil(page, "RebuildVisibleRows");
+        Assert.Equal(1 + tahap.Length, Medan<VerticalStackLayout>(page, "treeStack").Count);
+    }
+
+    [Fact]
+    public void Boardview_TappedPadShowsItsNetAndComponentPins()
+    {
+        var page = PohonRailPage.Boardview();
+        var papan = Papan();
+        Panggil(page, "ApplyBoard", papan, "T");
+        var pad = papan.Components["U1"].Pads[0];
+        Panggil(page, "SelectPad", pad, null, true);
+        Assert.Contains("VBAT", Medan<Label>(page, "statusLabel").Text);
+        Assert.Equal("U1", Medan<Label>(page, "footerLabelB").Text);
+        Assert.Single(Medan<IList>(page, "pinRows"));
+        Assert.Same(papan.Nets.Values.First(n => n.Name == "VBAT").Pads, Medan<BoardDrawable>(page, "gambar").PadKedip);
+    }
+
+    [Fact]
+    public void Exploration_StageTreeFollowsPowerSequenceOrder()
+    {
+        var page = PohonRailPage.Eksplorasi();
+        var teks = File.ReadAllText(Path.Combine(AkarRepo(), "stubs/Server/content/boards/8dca7fe985c36d4702a5245c/ringan/PmicFiles/PapanDemo.pmic.json"));
+        var hasil = PetaBoot.Susun(BerkasPmic.Urai(teks)!);
+        Assert.NotNull(hasil);
+        PilihanPapan.Kini.Pasang("Contoh", "Papan Demo");
+        Medan<IDictionary>(page, "analysisCache")["Contoh/Papan Demo"] = hasil;
+        Medan<IList>(page, "BoardRowList").Clear();
+        Panggil(page, "BuildTreeRows", "Contoh", "Papan Demo");
+        var tahap = Medan<List<PohonRailPage.Baris>>(page, "BoardRowList").Where(b => b.Kunci.StartsWith("TH|")).Select(b => b.Tahap).ToList();
+        Assert.Equal(Enumerable.Range(1, hasil.JumlahTahap), tahap);
+    }
+
+    [Fact]
+    public void MeasuredVerdicts_ColourWithinDeviatingAndNoReference()
+    {
+        var page = new PohonRailPage();
+        HasilUkur.CatatVolt("uji", "VBAT", 3.9);
+        HasilUkur.CatatVolt("uji", "PP1V8", 1.2);
+        HasilUkur.CatatVolt("uji", "NET_X", 2.0);
+        var lulus = new PohonRailPage.BarisUkur { Net = "VBAT", Berkas = "uji", AcuanVolt = "3.9" };
+        var simpang = new PohonRailPage.BarisUkur { Net = "PP1V8", Berkas = "uji", AcuanVolt = "1.8" };
+        var tanpa = new PohonRailPage.BarisUkur { Net = "NET_X", Berkas = "uji", AcuanVolt = "2" };
+        foreach (var b in new[] { lulus, simpang, tanpa }) Panggil(page, "EvaluateMeasurement", b);
+        Assert.Equal(("3.900", Theme.Current.VerdictWithin), (lulus.Hasil, lulus.WarnaStatus));
+        Assert.Equal(Theme.Current.VerdictDeviating, simpang.WarnaStatus);
+        Assert.Equal(Theme.Current.TextDim, tanpa.WarnaStatus);
+        Assert.Equal(Bahasa.Translate("TANPA ACUAN"), tanpa.Status);
+    }
+
+    [Fact]
+    public void UnknownBoardAndMissingRailFile_ShowThePagesOwnMessages()
+    {
+        var page = PohonRailPage.Boardview();
+        PilihanPapan.Kini.Pasang("Tak", "Dikenal", true);
+        Panggil(page, "LoadSelectedBoard");
+        Assert.Equal(Bahasa.Translate("Papan ini tidak ada di katalog — pilih tipenya dari pohon."), Medan<Label>(page, "statusLabel").Text);
+
+        var rail = new PohonRailPage();
+        Panggil(rail, "ShowBoardFile", "99 Tidak ada");
+        Assert.EndsWith(Bahasa.Translate(" — berkasnya tidak ada di papan ini"), Medan<Label>(rail, "netnameLabel").Text);
+        Assert.Empty(Medan<IList>(rail, "netRows"));
+    }
+
+    static string AkarRepo([System.Runtime.CompilerServices.CallerFilePath] string f = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(f)!, "../.."));
+}

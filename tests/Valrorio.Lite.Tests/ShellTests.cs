@@ -1,0 +1,79 @@
+using System.Reflection;
+using Valrorio.App.Konten;
+using Valrorio.App.Services;
+using Valrorio.Lite.App;
+using Valrorio.Lite.App.Pages;
+using Xunit;
+
+namespace Valrorio.Lite.Tests;
+
+/// <summary>Jalur masuk: gerbang lisensi, peringatan masa berlaku, cek email AkunPage, terjemahan.</summary>
+public class ShellTests
+{
+    sealed class SimpananMemori : ISecretStore
+    {
+        readonly Dictionary<string, string> isi = new();
+        public Task<string?> GetAsync(string key) => Task.FromResult(isi.TryGetValue(key, out var v) ? v : null);
+        public Task SetAsync(string key, string value) { isi[key] = value; return Task.CompletedTask; }
+        public Task RemoveAsync(string key) { isi.Remove(key); return Task.CompletedTask; }
+        public string Describe() => "memori";
+    }
+
+    static IEnumerable<string> Teks(Element akar) =>
+        akar.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text ?? "");
+
+    [Fact]
+    public void RefusalCodes_PickTheirScreen_AndLicenceScreenShowsTheReason()
+    {
+        // Licence refusals open LisensiPage; registration refusals open activation/account; others are messages.
+        foreach (var k in new[] { "expired", "dicabut", "denied" })
+            Assert.True(SebabTolak.Lisensi(k) && SebabTolak.AdaLayarnya(k), k);
+        foreach (var k in new[] { "belum_registrasi", "uid_unit_lain" })
+            Assert.True(!SebabTolak.Lisensi(k) && SebabTolak.AdaLayarnya(k), k);
+        foreach (var k in new[] { "network", "", null })
+            Assert.False(SebabTolak.AdaLayarnya(k));
+        var halaman = new LisensiPage(new SimpananMemori(), "expired", false);
+        Assert.Contains(Teks(halaman), t => t.Contains("expired"));
+    }
+
+    [Fact]
+    public void LicenceDays_WarnNearAndAfterExpiry()
+    {
+        long kini = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        Assert.Equal(3, PanelLisensi.SisaHari(kini + 2 * 86400 + 3600, false));
+        Assert.True(PanelLisensi.SisaHari(kini - 3600, false) < 0);
+        Assert.Equal(long.MaxValue, PanelLisensi.SisaHari(kini + 3600, true));
+        Assert.Equal(long.MaxValue, PanelLisensi.SisaHari(0, false));
+        Assert.Contains("3", PanelLisensi.Baris("AB12CD34", kini + 2 * 86400 + 3600, false));
+        Assert.Contains("…AB12CD34", PanelLisensi.Baris("AB12CD34", kini - 3600, false));
+        Assert.Equal("", PanelLisensi.Baris("", 0, false));
+        Assert.False(PanelLisensi.PerluPeringatan(null));
+    }
+
+    [Fact]
+    public void AkunPage_RefusesEmptyEmailBeforeAnyServerCall()
+    {
+        var halaman = new AkunPage(new SimpananMemori());
+        T Medan<T>(string nama) => (T)typeof(AkunPage).GetField(nama, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(halaman)!;
+        Medan<Entry>("emailEntry").Text = "  ";
+        Medan<Entry>("passwordEntry").Text = "sandi-panjang-sekali";
+        ((IButtonController)Medan<Button>("primaryButton")).SendClicked();
+        Assert.Equal(Bahasa.TranslateAlways("Isi email dan sandi dulu."), Medan<Label>("messageLabel").Text);
+        Assert.Equal("Enter the email and password first.", Medan<Label>("messageLabel").Text);
+    }
+
+    [Fact]
+    public void Bahasa_TranslatesOnlyInEnglish_AndKeepsUnknownText()
+    {
+        try
+        {
+            Bahasa.Pakai(BahasaKind.Indonesia);
+            Assert.Equal("Batal", Bahasa.Translate("Batal"));
+            Assert.Equal("Cancel", Bahasa.TranslateAlways("Batal"));
+            Bahasa.Pakai(BahasaKind.Inggris);
+            Assert.Equal("Cancel", Bahasa.Translate("Batal"));
+            Assert.Equal("teks tak dikenal", Bahasa.Translate("teks tak dikenal"));
+        }
+        finally { Bahasa.Pakai(BahasaKind.Indonesia); }
+    }
+}
