@@ -205,6 +205,7 @@ public partial class AppShell
         var hub = new Grid { WidthRequest = HeaderHeight * scale, HeightRequest = HeaderHeight * scale, VerticalOptions = LayoutOptions.Center };
         hub.Add(new GraphicsView { Drawable = new DialDrawable(), InputTransparent = true });
         hub.Add(new KepalaMerek(180 * scale) { HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center, InputTransparent = true });
+        hub.Add(new Label { Text = "VALRORIO DEVICE", FontSize = 10 * scale, FontAttributes = FontAttributes.Bold, CharacterSpacing = 1, TextColor = Theme.Current.TextDim, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.End, Margin = new Thickness(0, 0, 0, 16 * scale), InputTransparent = true });
         var tap = new TapGestureRecognizer();
         tap.Tapped += new EventRelay { Handler = OnPanelLoaded, Sender = this }.Relay;
         hub.GestureRecognizers.Add(tap);
@@ -654,7 +655,8 @@ public partial class AppShell
             connectButton.IsEnabled = !isBusy && (tersambung || GetSelectedPort() != null);
         }
         if (portButton != null) portButton.IsEnabled = !isBusy;
-        if (firmwareVersionLabel != null) firmwareVersionLabel.Text = "Board: " + (tersambung && VersiPapan.Length > 0 ? VersiPapan : "—");
+        if (firmwareVersionLabel != null)
+            firmwareVersionLabel.Text = "Board: " + (tersambung && VersiPapan.Length > 0 ? VersiPapan + (HardwarePapan.Length > 0 ? " · HW " + HardwarePapan : "") : "—");
         if (checkUpdatesButton != null) checkUpdatesButton.IsEnabled = tersambung && SesiAlatSiap && !isDownloading;
         if (installButton != null) installButton.IsEnabled = tersambung && firmwarePackage != null && !isDownloading;
         UpdateStatusBanner();

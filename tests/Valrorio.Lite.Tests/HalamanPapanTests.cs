@@ -4,6 +4,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using Valrorio.App.Konten;
 using Valrorio.App.Services;
+using Valrorio.Lite.App;
 using Valrorio.Lite.App.Analysis;
 using Valrorio.Lite.App.Pages;
 using Xunit;
@@ -28,6 +29,23 @@ public class HalamanPapanTests
         public Task SetAsync(string k, string v) => Task.CompletedTask;
         public Task RemoveAsync(string k) => Task.CompletedTask;
         public string Describe() => "kosong";
+    }
+
+    sealed class Pref : Microsoft.Maui.Storage.IPreferences
+    {
+        readonly Dictionary<string, object> isi = new();
+        public bool ContainsKey(string k, string s = null) => isi.ContainsKey(k);
+        public void Remove(string k, string s = null) => isi.Remove(k);
+        public void Clear(string s = null) => isi.Clear();
+        public void Set<T>(string k, T v, string s = null) => isi[k] = v;
+        public T Get<T>(string k, T d, string s = null) => isi.TryGetValue(k, out var v) && v is T t ? t : d;
+    }
+
+    /// <summary>Dispatcher dan preferensi pengganti host, untuk halaman tanpa jendela.</summary>
+    static void Host()
+    {
+        DispatcherProvider.SetCurrent(new Pengirim());
+        typeof(Microsoft.Maui.Storage.Preferences).GetMethods(Semua).First(m => m.Name == "SetDefault").Invoke(null, new object[] { new Pref() });
     }
 
     const BindingFlags Semua = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
@@ -55,7 +73,7 @@ public class HalamanPapanTests
     /// <summary>Pasang layanan konten yang papan aktifnya paket ini (tanpa jaringan).</summary>
     static void Layanan(string merek, string tipe, PaketPapan paket)
     {
-        DispatcherProvider.SetCurrent(new Pengirim());
+        Host();
         var l = new LayananKonten(new Rahasia(), "http://127.0.0.1:9");
         typeof(LayananKonten).GetProperty("Paket")!.SetValue(l, paket);
         typeof(LayananKonten).GetProperty("PapanAktif")!.SetValue(l,
@@ -87,7 +105,7 @@ public class HalamanPapanTests
     }
 
     [Fact]
-    public async Task DetailHp_PapanTanpaPmicJsonDilepasDenganPesannya()
+    public async Task DetailHp_PapanTanpaPmicJsonAtauTanpaPaket_PesanHalaman()
     {
         Layanan("Sampel", "S2", Paket("5cd74b14f8d2c2fd2566cc22"));
         var page = new DetailHpPage();
@@ -97,6 +115,11 @@ public class HalamanPapanTests
         await Tunggu(() => hint.Text == pesan);
         Assert.Contains("Sampel/S2", Baca<HashSet<string>>(page, "favoriteTypes"));
         Assert.Null(Baca<object>(page, "pendingPmicFile"));
+
+        // A unit that is not activated gets no package: the page says the board cannot be downloaded.
+        Layanan("Sampel", "S2", null);
+        Panggil(page, "OpenTab", "Sampel", "S1", "");
+        await Tunggu(() => hint.Text.StartsWith(Bahasa.Translate("Papan ini tidak dapat diunduh")));
     }
 
     [Fact]
@@ -118,7 +141,7 @@ public class HalamanPapanTests
     [Fact]
     public void FaultMapping_DiagramBlokMasukWebViewSebagaiHtml()
     {
-        DispatcherProvider.SetCurrent(new Pengirim());
+        Host();
         var page = new BlockDiagramWebPage();
         Panggil(page, "BuildDiagram");
         string html = ((HtmlWebViewSource)Baca<WebView>(page, "webView").Source).Html;

@@ -365,14 +365,12 @@ public partial class MultilayerView : ContentView
     void OnSourceHiddenToggled(string sumber, Button tombol) =>
         new HiddenSourceHandler { SourceName = sumber, ToggleButton = tombol, Owner = this }.OnHiddenToggled(tombol, EventArgs.Empty);
 
-    /// <summary>Uraian panel mengikuti pilihan yang dipegang kanvas.</summary>
+    /// <summary>Daftar net (dibangun hanya selagi terlihat) dan gaya tombol lapisan mengikuti keadaan kanvas.</summary>
     void RefreshSelectionInfo()
     {
         if (_board is null) return;
-        if (boardView.SelectedPad is { } p) SelectPad(p);
-        else if (boardView.SelectedComponent is { } c) SelectComponent(c, false);
-        else if (boardView.SelectedVia is { } v) SelectVia(v);
-        else if (boardView.SelectedNet is { } n) SelectNet(n, false);
+        RefreshNetList();
+        RefreshNetLayerStyles();
     }
 
     /// <summary>Tampilan tak terlihat: gerak kanvas dihentikan; terlihat lagi: digambar ulang.</summary>

@@ -335,7 +335,7 @@ namespace Valrorio.Lite.App.Pages
                     return;
                 }
 
-                result.Add((net, string.IsNullOrWhiteSpace(kind) ? Valrorio.Lite.App.Analysis.KamusNet.Klasifikasi(net, konteks) : Valrorio.Lite.App.Analysis.KamusNet.Konteks.TrimJenis(kind)));
+                result.Add((net, string.IsNullOrWhiteSpace(kind) ? Valrorio.Lite.App.Analysis.KamusNet.Urai(net, konteks).Nilai : kind.Trim()));
             }
 
             // The first occurrence of a net wins, and rails are visited before rows. A rail's own
@@ -365,9 +365,8 @@ namespace Valrorio.Lite.App.Pages
                 }
             }
 
-            // Rows are ordered by the Tertulis15 key. List.Sort is not stable, so nets with equal
-            // keys may come out in any order.
-            result.Sort((left, right) => Valrorio.Lite.App.Analysis.KamusNet.Tertulis15(left.Nama).CompareTo(Valrorio.Lite.App.Analysis.KamusNet.Tertulis15(right.Nama)));
+            // Rows are ordered by net name, ignoring case.
+            result.Sort((left, right) => string.Compare(left.Nama, right.Nama, System.StringComparison.OrdinalIgnoreCase));
             return result;
         }
 
