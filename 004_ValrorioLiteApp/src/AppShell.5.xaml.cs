@@ -132,7 +132,7 @@ public partial class AppShell : Shell
                 }
                 else if (outcome != null && !outcome.TokenAccepted)
                 {
-                    SetHintText("The board refused this token" + (string.IsNullOrEmpty(outcome.BoardReply) ? "." : " — " + outcome.BoardReply), Theme.Current.DangerSoft);
+                    SetHintText("The board refused this token" + (string.IsNullOrEmpty(outcome.Message) ? "." : " — " + outcome.Message), Theme.Current.DangerSoft);
                 }
                 else
                 {

@@ -621,8 +621,8 @@ public partial class AppShell
         UpdateActivationPanel();
     }
 
-    /// <summary>At start (and on demand) connects again to the port used last time, if it is
-    /// still there; an already connected probe is left alone unless forced.</summary>
+    /// <summary>At start (and on demand) connects again to the port last picked in the list, if
+    /// it is still there; an already connected probe is left alone unless forced.</summary>
     private async Task ConnectAsync(bool force)
     {
         RefreshPorts();

@@ -121,7 +121,7 @@ public sealed class ProbeService
         _source = source;
     }
 
-    private void Disconnect()
+    public void Disconnect()
     {
         var old = _source;
         _source = null;

@@ -19,7 +19,7 @@ public partial class CurrentScopePage : ContentPage
         // first.
         if (ReportWindow is null || !ReportWindow.PernahTampil)
         {
-            await DisplayAlert("ANALYSIS RESULT", Bahasa.T("Belum ada hasil analisa untuk dibuka. Tekan RUN, atau buka satu rekaman lewat OPEN CSV — analisanya berjalan sendiri sesudahnya."), Bahasa.T("Tutup"));
+            await DisplayAlert("ANALYSIS RESULT", Bahasa.Translate("Belum ada hasil analisa untuk dibuka. Tekan RUN, atau buka satu rekaman lewat OPEN CSV — analisanya berjalan sendiri sesudahnya."), Bahasa.Translate("Tutup"));
             return;
         }
         TampilkanLagiHasil();
@@ -30,7 +30,7 @@ public partial class CurrentScopePage : ContentPage
         {
             await BukaJurnalAsync();
         }
-        catch (Exception ex) { await DisplayAlert(Bahasa.T("JURNAL GAGAL"), ex.Message, Bahasa.T("Tutup")); }
+        catch (Exception ex) { await DisplayAlert(Bahasa.Translate("JURNAL GAGAL"), ex.Message, Bahasa.Translate("Tutup")); }
     }
     private async void OnOpenCsvClicked(object? sender, EventArgs e)
     {
@@ -44,7 +44,7 @@ public partial class CurrentScopePage : ContentPage
             if (berkas is null) return;
             // The session scope is disposed on every return path inside it, including the early
             // returns for unreadable content.
-            using (await OpenSessionAsync(string.Format(Bahasa.T("Membuka rekaman {0}…"), berkas.FileName)))
+            using (await OpenSessionAsync(string.Format(Bahasa.Translate("Membuka rekaman {0}…"), berkas.FileName)))
             {
                 byte[] mentah;
                 using (var sumber = berkas.Content)
@@ -58,7 +58,7 @@ public partial class CurrentScopePage : ContentPage
                 string? teks = CaptureFile.Plain(mentah, out string alasan);
                 if (teks is null)
                 {
-                    SetStatusMessage(Bahasa.T("TIDAK DAPAT DIBUKA — ") + alasan);
+                    SetStatusMessage(Bahasa.Translate("TIDAK DAPAT DIBUKA — ") + alasan);
                     return;
                 }
                 CurrentCsv.Result hasil;
@@ -66,7 +66,7 @@ public partial class CurrentScopePage : ContentPage
                     hasil = CurrentCsv.Read(aliran, 600000);
                 if (hasil is null || !hasil.Ok || hasil.Current.Count < 2)
                 {
-                    SetStatusMessage(Bahasa.T("TIDAK ADA KOLOM ARUS YANG DAPAT DIBACA") + (hasil is null || string.IsNullOrEmpty(hasil.Error) ? "." : " — " + hasil.Error));
+                    SetStatusMessage(Bahasa.Translate("TIDAK ADA KOLOM ARUS YANG DAPAT DIBACA") + (hasil is null || string.IsNullOrEmpty(hasil.Error) ? "." : " — " + hasil.Error));
                     return;
                 }
                 int n = hasil.Current.Count;
@@ -120,11 +120,11 @@ public partial class CurrentScopePage : ContentPage
                 if (AutoScaleCheck is null || !AutoScaleCheck.IsChecked) ClearRecordings();
                 Traces.Add(jejak);
                 RefreshSweepPlot();
-                SetStatusMessage(string.Format(Bahasa.T("DIMUAT — {0} · {1} titik"), jejak.Nama, n.ToString("N0", CultureInfo.InvariantCulture)));
+                SetStatusMessage(string.Format(Bahasa.Translate("DIMUAT — {0} · {1} titik"), jejak.Nama, n.ToString("N0", CultureInfo.InvariantCulture)));
                 dimuat = jejak;
             }
         }
-        catch (Exception ex) { SetStatusMessage(Bahasa.T("TIDAK DAPAT DIBUKA — ") + ex.Message); }
+        catch (Exception ex) { SetStatusMessage(Bahasa.Translate("TIDAK DAPAT DIBUKA — ") + ex.Message); }
         // Runs outside the try, so a failing save here is not turned into a status message by the
         // catch above.
         if (dimuat is not null && teksTanpaSegel is not null)
@@ -135,13 +135,13 @@ public partial class CurrentScopePage : ContentPage
     {
         // The same button toggles: while a sequence is active, a press stops it and powers down
         // the supply.
-        if (IsSequenceActive) { StopRun(Bahasa.T("BERHENTI — catu dimatikan, sapuan ditutup di tempatnya."), "user"); return; }
+        if (IsSequenceActive) { StopRun(Bahasa.Translate("BERHENTI — catu dimatikan, sapuan ditutup di tempatnya."), "user"); return; }
         if (CurrentPhase == CaptureLevel.Minimal)
         {
             CurrentPhase = CaptureLevel.None;
             ResetTriggerBuffer();
             RunToggleButton.Text = "RUN";
-            SetStatusMessage(Bahasa.T("SIAGA DIBATALKAN — tidak ada yang terekam."));
+            SetStatusMessage(Bahasa.Translate("SIAGA DIBATALKAN — tidak ada yang terekam."));
             return;
         }
         // A requested run still at the low phase is closed in place without a save; the window
@@ -152,14 +152,14 @@ public partial class CurrentScopePage : ContentPage
             LastWindowStart = LastHostSeconds - SequenceStartSeconds;
             EndSequence();
             RefreshSweepPlot();
-            SetStatusMessage(Bahasa.T("BERHENTI — sapuan ditutup di tempatnya. Tekan SAVE untuk menyimpannya."));
+            SetStatusMessage(Bahasa.Translate("BERHENTI — sapuan ditutup di tempatnya. Tekan SAVE untuk menyimpannya."));
             return;
         }
         if (Probe is null || !Probe.IsConnected)
-        { await DisplayAlert(Bahasa.T("BELUM TERSAMBUNG"), Bahasa.T("Sambungkan alat VALRORIO lebih dulu sebelum menjalankan urutan."), Bahasa.T("Tutup")); return; }
+        { await DisplayAlert(Bahasa.Translate("BELUM TERSAMBUNG"), Bahasa.Translate("Sambungkan alat VALRORIO lebih dulu sebelum menjalankan urutan."), Bahasa.Translate("Tutup")); return; }
         if (IsArmed) { StartArmed(); return; }
         if (GerbangJeda.Menahan)
-        { await DisplayAlert(Bahasa.T("DITAHAN"), Bahasa.T("Gerbang jeda sedang menahan, jadi catu tidak dapat dinaikkan sekarang."), Bahasa.T("Tutup")); return; }
+        { await DisplayAlert(Bahasa.Translate("DITAHAN"), Bahasa.Translate("Gerbang jeda sedang menahan, jadi catu tidak dapat dinaikkan sekarang."), Bahasa.Translate("Tutup")); return; }
         // Order matters: connection, armed state and the pause gate are checked before the run
         // request is raised.
         IsStopRequested = true;
@@ -175,7 +175,7 @@ public partial class CurrentScopePage : ContentPage
         {
             await SaveSealedCaptureAsync(false);
         }
-        catch (Exception ex) { SetStatusMessage(Bahasa.T("SIMPAN GAGAL — ") + ex.Message); }
+        catch (Exception ex) { SetStatusMessage(Bahasa.Translate("SIMPAN GAGAL — ") + ex.Message); }
         finally { IsRecordingOnScreen = false; }
     }
     private async void OnOpenVerdictClicked(object? sender, EventArgs e)
@@ -184,7 +184,7 @@ public partial class CurrentScopePage : ContentPage
         {
             await BukaVonisAsync(null);
         }
-        catch (Exception ex) { await DisplayAlert(Bahasa.T("VONIS GAGAL"), ex.Message, Bahasa.T("Tutup")); }
+        catch (Exception ex) { await DisplayAlert(Bahasa.Translate("VONIS GAGAL"), ex.Message, Bahasa.Translate("Tutup")); }
     }
     private static async Task<string?> PickSaveFileAsync(string suggestedFileName, string fileTypeLabel, string extension)
     {
@@ -210,7 +210,7 @@ public partial class CurrentScopePage : ContentPage
         nint jendela = WindowChrome.GetMainWindowHandle();
         if (jendela == IntPtr.Zero)
         {
-            SetStatusMessage(Bahasa.T("PEMILIH BERKAS BELUM BISA DIBUKA — jendelanya belum punya handle."));
+            SetStatusMessage(Bahasa.Translate("PEMILIH BERKAS BELUM BISA DIBUKA — jendelanya belum punya handle."));
             return null;
         }
         var pemilih = new FileOpenPicker

@@ -28,20 +28,20 @@ namespace Valrorio.Lite.App.Pages
                     {
                         // A NaN reading means no current has arrived yet, so the suffix is left
                         // out.
-                        var diamCur = double.IsNaN(LastCurrentMa) ? "" : string.Format(Bahasa.T("  ·  sekarang {0} mA"), LastCurrentMa.ToString("0.##"));
+                        var diamCur = double.IsNaN(LastCurrentMa) ? "" : string.Format(Bahasa.Translate("  ·  sekarang {0} mA"), LastCurrentMa.ToString("0.##"));
                         if (IsTriggerArmed)
-                            return string.Format(Bahasa.T("BERSIAGA — menunggu {0} mA{1}"), TriggerMilliAmps.ToString("0.##"), diamCur);
-                        return string.Format(Bahasa.T("BERSIAGA — menunggu arus turun di bawah {0} mA{1}"), TriggerMilliAmps.ToString("0.##"), diamCur);
+                            return string.Format(Bahasa.Translate("BERSIAGA — menunggu {0} mA{1}"), TriggerMilliAmps.ToString("0.##"), diamCur);
+                        return string.Format(Bahasa.Translate("BERSIAGA — menunggu arus turun di bawah {0} mA{1}"), TriggerMilliAmps.ToString("0.##"), diamCur);
                     }
                     return "BERSIAGA"; 
                 case CaptureLevel.High: return "MENGGULIR";
                 case CaptureLevel.Low:
-                    return string.Format(Bahasa.T("MENYAPU — {0} dari {1}"),
+                    return string.Format(Bahasa.Translate("MENYAPU — {0} dari {1}"),
                         FormatSeconds(LastHostSeconds - SequenceStartSeconds), FormatSeconds(WindowSeconds));
                 case CaptureLevel.Medium:
                     if (IsBufferFull)
-                        return string.Format(Bahasa.T("TAHAN — terpotong di {0}"), FormatSeconds(RecordedCountA > 0 ? CurrentTimes[RecordedCountA - 1] : 0));
-                    return Bahasa.T("TAHAN — sesuaikan batas Triger kemudian klik RUN");
+                        return string.Format(Bahasa.Translate("TAHAN — terpotong di {0}"), FormatSeconds(RecordedCountA > 0 ? CurrentTimes[RecordedCountA - 1] : 0));
+                    return Bahasa.Translate("TAHAN — sesuaikan batas Triger kemudian klik RUN");
                 default:
                     return "BERHENTI";
             }
@@ -53,17 +53,17 @@ namespace Valrorio.Lite.App.Pages
             double lebar = LebarTampil;
             double tamp = ViewRight - ViewLeft;
             double mula = ViewLeft;
-            string gesern = Bahasa.T("GESER ") + (PanFraction * 100).ToString("0",CultureInfo.InvariantCulture) + "%";
+            string gesern = Bahasa.Translate("GESER ") + (PanFraction * 100).ToString("0",CultureInfo.InvariantCulture) + "%";
             string sud;
             // A small tolerance treats a view that is within rounding of the full width as
             // unzoomed.
             if (tamp >= lebar - 1e-9)
-                sud = gesern + Bahasa.T("  ·  DURASI ") + FormatSeconds(lebar);
+                sud = gesern + Bahasa.Translate("  ·  DURASI ") + FormatSeconds(lebar);
             else
                 sud = gesern +
-                      Bahasa.T("  ·  PANJANG ") + FormatSeconds(lebar) +
-                      Bahasa.T("  ·  TAMPAK ") + FormatSeconds(tamp) +
-                      Bahasa.T("  ·  MULAI ") + FormatSeconds(mula);
+                      Bahasa.Translate("  ·  PANJANG ") + FormatSeconds(lebar) +
+                      Bahasa.Translate("  ·  TAMPAK ") + FormatSeconds(tamp) +
+                      Bahasa.Translate("  ·  MULAI ") + FormatSeconds(mula);
             // Identical text is not set again, which avoids needless label updates on every
             // redraw.
             if (string.Equals(sud, StatusMessage, StringComparison.Ordinal))
@@ -145,7 +145,7 @@ namespace Valrorio.Lite.App.Pages
             if (ZoomFactor < 1.0) ZoomFactor = 1.0;
             // Scrolling only means something when the view is stretched past the full width.
             TimeSlider.IsEnabled = ZoomFactor > 1.0001;
-            HintLabel.Text = Bahasa.T("REGANG ") + ZoomFactor.ToString("0.0",CultureInfo.InvariantCulture) + "x";
+            HintLabel.Text = Bahasa.Translate("REGANG ") + ZoomFactor.ToString("0.0",CultureInfo.InvariantCulture) + "x";
             RefreshSweepPlot();
             RefreshCurrentPlot();
         }
@@ -164,7 +164,7 @@ namespace Valrorio.Lite.App.Pages
             // A scale of 0 or below would freeze playback, so 1 is used instead.
             if (DisplayScale <= 0) DisplayScale = 1;
             if (IsLayoutReady)
-                SetStatusMessage(Bahasa.T("SKALA WAKTU ") + ScaleSelector.Value.ToString("0.##",CultureInfo.InvariantCulture) + "x");
+                SetStatusMessage(Bahasa.Translate("SKALA WAKTU ") + ScaleSelector.Value.ToString("0.##",CultureInfo.InvariantCulture) + "x");
         }
 
         private void OnPlayClicked(object sender, EventArgs e)
@@ -177,7 +177,7 @@ namespace Valrorio.Lite.App.Pages
             }
             if (RecordedCountA < 1 && RentangTinjau <= 0)
             {
-                SetStatusMessage(Bahasa.T("BELUM ADA YANG DIPUTAR — rekam dulu, atau buka berkas."));
+                SetStatusMessage(Bahasa.Translate("BELUM ADA YANG DIPUTAR — rekam dulu, atau buka berkas."));
                 return;
             }
             // Math.Pow(50, log 10 / log 50) is 10, so playback always starts at 10x stretch. The
@@ -200,7 +200,7 @@ namespace Valrorio.Lite.App.Pages
                 PaintTimer.Tick += OnPlaybackTick;
             }
             PaintTimer.Start();
-            SetStatusMessage(string.Format(Bahasa.T("DIPUTAR — regang {0}x, skala waktu {1}x."),
+            SetStatusMessage(string.Format(Bahasa.Translate("DIPUTAR — regang {0}x, skala waktu {1}x."),
                 10.0.ToString("0",CultureInfo.InvariantCulture), DisplayScale.ToString("0.##",CultureInfo.InvariantCulture)));
         }
 
@@ -224,7 +224,7 @@ namespace Valrorio.Lite.App.Pages
             if (lanjut >= 1.0)
             {
                 TimeSlider.Value = 1.0;
-                StopPlayback(Bahasa.T("SELESAI — di ujung rekaman."));
+                StopPlayback(Bahasa.Translate("SELESAI — di ujung rekaman."));
                 return;
             }
             TimeSlider.Value = lanjut;
@@ -365,18 +365,18 @@ namespace Valrorio.Lite.App.Pages
             int jumlahDihapus = ClearRecordings();
             if (jumlahDihapus == 0 && !adaJejak)
             {
-                SetStatusMessage(Bahasa.T("TIDAK ADA YANG DIHAPUS — layar sudah kosong."));
+                SetStatusMessage(Bahasa.Translate("TIDAK ADA YANG DIHAPUS — layar sudah kosong."));
                 return;
             }
             ResetCapture();
             RefreshSweepPlot();
             if (jumlahDihapus > 0 & adaJejak)
-                SetStatusMessage(string.Format(Bahasa.T("DIHAPUS — {0} berkas overlay dan jejak di layar."),
+                SetStatusMessage(string.Format(Bahasa.Translate("DIHAPUS — {0} berkas overlay dan jejak di layar."),
                     jumlahDihapus));
             else if (jumlahDihapus > 0)
-                SetStatusMessage(string.Format(Bahasa.T("DIHAPUS — {0} berkas overlay."), jumlahDihapus));
+                SetStatusMessage(string.Format(Bahasa.Translate("DIHAPUS — {0} berkas overlay."), jumlahDihapus));
             else
-                SetStatusMessage(Bahasa.T("DIHAPUS — jejak di layar."));
+                SetStatusMessage(Bahasa.Translate("DIHAPUS — jejak di layar."));
         }
 
         private void OnRemoveRecordingClicked(object o, EventArgs e)
@@ -699,12 +699,12 @@ namespace Valrorio.Lite.App.Pages
             // with an error result instead of being rebuilt from the screen data.
             if (string.IsNullOrEmpty(jejak.Label) || !File.Exists(jejak.Label))
                 return CreateErrorResult(jejak.Nama,
-                    Bahasa.T("Salinan berkas asalnya sudah tidak ada, dan menyusunnya ulang dari layar akan membuang kanal tegangan, kanal 3, dan kepala berkasnya. Buka berkas itu lagi lewat OPEN CSV."));
+                    Bahasa.Translate("Salinan berkas asalnya sudah tidak ada, dan menyusunnya ulang dari layar akan membuang kanal tegangan, kanal 3, dan kepala berkasnya. Buka berkas itu lagi lewat OPEN CSV."));
             string galat;
             string teks = CaptureFile.Plain(File.ReadAllBytes(jejak.Label), out galat);
             if (teks == null)
                 return CreateErrorResult(jejak.Nama,
-                    Bahasa.T("Gagal membuka segel berkas: ") + galat);
+                    Bahasa.Translate("Gagal membuka segel berkas: ") + galat);
             JalankanAnalisa.Hasil ke = JalankanAnalisa.DariTeks(teks, jejak.Nama);
             ke.Folder = Path.GetDirectoryName(jejak.Label) ?? "";
             return ke;
@@ -761,22 +761,22 @@ namespace Valrorio.Lite.App.Pages
             FirstTraceIndex = -1;
             if (hasil == null)
             {
-                ResultStack.Children.Add(CreateInfoLabel(Bahasa.T("belum ada hasil analisa")));
+                ResultStack.Children.Add(CreateInfoLabel(Bahasa.Translate("belum ada hasil analisa")));
                 return;
             }
             if (hasil.Fase == null)
             {
-                ResultStack.Children.Add(CreateInfoLabel(Bahasa.T("tahap boot tidak dianalisa")));
+                ResultStack.Children.Add(CreateInfoLabel(Bahasa.Translate("tahap boot tidak dianalisa")));
                 return;
             }
             if (PmicDiagram.BootReport.IsShortPattern(hasil.Pola))
             {
-                ResultStack.Children.Add(CreateInfoLabel(Bahasa.T("arus short — tahap boot tidak berlaku")));
+                ResultStack.Children.Add(CreateInfoLabel(Bahasa.Translate("arus short — tahap boot tidak berlaku")));
                 return;
             }
             // This warning does not stop the rows. All six phases are still listed below.
             if (!hasil.Fase.Usable || hasil.Fase.ReachedPhase < 0)
-                ResultStack.Children.Add(CreateInfoLabel(Bahasa.T("penanda terlalu sedikit untuk menomori fase")));
+                ResultStack.Children.Add(CreateInfoLabel(Bahasa.Translate("penanda terlalu sedikit untuk menomori fase")));
             string[] beds = PmicDiagram.BootReport.PhaseStatusesFor(hasil.Fase);
             string[] names = BootPhaseMap.PhaseNamesFor(hasil.Meta == null ? "" : hasil.Meta.Platform);
             // Exactly six rows are built. Both the name array and the status array must hold at
