@@ -46,8 +46,15 @@ public class CurrentScopeTests
 
     CurrentScopePage Halaman(ProbeService probe)
     {
-        DispatcherProvider.SetCurrent(Dispatcher);
-        var page = new CurrentScopePage(probe);
+        // Other classes set their own provider too: the page is made again until it holds this one.
+        CurrentScopePage page;
+        int coba = 0;
+        do
+        {
+            DispatcherProvider.SetCurrent(Dispatcher);
+            page = new CurrentScopePage(probe);
+        }
+        while (!ReferenceEquals(page.Dispatcher, Dispatcher) && ++coba < 20);
         Tulis(page, "WindowLength", 1.0);
         return page;
     }

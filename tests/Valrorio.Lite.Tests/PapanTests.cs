@@ -97,12 +97,8 @@ public class PapanTests
         Assert.Equal(1, g.PadDi(kiri, 100));
     }
 
-    static string Contoh()
-    {
-        var d = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(d!.FullName, "stubs"))) d = d.Parent;
-        return Path.Combine(d.FullName, "stubs/Server/content/boards/8dca7fe985c36d4702a5245c/bitmap/BitmapBoardFiles/PapanDemo");
-    }
+    static string Contoh([System.Runtime.CompilerServices.CallerFilePath] string uji = "") =>
+        Path.Combine(Path.GetDirectoryName(uji)!, "../../stubs/Server/content/boards/8dca7fe985c36d4702a5245c/bitmap/BitmapBoardFiles/PapanDemo");
 
     [Fact]
     public void Multilayer_SampleCsvLoadsAndDraws()
