@@ -34,9 +34,9 @@ public class BoardViewTests
         public void Stop() => IsRunning = false;
     }
 
-    static BoardViewTests()
+    public BoardViewTests()
     {
-        if (Dispatcher.GetForCurrentThread() is null) DispatcherProvider.SetCurrent(new Pengirim());
+        DispatcherProvider.SetCurrent(new Pengirim());
     }
 
     const BindingFlags Semua = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;

@@ -115,7 +115,7 @@ public class PapanTests
         typeof(Preferences).GetMethods(BindingFlags.NonPublic | BindingFlags.Static).First(m => m.Name == "SetDefault")
             .Invoke(null, new object[] { new Pref() });
         Preferences.Default.Set("multilayer_render_gpu_trying", true);
-        if (Dispatcher.GetForCurrentThread() is null) DispatcherProvider.SetCurrent(new Diam());
+        DispatcherProvider.SetCurrent(new Diam());
         var view = new BoardView();
         view.SetBoard(papan);
         view.Mode3D = true;

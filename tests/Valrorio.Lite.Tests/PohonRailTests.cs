@@ -48,9 +48,19 @@ public class PohonRailTests
     static object? Panggil(object o, string nama, params object?[] a) => typeof(PohonRailPage).GetMethods(Semua).First(m => m.Name == nama && m.GetParameters().Length == a.Length).Invoke(o, a);
     static T Medan<T>(object o, string nama) => (T)typeof(PohonRailPage).GetField(nama, Semua)!.GetValue(o)!;
 
+    static readonly Pengirim pengirim = new();
+
+    /// <summary>The page keeps the dispatcher current at its construction; the shared one is put back for other tests.</summary>
+    static PohonRailPage Baru(Func<PohonRailPage> buat)
+    {
+        var lama = DispatcherProvider.Current;
+        DispatcherProvider.SetCurrent(pengirim);
+        try { return buat(); }
+        finally { DispatcherProvider.SetCurrent(lama); }
+    }
+
     static PohonRailTests()
     {
-        DispatcherProvider.SetCurrent(new Pengirim());
         typeof(Preferences).GetMethods(BindingFlags.NonPublic | BindingFlags.Static).First(m => m.Name == "SetDefault").Invoke(null, new object[] { new Pref() });
     }
 
@@ -64,7 +74,7 @@ public class PohonRailTests
     [Fact]
     public void RailCheck_ListsRailItemsUnderStagesInCatalogOrder()
     {
-        var page = new PohonRailPage();
+        var page = Baru(() => new PohonRailPage());
         Medan<HashSet<string>>(page, "expandedKeys").Add("A|T|Contoh|Papan Demo");
         Medan<IList>(page, "BoardRowList").Clear();
         Panggil(page, "AddTroubleshootingRow", "Contoh", "Papan Demo");
@@ -84,7 +94,7 @@ public class PohonRailTests
     [Fact]
     public void Boardview_TappedPadShowsItsNetAndComponentPins()
     {
-        var page = PohonRailPage.Boardview();
+        var page = Baru(PohonRailPage.Boardview);
         var papan = Papan();
         Panggil(page, "ApplyBoard", papan, "T");
         var pad = papan.Components["U1"].Pads[0];
@@ -98,7 +108,7 @@ public class PohonRailTests
     [Fact]
     public void Exploration_StageTreeFollowsPowerSequenceOrder()
     {
-        var page = PohonRailPage.Eksplorasi();
+        var page = Baru(PohonRailPage.Eksplorasi);
         var teks = File.ReadAllText(Path.Combine(AkarRepo(), "stubs/Server/content/boards/8dca7fe985c36d4702a5245c/ringan/PmicFiles/PapanDemo.pmic.json"));
         var hasil = PetaBoot.Susun(BerkasPmic.Urai(teks)!);
         Assert.NotNull(hasil);
@@ -113,7 +123,7 @@ public class PohonRailTests
     [Fact]
     public void MeasuredVerdicts_ColourWithinDeviatingAndNoReference()
     {
-        var page = new PohonRailPage();
+        var page = Baru(() => new PohonRailPage());
         HasilUkur.CatatVolt("uji", "VBAT", 3.9);
         HasilUkur.CatatVolt("uji", "PP1V8", 1.2);
         HasilUkur.CatatVolt("uji", "NET_X", 2.0);
@@ -130,12 +140,12 @@ public class PohonRailTests
     [Fact]
     public void UnknownBoardAndMissingRailFile_ShowThePagesOwnMessages()
     {
-        var page = PohonRailPage.Boardview();
+        var page = Baru(PohonRailPage.Boardview);
         PilihanPapan.Kini.Pasang("Tak", "Dikenal", true);
         Panggil(page, "LoadSelectedBoard");
         Assert.Equal(Bahasa.Translate("Papan ini tidak ada di katalog — pilih tipenya dari pohon."), Medan<Label>(page, "statusLabel").Text);
 
-        var rail = new PohonRailPage();
+        var rail = Baru(() => new PohonRailPage());
         Panggil(rail, "ShowBoardFile", "99 Tidak ada");
         Assert.EndsWith(Bahasa.Translate(" — berkasnya tidak ada di papan ini"), Medan<Label>(rail, "netnameLabel").Text);
         Assert.Empty(Medan<IList>(rail, "netRows"));
