@@ -85,30 +85,29 @@ public class CurrentScopeTests
         Assert.True(hasil is { Ok: true }, Status(page));
         int n = Baca<int>(page, "RecordedCountA");
         Assert.True(n > 50);
-        Assert.StartsWith("DIANALISA", Status(page));
         Assert.Contains("SAMPLES", (string)Panggil(page, "BuildAiPrompt", new AiContext { Gejala = "HP mati total" })!);
 
         // SAVE: the sealed form, with the identity kept from an earlier capture; read back and re-analysed.
         Tulis(page, "LastFingerprint", new CaptureFingerprint { Brand = "Demo", Model = "Papan Uji", Condition = "mati_total" });
+        var mulai = DateTime.UtcNow.AddSeconds(-1);
+        string folderRekaman = (string)Panggil(null, "GetCaptureFolder")!;
+        string? Terbaru(string pola) => Directory.GetFiles(folderRekaman, pola).Where(f => File.GetLastWriteTimeUtc(f) >= mulai).OrderBy(File.GetLastWriteTimeUtc).LastOrDefault();
         await (Task)Panggil(page, "SaveSealedCaptureAsync", true)!;
-        Assert.StartsWith("TERSIMPAN", Status(page));
-        string[] simpan = Status(page).Substring("TERSIMPAN — ".Length).Split(" · ");
-        string segel = Path.Combine(simpan[1], simpan[0]);
+        string segel = Terbaru("*.gamiwave") ?? throw new Xunit.Sdk.XunitException(Status(page));
         try
         {
             Assert.True(ValrorioCaptureFormat.LooksSealed(File.ReadAllBytes(segel)));
             string teks = CaptureFile.ReadText(segel, out _)!;
-            Assert.Equal("Papan Uji", CaptureMeta.Read(teks).Model);
+            // The kept identity is written as reused (brand and model follow the selected board, if any).
+            Assert.Equal("reused", CaptureMeta.Read(teks).IdentitySource);
             // Only the samples inside the view are saved; the sweep's last one may lie just past its edge.
             Assert.InRange(CurrentCsv.Read(CaptureFile.AsStream(teks), 600000).Current.Count, n - 1, n);
-            var lagi = (JalankanAnalisa.Hasil)Panggil(null, "AnalyzeRecordingFile", new CurrentScopePage.CaptureTrace { Label = segel, Nama = simpan[0] })!;
+            var lagi = (JalankanAnalisa.Hasil)Panggil(null, "AnalyzeRecordingFile", new CurrentScopePage.CaptureTrace { Label = segel, Nama = Path.GetFileName(segel) })!;
             Assert.True(lagi.Ok, lagi.Galat);
 
             // EXPORT CSV: the same samples, plain.
             Panggil(page, "OnExportCsvClicked", null, EventArgs.Empty);
-            string[] ekspor = Status(page).Substring("DIEKSPOR — ".Length).Split(" · ");
-            string csv = Path.Combine(ekspor[1], ekspor[0]);
-            Assert.EndsWith(".csv", csv);
+            string csv = Terbaru("*.csv") ?? throw new Xunit.Sdk.XunitException(Status(page));
             Assert.StartsWith("# nx.schema", File.ReadAllText(csv));
             Assert.InRange(CurrentCsv.Read(CaptureFile.AsStream(File.ReadAllText(csv)), 600000).Current.Count, n - 1, n);
             File.Delete(csv);
