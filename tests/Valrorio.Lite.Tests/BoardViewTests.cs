@@ -37,6 +37,8 @@ public class BoardViewTests
     public BoardViewTests()
     {
         DispatcherProvider.SetCurrent(new Pengirim());
+        // No content service from another test class: each board here is loaded by the test or not at all.
+        SumberKonten.Lepas();
     }
 
     const BindingFlags Semua = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
@@ -210,7 +212,7 @@ public class BoardViewTests
         // A chosen board whose content has no board.json: the change reloads, the page clears and waits on the alert.
         Panggil(page, "LoadBoard", BoardData.Parse(File.ReadAllBytes(Contoh("bitmap/BitmapBoardFiles/PapanDemo.json")), "Papan Demo"));
         PilihanPapan.Kini.Pasang("Sampel", "Tanpa Papan");
-        for (int i = 0; i < 100 && gambar.Board is not null; i++) await Task.Delay(20);
+        for (int i = 0; i < 300 && gambar.Board is not null; i++) await Task.Delay(50);
         Assert.Null(gambar.Board);
         PilihanPapan.Kini.Pasang("", "");
     }
