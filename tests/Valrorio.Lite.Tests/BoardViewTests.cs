@@ -205,6 +205,8 @@ public class BoardViewTests
     {
         var (page, _, gambar) = Buka();
         typeof(BoardViewPage).GetField("isOnScreen", Semua)!.SetValue(page, true);
+        try
+        {
         PilihanPapan.Kini.Pasang("", "");
         Assert.False(await (Task<bool>)Panggil(page, "PromptAsync")!);
         Assert.Null(gambar.Board);
@@ -214,6 +216,12 @@ public class BoardViewTests
         PilihanPapan.Kini.Pasang("Sampel", "Tanpa Papan");
         for (int i = 0; i < 300 && gambar.Board is not null; i++) await Task.Delay(50);
         Assert.Null(gambar.Board);
-        PilihanPapan.Kini.Pasang("", "");
+        }
+        finally
+        {
+            // Off screen again, so a board chosen by a later test does not reload this page (its alert waits for a window).
+            typeof(BoardViewPage).GetField("isOnScreen", Semua)!.SetValue(page, false);
+            PilihanPapan.Kini.Pasang("", "");
+        }
     }
 }
