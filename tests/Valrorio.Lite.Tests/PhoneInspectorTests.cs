@@ -149,7 +149,8 @@ public class PhoneInspectorTests
         vm.Mulai();
         try
         {
-            for (int i = 0; i < 200 && !vm.TerapkanPerluKetukan; i++) await Task.Delay(100);
+            // The rung and the timeline rows come from the monitor's own events, in either order.
+            for (int i = 0; i < 200 && !(vm.TerapkanPerluKetukan && vm.Timeline.ToArray().Any(r => r.Message.StartsWith("Mode terdeteksi: Adb"))); i++) await Task.Delay(100);
             Assert.Contains("sys.boot_completed=1", vm.TanggaTerbukti);
             Assert.Contains(vm.Timeline, r => r.Message.StartsWith("Mode terdeteksi: Adb"));
             vm.TerapkanCommand.Execute(null);
