@@ -443,16 +443,4 @@ public static class Theme
         public static Color TextDim => active.TextDim;
         public static Color Accent => active.Accent;
     }
-
-    /// Pintasan pendek yang sama, untuk halaman yang menulis <c>Theme.C</c>.
-    public static class C
-    {
-        public static Color PageBg => active.PageBg;
-        public static Color Surface => active.Surface;
-        public static Color SurfaceStroke => active.SurfaceStroke;
-        public static Color Control => active.Control;
-        public static Color TextPrimary => active.TextPrimary;
-        public static Color TextDim => active.TextDim;
-        public static Color Accent => active.Accent;
-    }
 }

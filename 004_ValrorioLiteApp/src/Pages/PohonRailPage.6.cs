@@ -28,22 +28,22 @@ public sealed partial class PohonRailPage : ContentPage,
             FontSize = 11,
             FontAttributes = FontAttributes.Bold,
             CharacterSpacing = 1,
-            TextColor = Theme.C.TextDim
+            TextColor = Theme.ThemeColors.TextDim
         };
         footerLabelB = new Label
         {
             Text = Bahasa.Translate("Belum ada pad terpilih"),
             FontFamily = "Consolas",
             FontSize = 20,
-            TextColor = Theme.C.TextPrimary
+            TextColor = Theme.ThemeColors.TextPrimary
         };
         categoryPicker = new Picker
         {
             FontSize = 12,
             HeightRequest = 36,
             Margin = new Thickness(0, 4, 0, 0),
-            TextColor = Theme.C.TextPrimary,
-            BackgroundColor = Theme.C.Control,
+            TextColor = Theme.ThemeColors.TextPrimary,
+            BackgroundColor = Theme.ThemeColors.Control,
             IsVisible = false
         };
         categoryPicker.SelectedIndexChanged += OnCategoryChanged;
@@ -62,9 +62,9 @@ public sealed partial class PohonRailPage : ContentPage,
         pinHeader.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(44) });
         pinHeader.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
         pinHeader.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        pinHeader.Add(new Label { Text = "Pin", FontSize = 11, FontAttributes = FontAttributes.Bold, TextColor = Theme.C.TextDim });
-        pinHeader.Add(new Label { Text = "Net", FontSize = 11, FontAttributes = FontAttributes.Bold, TextColor = Theme.C.TextDim }, 1, 0);
-        pinHeader.Add(new Label { Text = "Kategori", FontSize = 11, FontAttributes = FontAttributes.Bold, TextColor = Theme.C.TextDim }, 2, 0);
+        pinHeader.Add(new Label { Text = "Pin", FontSize = 11, FontAttributes = FontAttributes.Bold, TextColor = Theme.ThemeColors.TextDim });
+        pinHeader.Add(new Label { Text = "Net", FontSize = 11, FontAttributes = FontAttributes.Bold, TextColor = Theme.ThemeColors.TextDim }, 1, 0);
+        pinHeader.Add(new Label { Text = "Kategori", FontSize = 11, FontAttributes = FontAttributes.Bold, TextColor = Theme.ThemeColors.TextDim }, 2, 0);
 
         // Height is capped at 240 so a long pin list scrolls instead of pushing the search and
         // detail rows down.
@@ -94,7 +94,7 @@ public sealed partial class PohonRailPage : ContentPage,
         {
             Padding = new Thickness(10),
             RowSpacing = 6,
-            BackgroundColor = Theme.C.Surface,
+            BackgroundColor = Theme.ThemeColors.Surface,
             IsVisible = false
         };
         footerHostGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -119,7 +119,7 @@ public sealed partial class PohonRailPage : ContentPage,
             IsVisible = false,
             FontSize = 12,
             FontAttributes = FontAttributes.Bold,
-            TextColor = Theme.C.Accent,
+            TextColor = Theme.ThemeColors.Accent,
             HorizontalOptions = LayoutOptions.Center,
             VerticalOptions = LayoutOptions.Center
         };
@@ -130,7 +130,7 @@ public sealed partial class PohonRailPage : ContentPage,
             VerticalOptions = LayoutOptions.Center,
             BackgroundColor = Colors.Transparent,
             StrokeThickness = 2,
-            Stroke = Theme.C.TextDim,
+            Stroke = Theme.ThemeColors.TextDim,
             StrokeShape = new RoundRectangle { CornerRadius = 4 },
             Content = componentLabel
         };
@@ -146,7 +146,7 @@ public sealed partial class PohonRailPage : ContentPage,
             Text = "Hanya pad",
             FontSize = 11,
             VerticalOptions = LayoutOptions.Center,
-            TextColor = Theme.C.TextDim
+            TextColor = Theme.ThemeColors.TextDim
         });
         TapGestureRecognizer componentTap = new TapGestureRecognizer();
         componentTap.Tapped += OnInfoTapped;
@@ -258,8 +258,8 @@ public sealed partial class PohonRailPage : ContentPage,
             HeightRequest = height,
             Padding = new Thickness(2),
             HorizontalOptions = alignLeft ? LayoutOptions.Start : LayoutOptions.End,
-            BackgroundColor = Theme.C.Surface,
-            Stroke = new SolidColorBrush(Theme.C.SurfaceStroke),
+            BackgroundColor = Theme.ThemeColors.Surface,
+            Stroke = new SolidColorBrush(Theme.ThemeColors.SurfaceStroke),
             StrokeThickness = 1,
             StrokeShape = new RoundRectangle
             {
@@ -566,9 +566,9 @@ public sealed partial class PohonRailPage : ContentPage,
             Placeholder = Bahasa.Translate("Cari netname…"),
             FontSize = 12,
             HeightRequest = 36,
-            TextColor = Theme.C.TextPrimary,
-            PlaceholderColor = Theme.C.TextDim,
-            BackgroundColor = Theme.C.PageBg,
+            TextColor = Theme.ThemeColors.TextPrimary,
+            PlaceholderColor = Theme.ThemeColors.TextDim,
+            BackgroundColor = Theme.ThemeColors.PageBg,
             ClearButtonVisibility = ClearButtonVisibility.WhileEditing
         };
         flagEntry.TextChanged += OnSearchTextChanged3;
