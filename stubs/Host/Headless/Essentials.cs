@@ -1,7 +1,8 @@
 // Stands in for the Windows implementations of MAUI Essentials that the app calls (Preferences, FileSystem,
-// SecureStorage, Clipboard, Launcher, AppInfo, DeviceDisplay, Battery, MainThread). They are given to MAUI
+// SecureStorage, Clipboard, Launcher, AppInfo, DeviceDisplay, Battery, FilePicker, MainThread). They are given to MAUI
 // through its own setters (SetDefault/SetCurrent/SetCustomImplementation); those are internal in the net10.0
-// build, so they are called by reflection. Data lives under LocalApplicationData/<app>/ (XDG_DATA_HOME here).
+// build, so they are called by reflection. Data lives under LocalApplicationData/<app>/ (XDG_DATA_HOME here); that
+// folder and the documents folder are made when missing, as they always exist on Windows.
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
@@ -16,6 +17,8 @@ internal static class Essentials
 {
     internal static void Pasang(string namaApp, HostDispatcher d, TextWriter keluar)
     {
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
         var fs = new SistemBerkas(namaApp);
         Setel(typeof(FileSystem), fs);
         Setel(typeof(Preferences), new Preferensi(Path.Combine(fs.AppDataDirectory, "preferences.json")));
@@ -25,6 +28,7 @@ internal static class Essentials
         Setel(typeof(AppInfo), new InfoApp(namaApp, keluar));
         Setel(typeof(DeviceDisplay), new Layar());
         Setel(typeof(Battery), new Baterai());
+        Setel(typeof(FilePicker), new PemilihBerkas());
         typeof(MainThread).GetMethod("SetCustomImplementation", BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, [(Func<bool>)(() => !d.IsDispatchRequired), (Action<Action>)(a => d.Dispatch(a))]);
     }
@@ -148,6 +152,16 @@ internal static class Essentials
         public AppTheme RequestedTheme => AppTheme.Light;
         public AppPackagingModel PackagingModel => AppPackagingModel.Unpackaged;
         public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
+    }
+
+    /// <summary>The file dialog: it answers the path typed to the host before it opened, else cancelled (null).</summary>
+    private sealed class PemilihBerkas : IFilePicker
+    {
+        public Task<FileResult?> PickAsync(PickOptions? options = null)
+            => Task.FromResult(Windows.Storage.Pickers.PickerFolders.Ambil() is { } p ? new FileResult(p) : null);
+
+        public async Task<IEnumerable<FileResult?>> PickMultipleAsync(PickOptions? options = null)
+            => await PickAsync(options) is { } f ? [f] : [];
     }
 
     /// <summary>The headless display: 1920×1080 at 100 %.</summary>

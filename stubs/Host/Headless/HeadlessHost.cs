@@ -1,12 +1,19 @@
 // Stands in for the Windows desktop host of the WinUI head: runs the MAUI app headless on the calling thread.
-// It builds the MauiApp, sets the dispatcher and Essentials, creates the window through the MAUI Application,
-// then shows the current page as text and reads typed lines (see Bantuan). Used by Application.Start.
+// It builds the MauiApp, sets the dispatcher and Essentials, gives the application, its windows and the shown views
+// their handlers (Penangan.cs), creates the window through the MAUI Application, then shows the top window's page
+// as text and reads typed lines (see Bantuan). Like the platform it lays the shown page out to the window's size,
+// raises Loaded/Unloaded as views come and go from view, shows the shell's flyout, alerts, action sheets, prompts
+// and windows the app opens, answers file pickers with a typed path and ends on Application.Quit.
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Text;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Graphics;
+using Microsoft.Maui.Handlers;
+using Microsoft.Maui.Media;
 using SkiaSharp;
 using ScottPlot.Maui;
 using SkiaSharp.Views.Maui.Controls;
@@ -16,7 +23,7 @@ namespace Valrorio.Stubs.Host;
 public static class HeadlessHost
 {
     internal const string Bantuan =
-        "commands: tap TEXT | type [N] TEXT | pick [N] ITEM | back | save canvas|web [N] FILE | wait TEXT [SECONDS] | show | quit";
+        "commands: tap TEXT | type [N] TEXT | type N (clears) | pick [N] ITEM | file PATH | back | save canvas|web [N] FILE | wait TEXT [SECONDS] | show | quit";
 
     /// <summary>Runs the app that <paramref name="callback"/> makes, reading commands from <paramref name="input"/>
     /// and writing the page text to <paramref name="output"/>, until quit or the end of input.</summary>
@@ -33,11 +40,7 @@ public static class HeadlessHost
             var app = Microsoft.UI.Xaml.Application.Current as MauiWinUIApplication
                 ?? throw new InvalidOperationException("The start callback made no MauiWinUIApplication.");
             app.Luncurkan();
-            var window = (Window)app.Application.CreateWindow(new ActivationState(new MauiContext(app.Services)));
-            ((IWindow)window).Created();
-            ((IWindow)window).Activated();
-            new Sesi(app, window, d, input, output).Jalankan();
-            ((IWindow)window).Destroying();
+            new Sesi(app, d, input, output).Jalankan();
         }
         finally
         {
@@ -46,17 +49,83 @@ public static class HeadlessHost
         }
     }
 
-    private sealed class Sesi(MauiWinUIApplication app, Window window, HostDispatcher d, TextReader input, TextWriter output)
+    private sealed class Sesi
     {
+        private static readonly MethodInfo kirimMuat = typeof(VisualElement).GetMethod("SendLoaded", BindingFlags.Instance | BindingFlags.NonPublic, [typeof(bool)])!;
+        private static readonly MethodInfo kirimLepas = typeof(VisualElement).GetMethod("SendUnloaded", BindingFlags.Instance | BindingFlags.NonPublic, [typeof(bool)])!;
+
+        private readonly MauiWinUIApplication app;
+        private readonly HostDispatcher d;
+        private readonly TextReader input;
+        private readonly TextWriter output;
+        private readonly MauiContext konteks;
         private readonly BlockingCollection<string> baris = new();
         private readonly List<(string Teks, Action Ketuk)> tombol = new();
         private readonly List<InputView> isian = new();
         private readonly List<View> pilihan = new();
         private readonly List<View> kanvas = new();
         private readonly List<WebView> web = new();
+        private readonly List<Window> jendela = new();
+        private readonly List<Dialog> dialog = new();
+        private HashSet<VisualElement> dimuat = new();
+        private Page? ditata;
+        private Size ukuranTata;
+        private bool tataUlang;
         private string? tampilTerakhir, tunggu;
         private DateTime batasTunggu;
         private bool selesai;
+
+        /// <summary>An alert, action sheet or prompt: its buttons, the prompt's entry, and what answers it.</summary>
+        private sealed record Dialog(string? Judul, string? Pesan, Entry? Isian, string?[] Tombol, Action<string?> Jawab);
+
+        internal Sesi(MauiWinUIApplication app, HostDispatcher d, TextReader input, TextWriter output)
+        {
+            (this.app, this.d, this.input, this.output) = (app, d, input, output);
+            konteks = new MauiContext(new LayananPlatform(app.Services, new Dictionary<string, object>
+            {
+                ["Microsoft.Maui.Controls.DisplayAlert"] = (Func<Page, AlertArguments, Task<bool>>)Peringatan,
+                ["Microsoft.Maui.Controls.DisplayActionSheet"] = (Func<Page, ActionSheetArguments, Task<string>>)Lembar,
+                ["Microsoft.Maui.Controls.DisplayPrompt"] = (Func<Page, PromptArguments, Task<string>>)Tanya,
+                ["Microsoft.Maui.ViewCapture"] = (Func<object, Task<IScreenshotResult>>)(asli =>
+                    Task.FromResult<IScreenshotResult>(PenanganTampilan.Potret((asli as TampilanAsli)?.Tampilan) is { } g ? new HasilPotret(g) : null!)),
+            }));
+            var perintah = new CommandMapper<IApplication, ApplicationHandler>(ApplicationHandler.CommandMapper)
+            {
+                [nameof(IApplication.OpenWindow)] = (_, _, a) => Buka((a as OpenWindowRequest)?.State),
+                [nameof(IApplication.CloseWindow)] = (_, _, a) => { if (a is Window w) Tutup(w); },
+                ["Terminate"] = (_, _, _) => selesai = true,
+            };
+            Pasang(app.Application, new PenanganAplikasi(app, perintah));
+            Buka(null);
+        }
+
+        private Window Atas => jendela[^1];
+
+        private void Pasang(IElement e, IElementHandler h)
+        {
+            h.SetMauiContext(konteks);
+            e.Handler = h;
+        }
+
+        /// <summary>Makes a window through the app (its first, or one that OpenWindow asked for) and shows it on top.</summary>
+        private void Buka(IPersistedState? keadaan)
+        {
+            var w = (Window)app.Application.CreateWindow(keadaan is null ? new ActivationState(konteks) : new ActivationState(konteks, keadaan));
+            Pasang(w, new PenanganJendela());
+            if (jendela.Count > 0) ((IWindow)Atas).Deactivated();
+            jendela.Add(w);
+            ((IWindow)w).Created();
+            ((IWindow)w).Activated();
+        }
+
+        /// <summary>Closes a window; the one below shows again. The run ends with the last.</summary>
+        private void Tutup(Window w)
+        {
+            if (!jendela.Remove(w)) return;
+            ((IWindow)w).Destroying();
+            if (jendela.Count == 0) selesai = true;
+            else ((IWindow)Atas).Activated();
+        }
 
         internal void Jalankan()
         {
@@ -82,6 +151,7 @@ public static class HeadlessHost
                 if (baris.IsCompleted) break;
                 if (d.Antrean.TryTake(out var kerja2, 50)) Kerjakan(kerja2);
             }
+            for (int i = jendela.Count - 1; i >= 0; i--) ((IWindow)jendela[i]).Destroying();
         }
 
         private void Kerjakan(Action kerja)
@@ -101,7 +171,12 @@ public static class HeadlessHost
                     case "": case "show": tampilTerakhir = null; break;
                     case "quit": case "exit": selesai = true; break;
                     case "tap": Ketuk(sisa); break;
+                    case "type" when int.TryParse(sisa, out var kosong): Ambil(isian, kosong).Text = ""; break;
                     case "type": { var (n, teks) = Nomor(sisa); Ambil(isian, n).Text = teks; break; }
+                    case "file":
+                        Windows.Storage.Pickers.PickerFolders.Berikut = sisa.Length > 0 ? Path.GetFullPath(sisa) : null;
+                        output.WriteLine("[file] the next picker answers " + (sisa.Length > 0 ? Path.GetFullPath(sisa) : "cancelled"));
+                        break;
                     case "pick": { var (n, item) = Nomor(sisa); Pilih(Ambil(pilihan, n), item); break; }
                     case "back": Kembali(); break;
                     case "save": Simpan(sisa); break;
@@ -141,13 +216,15 @@ public static class HeadlessHost
 
         private void Kembali()
         {
-            var halaman = window.Page;
+            if (dialog.Count > 0) { var dl = dialog[0]; dialog.RemoveAt(0); dl.Jawab(null); return; }
+            var halaman = Atas.Page;
             if (halaman is null) return;
             if (halaman.Navigation.ModalStack.Count > 0) { _ = halaman.Navigation.PopModalAsync(); return; }
             var kini = Kini(halaman);
             if (kini.SendBackButtonPressed()) return;
             var nav = kini.Navigation;
             if (nav.NavigationStack.Count > 1) _ = nav.PopAsync();
+            else if (jendela.Count > 1) ((Application)app.Application).CloseWindow(Atas);
         }
 
         private void Simpan(string sisa)
@@ -157,24 +234,21 @@ public static class HeadlessHost
             if (berkas.Length == 0) throw new HostException("save needs a file name");
             if (jenis == "web")
             {
-                File.WriteAllText(berkas, Ambil(web, n).Source switch
-                {
-                    HtmlWebViewSource h => h.Html ?? "",
-                    UrlWebViewSource u => u.Url ?? "",
-                    _ => "",
-                });
+                File.WriteAllText(berkas, Laman(Ambil(web, n)));
             }
             else
             {
-                switch (Ambil(kanvas, n))
+                var v = Ambil(kanvas, n);
+                if (v is MauiPlot mp)
                 {
-                    case SKSurfaceViewBase sk:
-                        using (var png = sk.Gambar().Encode(SKEncodedImageFormat.Png, 100)) File.WriteAllBytes(berkas, png.ToArray());
-                        break;
-                    case MauiPlot mp:
-                        mp.Refresh();
-                        mp.Gambar!.SavePng(berkas);
-                        break;
+                    mp.Refresh();
+                    mp.Gambar!.SavePng(berkas);
+                }
+                else
+                {
+                    var gambar = PenanganTampilan.Potret(v) ?? throw new HostException($"canvas {n} has no size");
+                    using var png = gambar.Encode(SKEncodedImageFormat.Png, 100);
+                    File.WriteAllBytes(berkas, png.ToArray());
                 }
             }
             output.WriteLine("[saved] " + Path.GetFullPath(berkas));
@@ -183,7 +257,7 @@ public static class HeadlessHost
         /// <summary>The page on top: a modal, else the shown page of a Shell, navigation, tab or flyout page.</summary>
         private Page Kini(Page p) => p switch
         {
-            _ when p.Navigation.ModalStack.Count > 0 && p == window.Page => Kini(p.Navigation.ModalStack[^1]),
+            _ when p.Navigation.ModalStack.Count > 0 && p == Atas.Page => Kini(p.Navigation.ModalStack[^1]),
             Shell s when s.CurrentPage is { } c => Kini(c),
             NavigationPage n when n.CurrentPage is { } c => Kini(c),
             TabbedPage t when t.CurrentPage is { } c => Kini(c),
@@ -195,9 +269,25 @@ public static class HeadlessHost
         {
             tombol.Clear(); isian.Clear(); pilihan.Clear(); kanvas.Clear(); web.Clear();
             var sb = new StringBuilder();
-            if (window.Page is null) return "== (no page) ==\n";
-            var p = Kini(window.Page);
+            if (jendela.Count > 1) sb.Append($"[window {jendela.Count}: {Atas.Title}]\n");
+            if (dialog.Count > 0) { TampilDialog(dialog[0], sb); return sb.ToString(); }
+            if (Atas.Page is null) return sb.Append("== (no page) ==\n").ToString();
+            var p = Kini(Atas.Page);
+            var laci = Atas.Page is Shell s && (s.FlyoutIsPresented || s.FlyoutBehavior == FlyoutBehavior.Locked && s.FlyoutWidth != 0) ? s : null;
+            var c = (IShellController?)laci;
+            var laciIsi = new[] { c?.FlyoutHeader, c?.FlyoutContent, c?.FlyoutFooter }.OfType<View>().ToList();
+            Muat(p, laciIsi);
+            Tata(p);
             sb.Append("== ").Append(string.IsNullOrEmpty(p.Title) ? p.GetType().Name : p.Title).Append(" ==\n");
+            if (laci is not null)
+            {
+                sb.Append("  -- menu --\n");
+                foreach (var v in laciIsi) Telusuri(v, sb);
+                if (c!.FlyoutContent is null)
+                    foreach (var item in laci.Items.Where(i => i.IsVisible && Shell.GetFlyoutItemIsVisible(i)))
+                        Tambah(sb, "tile", item.Title ?? item.Route, () => { laci.CurrentItem = item; laci.FlyoutIsPresented = false; });
+                sb.Append("  -- page --\n");
+            }
             foreach (var t in p.ToolbarItems.Where(t => t.IsEnabled))
             {
                 sb.Append("  [button: ").Append(t.Text).Append("]\n");
@@ -206,6 +296,80 @@ public static class HeadlessHost
             Telusuri(p, sb);
             return sb.ToString();
         }
+
+        private void TampilDialog(Dialog dl, StringBuilder sb)
+        {
+            sb.Append("== ").Append(dl.Judul).Append(" ==\n");
+            if (!string.IsNullOrWhiteSpace(dl.Pesan)) sb.Append("  ").Append(dl.Pesan.Trim()).Append('\n');
+            if (dl.Isian is { } e)
+            {
+                isian.Add(e);
+                sb.Append($"  [entry 1: {e.Placeholder}] {e.Text}\n");
+            }
+            foreach (var b in dl.Tombol.Where(b => !string.IsNullOrEmpty(b)))
+                Tambah(sb, "button", b!, () => { dialog.Remove(dl); dl.Jawab(b); });
+        }
+
+        private Task<bool> Peringatan(Page p, AlertArguments a)
+        {
+            var t = new TaskCompletionSource<bool>();
+            dialog.Add(new(a.Title, a.Message, null, [a.Accept, a.Cancel], b => t.SetResult(b is not null && b == a.Accept)));
+            return t.Task;
+        }
+
+        private Task<string> Lembar(Page p, ActionSheetArguments a)
+        {
+            var t = new TaskCompletionSource<string>();
+            dialog.Add(new(a.Title, null, null, [.. a.Buttons, a.Destruction, a.Cancel], b => t.SetResult(b!)));
+            return t.Task;
+        }
+
+        private Task<string> Tanya(Page p, PromptArguments a)
+        {
+            var t = new TaskCompletionSource<string>();
+            var e = new Entry { Placeholder = a.Placeholder, Text = a.InitialValue };
+            dialog.Add(new(a.Title, a.Message, e, [a.Accept, a.Cancel], b => t.SetResult(b is not null && b == a.Accept ? e.Text : null!)));
+            return t.Task;
+        }
+
+        /// <summary>What the platform does as views come into view: each gets a handler (the first time Loaded
+        /// follows through MAUI), one shown again gets Loaded, one gone from view Unloaded. The pages above the
+        /// shown one get handlers too, so the window's alerts reach MAUI.</summary>
+        private void Muat(Page p, IEnumerable<View> laci)
+        {
+            for (Element? e = p; e is not null; e = e.Parent)
+                if (e is Page atas && atas.Handler is null) Pasang(atas, new PenanganTampilan());
+            if (Atas.Page!.Handler is null) Pasang(Atas.Page, new PenanganTampilan());
+            var baru = p.GetVisualTreeDescendants().Concat(laci.SelectMany(v => v.GetVisualTreeDescendants())).OfType<VisualElement>().ToHashSet();
+            foreach (var v in baru)
+            {
+                if (v.Handler is null) Pasang(v, v is WebView ? new PenanganWeb() : new PenanganTampilan());
+                else if (!dimuat.Contains(v)) kirimMuat.Invoke(v, [false]);
+            }
+            foreach (var v in dimuat.Where(v => !baru.Contains(v))) kirimLepas.Invoke(v, [false]);
+            dimuat = baru;
+        }
+
+        /// <summary>Lays the shown page out to the window's content size (its height less the 32 px title bar),
+        /// again whenever a view in it asks to be measured again.</summary>
+        private void Tata(Page p)
+        {
+            var ukuran = new Size(Atas.Width > 0 ? Atas.Width : 1920, Atas.Height > 32 ? Atas.Height - 32 : 1048);
+            if (p == ditata && !tataUlang && ukuran == ukuranTata) return;
+            if (p != ditata)
+            {
+                if (ditata is not null) ditata.MeasureInvalidated -= Ubah;
+                p.MeasureInvalidated += Ubah;
+                ditata = p;
+            }
+            (tataUlang, ukuranTata) = (false, ukuran);
+            ((IView)p).Measure(ukuran.Width, ukuran.Height);
+            ((IView)p).Arrange(new Rect(Point.Zero, ukuran));
+        }
+
+        private void Ubah(object? sender, EventArgs e) => tataUlang = true;
+
+        private static string Laman(WebView w) => (w.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.WebView2)?.Laman ?? "";
 
         private void Telusuri(Element e, StringBuilder sb)
         {
@@ -218,10 +382,10 @@ public static class HeadlessHost
                     if (!string.IsNullOrWhiteSpace(teks)) sb.Append("  ").Append(teks.Trim()).Append('\n');
                     return;
                 case Button b:
-                    Tambah(sb, "button", b.Text ?? "", () => ((IButton)b).Clicked(), b.IsEnabled);
+                    Tambah(sb, "button", Nama(b, b.Text), () => ((IButton)b).Clicked(), b.IsEnabled);
                     return;
                 case ImageButton ib:
-                    Tambah(sb, "button", ib.AutomationId ?? ib.Source?.ToString() ?? "image", ib.SendClicked, ib.IsEnabled);
+                    Tambah(sb, "button", Nama(ib, null), ib.SendClicked, ib.IsEnabled);
                     return;
                 case InputView iv when iv is Entry or Editor:
                     isian.Add(iv);
@@ -237,19 +401,23 @@ public static class HeadlessHost
                     pilihan.Add(sv);
                     sb.Append($"  [list {pilihan.Count}] = {sv.SelectedItem} (items: {string.Join(" | ", Butir(sv).Take(20))})\n");
                     return;
-                case SKSurfaceViewBase or MauiPlot:
+                case SKSurfaceViewBase or MauiPlot or GraphicsView:
                     kanvas.Add((View)e);
                     sb.Append($"  [canvas {kanvas.Count}]\n");
                     return;
                 case WebView wv:
                     web.Add(wv);
-                    sb.Append($"  [web {web.Count}: {(wv.Source as UrlWebViewSource)?.Url ?? "html"}]\n");
+                    var laman = Laman(wv);
+                    sb.Append($"  [web {web.Count}: {(laman.TrimStart().StartsWith('<') ? "html" : laman)}]\n");
                     return;
                 case View v when Ketukan(v) is { } kv:
+                    // A tap over plain text is one tile; a tap over other controls is a tile too, and its
+                    // controls are walked on.
                     var sub = new List<string>();
-                    Kumpulkan(v, sub);
-                    Tambah(sb, "tile", string.Join(" · ", sub), kv);
-                    return;
+                    bool wadah = Kumpulkan(v, sub);
+                    Tambah(sb, "tile", wadah ? (sub.FirstOrDefault() ?? v.GetType().Name) + " …" : string.Join(" · ", sub), kv);
+                    if (!wadah) return;
+                    break;
             }
             if (e is IVisualTreeElement vt)
                 foreach (var anak in vt.GetVisualChildren().OfType<Element>()) Telusuri(anak, sb);
@@ -262,14 +430,26 @@ public static class HeadlessHost
             if (aktif) tombol.Add((teks, ketuk));
         }
 
-        private static void Kumpulkan(Element e, List<string> teks)
+        /// <summary>Collects the texts under a view; true when it holds a control of its own.</summary>
+        private static bool Kumpulkan(Element e, List<string> teks)
         {
-            if (e is VisualElement { IsVisible: false }) return;
+            bool kendali = false;
+            if (e is VisualElement { IsVisible: false }) return false;
             if (e is Label l && !string.IsNullOrWhiteSpace(TeksLabel(l))) teks.Add(TeksLabel(l).Trim());
             else if (e is Button b && !string.IsNullOrWhiteSpace(b.Text)) teks.Add(b.Text.Trim());
             if (e is IVisualTreeElement vt)
-                foreach (var anak in vt.GetVisualChildren().OfType<Element>()) Kumpulkan(anak, teks);
+                foreach (var anak in vt.GetVisualChildren().OfType<Element>())
+                {
+                    bool sendiri = anak is View { IsVisible: true } av && (av is Button or ImageButton or InputView or Picker or ItemsView
+                        or SKSurfaceViewBase or MauiPlot or GraphicsView or WebView || Ketukan(av) is not null);
+                    kendali |= Kumpulkan(anak, teks) | sendiri;
+                }
+            return kendali;
         }
+
+        /// <summary>A button's text, else its tooltip, else its automation id, as a screen reader names it.</summary>
+        private static string Nama(View v, string? teks)
+            => !string.IsNullOrWhiteSpace(teks) ? teks : ToolTipProperties.GetText(v) as string ?? v.AutomationId ?? "image";
 
         private static string TeksLabel(Label l) => l.FormattedText is { } f ? string.Concat(f.Spans.Select(s => s.Text)) : l.Text ?? "";
 

@@ -1,6 +1,7 @@
 // Stands in for WebView2 (Microsoft.Web.WebView2.Core and the WinUI control Microsoft.UI.Xaml.Controls.WebView2):
-// the members 004 calls, plain. There is no browser engine here: the core keeps its settings, cookies,
-// folder mappings and posted messages; its page events are never raised headless.
+// the members 004 calls, plain. There is no browser engine here: the control keeps what it was last navigated to
+// (an address or an HTML string), the core its settings, cookies, folder mappings and posted messages; page scripts
+// don't run and no page event is raised.
 using Windows.Foundation;
 
 namespace Microsoft.Web.WebView2.Core
@@ -110,7 +111,20 @@ namespace Microsoft.UI.Xaml.Controls
     /// <summary>The WinUI WebView2 control: creates its core once on EnsureCoreWebView2Async.</summary>
     public sealed class WebView2 : Control
     {
+        private Uri? sumber;
+
         public CoreWebView2? CoreWebView2 { get; private set; }
+
+        /// <summary>The last navigation: an address, or the HTML given to NavigateToString.</summary>
+        internal string? Laman { get; private set; }
+
+        public Uri? Source
+        {
+            get => sumber;
+            set { sumber = value; Laman = value?.ToString(); }
+        }
+
+        public void NavigateToString(string htmlContent) { sumber = null; Laman = htmlContent; }
         public event TypedEventHandler<WebView2, CoreWebView2InitializedEventArgs>? CoreWebView2Initialized;
 
         public IAsyncAction EnsureCoreWebView2Async()

@@ -1,5 +1,5 @@
 // Stands in for Microsoft.UI.Windowing (Windows App SDK): AppWindow, its title bar and the overlapped presenter.
-// Plain state; headless there is no native window, so an id of zero has no AppWindow.
+// Plain state; an id of zero (no window) has no AppWindow.
 namespace Microsoft.UI.Windowing
 {
     public enum OverlappedPresenterState { Maximized = 0, Minimized = 1, Restored = 2 }

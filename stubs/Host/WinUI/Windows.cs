@@ -1,6 +1,6 @@
 // Stands in for the Windows Runtime types 004 calls (Windows.Foundation, Windows.UI, Windows.System,
-// Windows.Storage(.Pickers), Windows.ApplicationModel, WinRT.Interop). Only the called members; headless
-// there is no native window, so a window handle is always zero.
+// Windows.Storage(.Pickers), Windows.ApplicationModel, WinRT.Interop). Only the called members. Headless there is
+// no picker dialog: a picker answers the path typed as `file PATH` to the host before it opens (PickerFolders.Berikut).
 namespace Windows.Foundation
 {
     public struct Point
@@ -95,8 +95,8 @@ namespace Windows.Storage.Pickers
     public enum PickerLocationId { DocumentsLibrary = 0 }
 
     /// <summary>
-    /// Save picker. Headless there is no dialog: after InitializeWithWindow it answers the suggested
-    /// name with the first extension, in the user's documents folder.
+    /// Save picker, shown once InitializeWithWindow gave it an owner: it answers the path typed to the host, else
+    /// its suggested name with the first extension in the user's documents folder.
     /// </summary>
     public sealed class FileSavePicker
     {
@@ -115,13 +115,13 @@ namespace Windows.Storage.Pickers
                 string ext = "";
                 foreach (var pilihan in FileTypeChoices.Values)
                     if (pilihan.Count > 0) { ext = pilihan[0]; break; }
-                file = new StorageFile(global::System.IO.Path.Combine(PickerFolders.Documents, SuggestedFileName + ext));
+                file = new StorageFile(PickerFolders.Ambil() ?? global::System.IO.Path.Combine(PickerFolders.Documents, SuggestedFileName + ext));
             }
             return new Windows.Foundation.TaskOperation<StorageFile?>(global::System.Threading.Tasks.Task.FromResult(file));
         }
     }
 
-    /// <summary>Open picker. Headless there is no dialog and so no file is picked: it answers null (cancelled).</summary>
+    /// <summary>Open picker, shown once it has an owner: it answers the path typed to the host, else null (cancelled).</summary>
     public sealed class FileOpenPicker
     {
         public PickerLocationId SuggestedStartLocation { get; set; }
@@ -130,12 +130,21 @@ namespace Windows.Storage.Pickers
         internal nint Owner;
 
         public Windows.Foundation.IAsyncOperation<StorageFile?> PickSingleFileAsync()
-            => new Windows.Foundation.TaskOperation<StorageFile?>(global::System.Threading.Tasks.Task.FromResult<StorageFile?>(null));
+        {
+            var jalur = Owner != 0 ? PickerFolders.Ambil() : null;
+            return new Windows.Foundation.TaskOperation<StorageFile?>(global::System.Threading.Tasks.Task.FromResult(jalur is null ? null : new StorageFile(jalur)));
+        }
     }
 
     internal static class PickerFolders
     {
         internal static string Documents => global::System.Environment.GetFolderPath(global::System.Environment.SpecialFolder.MyDocuments);
+
+        /// <summary>The path the user gave for the next picker (the host's `file PATH`).</summary>
+        internal static string? Berikut;
+
+        /// <summary>Takes the given path: one picker answers it.</summary>
+        internal static string? Ambil() => global::System.Threading.Interlocked.Exchange(ref Berikut, null);
     }
 }
 
@@ -151,7 +160,7 @@ namespace Windows.ApplicationModel
 
 namespace WinRT.Interop
 {
-    /// <summary>HWND of a WinUI window. Headless windows have none: zero.</summary>
+    /// <summary>HWND of a WinUI window.</summary>
     public static class WindowNative
     {
         public static nint GetWindowHandle(object target) => target is Microsoft.UI.Xaml.Window w ? w.Handle : 0;

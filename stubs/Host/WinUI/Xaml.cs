@@ -1,7 +1,8 @@
 // Stands in for WinUI 3 (Windows App SDK): Microsoft.UI.Xaml, .Controls, .Media, .Input, Microsoft.UI.Input,
 // Microsoft.UI.Text and Microsoft.UI (WindowId, Win32Interop). Only the types and members 004 calls, plain:
-// a small element tree with properties and events. Headless, MAUI handlers are not connected, so
-// Handler?.PlatformView is null and 004's casts to these types skip, as on a platform where the cast fails.
+// a small element tree with properties and events. Headless, a view's handler has no WinUI element as its platform
+// view (see Headless/Penangan.cs), so 004's casts to these types skip, as on a platform where the cast fails; a
+// window's platform view is a Window below and a WebView's the WebView2 stand-in.
 using Windows.Foundation;
 
 namespace Microsoft.UI
@@ -139,11 +140,12 @@ namespace Microsoft.UI.Xaml
 
     public delegate void UnhandledExceptionEventHandler(object sender, UnhandledExceptionEventArgs e);
 
-    /// <summary>A WinUI window: its content and activation. Headless windows have no native handle.</summary>
+    /// <summary>A WinUI window: its content, activation and a handle (a number of its own, headless).</summary>
     public class Window
     {
+        private static long nomor;
         public UIElement? Content { get; set; }
-        internal nint Handle => 0;
+        internal nint Handle { get; } = (nint)Interlocked.Increment(ref nomor);
         public event TypedEventHandler<object, WindowActivatedEventArgs>? Activated;
 
         public void Activate() => Activated?.Invoke(this, new WindowActivatedEventArgs());

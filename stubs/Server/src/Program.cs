@@ -15,6 +15,8 @@ Console.WriteLine("VALRORIO_SERVER=" + pelayan.Alamat);
 Console.WriteLine("konten: " + pelayan.FolderKonten);
 var selesai = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; selesai.TrySetResult(); };
+// The web host takes SIGTERM for itself (it only stops listening): the program ends on it too.
+using var henti = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, _ => selesai.TrySetResult());
 AppDomain.CurrentDomain.ProcessExit += (_, _) => selesai.TrySetResult();
 await selesai.Task;
 return 0;

@@ -1,0 +1,113 @@
+// Stands in for MAUI's Windows handlers (Microsoft.Maui.Handlers on the WinUI head): what the platform attaches to
+// the application, to each window and to each view it shows. A view's platform view is a plain object, not a WinUI
+// element, so the app's casts to WinUI types skip; only WebView gets the WebView2 stand-in. Views are measured and
+// arranged through MAUI's cross-platform layout, as the WinUI layout panels do. The handlers' MauiContext adds the
+// services MAUI looks up by key from a platform: alerts, action sheets, prompts and view capture.
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Graphics.Canvas;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
+using Microsoft.Maui.Graphics.Win2D;
+using Microsoft.Maui.Handlers;
+using Microsoft.Maui.Media;
+using SkiaSharp;
+using SkiaSharp.Views.Maui.Controls;
+
+namespace Valrorio.Stubs.Host;
+
+/// <summary>The app's services, plus the platform's own under MAUI's keys.</summary>
+internal sealed class LayananPlatform(IServiceProvider app, IReadOnlyDictionary<string, object> berkunci) : IServiceProvider, IKeyedServiceProvider
+{
+    public object? GetService(Type jenis) => app.GetService(jenis);
+
+    public object? GetKeyedService(Type jenis, object? kunci)
+        => kunci is string k && berkunci.TryGetValue(k, out var s) && jenis.IsInstanceOfType(s) ? s
+            : (app as IKeyedServiceProvider)?.GetKeyedService(jenis, kunci);
+
+    public object GetRequiredKeyedService(Type jenis, object? kunci)
+        => GetKeyedService(jenis, kunci) ?? throw new InvalidOperationException($"No service {jenis} under {kunci}.");
+}
+
+/// <summary>The platform view of a view: it only knows its handler.</summary>
+internal sealed class TampilanAsli(IViewHandler penangan)
+{
+    internal IView? Tampilan => penangan.VirtualView;
+}
+
+/// <summary>The handler of every view but WebView.</summary>
+internal sealed class PenanganTampilan() : ViewHandler<IView, TampilanAsli>(ViewMapper, ViewCommandMapper)
+{
+    protected override TampilanAsli CreatePlatformView() => new(this);
+    public override Size GetDesiredSize(double lebar, double tinggi) => Ukur(VirtualView, lebar, tinggi);
+    public override void PlatformArrange(Rect bingkai) => (VirtualView as ICrossPlatformLayout)?.CrossPlatformArrange(new Rect(Point.Zero, bingkai.Size));
+
+    /// <summary>A layout measures its children; any other view has the size it asks for (none: zero).</summary>
+    internal static Size Ukur(IView v, double lebar, double tinggi) => v is ICrossPlatformLayout l
+        ? l.CrossPlatformMeasure(lebar, tinggi)
+        : new Size(Math.Max(0, double.IsNaN(v.Width) ? 0 : v.Width), Math.Max(0, double.IsNaN(v.Height) ? 0 : v.Height));
+
+    /// <summary>A picture of a drawn view (GraphicsView, SKCanvasView) at its size; null for any other view.</summary>
+    internal static SKImage? Potret(IView? v)
+    {
+        if (v is SKSurfaceViewBase sk) return sk.Gambar();
+        if (v is not GraphicsView g || g.Width < 1 || g.Height < 1) return null;
+        float w = (float)g.Width, h = (float)g.Height;
+        using var sasaran = new CanvasRenderTarget(CanvasDevice.GetSharedDevice(), w, h, 96);
+        using (var sesi = sasaran.CreateDrawingSession())
+        {
+            var kanvas = new W2DCanvas { Session = sesi };
+            if (g.BackgroundColor is { } latar) { kanvas.FillColor = latar; kanvas.FillRectangle(0, 0, w, h); }
+            g.Drawable?.Draw(kanvas, new RectF(0, 0, w, h));
+        }
+        return sasaran.Surface.Snapshot();
+    }
+}
+
+/// <summary>A captured view as MAUI's screenshot result.</summary>
+internal sealed class HasilPotret(SKImage gambar) : IScreenshotResult
+{
+    public int Width => gambar.Width;
+    public int Height => gambar.Height;
+
+    public Task<Stream> OpenReadAsync(ScreenshotFormat format = ScreenshotFormat.Png, int quality = 100)
+        => Task.FromResult<Stream>(new MemoryStream(gambar.Encode(format == ScreenshotFormat.Jpeg ? SKEncodedImageFormat.Jpeg : SKEncodedImageFormat.Png, quality).ToArray()));
+
+    public async Task CopyToAsync(Stream tujuan, ScreenshotFormat format = ScreenshotFormat.Png, int quality = 100)
+    {
+        using var s = await OpenReadAsync(format, quality);
+        await s.CopyToAsync(tujuan);
+    }
+}
+
+/// <summary>MAUI's WebView handler with the WebView2 stand-in: a source is navigated to, scripts answer nothing.</summary>
+internal sealed class PenanganWeb() : WebViewHandler(Peta, Perintah), IWebViewDelegate
+{
+    private static readonly PropertyMapper<IWebView, IWebViewHandler> Peta = new(Mapper)
+    {
+        [nameof(IWebView.Source)] = (h, v) => v.Source?.Load((IWebViewDelegate)h),
+    };
+
+    private static readonly CommandMapper<IWebView, IWebViewHandler> Perintah = new(CommandMapper)
+    {
+        [nameof(IWebView.EvaluateJavaScriptAsync)] = (_, _, a) => (a as EvaluateJavaScriptAsyncRequest)?.SetResult(null!),
+    };
+
+    private Microsoft.UI.Xaml.Controls.WebView2 Asli => (Microsoft.UI.Xaml.Controls.WebView2)PlatformView;
+    protected override object CreatePlatformView() => new Microsoft.UI.Xaml.Controls.WebView2();
+    public override Size GetDesiredSize(double lebar, double tinggi) => PenanganTampilan.Ukur(VirtualView, lebar, tinggi);
+    public void LoadHtml(string? html, string? baseUrl) => Asli.NavigateToString(html ?? "");
+    public void LoadUrl(string? url) => Asli.Source = url is null ? null : new Uri(url, UriKind.RelativeOrAbsolute);
+}
+
+/// <summary>A window's handler: its platform view is a WinUI window stand-in, which has a handle.</summary>
+internal sealed class PenanganJendela : WindowHandler
+{
+    protected override object CreatePlatformElement() => new Microsoft.UI.Xaml.Window();
+}
+
+/// <summary>The application's handler over the WinUI application; the host gives its window and quit commands.</summary>
+internal sealed class PenanganAplikasi(object asli, CommandMapper perintah) : ApplicationHandler(Mapper, perintah)
+{
+    protected override object CreatePlatformElement() => asli;
+}
