@@ -332,9 +332,9 @@ public static class HeadlessHost
             return t.Task;
         }
 
-        /// <summary>What the platform does as views come into view: each gets a handler (the first time Loaded
-        /// follows through MAUI), one shown again gets Loaded, one gone from view Unloaded. The pages above the
-        /// shown one get handlers too, so the window's alerts reach MAUI.</summary>
+        /// <summary>What the platform does as views come into view: each gets a handler and Loaded, one gone from
+        /// view Unloaded (MAUI sends each once until the other). The pages above the shown one get handlers too,
+        /// so the window's alerts reach MAUI.</summary>
         private void Muat(Page p, IEnumerable<View> laci)
         {
             for (Element? e = p; e is not null; e = e.Parent)
@@ -344,7 +344,7 @@ public static class HeadlessHost
             foreach (var v in baru)
             {
                 if (v.Handler is null) Pasang(v, v is WebView ? new PenanganWeb() : new PenanganTampilan());
-                else if (!dimuat.Contains(v)) kirimMuat.Invoke(v, [false]);
+                if (!dimuat.Contains(v)) kirimMuat.Invoke(v, [false]);
             }
             foreach (var v in dimuat.Where(v => !baru.Contains(v))) kirimLepas.Invoke(v, [false]);
             dimuat = baru;
