@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using System.Collections;
 using System.Reflection;
 using Microsoft.Maui.Controls;
@@ -223,5 +224,23 @@ public class BoardViewTests
             typeof(BoardViewPage).GetField("isOnScreen", Semua)!.SetValue(page, false);
             PilihanPapan.Kini.Pasang("", "");
         }
+    }
+
+    [Fact]
+    public void Snapshot_OpensTheImageEditorWindowWithTheBoardsPicture()
+    {
+        using var host = new SesiHost();
+        var page = host.DiUi(() => App.App.Services!.GetRequiredService<BoardViewPage>());
+        host.DiUi(() => { App.App.ShowPage(page); return 0; });
+        Assert.True(host.Tunggu("[button: SNAPSHOT]", 0));
+        // The board is loaded once the page has appeared (appearing loads the picked board: none here).
+        host.DiUi(() => Panggil(page, "LoadBoard", BoardData.Parse(File.ReadAllBytes(Contoh("bitmap/BitmapBoardFiles/PapanDemo.json")), "Papan Demo")));
+        int dari = host.Ketik("tap SNAPSHOT");
+        // The editor opens in its own window; its title says whether the board's canvas gave a picture.
+        Assert.True(host.Tunggu("[window 2: ONION FIXIT — Image Editor]", dari), host.Teks[dari..]);
+        Assert.True(host.Tunggu("Board View — Papan Demo", dari), host.Teks[dari..]);
+        // Closing it returns to the board.
+        dari = host.Ketik("back");
+        Assert.True(host.Tunggu("[button: SNAPSHOT]", dari), host.Teks[dari..]);
     }
 }

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using System.Diagnostics;
 using System.Reflection;
 using Microsoft.Maui.Dispatching;
@@ -189,5 +190,25 @@ public class CurrentScopeTests
         // The cached copy is gone: the page says so rather than rebuilding from the screen.
         var hilang = (JalankanAnalisa.Hasil)Panggil(null, "AnalyzeRecordingFile", new CurrentScopePage.CaptureTrace { Label = berkas, Nama = "x.csv" })!;
         Assert.Contains("OPEN CSV", hilang.Galat);
+    }
+
+    [Fact]
+    public void OpenCsv_LoadsTheFileTheOpenPickerAnswers()
+    {
+        string csv = Path.Combine(Directory.CreateTempSubdirectory().FullName, "tangkapan.csv");
+        File.WriteAllLines(csv, new[] { "time,current_ma" }.Concat(Enumerable.Range(0, 240).Select(i =>
+            string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{i * 0.01:0.00},{40 + i % 60 * 1.5:0.0}"))));
+        using var host = new SesiHost();
+        host.DiUi(() => { Valrorio.Lite.App.App.ShowPage(Valrorio.Lite.App.App.Services!.GetRequiredService<CurrentScopePage>()); return 0; });
+        Assert.True(host.Tunggu("[button: OPEN CSV]", 0));
+
+        // The user picks the file in the page's own open picker.
+        host.Ketik("file " + csv);
+        int dari = host.Ketik("tap OPEN CSV");
+        // A plain CSV has no identity yet: the page asks for it in a window of its own; cancelled, the page is back
+        // with the file's 240 samples, 10 ms apart, on its sweep.
+        Assert.True(host.Tunggu("[window 2: ", dari), host.Teks[dari..]);
+        dari = host.Ketik("tap Cancel");
+        Assert.True(host.Tunggu("DURASI 2.39 s", dari), host.Teks[dari..]);
     }
 }

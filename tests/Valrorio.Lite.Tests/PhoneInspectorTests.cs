@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using System.Runtime.CompilerServices;
 using Valrorio.Core.PhoneInspector.Abstractions;
 using Valrorio.Core.PhoneInspector.Assessment;
@@ -158,5 +159,31 @@ public class PhoneInspectorTests
             Assert.True(HasilAnalisa.AdaDari(SumberHasil.ServiceModeLive));
         }
         finally { vm.HentikanDariLuar(); }
+    }
+
+    [Fact]
+    public void BootStagePage_StartsItsMonitorWhenShown_AndStopsWhenLeft()
+    {
+        using var host = new SesiHost();
+        var vm = host.DiUi(() =>
+        {
+            Valrorio.Lite.App.App.ShowPage(Valrorio.Lite.App.App.Services!.GetRequiredService<Valrorio.Lite.App.AppShell>());
+            return Valrorio.Lite.App.App.Services!.GetRequiredService<ServiceModeLiveViewModel>();
+        });
+        Assert.True(host.Tunggu("==", host.Ketik("show")));
+        Valrorio.Lite.App.AppShell.MintaBukaTab("bootstage");
+        // Nothing but the view's own Loaded handler starts the monitor; its rung and timeline reach the screen.
+        int dari = host.Teks.Length;
+        Assert.True(host.Tunggu("Mode terdeteksi: Adb", dari), host.Teks[dari..]);
+        Assert.True(host.Tunggu("sys.boot_completed=1", dari), host.Teks[dari..]);
+        Assert.Contains("sys.boot_completed=1", vm.TanggaTerbukti);
+
+        // Another page in the window: the view is unloaded and the monitor stops, so no new rows come.
+        host.DiUi(() => { Valrorio.Lite.App.App.ShowPage(new Microsoft.Maui.Controls.ContentPage { Title = "lain" }); return 0; });
+        Assert.True(host.Tunggu("== lain ==", dari));
+        Thread.Sleep(500);
+        int baris = vm.Timeline.Count;
+        Thread.Sleep(3000);
+        Assert.Equal(baris, vm.Timeline.Count);
     }
 }

@@ -151,6 +151,7 @@ public static class HeadlessHost
                 if (baris.IsCompleted) break;
                 if (d.Antrean.TryTake(out var kerja2, 50)) Kerjakan(kerja2);
             }
+            foreach (var v in dimuat) kirimLepas.Invoke(v, [false]);
             for (int i = jendela.Count - 1; i >= 0; i--) ((IWindow)jendela[i]).Destroying();
         }
 

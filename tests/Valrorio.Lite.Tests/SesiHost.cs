@@ -1,0 +1,59 @@
+using System.Collections.Concurrent;
+using Microsoft.Maui.ApplicationModel;
+using Xunit;
+
+namespace Valrorio.Lite.Tests;
+
+/// <summary>The program's own start (WinUI App -> MauiProgram on the headless host of stubs/Host) in this process,
+/// driven by typed lines as a user types them. Past the licence gate a page from the app's services is shown,
+/// as the try harness does.</summary>
+sealed class SesiHost : IDisposable
+{
+    sealed class Pembaca(BlockingCollection<string> baris) : TextReader
+    {
+        public override string? ReadLine() => baris.TryTake(out var l, Timeout.Infinite) ? l : null;
+    }
+
+    readonly BlockingCollection<string> baris = new();
+    readonly StringWriter keluar = new();
+    readonly TextWriter tulis;
+    readonly Thread utas;
+
+    public SesiHost()
+    {
+        // No server answers here: the splash's steps fail over to the account gate, as on a machine offline.
+        Environment.SetEnvironmentVariable("VALRORIO_SERVER", "http://127.0.0.1:9");
+        tulis = TextWriter.Synchronized(keluar);
+        utas = new Thread(() => Valrorio.Stubs.Host.HeadlessHost.Run(_ => new Valrorio.Lite.App.WinUI.App(), new Pembaca(baris), tulis)) { IsBackground = true };
+        utas.Start();
+        Assert.True(Tunggu("SIGN IN", 0, 120), Teks);
+    }
+
+    public string Teks { get { lock (tulis) return keluar.ToString(); } }
+
+    /// <summary>Types a line; returns where its output starts.</summary>
+    public int Ketik(string l)
+    {
+        int dari = Teks.Length;
+        baris.Add(l);
+        return dari;
+    }
+
+    /// <summary>Waits until the host has printed <paramref name="teks"/> after <paramref name="dari"/>.</summary>
+    public bool Tunggu(string teks, int dari, double detik = 60)
+    {
+        for (var batas = DateTime.UtcNow.AddSeconds(detik); DateTime.UtcNow < batas; Thread.Sleep(50))
+            if (Teks.IndexOf(teks, dari, StringComparison.Ordinal) >= 0) return true;
+        return false;
+    }
+
+    /// <summary>Runs on the app's UI thread and waits for it.</summary>
+    public T DiUi<T>(Func<T> kerja) => MainThread.InvokeOnMainThreadAsync(kerja).GetAwaiter().GetResult();
+
+    public void Dispose()
+    {
+        baris.Add("quit");
+        baris.CompleteAdding();
+        Assert.True(utas.Join(60_000), "the host did not end");
+    }
+}
