@@ -41,10 +41,24 @@ public class HalamanPapanTests
         public T Get<T>(string k, T d, string s = null) => isi.TryGetValue(k, out var v) && v is T t ? t : d;
     }
 
-    /// <summary>Dispatcher dan preferensi pengganti host, untuk halaman tanpa jendela.</summary>
+    /// <summary>
+    /// Utas UI pengganti: yang dikirim ke konteks ini (lanjutan await halaman) menunggu sampai tes menjalankannya
+    /// di utasnya sendiri, satu per satu, seperti di utas UI aplikasi.
+    /// </summary>
+    sealed class UtasUi : SynchronizationContext
+    {
+        readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object)> antrean = new();
+        public override void Post(SendOrPostCallback d, object s) => antrean.Add((d, s));
+        public void Jalankan(int ms) { while (antrean.TryTake(out var k, ms)) { k.Item1(k.Item2); ms = 0; } }
+    }
+
+    static readonly UtasUi ui = new();
+
+    /// <summary>Dispatcher, utas UI dan preferensi pengganti host, untuk halaman tanpa jendela.</summary>
     static void Host()
     {
         DispatcherProvider.SetCurrent(new Pengirim());
+        SynchronizationContext.SetSynchronizationContext(ui);
         typeof(Microsoft.Maui.Storage.Preferences).GetMethods(Semua).First(m => m.Name == "SetDefault").Invoke(null, new object[] { new Pref() });
     }
 
@@ -81,34 +95,20 @@ public class HalamanPapanTests
         SumberKonten.Pasang(l);
     }
 
-    static async Task Tunggu(Func<bool> syarat)
+    static void Tunggu(Func<bool> syarat)
     {
-        for (int i = 0; i < 300 && !syarat(); i++) await Task.Delay(50);
+        for (int i = 0; i < 300 && !syarat(); i++) ui.Jalankan(50);
         Assert.True(syarat());
     }
 
-    /// <summary>
-    /// A DetailHpPage with the tab opened and loaded. Now and then the first page of a test process never
-    /// finishes its first package load (not yet explained, see the README); a second page is then tried once.
-    /// </summary>
-    static async Task<DetailHpPage> BukaTab(string merek, string tipe, Func<DetailHpPage, bool> selesai)
-    {
-        for (int coba = 0; ; coba++)
-        {
-            var page = new DetailHpPage();
-            Panggil(page, "OpenTab", merek, tipe, "");
-            for (int i = 0; i < 200 && !selesai(page); i++) await Task.Delay(50);
-            if (selesai(page) || coba == 1) return page;
-        }
-    }
-
     [Fact]
-    public async Task DetailHp_PapanDemoMembukaRailPmicBlokRfDanPapannya()
+    public void DetailHp_PapanDemoMembukaRailPmicBlokRfDanPapannya()
     {
         string rf = File.ReadAllText(Path.Combine(Akar(), "d4287d1905e71d1f046cda8e/ringan/PmicFiles/S1.rf.json"));
         Layanan("Contoh", "Papan Demo", Paket("8dca7fe985c36d4702a5245c", ("PmicFiles/PapanDemo.rf.json", rf)));
-        var page = await BukaTab("Contoh", "Papan Demo", p => Baca<object>(p, "boardData") != null);
-        Assert.NotNull(Baca<object>(page, "boardData"));
+        var page = new DetailHpPage();
+        Panggil(page, "OpenTab", "Contoh", "Papan Demo", "");
+        Tunggu(() => Baca<object>(page, "boardData") != null);
 
         var pmic = Baca<BerkasPmic.BoardDocument>(page, "pendingPmicFile");
         Assert.NotEmpty(pmic.Baris);
@@ -119,35 +119,36 @@ public class HalamanPapanTests
     }
 
     [Fact]
-    public async Task DetailHp_PapanTanpaPmicJsonAtauTanpaPaket_PesanHalaman()
+    public void DetailHp_PapanTanpaPmicJsonAtauTanpaPaket_PesanHalaman()
     {
         Layanan("Sampel", "S2", Paket("5cd74b14f8d2c2fd2566cc22"));
-        string pesan = Bahasa.Translate("Papan ini belum punya uraian pin — barisnya dilepas dari daftar.");
-        var page = await BukaTab("Sampel", "S2", p => Baca<Label>(p, "hintLabel").Text == pesan);
+        var page = new DetailHpPage();
+        Panggil(page, "OpenTab", "Sampel", "S2", "");
         var hint = Baca<Label>(page, "hintLabel");
-        Assert.Equal(pesan, hint.Text);
+        string pesan = Bahasa.Translate("Papan ini belum punya uraian pin — barisnya dilepas dari daftar.");
+        Tunggu(() => hint.Text == pesan);
         Assert.Contains("Sampel/S2", Baca<HashSet<string>>(page, "favoriteTypes"));
         Assert.Null(Baca<object>(page, "pendingPmicFile"));
 
         // A unit that is not activated gets no package: the page says the board cannot be downloaded.
         Layanan("Sampel", "S2", null);
         Panggil(page, "OpenTab", "Sampel", "S1", "");
-        await Tunggu(() => hint.Text.StartsWith(Bahasa.Translate("Papan ini tidak dapat diunduh")));
+        Tunggu(() => hint.Text.StartsWith(Bahasa.Translate("Papan ini tidak dapat diunduh")));
     }
 
     [Fact]
-    public async Task PetaBoot_PetaPapanDemoTersusun_PapanTanpaPmicDitolak()
+    public void PetaBoot_PetaPapanDemoTersusun_PapanTanpaPmicDitolak()
     {
         Layanan("Contoh", "Papan Demo", Paket("8dca7fe985c36d4702a5245c"));
         var page = new PetaBootPage();
         var web = Baca<WebView>(page, "mapWeb");
         Panggil(page, "OpenBoard", "Contoh", "Papan Demo", "");
-        await Tunggu(() => Baca<object>(page, "mapResult") != null);
+        Tunggu(() => Baca<object>(page, "mapResult") != null);
         Assert.Contains("<html", ((HtmlWebViewSource)web.Source).Html, StringComparison.OrdinalIgnoreCase);
 
         Layanan("Sampel", "S2", Paket("5cd74b14f8d2c2fd2566cc22"));
         Panggil(page, "OpenBoard", "Sampel", "S2", "");
-        await Tunggu(() => ((HtmlWebViewSource)web.Source).Html.Contains(".pmic.json"));
+        Tunggu(() => ((HtmlWebViewSource)web.Source).Html.Contains(".pmic.json"));
         Assert.Null(Baca<object>(page, "mapResult"));
     }
 
