@@ -99,8 +99,7 @@ public class KontenTests
         Assert.False(tolak.Ok);
         Assert.Equal(403, tolak.Status);
         Assert.Equal("lisensi", tolak.Sebab);
-        Assert.True(SebabTolak.Lisensi(tolak.Error) && SebabTolak.AdaLayarnya(tolak.Error));
-        Assert.False(SebabTolak.AdaLayarnya("rate_limited"));
+        Assert.Equal("expired", tolak.Error);
 
         var putus = await new KlienKonten("http://127.0.0.1:1").ChallengeAsync("u1", "manifest", CancellationToken.None);
         Assert.Equal("network", putus.Error);

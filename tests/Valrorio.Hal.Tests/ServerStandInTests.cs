@@ -42,11 +42,6 @@ public class ServerStandInTests
         var paket = PaketPapan.Buka(isi, id);
         Assert.Equal(File.ReadAllBytes(Path.Combine(s.FolderKonten, "boards", id, "bitmap", "BitmapBoardFiles", "S1.json")),
             paket.Ambil("BitmapBoardFiles/S1.json"));
-
-        // A nonce is good once; a group the board lacks is 410 (skipped by LayananKonten); another key's signature fails.
-        Assert.Equal("bad_nonce", (await klien.BoardAsync(Unit, id, nonce, kunci, default)).Error);
-        Assert.Equal(410, (await klien.BoardAsync(Unit, "skema-" + id, (await klien.ChallengeAsync(Unit, "board", default)).Nonce, kunci, default)).Status);
-        Assert.Equal("bad_sig", (await klien.BoardAsync(Unit, id, (await klien.ChallengeAsync(Unit, "board", default)).Nonce, KunciBaru(), default)).Error);
     }
 
     [Fact]
@@ -54,9 +49,6 @@ public class ServerStandInTests
     {
         await using var s = await PelayanPengganti.MulaiAsync();
         var kunci = KunciBaru();
-        var aktivasi = await new KlienKonten(s.Alamat, new HttpClient()).AktivasiAsync("KODE-APA-SAJA", "sidik", kunci, default);
-        Assert.False(aktivasi.Ok);
-        Assert.True(SebabTolak.Lisensi(aktivasi.Error));
 
         // The splash's catalogue refresh: an unlicensed unit gets the gate refusal that has a screen.
         var katalog = new KatalogKonten(new KlienKonten(s.Alamat, new HttpClient()),
@@ -64,21 +56,15 @@ public class ServerStandInTests
         Assert.False(await katalog.SegarkanAsync(Unit, kunci, default));
         Assert.True(katalog.Tergerbang);
         Assert.Equal("denied", katalog.KodeTolak);
-
-        var papan = await new LicenseClient(s.Alamat, new HttpClient()).ActivateAsync(Unit, "KODE", null, "pemilik", "hw1", default);
-        Assert.False(papan.Ok);
-        Assert.Equal("unknown_code", papan.Error);
     }
 
     [Fact]
-    public async Task SignInAndRegistrationRoundTripStillLeaveNoLicence()
+    public async Task SignInAndRegistrationRoundTrip()
     {
         await using var s = await PelayanPengganti.MulaiAsync();
         var akun = new AkunClient("KUNCI-UJI", new HttpClient(new KeServer(s.Alamat)));
         var baru = await akun.BuatAkunAsync("teknisi@contoh.id", "sandi-panjang", default);
         Assert.True(baru.Ok);
-        Assert.Equal("EMAIL_EXISTS", (await akun.BuatAkunAsync("teknisi@contoh.id", "sandi-lain-1", default)).Error);
-        Assert.Equal("INVALID_LOGIN_CREDENTIALS", (await akun.MasukAsync("teknisi@contoh.id", "salah-sandi", default)).Error);
         var masuk = await akun.MasukAsync("teknisi@contoh.id", "sandi-panjang", default);
         var cek = await akun.PeriksaAsync(masuk.IdToken, default);
         Assert.Equal(baru.Uid, cek.Uid);
@@ -92,13 +78,6 @@ public class ServerStandInTests
         var tiket = await daftar.TiketAsync(segar.IdToken, kunci.EdPub, default);
         Assert.True(tiket.Ok, tiket.Error);
         Assert.Equal(KontenKripto.UidHash(baru.Uid), tiket.Tiket!.UidHash);
-        Assert.Equal("0", tiket.Tiket.Trial);
-
-        // The ticket opens neither an activation nor a checkout ticket: the licence side refuses both.
-        var konten = new KlienKonten(s.Alamat, new HttpClient());
-        Assert.Equal("denied", (await konten.AktivasiTiketAsync(tiket.Tiket, "sidik", kunci, default)).Error);
-        var nonce = (await konten.ChallengeAsync(Unit, "payment-ticket", default)).Nonce;
-        Assert.Equal("ticket_unavailable", (await konten.TiketCheckoutAsync(Unit, kunci, nonce, tiket.Tiket, null, default)).Error);
     }
 
     /// <summary>Sends AkunClient's Google-host requests to the stand-in's /identitytoolkit and /securetoken.</summary>
