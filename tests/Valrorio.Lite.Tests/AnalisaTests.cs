@@ -32,13 +32,20 @@ public class AnalisaTests
         }
         var h = JalankanAnalisa.DariLarik(t.ToArray(), a.ToArray(), "uji");
         Assert.True(h.Ok, h.Galat);
-        Assert.NotEmpty(h.Pola.Ranked);
-        Assert.NotNull(h.Fase);
-        Assert.NotNull(h.Keadaan);
+        // Each step of the input is one power state, at its time and level, all in one boot attempt.
+        Assert.Equal(new[] { (SegmentKind.Idle, 0d, 0.2), (SegmentKind.Plateau, 300, 300), (SegmentKind.Plateau, 319, 40), (SegmentKind.Plateau, 900, 120), (SegmentKind.Active, 1597, 179.7) },
+            h.Garis.Entries.Select(e => (e.Segment.Kind, e.Segment.StartMilliseconds, Math.Round(e.Segment.LevelMilliAmps, 1))));
+        Assert.Single(h.Garis.Attempts);
+        // Still changing at the end: "booted, then stopped" is shown, the phases reached F3 and none is called the stop.
+        Assert.Equal("P6", Assert.Single(h.Pola.Shown).Id);
+        Assert.Equal(3, h.Fase.ReachedPhase);
+        Assert.Equal(-1, h.Fase.StoppedAtPhase);
+        Assert.Equal(BlockState.Proven, h.Keadaan.Blok["pmic"]);
+        Assert.Equal(BlockState.Untested, h.Keadaan.Blok["kernel"]);
 
         var kosong = JalankanAnalisa.DariLarik(new double[0], new double[0], "kosong");
         Assert.False(kosong.Ok);
-        Assert.NotEmpty(kosong.Galat);
+        Assert.Equal(Valrorio.Lite.App.Bahasa.Translate("Rekaman di layar berisi kurang dari dua titik."), kosong.Galat);
         Assert.False(JalankanAnalisa.DariTeks("", "x").Ok);
     }
 

@@ -197,7 +197,12 @@ public class BoardViewTests
         var (page, _, _) = Buka();
         Panggil(page, "OnSnapshotClicked", null, EventArgs.Empty);
         for (int i = 0; i < 100 && Medan<ImageEditorPage?>(page, "imageEditor") is null; i++) await Task.Delay(20);
-        Assert.NotNull(Medan<ImageEditorPage?>(page, "imageEditor"));
+        // Headless the canvas has no platform view to capture: the editor opens without an image, its status line
+        // showing the page's warning caption.
+        var editor = typeof(ImageEditorPage).GetField("_editor", Semua)!.GetValue(Medan<ImageEditorPage?>(page, "imageEditor"))!;
+        object? Isi(string nama) => editor.GetType().GetField(nama, Semua)!.GetValue(editor);
+        Assert.Null(Isi("image"));
+        Assert.Equal("⚠ board snapshot failed — ", ((Label)Isi("pesanGambar")!).Text);
     }
 
     [Fact]

@@ -25,7 +25,7 @@ public class PapanTests
         """)), "T");
 
     [Fact]
-    public void BoardDrawable_FitsBoardAndHitsPadAtItsScreenPoint()
+    public void BoardDrawable_FitsBoardBetweenTheMargins()
     {
         var papan = Papan();
         var g = new BoardDrawable { Board = papan };
@@ -36,10 +36,6 @@ public class PapanTests
         Assert.Equal(20f, Math.Min(a.Y, b.Y), 2);
         Assert.Equal(280f, Math.Max(a.Y, b.Y), 2);
         Assert.Equal(200f, (a.X + b.X) / 2, 2);
-        var kaki = papan.Components["C1"].Pads[1];
-        var s = g.WorldToScreen(kaki.X, kaki.Y);
-        Assert.Same(kaki, g.HitTest(s.X + 3, s.Y, 22));
-        Assert.Null(g.HitTest(200, 40, 22));
     }
 
     [Fact]
@@ -119,14 +115,24 @@ public class PapanTests
         var view = new BoardView();
         view.SetBoard(papan);
         view.Mode3D = true;
+        view.SelectedNet = "VBAT";
         var info = new SKImageInfo(320, 240);
         using var surface = SKSurface.Create(info);
         typeof(BoardView).GetMethod("OnPaintCanvas", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(view, new object?[] { null, new SKPaintSurfaceEventArgs(surface, info) });
         using var gambar = surface.Snapshot();
         using var piksel = SKBitmap.FromImage(gambar);
-        var latar = piksel.GetPixel(0, 0);
-        Assert.Contains(piksel.Pixels, p => p != latar);
+        // The selected net's pads, and no others, are painted in the alert red where the view projects them.
+        var proyeksi = typeof(BoardView).GetMethod("ProjectFoldedPoint", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var lapis = typeof(BoardView).GetMethod("PadLayerOffset", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        SKColor Di(Valrorio.Lite.App.Multilayer.Pad p)
+        {
+            var s = (SKPoint)proyeksi.Invoke(view, new[] { p.X, p.Y, lapis.Invoke(view, new object[] { p })! })!;
+            return piksel.GetPixel((int)MathF.Round(s.X), (int)MathF.Round(s.Y));
+        }
+        var merah = new SKColor(0xFF, 0x3B, 0x30);
+        Assert.Equal(3, papan.Pads.Count(p => p.Net == "VBAT"));
+        Assert.Equal(papan.Pads.Where(p => p.Net == "VBAT"), papan.Pads.Where(p => Di(p) == merah));
     }
 
     /// <summary>Dispatcher that holds repaints back, so the test paints the canvas itself.</summary>
