@@ -46,15 +46,8 @@ public class CurrentScopeTests
 
     CurrentScopePage Halaman(ProbeService probe)
     {
-        // Other classes set their own provider too: the page is made again until it holds this one.
-        CurrentScopePage page;
-        int coba = 0;
-        do
-        {
-            DispatcherProvider.SetCurrent(Dispatcher);
-            page = new CurrentScopePage(probe);
-        }
-        while (!ReferenceEquals(page.Dispatcher, Dispatcher) && ++coba < 20);
+        DispatcherProvider.SetCurrent(Dispatcher);
+        var page = new CurrentScopePage(probe);
         Tulis(page, "WindowLength", 1.0);
         return page;
     }
@@ -90,12 +83,17 @@ public class CurrentScopeTests
         // SAVE: the sealed form, with the identity kept from an earlier capture; read back and re-analysed.
         Tulis(page, "LastFingerprint", new CaptureFingerprint { Brand = "Demo", Model = "Papan Uji", Condition = "mati_total" });
         var mulai = DateTime.UtcNow.AddSeconds(-1);
-        string folderRekaman = (string)Panggil(null, "GetCaptureFolder")!;
-        string? Terbaru(string pola) => Directory.GetFiles(folderRekaman, pola).Where(f => File.GetLastWriteTimeUtc(f) >= mulai).OrderBy(File.GetLastWriteTimeUtc).LastOrDefault();
-        await (Task)Panggil(page, "SaveSealedCaptureAsync", true)!;
-        string segel = Terbaru("*.gamiwave") ?? throw new Xunit.Sdk.XunitException(Status(page));
+        // The capture folder lies in the documents folder the platform names (XDG_DOCUMENTS_DIR here): a temporary one.
+        string? dokumenAsli = Environment.GetEnvironmentVariable("XDG_DOCUMENTS_DIR");
+        string dokumen = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", dokumen);
         try
         {
+            string folderRekaman = (string)Panggil(null, "GetCaptureFolder")!;
+            Assert.StartsWith(dokumen, folderRekaman);
+            string? Terbaru(string pola) => Directory.GetFiles(folderRekaman, pola).Where(f => File.GetLastWriteTimeUtc(f) >= mulai).OrderBy(File.GetLastWriteTimeUtc).LastOrDefault();
+            await (Task)Panggil(page, "SaveSealedCaptureAsync", true)!;
+            string segel = Terbaru("*.gamiwave") ?? throw new Xunit.Sdk.XunitException(Status(page));
             Assert.True(ValrorioCaptureFormat.LooksSealed(File.ReadAllBytes(segel)));
             string teks = CaptureFile.ReadText(segel, out _)!;
             // The kept identity is written as reused (brand and model follow the selected board, if any).
@@ -110,9 +108,12 @@ public class CurrentScopeTests
             string csv = Terbaru("*.csv") ?? throw new Xunit.Sdk.XunitException(Status(page));
             Assert.StartsWith("# nx.schema", File.ReadAllText(csv));
             Assert.InRange(CurrentCsv.Read(CaptureFile.AsStream(File.ReadAllText(csv)), 600000).Current.Count, n - 1, n);
-            File.Delete(csv);
         }
-        finally { File.Delete(segel); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", dokumenAsli);
+            Directory.Delete(dokumen, true);
+        }
 
         // Quick verdict into the journal beside the analysed recording.
         string folder = Directory.CreateTempSubdirectory().FullName;
