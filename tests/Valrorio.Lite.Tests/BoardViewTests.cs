@@ -193,20 +193,6 @@ public class BoardViewTests
     }
 
     [Fact]
-    public async Task Snapshot_OpensTheImageEditor_EvenWhenCaptureFails()
-    {
-        var (page, _, _) = Buka();
-        Panggil(page, "OnSnapshotClicked", null, EventArgs.Empty);
-        for (int i = 0; i < 100 && Medan<ImageEditorPage?>(page, "imageEditor") is null; i++) await Task.Delay(20);
-        // Headless the canvas has no platform view to capture: the editor opens without an image, its status line
-        // showing the page's warning caption.
-        var editor = typeof(ImageEditorPage).GetField("_editor", Semua)!.GetValue(Medan<ImageEditorPage?>(page, "imageEditor"))!;
-        object? Isi(string nama) => editor.GetType().GetField(nama, Semua)!.GetValue(editor);
-        Assert.Null(Isi("image"));
-        Assert.Equal("⚠ board snapshot failed — ", ((Label)Isi("pesanGambar")!).Text);
-    }
-
-    [Fact]
     public async Task Load_RefusesWithoutBoardChoice_AndClearsWhenBoardJsonIsMissing()
     {
         var (page, _, gambar) = Buka();

@@ -92,7 +92,8 @@ public class CurrentScopeTests
         {
             string folderRekaman = (string)Panggil(null, "GetCaptureFolder")!;
             Assert.StartsWith(dokumen, folderRekaman);
-            string? Terbaru(string pola) => Directory.GetFiles(folderRekaman, pola).Where(f => File.GetLastWriteTimeUtc(f) >= mulai).OrderBy(File.GetLastWriteTimeUtc).LastOrDefault();
+            // A window with a handle saves through the save picker, into the documents folder itself.
+            string? Terbaru(string pola) => Directory.GetFiles(dokumen, pola, SearchOption.AllDirectories).Where(f => File.GetLastWriteTimeUtc(f) >= mulai).OrderBy(File.GetLastWriteTimeUtc).LastOrDefault();
             await (Task)Panggil(page, "SaveSealedCaptureAsync", true)!;
             string segel = Terbaru("*.gamiwave") ?? throw new Xunit.Sdk.XunitException(Status(page));
             Assert.True(ValrorioCaptureFormat.LooksSealed(File.ReadAllBytes(segel)));
