@@ -1,9 +1,12 @@
 using System.Collections;
+using System.IO.Compression;
 using System.Reflection;
 using System.Text;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Storage;
+using Valrorio.App.Konten;
+using Valrorio.App.Services;
 using Valrorio.Lite.App;
 using Valrorio.Lite.App.Analysis;
 using Valrorio.Lite.App.BoardViewer;
@@ -149,6 +152,36 @@ public class PohonRailTests
         Panggil(rail, "ShowBoardFile", "99 Tidak ada");
         Assert.EndsWith(Bahasa.Translate(" — berkasnya tidak ada di papan ini"), Medan<Label>(rail, "netnameLabel").Text);
         Assert.Empty(Medan<IList>(rail, "netRows"));
+    }
+
+    [Fact]
+    public void RailCheck_EachTappedItemOpensItsOwnFileWithItsNetCount()
+    {
+        var zip = new MemoryStream();
+        using (var z = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            foreach (var (nama, isi) in new[] { ("01 Battery input", "VBAT,0.38\nGND,0\n"), ("01 Power button", "PWR_KEY,0.45\n") })
+                using (var s = new StreamWriter(z.CreateEntry("BoardSolutionFiles/RAIL CHECK/" + nama + ".txt").Open())) s.Write(isi);
+        var layanan = new LayananKonten(new SecretStore(), "http://127.0.0.1:9");
+        typeof(LayananKonten).GetProperty("Paket")!.SetValue(layanan, PaketPapan.Buka(zip.ToArray(), "uji"));
+        SumberKonten.Pasang(layanan);
+        try
+        {
+            var page = Baru(() => new PohonRailPage());
+            PilihanPapan.Kini.Pasang("Contoh", "Papan Demo");
+            Panggil(page, "ApplyBoard", Papan(), "T");
+            Medan<IList>(page, "BoardRowList").Clear();
+            Panggil(page, "BuildSolutionStageRows", "Contoh", "Papan Demo");
+            var baris = Medan<List<PohonRailPage.Baris>>(page, "BoardRowList");
+            string Ketuk(string teks)
+            {
+                Panggil(page, "HandleRowClick", new Label { BindingContext = baris.First(b => b.Teks == teks) }, true);
+                return Medan<Label>(page, "netnameLabel").Text;
+            }
+            Assert.Equal("Battery input — 2" + Bahasa.Translate(" titik ukur"), Ketuk("1. Battery input"));
+            Assert.Equal("Power button — 1" + Bahasa.Translate(" titik ukur") + ", 1" + Bahasa.Translate(" tidak ada di papan"), Ketuk("1. Power button"));
+            Assert.Equal("PWR_KEY", Assert.Single(Medan<IEnumerable<PohonRailPage.BarisUkur>>(page, "netRows")).Net);
+        }
+        finally { SumberKonten.Lepas(); }
     }
 
     static string AkarRepo([System.Runtime.CompilerServices.CallerFilePath] string f = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(f)!, "../.."));

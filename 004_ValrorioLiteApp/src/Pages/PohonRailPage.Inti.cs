@@ -144,7 +144,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     public sealed class BoardInfo
     {
         public string Brand = "", Series = "", Subtype = "", Variant = "", Package = "", Layer = "", Footprint = "", Stackup = "", Connector = "",
-            Model3 = "", Region = "", Technology = "", Notes = "", Kunci = "";
+            Model3 = "", Region = "", Technology = "", Notes = "";
+        // Identitas entri riwayat: PushHistoryEntry mencocokkan entri baru dengan yang sudah ada lewat kunci ini.
+        public string Kunci => Brand + "|" + Series + "|" + Version + "|" + Technology;
         // Version 1 = boardview 2 layer, 2 = guide (foto), 3 = multilayer.
         public int Version = 1, Index, Mode;
         public float Scale, OffsetX, OffsetY;
