@@ -224,4 +224,51 @@ public class BoardViewTests
             PilihanPapan.Kini.Pasang("", "");
         }
     }
+
+    [Fact]
+    public async Task NewBoardPick_ReloadsThenAsks_CancelKeepsTheValues_ConfirmLoadsValuesCsv()
+    {
+        var zip = new MemoryStream();
+        using (var z = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create, true))
+        using (var s = z.CreateEntry("BitmapBoardFiles/PapanDemo.json").Open())
+            s.Write(File.ReadAllBytes(Contoh("bitmap/BitmapBoardFiles/PapanDemo.json")));
+        var layanan = new Valrorio.App.Konten.LayananKonten(new SimpananKosong(), "http://127.0.0.1:9");
+        layanan.GetType().GetProperty("Paket")!.SetValue(layanan, Valrorio.App.Konten.PaketPapan.Buka(zip.ToArray(), "uji"));
+        SumberKonten.Pasang(layanan);
+        var home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory().FullName);
+        var page = new BoardViewPage();
+        typeof(BoardViewPage).GetField("isOnScreen", Semua)!.SetValue(page, true);
+        try
+        {
+            File.WriteAllText(Path.Combine((string)Panggil(page, "GetNetSetFolder")!, "values.csv"),
+                "komponen,pin,nama,dioda,volt,ohm,kapasitor\nJ1000,1,,0.41,3.85,,\nU2000,A1,,0.36,,12,\nU9999,1,,0.5,,,\n");
+            async Task Jawab(string merek, string tipe, string tombol)
+            {
+                PilihanPapan.Kini.Pasang(merek, tipe);
+                for (int i = 0; i < 200 && page.Navigation.ModalStack.Count == 0; i++) await Task.Delay(20);
+                var isi = (Layout)((ContentPage)page.Navigation.ModalStack[^1]).Content;
+                ((Button)isi.OfType<Layout>().Last().First(v => ((Button)v).Text == tombol)).SendClicked();
+            }
+            // Cancel: the picked board is loaded with its own values only.
+            await Jawab("Contoh", "Papan Demo", "CANCEL");
+            var papan = Medan<BoardDrawable>(page, "boardDrawable").Board!;
+            Assert.Equal(new[] { "TP1001.1", "U2000.E4" }, papan.Pads.Where(p => p.NilaiUkur.Length > 0).Select(p => p.Label).Order());
+            // Confirm: the board's values are replaced by the pins that values.csv names on it.
+            await Jawab("Contoh", "Papan Demo B", "LOAD FROM FILE  📥");
+            var judul = Medan<Label>(page, "titleLabel");
+            for (int i = 0; i < 200 && !judul.Text.EndsWith(" · 2 measured values"); i++) await Task.Delay(20);
+            papan = Medan<BoardDrawable>(page, "boardDrawable").Board!;
+            Assert.Equal("Papan Demo B", papan.Name);
+            Assert.Equal(new[] { "J1000.1 D:0.41  V:3.85", "U2000.A1 D:0.36  R:12" },
+                papan.Pads.Where(p => p.NilaiUkur.Length > 0).Select(p => p.Label + " " + p.NilaiUkur).Order());
+        }
+        finally
+        {
+            typeof(BoardViewPage).GetField("isOnScreen", Semua)!.SetValue(page, false);
+            PilihanPapan.Kini.Pasang("", "");
+            Environment.SetEnvironmentVariable("HOME", home);
+            SumberKonten.Lepas();
+        }
+    }
 }

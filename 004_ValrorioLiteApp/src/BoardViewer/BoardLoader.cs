@@ -110,32 +110,40 @@ public static class BoardLoader
             b.Pads.Add(pad);
         }
 
-        // nilai_ukur.csv = memo per pin; diindeks nama_komponen + nama_pin OrdinalIgnoreCase.
-        if (nilaiUkurCsv != null)
-        {
-            var byKey = new Dictionary<string, Pad>(StringComparer.OrdinalIgnoreCase);
-            // The key joins component and pin with "|"; for a duplicate key the pad read later
-            // wins.
-            foreach (var pad in b.Pads) byKey[pad.Component.Name + "|" + pad.Pin] = pad;
-
-            foreach (var row in BacaBarisCsv(nilaiUkurCsv))
-            {
-                if (row.Length < 7 || string.IsNullOrWhiteSpace(row[0])) continue;
-                // Memo rows for pins that do not exist on the board are ignored; columns 3 to 6
-                // hold diode, voltage, resistance and capacitance in that order.
-                if (!byKey.TryGetValue(row[0].Trim() + "|" + row[1].Trim(), out var pad)) continue;
-
-                // Hanya kolom yang masih kosong di Pads.csv yang diisi dari memo.
-                if (pad.Dioda.Length == 0) pad.Dioda = NilaiBersih(row[3]);
-                if (pad.Tegangan.Length == 0) pad.Tegangan = NilaiBersih(row[4]);
-                if (pad.Resistansi.Length == 0) pad.Resistansi = NilaiBersih(row[5]);
-                if (pad.Kapasitor.Length == 0) pad.Kapasitor = NilaiBersih(row[6]);
-            }
-        }
+        if (nilaiUkurCsv != null) MuatNilaiUkur(b, nilaiUkurCsv);
 
         // Rebuild runs only after every pad and memo value is in place.
         b.Rebuild();
         return b;
+    }
+
+    /// <summary>
+    /// nilai_ukur.csv = memo per pin; diindeks nama_komponen + nama_pin OrdinalIgnoreCase.
+    /// Mengembalikan jumlah baris memo yang menemukan pinnya.
+    /// </summary>
+    public static int MuatNilaiUkur(BoardData b, Stream nilaiUkurCsv)
+    {
+        var byKey = new Dictionary<string, Pad>(StringComparer.OrdinalIgnoreCase);
+        // The key joins component and pin with "|"; for a duplicate key the pad read later
+        // wins.
+        foreach (var pad in b.Pads) byKey[pad.Component.Name + "|" + pad.Pin] = pad;
+
+        int cocok = 0;
+        foreach (var row in BacaBarisCsv(nilaiUkurCsv))
+        {
+            if (row.Length < 7 || string.IsNullOrWhiteSpace(row[0])) continue;
+            // Memo rows for pins that do not exist on the board are ignored; columns 3 to 6
+            // hold diode, voltage, resistance and capacitance in that order.
+            if (!byKey.TryGetValue(row[0].Trim() + "|" + row[1].Trim(), out var pad)) continue;
+            cocok++;
+
+            // Hanya kolom yang masih kosong di Pads.csv yang diisi dari memo.
+            if (pad.Dioda.Length == 0) pad.Dioda = NilaiBersih(row[3]);
+            if (pad.Tegangan.Length == 0) pad.Tegangan = NilaiBersih(row[4]);
+            if (pad.Resistansi.Length == 0) pad.Resistansi = NilaiBersih(row[5]);
+            if (pad.Kapasitor.Length == 0) pad.Kapasitor = NilaiBersih(row[6]);
+        }
+        return cocok;
     }
 
     /// <summary>

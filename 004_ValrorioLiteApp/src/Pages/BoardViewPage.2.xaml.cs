@@ -255,9 +255,25 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
     async void OnPanelOpenedAsync(object sender, EventArgs e)
     {
-        // Another board was picked: reload it now if the page is on screen (PromptAsync returns at
-        // once otherwise, and OnAppearing loads it later).
-        await PromptAsync();
+        // Another board was picked: reload it now if the page is on screen (PromptAsync returns
+        // false at once otherwise, and OnAppearing loads it later). The values are matched to the
+        // picked board's pins, so they are offered only once that board is loaded.
+        if (!await PromptAsync())
+        {
+            return;
+        }
+        const string TAJUK = "Replace the whole measurement list?";
+        const string ISI = "Everything in the Nets Measured panel will be cleared first, then the " +
+                           "intact values recorded in \"values.csv\" will be loaded.";
+        var teruskan = await ShowSoalAsync(TAJUK, "LOAD FROM FILE",
+            ISI,
+            "Apa guna dia bagi kita?", "Board View", "list.csv",
+            "LOAD FROM FILE  📥", Theme.Current.StatusOk);
+        if (!teruskan)
+        {
+            return;
+        }
+        MuatFailNilai();
     }
 
     void ResetBoardState()
@@ -408,6 +424,15 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         return teks.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
     }
 
+    void ShowBoardCounts(BoardData papan)
+    {
+        // Counts only the pads that carry a measurement. It is shown alongside the totals in the
+        // title.
+        var bilUkur = papan.Pads.Count(p => p.NilaiUkur.Length > 0);
+        titleLabel.Text = $"{papan.Components.Count} components · {papan.Nets.Count} nets · " +
+                   $"{papan.Pads.Count} pads · {bilUkur} measured values";
+    }
+
     void LoadBoard(BoardData papan)
     {
         InfoNet.TutupSemua();
@@ -437,11 +462,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         boardDrawable.SelectedNet = null;
         boardDrawable.SelectedComponent = null;
         boardDrawable.SelectedPad = null;
-        // Counts only the pads that carry a measurement. It is shown alongside the totals in the
-        // title.
-        var bilUkur = papan.Pads.Count(p => p.NilaiUkur.Length > 0);
-        titleLabel.Text = $"{papan.Components.Count} components · {papan.Nets.Count} nets · " +
-                   $"{papan.Pads.Count} pads · {bilUkur} measured values";
+        ShowBoardCounts(papan);
         SetStatusText("Click a pad to see its net — every pad on that net lights up red.");
 
         FitBoardToView();

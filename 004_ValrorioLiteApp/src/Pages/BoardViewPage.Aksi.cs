@@ -77,6 +77,67 @@ public partial class BoardViewPage
     }
 
     /// <summary>
+    /// Konfirmasi halaman: kepala berwarna, judul, isi, teks tautan (yang kosong dilewati) dan tombol
+    /// lanjut berwarna. true = pengguna melanjutkan; false = batal atau tak ada jendela.
+    /// </summary>
+    Task<bool> ShowSoalAsync(string title, string header, string body, string tautan1, string tautan2, string tautan3,
+        string buttonText, Color color)
+    {
+        var jawab = new TaskCompletionSource<bool>();
+        var lembar = new ContentPage { BackgroundColor = Theme.Current.PageBg.WithAlpha(0.92f) };
+        async void Tutup(bool nilai)
+        {
+            if (!jawab.TrySetResult(nilai)) return;
+            try { await Navigation.PopModalAsync(false); } catch (Exception) { }
+        }
+        var lanjut = new Button { Text = buttonText, BackgroundColor = color, TextColor = Theme.Current.PageBg, Padding = new Thickness(18, 8) };
+        lanjut.Clicked += (_, _) => Tutup(true);
+        var batal = new Button { Text = "CANCEL", BackgroundColor = Theme.Current.Control, TextColor = Theme.Current.TextPrimary };
+        batal.Clicked += (_, _) => Tutup(false);
+        var isi = new VerticalStackLayout { Spacing = 14, Padding = 28, MaximumWidthRequest = 640, VerticalOptions = LayoutOptions.Center };
+        isi.Add(new Label { Text = header, FontSize = 12, FontAttributes = FontAttributes.Bold, TextColor = color });
+        isi.Add(new Label { Text = title, FontSize = 18, FontAttributes = FontAttributes.Bold, TextColor = Theme.Current.TextPrimary });
+        isi.Add(new Label { Text = body, FontSize = 14, TextColor = Theme.Current.TextMuted });
+        isi.Add(new Label
+        {
+            Text = string.Join("  ·  ", new[] { tautan1, tautan2, tautan3 }.Where(t => !string.IsNullOrEmpty(t))),
+            FontSize = 12, TextColor = Theme.Current.Accent, TextDecorations = TextDecorations.Underline
+        });
+        isi.Add(new HorizontalStackLayout { Spacing = 10, HorizontalOptions = LayoutOptions.Center, Children = { lanjut, batal } });
+        lembar.Content = isi;
+        try { _ = Navigation.PushModalAsync(lembar, false); }
+        catch (Exception) { jawab.TrySetResult(false); }
+        return jawab.Task;
+    }
+
+    /// <summary>
+    /// Ganti semua nilai ukur papan dengan nilai utuh yang tercatat di "values.csv" (bentuk per pin
+    /// nilai_ukur.csv: komponen, pin, -, dioda, volt, ohm, kapasitor) di folder berkas ukur halaman ini.
+    /// Berkas yang tak terbaca membiarkan nilai lama.
+    /// </summary>
+    void MuatFailNilai()
+    {
+        if (boardData is null)
+        {
+            SetStatusText("Open a board first — values.csv is matched to its pins.");
+            return;
+        }
+        var jalur = Path.Combine(GetNetSetFolder(), "values.csv");
+        byte[] isi;
+        try { isi = File.ReadAllBytes(jalur); }
+        catch (Exception ex)
+        {
+            SetStatusText("values.csv could not be read: " + ex.Message);
+            return;
+        }
+        foreach (var pad in boardData.Pads) pad.Dioda = pad.Tegangan = pad.Resistansi = pad.Kapasitor = "";
+        int cocok = BoardLoader.MuatNilaiUkur(boardData, new MemoryStream(isi));
+        ShowBoardCounts(boardData);
+        SetStatusText(cocok + " pins loaded from " + jalur);
+        boardCanvas.Invalidate();
+    }
+
+    /// <summary>
     /// Simpan net terpilih sebagai set net CSV di folder "Net Set" (baris pertama: tanda set, merek,
     /// tipe, sidik papan), lalu buka berkasnya.
     /// </summary>
