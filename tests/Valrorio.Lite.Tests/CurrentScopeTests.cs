@@ -190,4 +190,27 @@ public class CurrentScopeTests
         var hilang = (JalankanAnalisa.Hasil)Panggil(null, "AnalyzeRecordingFile", new CurrentScopePage.CaptureTrace { Label = berkas, Nama = "x.csv" })!;
         Assert.Contains("OPEN CSV", hilang.Galat);
     }
+
+    [Fact]
+    public void RunSweep_SavedText_GivesTheScreensBootWindow()
+    {
+        var page = Halaman(Probe());
+        // RUN as the page's tick starts it: once samples flow, the sweep's zero is the supply switch-on.
+        Tulis(page, "LastHostSeconds", 5.0);
+        Tulis(page, "IsStopRequested", true);
+        Panggil(page, "UpdateSweepProgress");
+        var arus = Enumerable.Range(0, 110).Select(i => i < 8 ? 0.4 : i < 20 ? 60.0 + i : i < 45 ? 180.0 + (i % 5) * 20 : i < 70 ? 95.0 : 140.0 + (i % 3) * 30).ToArray();
+        Panggil(page, "ProcessSamples", Arus(5.005, arus));
+        Panggil(page, "UpdateSweepProgress");
+        for (int i = 0; i < 100 && Baca<JalankanAnalisa.Hasil?>(page, "LastAnalysisResult") == null; i++) { Dispatcher.Jalankan(); Thread.Sleep(20); }
+        var layar = Baca<JalankanAnalisa.Hasil?>(page, "LastAnalysisResult");
+        Assert.True(layar is { Ok: true }, Status(page));
+        Assert.NotNull(layar.Fase);
+
+        // Saved and read back: the same samples are analysed as the boot attempt, with the same phases.
+        var berkas = JalankanAnalisa.DariTeks((string)Panggil(page, "BuildCaptureText", new CaptureFingerprint())!, "rekaman");
+        Assert.True(berkas.Ok, berkas.Galat);
+        Assert.Equal(layar.Waktu.Take(berkas.Waktu.Length).Select(t => Math.Round(t, 6)), berkas.Waktu.Select(t => Math.Round(t, 6)));
+        Assert.Equal(layar.Fase.Spans.Select(s => (s.Phase, Math.Round(s.StartMilliseconds))), berkas.Fase?.Spans.Select(s => (s.Phase, Math.Round(s.StartMilliseconds))));
+    }
 }

@@ -244,6 +244,9 @@ public partial class CurrentScopePage : ContentPage
             run.TriggerSeconds = 0;
             run.TriggerMilliAmps = LastTriggerLevel;
         }
+        // A RUN sweep's zero is the moment RUN switched the supply on (UpdateSweepProgress); the
+        // page presses no power key of its own, so it knows no key press.
+        else run.RailOnSeconds = 0;
         if (ToneMode != "none" && !double.IsNaN(LastWindowStart)) run.AbortSeconds = LastWindowStart;
         string id = Guid.NewGuid().ToString("N").Substring(0, 12);
         var w = new StringWriter(CultureInfo.InvariantCulture);

@@ -358,8 +358,11 @@ public sealed class CaptureFingerprint
 
         bool leakPresent = !double.IsNaN(run.RailOnSeconds);
         bool bootPresent = !double.IsNaN(run.KeyPressSeconds);
-        // A rail-on mark counts only strictly inside the capture; a mark at or before the first
-        // sample, or at or after the tail, leaves a single rail_off window.
+        // A rail-on mark counts only strictly inside the capture; a mark at or after the tail
+        // leaves a single rail_off window. A mark at or before the first sample means the whole
+        // capture was recorded with the rail on: no window is named, and a reader takes the whole
+        // span as boot, as for a capture that names none.
+        bool railOnAtStart = leakPresent && run.RailOnSeconds <= run.FirstSeconds;
         bool leakEffective = leakPresent && run.RailOnSeconds > run.FirstSeconds
             && run.RailOnSeconds < captureTail;
         // The boot window needs an effective leak window and a key press strictly after rail-on,
@@ -368,7 +371,7 @@ public sealed class CaptureFingerprint
             && run.KeyPressSeconds > run.RailOnSeconds
             && run.KeyPressSeconds < captureTail;
 
-        var runWindows = "rail_off";
+        var runWindows = railOnAtStart ? "" : "rail_off";
         if (leakEffective) runWindows += ",leak";
         if (leakEffective && bootEffective) runWindows += ",boot";
 
@@ -380,8 +383,9 @@ public sealed class CaptureFingerprint
         // Windows tile the capture without gaps: rail_off ends where leak starts, and leak ends
         // where boot starts or at the tail.
         double railOffEnd = leakEffective ? run.RailOnSeconds : captureTail;
-        w.Write("# nx.win.rail_off   : " + FormatWin(run.FirstSeconds) + ","
-            + FormatWin(railOffEnd) + "\n");
+        if (!railOnAtStart)
+            w.Write("# nx.win.rail_off   : " + FormatWin(run.FirstSeconds) + ","
+                + FormatWin(railOffEnd) + "\n");
 
         if (leakEffective)
         {
