@@ -10,6 +10,7 @@ using Valrorio.Core.Ports;
 using Valrorio.Hal;
 using Valrorio.Lite.App;
 using Valrorio.Lite.App.Analysis;
+using Valrorio.Lite.App.Controls;
 using Valrorio.Lite.App.Pages;
 using Valrorio.Lite.App.Services;
 using Valrorio.Reference;
@@ -190,5 +191,42 @@ public class InstrumenTests
         var d = new DirectoryInfo(Path.GetDirectoryName(sumber)!);
         while (d != null && !File.Exists(Path.Combine(d.FullName, "Valrorio.sln"))) d = d.Parent;
         return d!.FullName;
+    }
+
+    static void Detakkan(int kali)
+    {
+        for (int i = 0; i < kali; i++)
+        {
+            Thread.Sleep(50);
+            lock (Pengirim.Semua) foreach (var p in Pengirim.Semua.ToArray()) p.Detak();
+        }
+    }
+
+    [Fact]
+    public async Task PowerSupply_SwitchOnDrivesTheRailIntoTheVoltageGauge()
+    {
+        var probe = await ProbeDemo();
+        var page = new PowerSupplyPage(probe);
+        Tampil(page, true);
+        var saklar = Turunan<Microsoft.Maui.Controls.Switch>(Assert.Single(Turunan<SaklarRel>(page))).Single();
+        saklar.IsToggled = true;
+        Detakkan(40);
+        var volt = (PanelMeterView)typeof(PowerSupplyPage).GetField("_voltageMeter", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!;
+        Assert.True(volt.Value > 0.5, "gauge " + volt.Value);
+        Tampil(page, false);
+    }
+
+    [Fact]
+    public async Task ActiveMethod_UserOnStaysOnAndIsCarriedOut()
+    {
+        var probe = await ProbeDemo();
+        var page = new ActiveMethodPage(probe, new ProbeReferenceCatalog(probe));
+        Tampil(page, true);
+        var rel = Assert.Single(Turunan<SaklarRel>(page));
+        var saklar = Turunan<Microsoft.Maui.Controls.Switch>(rel).Single();
+        saklar.IsToggled = true;
+        Assert.True(saklar.IsToggled);
+        Assert.True(rel.Diminta);
+        Tampil(page, false);
     }
 }

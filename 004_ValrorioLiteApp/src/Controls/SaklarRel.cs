@@ -253,15 +253,15 @@ public sealed class SaklarRel : HorizontalStackLayout
         // Set by KabariSaklar so toggles made in code do not run as user commands.
         if (kabariJangan)
         {
+            kabariJangan = false;
             return;
         }
 
         if (e.Value)
         {
-            // The switch is reset to OFF at once; Segarkan turns it back on only when a request or
-            // wait is really active.
-            KabariSaklar(false);
+            // The switch goes back to OFF unless a request or wait is really active.
             Nyalakan(false);
+            KabariSaklar(Diminta || menunggu);
         }
         else
         {
@@ -498,7 +498,9 @@ public sealed class SaklarRel : HorizontalStackLayout
 
         saklar.IsToggled = nilai;
 
-        kabariJangan = false;
+        // Set inside a Toggled handler, MAUI applies the value only after that handler returns;
+        // the guard then stays up until OnToggled sees the change.
+        kabariJangan = saklar.IsToggled != nilai;
     }
 
     string teksTerakhir = "";

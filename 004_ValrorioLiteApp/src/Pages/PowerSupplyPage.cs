@@ -219,6 +219,7 @@ public sealed class PowerSupplyPage : ContentPage
         });
         isi.Add (BuildRawReadout ());
         CreateSwitch ();
+        isi.Add (_saklar);
 
         isi.Add (new BoxView { HeightRequest = 1, Color = Theme.Current.SurfaceStroke, Margin = new Thickness (0, 6, 0, 2) });
 
