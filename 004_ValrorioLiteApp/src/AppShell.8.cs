@@ -359,13 +359,11 @@ public partial class AppShell
     }
 
     /// <summary>Once a tab was sent to the probe, wait briefly for it to report the same tab,
-    /// then let the probe drive the tabs again. A page asking for a tab also gets its route.</summary>
+    /// then let the probe drive the tabs again. The page that asked for the tab stays.</summary>
     private async void ApplyUiTabAsync(ProbeService probe, int tab)
     {
         try
         {
-            string? route = RouteForTab(tab);
-            if (route != null && !IsCurrentRoute(route)) NavigateWithRetry(route, 3);
             for (int i = 0; i < 20 && probe.CurrentUiTab != tab; i++) await Task.Delay(50);
         }
         catch (Exception) { }

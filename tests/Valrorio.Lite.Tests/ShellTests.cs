@@ -1,4 +1,6 @@
 using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Dispatching;
 using Valrorio.App.Konten;
 using Valrorio.App.Services;
 using Valrorio.Lite.App;
@@ -75,5 +77,62 @@ public class ShellTests
             Assert.Equal("teks tak dikenal", Bahasa.Translate("teks tak dikenal"));
         }
         finally { Bahasa.Pakai(BahasaKind.Indonesia); }
+    }
+
+    sealed class Langsung : IDispatcher, IDispatcherProvider
+    {
+        public bool IsDispatchRequired => false;
+        public bool Dispatch(Action a) { a(); return true; }
+        public bool DispatchDelayed(TimeSpan t, Action a) => true;
+        public IDispatcherTimer CreateTimer() => new Diam();
+        public IDispatcher GetForCurrentThread() => this;
+    }
+
+    sealed class Diam : IDispatcherTimer
+    {
+        public TimeSpan Interval { get; set; }
+        public bool IsRepeating { get; set; }
+        public bool IsRunning { get; private set; }
+        public event EventHandler Tick { add { } remove { } }
+        public void Start() => IsRunning = true;
+        public void Stop() => IsRunning = false;
+    }
+
+    [Fact]
+    public async Task KirimUiTab_ThePageThatAskedStays()
+    {
+        // BOOT MAP and FAULT MAPPING send tab 1 to the probe when their scope starts; the shell stays on them.
+        DispatcherProvider.SetCurrent(new Langsung());
+        var layanan = MauiProgram.CreateMauiApp().Services;
+        var shell = layanan.GetRequiredService<AppShell>();
+        typeof(Application).GetMethod("AddWindow", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(layanan.GetRequiredService<IApplication>(), new object[] { new Window(shell) });
+        try
+        {
+            Assert.Same(shell, Shell.Current);
+            AppShell.MintaBukaTab("syaratboot");
+            for (int i = 0; i < 100 && !(shell.CurrentState?.Location?.ToString() ?? "").Contains("syaratboot"); i++) await Task.Delay(50);
+            string sebelum = shell.CurrentState.Location.ToString();
+            Assert.Contains("syaratboot", sebelum);
+            AppShell.KirimUiTab(layanan.GetRequiredService<ProbeService>(), 1);
+            await Task.Delay(1500);
+            Assert.Equal(sebelum, shell.CurrentState.Location.ToString());
+        }
+        finally { Application.Current = null; }
+    }
+
+    [Fact]
+    public void RenewOverHttp_ShowsTheCheckoutRefusalOnTheLicencePanel()
+    {
+        // KlienCheckout takes only an https origin; over the README's http start the panel says so.
+        Environment.SetEnvironmentVariable("VALRORIO_SERVER", "http://127.0.0.1:9");
+        try
+        {
+            var halaman = new LisensiPage(new SimpananMemori(), "expired", false);
+            var tombol = halaman.GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == Bahasa.Translate("PERPANJANG LISENSI"));
+            ((IButtonController)tombol).SendClicked();
+            Assert.Contains(Teks(halaman), t => t.StartsWith("Alamat checkout harus asal https"));
+        }
+        finally { Environment.SetEnvironmentVariable("VALRORIO_SERVER", null); }
     }
 }

@@ -113,13 +113,17 @@ public sealed class PanelLisensi : ContentView
     private async Task PerpanjangAsync()
     {
         if (store == null) return;
-        var bayar = new BayarPage(store, "");
         try
         {
+            var bayar = new BayarPage(store, "");
             await Navigation.PushModalAsync(bayar);
             await bayar.Selesai;
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            lblCatatan.Text = ex.Message;
+            return;
+        }
         // Masa lisensi diperiksa ulang sesudah halaman bayar ditutup.
         Mulai();
     }
