@@ -5,6 +5,7 @@ using Valrorio.Core.PhoneInspector.Diagnostics;
 using Valrorio.Core.PhoneInspector.Engine;
 using Valrorio.Core.PhoneInspector.Live;
 using Valrorio.Core.PhoneInspector.Transport;
+using Valrorio.Lite.App;
 using Valrorio.Lite.App.Analysis;
 using Valrorio.Lite.App.Services;
 using Valrorio.Lite.App.ViewModels;
@@ -156,6 +157,24 @@ public class PhoneInspectorTests
             vm.TerapkanCommand.Execute(null);
             Assert.False(vm.TerapkanPerluKetukan);
             Assert.True(HasilAnalisa.AdaDari(SumberHasil.ServiceModeLive));
+        }
+        finally { vm.HentikanDariLuar(); }
+    }
+
+    [Fact]
+    public async Task LiveModeDropsTheApplyNoteWhenTheNewRungGoesUnapplied()
+    {
+        var vm = new ServiceModeLiveViewModel();
+        vm.Mulai();
+        try
+        {
+            for (int i = 0; i < 200 && !vm.TerapkanPerluKetukan; i++) await Task.Delay(100);
+            Assert.Equal(Bahasa.Translate("Tahap baru terbaca. Ketuk TERAPKAN untuk menandai peta blok."), vm.TerapkanKabar);
+            // The phone goes away before TERAPKAN: nothing is left to apply, nor a note asking for it.
+            Mode("none");
+            for (int i = 0; i < 200 && vm.TerapkanPerluKetukan; i++) await Task.Delay(100);
+            Assert.False(vm.TerapkanPerluKetukan);
+            Assert.Equal("", vm.TerapkanKabar);
         }
         finally { vm.HentikanDariLuar(); }
     }

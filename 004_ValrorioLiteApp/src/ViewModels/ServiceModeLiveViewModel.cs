@@ -118,6 +118,8 @@ public sealed class ServiceModeLiveViewModel : INotifyPropertyChanged
         bool perlu = a != AnakTangga.TidakTerdeteksi && a != diterapkan;
         if (perlu && !TerapkanPerluKetukan)
             TerapkanKabar = Bahasa.Translate("Tahap baru terbaca. Ketuk TERAPKAN untuk menandai peta blok.");
+        else if (!perlu && TerapkanPerluKetukan)
+            TerapkanKabar = "";
         TerapkanPerluKetukan = perlu;
     }
 
