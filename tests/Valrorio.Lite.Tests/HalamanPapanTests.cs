@@ -161,4 +161,18 @@ public class HalamanPapanTests
         Assert.Contains("<html", html, StringComparison.OrdinalIgnoreCase);
         Assert.DoesNotContain("COULD NOT BE BUILT", html);
     }
+
+    [Fact]
+    public async Task DetailHp_RfBlockTapFocusesItsPartThenItsNet()
+    {
+        string rf = "{\"merek\":\"Contoh\",\"tipe\":\"Papan Demo\",\"blok\":[{\"ref\":\"U1000\",\"kelas\":\"Transceiver\",\"daya\":[{\"net\":\"VPROC\"}]}]}";
+        Layanan("Contoh", "Papan Demo", Paket("8dca7fe985c36d4702a5245c", ("PmicFiles/PapanDemo.rf.json", rf)));
+        var page = await BukaTab("Contoh", "Papan Demo", p => Baca<object>(p, "boardData") != null && (bool)Panggil(Baca<object>(p, "rfSelector"), "HasBlock", "U1000"));
+        var status = Baca<Label>(page, "diagramStatusLabel");
+        void Ketuk(string awal) => ((IButtonController)Baca<View>(page, "analysisPanel").GetVisualTreeDescendants().OfType<Button>().First(b => b.Text.StartsWith(awal))).SendClicked();
+        Ketuk("U1000");
+        Assert.StartsWith("U1000  ·  ", status.Text);
+        Ketuk("VPROC");
+        Assert.StartsWith("VPROC  ·  ", status.Text);
+    }
 }

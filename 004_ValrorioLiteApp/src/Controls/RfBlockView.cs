@@ -97,7 +97,7 @@ public sealed class RfBlockView
                 BackgroundColor = aktif ? Theme.Current.AccentSurface : Theme.Current.Control,
                 TextColor = aktif ? Theme.Current.Accent : Theme.Current.TextPrimary,
             };
-            tombol.Clicked += (_, _) => { SelectBlock(refDes); NetSelected?.Invoke(refDes, ""); };
+            tombol.Clicked += (_, _) => { SelectBlock(refDes); NetSelected?.Invoke("", refDes); };
             daftarBlok.Children.Add(tombol);
         }
         foreach (var ant in isi.Antena ?? new())
@@ -129,7 +129,7 @@ public sealed class RfBlockView
                     BackgroundColor = fokus ? Theme.Current.AccentSurface : Colors.Transparent,
                     TextColor = fokus ? Theme.Current.Accent : Theme.Current.TextPrimary,
                 };
-                baris.Clicked += (_, _) => { focusedNet = net; SusunNet(); NetSelected?.Invoke(selectedBlock, net); };
+                baris.Clicked += (_, _) => { focusedNet = net; SusunNet(); NetSelected?.Invoke(net, selectedBlock); };
                 daftarNet.Children.Add(baris);
             }
         }
