@@ -6,6 +6,7 @@ using Valrorio.Core.PhoneInspector.Diagnostics;
 using Valrorio.Core.PhoneInspector.Engine;
 using Valrorio.Core.PhoneInspector.Live;
 using Valrorio.Core.PhoneInspector.Transport;
+using Valrorio.Lite.App;
 using Valrorio.Lite.App.Analysis;
 using Valrorio.Lite.App.Services;
 using Valrorio.Lite.App.ViewModels;
@@ -185,5 +186,23 @@ public class PhoneInspectorTests
         int baris = vm.Timeline.Count;
         Thread.Sleep(3000);
         Assert.Equal(baris, vm.Timeline.Count);
+    }
+
+    [Fact]
+    public async Task LiveModeDropsTheApplyNoteWhenTheNewRungGoesUnapplied()
+    {
+        var vm = new ServiceModeLiveViewModel();
+        vm.Mulai();
+        try
+        {
+            for (int i = 0; i < 200 && !vm.TerapkanPerluKetukan; i++) await Task.Delay(100);
+            Assert.Equal(Bahasa.Translate("Tahap baru terbaca. Ketuk TERAPKAN untuk menandai peta blok."), vm.TerapkanKabar);
+            // The phone goes away before TERAPKAN: nothing is left to apply, nor a note asking for it.
+            Mode("none");
+            for (int i = 0; i < 200 && vm.TerapkanPerluKetukan; i++) await Task.Delay(100);
+            Assert.False(vm.TerapkanPerluKetukan);
+            Assert.Equal("", vm.TerapkanKabar);
+        }
+        finally { vm.HentikanDariLuar(); }
     }
 }
