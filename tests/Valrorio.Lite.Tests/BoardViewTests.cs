@@ -150,7 +150,7 @@ public class BoardViewTests
     public void SolutionNets_ListedWithDiode_AndMissingNetsCounted()
     {
         var (page, _, gambar) = Buka();
-        var baris = KatalogSolusi.Baca(Contoh("ringan/BoardSolutionFiles/Battery/01 Battery input.txt"));
+        var baris = KatalogSolusi.Baca(Contoh("ringan/BoardSolutionFiles/RAIL CHECK/01 Battery input.txt"));
         baris.Add(new BarisNet { Nama = "NO_SUCH_NET" });
         Panggil(page, "ShowSolutionNets", baris, "01 Battery input");
         var daftar = (IList)Medan<CollectionView>(page, "netList").ItemsSource;
