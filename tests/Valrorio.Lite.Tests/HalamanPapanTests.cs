@@ -7,6 +7,7 @@ using Valrorio.App.Services;
 using Valrorio.Lite.App;
 using Valrorio.Lite.App.Analysis;
 using Valrorio.Lite.App.Pages;
+using Valrorio.Lite.App.Services;
 using Xunit;
 
 namespace Valrorio.Lite.Tests;
@@ -160,5 +161,49 @@ public class HalamanPapanTests
         string html = ((HtmlWebViewSource)Baca<WebView>(page, "webView").Source).Html;
         Assert.Contains("<html", html, StringComparison.OrdinalIgnoreCase);
         Assert.DoesNotContain("COULD NOT BE BUILT", html);
+    }
+
+    /// <summary>Cache di folder sementara; berkas paket aplikasi dari samping program, seperti host.</summary>
+    sealed class Berkas(string cache) : Microsoft.Maui.Storage.IFileSystem
+    {
+        public string CacheDirectory => cache;
+        public string AppDataDirectory => cache;
+        public Task<Stream> OpenAppPackageFileAsync(string nama) => Task.FromResult<Stream>(File.OpenRead(Path.Combine(AppContext.BaseDirectory, nama)));
+        public Task<bool> AppPackageFileExistsAsync(string nama) => Task.FromResult(File.Exists(Path.Combine(AppContext.BaseDirectory, nama)));
+    }
+
+    [Fact]
+    public async Task PenampilSkema_AsetPdfJsTerpasang_PdfHtmlBertema_DokumenDilayaniLewatToken()
+    {
+        var cache = Directory.CreateTempSubdirectory("valrorio-skema");
+        var pasang = typeof(Microsoft.Maui.Storage.FileSystem).GetMethods(Semua).First(m => m.Name == "SetCurrent");
+        pasang.Invoke(null, new object[] { new Berkas(cache.FullName) });
+        try
+        {
+            byte[] pdf = File.ReadAllBytes(Path.Combine(Akar(), "8dca7fe985c36d4702a5245c/skema/SchematicsFiles/Schematic.pdf"));
+            string token = PenampilSkema.Daftarkan("Contoh/Papan Demo|SchematicsFiles/Schematic.pdf", pdf);
+            Assert.True(await PenampilSkema.SiapkanAsync());
+
+            // pdfjs.zip is extracted into the cache; the viewer script's find box is guarded for the "hp" class.
+            string akar = PenampilSkema.Akar;
+            Assert.Equal("pdfjs28", File.ReadAllText(Path.Combine(akar, ".untai")));
+            Assert.True(File.Exists(Path.Combine(akar, "pdf.worker.min.js")));
+            Assert.Contains("if(!document.body.classList.contains('hp'))$('find').focus();", File.ReadAllText(Path.Combine(akar, "pdf.js")));
+            // pdf.html is the template with the theme's CSS variables in place of its placeholders.
+            string html = File.ReadAllText(Path.Combine(akar, "pdf.html"));
+            var bg = Theme.Current.PageBg;
+            Assert.Contains($"--page:#{PenampilSkema.ToByte(bg.Red):X2}{PenampilSkema.ToByte(bg.Green):X2}{PenampilSkema.ToByte(bg.Blue):X2};", html);
+            Assert.DoesNotContain("__AKAR__", html);
+            Assert.DoesNotContain("__HPCLS__", html);
+
+            // The address names the token; the page's {minta} request gets the document's bytes back.
+            Assert.StartsWith("https://valrorio-skema.local/pdf.html?file=mem%3A" + token + "&cari=skema&tema=", PenampilSkema.Alamat(token, true));
+            Assert.Contains(Convert.ToBase64String(pdf), PenampilSkema.JawabMinta(token));
+        }
+        finally
+        {
+            pasang.Invoke(null, new object[] { null });
+            cache.Delete(true);
+        }
     }
 }
