@@ -151,7 +151,7 @@ public class BoardViewTests
     public void SolutionNets_ListedWithDiode_AndMissingNetsCounted()
     {
         var (page, _, gambar) = Buka();
-        var baris = KatalogSolusi.Baca(Contoh("ringan/BoardSolutionFiles/Battery/01 Battery input.txt"));
+        var baris = KatalogSolusi.Baca(Contoh("ringan/BoardSolutionFiles/RAIL CHECK/01 Battery input.txt"));
         baris.Add(new BarisNet { Nama = "NO_SUCH_NET" });
         Panggil(page, "ShowSolutionNets", baris, "01 Battery input");
         var daftar = (IList)Medan<CollectionView>(page, "netList").ItemsSource;
@@ -218,7 +218,6 @@ public class BoardViewTests
     }
 
     [Fact]
-<<<<<<< HEAD
     public void Snapshot_OpensTheImageEditorWindowWithTheBoardsPicture()
     {
         using var host = new SesiHost();
@@ -234,7 +233,9 @@ public class BoardViewTests
         // Closing it returns to the board.
         dari = host.Ketik("back");
         Assert.True(host.Tunggu("[button: SNAPSHOT]", dari), host.Teks[dari..]);
-=======
+    }
+
+    [Fact]
     public async Task NewBoardPick_ReloadsThenAsks_CancelKeepsTheValues_ConfirmLoadsValuesCsv()
     {
         var zip = new MemoryStream();
@@ -279,6 +280,5 @@ public class BoardViewTests
             Environment.SetEnvironmentVariable("HOME", home);
             SumberKonten.Lepas();
         }
->>>>>>> w-i20
     }
 }
