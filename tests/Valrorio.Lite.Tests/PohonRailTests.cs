@@ -168,7 +168,8 @@ public class PohonRailTests
         {
             var page = Baru(() => new PohonRailPage());
             PilihanPapan.Kini.Pasang("Contoh", "Papan Demo");
-            Panggil(page, "ApplyBoard", Papan(), "T");
+            // Under the key the page gives the picked board (brand/type), so a tapped item finds it open and does not reload it.
+            Panggil(page, "ApplyBoard", Papan(), "Contoh/Papan Demo");
             Medan<IList>(page, "BoardRowList").Clear();
             Panggil(page, "BuildSolutionStageRows", "Contoh", "Papan Demo");
             var baris = Medan<List<PohonRailPage.Baris>>(page, "BoardRowList");
