@@ -210,8 +210,9 @@ public class InstrumenTests
         Tampil(page, true);
         var saklar = Turunan<Microsoft.Maui.Controls.Switch>(Assert.Single(Turunan<SaklarRel>(page))).Single();
         saklar.IsToggled = true;
-        Detakkan(40);
         var volt = (PanelMeterView)typeof(PowerSupplyPage).GetField("_voltageMeter", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!;
+        // The demo rail steps on the board's own clock: 0 V for its first 2.5 s, then 1.8 V and 3.9 V until 7.5 s.
+        for (int i = 0; i < 160 && !(volt.Value > 0.5); i++) Detakkan(1);
         Assert.True(volt.Value > 0.5, "gauge " + volt.Value);
         Tampil(page, false);
     }
