@@ -155,7 +155,8 @@ public class InstrumenTests
         var jam = Stopwatch.StartNew();
         while (alat.ModeKini != PicoMode.Jtag && jam.ElapsedMilliseconds < 3000) await Task.Delay(20);
         Assert.Equal(PicoMode.Jtag, alat.ModeKini);
-        await Task.Delay(800);
+        // The page unlocks its buttons once the mode command, the Pico's SWD wiring steps included, has finished.
+        while (!jtag.IsEnabled && jam.ElapsedMilliseconds < 5000) await Task.Delay(20);
         Assert.Contains(Turunan<Label>(page), l => l.Text == "MODE: JTAG");
         Assert.Contains(Turunan<Label>(page), l => (l.Text ?? "").Contains("[swd] debug session siap"));
     }
