@@ -168,6 +168,9 @@ public class PhoneInspectorTests
         using var host = new SesiHost();
         var vm = host.DiUi(() =>
         {
+            // The beta notes open over a new shell once per version (in a fresh app-data folder, as on CI's first run);
+            // shown now, before any shell, they count as seen and do not cover the boot stage view later.
+            Valrorio.Lite.App.Pages.BetaNotesPage.TampilkanJikaBaru();
             Valrorio.Lite.App.App.ShowPage(Valrorio.Lite.App.App.Services!.GetRequiredService<Valrorio.Lite.App.AppShell>());
             return Valrorio.Lite.App.App.Services!.GetRequiredService<ServiceModeLiveViewModel>();
         });
