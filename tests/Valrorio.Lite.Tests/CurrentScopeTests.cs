@@ -236,4 +236,34 @@ public class CurrentScopeTests
         Assert.Equal(layar.Waktu.Take(berkas.Waktu.Length).Select(t => Math.Round(t, 6)), berkas.Waktu.Select(t => Math.Round(t, 6)));
         Assert.Equal(layar.Fase.Spans.Select(s => (s.Phase, Math.Round(s.StartMilliseconds))), berkas.Fase?.Spans.Select(s => (s.Phase, Math.Round(s.StartMilliseconds))));
     }
+
+    [Fact]
+    public async Task OpenCsv_ASecondCaptureOverlaysTheFirst_WhileTheProbeStreams()
+    {
+        // Two 10 s captures at 5 kHz, as the scope records them.
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        string[] berkas = { Path.Combine(folder, "pertama.csv"), Path.Combine(folder, "kedua.csv") };
+        for (int f = 0; f < 2; f++)
+            File.WriteAllLines(berkas[f], new[] { "time,current_ma" }.Concat(Enumerable.Range(0, 50000).Select(i =>
+                string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{i * 0.0002:0.0000},{80 + f * 30 + i % 700 * 0.4:0.0}"))));
+        using var host = new SesiHost();
+        // The app's own probe on the demo port: the page's refresh tick runs while it is shown.
+        var probe = Valrorio.Lite.App.App.Services!.GetRequiredService<ProbeService>();
+        await probe.ConnectAsync(DemoMode.Port());
+        var page = host.DiUi(() => { var p = Valrorio.Lite.App.App.Services!.GetRequiredService<CurrentScopePage>(); Valrorio.Lite.App.App.ShowPage(p); return p; });
+        Assert.True(host.Tunggu("[button: OPEN CSV]", 0));
+
+        // SHOW ALL keeps the earlier capture when the next one is opened; each plain CSV's identity is skipped.
+        host.Ketik("tap TAMPILKAN SEMUA");
+        foreach (var b in berkas)
+        {
+            host.Ketik("file " + b);
+            int dari = host.Ketik("tap OPEN CSV");
+            Assert.True(host.Tunggu("[window 2: ", dari), host.Teks[dari..]);
+            dari = host.Ketik("tap Cancel");
+            Assert.True(host.Tunggu("DIANALISA — " + Path.GetFileName(b), dari), host.Teks[dari..]);
+        }
+        Assert.Equal(new[] { "pertama.csv", "kedua.csv" }, host.DiUi(() => Baca<System.Collections.ObjectModel.ObservableCollection<CurrentScopePage.CaptureTrace>>(page, "Traces").Select(t => t.Nama).ToArray()));
+        probe.Disconnect();
+    }
 }

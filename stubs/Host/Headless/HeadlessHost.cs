@@ -243,7 +243,7 @@ public static class HeadlessHost
                 if (v is MauiPlot mp)
                 {
                     mp.Refresh();
-                    mp.Gambar!.SavePng(berkas);
+                    mp.Gambar.SavePng(berkas);
                 }
                 else
                 {
