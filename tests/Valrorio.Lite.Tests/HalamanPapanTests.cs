@@ -223,4 +223,45 @@ public class HalamanPapanTests
             cache.Delete(true);
         }
     }
+
+    [Fact]
+    public async Task KamusNetname_BukunyaDisiapkanTanpaPelaporKemajuan()
+    {
+        var data = Directory.CreateTempSubdirectory("valrorio-buku");
+        var pasang = typeof(Microsoft.Maui.Storage.FileSystem).GetMethods(Semua).First(m => m.Name == "SetCurrent");
+        pasang.Invoke(null, new object[] { new Berkas(data.FullName) });
+        try
+        {
+            // The edukasi book package BUKU_KAMUS as the server sends it: a zip of its package folder.
+            string folder = Path.Combine(Akar(), "../paket/edukasi-BUKU_KAMUS");
+            var ms = new MemoryStream();
+            using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+                foreach (var f in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+                    using (var s = zip.CreateEntry(Path.GetRelativePath(folder, f).Replace('\\', '/')).Open()) s.Write(File.ReadAllBytes(f));
+            var l = new LayananKonten(new Rahasia(), "http://127.0.0.1:9");
+            ((Dictionary<string, PaketPapan>)typeof(LayananKonten).GetField("edukasiBuku", Semua)!.GetValue(l)!)["BUKU_KAMUS"] = PaketPapan.Buka(ms.ToArray(), "edukasi-BUKU_KAMUS");
+            SumberKonten.Pasang(l);
+
+            // The Kamus Netname page prepares its book with no progress to report: the book is written all the same.
+            var (alamat, sebab) = await EdukasiPage.PrepareBookAsync("BUKU-KAMUS", null);
+            Assert.True(alamat != null, sebab);
+            Assert.Equal(File.ReadAllText(Path.Combine(folder, "EduFiles/BUKU-KAMUS/index.html")), File.ReadAllText(new Uri(alamat).LocalPath));
+        }
+        finally
+        {
+            pasang.Invoke(null, new object[] { null });
+            data.Delete(true);
+        }
+    }
+
+    [Fact]
+    public void DetailHp_PohonDibukaLewatBarisDaftarnya()
+    {
+        using var host = new SesiHost();
+        host.DiUi(() => { Valrorio.Lite.App.App.ShowPage(Microsoft.Extensions.DependencyInjection.ActivatorUtilities.GetServiceOrCreateInstance<DetailHpPage>(Valrorio.Lite.App.App.Services!)); return 0; });
+        Assert.True(host.Tunggu("[tile: ▸ · Sampel · 1]", 0), host.Teks);
+        // The tree is a list whose rows are tapped: the brand opens onto its type.
+        int dari = host.Ketik("tap ▸ · Sampel");
+        Assert.True(host.Tunggu("[tile: S1]", dari), host.Teks[dari..]);
+    }
 }

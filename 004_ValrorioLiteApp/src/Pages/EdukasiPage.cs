@@ -289,7 +289,7 @@ public sealed class EdukasiPage : ContentPage
         await _kunci.WaitAsync().ConfigureAwait(false);
         try
         {
-            beritakan(-1, Bahasa.Translate("Memeriksa isi…"));
+            beritakan?.Invoke(-1, Bahasa.Translate("Memeriksa isi…"));
             string sidik = SidikPaket(papan, berkas);
             string pemeriksa = Path.Combine(akar, PEMERIKSA);
             bool serasi = File.Exists(indeks) && File.Exists(pemeriksa)
@@ -559,7 +559,7 @@ public sealed class EdukasiPage : ContentPage
             // Progress is reported every 25 files and on the last one. With 60 files it reports
             // 1/60, 26/60, 51/60 and 60/60.
             if (i % 25 == 0 || i == berkas.Count - 1)
-                beritakan((i + 1) / (double)berkas.Count, Bahasa.Translate("Menyiapkan buku…") + "  " + (i + 1) + " / " + berkas.Count + " " + Bahasa.Translate("berkas"));
+                beritakan?.Invoke((i + 1) / (double)berkas.Count, Bahasa.Translate("Menyiapkan buku…") + "  " + (i + 1) + " / " + berkas.Count + " " + Bahasa.Translate("berkas"));
             string rel = nama.Substring("EduFiles/".Length);
             if (rel.Length == 0 || rel.Contains("..")) continue;     // bukan lingkup ini
             string keluar = Path.Combine(akar, rel.Replace('/', Path.DirectorySeparatorChar));

@@ -2,8 +2,9 @@
 // It builds the MauiApp, sets the dispatcher and Essentials, gives the application, its windows and the shown views
 // their handlers (Penangan.cs), creates the window through the MAUI Application, then shows the top window's page
 // as text and reads typed lines (see Bantuan). Like the platform it lays the shown page out to the window's size,
-// raises Loaded/Unloaded as views come and go from view, shows the shell's flyout, alerts, action sheets, prompts
-// and windows the app opens, answers file pickers with a typed path and ends on Application.Quit.
+// raises Loaded/Unloaded as views come and go from view, shows list items through their templates, the shell's
+// flyout, alerts, action sheets, prompts and windows the app opens, answers file pickers with a typed path and ends
+// on Application.Quit.
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Text;
@@ -67,6 +68,7 @@ public static class HeadlessHost
         private readonly List<WebView> web = new();
         private readonly List<Window> jendela = new();
         private readonly List<Dialog> dialog = new();
+        private readonly System.Runtime.CompilerServices.ConditionalWeakTable<ItemsView, List<View>> wujud = new();
         private HashSet<VisualElement> dimuat = new();
         private Page? ditata;
         private Size ukuranTata;
@@ -202,7 +204,7 @@ public static class HeadlessHost
             Kerjakan(cocok.Ketuk);
         }
 
-        private static void Pilih(View v, string item)
+        private void Pilih(View v, string item)
         {
             if (v is Picker p)
             {
@@ -211,7 +213,7 @@ public static class HeadlessHost
                 p.SelectedIndex = i >= 0 ? i : throw new HostException("no such item: " + item);
             }
             else if (v is SelectableItemsView s)
-                s.SelectedItem = Butir(s).FirstOrDefault(o => $"{o}".Contains(item, StringComparison.OrdinalIgnoreCase))
+                s.SelectedItem = Butir(s).FirstOrDefault(o => Tampak(s, o).Contains(item, StringComparison.OrdinalIgnoreCase))
                     ?? throw new HostException("no such item: " + item);
         }
 
@@ -400,7 +402,11 @@ public static class HeadlessHost
                     return;
                 case SelectableItemsView sv:
                     pilihan.Add(sv);
-                    sb.Append($"  [list {pilihan.Count}] = {sv.SelectedItem} (items: {string.Join(" | ", Butir(sv).Take(20))})\n");
+                    Wujudkan(sv);
+                    sb.Append($"  [list {pilihan.Count}] = {Tampak(sv, sv.SelectedItem)} (items: {string.Join(" | ", Butir(sv).Take(20).Select(o => Tampak(sv, o)))})\n");
+                    // An item view that holds a tap or controls of its own is walked on, so they answer.
+                    foreach (var c in wujud.TryGetValue(sv, out var l) ? l : [])
+                        if (Ketukan(c) is not null || Kumpulkan(c, [])) Telusuri(c, sb);
                     return;
                 case SKSurfaceViewBase or MauiPlot or GraphicsView:
                     kanvas.Add((View)e);
@@ -462,6 +468,36 @@ public static class HeadlessHost
             var taps = v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
             if (taps.Count == 0) return null;
             return () => { foreach (var t in taps) kirimKetuk.Invoke(t, [v, null]); };
+        }
+
+        /// <summary>What the platform's items view does: each item (the first 50) is shown by its template's view,
+        /// bound to the item, as a child of the items view; a view is made once and kept while its item stays.</summary>
+        private void Wujudkan(ItemsView v)
+        {
+            if (v.ItemTemplate is not { } t) return;
+            var butir = Butir(v).Take(50).ToList();
+            var lama = wujud.GetOrCreateValue(v);
+            if (lama.Select(c => c.BindingContext).SequenceEqual(butir)) return;
+            var sisa = lama.ToList();
+            var baru = butir.Select(b =>
+            {
+                var c = sisa.FirstOrDefault(c => Equals(c.BindingContext, b));
+                if (c is not null) { sisa.Remove(c); return c; }
+                c = (t is DataTemplateSelector s ? s.SelectTemplate(b, v) : t).CreateContent() as View ?? new ContentView();
+                c.BindingContext = b;
+                return c;
+            }).ToList();
+            foreach (var c in lama) v.RemoveLogicalChild(c);
+            foreach (var c in baru) v.AddLogicalChild(c);
+            lama.Clear(); lama.AddRange(baru);
+        }
+
+        /// <summary>An item as its view shows it (its texts), else as text.</summary>
+        private string Tampak(ItemsView v, object? o)
+        {
+            var teks = new List<string>();
+            if (o is not null && wujud.TryGetValue(v, out var l) && l.FirstOrDefault(c => Equals(c.BindingContext, o)) is { } c) Kumpulkan(c, teks);
+            return teks.Count > 0 ? string.Join(" · ", teks) : $"{o}";
         }
 
         private static IEnumerable<object> Butir(ItemsView v) => (v.ItemsSource as System.Collections.IEnumerable)?.Cast<object>() ?? [];
