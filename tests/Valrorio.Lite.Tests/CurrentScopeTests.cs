@@ -266,4 +266,25 @@ public class CurrentScopeTests
         Assert.Equal(new[] { "pertama.csv", "kedua.csv" }, host.DiUi(() => Baca<System.Collections.ObjectModel.ObservableCollection<CurrentScopePage.CaptureTrace>>(page, "Traces").Select(t => t.Nama).ToArray()));
         probe.Disconnect();
     }
+
+    [Fact]
+    public void OverlayList_ARowShowsItsCapture_AndItsRemoveButtonTakesItOff()
+    {
+        string csv = Path.Combine(Directory.CreateTempSubdirectory().FullName, "lapisan.csv");
+        File.WriteAllLines(csv, new[] { "time,current_ma" }.Concat(Enumerable.Range(0, 240).Select(i =>
+            string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{i * 0.01:0.00},{40 + i % 60 * 1.5:0.0}"))));
+        using var host = new SesiHost();
+        var page = host.DiUi(() => { var p = Valrorio.Lite.App.App.Services!.GetRequiredService<CurrentScopePage>(); Valrorio.Lite.App.App.ShowPage(p); return p; });
+        Assert.True(host.Tunggu("[button: OPEN CSV]", 0));
+        host.Ketik("tap TAMPILKAN SEMUA");
+        host.Ketik("file " + csv);
+        int dari = host.Ketik("tap OPEN CSV");
+        Assert.True(host.Tunggu("[window 2: ", dari), host.Teks[dari..]);
+        dari = host.Ketik("tap Cancel");
+        // The overlay list's row names the capture, ticked; its x takes the capture off the sweep.
+        Assert.True(host.Tunggu("[tile: ✓ · lapisan.csv]", dari), host.Teks[dari..]);
+        dari = host.Ketik("tap x");
+        Assert.True(host.Tunggu("(items: )", dari), host.Teks[dari..]);
+        Assert.Empty(host.DiUi(() => Baca<System.Collections.ObjectModel.ObservableCollection<CurrentScopePage.CaptureTrace>>(page, "Traces").ToArray()));
+    }
 }

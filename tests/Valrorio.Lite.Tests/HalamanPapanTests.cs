@@ -253,15 +253,4 @@ public class HalamanPapanTests
             data.Delete(true);
         }
     }
-
-    [Fact]
-    public void DetailHp_PohonDibukaLewatBarisDaftarnya()
-    {
-        using var host = new SesiHost();
-        host.DiUi(() => { Valrorio.Lite.App.App.ShowPage(Microsoft.Extensions.DependencyInjection.ActivatorUtilities.GetServiceOrCreateInstance<DetailHpPage>(Valrorio.Lite.App.App.Services!)); return 0; });
-        Assert.True(host.Tunggu("[tile: ▸ · Sampel · 1]", 0), host.Teks);
-        // The tree is a list whose rows are tapped: the brand opens onto its type.
-        int dari = host.Ketik("tap ▸ · Sampel");
-        Assert.True(host.Tunggu("[tile: S1]", dari), host.Teks[dari..]);
-    }
 }

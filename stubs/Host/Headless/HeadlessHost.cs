@@ -139,7 +139,8 @@ public static class HeadlessHost
 
             while (!selesai)
             {
-                while (d.Antrean.TryTake(out var kerja)) Kerjakan(kerja);
+                // The work queued so far, then the screen and a typed line: input is not starved by work that queues more.
+                for (int n = d.Antrean.Count; n-- > 0 && d.Antrean.TryTake(out var kerja);) Kerjakan(kerja);
                 var tampil = Tampilan();
                 if (tunggu != null)
                 {
@@ -245,7 +246,7 @@ public static class HeadlessHost
                 if (v is MauiPlot mp)
                 {
                     mp.Refresh();
-                    mp.Gambar.SavePng(berkas);
+                    mp.Gambar!.SavePng(berkas);
                 }
                 else
                 {

@@ -48,7 +48,7 @@ internal sealed class HostDispatcher : IDispatcher, IDispatcherProvider
     private sealed class Pewaktu(HostDispatcher d) : IDispatcherTimer
     {
         private Timer? timer;
-        private int generasi;
+        private int generasi, antre;
 
         public TimeSpan Interval { get; set; }
         public bool IsRepeating { get; set; } = true;
@@ -60,13 +60,19 @@ internal sealed class HostDispatcher : IDispatcher, IDispatcherProvider
             Stop();
             int g = ++generasi;
             var jarak = Interval <= TimeSpan.Zero ? TimeSpan.FromMilliseconds(1) : Interval;
-            timer = new Timer(_ => d.Dispatch(() =>
+            timer = new Timer(_ =>
             {
-                // A tick queued before Stop or a restart is dropped.
-                if (g != generasi || timer is null) return;
-                if (!IsRepeating) Stop();
-                Tick?.Invoke(this, EventArgs.Empty);
-            }), null, jarak, IsRepeating ? jarak : Timeout.InfiniteTimeSpan);
+                // Like the platform's timer, a tick waits on the queue at most once: ticks don't pile up behind slow work.
+                if (Interlocked.Exchange(ref antre, 1) == 1) return;
+                d.Dispatch(() =>
+                {
+                    antre = 0;
+                    // A tick queued before Stop or a restart is dropped.
+                    if (g != generasi || timer is null) return;
+                    if (!IsRepeating) Stop();
+                    Tick?.Invoke(this, EventArgs.Empty);
+                });
+            }, null, jarak, IsRepeating ? jarak : Timeout.InfiniteTimeSpan);
         }
 
         public void Stop()
