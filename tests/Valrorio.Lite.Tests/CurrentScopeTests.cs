@@ -194,12 +194,19 @@ public class CurrentScopeTests
         Assert.Contains("OPEN CSV", hilang.Galat);
     }
 
+    /// <summary>A plain capture of 240 current samples 10 ms apart, in a temporary folder.</summary>
+    static string Csv240(string nama)
+    {
+        string csv = Path.Combine(Directory.CreateTempSubdirectory().FullName, nama);
+        File.WriteAllLines(csv, new[] { "time,current_ma" }.Concat(Enumerable.Range(0, 240).Select(i =>
+            string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{i * 0.01:0.00},{40 + i % 60 * 1.5:0.0}"))));
+        return csv;
+    }
+
     [Fact]
     public void OpenCsv_LoadsTheFileTheOpenPickerAnswers()
     {
-        string csv = Path.Combine(Directory.CreateTempSubdirectory().FullName, "tangkapan.csv");
-        File.WriteAllLines(csv, new[] { "time,current_ma" }.Concat(Enumerable.Range(0, 240).Select(i =>
-            string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{i * 0.01:0.00},{40 + i % 60 * 1.5:0.0}"))));
+        string csv = Csv240("tangkapan.csv");
         using var host = new SesiHost();
         host.DiUi(() => { Valrorio.Lite.App.App.ShowPage(Valrorio.Lite.App.App.Services!.GetRequiredService<CurrentScopePage>()); return 0; });
         Assert.True(host.Tunggu("[button: OPEN CSV]", 0));
@@ -270,9 +277,7 @@ public class CurrentScopeTests
     [Fact]
     public void OverlayList_ARowShowsItsCapture_AndItsRemoveButtonTakesItOff()
     {
-        string csv = Path.Combine(Directory.CreateTempSubdirectory().FullName, "lapisan.csv");
-        File.WriteAllLines(csv, new[] { "time,current_ma" }.Concat(Enumerable.Range(0, 240).Select(i =>
-            string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{i * 0.01:0.00},{40 + i % 60 * 1.5:0.0}"))));
+        string csv = Csv240("lapisan.csv");
         using var host = new SesiHost();
         var page = host.DiUi(() => { var p = Valrorio.Lite.App.App.Services!.GetRequiredService<CurrentScopePage>(); Valrorio.Lite.App.App.ShowPage(p); return p; });
         Assert.True(host.Tunggu("[button: OPEN CSV]", 0));
