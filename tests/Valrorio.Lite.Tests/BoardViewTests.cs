@@ -218,7 +218,7 @@ public class BoardViewTests
     }
 
     [Fact]
-    public void Snapshot_OpensTheImageEditorWindowWithTheBoardsPicture()
+    public void Snapshot_OpensTheImageEditorWithTheBoardsPictureAtItsSize_AndSavesItAsPng()
     {
         using var host = new SesiHost();
         var page = host.DiUi(() => App.App.Services!.GetRequiredService<BoardViewPage>());
@@ -230,6 +230,25 @@ public class BoardViewTests
         // The editor opens in its own window; its title says whether the board's canvas gave a picture.
         Assert.True(host.Tunggu("[window 2: ONION FIXIT — Image Editor]", dari), host.Teks[dari..]);
         Assert.True(host.Tunggu("Board View — Papan Demo", dari), host.Teks[dari..]);
+        // The picture is the board canvas as laid out, at that size.
+        var (w, h) = host.DiUi(() => { var k = Medan<GraphicsView>(page, "boardCanvas"); return ((int)Math.Ceiling(k.Width), (int)Math.Ceiling(k.Height)); });
+        Assert.True(host.Tunggu($"{w} × {h} px", dari), host.Teks[dari..]);
+        // Its save writes a PNG of the picture at that size.
+        string nama = "uji-" + Guid.NewGuid().ToString("N") + ".png";
+        string jalur = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Valrorio", "Image-capture", nama);
+        host.Ketik("tap Save the result");
+        host.Ketik("type " + nama);
+        dari = host.Ketik("tap Save");
+        Assert.True(host.Tunggu("== Saved ==", dari), host.Teks[dari..]);
+        try
+        {
+            using var png = SkiaSharp.SKBitmap.Decode(jalur);
+            Assert.Equal((w, h), (png.Width, png.Height));
+            Assert.Contains(png.Pixels, p => p != png.Pixels[0]);
+        }
+        finally { File.Delete(jalur); }
+        dari = host.Ketik("tap OK");
+        Assert.True(host.Tunggu("[button: Pas]", dari), host.Teks[dari..]);
         // Closing it returns to the board.
         dari = host.Ketik("back");
         Assert.True(host.Tunggu("[button: SNAPSHOT]", dari), host.Teks[dari..]);
