@@ -252,30 +252,12 @@ namespace Valrorio.Lite.App
             return true;
         }
 
-        /// <summary>
-        /// A case-insensitive substring test against every key in SectionKeys. A null or empty
-        /// route never matches.
-        /// </summary>
-        private static bool ContainsSearchKeyword(string route)
-        {
-            if (string.IsNullOrEmpty(route))
-            {
-                return false;
-            }
-            for (var i = 0; i < SectionKeys.Length; i++)
-            {
-                if (route.IndexOf(SectionKeys[i], StringComparison.OrdinalIgnoreCase) >= 0)
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
-
         private static void ApplySidebarLayout()
         {
-            var visible = ContainsSearchKeyword(currentRoute);
-            // Column width is 0 when the route has no section key, 18 when the menu is open, and
+            // The rail shows on every page the shell wraps in it: the scope and the routes its Form
+            // also owns (the instruments, inspector, picotool and bootstage).
+            var visible = FindForm(currentRoute)?.Rute == ScopeScreen;
+            // Column width is 0 when the route's page has no rail, 18 when the menu is open, and
             // 100 otherwise.
             var width = ((!visible) ? 0.0 : (isMenuOpen ? 18.0 : 100.0));
             for (var i = 0; i < HistoryRows.Count; i++)

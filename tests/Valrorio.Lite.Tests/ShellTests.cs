@@ -135,4 +135,33 @@ public class ShellTests
         }
         finally { Environment.SetEnvironmentVariable("VALRORIO_SERVER", null); }
     }
+
+    [Fact]
+    public void PhoneToolPages_TheirRailMenuGoesBackToTheChoices()
+    {
+        using var host = new SesiHost();
+        host.DiUi(() =>
+        {
+            // Seen before any shell, the beta notes do not cover the pages later (see PhoneInspectorTests).
+            BetaNotesPage.TampilkanJikaBaru();
+            App.App.ShowPage(App.App.Services!.GetRequiredService<AppShell>());
+            return 0;
+        });
+        Assert.True(host.Tunggu("==", host.Ketik("show")));
+        // The inspector first by its route, then each page from the choices' PHONE TOOLS: the rail's MENU brings them back.
+        AppShell.MintaBukaTab("inspector");
+        int dari = host.Teks.Length;
+        foreach (var (ubin, tanda) in new[] { ("", "[button: PINDAI]"), ("BOOT STAGE", "TANGGA BOOT"), ("IPHONE TOOL", "MODE LIGHTNING") })
+        {
+            if (ubin.Length > 0)
+            {
+                host.Ketik("tap PHONE TOOLS");
+                Assert.True(host.Tunggu("[tile: " + ubin, dari), host.Teks[dari..]);
+                dari = host.Ketik("tap " + ubin);
+            }
+            Assert.True(host.Tunggu(tanda, dari), host.Teks[dari..]);
+            dari = host.Ketik("tap MENU");
+            Assert.True(host.Tunggu("[tile: PHONE TOOLS", dari), host.Teks[dari..]);
+        }
+    }
 }
