@@ -194,11 +194,11 @@ public class CurrentScopeTests
         Assert.Contains("OPEN CSV", hilang.Galat);
     }
 
-    /// <summary>A plain capture of 240 current samples 10 ms apart, in a temporary folder.</summary>
-    static string Csv240(string nama)
+    /// <summary>A plain capture of 240 current samples 10 ms apart, in a temporary folder, after the header lines given.</summary>
+    static string Csv240(string nama, params string[] kepala)
     {
         string csv = Path.Combine(Directory.CreateTempSubdirectory().FullName, nama);
-        File.WriteAllLines(csv, new[] { "time,current_ma" }.Concat(Enumerable.Range(0, 240).Select(i =>
+        File.WriteAllLines(csv, kepala.Append("time,current_ma").Concat(Enumerable.Range(0, 240).Select(i =>
             string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{i * 0.01:0.00},{40 + i % 60 * 1.5:0.0}"))));
         return csv;
     }
@@ -291,5 +291,62 @@ public class CurrentScopeTests
         dari = host.Ketik("tap x");
         Assert.True(host.Tunggu("(items: )", dari), host.Teks[dari..]);
         Assert.Empty(host.DiUi(() => Baca<System.Collections.ObjectModel.ObservableCollection<CurrentScopePage.CaptureTrace>>(page, "Traces").ToArray()));
+    }
+
+    /// <summary>The header of a capture with an id and a board, as the scope writes it.</summary>
+    static string[] Kepala(string captureId, string boardId) => new[] { "# nx.schema: 1", "# nx.capture_id: " + captureId, "# nx.board_id: " + boardId };
+
+    /// <summary>Shows the scope and opens <paramref name="csv"/> through its OPEN CSV, as a capture with an id (no identity asked).</summary>
+    static SesiHost BukaRekaman(string csv)
+    {
+        var host = new SesiHost();
+        host.DiUi(() => { Valrorio.Lite.App.App.ShowPage(Valrorio.Lite.App.App.Services!.GetRequiredService<CurrentScopePage>()); return 0; });
+        Assert.True(host.Tunggu("[button: OPEN CSV]", 0));
+        host.Ketik("file " + csv);
+        int dari = host.Ketik("tap OPEN CSV");
+        Assert.True(host.Tunggu("DIANALISA — " + Path.GetFileName(csv), dari), host.Teks[dari..]);
+        return host;
+    }
+
+    [Fact]
+    public void JurnalWindow_ClosesWithItsBackPress()
+    {
+        using var host = BukaRekaman(Csv240("jurnal.csv", Kepala("cap-j", "papan-j")));
+        int dari = host.Ketik("tap JURNAL");
+        Assert.True(host.Tunggu("[window 2: Jurnal vonis]", dari), host.Teks[dari..]);
+        dari = host.Ketik("back");
+        Assert.True(host.Tunggu("== CURRENT SCOPE ==", dari), host.Teks[dari..]);
+        Assert.Single(host.DiUi(() => Application.Current!.Windows.ToArray()));
+    }
+
+    [Fact]
+    public void Relink_OpensVonisWithTheEarlierVerdictPicked()
+    {
+        // An earlier verdict of the same board lies in the journal beside the capture taken after its repair.
+        string csv = Csv240("sesudah.csv", Kepala("cap-sesudah", "papan-r"));
+        JurnalVonisIO.Tambah(Path.GetDirectoryName(csv)!, new Vonis { CaptureId = { "cap-sebelum" }, BoardId = "papan-r", Waktu = "2026-01-02T10:00:00+00:00", Bentuk = "tidak_tahu", Sistem = "tidak_tahu" });
+        using var host = BukaRekaman(csv);
+        int dari = host.Ketik("tap Ya, tautkan");
+        Assert.True(host.Tunggu("[window 2: Vonis]", dari), host.Teks[dari..]);
+        // The "after of" picker shows the earlier verdict picked, not "— bukan rekaman sesudah —".
+        Assert.True(host.Tunggu("] = 2026-01-02  ·  ", dari), host.Teks[dari..]);
+    }
+
+    [Fact]
+    public void OpenedCapture_ItsVerdictIsListedByJurnalAfterARestart()
+    {
+        string csv = Csv240("dibuka.csv", Kepala("cap-d", "papan-d"));
+        using (var host = BukaRekaman(csv))
+        {
+            int dari = host.Ketik("tap Vonis cepat");
+            Assert.True(host.Tunggu("VONIS CEPAT TERSIMPAN", dari), host.Teks[dari..]);
+        }
+        // The next start empties the cache of opened captures the first time it opens one (once per process).
+        Tulis(null!, "SharedLabel", null);
+        using (var host = BukaRekaman(csv))
+        {
+            int dari = host.Ketik("tap JURNAL");
+            Assert.True(host.Tunggu("Dibaca 1 vonis", dari), host.Teks[dari..]);
+        }
     }
 }

@@ -200,10 +200,12 @@ public partial class CurrentScopePage : ContentPage
             await DisplayAlert(Bahasa.Translate("JURNAL VONIS"), Bahasa.Translate("Gagal membaca jurnal: ") + ex.Message, Bahasa.Translate("Tutup"));
             return;
         }
-        Window window = new Window(new JurnalPage(jurnal));
+        JurnalPage page = new JurnalPage(jurnal);
+        Window window = new Window(page);
         window.Title = Bahasa.Translate("Jurnal vonis");
         window.Width = 720d;
         window.Height = 760d;
+        page.JendelaInduk = window;
         Application.Current.OpenWindow(window);
     }
 

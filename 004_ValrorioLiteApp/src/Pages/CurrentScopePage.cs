@@ -706,7 +706,7 @@ namespace Valrorio.Lite.App.Pages
                 return CreateErrorResult(jejak.Nama,
                     Bahasa.Translate("Gagal membuka segel berkas: ") + galat);
             JalankanAnalisa.Hasil ke = JalankanAnalisa.DariTeks(teks, jejak.Nama);
-            ke.Folder = Path.GetDirectoryName(jejak.Label) ?? "";
+            ke.Folder = Path.GetDirectoryName(jejak.Jalur) ?? "";
             return ke;
         }
 

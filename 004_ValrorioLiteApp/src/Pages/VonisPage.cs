@@ -441,11 +441,11 @@ public sealed class VonisPage : ContentPage
         pilihSistem.SelectedIndexChanged += SistemBerubah;
 
         // The initial link is applied after the handlers are attached, so TautanBerubah runs and
-        // fills the fields and the level list just as a manual pick would. If the link is not
-        // among the candidates, it is ignored.
+        // fills the fields and the level list just as a manual pick would. The link is found by its
+        // id, as the candidates come from another read of the journal; one not among them is ignored.
         if (tautAwal != null)
         {
-            int i = calonTautan.IndexOf(tautAwal);
+            int i = calonTautan.FindIndex(v => v.VonisId == tautAwal.VonisId);
             if (i >= 0) pilihTaut.SelectedIndex = i + 1;   // 0 = "bukan sesudah-nya siapa pun"
         }
     }
