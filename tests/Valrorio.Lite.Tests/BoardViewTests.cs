@@ -151,7 +151,8 @@ public class BoardViewTests
     public void SolutionNets_ListedWithDiode_AndMissingNetsCounted()
     {
         var (page, _, gambar) = Buka();
-        var baris = KatalogSolusi.Baca(Contoh("ringan/BoardSolutionFiles/RAIL CHECK/01 Battery input.txt"));
+        // Read as the role check reads it (net, part); the diode reference comes from the net's pads.
+        var baris = KatalogSolusi.Baca(Contoh("ringan/BoardSolutionFiles/RAIL CHECK/01 Battery input.txt"), true);
         baris.Add(new BarisNet { Nama = "NO_SUCH_NET" });
         Panggil(page, "ShowSolutionNets", baris, "01 Battery input");
         var daftar = (IList)Medan<CollectionView>(page, "netList").ItemsSource;
@@ -263,7 +264,7 @@ public class BoardViewTests
             // Cancel: the picked board is loaded with its own values only.
             await Jawab("Contoh", "Papan Demo", "CANCEL");
             var papan = Medan<BoardDrawable>(page, "boardDrawable").Board!;
-            Assert.Equal(new[] { "TP1001.1", "U2000.E4" }, papan.Pads.Where(p => p.NilaiUkur.Length > 0).Select(p => p.Label).Order());
+            Assert.Equal(new[] { "J1000.1", "J1000.3", "TP1001.1", "U2000.E4", "U3000.7" }, papan.Pads.Where(p => p.NilaiUkur.Length > 0).Select(p => p.Label).Order());
             // Confirm: the board's values are replaced by the pins that values.csv names on it.
             await Jawab("Contoh", "Papan Demo B", "LOAD FROM FILE  📥");
             var judul = Medan<Label>(page, "titleLabel");

@@ -69,7 +69,7 @@ public class PohonRailTests
 
     static BoardData Papan() => BoardLoader.LoadBoardJson(new MemoryStream(Encoding.UTF8.GetBytes("""
         {"nets":[{"netidnum":1,"netname":"VBAT"},{"netidnum":2,"netname":"GND"}],
-         "pads":[{"compname":"C1","pinnumber":1,"netid":1,"x":0,"y":0,"width1":500,"height":500},
+         "pads":[{"compname":"C1","pinnumber":1,"netid":1,"x":0,"y":0,"width1":500,"height":500,"diodaval":"0.38"},
                  {"compname":"C1","pinnumber":2,"netid":2,"x":10000,"y":0,"width1":500,"height":500},
                  {"compname":"U1","pinnumber":1,"netid":1,"x":0,"y":8000,"width1":500,"height":500}]}
         """)), "T");
@@ -159,7 +159,7 @@ public class PohonRailTests
     {
         var zip = new MemoryStream();
         using (var z = new ZipArchive(zip, ZipArchiveMode.Create, true))
-            foreach (var (nama, isi) in new[] { ("01 Battery input", "VBAT,0.38\nGND,0\n"), ("01 Power button", "PWR_KEY,0.45\n") })
+            foreach (var (nama, isi) in new[] { ("01 Battery input", "VBAT,C1\nGND,C1\n"), ("01 Power button", "PWR_KEY,SW1\n") })
                 using (var s = new StreamWriter(z.CreateEntry("BoardSolutionFiles/RAIL CHECK/" + nama + ".txt").Open())) s.Write(isi);
         var layanan = new LayananKonten(new SecretStore(), "http://127.0.0.1:9");
         typeof(LayananKonten).GetProperty("Paket")!.SetValue(layanan, PaketPapan.Buka(zip.ToArray(), "uji"));
@@ -179,6 +179,9 @@ public class PohonRailTests
                 return Medan<Label>(page, "netnameLabel").Text;
             }
             Assert.Equal("Battery input — 2" + Bahasa.Translate(" titik ukur"), Ketuk("1. Battery input"));
+            // A rail file's line is net and part; the diode reference comes from the net's pads.
+            var vbat = Medan<IEnumerable<PohonRailPage.BarisUkur>>(page, "netRows").First();
+            Assert.Equal(("VBAT", "C1", "0.38"), (vbat.Net, vbat.Komponen, vbat.AcuanDioda));
             Assert.Equal("Power button — 1" + Bahasa.Translate(" titik ukur") + ", 1" + Bahasa.Translate(" tidak ada di papan"), Ketuk("1. Power button"));
             Assert.Equal("PWR_KEY", Assert.Single(Medan<IEnumerable<PohonRailPage.BarisUkur>>(page, "netRows")).Net);
         }
