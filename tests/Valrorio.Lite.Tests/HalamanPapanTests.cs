@@ -180,6 +180,24 @@ public class HalamanPapanTests
         Assert.StartsWith("VPROC  ·  ", status.Text);
     }
 
+    [Fact]
+    public void PustakaBuku_PapanDemoTerdaftar_BukunyaDibukaDariKelompokSkema()
+    {
+        Layanan("Contoh", "Papan Demo", Paket("8dca7fe985c36d4702a5245c"));
+        typeof(LayananKonten).GetProperty("KelompokAktif")!.SetValue(SumberKonten.Layanan, KelompokPaket.Penuh);
+        var page = new PustakaBukuPage();
+        typeof(PustakaSkemaPage).GetMethod("IsiDaftar", Semua)!.Invoke(page, null);
+        var papan = page.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text != "◀  MENU");
+        Assert.Equal("Contoh  ·  Papan Demo", papan.Text);
+        ((IButtonController)papan).SendClicked();
+        // The board's Skema group opens in the viewer, the service manual beside the schematic as its own tab.
+        var lihat = (Valrorio.Lite.App.Controls.SkemaLihat)typeof(PustakaSkemaPage).GetField("_lihat", Semua)!.GetValue(page)!;
+        Assert.Equal("Contoh/Papan Demo", lihat.KunciAktif);
+        Assert.Contains("Service Manual", lihat.GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text));
+        // The viewer's setup of the first tab (no WebView2 without a window here) is let finish.
+        Tunggu(() => !Baca<Grid>(lihat, "busyLayer").IsVisible);
+    }
+
     /// <summary>Cache di folder sementara; berkas paket aplikasi dari samping program, seperti host.</summary>
     sealed class Berkas(string cache) : Microsoft.Maui.Storage.IFileSystem
     {
