@@ -4,7 +4,8 @@
 // as text and reads typed lines (see Bantuan). Like the platform it lays the shown page out to the window's size,
 // raises Loaded/Unloaded as views come and go from view, shows list items through their templates, the shell's
 // flyout, alerts, action sheets, prompts and windows the app opens, answers file pickers with a typed path and ends
-// on Application.Quit.
+// on Application.Quit. A tap flips a switch or check box; `go` and `post` raise a web view's page events (a link
+// followed, a message from the page's script).
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Text;
@@ -24,7 +25,7 @@ namespace Valrorio.Stubs.Host;
 public static class HeadlessHost
 {
     internal const string Bantuan =
-        "commands: tap TEXT | type [N] TEXT | type N (clears) | pick [N] ITEM | file PATH | back | save canvas|web [N] FILE | wait TEXT [SECONDS] | show | quit";
+        "commands: tap TEXT | tap switch|check N | type [N] TEXT | type N (clears) | pick [N] ITEM | file PATH | back | go [N] URL | post [N] JSON | save canvas|web [N] FILE | wait TEXT [SECONDS] | show | quit";
 
     /// <summary>Runs the app that <paramref name="callback"/> makes, reading commands from <paramref name="input"/>
     /// and writing the page text to <paramref name="output"/>, until quit or the end of input.</summary>
@@ -66,6 +67,7 @@ public static class HeadlessHost
         private readonly List<View> pilihan = new();
         private readonly List<View> kanvas = new();
         private readonly List<WebView> web = new();
+        private readonly List<View> sakelar = new();
         private readonly List<Window> jendela = new();
         private readonly List<Dialog> dialog = new();
         private readonly System.Runtime.CompilerServices.ConditionalWeakTable<ItemsView, List<View>> wujud = new();
@@ -183,6 +185,8 @@ public static class HeadlessHost
                         break;
                     case "pick": { var (n, item) = Nomor(sisa); Pilih(Ambil(pilihan, n), item); break; }
                     case "back": Kembali(); break;
+                    case "go": { var (n, url) = Nomor(sisa); Kerjakan(() => ((PenanganWeb)Ambil(web, n).Handler!).Ikuti(url)); break; }
+                    case "post": { var (n, json) = Nomor(sisa); Kirim(Ambil(web, n), json); break; }
                     case "save": Simpan(sisa); break;
                     case "wait":
                     {
@@ -231,6 +235,19 @@ public static class HeadlessHost
             else if (jendela.Count > 1) ((Application)app.Application).CloseWindow(Atas);
         }
 
+        /// <summary>What the page's script does with postMessage; the messages the app posts back are shown.</summary>
+        private void Kirim(WebView w, string json)
+        {
+            var inti = (w.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.WebView2)?.CoreWebView2
+                ?? throw new HostException("this web view has no CoreWebView2 yet");
+            int lama = inti.PostedMessages.Count;
+            bool diterima = false;
+            Kerjakan(() => diterima = inti.Terima(json));
+            if (!diterima) throw new HostException("web messages are not enabled on this web view");
+            foreach (var m in inti.PostedMessages.Skip(lama))
+                output.WriteLine($"[to the page] {(m.Length > 120 ? m[..120] + $"… ({m.Length} chars)" : m)}");
+        }
+
         private void Simpan(string sisa)
         {
             var (jenis, sisa2) = Pisah(sisa);
@@ -272,6 +289,7 @@ public static class HeadlessHost
         private string Tampilan()
         {
             tombol.Clear(); isian.Clear(); pilihan.Clear(); kanvas.Clear(); web.Clear();
+            sakelar.Clear();
             var sb = new StringBuilder();
             if (jendela.Count > 1) sb.Append($"[window {jendela.Count}: {Atas.Title}]\n");
             if (dialog.Count > 0) { TampilDialog(dialog[0], sb); return sb.ToString(); }
@@ -391,6 +409,17 @@ public static class HeadlessHost
                 case ImageButton ib:
                     Tambah(sb, "button", Nama(ib, null), ib.SendClicked, ib.IsEnabled);
                     return;
+                case Switch or CheckBox:
+                {
+                    // A click flips it through the view, as WinUI's ToggleSwitch and CheckBox do: Toggled or
+                    // CheckedChanged runs.
+                    var sk = (View)e;
+                    sakelar.Add(sk);
+                    var nama = $"{(e is Switch ? "switch" : "check")} {sakelar.Count(x => (x is Switch) == (e is Switch))}";
+                    sb.Append($"  [{nama}: {(e is Switch { IsToggled: true } or CheckBox { IsChecked: true } ? "ON" : "OFF")}]{(sk.IsEnabled ? "" : " (disabled)")}\n");
+                    if (sk.IsEnabled) tombol.Add((nama, e is Switch sw ? () => sw.IsToggled = !sw.IsToggled : () => ((CheckBox)e).IsChecked ^= true));
+                    return;
+                }
                 case InputView iv when iv is Entry or Editor:
                     isian.Add(iv);
                     var ph = iv is Entry en ? en.Placeholder : ((Editor)iv).Placeholder;
@@ -448,7 +477,7 @@ public static class HeadlessHost
             if (e is IVisualTreeElement vt)
                 foreach (var anak in vt.GetVisualChildren().OfType<Element>())
                 {
-                    bool sendiri = anak is View { IsVisible: true } av && (av is Button or ImageButton or InputView or Picker or ItemsView
+                    bool sendiri = anak is View { IsVisible: true } av && (av is Button or ImageButton or InputView or Picker or ItemsView or Switch or CheckBox
                         or SKSurfaceViewBase or MauiPlot or GraphicsView or WebView || Ketukan(av) is not null);
                     kendali |= Kumpulkan(anak, teks) | sendiri;
                 }

@@ -3,6 +3,7 @@
 // element, so the app's casts to WinUI types skip; only WebView gets the WebView2 stand-in. Views are measured and
 // arranged through MAUI's cross-platform layout, as the WinUI layout panels do. The handlers' MauiContext adds the
 // services MAUI looks up by key from a platform: alerts, action sheets, prompts and view capture.
+// A focus request is granted and moves the window's focus, as WinUI's does.
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Maui;
@@ -36,8 +37,22 @@ internal sealed class TampilanAsli(IViewHandler penangan)
 }
 
 /// <summary>The handler of every view but WebView.</summary>
-internal sealed class PenanganTampilan() : ViewHandler<IView, TampilanAsli>(ViewMapper, ViewCommandMapper)
+internal sealed class PenanganTampilan() : ViewHandler<IView, TampilanAsli>(ViewMapper, Perintah)
 {
+    private static IView? fokus;
+
+    /// <summary>As the window's focus: a focus request is granted and the view focused before loses it.</summary>
+    private static readonly CommandMapper<IView, IViewHandler> Perintah = new(ViewCommandMapper)
+    {
+        [nameof(IView.Focus)] = (_, v, a) =>
+        {
+            if (fokus != v && fokus is not null) fokus.IsFocused = false;
+            (fokus = v).IsFocused = true;
+            (a as FocusRequest)?.TrySetResult(true);
+        },
+        [nameof(IView.Unfocus)] = (_, v, _) => { v.IsFocused = false; if (fokus == v) fokus = null; },
+    };
+
     protected override TampilanAsli CreatePlatformView() => new(this);
     public override Size GetDesiredSize(double lebar, double tinggi) => Ukur(VirtualView, lebar, tinggi);
     public override void PlatformArrange(Rect bingkai) => (VirtualView as ICrossPlatformLayout)?.CrossPlatformArrange(new Rect(Point.Zero, bingkai.Size));
@@ -98,6 +113,17 @@ internal sealed class PenanganWeb() : WebViewHandler(Peta, Perintah), IWebViewDe
     public override Size GetDesiredSize(double lebar, double tinggi) => PenanganTampilan.Ukur(VirtualView, lebar, tinggi);
     public void LoadHtml(string? html, string? baseUrl) => Asli.NavigateToString(html ?? "");
     public void LoadUrl(string? url) => Asli.Source = url is null ? null : new Uri(url, UriKind.RelativeOrAbsolute);
+
+    /// <summary>What a click on a link does: the view's Navigating, then the core's NavigationStarting (with the
+    /// view's answer); when neither cancels, the view goes there and raises Navigated.</summary>
+    internal void Ikuti(string url)
+    {
+        var a = new Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs(url) { Cancel = VirtualView.Navigating(WebNavigationEvent.NewPage, url) };
+        Asli.CoreWebView2?.Mulai(a);
+        if (a.Cancel) return;
+        LoadUrl(url);
+        VirtualView.Navigated(WebNavigationEvent.NewPage, url, WebNavigationResult.Success);
+    }
 }
 
 /// <summary>A window's handler: its platform view is a WinUI window stand-in, which has a handle.</summary>

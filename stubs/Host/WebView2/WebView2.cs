@@ -1,7 +1,8 @@
 // Stands in for WebView2 (Microsoft.Web.WebView2.Core and the WinUI control Microsoft.UI.Xaml.Controls.WebView2):
 // the members 004 calls, plain. There is no browser engine here: the control keeps what it was last navigated to
 // (an address or an HTML string), the core its settings, cookies, folder mappings and posted messages; page scripts
-// don't run and no page event is raised.
+// don't run. The page events a click or the page's script would raise (NavigationStarting, WebMessageReceived) are
+// raised on the host's typed `go` and `post`.
 using Windows.Foundation;
 
 namespace Microsoft.Web.WebView2.Core
@@ -101,6 +102,16 @@ namespace Microsoft.Web.WebView2.Core
             => peta[hostName] = (folderPath, accessKind);
 
         public void PostWebMessageAsJson(string webMessageAsJson) => PostedMessages.Add(webMessageAsJson);
+
+        /// <summary>What the engine raises when the page starts to navigate (a link clicked).</summary>
+        internal void Mulai(CoreWebView2NavigationStartingEventArgs a) => NavigationStarting?.Invoke(this, a);
+
+        /// <summary>What the engine raises when the page's script posts a message (when web messages are enabled).</summary>
+        internal bool Terima(string json)
+        {
+            if (Settings.IsWebMessageEnabled) WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(json));
+            return Settings.IsWebMessageEnabled;
+        }
     }
 }
 
