@@ -236,6 +236,34 @@ public class BoardViewTests
     }
 
     [Fact]
+    public void SearchButton_FocusesTheEntry_TypedTextFindsAPartAndANet()
+    {
+        using var host = new SesiHost();
+        var page = host.DiUi(() => App.App.Services!.GetRequiredService<BoardViewPage>());
+        host.DiUi(() => { App.App.ShowPage(page); return 0; });
+        Assert.True(host.Tunggu("[button: SEARCH]", 0));
+        host.DiUi(() => Panggil(page, "LoadBoard", BoardData.Parse(File.ReadAllBytes(Contoh("bitmap/BitmapBoardFiles/PapanDemo.json")), "Papan Demo")));
+        int dari = host.Ketik("tap SEARCH");
+        Assert.True(host.Tunggu("[entry 1:", dari), host.Teks[dari..]);
+        Assert.True(host.DiUi(() => Medan<Entry>(page, "searchEntry").IsFocused));
+        // A pick from the results list selects the part, then the net.
+        string? Terpilih(Func<BoardDrawable, string?> apa)
+        {
+            for (var batas = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < batas; Thread.Sleep(50))
+                if (host.DiUi(() => apa(Medan<BoardDrawable>(page, "boardDrawable"))) is { } n) return n;
+            return null;
+        }
+        dari = host.Ketik("type U3000");
+        Assert.True(host.Tunggu("U3000", dari), host.Teks[dari..]);
+        host.Ketik("pick U3000");
+        Assert.Equal("U3000", Terpilih(g => g.SelectedComponent?.Name));
+        dari = host.Ketik("type BAT_ID");
+        Assert.True(host.Tunggu("BAT_ID", dari), host.Teks[dari..]);
+        host.Ketik("pick BAT_ID");
+        Assert.Equal("BAT_ID", Terpilih(g => g.SelectedNet?.Name));
+    }
+
+    [Fact]
     public async Task NewBoardPick_ReloadsThenAsks_CancelKeepsTheValues_ConfirmLoadsValuesCsv()
     {
         var zip = new MemoryStream();

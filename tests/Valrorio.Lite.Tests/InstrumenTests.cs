@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Reflection;
@@ -230,5 +231,29 @@ public class InstrumenTests
         Assert.True(saklar.IsToggled);
         Assert.True(rel.Diminta);
         Tampil(page, false);
+    }
+
+    [Fact]
+    public void PowerSupply_SwitchOnDrivesTheRail_OffStopsIt()
+    {
+        using var host = new SesiHost();
+        var probe = App.App.Services!.GetRequiredService<ProbeService>();
+        Assert.True(host.DiUi(async () => { await probe.ConnectAsync(DemoMode.Port()); return (await probe.PrepareSessionAsync(2000)).Ready; }).GetAwaiter().GetResult());
+        var page = host.DiUi(() => App.App.Services!.GetRequiredService<PowerSupplyPage>());
+        host.DiUi(() => { App.App.ShowPage(page); return 0; });
+        Assert.True(host.Tunggu("[switch 1: OFF]", 0), host.Teks);
+        double Volt() => host.DiUi(() => (double)typeof(PowerSupplyPage).GetField("_lastVoltage", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!);
+        bool Sampai(Func<double, bool> syarat)
+        {
+            for (var batas = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < batas; Thread.Sleep(100)) if (syarat(Volt())) return true;
+            return false;
+        }
+        // A tap flips the relay switch as a click does: the rail is driven and the gauge reads it.
+        int dari = host.Ketik("tap switch 1");
+        Assert.True(host.Tunggu("[switch 1: ON]", dari), host.Teks[dari..]);
+        Assert.True(Sampai(v => v > 3.5), $"{Volt()} V");
+        dari = host.Ketik("tap switch 1");
+        Assert.True(host.Tunggu("[switch 1: OFF]", dari), host.Teks[dari..]);
+        Assert.True(Sampai(v => v < 0.5), $"{Volt()} V");
     }
 }
