@@ -1,4 +1,9 @@
+using System.IO.Compression;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls;
+using Valrorio.App.Konten;
+using Valrorio.Lite.App.Controls;
 using Valrorio.Lite.App.Pages;
 using Xunit;
 
@@ -21,5 +26,34 @@ public class WebHalamanTests
         // A role's link is cancelled and handled: with no board picked, the page says so.
         dari = host.Ketik("go https://valrorio.local/peran/ifpm_batfet");
         Assert.True(host.Tunggu("== No board picked yet ==", dari), host.Teks[dari..]);
+    }
+
+    [Fact]
+    public void SchematicViewer_AnswersThePagesRequest_WithTheSchematicsBytes()
+    {
+        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(d!.FullName, "Valrorio.sln"))) d = d.Parent;
+        var pdf = File.ReadAllBytes(Path.Combine(d.FullName, "stubs/Server/content/boards/8dca7fe985c36d4702a5245c/skema/SchematicsFiles/Schematic.pdf"));
+        var zip = new MemoryStream();
+        using (var z = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        using (var s = z.CreateEntry("SchematicsFiles/Schematic.pdf").Open())
+            s.Write(pdf);
+        using var host = new SesiHost();
+        var lihat = host.DiUi(() => new SkemaLihat());
+        host.DiUi(() => { App.App.ShowPage(new ContentPage { Content = lihat }); return 0; });
+        try
+        {
+            host.DiUi(() => { lihat.Pasang("uji", PaketPapan.Buka(zip.ToArray(), "uji")); return 0; });
+            Assert.True(host.Tunggu("pdf.html?file=mem", 0), host.Teks);
+            // The viewer page asks for its document by the token in its address; the app posts the bytes back.
+            var token = Regex.Match(host.Teks, @"file=mem%3A([0-9a-fA-F]+)").Groups[1].Value;
+            int dari = host.Ketik($"post {{\"minta\":\"{token}\"}}");
+            Assert.True(host.Tunggu($"[to the page] {{\"skema\":\"{token}\",\"b64\":\"{Convert.ToBase64String(pdf)[..40]}", dari), host.Teks[dari..]);
+        }
+        finally
+        {
+            // The viewer's assets went to this run's cache; a later test with its own cache extracts them again.
+            typeof(Valrorio.Lite.App.Services.PenampilSkema).GetField("_siapHabis", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
+        }
     }
 }
