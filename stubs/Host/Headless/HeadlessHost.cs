@@ -240,10 +240,9 @@ public static class HeadlessHost
         {
             var inti = (w.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.WebView2)?.CoreWebView2
                 ?? throw new HostException("this web view has no CoreWebView2 yet");
+            if (!inti.Settings.IsWebMessageEnabled) throw new HostException("web messages are not enabled on this web view");
             int lama = inti.PostedMessages.Count;
-            bool diterima = false;
-            Kerjakan(() => diterima = inti.Terima(json));
-            if (!diterima) throw new HostException("web messages are not enabled on this web view");
+            Kerjakan(() => inti.Terima(json));
             foreach (var m in inti.PostedMessages.Skip(lama))
                 output.WriteLine($"[to the page] {(m.Length > 120 ? m[..120] + $"… ({m.Length} chars)" : m)}");
         }

@@ -106,12 +106,8 @@ namespace Microsoft.Web.WebView2.Core
         /// <summary>What the engine raises when the page starts to navigate (a link clicked).</summary>
         internal void Mulai(CoreWebView2NavigationStartingEventArgs a) => NavigationStarting?.Invoke(this, a);
 
-        /// <summary>What the engine raises when the page's script posts a message (when web messages are enabled).</summary>
-        internal bool Terima(string json)
-        {
-            if (Settings.IsWebMessageEnabled) WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(json));
-            return Settings.IsWebMessageEnabled;
-        }
+        /// <summary>What the engine raises when the page's script posts a message.</summary>
+        internal void Terima(string json) => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(json));
     }
 }
 
