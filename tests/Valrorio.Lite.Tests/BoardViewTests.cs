@@ -236,6 +236,84 @@ public class BoardViewTests
     }
 
     [Fact]
+    public void BoardCanvas_ByTheMouse_TapSelectsAPad_WheelZooms_DragPans()
+    {
+        using var host = new SesiHost();
+        var page = host.DiUi(() => App.App.Services!.GetRequiredService<BoardViewPage>());
+        host.DiUi(() => { App.App.ShowPage(page); return 0; });
+        Assert.True(host.Tunggu("[canvas 1]", 0));
+        host.DiUi(() => Panggil(page, "LoadBoard", BoardData.Parse(File.ReadAllBytes(Contoh("bitmap/BitmapBoardFiles/PapanDemo.json")), "Papan Demo")));
+        var gambar = Medan<BoardDrawable>(page, "boardDrawable");
+        // Typed lines, then the echo of a "show" after them: the host has done them all.
+        void Ketik(params string[] baris)
+        {
+            foreach (var l in baris) host.Ketik(l);
+            Assert.True(host.Tunggu("> show", host.Ketik("show")));
+        }
+
+        // A click where J1000's BAT_ID pad is drawn on canvas 1 (the board) selects its net.
+        var layar = host.DiUi(() =>
+        {
+            var pad = gambar.Board!.Pads.First(p => p.Component.Name == "J1000" && p.Net!.Name == "BAT_ID");
+            return gambar.WorldToScreen(pad.X, pad.Y);
+        });
+        int dari = host.Teks.Length;
+        Ketik($"press 1 {layar.X:0} {layar.Y:0}", $"release 1 {layar.X:0} {layar.Y:0}");
+        Assert.True(host.Tunggu("NET: BAT_ID", dari), host.Teks[dari..]);
+
+        // One wheel notch up zooms in by 1.3924; a left drag moves the board with the mouse once past 3 px.
+        float skala = host.DiUi(() => gambar.Scale);
+        Ketik("wheel 1 400 150 120");
+        Assert.Equal(skala * 1.3924f, host.DiUi(() => gambar.Scale), 3);
+        var (x, y) = host.DiUi(() => (gambar.OffsetX, gambar.OffsetY));
+        Ketik("press 1 100 100", "move 1 110 100", "move 1 150 130", "release 1 150 130");
+        Assert.Equal((x + 40, y + 30), host.DiUi(() => (gambar.OffsetX, gambar.OffsetY)));
+    }
+
+    /// <summary>A white picture of a given size, as the Windows head's PlatformImage gives the editor.</summary>
+    sealed class Putih(float lebar, float tinggi) : Microsoft.Maui.Graphics.IImage
+    {
+        public float Width => lebar;
+        public float Height => tinggi;
+        public void Save(Stream s, ImageFormat f = ImageFormat.Png, float q = 1)
+        {
+            using var bmp = new SkiaSharp.SKBitmap((int)lebar, (int)tinggi);
+            bmp.Erase(SkiaSharp.SKColors.White);
+            bmp.Encode(s, SkiaSharp.SKEncodedImageFormat.Png, 100);
+        }
+        public Task SaveAsync(Stream s, ImageFormat f = ImageFormat.Png, float q = 1) { Save(s, f, q); return Task.CompletedTask; }
+        public Microsoft.Maui.Graphics.IImage Downsize(float m, bool d = false) => this;
+        public Microsoft.Maui.Graphics.IImage Downsize(float w, float h, bool d = false) => this;
+        public Microsoft.Maui.Graphics.IImage Resize(float w, float h, ResizeMode r = ResizeMode.Fit, bool d = false) => new Putih(w, h);
+        public Microsoft.Maui.Graphics.IImage ToPlatformImage() => this;
+        public void Draw(ICanvas c, RectF r) => c.DrawImage(this, r.X, r.Y, r.Width, r.Height);
+        public void Dispose() => GC.SuppressFinalize(this);
+    }
+
+    [Fact]
+    public void ImageEditor_AMarkDrawnByTheMouse_ShowsOnItsCanvas()
+    {
+        using var host = new SesiHost();
+        host.DiUi(() => { var p = new ImageEditorPage(); App.App.ShowPage(p); p.PasangGambar(new Putih(400, 300), "uji", "uji"); return 0; });
+        Assert.True(host.Tunggu("0 marks", 0));
+        var sebelum = Path.Combine(Path.GetTempPath(), $"editor-{Guid.NewGuid():N}-0.png");
+        var sesudah = sebelum.Replace("-0.png", "-1.png");
+        host.Ketik("tap Freehand");
+        host.Ketik("save canvas 1 " + sebelum);
+        foreach (var l in new[] { "press 1 300 200", "move 1 320 210", "move 1 360 230", "release 1 360 230" }) host.Ketik(l);
+        int dari = host.Ketik("save canvas 1 " + sesudah);
+        Assert.True(host.Tunggu("1 marks", 0), host.Teks);
+        Assert.True(host.Tunggu("[saved] " + sesudah, dari), host.Teks[dari..]);
+        using var a = SkiaSharp.SKBitmap.Decode(sebelum);
+        using var b = SkiaSharp.SKBitmap.Decode(sesudah);
+        // The stroke runs through (340, 220): that pixel changed, a pixel far from it did not.
+        Assert.NotEqual(a.GetPixel(340, 220), b.GetPixel(340, 220));
+        Assert.Equal(a.GetPixel(300, 100), b.GetPixel(300, 100));
+        File.Delete(sebelum);
+        File.Delete(sesudah);
+    }
+
+    [Fact]
     public async Task NewBoardPick_ReloadsThenAsks_CancelKeepsTheValues_ConfirmLoadsValuesCsv()
     {
         var zip = new MemoryStream();

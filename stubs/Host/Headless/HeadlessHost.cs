@@ -3,8 +3,8 @@
 // their handlers (Penangan.cs), creates the window through the MAUI Application, then shows the top window's page
 // as text and reads typed lines (see Bantuan). Like the platform it lays the shown page out to the window's size,
 // raises Loaded/Unloaded as views come and go from view, shows list items through their templates, the shell's
-// flyout, alerts, action sheets, prompts and windows the app opens, answers file pickers with a typed path and ends
-// on Application.Quit.
+// flyout, alerts, action sheets, prompts and windows the app opens, answers file pickers with a typed path, raises
+// pointer input on a canvas (Penunjuk.cs) and ends on Application.Quit.
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Text;
@@ -24,7 +24,7 @@ namespace Valrorio.Stubs.Host;
 public static class HeadlessHost
 {
     internal const string Bantuan =
-        "commands: tap TEXT | type [N] TEXT | type N (clears) | pick [N] ITEM | file PATH | back | save canvas|web [N] FILE | wait TEXT [SECONDS] | show | quit";
+        "commands: tap TEXT | type [N] TEXT | type N (clears) | pick [N] ITEM | file PATH | back | save canvas|web [N] FILE | press [N] X Y [left|middle|right] | move|release [N] X Y | wheel [N] X Y DELTA | wait TEXT [SECONDS] | show | quit";
 
     /// <summary>Runs the app that <paramref name="callback"/> makes, reading commands from <paramref name="input"/>
     /// and writing the page text to <paramref name="output"/>, until quit or the end of input.</summary>
@@ -69,6 +69,7 @@ public static class HeadlessHost
         private readonly List<Window> jendela = new();
         private readonly List<Dialog> dialog = new();
         private readonly System.Runtime.CompilerServices.ConditionalWeakTable<ItemsView, List<View>> wujud = new();
+        private readonly Penunjuk penunjuk = new();
         private HashSet<VisualElement> dimuat = new();
         private Page? ditata;
         private Size ukuranTata;
@@ -184,6 +185,7 @@ public static class HeadlessHost
                     case "pick": { var (n, item) = Nomor(sisa); Pilih(Ambil(pilihan, n), item); break; }
                     case "back": Kembali(); break;
                     case "save": Simpan(sisa); break;
+                    case "press": case "move": case "release": case "wheel": Tunjuk(kata.ToLowerInvariant(), sisa); break;
                     case "wait":
                     {
                         var (teks, detik) = Pisah(sisa, dariBelakang: true);
@@ -256,6 +258,20 @@ public static class HeadlessHost
                 }
             }
             output.WriteLine("[saved] " + Path.GetFullPath(berkas));
+        }
+
+        /// <summary>Pointer input at X Y of canvas N (default 1): press [left|middle|right], move, release, wheel DELTA.</summary>
+        private void Tunjuk(string jenis, string sisa)
+        {
+            var kata = sisa.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList();
+            string? tombol = jenis == "press" ? "left" : null;
+            if (jenis == "press" && kata.Count > 0 && kata[^1] is "left" or "middle" or "right") { tombol = kata[^1]; kata.RemoveAt(kata.Count - 1); }
+            var angka = kata.Select(k => double.TryParse(k, System.Globalization.CultureInfo.InvariantCulture, out var a) ? a : double.NaN).ToList();
+            int perlu = jenis == "wheel" ? 3 : 2;
+            if (angka.Count != perlu && angka.Count != perlu + 1 || angka.Any(double.IsNaN)) throw new HostException(Bantuan);
+            var v = Ambil(kanvas, angka.Count > perlu ? (int)angka[0] : 1);
+            var a = angka[^perlu..];
+            Kerjakan(() => penunjuk.Kirim(jenis, v, a[0], a[1], tombol, jenis == "wheel" ? (int)a[2] : 0));
         }
 
         /// <summary>The page on top: a modal, else the shown page of a Shell, navigation, tab or flyout page.</summary>

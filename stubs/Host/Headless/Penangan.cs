@@ -1,8 +1,8 @@
 // Stands in for MAUI's Windows handlers (Microsoft.Maui.Handlers on the WinUI head): what the platform attaches to
-// the application, to each window and to each view it shows. A view's platform view is a plain object, not a WinUI
-// element, so the app's casts to WinUI types skip; only WebView gets the WebView2 stand-in. Views are measured and
-// arranged through MAUI's cross-platform layout, as the WinUI layout panels do. The handlers' MauiContext adds the
-// services MAUI looks up by key from a platform: alerts, action sheets, prompts and view capture.
+// the application, to each window and to each view it shows. A view's platform view is a WinUI FrameworkElement, so
+// the app's pointer handlers attach (casts to other WinUI controls skip); WebView gets the WebView2 stand-in. Views
+// are measured and arranged through MAUI's cross-platform layout, as the WinUI layout panels do. The handlers'
+// MauiContext adds the services MAUI looks up by key from a platform: alerts, action sheets, prompts and view capture.
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Maui;
@@ -29,10 +29,22 @@ internal sealed class LayananPlatform(IServiceProvider app, IReadOnlyDictionary<
         => GetKeyedService(jenis, kunci) ?? throw new InvalidOperationException($"No service {jenis} under {kunci}.");
 }
 
-/// <summary>The platform view of a view: it only knows its handler.</summary>
-internal sealed class TampilanAsli(IViewHandler penangan)
+/// <summary>The platform view of a view: a WinUI element that knows its handler and where its view lies.</summary>
+internal sealed class TampilanAsli(IViewHandler penangan) : Microsoft.UI.Xaml.FrameworkElement
 {
     internal IView? Tampilan => penangan.VirtualView;
+
+    /// <summary>The view's place in the window: its frames and translations up to the page.</summary>
+    internal override Windows.Foundation.Point Asal
+    {
+        get
+        {
+            double x = 0, y = 0;
+            for (var e = Tampilan as Element; e is VisualElement v; e = e.Parent)
+                (x, y) = (x + v.Frame.X + v.TranslationX, y + v.Frame.Y + v.TranslationY);
+            return new(x, y);
+        }
+    }
 }
 
 /// <summary>The handler of every view but WebView.</summary>

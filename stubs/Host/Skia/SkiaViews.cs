@@ -1,6 +1,7 @@
 // Stands in for SkiaSharp.Views.Maui (.Controls, .Controls.Hosting): SKCanvasView and SKGLView as MAUI views,
 // their paint-surface event args, SKTouchEventArgs and its enums, and UseSkiaSharp(). Painting goes through the
-// real SkiaSharp: a paint fills an SKSurface the size of the view, and the last frame can be saved as PNG.
+// real SkiaSharp: a paint fills an SKSurface the size of the view, and the last frame can be saved as PNG. As on
+// Windows, the pointer input of the view's platform element becomes Touch while touch events are enabled.
 // Headless there is no GPU, so an SKGLView paints on a CPU surface whose GRContext is null.
 using Microsoft.Maui.Controls;
 using SkiaSharp;
@@ -108,10 +109,30 @@ namespace SkiaSharp.Views.Maui.Controls
         private static int Ukuran(double nyata, double diminta, int bawaan)
             => (int)Math.Ceiling(nyata > 0 ? nyata : diminta > 0 ? diminta : bawaan);
 
-        /// <summary>A touch from the host; raised only when touch events are enabled.</summary>
-        internal void KirimSentuhan(SKTouchEventArgs e)
+        /// <summary>Hooks the new platform element's pointer input, to be raised as Touch.</summary>
+        protected override void OnHandlerChanged()
         {
-            if (EnableTouchEvents) OnTouch(e);
+            base.OnHandlerChanged();
+            if (Handler?.PlatformView is not Microsoft.UI.Xaml.UIElement el) return;
+            el.PointerPressed += (_, e) => Sentuh(el, e, SKTouchAction.Pressed);
+            el.PointerMoved += (_, e) => Sentuh(el, e, SKTouchAction.Moved);
+            el.PointerReleased += (_, e) => Sentuh(el, e, SKTouchAction.Released);
+            el.PointerWheelChanged += (_, e) => Sentuh(el, e, SKTouchAction.WheelChanged);
+        }
+
+        /// <summary>A pointer event as a mouse touch at its point in the view; raised only when touch events are
+        /// enabled, and handled when the touch is.</summary>
+        private void Sentuh(Microsoft.UI.Xaml.UIElement el, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e, SKTouchAction aksi)
+        {
+            if (!EnableTouchEvents) return;
+            var t = e.GetCurrentPoint(el);
+            var p = t.Properties;
+            var tombol = p.IsLeftButtonPressed ? SKMouseButton.Left : p.IsMiddleButtonPressed ? SKMouseButton.Middle
+                : p.IsRightButtonPressed ? SKMouseButton.Right : SKMouseButton.Unknown;
+            var s = new SKTouchEventArgs(e.Pointer.PointerId, aksi, tombol, SKTouchDeviceType.Mouse,
+                new SKPoint((float)t.Position.X, (float)t.Position.Y), tombol != SKMouseButton.Unknown, p.MouseWheelDelta);
+            OnTouch(s);
+            e.Handled |= s.Handled;
         }
 
         protected virtual void OnTouch(SKTouchEventArgs e) => Touch?.Invoke(this, e);

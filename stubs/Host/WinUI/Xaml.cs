@@ -1,8 +1,8 @@
 // Stands in for WinUI 3 (Windows App SDK): Microsoft.UI.Xaml, .Controls, .Media, .Input, Microsoft.UI.Input,
 // Microsoft.UI.Text and Microsoft.UI (WindowId, Win32Interop). Only the types and members 004 calls, plain:
-// a small element tree with properties and events. Headless, a view's handler has no WinUI element as its platform
-// view (see Headless/Penangan.cs), so 004's casts to these types skip, as on a platform where the cast fails; a
-// window's platform view is a Window below and a WebView's the WebView2 stand-in.
+// a small element tree with properties and events. Headless, a view's platform view is a FrameworkElement (see
+// Headless/Penangan.cs), so 004's pointer handlers attach and the host raises them (Headless/Penunjuk.cs); casts to
+// other controls skip; a window's platform view is a Window below and a WebView's the WebView2 stand-in.
 using Windows.Foundation;
 
 namespace Microsoft.UI
@@ -112,6 +112,21 @@ namespace Microsoft.UI.Xaml
 
         public void AddHandler(RoutedEvent routedEvent, object handler, bool handledEventsToo)
             => penanganTambahan.Add((routedEvent, (Delegate)handler, handledEventsToo));
+
+        /// <summary>Where this element's top-left corner lies in the window (none: the window's).</summary>
+        internal virtual Windows.Foundation.Point Asal => default;
+
+        /// <summary>The host's pointer input: raises PointerPressed, Moved, Released or WheelChanged here.</summary>
+        internal void KirimPenunjuk(string jenis, Input.PointerRoutedEventArgs e) => (jenis switch
+        {
+            "press" => PointerPressed, "move" => PointerMoved, "release" => PointerReleased, _ => PointerWheelChanged,
+        })?.Invoke(this, e);
+
+        /// <summary>As WinUI does on a release: a capture of the pointer ends, with PointerCaptureLost.</summary>
+        internal void AkhiriTangkapan(Input.PointerRoutedEventArgs e)
+        {
+            if (tertangkap.Remove(e.Pointer)) PointerCaptureLost?.Invoke(this, e);
+        }
     }
 
     public class FrameworkElement : UIElement
@@ -183,16 +198,26 @@ namespace Microsoft.UI.Xaml.Input
         public Microsoft.UI.Input.PointerDeviceType PointerDeviceType { get; }
     }
 
-    /// <summary>A pointer event: the pointer, and its point relative to the element that raised it.</summary>
+    /// <summary>A pointer event: the pointer, its buttons and wheel, and its point in the window, given relative to
+    /// the element asked (null: the window).</summary>
     public sealed class PointerRoutedEventArgs : EventArgs
     {
-        private readonly Microsoft.UI.Input.PointerPoint titik;
+        private readonly Windows.Foundation.Point titik;
+        private readonly Microsoft.UI.Input.PointerPointProperties sifat;
 
-        public PointerRoutedEventArgs(Pointer pointer, Microsoft.UI.Input.PointerPoint point) { Pointer = pointer; titik = point; }
+        internal PointerRoutedEventArgs(Pointer pointer, Windows.Foundation.Point titikJendela, Microsoft.UI.Input.PointerPointProperties properties)
+        {
+            Pointer = pointer; titik = titikJendela; sifat = properties;
+        }
+
         public Pointer Pointer { get; }
         public bool Handled { get; set; }
 
-        public Microsoft.UI.Input.PointerPoint GetCurrentPoint(UIElement? relativeTo) => titik;
+        public Microsoft.UI.Input.PointerPoint GetCurrentPoint(UIElement? relativeTo)
+        {
+            var asal = relativeTo?.Asal ?? default;
+            return new(new Windows.Foundation.Point(titik.X - asal.X, titik.Y - asal.Y), sifat);
+        }
     }
 
     public sealed class KeyRoutedEventArgs : EventArgs
