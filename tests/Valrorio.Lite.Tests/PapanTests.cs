@@ -135,6 +135,34 @@ public class PapanTests
         Assert.Equal(papan.Pads.Where(p => p.Net == "VBAT"), papan.Pads.Where(p => Di(p) == merah));
     }
 
+    [Fact]
+    public void Multilayer_APadClickedWhereItIsDrawn_IsPicked()
+    {
+        using var host = new SesiHost();
+        var papan = MlBoard.Load(Path.Combine(Contoh(), "pins.csv"));
+        var dipilih = new List<Valrorio.Lite.App.Multilayer.Pad>();
+        var view = host.DiUi(() =>
+        {
+            var v = new BoardView();
+            v.SetBoard(papan);
+            v.PadClicked += dipilih.Add;
+            Valrorio.Lite.App.App.ShowPage(new Microsoft.Maui.Controls.ContentPage { Content = v });
+            return v;
+        });
+        Assert.True(host.Tunggu("> show", host.Ketik("show")));
+        // VBAT's first pad, where the canvas draws it: a left click there (press and release on canvas 1) picks it.
+        var (pad, x, y) = host.DiUi(() =>
+        {
+            var p = papan.Pads.First(p => p.Net == "VBAT");
+            float Layar(string nama) => (float)typeof(BoardView).GetMethod(nama, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(view, new object[] { p.X, p.Y })!;
+            return (p, Layar("ComputeScreenX"), Layar("ComputeScreenY"));
+        });
+        host.Ketik($"press 1 {x:0} {y:0}");
+        host.Ketik($"release 1 {x:0} {y:0}");
+        Assert.True(host.Tunggu("> show", host.Ketik("show")));
+        Assert.Equal(new[] { pad }, host.DiUi(() => dipilih.ToArray()));
+    }
+
     /// <summary>Dispatcher that holds repaints back, so the test paints the canvas itself.</summary>
     sealed class Diam : IDispatcher, IDispatcherProvider
     {
