@@ -28,7 +28,8 @@ internal sealed class Penunjuk
     /// "wheel" with a delta.</summary>
     internal void Kirim(string jenis, View v, double x, double y, string? tombolTekan, int roda)
     {
-        var titik = Asal(v) is { } a ? new Point(a.X + x, a.Y + y) : throw new InvalidOperationException("the view is not shown");
+        var asal = Asal(v)!.Value;
+        var titik = new Point(asal.X + x, asal.Y + y);
         if (jenis == "press") (tombol, tekan, bergerak) = (tombolTekan, titik, false);
         var dilepas = jenis == "release" ? tombol : null;
         if (jenis == "release") tombol = null;
