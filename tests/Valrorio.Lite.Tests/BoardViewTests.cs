@@ -344,20 +344,17 @@ public class BoardViewTests
         using var host = new SesiHost();
         host.DiUi(() => { var p = new ImageEditorPage(); App.App.ShowPage(p); p.PasangGambar(new Putih(400, 300), "uji", "uji"); return 0; });
         Assert.True(host.Tunggu("0 marks", 0));
-        var sebelum = Path.Combine(Path.GetTempPath(), $"editor-{Guid.NewGuid():N}-0.png");
-        var sesudah = sebelum.Replace("-0.png", "-1.png");
+        var sesudah = Path.Combine(Path.GetTempPath(), $"editor-{Guid.NewGuid():N}.png");
         host.Ketik("tap Freehand");
-        host.Ketik("save canvas 1 " + sebelum);
+        // The canvas has drawn itself once shown, so the first press already lands on the picture.
         foreach (var l in new[] { "press 1 300 200", "move 1 320 210", "move 1 360 230", "release 1 360 230" }) host.Ketik(l);
         int dari = host.Ketik("save canvas 1 " + sesudah);
         Assert.True(host.Tunggu("1 marks", 0), host.Teks);
         Assert.True(host.Tunggu("[saved] " + sesudah, dari), host.Teks[dari..]);
-        using var a = SkiaSharp.SKBitmap.Decode(sebelum);
         using var b = SkiaSharp.SKBitmap.Decode(sesudah);
-        // The stroke runs through (340, 220): that pixel changed, a pixel far from it did not.
-        Assert.NotEqual(a.GetPixel(340, 220), b.GetPixel(340, 220));
-        Assert.Equal(a.GetPixel(300, 100), b.GetPixel(300, 100));
-        File.Delete(sebelum);
+        // The stroke runs through (340, 220) of the white picture; a pixel far from it stays white.
+        Assert.NotEqual(SkiaSharp.SKColors.White, b.GetPixel(340, 220));
+        Assert.Equal(SkiaSharp.SKColors.White, b.GetPixel(300, 100));
         File.Delete(sesudah);
     }
 

@@ -4,6 +4,7 @@
 // are measured and arranged through MAUI's cross-platform layout, as the WinUI layout panels do. The handlers'
 // MauiContext adds the services MAUI looks up by key from a platform: alerts, action sheets, prompts and view capture.
 // A focus request is granted and moves the window's focus, as WinUI's does.
+// A GraphicsView draws after an Invalidate or a new size, as its platform canvas does.
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Maui;
@@ -63,11 +64,28 @@ internal sealed class PenanganTampilan() : ViewHandler<IView, TampilanAsli>(View
             (a as FocusRequest)?.TrySetResult(true);
         },
         [nameof(IView.Unfocus)] = (_, v, _) => { v.IsFocused = false; if (fokus == v) fokus = null; },
+        [nameof(IGraphicsView.Invalidate)] = (h, _, _) => ((PenanganTampilan)h).Lukis(),
     };
+
+    private bool menunggu;
+    private Size ukuran;
 
     protected override TampilanAsli CreatePlatformView() => new(this);
     public override Size GetDesiredSize(double lebar, double tinggi) => Ukur(VirtualView, lebar, tinggi);
-    public override void PlatformArrange(Rect bingkai) => (VirtualView as ICrossPlatformLayout)?.CrossPlatformArrange(new Rect(Point.Zero, bingkai.Size));
+    public override void PlatformArrange(Rect bingkai)
+    {
+        (VirtualView as ICrossPlatformLayout)?.CrossPlatformArrange(new Rect(Point.Zero, bingkai.Size));
+        if (bingkai.Size != ukuran) { ukuran = bingkai.Size; Lukis(); }
+    }
+
+    /// <summary>A GraphicsView draws again after an Invalidate or a new size, once the queued work is done, as the
+    /// platform's canvas draws on its next frame (draws coalesce into one).</summary>
+    private void Lukis()
+    {
+        if (menunggu || VirtualView is not GraphicsView g) return;
+        menunggu = true;
+        g.Dispatcher.Dispatch(() => { menunggu = false; Potret(g)?.Dispose(); });
+    }
 
     /// <summary>A layout measures its children; any other view has the size it asks for (none: zero).</summary>
     internal static Size Ukur(IView v, double lebar, double tinggi) => v is ICrossPlatformLayout l
