@@ -166,15 +166,8 @@ public class PhoneInspectorTests
     public void BootStagePage_StartsItsMonitorWhenShown_AndStopsWhenLeft()
     {
         using var host = new SesiHost();
-        var vm = host.DiUi(() =>
-        {
-            // The beta notes open over a new shell once per version (in a fresh app-data folder, as on CI's first run);
-            // shown now, before any shell, they count as seen and do not cover the boot stage view later.
-            Valrorio.Lite.App.Pages.BetaNotesPage.TampilkanJikaBaru();
-            Valrorio.Lite.App.App.ShowPage(Valrorio.Lite.App.App.Services!.GetRequiredService<Valrorio.Lite.App.AppShell>());
-            return Valrorio.Lite.App.App.Services!.GetRequiredService<ServiceModeLiveViewModel>();
-        });
-        Assert.True(host.Tunggu("==", host.Ketik("show")));
+        host.TampilShell();
+        var vm = host.DiUi(() => Valrorio.Lite.App.App.Services!.GetRequiredService<ServiceModeLiveViewModel>());
         Valrorio.Lite.App.AppShell.MintaBukaTab("bootstage");
         // Nothing but the view's own Loaded handler starts the monitor; its rung and timeline reach the screen.
         int dari = host.Teks.Length;

@@ -47,6 +47,21 @@ sealed class SesiHost : IDisposable
         return false;
     }
 
+    /// <summary>Shows the app's shell, as the account gate does once it opens. The beta notes open over a new shell
+    /// once per version (in a fresh app-data folder, as on CI's first run); shown first, they count as seen and do
+    /// not cover the pages later.</summary>
+    public void TampilShell()
+    {
+        DiUi(() =>
+        {
+            Valrorio.Lite.App.Pages.BetaNotesPage.TampilkanJikaBaru();
+            Valrorio.Lite.App.App.ShowPage(Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions
+                .GetRequiredService<Valrorio.Lite.App.AppShell>(Valrorio.Lite.App.App.Services!));
+            return 0;
+        });
+        Assert.True(Tunggu("==", Ketik("show")));
+    }
+
     /// <summary>Runs on the app's UI thread and waits for it.</summary>
     public T DiUi<T>(Func<T> kerja) => MainThread.InvokeOnMainThreadAsync(kerja).GetAwaiter().GetResult();
 

@@ -140,14 +140,7 @@ public class ShellTests
     public void PhoneToolPages_TheirRailMenuGoesBackToTheChoices()
     {
         using var host = new SesiHost();
-        host.DiUi(() =>
-        {
-            // Seen before any shell, the beta notes do not cover the pages later (see PhoneInspectorTests).
-            BetaNotesPage.TampilkanJikaBaru();
-            App.App.ShowPage(App.App.Services!.GetRequiredService<AppShell>());
-            return 0;
-        });
-        Assert.True(host.Tunggu("==", host.Ketik("show")));
+        host.TampilShell();
         // The inspector first by its route, then each page from the choices' PHONE TOOLS: the rail's MENU brings them back.
         AppShell.MintaBukaTab("inspector");
         int dari = host.Teks.Length;

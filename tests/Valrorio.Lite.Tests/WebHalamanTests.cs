@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 using Valrorio.App.Konten;
+using Valrorio.Lite.App;
 using Valrorio.Lite.App.Controls;
 using Valrorio.Lite.App.Pages;
 using Xunit;
@@ -26,6 +27,20 @@ public class WebHalamanTests
         // A role's link is cancelled and handled: with no board picked, the page says so.
         dari = host.Ketik("go https://valrorio.local/peran/ifpm_batfet");
         Assert.True(host.Tunggu("== No board picked yet ==", dari), host.Teks[dari..]);
+    }
+
+    [Fact]
+    public void Education_MenuLinkOfTheBook_GoesBackToTheChoices()
+    {
+        using var host = new SesiHost();
+        host.TampilShell();
+        // No server answers here: the page offers the app's own book, whose menu link leads back.
+        AppShell.MintaBukaTab("edukasi");
+        Assert.True(host.Tunggu("[button: BUKA TANPA BUKU]", 0), host.Teks);
+        int dari = host.Ketik("tap BUKA TANPA BUKU");
+        Assert.True(host.Tunggu("edukasi.html", dari), host.Teks[dari..]);
+        dari = host.Ketik("go valrorio://menu");
+        Assert.True(host.Tunggu("[tile: PHONE TOOLS", dari), host.Teks[dari..]);
     }
 
     [Fact]
