@@ -222,8 +222,7 @@ public class BoardViewTests
     public void Snapshot_OpensTheImageEditorWithTheBoardsPictureAtItsSize_AndSavesItAsPng()
     {
         using var host = new SesiHost();
-        var page = host.DiUi(() => App.App.Services!.GetRequiredService<BoardViewPage>());
-        host.DiUi(() => { App.App.ShowPage(page); return 0; });
+        var page = host.TampilHalaman<BoardViewPage>();
         Assert.True(host.Tunggu("[button: SNAPSHOT]", 0));
         // The board is loaded once the page has appeared (appearing loads the picked board: none here).
         host.DiUi(() => Panggil(page, "LoadBoard", BoardData.Parse(File.ReadAllBytes(Contoh("bitmap/BitmapBoardFiles/PapanDemo.json")), "Papan Demo")));
@@ -259,8 +258,7 @@ public class BoardViewTests
     public void SearchButton_FocusesTheEntry_TypedTextFindsAPartAndANet()
     {
         using var host = new SesiHost();
-        var page = host.DiUi(() => App.App.Services!.GetRequiredService<BoardViewPage>());
-        host.DiUi(() => { App.App.ShowPage(page); return 0; });
+        var page = host.TampilHalaman<BoardViewPage>();
         Assert.True(host.Tunggu("[button: SEARCH]", 0));
         host.DiUi(() => Panggil(page, "LoadBoard", BoardData.Parse(File.ReadAllBytes(Contoh("bitmap/BitmapBoardFiles/PapanDemo.json")), "Papan Demo")));
         int dari = host.Ketik("tap SEARCH");
@@ -287,8 +285,7 @@ public class BoardViewTests
     public void BoardCanvas_ByTheMouse_TapSelectsAPad_WheelZooms_DragPans()
     {
         using var host = new SesiHost();
-        var page = host.DiUi(() => App.App.Services!.GetRequiredService<BoardViewPage>());
-        host.DiUi(() => { App.App.ShowPage(page); return 0; });
+        var page = host.TampilHalaman<BoardViewPage>();
         Assert.True(host.Tunggu("[canvas 1]", 0));
         host.DiUi(() => Panggil(page, "LoadBoard", BoardData.Parse(File.ReadAllBytes(Contoh("bitmap/BitmapBoardFiles/PapanDemo.json")), "Papan Demo")));
         var gambar = Medan<BoardDrawable>(page, "boardDrawable");

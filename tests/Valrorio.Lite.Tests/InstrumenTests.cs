@@ -239,8 +239,7 @@ public class InstrumenTests
         using var host = new SesiHost();
         var probe = App.App.Services!.GetRequiredService<ProbeService>();
         Assert.True(host.DiUi(async () => { await probe.ConnectAsync(DemoMode.Port()); return (await probe.PrepareSessionAsync(2000)).Ready; }).GetAwaiter().GetResult());
-        var page = host.DiUi(() => App.App.Services!.GetRequiredService<PowerSupplyPage>());
-        host.DiUi(() => { App.App.ShowPage(page); return 0; });
+        var page = host.TampilHalaman<PowerSupplyPage>();
         Assert.True(host.Tunggu("[switch 1: OFF]", 0), host.Teks);
         double Volt() => host.DiUi(() => (double)typeof(PowerSupplyPage).GetField("_lastVoltage", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!);
         bool Sampai(Func<double, bool> syarat)

@@ -62,6 +62,15 @@ sealed class SesiHost : IDisposable
         Assert.True(Tunggu("==", Ketik("show")));
     }
 
+    /// <summary>Shows the app's page of type T, from its own services, as the shell would.</summary>
+    public T TampilHalaman<T>() where T : Microsoft.Maui.Controls.Page
+    {
+        var page = DiUi(() => Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions
+            .GetRequiredService<T>(Valrorio.Lite.App.App.Services!));
+        DiUi(() => { Valrorio.Lite.App.App.ShowPage(page); return 0; });
+        return page;
+    }
+
     /// <summary>Runs on the app's UI thread and waits for it.</summary>
     public T DiUi<T>(Func<T> kerja) => MainThread.InvokeOnMainThreadAsync(kerja).GetAwaiter().GetResult();
 

@@ -17,8 +17,7 @@ public class WebHalamanTests
     public void FaultMapping_RoleLink_IsHandledByTheRole_OtherLinksStay()
     {
         using var host = new SesiHost();
-        var page = host.DiUi(() => App.App.Services!.GetRequiredService<BlockDiagramWebPage>());
-        host.DiUi(() => { App.App.ShowPage(page); return 0; });
+        var page = host.TampilHalaman<BlockDiagramWebPage>();
         Assert.True(host.Tunggu("[web 1: html]", 0), host.Teks);
         // A foreign link is cancelled: the diagram stays.
         int dari = host.Ketik("go https://example.com/");
