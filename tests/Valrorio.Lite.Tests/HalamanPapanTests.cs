@@ -239,6 +239,8 @@ public class HalamanPapanTests
         {
             pasang.Invoke(null, new object[] { null });
             cache.Delete(true);
+            // The assets went with this cache: a later viewer in the app's own cache extracts them again.
+            typeof(PenampilSkema).GetField("_siapHabis", Semua)!.SetValue(null, false);
         }
     }
 
