@@ -505,14 +505,12 @@ public static class HeadlessHost
 
         private static string TeksLabel(Label l) => l.FormattedText is { } f ? string.Concat(f.Spans.Select(s => s.Text)) : l.Text ?? "";
 
-        private static readonly MethodInfo kirimKetuk = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
-
         /// <summary>What the platform's gesture handler does on a tap: each tap recognizer's SendTapped.</summary>
         private static Action? Ketukan(View v)
         {
             var taps = v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
             if (taps.Count == 0) return null;
-            return () => { foreach (var t in taps) kirimKetuk.Invoke(t, [v, null]); };
+            return () => { foreach (var t in taps) Penunjuk.kirimKetuk.Invoke(t, [v, null]); };
         }
 
         /// <summary>What the platform's items view does: each item (the first 50) is shown by its template's view,

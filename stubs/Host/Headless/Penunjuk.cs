@@ -16,7 +16,7 @@ namespace Valrorio.Stubs.Host;
 /// <summary>The mouse: its held button, where it was pressed, and the pan it drives.</summary>
 internal sealed class Penunjuk
 {
-    private static readonly MethodInfo kirimKetuk = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
+    internal static readonly MethodInfo kirimKetuk = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
     private readonly Microsoft.UI.Xaml.Input.Pointer tetikus = new(1, PointerDeviceType.Mouse);
     private string? tombol;
     private Point tekan;
