@@ -57,9 +57,24 @@ BackgroundColor = Theme.Current.Control,
 TextColor = Theme.Current.TextSecondary
 };
 walletButton.IsEnabled = store != null;
-walletButton.Clicked += (_, _) => OnPrizeClicked(store);
-// A third row is added at runtime for the reward button, below the two declared rows; row 1 stays
-// empty.
+walletButton.Clicked += (_, _) => BindRewardAccount(store);
+var pairingButton = new Button
+{
+Text = Bahasa.Translate("Pasang HP Android"),
+FontSize = 11,
+FontAttributes = FontAttributes.Bold,
+CharacterSpacing = 0.5,
+HeightRequest = 30,
+MinimumWidthRequest = 110,
+CornerRadius = 4,
+HorizontalOptions = LayoutOptions.End,
+BackgroundColor = Theme.Current.Control,
+TextColor = Theme.Current.TextSecondary
+};
+pairingButton.IsEnabled = store != null;
+pairingButton.Clicked += (_, _) => OnPrizeClicked(store);
+accountGrid.Add(pairingButton, 1, 1);
+// A third row is added at runtime for the reward button, below the pairing button in row 1.
 accountGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
 accountGrid.Add(walletButton, 1, 2);
 // Loading starts only after the labels and handlers exist, so the results have controls to fill.
