@@ -896,6 +896,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
             return;
         }
         OpenImageEditorWindow();
+        imageEditor.PasangGambar(canvas, "Board View — " + (boardData?.Name ?? "papan"), BuildExportFileName());
     }
 
     void OpenImageEditorWindow()
