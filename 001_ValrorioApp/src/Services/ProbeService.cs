@@ -429,6 +429,8 @@ public sealed class ProbeService
     public FirmwareUpdateResult UpdateFirmware(FirmwarePackage package, Action<int, int> progress, CancellationToken cancel)
     {
         var r = FirmwareUpdater.Run(_source, package, progress, cancel);
+        // Run stopped the stream; unless the board reboots into the new image, it streams again.
+        if (!r.Success && !r.Rebooting && _sampling) { _sampling = false; ResumeSampling(); }
         return new FirmwareUpdateResult { Success = r.Success, Stage = r.Stage, Message = r.Message, Rebooting = r.Rebooting };
     }
 
