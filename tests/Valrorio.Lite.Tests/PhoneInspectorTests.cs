@@ -151,10 +151,10 @@ public class PhoneInspectorTests
         vm.Mulai();
         try
         {
-            // The rung and the timeline rows come from the monitor's own events, in either order.
-            for (int i = 0; i < 200 && !(vm.TerapkanPerluKetukan && vm.Timeline.ToArray().Any(r => r.Message.StartsWith("Mode terdeteksi: Adb"))); i++) await Task.Delay(100);
+            // The rung and the timeline rows come from the monitor's own events, in either order, on other threads: a copy taken while a row is inserted may hold an empty slot.
+            for (int i = 0; i < 200 && !(vm.TerapkanPerluKetukan && vm.Timeline.ToArray().Any(r => r?.Message.StartsWith("Mode terdeteksi: Adb") == true)); i++) await Task.Delay(100);
             Assert.Contains("sys.boot_completed=1", vm.TanggaTerbukti);
-            Assert.Contains(vm.Timeline, r => r.Message.StartsWith("Mode terdeteksi: Adb"));
+            Assert.Contains(vm.Timeline.ToArray(), r => r?.Message.StartsWith("Mode terdeteksi: Adb") == true);
             vm.TerapkanCommand.Execute(null);
             Assert.False(vm.TerapkanPerluKetukan);
             Assert.True(HasilAnalisa.AdaDari(SumberHasil.ServiceModeLive));
