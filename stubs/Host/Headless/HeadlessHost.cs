@@ -206,6 +206,7 @@ public static class HeadlessHost
         private void Ketuk(string teks)
         {
             var cocok = tombol.FirstOrDefault(t => t.Teks.Equals(teks, StringComparison.OrdinalIgnoreCase));
+            if (cocok.Ketuk is null) cocok = tombol.FirstOrDefault(t => t.Teks.Equals(teks + " …", StringComparison.OrdinalIgnoreCase));
             if (cocok.Ketuk is null) cocok = tombol.FirstOrDefault(t => t.Teks.Contains(teks, StringComparison.OrdinalIgnoreCase));
             if (cocok.Ketuk is null) throw new HostException("nothing to tap: " + teks);
             Kerjakan(cocok.Ketuk);
@@ -310,7 +311,7 @@ public static class HeadlessHost
             if (dialog.Count > 0) { TampilDialog(dialog[0], sb); return sb.ToString(); }
             if (Atas.Page is null) return sb.Append("== (no page) ==\n").ToString();
             var p = Kini(Atas.Page);
-            var laci = Atas.Page is Shell s && (s.FlyoutIsPresented || s.FlyoutBehavior == FlyoutBehavior.Locked && s.FlyoutWidth != 0) ? s : null;
+            var laci = Atas.Page is Shell s && s.FlyoutBehavior != FlyoutBehavior.Disabled && (s.FlyoutIsPresented || s.FlyoutBehavior == FlyoutBehavior.Locked && s.FlyoutWidth != 0) ? s : null;
             var c = (IShellController?)laci;
             var laciIsi = new[] { c?.FlyoutHeader, c?.FlyoutContent, c?.FlyoutFooter }.OfType<View>().ToList();
             Muat(p, laciIsi);

@@ -141,18 +141,31 @@ internal sealed class PenanganWeb() : WebViewHandler(Peta, Perintah), IWebViewDe
     private Microsoft.UI.Xaml.Controls.WebView2 Asli => (Microsoft.UI.Xaml.Controls.WebView2)PlatformView;
     protected override object CreatePlatformView() => new Microsoft.UI.Xaml.Controls.WebView2();
     public override Size GetDesiredSize(double lebar, double tinggi) => PenanganTampilan.Ukur(VirtualView, lebar, tinggi);
-    public void LoadHtml(string? html, string? baseUrl) => Asli.NavigateToString(html ?? "");
-    public void LoadUrl(string? url) => Asli.Source = url is null ? null : new Uri(url, UriKind.RelativeOrAbsolute);
 
-    /// <summary>What a click on a link does: the view's Navigating, then the core's NavigationStarting (with the
-    /// view's answer); when neither cancels, the view goes there and raises Navigated.</summary>
-    internal void Ikuti(string url)
+    // A page's own load is a navigation as WebView2's, raised after the setter has returned; an HTML string's
+    // page is about:blank, as NavigateToString's.
+    public void LoadHtml(string? html, string? baseUrl) => Antre("about:blank", html ?? "");
+    public void LoadUrl(string? url) => Antre(url ?? "", null);
+
+    private void Antre(string url, string? html)
     {
-        var a = new Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs(url) { Cancel = VirtualView.Navigating(WebNavigationEvent.NewPage, url) };
+        var v = VirtualView;
+        ((BindableObject)v).Dispatcher.Dispatch(() => { if (v.Handler == this) Ikuti(url, html); });
+    }
+
+    /// <summary>What a click on a link or a load does: the view's Navigating, then the core's NavigationStarting
+    /// (with the view's answer); when neither cancels, the view goes there and raises Navigated. A view that
+    /// loses its handler to an event (its page closed) hears no more.</summary>
+    internal void Ikuti(string url, string? html = null)
+    {
+        var v = VirtualView;
+        var a = new Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs(url) { Cancel = v.Navigating(WebNavigationEvent.NewPage, url) };
+        if (v.Handler != this) return;
         Asli.CoreWebView2?.Mulai(a);
-        if (a.Cancel) return;
-        LoadUrl(url);
-        VirtualView.Navigated(WebNavigationEvent.NewPage, url, WebNavigationResult.Success);
+        if (a.Cancel || v.Handler != this) return;
+        if (html is not null) Asli.NavigateToString(html);
+        else Asli.Source = new Uri(url, UriKind.RelativeOrAbsolute);
+        v.Navigated(WebNavigationEvent.NewPage, url, WebNavigationResult.Success);
     }
 }
 
