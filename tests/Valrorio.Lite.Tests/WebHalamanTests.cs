@@ -70,4 +70,31 @@ public class WebHalamanTests
             typeof(Valrorio.Lite.App.Services.PenampilSkema).GetField("_siapHabis", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
         }
     }
+
+    [Fact]
+    public void SchematicViewer_LeavesItsOverlay_OnceItsPageHasLoaded()
+    {
+        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(d!.FullName, "Valrorio.sln"))) d = d.Parent;
+        var zip = new MemoryStream();
+        using (var z = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        using (var s = z.CreateEntry("SchematicsFiles/Schematic.pdf").Open())
+            s.Write(File.ReadAllBytes(Path.Combine(d.FullName, "stubs/Server/content/boards/8dca7fe985c36d4702a5245c/skema/SchematicsFiles/Schematic.pdf")));
+        using var host = new SesiHost();
+        var lihat = host.DiUi(() => new SkemaLihat());
+        host.DiUi(() => { App.App.ShowPage(new ContentPage { Content = lihat }); return 0; });
+        try
+        {
+            // The viewer covers itself while it prepares the sheet; the load of its page (Navigated) uncovers it.
+            host.DiUi(() => { lihat.Pasang("uji", PaketPapan.Buka(zip.ToArray(), "uji")); return 0; });
+            Assert.True(host.Tunggu("pdf.html?file=mem", 0), host.Teks);
+            int dari = host.Ketik("show");
+            Assert.True(host.Tunggu("pdf.html?file=mem", dari), host.Teks[dari..]);
+            Assert.DoesNotContain(Bahasa.Translate("Menyiapkan skema…"), host.Teks[dari..]);
+        }
+        finally
+        {
+            typeof(Valrorio.Lite.App.Services.PenampilSkema).GetField("_siapHabis", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
+        }
+    }
 }

@@ -1,8 +1,8 @@
 // Stands in for WebView2 (Microsoft.Web.WebView2.Core and the WinUI control Microsoft.UI.Xaml.Controls.WebView2):
 // the members 004 calls, plain. There is no browser engine here: the control keeps what it was last navigated to
 // (an address or an HTML string), the core its settings, cookies, folder mappings and posted messages; page scripts
-// don't run. The page events a click or the page's script would raise (NavigationStarting, WebMessageReceived) are
-// raised on the host's typed `go` and `post`.
+// don't run. The page events a load, a click or the page's script would raise (NavigationStarting, WebMessageReceived)
+// are raised on a load of the MAUI view's Source and on the host's typed `go` and `post`.
 using Windows.Foundation;
 
 namespace Microsoft.Web.WebView2.Core
