@@ -65,7 +65,22 @@ internal sealed class PenanganTampilan() : ViewHandler<IView, TampilanAsli>(View
         },
         [nameof(IView.Unfocus)] = (_, v, _) => { v.IsFocused = false; if (fokus == v) fokus = null; },
         [nameof(IGraphicsView.Invalidate)] = (h, _, _) => ((PenanganTampilan)h).Lukis(),
+        [nameof(ILayoutHandler.Add)] = Tambah,
+        [nameof(ILayoutHandler.Insert)] = Tambah,
     };
+
+    /// <summary>As a WinUI panel, a shown layout makes the platform view of a view added to it at once: the view
+    /// and the views in it get their handlers.</summary>
+    private static void Tambah(IViewHandler h, IView _, object? a)
+    {
+        if ((a as LayoutHandlerUpdate)?.View is not IVisualTreeElement baru) return;
+        foreach (var v in baru.GetVisualTreeDescendants().OfType<VisualElement>().Where(v => v.Handler is null))
+        {
+            IViewHandler p = v is WebView ? new PenanganWeb() : new PenanganTampilan();
+            p.SetMauiContext(h.MauiContext!);
+            v.Handler = p;
+        }
+    }
 
     private bool menunggu;
     private Size ukuran;
