@@ -65,7 +65,22 @@ internal sealed class PenanganTampilan() : ViewHandler<IView, TampilanAsli>(View
         },
         [nameof(IView.Unfocus)] = (_, v, _) => { v.IsFocused = false; if (fokus == v) fokus = null; },
         [nameof(IGraphicsView.Invalidate)] = (h, _, _) => ((PenanganTampilan)h).Lukis(),
+        [nameof(ILayoutHandler.Add)] = Tambah,
+        [nameof(ILayoutHandler.Insert)] = Tambah,
     };
+
+    /// <summary>As a WinUI panel, a shown layout makes the platform view of a view added to it at once: the view
+    /// and the views in it get their handlers.</summary>
+    private static void Tambah(IViewHandler h, IView _, object? a)
+    {
+        if ((a as LayoutHandlerUpdate)?.View is not IVisualTreeElement baru) return;
+        foreach (var v in baru.GetVisualTreeDescendants().OfType<VisualElement>().Where(v => v.Handler is null))
+        {
+            IViewHandler p = v is WebView ? new PenanganWeb() : new PenanganTampilan();
+            p.SetMauiContext(h.MauiContext!);
+            v.Handler = p;
+        }
+    }
 
     private bool menunggu;
     private Size ukuran;
@@ -141,18 +156,31 @@ internal sealed class PenanganWeb() : WebViewHandler(Peta, Perintah), IWebViewDe
     private Microsoft.UI.Xaml.Controls.WebView2 Asli => (Microsoft.UI.Xaml.Controls.WebView2)PlatformView;
     protected override object CreatePlatformView() => new Microsoft.UI.Xaml.Controls.WebView2();
     public override Size GetDesiredSize(double lebar, double tinggi) => PenanganTampilan.Ukur(VirtualView, lebar, tinggi);
-    public void LoadHtml(string? html, string? baseUrl) => Asli.NavigateToString(html ?? "");
-    public void LoadUrl(string? url) => Asli.Source = url is null ? null : new Uri(url, UriKind.RelativeOrAbsolute);
 
-    /// <summary>What a click on a link does: the view's Navigating, then the core's NavigationStarting (with the
-    /// view's answer); when neither cancels, the view goes there and raises Navigated.</summary>
-    internal void Ikuti(string url)
+    // A page's own load is a navigation as WebView2's, raised after the setter has returned; an HTML string's
+    // page is about:blank, as NavigateToString's.
+    public void LoadHtml(string? html, string? baseUrl) => Antre("about:blank", html ?? "");
+    public void LoadUrl(string? url) => Antre(url ?? "", null);
+
+    private void Antre(string url, string? html)
     {
-        var a = new Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs(url) { Cancel = VirtualView.Navigating(WebNavigationEvent.NewPage, url) };
+        var v = VirtualView;
+        ((BindableObject)v).Dispatcher.Dispatch(() => { if (v.Handler == this) Ikuti(url, html); });
+    }
+
+    /// <summary>What a click on a link or a load does: the view's Navigating, then the core's NavigationStarting
+    /// (with the view's answer); when neither cancels, the view goes there and raises Navigated. A view that
+    /// loses its handler to an event (its page closed) hears no more.</summary>
+    internal void Ikuti(string url, string? html = null)
+    {
+        var v = VirtualView;
+        var a = new Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs(url) { Cancel = v.Navigating(WebNavigationEvent.NewPage, url) };
+        if (v.Handler != this) return;
         Asli.CoreWebView2?.Mulai(a);
-        if (a.Cancel) return;
-        LoadUrl(url);
-        VirtualView.Navigated(WebNavigationEvent.NewPage, url, WebNavigationResult.Success);
+        if (a.Cancel || v.Handler != this) return;
+        if (html is not null) Asli.NavigateToString(html);
+        else Asli.Source = new Uri(url, UriKind.RelativeOrAbsolute);
+        v.Navigated(WebNavigationEvent.NewPage, url, WebNavigationResult.Success);
     }
 }
 
