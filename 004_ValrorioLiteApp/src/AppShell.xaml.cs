@@ -43,9 +43,10 @@ new RowDefinition(GridLength.Auto)
 };
 accountGrid.Add(accountEmail, 0, 0);
 accountGrid.Add(accountLogout, 1, 0);
-var walletButton = new Button
+// The account card's buttons under the log-out button share one look.
+Button AccountButton(string text) => new Button
 {
-Text = Bahasa.Translate("HADIAH"),
+Text = Bahasa.Translate(text),
 FontSize = 11,
 FontAttributes = FontAttributes.Bold,
 CharacterSpacing = 0.5,
@@ -56,21 +57,10 @@ HorizontalOptions = LayoutOptions.End,
 BackgroundColor = Theme.Current.Control,
 TextColor = Theme.Current.TextSecondary
 };
+var walletButton = AccountButton("HADIAH");
 walletButton.IsEnabled = store != null;
 walletButton.Clicked += (_, _) => BindRewardAccount(store);
-var pairingButton = new Button
-{
-Text = Bahasa.Translate("Pasang HP Android"),
-FontSize = 11,
-FontAttributes = FontAttributes.Bold,
-CharacterSpacing = 0.5,
-HeightRequest = 30,
-MinimumWidthRequest = 110,
-CornerRadius = 4,
-HorizontalOptions = LayoutOptions.End,
-BackgroundColor = Theme.Current.Control,
-TextColor = Theme.Current.TextSecondary
-};
+var pairingButton = AccountButton("Pasang HP Android");
 pairingButton.IsEnabled = store != null;
 pairingButton.Clicked += (_, _) => OnPrizeClicked(store);
 accountGrid.Add(pairingButton, 1, 1);

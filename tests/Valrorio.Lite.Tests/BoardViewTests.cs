@@ -219,7 +219,7 @@ public class BoardViewTests
     }
 
     [Fact]
-    public void Snapshot_OpensTheImageEditorWithTheBoardsPictureAtItsSize_AndSavesItAsPng()
+    public void Snapshot_OpensTheImageEditorWithTheBoardsPictureAtItsSize_AndSavesItAsPng_AsDoesTheMenusSnapshot()
     {
         using var host = new SesiHost();
         var page = host.TampilHalaman<BoardViewPage>();
@@ -252,6 +252,11 @@ public class BoardViewTests
         // Closing it returns to the board.
         dari = host.Ketik("back");
         Assert.True(host.Tunggu("[button: SNAPSHOT]", dari), host.Teks[dari..]);
+        // The ☰ menu's snapshot hands the editor the same picture.
+        host.Ketik("tap ☰");
+        dari = host.Ketik("tap Snapshot to image editor");
+        Assert.True(host.Tunggu("== Image Editor ==", dari), host.Teks[dari..]);
+        Assert.True(host.Tunggu($"Board View — Papan Demo   ·   {w} × {h} px", dari), host.Teks[dari..]);
     }
 
     [Fact]

@@ -71,7 +71,7 @@ public class HalamanPapanTests
         => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sumber)!, "../../stubs/Server/content/boards"));
 
     /// <summary>Paket papan seperti yang dikirim pelayan: zip isi folder kelompoknya, ditambah berkas lain.</summary>
-    static PaketPapan Paket(string id, params (string Nama, string Isi)[] tambahan)
+    internal static PaketPapan Paket(string id, params (string Nama, string Isi)[] tambahan)
     {
         var ms = new MemoryStream();
         using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))

@@ -157,4 +157,22 @@ public class ShellTests
             Assert.True(host.Tunggu("[tile: PHONE TOOLS", dari), host.Teks[dari..]);
         }
     }
+
+    [Fact]
+    public void AccountCard_RewardsOpensTheRewardPage_PairingButtonOpensThePairingPage()
+    {
+        using var host = new SesiHost();
+        host.TampilShell();
+        // The account card is on the choices page, which the rail's MENU opens.
+        AppShell.MintaBukaTab("inspector");
+        Assert.True(host.Tunggu("[button: PINDAI]", 0), host.Teks);
+        int dari = host.Ketik("tap MENU");
+        Assert.True(host.Tunggu("[button: " + Bahasa.Translate("HADIAH") + "]", dari), host.Teks[dari..]);
+        dari = host.Ketik("tap " + Bahasa.Translate("HADIAH"));
+        Assert.True(host.Tunggu("== " + Bahasa.Translate("Hadiah saya") + " ==", dari), host.Teks[dari..]);
+        dari = host.Ketik("back");
+        Assert.True(host.Tunggu("[button: " + Bahasa.Translate("Pasang HP Android") + "]", dari), host.Teks[dari..]);
+        dari = host.Ketik("tap " + Bahasa.Translate("Pasang HP Android"));
+        Assert.True(host.Tunggu("== " + Bahasa.Translate("Pasang HP Android") + " ==", dari), host.Teks[dari..]);
+    }
 }

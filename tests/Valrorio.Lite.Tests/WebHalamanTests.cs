@@ -1,9 +1,12 @@
 using System.IO.Compression;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 using Valrorio.App.Konten;
+using Valrorio.App.Services;
 using Valrorio.Lite.App;
+using Valrorio.Lite.App.Analysis;
 using Valrorio.Lite.App.Controls;
 using Valrorio.Lite.App.Pages;
 using Xunit;
@@ -29,6 +32,37 @@ public class WebHalamanTests
     }
 
     [Fact]
+    public void FaultMapping_RoleLinkOfPapanDemo_OpensBoardViewWithTheRoleFilesNets()
+    {
+        using var host = new SesiHost();
+        host.TampilShell();
+        // Papan Demo's package as the server sends it (a zip of its group folders), open as the active board.
+        var l = new LayananKonten(App.App.Services!.GetRequiredService<ISecretStore>(), "http://127.0.0.1:9");
+        const BindingFlags semua = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+        typeof(LayananKonten).GetProperty("Paket")!.SetValue(l, HalamanPapanTests.Paket("8dca7fe985c36d4702a5245c"));
+        typeof(LayananKonten).GetProperty("PapanAktif")!.SetValue(l, typeof(LayananKonten).GetMethod("KunciPapan", semua)!.Invoke(null, new object[] { "Contoh", "Papan Demo" }));
+        typeof(LayananKonten).GetProperty("KelompokAktif")!.SetValue(l, KelompokPaket.Penuh);
+        SumberKonten.Pasang(l);
+        try
+        {
+            AppShell.PasangPapan("Contoh", "Papan Demo");
+            AppShell.MintaBukaTab("blokdiagram");
+            Assert.True(host.Tunggu("[web 1: html]", 0), host.Teks);
+            // The rail role's link leads to Board View, showing the nets of its file RAIL CHECK/Rel Bat.txt.
+            int dari = host.Ketik("go https://valrorio.local/peran/ifpm_rel_bat");
+            Assert.True(host.Tunggu("Rel Bat — 1 of 1 nets exist on this board", dari), host.Teks[dari..]);
+            Assert.True(host.Tunggu("Rel Bat · 1 NET", dari), host.Teks[dari..]);
+        }
+        finally
+        {
+            PilihanSolusi.Lepas();
+            PilihanSolusi.PasangMode(PilihanSolusi.ModeBebas);
+            PilihanPapan.Kini.Pasang("", "");
+            SumberKonten.Lepas();
+        }
+    }
+
+    [Fact]
     public void Education_MenuLinkOfTheBook_GoesBackToTheChoices()
     {
         using var host = new SesiHost();
@@ -43,7 +77,7 @@ public class WebHalamanTests
     }
 
     [Fact]
-    public void SchematicViewer_AnswersThePagesRequest_WithTheSchematicsBytes()
+    public void SchematicViewer_LeavesItsOverlayOnceLoaded_AndAnswersThePagesRequest_WithTheSchematicsBytes()
     {
         var d = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(d!.FullName, "Valrorio.sln"))) d = d.Parent;
@@ -57,43 +91,20 @@ public class WebHalamanTests
         host.DiUi(() => { App.App.ShowPage(new ContentPage { Content = lihat }); return 0; });
         try
         {
-            host.DiUi(() => { lihat.Pasang("uji", PaketPapan.Buka(zip.ToArray(), "uji")); return 0; });
-            Assert.True(host.Tunggu("pdf.html?file=mem", 0), host.Teks);
-            // The viewer page asks for its document by the token in its address; the app posts the bytes back.
-            var token = Regex.Match(host.Teks, @"file=mem%3A([0-9a-fA-F]+)").Groups[1].Value;
-            int dari = host.Ketik($"post {{\"minta\":\"{token}\"}}");
-            Assert.True(host.Tunggu($"[to the page] {{\"skema\":\"{token}\",\"b64\":\"{Convert.ToBase64String(pdf)[..40]}", dari), host.Teks[dari..]);
-        }
-        finally
-        {
-            // The viewer's assets went to this run's cache; a later test with its own cache extracts them again.
-            typeof(Valrorio.Lite.App.Services.PenampilSkema).GetField("_siapHabis", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
-        }
-    }
-
-    [Fact]
-    public void SchematicViewer_LeavesItsOverlay_OnceItsPageHasLoaded()
-    {
-        var d = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(d!.FullName, "Valrorio.sln"))) d = d.Parent;
-        var zip = new MemoryStream();
-        using (var z = new ZipArchive(zip, ZipArchiveMode.Create, true))
-        using (var s = z.CreateEntry("SchematicsFiles/Schematic.pdf").Open())
-            s.Write(File.ReadAllBytes(Path.Combine(d.FullName, "stubs/Server/content/boards/8dca7fe985c36d4702a5245c/skema/SchematicsFiles/Schematic.pdf")));
-        using var host = new SesiHost();
-        var lihat = host.DiUi(() => new SkemaLihat());
-        host.DiUi(() => { App.App.ShowPage(new ContentPage { Content = lihat }); return 0; });
-        try
-        {
             // The viewer covers itself while it prepares the sheet; the load of its page (Navigated) uncovers it.
             host.DiUi(() => { lihat.Pasang("uji", PaketPapan.Buka(zip.ToArray(), "uji")); return 0; });
             Assert.True(host.Tunggu("pdf.html?file=mem", 0), host.Teks);
             int dari = host.Ketik("show");
             Assert.True(host.Tunggu("pdf.html?file=mem", dari), host.Teks[dari..]);
             Assert.DoesNotContain(Bahasa.Translate("Menyiapkan skema…"), host.Teks[dari..]);
+            // The viewer page asks for its document by the token in its address; the app posts the bytes back.
+            var token = Regex.Match(host.Teks, @"file=mem%3A([0-9a-fA-F]+)").Groups[1].Value;
+            dari = host.Ketik($"post {{\"minta\":\"{token}\"}}");
+            Assert.True(host.Tunggu($"[to the page] {{\"skema\":\"{token}\",\"b64\":\"{Convert.ToBase64String(pdf)[..40]}", dari), host.Teks[dari..]);
         }
         finally
         {
+            // The viewer's assets went to this run's cache; a later test with its own cache extracts them again.
             typeof(Valrorio.Lite.App.Services.PenampilSkema).GetField("_siapHabis", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, false);
         }
     }

@@ -381,7 +381,7 @@ public static class HeadlessHost
             var baru = p.GetVisualTreeDescendants().Concat(laci.SelectMany(v => v.GetVisualTreeDescendants())).OfType<VisualElement>().ToHashSet();
             foreach (var v in baru)
             {
-                if (v.Handler is null) Pasang(v, v is WebView ? new PenanganWeb() : new PenanganTampilan());
+                if (v.Handler is null) Pasang(v, PenanganTampilan.Untuk(v));
                 if (!dimuat.Contains(v)) kirimMuat.Invoke(v, [false]);
             }
             foreach (var v in dimuat.Where(v => !baru.Contains(v))) kirimLepas.Invoke(v, [false]);

@@ -69,6 +69,9 @@ internal sealed class PenanganTampilan() : ViewHandler<IView, TampilanAsli>(View
         [nameof(ILayoutHandler.Insert)] = Tambah,
     };
 
+    /// <summary>The handler a view gets here: a web view its own, any other view this one.</summary>
+    internal static IViewHandler Untuk(VisualElement v) => v is WebView ? new PenanganWeb() : new PenanganTampilan();
+
     /// <summary>As a WinUI panel, a shown layout makes the platform view of a view added to it at once: the view
     /// and the views in it get their handlers.</summary>
     private static void Tambah(IViewHandler h, IView _, object? a)
@@ -76,7 +79,7 @@ internal sealed class PenanganTampilan() : ViewHandler<IView, TampilanAsli>(View
         if ((a as LayoutHandlerUpdate)?.View is not IVisualTreeElement baru) return;
         foreach (var v in baru.GetVisualTreeDescendants().OfType<VisualElement>().Where(v => v.Handler is null))
         {
-            IViewHandler p = v is WebView ? new PenanganWeb() : new PenanganTampilan();
+            var p = Untuk(v);
             p.SetMauiContext(h.MauiContext!);
             v.Handler = p;
         }
