@@ -406,6 +406,8 @@ public partial class AppShell : Shell
         // Children are added bottom to top: page content, dimmer, pick screen, busy curtain, then
         // the rail toggle on top so it stays clickable.
         var host = new Grid();
+        // The content leaves the page before the host takes it, so it keeps the host as its parent.
+        contentPage.Content = null;
         host.Children.Add(content);
         // dimmerBox always points at the most recently wrapped page's dimmer; every dimmer is also
         // kept in boxViews.

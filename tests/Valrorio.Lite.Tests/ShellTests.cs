@@ -159,6 +159,24 @@ public class ShellTests
     }
 
     [Fact]
+    public void RailCheck_ItsMenuButtonGoesBackToTheChoices()
+    {
+        using var host = new SesiHost();
+        host.TampilShell();
+        AppShell.MintaBukaTab("pohonrail");
+        Assert.True(host.Tunggu("== Rail Check ==", 0), host.Teks);
+        // The page's own button, beside its device tile (the shell's rail has a MENU of its own that opens the rail).
+        int dari = host.Teks.Length;
+        host.DiUi(() =>
+        {
+            var menu = Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == "◀  MENU");
+            ((IButtonController)menu).SendClicked();
+            return 0;
+        });
+        Assert.True(host.Tunggu("[tile: PHONE TOOLS", dari), host.Teks[dari..]);
+    }
+
+    [Fact]
     public void AccountCard_RewardsOpensTheRewardPage_PairingButtonOpensThePairingPage()
     {
         using var host = new SesiHost();

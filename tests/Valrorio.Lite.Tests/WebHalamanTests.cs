@@ -31,19 +31,33 @@ public class WebHalamanTests
         Assert.True(host.Tunggu("== No board picked yet ==", dari), host.Teks[dari..]);
     }
 
+    /// <summary>The shell shown, with Papan Demo's package as the server sends it (a zip of its group folders) open
+    /// as the active board.</summary>
+    static void DenganPapanDemo(SesiHost host, Action jalan)
+    {
+        host.TampilShell();
+        var l = new LayananKonten(App.App.Services!.GetRequiredService<ISecretStore>(), "http://127.0.0.1:9");
+        typeof(LayananKonten).GetProperty("Paket")!.SetValue(l, HalamanPapanTests.Paket("8dca7fe985c36d4702a5245c"));
+        typeof(LayananKonten).GetProperty("PapanAktif")!.SetValue(l, typeof(LayananKonten).GetMethod("KunciPapan", Semua)!.Invoke(null, new object[] { "Contoh", "Papan Demo" }));
+        typeof(LayananKonten).GetProperty("KelompokAktif")!.SetValue(l, KelompokPaket.Penuh);
+        SumberKonten.Pasang(l);
+        try { jalan(); }
+        finally
+        {
+            PilihanSolusi.Lepas();
+            PilihanSolusi.PasangMode(PilihanSolusi.ModeBebas);
+            PilihanPapan.Kini.Pasang("", "");
+            SumberKonten.Lepas();
+        }
+    }
+
+    const BindingFlags Semua = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
+
     [Fact]
     public void FaultMapping_RoleLinkOfPapanDemo_OpensBoardViewWithTheRoleFilesNets()
     {
         using var host = new SesiHost();
-        host.TampilShell();
-        // Papan Demo's package as the server sends it (a zip of its group folders), open as the active board.
-        var l = new LayananKonten(App.App.Services!.GetRequiredService<ISecretStore>(), "http://127.0.0.1:9");
-        const BindingFlags semua = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
-        typeof(LayananKonten).GetProperty("Paket")!.SetValue(l, HalamanPapanTests.Paket("8dca7fe985c36d4702a5245c"));
-        typeof(LayananKonten).GetProperty("PapanAktif")!.SetValue(l, typeof(LayananKonten).GetMethod("KunciPapan", semua)!.Invoke(null, new object[] { "Contoh", "Papan Demo" }));
-        typeof(LayananKonten).GetProperty("KelompokAktif")!.SetValue(l, KelompokPaket.Penuh);
-        SumberKonten.Pasang(l);
-        try
+        DenganPapanDemo(host, () =>
         {
             AppShell.PasangPapan("Contoh", "Papan Demo");
             AppShell.MintaBukaTab("blokdiagram");
@@ -52,14 +66,25 @@ public class WebHalamanTests
             int dari = host.Ketik("go https://valrorio.local/peran/ifpm_rel_bat");
             Assert.True(host.Tunggu("Rel Bat — 1 of 1 nets exist on this board", dari), host.Teks[dari..]);
             Assert.True(host.Tunggu("Rel Bat · 1 NET", dari), host.Teks[dari..]);
-        }
-        finally
+        });
+    }
+
+    [Fact]
+    public void BootMapInTheShell_NetLink_OpensTheNetCard()
+    {
+        using var host = new SesiHost();
+        DenganPapanDemo(host, () =>
         {
-            PilihanSolusi.Lepas();
-            PilihanSolusi.PasangMode(PilihanSolusi.ModeBebas);
-            PilihanPapan.Kini.Pasang("", "");
-            SumberKonten.Lepas();
-        }
+            // The page the shell registers (and wraps) finds its window host through its content's parents.
+            AppShell.MintaBukaTab("syaratboot");
+            Assert.True(host.Tunggu("== Power & Boot Sequence Map ==", 0), host.Teks);
+            int dari = host.Teks.Length;
+            host.DiUi(() => { var p = (PetaBootPage)Shell.Current.CurrentPage; p.GetType().GetMethod("OpenBoard", Semua)!.Invoke(p, new object[] { "Contoh", "Papan Demo", "" }); return 0; });
+            Assert.True(host.Tunggu("[web 1: html]", dari), host.Teks[dari..]);
+            // The card names the net (with no server here, it says the dictionary has not come).
+            dari = host.Ketik("go https://valrorio.local/info/VBAT");
+            Assert.True(host.Tunggu("  VBAT\n  [button: ✕]\n  Kamus netname belum diterima", dari), host.Teks[dari..]);
+        });
     }
 
     [Fact]

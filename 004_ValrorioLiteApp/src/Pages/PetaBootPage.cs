@@ -349,24 +349,27 @@ public sealed class PetaBootPage : ContentPage, ITuanRumahJendela, IJedaSiap
         VerticalStackLayout footer = new VerticalStackLayout { Spacing = 0, BackgroundColor = Theme.Current.Surface };
         footer.Add(new BoxView { HeightRequest = 1, Color = Theme.Current.SurfaceStroke, Margin = new Thickness(4, 2, 4, 4) });
 
-        Button menu = new Button
-        {
-            Text = "◀  MENU",
-            FontSize = 11,
-            FontAttributes = FontAttributes.Bold,
-            CharacterSpacing = 0.5,
-            HeightRequest = 30,
-            Margin = new Thickness(6, 0, 6, 4),
-            CornerRadius = 4,
-            BackgroundColor = Theme.Current.ControlQuiet,
-            TextColor = Theme.Current.TextSecondary,
-        };
+        Button menu = MenuButton();
         menu.Clicked += (_, _) => AppShell.KembaliKePilihan();
         footer.Add(menu);
 
         footer.Add(BuildDeviceButton());
         return footer;
     }
+
+    /// <summary>The ◀ MENU button of a left pane's footer; the page hands it its way back to the choices.</summary>
+    internal static Button MenuButton() => new Button
+    {
+        Text = "◀  MENU",
+        FontSize = 11,
+        FontAttributes = FontAttributes.Bold,
+        CharacterSpacing = 0.5,
+        HeightRequest = 30,
+        Margin = new Thickness(6, 0, 6, 4),
+        CornerRadius = 4,
+        BackgroundColor = Theme.Current.ControlQuiet,
+        TextColor = Theme.Current.TextSecondary,
+    };
 
     /// <summary>Ketuk membuka form alat.</summary>
     private View BuildDeviceButton()

@@ -38,7 +38,10 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
         var tap = new TapGestureRecognizer();
         tap.Tapped += ClickHandlerCache.Instance.OnOpenToolFormTapped;
         imageBorder.GestureRecognizers.Add(tap);
-        UpdateConnectionState(); return imageBorder;
+        // MENU back to the choices above the device tile, as on the boot map.
+        var menu = PetaBootPage.MenuButton();
+        menu.Clicked += ClickHandlerCache.Instance.OnBackToSelectionClicked;
+        UpdateConnectionState(); return new VerticalStackLayout { Spacing = 0, Children = { menu, imageBorder } };
     }
     void UpdateConnectionState()
     {

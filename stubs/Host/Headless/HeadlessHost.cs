@@ -311,7 +311,7 @@ public static class HeadlessHost
             if (dialog.Count > 0) { TampilDialog(dialog[0], sb); return sb.ToString(); }
             if (Atas.Page is null) return sb.Append("== (no page) ==\n").ToString();
             var p = Kini(Atas.Page);
-            var laci = Atas.Page is Shell s && s.FlyoutBehavior != FlyoutBehavior.Disabled && (s.FlyoutIsPresented || s.FlyoutBehavior == FlyoutBehavior.Locked && s.FlyoutWidth != 0) ? s : null;
+            var laci = Atas.Page is Shell s && s.Navigation.ModalStack.Count == 0 && s.FlyoutBehavior != FlyoutBehavior.Disabled && (s.FlyoutIsPresented || s.FlyoutBehavior == FlyoutBehavior.Locked && s.FlyoutWidth != 0) ? s : null;
             var c = (IShellController?)laci;
             var laciIsi = new[] { c?.FlyoutHeader, c?.FlyoutContent, c?.FlyoutFooter }.OfType<View>().ToList();
             Muat(p, laciIsi);
