@@ -548,9 +548,9 @@ namespace Valrorio.App.Services
             conditions.PsuVoltageSaturated = false;
             conditions.PsuCurrentSaturated = false;
             conditions.PowerKeyPresent = true;
-            // The key line reads 0 mV while held and 900 mV when released. The held flag is not
-            // aged out here, only in PowerKeyStatusBits.
-            conditions.PowerKeyMilliVolts = _powerKeyHeld ? (ushort) 0 : (ushort) 900;
+            // The key line reads 0 mV while held and 900 mV when released. The held flag is
+            // judged against the hold time here as well as in PowerKeyStatusBits.
+            conditions.PowerKeyMilliVolts = ( _powerKeyHeld && NowMicroseconds < _powerKeyDownUntilMicroseconds ) ? (ushort) 0 : (ushort) 900;
             conditions.PowerKeyRawCounts = conditions.PowerKeyMilliVolts;
             return conditions;
         }
