@@ -310,10 +310,11 @@ namespace Valrorio.Hal
                     RaiseFrame(frame);
                     break;
                 case FrameType.Nak:
-                    _lastNak = Valrorio.Hal.Protocol.Payloads.DecodeNak(frame);
-                    _nakTerakhirTetap = _lastNak;
+                    NakMessage nak = Valrorio.Hal.Protocol.Payloads.DecodeNak(frame);
+                    _lastNak = nak;
+                    _nakTerakhirTetap = nak;
                     Interlocked.Increment(ref _nakCount);
-                    Release(_lastNak.Sequence, false, _lastNak);
+                    Release(nak.Sequence, false, nak);
                     RaiseFrame(frame);
                     break;
                 default:
