@@ -136,9 +136,9 @@ public static class BacaFitur
         var volumes = await BacaKernelAsync(t, dev, "sm list-volumes all", ct);
         if (volumes.Length > 0)
         {
-            // A card counts only when the output mentions both a public volume and a mounted state
-            // anywhere, not necessarily on the same line.
-            var sdOk = Berisi(volumes, "public") && Berisi(volumes, "mounted");
+            // A card counts only when one line lists a public volume whose state word is exactly
+            // "mounted".
+            var sdOk = AdaPublikTermount(volumes);
             TambahBaris(h, "Memory Card", sdOk ? Bahasa.Translate("terpasang & ter-mount") : Bahasa.Translate("tidak ada kartu"), sdOk);
             if (sdOk) BuktikanPeran(h, "perif_sd");
         }
@@ -151,6 +151,17 @@ public static class BacaFitur
     /// </summary>
     private static void BuktikanPeran(HasilFitur h, string peran)
         => h.Keadaan.Peran[peran] = BlockState.Proven;
+
+    private static bool AdaPublikTermount(string volumes)
+    {
+        foreach (var baris in volumes.Split('\n'))
+        {
+            if (!Berisi(baris, "public")) continue;
+            foreach (var kata in baris.Split(new[] { ' ', '\t', '\r' }, StringSplitOptions.RemoveEmptyEntries))
+                if (string.Equals(kata, "mounted", StringComparison.OrdinalIgnoreCase)) return true;
+        }
+        return false;
+    }
 
     private static void TambahBaris(HasilFitur h, string label, string nilai, bool terbaca)
         => h.Baris.Add(new BarisInspeksi { Label = label, Nilai = nilai, Terbaca = terbaca });
