@@ -65,15 +65,6 @@ namespace Valrorio.Lite.App.Analysis
                 for (i = 0; i < daftarBaris.Count; i++)
                     foreach (string al in daftarBaris[i].Alias)
                         if (CsvRingkas.Kunci(al) == k) return daftarBaris[i];
-
-                // Teks yang dicari kadang membawa akhiran varian; jika nomor chipset di berkas
-                // (minimal enam karakter) cocok sebagai awalan, barisnya tetap dipakai.
-                for (i = 0; i < daftarBaris.Count; i++)
-                {
-                    string nomor = CsvRingkas.Kunci(daftarBaris[i].Chipset);
-                    if (nomor.Length >= 6 && k.StartsWith(nomor, System.StringComparison.Ordinal))
-                        return daftarBaris[i];
-                }
                 return null;
             }
         }
