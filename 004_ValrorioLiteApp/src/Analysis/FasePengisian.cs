@@ -100,17 +100,17 @@ namespace Valrorio.Lite.App.Analysis {
 
                 peta.Berhenti = TahapPengisian.TidakAdaArus;
 
-                // Even with no current, the pulse pattern is still applied below, so the periodic
-                // note can still be prefixed.
-                peta.BerhentiSungguhan = sig.DurationMilliseconds >= RekamanLayakMenuduhMs;   // rekaman pendek = bisa belum sempat colok
+                // The pulse pattern is applied first, so periodic retries do not count as a genuine
+                // stop here either.
+                KenakanPola(sig, peta);
+
+                peta.BerhentiSungguhan = sig.DurationMilliseconds >= RekamanLayakMenuduhMs && !peta.DenyutBerkala;   // rekaman pendek = bisa belum sempat colok
 
                 peta.Catatan = Bahasa.Translate("Charger tercolok, tetapi tidak ada arus yang berarti masuk. Yang harus diperiksa lebih dulu rantai gerbang masuk — kabel dan orientasinya, gerbang OVP, lalu FET input. Ketiganya memberi jejak yang sama persis pada arus, jadi alat ini tidak dapat memisahkannya: susuri dari yang paling hulu.");
 
-                if (!peta.BerhentiSungguhan)
+                if (sig.DurationMilliseconds < RekamanLayakMenuduhMs)
 
                     peta.Caveats.Add(Bahasa.Translate("Rekamannya pendek. Ketiadaan arus bisa jadi karena chargernya memang belum sempat dicolok selama rekaman berjalan."));
-
-                KenakanPola(sig, peta);
 
                 return peta;
 
