@@ -358,9 +358,9 @@ public static class KatalogKondisi
     {
         if (teks.Length == 0) return 0;
         double nilai;
-        // NumberStyles.Any with the invariant culture accepts "85.5" but not "85,5". A trailing
+        // NumberStyles.Float with the invariant culture accepts "85.5" but not "85,5". A trailing
         // "%" fails to parse, and unparseable text counts as 0.
-        return double.TryParse(teks, System.Globalization.NumberStyles.Any,
+        return double.TryParse(teks, System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture, out nilai) ? nilai : 0;
     }
 
