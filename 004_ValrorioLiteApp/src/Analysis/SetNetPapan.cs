@@ -64,8 +64,7 @@ namespace Valrorio.Lite.App.Analysis {
         /// <summary>Ganti isi daftar dari data hasil parse.</summary>
         public static void Pasang(string papan, string merek, string tipe, string sidik, IEnumerable<BarisNet> baris) {
             // Every earlier row is dropped first, so indices taken before this call no longer
-            // point at the same rows. The highlighted and requested indices are left as they were,
-            // and may now point past the end or at other rows.
+            // point at the same rows. The highlighted and requested indices are reset below.
             DAFTAR.Clear();
             if (baris != null) {
                 foreach (var b in baris) {
@@ -83,6 +82,8 @@ namespace Valrorio.Lite.App.Analysis {
             Papan = papan ?? ""; Merek = merek ?? ""; Tipe = tipe ?? ""; Sidik = sidik ?? "";
             // Bumped even when nothing was added, so a screen polling CapHasil drops results it
             // held for the old rows, which are now gone.
+            SorotNomorTanggal = -1; SorotCap++;
+            MintaNomorX1 = -1;
             CapHasil++;
             CapNamun++;
         }
