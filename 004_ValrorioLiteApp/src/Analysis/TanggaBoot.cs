@@ -307,7 +307,7 @@ namespace Valrorio.Lite.App.Analysis
             new KeyValuePair<string, AnakTangga>("soc_cpu", AnakTangga.BromEdl),
             new KeyValuePair<string, AnakTangga>("soc_aon", AnakTangga.BromEdl),
             new KeyValuePair<string, AnakTangga>("soc_usb", AnakTangga.BromEdl),
-            new KeyValuePair<string, AnakTangga>("boot_latih_dram", AnakTangga.Preloader),
+            new KeyValuePair<string, AnakTangga>("boot_latih_dram", AnakTangga.Bootloader),
             new KeyValuePair<string, AnakTangga>("ufs_nand_ftl", AnakTangga.Preloader),
             new KeyValuePair<string, AnakTangga>("boot_tee", AnakTangga.Bootloader),
             new KeyValuePair<string, AnakTangga>("boot_abl", AnakTangga.Bootloader),
