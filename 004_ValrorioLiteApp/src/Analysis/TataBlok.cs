@@ -376,6 +376,11 @@ namespace Valrorio.Lite.App.Analysis
             {
                 if(File.Exists(f))kr=JsonNode.Parse(File.ReadAllText(f,new UTF8Encoding(false)))as JsonObject;
             }
+            catch(Exception ex) when (ex is IOException||ex is UnauthorizedAccessException)
+            {
+                masalah=ex.GetType().Name+": "+ex.Message;
+                return false;
+            }
             catch(Exception)
             {
                 // A file that exists but does not parse as a JSON object is treated as absent, so
