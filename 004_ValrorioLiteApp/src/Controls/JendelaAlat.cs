@@ -36,7 +36,7 @@ public sealed class JendelaAlat : Grid
         header.Add(pHeader, 0, 0);
         header.Add(btnTutup, 1, 0);
 
-        var isiDigulir = new Grid { RowDefinitions = { new RowDefinition { Height = GridLength.Auto }, new RowDefinition { Height = GridLength.Auto } } };
+        var isiDigulir = new Grid { RowDefinitions = { new RowDefinition { Height = GridLength.Auto }, new RowDefinition { Height = GridLength.Star } } };
         isiDigulir.Add(header, 0, 0);
         // Isi digulir; wadah luarnya bertinggi-maksimum (kartu tak keluar layar), dan
         // isi yang pendek tetap pas dengan tingginya sendiri.
