@@ -122,8 +122,8 @@ namespace Valrorio.Lite.App.Controls
         public void Keluarkan(View? isi)
         {
             if (isi == null) return;
-            // Only area is changed; the tab array still holds the view, so PilihTab can toggle
-            // content that has been removed.
+            // Only area is changed; the tab array still holds the view, so picking its tab then
+            // shows nothing.
             if (area.Contains(isi)) area.Remove(isi);
         }
 
@@ -139,9 +139,9 @@ namespace Valrorio.Lite.App.Controls
             // Out-of-range numbers are ignored, and so is any call when there are no tabs.
             if (nomor < 0 || nomor >= tab.Length) return;
             terpilih = nomor;
-            // Only the constructor's tabs are toggled here; extra content added by Ganti keeps its
-            // current visibility.
-            for (int i = 0; i < tab.Length; i++) tab[i].IsVisible = i == nomor;
+            // Everything in area is toggled here, including extra content added by Ganti; only the
+            // selected tab stays visible.
+            for (int i = 0; i < area.Count; i++) if (area[i] is View v) v.IsVisible = v == tab[nomor];
             PerbaruiTombolTab();
         }
 
