@@ -46,16 +46,21 @@ public static class BantuanAkun
         };
         tutupTombol.Clicked += (_, _) => tutup?.Invoke();
 
-        var isiKartu = new VerticalStackLayout
+        var isiKartu = new Grid
         {
-            Spacing = 10,
+            RowDefinitions =
+            {
+                new RowDefinition { Height = GridLength.Star },
+                new RowDefinition { Height = GridLength.Auto }
+            },
+            RowSpacing = 10,
             Padding = new Thickness(18, 16),
             BackgroundColor = Theme.Current.Surface,
             MaximumWidthRequest = 520,
             HorizontalOptions = LayoutOptions.Center
         };
-        isiKartu.Add(gulir);
-        isiKartu.Add(tutupTombol);
+        isiKartu.Add(gulir, 0, 0);
+        isiKartu.Add(tutupTombol, 0, 1);
 
         // The 368 height cap keeps the card inside small windows; the questions scroll within it
         // while the close button stays below the scroll area.
