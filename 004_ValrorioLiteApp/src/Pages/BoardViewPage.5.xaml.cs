@@ -203,7 +203,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     {
         border.BackgroundColor = on ? selectedBackgroundColor : unselectedColor;
         border.Stroke = on ? selectedStrokeColor : unselectedStrokeColor;
-        label.TextColor = on ? selectedTextColor : unselectedColor;
+        label.TextColor = on ? selectedTextColor : primaryTextColor;
     }
 
     /// <summary>
