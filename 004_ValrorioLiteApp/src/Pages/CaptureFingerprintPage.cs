@@ -324,6 +324,8 @@ public sealed class CaptureFingerprintPage : ContentPage
             pilihanBootloader.SelectedIndex = Cari(CaptureFingerprint.BootloaderKeys, "unknown");
             return;
         }
+        isianBrand.Text = awal.Brand;
+        isianTipe.Text = awal.Model;
         isianChipset.Text = awal.Chipset;
         pilihanPlatform.SelectedIndex = Cari(CaptureFingerprint.PlatformKeys, awal.Platform);
         pilihanKondisi.SelectedIndex = Cari(CaptureFingerprint.ConditionKeys, awal.Condition);
