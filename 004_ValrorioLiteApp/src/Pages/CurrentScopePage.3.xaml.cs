@@ -282,7 +282,24 @@ public partial class CurrentScopePage : ContentPage
   private string BuildSparkline()
   {
     int off, len;
+    double[] pYs = CurrentValues;
+    // The same source as UpdateStatistics: live first, then the selected capture.
     GetVisibleRange(CurrentTimes, RecordedCountA, out off, out len);
+
+    if (len < 1)
+    {
+      CaptureTrace c = GetSelectedCapture();
+
+      if (c is not null && c.XValues is not null && c.YValues is not null)
+      {
+        pYs = c.YValues;
+        GetVisibleRange(
+          c.XValues,
+          Math.Min(c.XValues.Length, c.YValues.Length),
+          out off,
+          out len);
+      }
+    }
 
     if (len < 1)
     {
@@ -315,9 +332,9 @@ public partial class CurrentScopePage : ContentPage
 
       for (int j = a; j < b; j++)
       {
-        if (CurrentValues[j] > m)
+        if (pYs[j] > m)
         {
-          m = CurrentValues[j];
+          m = pYs[j];
         }
       }
 
