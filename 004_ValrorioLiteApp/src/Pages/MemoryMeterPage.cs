@@ -2091,8 +2091,11 @@ public abstract class MemoryMeterPage : ContentPage, IJedaSiap
         int slot = _targetSlot;
         _slots[slot].MeasuredVolts = volts;
         // The last argument is 1 for the diode tool and 2 otherwise.
-        SetNetPapan.CatatHasil(slot, volts, PakaiContinuity ? 1 : 2);
-        SaveNetResult(slot, volts);
+        if (!_referenceMode)
+        {
+            SetNetPapan.CatatHasil(slot, volts, PakaiContinuity ? 1 : 2);
+            SaveNetResult(slot, volts);
+        }
         SaveHistory(slot, durationMs);
         _ble.PlayTone(Tones.Stored());
 
@@ -2825,12 +2828,13 @@ public abstract class MemoryMeterPage : ContentPage, IJedaSiap
             return;
         }
 
-        _lastNetCap = cap;
-        _lastMode = mode;
         if (_referenceMode)
         {
             return;
         }
+
+        _lastNetCap = cap;
+        _lastMode = mode;
 
         // The layout key is the mode, then U+001F, then the net names joined by U+001E. For
         // example, mode 0 with nets A and B gives "0" U+001F "A" U+001E "B". A change in the
