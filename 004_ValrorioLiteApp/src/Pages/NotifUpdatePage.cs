@@ -13,6 +13,7 @@ namespace Valrorio.Lite.App.Pages
         /// Keep in step with the initial label text "30", which is not derived from this field.
         /// </summary>
         private int _sisaDetik = 30; // countdown seconds
+        private int _sudahRestart; // 1 once the restart path has started
 
         public NotifUpdatePage(string versi, string catatan, Action? onKonfirmasi)
         {
@@ -102,6 +103,7 @@ namespace Valrorio.Lite.App.Pages
 
         private void KonfirmasiDanRestart()
         {
+            if (System.Threading.Interlocked.Exchange(ref _sudahRestart, 1) != 0) return;
             // Stops further ticks before the page is popped, so the countdown does not keep
             // running after the restart path has started.
             _timer?.Dispose();
