@@ -40,11 +40,12 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             currentFilter = "";
         }
         gambar.Board = board;
-        // Recording the key here makes RefreshSelectedBoard treat the comparison board as already
-        // loaded.
+        // Clearing the stored key here makes RefreshSelectedBoard load the new board into the
+        // comparison painter.
         if (selectedBoard != null && selectedBoard.Version == 1)
         {
-            selectedBoard.Notes = key;
+            selectedBoard.Notes = "";
+            RefreshSelectedBoard();
         }
         RefreshLayoutState();
         if (analyzerHost != null)
