@@ -586,7 +586,7 @@ public sealed partial class PohonRailPage : ContentPage,
                     FontSize = 12,
                     Padding = new Thickness(8, 5)
                 };
-                optionLabel.SetBinding(Label.TextProperty, "opsiLabel");
+                optionLabel.SetBinding(Label.TextProperty, nameof(NetInfo.Name));
                 return optionLabel;
             })
         };
