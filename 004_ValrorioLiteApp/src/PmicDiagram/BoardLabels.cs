@@ -55,11 +55,11 @@ internal static class BoardLabels
                 }
             if (ada) continue;
             // At most 8 names are listed. Components past the limit go into the "+n" count instead
-            // of the list.
+            // of the written names.
             if (list.Count >= MaksKomponen) n++;
-            else list.Add(nama);
+            list.Add(nama);
         }
-        string hasil = string.Join(", ", list);
+        string hasil = string.Join(", ", list.GetRange(0, Math.Min(list.Count, MaksKomponen)));
         // Example: 11 other components give the first 8 names and then " +3".
         if (n > 0) return hasil + " +" + n.ToString();
         return hasil;
