@@ -175,6 +175,8 @@ internal sealed class BoardToolbar
         kontrol.Add(_btnView);
         kontrol.Add(_btnKomponen);
         kontrol.Add(_btnLabel);
+        kontrol.Add(_btnXray);
+        kontrol.Add(_btnSpin);
         kontrol.Add(_btnPutar);
         if (_btnZoomIn != null)
         {
@@ -182,12 +184,15 @@ internal sealed class BoardToolbar
             kontrol.Add(_btnZoomOut);
         }
         kontrol.Add(_btnFlip);
-        // The Flags button is created and included in Perbarui's state updates, but it is never
+        // The Flags button is created, included in Perbarui's state updates, and
         // added to the layout.
         if (FlagsRequested != null)
+        {
             _btnFlag = BuatTombol(GlifKursor, "Flags",
                               Bahasa.Translate("Bendera semua IC dan regulator dari berkas pmic — " +
                                        "hanya di 3D. Yang bertindih tidak digambar."), BtnFlag);
+            kontrol.Add(_btnFlag);
+        }
 
         // Gives the new buttons their initial active or inactive look from the current board
         // state.
