@@ -541,9 +541,9 @@ internal sealed class PmicDiagramPage
         }
 
         // Yang dicari dahulu baris dengan net yang sama; bila tak ada, baris dengan asal yang sama.
-        DiagramRow sasaran = _butirAsal.Find(x => !x.Judul && !x.Pembagi
+        DiagramRow sasaran = _butirAsal.Find(x => !x.Judul && !x.Pembagi && !string.IsNullOrEmpty(x.Net)
             && string.Equals(x.Net, net, StringComparison.OrdinalIgnoreCase))
-            ?? _butirAsal.Find(x => !x.Judul && !x.Pembagi
+            ?? _butirAsal.Find(x => !x.Judul && !x.Pembagi && !string.IsNullOrEmpty(x.Asal)
                 && string.Equals(x.Asal, net, StringComparison.OrdinalIgnoreCase));
         // The target's group is reopened before filtering, or the row would be hidden by a
         // collapsed header and the scroll below would find nothing.
