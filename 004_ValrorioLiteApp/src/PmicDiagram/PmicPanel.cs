@@ -875,12 +875,12 @@ internal sealed class PmicPanel
     {
         allRows.Clear();
         collapsedGroups.Clear();
-        if (board == null || board.Baris == null || string.IsNullOrEmpty(selectedIc))
+        if (board == null || string.IsNullOrEmpty(selectedIc))
             return;
 
         // IC tanpa baris sendiri memakai baris yang disusun dari blok atau pad luarnya.
         List<BerkasPmic.Baris> barisnya = new();
-        for (int a = 0; a < board.Baris.Count; a++)
+        for (int a = 0; board.Baris != null && a < board.Baris.Count; a++)
         {
             BerkasPmic.Baris baris = board.Baris[a];
             if (baris != null && string.Equals(baris.Ic, selectedIc, StringComparison.OrdinalIgnoreCase))
@@ -1532,7 +1532,7 @@ internal sealed class PmicPanel
     }
 
     /// <summary>
-    /// Only Terpilih notifies bound views. Every other property is read when an item view is bound.
+    /// Only Terpilih and Tutup (with Penanda) notify bound views. Every other property is read when an item view is bound.
     /// </summary>
     private sealed class PinRow : INotifyPropertyChanged
     {
@@ -1590,7 +1590,17 @@ internal sealed class PmicPanel
         public bool Tutup
         {
             get => tutup;
-            set => tutup = value;
+            set
+            {
+                if (tutup == value)
+                    return;
+                tutup = value;
+                if (PropertyChanged != null)
+                {
+                    PropertyChanged(this, new PropertyChangedEventArgs(nameof(Tutup)));
+                    PropertyChanged(this, new PropertyChangedEventArgs(nameof(Penanda)));
+                }
+            }
         }
 
         public string Penanda => Tutup ? "▸" : "▾";
