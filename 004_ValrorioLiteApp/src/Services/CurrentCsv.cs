@@ -305,10 +305,10 @@ public static class CurrentCsv
 
         static bool IsCurrentHeader(string name)
         {
-            // Substring tests are loose: any header containing "amp" or "ch1" counts as current,
-            // including ones like "timestamp" that never reach here because they are time headers
-            // first.
-            return name == "i" || name == "ma" || name == "a" || name.Contains("current") || name.Contains("arus") || name.Contains("amp") || name.Contains("ch1") || name.Contains("_ma");
+            // Substring tests are loose: any header containing "amp" (but not "sample") or "ch1"
+            // counts as current, including ones like "timestamp" that never reach here because
+            // they are time headers first.
+            return name == "i" || name == "ma" || name == "a" || name.Contains("current") || name.Contains("arus") || (name.Contains("amp") && !name.Contains("sample")) || name.Contains("ch1") || name.Contains("_ma");
         }
 
         static bool IsVoltHeader(string name)
