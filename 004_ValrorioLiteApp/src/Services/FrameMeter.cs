@@ -111,7 +111,7 @@ public sealed class FrameMeter
     public string Verdict()
     {
         if (banyak < 4) return string.Empty;
-        Hitung(msGambar, out _, out _, out double gAvg);
+        Hitung(msGambar, out _, out double gAvg, out _);
         Hitung(msTick,   out double tMin, out _, out double tMaks);
         Hitung(msBlok,   out _, out _, out double bMaks);
         // Thresholds sit well clear of the clock's resolution, so the phrase
