@@ -436,7 +436,7 @@ namespace Valrorio.Core.Boot
 
             // Amplitude is decided before any timing verdict.
             if (Math.Max(Math.Abs(zPeak), Math.Abs(zMean)) >= ClassificationZ)
-                return (zPeak > 0 || zMean > 0) ? DeviationClass.OverCurrent : DeviationClass.UnderCurrent;
+                return (Math.Abs(zPeak) >= Math.Abs(zMean) ? zPeak : zMean) > 0 ? DeviationClass.OverCurrent : DeviationClass.UnderCurrent;
 
             if (Math.Abs(zRipple) >= ClassificationZ || Math.Abs(zWarp) >= ClassificationZ)
                 return DeviationClass.Unstable;
