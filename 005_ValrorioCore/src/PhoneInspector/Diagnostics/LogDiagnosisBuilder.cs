@@ -324,21 +324,22 @@ public sealed class LogDiagnosisBuilder
     /// Matches dumpsys cpuinfo lines such as "12% 1234/com.example:", capturing percent, pid and
     /// the process name up to the first colon.
     /// </summary>
-    private static readonly Regex s_topRx = new(@"(\d+)%\s+(\d+)/([^:]+):", RegexOptions.Compiled);
+    private static readonly Regex s_topRx = new(@"(\d+(?:\.\d+)?)%\s+(\d+)/([^:]+):", RegexOptions.Compiled);
 
     internal static List<VitalRow> ParseTopProcs(string dumpOutput)
     {
-        var list = new List<(int Pct, string Pkg, string Pid)>();
+        var list = new List<(double Pct, string Pkg, string Pid)>();
         if (string.IsNullOrWhiteSpace(dumpOutput)) return new List<VitalRow>();
         foreach (Match m in s_topRx.Matches(dumpOutput))
         {
-            // The percent group only matches digits, but a value too large for int is skipped.
-            if (!int.TryParse(m.Groups[1].Value, out int pct)) continue;
+            // The percent group only matches digits with an optional fraction; a value that does not parse is skipped.
+            if (!double.TryParse(m.Groups[1].Value, System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out double pct)) continue;
             list.Add((pct, m.Groups[3].Value.Trim(), m.Groups[2].Value));
         }
-        // Only the five busiest processes are kept, ordered by whole-number percent.
+        // Only the five busiest processes are kept, ordered by percent.
         return list.OrderByDescending(x => x.Pct).Take(5)
-            .Select(x => new VitalRow(x.Pkg, $"{x.Pct}% (pid {x.Pid})")).ToList();
+            .Select(x => new VitalRow(x.Pkg, $"{x.Pct.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)}% (pid {x.Pid})")).ToList();
     }
 
     private static async Task<string> Shell(InspectionContext ctx, string cmd, CancellationToken ct)
