@@ -218,12 +218,12 @@ public sealed class ProfileBuilder : IProfileBuilder
             // target would change the command.
             if (gptDev != null && IsPlainDeviceName(gptDev))
             {
-                // Reads the first 34 sectors of 512 bytes, which is sector 0, the GPT header at
-                // sector 1 and 32 sectors of entries (32 x 512 = 16384 bytes, room for 128 entries
-                // of 128 bytes). The output goes through base64 because the transport returns
-                // text, and stderr is dropped so that dd's transfer summary does not corrupt the
-                // stream.
-                var gptDd = await RunR($"dd if=/dev/block/{gptDev} bs=512 count=34 2>/dev/null | base64", "Gpt", SourceChannel.AdbShellSys).ConfigureAwait(false);
+                // Reads the first 34 blocks of 4096 bytes, which covers sector 0, the GPT header at
+                // sector 1 and the entries (16384 bytes, room for 128 entries of 128 bytes) with
+                // either 512-byte or 4096-byte logical sectors. The output goes through base64
+                // because the transport returns text, and stderr is dropped so that dd's transfer
+                // summary does not corrupt the stream.
+                var gptDd = await RunR($"dd if=/dev/block/{gptDev} bs=4096 count=34 2>/dev/null | base64", "Gpt", SourceChannel.AdbShellSys).ConfigureAwait(false);
                 if (gptDd.Ok)
                 {
                     try
@@ -232,8 +232,14 @@ public sealed class ProfileBuilder : IProfileBuilder
                         // before decoding. Malformed output makes FromBase64String throw, and the
                         // catch below then leaves gptParsed as the empty array.
                         var gptBytes = Convert.FromBase64String(new string(gptDd.StdOut.Where(c => !char.IsWhiteSpace(c)).ToArray()));
-                        var gptRaw = Valrorio.Core.PhoneInspector.Parsers.GptParser.Parse(gptBytes, 512);
-                        if (gptRaw != null) gptParsed = Valrorio.Core.PhoneInspector.Inspectors.StorageArchMapper.WrapGpt(gptRaw, 512);
+                        int gptSector = 512;
+                        var gptRaw = Valrorio.Core.PhoneInspector.Parsers.GptParser.Parse(gptBytes, gptSector);
+                        if (gptRaw == null)
+                        {
+                            gptSector = 4096;
+                            gptRaw = Valrorio.Core.PhoneInspector.Parsers.GptParser.Parse(gptBytes, gptSector);
+                        }
+                        if (gptRaw != null) gptParsed = Valrorio.Core.PhoneInspector.Inspectors.StorageArchMapper.WrapGpt(gptRaw, gptSector);
                     }
                     catch { }
                 }
