@@ -37,8 +37,10 @@ namespace Valrorio.Core.PhoneInspector.Engine
             Dictionary<T, List<string>> variants = new();
             if (!hasDiff)
             {
-                // All values are equal, so the first item keeps its own confidence and sources.
-                winning = all[0];
+                // All values are equal, so the winner takes the best confidence and the sources of
+                // every item.
+                var order = new[] { Confidence.High, Confidence.Medium, Confidence.Low, Confidence.Unknown };
+                winning = new Evidence<T>(groups[0].Key, Availability.Known, all.OrderBy(a => Array.IndexOf(order, a.Confidence)).First().Confidence, all.SelectMany(a => a.Sources).ToList(), DateTimeOffset.UtcNow);
             }
             else
             {
