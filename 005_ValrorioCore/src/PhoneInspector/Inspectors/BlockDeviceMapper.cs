@@ -73,7 +73,9 @@ public static class BlockDeviceMapper
             var logical = IntAttr(d.LogicalBlock, name, "queue/logical_block_size", d.SysReadable);
             var physical = IntAttr(d.PhysicalBlock, name, "queue/physical_block_size", d.SysReadable);
             var parent = DeriveParent(name);
-            var parentEv = parent.Length > 0
+            // The shape rule alone cannot tell a digit-ended whole disk (mmcblk0, nvme0n1) from a
+            // partition, so a derived parent counts only when that device was actually seen.
+            var parentEv = parent.Length > 0 && names.Contains(parent)
                 ? Known(parent, SysReadCommand, $"{name} → parent {parent}", SourceChannel.AdbShellSys)
                 : Evidence.Unknown<string>();
 
@@ -112,7 +114,8 @@ public static class BlockDeviceMapper
             partitions.Add(new Partition(
                 Evidence.Known(part, Confidence.High, src),
                 Evidence.Known(device, Confidence.High, src),
-                parent.Length > 0
+                // As for block devices, a derived parent counts only when that device was seen.
+                parent.Length > 0 && (procByName.ContainsKey(parent) || d.Dev.ContainsKey(parent) || d.Size.ContainsKey(parent))
                     ? Evidence.Known(parent, Confidence.High, src)
                     : Evidence.Unknown<string>(),
                 Evidence.Unknown<long>(),
