@@ -21,7 +21,7 @@ public static class DataLossGuard
         // credential-extraction / exploit vectors
         "extract credential", "extract key", "extract-key", "exploit",
         "repartition",                           // writes a new partition table
-        "set_active", "delete"                   // A/B slot switching, deletion
+        "set_active", "set-active", "delete"     // A/B slot switching, deletion
     };
 
     /// <summary>Classifies an operation string so the UI can decide whether to gate it.</summary>
