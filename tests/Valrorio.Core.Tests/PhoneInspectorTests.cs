@@ -49,6 +49,23 @@ public class PhoneInspectorTests
     }
 
     [Fact]
+    public void DigitEndedWholeDisksGetNoMadeUpParent()
+    {
+        var raw = new BlockRawData
+        {
+            Proc = new[] { new ProcPartitionEntry(179, 0, 30535680, "mmcblk0"), new ProcPartitionEntry(179, 1, 1024, "mmcblk0p1"), new ProcPartitionEntry(179, 32, 4096, "mmcblk0boot0") },
+            ByName = new Dictionary<string, string> { ["boot"] = "mmcblk0p1", ["preloader"] = "mmcblk0boot0" },
+        };
+        var disks = BlockDeviceMapper.BuildBlockDevices(raw).ToDictionary(b => b.Name.Value, b => b.Parent);
+        Assert.False(disks["mmcblk0"].IsKnown);
+        Assert.False(disks["mmcblk0boot0"].IsKnown);
+        Assert.Equal("mmcblk0", disks["mmcblk0p1"].Value);
+        var parts = BlockDeviceMapper.BuildPartitions(raw).ToDictionary(p => p.Name.Value, p => p.ParentBlockDevice);
+        Assert.False(parts["preloader"].IsKnown);
+        Assert.Equal("mmcblk0", parts["boot"].Value);
+    }
+
+    [Fact]
     public void FailedOrEmptyOutputIsAFailure()
     {
         Assert.False(new GetPropParser().Parse(CommandResult.Fail("adb shell getprop", CommandStatus.Timeout)).Ok);
