@@ -1,4 +1,6 @@
 using Valrorio.Core.PhoneInspector.Abstractions;
+using Valrorio.Core.PhoneInspector.Diagnostics;
+using Valrorio.Core.PhoneInspector.Engine;
 using Valrorio.Core.PhoneInspector.Inspectors;
 using Valrorio.Core.PhoneInspector.Parsers;
 using Valrorio.Core.PhoneInspector.Vendors;
@@ -63,6 +65,24 @@ public class PhoneInspectorTests
         var parts = BlockDeviceMapper.BuildPartitions(raw).ToDictionary(p => p.Name.Value, p => p.ParentBlockDevice);
         Assert.False(parts["preloader"].IsKnown);
         Assert.Equal("mmcblk0", parts["boot"].Value);
+    }
+
+    sealed class CpuinfoOnly : IDeviceTransport
+    {
+        public TransportKind Kind => TransportKind.Adb;
+        public Task<bool> IsAvailableAsync(CancellationToken ct) => Task.FromResult(true);
+        public Task<IReadOnlyList<DeviceHandle>> ListDevicesAsync(CancellationToken ct) => Task.FromResult<IReadOnlyList<DeviceHandle>>(Array.Empty<DeviceHandle>());
+        public Task<CommandResult> ExecuteAsync(DeviceHandle device, DeviceCommand command, CancellationToken ct) => Task.FromResult(command.Payload == "dumpsys cpuinfo"
+            ? CommandResult.Success(command.Display, "  12% 1642/system_server: 7.1% user + 4.9% kernel\n  6.4% 918/surfaceflinger: 3.3% user + 3.1% kernel\n  3.9% 2310/com.android.systemui: 2.2% user + 1.7% kernel\n")
+            : CommandResult.Fail(command.Display, CommandStatus.NotFound));
+    }
+
+    [Fact]
+    public async Task TopProcessesKeepFractionalPercent()
+    {
+        var ctx = new InspectionContext(new CpuinfoOnly(), new DeviceHandle("s", DeviceMode.Adb), new CapabilitySet(), new EvidenceCollector());
+        var top = (await new LogDiagnosisBuilder().BuildAsync(ctx)).Vitals.Single(g => g.Title == "Top Proses (CPU)").Rows;
+        Assert.Equal(new[] { "12% (pid 1642)", "6.4% (pid 918)", "3.9% (pid 2310)" }, top.Select(r => r.Value));
     }
 
     [Fact]
