@@ -42,6 +42,15 @@ public class BootAnalyzerTests
     }
 
     [Fact]
+    public void ALowRunWithOneSpikeIsUnderCurrent()
+    {
+        var run = Run(501, highMa: 170);
+        run.CurrentMilliAmps[1000] = 300;
+        var boot = new BootAnalyzer().Analyze(Profile(), run).Find("boot");
+        Assert.Equal(DeviationClass.UnderCurrent, boot.Deviation);
+    }
+
+    [Fact]
     public void MismatchedSettingsAreRefused()
     {
         var profile = Profile();
