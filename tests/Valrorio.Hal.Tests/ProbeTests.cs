@@ -108,4 +108,15 @@ public class ProbeTests
         Assert.True(src.SendAndWait(Payloads.EncodePowerKey(src.NextSequence(), 500), 2000, false).Accepted);
         Assert.Null(src.LastNak);
     }
+
+    [Fact]
+    public void DemoBoard_KeyLineReadsReleasedOnceHoldTimeHasRunOut()
+    {
+        using var src = new FramedProbeSource(new DemoProbeTransport(null).Open(DemoMode.Port(), 0));
+        src.Open();
+        Assert.True(src.SendAndWait(Payloads.EncodePowerKey(src.NextSequence(), 200), 2000, false).Accepted);
+        Thread.Sleep(400);
+        src.SendReadConditions();
+        Assert.Equal(900, Tunggu(() => src.LastConditions, c => c != null)!.PowerKeyMilliVolts);
+    }
 }
