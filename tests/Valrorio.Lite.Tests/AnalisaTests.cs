@@ -129,4 +129,22 @@ public class AnalisaTests
         Assert.Contains("U2000", u.Jalur);
         Assert.Equal("", KamusNet.Urai("  ", null).Net);
     }
+
+    [Fact]
+    public void TersangkaTidakSekaligusTerbukti()
+    {
+        // Stopped at Preloader: DRAM is the suspect, so its training is not proven; fastboot proves it.
+        var k = TanggaBoot.KeKeadaan(AnakTangga.Preloader, false);
+        Assert.Equal(BlockState.Suspect, k.Blok["dram"]);
+        Assert.NotEqual(BlockState.Proven, k.Peran.GetValueOrDefault("boot_latih_dram"));
+        Assert.Equal(BlockState.Proven, TanggaBoot.KeKeadaan(AnakTangga.Bootloader, false).Peran["boot_latih_dram"]);
+
+        // 5 s of 100 ms charger tries every second, no current held: periodic retries, not a genuine stop.
+        var t = new double[5000]; var a = new double[5000];
+        for (int i = 0; i < t.Length; i++) { t[i] = i * 0.001; a[i] = i % 1000 >= 300 && i % 1000 < 400 ? 500 : 0; }
+        var peta = FasePengisian.Build(JalankanAnalisa.DariLarik(t, a, "uji").Sidik, null);
+        Assert.Equal(TahapPengisian.TidakAdaArus, peta.Tercapai);
+        Assert.True(peta.DenyutBerkala);
+        Assert.False(peta.BerhentiSungguhan);
+    }
 }
