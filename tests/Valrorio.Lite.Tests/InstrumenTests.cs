@@ -255,4 +255,13 @@ public class InstrumenTests
         Assert.True(host.Tunggu("[switch 1: OFF]", dari), host.Teks[dari..]);
         Assert.True(Sampai(v => v < 0.5), $"{Volt()} V");
     }
+
+    [Fact]
+    public void CurrentCsv_SampleColumnIsNotTakenForCurrent()
+    {
+        // A sample-number column before the current column: the current column is the one plotted, in mA.
+        var r = CurrentCsv.Read(new MemoryStream("time,sample,current_ma\n0,0,120\n0.001,1,125\n0.002,2,130\n"u8.ToArray()), 600000);
+        Assert.True(r.Ok, r.Error);
+        Assert.Equal(new[] { 120d, 125, 130 }, r.Current);
+    }
 }
