@@ -406,4 +406,14 @@ public class BoardViewTests
             SumberKonten.Lepas();
         }
     }
+
+    [Fact]
+    public void LabelNet_KomponenLewatBatas_TiapKomponenDihitungSekali()
+    {
+        // Nine other parts on the net, the ninth with two pads: eight names, then "+1".
+        var net = new NetInfo { Id = 1, Name = "VBAT" };
+        foreach (var nama in new[] { "U0", "C1", "C2", "C3", "C4", "C5", "C6", "C7", "C8", "R9", "R9" })
+            net.Pads.Add(new Pad { Component = new ComponentInfo { Name = nama }, Pin = "1" });
+        Assert.Equal("C1, C2, C3, C4, C5, C6, C7, C8 +1", PmicDiagram.BoardLabels.OtherComponents(net, net.Pads[0]));
+    }
 }
