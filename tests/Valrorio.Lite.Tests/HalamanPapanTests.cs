@@ -273,4 +273,13 @@ public class HalamanPapanTests
             data.Delete(true);
         }
     }
+
+    [Fact]
+    public void DetailHp_TombolFlagsAdaDiBilahPapan()
+    {
+        Host();
+        var page = new DetailHpPage();
+        Assert.NotNull(Baca<Button>(Baca<object>(page, "boardController"), "_btnFlag").Parent);
+    }
+
 }
