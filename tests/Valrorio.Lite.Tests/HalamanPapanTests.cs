@@ -282,4 +282,13 @@ public class HalamanPapanTests
         Assert.NotNull(Baca<Button>(Baca<object>(page, "boardController"), "_btnFlag").Parent);
     }
 
+    [Fact]
+    public void JendelaInspeksi_TabDipilihSetelahGanti_HanyaTabItuTampil()
+    {
+        var (a, b, lain) = (new Label(), new Label(), new Label());
+        var jendela = new Valrorio.Lite.App.Controls.JendelaInspeksi(new Grid(), "ALAT", ("A", a), ("B", b));
+        jendela.Ganti("WAVE", lain);
+        jendela.PilihTab(1);
+        Assert.Equal(new[] { false, true, false }, new[] { a.IsVisible, b.IsVisible, lain.IsVisible });
+    }
 }
