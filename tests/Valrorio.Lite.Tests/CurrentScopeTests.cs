@@ -349,4 +349,17 @@ public class CurrentScopeTests
             Assert.True(host.Tunggu("Dibaca 1 vonis", dari), host.Teks[dari..]);
         }
     }
+
+    [Fact]
+    public void AiPrompt_SparklineDrawsTheOpenedCaptureTheStatisticsDescribe()
+    {
+        var page = Halaman(Probe());
+        var xs = Enumerable.Range(0, 50).Select(i => i * 0.01).ToArray();
+        Baca<System.Collections.ObjectModel.ObservableCollection<CurrentScopePage.CaptureTrace>>(page, "Traces")
+            .Add(new CurrentScopePage.CaptureTrace { Nama = "a.csv", XValues = xs, YValues = xs.Select(x => 40 + x * 100).ToArray() });
+        // Nothing live: the statistics and the sparkline both read the capture.
+        Panggil(page, "UpdateStatistics");
+        Assert.Equal(50, Baca<int>(page, "LastVerdictIndex"));
+        Assert.EndsWith(", 89", (string)Panggil(page, "BuildSparkline")!);
+    }
 }
