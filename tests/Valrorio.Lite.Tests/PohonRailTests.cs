@@ -188,5 +188,24 @@ public class PohonRailTests
         finally { SumberKonten.Lepas(); }
     }
 
+    [Fact]
+    public void Boardview_NetSearchRowsShowNames_AndALoadedBoardReachesTheOpenComparisonTab()
+    {
+        var page = Baru(PohonRailPage.Boardview);
+        var tab = new PohonRailPage.BoardInfo { Version = 1 };
+        Panggil(page, "EnsureViewerCreated", tab);
+        typeof(PohonRailPage).GetField("selectedBoard", Semua)!.SetValue(page, tab);
+        var papan = Papan();
+        Panggil(page, "ApplyBoard", papan, "T");
+        Assert.Same(papan, tab.BoardPainter.Board);
+
+        // A typed part of a net name offers the net, its row showing the name.
+        Medan<Entry>(page, "flagEntry").Text = "vb";
+        var daftar = Medan<CollectionView>(page, "flagList");
+        var baris = (Label)daftar.ItemTemplate.CreateContent();
+        baris.BindingContext = daftar.ItemsSource.Cast<object>().Single();
+        Assert.Equal("VBAT", baris.Text);
+    }
+
     static string AkarRepo([System.Runtime.CompilerServices.CallerFilePath] string f = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(f)!, "../.."));
 }
