@@ -362,4 +362,13 @@ public class CurrentScopeTests
         Assert.Equal(50, Baca<int>(page, "LastVerdictIndex"));
         Assert.EndsWith(", 89", (string)Panggil(page, "BuildSparkline")!);
     }
+
+    [Fact]
+    public void Identity_AStoredBrandAndModelAreShownForEditing()
+    {
+        PilihanPapan.Kini.Pasang("", "");
+        var page = new CaptureFingerprintPage(new CaptureFingerprint { Brand = "Xiaomi", Model = "Redmi 9A" }, "power_on", true);
+        Microsoft.Maui.Controls.Entry Isian(string nama) => (Microsoft.Maui.Controls.Entry)typeof(CaptureFingerprintPage).GetField(nama, Semua)!.GetValue(page)!;
+        Assert.Equal(("Xiaomi", "Redmi 9A"), (Isian("isianBrand").Text, Isian("isianTipe").Text));
+    }
 }
