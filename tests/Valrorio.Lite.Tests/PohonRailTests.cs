@@ -207,5 +207,29 @@ public class PohonRailTests
         Assert.Equal("VBAT", baris.Text);
     }
 
+    [Fact]
+    public void MemoryMeter_ReferenceModeLeavesTheNetListAlone_AndMemoryModeThenTakesItsNewNames()
+    {
+        var probe = new ProbeService(new DemoProbeTransport(null), new ActivationService(new SecretStore()), null);
+        var page = new PasiveMethodPage(probe, new Valrorio.Lite.App.Services.ProbeReferenceCatalog(probe));
+        void Isi(string nama, object v) => typeof(MemoryMeterPage).GetField(nama, Semua)!.SetValue(page, v);
+        object? Jalan(string nama, params object[] a) => typeof(MemoryMeterPage).GetMethod(nama, Semua)!.Invoke(page, a);
+        SetNetPapan.Pasang("p", "m", "t", "", new[] { new BarisNet { Nama = "VBAT" } });
+        try
+        {
+            Isi("_referenceMode", true);
+            Jalan("StoreReading", 0.5, 1, 0.0);
+            Assert.True(double.IsNaN(SetNetPapan.Baris[0].Hasil));
+
+            // The work list changes while the reference points are shown; back in memory mode the cells follow it.
+            SetNetPapan.Pasang("p", "m", "t", "", new[] { new BarisNet { Nama = "PP1V8" } });
+            Jalan("SyncWorkList");
+            Isi("_referenceMode", false);
+            Jalan("SyncWorkList");
+            Assert.EndsWith("PP1V8", (string)typeof(MemoryMeterPage).GetField("_layoutKey", Semua)!.GetValue(page)!);
+        }
+        finally { SetNetPapan.Kosongkan(); }
+    }
+
     static string AkarRepo([System.Runtime.CompilerServices.CallerFilePath] string f = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(f)!, "../.."));
 }
