@@ -44,10 +44,15 @@ public class WebHalamanTests
         try { jalan(); }
         finally
         {
-            PilihanSolusi.Lepas();
-            PilihanSolusi.PasangMode(PilihanSolusi.ModeBebas);
-            PilihanPapan.Kini.Pasang("", "");
-            SumberKonten.Lepas();
+            // On the UI thread, as the pages that hear these changes redraw there.
+            host.DiUi(() =>
+            {
+                PilihanSolusi.Lepas();
+                PilihanSolusi.PasangMode(PilihanSolusi.ModeBebas);
+                PilihanPapan.Kini.Pasang("", "");
+                SumberKonten.Lepas();
+                return 0;
+            });
         }
     }
 
@@ -80,8 +85,10 @@ public class WebHalamanTests
             Assert.True(host.Tunggu("== Power & Boot Sequence Map ==", 0), host.Teks);
             int dari = host.Teks.Length;
             host.DiUi(() => { var p = (PetaBootPage)Shell.Current.CurrentPage; p.GetType().GetMethod("OpenBoard", Semua)!.Invoke(p, new object[] { "Contoh", "Papan Demo", "" }); return 0; });
+            string Kunci(string nama) => host.DiUi(() => (string)typeof(PetaBootPage).GetField(nama, Semua)!.GetValue(Shell.Current.CurrentPage)!);
+            for (int i = 0; i < 300 && (Kunci("openBoardKey").Length == 0 || Kunci("loadingBoardKey").Length > 0); i++) Thread.Sleep(100);
             Assert.True(host.Tunggu("[web 1: html]", dari), host.Teks[dari..]);
-            // The card names the net (with no server here, it says the dictionary has not come).
+            // Once the board is shown (its load closes any card), the card names the net (with no server here, it says the dictionary has not come).
             dari = host.Ketik("go https://valrorio.local/info/VBAT");
             Assert.True(host.Tunggu("  VBAT\n  [button: ✕]\n  Kamus netname belum diterima", dari), host.Teks[dari..]);
         });
