@@ -156,12 +156,12 @@ public sealed class PicoToolPalsu : IPicoTool
             "::",
             "======================================="
         };
-        foreach (string text in kepala)
+        foreach (string baris in kepala)
         {
             // Checked before each line so a cancelled stream writes nothing more, even between
             // delays.
             token.ThrowIfCancellationRequested();
-            Tulis(text);
+            Tulis(baris);
             await Task.Delay(60, token);
         }
 
@@ -182,26 +182,26 @@ public sealed class PicoToolPalsu : IPicoTool
             "boot-args = ''",
             "jumping into kernel at 0x800080000"
         };
-        foreach (string text2 in boot)
+        foreach (string baris in boot)
         {
             token.ThrowIfCancellationRequested();
-            Tulis(text2);
+            Tulis(baris);
             await Task.Delay(220, token);
         }
 
         Tulis(string.Empty);
         Tulis("[kernel] darwin boot, console diam sesudah ini");
-        int num = 0;
+        int putaran = 0;
         while (true)
         {
             // Task.Delay with the token is the only exit from this endless loop: cancellation
             // throws OperationCanceledException, which the Task.Run wrapper swallows, so the
             // stream ends quietly.
             await Task.Delay(4000, token);
-            num++;
-            // num % 4 runs 0..3, so the reading cycles 3.86, 3.85, 3.84, 3.87 V; e.g. num = 1
+            putaran++;
+            // putaran % 4 runs 0..3, so the reading cycles 3.86, 3.85, 3.84, 3.87 V; e.g. putaran = 1
             // gives 7 - 1 = 6, "3.86".
-            Tulis("[pmu] batt 3.8" + (7 - num % 4) + " V, charger USB host, suhu 31.2 C");
+            Tulis("[pmu] batt 3.8" + (7 - putaran % 4) + " V, charger USB host, suhu 31.2 C");
         }
     }
 
@@ -271,14 +271,14 @@ public sealed class PicoToolPalsu : IPicoTool
     private string SerialUsb(bool dariRom)
     {
         // The ROM tag is used in DFU and pwned DFU; the iBoot tag only in the DCSD boot banner.
-        string text = (dariRom ? Profil.SrtgRom : Profil.SrtgBoot);
-        string text2 = "CPID:" + Profil.Cpid + " CPRV:" + Profil.Cprv + " CPFM:03 SCEP:01 BDID:" + Profil.Bdid + " ECID:" + Ecid + " IBFL:3C SRTG:[" + text + "]";
+        string srtg = (dariRom ? Profil.SrtgRom : Profil.SrtgBoot);
+        string serial = "CPID:" + Profil.Cpid + " CPRV:" + Profil.Cprv + " CPFM:03 SCEP:01 BDID:" + Profil.Bdid + " ECID:" + Ecid + " IBFL:3C SRTG:[" + srtg + "]";
         if (sudahPwn)
         {
-            text2 += " PWND:[checkm8]";
+            serial += " PWND:[checkm8]";
         }
 
-        return text2;
+        return serial;
     }
 
     private void Tulis(string pesan)

@@ -60,10 +60,10 @@ public static class BlockDeviceMapper
                 // 61071360 sectors → 31268536320 bytes.
                 size = Known(secs * 512L, SysReadCommand, $"{name}/size: {sec}", SourceChannel.AdbShellSys);
             }
-            else if (procByName.TryGetValue(name, out var pp2))
+            else if (procByName.TryGetValue(name, out var procEntry))
             {
                 // /proc/partitions counts 1 KiB blocks: 30535680 blocks → 31268536320 bytes.
-                size = Known(pp2.Blocks1K * 1024L, ProcPartitionsCommand, $"{name} {pp2.Blocks1K} blocks", SourceChannel.AdbShellProc);
+                size = Known(procEntry.Blocks1K * 1024L, ProcPartitionsCommand, $"{name} {procEntry.Blocks1K} blocks", SourceChannel.AdbShellProc);
             }
 
             // Attribute facts turn Restricted instead of Unknown only when the whole sysfs read

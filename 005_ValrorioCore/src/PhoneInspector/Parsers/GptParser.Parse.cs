@@ -31,8 +31,8 @@ public static class GptParser
         for (int i = 0; i < Signature.Length; i++)
             if (disk[hdr + i] != Signature[i]) return null;
 
-        long currentLba   = BitConverter.ToInt64(disk, hdr + 40);
-        long backupLba    = BitConverter.ToInt64(disk, hdr + 48);
+        long firstUsableLba = BitConverter.ToInt64(disk, hdr + 40);
+        long lastUsableLba  = BitConverter.ToInt64(disk, hdr + 48);
         var diskGuid      = ReadGuid(disk, hdr + 56);
         long entriesArrStart = BitConverter.ToInt64(disk, hdr + 72);
         int numEntries    = BitConverter.ToInt32(disk, hdr + 80);
@@ -43,7 +43,7 @@ public static class GptParser
         if (entrySize < 128 || numEntries <= 0 || numEntries > 4096
             || entriesArrStart < 0 || entriesArrStart > disk.Length)
             return new GptRaw(
-                new GptRawHeader(currentLba, backupLba, numEntries, entrySize, entriesArrStart, diskGuid),
+                new GptRawHeader(firstUsableLba, lastUsableLba, numEntries, entrySize, entriesArrStart, diskGuid),
                 Array.Empty<GptRawEntry>());
 
         var entries = new List<GptRawEntry>();
@@ -66,14 +66,14 @@ public static class GptParser
             string partGuid = ReadGuid(disk, p + 16);
             long firstLba    = BitConverter.ToInt64(disk, p + 32);
             long lastLba     = BitConverter.ToInt64(disk, p + 40);
-            long baseProps   = BitConverter.ToInt64(disk, p + 48);
+            long attributes  = BitConverter.ToInt64(disk, p + 48);
             string name      = ReadName(disk, p + 56, 72);
 
-            entries.Add(new GptRawEntry(name, typeGuid, partGuid, firstLba, lastLba, baseProps));
+            entries.Add(new GptRawEntry(name, typeGuid, partGuid, firstLba, lastLba, attributes));
         }
 
         return new GptRaw(
-            new GptRawHeader(currentLba, backupLba, numEntries, entrySize, entriesArrStart, diskGuid),
+            new GptRawHeader(firstUsableLba, lastUsableLba, numEntries, entrySize, entriesArrStart, diskGuid),
             entries);
     }
 
