@@ -399,7 +399,7 @@ public abstract class ProbeSourceBase : IProbeSource, IDisposable
                 return;
             }
 
-            try { ((IDisposable)_stream).Dispose(); } catch { }
+            try { _stream.Dispose(); } catch { }
         }
     }
 

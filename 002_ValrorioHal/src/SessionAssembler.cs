@@ -20,7 +20,7 @@ public static class SessionAssembler
 	/// <summary>
 	/// Sentinel for "no expected start"; any negative expectation turns the check off.
 	/// </summary>
-	public const long UnknownFirstSampleIndex = (long)-1;
+	public const long UnknownFirstSampleIndex = -1;
 
 	/// <summary>
 	/// Caps the total padding across the whole session, not per gap, so a corrupted index cannot
@@ -136,7 +136,7 @@ public static class SessionAssembler
 			{
 				long lGap = lStart - lRunningEnd;
 				// Written as a subtraction from the remaining budget so the sum cannot overflow.
-				if (lGap > (long)MaxInsertedGapSamples - lGapSamples)
+				if (lGap > MaxInsertedGapSamples - lGapSamples)
 				{
 					lIrregularities.Add("Gap of " + lGap + " samples at index " + lStart + " is too large to pad — the samples after it were closed up and their absolute positions are no longer correct.");
 					// Past the padding budget the block is placed directly after the previous one;

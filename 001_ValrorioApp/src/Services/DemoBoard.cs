@@ -158,7 +158,7 @@ namespace Valrorio.App.Services
 
             msg = new SampleBlockMessage();
             msg.PhaseLockTimeMicroseconds = 0;
-            msg.MeasuredConversionPeriodNanoseconds = (long) ( _conversionPeriodMicroseconds * 1000 );
+            msg.MeasuredConversionPeriodNanoseconds = _conversionPeriodMicroseconds * 1000;
             msg.ReadPeriodMicroseconds = _conversionPeriodMicroseconds;
             msg.ConversionTimeMicroseconds = 332;
             msg.ApertureMicroseconds = 332;
@@ -323,7 +323,7 @@ namespace Valrorio.App.Services
 
                 // Held time is measured from when the request is received, on the board's own
                 // clock.
-                _powerKeyDownUntilMicroseconds = NowMicroseconds + ( (long) holdMilliseconds * 1000L );
+                _powerKeyDownUntilMicroseconds = NowMicroseconds + ( holdMilliseconds * 1000L );
                 _powerKeyHeld = true;
                 Enqueue( Payloads.EncodeAck( NextSequence(), frame.Sequence, FrameType.PowerKey ) );
             }

@@ -61,7 +61,7 @@ namespace Valrorio.App.Services
                 throw new InvalidOperationException( "Demo stream is already closed." );
 
             _outgoing.Append( buffer, offset, count );
-            Frame request = null;
+            Frame request;
             // One write may hold several whole frames or only part of one; the parser keeps any
             // partial frame for the next write.
             while (_outgoing.TryReadFrame( out request ))

@@ -218,7 +218,7 @@ namespace Valrorio.Hal.Protocol
         {
             // One length byte caps the string at 255 bytes. Encoding.ASCII turns bytes above 0x7F
             // into '?' rather than failing.
-            int length = (int)ReadByte();
+            int length = ReadByte();
             if (length == 0)
             {
                 return string.Empty;

@@ -383,8 +383,8 @@ public sealed class LogDiagnosisBuilder
     }
 
     private static int? ParseInt(string s)
-        => int.TryParse(s.Trim(), out int v) ? v : (int?)null;
+        => int.TryParse(s.Trim(), out int v) ? v : null;
 
     private static long? ParseLong(string s)
-        => long.TryParse(s.Trim(), out long v) ? v : (long?)null;
+        => long.TryParse(s.Trim(), out long v) ? v : null;
 }

@@ -68,7 +68,7 @@ public sealed class FastbootProfileBuilder : IProfileBuilder
             DeviceMode.Fastboot, identity, android, cpu, memory, battery, display, storage, systemProperties,
             Array.Empty<BlockDevice>(), Array.Empty<Partition>(), Array.Empty<LogicalPartition>(),
             null, NotYetImplemented.StorageMedium(), null, null,
-            Array.Empty<GptEntry>(), null as DynamicPartitionInfo, bootInfo, null as VendorInfo,
+            Array.Empty<GptEntry>(), null, bootInfo, null,
             ctx.Capabilities, ctx.Evidence.All);
         return profile;
     }

@@ -255,8 +255,8 @@ public sealed class ProfileBuilder : IProfileBuilder
         var battery = batteryReadings is not null ? Valrorio.Core.PhoneInspector.Inspectors.BatteryMapper.Build(batteryReadings) : BatteryUnavailable();
         var memory = memFields is not null ? Valrorio.Core.PhoneInspector.Inspectors.MemoryMapper.Build(memFields) : MemoryUnavailable();
         var displayBuilder = Valrorio.Core.PhoneInspector.Inspectors.DisplayMapper.Build(wmSize,
-            wmDen.Ok ? wmDen.Value : (int?)null,
-            disp.Ok ? disp.Value : (double?)null);
+            wmDen.Ok ? wmDen.Value : null,
+            disp.Ok ? disp.Value : null);
         var storage = Valrorio.Core.PhoneInspector.Inspectors.StorageMapper.Build(dataRow, mounts);
         // Props are reported as Known only when at least one property was parsed. The source
         // reference stores the count, not the full text.
