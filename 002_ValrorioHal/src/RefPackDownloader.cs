@@ -141,7 +141,7 @@ public static class RefPackDownloader
         byte[] data = new byte[length];
         int offset = 0;
         result.Generation = status.Generation;
-        int chunkLadder = 0;
+        int ladderStep = 0;
 
         try
         {
@@ -154,7 +154,7 @@ public static class RefPackDownloader
                 {
                     // The last chunk is cut to what remains. For a 1300-byte pack at 512, the
                     // reads are 512, 512 and 276.
-                    int bound = Math.Min(ChunkLadder[chunkLadder], length - offset);
+                    int bound = Math.Min(ChunkLadder[ladderStep], length - offset);
                     got = ReadChunk(source, (uint)offset, (ushort)bound, data, out chunkNote);
                     if (got > 0)
                     {
@@ -164,13 +164,13 @@ public static class RefPackDownloader
                     // A step down the ladder is taken only for the acknowledged-but-unsent case,
                     // and at most one step per failed attempt. It stays at 64 once there.
                     if (chunkNote != null && chunkNote.IndexOf("did not send", StringComparison.Ordinal) >= 0 &&
-                        chunkLadder + 1 < ChunkLadder.Length)
+                        ladderStep + 1 < ChunkLadder.Length)
                     {
-                        chunkLadder++;
+                        ladderStep++;
                         if (note != null)
                         {
-                            int oldBound = ChunkLadder[chunkLadder - 1];
-                            int newBound = ChunkLadder[chunkLadder];
+                            int oldBound = ChunkLadder[ladderStep - 1];
+                            int newBound = ChunkLadder[ladderStep];
                             note($"The board acknowledged the request but did not send the {oldBound}-byte chunk; dropping to {newBound} bytes. THE REAL CAUSE IS IN FIRMWARE: the HWCDC send ring is still the 256-byte default.");
                         }
                     }
@@ -184,7 +184,7 @@ public static class RefPackDownloader
                 {
                     result.Stage = "read";
                     result.Message = $"Chunk at offset {offset} could not be read: {chunkNote}" +
-                        $" (after {ReadAttempts} attempts, size {ChunkLadder[chunkLadder]} bytes) · parser: crc {source.CrcErrors}, sequence gaps {source.SequenceGaps}, unknown version {source.UnsupportedVersionFrames}, frames {source.FramesReceived}";
+                        $" (after {ReadAttempts} attempts, size {ChunkLadder[ladderStep]} bytes) · parser: crc {source.CrcErrors}, sequence gaps {source.SequenceGaps}, unknown version {source.UnsupportedVersionFrames}, frames {source.FramesReceived}";
                     return result;
                 }
                 // The offset moves forward by what arrived, which can be less than requested. The

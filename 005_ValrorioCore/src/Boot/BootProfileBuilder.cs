@@ -245,7 +245,7 @@ namespace Valrorio.Core.Boot
 
             // The buffer is sized for all units, since at most one value per unit is taken at each
             // sample.
-            var colLenVar = new double[curves.Count];   // per-sample selection buffer
+            var columnBuffer = new double[curves.Count];   // per-sample selection buffer
             int usable = curves.Count;
 
             for (int i = 0; i < n; i++)
@@ -256,7 +256,7 @@ namespace Valrorio.Core.Boot
                     // Units with an empty or short curve are skipped here and
                     // reported once as CurveSkippedUnitCount below.
                     if (curves[u] == null || curves[u].Length <= i) continue;
-                    colLenVar[count++] = curves[u][i];
+                    columnBuffer[count++] = curves[u][i];
                 }
 
                 // The usable count is the smallest column count over all samples. A unit that is
@@ -267,7 +267,7 @@ namespace Valrorio.Core.Boot
                 // count, and sorting the stale tail as well would shift every
                 // percentile.
                 var column = new double[count];
-                Array.Copy(colLenVar, column, count);
+                Array.Copy(columnBuffer, column, count);
                 Array.Sort(column);
                 stage.MedianCurveMilliAmps[i] = Percentile(column, 0.5);
                 stage.BandLowMilliAmps[i] = Percentile(column, options.LowPercentile);

@@ -546,8 +546,8 @@ namespace Valrorio.Core.Boot
                 c *= 1.0 / (1.0 + ConfidenceCandidatePenalty * (obs.BoundaryCandidates - 1));
             }
             double scale = Math.Max(signature.TStartMadMs, 1.0);
-            double robuz = Math.Abs(obs.TStartOffsetMs) / scale;
-            c *= 1.0 / (1.0 + ConfidenceOffsetPenalty * robuz);
+            double offsetZ = Math.Abs(obs.TStartOffsetMs) / scale;
+            c *= 1.0 / (1.0 + ConfidenceOffsetPenalty * offsetZ);
             if (signature.UnitCount < ConfidenceThinReferenceUnits)
             {
                 // Example: 5 reference units with base 0.6 and step 0.04 gives a factor of 0.8.

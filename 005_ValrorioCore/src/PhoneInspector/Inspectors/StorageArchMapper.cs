@@ -97,14 +97,14 @@ public static class StorageArchMapper
         foreach (var name in sd.Keys.Where(IsUfsLunName).OrderBy(n => n, StringComparer.Ordinal))
         {
             var blk = sd[name];
-            var airRef = new SourceRef(
+            var ddRef = new SourceRef(
                 "adb shell grep . /sys/class/block/sd*/device/*",
                 $"LUN {name}",
                 name,
                 SourceChannel.AdbShellSys,
                 Confidence.High);
             luns.Add(new UfsLun(
-                Evidence.Known(name[2] - 'a', Confidence.High, airRef),
+                Evidence.Known(name[2] - 'a', Confidence.High, ddRef),
                 blk.SizeBytes,
                 blk.LogicalBlockSize));
         }
@@ -123,7 +123,7 @@ public static class StorageArchMapper
             }
             foreach (var name in sdNames)
             {
-                var airRef = new SourceRef(
+                var ddRef = new SourceRef(
                     "adb shell ls -l /dev/block/by-name/",
                     $"LUN {name} (dari by-name)",
                     name,
@@ -132,7 +132,7 @@ public static class StorageArchMapper
                 // By-name links show which LUNs exist but not their geometry, so size and block
                 // size are marked Restricted and not Unknown.
                 luns.Add(new UfsLun(
-                    Evidence.Known(name[2] - 'a', Confidence.Medium, airRef),
+                    Evidence.Known(name[2] - 'a', Confidence.Medium, ddRef),
                     Evidence.Restricted<long>(),
                     Evidence.Restricted<int>()));
             }
@@ -143,13 +143,13 @@ public static class StorageArchMapper
         Evidence<string> rev = ScsiEvidence(s.ScsiRev, "sd", "device/rev", true);
 
         // Daftar LUN
-        var luncopy = luns.Count > 0
+        var lunEvidence = luns.Count > 0
             ? Evidence.Known<IReadOnlyList<UfsLun>>(luns, Confidence.Medium,
                 new SourceRef("adb shell", $"{luns.Count} LUN", $"{luns.Count} LUN",
                     SourceChannel.AdbShellSys, Confidence.Medium))
             : Evidence.Restricted<IReadOnlyList<UfsLun>>();
 
-        return new UfsInfo(inquiry, luncopy, rev);
+        return new UfsInfo(inquiry, lunEvidence, rev);
     }
 
     /// <summary>Bangun evidence eMMC dari mentah, atau null bila bukan eMMC.</summary>
@@ -244,7 +244,7 @@ public static class StorageArchMapper
     /// <summary>Rakit dynamic partition dari lpdump (ground truth ukuran/group logical partition).</summary>
     public static DynamicPartitionInfo? BuildDynamicFromLpdump(string superDev, Evidence<long> superSize, IReadOnlyList<LpPartition> parts)
     {
-        var airRef = new SourceRef("adb shell su 0 lpdump", $"{parts.Count} logical partitions", parts.Count.ToString(),
+        var ddRef = new SourceRef("adb shell su 0 lpdump", $"{parts.Count} logical partitions", parts.Count.ToString(),
             SourceChannel.AdbShell, Confidence.High);
         var logicals = new List<LogicalPartition>();
         foreach (var p in parts.OrderBy(p => p.Name, StringComparer.Ordinal))
@@ -256,9 +256,9 @@ public static class StorageArchMapper
                 p.Group.Length > 0 ? Evidence.Known(p.Group, Confidence.High, pRef) : Evidence.Unknown<string>()));
         }
         return new DynamicPartitionInfo(
-            !string.IsNullOrEmpty(superDev) ? Evidence.Known(superDev, Confidence.High, airRef) : Evidence.Unknown<string>(),
+            !string.IsNullOrEmpty(superDev) ? Evidence.Known(superDev, Confidence.High, ddRef) : Evidence.Unknown<string>(),
             superSize,
-            Evidence.Known<IReadOnlyList<LogicalPartition>>(logicals, Confidence.High, airRef));
+            Evidence.Known<IReadOnlyList<LogicalPartition>>(logicals, Confidence.High, ddRef));
     }
     /// <summary>Ekstrak daftar logical partition yang diketahui, atau daftar kosong.</summary>
     public static IReadOnlyList<LogicalPartition> LogicalOf(DynamicPartitionInfo? dyn)
@@ -269,25 +269,25 @@ public static class StorageArchMapper
     /// <summary>Bangun `GptEntry` dari GPT mentah (dibaca via `dd` — root-gated).</summary>
     public static IReadOnlyList<GptEntry> WrapGpt(GptRaw gpt, int sectorSize = 512)
     {
-        var out_ = new List<GptEntry>();
+        var entries = new List<GptEntry>();
         foreach (var e in gpt.Entries)
         {
-            var airRef = new SourceRef("dd if=<bootdevice> (butuh root)",
+            var ddRef = new SourceRef("dd if=<bootdevice> (butuh root)",
                 $"{e.Name} {e.TypeGuid}", e.Name, SourceChannel.AdbShellSys, Confidence.High);
             // The LBA range is inclusive, hence the +1: first 34 and last 2081 with 512-byte
             // sectors gives 2048 * 512 = 1048576 bytes. The product is computed in the type of the
             // LBA fields, and a last LBA below the first gives a negative or zero size.
             var size = (e.LastLba - e.FirstLba + 1) * sectorSize;
-            out_.Add(new GptEntry(
-                Evidence.Known(e.Name, Confidence.High, airRef),
-                Evidence.Known(e.PartitionGuid, Confidence.High, airRef),
-                Evidence.Known(e.TypeGuid, Confidence.High, airRef),
-                Evidence.Known(e.FirstLba, Confidence.High, airRef),
-                Evidence.Known(e.LastLba, Confidence.High, airRef),
-                Evidence.Known(size, Confidence.High, airRef),
-                Evidence.Known("0x" + e.Attributes.ToString("x"), Confidence.High, airRef)));
+            entries.Add(new GptEntry(
+                Evidence.Known(e.Name, Confidence.High, ddRef),
+                Evidence.Known(e.PartitionGuid, Confidence.High, ddRef),
+                Evidence.Known(e.TypeGuid, Confidence.High, ddRef),
+                Evidence.Known(e.FirstLba, Confidence.High, ddRef),
+                Evidence.Known(e.LastLba, Confidence.High, ddRef),
+                Evidence.Known(size, Confidence.High, ddRef),
+                Evidence.Known("0x" + e.Attributes.ToString("x"), Confidence.High, ddRef)));
         }
-        return out_;
+        return entries;
     }
 
     // ── helper ──
