@@ -184,7 +184,7 @@ public sealed class BootProfile
 
             // A stage whose CurveUnitCount is below 2 was built on fewer than
             // two units, so there is no spread to form a band from.
-            if (s.CurveUnitCount > 0 && s.CurveUnitCount < 2)
+            if (s.CurveUnitCount > 0 && s.CurveUnitCount < MinimumCurveUnits)
             {
                 throw new InvalidOperationException("Curve of stage " + s.StageKey + " was built from only " + s.CurveUnitCount.ToString() +
                     " units (" + s.CurveSkippedUnitCount.ToString() + " units dropped because their stage window held fewer than two samples). " +

@@ -218,7 +218,7 @@ namespace Valrorio.Core.Boot
 
             // With under two usable units the band is built from a single
             // curve and carries no spread. Better to say so.
-            if (stage.CurveUnitCount < 2)
+            if (stage.CurveUnitCount < BootProfile.MinimumCurveUnits)
                 throw new InvalidOperationException(
                     "Stage " + definition.StageKey + " is left with only " + stage.CurveUnitCount +
                     " units with a valid curve out of " + units.Count + " units. A stage window holding " +
