@@ -12,7 +12,6 @@ public static partial class Payloads
     {
         var reader = OpenExpecting(frame, FrameType.UiTab);
         // Tab is read before Owner; the initializer order is the wire order.
-        var message = new UiTabMessage { Tab = reader.ReadByte(), Owner = (ControlOwner)reader.ReadByte() };
-        return message;
+        return new UiTabMessage { Tab = reader.ReadByte(), Owner = (ControlOwner)reader.ReadByte() };
     }
 }
