@@ -142,7 +142,7 @@ public sealed class PicoToolPalsu : IPicoTool
         Tulis("[pico] lightning pinout -> DCSD (serial 1.8V)");
         Tulis("[uart] 115200 8N1, DTR aktif");
         Tulis(string.Empty);
-        string[] kepala = new string[11]
+        string[] kepala = new string[]
         {
             "=======================================",
             "::",
@@ -165,7 +165,7 @@ public sealed class PicoToolPalsu : IPicoTool
             await Task.Delay(60, token);
         }
 
-        string[] boot = new string[14]
+        string[] boot = new string[]
         {
             "_start_time: 0.184",
             string.Concat("platform_early_init: ", Profil.Chip),
