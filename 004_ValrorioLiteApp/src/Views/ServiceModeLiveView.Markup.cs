@@ -6,7 +6,7 @@ using Microsoft.Maui.Layouts;
 
 namespace Valrorio.Lite.App.Views;
 
-// The view's markup part, built in code as PhoneInspectorView.2 is: three flyouts (ladder,
+// The view's markup part, built in code as PhoneInspectorView.Markup is: three flyouts (ladder,
 // proven/suspected with the why-text and TERAPKAN, timeline) in the wrapping flexLayout.
 public partial class ServiceModeLiveView : ContentView
 {
