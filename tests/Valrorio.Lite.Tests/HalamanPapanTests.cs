@@ -128,7 +128,7 @@ public class HalamanPapanTests
         var hint = Baca<Label>(page, "hintLabel");
         string pesan = Bahasa.Translate("Papan ini belum punya uraian pin — barisnya dilepas dari daftar.");
         Tunggu(() => hint.Text == pesan);
-        Assert.Contains("Sampel/S2", Baca<HashSet<string>>(page, "favoriteTypes"));
+        Assert.Contains("Sampel/S2", Baca<HashSet<string>>(page, "typesWithoutDetail"));
         Assert.Null(Baca<object>(page, "pendingPmicFile"));
 
         // A unit that is not activated gets no package: the page says the board cannot be downloaded.

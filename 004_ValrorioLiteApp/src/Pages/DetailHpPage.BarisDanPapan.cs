@@ -81,9 +81,9 @@ public sealed partial class DetailHpPage
         for (int m = 0; m < merek.Count; m++)
         {
             string mr = merek[m];
-            IList<string> tipe0 = FilterHiddenNets(mr, FilterByText(KatalogPapan.TipeMilikPmic(mr), kata));
-            IList<string> tipe1 = FilterByChipset(mr, tipe0, fMerek, fPmic, fGnd);
-            if (tipe1.Count == 0)
+            IList<string> tipe0 = FilterTypesWithoutDetail(mr, FilterByText(KatalogPapan.TipeMilikPmic(mr), kata));
+            IList<string> tipeTersaring = FilterByChipset(mr, tipe0, fMerek, fPmic, fGnd);
+            if (tipeTersaring.Count == 0)
             {
                 continue;
             }
@@ -94,7 +94,7 @@ public sealed partial class DetailHpPage
             dm.Merek = mr;
             dm.Tipe = "";
             dm.Teks = mr;
-            dm.Ket = tipe1.Count.ToString();
+            dm.Ket = tipeTersaring.Count.ToString();
             dm.PunyaAnak = true;
             dm.Warna = Theme.Current.TextPrimary;
             dm.Latar = Colors.Transparent;
@@ -107,9 +107,9 @@ public sealed partial class DetailHpPage
                 continue;
             }
 
-            for (int t = 0; t < tipe1.Count; t++)
+            for (int t = 0; t < tipeTersaring.Count; t++)
             {
-                string tp = tipe1[t];
+                string tp = tipeTersaring[t];
                 // The selection path is built as brand/type and compared ignoring case, matching
                 // the key used for favourites and tabs.
                 bool dipilih = string.Equals(highlightedPath, mr + "/" + tp, StringComparison.OrdinalIgnoreCase);
@@ -148,21 +148,21 @@ public sealed partial class DetailHpPage
     private void AddPinOptions(string mr, string tp, IList<string> multi)
     {
         var dipilih = activeTab;
-        bool dipilih1 = dipilih != null
+        bool tipeTerpilih = dipilih != null
             && string.Equals(dipilih.Code, mr + "/" + tp, StringComparison.OrdinalIgnoreCase);
-        string pinAktif = dipilih1 ? dipilih.Detail : "";
+        string pinAktif = tipeTerpilih ? dipilih.Detail : "";
         // The two-layer entry is offered only when SamakanTipe returns a non-empty value for this
         // brand and type.
         if (KatalogPapan.SamakanTipe(mr, tp).Length > 0)
         {
             // This option is marked selected only when the active tab's detail is empty, meaning
             // no layer was chosen.
-            AddOptionRow(mr, tp, "", "Boardview 2 Layer", dipilih1 && pinAktif.Length == 0);
+            AddOptionRow(mr, tp, "", "Boardview 2 Layer", tipeTerpilih && pinAktif.Length == 0);
         }
         for (int l = 0; l < multi.Count; l++)
         {
             AddOptionRow(mr, tp, multi[l], multi[l],
-                dipilih1 && string.Equals(pinAktif, multi[l], StringComparison.OrdinalIgnoreCase));
+                tipeTerpilih && string.Equals(pinAktif, multi[l], StringComparison.OrdinalIgnoreCase));
         }
     }
 
@@ -211,18 +211,18 @@ public sealed partial class DetailHpPage
         return lanjut;
     }
 
-    private IList<string> FilterHiddenNets(string mr, IList<string> tipe0)
+    private IList<string> FilterTypesWithoutDetail(string mr, IList<string> tipe0)
     {
-        if (favoriteTypes.Count == 0)
+        if (typesWithoutDetail.Count == 0)
         {
             return tipe0;
         }
-        // The output list is only allocated once the first favourite is found; until then the
+        // The output list is only allocated once the first type without detail is found; until then the
         // input list is returned unchanged with no copy.
         List<string> outp = null;
         for (int i = 0; i < tipe0.Count; i++)
         {
-            if (!favoriteTypes.Contains(mr + "/" + tipe0[i]))
+            if (!typesWithoutDetail.Contains(mr + "/" + tipe0[i]))
             {
                 if (outp != null)
                 {
@@ -820,8 +820,8 @@ public sealed partial class DetailHpPage
             return "";
         }
         string iringan, nilai, pakai;
-        int mati2;
-        if (icPanel.TryDescribe(komp.Name, out iringan, out nilai, out pakai, out mati2) && !string.IsNullOrEmpty(nilai))
+        int mati;
+        if (icPanel.TryDescribe(komp.Name, out iringan, out nilai, out pakai, out mati) && !string.IsNullOrEmpty(nilai))
         {
             return nilai;
         }

@@ -20,10 +20,10 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			return;
 		}
-		string text = group + "/" + item;
+		string path = group + "/" + item;
 		// Tab and view state are reset only when switching to a different path; re-opening the
 		// highlighted path keeps them.
-		if (!string.Equals(text, highlightedPath, StringComparison.OrdinalIgnoreCase))
+		if (!string.Equals(path, highlightedPath, StringComparison.OrdinalIgnoreCase))
 		{
 			ParkActiveTab();
 			SetProgress(false, "");
@@ -34,7 +34,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			pendingPmicFile = null;
 			currentTypeName = null;
 		}
-		if (detailCache.TryGetValue(text, out var cached))
+		if (detailCache.TryGetValue(path, out var cached))
 		{
 			pendingSubKey = group;
 			pendingExtra = item;
@@ -42,37 +42,37 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			// its result when it resumes.
 			loadVersion++;
 			lastKey = "";
-			highlightedPath = text;
-			RememberRecentBoard(text);
+			highlightedPath = path;
+			RememberRecentBoard(path);
 			RebuildRows();
 			LoadPmicFile(cached);
-			UpdateSchematicAvailability(text, GetTabPackage(text));
+			UpdateSchematicAvailability(path, GetTabPackage(path));
 			// The board is reloaded only when the one shown is not already this path's board.
-			if (!string.Equals(focusKey, text, StringComparison.OrdinalIgnoreCase))
+			if (!string.Equals(focusKey, path, StringComparison.OrdinalIgnoreCase))
 			{
-				ReloadBoardAsync(group, item, text);
+				ReloadBoardAsync(group, item, path);
 			}
-			RestoreTabState(text);
+			RestoreTabState(path);
 			return;
 		}
 		// lastKey is set only while an uncached load for this path is running, so a second tap on
 		// the same type during that load is ignored instead of starting a duplicate.
-		if (string.Equals(text, lastKey, StringComparison.OrdinalIgnoreCase))
+		if (string.Equals(path, lastKey, StringComparison.OrdinalIgnoreCase))
 		{
 			return;
 		}
-		lastKey = text;
-		highlightedPath = text;
+		lastKey = path;
+		highlightedPath = path;
 		pendingSubKey = group;
 		pendingExtra = item;
 		RebuildRows();
-		// Each new load bumps loadVersion and keeps its own copy in num; after every await, a
+		// Each new load bumps loadVersion and keeps its own copy in version; after every await, a
 		// mismatch means a newer selection has started and this one must stop touching the UI.
-		int num = (loadVersion = loadVersion + 1);
+		int version = (loadVersion = loadVersion + 1);
 		layoutStep++;
-		BerkasPmic.BoardDocument? value = null;
-		BerkasRf.Isi? value2 = null;
-		BoardData? value3 = null;
+		BerkasPmic.BoardDocument? pmicDocument = null;
+		BerkasRf.Isi? rfFile = null;
+		BoardData? board = null;
 		bool hasNoDetail = false;
 		try
 		{
@@ -87,7 +87,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			busyBar.Progress = 0.0;
 			busyBar.IsVisible = true;
 			PaketPapan paketPapan = await LoadPackageAsync(group, item);
-			if (num != loadVersion)
+			if (version != loadVersion)
 			{
 				return;
 			}
@@ -109,15 +109,15 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 				RebuildRows();
 				return;
 			}
-			string text2 = SumberKonten.TeksPmic(paketPapan);
-			if (string.IsNullOrEmpty(text2))
+			string pmicText = SumberKonten.TeksPmic(paketPapan);
+			if (string.IsNullOrEmpty(pmicText))
 			{
 				hasNoDetail = true;
 			}
 			else
 			{
-				string a2 = SumberKonten.TeksPmicSunting(paketPapan);
-				string a3 = SumberKonten.TeksRf(paketPapan);
+				string pmicEditText = SumberKonten.TeksPmicSunting(paketPapan);
+				string rfText = SumberKonten.TeksRf(paketPapan);
 				var jsonPapan = SumberKonten.BoardJson(paketPapan);
 				hintLabel.Text = Bahasa.Translate("Menyusun halaman…");
 				busyBar.Progress = 0.75;
@@ -126,7 +126,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 				// be parsed, and then the board and RF parts are skipped as well.
 				object[]? obj = await Task.Run(() =>
 				{
-					BerkasPmic.BoardDocument isi = BerkasPmic.Proses(text2, a2);
+					BerkasPmic.BoardDocument isi = BerkasPmic.Proses(pmicText, pmicEditText);
 					if (isi == null)
 					{
 						return null;
@@ -137,7 +137,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 					{
 						isi,
 						boardData,
-						BerkasRf.Proses(a3)
+						BerkasRf.Proses(rfText)
 					};
 				}).ConfigureAwait(continueOnCapturedContext: true);
 				if (obj == null)
@@ -146,10 +146,10 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 				}
 				else
 				{
-					value = (BerkasPmic.BoardDocument)obj[0];
-					value3 = (BoardData)obj[1];
-					value2 = (BerkasRf.Isi)obj[2];
-					if (value == null)
+					pmicDocument = (BerkasPmic.BoardDocument)obj[0];
+					board = (BoardData)obj[1];
+					rfFile = (BerkasRf.Isi)obj[2];
+					if (pmicDocument == null)
 					{
 						hasNoDetail = true;
 					}
@@ -158,7 +158,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		}
 		catch (Exception ex)
 		{
-			if (num != loadVersion)
+			if (version != loadVersion)
 			{
 				return;
 			}
@@ -170,7 +170,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			// Clearing lastKey here, even on error or early return, lets a later tap on the same
 			// type try again.
-			if (string.Equals(text, lastKey, StringComparison.OrdinalIgnoreCase))
+			if (string.Equals(path, lastKey, StringComparison.OrdinalIgnoreCase))
 			{
 				lastKey = "";
 			}
@@ -181,16 +181,16 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			// Paths with no pin description are collected here so the row drops out of the list on
 			// Refresh.
-			favoriteTypes.Add(text);
+			typesWithoutDetail.Add(path);
 		}
-		else if (value != null && FindTabByKey(text) != null)
+		else if (pmicDocument != null && FindTabByKey(path) != null)
 		{
-			detailCache[text] = value;
-			recentRf[text] = value2;
-			RememberRecentBoard(text);
-			CacheBoard(text, value3);
+			detailCache[path] = pmicDocument;
+			recentRf[path] = rfFile;
+			RememberRecentBoard(path);
+			CacheBoard(path, board);
 		}
-		if (num != loadVersion)
+		if (version != loadVersion)
 		{
 			return;
 		}
@@ -208,12 +208,12 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			Refresh();
 			return;
 		}
-		LoadPmicFile(value);
+		LoadPmicFile(pmicDocument);
 		layoutStep++;
-		focusKey = text;
-		ShowBoard(value3);
-		ApplyTabState(text);
-		RestoreTabState(text);
+		focusKey = path;
+		ShowBoard(board);
+		ApplyTabState(path);
+		RestoreTabState(path);
 	}
 
 	/// <summary>
@@ -323,20 +323,20 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 	{
 		if (!isHandlingLink && viewMode == 2 && pendingChip != null)
 		{
-			// flag is true for files whose short name does not contain "schem". For those, the
+			// notSchematic is true for files whose short name does not contain "schem". For those, the
 			// name is searched and no component is passed. For schematics, fallback is searched
 			// and name is passed as the component.
-			bool flag = ShortNetName(pendingChip.url).IndexOf("schem", StringComparison.OrdinalIgnoreCase) < 0;
-			string text = ((flag && name.Length > 0) ? name : ((fallback.Length > 0) ? fallback : name));
-			string text2 = (flag ? "" : name);
-			if (text.Length != 0 && pendingChip.webView != null)
+			bool notSchematic = ShortNetName(pendingChip.url).IndexOf("schem", StringComparison.OrdinalIgnoreCase) < 0;
+			string searchName = ((notSchematic && name.Length > 0) ? name : ((fallback.Length > 0) ? fallback : name));
+			string componentName = (notSchematic ? "" : name);
+			if (searchName.Length != 0 && pendingChip.webView != null)
 			{
 				try
 				{
 					// If the page script has not defined cariNet yet, the request is parked in
 					// globalThis.__netTertunda for the page to pick up. Script errors are ignored,
 					// because the search is only a convenience.
-					await pendingChip.webView.EvaluateJavaScriptAsync("(function(n,k){if(typeof cariNet==='function')cariNet(n,k);else globalThis.__netTertunda={net:n,komp:k};})(" + QuoteJsString(text) + "," + QuoteJsString(text2) + ")");
+					await pendingChip.webView.EvaluateJavaScriptAsync("(function(n,k){if(typeof cariNet==='function')cariNet(n,k);else globalThis.__netTertunda={net:n,komp:k};})(" + QuoteJsString(searchName) + "," + QuoteJsString(componentName) + ")");
 				}
 				catch (Exception)
 				{
@@ -365,9 +365,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			return;
 		}
-		// hoverColumn works as a request counter here: a newer call, or a change of active tab,
+		// itemLoadVersion works as a request counter here: a newer call, or a change of active tab,
 		// makes this one discard its result after each await.
-		int num = ++hoverColumn;
+		int version = ++itemLoadVersion;
 		PaketPapan paket;
 		try
 		{
@@ -377,7 +377,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			return;
 		}
-		if (num != hoverColumn || item != activeTab || paket == null)
+		if (version != itemLoadVersion || item != activeTab || paket == null)
 		{
 			return;
 		}
@@ -397,18 +397,18 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 				BerkasRf.Proses(tRf)
 			} : null;
 		}).ConfigureAwait(continueOnCapturedContext: true);
-		if (num != hoverColumn || item != activeTab || obj == null)
+		if (version != itemLoadVersion || item != activeTab || obj == null)
 		{
 			return;
 		}
-		BerkasPmic.BoardDocument value2 = (BerkasPmic.BoardDocument)obj[0];
-		BerkasRf.Isi value = (BerkasRf.Isi)obj[1];
-		detailCache[pPmic] = value2;
-		if (value != null)
+		BerkasPmic.BoardDocument pmicDocument = (BerkasPmic.BoardDocument)obj[0];
+		BerkasRf.Isi rfFile = (BerkasRf.Isi)obj[1];
+		detailCache[pPmic] = pmicDocument;
+		if (rfFile != null)
 		{
-			recentRf[pPmic] = value;
+			recentRf[pPmic] = rfFile;
 		}
-		LoadPmicFile(value2);
+		LoadPmicFile(pmicDocument);
 	}
 
 	private async void ReloadBoardAsync(string group, string item, string boardKey)

@@ -213,10 +213,10 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
 
     private void AttachPointerDrag(View penjaga)
     {
-        // isPanning is set once and never cleared here, so the pointer handlers are attached at
+        // pointerDragAttached is set once and never cleared here, so the pointer handlers are attached at
         // most once. HandlerChanged can fire again, for example when the handler is recreated, and
         // that new platform view then gets no handlers.
-        if (isPanning) return;
+        if (pointerDragAttached) return;
 
         var elemen =
             (penjaga.Handler as IElementHandler)?.PlatformView
@@ -225,7 +225,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         // pan gesture drags the card.
         if (elemen == null) return;
 
-        isPanning = true;
+        pointerDragAttached = true;
 
         elemen.PointerPressed     += OnPointerPressed;
         elemen.PointerMoved       += OnPointerMoved;
@@ -455,7 +455,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         if (boardController != null) boardController.HaltSpin();
         SetFlowAnimation(false);
         SumberKonten.KatalogBerubah -= OnCatalogChanged;
-        if (animationTimer != null && animationTimer.IsRunning) animationTimer.Stop();
+        if (searchDebounceTimer != null && searchDebounceTimer.IsRunning) searchDebounceTimer.Stop();
         SaveActiveTabState();
         // Raising layoutStep invalidates layout work started while the page was visible.
         layoutStep++;
@@ -481,7 +481,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         detailCache.Clear();
         recentRf.Clear();
         recentBoards.Clear();
-        favoriteTypes.Clear();
+        typesWithoutDetail.Clear();
         IndeksSoc.Lupakan();
         pendingState = null;
         isRefreshing = false;
@@ -511,32 +511,32 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
 
     private void OnSearchTextChanged(object? sender, TextChangedEventArgs e)
     {
-        if (animationTimer == null)
+        if (searchDebounceTimer == null)
         {
-            animationTimer = Dispatcher.CreateTimer();
-            animationTimer.Interval = TimeSpan.FromMilliseconds(350);
-            animationTimer.Tick += OnAnimationStopped;
+            searchDebounceTimer = Dispatcher.CreateTimer();
+            searchDebounceTimer.Interval = TimeSpan.FromMilliseconds(350);
+            searchDebounceTimer.Tick += OnSearchDebounceTick;
         }
         // Stop followed by Start restarts the 350 ms interval on every keystroke.
-        // OnAnimationStopped therefore fires only after typing pauses, as a debounce. The timer is
+        // OnSearchDebounceTick therefore fires only after typing pauses, as a debounce. The timer is
         // created once and reused.
-        animationTimer.Stop();
-        animationTimer.Start();
+        searchDebounceTimer.Stop();
+        searchDebounceTimer.Start();
     }
 
     private void RequestBoardLoad()
     {
         object katalog = SumberKonten.Katalog;
-        // isHighlighting is set before the async load starts. Any further request returns here
+        // isCatalogLoading is set before the async load starts. Any further request returns here
         // until something clears that flag.
-        if (isHighlighting) return;
+        if (isCatalogLoading) return;
         // Each call catches one catalogue object. A second request for the same catalogue while a
         // refresh is still running is dropped. A new catalogue object passes through and replaces
         // pendingState.
         if (isRefreshing && pendingState == katalog) return;
         isRefreshing = true;
         pendingState = katalog;
-        isHighlighting = true;
+        isCatalogLoading = true;
         LoadBoardAsync(katalog);
     }
 
@@ -546,7 +546,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         IList<string> merek = KatalogPapan.MerekPmic();
         for (int i = 0; i < merek.Count; i++)
         {
-            IList<string> tipe = FilterHiddenNets(merek[i], KatalogPapan.TipeMilikPmic(merek[i]));
+            IList<string> tipe = FilterTypesWithoutDetail(merek[i], KatalogPapan.TipeMilikPmic(merek[i]));
             for (int j = 0; j < tipe.Count; j++)
             {
                 string path = KatalogPapan.JalurPapan(merek[i], tipe[j]);

@@ -70,7 +70,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         {
             // In finally so the flag is cleared even when the background run throws, which is
             // swallowed above.
-            isHighlighting = false;
+            isCatalogLoading = false;
         }
 
         // Only the latest request may refresh the view; an older load that finishes after a newer

@@ -227,11 +227,11 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			TextColor = (isActive ? Theme.Current.AccentText : Theme.Current.TextGhost),
 			VerticalTextAlignment = TextAlignment.Center
 		};
-		TapGestureRecognizer tapGestureRecognizer = new TapGestureRecognizer();
+		TapGestureRecognizer closeTap = new TapGestureRecognizer();
 		// The close glyph has its own tap handler, separate from the handler on the whole tab
 		// border.
-		tapGestureRecognizer.Tapped += handler.OnDeselected;
-		((View)closeLabel).GestureRecognizers.Add((IGestureRecognizer)tapGestureRecognizer);
+		closeTap.Tapped += handler.OnDeselected;
+		((View)closeLabel).GestureRecognizers.Add((IGestureRecognizer)closeTap);
 		GridExtensions.Add(grid, (IView)iconLabel, 0, 0);
 		GridExtensions.Add(grid, (IView)titleLabel, 1, 0);
 		GridExtensions.Add(grid, (IView)closeLabel, 2, 0);
@@ -249,9 +249,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 				CornerRadius = 6.0
 			}
 		};
-		TapGestureRecognizer tapGestureRecognizer2 = new TapGestureRecognizer();
-		tapGestureRecognizer2.Tapped += handler.OnSelected;
-		((View)border).GestureRecognizers.Add((IGestureRecognizer)tapGestureRecognizer2);
+		TapGestureRecognizer tabTap = new TapGestureRecognizer();
+		tabTap.Tapped += handler.OnSelected;
+		((View)border).GestureRecognizers.Add((IGestureRecognizer)tabTap);
 		return border;
 	}
 
@@ -946,9 +946,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		return System.Math.Clamp((int)System.Math.Round(value * 255f), 0, 255);
 	}
 
-	private void OnAnimationStopped(object sender, EventArgs e)
+	private void OnSearchDebounceTick(object sender, EventArgs e)
 	{
-		animationTimer.Stop();
+		searchDebounceTimer.Stop();
 		RebuildRows();
 	}
 
@@ -960,14 +960,14 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		context.element = platformView;
 		// The wheel handler is attached only once per platform element, so repeated calls do not
 		// stack handlers.
-		if (!(context.element == null) && hoveredItem != context.element)
+		if (!(context.element == null) && wheelHandlerElement != context.element)
 		{
-			hoveredItem = context.element;
+			wheelHandlerElement = context.element;
 			context.element.PointerWheelChanged += context.OnWheel;
 		}
 	}
 
-	private void OnAnimationTick(object sender, EventArgs e)
+	private void OnFlowAnimationTick(object sender, EventArgs e)
 	{
 		// The flow phase wraps within 0..1 and advances 0.0825 each tick, so one cycle takes about
 		// 12 ticks.

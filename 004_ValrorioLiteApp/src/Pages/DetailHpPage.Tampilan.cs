@@ -371,20 +371,20 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         boardDrawable.AliranNyala = on;
         if (!on)
         {
-            if (animationTimer2 != null && animationTimer2.IsRunning) { animationTimer2.Stop(); }
+            if (flowAnimationTimer != null && flowAnimationTimer.IsRunning) { flowAnimationTimer.Stop(); }
             // Stopping resets the phase, so the next start begins from 0.
             boardDrawable.FaseAliran = 0f;
             return;
         }
-        if (animationTimer2 == null)
+        if (flowAnimationTimer == null)
         {
-            animationTimer2 = Dispatcher.CreateTimer();
+            flowAnimationTimer = Dispatcher.CreateTimer();
             // A tick every 33 ms gives about 30 frames per second. The timer is made once and
             // reused.
-            animationTimer2.Interval = TimeSpan.FromMilliseconds(33);
-            animationTimer2.Tick += new EventHandler(OnAnimationTick);
+            flowAnimationTimer.Interval = TimeSpan.FromMilliseconds(33);
+            flowAnimationTimer.Tick += new EventHandler(OnFlowAnimationTick);
         }
-        if (!animationTimer2.IsRunning) { animationTimer2.Start(); }
+        if (!flowAnimationTimer.IsRunning) { flowAnimationTimer.Start(); }
     }
 
     private void LoadPmicFile(BerkasPmic.BoardDocument document)

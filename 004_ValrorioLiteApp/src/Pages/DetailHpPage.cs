@@ -80,9 +80,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private double dragStartWidth;
     private double dragCurrentWidth;
     private View? rightPanel;
-    private IDispatcherTimer? animationTimer;
+    private IDispatcherTimer? searchDebounceTimer;
     private BerkasPmic.BoardDocument? pendingPmicFile;
-    private IDispatcherTimer? animationTimer2;
+    private IDispatcherTimer? flowAnimationTimer;
     private ComponentInfo? defaultComponent;
     private ColumnDefinition? leftColumn;
     private ColumnDefinition? rightColumn;
@@ -107,13 +107,13 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private View? bannerView;
     private double zoomLevel;
     private double panOffsetY;
-    private bool isPanning;
+    private bool pointerDragAttached;
     private NetInfo? selectedNet;
-    private bool isHighlighting;
-    private object? hoveredItem;
+    private bool isCatalogLoading;
+    private object? wheelHandlerElement;
     private ContentView? multilayerHost;
     private int clearCount;
-    private int hoverColumn;
+    private int itemLoadVersion;
     private BoardEntry? activeTab;
     private int resultCount;
     private int scrollOffset;
@@ -138,7 +138,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     /// </summary>
     private readonly Dictionary<string, BerkasPmic.BoardDocument?> detailCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<string> recentBoards = new();
-    private readonly HashSet<string> favoriteTypes = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> typesWithoutDetail = new(StringComparer.OrdinalIgnoreCase);
     private readonly Picker brandPicker = new();
     private readonly Picker familyPicker = new();
     private readonly Picker boardPicker = new();
