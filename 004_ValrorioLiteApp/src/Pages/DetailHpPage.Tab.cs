@@ -155,8 +155,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			TextColor = Theme.Current.TextSecondary,
 			VerticalTextAlignment = TextAlignment.Center
 		};
-		GridExtensions.Add(grid, (IView)iconLabel, 0, 0);
-		GridExtensions.Add(grid, (IView)textLabel, 1, 0);
+		grid.Add(iconLabel, 0, 0);
+		grid.Add(textLabel, 1, 0);
 		Border border = new Border
 		{
 			HeightRequest = 30.0,
@@ -175,7 +175,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		ToolTipProperties.SetText((BindableObject)border, (object)Bahasa.Translate("Tutup seluruh tab yang terbuka"));
 		TapGestureRecognizer tapGestureRecognizer = new TapGestureRecognizer();
 		tapGestureRecognizer.Tapped += OnCloseAllTapped;
-		((View)border).GestureRecognizers.Add((IGestureRecognizer)tapGestureRecognizer);
+		border.GestureRecognizers.Add(tapGestureRecognizer);
 		closeAllControl = border;
 		return border;
 	}
@@ -231,10 +231,10 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		// The close glyph has its own tap handler, separate from the handler on the whole tab
 		// border.
 		closeTap.Tapped += handler.OnDeselected;
-		((View)closeLabel).GestureRecognizers.Add((IGestureRecognizer)closeTap);
-		GridExtensions.Add(grid, (IView)iconLabel, 0, 0);
-		GridExtensions.Add(grid, (IView)titleLabel, 1, 0);
-		GridExtensions.Add(grid, (IView)closeLabel, 2, 0);
+		closeLabel.GestureRecognizers.Add(closeTap);
+		grid.Add(iconLabel, 0, 0);
+		grid.Add(titleLabel, 1, 0);
+		grid.Add(closeLabel, 2, 0);
 		Border border = new Border
 		{
 			HeightRequest = 34.0,
@@ -251,7 +251,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		};
 		TapGestureRecognizer tabTap = new TapGestureRecognizer();
 		tabTap.Tapped += handler.OnSelected;
-		((View)border).GestureRecognizers.Add((IGestureRecognizer)tabTap);
+		border.GestureRecognizers.Add(tabTap);
 		return border;
 	}
 
@@ -446,7 +446,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		SetProgress(false, "");
 		if (schematicTab != null)
 		{
-			((VisualElement)schematicTab).IsVisible = false;
+			schematicTab.IsVisible = false;
 		}
 		if (viewMode != 1)
 		{
@@ -464,12 +464,12 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		ClearBoard();
 		if (contentRoot != null)
 		{
-			((VisualElement)contentRoot).IsVisible = false;
+			contentRoot.IsVisible = false;
 		}
 		RefreshVisibility();
-		((VisualElement)emptyStatePanel).IsVisible = true;
-		((VisualElement)busyBar).IsVisible = false;
-		((VisualElement)hintLabel).IsVisible = true;
+		emptyStatePanel.IsVisible = true;
+		busyBar.IsVisible = false;
+		hintLabel.IsVisible = true;
 		hintLabel.Text = Bahasa.Translate("Pilih TYPE di pohon untuk membuka uraian pinnya.");
 		diagramStatusLabel.Text = Bahasa.Translate("Ketuk netname di halaman kiri untuk menyalakannya di sini.");
 		RebuildRows();
@@ -621,7 +621,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		}
 		detailLevel = entry.columns;
 		int mode = entry.layer;
-		if (mode == 2 && (schematicTab == null || !((VisualElement)schematicTab).IsVisible))
+		if (mode == 2 && (schematicTab == null || !schematicTab.IsVisible))
 		{
 			mode = 1;
 		}
@@ -805,7 +805,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			if (entry.previews[i].webView != null)
 			{
-				((VisualElement)entry.previews[i].webView).IsVisible = false;
+				entry.previews[i].webView.IsVisible = false;
 			}
 		}
 		parkedTabs.Add(entry);
@@ -815,7 +815,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		groupChips.Clear();
 		if (chipRow != null)
 		{
-			((Layout)chipRow).Clear();
+			chipRow.Clear();
 		}
 		// Only two tabs stay parked; the oldest parked tab other than the active one is released
 		// first.
@@ -848,10 +848,10 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		groupChips.AddRange(entry.previews);
 		if (chipRow != null)
 		{
-			((Layout)chipRow).Clear();
+			chipRow.Clear();
 			for (int i = 0; i < groupChips.Count; i++)
 			{
-				((Layout)chipRow).Add((IView)groupChips[i].border);
+				chipRow.Add(groupChips[i].border);
 			}
 		}
 		// The preview that was selected is brought back if it is still among the chips, otherwise
@@ -956,7 +956,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 	{
 		WheelHandlerContext context = new WheelHandlerContext();
 		context.page = this;
-		Microsoft.UI.Xaml.UIElement platformView = (((VisualElement)boardView).Handler?.PlatformView as Microsoft.UI.Xaml.UIElement);
+		Microsoft.UI.Xaml.UIElement platformView = (boardView.Handler?.PlatformView as Microsoft.UI.Xaml.UIElement);
 		context.element = platformView;
 		// The wheel handler is attached only once per platform element, so repeated calls do not
 		// stack handlers.

@@ -131,7 +131,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 
     private void WireHandlers()
     {
-        boardView.HandlerChanged += new EventHandler(AttachWheelHandler);
+        boardView.HandlerChanged += AttachWheelHandler;
     }
 
     private float ComputeFitScale()
@@ -382,7 +382,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
             // A tick every 33 ms gives about 30 frames per second. The timer is made once and
             // reused.
             flowAnimationTimer.Interval = TimeSpan.FromMilliseconds(33);
-            flowAnimationTimer.Tick += new EventHandler(OnFlowAnimationTick);
+            flowAnimationTimer.Tick += OnFlowAnimationTick;
         }
         if (!flowAnimationTimer.IsRunning) { flowAnimationTimer.Start(); }
     }
@@ -435,7 +435,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         backButton = CreateTabButton("Power & SoC");
         forwardButton = CreateTabButton("Transceiver");
         cameraTabButton = CreateTabButton("UI & Camera");
-        backButton.Clicked += new EventHandler(OnModeCompactClicked); forwardButton.Clicked += new EventHandler(OnModeDetailClicked); cameraTabButton.Clicked += new EventHandler(OnModeFullClicked);
+        backButton.Clicked += OnModeCompactClicked; forwardButton.Clicked += OnModeDetailClicked; cameraTabButton.Clicked += OnModeFullClicked;
         return new HorizontalStackLayout { Spacing = 6, Padding = new Thickness(10, 8, 10, 0), Children = { backButton, forwardButton, cameraTabButton } };
     }
 
