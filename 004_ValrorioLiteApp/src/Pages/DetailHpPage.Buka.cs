@@ -124,7 +124,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 				string idPapan = group + " " + item;
 				// Parsing runs off the UI thread; it returns null when the pin description cannot
 				// be parsed, and then the board and RF parts are skipped as well.
-				object[]? obj = await Task.Run(() =>
+				object[]? parts = await Task.Run(() =>
 				{
 					BerkasPmic.BoardDocument isi = BerkasPmic.Proses(pmicText, pmicEditText);
 					if (isi == null)
@@ -140,15 +140,15 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 						BerkasRf.Proses(rfText)
 					};
 				}).ConfigureAwait(continueOnCapturedContext: true);
-				if (obj == null)
+				if (parts == null)
 				{
 					hasNoDetail = true;
 				}
 				else
 				{
-					pmicDocument = (BerkasPmic.BoardDocument)obj[0];
-					board = (BoardData)obj[1];
-					rfFile = (BerkasRf.Isi)obj[2];
+					pmicDocument = (BerkasPmic.BoardDocument)parts[0];
+					board = (BoardData)parts[1];
+					rfFile = (BerkasRf.Isi)parts[2];
 					if (pmicDocument == null)
 					{
 						hasNoDetail = true;
@@ -388,7 +388,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		}
 		string tPmicSunting = SumberKonten.TeksPmicSunting(paket);
 		string tRf = SumberKonten.TeksRf(paket);
-		object[]? obj = await Task.Run(() =>
+		object[]? parts = await Task.Run(() =>
 		{
 			BerkasPmic.BoardDocument isi = BerkasPmic.Proses(tPmic, tPmicSunting);
 			return (isi != null) ? new object[2]
@@ -397,12 +397,12 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 				BerkasRf.Proses(tRf)
 			} : null;
 		}).ConfigureAwait(continueOnCapturedContext: true);
-		if (version != itemLoadVersion || item != activeTab || obj == null)
+		if (version != itemLoadVersion || item != activeTab || parts == null)
 		{
 			return;
 		}
-		BerkasPmic.BoardDocument pmicDocument = (BerkasPmic.BoardDocument)obj[0];
-		BerkasRf.Isi rfFile = (BerkasRf.Isi)obj[1];
+		BerkasPmic.BoardDocument pmicDocument = (BerkasPmic.BoardDocument)parts[0];
+		BerkasRf.Isi rfFile = (BerkasRf.Isi)parts[1];
 		detailCache[pPmic] = pmicDocument;
 		if (rfFile != null)
 		{

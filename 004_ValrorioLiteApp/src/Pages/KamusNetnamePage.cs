@@ -42,7 +42,7 @@ public sealed class KamusNetnamePage : ContentPage
     private List<Konsep> _semua = new List<Konsep>();
     private readonly List<string> _kelompok = new List<string>();
     private string? _pilihKelompok;
-    private Button? _tomboSemua;
+    private Button? _tombolSemua;
     private readonly Dictionary<string, Button> _tombolKlp =
         new Dictionary<string, Button>(StringComparer.Ordinal);
 
@@ -262,8 +262,8 @@ public sealed class KamusNetnamePage : ContentPage
             if (!_kelompok.Contains(kel)) _kelompok.Add(kel);
         }
         // The "all" button carries a null group; TandaiKelompok and Isi treat null as no filter.
-        _tomboSemua = BuatTombolKelompok(Bahasa.Translate("SEMUA"), null);
-        _gallery.Children.Add(_tomboSemua);
+        _tombolSemua = BuatTombolKelompok(Bahasa.Translate("SEMUA"), null);
+        _gallery.Children.Add(_tombolSemua);
         foreach (var kel in _kelompok)
         {
             var tombol = BuatTombolKelompok(Kelompokku(kel), kel);
@@ -297,7 +297,7 @@ public sealed class KamusNetnamePage : ContentPage
     {
         // Exactly one button is highlighted: "all" when no group is chosen, otherwise the group
         // whose key matches ordinally.
-        Tandai(_tomboSemua, _pilihKelompok == null);
+        Tandai(_tombolSemua, _pilihKelompok == null);
         foreach (var pasangan in _tombolKlp)
             Tandai(pasangan.Value, _pilihKelompok != null
                 && string.Equals(pasangan.Key, _pilihKelompok, StringComparison.Ordinal));

@@ -1304,7 +1304,7 @@ public sealed class PetaBootPage : ContentPage, ITuanRumahJendela, IJedaSiap
             // Parsing and building the map run off the UI thread. The array holds, in order: the
             // parsed document, the map result, and the page HTML. A null array means the
             // .pmic.json could not be parsed. A null second slot means the map could not be built.
-            object[] array = await Task.Run(delegate
+            object[] parts = await Task.Run(delegate
             {
                 BerkasPmic.BoardDocument berkasPmic = BerkasPmic.Urai(pmicText);
                 if (berkasPmic == null)
@@ -1336,12 +1336,12 @@ public sealed class PetaBootPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
             if (token != loadToken)
                 return;
-            if (array == null)
+            if (parts == null)
             {
                 FailLoad(token, Tr("Berkas .pmic.json papan ini tidak terbaca.", "This board's .pmic.json could not be read."));
                 return;
             }
-            if (array[1] == null)
+            if (parts[1] == null)
             {
                 FailLoad(token, Tr("Berkas .pmic.json papan ini tidak mencatat IC kelas SoC, jadi syarat bootnya belum bisa disusun.", "This board's .pmic.json has no SoC-class IC, so its boot requirements cannot be built."));
                 return;
@@ -1357,9 +1357,9 @@ public sealed class PetaBootPage : ContentPage, ITuanRumahJendela, IJedaSiap
                 return;
             }
 
-            board.PmicFile = (BerkasPmic.BoardDocument)array[0];
-            board.MapResult = (PetaBoot.Hasil)array[1];
-            board.PageHtml = (string)array[2];
+            board.PmicFile = (BerkasPmic.BoardDocument)parts[0];
+            board.MapResult = (PetaBoot.Hasil)parts[1];
+            board.PageHtml = (string)parts[2];
             board.Bundle = paket;
             if (board == activeBoard)
                 ShowBoard(board);

@@ -70,7 +70,7 @@ public sealed class PilihDaftarPage : ContentPage
             layout.HorizontalItemSpacing = 4; layout.VerticalItemSpacing = 4;
             page.Grid.ItemsLayout = layout;
         }
-        return MintaAsync0(page);
+        return TampilModalAsync(page);
     }
 
     /// <summary>
@@ -79,9 +79,9 @@ public sealed class PilihDaftarPage : ContentPage
     /// one page, every call site.
     /// </summary>
     public static Task<string?> MintaAsync(string judul, IList<string>? pilihan, string terpilih) =>
-        MintaAsync0(new PilihDaftarPage(judul, pilihan, terpilih));
+        TampilModalAsync(new PilihDaftarPage(judul, pilihan, terpilih));
 
-    private static Task<string?> MintaAsync0(PilihDaftarPage page)
+    private static Task<string?> TampilModalAsync(PilihDaftarPage page)
     {
         // Modal push off the window's root page.
         var host = Application.Current is { } app && app.Windows.Count > 0 ? app.Windows[0].Page : null;
@@ -91,7 +91,7 @@ public sealed class PilihDaftarPage : ContentPage
         // The push is not awaited here. The returned task completes only when Selesai runs, not
         // when the modal finishes appearing.
         _ = host.Navigation.PushModalAsync(page, animated: false);
-        return page.mtss.Task;
+        return page.choiceSource.Task;
     }
     private readonly IList<string> all;
     private readonly CollectionView Grid;
@@ -99,7 +99,7 @@ public sealed class PilihDaftarPage : ContentPage
     /// <summary>
     /// The task completes exactly once, with null on cancel or when no window exists.
     /// </summary>
-    private readonly TaskCompletionSource<string?> mtss = new();   // the caller's await
+    private readonly TaskCompletionSource<string?> choiceSource = new();   // the caller's await
     private readonly string terpilik;                    // highlighted item, scrolled into view on appearing
     /// <summary>
     /// This is set on the first exit and never cleared. A page instance serves exactly one request.
@@ -458,6 +458,6 @@ public sealed class PilihDaftarPage : ContentPage
         // already gone. Any failure is swallowed so the awaiting caller still gets a value.
         try { await Navigation.PopModalAsync(animated: false); } catch { }
         // The TrySet form cannot throw even if the task were already completed.
-        mtss.TrySetResult(value);
+        choiceSource.TrySetResult(value);
     }
 }

@@ -13,8 +13,8 @@ public partial class PhoneInspectorView : ContentView
     private const int MaxColumns = 3;
     private const double ColumnGap = 10.0;
 
-    private double leftWidth = 0;
-    private double rightWidth = 0;
+    private double leftBasis = 0;
+    private double rightBasis = 0;
 
     private FlexLayout leftLayout;
     private FlexLayout rightLayout;
@@ -42,7 +42,7 @@ public partial class PhoneInspectorView : ContentView
 
         // Pick the basis cached for THIS layout, falling back to its current
         // Width if we haven't sized it yet.
-        double lastForLayout = ReferenceEquals(layout, leftLayout) ? leftWidth : rightWidth;
+        double lastForLayout = ReferenceEquals(layout, leftLayout) ? leftBasis : rightBasis;
         // A cached value of 0 means this layout has not been sized yet. The card then uses its
         // current width, which may also be 0 and leave the card unset.
         double basis = lastForLayout > 0 ? lastForLayout : CalculateItemWidth(layout.Width);
@@ -57,13 +57,13 @@ public partial class PhoneInspectorView : ContentView
         if (basis <= 0) return; // Skip unmeasured frames; wait for the next real layout pass
 
         bool isLeft = ReferenceEquals(layout, leftLayout);
-        double last = isLeft ? leftWidth : rightWidth;
+        double last = isLeft ? leftBasis : rightBasis;
         // Changes under half a pixel keep the cached basis, so repeated size events do not reset
         // every child.
         if (Math.Abs(last - basis) < 0.5) return; // No meaningful change; skip re-binding
 
-        if (isLeft) leftWidth = basis;
-        else rightWidth = basis;
+        if (isLeft) leftBasis = basis;
+        else rightBasis = basis;
 
         foreach (var child in layout.Children)
             SetItemBasis(child as View, basis);

@@ -20,7 +20,7 @@ public partial class ServiceModeLiveView : ContentView
     /// </summary>
     private const int MaxColumns = 3;
     private const double Gutter = 10;
-    private double lastBasisWidth;
+    private double lastBasis;
 
     public ServiceModeLiveView(ServiceModeLiveViewModel viewModel)
     {
@@ -37,8 +37,8 @@ public partial class ServiceModeLiveView : ContentView
         if (basis <= 0) return;
         // Skips reassigning every child's basis when the width moved by under half a pixel, since
         // each SetBasis triggers another layout pass.
-        if (Math.Abs(lastBasisWidth - basis) < 0.5) return;
-        lastBasisWidth = basis;
+        if (Math.Abs(lastBasis - basis) < 0.5) return;
+        lastBasis = basis;
         for (int i = 0; i < flexLayout.Children.Count; i++)
         {
             if (flexLayout.Children[i] is View child)
