@@ -73,39 +73,39 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         public PaketPapan      package;
         public MultilayerView  multilayerView;
         public PaketPapan      secondaryPackage;
-        public object          payload;
+        public object          sourceCatalog;
         public BoardData       boardData;
-        public bool            isReady;
-        public int             columns;
-        public int             rows;
-        public bool            isLocked;
-        public float           scaleX;
-        public float           scaleY;
-        public float           zoom;
-        public double          offsetX;
-        public double          offsetY;
-        public double          spacing;
-        public bool            showGrid;
-        public bool            showLabels;
-        public int             selectedIndex;
-        public int             pageIndex;
-        public List<string>    names;
+        public bool            hasViewState;
+        public int             detailLevel;
+        public int             activeMode;
+        public bool            hasBoardState;
+        public float           scale;
+        public float           offsetX;
+        public float           offsetY;
+        public double          yaw3D;
+        public double          pitch3D;
+        public double          xray;
+        public bool            mirror;
+        public bool            showComponents;
+        public int             rotation;
+        public int             highlightKind;
+        public List<string>    highlightItems;
         public List<NetEntry>  previews;
         public NetEntry        selectedPreview;
         public string          Title    = "";
         public string          Subtitle = "";
         public string          Code     = "";
         public string          Detail   = "";
-        public string          Summary  = "";
-        public int             layer    = 1;
-        public string          Note     = "";
+        public string          PackagePath = "";
+        public int             viewMode = 1;
+        public string          HighlightText = "";
         /// <summary>
         /// These four arrays are parallel, with one slot per index from 0 to 2.
         /// </summary>
-        public readonly bool[]   enabled = new bool[3];
-        public readonly double[] xs      = new double[3];
-        public readonly double[] ys      = new double[3];
-        public readonly double[] weights = new double[3];
+        public readonly bool[]   hasPosition = new bool[3];
+        public readonly double[] zooms       = new double[3];
+        public readonly double[] panXs       = new double[3];
+        public readonly double[] panYs       = new double[3];
     }
 
     private async void ActivateTab(BoardEntry target)
@@ -135,12 +135,12 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         {
             // Each switch to another tab takes a new generation number, which makes any activation
             // still waiting on the preview refresh drop out when it resumes.
-            int generation = ++resultCount;
-            scrollOffset++;
+            int generation = ++tabActivationGeneration;
+            modeSwitchGeneration++;
             await RefreshPreviewAsync();
             // The await above lets other activations run, so a newer generation or a closed tab
             // means this call has been overtaken and must stop before it touches state.
-            if (generation != resultCount || !openTabs.Contains(target)) return;
+            if (generation != tabActivationGeneration || !openTabs.Contains(target)) return;
             SaveActiveTabState();
         }
 
@@ -169,22 +169,22 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
             // The docked panel is built lazily the first time a probe opens.
             if (bannerBorder == null) BuildDetailPanel();
 
-            if (usePassiveMethod && pmicPage == null)
+            if (usePassiveMethod && diodeModePage == null)
             {
-                pmicPage = new PasiveMethodPage(services.GetRequiredService<ProbeService>(), services.GetRequiredService<ProbeReferenceCatalog>());
-                AttachHeightListener(pmicPage);
+                diodeModePage = new PasiveMethodPage(services.GetRequiredService<ProbeService>(), services.GetRequiredService<ProbeReferenceCatalog>());
+                AttachHeightListener(diodeModePage);
             }
-            if (!usePassiveMethod && rfPage == null)
+            if (!usePassiveMethod && voltMeterPage == null)
             {
-                rfPage = new ActiveMethodPage(services.GetRequiredService<ProbeService>(), services.GetRequiredService<ProbeReferenceCatalog>());
-                AttachHeightListener(rfPage);
+                voltMeterPage = new ActiveMethodPage(services.GetRequiredService<ProbeService>(), services.GetRequiredService<ProbeReferenceCatalog>());
+                AttachHeightListener(voltMeterPage);
             }
 
             // Each mode page is created once and reused on later opens, so the panel shows the
             // same instance each time.
-            ContentPage page = usePassiveMethod ? pmicPage : rfPage;
+            ContentPage page = usePassiveMethod ? diodeModePage : voltMeterPage;
             bannerView = page.Content;
-            kamusPage = page;
+            hostedMeterPage = page;
             // The page content is detached before it goes into the docked panel, because a MAUI
             // view can have only one parent at a time.
             page.Content = null;
@@ -192,7 +192,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
             bannerLabel.Text = usePassiveMethod ? "DIODE MODE" : "VOLT METER";
             ApplyPanelHeight(page);
             bannerBorder.IsVisible = true;
-            NotifyAppearing(kamusPage);
+            NotifyAppearing(hostedMeterPage);
         }
         catch (Exception ex)
         {

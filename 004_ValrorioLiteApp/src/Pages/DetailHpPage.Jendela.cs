@@ -16,18 +16,18 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
 {
     private View BuildConnectionChip()
     {
-        boardImage.Aspect = Aspect.Center;
-        boardImage.WidthRequest = 18;
-        boardImage.HeightRequest = 18;
-        boardImage.InputTransparent = true;
-        boardImage.VerticalOptions = LayoutOptions.Center;
+        connectionIcon.Aspect = Aspect.Center;
+        connectionIcon.WidthRequest = 18;
+        connectionIcon.HeightRequest = 18;
+        connectionIcon.InputTransparent = true;
+        connectionIcon.VerticalOptions = LayoutOptions.Center;
 
-        boardImageLabel.FontSize = 11;
-        boardImageLabel.FontAttributes = FontAttributes.Bold;
-        boardImageLabel.CharacterSpacing = 0.5;
-        boardImageLabel.LineBreakMode = LineBreakMode.TailTruncation;
-        boardImageLabel.InputTransparent = true;
-        boardImageLabel.VerticalOptions = LayoutOptions.Center;
+        connectionLabel.FontSize = 11;
+        connectionLabel.FontAttributes = FontAttributes.Bold;
+        connectionLabel.CharacterSpacing = 0.5;
+        connectionLabel.LineBreakMode = LineBreakMode.TailTruncation;
+        connectionLabel.InputTransparent = true;
+        connectionLabel.VerticalOptions = LayoutOptions.Center;
 
         var visual = new Grid
         {
@@ -40,26 +40,26 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
                 new ColumnDefinition(GridLength.Star),
             },
         };
-        visual.Add(boardImage, 0, 0);
-        visual.Add(boardImageLabel, 1, 0);
+        visual.Add(connectionIcon, 0, 0);
+        visual.Add(connectionLabel, 1, 0);
 
-        boardImageBorder.StrokeThickness = 0;
-        boardImageBorder.Padding = new Thickness(0);
-        boardImageBorder.Margin = new Thickness(6, 0, 6, 6);
-        boardImageBorder.StrokeShape = new RoundRectangle { CornerRadius = 4 };
-        boardImageBorder.Content = visual;
+        connectionChip.StrokeThickness = 0;
+        connectionChip.Padding = new Thickness(0);
+        connectionChip.Margin = new Thickness(6, 0, 6, 6);
+        connectionChip.StrokeShape = new RoundRectangle { CornerRadius = 4 };
+        connectionChip.Content = visual;
 
         var ketuk = new TapGestureRecognizer();
         ketuk.Tapped += SiklusParitBebanKetuk;
-        boardImageBorder.GestureRecognizers.Add(ketuk);
+        connectionChip.GestureRecognizers.Add(ketuk);
 
         UpdateConnectionStatus();
-        return boardImageBorder;
+        return connectionChip;
     }
 
     private void UpdateConnectionStatus()
     {
-        if (boardImageBorder is null) return;
+        if (connectionChip is null) return;
         bool jalan = false;
         try
         {
@@ -73,16 +73,16 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         Color bg = jalan ? Theme.Current.Accent : Theme.Current.Control;
         Color fg = jalan ? Theme.Current.PageBg : Theme.Current.TextSecondary;
 
-        boardImageBorder.BackgroundColor = bg;
-        boardImageLabel.TextColor = fg;
-        boardImage.Source = new FontImageSource
+        connectionChip.BackgroundColor = bg;
+        connectionLabel.TextColor = fg;
+        connectionIcon.Source = new FontImageSource
         {
             FontFamily = "FluentUI",
             Glyph      = "\uEDD0",
             Size       = 18,
             Color      = fg,
         };
-        boardImageLabel.Text = jalan
+        connectionLabel.Text = jalan
             ? "VALRORIO DEVICE CONNECTED"
             : "CONNECT VALRORIO DEVICE";
     }
@@ -91,27 +91,27 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
     {
         // If no page is hosted, this reports ready. TegakkanKonfigurasi instead reports false when
         // nothing is hosted.
-        var jeda = kamusPage as Valrorio.Lite.App.Services.IJedaSiap;
+        var jeda = hostedMeterPage as Valrorio.Lite.App.Services.IJedaSiap;
         return jeda == null || jeda.JedaSiap();
     }
 
     public string JedaMenunggu()
     {
-        var jeda = kamusPage as Valrorio.Lite.App.Services.IJedaSiap;
+        var jeda = hostedMeterPage as Valrorio.Lite.App.Services.IJedaSiap;
         if (jeda != null) return jeda.JedaMenunggu();
         return "";
     }
 
     public int PeriodeDituntutUs()
     {
-        var jeda = kamusPage as Valrorio.Lite.App.Services.IJedaSiap;
+        var jeda = hostedMeterPage as Valrorio.Lite.App.Services.IJedaSiap;
         if (jeda != null) return jeda.PeriodeDituntutUs();
         return 0;
     }
 
     public bool TegakkanKonfigurasi()
     {
-        var jeda = kamusPage as Valrorio.Lite.App.Services.IJedaSiap;
+        var jeda = hostedMeterPage as Valrorio.Lite.App.Services.IJedaSiap;
         return jeda != null && jeda.TegakkanKonfigurasi();
     }
 
@@ -236,18 +236,18 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
     private void DetachBoard()
     {
         if (bannerBorder != null) bannerBorder.IsVisible = false;
-        if (kamusPage == null) return;
+        if (hostedMeterPage == null) return;
         // Order matters. The hosted page is told it is disappearing first. Next the card releases
-        // bannerView, and only then is bannerView handed back to kamusPage.Content, so the view
-        // never has two parents at once. When kamusPage is null, only the card is hidden.
-        NotifyDisappearing(kamusPage);
+        // bannerView, and only then is bannerView handed back to hostedMeterPage.Content, so the view
+        // never has two parents at once. When hostedMeterPage is null, only the card is hidden.
+        NotifyDisappearing(hostedMeterPage);
         if (bannerContent != null) bannerContent.Content = null;
         if (bannerView != null)
         {
-            kamusPage.Content = bannerView;
+            hostedMeterPage.Content = bannerView;
             bannerView = null;
         }
-        kamusPage = null;
+        hostedMeterPage = null;
     }
 
     private void AttachHeightListener(ContentPage? halaman)

@@ -25,24 +25,24 @@ public sealed partial class DetailHpPage
         // The key is the marker the view keeps for what it already shows; equal means this title
         // and package are mounted, so nothing reloads.
         if (string.Equals(view.PapanTerpasang, key, StringComparison.Ordinal)) return;
-        int revision = ++clearCount;
+        int revision = ++multilayerRevision;
         try
         {
-            // Summary records which package path entry.package came from; a changed Detail path
+            // PackagePath records which package path entry.package came from; a changed Detail path
             // forces a fresh fetch even when a package is cached.
             if (entry.package == null
-                || !string.Equals(entry.Summary, packagePath,
+                || !string.Equals(entry.PackagePath, packagePath,
                     StringComparison.OrdinalIgnoreCase))
             {
                 PaketPapan paket = await MlPaket.AmbilPaketAsync(
                     view, entry.Title, packagePath);
                 if (paket == null) return;
-                // The package load awaited; a newer refresh bumped clearCount or the tab was
+                // The package load awaited; a newer refresh bumped multilayerRevision or the tab was
                 // closed meanwhile, so storing this package would attach it to a stale or dead
                 // entry.
-                if (revision != clearCount || !openTabs.Contains(entry)) return;
+                if (revision != multilayerRevision || !openTabs.Contains(entry)) return;
                 entry.package = paket;
-                entry.Summary = packagePath;
+                entry.PackagePath = packagePath;
             }
             await MlPaket.BukaDariPaketAsync(
                 view, entry.Title, packagePath, entry.package);
@@ -68,7 +68,7 @@ public sealed partial class DetailHpPage
             loadTask = LoadRemotePackageAsync(folder, fileName);
             packageTasks[cacheKey] = loadTask;
         }
-        // The catalog is captured before the await, so payload records the catalog that was
+        // The catalog is captured before the await, so sourceCatalog records the catalog that was
         // current when the load began.
         object sourceCatalog = SumberKonten.Katalog;
         PaketPapan paket;
@@ -88,7 +88,7 @@ public sealed partial class DetailHpPage
         if (tab != null && paket != null && tab.secondaryPackage == null)
         {
             tab.secondaryPackage = paket;
-            tab.payload = sourceCatalog;
+            tab.sourceCatalog = sourceCatalog;
         }
         // If another caller filled the tab first, its package wins so every caller gets the same
         // instance.
@@ -261,16 +261,16 @@ public sealed partial class DetailHpPage
     /// </summary>
     private async void SetModeAsync(int revision)
     {
-        // scrollOffset counts mode switches; a newer switch during the await makes this one give
+        // modeSwitchGeneration counts mode switches; a newer switch during the await makes this one give
         // up.
-        int generation = ++scrollOffset;
+        int generation = ++modeSwitchGeneration;
         if (revision != detailLevel)
         {
             string typeSnapshot = highlightedPath;
             await RefreshPreviewAsync();
             // The switch is also dropped if the selected type changed while the view position was
             // read.
-            if (generation != scrollOffset
+            if (generation != modeSwitchGeneration
                 || !string.Equals(typeSnapshot, highlightedPath,
                     StringComparison.OrdinalIgnoreCase))
                 return;
@@ -295,7 +295,7 @@ public sealed partial class DetailHpPage
             return;
         // Only three detail-level slots exist; the index is clamped to 0..2.
         int index = Math.Clamp(hoveredPin, 0, 2);
-        int token = pageIndex;
+        int token = viewerPageToken;
         try
         {
             // The script answers only when the viewer page carries the current page token, so
@@ -322,10 +322,10 @@ public sealed partial class DetailHpPage
                 || zoom <= 0d)
                 return;
             // Stored only when all three values parse with invariant culture and zoom is positive.
-            entry.enabled[index] = true;
-            entry.xs[index] = zoom;
-            entry.ys[index] = panX;
-            entry.weights[index] = panY;
+            entry.hasPosition[index] = true;
+            entry.zooms[index] = zoom;
+            entry.panXs[index] = panX;
+            entry.panYs[index] = panY;
         }
         catch (Exception)
         {

@@ -340,8 +340,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 					Subtitle = subtitle,
 					Code = key,
 					Detail = (detail ?? ""),
-					rows = activeMode,
-					columns = detailLevel
+					activeMode = activeMode,
+					detailLevel = detailLevel
 				};
 				openTabs.Add(entry);
 			}
@@ -399,9 +399,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		// other lists that may still hold the entry.
 		entry.secondaryPackage = null;
 		entry.boardData = null;
-		entry.payload = null;
+		entry.sourceCatalog = null;
 		entry.package = null;
-		entry.Summary = "";
+		entry.PackagePath = "";
 		// Tabs can share a Code and differ only by Detail, so shared caches and recent lists are
 		// cleared only when the last tab with that Code closes.
 		if (!HasDuplicateKey(entry))
@@ -426,7 +426,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			openTabs[i].secondaryPackage = null;
 			openTabs[i].boardData = null;
 			openTabs[i].package = null;
-			openTabs[i].Summary = "";
+			openTabs[i].PackagePath = "";
 			UnparkTab(openTabs[i]);
 		}
 		openTabs.Clear();
@@ -482,7 +482,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			// A tab is stale when it holds a package loaded under a catalog other than the current
 			// one.
-			if (openTabs[i].secondaryPackage != null && openTabs[i].payload != manifest)
+			if (openTabs[i].secondaryPackage != null && openTabs[i].sourceCatalog != manifest)
 			{
 				return true;
 			}
@@ -574,34 +574,33 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		// match it; the view fields are saved only when its board is loaded and focused.
 		if (entry != null && string.Equals(highlightedPath, entry.Code, StringComparison.OrdinalIgnoreCase) && !string.Equals(lastKey, entry.Code, StringComparison.OrdinalIgnoreCase))
 		{
-			entry.isReady = true;
-			entry.layer = viewMode;
-			entry.columns = detailLevel;
-			entry.rows = activeMode;
+			entry.hasViewState = true;
+			entry.viewMode = viewMode;
+			entry.detailLevel = detailLevel;
+			entry.activeMode = activeMode;
 			if (boardData != null && string.Equals(focusKey, entry.Code, StringComparison.OrdinalIgnoreCase))
 			{
-				entry.isLocked = true;
-				// The saved fields are stored crosswise: Scale goes to scaleX, OffsetX to scaleY,
-				// OffsetY to zoom, Yaw3D to offsetX and so on. ApplyTabState reads them back with
-				// the same mapping, so both methods must be changed together.
-				entry.scaleX = boardDrawable.Scale;
-				entry.scaleY = boardDrawable.OffsetX;
-				entry.zoom = boardDrawable.OffsetY;
-				entry.offsetX = boardDrawable.Yaw3D;
-				entry.offsetY = boardDrawable.Pitch3D;
-				entry.spacing = boardDrawable.Xray;
-				entry.showGrid = boardDrawable.Mirror;
-				entry.showLabels = boardDrawable.ShowKomponen;
-				entry.selectedIndex = boardDrawable.Putaran;
-				entry.pageIndex = highlightKind;
-				entry.Note = highlightText;
-				entry.names = highlightItems;
+				entry.hasBoardState = true;
+				// Each board view setting is saved to the entry field of its name. ApplyTabState reads
+				// them back, so both methods must be changed together.
+				entry.scale = boardDrawable.Scale;
+				entry.offsetX = boardDrawable.OffsetX;
+				entry.offsetY = boardDrawable.OffsetY;
+				entry.yaw3D = boardDrawable.Yaw3D;
+				entry.pitch3D = boardDrawable.Pitch3D;
+				entry.xray = boardDrawable.Xray;
+				entry.mirror = boardDrawable.Mirror;
+				entry.showComponents = boardDrawable.ShowKomponen;
+				entry.rotation = boardDrawable.Putaran;
+				entry.highlightKind = highlightKind;
+				entry.HighlightText = highlightText;
+				entry.highlightItems = highlightItems;
 				// Kind 3 is a component highlight; if nothing is selected any more, a stale name
 				// is dropped so restoring does not focus a missing part.
-				if (entry.pageIndex == 3 && !HasHighlightTarget())
+				if (entry.highlightKind == 3 && !HasHighlightTarget())
 				{
-					entry.pageIndex = 0;
-					entry.Note = "";
+					entry.highlightKind = 0;
+					entry.HighlightText = "";
 				}
 			}
 		}
@@ -610,17 +609,17 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 	private void RestoreTabState(string key)
 	{
 		BoardEntry entry = activeTab;
-		if (entry == null || !entry.isReady || !string.Equals(entry.Code, key, StringComparison.OrdinalIgnoreCase) || !string.Equals(highlightedPath, key, StringComparison.OrdinalIgnoreCase))
+		if (entry == null || !entry.hasViewState || !string.Equals(entry.Code, key, StringComparison.OrdinalIgnoreCase) || !string.Equals(highlightedPath, key, StringComparison.OrdinalIgnoreCase))
 		{
 			return;
 		}
-		if (activeMode != entry.rows)
+		if (activeMode != entry.activeMode)
 		{
-			activeMode = entry.rows;
+			activeMode = entry.activeMode;
 			RefreshVisibility();
 		}
-		detailLevel = entry.columns;
-		int mode = entry.layer;
+		detailLevel = entry.detailLevel;
+		int mode = entry.viewMode;
 		if (mode == 2 && (schematicTab == null || !schematicTab.IsVisible))
 		{
 			mode = 1;
@@ -638,33 +637,33 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 	private void ApplyTabState(string key)
 	{
 		BoardEntry entry = activeTab;
-		if (entry == null || !entry.isLocked || boardData == null || !string.Equals(entry.Code, key, StringComparison.OrdinalIgnoreCase))
+		if (entry == null || !entry.hasBoardState || boardData == null || !string.Equals(entry.Code, key, StringComparison.OrdinalIgnoreCase))
 		{
 			return;
 		}
-		boardDrawable.Mirror = entry.showGrid;
-		boardDrawable.Putaran = entry.selectedIndex;
-		boardDrawable.Yaw3D = entry.offsetX;
-		boardDrawable.Pitch3D = entry.offsetY;
-		boardDrawable.ShowKomponen = entry.showLabels;
-		boardDrawable.Xray = entry.spacing;
+		boardDrawable.Mirror = entry.mirror;
+		boardDrawable.Putaran = entry.rotation;
+		boardDrawable.Yaw3D = entry.yaw3D;
+		boardDrawable.Pitch3D = entry.pitch3D;
+		boardDrawable.ShowKomponen = entry.showComponents;
+		boardDrawable.Xray = entry.xray;
 		// The previous flag value is kept and restored in finally, so nested calls and exceptions
 		// from the focus methods leave isApplyingHighlight as it was.
 		bool wasApplying = isApplyingHighlight;
 		isApplyingHighlight = true;
 		try
 		{
-			if (entry.pageIndex == 1)
+			if (entry.highlightKind == 1)
 			{
-				FocusNet(entry.Note);
+				FocusNet(entry.HighlightText);
 			}
-			else if (entry.pageIndex == 2 && entry.names != null)
+			else if (entry.highlightKind == 2 && entry.highlightItems != null)
 			{
-				FocusNets(entry.Note, entry.names);
+				FocusNets(entry.HighlightText, entry.highlightItems);
 			}
-			else if (entry.pageIndex == 3)
+			else if (entry.highlightKind == 3)
 			{
-				FocusComponent(entry.Note);
+				FocusComponent(entry.HighlightText);
 			}
 		}
 		finally
@@ -673,9 +672,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		}
 		// Scale and offsets are written after the focus calls, so a restored view is not
 		// overridden by any pan or zoom those calls apply.
-		boardDrawable.Scale = entry.scaleX;
-		boardDrawable.OffsetX = entry.scaleY;
-		boardDrawable.OffsetY = entry.zoom;
+		boardDrawable.Scale = entry.scale;
+		boardDrawable.OffsetX = entry.offsetX;
+		boardDrawable.OffsetY = entry.offsetY;
 		boardDirty = true;
 		if (boardController != null)
 		{
@@ -699,8 +698,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			return html;
 		}
 		// Each injected page gets a new, increasing number in window.__valrorioHal.
-		pageIndex++;
-		string script = "<script>window.__valrorioHal=" + pageIndex.ToString() + ";</script>";
+		viewerPageToken++;
+		string script = "<script>window.__valrorioHal=" + viewerPageToken.ToString() + ";</script>";
 		BoardEntry entry = activeTab;
 		if (entry != null && string.Equals(highlightedPath, entry.Code, StringComparison.OrdinalIgnoreCase))
 		{
@@ -727,9 +726,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		}
 		else
 		{
-			kind = entry.pageIndex;
-			text = entry.Note;
-			list = entry.names;
+			kind = entry.highlightKind;
+			text = entry.HighlightText;
+			list = entry.highlightItems;
 		}
 		string highlightCall = "";
 		if (kind == 1 && text.Length > 0)
@@ -748,11 +747,11 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		// detailLevel is clamped to 0..2 so it can index the per-level arrays.
 		int level = System.Math.Clamp(detailLevel, 0, 2);
 		string positionCall = "";
-		if (entry.enabled[level])
+		if (entry.hasPosition[level])
 		{
 			// Invariant culture keeps decimal points in the JavaScript numbers whatever the UI
 			// locale is.
-			positionCall = string.Format(CultureInfo.InvariantCulture, "if(typeof terap==='function'){{Z={0};PX={1};PY={2};terap();}}", entry.xs[level], entry.ys[level], entry.weights[level]);
+			positionCall = string.Format(CultureInfo.InvariantCulture, "if(typeof terap==='function'){{Z={0};PX={1};PY={2};terap();}}", entry.zooms[level], entry.panXs[level], entry.panYs[level]);
 		}
 		if (highlightCall.Length == 0 && positionCall.Length == 0)
 		{
@@ -979,17 +978,17 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		boardView.Invalidate();
 	}
 
-	private void OnModeCompactClicked(object sender, EventArgs e)
+	private void OnPowerSocTabClicked(object sender, EventArgs e)
 	{
 		SetMode(0);
 	}
 
-	private void OnModeDetailClicked(object sender, EventArgs e)
+	private void OnTransceiverTabClicked(object sender, EventArgs e)
 	{
 		SetMode(1);
 	}
 
-	private void OnModeFullClicked(object sender, EventArgs e)
+	private void OnUiCameraTabClicked(object sender, EventArgs e)
 	{
 		SetMode(2);
 	}

@@ -108,15 +108,15 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
             // Both fields hold the last cumulative TotalX and TotalY, so only the change since the
             // previous Running event is added. For example, TotalX going from 30 to 45 moves
             // OffsetX by 15.
-            dragStartWidth = 0d;
-            dragCurrentWidth = 0d;
+            panLastX = 0d;
+            panLastY = 0d;
             return;
         }
         if (e.StatusType != GestureStatus.Running) { return; }
-        boardDrawable.OffsetX += (float)(e.TotalX - dragStartWidth);
-        boardDrawable.OffsetY += (float)(e.TotalY - dragCurrentWidth);
-        dragStartWidth = e.TotalX;
-        dragCurrentWidth = e.TotalY;
+        boardDrawable.OffsetX += (float)(e.TotalX - panLastX);
+        boardDrawable.OffsetY += (float)(e.TotalY - panLastY);
+        panLastX = e.TotalX;
+        panLastY = e.TotalY;
         boardView.Invalidate();
     }
 
@@ -432,11 +432,11 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 
     private View BuildTabButtons()
     {
-        backButton = CreateTabButton("Power & SoC");
-        forwardButton = CreateTabButton("Transceiver");
-        cameraTabButton = CreateTabButton("UI & Camera");
-        backButton.Clicked += OnModeCompactClicked; forwardButton.Clicked += OnModeDetailClicked; cameraTabButton.Clicked += OnModeFullClicked;
-        return new HorizontalStackLayout { Spacing = 6, Padding = new Thickness(10, 8, 10, 0), Children = { backButton, forwardButton, cameraTabButton } };
+        powerSocTabButton = CreateTabButton("Power & SoC");
+        transceiverTabButton = CreateTabButton("Transceiver");
+        uiCameraTabButton = CreateTabButton("UI & Camera");
+        powerSocTabButton.Clicked += OnPowerSocTabClicked; transceiverTabButton.Clicked += OnTransceiverTabClicked; uiCameraTabButton.Clicked += OnUiCameraTabClicked;
+        return new HorizontalStackLayout { Spacing = 6, Padding = new Thickness(10, 8, 10, 0), Children = { powerSocTabButton, transceiverTabButton, uiCameraTabButton } };
     }
 
     private void SetMode(int mode)
@@ -479,9 +479,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         if (footerBar != null) { footerBar.IsVisible = visible; }
         SetViewVisible(analysisPanel, visible && activeMode == 1);
         SetViewVisible(kamusPanelHost, visible && activeMode == 2);
-        if (backButton != null) { StyleTabButton(backButton, activeMode == 0); }
-        if (forwardButton != null) { StyleTabButton(forwardButton, activeMode == 1); }
-        if (cameraTabButton != null) { StyleTabButton(cameraTabButton, activeMode == 2); }
+        if (powerSocTabButton != null) { StyleTabButton(powerSocTabButton, activeMode == 0); }
+        if (transceiverTabButton != null) { StyleTabButton(transceiverTabButton, activeMode == 1); }
+        if (uiCameraTabButton != null) { StyleTabButton(uiCameraTabButton, activeMode == 2); }
     }
 
     private static void SetViewVisible(View view, bool visible)
@@ -577,7 +577,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
             multilayerHost.Content = null;
             multilayerHost.IsVisible = false;
         }
-        clearCount++;
+        multilayerRevision++;
     }
 
     private View BuildTabStrip()

@@ -46,9 +46,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private View? analysisPanel;
     private View? kamusPanelHost;
     private View? footerBar;
-    private Button? backButton;
-    private Button? forwardButton;
-    private Button? cameraTabButton;
+    private Button? powerSocTabButton;
+    private Button? transceiverTabButton;
+    private Button? uiCameraTabButton;
     private int activeMode;
     private BoardToolbar? boardController;
     private Border? blockDiagramTab;
@@ -77,8 +77,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private BoardData? boardData;
     private bool boardDirty;
     private int layoutStep;
-    private double dragStartWidth;
-    private double dragCurrentWidth;
+    private double panLastX;
+    private double panLastY;
     private View? rightPanel;
     private IDispatcherTimer? searchDebounceTimer;
     private BerkasPmic.BoardDocument? pendingPmicFile;
@@ -97,9 +97,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private int loadVersion;
     private Grid detailGrid;
     private View? emptyStateView;
-    private ContentPage? pmicPage;
-    private ContentPage? rfPage;
-    private ContentPage? kamusPage;
+    private ContentPage? diodeModePage;
+    private ContentPage? voltMeterPage;
+    private ContentPage? hostedMeterPage;
     private Border? bannerBorder;
     private ContentView? bannerContent;
     private Grid? bannerGrid;
@@ -112,12 +112,12 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private bool isCatalogLoading;
     private object? wheelHandlerElement;
     private ContentView? multilayerHost;
-    private int clearCount;
+    private int multilayerRevision;
     private int itemLoadVersion;
     private BoardEntry? activeTab;
-    private int resultCount;
-    private int scrollOffset;
-    private int pageIndex;
+    private int tabActivationGeneration;
+    private int modeSwitchGeneration;
+    private int viewerPageToken;
     private int highlightKind;
     private List<string>? highlightItems;
     private ScrollView? pinScroll;
@@ -179,9 +179,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     /// </summary>
     private readonly SemaphoreSlim loadGate = new(1, 1);
     private string emptyValueText = "-";
-    private readonly Image boardImage = new();
-    private readonly Label boardImageLabel = new();
-    private readonly Border boardImageBorder = new();
+    private readonly Image connectionIcon = new();
+    private readonly Label connectionLabel = new();
+    private readonly Border connectionChip = new();
     private string pendingTitle = "";
     private readonly List<BoardEntry> openTabs = new();
     private readonly List<BoardEntry> boardCacheOrder = new();
