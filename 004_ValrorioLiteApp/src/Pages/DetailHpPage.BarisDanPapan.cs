@@ -506,9 +506,9 @@ public sealed partial class DetailHpPage
 
     private void SelectTarget(string mrk, string p)
     {
-        // With a pinout loaded, the board is not refocused here; only the selection and reference
-        // are updated.
-        if (hasPinout)
+        // While a pick from a panel is being routed, the board is not refocused here; only the
+        // selection and reference are updated.
+        if (isRoutingSelection)
         {
             SelectNetByName(mrk, p);
             ResolveRefAsync(mrk ?? "", p ?? "");

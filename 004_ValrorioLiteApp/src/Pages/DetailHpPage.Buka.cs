@@ -36,8 +36,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		}
 		if (detailCache.TryGetValue(path, out var cached))
 		{
-			pendingSubKey = group;
-			pendingExtra = item;
+			highlightedGroup = group;
+			highlightedItem = item;
 			// Bumping loadVersion makes any uncached load still running for another type discard
 			// its result when it resumes.
 			loadVersion++;
@@ -63,8 +63,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		}
 		lastKey = path;
 		highlightedPath = path;
-		pendingSubKey = group;
-		pendingExtra = item;
+		highlightedGroup = group;
+		highlightedItem = item;
 		RebuildRows();
 		// Each new load bumps loadVersion and keeps its own copy in version; after every await, a
 		// mismatch means a newer selection has started and this one must stop touching the UI.
@@ -101,8 +101,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 				hintLabel.Text = ((k.Length > 0) ? (Bahasa.Translate("Papan ini tidak dapat diunduh: ") + k) : Bahasa.Translate("Papan ini tidak dapat diunduh. Periksa sambungan, lalu ketuk tipenya sekali lagi."));
 				busyBar.IsVisible = false;
 				highlightedPath = "";
-				pendingSubKey = "";
-				pendingExtra = "";
+				highlightedGroup = "";
+				highlightedItem = "";
 				layoutStep++;
 				focusKey = "";
 				ClearBoard();
@@ -200,8 +200,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			hintLabel.IsVisible = true;
 			hintLabel.Text = Bahasa.Translate("Papan ini belum punya uraian pin — barisnya dilepas dari daftar.");
 			highlightedPath = "";
-			pendingSubKey = "";
-			pendingExtra = "";
+			highlightedGroup = "";
+			highlightedItem = "";
 			layoutStep++;
 			focusKey = "";
 			ClearBoard();
@@ -226,7 +226,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			return;
 		}
-		string key = currentTabName + "/" + currentTabSubtitle;
+		string key = schematicListGroup + "/" + schematicListItem;
 		pendingChip = entry;
 		RefreshNetItemStyles();
 		if (entry.webView == null)
@@ -256,7 +256,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			SetProgress(true, Bahasa.Translate("Menyiapkan skema…"));
 			diagramStatusLabel.Text = Bahasa.Translate("Menyiapkan skema…");
-			PaketPapan paket = ((currentTabName.Length <= 0 || currentTabSubtitle.Length <= 0) ? SumberKonten.Paket : (await LoadPackageAsync(currentTabName, currentTabSubtitle).ConfigureAwait(continueOnCapturedContext: true)));
+			PaketPapan paket = ((schematicListGroup.Length <= 0 || schematicListItem.Length <= 0) ? SumberKonten.Paket : (await LoadPackageAsync(schematicListGroup, schematicListItem).ConfigureAwait(continueOnCapturedContext: true)));
 			// The check after the await drops the result when another chip has been picked
 			// meanwhile, or when this chip's isVisible is set.
 			if (entry.isVisible || entry != pendingChip)
@@ -413,17 +413,17 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 
 	private async void ReloadBoardAsync(string group, string item, string boardKey)
 	{
-		// A reload for the same board that is already running is skipped; activePinIndex matches
+		// A reload for the same board that is already running is skipped; reloadStep matches
 		// layoutStep only while that reload is still the newest.
-		if (activePinIndex == layoutStep && string.Equals(boardKey, lastSearchText, StringComparison.OrdinalIgnoreCase))
+		if (reloadStep == layoutStep && string.Equals(boardKey, reloadBoardKey, StringComparison.OrdinalIgnoreCase))
 		{
 			return;
 		}
 		int step = ++layoutStep;
 		try
 		{
-			lastSearchText = boardKey;
-			activePinIndex = step;
+			reloadBoardKey = boardKey;
+			reloadStep = step;
 			focusKey = "";
 			ClearBoard();
 			BoardData board = GetCachedBoard(boardKey);
@@ -473,8 +473,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			// finishing cannot unblock a duplicate of the current one.
 			if (step == layoutStep)
 			{
-				lastSearchText = "";
-				activePinIndex = -1;
+				reloadBoardKey = "";
+				reloadStep = -1;
 			}
 		}
 	}

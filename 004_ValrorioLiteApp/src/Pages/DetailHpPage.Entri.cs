@@ -118,7 +118,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         if (isActive && string.Equals(highlightedPath, target.Code, StringComparison.OrdinalIgnoreCase)
             && (string.Equals(focusKey, target.Code, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(lastKey, target.Code, StringComparison.OrdinalIgnoreCase)
-                || (activePinIndex == layoutStep && string.Equals(lastSearchText, target.Code, StringComparison.OrdinalIgnoreCase))))
+                || (reloadStep == layoutStep && string.Equals(reloadBoardKey, target.Code, StringComparison.OrdinalIgnoreCase))))
         {
             RebuildTabs();
             UpdateLayout();

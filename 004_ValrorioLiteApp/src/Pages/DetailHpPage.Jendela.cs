@@ -329,7 +329,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
                 Warna     = ToHexColor(BoardDrawable.WarnaNet(0)),
             });
         }
-        SetNetPapan.Pasang(boardData != null ? boardData.Name : "", pendingSubKey, pendingExtra, "", daftar);
+        SetNetPapan.Pasang(boardData != null ? boardData.Name : "", highlightedGroup, highlightedItem, "", daftar);
         PilihanSolusi.PasangMode(2);
     }
 
@@ -342,8 +342,8 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         // The push is skipped only when the name, ignoring case, the brand and the type all match
         // what is already shown. This avoids re-pushing on every check.
         if (string.Equals(aktif, tampil, StringComparison.OrdinalIgnoreCase) &&
-            SetNetPapan.Merek == pendingSubKey &&
-            SetNetPapan.Tipe == pendingExtra) return;
+            SetNetPapan.Merek == highlightedGroup &&
+            SetNetPapan.Tipe == highlightedItem) return;
         PushNetSelection();
     }
 
@@ -437,10 +437,10 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         RebuildRows();
         if (viewMode == 0 && currentPmicFile != null && renderedInfoNetFlag != InfoNet.Aktif)
             RenderDiagram();
-        if (!ModeMl && highlightedPath.Length > 0 && pendingSubKey.Length > 0 && pendingExtra.Length > 0 &&
+        if (!ModeMl && highlightedPath.Length > 0 && highlightedGroup.Length > 0 && highlightedItem.Length > 0 &&
             !string.Equals(focusKey, highlightedPath, StringComparison.OrdinalIgnoreCase))
         {
-            ReloadBoardAsync(pendingSubKey, pendingExtra, highlightedPath);
+            ReloadBoardAsync(highlightedGroup, highlightedItem, highlightedPath);
         }
     }
 
@@ -492,10 +492,10 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         ClearNetItems();
         SetProgress(false, "");
         UpdateSchematicAvailability("", null);
-        expandedTypes.Clear();
+        schematicAvailability.Clear();
         highlightedPath = "";
-        pendingSubKey = "";
-        pendingExtra = "";
+        highlightedGroup = "";
+        highlightedItem = "";
         focusKey = "";
         lastKey = "";
         ClearBoard();

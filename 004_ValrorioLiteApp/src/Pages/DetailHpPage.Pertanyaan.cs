@@ -112,8 +112,8 @@ public sealed partial class DetailHpPage
         if (!await loadGate.WaitAsync(20000).ConfigureAwait(true))
             throw new TimeoutException(
                 "The board package is still being opened by another task ("
-                + emptyValueText + ").");
-        emptyValueText = boardKey + " " + DateTime.Now.ToString("HH:mm:ss");
+                + loadGateHolder + ").");
+        loadGateHolder = boardKey + " " + DateTime.Now.ToString("HH:mm:ss");
         try
         {
             // Checked again inside the gate: the task that held the gate may have just opened this
@@ -128,7 +128,7 @@ public sealed partial class DetailHpPage
         {
             // Reset in finally so a failed open does not leave a stale board name for the next
             // timeout message.
-            emptyValueText = "-";
+            loadGateHolder = "-";
             loadGate.Release();
         }
         // True only if the service really switched to this board; an open that returned without
@@ -143,14 +143,14 @@ public sealed partial class DetailHpPage
     {
         string selectedType = highlightedPath == null ? "" : highlightedPath;
         if (selectedType.Length > 0
-            && string.Equals(currentNetName, selectedType,
+            && string.Equals(schematicListType, selectedType,
                 StringComparison.OrdinalIgnoreCase))
             return;
         ParkActiveTab();
         // Each start takes a new generation; after the package await, a mismatch means a newer
         // selection superseded this one and its results are dropped.
         int revision = ++loadGeneration;
-        if (string.IsNullOrEmpty(pendingSubKey) || string.IsNullOrEmpty(pendingExtra))
+        if (string.IsNullOrEmpty(highlightedGroup) || string.IsNullOrEmpty(highlightedItem))
         {
             SetProgress(false, "");
             diagramStatusLabel.Text = Bahasa.Translate(
@@ -170,7 +170,7 @@ public sealed partial class DetailHpPage
         {
             SetProgress(true, Bahasa.Translate("Menyiapkan skema…"));
             diagramStatusLabel.Text = Bahasa.Translate("Menyiapkan skema…");
-            PaketPapan paket = await LoadPackageAsync(pendingSubKey, pendingExtra)
+            PaketPapan paket = await LoadPackageAsync(highlightedGroup, highlightedItem)
                 .ConfigureAwait(true);
             if (revision != loadGeneration) return;
             IList<string> schemas = paket == null
@@ -209,9 +209,9 @@ public sealed partial class DetailHpPage
             }
             // Current names are set only after the list is built, so a failure above lets the same
             // type be retried.
-            currentNetName = selectedType;
-            currentTabName = pendingSubKey;
-            currentTabSubtitle = pendingExtra;
+            schematicListType = selectedType;
+            schematicListGroup = highlightedGroup;
+            schematicListItem = highlightedItem;
             diagramStatusLabel.Text = "";
             await LoadNetAsync(first).ConfigureAwait(true);
         }
@@ -294,7 +294,7 @@ public sealed partial class DetailHpPage
             || string.Equals(lastKey, entry.Code, StringComparison.OrdinalIgnoreCase))
             return;
         // Only three detail-level slots exist; the index is clamped to 0..2.
-        int index = Math.Clamp(hoveredPin, 0, 2);
+        int index = Math.Clamp(renderedDetailLevel, 0, 2);
         int token = viewerPageToken;
         try
         {

@@ -455,8 +455,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		ClearMultilayerContent();
 		UpdateLayout();
 		highlightedPath = "";
-		pendingSubKey = "";
-		pendingExtra = "";
+		highlightedGroup = "";
+		highlightedItem = "";
 		focusKey = "";
 		lastKey = "";
 		pendingPmicFile = null;
@@ -789,7 +789,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 
 	private void ParkActiveTab()
 	{
-		BoardEntry entry = FindTabByKey(currentNetName);
+		BoardEntry entry = FindTabByKey(schematicListType);
 		if (entry == null || groupChips.Count == 0)
 		{
 			ClearNetItems();
@@ -809,7 +809,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		}
 		parkedTabs.Add(entry);
 		loadGeneration++;
-		currentNetName = "";
+		schematicListType = "";
 		pendingChip = null;
 		groupChips.Clear();
 		if (chipRow != null)
@@ -856,9 +856,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		// The preview that was selected is brought back if it is still among the chips, otherwise
 		// the first chip is used.
 		NetEntry result = ((entry.selectedPreview != null && groupChips.Contains(entry.selectedPreview)) ? entry.selectedPreview : groupChips[0]);
-		currentNetName = entry.Code;
-		currentTabName = entry.Title;
-		currentTabSubtitle = entry.Subtitle;
+		schematicListType = entry.Code;
+		schematicListGroup = entry.Title;
+		schematicListItem = entry.Subtitle;
 		entry.previews = null;
 		entry.selectedPreview = null;
 		parkedTabs.Remove(entry);

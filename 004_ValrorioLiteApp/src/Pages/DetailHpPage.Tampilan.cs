@@ -19,9 +19,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     {
         // Picks that arrive while the content is hidden are dropped.
         if (contentRoot == null || !contentRoot.IsVisible) { return; }
-        // hasPinout stays true only for the length of this routing. The finally block clears it
+        // isRoutingSelection stays true only for the length of this routing. The finally block clears it
         // even when a panel throws, and that exception is swallowed.
-        hasPinout = true;
+        isRoutingSelection = true;
         try
         {
             if (TrySelectNet(component, net, true)) { return; }
@@ -41,7 +41,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         }
         finally
         {
-            hasPinout = false;
+            isRoutingSelection = false;
         }
     }
 
@@ -545,8 +545,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     {
         if (entry == null) { return; }
         highlightedPath = entry.Code;
-        pendingSubKey = entry.Title;
-        pendingExtra = entry.Subtitle;
+        highlightedGroup = entry.Title;
+        highlightedItem = entry.Subtitle;
         if (viewMode != 1) { SetViewMode(1); }
         RebuildRows();
         LoadItemAsync(entry);

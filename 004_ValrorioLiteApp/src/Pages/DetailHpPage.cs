@@ -66,10 +66,10 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private int viewMode;
     private bool isHandlingLink;
     private bool isApplyingHighlight;
-    private bool hasPinout;
+    private bool isRoutingSelection;
     private BerkasPmic.BoardDocument? currentPmicFile;
     private bool renderedInfoNetFlag;
-    private ThemeKind activeTheme;
+    private ThemeKind renderedTheme;
     private Grid? boardModePanel;
     private int detailLevel;
     private BerkasRf.Isi? currentRfFile;
@@ -157,28 +157,28 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private readonly BoardDrawable boardDrawable = new();
     private readonly WebView datasheetWeb = new();
     private readonly List<NetEntry> groupChips = new();
-    private string currentNetName = "";
-    private string currentTabName = "";
-    private string currentTabSubtitle = "";
-    private readonly Dictionary<string, bool> expandedTypes = new(StringComparer.OrdinalIgnoreCase);
+    private string schematicListType = "";
+    private string schematicListGroup = "";
+    private string schematicListItem = "";
+    private readonly Dictionary<string, bool> schematicAvailability = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
-    /// A value of -1 means no pin is hovered. The same convention applies to activePinIndex.
+    /// A value of -1 means nothing has been rendered yet; reloadStep holds -1 when no reload runs.
     /// </summary>
-    private int hoveredPin = -1;
+    private int renderedDetailLevel = -1;
     private readonly Label diagramStatusLabel = new();
     private string focusKey = "";
-    private string lastSearchText = "";
-    private int activePinIndex = -1;
+    private string reloadBoardKey = "";
+    private int reloadStep = -1;
     private bool isTreeOpen = true;
     private string highlightedPath = "";
-    private string pendingSubKey = "";
-    private string pendingExtra = "";
+    private string highlightedGroup = "";
+    private string highlightedItem = "";
     private string lastKey = "";
     /// <summary>
     /// Initial and maximum count of 1, so at most one load holds the gate at a time.
     /// </summary>
     private readonly SemaphoreSlim loadGate = new(1, 1);
-    private string emptyValueText = "-";
+    private string loadGateHolder = "-";
     private readonly Image connectionIcon = new();
     private readonly Label connectionLabel = new();
     private readonly Border connectionChip = new();

@@ -193,9 +193,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         {
             available = SumberKonten.DaftarSkema(package).Count > 0;
             if (name.Length > 0)
-                expandedTypes[name] = available;
+                schematicAvailability[name] = available;
         }
-        else if (name.Length == 0 || !expandedTypes.TryGetValue(name, out available))
+        else if (name.Length == 0 || !schematicAvailability.TryGetValue(name, out available))
         {
             return;
         }
@@ -281,7 +281,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     {
         // Each clear produces a new generation value.
         loadGeneration++;
-        currentNetName = "";
+        schematicListType = "";
         pendingChip = null;
         // Detaches web views and chips while the entries are still in the list. Clearing the list
         // first would leave them attached to the layout.
@@ -396,8 +396,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         // match the last successful render, so the web view is not reloaded needlessly. Any change
         // in one of the five forces a rebuild.
         if (ReferenceEquals(currentPmicFile, pendingPmicFile)
-            && activeTheme == Theme.Kind
-            && hoveredPin == detailLevel
+            && renderedTheme == Theme.Kind
+            && renderedDetailLevel == detailLevel
             && ReferenceEquals(currentRfFile, rf)
             && renderedInfoNetFlag == InfoNet.Aktif)
             return;
@@ -411,8 +411,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
             html = InjectTabScript(html);
             datasheetWeb.Source = new HtmlWebViewSource { Html = html };
             currentPmicFile = pendingPmicFile;
-            activeTheme = Theme.Kind;
-            hoveredPin = detailLevel;
+            renderedTheme = Theme.Kind;
+            renderedDetailLevel = detailLevel;
             currentRfFile = rf;
             // These five values are stored only after a successful render, so a failed render is
             // tried again on the next call.
