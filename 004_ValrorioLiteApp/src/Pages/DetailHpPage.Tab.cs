@@ -172,7 +172,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 				CornerRadius = 4.0
 			}
 		};
-		ToolTipProperties.SetText((BindableObject)border, (object)Bahasa.Translate("Tutup seluruh tab yang terbuka"));
+		ToolTipProperties.SetText(border, Bahasa.Translate("Tutup seluruh tab yang terbuka"));
 		TapGestureRecognizer tapGestureRecognizer = new TapGestureRecognizer();
 		tapGestureRecognizer.Tapped += OnCloseAllTapped;
 		border.GestureRecognizers.Add(tapGestureRecognizer);
@@ -218,7 +218,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			MaximumWidthRequest = 200.0,
 			VerticalTextAlignment = TextAlignment.Center
 		};
-		ToolTipProperties.SetText((BindableObject)grid, (object)titleLabel.Text);
+		ToolTipProperties.SetText(grid, titleLabel.Text);
 		Label closeLabel = new Label
 		{
 			Text = "\uF367",

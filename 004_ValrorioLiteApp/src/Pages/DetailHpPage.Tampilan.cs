@@ -639,7 +639,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         bool hasTabs = openTabs.Count > 0;
         summaryGrid.IsVisible = hasTabs;
         if (closeAllControl != null) { closeAllControl.IsVisible = hasTabs; }
-        if (tabRow != null) { tabRow.Height = new GridLength(hasTabs ? 42 : 0); }
+        if (tabRow != null) { tabRow.Height = new GridLength(hasTabs ? HeaderHeight : 0); }
         ScrollSelectedIntoView();
     }
 

@@ -423,7 +423,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 
     private View BuildTypeListPanel()
     {
-        return HandlePanel.Buat("Type List", this.isTreeOpen, true, new Action(this.ResetTabsRequested), out this.knowledgeTab, "list", 126d);
+        return HandlePanel.Buat("Type List", this.isTreeOpen, true, ResetTabsRequested, out this.knowledgeTab, "list", 126d);
     }
 
     private View BuildTreeToggle()
