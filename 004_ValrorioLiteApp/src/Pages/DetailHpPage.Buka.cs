@@ -258,8 +258,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			diagramStatusLabel.Text = Bahasa.Translate("Menyiapkan skema…");
 			PaketPapan paket = ((schematicListGroup.Length <= 0 || schematicListItem.Length <= 0) ? SumberKonten.Paket : (await LoadPackageAsync(schematicListGroup, schematicListItem).ConfigureAwait(continueOnCapturedContext: true)));
 			// The check after the await drops the result when another chip has been picked
-			// meanwhile, or when this chip's isVisible is set.
-			if (entry.isVisible || entry != pendingChip)
+			// meanwhile, or when this chip has been released.
+			if (entry.isReleased || entry != pendingChip)
 			{
 				return;
 			}
@@ -277,7 +277,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			bool ready = registration.Length > 0 && await PenampilSkema.SiapkanAsync().ConfigureAwait(continueOnCapturedContext: true);
 			if (ready)
 			{
-				ready = await CheckNetAvailableAsync(entry).ConfigureAwait(continueOnCapturedContext: true);
+				ready = await EnsureWebViewReadyAsync(entry).ConfigureAwait(continueOnCapturedContext: true);
 			}
 			if (ready)
 			{
@@ -285,7 +285,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 				// to Alamat.
 				address = PenampilSkema.Alamat(registration, ShortNetName(entry.url).IndexOf("schem", StringComparison.OrdinalIgnoreCase) >= 0, infoApp: false);
 			}
-			if (entry.isVisible)
+			if (entry.isReleased)
 			{
 				return;
 			}

@@ -24,14 +24,14 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         public string Merek              = "";
         public string Tipe               = "";
         public string Model              = "";
-        private string subtitle          = "";
-        private string label             = "";
-        private Color  color             = Colors.White;
-        private Color  background        = Colors.Transparent;
+        private string teks              = "";
+        private string ket               = "";
+        private Color  warna             = Colors.White;
+        private Color  latar             = Colors.Transparent;
         /// <summary>
         /// Setting an equal colour raises no change event, so bindings do not redraw for nothing.
         /// </summary>
-        public Color  Latar               { get => background; set { if (ColorsEqual(background, value)) return; background = value; RaisePropertyChanged(nameof(Latar)); } }
+        public Color  Latar               { get => latar; set { if (ColorsEqual(latar, value)) return; latar = value; RaisePropertyChanged(nameof(Latar)); } }
         /// <summary>
         /// The left margin grows by 16 per level, for example level 2 gives 10 + 2 × 16 = 42.
         /// </summary>
@@ -63,8 +63,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         public Border  border;
         public WebView webView;
         public bool    isLoaded;
-        public bool    hasError;
-        public bool    isVisible;
+        public bool    isWebViewReady;
+        public bool    isReleased;
         public string  url = "";
     }
 

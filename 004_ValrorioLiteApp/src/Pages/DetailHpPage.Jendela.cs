@@ -562,14 +562,14 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         if (!IndeksSoc.Siap) return;
         IList<string> jalur = CollectPmicPaths();
         FillPicker(brandPicker, VendorAllLabel, jalur.Count, IndeksSoc.Vendor(jalur));
-        BuildNetSelection(jalur);
+        UpdateFamilyPicker(jalur);
         UpdateChipsetPicker(jalur);
     }
 
     private void RefreshFamilyList()
     {
         if (!IndeksSoc.Siap) return;
-        BuildNetSelection(CollectPmicPaths());
+        UpdateFamilyPicker(CollectPmicPaths());
     }
 
     private void RefreshChipsetList()
@@ -578,7 +578,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         UpdateChipsetPicker(CollectPmicPaths());
     }
 
-    private void BuildNetSelection(IList<string> jalur)
+    private void UpdateFamilyPicker(IList<string> jalur)
     {
         string vendor = GetFilterValue(brandPicker, VendorAllLabel);
         FillPicker(familyPicker, FamilyAllLabel,

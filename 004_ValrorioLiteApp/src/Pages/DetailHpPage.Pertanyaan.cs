@@ -226,11 +226,11 @@ public sealed partial class DetailHpPage
     /// <summary>
     /// Memastikan WebView2 siap dan host skema lokal sudah dipetakan.
     /// </summary>
-    private async Task<bool> CheckNetAvailableAsync(NetEntry host)
+    private async Task<bool> EnsureWebViewReadyAsync(NetEntry host)
     {
-        // hasError is used here as the ready flag: true once setup succeeded, so later calls
+        // isWebViewReady turns true once setup succeeded, so later calls
         // return at once.
-        if (host.hasError) return true;
+        if (host.isWebViewReady) return true;
         Microsoft.UI.Xaml.Controls.WebView2 webView =
             host.webView.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.WebView2;
         if (webView == null) return false;
@@ -248,12 +248,12 @@ public sealed partial class DetailHpPage
                 "valrorio-skema.local", PenampilSkema.Akar,
                 CoreWebView2HostResourceAccessKind.Allow);
             PenampilSkema.Layani(webView.CoreWebView2);
-            host.hasError = true;
+            host.isWebViewReady = true;
         }
         catch (Exception)
         {
         }
-        return host.hasError;
+        return host.isWebViewReady;
     }
 
     /// <summary>

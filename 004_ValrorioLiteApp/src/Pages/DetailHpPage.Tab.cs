@@ -49,14 +49,14 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			get
 			{
-				return subtitle;
+				return teks;
 			}
 			set
 			{
 				string text = value ?? "";
-				if (!string.Equals(subtitle, text, StringComparison.Ordinal))
+				if (!string.Equals(teks, text, StringComparison.Ordinal))
 				{
-					subtitle = text;
+					teks = text;
 					RaisePropertyChanged("Teks");
 				}
 			}
@@ -99,14 +99,14 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			get
 			{
-				return label;
+				return ket;
 			}
 			set
 			{
 				string text = value ?? "";
-				if (!string.Equals(label, text, StringComparison.Ordinal))
+				if (!string.Equals(ket, text, StringComparison.Ordinal))
 				{
-					label = text;
+					ket = text;
 					RaisePropertyChanged("Ket");
 				}
 			}
@@ -116,13 +116,13 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			get
 			{
-				return color;
+				return warna;
 			}
 			set
 			{
-				if (!ColorsEqual(color, value))
+				if (!ColorsEqual(warna, value))
 				{
-					color = value;
+					warna = value;
 					RaisePropertyChanged("Warna");
 				}
 			}
@@ -869,10 +869,10 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 	{
 		if (entry != null)
 		{
-			// Saved chips are handed to BuildNetSelection before the reference is dropped.
+			// Saved chips are handed to ReleaseChips before the reference is dropped.
 			if (entry.previews != null)
 			{
-				BuildNetSelection(entry.previews);
+				ReleaseChips(entry.previews);
 			}
 			entry.previews = null;
 			entry.selectedPreview = null;

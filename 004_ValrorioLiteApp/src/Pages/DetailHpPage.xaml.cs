@@ -285,17 +285,17 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         pendingChip = null;
         // Detaches web views and chips while the entries are still in the list. Clearing the list
         // first would leave them attached to the layout.
-        BuildNetSelection(groupChips);
+        ReleaseChips(groupChips);
         groupChips.Clear();
         if (chipRow != null)
             chipRow.Clear();
     }
 
-    void BuildNetSelection(IList<NetEntry> entries)
+    void ReleaseChips(IList<NetEntry> entries)
     {
         for (int i = 0; i < entries.Count; i++)
         {
-            entries[i].isVisible = true;
+            entries[i].isReleased = true;
             WebView web = entries[i].webView;
             if (web != null)
             {
