@@ -49,9 +49,9 @@ public sealed partial class DetailHpPage
         allRows.Clear();
 
         string kata  = searchEntry.Text == null ? "" : searchEntry.Text.Trim();
-        string fMerek = GetFilterValue(brandPicker, VendorAllLabel);
-        string fPmic  = GetFilterValue(familyPicker, FamilyAllLabel);
-        string fGnd   = GetFilterValue(boardPicker, ChipsetAllLabel);
+        string fVendor   = GetFilterValue(vendorPicker, VendorAllLabel);
+        string fKeluarga = GetFilterValue(familyPicker, FamilyAllLabel);
+        string fChipset  = GetFilterValue(chipsetPicker, ChipsetAllLabel);
 
         var merek = KatalogPapan.MerekPmic();
         // With no brands in the catalog, the warning explains why, and the list is still synced so
@@ -82,7 +82,7 @@ public sealed partial class DetailHpPage
         {
             string mr = merek[m];
             IList<string> tipe0 = FilterTypesWithoutDetail(mr, FilterByText(KatalogPapan.TipeMilikPmic(mr), kata));
-            IList<string> tipeTersaring = FilterByChipset(mr, tipe0, fMerek, fPmic, fGnd);
+            IList<string> tipeTersaring = FilterByChipset(mr, tipe0, fVendor, fKeluarga, fChipset);
             if (tipeTersaring.Count == 0)
             {
                 continue;
@@ -191,11 +191,11 @@ public sealed partial class DetailHpPage
         RebuildRows();
     }
 
-    private static IList<string> FilterByChipset(string merek, IList<string> tipe0, string fMerek, string fPmic, string fGnd)
+    private static IList<string> FilterByChipset(string merek, IList<string> tipe0, string fVendor, string fKeluarga, string fChipset)
     {
         // With no filter set, the list passes through unchanged; otherwise, types with no board
         // path are dropped.
-        if (fMerek == null && fPmic == null && fGnd == null)
+        if (fVendor == null && fKeluarga == null && fChipset == null)
         {
             return tipe0;
         }
@@ -203,7 +203,7 @@ public sealed partial class DetailHpPage
         for (int i = 0; i < tipe0.Count; i++)
         {
             string jalur = KatalogPapan.JalurPapan(merek, tipe0[i]);
-            if (jalur.Length > 0 && IndeksSoc.Cocok(jalur, fMerek, fPmic, fGnd))
+            if (jalur.Length > 0 && IndeksSoc.Cocok(jalur, fVendor, fKeluarga, fChipset))
             {
                 lanjut.Add(tipe0[i]);
             }
@@ -393,7 +393,7 @@ public sealed partial class DetailHpPage
     private void ShowStatusOnMainThread(double mb, string dari)
     {
         MainThread.BeginInvokeOnMainThread(() =>
-            boardPicker.Title = mb.ToString("0.0", CultureInfo.InvariantCulture) + Bahasa.Translate(" MB — ambil dari  ") + dari);
+            chipsetPicker.Title = mb.ToString("0.0", CultureInfo.InvariantCulture) + Bahasa.Translate(" MB — ambil dari  ") + dari);
     }
 
     private static BoardData ParseBoardBytes(byte[] jam, string berkas)

@@ -561,7 +561,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         if (emptyStateView != null) emptyStateView.IsVisible = IndeksSoc.Siap;
         if (!IndeksSoc.Siap) return;
         IList<string> jalur = CollectPmicPaths();
-        FillPicker(brandPicker, VendorAllLabel, jalur.Count, IndeksSoc.Vendor(jalur));
+        FillPicker(vendorPicker, VendorAllLabel, jalur.Count, IndeksSoc.Vendor(jalur));
         UpdateFamilyPicker(jalur);
         UpdateChipsetPicker(jalur);
     }
@@ -580,16 +580,16 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
 
     private void UpdateFamilyPicker(IList<string> jalur)
     {
-        string vendor = GetFilterValue(brandPicker, VendorAllLabel);
+        string vendor = GetFilterValue(vendorPicker, VendorAllLabel);
         FillPicker(familyPicker, FamilyAllLabel,
             IndeksSoc.Jumlah(jalur, vendor, null), IndeksSoc.Keluarga(jalur, vendor));
     }
 
     private void UpdateChipsetPicker(IList<string> jalur)
     {
-        string vendor = GetFilterValue(brandPicker, VendorAllLabel);
+        string vendor = GetFilterValue(vendorPicker, VendorAllLabel);
         string keluarga = GetFilterValue(familyPicker, FamilyAllLabel);
-        FillPicker(boardPicker, ChipsetAllLabel,
+        FillPicker(chipsetPicker, ChipsetAllLabel,
             IndeksSoc.Jumlah(jalur, vendor, keluarga), IndeksSoc.Chipset(jalur, vendor, keluarga));
     }
 
@@ -599,12 +599,12 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         // the selection. The same name is then looked up again in the new list, ignoring case. If
         // it is gone, index 0, the "all" entry, is selected.
         string? terpilih = GetSelectedItemName(picker);
-        bool sebelumnya = isLoading;
-        // isLoading is raised while the picker is refilled, so selection-change handlers that
+        bool sebelumnya = isFillingPicker;
+        // isFillingPicker is raised while the picker is refilled, so selection-change handlers that
         // check it can ignore these programmatic changes. The previous value is restored in
         // finally rather than set to false, so a refill nested inside another load does not end
         // that load early.
-        isLoading = true;
+        isFillingPicker = true;
         try
         {
             // Entry 0 is always the "all" label with the total in the suffix, for example "All
@@ -623,7 +623,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         }
         finally
         {
-            isLoading = sebelumnya;
+            isFillingPicker = sebelumnya;
         }
     }
 

@@ -901,19 +901,19 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		return detailGrid;
 	}
 
-	private void ResetTabsRequested()
+	private void ToggleTreeRequested()
 	{
 		ToggleTreePanel();
 	}
 
-	private void OnResetTapped(object sender, TappedEventArgs e)
+	private void OnTreeToggleTapped(object sender, TappedEventArgs e)
 	{
 		ToggleTreePanel();
 	}
 
-	private void OnPageAppearing(object sender, EventArgs e)
+	private void OnVendorPickerChanged(object sender, EventArgs e)
 	{
-		if (!isLoading)
+		if (!isFillingPicker)
 		{
 			RefreshFamilyList();
 			RefreshChipsetList();
@@ -921,18 +921,18 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		}
 	}
 
-	private void OnPageRefresh(object sender, EventArgs e)
+	private void OnFamilyPickerChanged(object sender, EventArgs e)
 	{
-		if (!isLoading)
+		if (!isFillingPicker)
 		{
 			RefreshChipsetList();
 			RebuildRows();
 		}
 	}
 
-	private void OnSizeChanged(object sender, EventArgs e)
+	private void OnChipsetPickerChanged(object sender, EventArgs e)
 	{
-		if (!isLoading)
+		if (!isFillingPicker)
 		{
 			RebuildRows();
 		}

@@ -39,7 +39,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private const int SpacingUnits = 2;
 
     // ---- Data ----
-    private bool isLoading;
+    private bool isFillingPicker;
     private object? pendingState;
     private bool isRefreshing;
     private View? contentRoot;
@@ -139,9 +139,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private readonly Dictionary<string, BerkasPmic.BoardDocument?> detailCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<string> recentBoards = new();
     private readonly HashSet<string> typesWithoutDetail = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Picker brandPicker = new();
+    private readonly Picker vendorPicker = new();
     private readonly Picker familyPicker = new();
-    private readonly Picker boardPicker = new();
+    private readonly Picker chipsetPicker = new();
     private readonly Label titleLabel = new();
     private readonly Label warningLabel = new();
     private readonly Entry searchEntry = new();
@@ -423,7 +423,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 
     private View BuildTypeListPanel()
     {
-        return HandlePanel.Buat("Type List", this.isTreeOpen, true, ResetTabsRequested, out this.knowledgeTab, "list", 126d);
+        return HandlePanel.Buat("Type List", this.isTreeOpen, true, ToggleTreeRequested, out this.knowledgeTab, "list", 126d);
     }
 
     private View BuildTreeToggle()
@@ -435,7 +435,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         toggle.Add(new Label { Text = "▸", FontSize = 11, TextColor = Theme.Current.TextSecondary,
             HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center });
         TapGestureRecognizer tap = new TapGestureRecognizer();
-        tap.Tapped += OnResetTapped;
+        tap.Tapped += OnTreeToggleTapped;
         toggle.GestureRecognizers.Add(tap);
         return toggle;
     }

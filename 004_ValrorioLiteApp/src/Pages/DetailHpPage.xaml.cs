@@ -534,17 +534,17 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 
     View BuildFilterPanel()
     {
-        StylePicker(brandPicker, "Vendor");
+        StylePicker(vendorPicker, "Vendor");
         StylePicker(familyPicker, Bahasa.Translate("Keluarga"));
-        StylePicker(boardPicker, "Chipset");
-        brandPicker.SelectedIndexChanged += OnPageAppearing;
-        familyPicker.SelectedIndexChanged += OnPageRefresh;
-        boardPicker.SelectedIndexChanged += OnSizeChanged;
+        StylePicker(chipsetPicker, "Chipset");
+        vendorPicker.SelectedIndexChanged += OnVendorPickerChanged;
+        familyPicker.SelectedIndexChanged += OnFamilyPickerChanged;
+        chipsetPicker.SelectedIndexChanged += OnChipsetPickerChanged;
 
         VerticalStackLayout filters = new()
         {
             Spacing = 0,
-            Children = { brandPicker, familyPicker, boardPicker },
+            Children = { vendorPicker, familyPicker, chipsetPicker },
             IsVisible = false,
         };
         // The hidden filter stack doubles as the empty-state view.
