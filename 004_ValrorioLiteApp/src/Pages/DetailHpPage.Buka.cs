@@ -220,7 +220,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 	/// Each schematic chip owns one WebView, created on first use and added to leftGrid, and only
 	/// the selected chip's view is visible. isLoaded stops the schematic from being prepared twice.
 	/// </summary>
-	private async Task LoadNetAsync(NetEntry entry)
+	private async Task LoadSchematicChipAsync(NetEntry entry)
 	{
 		if (entry == null || !groupChips.Contains(entry))
 		{
@@ -228,7 +228,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		}
 		string key = schematicListGroup + "/" + schematicListItem;
 		pendingChip = entry;
-		RefreshNetItemStyles();
+		RefreshSchematicChipStyles();
 		if (entry.webView == null)
 		{
 			entry.webView = new WebView();
@@ -283,7 +283,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			{
 				// Whether the short file name contains "schem" decides the second argument passed
 				// to Alamat.
-				address = PenampilSkema.Alamat(registration, ShortNetName(entry.url).IndexOf("schem", StringComparison.OrdinalIgnoreCase) >= 0, infoApp: false);
+				address = PenampilSkema.Alamat(registration, ShortFileName(entry.url).IndexOf("schem", StringComparison.OrdinalIgnoreCase) >= 0, infoApp: false);
 			}
 			if (entry.isReleased)
 			{
@@ -326,7 +326,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			// notSchematic is true for files whose short name does not contain "schem". For those, the
 			// name is searched and no component is passed. For schematics, fallback is searched
 			// and name is passed as the component.
-			bool notSchematic = ShortNetName(pendingChip.url).IndexOf("schem", StringComparison.OrdinalIgnoreCase) < 0;
+			bool notSchematic = ShortFileName(pendingChip.url).IndexOf("schem", StringComparison.OrdinalIgnoreCase) < 0;
 			string searchName = ((notSchematic && name.Length > 0) ? name : ((fallback.Length > 0) ? fallback : name));
 			string componentName = (notSchematic ? "" : name);
 			if (searchName.Length != 0 && pendingChip.webView != null)

@@ -157,7 +157,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private async void StartProbeAsync(bool usePassiveMethod)
     {
         // The board and current selection are released before the measuring panel takes over.
-        DetachBoard();
+        CloseMeterCard();
         PilihanSolusi.Lepas();
         PushNetSelection();
         try

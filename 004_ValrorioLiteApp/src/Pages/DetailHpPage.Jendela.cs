@@ -135,7 +135,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
             BackgroundColor = Theme.Current.AccentDeep,
             TextColor       = Theme.Current.AccentText,
         };
-        tutup.Clicked += (_, _) => DetachBoard();
+        tutup.Clicked += (_, _) => CloseMeterCard();
 
         var header = new Grid
         {
@@ -233,7 +233,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         elemen.PointerCaptureLost += OnPointerCanceled;
     }
 
-    private void DetachBoard()
+    private void CloseMeterCard()
     {
         if (bannerBorder != null) bannerBorder.IsVisible = false;
         if (hostedMeterPage == null) return;
@@ -447,9 +447,9 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
     protected override void OnDisappearing()
     {
         base.OnDisappearing();
-        // The hosted page is given back before shared state is emptied. DetachBoard sends it its
+        // The hosted page is given back before shared state is emptied. CloseMeterCard sends it its
         // disappearing notification and returns its original content.
-        DetachBoard();
+        CloseMeterCard();
         InfoNet.TutupSemua();
         SetNetPapan.Kosongkan();
         if (boardController != null) boardController.HaltSpin();
@@ -489,7 +489,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         // in flight as outdated, as long as they compare against these counters.
         loadVersion++;
         layoutStep++;
-        ClearNetItems();
+        ClearSchematicChips();
         SetProgress(false, "");
         UpdateSchematicAvailability("", null);
         schematicAvailability.Clear();

@@ -142,7 +142,7 @@ public sealed partial class DetailHpPage
         public DetailHpPage page;
         public NetEntry preview;
 
-        internal void OnTapped(object sender, TappedEventArgs e) => _ = page.LoadNetAsync(preview);
+        internal void OnTapped(object sender, TappedEventArgs e) => _ = page.LoadSchematicChipAsync(preview);
     }
 
     /// <summary>Roda mouse di atas papan: zoom di titik kursor, satu takik (120) = ×ScaleFactor.</summary>

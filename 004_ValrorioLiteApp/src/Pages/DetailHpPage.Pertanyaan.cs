@@ -163,7 +163,7 @@ public sealed partial class DetailHpPage
         if (parked != null)
         {
             diagramStatusLabel.Text = "";
-            await LoadNetAsync(parked).ConfigureAwait(true);
+            await LoadSchematicChipAsync(parked).ConfigureAwait(true);
             return;
         }
         try
@@ -200,7 +200,7 @@ public sealed partial class DetailHpPage
             NetEntry first = null;
             for (int i = 0; i < schemas.Count; i++)
             {
-                NetEntry item = AddNetItem(schemas[i]);
+                NetEntry item = AddSchematicChip(schemas[i]);
                 // first falls back to the first added item when no schema is preferred.
                 if (first == null
                     || string.Equals(schemas[i], preferred,
@@ -213,7 +213,7 @@ public sealed partial class DetailHpPage
             schematicListGroup = highlightedGroup;
             schematicListItem = highlightedItem;
             diagramStatusLabel.Text = "";
-            await LoadNetAsync(first).ConfigureAwait(true);
+            await LoadSchematicChipAsync(first).ConfigureAwait(true);
         }
         catch (Exception ex)
         {

@@ -442,7 +442,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		// and drop their results.
 		loadVersion++;
 		layoutStep++;
-		ClearNetItems();
+		ClearSchematicChips();
 		SetProgress(false, "");
 		if (schematicTab != null)
 		{
@@ -792,7 +792,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		BoardEntry entry = FindTabByKey(schematicListType);
 		if (entry == null || groupChips.Count == 0)
 		{
-			ClearNetItems();
+			ClearSchematicChips();
 			return;
 		}
 		UnparkTab(entry);

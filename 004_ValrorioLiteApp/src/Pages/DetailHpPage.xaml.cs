@@ -277,7 +277,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         if (progressLabel != null) progressLabel.Text = text;
     }
 
-    void ClearNetItems()
+    void ClearSchematicChips()
     {
         // Each clear produces a new generation value.
         loadGeneration++;
@@ -319,7 +319,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         }
     }
 
-    NetEntry AddNetItem(string url)
+    NetEntry AddSchematicChip(string url)
     {
         // The same NetEntry object goes to the tap handler, into groupChips and back to the
         // caller, so later changes to it are seen by all three.
@@ -330,7 +330,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         };
         Label label = new()
         {
-            Text = ShortNetName(url),
+            Text = ShortFileName(url),
             FontSize = 10,
             FontAttributes = FontAttributes.Bold,
             VerticalOptions = LayoutOptions.Center,
@@ -355,7 +355,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         return handler.preview;
     }
 
-    static string ShortNetName(string url)
+    static string ShortFileName(string url)
     {
         if (string.IsNullOrEmpty(url)) return "";
         int slash = url.LastIndexOf('/');
@@ -367,7 +367,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         return name;
     }
 
-    void RefreshNetItemStyles()
+    void RefreshSchematicChipStyles()
     {
         for (int i = 0; i < groupChips.Count; i++)
         {
