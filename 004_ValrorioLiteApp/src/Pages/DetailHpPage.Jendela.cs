@@ -164,18 +164,18 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         // that size, because scaling does not shrink the layout box.
         bannerContent = new ContentView
         {
-            WidthRequest = 480,
-            HeightRequest = 350,
+            WidthRequest = CardContentWidth,
+            HeightRequest = CardContentHeight,
             HorizontalOptions = LayoutOptions.Start,
             VerticalOptions = LayoutOptions.Start,
             AnchorX = 0,
             AnchorY = 0,
-            Scale = 0.72,
+            Scale = CardScale,
         };
 
         bannerGrid = new Grid
         {
-            WidthRequest = 480 * 0.72,
+            WidthRequest = CardWidth,
             HeightRequest = 252,
             IsClippedToBounds = true,
         };
@@ -196,12 +196,12 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         {
             Stroke = Theme.Current.Accent,
             StrokeThickness = 1,
-            BackgroundColor = Theme.Current.PageBg.WithAlpha(0.85f),
+            BackgroundColor = Theme.Current.PageBg.WithAlpha(CardBackgroundAlpha),
             StrokeShape = new RoundRectangle { CornerRadius = 8 },
             Content = susun,
             IsVisible = false,
-            WidthRequest = 480 * 0.72,
-            HeightRequest = 252 + 32,
+            WidthRequest = CardWidth,
+            HeightRequest = CardHeight,
             HorizontalOptions = LayoutOptions.Start,
             VerticalOptions = LayoutOptions.Start,
             TranslationX = 24,
@@ -264,14 +264,14 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         // Without a MemoryMeterPage, the default is 350, the same as the initial layout height. A
         // height that has not changed returns early, so the three sizes are not reassigned when
         // nothing moved.
-        double diinginkan = meter?.TinggiIsiDiinginkan ?? 350;
+        double diinginkan = meter?.TinggiIsiDiinginkan ?? CardContentHeight;
         if (bannerContent.HeightRequest == diinginkan) return;
 
         bannerContent.HeightRequest = diinginkan;
         // These keep the same 0.72 scale and the 32 header allowance as BuildDetailPanel. For
         // example, 400 becomes 288 for the grid and 320 for the border.
-        bannerGrid.HeightRequest = diinginkan * 0.72;
-        bannerBorder.HeightRequest = diinginkan * 0.72 + 32;
+        bannerGrid.HeightRequest = diinginkan * CardScale;
+        bannerBorder.HeightRequest = diinginkan * CardScale + 32;
     }
 
     private static void NotifyAppearing(ContentPage? halaman)
