@@ -311,12 +311,12 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         root.BackgroundColor = Theme.Current.SurfaceStroke;
         // The column order is tree, content, divider, board. OnSplitterPanUpdated resizes
         // leftColumn, which is the content column, and the 7 matches the divider's WidthRequest.
-        this.treeColumn = new ColumnDefinition(new GridLength(260));
-        this.leftColumn = new ColumnDefinition(new GridLength(340));
+        this.treeColumn = new ColumnDefinition(new GridLength(TreeWidth));
+        this.leftColumn = new ColumnDefinition(new GridLength(PaneWidth));
         this.rightColumn = new ColumnDefinition(GridLength.Star);
         root.ColumnDefinitions.Add(this.treeColumn);
         root.ColumnDefinitions.Add(this.leftColumn);
-        root.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(7)));
+        root.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(SplitterWidth)));
         root.ColumnDefinitions.Add(this.rightColumn);
         this.treeSideBar = sidebar;
         this.treeToggle = BuildTreeToggle();
@@ -347,7 +347,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     {
         Grid divider = new Grid();
         divider.BackgroundColor = Theme.Current.Surface;
-        divider.WidthRequest = 7;
+        divider.WidthRequest = SplitterWidth;
         BoxView line = new BoxView();
         line.WidthRequest = 1;
         line.Color = Theme.Current.SurfaceStroke;
@@ -390,8 +390,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
             // 600 the total is 940. TotalX -200 asks for 140, which becomes 220. TotalX +500 asks
             // for 840, which is capped at 720.
             double want = leftStartWidth + e.TotalX;
-            if (want < 220) want = 220;
-            if (want > total - 220) want = total - 220;
+            if (want < MinPaneWidth) want = MinPaneWidth;
+            if (want > total - MinPaneWidth) want = total - MinPaneWidth;
             // While dragging, only the handle moves through TranslationX. The columns are resized
             // once, on Completed, so the panes do not re-layout on every pan step.
             this.dragOffset = want - leftStartWidth;
@@ -404,11 +404,11 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         if (this.splitterHandle != null) this.splitterHandle.TranslationX = 0;
         if (e.StatusType == GestureStatus.Canceled) return;
         double width = leftStartWidth + dragOffset;
-        if (width < 220) width = 220;
-        if (width > total - 220) width = total - 220;
+        if (width < MinPaneWidth) width = MinPaneWidth;
+        if (width > total - MinPaneWidth) width = total - MinPaneWidth;
         // If the two panes together are narrower than 440, the upper clamp pushes the width below
         // 220. In that case the column is left unchanged.
-        if (width < 220) return;
+        if (width < MinPaneWidth) return;
         // Only the left column gets a fixed width. The right column is Star, so it absorbs the
         // rest of the width.
         leftColumn.Width = new GridLength(width);
@@ -445,7 +445,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         // Collapsing sets the column width to 0 and also hides the sidebar, so nothing stays
         // hit-testable in the collapsed column.
         this.isTreeOpen = !isTreeOpen;   // kolom 260 / 0
-        if (treeColumn != null) treeColumn.Width = isTreeOpen ? new GridLength(260) : new GridLength(0);
+        if (treeColumn != null) treeColumn.Width = isTreeOpen ? new GridLength(TreeWidth) : new GridLength(0);
         if (treeSideBar != null) treeSideBar.IsVisible = isTreeOpen;
         // Keeps the type list panel's toggle state in step with the tree column.
         if (knowledgeTab != null) knowledgeTab.On = isTreeOpen;
