@@ -481,7 +481,7 @@ public sealed partial class DetailHpPage
         boardDrawable.KartuTerpaku = null;
         boardDrawable.KomponenSorot = null;
         boardDrawable.PosisiKursor = null;
-        BuildNetSelection((IList<NetInfo>)null);
+        BuildNetSelection(null);
         // This is cleared so that a resize before a successful fit still triggers one.
         boardDirty = false;
 
@@ -749,7 +749,7 @@ public sealed partial class DetailHpPage
             return;
         }
 
-        BuildNetSelection((IList<NetInfo>)null);
+        BuildNetSelection(null);
         boardDrawable.SelectedPad = null;
         boardDrawable.CabutPilIc();
 

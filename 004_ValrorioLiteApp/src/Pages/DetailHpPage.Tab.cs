@@ -738,7 +738,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		else if (kind == 2 && list != null && list.Count > 0)
 		{
 			// Several nets are joined with U+0001 into one argument for sorotLuar.
-			highlightCall = "sorotLuar(" + EscapeScriptArg(string.Join("\u0001", (IEnumerable<string>)list)) + ",'');";
+			highlightCall = "sorotLuar(" + EscapeScriptArg(string.Join("\u0001", list)) + ",'');";
 		}
 		else if (kind == 3 && text.Length > 0)
 		{
