@@ -105,14 +105,14 @@ public sealed partial class DetailHpPage
             .ConfigureAwait(true);
     }
 
-    /// <summary>Susun indeks SoC untuk katalog <see cref="target"/> di latar belakang.</summary>
-    private sealed class CaptureHolder
+    /// <summary>Susun indeks SoC untuk katalog <see cref="catalog"/> di latar belakang.</summary>
+    private sealed class SocIndexJob
     {
-        public object target;
+        public object catalog;
 
         internal void Run()
         {
-            IndeksSoc.Susun(target, SumberKonten.TeksDaftarSoc(), KatalogPapan.JalurPapan());
+            IndeksSoc.Susun(catalog, SumberKonten.TeksDaftarSoc(), KatalogPapan.JalurPapan());
         }
     }
 
@@ -137,12 +137,12 @@ public sealed partial class DetailHpPage
     }
 
     /// <summary>Chip berkas skema: muat dan tampilkan skemanya.</summary>
-    private sealed class NetTapHandler
+    private sealed class SchematicChipTapHandler
     {
         public DetailHpPage page;
-        public NetEntry preview;
+        public NetEntry entry;
 
-        internal void OnTapped(object sender, TappedEventArgs e) => _ = page.LoadSchematicChipAsync(preview);
+        internal void OnTapped(object sender, TappedEventArgs e) => _ = page.LoadSchematicChipAsync(entry);
     }
 
     /// <summary>Roda mouse di atas papan: zoom di titik kursor, satu takik (120) = ×ScaleFactor.</summary>

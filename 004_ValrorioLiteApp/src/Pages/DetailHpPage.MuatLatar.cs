@@ -52,15 +52,15 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     /// <summary>Muat di latar belakang, lalu segarkan indeks dan baris bila permintaan masih yang terbaru.</summary>
     private async void LoadBoardAsync(object token)
     {
-        var holder = new CaptureHolder();
-        holder.target = token;
+        var job = new SocIndexJob();
+        job.catalog = token;
         try
         {
             try
             {
                 // ConfigureAwait(true) resumes on the captured context, so the refresh below runs
                 // on the UI thread.
-                await Task.Run(holder.Run).ConfigureAwait(true);
+                await Task.Run(job.Run).ConfigureAwait(true);
             }
             catch (Exception)
             {
@@ -75,7 +75,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 
         // Only the latest request may refresh the view; an older load that finishes after a newer
         // one has replaced pendingState returns here without touching the index or rows.
-        if (!ReferenceEquals(pendingState, holder.target))
+        if (!ReferenceEquals(pendingState, job.catalog))
             return;
 
         try

@@ -323,10 +323,10 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     {
         // The same NetEntry object goes to the tap handler, into groupChips and back to the
         // caller, so later changes to it are seen by all three.
-        NetTapHandler handler = new()
+        SchematicChipTapHandler handler = new()
         {
             page = this,
-            preview = new NetEntry { url = url },
+            entry = new NetEntry { url = url },
         };
         Label label = new()
         {
@@ -348,11 +348,11 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         TapGestureRecognizer tap = new();
         tap.Tapped += handler.OnTapped;
         chip.GestureRecognizers.Add(tap);
-        handler.preview.border = chip;
-        groupChips.Add(handler.preview);
+        handler.entry.border = chip;
+        groupChips.Add(handler.entry);
         // chipRow must already exist here. It is created in BuildNetListPanel.
         chipRow.Add(chip);
-        return handler.preview;
+        return handler.entry;
     }
 
     static string ShortFileName(string url)
