@@ -25,24 +25,24 @@ public sealed partial class DetailHpPage
         // The key is the marker the view keeps for what it already shows; equal means this title
         // and package are mounted, so nothing reloads.
         if (string.Equals(view.PapanTerpasang, key, StringComparison.Ordinal)) return;
-        int revision = ++clearCount;
+        int revision = ++multilayerRevision;
         try
         {
-            // Summary records which package path entry.package came from; a changed Detail path
+            // PackagePath records which package path entry.package came from; a changed Detail path
             // forces a fresh fetch even when a package is cached.
             if (entry.package == null
-                || !string.Equals(entry.Summary, packagePath,
+                || !string.Equals(entry.PackagePath, packagePath,
                     StringComparison.OrdinalIgnoreCase))
             {
                 PaketPapan paket = await MlPaket.AmbilPaketAsync(
                     view, entry.Title, packagePath);
                 if (paket == null) return;
-                // The package load awaited; a newer refresh bumped clearCount or the tab was
+                // The package load awaited; a newer refresh bumped multilayerRevision or the tab was
                 // closed meanwhile, so storing this package would attach it to a stale or dead
                 // entry.
-                if (revision != clearCount || !openTabs.Contains(entry)) return;
+                if (revision != multilayerRevision || !openTabs.Contains(entry)) return;
                 entry.package = paket;
-                entry.Summary = packagePath;
+                entry.PackagePath = packagePath;
             }
             await MlPaket.BukaDariPaketAsync(
                 view, entry.Title, packagePath, entry.package);
@@ -68,7 +68,7 @@ public sealed partial class DetailHpPage
             loadTask = LoadRemotePackageAsync(folder, fileName);
             packageTasks[cacheKey] = loadTask;
         }
-        // The catalog is captured before the await, so payload records the catalog that was
+        // The catalog is captured before the await, so sourceCatalog records the catalog that was
         // current when the load began.
         object sourceCatalog = SumberKonten.Katalog;
         PaketPapan paket;
@@ -88,7 +88,7 @@ public sealed partial class DetailHpPage
         if (tab != null && paket != null && tab.secondaryPackage == null)
         {
             tab.secondaryPackage = paket;
-            tab.payload = sourceCatalog;
+            tab.sourceCatalog = sourceCatalog;
         }
         // If another caller filled the tab first, its package wins so every caller gets the same
         // instance.
@@ -112,8 +112,8 @@ public sealed partial class DetailHpPage
         if (!await loadGate.WaitAsync(20000).ConfigureAwait(true))
             throw new TimeoutException(
                 "The board package is still being opened by another task ("
-                + emptyValueText + ").");
-        emptyValueText = boardKey + " " + DateTime.Now.ToString("HH:mm:ss");
+                + loadGateHolder + ").");
+        loadGateHolder = boardKey + " " + DateTime.Now.ToString("HH:mm:ss");
         try
         {
             // Checked again inside the gate: the task that held the gate may have just opened this
@@ -128,7 +128,7 @@ public sealed partial class DetailHpPage
         {
             // Reset in finally so a failed open does not leave a stale board name for the next
             // timeout message.
-            emptyValueText = "-";
+            loadGateHolder = "-";
             loadGate.Release();
         }
         // True only if the service really switched to this board; an open that returned without
@@ -143,14 +143,14 @@ public sealed partial class DetailHpPage
     {
         string selectedType = highlightedPath == null ? "" : highlightedPath;
         if (selectedType.Length > 0
-            && string.Equals(currentNetName, selectedType,
+            && string.Equals(schematicListType, selectedType,
                 StringComparison.OrdinalIgnoreCase))
             return;
         ParkActiveTab();
         // Each start takes a new generation; after the package await, a mismatch means a newer
         // selection superseded this one and its results are dropped.
         int revision = ++loadGeneration;
-        if (string.IsNullOrEmpty(pendingSubKey) || string.IsNullOrEmpty(pendingExtra))
+        if (string.IsNullOrEmpty(highlightedGroup) || string.IsNullOrEmpty(highlightedItem))
         {
             SetProgress(false, "");
             diagramStatusLabel.Text = Bahasa.Translate(
@@ -163,14 +163,14 @@ public sealed partial class DetailHpPage
         if (parked != null)
         {
             diagramStatusLabel.Text = "";
-            await LoadNetAsync(parked).ConfigureAwait(true);
+            await LoadSchematicChipAsync(parked).ConfigureAwait(true);
             return;
         }
         try
         {
             SetProgress(true, Bahasa.Translate("Menyiapkan skema…"));
             diagramStatusLabel.Text = Bahasa.Translate("Menyiapkan skema…");
-            PaketPapan paket = await LoadPackageAsync(pendingSubKey, pendingExtra)
+            PaketPapan paket = await LoadPackageAsync(highlightedGroup, highlightedItem)
                 .ConfigureAwait(true);
             if (revision != loadGeneration) return;
             IList<string> schemas = paket == null
@@ -200,7 +200,7 @@ public sealed partial class DetailHpPage
             NetEntry first = null;
             for (int i = 0; i < schemas.Count; i++)
             {
-                NetEntry item = AddNetItem(schemas[i]);
+                NetEntry item = AddSchematicChip(schemas[i]);
                 // first falls back to the first added item when no schema is preferred.
                 if (first == null
                     || string.Equals(schemas[i], preferred,
@@ -209,11 +209,11 @@ public sealed partial class DetailHpPage
             }
             // Current names are set only after the list is built, so a failure above lets the same
             // type be retried.
-            currentNetName = selectedType;
-            currentTabName = pendingSubKey;
-            currentTabSubtitle = pendingExtra;
+            schematicListType = selectedType;
+            schematicListGroup = highlightedGroup;
+            schematicListItem = highlightedItem;
             diagramStatusLabel.Text = "";
-            await LoadNetAsync(first).ConfigureAwait(true);
+            await LoadSchematicChipAsync(first).ConfigureAwait(true);
         }
         catch (Exception ex)
         {
@@ -226,11 +226,11 @@ public sealed partial class DetailHpPage
     /// <summary>
     /// Memastikan WebView2 siap dan host skema lokal sudah dipetakan.
     /// </summary>
-    private async Task<bool> CheckNetAvailableAsync(NetEntry host)
+    private async Task<bool> EnsureWebViewReadyAsync(NetEntry host)
     {
-        // hasError is used here as the ready flag: true once setup succeeded, so later calls
+        // isWebViewReady turns true once setup succeeded, so later calls
         // return at once.
-        if (host.hasError) return true;
+        if (host.isWebViewReady) return true;
         Microsoft.UI.Xaml.Controls.WebView2 webView =
             host.webView.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.WebView2;
         if (webView == null) return false;
@@ -248,12 +248,12 @@ public sealed partial class DetailHpPage
                 "valrorio-skema.local", PenampilSkema.Akar,
                 CoreWebView2HostResourceAccessKind.Allow);
             PenampilSkema.Layani(webView.CoreWebView2);
-            host.hasError = true;
+            host.isWebViewReady = true;
         }
         catch (Exception)
         {
         }
-        return host.hasError;
+        return host.isWebViewReady;
     }
 
     /// <summary>
@@ -261,16 +261,16 @@ public sealed partial class DetailHpPage
     /// </summary>
     private async void SetModeAsync(int revision)
     {
-        // scrollOffset counts mode switches; a newer switch during the await makes this one give
+        // modeSwitchGeneration counts mode switches; a newer switch during the await makes this one give
         // up.
-        int generation = ++scrollOffset;
+        int generation = ++modeSwitchGeneration;
         if (revision != detailLevel)
         {
             string typeSnapshot = highlightedPath;
             await RefreshPreviewAsync();
             // The switch is also dropped if the selected type changed while the view position was
             // read.
-            if (generation != scrollOffset
+            if (generation != modeSwitchGeneration
                 || !string.Equals(typeSnapshot, highlightedPath,
                     StringComparison.OrdinalIgnoreCase))
                 return;
@@ -294,8 +294,8 @@ public sealed partial class DetailHpPage
             || string.Equals(lastKey, entry.Code, StringComparison.OrdinalIgnoreCase))
             return;
         // Only three detail-level slots exist; the index is clamped to 0..2.
-        int index = Math.Clamp(hoveredPin, 0, 2);
-        int token = pageIndex;
+        int index = Math.Clamp(renderedDetailLevel, 0, 2);
+        int token = viewerPageToken;
         try
         {
             // The script answers only when the viewer page carries the current page token, so
@@ -322,10 +322,10 @@ public sealed partial class DetailHpPage
                 || zoom <= 0d)
                 return;
             // Stored only when all three values parse with invariant culture and zoom is positive.
-            entry.enabled[index] = true;
-            entry.xs[index] = zoom;
-            entry.ys[index] = panX;
-            entry.weights[index] = panY;
+            entry.hasPosition[index] = true;
+            entry.zooms[index] = zoom;
+            entry.panXs[index] = panX;
+            entry.panYs[index] = panY;
         }
         catch (Exception)
         {

@@ -25,12 +25,12 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private const double MinPaneWidth = 220d;
     private const double TreeWidth = 260d;
     private const double PaneWidth = 340d;
-    private const double PanelOpacity = 0.72;
-    private const double MinPanelHeight = 480d;
-    private const double MaxDialogHeight = 350d;
-    private const float DimmedOpacity = 0.85f;
-    private const double ChartWidth = 345.59999999999997;
-    private const double ChartHeight = 284d;
+    private const double CardScale = 0.72;
+    private const double CardContentWidth = 480d;
+    private const double CardContentHeight = 350d;
+    private const float CardBackgroundAlpha = 0.85f;
+    private const double CardWidth = 345.59999999999997;
+    private const double CardHeight = 284d;
     private const double ScaleFactor = 1.3924;
     private const float MaxFrequencyHz = 3200f;
     private const int PinLabelSize = 10;
@@ -39,16 +39,16 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private const int SpacingUnits = 2;
 
     // ---- Data ----
-    private bool isLoading;
+    private bool isFillingPicker;
     private object? pendingState;
     private bool isRefreshing;
     private View? contentRoot;
     private View? analysisPanel;
     private View? kamusPanelHost;
     private View? footerBar;
-    private Button? backButton;
-    private Button? forwardButton;
-    private Button? cameraTabButton;
+    private Button? powerSocTabButton;
+    private Button? transceiverTabButton;
+    private Button? uiCameraTabButton;
     private int activeMode;
     private BoardToolbar? boardController;
     private Border? blockDiagramTab;
@@ -66,10 +66,10 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private int viewMode;
     private bool isHandlingLink;
     private bool isApplyingHighlight;
-    private bool hasPinout;
+    private bool isRoutingSelection;
     private BerkasPmic.BoardDocument? currentPmicFile;
     private bool renderedInfoNetFlag;
-    private ThemeKind activeTheme;
+    private ThemeKind renderedTheme;
     private Grid? boardModePanel;
     private int detailLevel;
     private BerkasRf.Isi? currentRfFile;
@@ -77,12 +77,12 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private BoardData? boardData;
     private bool boardDirty;
     private int layoutStep;
-    private double dragStartWidth;
-    private double dragCurrentWidth;
+    private double panLastX;
+    private double panLastY;
     private View? rightPanel;
-    private IDispatcherTimer? animationTimer;
+    private IDispatcherTimer? searchDebounceTimer;
     private BerkasPmic.BoardDocument? pendingPmicFile;
-    private IDispatcherTimer? animationTimer2;
+    private IDispatcherTimer? flowAnimationTimer;
     private ComponentInfo? defaultComponent;
     private ColumnDefinition? leftColumn;
     private ColumnDefinition? rightColumn;
@@ -97,9 +97,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private int loadVersion;
     private Grid detailGrid;
     private View? emptyStateView;
-    private ContentPage? pmicPage;
-    private ContentPage? rfPage;
-    private ContentPage? kamusPage;
+    private ContentPage? diodeModePage;
+    private ContentPage? voltMeterPage;
+    private ContentPage? hostedMeterPage;
     private Border? bannerBorder;
     private ContentView? bannerContent;
     private Grid? bannerGrid;
@@ -107,17 +107,17 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private View? bannerView;
     private double zoomLevel;
     private double panOffsetY;
-    private bool isPanning;
+    private bool pointerDragAttached;
     private NetInfo? selectedNet;
-    private bool isHighlighting;
-    private object? hoveredItem;
+    private bool isCatalogLoading;
+    private object? wheelHandlerElement;
     private ContentView? multilayerHost;
-    private int clearCount;
-    private int hoverColumn;
+    private int multilayerRevision;
+    private int itemLoadVersion;
     private BoardEntry? activeTab;
-    private int resultCount;
-    private int scrollOffset;
-    private int pageIndex;
+    private int tabActivationGeneration;
+    private int modeSwitchGeneration;
+    private int viewerPageToken;
     private int highlightKind;
     private List<string>? highlightItems;
     private ScrollView? pinScroll;
@@ -138,10 +138,10 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     /// </summary>
     private readonly Dictionary<string, BerkasPmic.BoardDocument?> detailCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<string> recentBoards = new();
-    private readonly HashSet<string> favoriteTypes = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Picker brandPicker = new();
+    private readonly HashSet<string> typesWithoutDetail = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Picker vendorPicker = new();
     private readonly Picker familyPicker = new();
-    private readonly Picker boardPicker = new();
+    private readonly Picker chipsetPicker = new();
     private readonly Label titleLabel = new();
     private readonly Label warningLabel = new();
     private readonly Entry searchEntry = new();
@@ -157,31 +157,31 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     private readonly BoardDrawable boardDrawable = new();
     private readonly WebView datasheetWeb = new();
     private readonly List<NetEntry> groupChips = new();
-    private string currentNetName = "";
-    private string currentTabName = "";
-    private string currentTabSubtitle = "";
-    private readonly Dictionary<string, bool> expandedTypes = new(StringComparer.OrdinalIgnoreCase);
+    private string schematicListType = "";
+    private string schematicListGroup = "";
+    private string schematicListItem = "";
+    private readonly Dictionary<string, bool> schematicAvailability = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
-    /// A value of -1 means no pin is hovered. The same convention applies to activePinIndex.
+    /// A value of -1 means nothing has been rendered yet; reloadStep holds -1 when no reload runs.
     /// </summary>
-    private int hoveredPin = -1;
+    private int renderedDetailLevel = -1;
     private readonly Label diagramStatusLabel = new();
     private string focusKey = "";
-    private string lastSearchText = "";
-    private int activePinIndex = -1;
+    private string reloadBoardKey = "";
+    private int reloadStep = -1;
     private bool isTreeOpen = true;
     private string highlightedPath = "";
-    private string pendingSubKey = "";
-    private string pendingExtra = "";
+    private string highlightedGroup = "";
+    private string highlightedItem = "";
     private string lastKey = "";
     /// <summary>
     /// Initial and maximum count of 1, so at most one load holds the gate at a time.
     /// </summary>
     private readonly SemaphoreSlim loadGate = new(1, 1);
-    private string emptyValueText = "-";
-    private readonly Image boardImage = new();
-    private readonly Label boardImageLabel = new();
-    private readonly Border boardImageBorder = new();
+    private string loadGateHolder = "-";
+    private readonly Image connectionIcon = new();
+    private readonly Label connectionLabel = new();
+    private readonly Border connectionChip = new();
     private string pendingTitle = "";
     private readonly List<BoardEntry> openTabs = new();
     private readonly List<BoardEntry> boardCacheOrder = new();
@@ -311,12 +311,12 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         root.BackgroundColor = Theme.Current.SurfaceStroke;
         // The column order is tree, content, divider, board. OnSplitterPanUpdated resizes
         // leftColumn, which is the content column, and the 7 matches the divider's WidthRequest.
-        this.treeColumn = new ColumnDefinition(new GridLength(260));
-        this.leftColumn = new ColumnDefinition(new GridLength(340));
+        this.treeColumn = new ColumnDefinition(new GridLength(TreeWidth));
+        this.leftColumn = new ColumnDefinition(new GridLength(PaneWidth));
         this.rightColumn = new ColumnDefinition(GridLength.Star);
         root.ColumnDefinitions.Add(this.treeColumn);
         root.ColumnDefinitions.Add(this.leftColumn);
-        root.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(7)));
+        root.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(SplitterWidth)));
         root.ColumnDefinitions.Add(this.rightColumn);
         this.treeSideBar = sidebar;
         this.treeToggle = BuildTreeToggle();
@@ -347,7 +347,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     {
         Grid divider = new Grid();
         divider.BackgroundColor = Theme.Current.Surface;
-        divider.WidthRequest = 7;
+        divider.WidthRequest = SplitterWidth;
         BoxView line = new BoxView();
         line.WidthRequest = 1;
         line.Color = Theme.Current.SurfaceStroke;
@@ -390,8 +390,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
             // 600 the total is 940. TotalX -200 asks for 140, which becomes 220. TotalX +500 asks
             // for 840, which is capped at 720.
             double want = leftStartWidth + e.TotalX;
-            if (want < 220) want = 220;
-            if (want > total - 220) want = total - 220;
+            if (want < MinPaneWidth) want = MinPaneWidth;
+            if (want > total - MinPaneWidth) want = total - MinPaneWidth;
             // While dragging, only the handle moves through TranslationX. The columns are resized
             // once, on Completed, so the panes do not re-layout on every pan step.
             this.dragOffset = want - leftStartWidth;
@@ -404,11 +404,11 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         if (this.splitterHandle != null) this.splitterHandle.TranslationX = 0;
         if (e.StatusType == GestureStatus.Canceled) return;
         double width = leftStartWidth + dragOffset;
-        if (width < 220) width = 220;
-        if (width > total - 220) width = total - 220;
+        if (width < MinPaneWidth) width = MinPaneWidth;
+        if (width > total - MinPaneWidth) width = total - MinPaneWidth;
         // If the two panes together are narrower than 440, the upper clamp pushes the width below
         // 220. In that case the column is left unchanged.
-        if (width < 220) return;
+        if (width < MinPaneWidth) return;
         // Only the left column gets a fixed width. The right column is Star, so it absorbs the
         // rest of the width.
         leftColumn.Width = new GridLength(width);
@@ -423,7 +423,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 
     private View BuildTypeListPanel()
     {
-        return HandlePanel.Buat("Type List", this.isTreeOpen, true, new Action(this.ResetTabsRequested), out this.knowledgeTab, "list", 126d);
+        return HandlePanel.Buat("Type List", this.isTreeOpen, true, ToggleTreeRequested, out this.knowledgeTab, "list", 126d);
     }
 
     private View BuildTreeToggle()
@@ -435,7 +435,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         toggle.Add(new Label { Text = "▸", FontSize = 11, TextColor = Theme.Current.TextSecondary,
             HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center });
         TapGestureRecognizer tap = new TapGestureRecognizer();
-        tap.Tapped += OnResetTapped;
+        tap.Tapped += OnTreeToggleTapped;
         toggle.GestureRecognizers.Add(tap);
         return toggle;
     }
@@ -445,7 +445,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         // Collapsing sets the column width to 0 and also hides the sidebar, so nothing stays
         // hit-testable in the collapsed column.
         this.isTreeOpen = !isTreeOpen;   // kolom 260 / 0
-        if (treeColumn != null) treeColumn.Width = isTreeOpen ? new GridLength(260) : new GridLength(0);
+        if (treeColumn != null) treeColumn.Width = isTreeOpen ? new GridLength(TreeWidth) : new GridLength(0);
         if (treeSideBar != null) treeSideBar.IsVisible = isTreeOpen;
         // Keeps the type list panel's toggle state in step with the tree column.
         if (knowledgeTab != null) knowledgeTab.On = isTreeOpen;

@@ -193,9 +193,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         {
             available = SumberKonten.DaftarSkema(package).Count > 0;
             if (name.Length > 0)
-                expandedTypes[name] = available;
+                schematicAvailability[name] = available;
         }
-        else if (name.Length == 0 || !expandedTypes.TryGetValue(name, out available))
+        else if (name.Length == 0 || !schematicAvailability.TryGetValue(name, out available))
         {
             return;
         }
@@ -277,25 +277,25 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         if (progressLabel != null) progressLabel.Text = text;
     }
 
-    void ClearNetItems()
+    void ClearSchematicChips()
     {
         // Each clear produces a new generation value.
         loadGeneration++;
-        currentNetName = "";
+        schematicListType = "";
         pendingChip = null;
         // Detaches web views and chips while the entries are still in the list. Clearing the list
         // first would leave them attached to the layout.
-        BuildNetSelection(groupChips);
+        ReleaseChips(groupChips);
         groupChips.Clear();
         if (chipRow != null)
             chipRow.Clear();
     }
 
-    void BuildNetSelection(IList<NetEntry> entries)
+    void ReleaseChips(IList<NetEntry> entries)
     {
         for (int i = 0; i < entries.Count; i++)
         {
-            entries[i].isVisible = true;
+            entries[i].isReleased = true;
             WebView web = entries[i].webView;
             if (web != null)
             {
@@ -319,18 +319,18 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         }
     }
 
-    NetEntry AddNetItem(string url)
+    NetEntry AddSchematicChip(string url)
     {
         // The same NetEntry object goes to the tap handler, into groupChips and back to the
         // caller, so later changes to it are seen by all three.
-        NetTapHandler handler = new()
+        SchematicChipTapHandler handler = new()
         {
             page = this,
-            preview = new NetEntry { url = url },
+            entry = new NetEntry { url = url },
         };
         Label label = new()
         {
-            Text = ShortNetName(url),
+            Text = ShortFileName(url),
             FontSize = 10,
             FontAttributes = FontAttributes.Bold,
             VerticalOptions = LayoutOptions.Center,
@@ -348,14 +348,14 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         TapGestureRecognizer tap = new();
         tap.Tapped += handler.OnTapped;
         chip.GestureRecognizers.Add(tap);
-        handler.preview.border = chip;
-        groupChips.Add(handler.preview);
+        handler.entry.border = chip;
+        groupChips.Add(handler.entry);
         // chipRow must already exist here. It is created in BuildNetListPanel.
         chipRow.Add(chip);
-        return handler.preview;
+        return handler.entry;
     }
 
-    static string ShortNetName(string url)
+    static string ShortFileName(string url)
     {
         if (string.IsNullOrEmpty(url)) return "";
         int slash = url.LastIndexOf('/');
@@ -367,7 +367,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         return name;
     }
 
-    void RefreshNetItemStyles()
+    void RefreshSchematicChipStyles()
     {
         for (int i = 0; i < groupChips.Count; i++)
         {
@@ -396,8 +396,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         // match the last successful render, so the web view is not reloaded needlessly. Any change
         // in one of the five forces a rebuild.
         if (ReferenceEquals(currentPmicFile, pendingPmicFile)
-            && activeTheme == Theme.Kind
-            && hoveredPin == detailLevel
+            && renderedTheme == Theme.Kind
+            && renderedDetailLevel == detailLevel
             && ReferenceEquals(currentRfFile, rf)
             && renderedInfoNetFlag == InfoNet.Aktif)
             return;
@@ -411,8 +411,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
             html = InjectTabScript(html);
             datasheetWeb.Source = new HtmlWebViewSource { Html = html };
             currentPmicFile = pendingPmicFile;
-            activeTheme = Theme.Kind;
-            hoveredPin = detailLevel;
+            renderedTheme = Theme.Kind;
+            renderedDetailLevel = detailLevel;
             currentRfFile = rf;
             // These five values are stored only after a successful render, so a failed render is
             // tried again on the next call.
@@ -534,17 +534,17 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 
     View BuildFilterPanel()
     {
-        StylePicker(brandPicker, "Vendor");
+        StylePicker(vendorPicker, "Vendor");
         StylePicker(familyPicker, Bahasa.Translate("Keluarga"));
-        StylePicker(boardPicker, "Chipset");
-        brandPicker.SelectedIndexChanged += OnPageAppearing;
-        familyPicker.SelectedIndexChanged += OnPageRefresh;
-        boardPicker.SelectedIndexChanged += OnSizeChanged;
+        StylePicker(chipsetPicker, "Chipset");
+        vendorPicker.SelectedIndexChanged += OnVendorPickerChanged;
+        familyPicker.SelectedIndexChanged += OnFamilyPickerChanged;
+        chipsetPicker.SelectedIndexChanged += OnChipsetPickerChanged;
 
         VerticalStackLayout filters = new()
         {
             Spacing = 0,
-            Children = { brandPicker, familyPicker, boardPicker },
+            Children = { vendorPicker, familyPicker, chipsetPicker },
             IsVisible = false,
         };
         // The hidden filter stack doubles as the empty-state view.

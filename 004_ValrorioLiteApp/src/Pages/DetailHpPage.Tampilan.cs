@@ -19,9 +19,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     {
         // Picks that arrive while the content is hidden are dropped.
         if (contentRoot == null || !contentRoot.IsVisible) { return; }
-        // hasPinout stays true only for the length of this routing. The finally block clears it
+        // isRoutingSelection stays true only for the length of this routing. The finally block clears it
         // even when a panel throws, and that exception is swallowed.
-        hasPinout = true;
+        isRoutingSelection = true;
         try
         {
             if (TrySelectNet(component, net, true)) { return; }
@@ -41,7 +41,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         }
         finally
         {
-            hasPinout = false;
+            isRoutingSelection = false;
         }
     }
 
@@ -108,15 +108,15 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
             // Both fields hold the last cumulative TotalX and TotalY, so only the change since the
             // previous Running event is added. For example, TotalX going from 30 to 45 moves
             // OffsetX by 15.
-            dragStartWidth = 0d;
-            dragCurrentWidth = 0d;
+            panLastX = 0d;
+            panLastY = 0d;
             return;
         }
         if (e.StatusType != GestureStatus.Running) { return; }
-        boardDrawable.OffsetX += (float)(e.TotalX - dragStartWidth);
-        boardDrawable.OffsetY += (float)(e.TotalY - dragCurrentWidth);
-        dragStartWidth = e.TotalX;
-        dragCurrentWidth = e.TotalY;
+        boardDrawable.OffsetX += (float)(e.TotalX - panLastX);
+        boardDrawable.OffsetY += (float)(e.TotalY - panLastY);
+        panLastX = e.TotalX;
+        panLastY = e.TotalY;
         boardView.Invalidate();
     }
 
@@ -131,7 +131,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 
     private void WireHandlers()
     {
-        boardView.HandlerChanged += new EventHandler(AttachWheelHandler);
+        boardView.HandlerChanged += AttachWheelHandler;
     }
 
     private float ComputeFitScale()
@@ -371,20 +371,20 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         boardDrawable.AliranNyala = on;
         if (!on)
         {
-            if (animationTimer2 != null && animationTimer2.IsRunning) { animationTimer2.Stop(); }
+            if (flowAnimationTimer != null && flowAnimationTimer.IsRunning) { flowAnimationTimer.Stop(); }
             // Stopping resets the phase, so the next start begins from 0.
             boardDrawable.FaseAliran = 0f;
             return;
         }
-        if (animationTimer2 == null)
+        if (flowAnimationTimer == null)
         {
-            animationTimer2 = Dispatcher.CreateTimer();
+            flowAnimationTimer = Dispatcher.CreateTimer();
             // A tick every 33 ms gives about 30 frames per second. The timer is made once and
             // reused.
-            animationTimer2.Interval = TimeSpan.FromMilliseconds(33);
-            animationTimer2.Tick += new EventHandler(OnAnimationTick);
+            flowAnimationTimer.Interval = TimeSpan.FromMilliseconds(33);
+            flowAnimationTimer.Tick += OnFlowAnimationTick;
         }
-        if (!animationTimer2.IsRunning) { animationTimer2.Start(); }
+        if (!flowAnimationTimer.IsRunning) { flowAnimationTimer.Start(); }
     }
 
     private void LoadPmicFile(BerkasPmic.BoardDocument document)
@@ -432,11 +432,11 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 
     private View BuildTabButtons()
     {
-        backButton = CreateTabButton("Power & SoC");
-        forwardButton = CreateTabButton("Transceiver");
-        cameraTabButton = CreateTabButton("UI & Camera");
-        backButton.Clicked += new EventHandler(OnModeCompactClicked); forwardButton.Clicked += new EventHandler(OnModeDetailClicked); cameraTabButton.Clicked += new EventHandler(OnModeFullClicked);
-        return new HorizontalStackLayout { Spacing = 6, Padding = new Thickness(10, 8, 10, 0), Children = { backButton, forwardButton, cameraTabButton } };
+        powerSocTabButton = CreateTabButton("Power & SoC");
+        transceiverTabButton = CreateTabButton("Transceiver");
+        uiCameraTabButton = CreateTabButton("UI & Camera");
+        powerSocTabButton.Clicked += OnPowerSocTabClicked; transceiverTabButton.Clicked += OnTransceiverTabClicked; uiCameraTabButton.Clicked += OnUiCameraTabClicked;
+        return new HorizontalStackLayout { Spacing = 6, Padding = new Thickness(10, 8, 10, 0), Children = { powerSocTabButton, transceiverTabButton, uiCameraTabButton } };
     }
 
     private void SetMode(int mode)
@@ -479,9 +479,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         if (footerBar != null) { footerBar.IsVisible = visible; }
         SetViewVisible(analysisPanel, visible && activeMode == 1);
         SetViewVisible(kamusPanelHost, visible && activeMode == 2);
-        if (backButton != null) { StyleTabButton(backButton, activeMode == 0); }
-        if (forwardButton != null) { StyleTabButton(forwardButton, activeMode == 1); }
-        if (cameraTabButton != null) { StyleTabButton(cameraTabButton, activeMode == 2); }
+        if (powerSocTabButton != null) { StyleTabButton(powerSocTabButton, activeMode == 0); }
+        if (transceiverTabButton != null) { StyleTabButton(transceiverTabButton, activeMode == 1); }
+        if (uiCameraTabButton != null) { StyleTabButton(uiCameraTabButton, activeMode == 2); }
     }
 
     private static void SetViewVisible(View view, bool visible)
@@ -545,8 +545,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
     {
         if (entry == null) { return; }
         highlightedPath = entry.Code;
-        pendingSubKey = entry.Title;
-        pendingExtra = entry.Subtitle;
+        highlightedGroup = entry.Title;
+        highlightedItem = entry.Subtitle;
         if (viewMode != 1) { SetViewMode(1); }
         RebuildRows();
         LoadItemAsync(entry);
@@ -577,7 +577,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
             multilayerHost.Content = null;
             multilayerHost.IsVisible = false;
         }
-        clearCount++;
+        multilayerRevision++;
     }
 
     private View BuildTabStrip()
@@ -639,7 +639,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         bool hasTabs = openTabs.Count > 0;
         summaryGrid.IsVisible = hasTabs;
         if (closeAllControl != null) { closeAllControl.IsVisible = hasTabs; }
-        if (tabRow != null) { tabRow.Height = new GridLength(hasTabs ? 42 : 0); }
+        if (tabRow != null) { tabRow.Height = new GridLength(hasTabs ? HeaderHeight : 0); }
         ScrollSelectedIntoView();
     }
 

@@ -16,18 +16,18 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
 {
     private View BuildConnectionChip()
     {
-        boardImage.Aspect = Aspect.Center;
-        boardImage.WidthRequest = 18;
-        boardImage.HeightRequest = 18;
-        boardImage.InputTransparent = true;
-        boardImage.VerticalOptions = LayoutOptions.Center;
+        connectionIcon.Aspect = Aspect.Center;
+        connectionIcon.WidthRequest = 18;
+        connectionIcon.HeightRequest = 18;
+        connectionIcon.InputTransparent = true;
+        connectionIcon.VerticalOptions = LayoutOptions.Center;
 
-        boardImageLabel.FontSize = 11;
-        boardImageLabel.FontAttributes = FontAttributes.Bold;
-        boardImageLabel.CharacterSpacing = 0.5;
-        boardImageLabel.LineBreakMode = LineBreakMode.TailTruncation;
-        boardImageLabel.InputTransparent = true;
-        boardImageLabel.VerticalOptions = LayoutOptions.Center;
+        connectionLabel.FontSize = 11;
+        connectionLabel.FontAttributes = FontAttributes.Bold;
+        connectionLabel.CharacterSpacing = 0.5;
+        connectionLabel.LineBreakMode = LineBreakMode.TailTruncation;
+        connectionLabel.InputTransparent = true;
+        connectionLabel.VerticalOptions = LayoutOptions.Center;
 
         var visual = new Grid
         {
@@ -40,26 +40,26 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
                 new ColumnDefinition(GridLength.Star),
             },
         };
-        visual.Add(boardImage, 0, 0);
-        visual.Add(boardImageLabel, 1, 0);
+        visual.Add(connectionIcon, 0, 0);
+        visual.Add(connectionLabel, 1, 0);
 
-        boardImageBorder.StrokeThickness = 0;
-        boardImageBorder.Padding = new Thickness(0);
-        boardImageBorder.Margin = new Thickness(6, 0, 6, 6);
-        boardImageBorder.StrokeShape = new RoundRectangle { CornerRadius = 4 };
-        boardImageBorder.Content = visual;
+        connectionChip.StrokeThickness = 0;
+        connectionChip.Padding = new Thickness(0);
+        connectionChip.Margin = new Thickness(6, 0, 6, 6);
+        connectionChip.StrokeShape = new RoundRectangle { CornerRadius = 4 };
+        connectionChip.Content = visual;
 
         var ketuk = new TapGestureRecognizer();
         ketuk.Tapped += SiklusParitBebanKetuk;
-        boardImageBorder.GestureRecognizers.Add(ketuk);
+        connectionChip.GestureRecognizers.Add(ketuk);
 
         UpdateConnectionStatus();
-        return boardImageBorder;
+        return connectionChip;
     }
 
     private void UpdateConnectionStatus()
     {
-        if (boardImageBorder is null) return;
+        if (connectionChip is null) return;
         bool jalan = false;
         try
         {
@@ -73,16 +73,16 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         Color bg = jalan ? Theme.Current.Accent : Theme.Current.Control;
         Color fg = jalan ? Theme.Current.PageBg : Theme.Current.TextSecondary;
 
-        boardImageBorder.BackgroundColor = bg;
-        boardImageLabel.TextColor = fg;
-        boardImage.Source = new FontImageSource
+        connectionChip.BackgroundColor = bg;
+        connectionLabel.TextColor = fg;
+        connectionIcon.Source = new FontImageSource
         {
             FontFamily = "FluentUI",
             Glyph      = "\uEDD0",
             Size       = 18,
             Color      = fg,
         };
-        boardImageLabel.Text = jalan
+        connectionLabel.Text = jalan
             ? "VALRORIO DEVICE CONNECTED"
             : "CONNECT VALRORIO DEVICE";
     }
@@ -91,27 +91,27 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
     {
         // If no page is hosted, this reports ready. TegakkanKonfigurasi instead reports false when
         // nothing is hosted.
-        var jeda = kamusPage as Valrorio.Lite.App.Services.IJedaSiap;
+        var jeda = hostedMeterPage as Valrorio.Lite.App.Services.IJedaSiap;
         return jeda == null || jeda.JedaSiap();
     }
 
     public string JedaMenunggu()
     {
-        var jeda = kamusPage as Valrorio.Lite.App.Services.IJedaSiap;
+        var jeda = hostedMeterPage as Valrorio.Lite.App.Services.IJedaSiap;
         if (jeda != null) return jeda.JedaMenunggu();
         return "";
     }
 
     public int PeriodeDituntutUs()
     {
-        var jeda = kamusPage as Valrorio.Lite.App.Services.IJedaSiap;
+        var jeda = hostedMeterPage as Valrorio.Lite.App.Services.IJedaSiap;
         if (jeda != null) return jeda.PeriodeDituntutUs();
         return 0;
     }
 
     public bool TegakkanKonfigurasi()
     {
-        var jeda = kamusPage as Valrorio.Lite.App.Services.IJedaSiap;
+        var jeda = hostedMeterPage as Valrorio.Lite.App.Services.IJedaSiap;
         return jeda != null && jeda.TegakkanKonfigurasi();
     }
 
@@ -135,7 +135,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
             BackgroundColor = Theme.Current.AccentDeep,
             TextColor       = Theme.Current.AccentText,
         };
-        tutup.Clicked += (_, _) => DetachBoard();
+        tutup.Clicked += (_, _) => CloseMeterCard();
 
         var header = new Grid
         {
@@ -164,18 +164,18 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         // that size, because scaling does not shrink the layout box.
         bannerContent = new ContentView
         {
-            WidthRequest = 480,
-            HeightRequest = 350,
+            WidthRequest = CardContentWidth,
+            HeightRequest = CardContentHeight,
             HorizontalOptions = LayoutOptions.Start,
             VerticalOptions = LayoutOptions.Start,
             AnchorX = 0,
             AnchorY = 0,
-            Scale = 0.72,
+            Scale = CardScale,
         };
 
         bannerGrid = new Grid
         {
-            WidthRequest = 480 * 0.72,
+            WidthRequest = CardWidth,
             HeightRequest = 252,
             IsClippedToBounds = true,
         };
@@ -196,12 +196,12 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         {
             Stroke = Theme.Current.Accent,
             StrokeThickness = 1,
-            BackgroundColor = Theme.Current.PageBg.WithAlpha(0.85f),
+            BackgroundColor = Theme.Current.PageBg.WithAlpha(CardBackgroundAlpha),
             StrokeShape = new RoundRectangle { CornerRadius = 8 },
             Content = susun,
             IsVisible = false,
-            WidthRequest = 480 * 0.72,
-            HeightRequest = 252 + 32,
+            WidthRequest = CardWidth,
+            HeightRequest = CardHeight,
             HorizontalOptions = LayoutOptions.Start,
             VerticalOptions = LayoutOptions.Start,
             TranslationX = 24,
@@ -213,10 +213,10 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
 
     private void AttachPointerDrag(View penjaga)
     {
-        // isPanning is set once and never cleared here, so the pointer handlers are attached at
+        // pointerDragAttached is set once and never cleared here, so the pointer handlers are attached at
         // most once. HandlerChanged can fire again, for example when the handler is recreated, and
         // that new platform view then gets no handlers.
-        if (isPanning) return;
+        if (pointerDragAttached) return;
 
         var elemen =
             (penjaga.Handler as IElementHandler)?.PlatformView
@@ -225,7 +225,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         // pan gesture drags the card.
         if (elemen == null) return;
 
-        isPanning = true;
+        pointerDragAttached = true;
 
         elemen.PointerPressed     += OnPointerPressed;
         elemen.PointerMoved       += OnPointerMoved;
@@ -233,21 +233,21 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         elemen.PointerCaptureLost += OnPointerCanceled;
     }
 
-    private void DetachBoard()
+    private void CloseMeterCard()
     {
         if (bannerBorder != null) bannerBorder.IsVisible = false;
-        if (kamusPage == null) return;
+        if (hostedMeterPage == null) return;
         // Order matters. The hosted page is told it is disappearing first. Next the card releases
-        // bannerView, and only then is bannerView handed back to kamusPage.Content, so the view
-        // never has two parents at once. When kamusPage is null, only the card is hidden.
-        NotifyDisappearing(kamusPage);
+        // bannerView, and only then is bannerView handed back to hostedMeterPage.Content, so the view
+        // never has two parents at once. When hostedMeterPage is null, only the card is hidden.
+        NotifyDisappearing(hostedMeterPage);
         if (bannerContent != null) bannerContent.Content = null;
         if (bannerView != null)
         {
-            kamusPage.Content = bannerView;
+            hostedMeterPage.Content = bannerView;
             bannerView = null;
         }
-        kamusPage = null;
+        hostedMeterPage = null;
     }
 
     private void AttachHeightListener(ContentPage? halaman)
@@ -264,14 +264,14 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         // Without a MemoryMeterPage, the default is 350, the same as the initial layout height. A
         // height that has not changed returns early, so the three sizes are not reassigned when
         // nothing moved.
-        double diinginkan = meter?.TinggiIsiDiinginkan ?? 350;
+        double diinginkan = meter?.TinggiIsiDiinginkan ?? CardContentHeight;
         if (bannerContent.HeightRequest == diinginkan) return;
 
         bannerContent.HeightRequest = diinginkan;
         // These keep the same 0.72 scale and the 32 header allowance as BuildDetailPanel. For
         // example, 400 becomes 288 for the grid and 320 for the border.
-        bannerGrid.HeightRequest = diinginkan * 0.72;
-        bannerBorder.HeightRequest = diinginkan * 0.72 + 32;
+        bannerGrid.HeightRequest = diinginkan * CardScale;
+        bannerBorder.HeightRequest = diinginkan * CardScale + 32;
     }
 
     private static void NotifyAppearing(ContentPage? halaman)
@@ -329,7 +329,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
                 Warna     = ToHexColor(BoardDrawable.WarnaNet(0)),
             });
         }
-        SetNetPapan.Pasang(boardData != null ? boardData.Name : "", pendingSubKey, pendingExtra, "", daftar);
+        SetNetPapan.Pasang(boardData != null ? boardData.Name : "", highlightedGroup, highlightedItem, "", daftar);
         PilihanSolusi.PasangMode(2);
     }
 
@@ -342,8 +342,8 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         // The push is skipped only when the name, ignoring case, the brand and the type all match
         // what is already shown. This avoids re-pushing on every check.
         if (string.Equals(aktif, tampil, StringComparison.OrdinalIgnoreCase) &&
-            SetNetPapan.Merek == pendingSubKey &&
-            SetNetPapan.Tipe == pendingExtra) return;
+            SetNetPapan.Merek == highlightedGroup &&
+            SetNetPapan.Tipe == highlightedItem) return;
         PushNetSelection();
     }
 
@@ -437,25 +437,25 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         RebuildRows();
         if (viewMode == 0 && currentPmicFile != null && renderedInfoNetFlag != InfoNet.Aktif)
             RenderDiagram();
-        if (!ModeMl && highlightedPath.Length > 0 && pendingSubKey.Length > 0 && pendingExtra.Length > 0 &&
+        if (!ModeMl && highlightedPath.Length > 0 && highlightedGroup.Length > 0 && highlightedItem.Length > 0 &&
             !string.Equals(focusKey, highlightedPath, StringComparison.OrdinalIgnoreCase))
         {
-            ReloadBoardAsync(pendingSubKey, pendingExtra, highlightedPath);
+            ReloadBoardAsync(highlightedGroup, highlightedItem, highlightedPath);
         }
     }
 
     protected override void OnDisappearing()
     {
         base.OnDisappearing();
-        // The hosted page is given back before shared state is emptied. DetachBoard sends it its
+        // The hosted page is given back before shared state is emptied. CloseMeterCard sends it its
         // disappearing notification and returns its original content.
-        DetachBoard();
+        CloseMeterCard();
         InfoNet.TutupSemua();
         SetNetPapan.Kosongkan();
         if (boardController != null) boardController.HaltSpin();
         SetFlowAnimation(false);
         SumberKonten.KatalogBerubah -= OnCatalogChanged;
-        if (animationTimer != null && animationTimer.IsRunning) animationTimer.Stop();
+        if (searchDebounceTimer != null && searchDebounceTimer.IsRunning) searchDebounceTimer.Stop();
         SaveActiveTabState();
         // Raising layoutStep invalidates layout work started while the page was visible.
         layoutStep++;
@@ -481,7 +481,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         detailCache.Clear();
         recentRf.Clear();
         recentBoards.Clear();
-        favoriteTypes.Clear();
+        typesWithoutDetail.Clear();
         IndeksSoc.Lupakan();
         pendingState = null;
         isRefreshing = false;
@@ -489,13 +489,13 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         // in flight as outdated, as long as they compare against these counters.
         loadVersion++;
         layoutStep++;
-        ClearNetItems();
+        ClearSchematicChips();
         SetProgress(false, "");
         UpdateSchematicAvailability("", null);
-        expandedTypes.Clear();
+        schematicAvailability.Clear();
         highlightedPath = "";
-        pendingSubKey = "";
-        pendingExtra = "";
+        highlightedGroup = "";
+        highlightedItem = "";
         focusKey = "";
         lastKey = "";
         ClearBoard();
@@ -511,32 +511,32 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
 
     private void OnSearchTextChanged(object? sender, TextChangedEventArgs e)
     {
-        if (animationTimer == null)
+        if (searchDebounceTimer == null)
         {
-            animationTimer = Dispatcher.CreateTimer();
-            animationTimer.Interval = TimeSpan.FromMilliseconds(350);
-            animationTimer.Tick += OnAnimationStopped;
+            searchDebounceTimer = Dispatcher.CreateTimer();
+            searchDebounceTimer.Interval = TimeSpan.FromMilliseconds(350);
+            searchDebounceTimer.Tick += OnSearchDebounceTick;
         }
         // Stop followed by Start restarts the 350 ms interval on every keystroke.
-        // OnAnimationStopped therefore fires only after typing pauses, as a debounce. The timer is
+        // OnSearchDebounceTick therefore fires only after typing pauses, as a debounce. The timer is
         // created once and reused.
-        animationTimer.Stop();
-        animationTimer.Start();
+        searchDebounceTimer.Stop();
+        searchDebounceTimer.Start();
     }
 
     private void RequestBoardLoad()
     {
         object katalog = SumberKonten.Katalog;
-        // isHighlighting is set before the async load starts. Any further request returns here
+        // isCatalogLoading is set before the async load starts. Any further request returns here
         // until something clears that flag.
-        if (isHighlighting) return;
+        if (isCatalogLoading) return;
         // Each call catches one catalogue object. A second request for the same catalogue while a
         // refresh is still running is dropped. A new catalogue object passes through and replaces
         // pendingState.
         if (isRefreshing && pendingState == katalog) return;
         isRefreshing = true;
         pendingState = katalog;
-        isHighlighting = true;
+        isCatalogLoading = true;
         LoadBoardAsync(katalog);
     }
 
@@ -546,7 +546,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         IList<string> merek = KatalogPapan.MerekPmic();
         for (int i = 0; i < merek.Count; i++)
         {
-            IList<string> tipe = FilterHiddenNets(merek[i], KatalogPapan.TipeMilikPmic(merek[i]));
+            IList<string> tipe = FilterTypesWithoutDetail(merek[i], KatalogPapan.TipeMilikPmic(merek[i]));
             for (int j = 0; j < tipe.Count; j++)
             {
                 string path = KatalogPapan.JalurPapan(merek[i], tipe[j]);
@@ -561,15 +561,15 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         if (emptyStateView != null) emptyStateView.IsVisible = IndeksSoc.Siap;
         if (!IndeksSoc.Siap) return;
         IList<string> jalur = CollectPmicPaths();
-        FillPicker(brandPicker, VendorAllLabel, jalur.Count, IndeksSoc.Vendor(jalur));
-        BuildNetSelection(jalur);
+        FillPicker(vendorPicker, VendorAllLabel, jalur.Count, IndeksSoc.Vendor(jalur));
+        UpdateFamilyPicker(jalur);
         UpdateChipsetPicker(jalur);
     }
 
     private void RefreshFamilyList()
     {
         if (!IndeksSoc.Siap) return;
-        BuildNetSelection(CollectPmicPaths());
+        UpdateFamilyPicker(CollectPmicPaths());
     }
 
     private void RefreshChipsetList()
@@ -578,18 +578,18 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         UpdateChipsetPicker(CollectPmicPaths());
     }
 
-    private void BuildNetSelection(IList<string> jalur)
+    private void UpdateFamilyPicker(IList<string> jalur)
     {
-        string vendor = GetFilterValue(brandPicker, VendorAllLabel);
+        string vendor = GetFilterValue(vendorPicker, VendorAllLabel);
         FillPicker(familyPicker, FamilyAllLabel,
             IndeksSoc.Jumlah(jalur, vendor, null), IndeksSoc.Keluarga(jalur, vendor));
     }
 
     private void UpdateChipsetPicker(IList<string> jalur)
     {
-        string vendor = GetFilterValue(brandPicker, VendorAllLabel);
+        string vendor = GetFilterValue(vendorPicker, VendorAllLabel);
         string keluarga = GetFilterValue(familyPicker, FamilyAllLabel);
-        FillPicker(boardPicker, ChipsetAllLabel,
+        FillPicker(chipsetPicker, ChipsetAllLabel,
             IndeksSoc.Jumlah(jalur, vendor, keluarga), IndeksSoc.Chipset(jalur, vendor, keluarga));
     }
 
@@ -599,12 +599,12 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         // the selection. The same name is then looked up again in the new list, ignoring case. If
         // it is gone, index 0, the "all" entry, is selected.
         string? terpilih = GetSelectedItemName(picker);
-        bool sebelumnya = isLoading;
-        // isLoading is raised while the picker is refilled, so selection-change handlers that
+        bool sebelumnya = isFillingPicker;
+        // isFillingPicker is raised while the picker is refilled, so selection-change handlers that
         // check it can ignore these programmatic changes. The previous value is restored in
         // finally rather than set to false, so a refill nested inside another load does not end
         // that load early.
-        isLoading = true;
+        isFillingPicker = true;
         try
         {
             // Entry 0 is always the "all" label with the total in the suffix, for example "All
@@ -623,7 +623,7 @@ public sealed partial class DetailHpPage : ContentPage, Valrorio.Lite.App.Contro
         }
         finally
         {
-            isLoading = sebelumnya;
+            isFillingPicker = sebelumnya;
         }
     }
 

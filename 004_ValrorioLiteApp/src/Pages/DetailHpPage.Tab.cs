@@ -49,14 +49,14 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			get
 			{
-				return subtitle;
+				return teks;
 			}
 			set
 			{
 				string text = value ?? "";
-				if (!string.Equals(subtitle, text, StringComparison.Ordinal))
+				if (!string.Equals(teks, text, StringComparison.Ordinal))
 				{
-					subtitle = text;
+					teks = text;
 					RaisePropertyChanged("Teks");
 				}
 			}
@@ -99,14 +99,14 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			get
 			{
-				return label;
+				return ket;
 			}
 			set
 			{
 				string text = value ?? "";
-				if (!string.Equals(label, text, StringComparison.Ordinal))
+				if (!string.Equals(ket, text, StringComparison.Ordinal))
 				{
-					label = text;
+					ket = text;
 					RaisePropertyChanged("Ket");
 				}
 			}
@@ -116,13 +116,13 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			get
 			{
-				return color;
+				return warna;
 			}
 			set
 			{
-				if (!ColorsEqual(color, value))
+				if (!ColorsEqual(warna, value))
 				{
-					color = value;
+					warna = value;
 					RaisePropertyChanged("Warna");
 				}
 			}
@@ -155,8 +155,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			TextColor = Theme.Current.TextSecondary,
 			VerticalTextAlignment = TextAlignment.Center
 		};
-		GridExtensions.Add(grid, (IView)iconLabel, 0, 0);
-		GridExtensions.Add(grid, (IView)textLabel, 1, 0);
+		grid.Add(iconLabel, 0, 0);
+		grid.Add(textLabel, 1, 0);
 		Border border = new Border
 		{
 			HeightRequest = 30.0,
@@ -172,10 +172,10 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 				CornerRadius = 4.0
 			}
 		};
-		ToolTipProperties.SetText((BindableObject)border, (object)Bahasa.Translate("Tutup seluruh tab yang terbuka"));
+		ToolTipProperties.SetText(border, Bahasa.Translate("Tutup seluruh tab yang terbuka"));
 		TapGestureRecognizer tapGestureRecognizer = new TapGestureRecognizer();
 		tapGestureRecognizer.Tapped += OnCloseAllTapped;
-		((View)border).GestureRecognizers.Add((IGestureRecognizer)tapGestureRecognizer);
+		border.GestureRecognizers.Add(tapGestureRecognizer);
 		closeAllControl = border;
 		return border;
 	}
@@ -218,7 +218,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			MaximumWidthRequest = 200.0,
 			VerticalTextAlignment = TextAlignment.Center
 		};
-		ToolTipProperties.SetText((BindableObject)grid, (object)titleLabel.Text);
+		ToolTipProperties.SetText(grid, titleLabel.Text);
 		Label closeLabel = new Label
 		{
 			Text = "\uF367",
@@ -227,14 +227,14 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			TextColor = (isActive ? Theme.Current.AccentText : Theme.Current.TextGhost),
 			VerticalTextAlignment = TextAlignment.Center
 		};
-		TapGestureRecognizer tapGestureRecognizer = new TapGestureRecognizer();
+		TapGestureRecognizer closeTap = new TapGestureRecognizer();
 		// The close glyph has its own tap handler, separate from the handler on the whole tab
 		// border.
-		tapGestureRecognizer.Tapped += handler.OnDeselected;
-		((View)closeLabel).GestureRecognizers.Add((IGestureRecognizer)tapGestureRecognizer);
-		GridExtensions.Add(grid, (IView)iconLabel, 0, 0);
-		GridExtensions.Add(grid, (IView)titleLabel, 1, 0);
-		GridExtensions.Add(grid, (IView)closeLabel, 2, 0);
+		closeTap.Tapped += handler.OnDeselected;
+		closeLabel.GestureRecognizers.Add(closeTap);
+		grid.Add(iconLabel, 0, 0);
+		grid.Add(titleLabel, 1, 0);
+		grid.Add(closeLabel, 2, 0);
 		Border border = new Border
 		{
 			HeightRequest = 34.0,
@@ -249,9 +249,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 				CornerRadius = 6.0
 			}
 		};
-		TapGestureRecognizer tapGestureRecognizer2 = new TapGestureRecognizer();
-		tapGestureRecognizer2.Tapped += handler.OnSelected;
-		((View)border).GestureRecognizers.Add((IGestureRecognizer)tapGestureRecognizer2);
+		TapGestureRecognizer tabTap = new TapGestureRecognizer();
+		tabTap.Tapped += handler.OnSelected;
+		border.GestureRecognizers.Add(tabTap);
 		return border;
 	}
 
@@ -340,8 +340,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 					Subtitle = subtitle,
 					Code = key,
 					Detail = (detail ?? ""),
-					rows = activeMode,
-					columns = detailLevel
+					activeMode = activeMode,
+					detailLevel = detailLevel
 				};
 				openTabs.Add(entry);
 			}
@@ -399,9 +399,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		// other lists that may still hold the entry.
 		entry.secondaryPackage = null;
 		entry.boardData = null;
-		entry.payload = null;
+		entry.sourceCatalog = null;
 		entry.package = null;
-		entry.Summary = "";
+		entry.PackagePath = "";
 		// Tabs can share a Code and differ only by Detail, so shared caches and recent lists are
 		// cleared only when the last tab with that Code closes.
 		if (!HasDuplicateKey(entry))
@@ -426,7 +426,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			openTabs[i].secondaryPackage = null;
 			openTabs[i].boardData = null;
 			openTabs[i].package = null;
-			openTabs[i].Summary = "";
+			openTabs[i].PackagePath = "";
 			UnparkTab(openTabs[i]);
 		}
 		openTabs.Clear();
@@ -442,11 +442,11 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		// and drop their results.
 		loadVersion++;
 		layoutStep++;
-		ClearNetItems();
+		ClearSchematicChips();
 		SetProgress(false, "");
 		if (schematicTab != null)
 		{
-			((VisualElement)schematicTab).IsVisible = false;
+			schematicTab.IsVisible = false;
 		}
 		if (viewMode != 1)
 		{
@@ -455,8 +455,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		ClearMultilayerContent();
 		UpdateLayout();
 		highlightedPath = "";
-		pendingSubKey = "";
-		pendingExtra = "";
+		highlightedGroup = "";
+		highlightedItem = "";
 		focusKey = "";
 		lastKey = "";
 		pendingPmicFile = null;
@@ -464,12 +464,12 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		ClearBoard();
 		if (contentRoot != null)
 		{
-			((VisualElement)contentRoot).IsVisible = false;
+			contentRoot.IsVisible = false;
 		}
 		RefreshVisibility();
-		((VisualElement)emptyStatePanel).IsVisible = true;
-		((VisualElement)busyBar).IsVisible = false;
-		((VisualElement)hintLabel).IsVisible = true;
+		emptyStatePanel.IsVisible = true;
+		busyBar.IsVisible = false;
+		hintLabel.IsVisible = true;
 		hintLabel.Text = Bahasa.Translate("Pilih TYPE di pohon untuk membuka uraian pinnya.");
 		diagramStatusLabel.Text = Bahasa.Translate("Ketuk netname di halaman kiri untuk menyalakannya di sini.");
 		RebuildRows();
@@ -482,7 +482,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			// A tab is stale when it holds a package loaded under a catalog other than the current
 			// one.
-			if (openTabs[i].secondaryPackage != null && openTabs[i].payload != manifest)
+			if (openTabs[i].secondaryPackage != null && openTabs[i].sourceCatalog != manifest)
 			{
 				return true;
 			}
@@ -574,34 +574,33 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		// match it; the view fields are saved only when its board is loaded and focused.
 		if (entry != null && string.Equals(highlightedPath, entry.Code, StringComparison.OrdinalIgnoreCase) && !string.Equals(lastKey, entry.Code, StringComparison.OrdinalIgnoreCase))
 		{
-			entry.isReady = true;
-			entry.layer = viewMode;
-			entry.columns = detailLevel;
-			entry.rows = activeMode;
+			entry.hasViewState = true;
+			entry.viewMode = viewMode;
+			entry.detailLevel = detailLevel;
+			entry.activeMode = activeMode;
 			if (boardData != null && string.Equals(focusKey, entry.Code, StringComparison.OrdinalIgnoreCase))
 			{
-				entry.isLocked = true;
-				// The saved fields are stored crosswise: Scale goes to scaleX, OffsetX to scaleY,
-				// OffsetY to zoom, Yaw3D to offsetX and so on. ApplyTabState reads them back with
-				// the same mapping, so both methods must be changed together.
-				entry.scaleX = boardDrawable.Scale;
-				entry.scaleY = boardDrawable.OffsetX;
-				entry.zoom = boardDrawable.OffsetY;
-				entry.offsetX = boardDrawable.Yaw3D;
-				entry.offsetY = boardDrawable.Pitch3D;
-				entry.spacing = boardDrawable.Xray;
-				entry.showGrid = boardDrawable.Mirror;
-				entry.showLabels = boardDrawable.ShowKomponen;
-				entry.selectedIndex = boardDrawable.Putaran;
-				entry.pageIndex = highlightKind;
-				entry.Note = highlightText;
-				entry.names = highlightItems;
+				entry.hasBoardState = true;
+				// Each board view setting is saved to the entry field of its name. ApplyTabState reads
+				// them back, so both methods must be changed together.
+				entry.scale = boardDrawable.Scale;
+				entry.offsetX = boardDrawable.OffsetX;
+				entry.offsetY = boardDrawable.OffsetY;
+				entry.yaw3D = boardDrawable.Yaw3D;
+				entry.pitch3D = boardDrawable.Pitch3D;
+				entry.xray = boardDrawable.Xray;
+				entry.mirror = boardDrawable.Mirror;
+				entry.showComponents = boardDrawable.ShowKomponen;
+				entry.rotation = boardDrawable.Putaran;
+				entry.highlightKind = highlightKind;
+				entry.HighlightText = highlightText;
+				entry.highlightItems = highlightItems;
 				// Kind 3 is a component highlight; if nothing is selected any more, a stale name
 				// is dropped so restoring does not focus a missing part.
-				if (entry.pageIndex == 3 && !HasHighlightTarget())
+				if (entry.highlightKind == 3 && !HasHighlightTarget())
 				{
-					entry.pageIndex = 0;
-					entry.Note = "";
+					entry.highlightKind = 0;
+					entry.HighlightText = "";
 				}
 			}
 		}
@@ -610,18 +609,18 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 	private void RestoreTabState(string key)
 	{
 		BoardEntry entry = activeTab;
-		if (entry == null || !entry.isReady || !string.Equals(entry.Code, key, StringComparison.OrdinalIgnoreCase) || !string.Equals(highlightedPath, key, StringComparison.OrdinalIgnoreCase))
+		if (entry == null || !entry.hasViewState || !string.Equals(entry.Code, key, StringComparison.OrdinalIgnoreCase) || !string.Equals(highlightedPath, key, StringComparison.OrdinalIgnoreCase))
 		{
 			return;
 		}
-		if (activeMode != entry.rows)
+		if (activeMode != entry.activeMode)
 		{
-			activeMode = entry.rows;
+			activeMode = entry.activeMode;
 			RefreshVisibility();
 		}
-		detailLevel = entry.columns;
-		int mode = entry.layer;
-		if (mode == 2 && (schematicTab == null || !((VisualElement)schematicTab).IsVisible))
+		detailLevel = entry.detailLevel;
+		int mode = entry.viewMode;
+		if (mode == 2 && (schematicTab == null || !schematicTab.IsVisible))
 		{
 			mode = 1;
 		}
@@ -638,33 +637,33 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 	private void ApplyTabState(string key)
 	{
 		BoardEntry entry = activeTab;
-		if (entry == null || !entry.isLocked || boardData == null || !string.Equals(entry.Code, key, StringComparison.OrdinalIgnoreCase))
+		if (entry == null || !entry.hasBoardState || boardData == null || !string.Equals(entry.Code, key, StringComparison.OrdinalIgnoreCase))
 		{
 			return;
 		}
-		boardDrawable.Mirror = entry.showGrid;
-		boardDrawable.Putaran = entry.selectedIndex;
-		boardDrawable.Yaw3D = entry.offsetX;
-		boardDrawable.Pitch3D = entry.offsetY;
-		boardDrawable.ShowKomponen = entry.showLabels;
-		boardDrawable.Xray = entry.spacing;
+		boardDrawable.Mirror = entry.mirror;
+		boardDrawable.Putaran = entry.rotation;
+		boardDrawable.Yaw3D = entry.yaw3D;
+		boardDrawable.Pitch3D = entry.pitch3D;
+		boardDrawable.ShowKomponen = entry.showComponents;
+		boardDrawable.Xray = entry.xray;
 		// The previous flag value is kept and restored in finally, so nested calls and exceptions
 		// from the focus methods leave isApplyingHighlight as it was.
 		bool wasApplying = isApplyingHighlight;
 		isApplyingHighlight = true;
 		try
 		{
-			if (entry.pageIndex == 1)
+			if (entry.highlightKind == 1)
 			{
-				FocusNet(entry.Note);
+				FocusNet(entry.HighlightText);
 			}
-			else if (entry.pageIndex == 2 && entry.names != null)
+			else if (entry.highlightKind == 2 && entry.highlightItems != null)
 			{
-				FocusNets(entry.Note, entry.names);
+				FocusNets(entry.HighlightText, entry.highlightItems);
 			}
-			else if (entry.pageIndex == 3)
+			else if (entry.highlightKind == 3)
 			{
-				FocusComponent(entry.Note);
+				FocusComponent(entry.HighlightText);
 			}
 		}
 		finally
@@ -673,9 +672,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		}
 		// Scale and offsets are written after the focus calls, so a restored view is not
 		// overridden by any pan or zoom those calls apply.
-		boardDrawable.Scale = entry.scaleX;
-		boardDrawable.OffsetX = entry.scaleY;
-		boardDrawable.OffsetY = entry.zoom;
+		boardDrawable.Scale = entry.scale;
+		boardDrawable.OffsetX = entry.offsetX;
+		boardDrawable.OffsetY = entry.offsetY;
 		boardDirty = true;
 		if (boardController != null)
 		{
@@ -699,8 +698,8 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 			return html;
 		}
 		// Each injected page gets a new, increasing number in window.__valrorioHal.
-		pageIndex++;
-		string script = "<script>window.__valrorioHal=" + pageIndex.ToString() + ";</script>";
+		viewerPageToken++;
+		string script = "<script>window.__valrorioHal=" + viewerPageToken.ToString() + ";</script>";
 		BoardEntry entry = activeTab;
 		if (entry != null && string.Equals(highlightedPath, entry.Code, StringComparison.OrdinalIgnoreCase))
 		{
@@ -727,9 +726,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		}
 		else
 		{
-			kind = entry.pageIndex;
-			text = entry.Note;
-			list = entry.names;
+			kind = entry.highlightKind;
+			text = entry.HighlightText;
+			list = entry.highlightItems;
 		}
 		string highlightCall = "";
 		if (kind == 1 && text.Length > 0)
@@ -739,7 +738,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		else if (kind == 2 && list != null && list.Count > 0)
 		{
 			// Several nets are joined with U+0001 into one argument for sorotLuar.
-			highlightCall = "sorotLuar(" + EscapeScriptArg(string.Join("\u0001", (IEnumerable<string>)list)) + ",'');";
+			highlightCall = "sorotLuar(" + EscapeScriptArg(string.Join("\u0001", list)) + ",'');";
 		}
 		else if (kind == 3 && text.Length > 0)
 		{
@@ -748,11 +747,11 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		// detailLevel is clamped to 0..2 so it can index the per-level arrays.
 		int level = System.Math.Clamp(detailLevel, 0, 2);
 		string positionCall = "";
-		if (entry.enabled[level])
+		if (entry.hasPosition[level])
 		{
 			// Invariant culture keeps decimal points in the JavaScript numbers whatever the UI
 			// locale is.
-			positionCall = string.Format(CultureInfo.InvariantCulture, "if(typeof terap==='function'){{Z={0};PX={1};PY={2};terap();}}", entry.xs[level], entry.ys[level], entry.weights[level]);
+			positionCall = string.Format(CultureInfo.InvariantCulture, "if(typeof terap==='function'){{Z={0};PX={1};PY={2};terap();}}", entry.zooms[level], entry.panXs[level], entry.panYs[level]);
 		}
 		if (highlightCall.Length == 0 && positionCall.Length == 0)
 		{
@@ -790,10 +789,10 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 
 	private void ParkActiveTab()
 	{
-		BoardEntry entry = FindTabByKey(currentNetName);
+		BoardEntry entry = FindTabByKey(schematicListType);
 		if (entry == null || groupChips.Count == 0)
 		{
-			ClearNetItems();
+			ClearSchematicChips();
 			return;
 		}
 		UnparkTab(entry);
@@ -805,17 +804,17 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		{
 			if (entry.previews[i].webView != null)
 			{
-				((VisualElement)entry.previews[i].webView).IsVisible = false;
+				entry.previews[i].webView.IsVisible = false;
 			}
 		}
 		parkedTabs.Add(entry);
 		loadGeneration++;
-		currentNetName = "";
+		schematicListType = "";
 		pendingChip = null;
 		groupChips.Clear();
 		if (chipRow != null)
 		{
-			((Layout)chipRow).Clear();
+			chipRow.Clear();
 		}
 		// Only two tabs stay parked; the oldest parked tab other than the active one is released
 		// first.
@@ -848,18 +847,18 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		groupChips.AddRange(entry.previews);
 		if (chipRow != null)
 		{
-			((Layout)chipRow).Clear();
+			chipRow.Clear();
 			for (int i = 0; i < groupChips.Count; i++)
 			{
-				((Layout)chipRow).Add((IView)groupChips[i].border);
+				chipRow.Add(groupChips[i].border);
 			}
 		}
 		// The preview that was selected is brought back if it is still among the chips, otherwise
 		// the first chip is used.
 		NetEntry result = ((entry.selectedPreview != null && groupChips.Contains(entry.selectedPreview)) ? entry.selectedPreview : groupChips[0]);
-		currentNetName = entry.Code;
-		currentTabName = entry.Title;
-		currentTabSubtitle = entry.Subtitle;
+		schematicListType = entry.Code;
+		schematicListGroup = entry.Title;
+		schematicListItem = entry.Subtitle;
 		entry.previews = null;
 		entry.selectedPreview = null;
 		parkedTabs.Remove(entry);
@@ -870,10 +869,10 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 	{
 		if (entry != null)
 		{
-			// Saved chips are handed to BuildNetSelection before the reference is dropped.
+			// Saved chips are handed to ReleaseChips before the reference is dropped.
 			if (entry.previews != null)
 			{
-				BuildNetSelection(entry.previews);
+				ReleaseChips(entry.previews);
 			}
 			entry.previews = null;
 			entry.selectedPreview = null;
@@ -902,19 +901,19 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		return detailGrid;
 	}
 
-	private void ResetTabsRequested()
+	private void ToggleTreeRequested()
 	{
 		ToggleTreePanel();
 	}
 
-	private void OnResetTapped(object sender, TappedEventArgs e)
+	private void OnTreeToggleTapped(object sender, TappedEventArgs e)
 	{
 		ToggleTreePanel();
 	}
 
-	private void OnPageAppearing(object sender, EventArgs e)
+	private void OnVendorPickerChanged(object sender, EventArgs e)
 	{
-		if (!isLoading)
+		if (!isFillingPicker)
 		{
 			RefreshFamilyList();
 			RefreshChipsetList();
@@ -922,18 +921,18 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		}
 	}
 
-	private void OnPageRefresh(object sender, EventArgs e)
+	private void OnFamilyPickerChanged(object sender, EventArgs e)
 	{
-		if (!isLoading)
+		if (!isFillingPicker)
 		{
 			RefreshChipsetList();
 			RebuildRows();
 		}
 	}
 
-	private void OnSizeChanged(object sender, EventArgs e)
+	private void OnChipsetPickerChanged(object sender, EventArgs e)
 	{
-		if (!isLoading)
+		if (!isFillingPicker)
 		{
 			RebuildRows();
 		}
@@ -946,9 +945,9 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		return System.Math.Clamp((int)System.Math.Round(value * 255f), 0, 255);
 	}
 
-	private void OnAnimationStopped(object sender, EventArgs e)
+	private void OnSearchDebounceTick(object sender, EventArgs e)
 	{
-		animationTimer.Stop();
+		searchDebounceTimer.Stop();
 		RebuildRows();
 	}
 
@@ -956,18 +955,18 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 	{
 		WheelHandlerContext context = new WheelHandlerContext();
 		context.page = this;
-		Microsoft.UI.Xaml.UIElement platformView = (((VisualElement)boardView).Handler?.PlatformView as Microsoft.UI.Xaml.UIElement);
+		Microsoft.UI.Xaml.UIElement platformView = (boardView.Handler?.PlatformView as Microsoft.UI.Xaml.UIElement);
 		context.element = platformView;
 		// The wheel handler is attached only once per platform element, so repeated calls do not
 		// stack handlers.
-		if (!(context.element == null) && hoveredItem != context.element)
+		if (!(context.element == null) && wheelHandlerElement != context.element)
 		{
-			hoveredItem = context.element;
+			wheelHandlerElement = context.element;
 			context.element.PointerWheelChanged += context.OnWheel;
 		}
 	}
 
-	private void OnAnimationTick(object sender, EventArgs e)
+	private void OnFlowAnimationTick(object sender, EventArgs e)
 	{
 		// The flow phase wraps within 0..1 and advances 0.0825 each tick, so one cycle takes about
 		// 12 ticks.
@@ -979,17 +978,17 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
 		boardView.Invalidate();
 	}
 
-	private void OnModeCompactClicked(object sender, EventArgs e)
+	private void OnPowerSocTabClicked(object sender, EventArgs e)
 	{
 		SetMode(0);
 	}
 
-	private void OnModeDetailClicked(object sender, EventArgs e)
+	private void OnTransceiverTabClicked(object sender, EventArgs e)
 	{
 		SetMode(1);
 	}
 
-	private void OnModeFullClicked(object sender, EventArgs e)
+	private void OnUiCameraTabClicked(object sender, EventArgs e)
 	{
 		SetMode(2);
 	}
