@@ -227,7 +227,7 @@ public class CurrentScopeTests
         var page = Halaman(Probe());
         // RUN as the page's tick starts it: once samples flow, the sweep's zero is the supply switch-on.
         Tulis(page, "LastHostSeconds", 5.0);
-        Tulis(page, "IsStopRequested", true);
+        Tulis(page, "IsStartPending", true);
         Panggil(page, "UpdateSweepProgress");
         var arus = Enumerable.Range(0, 110).Select(i => i < 8 ? 0.4 : i < 20 ? 60.0 + i : i < 45 ? 180.0 + (i % 5) * 20 : i < 70 ? 95.0 : 140.0 + (i % 3) * 30).ToArray();
         Panggil(page, "ProcessSamples", Arus(5.005, arus));

@@ -23,22 +23,22 @@ public partial class CurrentScopePage : ContentPage
     /// </summary>
     void UpdateSweepProgress()
     {
-        if (IsStopRequested)
+        if (IsStartPending)
         {
             if (LastHostSeconds <= 0d)
             {
                 if ((DateTime.UtcNow - StartedAt).TotalSeconds > MaxWaitSeconds)
                 {
-                    IsStopRequested = false;
+                    IsStartPending = false;
                     SetStatusMessage(Bahasa.Translate("TIDAK ADA SAMPEL — alat tidak mengirim data. Periksa sambungannya, lalu tekan RUN lagi."));
                 }
                 return;
             }
-            IsStopRequested = false;
+            IsStartPending = false;
             BeginCapture();
             IsTriggered = false;
             IsSequenceActive = true;
-            IsRunRequested = true;
+            HasSweepStarted = true;
             SequenceStartSeconds = LastHostSeconds;
             CurrentPhase = CaptureLevel.Low;
             RelaySwitch?.Nyalakan();
@@ -74,7 +74,7 @@ public partial class CurrentScopePage : ContentPage
     /// </summary>
     void StopRun(string pesan, string nada)
     {
-        IsStopRequested = false;
+        IsStartPending = false;
         IsSequenceActive = false;
         ToneMode = nada;
         RelaySwitch?.Padam();
@@ -112,7 +112,7 @@ public partial class CurrentScopePage : ContentPage
     {
         IsTriggerArmed = false;
         IsTriggered = true;
-        IsRunRequested = true;
+        HasSweepStarted = true;
         LastTriggerLevel = TriggerMilliAmps;
         SequenceStartSeconds = t;
         RecordedCountA = 0;

@@ -146,7 +146,7 @@ public partial class CurrentScopePage : ContentPage
         }
         // A requested run still at the low phase is closed in place without a save; the window
         // start is measured from the sequence start.
-        if (IsRunRequested && CurrentPhase == CaptureLevel.Low)
+        if (HasSweepStarted && CurrentPhase == CaptureLevel.Low)
         {
             ToneMode = "user";
             LastWindowStart = LastHostSeconds - SequenceStartSeconds;
@@ -162,7 +162,7 @@ public partial class CurrentScopePage : ContentPage
         { await DisplayAlert(Bahasa.Translate("DITAHAN"), Bahasa.Translate("Gerbang jeda sedang menahan, jadi catu tidak dapat dinaikkan sekarang."), Bahasa.Translate("Tutup")); return; }
         // Order matters: connection, armed state and the pause gate are checked before the run
         // request is raised.
-        IsStopRequested = true;
+        IsStartPending = true;
         StartedAt = DateTime.UtcNow;
     }
     private async void OnSaveClicked(object? sender, EventArgs e)

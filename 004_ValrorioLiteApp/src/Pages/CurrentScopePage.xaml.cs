@@ -61,7 +61,7 @@ public partial class CurrentScopePage : ContentPage
 
     bool IsTriggerPending;
 
-    bool IsRunRequested;
+    bool HasSweepStarted;
 
     bool IsSweepComplete;
 
@@ -105,7 +105,7 @@ public partial class CurrentScopePage : ContentPage
 
     bool IsSequenceActive;
 
-    bool IsStopRequested;
+    bool IsStartPending;
 
     DateTime StartedAt;
 
@@ -1195,7 +1195,7 @@ public partial class CurrentScopePage : ContentPage
 
         CurrentPhase = CaptureLevel.Medium;
 
-        if (IsRunRequested && !IsSequenceActive) RunToggleButton.Text = "RUN";
+        if (HasSweepStarted && !IsSequenceActive) RunToggleButton.Text = "RUN";
 
         // The stored tone plays only when ToneMode is "none".
         if (ToneMode == "none") Probe.PlayTone(Tones.Stored());

@@ -135,7 +135,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// <summary>
     /// Sesuaikan zoom supaya seluruh papan pas di kanvas.
     /// </summary>
-    private void FitBoardToView2()
+    private void FitWholeBoardToView()
     {
         // Before layout the canvas has no size, so fitting is skipped. hasFitted stays false and
         // OnCanvasSizeChanged tries again.
@@ -231,7 +231,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         board.BoardPainter.Board = boardData;
         board.BoardPainter.NetSolo = -1;
         hasFitted = false;
-        FitBoardToView2();
+        FitWholeBoardToView();
         board.Canvas.Invalidate();
     }
 
@@ -264,7 +264,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     {
         if (boardData != null && !hasFitted)
         {
-            FitBoardToView2();
+            FitWholeBoardToView();
             kanvas.Invalidate();
         }
     }
@@ -373,7 +373,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // The net offer pops up only for a real tap and only while there is no footer host.
         if (tapArgs != null && footerHostGrid == null)
         {
-            InfoNet.TawarkanDi(boardHost2, tapArgs, null, net.Name, BuildNetContext(), new Action<string>(SelectNetByName));
+            InfoNet.TawarkanDi(boardContainer, tapArgs, null, net.Name, BuildNetContext(), new Action<string>(SelectNetByName));
         }
         PersistSelectionAsync(net.Name, pad.Component == null ? "" : pad.Component.Name);
         if (showComponent)
@@ -584,7 +584,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // tabs and every section while shown.
         GridExtensions.Add(grid, toolbarGrid, 0, 0);
         Grid.SetRowSpan(toolbarGrid, 2);
-        UpdateTabVisibility2();
+        UpdateSourceTabs();
         pmicView = grid;
         grid.IsVisible = detailOpen;
         return grid;
@@ -625,9 +625,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// <summary>
     /// Gagang untuk membuka/menutup panel uraian pin.
     /// </summary>
-    private View BuildHandlePanel2()
+    private View BuildPinPanelHandle()
     {
-        pmicContentView = HandlePanel.Buat("Architecture", detailOpen, true, new Action(ToggleSidebar), out pmicKnowledgeTab, "list", 134.0);
+        pmicContentView = HandlePanel.Buat("Architecture", detailOpen, true, new Action(TogglePinPanel), out pmicKnowledgeTab, "list", 134.0);
         pmicContentView.IsVisible = false;
         return pmicContentView;
     }
@@ -635,7 +635,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// <summary>
     /// Buka/tutup panel uraian pin. Saat dibuka, panel panduan ditutup dan mode kembali ke awal.
     /// </summary>
-    private void SetPanelOpen2(bool open)
+    private void SetPinPanelOpen(bool open)
     {
         // The busy flag stops SetSidePaneVisible from opening this panel again while it is already
         // being opened. Closing skips the flag check, so ClosePanelSafely can still close it.
@@ -685,7 +685,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// </summary>
     private void ClosePanelSafely()
     {
-        // This shares the busy flag with SetPanelOpen2, so a close that comes back in while
+        // This shares the busy flag with SetPinPanelOpen, so a close that comes back in while
         // closing returns early.
         if (isPmicBusy)
         {
@@ -696,7 +696,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         {
             if (detailOpen)
             {
-                SetPanelOpen2(false);
+                SetPinPanelOpen(false);
             }
             if (guideVisible)
             {
@@ -754,7 +754,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             return;
         }
         activeSource = index;
-        UpdateTabVisibility2();
+        UpdateSourceTabs();
         NotifyTabSelected(index);
     }
 
@@ -772,7 +772,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         isPmicReady = true;
         try
         {
-            OnTabSelected2(index);
+            SelectSourceTab(index);
         }
         finally
         {
@@ -792,7 +792,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         try
         {
             activeSource = index;
-            UpdateTabVisibility2();
+            UpdateSourceTabs();
         }
         finally
         {
@@ -800,7 +800,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         }
     }
 
-    private void UpdateTabVisibility2()
+    private void UpdateSourceTabs()
     {
         // The tab bar and sections are usable only while the message overlay is hidden.
         bool ready = toolbarGrid != null && !toolbarGrid.IsVisible;
@@ -899,7 +899,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         }
         toolbarLabel.Text = Bahasa.Translate("Menyusun halaman…");
         toolbarGrid.IsVisible = true;
-        UpdateTabVisibility2();
+        UpdateSourceTabs();
         BuildPinPageAsync(version, pmicText, editText, rfText);
     }
 
@@ -1019,7 +1019,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         pmicPanelC.LoadBoard((BerkasPmic.BoardDocument)null);
         toolbarLabel.Text = message;
         toolbarGrid.IsVisible = true;
-        UpdateTabVisibility2();
+        UpdateSourceTabs();
     }
 
     /// <summary>

@@ -1068,7 +1068,7 @@ namespace Valrorio.Lite.App.Pages
         /// Zooms so the pads of all selected nets fill 80% of the tighter axis. Example: a 1000×600
         /// canvas with pads spanning 200×50 gives min(800/200, 480/50) = 4.
         /// </summary>
-        private void FitBoardToView()
+        private void FitSelectedNetsToView()
         {
             var nets = gambar.NetTerpilih;
             if (nets == null || nets.Count == 0)
@@ -1126,7 +1126,7 @@ namespace Valrorio.Lite.App.Pages
         }
 
         /// <summary>
-        /// Same fit as FitBoardToView but with a 50% share. Example: one pad on a 1000×600 canvas
+        /// Same fit as FitSelectedNetsToView but with a 50% share. Example: one pad on a 1000×600 canvas
         /// gives min(500, 300) = 300.
         /// </summary>
         private void FitComponentToView(ComponentInfo komponen)

@@ -121,7 +121,7 @@ namespace Valrorio.Lite.App.Pages
                 SetLoadingState(true, Bahasa.Translate("Menyiapkan peta blok…"));
                 if (!HasRailData(block.GroupKey, block.GroupNote))
                 {
-                    await LoadPageAsync(block.GroupKey, block.GroupNote, ReportProgress2).ConfigureAwait(true);
+                    await LoadPageAsync(block.GroupKey, block.GroupNote, ReportPageLoadProgress).ConfigureAwait(true);
                     // The page or section changed during loading, so this result must not touch
                     // the view.
                     if (block != activePage || block.ActiveSection != item)
@@ -186,7 +186,7 @@ namespace Valrorio.Lite.App.Pages
                 SetLoadingState(true, Bahasa.Translate("Menyiapkan skema…"));
                 if (!IsBoardOpen(block.GroupKey, block.GroupNote))
                 {
-                    await LoadPageAsync(block.GroupKey, block.GroupNote, ReportProgress2).ConfigureAwait(true);
+                    await LoadPageAsync(block.GroupKey, block.GroupNote, ReportPageLoadProgress).ConfigureAwait(true);
                     if (block != activePage || block.ActiveSection != item)
                         return;
                     // The load can finish without opening the board, so it is checked again.
@@ -247,7 +247,7 @@ namespace Valrorio.Lite.App.Pages
                 RememberPendingSelection(net, komp);
                 return;
             }
-            pendingNet2 = null;
+            pendingSelection = null;
             // Outside schematics the part is the search target with no separate part. Net "VBAT"
             // with part "U2" searches "U2"; in a schematic it searches "VBAT" within "U2".
             bool notSchematic = GetFileName(activePage.ActiveSection.HeaderText).IndexOf("schem", StringComparison.OrdinalIgnoreCase) < 0;

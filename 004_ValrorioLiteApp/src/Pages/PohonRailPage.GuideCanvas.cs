@@ -463,12 +463,12 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
                 else
                 {
                     InfoNet.TawarkanDi(
-                        boardHost2, e, pengirim as View, nama, BuildNetContext(), null);
+                        boardContainer, e, pengirim as View, nama, BuildNetContext(), null);
                 }
             }
             else
             {
-                InfoNet.TawarkanDi(boardHost2, e, pengirim as View, nama, BuildNetContext(), null);
+                InfoNet.TawarkanDi(boardContainer, e, pengirim as View, nama, BuildNetContext(), null);
             }
         }
 
@@ -670,7 +670,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// offset 0, scale 1 to 2 at fx 100 gives offset -100; drawing x 100 maps to 100 before and
     /// after.
     /// </summary>
-    private void ZoomAt2(float fx, float fy, float skala)
+    private void ZoomGuideAt(float fx, float fy, float skala)
     {
         float dasar = gambarGuide.Scale;
         // A zero or negative base scale would make the ratio meaningless, and a NaN or infinite
@@ -904,7 +904,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// Sources in order: an opened cached board, the cached rail index, then one entry per known
     /// role with no net data read.
     /// </summary>
-    private IList<KatalogSolusi.ItemRail> GetRailItems2(string merek, string kode)
+    private IList<KatalogSolusi.ItemRail> GetRailItems(string merek, string kode)
     {
         if (TryOpenCachedBoard(merek, kode))
             return KatalogSolusi.DaftarRail(merek, kode);
@@ -926,7 +926,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     }
 
     /// <summary>Daftar net suatu rail dari paket solusi aktif.</summary>
-    private IList<BarisNet> LoadNetRows2(string nama, out bool ada)
+    private IList<BarisNet> LoadSolutionNetRows(string nama, out bool ada)
     {
         // ada stays false unless rows are found in one of the sources.
         ada = false;

@@ -72,7 +72,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         this.pmicPanelB.LoadBoard(pmic);
         this.pmicPanelC.LoadBoard(pmic);
         this.toolbarGrid.IsVisible = false;
-        this.UpdateTabVisibility2();
+        this.UpdateSourceTabs();
     }
 
     /// <summary>
@@ -233,7 +233,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         MeasureBoardImage(papan.Brand, papan.Series, bundel, guide);
         this.selectedGuideSheet = guide;
         this.guideName = bundel.Source;
-        this.boardImage2 = bundel;
+        this.guideBundle = bundel;
         this.selectedGuidePage = halaman;
         this.guideIndex = papan.Index;
         // Guide mode is active only when the board has neither a stackup nor a footprint.

@@ -395,7 +395,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         }
     }
 
-    private View BuildGuidePanel2()
+    private View BuildGuidePanel()
     {
         SetupGuideCanvas(guideDrawable, guideCanvas);
         guideHeaderGrid.IsClippedToBounds = true;
@@ -460,7 +460,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         guideSearchEntry.Margin = new Thickness(8.0, 0.0, 8.0, 4.0);
         guideSearchEntry.TextColor = Theme.Current.TextPrimary;
         guideSearchEntry.BackgroundColor = Theme.Current.Control;
-        guideSearchEntry.TextChanged += OnSearchTextChanged2;
+        guideSearchEntry.TextChanged += OnGuideSearchTextChanged;
         guideList.ItemsSource = guideItems;
         guideList.ItemTemplate = new DataTemplate((Func<View>)BuildRowTemplate);
         // Selection is off because taps go through the recognizer in the row template.
@@ -610,7 +610,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         UpdateLayoutWidth();
     }
 
-    private void UpdateVisibility2()
+    private void UpdateGuideModeVisibility()
     {
         // View mode 2 is the guide mode; the guide panels and the component panels are shown in
         // turn.
@@ -638,9 +638,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
                 panelView.IsVisible = flag;
             }
 
-            // The net table is toggled only when isCollapsed differs from the mode flag, so
+            // The net table is toggled only when isNetTableOpen differs from the mode flag, so
             // repeated calls do not flip it again.
-            if (measurePanel != null && isCollapsed != flag)
+            if (measurePanel != null && isNetTableOpen != flag)
             {
                 SetNetTableOpen(flag);
             }

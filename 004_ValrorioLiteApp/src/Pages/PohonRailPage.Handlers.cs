@@ -92,7 +92,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         {
             try
             {
-                await LoadPageAsync(board.Brand, board.Series, ReportProgress2).ConfigureAwait(true);
+                await LoadPageAsync(board.Brand, board.Series, ReportPageLoadProgress).ConfigureAwait(true);
             }
             catch (Exception)
             {
@@ -269,7 +269,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
         internal void OnPointerMoved(object ca, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs cb)
         {
-            if (!this.dragging || this.Owner.mainGrid2 == null)
+            if (!this.dragging || this.Owner.boardSchematicGrid == null)
             {
                 return;
             }
@@ -285,14 +285,14 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
                 this.dragging = false;
                 return;
             }
-            double cc = this.Owner.mainGrid2.Width;
+            double cc = this.Owner.boardSchematicGrid.Width;
             // MAUI reports -1 before layout, so this also skips an unmeasured grid and keeps the
             // divisor well above zero.
             if (cc <= 18d)
             {
                 return;
             }
-            Microsoft.UI.Xaml.UIElement cd = this.Owner.mainGrid2.Handler?.PlatformView as Microsoft.UI.Xaml.UIElement;
+            Microsoft.UI.Xaml.UIElement cd = this.Owner.boardSchematicGrid.Handler?.PlatformView as Microsoft.UI.Xaml.UIElement;
             if (cd == null)
             {
                 return;
@@ -311,7 +311,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             }
             this.Owner.detailScale = cf;
             this.Owner.contentColumn.Width = new GridLength(1d - this.Owner.detailScale, GridUnitType.Star);
-            this.Owner.rightColumn2.Width = new GridLength(this.Owner.detailScale, GridUnitType.Star);
+            this.Owner.schematicColumn.Width = new GridLength(this.Owner.detailScale, GridUnitType.Star);
         }
 
         internal void OnPointerReleased(object ca, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs cb)
@@ -332,7 +332,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
         internal void OnClicked(object ca, EventArgs cb)
         {
-            this.Owner.OnTabSelected2(this.Index);
+            this.Owner.SelectSourceTab(this.Index);
         }
     }
 
@@ -350,9 +350,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             {
                 this.Owner.loadingProgress.Progress = this.Progress;
             }
-            if (this.Owner.loadingLabel2 != null && !string.IsNullOrEmpty(this.Message))
+            if (this.Owner.loadingMessageLabel != null && !string.IsNullOrEmpty(this.Message))
             {
-                this.Owner.loadingLabel2.Text = this.Message;
+                this.Owner.loadingMessageLabel.Text = this.Message;
             }
         }
     }

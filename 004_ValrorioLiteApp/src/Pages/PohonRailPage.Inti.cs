@@ -34,14 +34,14 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private readonly List<NetInfo> NetInfoList = new();
     private readonly List<LoadEntry> groups = new();
     private LoadEntry activePage;
-    private int viewMode, activeMode, activeSource, activeIndex, savedMode, loadCount, loadGeneration, loadGeneration2, petaBootCount, pinVersion, blinkCount, previewIndexX = -1, previewIndexY = -1, guideIndex;
+    private int viewMode, activeMode, activeSource, activeIndex, savedMode, loadCount, loadGeneration, pageLoadGeneration, petaBootCount, pinVersion, blinkCount, previewIndexX = -1, previewIndexY = -1, guideIndex;
     private double sidebarWidth, offsetX, offsetY, guideOffsetX, guideOffsetY, detailScale = 0.4;
-    private bool isReady, isBusy, isCollapsed, isCompactMode, isDirty, isFlagged, isGuideActive, isGuideBusy, isGuideDragging, isGuideLineMode,
+    private bool isReady, isBusy, isNetTableOpen, isCompactMode, isDirty, isFlagged, isGuideActive, isGuideBusy, isGuideDragging, isGuideLineMode,
         isGuideVisible, isHandlingNavigation, isManifestReady, isOptionsLoaded, isPinBusy, isPmicBusy, isPmicLoaded, isPmicReady, isPointerHooked,
         isRefreshing, isSearchVisible, isSelecting, isSplitterDragging, isTextDirty, isWindowReady, groupOpen, guideVisible, detailOpen, detailsOpen,
         hasFitted, catalogLoading, viewPlaced;
     private string currentFilter = "", currentSort = "", currentPath, flagQuery, lastBoardKey, ellipsisText = "", filterNet = "", chipFilter = "", chipSort = "",
-        pmicFilter = "", guideFilter = "", guideSearch = "", guideSort = "", guideQuery = "", guideTitle = "", guideCaption = "", guideName = "", guideAlign = "", padRequestKey, pendingNet2;
+        pmicFilter = "", guideFilter = "", guideSearch = "", guideSort = "", guideQuery = "", guideTitle = "", guideCaption = "", guideName = "", guideAlign = "", padRequestKey, pendingSelection;
     private DateTime lastUpdated;
     private static readonly TimeSpan refreshInterval = TimeSpan.FromSeconds(30);
     private object selectedItem, lastCatalog;
@@ -80,14 +80,14 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private BerkasGuide.Jalur selectedGuidePath;
     private BerkasGuide.Titik selectedGuidePoint;
     private BerkasGuide.Isi selectedGuideSheet;
-    private GuideCache.GuideBundle boardImage2;
+    private GuideCache.GuideBundle guideBundle;
     // Nothing in this build assigns the analyzer host; every use is guarded by a null check.
     private dynamic analyzerHost;
     private ContentPage thirdPage;
     private PasiveMethodPage firstPage;
     private ActiveMethodPage secondPage;
     private Window detachedWindow;
-    private IDispatcherTimer animationTimer, blinkTimer, blinkTimer2, diagramTimer, previewTimer;
+    private IDispatcherTimer animationTimer, blinkTimer, flowTimer, diagramTimer, previewTimer;
     private global::PmicDiagram.PmicPanel icSelector, pmicPanelB, pmicPanelC;
     private global::PmicDiagram.PmicDiagramPage modulSelector;
     private RfBlockView blokSelector;
@@ -96,22 +96,22 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     #region Tampilan
     private readonly Label statusLabel = new(), netnameLabel = new(), messageLabel = new(), titleLabel = new(), progressLabel = new(), imageHintLabel = new(),
         guideLabel = new(), guideTitleLabel = new(), guideSubtitleLabel = new();
-    private Label footerLabelA, footerLabelB, toolbarLabel, previewLabel, componentLabel, statusHint, loadingLabel, loadingLabel2;
+    private Label footerLabelA, footerLabelB, toolbarLabel, previewLabel, componentLabel, statusHint, loadingLabel, loadingMessageLabel;
     private readonly Picker brandPicker = new(), filterPicker = new();
     private Picker categoryPicker;
     private readonly Image boardImage = new();
     private readonly Border imageBorder = new();
     private Border tabBorderA, tabBorderB, tabBorderC, tabBorderD, tabBorderE, borderLeft, borderRight, componentBorder, infoPanel, diagnosisView, pmicContentView, panelView;
     private readonly Button actionButton = new(), backButton = new();
-    private Button actionButton2, buttonA, buttonB, buttonC;
+    private Button allNetsButton, buttonA, buttonB, buttonC;
     private Button[] chipButtons;
     private readonly CollectionView componentList = new(), guideList = new();
     private CollectionView pinList, flagList;
     private readonly ProgressBar loadProgress = new(), guideProgress = new();
     private ProgressBar loadingProgress, loadingBar;
     private ActivityIndicator loadingIndicator;
-    private readonly Grid boardHost = new(), boardHost2 = new(), busyOverlay = new(), contentGrid = new(), plotHeaderGrid = new(), guideGrid = new(), guideHeaderGrid = new(), sidePanel = new();
-    private Grid mainGrid, mainGrid2, footerHostGrid, guideRootGrid, guideLeftGrid, guideRightGrid, guideView, toolbarGrid, leftPanel, previewGrid, pmicView, detailGridC, detailGridD, detailGridE,
+    private readonly Grid boardHost = new(), boardContainer = new(), busyOverlay = new(), contentGrid = new(), plotHeaderGrid = new(), guideGrid = new(), guideHeaderGrid = new(), sidePanel = new();
+    private Grid mainGrid, boardSchematicGrid, footerHostGrid, guideRootGrid, guideLeftGrid, guideRightGrid, guideView, toolbarGrid, leftPanel, previewGrid, pmicView, detailGridC, detailGridD, detailGridE,
         blockMapGrid, loadingGrid, panelGridC;
     private readonly GraphicsView guideCanvas = new();
     private readonly GuideDrawable guideDrawable = new();
@@ -120,7 +120,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private VerticalStackLayout contentStack, currentView;
     private readonly Entry guideSearchEntry = new();
     private Entry flagEntry;
-    private ColumnDefinition leftColumn, rightColumn, measureColumn, footerLeftColumn, footerRightColumn, guideSideColumn, guideColumn, detailColumn, detailColumnA, contentColumn, rightColumn2;
+    private ColumnDefinition leftColumn, rightColumn, measureColumn, footerLeftColumn, footerRightColumn, guideSideColumn, guideColumn, detailColumn, detailColumnA, contentColumn, schematicColumn;
     private RowDefinition detailRow, manifestRow;
     private ContentView previewContent, detailContentView, detailHost;
     private Button schematicToggle;
@@ -294,7 +294,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         componentList.ItemsSource = netRows;
         componentList.ItemTemplate = new DataTemplate(CreateMeasurementRow);
         componentList.SelectionMode = SelectionMode.None;
-        actionButton.Clicked += (_, _) => SetNetTableOpen(!isCollapsed);
+        actionButton.Clicked += (_, _) => SetNetTableOpen(!isNetTableOpen);
         backButton.Clicked += (_, _) => SetLeftPanelOpen(!isReady);
         actionButton.Text = "«"; backButton.Text = "»";
 
@@ -319,34 +319,34 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         detailContentView = new ContentView { IsVisible = true };
         contentGrid.Add(boardHost);
         contentGrid.IsVisible = false;
-        var guide = BuildGuidePanel2();
-        boardHost2.Add(contentGrid);
-        boardHost2.Add(guide);
-        boardHost2.Add(detailContentView);
-        boardHost2.Add(busyOverlay);
-        boardHost2.Add(BuildToolbar());
+        var guide = BuildGuidePanel();
+        boardContainer.Add(contentGrid);
+        boardContainer.Add(guide);
+        boardContainer.Add(detailContentView);
+        boardContainer.Add(busyOverlay);
+        boardContainer.Add(BuildToolbar());
         statusPanel = new Border { Content = statusLabel, BackgroundColor = Theme.Current.Surface, StrokeThickness = 0, VerticalOptions = LayoutOptions.End, HorizontalOptions = LayoutOptions.Start, Margin = new Thickness(8) };
-        boardHost2.Add(statusPanel);
-        BuildRailRow(boardHost2);
-        boardContent = contentGrid; boardLayout = boardHost2;
-        if (!allowBasicTs) BuildLayout(boardHost2);
+        boardContainer.Add(statusPanel);
+        BuildRailRow(boardContainer);
+        boardContent = contentGrid; boardLayout = boardContainer;
+        if (!allowBasicTs) BuildLayout(boardContainer);
         // Info pilihan di kiri: kelompok SELECTION ikut panel kiri di bawah tab papan.
         if (InfoDiKiri && footerHostGrid != null) pohon.Insert(2, footerHostGrid);
-        boardHost2.Add(BuildRailPanel());
+        boardContainer.Add(BuildRailPanel());
         var papanDanSkema = new Grid();
-        detailColumnA = new ColumnDefinition(new GridLength(0)); contentColumn = new ColumnDefinition(GridLength.Star); rightColumn2 = new ColumnDefinition(new GridLength(0));
-        papanDanSkema.ColumnDefinitions.Add(detailColumnA); papanDanSkema.ColumnDefinitions.Add(contentColumn); papanDanSkema.ColumnDefinitions.Add(rightColumn2);
+        detailColumnA = new ColumnDefinition(new GridLength(0)); contentColumn = new ColumnDefinition(GridLength.Star); schematicColumn = new ColumnDefinition(new GridLength(0));
+        papanDanSkema.ColumnDefinitions.Add(detailColumnA); papanDanSkema.ColumnDefinitions.Add(contentColumn); papanDanSkema.ColumnDefinitions.Add(schematicColumn);
         detailGridE = new Grid { IsVisible = false, BackgroundColor = Theme.Current.Surface };
         detailGridE.Add(new ScrollView { Content = stageStack });
         collapsedPanel = new BoxView { Color = Theme.Current.SurfaceStroke, WidthRequest = 1, HorizontalOptions = LayoutOptions.End, IsVisible = false };
         infoWebView = new WebView { IsVisible = true };
         blockMapGrid = new Grid { IsVisible = false, Children = { infoWebView } };
         papanDanSkema.Add(detailGridE, 0, 0);
-        papanDanSkema.Add(boardHost2, 1, 0);
+        papanDanSkema.Add(boardContainer, 1, 0);
         papanDanSkema.Add(collapsedPanel, 1, 0);
         papanDanSkema.Add(BuildContentPanel(), 2, 0);
         papanDanSkema.Add(blockMapGrid, 2, 0);
-        mainGrid2 = papanDanSkema;
+        boardSchematicGrid = papanDanSkema;
 
         // Kolom: panel kiri | pegangan | isi | uraian pin | diagnosa | wave | tabel net.
         mainGrid = akar;
@@ -357,7 +357,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         foreach (var c in new[] { leftColumn, rightColumn, new ColumnDefinition(GridLength.Star), detailColumn, guideColumn, waveColumn, measureColumn }) akar.ColumnDefinitions.Add(c);
         akar.Add(kiri, 0, 0);
         akar.Add(BuildResizeHandle(), 1, 0);
-        akar.Add(mainGrid2, 2, 0);
+        akar.Add(boardSchematicGrid, 2, 0);
         akar.Add(BuildDetailPanel(), 3, 0);
         akar.Add(BuildSidePanel(), 4, 0);
         waveHost.IsVisible = false;
@@ -399,9 +399,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private bool IsSubBoardMode() => selectedBoard != null && selectedBoard.Series.Length > 0 && KategoriPapan.Sama(KatalogPapan.Kategori(selectedBoard.Brand, selectedBoard.Series), "SubBoard");
     private bool HasSubBoardPoints() => IsSubBoardMode() && boardData != null && boardData.Pads.Count > 0;
     private Grid GetBoardHost() => boardHost;
-    private Grid GetBoardContainer() => boardHost2;
+    private Grid GetBoardContainer() => boardContainer;
     private Grid GetBoardLayout() => contentGrid;
-    private Grid GetBoardPanel() => mainGrid2;
+    private Grid GetBoardPanel() => boardSchematicGrid;
     #endregion
 
     #region Pohon papan
@@ -567,15 +567,15 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
     private void OnToggleTapped(object sender, TappedEventArgs e) => SetLeftPanelOpen(!isReady);
     private void ToggleOverlayOpen() => SetLeftPanelOpen(!isReady);
-    private void ToggleCollapsed()
+    private void ToggleNetTable()
     {
-        SetNetTableOpen(!isCollapsed);
+        SetNetTableOpen(!isNetTableOpen);
         // NetInfoList diisi ulang tiap berkas rail dibuka, jadi tabel diikat ulang saat dibuka.
-        if (isCollapsed && measurePanel is CollectionView tabel) { tabel.ItemsSource = null; tabel.ItemsSource = NetInfoList; }
+        if (isNetTableOpen && measurePanel is CollectionView tabel) { tabel.ItemsSource = null; tabel.ItemsSource = NetInfoList; }
     }
-    private void ToggleGroupOpen() => SetPanelOpen3(!groupOpen);
-    private void ToggleLegend() => SetPanelOpen(!isGuideVisible);
-    private void ToggleSidebar() => SetPanelOpen2(!detailOpen);
+    private void ToggleGroupOpen() => SetGroupPanelOpen(!groupOpen);
+    private void ToggleLegend() => SetGuidePanelOpen(!isGuideVisible);
+    private void TogglePinPanel() => SetPinPanelOpen(!detailOpen);
     private void ToggleSidePane() => SetSidePaneVisible(!guideVisible);
     private void ShowPanelTabOne() => ShowBlockAsync(0);
     private void ShowPanelTabTwo() => ShowBlockAsync(1);
@@ -594,7 +594,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         gambar.ShowKomponen = !componentLabel.IsVisible;
         kanvas.Invalidate();
     }
-    private void SetBusyState(object sender, EventArgs e)
+    private void OnAllNetsClicked(object sender, EventArgs e)
     {
         // "Semua jalur": semua pad net komponen terpilih disorot.
         if (currentComponent == null) return;
@@ -602,9 +602,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         foreach (var p in currentComponent.Pads) if (p.Net != null && !nets.Contains(p.Net.Name)) nets.Add(p.Net.Name);
         ShowHighlightedNets(currentComponent.Name, nets, currentComponent.Name);
     }
-    private void SetActionsEnabled(bool on) { if (actionButton2 != null) actionButton2.IsEnabled = on; if (componentStack != null) componentStack.IsVisible = on; }
+    private void SetActionsEnabled(bool on) { if (allNetsButton != null) allNetsButton.IsEnabled = on; if (componentStack != null) componentStack.IsVisible = on; }
     private void StopHintAndRefresh(object sender, EventArgs e) { animationTimer?.Stop(); RebuildBoardTree(); }
-    private void OnSearchTextChanged2(object sender, TextChangedEventArgs e) => RebuildItemList();
+    private void OnGuideSearchTextChanged(object sender, TextChangedEventArgs e) => RebuildItemList();
     private void OnCategoryChanged(object sender, EventArgs e)
     {
         if (isPinBusy || categoryPicker.SelectedIndex < 0) return;
@@ -621,7 +621,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     }
     private void SelectNetFromList(object sender, SelectionChangedEventArgs e)
     {
-        if (e.CurrentSelection.Count > 0 && e.CurrentSelection[0] is NetInfo n) SelectNet2(n);
+        if (e.CurrentSelection.Count > 0 && e.CurrentSelection[0] is NetInfo n) SelectSearchedNet(n);
     }
     #endregion
 
@@ -730,9 +730,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         UpdateAnimationTimer();
     }
 
-    private IImage ResolveBoardImage(string berkas) => LoadCachedImage(boardImage2 ?? (selectedBoard == null ? null : GuideCache.FindBundle(selectedBoard.Brand, selectedBoard.Series)), berkas);
+    private IImage ResolveBoardImage(string berkas) => LoadCachedImage(guideBundle ?? (selectedBoard == null ? null : GuideCache.FindBundle(selectedBoard.Brand, selectedBoard.Series)), berkas);
 
-    private void InvalidatePanelMeasure() { mainGrid?.InvalidateMeasure(); mainGrid2?.InvalidateMeasure(); }
+    private void InvalidatePanelMeasure() { mainGrid?.InvalidateMeasure(); boardSchematicGrid?.InvalidateMeasure(); }
 
     private static int ToByteValue(float v) => (int)Math.Round(Math.Clamp(v, 0f, 1f) * 255f);
     private static string ToHexColor2(Color c) => ToHexColor(c);
@@ -772,14 +772,14 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         UpdateTabHighlight();
     }
 
-    private void RememberPendingSelection(string net, string komp) => pendingNet2 = (net ?? "") + "|" + (komp ?? "");
+    private void RememberPendingSelection(string net, string komp) => pendingSelection = (net ?? "") + "|" + (komp ?? "");
 
     private void RestorePendingSelection()
     {
-        if (string.IsNullOrEmpty(pendingNet2)) return;
-        int bar = pendingNet2.IndexOf('|');
-        string net = pendingNet2.Substring(0, bar), komp = pendingNet2.Substring(bar + 1);
-        pendingNet2 = null;
+        if (string.IsNullOrEmpty(pendingSelection)) return;
+        int bar = pendingSelection.IndexOf('|');
+        string net = pendingSelection.Substring(0, bar), komp = pendingSelection.Substring(bar + 1);
+        pendingSelection = null;
         PersistSelectionAsync(net, komp);
     }
 
@@ -827,7 +827,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         ApplyPanelLayout();
         if (b != null && !HasRailData(b.Brand, b.Series))
         {
-            try { await LoadPageAsync(b.Brand, b.Series, ReportProgress2).ConfigureAwait(true); } catch (Exception) { }
+            try { await LoadPageAsync(b.Brand, b.Series, ReportPageLoadProgress).ConfigureAwait(true); } catch (Exception) { }
             if (b != selectedBoard) return;
         }
         UpdatePowerBootView();
@@ -838,7 +838,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
     private async Task PrepareRailsAsync(string brand, string type, Action<double, string> progres)
     {
-        if (!HasRailData(brand, type)) await LoadPageAsync(brand, type, progres ?? ReportProgress2).ConfigureAwait(true);
+        if (!HasRailData(brand, type)) await LoadPageAsync(brand, type, progres ?? ReportPageLoadProgress).ConfigureAwait(true);
     }
 
     private void RefreshFilters() => ShowComplaintList();
@@ -932,7 +932,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     {
         if (boardData == null || string.IsNullOrEmpty(nama)) return;
         foreach (NetInfo n in boardData.Nets.Values)
-            if (n != null && string.Equals(n.Name, nama, StringComparison.OrdinalIgnoreCase)) { SelectNet2(n); return; }
+            if (n != null && string.Equals(n.Name, nama, StringComparison.OrdinalIgnoreCase)) { SelectSearchedNet(n); return; }
         UpdateNetPanel(nama);
     }
 
@@ -994,7 +994,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         footerLabelA.Text = "NET";
         footerLabelB.Text = net;
         UpdateNetPanel(net);
-        SetPanelOpen3(true);
+        SetGroupPanelOpen(true);
     }
 
     /// <summary>Keterangan net di panel info: arti dari kamus netname, acuan rail, dan jumlah pad.</summary>
@@ -1045,7 +1045,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         stageStack.Add(new Label { Text = (b.Brand + " " + b.Series).Trim(), FontSize = 13, FontAttributes = FontAttributes.Bold, TextColor = Theme.Current.TextPrimary });
         string stage = null;
         int indeks = 0;
-        foreach (var item in GetRailItems2(b.Brand, b.Series))
+        foreach (var item in GetRailItems(b.Brand, b.Series))
         {
             if (filterNet.Length > 0 && item.Nama.IndexOf(filterNet, StringComparison.OrdinalIgnoreCase) < 0) continue;
             if (!string.Equals(stage, item.Stage, StringComparison.Ordinal))

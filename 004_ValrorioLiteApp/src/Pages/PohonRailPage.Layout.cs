@@ -104,7 +104,7 @@ public sealed partial class PohonRailPage : ContentPage,
         detailRow = new RowDefinition { Height = GridLength.Star };
         footerHostGrid.RowDefinitions.Add(detailRow);
         footerHostGrid.Add(selectionStack, 0, 0);
-        actionButton2 = new Button
+        allNetsButton = new Button
         {
             Text = "Semua jalur",
             FontSize = 11,
@@ -112,7 +112,7 @@ public sealed partial class PohonRailPage : ContentPage,
             IsEnabled = false,
             HorizontalOptions = LayoutOptions.End
         };
-        actionButton2.Clicked += SetBusyState;
+        allNetsButton.Clicked += OnAllNetsClicked;
         componentLabel = new Label
         {
             Text = "✓",
@@ -158,7 +158,7 @@ public sealed partial class PohonRailPage : ContentPage,
             VerticalOptions = LayoutOptions.Start,
             Margin = new Thickness(0, 2, 0, 0)
         };
-        actionStack.Add(actionButton2);
+        actionStack.Add(allNetsButton);
         actionStack.Add(componentStack);
         // Shares cell (0,0) with the selection stack; End/Start alignment places the actions over
         // its top-right corner.
@@ -539,13 +539,13 @@ public sealed partial class PohonRailPage : ContentPage,
             && diagnosisView.IsVisible == false
             && isGuideVisible)
         {
-            this.SetPanelOpen(false);
+            this.SetGuidePanelOpen(false);
         }
         else if (pmicContentView is not null
             && pmicContentView.IsVisible == false
             && detailOpen)
         {
-            this.SetPanelOpen2(false);
+            this.SetPinPanelOpen(false);
         }
 
         // Hidden power sequence tab while mode 3 is still active in the expanded block view.
@@ -571,7 +571,7 @@ public sealed partial class PohonRailPage : ContentPage,
             BackgroundColor = Theme.ThemeColors.PageBg,
             ClearButtonVisibility = ClearButtonVisibility.WhileEditing
         };
-        flagEntry.TextChanged += OnSearchTextChanged3;
+        flagEntry.TextChanged += OnNetSearchTextChanged;
         flagEntry.Completed += OnSearchCompleted;
         flagList = new CollectionView
         {
@@ -597,7 +597,7 @@ public sealed partial class PohonRailPage : ContentPage,
         return searchStack;
     }
 
-    private void OnSearchTextChanged3(
+    private void OnNetSearchTextChanged(
         object sender,
         TextChangedEventArgs e)
     {
@@ -675,7 +675,7 @@ public sealed partial class PohonRailPage : ContentPage,
         // it is.
         if (flagNetInfos.Count > 0)
         {
-            this.SelectNet2(flagNetInfos[0]);
+            this.SelectSearchedNet(flagNetInfos[0]);
             return;
         }
 
@@ -683,7 +683,7 @@ public sealed partial class PohonRailPage : ContentPage,
         UpdateNetPanel(query);
     }
 
-    private void SelectNet2(NetInfo net)
+    private void SelectSearchedNet(NetInfo net)
     {
         flagList.IsVisible = false;
         flagEntry.Unfocus();
@@ -702,8 +702,8 @@ public sealed partial class PohonRailPage : ContentPage,
         }
 
         this.SelectPad(firstPad, null, false);
-        this.FitBoardToView();
-        // These run after SelectPad and FitBoardToView, so the net's name and the empty pin list
+        this.FitSelectedNetsToView();
+        // These run after SelectPad and FitSelectedNetsToView, so the net's name and the empty pin list
         // replace whatever the selection left in the footer.
         footerLabelA.Text = "NET";
         footerLabelB.Text = net.Name;
@@ -725,7 +725,7 @@ public sealed partial class PohonRailPage : ContentPage,
         UpdateNetPanel(net.Name);
     }
 
-    private void SetPanelOpen3(bool open)
+    private void SetGroupPanelOpen(bool open)
     {
         // groupOpen must be set before UpdateLayoutWidth, which reads it.
         groupOpen = open;

@@ -149,22 +149,22 @@ namespace Valrorio.Lite.App.Pages {
             bool aliranNyala = (viewMode == 1 && boardDrawable.AdaAliran);
             boardDrawable.AliranNyala = aliranNyala;
             if (!aliranNyala) {
-                if (blinkTimer2 != null && blinkTimer2.IsRunning)
-                    blinkTimer2.Stop();
+                if (flowTimer != null && flowTimer.IsRunning)
+                    flowTimer.Stop();
                 // Resetting the phase and redrawing leaves the board drawn without animation.
                 boardDrawable.FaseAliran = 0f;
                 kanvas?.Invalidate();
             } else {
                 // The timer is created once and reused, so OnFlowTick is subscribed only once. 33
                 // ms gives about 30 ticks per second.
-                if (blinkTimer2 == null) {
-                    blinkTimer2 = base.Dispatcher.CreateTimer();
-                    blinkTimer2.Interval = global::System.TimeSpan.FromMilliseconds(
+                if (flowTimer == null) {
+                    flowTimer = base.Dispatcher.CreateTimer();
+                    flowTimer.Interval = global::System.TimeSpan.FromMilliseconds(
     33.0);
-                    blinkTimer2.Tick += OnFlowTick;
+                    flowTimer.Tick += OnFlowTick;
                 }
-                if (!blinkTimer2.IsRunning)
-                    blinkTimer2.Start();
+                if (!flowTimer.IsRunning)
+                    flowTimer.Start();
             }
         }
 
@@ -332,7 +332,7 @@ namespace Valrorio.Lite.App.Pages {
                 if (allowBasicTs && !string.IsNullOrEmpty(barisUkur.Net))
                     PersistSelectionAsync(barisUkur.Net, barisUkur.Komponen);
                 if (!string.IsNullOrEmpty(barisUkur.Net))
-                    global::Valrorio.Lite.App.Controls.InfoNet.TawarkanDi(boardHost2, e, view, barisUkur.Net, BuildNetContext(), SelectNetByName);
+                    global::Valrorio.Lite.App.Controls.InfoNet.TawarkanDi(boardContainer, e, view, barisUkur.Net, BuildNetContext(), SelectNetByName);
             }
         }
 
@@ -365,7 +365,7 @@ namespace Valrorio.Lite.App.Pages {
                 HighlightSeriesNets(row);
                 SelectNet(row.Info);
                 if (fit)
-                    FitBoardToView();
+                    FitSelectedNetsToView();
                 global::System.Collections.Generic.List<global::Valrorio.Lite.App.BoardViewer.JalurSeri.Sambungan> sambungans = global::Valrorio.Lite.App.BoardViewer.JalurSeri.Lanjutan(boardData, row.Info, (string) "resistor,induktor,filter,kapasitor", 24, false);
                 // Status text is "net — pad count pad", then the component and the first series
                 // hop when present.
@@ -569,7 +569,7 @@ namespace Valrorio.Lite.App.Pages {
             if (selectedBoard == null || !selectedBoard.GuideVisible || selectedBoard.Scale <= 0f) {
                 gambar.Putaran = 0;
                 gambar.Mirror = false;
-                FitBoardToView2();
+                FitWholeBoardToView();
             } else {
                 gambar.Putaran = selectedBoard.Mode;
                 gambar.Mirror = selectedBoard.FlowEnabled;

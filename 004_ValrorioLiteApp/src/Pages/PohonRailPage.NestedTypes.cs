@@ -832,7 +832,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
                         }
                         else
                         {
-                            InfoNet.TawarkanDi(OwnerPage.boardHost2, e, null, points[index].Nama, OwnerPage.BuildNetContext(), null);
+                            InfoNet.TawarkanDi(OwnerPage.boardContainer, e, null, points[index].Nama, OwnerPage.BuildNetContext(), null);
                         }
                     }
                 }
@@ -876,7 +876,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
                 // ScaleOrigin is a fraction of the view size, so it is multiplied by the canvas
                 // size to get pixels. e.Scale is the change since the last pinch update, so it
                 // multiplies the current scale.
-                OwnerPage.ZoomAt2((float)(e.ScaleOrigin.X * Canvas.Width), (float)(e.ScaleOrigin.Y * Canvas.Height), OwnerPage.gambarGuide.Scale * (float)e.Scale);
+                OwnerPage.ZoomGuideAt((float)(e.ScaleOrigin.X * Canvas.Width), (float)(e.ScaleOrigin.Y * Canvas.Height), OwnerPage.gambarGuide.Scale * (float)e.Scale);
             }
         }
     }
@@ -928,7 +928,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
                 // takes scale 2.0 to about 1.74. The wheel is ignored while no guide page is
                 // selected, and the event is then left unhandled.
                 float scaleFactor = (float)Math.Pow(1.15, (double)mouseWheelDelta / 120.0);
-                Hooker.OwnerPage.ZoomAt2((float)currentPoint.Position.X, (float)currentPoint.Position.Y, Hooker.OwnerPage.gambarGuide.Scale * scaleFactor);
+                Hooker.OwnerPage.ZoomGuideAt((float)currentPoint.Position.X, (float)currentPoint.Position.Y, Hooker.OwnerPage.gambarGuide.Scale * scaleFactor);
                 e.Handled = true;
             }
         }

@@ -64,7 +64,7 @@ namespace Valrorio.Lite.App.Pages
             string key = board.Brand + "/" + board.Series;
             // Each selection gets a new generation. A load that finishes after a newer selection
             // is dropped on the generation check below.
-            int generation = ++loadGeneration2;
+            int generation = ++pageLoadGeneration;
             LoadEntry? entry = null;
             for (int i = 0; i < groups.Count; i++)
             {
@@ -100,10 +100,10 @@ namespace Valrorio.Lite.App.Pages
             try
             {
                 SetLoadingState(true, Bahasa.Translate("Menyiapkan skema…"));
-                await LoadPageAsync(board.Brand, board.Series, ReportProgress2).ConfigureAwait(true);
+                await LoadPageAsync(board.Brand, board.Series, ReportPageLoadProgress).ConfigureAwait(true);
                 // Stop here if another selection started during the await or the selected board
                 // changed.
-                if (generation != loadGeneration2 || board != selectedBoard) return;
+                if (generation != pageLoadGeneration || board != selectedBoard) return;
                 IList<string> daftar = SumberKonten.DaftarSkema();
                 // Berkas skema didahulukan, berkas lain menyusul.
                 List<string> urut = new List<string>(daftar.Count);
@@ -210,7 +210,7 @@ namespace Valrorio.Lite.App.Pages
             if (board == null || !string.Equals(board.Brand + "/" + board.Series, key, StringComparison.OrdinalIgnoreCase)) return;
             // Only missing content changes the layout.
             if (hasContent) return;
-            if (detailOpen) SetPanelOpen2(false);
+            if (detailOpen) SetPinPanelOpen(false);
             if (!isCompactMode && activeMode != 1)
             {
                 if (activeMode != 2 || !HasSubBoardPoints())
@@ -274,7 +274,7 @@ namespace Valrorio.Lite.App.Pages
                 }
                 toolbarLabel.Text = Bahasa.Translate("Menyusun halaman…");
                 toolbarGrid.IsVisible = true;
-                UpdateTabVisibility2();
+                UpdateSourceTabs();
                 await BuildPinPageAsync(token, content, extra, note).ConfigureAwait(true);
             }
             catch (Exception)

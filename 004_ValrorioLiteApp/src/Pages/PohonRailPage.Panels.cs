@@ -56,7 +56,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
     private void ApplyPanelLayout()
     {
-        if (this.mainGrid2 == null)
+        if (this.boardSchematicGrid == null)
         {
             return;
         }
@@ -79,7 +79,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         {
             this.detailColumnA.Width = new GridLength(260);
             this.contentColumn.Width = new GridLength(1, GridUnitType.Star);
-            this.rightColumn2.Width = new GridLength(0);
+            this.schematicColumn.Width = new GridLength(0);
         }
         else
         {
@@ -87,7 +87,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             // The board and schematic split by detailScale. For example, 0.4 gives the content
             // column 0.6* and the right column 0.4*.
             this.contentColumn.Width = new GridLength(1 - this.detailScale, GridUnitType.Star);
-            this.rightColumn2.Width = new GridLength(this.detailScale, GridUnitType.Star);
+            this.schematicColumn.Width = new GridLength(this.detailScale, GridUnitType.Star);
         }
         // The rail margin tracks the 260-pixel detail column so the rail does not sit under it.
         this.UpdateRailMargin(showDetail ? 260 : 0);
@@ -105,13 +105,13 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
     private void HideAllPanels()
     {
-        if (this.mainGrid2 == null)
+        if (this.boardSchematicGrid == null)
         {
             return;
         }
         // The content column is not touched, so it takes the freed width.
         this.detailColumnA.Width = new GridLength(0);
-        this.rightColumn2.Width = new GridLength(0);
+        this.schematicColumn.Width = new GridLength(0);
         this.UpdateRailMargin(0);
         this.collapsedPanel.IsVisible = false;
         this.detailGridC.IsVisible = false;
@@ -326,7 +326,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
     private void UpdatePanelState()
     {
-        if (this.mainGrid2 == null)
+        if (this.boardSchematicGrid == null)
         {
             return;
         }
@@ -453,7 +453,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             HeightRequest = 3,
             WidthRequest = 260,
         };
-        this.loadingLabel2 = new Label
+        this.loadingMessageLabel = new Label
         {
             FontSize = 11,
             TextColor = Theme.Current.TextMuted,
@@ -474,7 +474,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             VerticalOptions = LayoutOptions.Center,
         };
         loadingStack.Add(this.loadingIndicator);
-        loadingStack.Add(this.loadingLabel2);
+        loadingStack.Add(this.loadingMessageLabel);
         loadingStack.Add(this.loadingProgress);
         this.loadingGrid = new Grid
         {
@@ -557,7 +557,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         }
     }
 
-    private void OnTabSelected2(int index)
+    private void SelectSourceTab(int index)
     {
         this.SyncTabSelection(index);
         if (this.activePage == null || this.activePage.ActiveSection == null || !this.activePage.ActiveSection.IsBusy)
@@ -599,7 +599,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             + "</body></html>";
     }
 
-    private void ReportProgress2(double progress, string message)
+    private void ReportPageLoadProgress(double progress, string message)
     {
         var state = new ProgressState { Owner = this, Progress = progress, Message = message };
         // Progress and message are captured in the state object, so the UI thread applies the
@@ -629,9 +629,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             this.loadingProgress.IsVisible = true;
             this.loadingProgress.Progress = 0;
         }
-        if (this.loadingLabel2 != null)
+        if (this.loadingMessageLabel != null)
         {
-            this.loadingLabel2.Text = message;
+            this.loadingMessageLabel.Text = message;
         }
     }
 
@@ -752,7 +752,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private void CloseAllPages()
     {
         // The generation changes on every close-all, before any page is cleared.
-        this.loadGeneration2++;
+        this.pageLoadGeneration++;
         for (int i = this.groups.Count - 1; i >= 0; i--)
         {
             this.ClearPageContent(this.groups[i]);

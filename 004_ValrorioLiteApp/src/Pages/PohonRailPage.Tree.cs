@@ -442,8 +442,8 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         titleLabel.FontSize = 12.5;
         titleLabel.CharacterSpacing = 0.5;
         titleLabel.LineBreakMode = LineBreakMode.TailTruncation;
-        StylePicker2(brandPicker);
-        StylePicker2(filterPicker);
+        StylePicker(brandPicker);
+        StylePicker(filterPicker);
         brandPicker.SelectedIndexChanged += OnBrandChanged;
         filterPicker.SelectedIndexChanged += OnTypeChanged;
         var panel = new VerticalStackLayout { Spacing = 4, Padding = new Thickness(8, 2, 8, 6) };
@@ -452,7 +452,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         return panel;
     }
 
-    private static void StylePicker2(Picker picker)
+    private static void StylePicker(Picker picker)
     {
         picker.Title = null;
         picker.FontSize = 12.5;

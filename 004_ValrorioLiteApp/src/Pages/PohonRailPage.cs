@@ -180,7 +180,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
             stack.Add(BuildBoardListTab());
             if (InfoDiKiri && tabBorderA is not null) stack.Add(tabBorderA);
             if (tabBorderD is not null) stack.Add(tabBorderD);
-            stack.Add(BuildHandlePanel2());
+            stack.Add(BuildPinPanelHandle());
             stack.Add(BuildHandlePanel());
             stack.Add(BuildDiagnosisPanel());
             currentView = stack;
@@ -190,14 +190,14 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
     }
     View BuildNetTable()
     {
-        panelView = Valrorio.Lite.App.Controls.HandlePanel.Buat("Net Table", isCollapsed, false, ToggleCollapsed, out activeKnowledgeTab, "list", 126);
+        panelView = Valrorio.Lite.App.Controls.HandlePanel.Buat("Net Table", isNetTableOpen, false, ToggleNetTable, out activeKnowledgeTab, "list", 126);
         panelView.VerticalOptions = LayoutOptions.Start;
         panelView.Margin = new Thickness(0, 138, 0, 0);
         return panelView;
     }
     void SetNetTableOpen(bool on)
     {
-        isCollapsed = on;
+        isNetTableOpen = on;
         if (measureColumn is not null) measureColumn.Width = new GridLength(on ? 260 : 0);
         if (measurePanel is not null) measurePanel.IsVisible = on;
         RequestLayoutRefresh();
@@ -237,7 +237,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
         // In boardview, showing the board closes the left panel.
         if (allowBoardview && (m == 1 || cb) && isReady) SetLeftPanelOpen(false);
         guideTopStack.IsVisible = m == 2;
-        UpdateViewerVisibility(); UpdatePanelVisibility(); UpdateVisibility2();
+        UpdateViewerVisibility(); UpdatePanelVisibility(); UpdateGuideModeVisibility();
         // The board is loaded only for mode 1, not for mode 3.
         if (m == 1) LoadSelectedBoard();
         UpdateFlowTimer(); RefreshPinDescription();
@@ -325,7 +325,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
             Content = col,
             IsVisible = false
         };
-        boardHost2.Add(infoPanel);
+        boardContainer.Add(infoPanel);
     }
     void HidePopup()
     { StopHoverTimer(); if (infoPanel is not null) infoPanel.IsVisible = false; if (thirdPage is null) { ResumeScope(); return; } NotifyDisappearing(thirdPage); if (previewContent is not null) previewContent.Content = null; if (previewView is not null) { thirdPage.Content = previewView; previewView = null; } thirdPage = null; ResumeScope(); }

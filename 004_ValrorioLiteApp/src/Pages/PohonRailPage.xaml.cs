@@ -97,7 +97,7 @@ namespace Valrorio.Lite.App.Pages
             }
             else
             {
-                FitBoardToView();
+                FitSelectedNetsToView();
             }
 
             // The "of" part is shown only when some requested names are not on the board.
@@ -239,7 +239,7 @@ namespace Valrorio.Lite.App.Pages
             return guideView;
         }
 
-        private void SetPanelOpen(bool open)
+        private void SetGuidePanelOpen(bool open)
         {
             // Opening while guideVisible is set closes the side pane first.
             if (open && guideVisible)
