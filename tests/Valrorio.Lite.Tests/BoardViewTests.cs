@@ -101,11 +101,11 @@ public class BoardViewTests
         entri.Text = "VBUS";
         var hasil = (IList)Medan<CollectionView>(page, "componentList").ItemsSource;
         Assert.Equal(2, hasil.Count);
-        Assert.True(Medan<Border>(page, "sidePanelBorder").IsVisible);
+        Assert.True(Medan<Border>(page, "searchResultsBorder").IsVisible);
         Panggil(page, "OnSearchSubmitted", null, EventArgs.Empty);
         Assert.Equal("VBUS", gambar.SelectedNet?.Name);
         entri.Text = "zzz";
-        Assert.False(Medan<Border>(page, "sidePanelBorder").IsVisible);
+        Assert.False(Medan<Border>(page, "searchResultsBorder").IsVisible);
     }
 
     [Fact]
@@ -135,7 +135,7 @@ public class BoardViewTests
         Assert.True(gambar.Proyeksi3DAktif);
         Panggil(page, "OnToggle3DClicked", null, EventArgs.Empty);
         Assert.False(gambar.Proyeksi3DAktif);
-        Assert.Equal("3D VIEW", Medan<Button>(page, "zoomOutButton").Text);
+        Assert.Equal("3D VIEW", Medan<Button>(page, "view3DButton").Text);
         Panggil(page, "OnToggle3DClicked", null, EventArgs.Empty);
         Assert.True(gambar.Proyeksi3DAktif);
 

@@ -175,7 +175,7 @@ public partial class BoardViewPage
     /// Gambar latar papan: pilih PNG, simpan ke <see cref="JalurLatar"/> dan nyalakan; bila sudah
     /// ada gambar, tawarkan melepasnya.
     /// </summary>
-    async void OnPageAppearingAsync(object? sender, EventArgs e)
+    async void ChooseBackgroundPictureAsync(object? sender, EventArgs e)
     {
         if (boardDrawable.LatarGambar is not null)
         {

@@ -39,13 +39,13 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
     void OnRefreshRequested(object? sender, EventArgs e) => UpdatePanelWidth();
 
-    void OnTabSwitched2(object? sender, EventArgs e)
+    void OnToolCloseClicked(object? sender, EventArgs e)
     {
         Valrorio.App.Services.Bunyi.TabBerpindah();
         DeactivateTool();
     }
 
-    void OnPanUpdated2(object? sender, Microsoft.Maui.Controls.PanUpdatedEventArgs e)
+    void OnToolPanelDragged(object? sender, Microsoft.Maui.Controls.PanUpdatedEventArgs e)
     {
         if (panTarget == null) return;
         if (e.StatusType == Microsoft.Maui.GestureStatus.Started)
@@ -125,7 +125,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         // consumes the key; with only the toolbar open the key is left unhandled.
         if (e.Key == Windows.System.VirtualKey.Escape)
         {
-            if (controlBorder.IsVisible) HideFloatingToolbar();
+            if (menuBorder.IsVisible) HideFloatingToolbar();
             if (searchEntry.IsVisible)
             {
                 SetSearchBoxVisible(false);

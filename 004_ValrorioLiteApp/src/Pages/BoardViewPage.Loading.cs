@@ -84,7 +84,7 @@ public partial class BoardViewPage : IJedaSiap, ITuanRumahJendela
             lastNetText = hasilNama;
             SetStatusMessage(merek, tipe);
 
-            if (searchBorder.IsVisible)
+            if (schematicBorder.IsVisible)
                 await RefreshViewAsync();
 
             return true;

@@ -283,7 +283,7 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
         boardDrawable.CenterOn((minX + maxX) / 2, (minY + maxY) / 2, w, h);
     }
 
-    void OnPanUpdated3(object sender, PanUpdatedEventArgs e)
+    void OnBoardPanUpdated(object sender, PanUpdatedEventArgs e)
     {
         // While a part is highlighted, panning is ignored.
         if (isComponentHighlighted) return;
@@ -633,7 +633,7 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
         // Trimmed; a blank query hides the results panel.
         if (boardData is null || cari.Length < 1)
         {
-            sidePanelBorder.IsVisible = false;
+            searchResultsBorder.IsVisible = false;
 
             return;
         }
@@ -661,7 +661,7 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
         }
 
         componentList.ItemsSource = hasil;
-        sidePanelBorder.IsVisible = hasil.Count > 0;
+        searchResultsBorder.IsVisible = hasil.Count > 0;
     }
 
     void OnSearchSubmitted(object sender, EventArgs e)
@@ -690,7 +690,7 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
             return;
         }
 
-        sidePanelBorder.IsVisible = false;
+        searchResultsBorder.IsVisible = false;
         searchEntry.Unfocus();
 
         if (pilih.Component is not null)

@@ -773,7 +773,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 		UpdateResultsLabelVisibility();
 		pathLabel.Text = KatalogSolusi.TanpaNomor(ah) + " · " + aj.Count + " NET";
 		SetPanelVisible(true);
-		sidePanelBorder.IsVisible = false;
+		searchResultsBorder.IsVisible = false;
 		showLabelsCheck.IsChecked = false;
 		showLabelsCheck.IsVisible = PilihanSolusi.Mode != 3;
 		showNetLinesCheck.IsVisible = PilihanSolusi.Mode == 3;

@@ -23,12 +23,12 @@ public partial class BoardViewPage
     private readonly Label percentLabel = new();
 
     // ---- bilah alat ----
-    private readonly Button resetButton = new();        // kotak cari
+    private readonly Button searchButton = new();        // kotak cari
     private readonly Entry searchEntry = new();
-    private readonly Button zoomOutButton = new();      // 2D / 3D
-    private readonly Button mirrorButton = new();       // ayunan putar
-    private readonly Button rotateButton = new();       // x-ray
-    private readonly Button layerButton = new();        // menu mengambang
+    private readonly Button view3DButton = new();      // 2D / 3D
+    private readonly Button swingButton = new();       // ayunan putar
+    private readonly Button xrayButton = new();       // x-ray
+    private readonly Button menuButton = new();        // menu mengambang
     private readonly Button passiveTabButton = new();
     private readonly Button activeTabButton = new();
     private readonly Border infoBorder = new();
@@ -37,18 +37,18 @@ public partial class BoardViewPage
     private readonly Label legendLabel = new();
 
     // ---- menu mengambang dan hasil cari ----
-    private readonly BoxView divider = new();
-    private readonly Border controlBorder = new();
-    private readonly Border sidePanelBorder = new();
+    private readonly BoxView menuDismissOverlay = new();
+    private readonly Border menuBorder = new();
+    private readonly Border searchResultsBorder = new();
     private readonly CollectionView componentList = new();
     private readonly Border netListBorder = new();
 
     // ---- panel skema ----
-    private readonly Border searchBorder = new();
-    private readonly BoxView progressFill = new();      // pegangan seret lebar panel
-    private readonly Button applyButton = new();
-    private readonly Button clearButton = new();
-    private readonly WebView reportWebView = new();
+    private readonly Border schematicBorder = new();
+    private readonly BoxView schematicResizeHandle = new();      // pegangan seret lebar panel
+    private readonly Button schematicTabButton = new();
+    private readonly Button helpTabButton = new();
+    private readonly WebView schematicWebView = new();
     private readonly WebView helpWebView = new();
 
     // ---- panel rel: net solusi ----
@@ -77,33 +77,33 @@ public partial class BoardViewPage
         searchEntry.IsVisible = false;
         searchEntry.TextChanged += OnSearchTextChanged;
         searchEntry.Completed += OnSearchSubmitted;
-        Tombol(resetButton, "SEARCH", OnSearchToggled);
-        Tombol(zoomOutButton, "3D VIEW", OnToggle3DClicked);
-        Tombol(mirrorButton, "SWING", OnRotateClicked);
-        mirrorButton.ImageSource = new FontImageSource { FontFamily = "FluentUI", Glyph = "\uF606", Size = 15 };
-        Tombol(rotateButton, "X-RAY", OnXrayClicked);
+        Tombol(searchButton, "SEARCH", OnSearchToggled);
+        Tombol(view3DButton, "3D VIEW", OnToggle3DClicked);
+        Tombol(swingButton, "SWING", OnRotateClicked);
+        swingButton.ImageSource = new FontImageSource { FontFamily = "FluentUI", Glyph = "\uF606", Size = 15 };
+        Tombol(xrayButton, "X-RAY", OnXrayClicked);
         Tombol(passiveTabButton, ToolNames[0], OnToolTabClicked);
         Tombol(activeTabButton, ToolNames[1], OnToolTabClicked);
-        Tombol(layerButton, "☰", ShowFloatingToolbar);
+        Tombol(menuButton, "☰", ShowFloatingToolbar);
         Saklar(infoBorder, infoLabel, "PART INFO", OnComponentLabelsTapped);
         Saklar(legendBorder, legendLabel, "ALL CARDS", OnAllCardsTapped);
 
         var bilah = new HorizontalStackLayout { Spacing = 6, Padding = new Thickness(8, 6) };
-        bilah.Add(resetButton);
+        bilah.Add(searchButton);
         bilah.Add(searchEntry);
         bilah.Add(Tombol(new Button(), "−", OnZoomOutClicked));
         bilah.Add(Tombol(new Button(), "+", OnZoomInClicked));
         bilah.Add(Tombol(new Button(), "FIT", OnCanvasSizeChanged));
         bilah.Add(Tombol(new Button(), "⟳ 90°", OnCanvasCentered));
-        bilah.Add(zoomOutButton);
-        bilah.Add(mirrorButton);
-        bilah.Add(rotateButton);
+        bilah.Add(view3DButton);
+        bilah.Add(swingButton);
+        bilah.Add(xrayButton);
         bilah.Add(infoBorder);
         bilah.Add(legendBorder);
         bilah.Add(passiveTabButton);
         bilah.Add(activeTabButton);
         bilah.Add(Tombol(new Button(), "SNAPSHOT", OnSnapshotClicked));
-        bilah.Add(layerButton);
+        bilah.Add(menuButton);
 
         titleLabel.FontSize = 12;
         titleLabel.TextColor = Theme.Current.TextGhost;
@@ -121,7 +121,7 @@ public partial class BoardViewPage
         ketuk.Tapped += OnBoardTapped;
         boardCanvas.GestureRecognizers.Add(ketuk);
         var geser = new PanGestureRecognizer();
-        geser.PanUpdated += OnPanUpdated3;
+        geser.PanUpdated += OnBoardPanUpdated;
         boardCanvas.GestureRecognizers.Add(geser);
         var cubit = new PinchGestureRecognizer();
         cubit.PinchUpdated += OnPinchUpdated;
@@ -171,27 +171,27 @@ public partial class BoardViewPage
             return l;
         });
         componentList.SelectionChanged += OnSearchResultSelected;
-        Kotak(sidePanelBorder, componentList);
-        sidePanelBorder.WidthRequest = 340;
-        sidePanelBorder.HorizontalOptions = LayoutOptions.Start;
-        sidePanelBorder.VerticalOptions = LayoutOptions.Start;
-        sidePanelBorder.Margin = new Thickness(8, 8, 0, 0);
-        sidePanelBorder.IsVisible = false;
+        Kotak(searchResultsBorder, componentList);
+        searchResultsBorder.WidthRequest = 340;
+        searchResultsBorder.HorizontalOptions = LayoutOptions.Start;
+        searchResultsBorder.VerticalOptions = LayoutOptions.Start;
+        searchResultsBorder.Margin = new Thickness(8, 8, 0, 0);
+        searchResultsBorder.IsVisible = false;
 
         // Menu mengambang di bawah tombol ☰; ketuk di luar menutupnya.
-        divider.Color = Colors.Transparent;
-        divider.IsVisible = false;
+        menuDismissOverlay.Color = Colors.Transparent;
+        menuDismissOverlay.IsVisible = false;
         var luar = new TapGestureRecognizer();
         luar.Tapped += OnToolbarDismissTapped;
-        divider.GestureRecognizers.Add(luar);
+        menuDismissOverlay.GestureRecognizers.Add(luar);
         var menu = new VerticalStackLayout { Spacing = 2 };
-        menu.Add(ItemMenu("Board background picture…", OnToolbarActionTapped));
-        menu.Add(ItemMenu("Export selected nets (CSV)", OnToolbarRotateTapped));
-        menu.Add(ItemMenu("Snapshot to image editor", OnToolbarFitTapped));
-        Kotak(controlBorder, menu);
-        controlBorder.HorizontalOptions = LayoutOptions.Start;
-        controlBorder.VerticalOptions = LayoutOptions.Start;
-        controlBorder.IsVisible = false;
+        menu.Add(ItemMenu("Board background picture…", OnMenuBackgroundTapped));
+        menu.Add(ItemMenu("Export selected nets (CSV)", OnMenuExportNetsTapped));
+        menu.Add(ItemMenu("Snapshot to image editor", OnMenuSnapshotTapped));
+        Kotak(menuBorder, menu);
+        menuBorder.HorizontalOptions = LayoutOptions.Start;
+        menuBorder.VerticalOptions = LayoutOptions.Start;
+        menuBorder.IsVisible = false;
 
         // Baris 0 bilah alat, 1 status, 2 papan (kotak alat mengambang juga di baris 2).
         boardGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
@@ -203,17 +203,17 @@ public partial class BoardViewPage
         boardGrid.Add(boardHost, 0, 2);
         boardGrid.Add(infoGrid, 0, 2);
         boardGrid.Add(netListBorder, 0, 2);
-        boardGrid.Add(sidePanelBorder, 0, 2);
-        boardGrid.Add(divider, 0, 0);
-        Grid.SetRowSpan(divider, 3);
-        boardGrid.Add(controlBorder, 0, 2);
+        boardGrid.Add(searchResultsBorder, 0, 2);
+        boardGrid.Add(menuDismissOverlay, 0, 0);
+        Grid.SetRowSpan(menuDismissOverlay, 3);
+        boardGrid.Add(menuBorder, 0, 2);
 
         // ---- panel skema (kiri), lebarnya diseret lewat pegangan ----
-        Tombol(applyButton, "SCHEMATIC", OnTabSwitched);
-        Tombol(clearButton, "HELP", OnTabSwitched);
-        applyButton.BackgroundColor = clearButton.BackgroundColor = Colors.Transparent;
-        reportWebView.Navigating += OnWebNavigating;
-        reportWebView.Navigated += OnWebNavigated;
+        Tombol(schematicTabButton, "SCHEMATIC", OnTabSwitched);
+        Tombol(helpTabButton, "HELP", OnTabSwitched);
+        schematicTabButton.BackgroundColor = helpTabButton.BackgroundColor = Colors.Transparent;
+        schematicWebView.Navigating += OnWebNavigating;
+        schematicWebView.Navigated += OnWebNavigated;
         helpWebView.Source = new HtmlWebViewSource
         {
             Html = "<body style=\"font-family:Segoe UI,sans-serif;font-size:14px;background:" + ToHexColor(Theme.Current.PageBg) +
@@ -225,22 +225,22 @@ public partial class BoardViewPage
                    "<li>DIODE MODE / VOLT METER open the meter in a box over the board.</li></ul></body>"
         };
         var tab = new HorizontalStackLayout { Spacing = 4 };
-        tab.Add(applyButton);
-        tab.Add(clearButton);
+        tab.Add(schematicTabButton);
+        tab.Add(helpTabButton);
         var isiSkema = new Grid { RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star) } };
         isiSkema.Add(tab, 0, 0);
-        isiSkema.Add(reportWebView, 0, 1);
+        isiSkema.Add(schematicWebView, 0, 1);
         isiSkema.Add(helpWebView, 0, 1);
-        Kotak(searchBorder, isiSkema);
-        searchBorder.WidthRequest = 420;
-        searchBorder.IsVisible = false;
+        Kotak(schematicBorder, isiSkema);
+        schematicBorder.WidthRequest = 420;
+        schematicBorder.IsVisible = false;
 
-        progressFill.WidthRequest = 6;
-        progressFill.Color = Theme.Current.SurfaceStroke;
-        progressFill.IsVisible = false;
+        schematicResizeHandle.WidthRequest = 6;
+        schematicResizeHandle.Color = Theme.Current.SurfaceStroke;
+        schematicResizeHandle.IsVisible = false;
         var pegangan = new PanGestureRecognizer();
         pegangan.PanUpdated += OnPanUpdated;
-        progressFill.GestureRecognizers.Add(pegangan);
+        schematicResizeHandle.GestureRecognizers.Add(pegangan);
 
         // ---- panel rel: daftar net solusi ----
         var tutupJalur = new TapGestureRecognizer();
@@ -302,8 +302,8 @@ public partial class BoardViewPage
                 new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star)
             }
         };
-        akar.Add(searchBorder, 0, 0);
-        akar.Add(progressFill, 1, 0);
+        akar.Add(schematicBorder, 0, 0);
+        akar.Add(schematicResizeHandle, 1, 0);
         akar.Add(boardGrid, 2, 0);
         Content = akar;
     }

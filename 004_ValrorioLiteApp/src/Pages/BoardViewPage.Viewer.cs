@@ -32,7 +32,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
             // JSON-serializing the name yields a quoted, escaped JavaScript string literal, so
             // quotes in a net name cannot break the script.
             var lit = System.Text.Json.JsonSerializer.Serialize(name);
-            reportWebView.EvaluateJavaScriptAsync($"findText({lit})");
+            schematicWebView.EvaluateJavaScriptAsync($"findText({lit})");
         }
         catch { }
     }
@@ -53,7 +53,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
             }
             
             var lit = System.Text.Json.JsonSerializer.Serialize(senarai);
-            reportWebView.EvaluateJavaScriptAsync($"sorotNet({lit})");
+            schematicWebView.EvaluateJavaScriptAsync($"sorotNet({lit})");
         }
         catch { }
     }
@@ -180,7 +180,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
         searchEntry.Text = teks;
         // The side panel is hidden before focusing, whether or not a match is found.
-        sidePanelBorder.IsVisible = false;
+        searchResultsBorder.IsVisible = false;
 
         // The search order is exact component, then net (exact before substring), then component
         // substring, then component prefix. The first hit at each level wins, in dictionary
@@ -239,8 +239,8 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     {
         if (e.StatusType == GestureStatus.Started)
         {
-            zoomLevel = searchBorder.WidthRequest;
-            isDrawingHidden = true;
+            dragStartWidth = schematicBorder.WidthRequest;
+            isWidthDragged = true;
             return;
         }
         if (e.StatusType != GestureStatus.Running)
@@ -250,7 +250,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         // The width is resized from the width captured when the drag started, kept within
         // 280–1400. Marking the drawing hidden stops UpdatePanelWidth from overriding the dragged
         // width.
-        searchBorder.WidthRequest = Math.Clamp(zoomLevel + e.TotalX, 280, 1400);
+        schematicBorder.WidthRequest = Math.Clamp(dragStartWidth + e.TotalX, 280, 1400);
     }
 
     async void OnPanelOpenedAsync(object sender, EventArgs e)
@@ -410,7 +410,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
             $"<h2 style=\"margin:6px 0 14px;font-size:18px;color:{warnaUtama}\">{EscapeHtml(tajuk)}</h2>" +
             $"<div style=\"line-height:1.6\">{isi}</div>" +
             $"</div></body>";
-        reportWebView.Source = new Microsoft.Maui.Controls.HtmlWebViewSource { Html = html };
+        schematicWebView.Source = new Microsoft.Maui.Controls.HtmlWebViewSource { Html = html };
     }
 
     static string EscapeHtml(string teks)
@@ -581,21 +581,21 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     void CreateHandlePanel()
     {
         boardHost.Content = HandlePanel.Buat(
-            "Schematic", searchBorder.IsVisible, true, RaiseRefresh, out knowledgeTab, "schematic", 126d);
+            "Schematic", schematicBorder.IsVisible, true, RaiseRefresh, out knowledgeTab, "schematic", 126d);
     }
 
     void OnPanelToggled(object sender, EventArgs e)
     {
         Bunyi.TabBerpindah();
-        searchBorder.IsVisible = !searchBorder.IsVisible;
-        progressFill.IsVisible = searchBorder.IsVisible;
+        schematicBorder.IsVisible = !schematicBorder.IsVisible;
+        schematicResizeHandle.IsVisible = schematicBorder.IsVisible;
         if (knowledgeTab is not null)
         {
-            knowledgeTab.On = searchBorder.IsVisible;
+            knowledgeTab.On = schematicBorder.IsVisible;
         }
-        if (searchBorder.IsVisible)
+        if (schematicBorder.IsVisible)
         {
-            isDrawingHidden = false;
+            isWidthDragged = false;
             UpdatePanelWidth();
             UpdateTabStyles();
             _ = RefreshViewAsync();
@@ -604,7 +604,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
     void UpdatePanelWidth()
     {
-        if (!searchBorder.IsVisible || isDrawingHidden)
+        if (!schematicBorder.IsVisible || isWidthDragged)
         {
             return;
         }
@@ -620,12 +620,12 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         {
             return;
         }
-        searchBorder.WidthRequest = jalurPapar / 2;
+        schematicBorder.WidthRequest = jalurPapar / 2;
     }
 
     void OnTabSwitched(object sender, EventArgs e)
     {
-        isSelectionLocked = sender == clearButton;
+        isHelpTabShown = sender == helpTabButton;
         UpdateTabStyles();
     }
 
@@ -633,12 +633,12 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     {
         var warnaAktif = LabelTextColor;
         var warnaRehat = ghostTextColor;
-        clearButton.TextColor = isSelectionLocked ? warnaAktif : warnaRehat;
-        clearButton.FontAttributes = isSelectionLocked ? FontAttributes.Bold : FontAttributes.None;
-        applyButton.TextColor = !isSelectionLocked ? warnaAktif : warnaRehat;
-        applyButton.FontAttributes = !isSelectionLocked ? FontAttributes.Bold : FontAttributes.None;
-        helpWebView.IsVisible = isSelectionLocked;
-        reportWebView.IsVisible = !isSelectionLocked;
+        helpTabButton.TextColor = isHelpTabShown ? warnaAktif : warnaRehat;
+        helpTabButton.FontAttributes = isHelpTabShown ? FontAttributes.Bold : FontAttributes.None;
+        schematicTabButton.TextColor = !isHelpTabShown ? warnaAktif : warnaRehat;
+        schematicTabButton.FontAttributes = !isHelpTabShown ? FontAttributes.Bold : FontAttributes.None;
+        helpWebView.IsVisible = isHelpTabShown;
+        schematicWebView.IsVisible = !isHelpTabShown;
     }
 
     static void LoadUrlIntoWebView(WebView webView, string jalurFail)
@@ -673,12 +673,12 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
                 // enumerated is the one that stays visible.
                 if (Path.GetFileNameWithoutExtension(helai).ToLowerInvariant().Contains("schem"))
                 {
-                    LoadUrlIntoWebView(reportWebView, helai);
+                    LoadUrlIntoWebView(schematicWebView, helai);
                     adaSkema = true;
                 }
             }
             // The panel opens only when it is hidden, because OnPanelToggled flips the visibility.
-            if (adaSkema && !searchBorder.IsVisible)
+            if (adaSkema && !schematicBorder.IsVisible)
             {
                 OnPanelToggled(null, EventArgs.Empty);
             }
@@ -861,12 +861,12 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
     void UpdateRotateButton()
     {
-        if (mirrorButton is null)
+        if (swingButton is null)
         {
             return;
         }
-        StyleToggleButton(mirrorButton, AyunanJalan);
-        if (mirrorButton.ImageSource is FontImageSource fi)
+        StyleToggleButton(swingButton, AyunanJalan);
+        if (swingButton.ImageSource is FontImageSource fi)
         {
             fi.Glyph = AyunanJalan ? "\uF5A2" : "\uF606";
         }
@@ -874,21 +874,21 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
     void UpdateViewModeButton()
     {
-        if (zoomOutButton is null)
+        if (view3DButton is null)
         {
             return;
         }
         var p3D = boardDrawable.Proyeksi3DAktif;
-        StyleToggleButton(zoomOutButton, p3D);
-        zoomOutButton.TextColor = p3D ? accentHighlightColor : primaryTextColor;
+        StyleToggleButton(view3DButton, p3D);
+        view3DButton.TextColor = p3D ? accentHighlightColor : primaryTextColor;
         var teks = p3D ? "2D VIEW" : "3D VIEW";
-        if (zoomOutButton.Text != teks)
+        if (view3DButton.Text != teks)
         {
-            zoomOutButton.Text = teks;
+            view3DButton.Text = teks;
         }
     }
 
-    async void OnExportClickedAsync2(object sender, EventArgs e)
+    async void OnOpenImageEditorAsync(object sender, EventArgs e)
     {
         var canvas = await CaptureImageAsync();
         if (canvas is null)
@@ -948,15 +948,15 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     void ShowFloatingToolbar(object sender, EventArgs e)
     {
         Bunyi.TabBerpindah();
-        if (controlBorder.IsVisible)
+        if (menuBorder.IsVisible)
         {
             HideFloatingToolbar();
             return;
         }
         double kiri = 52;
-        if (layerButton.Width > 0)
+        if (menuButton.Width > 0)
         {
-            kiri += layerButton.X;
+            kiri += menuButton.X;
         }
         // Keeps the toolbar's left margin at least 52 and no more than 250 px short of the grid's
         // right edge.
@@ -965,10 +965,10 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         {
             kiri = had;
         }
-        controlBorder.Margin = new Thickness(kiri, 4, 0, 0);
-        divider.IsVisible = true;
-        controlBorder.IsVisible = true;
-        StyleToggleButton(layerButton, true);
+        menuBorder.Margin = new Thickness(kiri, 4, 0, 0);
+        menuDismissOverlay.IsVisible = true;
+        menuBorder.IsVisible = true;
+        StyleToggleButton(menuButton, true);
     }
 
     void OnToolbarDismissTapped(object sender, TappedEventArgs e)
@@ -978,27 +978,27 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
     void HideFloatingToolbar()
     {
-        controlBorder.IsVisible = false;
-        divider.IsVisible = false;
-        StyleToggleButton(layerButton, false);
+        menuBorder.IsVisible = false;
+        menuDismissOverlay.IsVisible = false;
+        StyleToggleButton(menuButton, false);
     }
 
-    void OnToolbarActionTapped(object sender, TappedEventArgs e)
+    void OnMenuBackgroundTapped(object sender, TappedEventArgs e)
     {
         HideFloatingToolbar();
-        OnPageAppearingAsync(sender, EventArgs.Empty);
+        ChooseBackgroundPictureAsync(sender, EventArgs.Empty);
     }
 
-    void OnToolbarRotateTapped(object sender, TappedEventArgs e)
+    void OnMenuExportNetsTapped(object sender, TappedEventArgs e)
     {
         HideFloatingToolbar();
         OnExportClickedAsync(sender, EventArgs.Empty);
     }
 
-    void OnToolbarFitTapped(object sender, TappedEventArgs e)
+    void OnMenuSnapshotTapped(object sender, TappedEventArgs e)
     {
         HideFloatingToolbar();
-        OnExportClickedAsync2(sender, EventArgs.Empty);
+        OnOpenImageEditorAsync(sender, EventArgs.Empty);
     }
 
     void OnSearchToggled(object sender, EventArgs e)
@@ -1009,7 +1009,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
     void SetSearchBoxVisible(bool tampil)
     {
-        if (searchEntry is null || resetButton is null)
+        if (searchEntry is null || searchButton is null)
         {
             return;
         }
@@ -1019,7 +1019,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
             return;
         }
         searchEntry.IsVisible = tampil;
-        StyleToggleButton(resetButton, tampil);
+        StyleToggleButton(searchButton, tampil);
         if (tampil)
         {
             searchEntry.Focus();
@@ -1083,11 +1083,11 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
     void UpdateXrayButton()
     {
-        if (rotateButton is null)
+        if (xrayButton is null)
         {
             return;
         }
-        StyleToggleButton(rotateButton, boardDrawable.Xray > 0);
+        StyleToggleButton(xrayButton, boardDrawable.Xray > 0);
     }
 
     static bool KartuBoleh => PilihanSolusi.Mode == 0;

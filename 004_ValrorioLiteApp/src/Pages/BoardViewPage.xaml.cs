@@ -50,12 +50,12 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     private IDispatcherTimer? refreshTimer;
     private const double ZoomFactor = 1.3924;
     private bool isDirty;
-    private double zoomLevel;
+    private double dragStartWidth;
     private bool isBusy;
     private const double MaxDrawWidth = 800;
-    private bool isSelectionLocked;
+    private bool isHelpTabShown;
     private KnowledgeTab? knowledgeTab;
-    private bool isDrawingHidden;
+    private bool isWidthDragged;
     private const double PreviewScale = BoardScale;
     private bool isPreviewVisible;
     private const double PanelHeight = 120;
@@ -305,7 +305,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
             Text = "✕", FontSize = 12, Padding = new Thickness(8, 2),
             MinimumWidthRequest = 32, BackgroundColor = Theme.Current.AccentDeep, TextColor = Theme.Current.TextPrimary
         };
-        close.Clicked += OnTabSwitched2;
+        close.Clicked += OnToolCloseClicked;
 
         var head = new Grid                   // kepala: seret dan tombol silang
         {
@@ -321,7 +321,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         head.Add(statusLabel, 0);
         head.Add(close, 1);
         var seret = new PanGestureRecognizer();
-        seret.PanUpdated += OnPanUpdated2;
+        seret.PanUpdated += OnToolPanelDragged;
         head.GestureRecognizers.Add(seret);
 
         pageHost = new ContentView
