@@ -141,7 +141,7 @@ public class BoardViewTests
 
         Panggil(page, "OnXrayClicked", null, EventArgs.Empty);
         Assert.True(gambar.Xray > 0);
-        Panggil(page, "OnCanvasCentered", null, EventArgs.Empty);
+        Panggil(page, "OnRotate90Clicked", null, EventArgs.Empty);
         Assert.Equal(1, gambar.Putaran);
         Panggil(page, "OnRotateClicked", null, EventArgs.Empty);
         Assert.True(gambar.LajuPutar > 0);

@@ -128,7 +128,7 @@ public partial class BoardViewPage : IJedaSiap, ITuanRumahJendela
             SetPanelVisible(false);
             detailBorder.IsVisible = false;
             componentByName.Clear();
-            if (isLayoutPending)
+            if (isLockedByNetList)
                 ClearSelection(false);
             boardCanvas.Invalidate();
             return;

@@ -60,8 +60,8 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
         boardDrawable.SelectedPad = null;
         boardDrawable.SelectedComponent = null;
 
-        isInputHandled = true;
-        isLayoutPending = true;
+        isNetSelectionLocked = true;
+        isLockedByNetList = true;
         UpdateButtonStyle();
 
         FitSelectedNetsInView();
@@ -182,8 +182,8 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
         boardDrawable.SelectedPad = null;
         boardDrawable.SelectedComponent = null;
 
-        isInputHandled = true;
-        isLayoutPending = true;
+        isNetSelectionLocked = true;
+        isLockedByNetList = true;
 
         UpdateButtonStyle();
         BlinkNetPads(entry.Net);
@@ -200,10 +200,10 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
 
     void ClearSelection(bool resetResults)
     {
-        // isInputHandled off lets pad, part and net taps change the selection again instead of
+        // isNetSelectionLocked off lets pad, part and net taps change the selection again instead of
         // only recentring.
-        isInputHandled = false;
-        isLayoutPending = false;
+        isNetSelectionLocked = false;
+        isLockedByNetList = false;
         UpdateButtonStyle();
 
         BlinkPad(null);
@@ -239,10 +239,10 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
     {
         if (closeNetButton is null) return;
 
-        closeNetButton.BackgroundColor = isInputHandled ? dangerColor : Theme.Current.AccentDeep;
-        closeNetButton.TextColor = isInputHandled ? dangerTextColor : Theme.Current.TextPrimary;
+        closeNetButton.BackgroundColor = isNetSelectionLocked ? dangerColor : Theme.Current.AccentDeep;
+        closeNetButton.TextColor = isNetSelectionLocked ? dangerTextColor : Theme.Current.TextPrimary;
         if (netListBorder is not null)
-            netListBorder.IsVisible = isInputHandled && TambahNetBoleh;
+            netListBorder.IsVisible = isNetSelectionLocked && TambahNetBoleh;
     }
 
     void FitSelectedNetsInView()
@@ -359,7 +359,7 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
     void SelectPad(Pad pad, bool pusatkanKamera = false)
     {
         // While input is locked to the chosen nets, a pad pick only recentres the view.
-        if (isInputHandled)
+        if (isNetSelectionLocked)
         {
             CenterViewOn(pad.X, pad.Y);
 
@@ -703,7 +703,7 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
     {
         if (choice.Pads.Count == 0) return;
 
-        if (isInputHandled)
+        if (isNetSelectionLocked)
         {
             CenterViewOn(choice.CenterX, choice.CenterY);
 
@@ -730,7 +730,7 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
     {
         if (net.Pads.Count == 0) return;
 
-        if (isInputHandled)
+        if (isNetSelectionLocked)
         {
             CenterViewOn((net.Pads.Min(p => p.X) + net.Pads.Max(p => p.X)) / 2, (net.Pads.Min(p => p.Y) + net.Pads.Max(p => p.Y)) / 2);
 

@@ -62,12 +62,12 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 		}
 	}
 
-	void SubscribeViewerStateApply()
+	void SubscribeDragHandlers()
 	{
 		boardCanvas.HandlerChanged += AttachDragHandlers;
 	}
 
-	void SubscribeHandlerRebind()
+	void SubscribePointerHandlers()
 	{
 		boardCanvas.HandlerChanged += AttachPointerHandlers;
 	}
@@ -111,7 +111,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 		}
 	}
 
-	void OnCanvasCentered(object? sender, EventArgs e)
+	void OnRotate90Clicked(object? sender, EventArgs e)
 	{
 		if (boardData == null)
 		{
@@ -160,7 +160,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 		bool ai = IsShiftHeld() && TambahNetBoleh;
 		// While the selection is locked, a tap without Shift only moves to the pad's row and
 		// leaves the selected nets alone.
-		if (isInputHandled && !ai)
+		if (isNetSelectionLocked && !ai)
 		{
 			SelectPadNetRow(ah);
 			return;
@@ -213,7 +213,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 		boardDrawable.SelectedPad = null;
 		boardDrawable.SelectedComponent = null;
 		// The selection counts as locked only while at least one net stays selected.
-		isInputHandled = boardDrawable.NetTerpilih.Count > 0;
+		isNetSelectionLocked = boardDrawable.NetTerpilih.Count > 0;
 		UpdateButtonStyle();
 		RefreshSelectionStatus();
 		boardCanvas.Invalidate();
@@ -434,7 +434,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 		{
 			// Pad counts cover only the single origin net, and the continued nets are mentioned
 			// only by their count.
-			SetStatusText($"⚡ NET {ai.Name}: {ai.Pads.Count} pads connected." + aj + (isInputHandled ? "   |   " + GetLockedModeNote() : ""));
+			SetStatusText($"⚡ NET {ai.Name}: {ai.Pads.Count} pads connected." + aj + (isNetSelectionLocked ? "   |   " + GetLockedModeNote() : ""));
 			return;
 		}
 
@@ -444,12 +444,12 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 			al += aq.Pads.Count;
 		}
 
-		SetStatusText($"⚡ {ah} nets selected, {al} pads." + aj + (isInputHandled ? "   |   " + GetLockedModeNote() : "   |   SHIFT+click again to drop one, a plain click goes back to one net."));
+		SetStatusText($"⚡ {ah} nets selected, {al} pads." + aj + (isNetSelectionLocked ? "   |   " + GetLockedModeNote() : "   |   SHIFT+click again to drop one, a plain click goes back to one net."));
 	}
 
 	string GetLockedModeNote()
 	{
-		if (!isLayoutPending)
+		if (!isLockedByNetList)
 		{
 			return "🔒 LOCKED — a plain click and search results only move the view. SHIFT+click adds or drops a net, Clear releases everything.";
 		}
@@ -465,11 +465,11 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
 	string ComputeBoardHash()
 	{
-		// The result is kept in selectedNetName after the first call, so later calls skip the
+		// The result is kept in boardHash after the first call, so later calls skip the
 		// hashing.
-		if (selectedNetName.Length > 0)
+		if (boardHash.Length > 0)
 		{
-			return selectedNetName;
+			return boardHash;
 		}
 
 		if (boardData == null || boardData.Pads.Count == 0)
@@ -498,8 +498,8 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
 		byte[] ai = SHA256.HashData(Encoding.UTF8.GetBytes(string.Join('\n', ag)));
 		// Only the first 8 bytes of the SHA-256 digest are kept, which gives 16 hex characters.
-		selectedNetName = Convert.ToHexString(ai, 0, 8);
-		return selectedNetName;
+		boardHash = Convert.ToHexString(ai, 0, 8);
+		return boardHash;
 	}
 
 	string CurrentBoardBrand()

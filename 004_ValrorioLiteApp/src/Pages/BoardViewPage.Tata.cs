@@ -94,7 +94,7 @@ public partial class BoardViewPage
         bilah.Add(Tombol(new Button(), "−", OnZoomOutClicked));
         bilah.Add(Tombol(new Button(), "+", OnZoomInClicked));
         bilah.Add(Tombol(new Button(), "FIT", OnCanvasSizeChanged));
-        bilah.Add(Tombol(new Button(), "⟳ 90°", OnCanvasCentered));
+        bilah.Add(Tombol(new Button(), "⟳ 90°", OnRotate90Clicked));
         bilah.Add(view3DButton);
         bilah.Add(swingButton);
         bilah.Add(xrayButton);

@@ -138,7 +138,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
             return;
         }
         // While a net list loaded from a file is active, picks from the schematic are refused.
-        if (isLayoutPending)
+        if (isLockedByNetList)
         {
             SetStatusText("The net list is locked from a file — press Clear first if you want to pick " +
                    "from the schematic yourself.");
@@ -287,11 +287,11 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         boardData = null;
         boardDrawable.Board = null;
         lastNetText = "";
-        selectedNetName = "";
+        boardHash = "";
         boardDrawable.Keterangan = "";
         ClearStatusMessage();
-        isInputHandled = false;
-        isLayoutPending = false;
+        isNetSelectionLocked = false;
+        isLockedByNetList = false;
         boardDrawable.SelectedNet = null;
         boardDrawable.SelectedComponent = null;
         boardDrawable.SelectedPad = null;
@@ -438,9 +438,9 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         InfoNet.TutupSemua();
         boardData = papan;
         boardDrawable.Board = papan;
-        selectedNetName = "";
-        isInputHandled = false;
-        isLayoutPending = false;
+        boardHash = "";
+        isNetSelectionLocked = false;
+        isLockedByNetList = false;
         UpdateButtonStyle();
         BlinkPad(null);
         SetNetPapan.Kosongkan();

@@ -70,8 +70,8 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     private const string BackgroundAssetKey = "boardview.latar";
     private const string NetSetKey = "VALRORIO-PRO-NETSET";
     private const int TabCount = 2;
-    private bool isInputHandled;
-    private bool isLayoutPending;
+    private bool isNetSelectionLocked;
+    private bool isLockedByNetList;
     private bool isOnScreen;
     private bool isSyncing;
     private bool isTracking;
@@ -97,7 +97,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     private bool isAutoFit = true;
     private string searchText = "";
     private readonly Dictionary<NetInfo, (NetInfo, int)> netPairs = new();
-    private string selectedNetName = "";
+    private string boardHash = "";
     private List<HistoryEntry> netHistory = new();
     private readonly Dictionary<string, BarisNet> lineByName = new(StringComparer.Ordinal);
     private readonly Dictionary<string, ComponentInfo> componentByName = new(StringComparer.Ordinal);
@@ -124,8 +124,8 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         boardDrawable.MintaGambarUlang = Redraw;
         SizeChanged += OnRefreshRequested;
         SubscribeHandlerChanged();
-        SubscribeViewerStateApply();
-        SubscribeHandlerRebind();
+        SubscribeDragHandlers();
+        SubscribePointerHandlers();
         SubscribeWebHandlerChanged();
         PilihanPapan.Kini.Berubah += OnPanelOpenedAsync;
         RemoveFromParent(pathBorder);
