@@ -48,15 +48,15 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 		}
 	}
 
-	void SetSelectedComponent(ComponentInfo? ag, double ah, double ai)
+	void SetSelectedComponent(ComponentInfo? component, double x, double y)
 	{
-		bool aj = selectedComponent != null;
-		selectedComponent = ag;
-		boardDrawable.KomponenSorot = ag;
-		boardDrawable.PosisiKursor = ag == null ? null : new PointF((float)ah, (float)ai);
+		bool hadComponent = selectedComponent != null;
+		selectedComponent = component;
+		boardDrawable.KomponenSorot = component;
+		boardDrawable.PosisiKursor = component == null ? null : new PointF((float)x, (float)y);
 		// A redraw is queued only when something is highlighted now or was before, so clearing an
 		// empty highlight costs nothing.
-		if (ag != null || aj)
+		if (component != null || hadComponent)
 		{
 			QueueRedraw();
 		}
@@ -101,8 +101,8 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 				return;
 			}
 
-			using FileStream ag = File.OpenRead(JalurLatar);
-			boardDrawable.LatarGambar = PlatformImage.FromStream(ag);
+			using FileStream stream = File.OpenRead(JalurLatar);
+			boardDrawable.LatarGambar = PlatformImage.FromStream(stream);
 		}
 		catch (Exception)
 		{
@@ -119,20 +119,20 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 		}
 
 		// the centre of the view, measured before the board turns under it
-		float ag = (float)boardCanvas.Width;
-		float ah = (float)boardCanvas.Height;
+		float width = (float)boardCanvas.Width;
+		float height = (float)boardCanvas.Height;
 		// Below 24 units the view is too small to find a useful centre, so the board is turned
 		// without recentring.
-		if (ag < 24f || ah < 24f)
+		if (width < 24f || height < 24f)
 		{
 			boardDrawable.Putaran++;
 			boardCanvas.Invalidate();
 			return;
 		}
 
-		(double ai, double aj) = boardDrawable.ScreenToWorld(ag / 2f, ah / 2f);
+		(double centerX, double centerY) = boardDrawable.ScreenToWorld(width / 2f, height / 2f);
 		boardDrawable.Putaran++;
-		boardDrawable.CenterOn(ai, aj, ag, ah);
+		boardDrawable.CenterOn(centerX, centerY, width, height);
 		Bunyi.TabBerpindah();
 		boardCanvas.Invalidate();
 	}
@@ -140,52 +140,52 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 	void OnBoardTapped(object? sender, TappedEventArgs e)
 	{
 		AppShell.SembunyikanRelBilaTampil();
-		Point? ag = e.GetPosition(boardCanvas);
-		if (ag == null || boardData == null)
+		Point? position = e.GetPosition(boardCanvas);
+		if (position == null || boardData == null)
 		{
 			return;
 		}
 
 		// 22 is the hit radius around the tap, so a pad is found even when the finger lands
 		// slightly beside it.
-		Pad? ah = boardDrawable.HitTest((float)ag.Value.X, (float)ag.Value.Y, 22f);
-		boardDrawable.KartuTerpaku = KartuBoleh ? ah : null;
-		if (ah != null && isAutoFit)
+		Pad? pad = boardDrawable.HitTest((float)position.Value.X, (float)position.Value.Y, 22f);
+		boardDrawable.KartuTerpaku = KartuBoleh ? pad : null;
+		if (pad != null && isAutoFit)
 		{
 			isAutoFit = false;
 			SetSelectedComponent(null, 0, 0);
 			UpdateToggleButtons();
 		}
 
-		bool ai = IsShiftHeld() && TambahNetBoleh;
+		bool addNet = IsShiftHeld() && TambahNetBoleh;
 		// While the selection is locked, a tap without Shift only moves to the pad's row and
 		// leaves the selected nets alone.
-		if (isNetSelectionLocked && !ai)
+		if (isNetSelectionLocked && !addNet)
 		{
-			SelectPadNetRow(ah);
+			SelectPadNetRow(pad);
 			return;
 		}
 
-		if (ah == null)
+		if (pad == null)
 		{
 			InfoNet.TutupTawaran();
-			if (!ai)
+			if (!addNet)
 			{
 				UpdateInfoLabel();
 			}
 		}
-		else if (ai && ah.Net is NetInfo ak)
+		else if (addNet && pad.Net is NetInfo padNet)
 		{
-			ToggleNetSelection(ak);
+			ToggleNetSelection(padNet);
 		}
 		else
 		{
-			SelectPad(ah, false);
+			SelectPad(pad, false);
 
-			NetInfo? al = ah.Net;
-			if (al != null && !al.IsGround && al.Name.Length > 0)
+			NetInfo? net = pad.Net;
+			if (net != null && !net.IsGround && net.Name.Length > 0)
 			{
-				InfoNet.TawarkanDi(boardGrid, e, null, al.Name, new Analysis.KamusNet.Konteks { Papan = boardData }, SearchComponentOrNet);
+				InfoNet.TawarkanDi(boardGrid, e, null, net.Name, new Analysis.KamusNet.Konteks { Papan = boardData }, SearchComponentOrNet);
 			}
 		}
 	}
@@ -199,7 +199,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
 	static bool TambahNetBoleh => PilihanSolusi.Mode == 0;
 
-	void ToggleNetSelection(NetInfo ag)
+	void ToggleNetSelection(NetInfo net)
 	{
 		if (!TambahNetBoleh)
 		{
@@ -208,7 +208,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
 		// After the toggle, continued nets are rebuilt from the origins, so dropping an origin
 		// also drops the nets reached through it.
-		boardDrawable.JungkitNet(ag);
+		boardDrawable.JungkitNet(net);
 		RemoveSeriesNetsFromSelection();
 		boardDrawable.SelectedPad = null;
 		boardDrawable.SelectedComponent = null;
@@ -223,65 +223,65 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 	/// Selects the given nets plus every net reached from them through series parts. netPairs maps
 	/// each added net to its origin net and its Dalam value.
 	/// </summary>
-	void SelectNetsWithSeries(List<NetInfo> ag)
+	void SelectNetsWithSeries(List<NetInfo> nets)
 	{
 		netPairs.Clear();
 		if (boardData == null)
 		{
-			SelectNetsPreservingSolo(ag);
+			SelectNetsPreservingSolo(nets);
 			return;
 		}
 
-		List<NetInfo> ah = new List<NetInfo>(ag);
-		foreach (NetInfo ai in ag)
+		List<NetInfo> all = new List<NetInfo>(nets);
+		foreach (NetInfo origin in nets)
 		{
-			foreach (global::Valrorio.Lite.App.BoardViewer.JalurSeri.Sambungan aj in global::Valrorio.Lite.App.BoardViewer.JalurSeri.Lanjutan(boardData, ai))
+			foreach (global::Valrorio.Lite.App.BoardViewer.JalurSeri.Sambungan link in global::Valrorio.Lite.App.BoardViewer.JalurSeri.Lanjutan(boardData, origin))
 			{
 				// A net already chosen by the user, or already reached from an earlier origin, is
 				// not added again, so the first origin wins.
-				if (!netPairs.ContainsKey(aj.Net) && !ah.Exists(al => al == aj.Net))
+				if (!netPairs.ContainsKey(link.Net) && !all.Exists(n => n == link.Net))
 				{
-					netPairs[aj.Net] = (ai, aj.Dalam);
-					ah.Add(aj.Net);
+					netPairs[link.Net] = (origin, link.Dalam);
+					all.Add(link.Net);
 				}
 			}
 		}
 
-		SelectNetsPreservingSolo(ah);
+		SelectNetsPreservingSolo(all);
 		if (netPairs.Count == 0)
 		{
 			return;
 		}
 
-		Dictionary<NetInfo, int> ak = new Dictionary<NetInfo, int>();
-		for (int al = 0; al < ag.Count; al++)
+		Dictionary<NetInfo, int> positionByNet = new Dictionary<NetInfo, int>();
+		for (int n = 0; n < nets.Count; n++)
 		{
-			ak[ag[al]] = al;
+			positionByNet[nets[n]] = n;
 		}
 
 		// Each net takes the colour number of its origin's position in the input. For example,
 		// with input [A, B] and C continued from B, the numbers are [0, 1, 1].
-		List<int> am = new List<int>(ah.Count);
-		foreach (NetInfo an in ah)
+		List<int> colorNumbers = new List<int>(all.Count);
+		foreach (NetInfo net in all)
 		{
-			NetInfo ao = netPairs.TryGetValue(an, out (NetInfo, int) ap) ? ap.Item1 : an;
+			NetInfo origin = netPairs.TryGetValue(net, out (NetInfo, int) pair) ? pair.Item1 : net;
 			// A net with no known origin falls back to colour 0.
-			am.Add(ak.TryGetValue(ao, out int aq) ? aq : 0);
+			colorNumbers.Add(positionByNet.TryGetValue(origin, out int position) ? position : 0);
 		}
 
-		boardDrawable.PatokNomorWarna(am);
-		ApplySeriesPartIndices(ah);
+		boardDrawable.PatokNomorWarna(colorNumbers);
+		ApplySeriesPartIndices(all);
 	}
 
-	void ApplySeriesPartIndices(IReadOnlyList<NetInfo> ag)
+	void ApplySeriesPartIndices(IReadOnlyList<NetInfo> nets)
 	{
-		List<int> ah = new List<int>(ag.Count);
-		foreach (NetInfo ai in ag)
+		List<int> depths = new List<int>(nets.Count);
+		foreach (NetInfo net in nets)
 		{
-			ah.Add(netPairs.TryGetValue(ai, out (NetInfo, int) aj) ? aj.Item2 : 0);
+			depths.Add(netPairs.TryGetValue(net, out (NetInfo, int) pair) ? pair.Item2 : 0);
 		}
 
-		boardDrawable.PatokDalamSeri(ah);
+		boardDrawable.PatokDalamSeri(depths);
 	}
 
 	/// <summary>
@@ -289,37 +289,37 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 	/// </summary>
 	void RemoveSeriesNetsFromSelection()
 	{
-		IReadOnlyList<NetInfo> ag = boardDrawable.NetTerpilih;
-		List<NetInfo> ah = new List<NetInfo>(ag.Count);
-		foreach (NetInfo ai in ag)
+		IReadOnlyList<NetInfo> selected = boardDrawable.NetTerpilih;
+		List<NetInfo> origins = new List<NetInfo>(selected.Count);
+		foreach (NetInfo net in selected)
 		{
-			if (!netPairs.ContainsKey(ai))
+			if (!netPairs.ContainsKey(net))
 			{
-				ah.Add(ai);
+				origins.Add(net);
 			}
 		}
 
-		SelectNetsWithSeries(ah);
+		SelectNetsWithSeries(origins);
 	}
 
-	void SelectNetsPreservingSolo(List<NetInfo> ag)
+	void SelectNetsPreservingSolo(List<NetInfo> nets)
 	{
 		// NetSolo is saved before PilihNet and written back afterwards, so changing the selection
 		// leaves it as it was.
-		int ah = boardDrawable.NetSolo;
-		boardDrawable.PilihNet(ag);
-		boardDrawable.NetSolo = ah;
+		int solo = boardDrawable.NetSolo;
+		boardDrawable.PilihNet(nets);
+		boardDrawable.NetSolo = solo;
 	}
 
-	string DescribeNetWithSeries(NetInfo ag)
+	string DescribeNetWithSeries(NetInfo net)
 	{
 		if (boardData == null)
 		{
-			return ag.Name;
+			return net.Name;
 		}
 
-		List<global::Valrorio.Lite.App.BoardViewer.JalurSeri.Sambungan> ah = global::Valrorio.Lite.App.BoardViewer.JalurSeri.Lanjutan(boardData, ag);
-		return ah.Count == 0 ? ag.Name : ag.Name + " → " + ah[0].Net.Name;
+		List<global::Valrorio.Lite.App.BoardViewer.JalurSeri.Sambungan> continuations = global::Valrorio.Lite.App.BoardViewer.JalurSeri.Lanjutan(boardData, net);
+		return continuations.Count == 0 ? net.Name : net.Name + " → " + continuations[0].Net.Name;
 	}
 
 	void RefreshNetSummary()
@@ -329,60 +329,60 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 			return;
 		}
 
-		IReadOnlyList<NetInfo> ag = boardDrawable.NetTerpilih;
-		if (ag.Count == 0)
+		IReadOnlyList<NetInfo> nets = boardDrawable.NetTerpilih;
+		if (nets.Count == 0)
 		{
 			boardDrawable.PatokNomorWarna(null);
 			SetNetPapan.Kosongkan();
 		}
 		else
 		{
-			List<int> ah = new List<int>(ag.Count);
-			Dictionary<NetInfo, int> ak = new Dictionary<NetInfo, int>();
-			int al = netHistory.Count;
-			for (int ai = 0; ai < ag.Count; ai++)
+			List<int> colorNumbers = new List<int>(nets.Count);
+			Dictionary<NetInfo, int> numberByNet = new Dictionary<NetInfo, int>();
+			int nextNumber = netHistory.Count;
+			for (int i = 0; i < nets.Count; i++)
 			{
 				// Numbers come from the origin net first, then from netHistory, and otherwise from
 				// the next free number after the history. With a history of 3, the first new net
 				// gets 3 and the next gets 4.
-				int aj = -1;
+				int number = -1;
 				// a net continued through a series part takes its origin net's number
-				if (netPairs.TryGetValue(ag[ai], out (NetInfo, int) am) && ak.TryGetValue(am.Item1, out int an))
+				if (netPairs.TryGetValue(nets[i], out (NetInfo, int) pair) && numberByNet.TryGetValue(pair.Item1, out int originNumber))
 				{
-					aj = an;
+					number = originNumber;
 				}
 
-				if (aj < 0)
+				if (number < 0)
 				{
-					for (int ap = 0; ap < netHistory.Count; ap++)
+					for (int k = 0; k < netHistory.Count; k++)
 					{
-						if (netHistory[ap].Net == ag[ai])
+						if (netHistory[k].Net == nets[i])
 						{
-							aj = netHistory[ap].Nomor;
+							number = netHistory[k].Nomor;
 							break;
 						}
 					}
 				}
 
-				if (aj < 0)
+				if (number < 0)
 				{
-					aj = al++;
+					number = nextNumber++;
 				}
 
-				ak[ag[ai]] = aj;
-				ah.Add(aj);
+				numberByNet[nets[i]] = number;
+				colorNumbers.Add(number);
 			}
 
-			boardDrawable.PatokNomorWarna(ah);
-			ApplySeriesPartIndices(ag);
+			boardDrawable.PatokNomorWarna(colorNumbers);
+			ApplySeriesPartIndices(nets);
 
-			List<BarisNet> ai2 = new List<BarisNet>(ag.Count);
-			for (int aj = 0; aj < ag.Count; aj++)
+			List<BarisNet> rows = new List<BarisNet>(nets.Count);
+			for (int number = 0; number < nets.Count; number++)
 			{
 				// Continued nets share their origin's row, so they get no row of their own.
-				if (!netPairs.ContainsKey(ag[aj]))
+				if (!netPairs.ContainsKey(nets[number]))
 				{
-					ai2.Add(BuildNetRow(ag[aj], ah[aj]));
+					rows.Add(BuildNetRow(nets[number], colorNumbers[number]));
 				}
 			}
 
@@ -397,10 +397,10 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 				}
 
 				HistoryEntry sorotan = netHistory[hoverIndex];
-				ai2 = new List<BarisNet> { BuildNetRow(sorotan.Net, sorotan.Nomor) };
+				rows = new List<BarisNet> { BuildNetRow(sorotan.Net, sorotan.Nomor) };
 			}
 
-			SetNetPapan.Pasang(boardData.Name, CurrentBoardBrand(), CurrentBoardType(), ComputeBoardHash(), ai2);
+			SetNetPapan.Pasang(boardData.Name, CurrentBoardBrand(), CurrentBoardType(), ComputeBoardHash(), rows);
 		}
 	}
 
@@ -408,43 +408,43 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 	{
 		RefreshNetSummary();
 		HighlightSelectedNets();
-		IReadOnlyList<NetInfo> ag = boardDrawable.NetTerpilih;
-		if (ag.Count == 0)
+		IReadOnlyList<NetInfo> nets = boardDrawable.NetTerpilih;
+		if (nets.Count == 0)
 		{
 			UpdateInfoLabel();
 			return;
 		}
 
-		int ah = 0;
-		NetInfo? ai = null;
-		foreach (NetInfo an in ag)
+		int originCount = 0;
+		NetInfo? firstOrigin = null;
+		foreach (NetInfo net in nets)
 		{
-			if (!netPairs.ContainsKey(an))
+			if (!netPairs.ContainsKey(net))
 			{
-				ah++;
-				if (ai == null)
+				originCount++;
+				if (firstOrigin == null)
 				{
-					ai = an;
+					firstOrigin = net;
 				}
 			}
 		}
 
-		string aj = netPairs.Count > 0 ? "   |   +" + netPairs.Count + " nets continued through series parts" : "";
-		if (ah == 1 && ai != null)
+		string seriesNote = netPairs.Count > 0 ? "   |   +" + netPairs.Count + " nets continued through series parts" : "";
+		if (originCount == 1 && firstOrigin != null)
 		{
 			// Pad counts cover only the single origin net, and the continued nets are mentioned
 			// only by their count.
-			SetStatusText($"⚡ NET {ai.Name}: {ai.Pads.Count} pads connected." + aj + (isNetSelectionLocked ? "   |   " + GetLockedModeNote() : ""));
+			SetStatusText($"⚡ NET {firstOrigin.Name}: {firstOrigin.Pads.Count} pads connected." + seriesNote + (isNetSelectionLocked ? "   |   " + GetLockedModeNote() : ""));
 			return;
 		}
 
-		int al = 0;
-		foreach (NetInfo aq in ag)
+		int padCount = 0;
+		foreach (NetInfo net in nets)
 		{
-			al += aq.Pads.Count;
+			padCount += net.Pads.Count;
 		}
 
-		SetStatusText($"⚡ {ah} nets selected, {al} pads." + aj + (isNetSelectionLocked ? "   |   " + GetLockedModeNote() : "   |   SHIFT+click again to drop one, a plain click goes back to one net."));
+		SetStatusText($"⚡ {originCount} nets selected, {padCount} pads." + seriesNote + (isNetSelectionLocked ? "   |   " + GetLockedModeNote() : "   |   SHIFT+click again to drop one, a plain click goes back to one net."));
 	}
 
 	string GetLockedModeNote()
@@ -457,10 +457,10 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 		return "🔒 LOCKED from a file — a plain click only blinks the pad. SHIFT+click adds a net outside the file, Clear releases everything.";
 	}
 
-	void SetStatusText(string ag)
+	void SetStatusText(string text)
 	{
 		percentLabel.FormattedText = null;
-		percentLabel.Text = ag;
+		percentLabel.Text = text;
 	}
 
 	string ComputeBoardHash()
@@ -477,28 +477,28 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 			return "";
 		}
 
-		List<string> ag = new List<string>(boardData.Pads.Count);
-		StringBuilder ah = new StringBuilder(96);
-		foreach (Pad ak in boardData.Pads)
+		List<string> lines = new List<string>(boardData.Pads.Count);
+		StringBuilder builder = new StringBuilder(96);
+		foreach (Pad pad in boardData.Pads)
 		{
 			// Coordinates are rounded to thousandths, so 12.3456 becomes 12346 and tiny float
 			// noise does not change the hash.
-			long al = (long)Math.Round(ak.X * 1000d);
-			long am = (long)Math.Round(ak.Y * 1000d);
-			ah.Clear();
-			ah.Append(ak.Component.Name).Append('\u0001')
-				.Append(ak.Net?.Name ?? "").Append('\u0001')
-				.Append(al.ToString(CultureInfo.InvariantCulture)).Append('\u0001')
-				.Append(am.ToString(CultureInfo.InvariantCulture));
-			ag.Add(ah.ToString());
+			long x = (long)Math.Round(pad.X * 1000d);
+			long y = (long)Math.Round(pad.Y * 1000d);
+			builder.Clear();
+			builder.Append(pad.Component.Name).Append('\u0001')
+				.Append(pad.Net?.Name ?? "").Append('\u0001')
+				.Append(x.ToString(CultureInfo.InvariantCulture)).Append('\u0001')
+				.Append(y.ToString(CultureInfo.InvariantCulture));
+			lines.Add(builder.ToString());
 		}
 
 		// sorted first, so the hash does not depend on the order of the file
-		ag.Sort(StringComparer.Ordinal);
+		lines.Sort(StringComparer.Ordinal);
 
-		byte[] ai = SHA256.HashData(Encoding.UTF8.GetBytes(string.Join('\n', ag)));
+		byte[] digest = SHA256.HashData(Encoding.UTF8.GetBytes(string.Join('\n', lines)));
 		// Only the first 8 bytes of the SHA-256 digest are kept, which gives 16 hex characters.
-		boardHash = Convert.ToHexString(ai, 0, 8);
+		boardHash = Convert.ToHexString(digest, 0, 8);
 		return boardHash;
 	}
 
@@ -582,28 +582,28 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
 	string BuildConditionSummary()
 	{
-		string[] ag = TandaMutu.Nama;
-		string ah = CurrentBoardBrand();
-		string ai = CurrentBoardType();
-		bool aj = KatalogPapan.BerkasSkema(ah, ai).Length > 0;
-		string ak = ag[3] + " " + (aj ? TandaMutu.SkemaAda : TandaMutu.SkemaTiada);
-		KondisiPapan? al = KatalogKondisi.Untuk(ah, ai);
-		if (al == null)
+		string[] labels = TandaMutu.Nama;
+		string brand = CurrentBoardBrand();
+		string type = CurrentBoardType();
+		bool hasSchematic = KatalogPapan.BerkasSkema(brand, type).Length > 0;
+		string schematicPart = labels[3] + " " + (hasSchematic ? TandaMutu.SkemaAda : TandaMutu.SkemaTiada);
+		KondisiPapan? condition = KatalogKondisi.Untuk(brand, type);
+		if (condition == null)
 		{
-			return "no survey yet  ·  " + ak;
+			return "no survey yet  ·  " + schematicPart;
 		}
 
-		return FormatConditionPart(ag[0], al.NetnameTampil, al.NetnamePersen)
-			+ "  ·  " + FormatConditionPart(ag[1], al.DiodaTampil, al.DiodaPersen)
-			+ "  ·  " + FormatConditionPart(ag[2], al.KomponenTampil, al.KomponenPersen)
-			+ "  ·  " + ak;
+		return FormatConditionPart(labels[0], condition.NetnameTampil, condition.NetnamePersen)
+			+ "  ·  " + FormatConditionPart(labels[1], condition.DiodaTampil, condition.DiodaPersen)
+			+ "  ·  " + FormatConditionPart(labels[2], condition.KomponenTampil, condition.KomponenPersen)
+			+ "  ·  " + schematicPart;
 	}
 
 	static string FormatConditionPart(string nama, string nilai, double persen)
 	{
 		// A percentage of zero or below, or NaN, is left out of the text.
-		string ag = persen > 0 ? " " + persen.ToString("0.#", CultureInfo.InvariantCulture) + "%" : "";
-		return nama + " " + (nilai.Length > 0 ? nilai : "—") + ag;
+		string percentText = persen > 0 ? " " + persen.ToString("0.#", CultureInfo.InvariantCulture) + "%" : "";
+		return nama + " " + (nilai.Length > 0 ? nilai : "—") + percentText;
 	}
 
 	void UpdateBoardNotes()
@@ -625,59 +625,59 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
 	static string GetNetSetFolder()
 	{
-		string ag = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-		string ah = Path.Combine(ag, "VALRORIO");
+		string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+		string root = Path.Combine(documents, "VALRORIO");
 		// The older "VALRORIO Lite" folder is used only when "VALRORIO" does not exist and it does.
 		// The "Net Set" folder is created when missing.
-		string ai = Path.Combine(ag, "VALRORIO Lite");
-		if (!Directory.Exists(ah) && Directory.Exists(ai))
+		string liteRoot = Path.Combine(documents, "VALRORIO Lite");
+		if (!Directory.Exists(root) && Directory.Exists(liteRoot))
 		{
-			ah = ai;
+			root = liteRoot;
 		}
 
-		string aj = Path.Combine(ah, "Net Set");
-		Directory.CreateDirectory(aj);
-		return aj;
+		string folder = Path.Combine(root, "Net Set");
+		Directory.CreateDirectory(folder);
+		return folder;
 	}
 
 	static string EscapeCsvField(string? teks)
 	{
-		string ag = teks ?? "";
+		string text = teks ?? "";
 		// A field holding a comma, quote or line break is wrapped in quotes with its inner quotes
 		// doubled, so a"b becomes "a""b".
-		return ag.IndexOfAny([',', '"', '\n', '\r']) < 0 ? ag : "\"" + ag.Replace("\"", "\"\"") + "\"";
+		return text.IndexOfAny([',', '"', '\n', '\r']) < 0 ? text : "\"" + text.Replace("\"", "\"\"") + "\"";
 	}
 
-	static string ToHexColor(Color ag)
+	static string ToHexColor(Color color)
 	{
 		// Each channel is turned into a byte and written as two hex digits, giving a string such
 		// as #FF8000.
-		return string.Format(CultureInfo.InvariantCulture, "#{0:X2}{1:X2}{2:X2}", ToColorByte(ag.Red), ToColorByte(ag.Green), ToColorByte(ag.Blue));
+		return string.Format(CultureInfo.InvariantCulture, "#{0:X2}{1:X2}{2:X2}", ToColorByte(color.Red), ToColorByte(color.Green), ToColorByte(color.Blue));
 	}
 
-	static string SanitizeFileName(string ag)
+	static string SanitizeFileName(string name)
 	{
-		StringBuilder ah = new StringBuilder(ag.Length);
-		foreach (char al in ag)
+		StringBuilder builder = new StringBuilder(name.Length);
+		foreach (char c in name)
 		{
-			ah.Append(Path.GetInvalidFileNameChars().Contains(al) ? '_' : al);
+			builder.Append(Path.GetInvalidFileNameChars().Contains(c) ? '_' : c);
 		}
 
-		string ai = ah.ToString().Trim();
+		string result = builder.ToString().Trim();
 		// A name that is empty after trimming falls back to "BOARD".
-		return ai.Length != 0 ? ai : "BOARD";
+		return result.Length != 0 ? result : "BOARD";
 	}
 
-	static void OpenFileInShell(string ag)
+	static void OpenFileInShell(string path)
 	{
 		try
 		{
-			ProcessStartInfo ah = new ProcessStartInfo
+			ProcessStartInfo startInfo = new ProcessStartInfo
 			{
-				FileName = ag,
+				FileName = path,
 				UseShellExecute = true
 			};
-			Process.Start(ah)?.Dispose();
+			Process.Start(startInfo)?.Dispose();
 		}
 		catch
 		{
@@ -702,43 +702,43 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 		}
 	}
 
-	void ShowSolutionNets(IList<BarisNet> ag, string ah)
+	void ShowSolutionNets(IList<BarisNet> rows, string solutionName)
 	{
 		if (boardData == null)
 		{
 			return;
 		}
 
-		Dictionary<string, NetInfo> ai = new Dictionary<string, NetInfo>(StringComparer.Ordinal);
-		foreach (NetInfo am in boardData.Nets.Values)
+		Dictionary<string, NetInfo> netByName = new Dictionary<string, NetInfo>(StringComparer.Ordinal);
+		foreach (NetInfo net in boardData.Nets.Values)
 		{
 			// Names are matched ordinally; when two nets share a name, the later one wins.
-			ai[am.Name] = am;
+			netByName[net.Name] = net;
 		}
 
 		lineByName.Clear();
 		componentByName.Clear();
 		ApplySeriesPartIndices((IReadOnlyList<Pad>?)null);
-		List<NetInfo> aj = new List<NetInfo>();
-		List<string> ak = new List<string>();
-		for (int an = 0; an < ag.Count; an++)
+		List<NetInfo> found = new List<NetInfo>();
+		List<string> missing = new List<string>();
+		for (int i = 0; i < rows.Count; i++)
 		{
-			BarisNet ao = ag[an];
-			if (ai.TryGetValue(ao.Nama, out NetInfo? ap))
+			BarisNet row = rows[i];
+			if (netByName.TryGetValue(row.Nama, out NetInfo? match))
 			{
-				lineByName[ao.Nama] = ao;
-				aj.Add(ap);
+				lineByName[row.Nama] = row;
+				found.Add(match);
 			}
 			else
 			{
-				ak.Add(ao.Nama);
+				missing.Add(row.Nama);
 			}
 		}
 
-		UpdateNetMatchLabel(ah, aj.Count, ag.Count, ak);
+		UpdateNetMatchLabel(solutionName, found.Count, rows.Count, missing);
 		// When no listed net exists on the board, the current selection is left as it is and only
 		// the panel is hidden.
-		if (aj.Count == 0)
+		if (found.Count == 0)
 		{
 			SetPanelVisible(false);
 			boardCanvas.Invalidate();
@@ -746,32 +746,32 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 		}
 
 		ClearSelection(false);
-		netHistory = new List<HistoryEntry>(aj.Count);
-		for (int aq = 0; aq < aj.Count; aq++)
+		netHistory = new List<HistoryEntry>(found.Count);
+		for (int i = 0; i < found.Count; i++)
 		{
-			bool ax = lineByName.TryGetValue(aj[aq].Name, out BarisNet? ar);
-			string komponen = ax ? ar!.Komponen : "";
-			string dioda = ax ? ar!.Dioda : "";
+			bool hasRow = lineByName.TryGetValue(found[i].Name, out BarisNet? listedRow);
+			string komponen = hasRow ? listedRow!.Komponen : "";
+			string dioda = hasRow ? listedRow!.Dioda : "";
 			// A row with no diode value takes the first one found on the net's pads.
 			if (dioda.Length == 0)
 			{
-				foreach (Pad av in aj[aq].Pads)
+				foreach (Pad pad in found[i].Pads)
 				{
-					if (av.Dioda.Length > 0)
+					if (pad.Dioda.Length > 0)
 					{
-						dioda = av.Dioda;
+						dioda = pad.Dioda;
 						break;
 					}
 				}
 			}
 
-			netHistory.Add(new HistoryEntry(DescribeNetWithSeries(aj[aq]), aj[aq], aq, BoardDrawable.WarnaNet(aq), komponen, dioda));
+			netHistory.Add(new HistoryEntry(DescribeNetWithSeries(found[i]), found[i], i, BoardDrawable.WarnaNet(i), komponen, dioda));
 		}
 
 		netList.ItemsSource = netHistory;
 		hoverIndex = -1;
 		UpdateResultsLabelVisibility();
-		pathLabel.Text = KatalogSolusi.TanpaNomor(ah) + " · " + aj.Count + " NET";
+		pathLabel.Text = KatalogSolusi.TanpaNomor(solutionName) + " · " + found.Count + " NET";
 		SetPanelVisible(true);
 		searchResultsBorder.IsVisible = false;
 		showLabelsCheck.IsChecked = false;
@@ -791,32 +791,32 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 	/// Fills only the empty diode, voltage and resistance fields from the pads and stops once all
 	/// three are set. A row already in lineByName is updated in place.
 	/// </summary>
-	BarisNet BuildNetRow(NetInfo ag, int ah)
+	BarisNet BuildNetRow(NetInfo net, int colorIndex)
 	{
-		if (!lineByName.TryGetValue(ag.Name, out BarisNet? ai))
+		if (!lineByName.TryGetValue(net.Name, out BarisNet? row))
 		{
-			ai = new BarisNet { Nama = ag.Name };
+			row = new BarisNet { Nama = net.Name };
 		}
 
-		ai.JumlahPad = ag.Pads.Count;
-		foreach (Pad ak in ag.Pads)
+		row.JumlahPad = net.Pads.Count;
+		foreach (Pad pad in net.Pads)
 		{
-			if (ai.Dioda.Length == 0 && ak.Dioda.Length > 0)
+			if (row.Dioda.Length == 0 && pad.Dioda.Length > 0)
 			{
-				ai.Dioda = ak.Dioda;
+				row.Dioda = pad.Dioda;
 			}
 
-			if (ai.Volt.Length == 0 && ak.Tegangan.Length > 0)
+			if (row.Volt.Length == 0 && pad.Tegangan.Length > 0)
 			{
-				ai.Volt = ak.Tegangan;
+				row.Volt = pad.Tegangan;
 			}
 
-			if (ai.Ohm.Length == 0 && ak.Resistansi.Length > 0)
+			if (row.Ohm.Length == 0 && pad.Resistansi.Length > 0)
 			{
-				ai.Ohm = ak.Resistansi;
+				row.Ohm = pad.Resistansi;
 			}
 
-			if (ai.Dioda.Length > 0 && ai.Volt.Length > 0 && ai.Ohm.Length > 0)
+			if (row.Dioda.Length > 0 && row.Volt.Length > 0 && row.Ohm.Length > 0)
 			{
 				break;
 			}
@@ -824,35 +824,35 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
 		// The colour comes from the same number used to colour the net on the board, so the row
 		// and the drawing match.
-		ai.Warna = ToHexColor(BoardDrawable.WarnaNet(ah));
-		return ai;
+		row.Warna = ToHexColor(BoardDrawable.WarnaNet(colorIndex));
+		return row;
 	}
 
-	void UpdateNetMatchLabel(string ag, int ah, int ai, List<string> aj)
+	void UpdateNetMatchLabel(string solutionName, int foundCount, int listedCount, List<string> missing)
 	{
 		if (detailLabel == null || detailBorder == null)
 		{
 			return;
 		}
 
-		if (string.IsNullOrEmpty(ag))
+		if (string.IsNullOrEmpty(solutionName))
 		{
 			detailBorder.IsVisible = false;
 			return;
 		}
 
-		string ak = KatalogSolusi.TanpaNomor(ag);
-		string al = ak + " — " + ah + " of " + ai + " nets exist on this board";
-		if (aj.Count > 0)
+		string title = KatalogSolusi.TanpaNomor(solutionName);
+		string text = title + " — " + foundCount + " of " + listedCount + " nets exist on this board";
+		if (missing.Count > 0)
 		{
-			al = al + "  ·  " + aj.Count + " missing";
+			text = text + "  ·  " + missing.Count + " missing";
 		}
 
-		detailLabel.Text = al;
-		detailLabel.TextColor = aj.Count > 0 ? Theme.Current.WarnAccent : Theme.Current.TextGhost;
-		ToolTipProperties.SetText(detailBorder, aj.Count == 0
-			? ak
-			: "Not on this board:\n" + string.Join(", ", aj.Take(40)) + (aj.Count > 40 ? "\n… and " + (aj.Count - 40) + " more." : ""));
+		detailLabel.Text = text;
+		detailLabel.TextColor = missing.Count > 0 ? Theme.Current.WarnAccent : Theme.Current.TextGhost;
+		ToolTipProperties.SetText(detailBorder, missing.Count == 0
+			? title
+			: "Not on this board:\n" + string.Join(", ", missing.Take(40)) + (missing.Count > 40 ? "\n… and " + (missing.Count - 40) + " more." : ""));
 		detailBorder.IsVisible = true;
 	}
 }
