@@ -33,22 +33,22 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     }
 
     /// <summary>Cari jalur atau titik per nama di skema yang sedang tampil.</summary>
-    private Jalur FindJalurByName(string ca)
+    private Jalur FindJalurByName(string name)
     {
         // Ordinal, case-sensitive, first match wins, and only routes of the page now shown are
         // searched.
-        if (string.IsNullOrEmpty(ca) || selectedGuidePage == null) return null;
+        if (string.IsNullOrEmpty(name) || selectedGuidePage == null) return null;
         foreach (Jalur j in selectedGuidePage.Jalur)
-            if (string.Equals(j.Nama, ca, StringComparison.Ordinal))
+            if (string.Equals(j.Nama, name, StringComparison.Ordinal))
                 return j;
         return null;
     }
 
-    private Titik FindTitikByName(string ca)
+    private Titik FindTitikByName(string name)
     {
-        if (string.IsNullOrEmpty(ca)) return null;
+        if (string.IsNullOrEmpty(name)) return null;
         foreach (Titik t in GetVariantPoints())
-            if (string.Equals(t.Nama, ca, StringComparison.Ordinal))
+            if (string.Equals(t.Nama, name, StringComparison.Ordinal))
                 return t;
         return null;
     }

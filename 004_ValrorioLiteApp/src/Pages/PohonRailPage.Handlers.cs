@@ -119,13 +119,13 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         /// Orders by count, highest first, with ties broken ordinally. Counts A:3, B:5, C:3 sort as
         /// B, A, C. Both keys must be in Counts.
         /// </summary>
-        internal int Compare(string ca, string cb)
+        internal int Compare(string first, string second)
         {
-            if (this.Counts[cb] == this.Counts[ca])
+            if (this.Counts[second] == this.Counts[first])
             {
-                return string.CompareOrdinal(ca, cb);
+                return string.CompareOrdinal(first, second);
             }
-            return this.Counts[cb].CompareTo(this.Counts[ca]);
+            return this.Counts[second].CompareTo(this.Counts[first]);
         }
     }
 
@@ -144,7 +144,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         public int Index;
         public PohonRailPage Owner;
 
-        internal void OnTapped(object ca, TappedEventArgs cb)
+        internal void OnTapped(object sender, TappedEventArgs e)
         {
             // Selecting an index clears filterNet.
             this.Owner.petaBootCount = this.Index;
@@ -158,7 +158,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         public PohonRailPage Owner;
         public string Item2;
 
-        internal void OnTapped(object ca, TappedEventArgs cb)
+        internal void OnTapped(object sender, TappedEventArgs e)
         {
             // Remove returns false when the item is absent, so a tap toggles its membership.
             if (!this.Owner.expandedStages.Remove(this.Item2))
@@ -174,7 +174,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         public PohonRailPage Owner;
         public string Filter;
 
-        internal void OnTapped(object ca, TappedEventArgs cb)
+        internal void OnTapped(object sender, TappedEventArgs e)
         {
             this.Owner.filterNet = this.Filter;
             // Changing the filter resets petaBootCount to 0.
@@ -201,7 +201,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     {
         public Action Callback;
 
-        internal void OnTapped(object ca, TappedEventArgs cb)
+        internal void OnTapped(object sender, TappedEventArgs e)
         {
             this.Callback();
         }
@@ -223,7 +223,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         public PohonRailPage Owner;
         public Grid Grid;
 
-        internal void OnLoaded(object ca, EventArgs cb)
+        internal void OnLoaded(object sender, EventArgs e)
         {
             this.Owner.HookPointerEvents(this.Grid);
         }
@@ -256,18 +256,18 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         public Microsoft.UI.Xaml.UIElement Surface;
         public PohonRailPage Owner;
 
-        internal void OnPointerPressed(object ca, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs cb)
+        internal void OnPointerPressed(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
         {
-            if (!cb.GetCurrentPoint(null).Properties.IsLeftButtonPressed)
+            if (!e.GetCurrentPoint(null).Properties.IsLeftButtonPressed)
             {
                 return;
             }
             this.dragging = true;
             // Capturing the pointer keeps move events coming while it leaves the splitter surface.
-            this.Surface.CapturePointer(cb.Pointer);
+            this.Surface.CapturePointer(e.Pointer);
         }
 
-        internal void OnPointerMoved(object ca, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs cb)
+        internal void OnPointerMoved(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
         {
             if (!this.dragging || this.Owner.boardSchematicGrid == null)
             {
@@ -280,46 +280,46 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             }
             // The button can be released without this surface seeing it, so each move checks it
             // again and ends the drag.
-            if (!cb.GetCurrentPoint(null).Properties.IsLeftButtonPressed)
+            if (!e.GetCurrentPoint(null).Properties.IsLeftButtonPressed)
             {
                 this.dragging = false;
                 return;
             }
-            double cc = this.Owner.boardSchematicGrid.Width;
+            double gridWidth = this.Owner.boardSchematicGrid.Width;
             // MAUI reports -1 before layout, so this also skips an unmeasured grid and keeps the
             // divisor well above zero.
-            if (cc <= 18d)
+            if (gridWidth <= 18d)
             {
                 return;
             }
-            Microsoft.UI.Xaml.UIElement cd = this.Owner.boardSchematicGrid.Handler?.PlatformView as Microsoft.UI.Xaml.UIElement;
-            if (cd == null)
+            Microsoft.UI.Xaml.UIElement gridElement = this.Owner.boardSchematicGrid.Handler?.PlatformView as Microsoft.UI.Xaml.UIElement;
+            if (gridElement == null)
             {
                 return;
             }
-            Windows.Foundation.Point ce = cb.GetCurrentPoint(cd).Position;
+            Windows.Foundation.Point point = e.GetCurrentPoint(gridElement).Position;
             // The share of width right of the pointer becomes the detail column, clamped to
             // 0.15–0.85. With width 1000 and X 300 it is 0.7, so the columns get 0.3* and 0.7*.
-            double cf = 1d - ce.X / cc;
-            if (cf < 0.15)
+            double schematicShare = 1d - point.X / gridWidth;
+            if (schematicShare < 0.15)
             {
-                cf = 0.15;
+                schematicShare = 0.15;
             }
-            if (cf > 0.85)
+            if (schematicShare > 0.85)
             {
-                cf = 0.85;
+                schematicShare = 0.85;
             }
-            this.Owner.detailScale = cf;
+            this.Owner.detailScale = schematicShare;
             this.Owner.contentColumn.Width = new GridLength(1d - this.Owner.detailScale, GridUnitType.Star);
             this.Owner.schematicColumn.Width = new GridLength(this.Owner.detailScale, GridUnitType.Star);
         }
 
-        internal void OnPointerReleased(object ca, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs cb)
+        internal void OnPointerReleased(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
         {
             this.dragging = false;
         }
 
-        internal void OnPointerCanceled(object ca, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs cb)
+        internal void OnPointerCanceled(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
         {
             this.dragging = false;
         }
@@ -330,7 +330,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         public int Index;
         public PohonRailPage Owner;
 
-        internal void OnClicked(object ca, EventArgs cb)
+        internal void OnClicked(object sender, EventArgs e)
         {
             this.Owner.SelectSourceTab(this.Index);
         }
@@ -362,7 +362,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         public PohonRailPage Owner;
         public MapItem Item3;
 
-        internal async void OnTapped(object ca, TappedEventArgs cb)
+        internal async void OnTapped(object sender, TappedEventArgs e)
         {
             await this.Owner.LoadTabAsync(this.Item3);
         }
@@ -373,7 +373,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         public PohonRailPage Owner;
         public MapItem Item4;
 
-        internal async void OnTapped(object ca, TappedEventArgs cb)
+        internal async void OnTapped(object sender, TappedEventArgs e)
         {
             await this.Owner.LoadTabAsync(this.Item4);
         }
@@ -384,7 +384,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         public MapItem Page;
         public PohonRailPage Owner;
 
-        internal void OnNavigated(object ca, WebNavigatedEventArgs cb)
+        internal void OnNavigated(object sender, WebNavigatedEventArgs e)
         {
             // A section is shown on load only if it is expanded.
             if (this.Page.IsExpanded)
@@ -407,7 +407,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         public PohonRailPage Owner;
         public LoadEntry Session;
 
-        internal void OnNavigated(object ca, WebNavigatedEventArgs cb)
+        internal void OnNavigated(object sender, WebNavigatedEventArgs e)
         {
             this.Page.IsVisible = true;
             if (this.Owner.activePage != null && this.Owner.activePage.ActiveSection == this.Page)
@@ -481,12 +481,12 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         public PohonRailPage Owner;
         public BoardInfo Route;
 
-        internal void OnTapped(object ca, TappedEventArgs cb)
+        internal void OnTapped(object sender, TappedEventArgs e)
         {
             this.Owner.RemoveHistoryEntry(this.Route);
         }
 
-        internal void OnReselected(object ca, TappedEventArgs cb)
+        internal void OnReselected(object sender, TappedEventArgs e)
         {
             // Tapping another board switches to it; tapping the selected board tries to load it
             // automatically.
@@ -525,7 +525,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         public PohonRailPage Owner;
         public Grid Grid;
 
-        internal void OnLoaded(object ca, EventArgs cb)
+        internal void OnLoaded(object sender, EventArgs e)
         {
             // Runs once: later loads, and loads before the grid has a positive height, leave the
             // row alone.
@@ -546,7 +546,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         public Grid Grid;
         public Grid Content;
 
-        internal void OnLoaded(object ca, EventArgs cb)
+        internal void OnLoaded(object sender, EventArgs e)
         {
             this.Owner.HookPointerEvents(this.Grid, this.Content);
         }
@@ -559,18 +559,18 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         public Grid Target;
         public PohonRailPage Owner;
 
-        internal void OnPointerPressed(object ca, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs cb)
+        internal void OnPointerPressed(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
         {
-            if (!cb.GetCurrentPoint(null).Properties.IsLeftButtonPressed)
+            if (!e.GetCurrentPoint(null).Properties.IsLeftButtonPressed)
             {
                 return;
             }
             this.dragging = true;
             // Capturing the pointer keeps move events coming while it leaves the splitter surface.
-            this.Surface.CapturePointer(cb.Pointer);
+            this.Surface.CapturePointer(e.Pointer);
         }
 
-        internal void OnPointerMoved(object ca, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs cb)
+        internal void OnPointerMoved(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
         {
             if (!this.dragging)
             {
@@ -578,26 +578,26 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             }
             // The button can be released without this surface seeing it, so each move checks it
             // again and ends the drag.
-            if (!cb.GetCurrentPoint(null).Properties.IsLeftButtonPressed)
+            if (!e.GetCurrentPoint(null).Properties.IsLeftButtonPressed)
             {
                 this.dragging = false;
                 return;
             }
-            Microsoft.UI.Xaml.UIElement cc = this.Target.Handler?.PlatformView as Microsoft.UI.Xaml.UIElement;
-            if (cc == null)
+            Microsoft.UI.Xaml.UIElement targetElement = this.Target.Handler?.PlatformView as Microsoft.UI.Xaml.UIElement;
+            if (targetElement == null)
             {
                 return;
             }
             // Y is taken relative to the target grid, not to the window.
-            this.Owner.ResizeSplitter(this.Target, cb.GetCurrentPoint(cc).Position.Y);
+            this.Owner.ResizeSplitter(this.Target, e.GetCurrentPoint(targetElement).Position.Y);
         }
 
-        internal void OnPointerReleased(object ca, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs cb)
+        internal void OnPointerReleased(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
         {
             this.dragging = false;
         }
 
-        internal void OnPointerCanceled(object ca, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs cb)
+        internal void OnPointerCanceled(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
         {
             this.dragging = false;
         }
