@@ -116,7 +116,7 @@ public partial class CurrentScopePage : ContentPage
         double[] rentangWaktu = GetPhaseRangeSeconds(hasil, phase);
         string potongWaktu = rentangWaktu == null
             ? ""
-            : "  " + FormatSeconds2(rentangWaktu[0]) + "–" + FormatSeconds2(rentangWaktu[1]) + " s";
+            : "  " + FormatSecondsLocalized(rentangWaktu[0]) + "–" + FormatSecondsLocalized(rentangWaktu[1]) + " s";
         var tafsirLabel = new Label
         {
             Text = "    " + PmicDiagram.BootReport.StatusLabel(tafsir) + potongWaktu,
@@ -167,7 +167,7 @@ public partial class CurrentScopePage : ContentPage
         }
     }
 
-    private static string FormatSeconds2(double detik)
+    private static string FormatSecondsLocalized(double detik)
     {
         string angka = detik.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
         return Bahasa.Inggris ? angka : angka.Replace(".", ",");

@@ -57,16 +57,16 @@ public partial class CurrentScopePage : ContentPage
         {
             RefreshSweepPlot();
         }
-        string text4 = Bahasa.Translate("DIANALISA — ") + hasil.NamaRekaman;
+        string statusText = Bahasa.Translate("DIANALISA — ") + hasil.NamaRekaman;
         if (hasil.Fase == null)
         {
-            text4 += Bahasa.Translate("  ·  lapisan boot tidak dijalankan");
+            statusText += Bahasa.Translate("  ·  lapisan boot tidak dijalankan");
         }
         if (num == 0)
         {
-            text4 += Bahasa.Translate("  ·  jejaknya tidak diwarnai");
+            statusText += Bahasa.Translate("  ·  jejaknya tidak diwarnai");
         }
-        SetStatusMessage(text4);
+        SetStatusMessage(statusText);
         // The verdict panel refresh is best effort: any exception is swallowed so that it cannot
         // undo a status message that has already been shown.
         try

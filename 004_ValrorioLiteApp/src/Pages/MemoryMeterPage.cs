@@ -1815,18 +1815,18 @@ public abstract class MemoryMeterPage : ContentPage, IJedaSiap
         finally
         {
             _frameMeter.EndTick();
-            _conditionsPeak.Add2(_conditionsMs);
-            _drainPeak.Add2(_drainMs);
-            _displayPeak.Add2(_displayMs);
-            _extraPeak.Add2(_extraMs);
+            _conditionsPeak.Add(_conditionsMs);
+            _drainPeak.Add(_drainMs);
+            _displayPeak.Add(_displayMs);
+            _extraPeak.Add(_extraMs);
 
             // The unmeasured remainder of the tick is whatever the four timed sections did not
             // cover. It is clamped at 0, because separate clocks can make the sum exceed the
             // tick's total.
             double measured = _conditionsMs + _drainMs + _displayMs + _extraMs;
             double rest = _frameMeter.LastWorkMs - measured;
-            _restPeak.Add2(rest < 0 ? 0 : rest);
-            _gcPeak.Add3(
+            _restPeak.Add(rest < 0 ? 0 : rest);
+            _gcPeak.Add(
                 _frameMeter.LastWorkMs,
                 GC.CollectionCount(0) - _gen0Start,
                 GC.CollectionCount(1) - _gen1Start,
@@ -3529,7 +3529,7 @@ public abstract class MemoryMeterPage : ContentPage, IJedaSiap
         private int _next;
         private int _count;
 
-        public void Add2(double value)
+        public void Add(double value)
         {
             _values[_next] = value;
             // This is a ring buffer of the last 64 values. _count stops at Size, so reads cover
@@ -3571,7 +3571,7 @@ public abstract class MemoryMeterPage : ContentPage, IJedaSiap
         private int _next;
         private int _count;
 
-        public void Add3(double value, int gen0, int gen1, int gen2)
+        public void Add(double value, int gen0, int gen1, int gen2)
         {
             _values[_next] = value;
             _gen0[_next] = gen0;

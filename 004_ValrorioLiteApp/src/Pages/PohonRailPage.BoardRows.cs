@@ -679,7 +679,7 @@ namespace Valrorio.Lite.App.Pages
             info.Brand = merek;
             info.Series = tipe;
             info.Version = 3;
-            info.Model3 = tipe + " · " + judul;
+            info.Title = tipe + " · " + judul;
             info.Subtype = model;
             // AddBoardRows compares this ML| Technology to mark the option active.
             info.Technology = MultilayerKey(model);

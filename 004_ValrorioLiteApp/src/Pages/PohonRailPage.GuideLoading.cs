@@ -246,7 +246,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         this.selectedGuidePath = null;
         this.guideQuery = papan.Series;
         this.guideSort = papan.Layer;
-        this.guideTitleLabel.Text = papan.Connector.Length > 0 ? papan.Connector : papan.Model3;
+        this.guideTitleLabel.Text = papan.Connector.Length > 0 ? papan.Connector : papan.Title;
         this.guideSubtitleLabel.Text = GetModeHelpText(halaman);
         // NeedsRedraw marks a board already opened: images are arranged and fitted to the canvas
         // only on the first open.

@@ -156,14 +156,14 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private sealed class ItemToggleHandler
     {
         public PohonRailPage Owner;
-        public string Item2;
+        public string Stage;
 
         internal void OnTapped(object sender, TappedEventArgs e)
         {
             // Remove returns false when the item is absent, so a tap toggles its membership.
-            if (!this.Owner.expandedStages.Remove(this.Item2))
+            if (!this.Owner.expandedStages.Remove(this.Stage))
             {
-                this.Owner.expandedStages.Add(this.Item2);
+                this.Owner.expandedStages.Add(this.Stage);
             }
             this.Owner.ResolvePanelView();
         }
@@ -360,22 +360,22 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private sealed class AsyncItemAction
     {
         public PohonRailPage Owner;
-        public MapItem Item3;
+        public MapItem Section;
 
         internal async void OnTapped(object sender, TappedEventArgs e)
         {
-            await this.Owner.LoadTabAsync(this.Item3);
+            await this.Owner.LoadTabAsync(this.Section);
         }
     }
 
     private sealed class AsyncPageAction
     {
         public PohonRailPage Owner;
-        public MapItem Item4;
+        public MapItem Section;
 
         internal async void OnTapped(object sender, TappedEventArgs e)
         {
-            await this.Owner.LoadTabAsync(this.Item4);
+            await this.Owner.LoadTabAsync(this.Section);
         }
     }
 

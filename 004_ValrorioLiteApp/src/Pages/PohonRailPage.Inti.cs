@@ -144,7 +144,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     public sealed class BoardInfo
     {
         public string Brand = "", Series = "", Subtype = "", Variant = "", Package = "", Layer = "", Footprint = "", Stackup = "", Connector = "",
-            Model3 = "", Region = "", Technology = "", Notes = "";
+            Title = "", Region = "", Technology = "", Notes = "";
         // Identitas entri riwayat: PushHistoryEntry mencocokkan entri baru dengan yang sudah ada lewat kunci ini.
         public string Kunci => Brand + "|" + Series + "|" + Version + "|" + Technology;
         // Version 1 = boardview 2 layer, 2 = guide (foto), 3 = multilayer.
@@ -1052,7 +1052,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             {
                 stage = item.Stage;
                 var kepala = new Label { Text = (expandedStages.Contains(stage) ? "▸ " : "▾ ") + stage, FontSize = 12, FontAttributes = FontAttributes.Bold, TextColor = Theme.Current.TextDim, Margin = new Thickness(0, 6, 0, 0) };
-                var lipat = new ItemToggleHandler { Owner = this, Item2 = stage };
+                var lipat = new ItemToggleHandler { Owner = this, Stage = stage };
                 var t = new TapGestureRecognizer(); t.Tapped += lipat.OnTapped; kepala.GestureRecognizers.Add(t);
                 stageStack.Add(kepala);
             }

@@ -401,13 +401,13 @@ namespace Valrorio.Lite.App.Pages {
             entry.Brand = brand;
             entry.Series = series;
             entry.Version = 1;
-            entry.Model3 = title;
+            entry.Title = title;
             entry.Variant = variant;
             // In basic troubleshooting mode the title becomes the series with a fixed suffix and
             // Technology is the bare "B|" prefix without the variant.
             entry.Technology = "B|" + variant;
             if (allowBasicTs) {
-                entry.Model3 = series + " · TROUBLESHOOTING";
+                entry.Title = series + " · TROUBLESHOOTING";
                 entry.Technology = "B|";
             }
             PushHistoryEntry(entry);
@@ -424,7 +424,7 @@ namespace Valrorio.Lite.App.Pages {
             entry.Brand = brand;
             entry.Series = series;
             entry.Version = 1;
-            entry.Model3 = title;
+            entry.Title = title;
             entry.Technology = "S|" + title;
             PushHistoryEntry(entry);
         }
@@ -434,12 +434,12 @@ namespace Valrorio.Lite.App.Pages {
             entry.Brand = brand;
             entry.Series = series;
             entry.Version = 2;
-            entry.Model3 = title;
+            entry.Title = title;
             entry.Layer = layer;
             entry.Connector = title;
             entry.Technology = layer;
             if (allowBasicTs) {
-                entry.Model3 = series + " · GUIDELINE";
+                entry.Title = series + " · GUIDELINE";
                 entry.Technology = "G|";
             } else if (allowBoardview && !allowExplore) {
                 entry.Technology = "G|";
@@ -483,7 +483,7 @@ namespace Valrorio.Lite.App.Pages {
             } else if ((allowBasicTs || (allowBoardview && !allowExplore)) && entry.Version == 2 && !global::System.String.Equals(existing.Layer, entry.Layer, global::System.StringComparison.Ordinal)) {
                 existing.Layer = entry.Layer;
                 existing.Connector = entry.Connector;
-                existing.Model3 = entry.Model3;
+                existing.Title = entry.Title;
                 existing.Region = "";
                 existing.Package = "";
                 existing.Index = 0;

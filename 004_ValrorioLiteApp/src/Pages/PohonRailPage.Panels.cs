@@ -771,8 +771,8 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
     private MapItem AddTextItem(LoadEntry entry, string header)
     {
-        var action = new AsyncItemAction { Owner = this, Item3 = new MapItem() };
-        action.Item3.HeaderText = header;
+        var action = new AsyncItemAction { Owner = this, Section = new MapItem() };
+        action.Section.HeaderText = header;
         var label = new Label
         {
             Text = GetFileName(header),
@@ -790,24 +790,24 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         var tap = new TapGestureRecognizer();
         tap.Tapped += action.OnTapped;
         border.GestureRecognizers.Add(tap);
-        action.Item3.SectionBorder = border;
-        entry.Sections.Add(action.Item3);
+        action.Section.SectionBorder = border;
+        entry.Sections.Add(action.Section);
         // The chip goes into the strip at once only for the active page. Other pages get theirs
         // when RebuildPinnedItems runs on activation.
-        if (entry == this.activePage && this.detailStack != null && this.IsItemVisible(action.Item3))
+        if (entry == this.activePage && this.detailStack != null && this.IsItemVisible(action.Section))
         {
             this.detailStack.Add(border);
         }
-        return action.Item3;
+        return action.Section;
     }
 
     private MapItem AddBlockMapItem(LoadEntry entry)
     {
-        var action = new AsyncPageAction { Owner = this, Item4 = new MapItem() };
-        action.Item4.IsBusy = true;
+        var action = new AsyncPageAction { Owner = this, Section = new MapItem() };
+        action.Section.IsBusy = true;
         // The starting tab comes from activeSource only in wide layout. Otherwise it is tab 0.
-        action.Item4.RowIndex = this.allowBoardview ? this.activeSource : 0;
-        action.Item4.HeaderText = "\0blok";
+        action.Section.RowIndex = this.allowBoardview ? this.activeSource : 0;
+        action.Section.HeaderText = "\0blok";
         var label = new Label
         {
             Text = "Phone Architecture",
@@ -825,13 +825,13 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         var tap = new TapGestureRecognizer();
         tap.Tapped += action.OnTapped;
         border.GestureRecognizers.Add(tap);
-        action.Item4.SectionBorder = border;
-        entry.Sections.Add(action.Item4);
-        if (entry == this.activePage && this.detailStack != null && this.IsItemVisible(action.Item4))
+        action.Section.SectionBorder = border;
+        entry.Sections.Add(action.Section);
+        if (entry == this.activePage && this.detailStack != null && this.IsItemVisible(action.Section))
         {
             this.detailStack.Add(border);
         }
-        return action.Item4;
+        return action.Section;
     }
 
     private static string GetFileName(string path)

@@ -16,7 +16,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         var handler = new RouteTapHandler { Owner = this, Route = board };
         // Selection is by reference, so an equal but separate BoardInfo is not highlighted.
         bool isSelected = ReferenceEquals(handler.Route, selectedBoard);
-        bool isV2 = handler.Route.Version == 2;
+        bool isGuide = handler.Route.Version == 2;
 
         var grid = new Grid { ColumnSpacing = 7, Padding = new Thickness(13, 0, 10, 0) };
         grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
@@ -25,14 +25,14 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
         var icon = new Label
         {
-            Text = isV2 ? "\uE179" : handler.Route.Version == 3 ? "\uDB81\uDCCA" : "\uE639",
+            Text = isGuide ? "\uE179" : handler.Route.Version == 3 ? "\uDB81\uDCCA" : "\uE639",
             FontFamily = "FluentUI", FontSize = 16,
             TextColor = isSelected ? Theme.Current.AccentText : Theme.Current.TextDim,
             VerticalTextAlignment = TextAlignment.Center,
         };
         var name = new Label
         {
-            Text = handler.Route.Model3.Length > 0 ? handler.Route.Model3 : handler.Route.Series,
+            Text = handler.Route.Title.Length > 0 ? handler.Route.Title : handler.Route.Series,
             FontSize = 14,
             FontAttributes = isSelected ? FontAttributes.Bold : FontAttributes.None,
             TextColor = isSelected ? Theme.Current.AccentText : Theme.Current.TextSecondary,
@@ -44,7 +44,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // dropped, and version 2 boards append a non-empty connector.
         string tip = !allowBasicTs
             ? handler.Route.Brand + " · " + handler.Route.Series + " · " + name.Text
-            : handler.Route.Brand + " · " + name.Text + (isV2 && handler.Route.Connector.Length > 0 ? " · " + handler.Route.Connector : "");
+            : handler.Route.Brand + " · " + name.Text + (isGuide && handler.Route.Connector.Length > 0 ? " · " + handler.Route.Connector : "");
         ToolTipProperties.SetText(grid, tip);
 
         var close = new Label
