@@ -72,12 +72,11 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     void AttachWheelHandler(object? sender, EventArgs e)
     {
         var tracker = new WheelTracker { Owner = this, Target = boardCanvas.Handler?.PlatformView as UIElement };
-        // The isDirty flag makes the wheel handler attach only once, even if this runs again on
-        // every handler change; a fresh tracker built on a later call is dropped without being
-        // subscribed.
-        if (tracker.Target != null && !isDirty)
+        // The wheel handler attaches only once, even if this runs again on every handler change;
+        // a fresh tracker built on a later call is dropped without being subscribed.
+        if (tracker.Target != null && !isWheelHandlerAttached)
         {
-            isDirty = true;
+            isWheelHandlerAttached = true;
             tracker.Target.PointerWheelChanged += tracker.OnPointerWheelChanged;
         }
     }
@@ -144,10 +143,10 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     {
         var tracker = new DragTracker { Owner = this, Surface = boardCanvas.Handler?.PlatformView as UIElement };
         if (tracker.Surface == null) return;
-        // The isNetHighlighted flag guards against subscribing the drag handlers more than once;
-        // when it is already set, the new tracker is discarded.
-        if (isNetHighlighted) return;
-        isNetHighlighted = true;
+        // The drag handlers are subscribed only once; when they already are, the new tracker is
+        // discarded.
+        if (areDragHandlersAttached) return;
+        areDragHandlersAttached = true;
         tracker.IsDragging = false;
         tracker.LastX = 0;
         tracker.LastY = 0;

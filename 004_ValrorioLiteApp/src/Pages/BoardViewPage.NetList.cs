@@ -291,38 +291,37 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
         switch (e.StatusType)
         {
             case GestureStatus.Started:
-                scaleValue = 0;
-                zoomBase = 0;
-                // isSaved marks the first Running event, which only records the start totals so
+                lastPanTotalX = 0;
+                lastPanTotalY = 0;
+                // isPanStartPending marks the first Running event, which only records the start totals so
                 // the first move does not jump by the whole accumulated offset.
-                isSaved = true;
+                isPanStartPending = true;
 
                 break;
 
             case GestureStatus.Running:
-                if (isSaved)
+                if (isPanStartPending)
                 {
-                    isSaved = false;
-                    scaleValue = e.TotalX;
-                    zoomBase = e.TotalY;
+                    isPanStartPending = false;
+                    lastPanTotalX = e.TotalX;
+                    lastPanTotalY = e.TotalY;
 
                     break;
                 }
 
                 // Applies only the change since the previous event because TotalX/TotalY are
-                // cumulative over the gesture. The fields named scaleValue and zoomBase hold those
-                // last totals here.
-                boardDrawable.OffsetX += (float)(e.TotalX - scaleValue);
-                boardDrawable.OffsetY += (float)(e.TotalY - zoomBase);
-                scaleValue = e.TotalX;
-                zoomBase = e.TotalY;
+                // cumulative over the gesture.
+                boardDrawable.OffsetX += (float)(e.TotalX - lastPanTotalX);
+                boardDrawable.OffsetY += (float)(e.TotalY - lastPanTotalY);
+                lastPanTotalX = e.TotalX;
+                lastPanTotalY = e.TotalY;
                 QueueRedraw();
 
                 break;
 
             case GestureStatus.Completed:
             case GestureStatus.Canceled:
-                isSaved = false;
+                isPanStartPending = false;
 
                 break;
         }

@@ -27,7 +27,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
     private BoardData? boardData;
     private bool isBoardReady;
-    private double scaleValue, zoomBase;
+    private double lastPanTotalX, lastPanTotalY;
     private bool isRedrawQueued;
 
     // ADC & alat ukur: kotak mengambang berisi salah satu dari keduanya bergiliran, ditarik lewat kepala,
@@ -49,7 +49,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     private double panOffsetX, panOffsetY;
     private IDispatcherTimer? refreshTimer;
     private const double ZoomFactor = 1.3924;
-    private bool isDirty;
+    private bool isWheelHandlerAttached;
     private double dragStartWidth;
     private bool isBusy;
     private const double MaxDrawWidth = 800;
@@ -66,7 +66,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     private ImageEditorPage? imageEditor;
     private bool ctrlDown;
     private ComponentInfo? selectedComponent;
-    private bool isComponentHighlighted, isNetHighlighted;
+    private bool isComponentHighlighted, areDragHandlersAttached;
     private const string BackgroundAssetKey = "boardview.latar";
     private const string NetSetKey = "VALRORIO-PRO-NETSET";
     private const int TabCount = 2;
@@ -76,7 +76,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     private bool isSyncing;
     private bool isTracking;
     private bool isLayoutDirty;
-    private bool isSaved;
+    private bool isPanStartPending;
     private IDispatcherTimer? blinkTimer;
     private int pendingIndex;
     private int retryCount;

@@ -51,9 +51,9 @@ public partial class CurrentScopePage : ContentPage
         // Only the bands for the analysed mode are coloured; the capture id is passed as null when
         // the result carries no metadata. A return of 0 means no trace was coloured, which drives
         // both the plot refresh and the status suffix below.
-        int num = ApplyOffsetToRecordings(GetBandsForMode(hasil), hasil.NamaRekaman, hasil.Meta == null ? null : hasil.Meta.CaptureId);
+        int colouredCount = ApplyOffsetToRecordings(GetBandsForMode(hasil), hasil.NamaRekaman, hasil.Meta == null ? null : hasil.Meta.CaptureId);
         ShowResult(hasil);
-        if (num == 0)
+        if (colouredCount == 0)
         {
             RefreshSweepPlot();
         }
@@ -62,7 +62,7 @@ public partial class CurrentScopePage : ContentPage
         {
             statusText += Bahasa.Translate("  ·  lapisan boot tidak dijalankan");
         }
-        if (num == 0)
+        if (colouredCount == 0)
         {
             statusText += Bahasa.Translate("  ·  jejaknya tidak diwarnai");
         }

@@ -163,14 +163,14 @@ namespace Valrorio.Lite.App.Pages
             DisplayScale = ScaleSelector.Value;
             // A scale of 0 or below would freeze playback, so 1 is used instead.
             if (DisplayScale <= 0) DisplayScale = 1;
-            if (IsLayoutReady)
+            if (IsPlaying)
                 SetStatusMessage(Bahasa.Translate("SKALA WAKTU ") + ScaleSelector.Value.ToString("0.##",CultureInfo.InvariantCulture) + "x");
         }
 
         private void OnPlayClicked(object sender, EventArgs e)
         {
-            // IsLayoutReady serves as the "playing" flag here, so a second click acts as stop.
-            if (IsLayoutReady)
+            // While playing, a second click acts as stop.
+            if (IsPlaying)
             {
                 StopPlayback("DIHENTIKAN");
                 return;
@@ -186,7 +186,7 @@ namespace Valrorio.Lite.App.Pages
             // A slider left at the end is rewound, so PLAY restarts instead of stopping on the
             // first tick.
             if (TimeSlider.Value >= 0.999) TimeSlider.Value = 0;
-            IsLayoutReady = true;
+            IsPlaying = true;
             RunButton.Text = "STOP";
             RunButton.BackgroundColor = Theme.Current.AccentDeep;
             RunButton.TextColor = Theme.Current.TextPrimary;
@@ -206,7 +206,7 @@ namespace Valrorio.Lite.App.Pages
 
         private void OnPlaybackTick(object sender, EventArgs e)
         {
-            if (!IsLayoutReady) return;
+            if (!IsPlaying) return;
             // The pannable range is the full window minus the visible zoomed window. When it is
             // zero, everything is already on screen and there is nothing to play through.
             double rentang = BaseWindowSeconds - ZoomWindowSeconds;
@@ -234,8 +234,8 @@ namespace Valrorio.Lite.App.Pages
         {
             // Returning early when not playing makes repeated stops harmless and keeps the button
             // from being restyled twice.
-            if (!IsLayoutReady) return;
-            IsLayoutReady = false;
+            if (!IsPlaying) return;
+            IsPlaying = false;
             if (PaintTimer != null)
                 PaintTimer.Stop();
             RunButton.Text = "PLAY";

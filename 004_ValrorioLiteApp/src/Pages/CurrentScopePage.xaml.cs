@@ -207,7 +207,7 @@ public partial class CurrentScopePage : ContentPage
 
     IDispatcherTimer PaintTimer;
 
-    bool IsLayoutReady;
+    bool IsPlaying;
 
     KnowledgeTab HandleView;
 

@@ -614,42 +614,42 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     {
         // View mode 2 is the guide mode; the guide panels and the component panels are shown in
         // turn.
-        bool flag = viewMode == 2;
+        bool isGuideMode = viewMode == 2;
         if (guideRootGrid != null)
         {
-            guideRootGrid.IsVisible = flag;
+            guideRootGrid.IsVisible = isGuideMode;
         }
 
         if (guideRightGrid != null)
         {
-            guideRightGrid.IsVisible = flag;
+            guideRightGrid.IsVisible = isGuideMode;
         }
 
         if (panelGridC != null)
         {
-            panelGridC.IsVisible = !flag;
+            panelGridC.IsVisible = !isGuideMode;
         }
 
-        componentList.IsVisible = !flag;
+        componentList.IsVisible = !isGuideMode;
         if (allowBoardview && !allowExplore)
         {
             if (panelView != null)
             {
-                panelView.IsVisible = flag;
+                panelView.IsVisible = isGuideMode;
             }
 
             // The net table is toggled only when isNetTableOpen differs from the mode flag, so
             // repeated calls do not flip it again.
-            if (measurePanel != null && isNetTableOpen != flag)
+            if (measurePanel != null && isNetTableOpen != isGuideMode)
             {
-                SetNetTableOpen(flag);
+                SetNetTableOpen(isGuideMode);
             }
 
-            SwitchCanvasParent(flag);
+            SwitchCanvasParent(isGuideMode);
             UpdateVisibility();
         }
 
-        if (!flag)
+        if (!isGuideMode)
         {
             // Leaving guide mode clears guideSort, so no page row keeps its selected colors.
             guideSort = "";

@@ -502,8 +502,8 @@ namespace Valrorio.Lite.App.Pages {
                 return;
             // Each entry's canvas is detached before the list is cleared; PruneHistory then sees
             // an empty history and empties every cache.
-            for (int num = pinnedModels.Count - 1; num >= 0; num--)
-                DetachPanelCanvas(pinnedModels[num]);
+            for (int i = pinnedModels.Count - 1; i >= 0; i--)
+                DetachPanelCanvas(pinnedModels[i]);
             pinnedModels.Clear();
             selectedBoard = null;
             CloseAllPages();
@@ -518,12 +518,12 @@ namespace Valrorio.Lite.App.Pages {
         }
 
         private void RemoveHistoryEntry(global::Valrorio.Lite.App.Pages.PohonRailPage.BoardInfo entry) {
-            int num = pinnedModels.IndexOf(entry);
-            if (num < 0)
+            int index = pinnedModels.IndexOf(entry);
+            if (index < 0)
                 return;
             bool wasSelected = (entry == selectedBoard);
             DetachPanelCanvas(entry);
-            pinnedModels.RemoveAt(num);
+            pinnedModels.RemoveAt(index);
             // Removing an entry that is not selected leaves the current view unchanged.
             if (!wasSelected) {
                 PruneHistory();
@@ -542,7 +542,7 @@ namespace Valrorio.Lite.App.Pages {
             } else {
                 // Activates the entry now at the removed position, or the last one if the removed
                 // entry was last. Removing index 3 of 4 activates index Math.Min(3, 2) = 2.
-                ActivateHistoryEntry(pinnedModels[global::System.Math.Min(num, pinnedModels.Count - 1)]);
+                ActivateHistoryEntry(pinnedModels[global::System.Math.Min(index, pinnedModels.Count - 1)]);
             }
         }
 
