@@ -639,9 +639,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     {
         // The busy flag stops SetSidePaneVisible from opening this panel again while it is already
         // being opened. Closing skips the flag check, so ClosePanelSafely can still close it.
-        if (open && !isPmicBusy)
+        if (open && !isPinPanelToggling)
         {
-            isPmicBusy = true;
+            isPinPanelToggling = true;
             try
             {
                 if (guideVisible)
@@ -655,7 +655,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             }
             finally
             {
-                isPmicBusy = false;
+                isPinPanelToggling = false;
             }
         }
         detailOpen = open;
@@ -687,11 +687,11 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     {
         // This shares the busy flag with SetPinPanelOpen, so a close that comes back in while
         // closing returns early.
-        if (isPmicBusy)
+        if (isPinPanelToggling)
         {
             return;
         }
-        isPmicBusy = true;
+        isPinPanelToggling = true;
         try
         {
             if (detailOpen)
@@ -705,7 +705,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         }
         finally
         {
-            isPmicBusy = false;
+            isPinPanelToggling = false;
         }
     }
 
@@ -765,18 +765,18 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     {
         // The flag marks an outward notification in progress. If the outside navigation calls
         // SyncTabSelection back, that call returns early instead of echoing the change.
-        if (isPmicReady)
+        if (isSyncingSourceTab)
         {
             return;
         }
-        isPmicReady = true;
+        isSyncingSourceTab = true;
         try
         {
             SelectSourceTab(index);
         }
         finally
         {
-            isPmicReady = false;
+            isSyncingSourceTab = false;
         }
     }
 
@@ -784,11 +784,11 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     {
         // This ignores updates that come back from NotifyTabSelected, calls made before the panel
         // is built, and calls that change nothing.
-        if (isPmicReady || icSelector == null || activeSource == index)
+        if (isSyncingSourceTab || icSelector == null || activeSource == index)
         {
             return;
         }
-        isPmicReady = true;
+        isSyncingSourceTab = true;
         try
         {
             activeSource = index;
@@ -796,7 +796,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         }
         finally
         {
-            isPmicReady = false;
+            isSyncingSourceTab = false;
         }
     }
 

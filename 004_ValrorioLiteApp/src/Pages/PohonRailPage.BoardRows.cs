@@ -26,7 +26,7 @@ namespace Valrorio.Lite.App.Pages
 
             // Cleared on every click that gets this far; only a type row whose key starts with the
             // power_boot prefix sets it again.
-            isBusy = false;
+            isPowerBootSelected = false;
 
             // Handlers run in order and the first one that returns true consumes the click.
             // TryExpandOption may swap b for a type row and force tekan, so every later branch
@@ -49,7 +49,7 @@ namespace Valrorio.Lite.App.Pages
             if (b.Jenis == JenisBaris.Tipe)
             {
                 isGuideLineMode = false;
-                isBusy = b.Kunci != null
+                isPowerBootSelected = b.Kunci != null
                     && b.Kunci.StartsWith("T|power_boot|", StringComparison.Ordinal);
                 UpdateHint();
 

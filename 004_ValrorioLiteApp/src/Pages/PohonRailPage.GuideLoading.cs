@@ -125,9 +125,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         if (string.Equals(kunci, this.boardKey, StringComparison.Ordinal)) {
             return;
         }
-        // While isDirty the load is deferred: isSelecting is set and the overlay shows the last
+        // While isPreparingRails the load is deferred: isSelecting is set and the overlay shows the last
         // status.
-        if (this.isDirty) {
+        if (this.isPreparingRails) {
             this.isSelecting = true;
             if (!this.busyOverlay.IsVisible) {
                 this.progressLabel.Text = string.IsNullOrEmpty(this.statusLabel.Text) ? Bahasa.Translate("Menyiapkan…") : this.statusLabel.Text;

@@ -36,11 +36,11 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private LoadEntry activePage;
     private int viewMode, activeMode, activeSource, activeIndex, savedMode, loadCount, loadGeneration, pageLoadGeneration, petaBootCount, pinVersion, blinkCount, previewIndexX = -1, previewIndexY = -1, guideIndex;
     private double sidebarWidth, offsetX, offsetY, guideOffsetX, guideOffsetY, detailScale = 0.4;
-    private bool isReady, isBusy, isNetTableOpen, isCompactMode, isDirty, isFlagged, isGuideActive, isGuideBusy, isGuideDragging, isGuideLineMode,
-        isGuideVisible, isHandlingNavigation, isManifestReady, isOptionsLoaded, isPinBusy, isPmicBusy, isPmicLoaded, isPmicReady, isPointerHooked,
+    private bool isLeftPanelOpen, isPowerBootSelected, isNetTableOpen, isCompactMode, isPreparingRails, cachedHasMultipleNets, isGuideActive, isGuideBusy, isGuideDragging, isGuideLineMode,
+        isGuideVisible, isHandlingNavigation, isManifestReady, isOptionsLoaded, isPinBusy, isPinPanelToggling, isPmicLoaded, isSyncingSourceTab, isPointerHooked,
         isRefreshing, isSearchVisible, isSelecting, isSplitterDragging, isTextDirty, isWindowReady, groupOpen, guideVisible, detailOpen, detailsOpen,
         hasFitted, catalogLoading, viewPlaced;
-    private string currentFilter = "", currentSort = "", currentPath, flagQuery, lastBoardKey, ellipsisText = "", filterNet = "", chipFilter = "", chipSort = "",
+    private string currentFilter = "", currentSort = "", currentPath, hasMultipleNetsKey, lastBoardKey, ellipsisText = "", filterNet = "", chipFilter = "", chipSort = "",
         pmicFilter = "", guideFilter = "", guideSearch = "", guideSort = "", guideQuery = "", guideTitle = "", guideCaption = "", guideName = "", guideAlign = "", padRequestKey, pendingSelection;
     private DateTime lastUpdated;
     private static readonly TimeSpan refreshInterval = TimeSpan.FromSeconds(30);
@@ -120,7 +120,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private VerticalStackLayout contentStack, currentView;
     private readonly Entry guideSearchEntry = new();
     private Entry flagEntry;
-    private ColumnDefinition leftColumn, rightColumn, measureColumn, footerLeftColumn, footerRightColumn, guideSideColumn, guideColumn, detailColumn, detailColumnA, contentColumn, schematicColumn;
+    private ColumnDefinition leftColumn, gripColumn, measureColumn, footerLeftColumn, footerRightColumn, guideSideColumn, guideColumn, detailColumn, detailColumnA, contentColumn, schematicColumn;
     private RowDefinition detailRow, manifestRow;
     private ContentView previewContent, detailContentView, detailHost;
     private Button schematicToggle;
@@ -295,7 +295,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         componentList.ItemTemplate = new DataTemplate(CreateMeasurementRow);
         componentList.SelectionMode = SelectionMode.None;
         actionButton.Clicked += (_, _) => SetNetTableOpen(!isNetTableOpen);
-        backButton.Clicked += (_, _) => SetLeftPanelOpen(!isReady);
+        backButton.Clicked += (_, _) => SetLeftPanelOpen(!isLeftPanelOpen);
         actionButton.Text = "«"; backButton.Text = "»";
 
         // Panel kiri: judul, tab papan, pemilih (mode dasar), pohon; tabel ukur di bawah pembagi.
@@ -350,11 +350,11 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
         // Kolom: panel kiri | pegangan | isi | uraian pin | diagnosa | wave | tabel net.
         mainGrid = akar;
-        leftColumn = new ColumnDefinition(new GridLength(0)); rightColumn = new ColumnDefinition(new GridLength(0));
+        leftColumn = new ColumnDefinition(new GridLength(0)); gripColumn = new ColumnDefinition(new GridLength(0));
         detailColumn = new ColumnDefinition(new GridLength(0)); guideColumn = new ColumnDefinition(new GridLength(0));
         footerRightColumn = null; measureColumn = new ColumnDefinition(new GridLength(0));
         var waveColumn = new ColumnDefinition(new GridLength(0));
-        foreach (var c in new[] { leftColumn, rightColumn, new ColumnDefinition(GridLength.Star), detailColumn, guideColumn, waveColumn, measureColumn }) akar.ColumnDefinitions.Add(c);
+        foreach (var c in new[] { leftColumn, gripColumn, new ColumnDefinition(GridLength.Star), detailColumn, guideColumn, waveColumn, measureColumn }) akar.ColumnDefinitions.Add(c);
         akar.Add(kiri, 0, 0);
         akar.Add(BuildResizeHandle(), 1, 0);
         akar.Add(boardSchematicGrid, 2, 0);
@@ -367,7 +367,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         akar.Add(BuildNetTable(), 2, 0);
         sideSplitter = new BoxView { IsVisible = false };
         plotHeaderGrid.IsVisible = false;
-        isReady = true; SetLeftPanelOpen(true);
+        isLeftPanelOpen = true; SetLeftPanelOpen(true);
         SetMode(allowBoardview ? 1 : 0);
     }
 
@@ -565,8 +565,8 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
     private void UpdateHint() => netnameLabel.Text = BuildSelectionHint();
 
-    private void OnToggleTapped(object sender, TappedEventArgs e) => SetLeftPanelOpen(!isReady);
-    private void ToggleOverlayOpen() => SetLeftPanelOpen(!isReady);
+    private void OnToggleTapped(object sender, TappedEventArgs e) => SetLeftPanelOpen(!isLeftPanelOpen);
+    private void ToggleLeftPanel() => SetLeftPanelOpen(!isLeftPanelOpen);
     private void ToggleNetTable()
     {
         SetNetTableOpen(!isNetTableOpen);

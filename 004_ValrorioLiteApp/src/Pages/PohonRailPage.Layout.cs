@@ -329,14 +329,14 @@ public sealed partial class PohonRailPage : ContentPage,
         {
             return true;
         }
-        // The answer is memoised per boardKey in flagQuery and isFlagged, so the net scan runs
-        // once per board rather than on every visibility refresh.
+        // The answer is memoised per boardKey, so the net scan runs once per board rather than on
+        // every visibility refresh.
         if (string.Equals(
-            flagQuery,
+            hasMultipleNetsKey,
             boardKey,
             StringComparison.OrdinalIgnoreCase))
         {
-            return isFlagged;
+            return cachedHasMultipleNets;
         }
 
         int count = 0;
@@ -358,9 +358,9 @@ public sealed partial class PohonRailPage : ContentPage,
                 break;
             }
         }
-        flagQuery = boardKey;
-        isFlagged = count >= 3;
-        return isFlagged;
+        hasMultipleNetsKey = boardKey;
+        cachedHasMultipleNets = count >= 3;
+        return cachedHasMultipleNets;
     }
 
     private static bool IsRealNetName(string name)
@@ -444,7 +444,7 @@ public sealed partial class PohonRailPage : ContentPage,
             handlePanelView.IsVisible = (boardMode
                 && hasPads
                 && !allowExplore
-                && isBusy);
+                && isPowerBootSelected);
         }
         if (pmicContentView != null)
         {
@@ -454,7 +454,7 @@ public sealed partial class PohonRailPage : ContentPage,
         {
             diagnosisView.IsVisible = (boardMode
                 && !allowExplore
-                && !isBusy);
+                && !isPowerBootSelected);
         }
         if (guideKnowledgeTab != null)
         {
@@ -505,7 +505,7 @@ public sealed partial class PohonRailPage : ContentPage,
         }
         if (tabBorderE != null)
         {
-            tabBorderE.IsVisible = (blockMode && hasPads && (allowExplore || isBusy));
+            tabBorderE.IsVisible = (blockMode && hasPads && (allowExplore || isPowerBootSelected));
         }
 
         // Each tab's highlight follows activeMode (0 block, 1 schematic, 2 category, 3 power) and

@@ -491,9 +491,8 @@ namespace Valrorio.Lite.App.Pages {
                 existing.Stackup = "";
                 existing.NeedsRedraw = false;
             }
-            // Records whether a board is currently loaded, which ActivateHistoryEntry restores
-            // into isBusy.
-            existing.HasBoard = isBusy;
+            // Records isPowerBootSelected, which ActivateHistoryEntry restores.
+            existing.HasBoard = isPowerBootSelected;
             ActivateHistoryEntry(existing);
         }
 
@@ -591,7 +590,7 @@ namespace Valrorio.Lite.App.Pages {
                 RebuildTabStrip();
                 return;
             }
-            isBusy = entry.HasBoard;
+            isPowerBootSelected = entry.HasBoard;
             // Version 3 entries skip the board change handling below.
             if (entry.Version == 3) {
                 RebuildTabStrip();
@@ -699,8 +698,8 @@ namespace Valrorio.Lite.App.Pages {
                 isSelecting = true;
             if (TryOpenCachedBoard(brand, type))
                 return;
-            // A cache miss while isDirty is set opens nothing.
-            if (isDirty)
+            // A cache miss while isPreparingRails is set opens nothing.
+            if (isPreparingRails)
                 return;
             RefreshBoard(brand, type);
         }

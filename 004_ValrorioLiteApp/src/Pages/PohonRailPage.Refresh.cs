@@ -20,7 +20,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // Each call takes a new generation number; later checks compare it with loadCount so a
         // call superseded during the await does not hide the overlay or rebuild the tree.
         int jana = ++loadCount;
-        isDirty = true;
+        isPreparingRails = true;
         statusLabel.Text = Bahasa.Translate("Menyiapkan daftar rail…");
         if (viewMode == 1) { loadProgress.Progress = 0; progressLabel.Text = Bahasa.Translate("Menyiapkan daftar rail…"); busyOverlay.IsVisible = true; }
         lastQuery = "";
@@ -32,7 +32,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // ignoring case.
         bool cocok = string.Equals(mrek, PilihanPapan.Kini.Merek, StringComparison.OrdinalIgnoreCase)
                   && string.Equals(tipe, PilihanPapan.Kini.Tipe, StringComparison.OrdinalIgnoreCase);
-        isDirty = false;
+        isPreparingRails = false;
         if (jana == loadCount) { busyOverlay.IsVisible = false; messageLabel.IsVisible = false; }
         // Proceeds when a newer call has started or the board still matches; the tree is rebuilt
         // only by the latest call.

@@ -100,7 +100,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
         isSplitterDragging = true; bool arm = false; double startX = 0, startW = 0;
         native.PointerPressed += (_, e) =>
         {
-            if (!isReady) return;
+            if (!isLeftPanelOpen) return;
             arm = true;
             startX = e.GetCurrentPoint(native).Position.X; startW = LebarPanelKiri;
             // Capturing the pointer keeps move and release events arriving while the drag leaves
@@ -119,7 +119,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
             arm = false;
             // The width is saved only on release, under the key for the current module, so a drag
             // writes one preference rather than one per move.
-            if (isReady) Preferences.Default.Set(KunciLebarKiri, LebarPanelKiri);
+            if (isLeftPanelOpen) Preferences.Default.Set(KunciLebarKiri, LebarPanelKiri);
             try { native.ReleasePointerCapture(e.Pointer); } catch { }
             e.Handled = true;
         };
@@ -132,7 +132,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
         // The width is rounded to whole pixels before clamping. The call does nothing when the
         // width is unchanged or the left panel is closed.
         px = ClampLeftPanelWidth(Math.Round(px));
-        if (px == sidebarWidth || !isReady) return;
+        if (px == sidebarWidth || !isLeftPanelOpen) return;
         sidebarWidth = px;
         if (leftColumn is not null) leftColumn.Width = new GridLength(px);
         if (contentHost is not null) contentHost.WidthRequest = px;
@@ -143,7 +143,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
             {
                 Teks = "Board List",
                 Ikon = "list",
-                On = isReady,
+                On = isLeftPanelOpen,
                 HorizontalOptions = LayoutOptions.Fill,
                 VerticalOptions = LayoutOptions.Fill
             };
@@ -186,7 +186,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
             currentView = stack;
             return stack;
         }
-        return Valrorio.Lite.App.Controls.HandlePanel.Buat("Rail", isReady, true, ToggleOverlayOpen, out currentKnowledgeTab, "list", 126);
+        return Valrorio.Lite.App.Controls.HandlePanel.Buat("Rail", isLeftPanelOpen, true, ToggleLeftPanel, out currentKnowledgeTab, "list", 126);
     }
     View BuildNetTable()
     {
@@ -214,11 +214,11 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
     // Pasang/lepas layout tiga-kolom (panel kiri | garis | konten).
     void SetLeftPanelOpen(bool on)
     {
-        isReady = on;
+        isLeftPanelOpen = on;
         if (leftColumn is not null) leftColumn.Width = new GridLength(on ? LebarPanelKiri : 0);
         if (contentHost is not null) contentHost.IsVisible = on;
         // The 7 px column holds the resize grip between the panel and the content.
-        if (rightColumn is not null) rightColumn.Width = new GridLength(on ? 7 : 0);
+        if (gripColumn is not null) gripColumn.Width = new GridLength(on ? 7 : 0);
         if (leftPanel is not null) leftPanel.IsVisible = on;
         RequestLayoutRefresh();
         backButton.Text = on ? "«" : "»";
@@ -228,14 +228,14 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
     {
         viewMode = m;
         // Mode 3 behaves like mode 1 only while MlAktif is set.
-        var cb = m == 3 && MlAktif;
-        if (contentGrid is not null) contentGrid.IsVisible = m == 1 || cb;
+        var multilayerAsBoard = m == 3 && MlAktif;
+        if (contentGrid is not null) contentGrid.IsVisible = m == 1 || multilayerAsBoard;
         if (plotHeaderGrid is not null) plotHeaderGrid.IsVisible = m == 0;
         if (borderLeft is not null) borderLeft.IsVisible = m == 1;
         UpdateViewerContent(m);
         RefreshPanelVisibility();
         // In boardview, showing the board closes the left panel.
-        if (allowBoardview && (m == 1 || cb) && isReady) SetLeftPanelOpen(false);
+        if (allowBoardview && (m == 1 || multilayerAsBoard) && isLeftPanelOpen) SetLeftPanelOpen(false);
         guideTopStack.IsVisible = m == 2;
         UpdateViewerVisibility(); UpdatePanelVisibility(); UpdateGuideModeVisibility();
         // The board is loaded only for mode 1, not for mode 3.
