@@ -66,7 +66,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         gambar.PatokNomorWarna(null);
         gambar.PatokDalamSeri(null);
         gambar.NetSolo = -1;
-        SelectNet((NetInfo)null);
+        SelectNet(null);
         // hasFitted is cleared so the next canvas size change fits the new board if it was not
         // fitted already.
         hasFitted = false;

@@ -931,7 +931,7 @@ namespace Valrorio.Lite.App.Pages
             }
 
             HighlightSeriesNets(null);
-            SelectNet((NetInfo)null);
+            SelectNet(null);
             OnPopupRefreshRequested();
             // The count covers every row in the list, since all are deselected.
             statusLabel.Text = netRows.Count + Bahasa.Translate(" netname tersorot");
@@ -1008,7 +1008,7 @@ namespace Valrorio.Lite.App.Pages
             else
             {
                 HighlightSeriesNets(null);
-                SelectNet((NetInfo)null);
+                SelectNet(null);
             }
 
             OnPopupRefreshRequested();

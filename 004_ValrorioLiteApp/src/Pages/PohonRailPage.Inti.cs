@@ -735,7 +735,6 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private void InvalidatePanelMeasure() { mainGrid?.InvalidateMeasure(); boardSchematicGrid?.InvalidateMeasure(); }
 
     private static int ToByteValue(float v) => (int)Math.Round(Math.Clamp(v, 0f, 1f) * 255f);
-    private static string ToHexColor2(Color c) => ToHexColor(c);
     private static string QuoteForScript(string s) => System.Text.Json.JsonSerializer.Serialize(s ?? "");
 
     private static Grid CreateColumnGrid()

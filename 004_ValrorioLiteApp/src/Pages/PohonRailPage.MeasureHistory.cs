@@ -95,7 +95,7 @@ namespace Valrorio.Lite.App.Pages {
                 return ;
             // Uses the same arguments as in SelectMeasurementRow, so the first hop shown in the
             // status line belongs to the highlighted path.
-            global::System.Collections.Generic.List<global::Valrorio.Lite.App.BoardViewer.JalurSeri.Sambungan> sambungans = global::Valrorio.Lite.App.BoardViewer.JalurSeri.Lanjutan(boardData, net, (string) "resistor,induktor,filter,kapasitor", 24, false);
+            global::System.Collections.Generic.List<global::Valrorio.Lite.App.BoardViewer.JalurSeri.Sambungan> sambungans = global::Valrorio.Lite.App.BoardViewer.JalurSeri.Lanjutan(boardData, net, "resistor,induktor,filter,kapasitor", 24, false);
             for (int i = 0; i < sambungans.Count; i++) {
                 global::Valrorio.Lite.App.Pages.PohonRailPage.NetMatchHelper netMatch = new global::Valrorio.Lite.App.Pages.PohonRailPage.NetMatchHelper();
                 netMatch.TargetNet = sambungans[i].Net;
@@ -358,15 +358,15 @@ namespace Valrorio.Lite.App.Pages {
             // highlighting every listed net.
             if (row.Info == null || row.Nomor < 0) {
                 statusLabel.Text = row.Net + global::Valrorio.Lite.App.Bahasa.Translate(" — tidak ada di papan ini");
-                HighlightSeriesNets((global::Valrorio.Lite.App.Pages.PohonRailPage.BarisUkur)null);
-                SelectNet((global::Valrorio.Lite.App.BoardViewer.NetInfo)null);
+                HighlightSeriesNets(null);
+                SelectNet(null);
                 kanvas.Invalidate();
             } else {
                 HighlightSeriesNets(row);
                 SelectNet(row.Info);
                 if (fit)
                     FitSelectedNetsToView();
-                global::System.Collections.Generic.List<global::Valrorio.Lite.App.BoardViewer.JalurSeri.Sambungan> sambungans = global::Valrorio.Lite.App.BoardViewer.JalurSeri.Lanjutan(boardData, row.Info, (string) "resistor,induktor,filter,kapasitor", 24, false);
+                global::System.Collections.Generic.List<global::Valrorio.Lite.App.BoardViewer.JalurSeri.Sambungan> sambungans = global::Valrorio.Lite.App.BoardViewer.JalurSeri.Lanjutan(boardData, row.Info, "resistor,induktor,filter,kapasitor", 24, false);
                 // Status text is "net — pad count pad", then the component and the first series
                 // hop when present.
                 statusLabel.Text = row.Net + " — " + row.Info.Pads.Count.ToString() + " pad" + ((row.Komponen.Length > 0) ? ("  ·  " + row.Komponen) : "") + ((sambungans.Count > 0) ? ("  ·  → " + sambungans[0].Net.Name) : "");
@@ -583,7 +583,7 @@ namespace Valrorio.Lite.App.Pages {
             // Must run before selectedBoard is replaced, because SaveViewState writes the current
             // view into selectedBoard.
             SaveViewState();
-            SelectNet((global::Valrorio.Lite.App.BoardViewer.NetInfo)null);
+            SelectNet(null);
             selectedBoard = entry;
             if (entry == null) {
                 SetMode(0);

@@ -592,8 +592,8 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
     private string BuildBlockMapHtml()
     {
-        return "<html><body style='background:" + ToHexColor2(Theme.Current.PageBg)
-            + ";color:" + ToHexColor2(Theme.Current.TextSecondary)
+        return "<html><body style='background:" + ToHexColor(Theme.Current.PageBg)
+            + ";color:" + ToHexColor(Theme.Current.TextSecondary)
             + ";font-family:Consolas,monospace;padding:18px;font-size:13px'>"
             + Bahasa.Translate("Tipe ini belum punya data peta blok (.pmic.json).")
             + "</body></html>";
