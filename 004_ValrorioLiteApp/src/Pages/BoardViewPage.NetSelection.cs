@@ -91,7 +91,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 	{
 		try
 		{
-			if (!Preferences.Default.Get("boardview.latar", false))
+			if (!Preferences.Default.Get(BackgroundAssetKey, false))
 			{
 				return;
 			}

@@ -698,7 +698,7 @@ public partial class CurrentScopePage : ContentPage
         // When the result has no folder, verdicts go into a fixed folder under the app data
         // directory, which is created if it does not exist.
         string kangkung = Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory,
-                                                "vonis-lepas");
+                                                VerdictReleaseKey);
         Directory.CreateDirectory(kangkung);
         return kangkung;
     }

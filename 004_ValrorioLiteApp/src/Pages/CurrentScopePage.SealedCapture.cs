@@ -123,7 +123,7 @@ public partial class CurrentScopePage : ContentPage
             stringBuilder.Append("2. Attach capture.png from:\n   ").Append(captureFolder).Append("\n");
             stringBuilder.Append("3. Salin jawaban AI-nya.\n");
             stringBuilder.Append("4. Come back here and press \"Save Answer\".\n\n");
-            stringBuilder.Append("IMPORTANT: an AI answer is a GUESS, not a verdict. Verify every guess by measurement before replacing any component.");
+            stringBuilder.Append(GuessWarningText);
             if (!await DisplayAlert("Waiting for the AI answer", stringBuilder.ToString(), "Save Answer", "Later"))
             {
                 return;

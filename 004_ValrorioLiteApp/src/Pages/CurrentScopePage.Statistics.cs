@@ -275,7 +275,7 @@ public partial class CurrentScopePage : ContentPage
     sb.Append(Bahasa.Translate("3. Pengukuran lanjutan apa yang akan membedakan dua kemungkinan teratas?\n\n"));
     sb.Append(Bahasa.Translate("Sebutkan bila datanya tidak cukup untuk menyimpulkan sesuatu. "));
     sb.Append(Bahasa.Translate("Jangan menebak angka yang tidak ada di atas.\n\n"));
-    sb.Append("IMPORTANT: an AI answer is a GUESS, not a verdict. Verify every guess by measurement before replacing any component.");
+    sb.Append(GuessWarningText);
     return sb.ToString();
   }
 

@@ -92,7 +92,7 @@ public partial class CurrentScopePage : ContentPage
         sb.Append("2. Open ChatGPT or Claude, then paste the prompt.\n");
         sb.Append("3. Attach capture.png from the folder above.\n");
         sb.Append("4. Copy the AI answer, then press \"Save Answer\".\n\n");
-        sb.Append("IMPORTANT: an AI answer is a GUESS, not a verdict. Verify every guess by measurement before replacing any component.");
+        sb.Append(GuessWarningText);
         // Closing the dialog returns without copying or saving, so the case stays on disk but no
         // answer is recorded.
         if (!await DisplayAlert("AI prompt ready", sb.ToString(), "Copy Prompt", "Close"))

@@ -690,7 +690,7 @@ namespace Valrorio.Lite.App.Pages
             Array.Copy(CurrentTimes, waktu, RecordedCountA);
             Array.Copy(CurrentValues, arus, RecordedCountA);
             return JalankanAnalisa.DariLarik(waktu, arus,
-                "RECORDING ON SCREEN");
+                RecordingBannerText);
         }
 
         private static JalankanAnalisa.Hasil AnalyzeRecordingFile(CaptureTrace jejak)
