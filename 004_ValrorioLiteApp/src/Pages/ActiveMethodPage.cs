@@ -56,7 +56,7 @@ public sealed class ActiveMethodPage : MemoryMeterPage
 
     private static View ReditakStatus(MeterSpec spec, ProbeService probe)
     {
-        var reditakModeLabel = new Label
+        var modeLabel = new Label
         {
             Text = Bahasa.Translate("Catu Daya"),
             FontSize = 10,
@@ -65,7 +65,7 @@ public sealed class ActiveMethodPage : MemoryMeterPage
             TextColor = Theme.Current.WarnAccent,
             HorizontalTextAlignment = TextAlignment.Center,
         };
-        var reditakVoltLabel = new Label
+        var voltLabel = new Label
         {
             Text = "—",
             FontSize = 18,
@@ -77,7 +77,7 @@ public sealed class ActiveMethodPage : MemoryMeterPage
         };
 
         // The current drawn, under the rail voltage. Updated on each refresh.
-        var reditakCurrentLabel = new Label
+        var currentLabel = new Label
         {
             Text = "—",
             FontSize = 18,
@@ -87,11 +87,11 @@ public sealed class ActiveMethodPage : MemoryMeterPage
             WidthRequest = 84,
             HeightRequest = 26,
         };
-        var reditakReadings = new VerticalStackLayout { Spacing = 0, HorizontalOptions = LayoutOptions.Center };
-        reditakReadings.Add(reditakVoltLabel);
-        reditakReadings.Add(reditakCurrentLabel);
+        var readings = new VerticalStackLayout { Spacing = 0, HorizontalOptions = LayoutOptions.Center };
+        readings.Add(voltLabel);
+        readings.Add(currentLabel);
 
-        var reditakFooter = new Label
+        var footer = new Label
         {
             Text = Bahasa.Translate("rel di probe (GPIO1) · arus dari INA226"),
             FontSize = 9,
@@ -113,30 +113,30 @@ public sealed class ActiveMethodPage : MemoryMeterPage
         spec.ExtraHeaderBindStatus = delegate(System.Action<string> set) { rel.Lapor = set; };
 
         // Caption over the two readings, then the relay switch.
-        var reditakTop = new VerticalStackLayout { Spacing = 2 };
-        reditakTop.Add(reditakModeLabel);
-        reditakTop.Add(reditakReadings);
-        reditakTop.Add(rel);
-        reditakTop.Add(reditakFooter);
+        var top = new VerticalStackLayout { Spacing = 2 };
+        top.Add(modeLabel);
+        top.Add(readings);
+        top.Add(rel);
+        top.Add(footer);
 
-        var reditakStrip = new Border
+        var strip = new Border
         {
             BackgroundColor = Theme.Current.WarnBgDeep,
             Stroke = new SolidColorBrush(Theme.Current.WarnStroke),
             StrokeThickness = 1,
             Padding = new Thickness(10, 5),
             StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 6 },
-            Content = ShimmerEffect.Wrap(reditakTop, 4),
+            Content = ShimmerEffect.Wrap(top, 4),
         };
         spec.ExtraHeaderRefresh = delegate(ProbeService p)
         {
             if (p == null || !p.IsConnected)
             {
-                reditakVoltLabel.Text = "—";
-                reditakCurrentLabel.Text = "—";
-                reditakVoltLabel.TextColor = Theme.Current.TextDim;
-                reditakCurrentLabel.TextColor = Theme.Current.TextDim;
-                reditakFooter.Text = Bahasa.Translate("tidak tersambung");
+                voltLabel.Text = "—";
+                currentLabel.Text = "—";
+                voltLabel.TextColor = Theme.Current.TextDim;
+                currentLabel.TextColor = Theme.Current.TextDim;
+                footer.Text = Bahasa.Translate("tidak tersambung");
                 // The relay is ticked on every refresh, connected or not, so its state follows the
                 // connection.
                 rel.Detak();
@@ -152,32 +152,32 @@ public sealed class ActiveMethodPage : MemoryMeterPage
             // No rail reading yet.
             if (rail <= 0)
             {
-                reditakVoltLabel.Text = "—";
-                reditakVoltLabel.TextColor = Theme.Current.TextDim;
+                voltLabel.Text = "—";
+                voltLabel.TextColor = Theme.Current.TextDim;
             }
             else
             {
-                reditakVoltLabel.Text = (rail / 1000.0).ToString("0.000") + "V";
-                reditakVoltLabel.TextColor = Theme.Current.DummyGood;
+                voltLabel.Text = (rail / 1000.0).ToString("0.000") + "V";
+                voltLabel.TextColor = Theme.Current.DummyGood;
             }
 
             // NaN, not 0, is "not read". A guessed 0 A would assert that a connected
             // board draws nothing.
             if (double.IsNaN(amps))
             {
-                reditakCurrentLabel.Text = "—";
-                reditakCurrentLabel.TextColor = Theme.Current.TextDim;
+                currentLabel.Text = "—";
+                currentLabel.TextColor = Theme.Current.TextDim;
             }
             else
             {
                 // Milliamps are shown as amps with three decimals; for example 250 mA shows as
                 // "0.250A".
-                reditakCurrentLabel.Text = (amps / 1000.0).ToString("0.000") + "A";
-                reditakCurrentLabel.TextColor = Theme.Current.DiodeReading;
+                currentLabel.Text = (amps / 1000.0).ToString("0.000") + "A";
+                currentLabel.TextColor = Theme.Current.DiodeReading;
             }
 
-            reditakFooter.Text = Bahasa.Translate("rel di probe (GPIO1) · arus dari INA226");
+            footer.Text = Bahasa.Translate("rel di probe (GPIO1) · arus dari INA226");
         };
-        return reditakStrip;
+        return strip;
     }
 }

@@ -324,18 +324,18 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         catch { }
     }
     
-    Task ShowSchematicMovedNotice(string korak, string jalur)
+    Task ShowSchematicMovedNotice(string title, string jalur)
     {
-        ShowHtmlMessage("SCHEMATIC MOVED", $"{korak} {jalur}",
+        ShowHtmlMessage("SCHEMATIC MOVED", $"{title} {jalur}",
             "Board schematics are no longer shown in this panel.<br><br>" +
             "Open them from the main menu: <b>SCHEMATICS</b>, or the SCHEMATIC tab in " +
             "<b>CIRCUIT MAPPING</b> and <b>BOARDVIEW</b>.");
         return Task.CompletedTask;
     }
 
-    void SetStatusMessage(string korak, string jalur)
+    void SetStatusMessage(string title, string jalur)
     {
-        lastTitle = korak;
+        lastTitle = title;
         lastHint = jalur;
         isBusy = true;
     }
@@ -385,12 +385,12 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         await ShowSchematicMovedNotice(lastTitle, lastHint);
     }
 
-    void ShowSchematicMissing(string korak, string jalur)
+    void ShowSchematicMissing(string title, string jalur)
     {
-        var folder = KatalogPapan.FolderSkemaDiharapkan(korak, jalur);
+        var folder = KatalogPapan.FolderSkemaDiharapkan(title, jalur);
         ShowHtmlMessage(
             "SCHEMATIC NOT AVAILABLE YET",
-            $"{korak} {jalur}",
+            $"{title} {jalur}",
             $"File Schematic.pdf was not found.<br><br>" +
             $"Looked for:<br><code>{EscapeHtml(folder)}</code><br><br>" +
             $"The board can still be measured; only its schematic is missing. Copy the " +
@@ -712,14 +712,14 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         // Below 24 px the canvas has no real size yet, so projecting its middle would give a
         // meaningless focus point.
         bool skrinNyata = pinggiranX >= 24f && pinggiranY >= 24f;
-        double mejaFokus = 0, mejaTengah = 0;
+        double focusX = 0, focusY = 0;
         if (skrinNyata)
         {
             // Remember what stood under the middle of the glass before the tilt starts, so the tilt
             // opens on that spot instead of whatever happened to be projected through the middle.
             var fokus = boardDrawable.ScreenToWorld(pinggiranX / 2, pinggiranY / 2);
-            mejaFokus = fokus.Item1;
-            mejaTengah = fokus.Item2;
+            focusX = fokus.Item1;
+            focusY = fokus.Item2;
         }
         if (persepektif)
         {
@@ -734,7 +734,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         }
         if (skrinNyata)
         {
-            boardDrawable.CenterOn(mejaFokus, mejaTengah, pinggiranX, pinggiranY);
+            boardDrawable.CenterOn(focusX, focusY, pinggiranX, pinggiranY);
         }
         UpdateViewModeButton();
         if (animate)
@@ -840,20 +840,20 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         // every frame.
         float s = (float)boardCanvas.Width, t = (float)boardCanvas.Height;
         bool skrinNyata = s >= 24f && t >= 24f;
-        double mejaFokus = 0, mejaTengah = 0;
+        double focusX = 0, focusY = 0;
         if (skrinNyata)
         {
             // The point is re-read every frame because CenterOn after the previous yaw change has
             // already moved the projection.
             var fokus = boardDrawable.ScreenToWorld(s / 2, t / 2);
-            mejaFokus = fokus.Item1;
-            mejaTengah = fokus.Item2;
+            focusX = fokus.Item1;
+            focusY = fokus.Item2;
         }
         // Each 33 ms tick adds this many radians to the yaw, which is about 3.96 degrees.
         boardDrawable.Yaw3D += 0.06911503837897545;
         if (skrinNyata)
         {
-            boardDrawable.CenterOn(mejaFokus, mejaTengah, s, t);
+            boardDrawable.CenterOn(focusX, focusY, s, t);
         }
         UpdateViewModeButton();
         QueueRedraw();

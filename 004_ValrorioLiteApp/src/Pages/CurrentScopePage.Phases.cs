@@ -697,10 +697,10 @@ public partial class CurrentScopePage : ContentPage
         }
         // When the result has no folder, verdicts go into a fixed folder under the app data
         // directory, which is created if it does not exist.
-        string kangkung = Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory,
+        string verdictFolder = Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory,
                                                 VerdictReleaseKey);
-        Directory.CreateDirectory(kangkung);
-        return kangkung;
+        Directory.CreateDirectory(verdictFolder);
+        return verdictFolder;
     }
 
     /// <summary>
@@ -851,9 +851,9 @@ public partial class CurrentScopePage : ContentPage
         // A verdict is preset only when exactly one candidate exists. With several candidates the
         // handler receives null.
         konteksJepit.Verdict = konteks.Verdicts.Count == 1 ? konteks.Verdicts[0] : null;
-        var bahagia = CreateButton(Bahasa.Translate("Ya, tautkan →"), true);
-        bahagia.Clicked += konteksJepit.OnClicked;
-        baris.Add(bahagia, 1, 0);
+        var yesButton = CreateButton(Bahasa.Translate("Ya, tautkan →"), true);
+        yesButton.Clicked += konteksJepit.OnClicked;
+        baris.Add(yesButton, 1, 0);
         return WrapWithAccentBar(baris);
     }
 

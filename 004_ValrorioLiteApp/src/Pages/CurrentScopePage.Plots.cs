@@ -425,13 +425,13 @@ public partial class CurrentScopePage : ContentPage
     /// </summary>
     static void DecimateForPlot(double[] xs, double[] ys, int awal, int panj, out double[] dx, out double[] dy)
     {
-        int ember = MaxPlotPoints / 2;
+        int bucketCount = MaxPlotPoints / 2;
         var hx = new List<double>(MaxPlotPoints);
         var hy = new List<double>(MaxPlotPoints);
-        for (int b = 0; b < ember; b++)
+        for (int b = 0; b < bucketCount; b++)
         {
-            int a = awal + (int)((long)panj * b / ember);
-            int z = awal + (int)((long)panj * (b + 1) / ember);
+            int a = awal + (int)((long)panj * b / bucketCount);
+            int z = awal + (int)((long)panj * (b + 1) / bucketCount);
             if (z <= a) continue;
             int iMin = a, iMax = a;
             for (int i = a + 1; i < z; i++)

@@ -51,25 +51,25 @@ namespace Valrorio.Lite.App.Pages
         {
             if (ZoomLabel == null) return;
             double lebar = LebarTampil;
-            double tamp = ViewRight - ViewLeft;
+            double visibleSpan = ViewRight - ViewLeft;
             double mula = ViewLeft;
-            string gesern = Bahasa.Translate("GESER ") + (PanFraction * 100).ToString("0",CultureInfo.InvariantCulture) + "%";
-            string sud;
+            string panText = Bahasa.Translate("GESER ") + (PanFraction * 100).ToString("0",CultureInfo.InvariantCulture) + "%";
+            string labelText;
             // A small tolerance treats a view that is within rounding of the full width as
             // unzoomed.
-            if (tamp >= lebar - 1e-9)
-                sud = gesern + Bahasa.Translate("  ·  DURASI ") + FormatSeconds(lebar);
+            if (visibleSpan >= lebar - 1e-9)
+                labelText = panText + Bahasa.Translate("  ·  DURASI ") + FormatSeconds(lebar);
             else
-                sud = gesern +
+                labelText = panText +
                       Bahasa.Translate("  ·  PANJANG ") + FormatSeconds(lebar) +
-                      Bahasa.Translate("  ·  TAMPAK ") + FormatSeconds(tamp) +
+                      Bahasa.Translate("  ·  TAMPAK ") + FormatSeconds(visibleSpan) +
                       Bahasa.Translate("  ·  MULAI ") + FormatSeconds(mula);
             // Identical text is not set again, which avoids needless label updates on every
             // redraw.
-            if (string.Equals(sud, StatusMessage, StringComparison.Ordinal))
+            if (string.Equals(labelText, StatusMessage, StringComparison.Ordinal))
                 return;
-            StatusMessage = sud;
-            ZoomLabel.Text = sud;
+            StatusMessage = labelText;
+            ZoomLabel.Text = labelText;
         }
 
         private static string FormatSeconds(double detik)
@@ -381,9 +381,9 @@ namespace Valrorio.Lite.App.Pages
 
         private void OnRemoveRecordingClicked(object o, EventArgs e)
         {
-            Button sandal = o as Button;
-            if (sandal == null) return;
-            string jalur = sandal.CommandParameter as string;
+            Button button = o as Button;
+            if (button == null) return;
+            string jalur = button.CommandParameter as string;
             if (string.IsNullOrEmpty(jalur)) return;
             for (int jt = 0; jt < Traces.Count; jt++)
             {
@@ -482,20 +482,20 @@ namespace Valrorio.Lite.App.Pages
 
         private void RenderSegments(CaptureTrace item, double kiri, double kanan)
         {
-            int gatot = item.XValues.Length;
-            for (int xjz = 0; xjz < item.Traces.Length; xjz++)
+            int pointCount = item.XValues.Length;
+            for (int bandIndex = 0; bandIndex < item.Traces.Length; bandIndex++)
             {
-                var zeit = item.Traces[xjz];
+                var band = item.Traces[bandIndex];
                 // Time is a band's start and Level its end, as BuildSegmentRanges fills them. Both
                 // are clipped to the visible window.
-                double mula = zeit.Time < kiri ? kiri : zeit.Time;
-                double akhir = zeit.Level > kanan ? kanan : zeit.Level;
+                double mula = band.Time < kiri ? kiri : band.Time;
+                double akhir = band.Level > kanan ? kanan : band.Level;
                 if (akhir <= mula) continue;
-                int idxMula = FirstIndexAtOrAbove(item.XValues, gatot, mula);
-                int idxAkhir = FirstIndexAtOrAbove(item.XValues, gatot, akhir);
+                int idxMula = FirstIndexAtOrAbove(item.XValues, pointCount, mula);
+                int idxAkhir = FirstIndexAtOrAbove(item.XValues, pointCount, akhir);
                 // One sample past the end is included, so neighbouring bands join without a gap.
                 // The start is not widened here.
-                if (idxAkhir < gatot) idxAkhir++;
+                if (idxAkhir < pointCount) idxAkhir++;
                 int panj = idxAkhir - idxMula;
                 if (panj < 2) continue;
                 double[] xs;
@@ -509,10 +509,10 @@ namespace Valrorio.Lite.App.Pages
                 }
                 else DecimateForPlot(item.XValues, item.YValues, idxMula, panj, out xs, out ys);
                 Scatter garis = MainPlot.Plot.Add.Scatter(xs, ys);
-                garis.Color = zeit.Tint;
+                garis.Color = band.Tint;
                 // The band that matches FirstTraceIndex is drawn thicker, so the highlighted phase
                 // stands out.
-                garis.LineWidth = (IsLoadingProfile && FirstTraceIndex >= 0 && zeit.Caption == PhaseLabel(FirstTraceIndex))
+                garis.LineWidth = (IsLoadingProfile && FirstTraceIndex >= 0 && band.Caption == PhaseLabel(FirstTraceIndex))
                     ? 2.5f : 1.5f;
                 garis.MarkerSize = 0;
             }
@@ -777,12 +777,12 @@ namespace Valrorio.Lite.App.Pages
             // This warning does not stop the rows. All six phases are still listed below.
             if (!hasil.Fase.Usable || hasil.Fase.ReachedPhase < 0)
                 ResultStack.Children.Add(CreateInfoLabel(Bahasa.Translate("penanda terlalu sedikit untuk menomori fase")));
-            string[] beds = PmicDiagram.BootReport.PhaseStatusesFor(hasil.Fase);
+            string[] statuses = PmicDiagram.BootReport.PhaseStatusesFor(hasil.Fase);
             string[] names = BootPhaseMap.PhaseNamesFor(hasil.Meta == null ? "" : hasil.Meta.Platform);
             // Exactly six rows are built. Both the name array and the status array must hold at
             // least six entries.
             for (int i = 0; i < 6; i++)
-                ResultStack.Children.Add(BuildPhaseRow(hasil, i, names[i], beds[i]));
+                ResultStack.Children.Add(BuildPhaseRow(hasil, i, names[i], statuses[i]));
             RefreshPhaseHighlights();
         }
 

@@ -236,17 +236,17 @@ namespace Valrorio.Lite.App.Pages
                 return true;
             }
 
-            var pers = KatalogSolusi.PersenNamaNet(m, t);
-            return pers >= 0 && pers < 10;
+            var percent = KatalogSolusi.PersenNamaNet(m, t);
+            return percent >= 0 && percent < 10;
         }
 
         private static void ApplyNetMatch(Baris b, string m, string t)
         {
-            var ber = IsCloseNetMatch(m, t);
-            b.Lencana = ber ? 32 : 0;
+            var isClose = IsCloseNetMatch(m, t);
+            b.Lencana = isClose ? 32 : 0;
             // A negative percentage renders as an empty string, so a board flagged for having no
             // net names can show the badge with no number.
-            b.PersenNet = ber ? FormatPercent(KatalogSolusi.PersenNamaNet(m, t)) : "";
+            b.PersenNet = isClose ? FormatPercent(KatalogSolusi.PersenNamaNet(m, t)) : "";
         }
 
         private static string FormatPercent(int p) =>

@@ -79,8 +79,8 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
     }
     View BuildResizeHandle()
     {
-        const double tbk = 36;
-        var pegangan = new BoxView { Color = Theme.Current.TextGhost, WidthRequest = 2, HeightRequest = tbk, CornerRadius = 1, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center, InputTransparent = true };
+        const double gripHeight = 36;
+        var pegangan = new BoxView { Color = Theme.Current.TextGhost, WidthRequest = 2, HeightRequest = gripHeight, CornerRadius = 1, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center, InputTransparent = true };
         var grip = new Grid { BackgroundColor = Theme.Current.Surface };
         grip.Add(pegangan);
         ToolTipProperties.SetText(grip, Localize("Seret untuk mengubah lebar panel kiri", "Drag to resize the left panel"));
@@ -373,11 +373,11 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
     {
         if (infoPanel is null || !infoPanel.IsVisible) return;
         var np = Valrorio.Lite.App.Analysis.SetNetPapan.Di(0);
-        var papnL = netRef is null ? "" : netRef.Net;
-        var nlL = np is null ? "" : np.Nama;
+        var shownNet = netRef is null ? "" : netRef.Net;
+        var panelNet = np is null ? "" : np.Nama;
         // Nothing is rebuilt while the shown net, file, brand and type all still match the current
         // selection.
-        if (papnL == nlL
+        if (shownNet == panelNet
             && Valrorio.Lite.App.Analysis.PilihanSolusi.Berkas == pendingNet
             && Valrorio.Lite.App.Analysis.SetNetPapan.Merek == Valrorio.Lite.App.Analysis.PilihanPapan.Kini.Merek
             && Valrorio.Lite.App.Analysis.SetNetPapan.Tipe == Valrorio.Lite.App.Analysis.PilihanPapan.Kini.Tipe) return;
@@ -456,10 +456,10 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
         if (np is null || double.IsNaN(np.Hasil)) return;
         var i = netRows.IndexOf(netRef);
         if (i < 0 || i + 1 >= netRows.Count) return;
-        var berr = netRows[i + 1];
-        SelectMeasurementRow(berr, false);
+        var nextRow = netRows[i + 1];
+        SelectMeasurementRow(nextRow, false);
         // Scroll failures are ignored; the selection has already moved.
-        try { componentList.ScrollTo(berr, null, ScrollToPosition.MakeVisible, false); } catch (Exception) { }
+        try { componentList.ScrollTo(nextRow, null, ScrollToPosition.MakeVisible, false); } catch (Exception) { }
     }
     void RefreshAllRows() { for (int i = 0; i < netRows.Count; i++) EvaluateMeasurement(netRows[i]); }
 }

@@ -120,7 +120,7 @@ public sealed class PowerSupplyPage : ContentPage
 
     View BuildWarning ()
     {
-        var jaw = new Label
+        var warningLabel = new Label
         {
             Text = Bahasa.Translate ("TIDAK ADA CATU DAYA TERSAMBUNG — SELURUH HALAMAN INI ALAT UJI"),
             FontSize = 12, FontAttributes = FontAttributes.Bold,
@@ -136,7 +136,7 @@ public sealed class PowerSupplyPage : ContentPage
         };
 
         var kolom = new VerticalStackLayout { Spacing = 3 };
-        kolom.Add (jaw);
+        kolom.Add (warningLabel);
         kolom.Add (awas);
 
         return new Border
