@@ -529,31 +529,31 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// </summary>
     private View BuildDetailPanel()
     {
-        icSelector = new PmicPanel();
-        blokSelector = new RfBlockView();
-        modulSelector = new PmicDiagramPage();
-        icSelector.SelectionChanged = new Action<string, string>(OnSelectionRequested);
-        icSelector.ContextProvider = new Func<KamusNet.Konteks>(BuildNetContext);
-        icSelector.MessageRaised = new Action<string>(OnNetRequested);
-        icSelector.GridFactory = new Func<Grid>(GetBoardHost);
-        icSelector.GroupSelected = new Action<string, IList<string>>(HighlightNets);
-        viewE = icSelector.BuildLayout();
-        blokSelector.NetSelected = new Action<string, string>(OnSelectionRequested);
-        blokSelector.ContextProvider = new Func<KamusNet.Konteks>(BuildNetContext);
-        blokSelector.MessageRaised = new Action<string>(OnNetRequested);
-        blokSelector.ContentFactory = new Func<Grid>(GetBoardContainer);
-        blokSelector.GroupNetsSelected = new Action<string, IList<string>>(HighlightNets);
-        pmicPanelB = CreateSectionBuilder("rf");
-        viewF = StackSectionViews(pmicPanelB.BuildLayout(), blokSelector.BuildContent());
-        modulSelector.SelectionChanged = new Action<string, string>(OnSelectionRequested);
-        modulSelector.ContextProvider = new Func<KamusNet.Konteks>(BuildNetContext);
-        modulSelector.ItemRequested = new Action<string>(OnNetRequested);
-        modulSelector.ContentFactory = new Func<Grid>(GetBoardPanel);
-        modulSelector.GroupSelected = new Action<string, IList<string>>(HighlightNets);
-        pmicPanelC = CreateSectionBuilder("ui");
-        viewG = StackSectionViews(pmicPanelC.BuildLayout(), modulSelector.BuildPage());
-        viewH = BuildTabBar();
-        toolbarLabel = new Label
+        pmicPanel = new PmicPanel();
+        rfBlockView = new RfBlockView();
+        moduleDiagram = new PmicDiagramPage();
+        pmicPanel.SelectionChanged = new Action<string, string>(OnSelectionRequested);
+        pmicPanel.ContextProvider = new Func<KamusNet.Konteks>(BuildNetContext);
+        pmicPanel.MessageRaised = new Action<string>(OnNetRequested);
+        pmicPanel.GridFactory = new Func<Grid>(GetBoardHost);
+        pmicPanel.GroupSelected = new Action<string, IList<string>>(HighlightNets);
+        powerSectionView = pmicPanel.BuildLayout();
+        rfBlockView.NetSelected = new Action<string, string>(OnSelectionRequested);
+        rfBlockView.ContextProvider = new Func<KamusNet.Konteks>(BuildNetContext);
+        rfBlockView.MessageRaised = new Action<string>(OnNetRequested);
+        rfBlockView.ContentFactory = new Func<Grid>(GetBoardContainer);
+        rfBlockView.GroupNetsSelected = new Action<string, IList<string>>(HighlightNets);
+        rfPmicPanel = CreateSectionBuilder("rf");
+        rfSectionView = StackSectionViews(rfPmicPanel.BuildLayout(), rfBlockView.BuildContent());
+        moduleDiagram.SelectionChanged = new Action<string, string>(OnSelectionRequested);
+        moduleDiagram.ContextProvider = new Func<KamusNet.Konteks>(BuildNetContext);
+        moduleDiagram.ItemRequested = new Action<string>(OnNetRequested);
+        moduleDiagram.ContentFactory = new Func<Grid>(GetBoardPanel);
+        moduleDiagram.GroupSelected = new Action<string, IList<string>>(HighlightNets);
+        uiPmicPanel = CreateSectionBuilder("ui");
+        uiSectionView = StackSectionViews(uiPmicPanel.BuildLayout(), moduleDiagram.BuildPage());
+        sourceTabBar = BuildTabBar();
+        pinMessageLabel = new Label
         {
             Text = Bahasa.Translate("Pilih tipe di pohon untuk membuka uraian pin."),
             FontSize = 12.0,
@@ -563,12 +563,12 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             VerticalOptions = LayoutOptions.Center,
             Margin = new Thickness(12.0)
         };
-        toolbarGrid = new Grid
+        pinMessageOverlay = new Grid
         {
             BackgroundColor = Theme.Current.PageBg,
             ZIndex = 2
         };
-        toolbarGrid.Add(toolbarLabel);
+        pinMessageOverlay.Add(pinMessageLabel);
         Grid grid = new Grid
         {
             BackgroundColor = Theme.Current.PageBg,
@@ -576,14 +576,14 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         };
         grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         grid.RowDefinitions.Add(new RowDefinition(GridLength.Star));
-        GridExtensions.Add(grid, viewH, 0, 0);
-        GridExtensions.Add(grid, viewE, 0, 1);
-        GridExtensions.Add(grid, viewF, 0, 1);
-        GridExtensions.Add(grid, viewG, 0, 1);
+        GridExtensions.Add(grid, sourceTabBar, 0, 0);
+        GridExtensions.Add(grid, powerSectionView, 0, 1);
+        GridExtensions.Add(grid, rfSectionView, 0, 1);
+        GridExtensions.Add(grid, uiSectionView, 0, 1);
         // The message overlay is added last, with ZIndex 2, and spans both rows, so it covers the
         // tabs and every section while shown.
-        GridExtensions.Add(grid, toolbarGrid, 0, 0);
-        Grid.SetRowSpan(toolbarGrid, 2);
+        GridExtensions.Add(grid, pinMessageOverlay, 0, 0);
+        Grid.SetRowSpan(pinMessageOverlay, 2);
         UpdateSourceTabs();
         pmicView = grid;
         grid.IsVisible = detailOpen;
@@ -714,18 +714,18 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// </summary>
     private View BuildTabBar()
     {
-        buttonA = CreateTabButton("Power & SoC");
-        buttonB = CreateTabButton("Transceiver");
-        buttonC = CreateTabButton("UI & Camera");
-        buttonA.Clicked += new EventHandler(SelectFirstTab);
-        buttonB.Clicked += new EventHandler(SelectSecondTab);
-        buttonC.Clicked += new EventHandler(SelectThirdTab);
+        powerTabButton = CreateTabButton("Power & SoC");
+        transceiverTabButton = CreateTabButton("Transceiver");
+        uiTabButton = CreateTabButton("UI & Camera");
+        powerTabButton.Clicked += new EventHandler(SelectFirstTab);
+        transceiverTabButton.Clicked += new EventHandler(SelectSecondTab);
+        uiTabButton.Clicked += new EventHandler(SelectThirdTab);
         HorizontalStackLayout horizontalStackLayout = new HorizontalStackLayout();
         horizontalStackLayout.Spacing = 6.0;
         horizontalStackLayout.Padding = new Thickness(10.0, 8.0, 10.0, 0.0);
-        horizontalStackLayout.Add(buttonA);
-        horizontalStackLayout.Add(buttonB);
-        horizontalStackLayout.Add(buttonC);
+        horizontalStackLayout.Add(powerTabButton);
+        horizontalStackLayout.Add(transceiverTabButton);
+        horizontalStackLayout.Add(uiTabButton);
         return horizontalStackLayout;
     }
 
@@ -784,7 +784,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     {
         // This ignores updates that come back from NotifyTabSelected, calls made before the panel
         // is built, and calls that change nothing.
-        if (isSyncingSourceTab || icSelector == null || activeSource == index)
+        if (isSyncingSourceTab || pmicPanel == null || activeSource == index)
         {
             return;
         }
@@ -803,26 +803,26 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private void UpdateSourceTabs()
     {
         // The tab bar and sections are usable only while the message overlay is hidden.
-        bool ready = toolbarGrid != null && !toolbarGrid.IsVisible;
-        if (viewH != null)
+        bool ready = pinMessageOverlay != null && !pinMessageOverlay.IsVisible;
+        if (sourceTabBar != null)
         {
-            viewH.IsVisible = ready;
+            sourceTabBar.IsVisible = ready;
         }
-        // The power view (viewE) is never toggled here. It stays in the shared row, and the
+        // The power view (powerSectionView) is never toggled here. It stays in the shared row, and the
         // later-added RF and UI views cover it when they are made opaque.
-        SetViewVisibleState(viewF, ready && activeSource == 1);
-        SetViewVisibleState(viewG, ready && activeSource == 2);
-        if (buttonA != null)
+        SetViewVisibleState(rfSectionView, ready && activeSource == 1);
+        SetViewVisibleState(uiSectionView, ready && activeSource == 2);
+        if (powerTabButton != null)
         {
-            SetTabButtonState(buttonA, activeSource == 0);
+            SetTabButtonState(powerTabButton, activeSource == 0);
         }
-        if (buttonB != null)
+        if (transceiverTabButton != null)
         {
-            SetTabButtonState(buttonB, activeSource == 1);
+            SetTabButtonState(transceiverTabButton, activeSource == 1);
         }
-        if (buttonC != null)
+        if (uiTabButton != null)
         {
-            SetTabButtonState(buttonC, activeSource == 2);
+            SetTabButtonState(uiTabButton, activeSource == 2);
         }
     }
 
@@ -850,7 +850,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// </summary>
     private void RefreshPinDescription()
     {
-        if (!allowBoardview || icSelector == null)
+        if (!allowBoardview || pmicPanel == null)
         {
             return;
         }
@@ -897,8 +897,8 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             ShowPinMessage(Bahasa.Translate("Tipe ini belum punya berkas uraian pin."));
             return;
         }
-        toolbarLabel.Text = Bahasa.Translate("Menyusun halaman…");
-        toolbarGrid.IsVisible = true;
+        pinMessageLabel.Text = Bahasa.Translate("Menyusun halaman…");
+        pinMessageOverlay.IsVisible = true;
         UpdateSourceTabs();
         BuildPinPageAsync(version, pmicText, editText, rfText);
     }
@@ -1012,13 +1012,13 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // All five views are cleared so none keeps showing the previous type's pins under the
         // message.
         parsedPmic = null;
-        icSelector.LoadBoard((BerkasPmic.BoardDocument)null);
-        blokSelector.LoadBlock((BerkasRf.Isi)null, "");
-        modulSelector.LoadDiagram((BerkasPmic.BoardDocument)null);
-        pmicPanelB.LoadBoard((BerkasPmic.BoardDocument)null);
-        pmicPanelC.LoadBoard((BerkasPmic.BoardDocument)null);
-        toolbarLabel.Text = message;
-        toolbarGrid.IsVisible = true;
+        pmicPanel.LoadBoard((BerkasPmic.BoardDocument)null);
+        rfBlockView.LoadBlock((BerkasRf.Isi)null, "");
+        moduleDiagram.LoadDiagram((BerkasPmic.BoardDocument)null);
+        rfPmicPanel.LoadBoard((BerkasPmic.BoardDocument)null);
+        uiPmicPanel.LoadBoard((BerkasPmic.BoardDocument)null);
+        pinMessageLabel.Text = message;
+        pinMessageOverlay.IsVisible = true;
         UpdateSourceTabs();
     }
 

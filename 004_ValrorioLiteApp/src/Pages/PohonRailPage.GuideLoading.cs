@@ -66,12 +66,12 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             return;
         }
         this.parsedPmic = pmic;
-        this.icSelector.LoadBoard(pmic);
-        this.blokSelector.Load(rf, "");
-        this.modulSelector.LoadDiagram(pmic);
-        this.pmicPanelB.LoadBoard(pmic);
-        this.pmicPanelC.LoadBoard(pmic);
-        this.toolbarGrid.IsVisible = false;
+        this.pmicPanel.LoadBoard(pmic);
+        this.rfBlockView.Load(rf, "");
+        this.moduleDiagram.LoadDiagram(pmic);
+        this.rfPmicPanel.LoadBoard(pmic);
+        this.uiPmicPanel.LoadBoard(pmic);
+        this.pinMessageOverlay.IsVisible = false;
         this.UpdateSourceTabs();
     }
 

@@ -88,22 +88,22 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private ActiveMethodPage secondPage;
     private Window detachedWindow;
     private IDispatcherTimer animationTimer, blinkTimer, flowTimer, diagramTimer, previewTimer;
-    private global::PmicDiagram.PmicPanel icSelector, pmicPanelB, pmicPanelC;
-    private global::PmicDiagram.PmicDiagramPage modulSelector;
-    private RfBlockView blokSelector;
+    private global::PmicDiagram.PmicPanel pmicPanel, rfPmicPanel, uiPmicPanel;
+    private global::PmicDiagram.PmicDiagramPage moduleDiagram;
+    private RfBlockView rfBlockView;
     #endregion
 
     #region Tampilan
     private readonly Label statusLabel = new(), netnameLabel = new(), messageLabel = new(), titleLabel = new(), progressLabel = new(), imageHintLabel = new(),
         guideLabel = new(), guideTitleLabel = new(), guideSubtitleLabel = new();
-    private Label footerLabelA, footerLabelB, toolbarLabel, previewLabel, componentLabel, statusHint, loadingLabel, loadingMessageLabel;
+    private Label footerLabelA, footerLabelB, pinMessageLabel, previewLabel, componentLabel, statusHint, loadingLabel, loadingMessageLabel;
     private readonly Picker brandPicker = new(), filterPicker = new();
     private Picker categoryPicker;
     private readonly Image boardImage = new();
     private readonly Border imageBorder = new();
     private Border tabBorderA, tabBorderB, tabBorderC, tabBorderD, tabBorderE, borderLeft, borderRight, componentBorder, infoPanel, diagnosisView, pmicContentView, panelView;
     private readonly Button actionButton = new(), backButton = new();
-    private Button allNetsButton, buttonA, buttonB, buttonC;
+    private Button allNetsButton, powerTabButton, transceiverTabButton, uiTabButton;
     private Button[] chipButtons;
     private readonly CollectionView componentList = new(), guideList = new();
     private CollectionView pinList, flagList;
@@ -111,7 +111,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private ProgressBar loadingProgress, loadingBar;
     private ActivityIndicator loadingIndicator;
     private readonly Grid boardHost = new(), boardContainer = new(), busyOverlay = new(), contentGrid = new(), plotHeaderGrid = new(), guideGrid = new(), guideHeaderGrid = new(), sidePanel = new();
-    private Grid mainGrid, boardSchematicGrid, footerHostGrid, guideRootGrid, guideLeftGrid, guideRightGrid, guideView, toolbarGrid, leftPanel, previewGrid, pmicView, detailGridC, detailGridD, detailGridE,
+    private Grid mainGrid, boardSchematicGrid, footerHostGrid, guideRootGrid, guideLeftGrid, guideRightGrid, guideView, pinMessageOverlay, leftPanel, previewGrid, pmicView, detailGridC, detailGridD, detailGridE,
         blockMapGrid, loadingGrid, panelGridC;
     private readonly GraphicsView guideCanvas = new();
     private readonly GuideDrawable guideDrawable = new();
@@ -124,7 +124,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private RowDefinition detailRow, manifestRow;
     private ContentView previewContent, detailContentView, detailHost;
     private Button schematicToggle;
-    private View previewView, viewE, viewF, viewG, viewH, boardCanvas, boardContent, boardLayout, contentHost, measurePanel, sideSplitter, statusPanel,
+    private View previewView, powerSectionView, rfSectionView, uiSectionView, sourceTabBar, boardCanvas, boardContent, boardLayout, contentHost, measurePanel, sideSplitter, statusPanel,
         handlePanelView, collapsedPanel;
     private ScrollView pinnedScroller, chipScroll;
     private WebView infoWebView;

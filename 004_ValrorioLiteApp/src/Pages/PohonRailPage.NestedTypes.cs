@@ -613,9 +613,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         internal void ApplyHint()
         {
             // The toolbar label may not exist yet. An empty hint keeps the current text.
-            if (OwnerPage.toolbarLabel != null && !string.IsNullOrEmpty(HintText))
+            if (OwnerPage.pinMessageLabel != null && !string.IsNullOrEmpty(HintText))
             {
-                OwnerPage.toolbarLabel.Text = HintText;
+                OwnerPage.pinMessageLabel.Text = HintText;
             }
         }
     }

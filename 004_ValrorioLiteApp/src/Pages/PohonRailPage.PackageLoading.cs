@@ -272,8 +272,8 @@ namespace Valrorio.Lite.App.Pages
                     ShowPinMessage(Bahasa.Translate("Tipe ini belum punya berkas uraian pin."));
                     return;
                 }
-                toolbarLabel.Text = Bahasa.Translate("Menyusun halaman…");
-                toolbarGrid.IsVisible = true;
+                pinMessageLabel.Text = Bahasa.Translate("Menyusun halaman…");
+                pinMessageOverlay.IsVisible = true;
                 UpdateSourceTabs();
                 await BuildPinPageAsync(token, content, extra, note).ConfigureAwait(true);
             }

@@ -13,15 +13,15 @@ namespace Valrorio.Lite.App.Pages
             // the IC selector. A missing selector yields an empty string.
             if (activeSource == 1)
             {
-                return blokSelector == null ? "" : blokSelector.BlokTerpilih;
+                return rfBlockView == null ? "" : rfBlockView.BlokTerpilih;
             }
 
             if (activeSource == 2)
             {
-                return modulSelector == null ? "" : modulSelector.ModulTerpilih;
+                return moduleDiagram == null ? "" : moduleDiagram.ModulTerpilih;
             }
 
-            return icSelector == null ? "" : icSelector.IcTerpilih;
+            return pmicPanel == null ? "" : pmicPanel.IcTerpilih;
         }
 
         private void ShowHighlightedNets(string title, System.Collections.Generic.IList<string> netNames, string componentRef)
@@ -109,7 +109,7 @@ namespace Valrorio.Lite.App.Pages
         private void ApplyNetSelection(string candidate, string netName)
         {
             // All three must be present; an empty net name does nothing.
-            if (icSelector == null || parsedPmic == null || string.IsNullOrEmpty(netName))
+            if (pmicPanel == null || parsedPmic == null || string.IsNullOrEmpty(netName))
             {
                 return;
             }
@@ -125,13 +125,13 @@ namespace Valrorio.Lite.App.Pages
                 // gets nothing here.
                 if (!TrySelectNet(candidate, netName))
                 {
-                    if (activeSource == 2 && modulSelector.ContainsNet(netName))
+                    if (activeSource == 2 && moduleDiagram.ContainsNet(netName))
                     {
-                        modulSelector.SelectNet("", netName);
+                        moduleDiagram.SelectNet("", netName);
                     }
                     else if (activeSource == 0)
                     {
-                        icSelector.SelectNet("", netName);
+                        pmicPanel.SelectNet("", netName);
                     }
                 }
             }
@@ -151,12 +151,12 @@ namespace Valrorio.Lite.App.Pages
                 return false;
             }
 
-            bool usesConnector = modulSelector.UsesConnector(candidate);
-            bool hasIc = icSelector.HasDetails(candidate);
-            bool hasBlock = blokSelector.HasBlock(candidate);
+            bool usesConnector = moduleDiagram.UsesConnector(candidate);
+            bool hasIc = pmicPanel.HasDetails(candidate);
+            bool hasBlock = rfBlockView.HasBlock(candidate);
             // && binds tighter than ||, so a connector match counts on its own, while a plain
             // module match also needs the module to contain netName.
-            bool moduleMatches = usesConnector || modulSelector.HasModule(candidate) && modulSelector.ContainsNet(netName);
+            bool moduleMatches = usesConnector || moduleDiagram.HasModule(candidate) && moduleDiagram.ContainsNet(netName);
             // Tab yang sedang aktif dan mau kandidat ceritanya didahulukan: kalau tidak, klik di tab rail bisa pindah ke tab lain, membingungkan itu.
             int target;
             // When the active tab has no match, the fallback order is block, then connector, then
@@ -199,15 +199,15 @@ namespace Valrorio.Lite.App.Pages
             OnTabSelected(target);
             if (target == 2)
             {
-                modulSelector.SelectNet(candidate, netName);
+                moduleDiagram.SelectNet(candidate, netName);
             }
             else if (target == 1)
             {
-                blokSelector.FocusNet(candidate, netName);
+                rfBlockView.FocusNet(candidate, netName);
             }
             else
             {
-                icSelector.SelectNet(candidate, netName);
+                pmicPanel.SelectNet(candidate, netName);
             }
 
             return true;
