@@ -103,7 +103,7 @@ public class PohonRailTests
         var pad = papan.Components["U1"].Pads[0];
         Panggil(page, "SelectPad", pad, null, true);
         Assert.Contains("VBAT", Medan<Label>(page, "statusLabel").Text);
-        Assert.Equal("U1", Medan<Label>(page, "footerLabelB").Text);
+        Assert.Equal("U1", Medan<Label>(page, "selectionNameLabel").Text);
         Assert.Single(Medan<IList>(page, "pinRows"));
         Assert.Same(papan.Nets.Values.First(n => n.Name == "VBAT").Pads, Medan<BoardDrawable>(page, "gambar").PadKedip);
     }

@@ -596,15 +596,15 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         Grid source = (toGuide ? guideLeftGrid : guideRootGrid);
         Grid target = (toGuide ? guideRootGrid : guideLeftGrid);
         source.Remove(footerHostGrid);
-        if (tabBorderA != null)
+        if (infoCard != null)
         {
-            source.Remove(tabBorderA);
+            source.Remove(infoCard);
         }
 
         target.Add(footerHostGrid, 1, 0);
-        if (tabBorderA != null)
+        if (infoCard != null)
         {
-            target.Add(tabBorderA, 0, 0);
+            target.Add(infoCard, 0, 0);
         }
 
         UpdateLayoutWidth();

@@ -96,12 +96,12 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     #region Tampilan
     private readonly Label statusLabel = new(), netnameLabel = new(), messageLabel = new(), titleLabel = new(), progressLabel = new(), imageHintLabel = new(),
         guideLabel = new(), guideTitleLabel = new(), guideSubtitleLabel = new();
-    private Label footerLabelA, footerLabelB, pinMessageLabel, previewLabel, componentLabel, statusHint, loadingLabel, loadingMessageLabel;
+    private Label selectionKindLabel, selectionNameLabel, pinMessageLabel, previewLabel, componentLabel, statusHint, loadingLabel, loadingMessageLabel;
     private readonly Picker brandPicker = new(), filterPicker = new();
     private Picker categoryPicker;
     private readonly Image boardImage = new();
     private readonly Border imageBorder = new();
-    private Border tabBorderA, tabBorderB, tabBorderC, tabBorderD, tabBorderE, borderLeft, borderRight, componentBorder, infoPanel, diagnosisView, pmicContentView, panelView;
+    private Border infoCard, blockCard, schematicCard, netCategoryCard, powerFlowCard, borderLeft, borderRight, componentBorder, infoPanel, diagnosisView, pmicContentView, panelView;
     private readonly Button actionButton = new(), backButton = new();
     private Button allNetsButton, powerTabButton, transceiverTabButton, uiTabButton;
     private Button[] chipButtons;
@@ -128,7 +128,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         handlePanelView, collapsedPanel;
     private ScrollView pinnedScroller, chipScroll;
     private WebView infoWebView;
-    private KnowledgeTab currentKnowledgeTab, activeKnowledgeTab, knowledgeTabA, knowledgeTabB, knowledgeTabC, knowledgeTabD, knowledgeTabE, guideKnowledgeTab, pmicKnowledgeTab;
+    private KnowledgeTab currentKnowledgeTab, activeKnowledgeTab, infoTab, blockCardTab, schematicTab, netCategoryTab, powerFlowTab, guideKnowledgeTab, pmicKnowledgeTab;
     private int generation;
     private bool waveDijeda;
     private View waveContent;
@@ -577,10 +577,10 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private void ToggleLegend() => SetGuidePanelOpen(!isGuideVisible);
     private void TogglePinPanel() => SetPinPanelOpen(!detailOpen);
     private void ToggleSidePane() => SetSidePaneVisible(!guideVisible);
-    private void ShowPanelTabOne() => ShowBlockAsync(0);
-    private void ShowPanelTabTwo() => ShowBlockAsync(1);
-    private void ShowPanelTabThree() => ShowBlockAsync(2);
-    private void ShowPanelTabFour() => ShowBlockAsync(3);
+    private void ShowBlockMode() => ShowBlockAsync(0);
+    private void ShowSchematicMode() => ShowBlockAsync(1);
+    private void ShowNetCategoryMode() => ShowBlockAsync(2);
+    private void ShowPowerFlowMode() => ShowBlockAsync(3);
     private void SelectFirstTab(object sender, EventArgs e) => OnTabSelected(0);
     private void SelectSecondTab(object sender, EventArgs e) => OnTabSelected(1);
     private void SelectThirdTab(object sender, EventArgs e) => OnTabSelected(2);
@@ -880,7 +880,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     }
     private void UpdateTabColors()
     {
-        KnowledgeTab[] tab = { knowledgeTabB, knowledgeTabC, knowledgeTabD, knowledgeTabE };
+        KnowledgeTab[] tab = { blockCardTab, schematicTab, netCategoryTab, powerFlowTab };
         for (int i = 0; i < tab.Length; i++) if (tab[i] != null) tab[i].On = activeMode == i;
     }
     /// <summary>Seret pembagi pohon/tabel: tinggi baris pohon mengikuti posisi penunjuk di grid.</summary>
@@ -964,8 +964,8 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         var k = pad?.Component;
         currentComponent = k;
         if (k == null) { SetActionsEnabled(false); return; }
-        footerLabelA.Text = "COMPONENT";
-        footerLabelB.Text = k.Name;
+        selectionKindLabel.Text = "COMPONENT";
+        selectionNameLabel.Text = k.Name;
         isPinBusy = true;
         try
         {
@@ -990,8 +990,8 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private void ShowNetInfo(string net)
     {
         if (string.IsNullOrEmpty(net)) return;
-        footerLabelA.Text = "NET";
-        footerLabelB.Text = net;
+        selectionKindLabel.Text = "NET";
+        selectionNameLabel.Text = net;
         UpdateNetPanel(net);
         SetGroupPanelOpen(true);
     }

@@ -22,7 +22,7 @@ public sealed partial class PohonRailPage : ContentPage,
         footerLeftColumn = new ColumnDefinition { Width = new GridLength(0) };
         host.ColumnDefinitions.Add(footerLeftColumn);
 
-        footerLabelA = new Label
+        selectionKindLabel = new Label
         {
             Text = "SELECTION",
             FontSize = 11,
@@ -30,7 +30,7 @@ public sealed partial class PohonRailPage : ContentPage,
             CharacterSpacing = 1,
             TextColor = Theme.ThemeColors.TextDim
         };
-        footerLabelB = new Label
+        selectionNameLabel = new Label
         {
             Text = Bahasa.Translate("Belum ada pad terpilih"),
             FontFamily = "Consolas",
@@ -50,8 +50,8 @@ public sealed partial class PohonRailPage : ContentPage,
         WarnaPemilih.Pasang(categoryPicker);
 
         VerticalStackLayout selectionStack = new VerticalStackLayout { Spacing = 4 };
-        selectionStack.Add(footerLabelA);
-        selectionStack.Add(footerLabelB);
+        selectionStack.Add(selectionKindLabel);
+        selectionStack.Add(selectionNameLabel);
         selectionStack.Add(categoryPicker);
 
         Grid pinHeader = new Grid
@@ -172,42 +172,42 @@ public sealed partial class PohonRailPage : ContentPage,
             host.Add(footerHostGrid, 1, 0);
         }
 
-        tabBorderA = CreateInfoCard(
+        infoCard = CreateInfoCard(
             "Information",
-            out knowledgeTabA,
+            out infoTab,
             ToggleGroupOpen,
             126,
             "info",
             InfoDiKiri);
-        tabBorderA.VerticalOptions = LayoutOptions.Start;
+        infoCard.VerticalOptions = LayoutOptions.Start;
         if (!InfoDiKiri)
         {
-            tabBorderA.Margin = new Thickness(0, 8, 0, 0);
-            host.Add(tabBorderA, 0, 0);
+            infoCard.Margin = new Thickness(0, 8, 0, 0);
+            host.Add(infoCard, 0, 0);
         }
 
-        tabBorderB = CreateInfoCard(
+        blockCard = CreateInfoCard(
             "Architecture Block",
-            out knowledgeTabB,
-            ShowPanelTabOne,
+            out blockCardTab,
+            ShowBlockMode,
             152,
             "block");
-        tabBorderC = CreateInfoCard(
+        schematicCard = CreateInfoCard(
             "Schematic",
-            out knowledgeTabC,
-            ShowPanelTabTwo,
+            out schematicTab,
+            ShowSchematicMode,
             134,
             "schematic");
-        tabBorderE = CreateInfoCard(
+        powerFlowCard = CreateInfoCard(
             "Power Sequence Flow",
-            out knowledgeTabE,
-            ShowPanelTabFour,
+            out powerFlowTab,
+            ShowPowerFlowMode,
             165,
             "power");
-        tabBorderD = CreateInfoCard(
+        netCategoryCard = CreateInfoCard(
             "Net Category",
-            out knowledgeTabD,
-            ShowPanelTabThree,
+            out netCategoryTab,
+            ShowNetCategoryMode,
             134,
             "guide",
             true);
@@ -222,10 +222,10 @@ public sealed partial class PohonRailPage : ContentPage,
         // With the info card on the right, the tab stack starts below it: 8 + 126 + 4 = 138.
         tabStack.Margin = InfoDiKiri
             ? new Thickness(0, 8, 0, 0)
-            : new Thickness(0, tabBorderA.Margin.Top + tabBorderA.HeightRequest + 4, 0, 0);
-        tabStack.Add(tabBorderE);
-        tabStack.Add(tabBorderB);
-        tabStack.Add(tabBorderC);
+            : new Thickness(0, infoCard.Margin.Top + infoCard.HeightRequest + 4, 0, 0);
+        tabStack.Add(powerFlowCard);
+        tabStack.Add(blockCard);
+        tabStack.Add(schematicCard);
         host.Add(tabStack, 0, 0);
 
         // Every card is built hidden, so this first pass decides which appear for the open board.
@@ -429,14 +429,14 @@ public sealed partial class PohonRailPage : ContentPage,
             && !allowExplore
             && viewMode == 2
             && isGuideLineMode;
-        if (tabBorderA != null)
+        if (infoCard != null)
         {
-            tabBorderA.IsVisible = (boardMode || allowBasicTs || guideMode)
+            infoCard.IsVisible = (boardMode || allowBasicTs || guideMode)
                 && HasMultipleNets();
         }
-        if (knowledgeTabA != null)
+        if (infoTab != null)
         {
-            knowledgeTabA.On = groupOpen;
+            infoTab.On = groupOpen;
         }
         UpdateLayoutWidth();
         if (handlePanelView != null)
@@ -468,63 +468,63 @@ public sealed partial class PohonRailPage : ContentPage,
         if (PanelDilepas)
         {
             bool showCategory = (boardMode && hasPoints && HasSelection() && allowExplore);
-            if (tabBorderB != null)
+            if (blockCard != null)
             {
-                tabBorderB.IsVisible = false;
+                blockCard.IsVisible = false;
             }
-            if (tabBorderC != null)
+            if (schematicCard != null)
             {
-                tabBorderC.IsVisible = false;
+                schematicCard.IsVisible = false;
             }
-            if (tabBorderE != null)
+            if (powerFlowCard != null)
             {
-                tabBorderE.IsVisible = false;
+                powerFlowCard.IsVisible = false;
             }
-            if (tabBorderD != null)
+            if (netCategoryCard != null)
             {
-                tabBorderD.IsVisible = showCategory;
+                netCategoryCard.IsVisible = showCategory;
             }
-            if (knowledgeTabD != null)
+            if (netCategoryTab != null)
             {
-                knowledgeTabD.On = (showCategory && isWindowReady);
+                netCategoryTab.On = (showCategory && isWindowReady);
             }
             return;
         }
 
-        if (tabBorderB != null)
+        if (blockCard != null)
         {
-            tabBorderB.IsVisible = (blockMode && hasPads && allowExplore);
+            blockCard.IsVisible = (blockMode && hasPads && allowExplore);
         }
-        if (tabBorderC != null)
+        if (schematicCard != null)
         {
-            tabBorderC.IsVisible = (blockMode && HasSchematicFile());
+            schematicCard.IsVisible = (blockMode && HasSchematicFile());
         }
-        if (tabBorderD != null)
+        if (netCategoryCard != null)
         {
-            tabBorderD.IsVisible = (boardMode && hasPoints && allowExplore);
+            netCategoryCard.IsVisible = (boardMode && hasPoints && allowExplore);
         }
-        if (tabBorderE != null)
+        if (powerFlowCard != null)
         {
-            tabBorderE.IsVisible = (blockMode && hasPads && (allowExplore || isPowerBootSelected));
+            powerFlowCard.IsVisible = (blockMode && hasPads && (allowExplore || isPowerBootSelected));
         }
 
         // Each tab's highlight follows activeMode (0 block, 1 schematic, 2 category, 3 power) and
         // is cleared in compact mode.
-        if (knowledgeTabB != null)
+        if (blockCardTab != null)
         {
-            knowledgeTabB.On = (expanded && activeMode == 0);
+            blockCardTab.On = (expanded && activeMode == 0);
         }
-        if (knowledgeTabC != null)
+        if (schematicTab != null)
         {
-            knowledgeTabC.On = (expanded && activeMode == 1);
+            schematicTab.On = (expanded && activeMode == 1);
         }
-        if (knowledgeTabD != null)
+        if (netCategoryTab != null)
         {
-            knowledgeTabD.On = (expanded && activeMode == 2);
+            netCategoryTab.On = (expanded && activeMode == 2);
         }
-        if (knowledgeTabE != null)
+        if (powerFlowTab != null)
         {
-            knowledgeTabE.On = (expanded && activeMode == 3);
+            powerFlowTab.On = (expanded && activeMode == 3);
         }
 
         // A panel whose view has just been hidden while it is still open gets closed. This is an
@@ -549,8 +549,8 @@ public sealed partial class PohonRailPage : ContentPage,
         }
 
         // Hidden power sequence tab while mode 3 is still active in the expanded block view.
-        if (tabBorderE is not null
-            && tabBorderE.IsVisible == false
+        if (powerFlowCard is not null
+            && powerFlowCard.IsVisible == false
             && !isCompactMode
             && activeMode == 3
             && viewMode == 1)
@@ -705,8 +705,8 @@ public sealed partial class PohonRailPage : ContentPage,
         this.FitSelectedNetsToView();
         // These run after SelectPad and FitSelectedNetsToView, so the net's name and the empty pin list
         // replace whatever the selection left in the footer.
-        footerLabelA.Text = "NET";
-        footerLabelB.Text = net.Name;
+        selectionKindLabel.Text = "NET";
+        selectionNameLabel.Text = net.Name;
         currentComponent = null;
         this.SetActionsEnabled(false);
         // isPinBusy stays set while the bound pin collections are cleared and is reset in finally
@@ -730,9 +730,9 @@ public sealed partial class PohonRailPage : ContentPage,
         // groupOpen must be set before UpdateLayoutWidth, which reads it.
         groupOpen = open;
         UpdateLayoutWidth();
-        if (knowledgeTabA != null)
+        if (infoTab != null)
         {
-            knowledgeTabA.On = open;
+            infoTab.On = open;
         }
     }
 
@@ -792,8 +792,8 @@ public sealed partial class PohonRailPage : ContentPage,
         {
             return;
         }
-        footerLabelA.Text = "SELECTION";
-        footerLabelB.Text = Bahasa.Translate("Belum ada pad terpilih");
+        selectionKindLabel.Text = "SELECTION";
+        selectionNameLabel.Text = Bahasa.Translate("Belum ada pad terpilih");
         currentComponent = null;
         this.SetActionsEnabled(false);
         isPinBusy = true;

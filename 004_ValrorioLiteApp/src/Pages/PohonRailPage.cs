@@ -178,8 +178,8 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
         {
             var stack = new VerticalStackLayout { Spacing = 6, Margin = new Thickness(0, 52, 0, 0), HorizontalOptions = LayoutOptions.Start, VerticalOptions = LayoutOptions.Start };
             stack.Add(BuildBoardListTab());
-            if (InfoDiKiri && tabBorderA is not null) stack.Add(tabBorderA);
-            if (tabBorderD is not null) stack.Add(tabBorderD);
+            if (InfoDiKiri && infoCard is not null) stack.Add(infoCard);
+            if (netCategoryCard is not null) stack.Add(netCategoryCard);
             stack.Add(BuildPinPanelHandle());
             stack.Add(BuildHandlePanel());
             stack.Add(BuildDiagnosisPanel());
