@@ -100,7 +100,7 @@ namespace Valrorio.Lite.App.Pages
                 item.DiagramView = new WebView();
                 item.DiagramView.Navigated += context.OnNavigated;
                 item.DiagramView.Navigating += OnValrorioLinkNavigating;
-                detailGridD.Add(item.DiagramView);
+                diagramHostGrid.Add(item.DiagramView);
             }
             // Only the chosen section's view is shown; sections without a view yet are skipped.
             for (int i = 0; i < block.Sections.Count; i++)
@@ -167,7 +167,7 @@ namespace Valrorio.Lite.App.Pages
                 item.DiagramView = new WebView();
                 item.DiagramView.Navigated += context.OnNavigated;
                 item.DiagramView.Navigating += OnKataNavigating;
-                detailGridD.Add(item.DiagramView);
+                diagramHostGrid.Add(item.DiagramView);
             }
             for (int i = 0; i < block.Sections.Count; i++)
             {
@@ -232,7 +232,7 @@ namespace Valrorio.Lite.App.Pages
             // Skipped while a navigation is being handled, so highlighting does not re-enter it.
             if (isHandlingNavigation)
                 return;
-            if (detailGridC == null || !detailGridC.IsVisible)
+            if (contentPanelGrid == null || !contentPanelGrid.IsVisible)
                 return;
             // Stored even when nothing is shown, so a later open can reapply it.
             chipFilter = net ?? "";

@@ -111,7 +111,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private ProgressBar loadingProgress, loadingBar;
     private ActivityIndicator loadingIndicator;
     private readonly Grid boardHost = new(), boardContainer = new(), busyOverlay = new(), contentGrid = new(), plotHeaderGrid = new(), guideGrid = new(), guideHeaderGrid = new(), sidePanel = new();
-    private Grid mainGrid, boardSchematicGrid, footerHostGrid, guideRootGrid, guideLeftGrid, guideRightGrid, guideView, pinMessageOverlay, leftPanel, previewGrid, pmicView, detailGridC, detailGridD, detailGridE,
+    private Grid mainGrid, boardSchematicGrid, footerHostGrid, guideRootGrid, guideLeftGrid, guideRightGrid, guideView, pinMessageOverlay, leftPanel, previewGrid, pmicView, contentPanelGrid, diagramHostGrid, stagePanelGrid,
         blockMapGrid, loadingGrid, panelGridC;
     private readonly GraphicsView guideCanvas = new();
     private readonly GuideDrawable guideDrawable = new();
@@ -120,7 +120,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private VerticalStackLayout contentStack, currentView;
     private readonly Entry guideSearchEntry = new();
     private Entry flagEntry;
-    private ColumnDefinition leftColumn, gripColumn, measureColumn, footerLeftColumn, footerRightColumn, guideSideColumn, guideColumn, detailColumn, detailColumnA, contentColumn, schematicColumn;
+    private ColumnDefinition leftColumn, gripColumn, measureColumn, footerLeftColumn, footerRightColumn, guideSideColumn, guideColumn, detailColumn, stageColumn, contentColumn, schematicColumn;
     private RowDefinition detailRow, manifestRow;
     private ContentView previewContent, detailContentView, detailHost;
     private Button schematicToggle;
@@ -334,14 +334,14 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         if (InfoDiKiri && footerHostGrid != null) pohon.Insert(2, footerHostGrid);
         boardContainer.Add(BuildRailPanel());
         var papanDanSkema = new Grid();
-        detailColumnA = new ColumnDefinition(new GridLength(0)); contentColumn = new ColumnDefinition(GridLength.Star); schematicColumn = new ColumnDefinition(new GridLength(0));
-        papanDanSkema.ColumnDefinitions.Add(detailColumnA); papanDanSkema.ColumnDefinitions.Add(contentColumn); papanDanSkema.ColumnDefinitions.Add(schematicColumn);
-        detailGridE = new Grid { IsVisible = false, BackgroundColor = Theme.Current.Surface };
-        detailGridE.Add(new ScrollView { Content = stageStack });
+        stageColumn = new ColumnDefinition(new GridLength(0)); contentColumn = new ColumnDefinition(GridLength.Star); schematicColumn = new ColumnDefinition(new GridLength(0));
+        papanDanSkema.ColumnDefinitions.Add(stageColumn); papanDanSkema.ColumnDefinitions.Add(contentColumn); papanDanSkema.ColumnDefinitions.Add(schematicColumn);
+        stagePanelGrid = new Grid { IsVisible = false, BackgroundColor = Theme.Current.Surface };
+        stagePanelGrid.Add(new ScrollView { Content = stageStack });
         collapsedPanel = new BoxView { Color = Theme.Current.SurfaceStroke, WidthRequest = 1, HorizontalOptions = LayoutOptions.End, IsVisible = false };
         infoWebView = new WebView { IsVisible = true };
         blockMapGrid = new Grid { IsVisible = false, Children = { infoWebView } };
-        papanDanSkema.Add(detailGridE, 0, 0);
+        papanDanSkema.Add(stagePanelGrid, 0, 0);
         papanDanSkema.Add(boardContainer, 1, 0);
         papanDanSkema.Add(collapsedPanel, 1, 0);
         papanDanSkema.Add(BuildContentPanel(), 2, 0);

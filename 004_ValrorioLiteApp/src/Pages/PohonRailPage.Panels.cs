@@ -66,7 +66,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // visibility and the title change.
         if (this.PanelDilepas)
         {
-            this.detailGridC.IsVisible = !showBlockMap;
+            this.contentPanelGrid.IsVisible = !showBlockMap;
             if (this.blockMapGrid != null)
             {
                 this.blockMapGrid.IsVisible = showBlockMap;
@@ -77,13 +77,13 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         }
         if (showDetail)
         {
-            this.detailColumnA.Width = new GridLength(260);
+            this.stageColumn.Width = new GridLength(260);
             this.contentColumn.Width = new GridLength(1, GridUnitType.Star);
             this.schematicColumn.Width = new GridLength(0);
         }
         else
         {
-            this.detailColumnA.Width = new GridLength(0);
+            this.stageColumn.Width = new GridLength(0);
             // The board and schematic split by detailScale. For example, 0.4 gives the content
             // column 0.6* and the right column 0.4*.
             this.contentColumn.Width = new GridLength(1 - this.detailScale, GridUnitType.Star);
@@ -92,10 +92,10 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // The rail margin tracks the 260-pixel detail column so the rail does not sit under it.
         this.UpdateRailMargin(showDetail ? 260 : 0);
         this.collapsedPanel.IsVisible = !showDetail;
-        this.detailGridC.IsVisible = !showDetail && !showBlockMap;
-        if (this.detailGridE != null)
+        this.contentPanelGrid.IsVisible = !showDetail && !showBlockMap;
+        if (this.stagePanelGrid != null)
         {
-            this.detailGridE.IsVisible = showDetail;
+            this.stagePanelGrid.IsVisible = showDetail;
         }
         if (this.blockMapGrid != null)
         {
@@ -110,14 +110,14 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             return;
         }
         // The content column is not touched, so it takes the freed width.
-        this.detailColumnA.Width = new GridLength(0);
+        this.stageColumn.Width = new GridLength(0);
         this.schematicColumn.Width = new GridLength(0);
         this.UpdateRailMargin(0);
         this.collapsedPanel.IsVisible = false;
-        this.detailGridC.IsVisible = false;
-        if (this.detailGridE != null)
+        this.contentPanelGrid.IsVisible = false;
+        if (this.stagePanelGrid != null)
         {
-            this.detailGridE.IsVisible = false;
+            this.stagePanelGrid.IsVisible = false;
         }
         if (this.blockMapGrid != null)
         {
@@ -442,7 +442,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             Content = this.detailStack,
             BackgroundColor = Theme.Current.ControlQuiet,
         };
-        this.detailGridD = new Grid
+        this.diagramHostGrid = new Grid
         {
             BackgroundColor = Theme.Current.PageBg,
             IsClippedToBounds = true,
@@ -508,21 +508,21 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             this.chipButtons[i] = button;
             this.scrollStack.Add(button);
         }
-        this.detailGridC = new Grid
+        this.contentPanelGrid = new Grid
         {
             IsClippedToBounds = true,
             IsVisible = false,
         };
-        this.detailGridC.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-        this.detailGridC.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-        this.detailGridC.RowDefinitions.Add(new RowDefinition(GridLength.Star));
-        this.detailGridC.Add(this.pinnedScroller, 0, 0);
-        this.detailGridC.Add(this.scrollStack, 0, 1);
-        this.detailGridC.Add(this.detailGridD, 0, 2);
+        this.contentPanelGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        this.contentPanelGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        this.contentPanelGrid.RowDefinitions.Add(new RowDefinition(GridLength.Star));
+        this.contentPanelGrid.Add(this.pinnedScroller, 0, 0);
+        this.contentPanelGrid.Add(this.scrollStack, 0, 1);
+        this.contentPanelGrid.Add(this.diagramHostGrid, 0, 2);
         // The overlay shares row 2 with the diagram grid and is added after it, so it draws on
         // top.
-        this.detailGridC.Add(this.loadingGrid, 0, 2);
-        return this.detailGridC;
+        this.contentPanelGrid.Add(this.loadingGrid, 0, 2);
+        return this.contentPanelGrid;
     }
 
     private void UpdateTabVisibility()
@@ -733,9 +733,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
                 catch (Exception)
                 {
                 }
-                if (this.detailGridD != null)
+                if (this.diagramHostGrid != null)
                 {
-                    this.detailGridD.Remove(view);
+                    this.diagramHostGrid.Remove(view);
                 }
             }
             if (this.detailStack != null && entry.Sections[i].SectionBorder != null)
@@ -763,9 +763,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         {
             this.detailStack.Clear();
         }
-        if (this.detailGridD != null)
+        if (this.diagramHostGrid != null)
         {
-            this.detailGridD.Clear();
+            this.diagramHostGrid.Clear();
         }
     }
 
