@@ -375,7 +375,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         {
             InfoNet.TawarkanDi(boardContainer, tapArgs, null, net.Name, BuildNetContext(), new Action<string>(SelectNetByName));
         }
-        PersistSelectionAsync(net.Name, pad.Component == null ? "" : pad.Component.Name);
+        ShowNetInDiagramAsync(net.Name, pad.Component == null ? "" : pad.Component.Name);
         if (showComponent)
         {
             ShowComponent(pad);
@@ -1046,7 +1046,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             if (!string.IsNullOrEmpty(netName))
             {
                 SelectNetOrComponent(toLayerView, netName, reference);
-                PersistSelectionAsync(netName, reference ?? "");
+                ShowNetInDiagramAsync(netName, reference ?? "");
                 return;
             }
             if (string.IsNullOrEmpty(reference))
@@ -1065,7 +1065,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             {
                 SelectNetByName(reference);
             }
-            PersistSelectionAsync("", reference);
+            ShowNetInDiagramAsync("", reference);
         }
         catch (Exception)
         {

@@ -112,8 +112,8 @@ namespace Valrorio.Lite.App.Pages
             if (item.IsExpanded)
             {
                 SetLoadingState(false, "");
-                if (!string.IsNullOrEmpty(chipFilter) || !string.IsNullOrEmpty(chipSort))
-                    OpenNetTabAsync(item, chipFilter, chipSort);
+                if (!string.IsNullOrEmpty(diagramNet) || !string.IsNullOrEmpty(diagramComponent))
+                    OpenNetTabAsync(item, diagramNet, diagramComponent);
                 return;
             }
             try
@@ -227,7 +227,7 @@ namespace Valrorio.Lite.App.Pages
         }
 
         // Menyorot net (dan komponen) di diagram yang sedang terbuka.
-        async void PersistSelectionAsync(string net, string komp)
+        async void ShowNetInDiagramAsync(string net, string komp)
         {
             // Skipped while a navigation is being handled, so highlighting does not re-enter it.
             if (isHandlingNavigation)
@@ -235,11 +235,11 @@ namespace Valrorio.Lite.App.Pages
             if (contentPanelGrid == null || !contentPanelGrid.IsVisible)
                 return;
             // Stored even when nothing is shown, so a later open can reapply it.
-            chipFilter = net ?? "";
-            chipSort = komp ?? "";
+            diagramNet = net ?? "";
+            diagramComponent = komp ?? "";
             if (activePage != null && activePage.ActiveSection != null && activePage.ActiveSection.IsBusy)
             {
-                OpenNetTabAsync(activePage.ActiveSection, chipFilter, chipSort);
+                OpenNetTabAsync(activePage.ActiveSection, diagramNet, diagramComponent);
                 return;
             }
             if (activePage == null || activePage.ActiveSection == null || activePage.ActiveSection.DiagramView == null || !activePage.ActiveSection.IsVisible)
@@ -304,7 +304,7 @@ namespace Valrorio.Lite.App.Pages
                 RebuildPinnedItems();
             // The highlight is reapplied once the default section is loaded.
             if (netRef != null && !string.IsNullOrEmpty(netRef.Net))
-                PersistSelectionAsync(netRef.Net, netRef.Komponen);
+                ShowNetInDiagramAsync(netRef.Net, netRef.Komponen);
         }
 
         // Ganti mode pada panel yang dilepas.
@@ -330,7 +330,7 @@ namespace Valrorio.Lite.App.Pages
                 else
                     RebuildPinnedItems();
                 if (netRef != null && !string.IsNullOrEmpty(netRef.Net))
-                    PersistSelectionAsync(netRef.Net, netRef.Komponen);
+                    ShowNetInDiagramAsync(netRef.Net, netRef.Komponen);
             }
             catch (Exception)
             {

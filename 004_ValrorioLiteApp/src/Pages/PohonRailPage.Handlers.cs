@@ -414,9 +414,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             {
                 this.Owner.SetLoadingState(false, "");
                 // A chip filter or sort that is pending is applied once the active map has loaded.
-                if (!string.IsNullOrEmpty(this.Owner.chipFilter) || !string.IsNullOrEmpty(this.Owner.chipSort))
+                if (!string.IsNullOrEmpty(this.Owner.diagramNet) || !string.IsNullOrEmpty(this.Owner.diagramComponent))
                 {
-                    this.Owner.OpenNetTabAsync(this.Page, this.Owner.chipFilter, this.Owner.chipSort);
+                    this.Owner.OpenNetTabAsync(this.Page, this.Owner.diagramNet, this.Owner.diagramComponent);
                 }
             }
         }

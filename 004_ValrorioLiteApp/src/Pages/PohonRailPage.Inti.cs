@@ -40,7 +40,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         isGuideVisible, isHandlingNavigation, isManifestReady, isOptionsLoaded, isPinBusy, isPinPanelToggling, isPmicLoaded, isSyncingSourceTab, isPointerHooked,
         isRefreshing, isSearchVisible, isSelecting, isSplitterDragging, isTextDirty, isWindowReady, groupOpen, guideVisible, detailOpen, detailsOpen,
         hasFitted, catalogLoading, viewPlaced;
-    private string currentFilter = "", currentSort = "", currentPath, hasMultipleNetsKey, lastBoardKey, ellipsisText = "", filterNet = "", chipFilter = "", chipSort = "",
+    private string currentFilter = "", currentSort = "", currentPath, hasMultipleNetsKey, lastBoardKey, ellipsisText = "", filterNet = "", diagramNet = "", diagramComponent = "",
         pmicFilter = "", guideFilter = "", guideSearch = "", guideSort = "", guideQuery = "", guideTitle = "", guideCaption = "", guideName = "", guideAlign = "", padRequestKey, pendingSelection;
     private DateTime lastUpdated;
     private static readonly TimeSpan refreshInterval = TimeSpan.FromSeconds(30);
@@ -779,7 +779,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         int bar = pendingSelection.IndexOf('|');
         string net = pendingSelection.Substring(0, bar), komp = pendingSelection.Substring(bar + 1);
         pendingSelection = null;
-        PersistSelectionAsync(net, komp);
+        ShowNetInDiagramAsync(net, komp);
     }
 
     private LoadEntry FindGroupOf(MapItem item)
@@ -956,7 +956,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private void SelectRow(BarisUkur row)
     {
         SelectMeasurementRow(row, true);
-        if (!string.IsNullOrEmpty(row.Net)) PersistSelectionAsync(row.Net, row.Komponen);
+        if (!string.IsNullOrEmpty(row.Net)) ShowNetInDiagramAsync(row.Net, row.Komponen);
     }
 
     private void ShowComponent(Pad pad)

@@ -330,7 +330,7 @@ namespace Valrorio.Lite.App.Pages {
             else {
                 SelectMeasurementRow(barisUkur, true);
                 if (allowBasicTs && !string.IsNullOrEmpty(barisUkur.Net))
-                    PersistSelectionAsync(barisUkur.Net, barisUkur.Komponen);
+                    ShowNetInDiagramAsync(barisUkur.Net, barisUkur.Komponen);
                 if (!string.IsNullOrEmpty(barisUkur.Net))
                     global::Valrorio.Lite.App.Controls.InfoNet.TawarkanDi(boardContainer, e, view, barisUkur.Net, BuildNetContext(), SelectNetByName);
             }

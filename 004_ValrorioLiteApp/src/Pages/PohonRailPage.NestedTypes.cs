@@ -476,7 +476,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             // longer the selected one, compared by reference.
             if (!string.IsNullOrEmpty(net) && OwnerPage.selectedBoard == ExpectedTab)
             {
-                OwnerPage.PersistSelectionAsync(net, component);
+                OwnerPage.ShowNetInDiagramAsync(net, component);
                 OwnerPage.ShowNetInfo(net);
             }
         }
@@ -990,7 +990,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
                 // again, as long as there is a non-empty net.
                 if (!OwnerPage.CanShowSchematic() && OwnerPage.netRef != null && !string.IsNullOrEmpty(OwnerPage.netRef.Net))
                 {
-                    OwnerPage.PersistSelectionAsync(OwnerPage.netRef.Net, OwnerPage.netRef.Komponen);
+                    OwnerPage.ShowNetInDiagramAsync(OwnerPage.netRef.Net, OwnerPage.netRef.Komponen);
                 }
             }
             catch (Exception)

@@ -287,7 +287,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // The current net is saved only when switching out of compact mode and a net is set.
         if (!this.isCompactMode && this.netRef != null && !string.IsNullOrEmpty(this.netRef.Net))
         {
-            this.PersistSelectionAsync(this.netRef.Net, this.netRef.Komponen);
+            this.ShowNetInDiagramAsync(this.netRef.Net, this.netRef.Komponen);
         }
     }
 
