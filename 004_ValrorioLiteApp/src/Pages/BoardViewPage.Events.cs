@@ -85,9 +85,9 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
     void RaiseRefresh() => OnPanelToggled(this, EventArgs.Empty);
 
-    void OnPageClosing(object? sender, EventArgs e) => RotateTick();
+    void OnAnimationTick(object? sender, EventArgs e) => RotateTick();
 
-    void ResetEditorState(object? sender, EventArgs e)
+    void OnEditorWindowDestroying(object? sender, EventArgs e)
     {
         hostWindow = null;
         imageEditor = null;

@@ -82,7 +82,7 @@ public partial class BoardViewPage : IJedaSiap, ITuanRumahJendela
             }
 
             lastNetText = hasilNama;
-            SetStatusMessage(merek, tipe);
+            QueueSchematicNotice(merek, tipe);
 
             if (schematicBorder.IsVisible)
                 await RefreshViewAsync();
@@ -104,13 +104,13 @@ public partial class BoardViewPage : IJedaSiap, ITuanRumahJendela
 
     async Task FlushPendingNoticeAsync()
     {
-        if (!isBusy)
+        if (!isNoticePending)
             return;
 
         // The flag is cleared before awaiting, so a re-entrant call cannot show the same notice
         // twice.
-        isBusy = false;
-        await ShowSchematicMovedNotice(lastTitle, lastHint);
+        isNoticePending = false;
+        await ShowSchematicMovedNotice(schematicBrand, schematicType);
     }
 
     async Task LoadBoardAsync()

@@ -253,7 +253,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         schematicBorder.WidthRequest = Math.Clamp(dragStartWidth + e.TotalX, 280, 1400);
     }
 
-    async void OnPanelOpenedAsync(object sender, EventArgs e)
+    async void OnBoardPickedAsync(object sender, EventArgs e)
     {
         // Another board was picked: reload it now if the page is on screen (PromptAsync returns
         // false at once otherwise, and OnAppearing loads it later). The values are matched to the
@@ -289,7 +289,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         lastNetText = "";
         boardHash = "";
         boardDrawable.Keterangan = "";
-        ClearStatusMessage();
+        ClearSchematicNotice();
         isNetSelectionLocked = false;
         isLockedByNetList = false;
         boardDrawable.SelectedNet = null;
@@ -324,32 +324,32 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         catch { }
     }
     
-    Task ShowSchematicMovedNotice(string title, string jalur)
+    Task ShowSchematicMovedNotice(string brand, string type)
     {
-        ShowHtmlMessage("SCHEMATIC MOVED", $"{title} {jalur}",
+        ShowHtmlMessage("SCHEMATIC MOVED", $"{brand} {type}",
             "Board schematics are no longer shown in this panel.<br><br>" +
             "Open them from the main menu: <b>SCHEMATICS</b>, or the SCHEMATIC tab in " +
             "<b>CIRCUIT MAPPING</b> and <b>BOARDVIEW</b>.");
         return Task.CompletedTask;
     }
 
-    void SetStatusMessage(string title, string jalur)
+    void QueueSchematicNotice(string brand, string type)
     {
-        lastTitle = title;
-        lastHint = jalur;
-        isBusy = true;
+        schematicBrand = brand;
+        schematicType = type;
+        isNoticePending = true;
     }
 
-    void ClearStatusMessage()
+    void ClearSchematicNotice()
     {
-        lastTitle = "";
-        lastHint = "";
-        isBusy = false;
+        schematicBrand = "";
+        schematicType = "";
+        isNoticePending = false;
     }
 
     async Task RefreshViewAsync()
     {
-        if (string.IsNullOrWhiteSpace(lastHint))
+        if (string.IsNullOrWhiteSpace(schematicType))
         {
             ShowHtmlMessage(
                 "SCHEMATIC FOLDER IS NAMELESS",
@@ -360,7 +360,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         }
 
         var jenis = await ShowPilihanAsync(
-            title: $"Show which schematic of {lastTitle} {lastHint}?",
+            title: $"Show which schematic of {schematicBrand} {schematicType}?",
             message: "Each board has two schematics:\n\n" +
                      "BACK = the full-size physical schematic of the board.\n\n" +
                      "FRONT = the scaffold schematic — most parts shrunk down to small boxes, " +
@@ -375,14 +375,14 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
             return; // cancel — keep whatever was already open
         }
 
-        var skema = await KatalogPapan.CariSkemaAsync(lastTitle, lastHint, scaffold: jenis == false);
+        var skema = await KatalogPapan.CariSkemaAsync(schematicBrand, schematicType, scaffold: jenis == false);
         if (skema is null)
         {
-            ShowSchematicMissing(lastTitle, lastHint);
+            ShowSchematicMissing(schematicBrand, schematicType);
             return;
         }
 
-        await ShowSchematicMovedNotice(lastTitle, lastHint);
+        await ShowSchematicMovedNotice(schematicBrand, schematicType);
     }
 
     void ShowSchematicMissing(string title, string jalur)
@@ -809,7 +809,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
             animationTimer.IsRepeating = true;
             // The handler is hooked up only when the timer is first created, so restarting it
             // never subscribes it twice.
-            animationTimer.Tick += OnPageClosing;
+            animationTimer.Tick += OnAnimationTick;
         }
         if (!animationTimer.IsRunning)
         {
@@ -915,7 +915,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
             Width = 1180,
             Height = 780,
         };
-        jendela.Destroying += ResetEditorState;
+        jendela.Destroying += OnEditorWindowDestroying;
         hostWindow = jendela;
         Application.Current?.OpenWindow(jendela);
     }

@@ -51,7 +51,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     private const double ZoomFactor = 1.3924;
     private bool isWheelHandlerAttached;
     private double dragStartWidth;
-    private bool isBusy;
+    private bool isNoticePending;
     private const double MaxDrawWidth = 800;
     private bool isHelpTabShown;
     private KnowledgeTab? knowledgeTab;
@@ -92,8 +92,8 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     private int activeToolIndex = -1;
     private string lastNetText = "";
     private string lastStatus = "";
-    private string lastTitle = "";
-    private string lastHint = "";
+    private string schematicBrand = "";
+    private string schematicType = "";
     private bool isAutoFit = true;
     private string searchText = "";
     private readonly Dictionary<NetInfo, (NetInfo, int)> netPairs = new();
@@ -127,7 +127,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         SubscribeDragHandlers();
         SubscribePointerHandlers();
         SubscribeWebHandlerChanged();
-        PilihanPapan.Kini.Berubah += OnPanelOpenedAsync;
+        PilihanPapan.Kini.Berubah += OnBoardPickedAsync;
         RemoveFromParent(pathBorder);
         RemoveFromParent(netPanelBorder);
         PilihanSolusi.Berubah += OnDeferredRefresh;
