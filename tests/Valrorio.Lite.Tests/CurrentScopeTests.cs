@@ -359,7 +359,7 @@ public class CurrentScopeTests
             .Add(new CurrentScopePage.CaptureTrace { Nama = "a.csv", XValues = xs, YValues = xs.Select(x => 40 + x * 100).ToArray() });
         // Nothing live: the statistics and the sparkline both read the capture.
         Panggil(page, "UpdateStatistics");
-        Assert.Equal(50, Baca<int>(page, "LastVerdictIndex"));
+        Assert.Equal(50, Baca<int>(page, "StatSampleCount"));
         Assert.EndsWith(", 89", (string)Panggil(page, "BuildSparkline")!);
     }
 

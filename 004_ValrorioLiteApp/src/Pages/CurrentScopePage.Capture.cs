@@ -319,7 +319,7 @@ public partial class CurrentScopePage : ContentPage
         try
         {
             UpdateStatistics();
-            if (LastVerdictIndex < 1)
+            if (StatSampleCount < 1)
             {
                 SetStatusMessage(Bahasa.Translate("BELUM ADA JEJAK — rekam dulu, atau buka berkas."));
                 return;

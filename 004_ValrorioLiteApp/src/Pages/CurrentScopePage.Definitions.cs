@@ -86,7 +86,7 @@ public partial class CurrentScopePage : ContentPage
     {
         LastAnalysisResult = null;
         ActiveTrace = null;
-        TraceStrokeWidth = 0;
+        ActiveTraceOffset = 0;
         LastSampleTime = double.NaN;
         // Each refresh has its own try so that one failing step does not stop the steps after it
         // or the report window from closing.

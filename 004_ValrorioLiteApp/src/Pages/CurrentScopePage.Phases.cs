@@ -217,13 +217,13 @@ public partial class CurrentScopePage : ContentPage
             {
                 continue;
             }
-            // The sample times are offset by TraceStrokeWidth here, in SelectSegment and in
+            // The sample times are offset by ActiveTraceOffset here, in SelectSegment and in
             // ToPlotTime alike, so phase, segment and cursor windows all land on the same plot
             // axis.
             double dari = GetTimeAtIndex(hasil, hasil.Sidik.Segments[span.FirstSegment].StartIndex)
-                - TraceStrokeWidth;
+                - ActiveTraceOffset;
             double sampai = GetTimeAtIndex(hasil, hasil.Sidik.Segments[span.LastSegment].EndIndex)
-                - TraceStrokeWidth;
+                - ActiveTraceOffset;
             terkecil = double.IsNaN(terkecil) ? dari : Math.Min(terkecil, dari);
             terbesar = double.IsNaN(terbesar) ? sampai : Math.Max(terbesar, sampai);
         }
@@ -273,8 +273,8 @@ public partial class CurrentScopePage : ContentPage
         RefreshSegmentHighlights();
         WaveSegment segmen = hasil.Sidik.Segments[indeks];
         ZoomToRange(
-            GetTimeAtIndex(hasil, segmen.StartIndex) - TraceStrokeWidth,
-            GetTimeAtIndex(hasil, segmen.EndIndex) - TraceStrokeWidth,
+            GetTimeAtIndex(hasil, segmen.StartIndex) - ActiveTraceOffset,
+            GetTimeAtIndex(hasil, segmen.EndIndex) - ActiveTraceOffset,
             3.0);
     }
 
@@ -413,7 +413,7 @@ public partial class CurrentScopePage : ContentPage
         {
             return double.NaN;
         }
-        return hasil.Waktu[0] + detik - TraceStrokeWidth;
+        return hasil.Waktu[0] + detik - ActiveTraceOffset;
     }
 
     private void SetActivePhase(int indeks)

@@ -54,13 +54,13 @@ public partial class CurrentScopePage : ContentPage
 
         ZoomSlider = new Slider(0, 1, 0);
         TimeSlider = new Slider(0, 1, 0) { IsEnabled = false };
-        HintLabel = SmallLabel(Bahasa.Translate("REGANG ") + "1.0x", LabelFontSize);
+        StretchLabel = SmallLabel(Bahasa.Translate("REGANG ") + "1.0x", LabelFontSize);
         ZoomLabel = SmallLabel("", LabelFontSize);
         var geser = new Grid { ColumnSpacing = 8, Padding = new Thickness(6, 0) };
         geser.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         geser.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         geser.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
-        geser.Add(HintLabel, 0, 0);
+        geser.Add(StretchLabel, 0, 0);
         geser.Add(ZoomSlider, 1, 0);
         geser.Add(TimeSlider, 2, 0);
         CaptureLabel = SmallLabel("", LabelFontSize);
@@ -124,18 +124,18 @@ public partial class CurrentScopePage : ContentPage
         ModeStack = new VerticalStackLayout { Spacing = 4, IsVisible = false };
 
         // SAMPLES to RMS pair with the labels ShowStatistics fills; NOW shows the live reading.
-        TriggerLabel = SmallLabel("---", LabelFontSize);
-        VoltageLabel = SmallLabel("---", LabelFontSize);
-        CurrentLabel = SmallLabel("---", LabelFontSize);
-        StatusLabel = SmallLabel("---", LabelFontSize);
-        PeakLabel = SmallLabel("---", LabelFontSize);
-        AverageLabel = SmallLabel("---", LabelFontSize);
-        TimeLabel = SmallLabel("---", LabelFontSize);
+        NowValueLabel = SmallLabel("---", LabelFontSize);
+        SamplesValueLabel = SmallLabel("---", LabelFontSize);
+        DurationValueLabel = SmallLabel("---", LabelFontSize);
+        PeakValueLabel = SmallLabel("---", LabelFontSize);
+        AverageValueLabel = SmallLabel("---", LabelFontSize);
+        MinValueLabel = SmallLabel("---", LabelFontSize);
+        RmsValueLabel = SmallLabel("---", LabelFontSize);
         LegendGrid = new Grid { ColumnSpacing = 6 };
         LegendGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         LegendGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         string[] nama = { StatLabels[0], StatLabels[1], StatLabels[2], StatLabels[3], StatLabels[5], StatLabels[4], StatLabels[6] };
-        Label[] nilai = { TriggerLabel, VoltageLabel, CurrentLabel, StatusLabel, PeakLabel, AverageLabel, TimeLabel };
+        Label[] nilai = { NowValueLabel, SamplesValueLabel, DurationValueLabel, PeakValueLabel, AverageValueLabel, MinValueLabel, RmsValueLabel };
         for (int i = 0; i < nama.Length; i++)
         {
             LegendGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
@@ -282,7 +282,7 @@ public partial class CurrentScopePage : ContentPage
         ApplyIndicator(CurrentBar, ProbeLabel, tersambung, IsOverload ? Theme.Current.Danger : Theme.Current.Accent);
         if (ProbeLabel != null) ProbeLabel.Text = !tersambung ? Bahasa.Translate("PROBE TERPUTUS") : IsOverload ? Bahasa.Translate("ARUS LEBIH") : "PROBE";
         if (ModeLabel != null) ModeLabel.Text = StatusText();
-        if (TriggerLabel != null) TriggerLabel.Text = double.IsNaN(LastCurrentMa) ? "---" : FormatCurrent(LastCurrentMa);
+        if (NowValueLabel != null) NowValueLabel.Text = double.IsNaN(LastCurrentMa) ? "---" : FormatCurrent(LastCurrentMa);
     }
 
     /// <summary>

@@ -123,28 +123,28 @@ public partial class CurrentScopePage : ContentPage
     }
 
     // The stored count is the number of finite samples, not the window length.
-    LastVerdictIndex = n;
+    StatSampleCount = n;
 
     // A window with no finite sample zeroes all metrics and shows placeholders instead of
     // infinities.
     if (n < 1)
     {
-      MetricOne = 0.0;
-      MetricTwo = 0.0;
-      MetricFour = 0.0;
-      MetricThree = 0.0;
-      MetricFive = 0.0;
+      StatDuration = 0.0;
+      StatPeak = 0.0;
+      StatMin = 0.0;
+      StatAverage = 0.0;
+      StatRms = 0.0;
       ShowStatistics(false);
       return;
     }
 
     // Duration spans the first and last visible timestamps, including skipped samples.
-    MetricOne = pXs[off + len - 1] - pXs[off];
-    MetricTwo = hi;
-    MetricFour = lo;
-    MetricThree = sum / n;
+    StatDuration = pXs[off + len - 1] - pXs[off];
+    StatPeak = hi;
+    StatMin = lo;
+    StatAverage = sum / n;
     // For example, samples 3 and 4 give sqrt((9 + 16) / 2), about 3.54.
-    MetricFive = Math.Sqrt(sq / n);
+    StatRms = Math.Sqrt(sq / n);
     ShowStatistics(true);
   }
 
@@ -168,31 +168,31 @@ public partial class CurrentScopePage : ContentPage
   private void ShowStatistics(bool ok)
   {
     // This returns early when the labels are not yet created.
-    if (VoltageLabel is null)
+    if (SamplesValueLabel is null)
     {
       return;
     }
 
     if (!ok)
     {
-      VoltageLabel.Text = "---";
-      CurrentLabel.Text = "---";
-      StatusLabel.Text = "---";
-      PeakLabel.Text = "---";
-      AverageLabel.Text = "---";
-      TimeLabel.Text = "---";
+      SamplesValueLabel.Text = "---";
+      DurationValueLabel.Text = "---";
+      PeakValueLabel.Text = "---";
+      AverageValueLabel.Text = "---";
+      MinValueLabel.Text = "---";
+      RmsValueLabel.Text = "---";
       return;
     }
 
-    VoltageLabel.Text = LastVerdictIndex.ToString(
+    SamplesValueLabel.Text = StatSampleCount.ToString(
       "N0",
       CultureInfo.InvariantCulture);
 
-    CurrentLabel.Text = FormatDuration(MetricOne);
-    StatusLabel.Text = FormatCurrent(MetricTwo);
-    PeakLabel.Text = FormatCurrent(MetricThree);
-    AverageLabel.Text = FormatCurrent(MetricFour);
-    TimeLabel.Text = FormatCurrent(MetricFive);
+    DurationValueLabel.Text = FormatDuration(StatDuration);
+    PeakValueLabel.Text = FormatCurrent(StatPeak);
+    AverageValueLabel.Text = FormatCurrent(StatAverage);
+    MinValueLabel.Text = FormatCurrent(StatMin);
+    RmsValueLabel.Text = FormatCurrent(StatRms);
   }
 
   /// <summary>
@@ -258,12 +258,12 @@ public partial class CurrentScopePage : ContentPage
     // These figures come from the last UpdateStatistics run, so it must run before this for them
     // to match the window.
     sb.Append("- SAMPLES  : ").Append(
-      LastVerdictIndex.ToString("N0", CultureInfo.InvariantCulture)).Append('\n');
-    sb.Append("- DURATION : ").Append(FormatDuration(MetricOne)).Append('\n');
-    sb.Append("- PEAK     : ").Append(FormatCurrent(MetricTwo)).Append('\n');
-    sb.Append("- AVG      : ").Append(FormatCurrent(MetricThree)).Append('\n');
-    sb.Append("- MIN      : ").Append(FormatCurrent(MetricFour)).Append('\n');
-    sb.Append("- RMS      : ").Append(FormatCurrent(MetricFive)).Append("\n\n");
+      StatSampleCount.ToString("N0", CultureInfo.InvariantCulture)).Append('\n');
+    sb.Append("- DURATION : ").Append(FormatDuration(StatDuration)).Append('\n');
+    sb.Append("- PEAK     : ").Append(FormatCurrent(StatPeak)).Append('\n');
+    sb.Append("- AVG      : ").Append(FormatCurrent(StatAverage)).Append('\n');
+    sb.Append("- MIN      : ").Append(FormatCurrent(StatMin)).Append('\n');
+    sb.Append("- RMS      : ").Append(FormatCurrent(StatRms)).Append("\n\n");
     sb.Append("BENTUK KASAR (");
     // This count must match the bucket count in BuildSparkline.
     sb.Append(200).Append(

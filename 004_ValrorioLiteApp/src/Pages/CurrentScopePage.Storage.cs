@@ -39,8 +39,8 @@ public partial class CurrentScopePage : ContentPage
         // previous trace is reused.
         LastAnalysisResult = hasil;
         ActiveTrace = recording;
-        // Without a recording (live result), the stroke width falls back to 0.
-        TraceStrokeWidth = recording == null ? 0d : recording.Offset;
+        // Without a recording (live result), the offset falls back to 0.
+        ActiveTraceOffset = recording == null ? 0d : recording.Offset;
         LastSampleTime = double.NaN;
         FirstTraceIndex = -1;
         HasilAnalisa.Setel(hasil.NamaRekaman, hasil.Observasi, hasil.Analisis, hasil.Keadaan);

@@ -145,7 +145,7 @@ namespace Valrorio.Lite.App.Pages
             if (ZoomFactor < 1.0) ZoomFactor = 1.0;
             // Scrolling only means something when the view is stretched past the full width.
             TimeSlider.IsEnabled = ZoomFactor > 1.0001;
-            HintLabel.Text = Bahasa.Translate("REGANG ") + ZoomFactor.ToString("0.0",CultureInfo.InvariantCulture) + "x";
+            StretchLabel.Text = Bahasa.Translate("REGANG ") + ZoomFactor.ToString("0.0",CultureInfo.InvariantCulture) + "x";
             RefreshSweepPlot();
             RefreshCurrentPlot();
         }

@@ -245,21 +245,21 @@ public partial class CurrentScopePage : ContentPage
 
     CaptureTrace ActiveTrace;
 
-    double TraceStrokeWidth;
+    double ActiveTraceOffset;
 
     const string VerdictReleaseKey = "vonis-lepas";
 
-    int LastVerdictIndex;
+    int StatSampleCount;
 
-    double MetricOne;
+    double StatDuration;
 
-    double MetricTwo;
+    double StatPeak;
 
-    double MetricThree;
+    double StatAverage;
 
-    double MetricFour;
+    double StatMin;
 
-    double MetricFive;
+    double StatRms;
 
     const int HistoryLimit = 200;
 
@@ -283,21 +283,21 @@ public partial class CurrentScopePage : ContentPage
 
     Grid LegendGrid;
 
-    Label VoltageLabel;
+    Label SamplesValueLabel;
 
-    Label CurrentLabel;
+    Label DurationValueLabel;
 
-    Label StatusLabel;
+    Label PeakValueLabel;
 
-    Label PeakLabel;
+    Label AverageValueLabel;
 
-    Label AverageLabel;
+    Label MinValueLabel;
 
-    Label TimeLabel;
+    Label RmsValueLabel;
 
-    Label TriggerLabel;
+    Label NowValueLabel;
 
-    Label HintLabel;
+    Label StretchLabel;
 
     Slider ZoomSlider;
 
