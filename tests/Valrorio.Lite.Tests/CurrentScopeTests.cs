@@ -342,7 +342,7 @@ public class CurrentScopeTests
             Assert.True(host.Tunggu("VONIS CEPAT TERSIMPAN", dari), host.Teks[dari..]);
         }
         // The next start empties the cache of opened captures the first time it opens one (once per process).
-        Tulis(null!, "SharedLabel", null);
+        Tulis(null!, "CacheFolder", null);
         using (var host = BukaRekaman(csv))
         {
             int dari = host.Ketik("tap JURNAL");

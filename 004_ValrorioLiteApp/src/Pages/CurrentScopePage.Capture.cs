@@ -64,7 +64,7 @@ public partial class CurrentScopePage : ContentPage
     {
         ResetCapture();
         IsFrozen = false;
-        IsBannerShown = false;
+        IsAnalysisScheduled = false;
         ToneMode = "none";
     }
 

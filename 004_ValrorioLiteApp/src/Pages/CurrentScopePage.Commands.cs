@@ -169,14 +169,14 @@ public partial class CurrentScopePage : ContentPage
     {
         // Guards against re-entry while a save is in progress; the flag is reset in finally, even
         // on failure.
-        if (IsRecordingOnScreen) return;
-        IsRecordingOnScreen = true;
+        if (IsSaving) return;
+        IsSaving = true;
         try
         {
             await SaveSealedCaptureAsync(false);
         }
         catch (Exception ex) { SetStatusMessage(Bahasa.Translate("SIMPAN GAGAL — ") + ex.Message); }
-        finally { IsRecordingOnScreen = false; }
+        finally { IsSaving = false; }
     }
     private async void OnOpenVerdictClicked(object? sender, EventArgs e)
     {

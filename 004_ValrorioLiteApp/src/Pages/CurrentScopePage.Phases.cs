@@ -10,11 +10,11 @@ public partial class CurrentScopePage : ContentPage
 {
     private void RebuildSegmentList(JalankanAnalisa.Hasil hasil)
     {
-        if (FooterStack == null)
+        if (SegmentStack == null)
         {
             return;
         }
-        FooterStack.Children.Clear();
+        SegmentStack.Children.Clear();
         LegendGrids.Clear();
         // The selection is cleared because the old row positions no longer match the rebuilt list.
         LastTraceIndex = -1;
@@ -28,10 +28,10 @@ public partial class CurrentScopePage : ContentPage
         }
         if (jumlahSegmen == 0)
         {
-            FooterStack.Children.Add(CreateInfoLabel(Bahasa.Translate("belum ada rekaman yang dianalisa")));
+            SegmentStack.Children.Add(CreateInfoLabel(Bahasa.Translate("belum ada rekaman yang dianalisa")));
             return;
         }
-        FooterStack.Children.Add(CreateInfoLabel(
+        SegmentStack.Children.Add(CreateInfoLabel(
             "#".PadLeft(3) + "  " + WaveSegment.DescribeHeader()));
         for (int indeks = 0; indeks < jumlahSegmen; indeks++)
         {
@@ -62,7 +62,7 @@ public partial class CurrentScopePage : ContentPage
             // LegendGrids is indexed in the same order as the segments, which lets
             // RefreshSegmentHighlights compare the row index with LastTraceIndex.
             LegendGrids.Add(row);
-            FooterStack.Children.Add(row);
+            SegmentStack.Children.Add(row);
         }
         RefreshSegmentHighlights();
     }
@@ -396,14 +396,14 @@ public partial class CurrentScopePage : ContentPage
 
     private void OnSegmentsToggled(object sender, EventArgs e)
     {
-        IsSavingReport = !IsSavingReport;
-        if (FooterStack != null)
+        AreSegmentsShown = !AreSegmentsShown;
+        if (SegmentStack != null)
         {
-            FooterStack.IsVisible = IsSavingReport;
+            SegmentStack.IsVisible = AreSegmentsShown;
         }
-        if (FooterLabel != null)
+        if (SegmentsToggleLabel != null)
         {
-            FooterLabel.Text = IsSavingReport ? "▾" : "▸";
+            SegmentsToggleLabel.Text = AreSegmentsShown ? "▾" : "▸";
         }
     }
 
@@ -516,7 +516,7 @@ public partial class CurrentScopePage : ContentPage
 
     private void SetVerdictMode(bool tampilkanSemuaPola)
     {
-        IsLoadingProfile = tampilkanSemuaPola;
+        IsPhaseMode = tampilkanSemuaPola;
         UpdateVerdictButtons();
         JalankanAnalisa.Hasil hasil = LastAnalysisResult;
         // When there is no result, or no recording was offset, the plot is refreshed here;
@@ -529,8 +529,8 @@ public partial class CurrentScopePage : ContentPage
 
     private void UpdateVerdictButtons()
     {
-        SetButtonActive(ResetButton, !IsLoadingProfile);
-        SetButtonActive(ZeroButton, IsLoadingProfile);
+        SetButtonActive(SegmentModeButton, !IsPhaseMode);
+        SetButtonActive(PhaseModeButton, IsPhaseMode);
     }
 
     private static void SetButtonActive(Button tombol, bool aktif)
@@ -546,7 +546,7 @@ public partial class CurrentScopePage : ContentPage
     private PhaseBand[] GetBandsForMode(JalankanAnalisa.Hasil hasil)
     {
         // The segment ranges are used unless the full phase view has been switched on.
-        if (!IsLoadingProfile)
+        if (!IsPhaseMode)
         {
             return BuildSegmentRanges(hasil);
         }

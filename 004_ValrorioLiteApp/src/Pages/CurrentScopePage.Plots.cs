@@ -104,7 +104,7 @@ public partial class CurrentScopePage : ContentPage
         TimeSelector = new DomainUpDown();
         ZoomSelector = new DomainUpDown();
         ScaleSelector = new DomainUpDown();
-        RunButton = CreateButton("PLAY", false);
+        PlayButton = CreateButton("PLAY", false);
         ManualScaleCheck = new KotakCentang { Teks = Bahasa.Translate("SKALA TETAP") };
         SaveButton = CreateButton("SAVE", false);
         ExportButton = CreateButton("EXPORT CSV", false);
@@ -114,13 +114,13 @@ public partial class CurrentScopePage : ContentPage
         buka.Clicked += OnOpenCsvClicked;
         AutoScaleCheck = new KotakCentang { Teks = Bahasa.Translate("TAMPILKAN SEMUA") };
         TraceList = new CollectionView { ItemTemplate = new DataTemplate(BuildContent), HeightRequest = 110 };
-        ResetButton = CreateButton(Bahasa.Translate("SEGMEN"), true);
-        ZeroButton = CreateButton(Bahasa.Translate("FASE"), false);
+        SegmentModeButton = CreateButton(Bahasa.Translate("SEGMEN"), true);
+        PhaseModeButton = CreateButton(Bahasa.Translate("FASE"), false);
         LegendLabel = SmallLabel("▾", LabelFontSize);
         ResultStack = new VerticalStackLayout { Spacing = 2 };
         NoteLabel = SmallLabel(Bahasa.Translate("SEGMEN"), LabelFontSize);
-        FooterLabel = SmallLabel("▸", LabelFontSize);
-        FooterStack = new VerticalStackLayout { Spacing = 1, IsVisible = false };
+        SegmentsToggleLabel = SmallLabel("▸", LabelFontSize);
+        SegmentStack = new VerticalStackLayout { Spacing = 1, IsVisible = false };
         ModeStack = new VerticalStackLayout { Spacing = 4, IsVisible = false };
 
         // SAMPLES to RMS pair with the labels ShowStatistics fills; NOW shows the live reading.
@@ -157,7 +157,7 @@ public partial class CurrentScopePage : ContentPage
         tapRingkasan.Tapped += OnSummaryToggled;
         ringkasan.GestureRecognizers.Add(tapRingkasan);
         var segmen = new HorizontalStackLayout { Spacing = 4 };
-        segmen.Add(FooterLabel);
+        segmen.Add(SegmentsToggleLabel);
         segmen.Add(NoteLabel);
         var tapSegmen = new TapGestureRecognizer();
         tapSegmen.Tapped += OnSegmentsToggled;
@@ -167,9 +167,9 @@ public partial class CurrentScopePage : ContentPage
         foreach (View v in new View[]
         {
             RunToggleButton, ModeToggle, TimeSelector, ZoomSelector, ManualScaleCheck, LegendGrid,
-            Row(SaveButton, ExportButton), Row(buka, ClearButton), Row(RunButton, ScaleSelector),
+            Row(SaveButton, ExportButton), Row(buka, ClearButton), Row(PlayButton, ScaleSelector),
             AutoScaleCheck, TraceList, Row(ReportButton, ai), Row(vonis, jurnal), ModeStack,
-            Row(ResetButton, ZeroButton), ringkasan, ResultStack, segmen, FooterStack,
+            Row(SegmentModeButton, PhaseModeButton), ringkasan, ResultStack, segmen, SegmentStack,
         })
             LeftStack.Add(v);
         return LeftStack;
@@ -224,13 +224,13 @@ public partial class CurrentScopePage : ContentPage
         TraceList.IsVisible = false;
         ZoomSlider.ValueChanged += OnStretchSliderChanged;
         TimeSlider.ValueChanged += OnScrollSliderChanged;
-        RunButton.Clicked += OnPlayClicked;
+        PlayButton.Clicked += OnPlayClicked;
         SaveButton.Clicked += OnSaveClicked;
         ExportButton.Clicked += OnExportCsvClicked;
         ClearButton.Clicked += OnClearClicked;
         ReportButton.Clicked += OnOpenResultClicked;
-        ResetButton.Clicked += OnVerdictModeOff;
-        ZeroButton.Clicked += OnVerdictModeOn;
+        SegmentModeButton.Clicked += OnVerdictModeOff;
+        PhaseModeButton.Clicked += OnVerdictModeOn;
         UpdateVerdictButtons();
     }
 

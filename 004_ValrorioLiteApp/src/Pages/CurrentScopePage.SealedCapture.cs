@@ -66,15 +66,15 @@ public partial class CurrentScopePage : ContentPage
     /// </summary>
     private async Task<IDisposable> OpenSessionAsync(string busyMessage)
     {
-        if (TraceView == null)
+        if (BusyOverlay == null)
         {
             return null;
         }
-        TraceView.Mulai(busyMessage);
+        BusyOverlay.Mulai(busyMessage);
         // The short delay gives the UI a chance to draw the busy message before the synchronous
         // file write blocks the thread.
         await Task.Delay(48);
-        return new BusyIndicatorScope(TraceView);
+        return new BusyIndicatorScope(BusyOverlay);
     }
 
     /// <summary>
@@ -158,7 +158,7 @@ public partial class CurrentScopePage : ContentPage
             try
             {
                 WriteAnalysisMarkdown(clipboardText, captureFolder);
-                ShownTitle = clipboardText;
+                LastAiAnswer = clipboardText;
             }
             catch (Exception e)
             {

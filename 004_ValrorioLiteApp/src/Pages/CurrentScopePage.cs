@@ -187,9 +187,9 @@ namespace Valrorio.Lite.App.Pages
             // first tick.
             if (TimeSlider.Value >= 0.999) TimeSlider.Value = 0;
             IsPlaying = true;
-            RunButton.Text = "STOP";
-            RunButton.BackgroundColor = Theme.Current.AccentDeep;
-            RunButton.TextColor = Theme.Current.TextPrimary;
+            PlayButton.Text = "STOP";
+            PlayButton.BackgroundColor = Theme.Current.AccentDeep;
+            PlayButton.TextColor = Theme.Current.TextPrimary;
             TimeSlider.IsEnabled = false;
             // The timer and its Tick handler are created only once, so repeated PLAY clicks never
             // attach the handler twice.
@@ -238,9 +238,9 @@ namespace Valrorio.Lite.App.Pages
             IsPlaying = false;
             if (PaintTimer != null)
                 PaintTimer.Stop();
-            RunButton.Text = "PLAY";
-            RunButton.BackgroundColor = Theme.Current.Control;
-            RunButton.TextColor = Theme.Current.TextPrimary;
+            PlayButton.Text = "PLAY";
+            PlayButton.BackgroundColor = Theme.Current.Control;
+            PlayButton.TextColor = Theme.Current.TextPrimary;
             TimeSlider.IsEnabled = ZoomFactor > 1.0001;
             if (!string.IsNullOrEmpty(warta))
                 SetStatusMessage(warta);
@@ -417,7 +417,7 @@ namespace Valrorio.Lite.App.Pages
                             RenderSegments(jejak, kiri, kanan);
                             // Phase anchors go only on the active trace, and not when the last
                             // result is a short pattern, where boot phases do not apply.
-                            if (IsLoadingProfile && jejak == ActiveTrace && (LastAnalysisResult == null || !PmicDiagram.BootReport.IsShortPattern(LastAnalysisResult.Pola))) PlotPhaseAnchors(jejak);
+                            if (IsPhaseMode && jejak == ActiveTrace && (LastAnalysisResult == null || !PmicDiagram.BootReport.IsShortPattern(LastAnalysisResult.Pola))) PlotPhaseAnchors(jejak);
                         }
                         else
                         {
@@ -512,7 +512,7 @@ namespace Valrorio.Lite.App.Pages
                 garis.Color = band.Tint;
                 // The band that matches FirstTraceIndex is drawn thicker, so the highlighted phase
                 // stands out.
-                garis.LineWidth = (IsLoadingProfile && FirstTraceIndex >= 0 && band.Caption == PhaseLabel(FirstTraceIndex))
+                garis.LineWidth = (IsPhaseMode && FirstTraceIndex >= 0 && band.Caption == PhaseLabel(FirstTraceIndex))
                     ? 2.5f : 1.5f;
                 garis.MarkerSize = 0;
             }
@@ -603,7 +603,7 @@ namespace Valrorio.Lite.App.Pages
         {
             // The static path is cached, so the folder is emptied only on the first successful
             // call in the process. After a failure it stays null and the next call tries again.
-            if (SharedLabel != null) return SharedLabel;
+            if (CacheFolder != null) return CacheFolder;
             try
             {
                 string folder = Path.Combine(FileSystem.CacheDirectory, "rekaman-dibuka");
@@ -614,13 +614,13 @@ namespace Valrorio.Lite.App.Pages
                         try { File.Delete(berkas); } catch { }
                 else
                     Directory.CreateDirectory(folder);
-                SharedLabel = folder;
+                CacheFolder = folder;
             }
             catch
             {
-                SharedLabel = null;
+                CacheFolder = null;
             }
-            return SharedLabel;
+            return CacheFolder;
         }
 
         private static string SaveCaptureBytes(string nama, byte[] isi)
@@ -633,7 +633,7 @@ namespace Valrorio.Lite.App.Pages
                 // The counter prefix keeps two opened files with the same name from overwriting
                 // each other. For example, the 7th save of "a.csv" becomes "007-a.csv". The
                 // counter is bumped even if the write then fails.
-                SharedCounter++;
+                CaptureFileCounter++;
                 string namaAman = nama == null ? "rekaman" : nama;
                 char[] terlarang = Path.GetInvalidFileNameChars();
                 // Characters that the file system rejects are replaced with '_', so a name taken
@@ -641,7 +641,7 @@ namespace Valrorio.Lite.App.Pages
                 for (int x = 0; x < terlarang.Length; x++)
                     namaAman = namaAman.Replace(terlarang[x], '_');
                 string jalur = Path.Combine(folder,
-                    SharedCounter.ToString("D3", CultureInfo.InvariantCulture) + "-" + namaAman);
+                    CaptureFileCounter.ToString("D3", CultureInfo.InvariantCulture) + "-" + namaAman);
                 File.WriteAllBytes(jalur, isi);
                 return jalur;
             }
@@ -662,13 +662,13 @@ namespace Valrorio.Lite.App.Pages
 
         private void MaybeScheduleAnalysis()
         {
-            if (IsBannerShown) return;
+            if (IsAnalysisScheduled) return;
             if (ToneMode != "none") return;
             if (IsSequenceActive) return;
-            // At least two samples are needed before analysis is scheduled. IsBannerShown keeps it
+            // At least two samples are needed before analysis is scheduled. IsAnalysisScheduled keeps it
             // to one scheduling.
             if (RecordedCountA < 2) return;
-            IsBannerShown = true;
+            IsAnalysisScheduled = true;
             Dispatcher.Dispatch(StartAnalysis);
         }
 

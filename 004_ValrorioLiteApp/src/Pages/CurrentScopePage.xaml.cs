@@ -163,7 +163,7 @@ public partial class CurrentScopePage : ContentPage
 
     double ManualScale;
 
-    TiraiSibuk TraceView;
+    TiraiSibuk BusyOverlay;
 
     int TickCounter;
 
@@ -173,7 +173,7 @@ public partial class CurrentScopePage : ContentPage
 
     int SweepStepCount;
 
-    bool IsRecordingOnScreen;
+    bool IsSaving;
 
     const int MaxHistory = 60;
 
@@ -191,7 +191,7 @@ public partial class CurrentScopePage : ContentPage
 
     const int ItemSpacing = 24;
 
-    string ShownTitle;
+    string LastAiAnswer;
 
     const int FastBufferCapacity = 1600;
 
@@ -227,21 +227,21 @@ public partial class CurrentScopePage : ContentPage
 
     const double ReportWidth = 560d;
 
-    static string SharedLabel;
+    static string CacheFolder;
 
-    static int SharedCounter;
+    static int CaptureFileCounter;
 
     const string RecordingBannerText = "RECORDING ON SCREEN";
 
-    bool IsBannerShown;
+    bool IsAnalysisScheduled;
 
     JalankanAnalisa.Hasil LastAnalysisResult;
 
     const double LabelFontSize = 12d;
 
-    bool IsSavingReport;
+    bool AreSegmentsShown;
 
-    bool IsLoadingProfile;
+    bool IsPhaseMode;
 
     CaptureTrace ActiveTrace;
 
@@ -305,7 +305,7 @@ public partial class CurrentScopePage : ContentPage
 
     Slider TimeSlider;
 
-    Button RunButton;
+    Button PlayButton;
 
     DomainUpDown ScaleSelector;
 
@@ -389,9 +389,9 @@ public partial class CurrentScopePage : ContentPage
 
     Label ProbeLabel;
 
-    Button ResetButton;
+    Button SegmentModeButton;
 
-    Button ZeroButton;
+    Button PhaseModeButton;
 
     VerticalStackLayout ModeStack;
 
@@ -401,9 +401,9 @@ public partial class CurrentScopePage : ContentPage
 
     Label NoteLabel;
 
-    Label FooterLabel;
+    Label SegmentsToggleLabel;
 
-    VerticalStackLayout FooterStack;
+    VerticalStackLayout SegmentStack;
 
 
 
@@ -761,13 +761,13 @@ public partial class CurrentScopePage : ContentPage
         IsPageVisible = true;
 
         // The overlay is added to the plot host only once, on the first appearance.
-        if (TraceView == null && PlotHost != null)
+        if (BusyOverlay == null && PlotHost != null)
 
         {
 
-            TraceView = new TiraiSibuk("CurrentScope.Plot");
+            BusyOverlay = new TiraiSibuk("CurrentScope.Plot");
 
-            PlotHost.Add(TraceView);
+            PlotHost.Add(BusyOverlay);
 
         }
 
