@@ -200,8 +200,8 @@ public class PohonRailTests
         Assert.Same(papan, tab.BoardPainter.Board);
 
         // A typed part of a net name offers the net, its row showing the name.
-        Medan<Entry>(page, "flagEntry").Text = "vb";
-        var daftar = Medan<CollectionView>(page, "flagList");
+        Medan<Entry>(page, "netSearchEntry").Text = "vb";
+        var daftar = Medan<CollectionView>(page, "netSearchList");
         var baris = (Label)daftar.ItemTemplate.CreateContent();
         baris.BindingContext = daftar.ItemsSource.Cast<object>().Single();
         Assert.Equal("VBAT", baris.Text);

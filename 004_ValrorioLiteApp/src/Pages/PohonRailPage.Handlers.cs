@@ -31,18 +31,18 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
                 BuildPopup();
             }
             // Meter pages are created on first use and then reused for later openings.
-            if (isDiodeMode && firstPage == null)
+            if (isDiodeMode && diodeMeterPage == null)
             {
-                firstPage = new PasiveMethodPage(services.GetRequiredService<ProbeService>(), services.GetRequiredService<ProbeReferenceCatalog>());
-                SubscribeContentHeight(firstPage);
+                diodeMeterPage = new PasiveMethodPage(services.GetRequiredService<ProbeService>(), services.GetRequiredService<ProbeReferenceCatalog>());
+                SubscribeContentHeight(diodeMeterPage);
             }
-            if (!isDiodeMode && secondPage == null)
+            if (!isDiodeMode && voltMeterPage == null)
             {
-                secondPage = new ActiveMethodPage(services.GetRequiredService<ProbeService>(), services.GetRequiredService<ProbeReferenceCatalog>());
-                SubscribeContentHeight(secondPage);
+                voltMeterPage = new ActiveMethodPage(services.GetRequiredService<ProbeService>(), services.GetRequiredService<ProbeReferenceCatalog>());
+                SubscribeContentHeight(voltMeterPage);
             }
-            ContentPage page = isDiodeMode ? firstPage : secondPage;
-            thirdPage = page;
+            ContentPage page = isDiodeMode ? diodeMeterPage : voltMeterPage;
+            meterPage = page;
             previewView = page.Content;
             // The view is detached from its page before being placed in the popup, because a view
             // can only have one parent.
@@ -51,7 +51,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             previewLabel.Text = isDiodeMode ? "DIODE MODE" : "VOLT METER";
             OnContentHeightChanged(page);
             infoPanel.IsVisible = true;
-            NotifyAppearing(thirdPage);
+            NotifyAppearing(meterPage);
             StartHoverTimer();
         }
         catch (Exception ex)

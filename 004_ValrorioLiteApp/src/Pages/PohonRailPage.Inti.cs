@@ -68,7 +68,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private readonly List<ItemEntry> guideItemList = new();
     private readonly ObservableCollection<PinKonektivitasItem> pinRows = new();
     private readonly List<PinKonektivitasItem> allPins = new();
-    private readonly List<NetInfo> flagNetInfos = new();
+    private readonly List<NetInfo> netSearchResults = new();
     private readonly SemaphoreSlim loadGate = new(1, 1);
     private static readonly Regex connectorPattern = new("(?i)(konektor|connector|\\bbtb\\b|\\bfpc\\b)");
     private static readonly Regex rowSuffixPattern = new("\\s*\\(\\d+\\)$");
@@ -83,9 +83,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private GuideCache.GuideBundle guideBundle;
     // Nothing in this build assigns the analyzer host; every use is guarded by a null check.
     private dynamic analyzerHost;
-    private ContentPage thirdPage;
-    private PasiveMethodPage firstPage;
-    private ActiveMethodPage secondPage;
+    private ContentPage meterPage;
+    private PasiveMethodPage diodeMeterPage;
+    private ActiveMethodPage voltMeterPage;
     private Window detachedWindow;
     private IDispatcherTimer animationTimer, blinkTimer, flowTimer, diagramTimer, previewTimer;
     private global::PmicDiagram.PmicPanel pmicPanel, rfPmicPanel, uiPmicPanel;
@@ -106,7 +106,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private Button allNetsButton, powerTabButton, transceiverTabButton, uiTabButton;
     private Button[] chipButtons;
     private readonly CollectionView componentList = new(), guideList = new();
-    private CollectionView pinList, flagList;
+    private CollectionView pinList, netSearchList;
     private readonly ProgressBar loadProgress = new(), guideProgress = new();
     private ProgressBar loadingProgress, loadingBar;
     private ActivityIndicator loadingIndicator;
@@ -119,16 +119,16 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private HorizontalStackLayout componentStack, scrollStack, detailStack;
     private VerticalStackLayout contentStack, currentView;
     private readonly Entry guideSearchEntry = new();
-    private Entry flagEntry;
+    private Entry netSearchEntry;
     private ColumnDefinition leftColumn, gripColumn, measureColumn, footerLeftColumn, footerRightColumn, guideSideColumn, guideColumn, detailColumn, stageColumn, contentColumn, schematicColumn;
     private RowDefinition detailRow, manifestRow;
     private ContentView previewContent, detailContentView, detailHost;
     private Button schematicToggle;
     private View previewView, powerSectionView, rfSectionView, uiSectionView, sourceTabBar, boardCanvas, boardContent, boardLayout, contentHost, measurePanel, sideSplitter, statusPanel,
-        handlePanelView, collapsedPanel;
+        handlePanelView, boardDivider;
     private ScrollView pinnedScroller, chipScroll;
     private WebView infoWebView;
-    private KnowledgeTab currentKnowledgeTab, activeKnowledgeTab, infoTab, blockCardTab, schematicTab, netCategoryTab, powerFlowTab, guideKnowledgeTab, pmicKnowledgeTab;
+    private KnowledgeTab railTab, netTableTab, infoTab, blockCardTab, schematicTab, netCategoryTab, powerFlowTab, guideKnowledgeTab, pmicKnowledgeTab;
     private int generation;
     private bool waveDijeda;
     private View waveContent;
@@ -338,12 +338,12 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         papanDanSkema.ColumnDefinitions.Add(stageColumn); papanDanSkema.ColumnDefinitions.Add(contentColumn); papanDanSkema.ColumnDefinitions.Add(schematicColumn);
         stagePanelGrid = new Grid { IsVisible = false, BackgroundColor = Theme.Current.Surface };
         stagePanelGrid.Add(new ScrollView { Content = stageStack });
-        collapsedPanel = new BoxView { Color = Theme.Current.SurfaceStroke, WidthRequest = 1, HorizontalOptions = LayoutOptions.End, IsVisible = false };
+        boardDivider = new BoxView { Color = Theme.Current.SurfaceStroke, WidthRequest = 1, HorizontalOptions = LayoutOptions.End, IsVisible = false };
         infoWebView = new WebView { IsVisible = true };
         blockMapGrid = new Grid { IsVisible = false, Children = { infoWebView } };
         papanDanSkema.Add(stagePanelGrid, 0, 0);
         papanDanSkema.Add(boardContainer, 1, 0);
-        papanDanSkema.Add(collapsedPanel, 1, 0);
+        papanDanSkema.Add(boardDivider, 1, 0);
         papanDanSkema.Add(BuildContentPanel(), 2, 0);
         papanDanSkema.Add(blockMapGrid, 2, 0);
         boardSchematicGrid = papanDanSkema;

@@ -561,7 +561,7 @@ public sealed partial class PohonRailPage : ContentPage,
 
     private View BuildNetSearch()
     {
-        flagEntry = new Entry
+        netSearchEntry = new Entry
         {
             Placeholder = Bahasa.Translate("Cari netname…"),
             FontSize = 12,
@@ -571,9 +571,9 @@ public sealed partial class PohonRailPage : ContentPage,
             BackgroundColor = Theme.ThemeColors.PageBg,
             ClearButtonVisibility = ClearButtonVisibility.WhileEditing
         };
-        flagEntry.TextChanged += OnNetSearchTextChanged;
-        flagEntry.Completed += OnSearchCompleted;
-        flagList = new CollectionView
+        netSearchEntry.TextChanged += OnNetSearchTextChanged;
+        netSearchEntry.Completed += OnSearchCompleted;
+        netSearchList = new CollectionView
         {
             SelectionMode = SelectionMode.Single,
             MaximumHeightRequest = 180,
@@ -590,10 +590,10 @@ public sealed partial class PohonRailPage : ContentPage,
                 return optionLabel;
             })
         };
-        flagList.SelectionChanged += SelectNetFromList;
+        netSearchList.SelectionChanged += SelectNetFromList;
         VerticalStackLayout searchStack = new VerticalStackLayout { Spacing = 2 };
-        searchStack.Add(flagEntry);
-        searchStack.Add(flagList);
+        searchStack.Add(netSearchEntry);
+        searchStack.Add(netSearchList);
         return searchStack;
     }
 
@@ -602,7 +602,7 @@ public sealed partial class PohonRailPage : ContentPage,
         TextChangedEventArgs e)
     {
         string query = (e.NewTextValue ?? "").Trim();
-        flagNetInfos.Clear();
+        netSearchResults.Clear();
         if (boardData != null
             && query.Length > 0)
         {
@@ -648,45 +648,45 @@ public sealed partial class PohonRailPage : ContentPage,
                 });
             for (int i = 0; i < candidates.Count && i < 30; i++)
             {
-                flagNetInfos.Add(candidates[i].Net);
+                netSearchResults.Add(candidates[i].Net);
             }
         }
-        flagList.SelectedItem = null;
+        netSearchList.SelectedItem = null;
         // Setting the source to null and then to a new copy makes the list rebind even when the
-        // count is unchanged. The copy is not altered when flagNetInfos is cleared on the next
+        // count is unchanged. The copy is not altered when netSearchResults is cleared on the next
         // keystroke.
-        flagList.ItemsSource = null;
-        flagList.ItemsSource = flagNetInfos.Count > 0
-            ? new List<NetInfo>(flagNetInfos)
+        netSearchList.ItemsSource = null;
+        netSearchList.ItemsSource = netSearchResults.Count > 0
+            ? new List<NetInfo>(netSearchResults)
             : null;
-        flagList.IsVisible = flagNetInfos.Count > 0;
+        netSearchList.IsVisible = netSearchResults.Count > 0;
     }
 
     private void OnSearchCompleted(
         object sender,
         EventArgs e)
     {
-        string query = (flagEntry.Text ?? "").Trim();
+        string query = (netSearchEntry.Text ?? "").Trim();
         if (query.Length == 0)
         {
             return;
         }
         // Enter picks the top-ranked match. With no match, the typed text goes to the net panel as
         // it is.
-        if (flagNetInfos.Count > 0)
+        if (netSearchResults.Count > 0)
         {
-            this.SelectSearchedNet(flagNetInfos[0]);
+            this.SelectSearchedNet(netSearchResults[0]);
             return;
         }
 
-        flagList.IsVisible = false;
+        netSearchList.IsVisible = false;
         UpdateNetPanel(query);
     }
 
     private void SelectSearchedNet(NetInfo net)
     {
-        flagList.IsVisible = false;
-        flagEntry.Unfocus();
+        netSearchList.IsVisible = false;
+        netSearchEntry.Unfocus();
         Pad firstPad = null;
         // Only the first pad the net enumerates is selected and fitted to view. A net with no pads
         // updates the net panel alone.

@@ -91,7 +91,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         }
         // The rail margin tracks the 260-pixel detail column so the rail does not sit under it.
         this.UpdateRailMargin(showDetail ? 260 : 0);
-        this.collapsedPanel.IsVisible = !showDetail;
+        this.boardDivider.IsVisible = !showDetail;
         this.contentPanelGrid.IsVisible = !showDetail && !showBlockMap;
         if (this.stagePanelGrid != null)
         {
@@ -113,7 +113,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         this.stageColumn.Width = new GridLength(0);
         this.schematicColumn.Width = new GridLength(0);
         this.UpdateRailMargin(0);
-        this.collapsedPanel.IsVisible = false;
+        this.boardDivider.IsVisible = false;
         this.contentPanelGrid.IsVisible = false;
         if (this.stagePanelGrid != null)
         {

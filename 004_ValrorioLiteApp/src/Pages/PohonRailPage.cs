@@ -139,7 +139,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
     }
     View BuildBoardListTab()
     {
-        currentKnowledgeTab = new Valrorio.Lite.App.Multilayer.KnowledgeTab
+        railTab = new Valrorio.Lite.App.Multilayer.KnowledgeTab
             {
                 Teks = "Board List",
                 Ikon = "list",
@@ -156,7 +156,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
             Stroke = new SolidColorBrush(Theme.Current.SurfaceStroke),
             StrokeThickness = 1,
             StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = new CornerRadius(0, 8, 0, 8) },
-            Content = currentKnowledgeTab
+            Content = railTab
         };
         var tap = new TapGestureRecognizer();
         tap.Tapped += OnToggleTapped;
@@ -186,11 +186,11 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
             currentView = stack;
             return stack;
         }
-        return Valrorio.Lite.App.Controls.HandlePanel.Buat("Rail", isLeftPanelOpen, true, ToggleLeftPanel, out currentKnowledgeTab, "list", 126);
+        return Valrorio.Lite.App.Controls.HandlePanel.Buat("Rail", isLeftPanelOpen, true, ToggleLeftPanel, out railTab, "list", 126);
     }
     View BuildNetTable()
     {
-        panelView = Valrorio.Lite.App.Controls.HandlePanel.Buat("Net Table", isNetTableOpen, false, ToggleNetTable, out activeKnowledgeTab, "list", 126);
+        panelView = Valrorio.Lite.App.Controls.HandlePanel.Buat("Net Table", isNetTableOpen, false, ToggleNetTable, out netTableTab, "list", 126);
         panelView.VerticalOptions = LayoutOptions.Start;
         panelView.Margin = new Thickness(0, 138, 0, 0);
         return panelView;
@@ -202,7 +202,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
         if (measurePanel is not null) measurePanel.IsVisible = on;
         RequestLayoutRefresh();
         actionButton.Text = on ? "»" : "«";
-        if (activeKnowledgeTab is not null) activeKnowledgeTab.On = on;
+        if (netTableTab is not null) netTableTab.On = on;
     }
     void RequestLayoutRefresh()
     {
@@ -222,7 +222,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
         if (leftPanel is not null) leftPanel.IsVisible = on;
         RequestLayoutRefresh();
         backButton.Text = on ? "«" : "»";
-        if (currentKnowledgeTab is not null) currentKnowledgeTab.On = on;
+        if (railTab is not null) railTab.On = on;
     }
     void SetMode(int m)
     {
@@ -262,22 +262,22 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
     /// </summary>
     public bool JedaSiap()
     {
-        var j = thirdPage as Services.IJedaSiap;
+        var j = meterPage as Services.IJedaSiap;
         return j == null || j.JedaSiap();
     }
     public string JedaMenunggu()
     {
-        var j = thirdPage as Services.IJedaSiap;
+        var j = meterPage as Services.IJedaSiap;
         return j != null ? j.JedaMenunggu() : "";
     }
     public int PeriodeDituntutUs()
     {
-        var j = thirdPage as Services.IJedaSiap;
+        var j = meterPage as Services.IJedaSiap;
         return j != null ? j.PeriodeDituntutUs() : 0;
     }
     public bool TegakkanKonfigurasi()
     {
-        var j = thirdPage as Services.IJedaSiap;
+        var j = meterPage as Services.IJedaSiap;
         return j != null && j.TegakkanKonfigurasi();
     }
     void BuildPopup()
@@ -328,7 +328,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
         boardContainer.Add(infoPanel);
     }
     void HidePopup()
-    { StopHoverTimer(); if (infoPanel is not null) infoPanel.IsVisible = false; if (thirdPage is null) { ResumeScope(); return; } NotifyDisappearing(thirdPage); if (previewContent is not null) previewContent.Content = null; if (previewView is not null) { thirdPage.Content = previewView; previewView = null; } thirdPage = null; ResumeScope(); }
+    { StopHoverTimer(); if (infoPanel is not null) infoPanel.IsVisible = false; if (meterPage is null) { ResumeScope(); return; } NotifyDisappearing(meterPage); if (previewContent is not null) previewContent.Content = null; if (previewView is not null) { meterPage.Content = previewView; previewView = null; } meterPage = null; ResumeScope(); }
     void SubscribeContentHeight(Microsoft.Maui.Controls.ContentPage p)
     {
         if (p is not (MemoryMeterPage m)) return;
@@ -449,7 +449,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
     void AdvanceToNextRow()
     {
         // Continuity mode and a NaN result both stop the advance. The last row never advances.
-        if (thirdPage is MemoryMeterPage m && m.Continuity) return;
+        if (meterPage is MemoryMeterPage m && m.Continuity) return;
         if (infoPanel is null || !infoPanel.IsVisible) return;
         if (netRef is null) return;
         var np = Valrorio.Lite.App.Analysis.SetNetPapan.Di(0);
