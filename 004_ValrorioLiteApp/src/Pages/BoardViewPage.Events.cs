@@ -83,7 +83,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
     internal static string ToDisplayText(string text) => NormalizeLookupKey(text);
 
-    void RaiseRefresh() => OnPanelToggled(this, EventArgs.Empty);
+    void OnSchematicHandleTapped() => ToggleSchematicPanel(this, EventArgs.Empty);
 
     void OnAnimationTick(object? sender, EventArgs e) => RotateTick();
 

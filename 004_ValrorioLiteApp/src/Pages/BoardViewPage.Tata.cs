@@ -209,8 +209,8 @@ public partial class BoardViewPage
         boardGrid.Add(menuBorder, 0, 2);
 
         // ---- panel skema (kiri), lebarnya diseret lewat pegangan ----
-        Tombol(schematicTabButton, "SCHEMATIC", OnTabSwitched);
-        Tombol(helpTabButton, "HELP", OnTabSwitched);
+        Tombol(schematicTabButton, "SCHEMATIC", OnSchematicTabClicked);
+        Tombol(helpTabButton, "HELP", OnSchematicTabClicked);
         schematicTabButton.BackgroundColor = helpTabButton.BackgroundColor = Colors.Transparent;
         schematicWebView.Navigating += OnWebNavigating;
         schematicWebView.Navigated += OnWebNavigated;
@@ -239,7 +239,7 @@ public partial class BoardViewPage
         schematicResizeHandle.Color = Theme.Current.SurfaceStroke;
         schematicResizeHandle.IsVisible = false;
         var pegangan = new PanGestureRecognizer();
-        pegangan.PanUpdated += OnPanUpdated;
+        pegangan.PanUpdated += OnSchematicHandleDragged;
         schematicResizeHandle.GestureRecognizers.Add(pegangan);
 
         // ---- panel rel: daftar net solusi ----

@@ -235,7 +235,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         SetStatusText($"\"{teks}\" was not found on this board.");
     }
 
-    void OnPanUpdated(object sender, PanUpdatedEventArgs e)
+    void OnSchematicHandleDragged(object sender, PanUpdatedEventArgs e)
     {
         if (e.StatusType == GestureStatus.Started)
         {
@@ -581,10 +581,10 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     void CreateHandlePanel()
     {
         boardHost.Content = HandlePanel.Buat(
-            "Schematic", schematicBorder.IsVisible, true, RaiseRefresh, out knowledgeTab, "schematic", 126d);
+            "Schematic", schematicBorder.IsVisible, true, OnSchematicHandleTapped, out knowledgeTab, "schematic", 126d);
     }
 
-    void OnPanelToggled(object sender, EventArgs e)
+    void ToggleSchematicPanel(object sender, EventArgs e)
     {
         Bunyi.TabBerpindah();
         schematicBorder.IsVisible = !schematicBorder.IsVisible;
@@ -623,7 +623,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         schematicBorder.WidthRequest = jalurPapar / 2;
     }
 
-    void OnTabSwitched(object sender, EventArgs e)
+    void OnSchematicTabClicked(object sender, EventArgs e)
     {
         isHelpTabShown = sender == helpTabButton;
         UpdateTabStyles();
@@ -677,10 +677,10 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
                     adaSkema = true;
                 }
             }
-            // The panel opens only when it is hidden, because OnPanelToggled flips the visibility.
+            // The panel opens only when it is hidden, because ToggleSchematicPanel flips the visibility.
             if (adaSkema && !schematicBorder.IsVisible)
             {
-                OnPanelToggled(null, EventArgs.Empty);
+                ToggleSchematicPanel(null, EventArgs.Empty);
             }
         }
         catch { }
