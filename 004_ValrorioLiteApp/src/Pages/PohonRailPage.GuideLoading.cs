@@ -248,9 +248,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         this.guideSort = papan.Layer;
         this.guideTitleLabel.Text = papan.Connector.Length > 0 ? papan.Connector : papan.Title;
         this.guideSubtitleLabel.Text = GetModeHelpText(halaman);
-        // NeedsRedraw marks a board already opened: images are arranged and fitted to the canvas
+        // WasOpened marks a board already opened: images are arranged and fitted to the canvas
         // only on the first open.
-        if (!papan.NeedsRedraw) {
+        if (!papan.WasOpened) {
             this.ArrangeGuideImages();
         }
         this.RebuildFilterButtons();
@@ -264,8 +264,8 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         this.RebuildItemList();
         this.SetMode(2);
         this.RefreshGuideSelection();
-        if (!papan.NeedsRedraw) {
-            papan.NeedsRedraw = true;
+        if (!papan.WasOpened) {
+            papan.WasOpened = true;
             this.gambarGuide.Paskan((float)this.kanvasGuide.Width, (float)this.kanvasGuide.Height);
             this.FitConnectorGuide();
         }

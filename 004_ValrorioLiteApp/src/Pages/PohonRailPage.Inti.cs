@@ -150,7 +150,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // Version 1 = boardview 2 layer, 2 = guide (foto), 3 = multilayer.
         public int Version = 1, Index, Mode;
         public float Scale, OffsetX, OffsetY;
-        public bool NeedsRedraw, HasBoard, FlowEnabled, GuideVisible;
+        public bool WasOpened, IsPowerBoot, IsMirrored, HasSavedView;
         public GraphicsView Canvas;
         public BoardDrawable BoardPainter;
         public GuideDrawable GuidePainter;

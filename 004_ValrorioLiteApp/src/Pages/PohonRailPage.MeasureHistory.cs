@@ -489,10 +489,10 @@ namespace Valrorio.Lite.App.Pages {
                 existing.Index = 0;
                 existing.Footprint = "";
                 existing.Stackup = "";
-                existing.NeedsRedraw = false;
+                existing.WasOpened = false;
             }
             // Records isPowerBootSelected, which ActivateHistoryEntry restores.
-            existing.HasBoard = isPowerBootSelected;
+            existing.IsPowerBoot = isPowerBootSelected;
             ActivateHistoryEntry(existing);
         }
 
@@ -555,23 +555,23 @@ namespace Valrorio.Lite.App.Pages {
                 selectedBoard.OffsetX = gambar.OffsetX;
                 selectedBoard.OffsetY = gambar.OffsetY;
                 selectedBoard.Mode = gambar.Putaran;
-                // Mode holds the rotation and FlowEnabled the mirror flag; RestoreViewState reads
-                // them back the same way. GuideVisible marks that a view was saved.
-                selectedBoard.FlowEnabled = gambar.Mirror;
-                selectedBoard.GuideVisible = true;
+                // Mode holds the rotation and IsMirrored the mirror flag; RestoreViewState reads
+                // them back the same way. HasSavedView marks that a view was saved.
+                selectedBoard.IsMirrored = gambar.Mirror;
+                selectedBoard.HasSavedView = true;
             }
         }
 
         private void RestoreViewState() {
             // An entry with no saved view, or a scale of zero or less, resets rotation and mirror
             // and fits the board instead.
-            if (selectedBoard == null || !selectedBoard.GuideVisible || selectedBoard.Scale <= 0f) {
+            if (selectedBoard == null || !selectedBoard.HasSavedView || selectedBoard.Scale <= 0f) {
                 gambar.Putaran = 0;
                 gambar.Mirror = false;
                 FitWholeBoardToView();
             } else {
                 gambar.Putaran = selectedBoard.Mode;
-                gambar.Mirror = selectedBoard.FlowEnabled;
+                gambar.Mirror = selectedBoard.IsMirrored;
                 gambar.Scale = selectedBoard.Scale;
                 gambar.OffsetX = selectedBoard.OffsetX;
                 gambar.OffsetY = selectedBoard.OffsetY;
@@ -590,7 +590,7 @@ namespace Valrorio.Lite.App.Pages {
                 RebuildTabStrip();
                 return;
             }
-            isPowerBootSelected = entry.HasBoard;
+            isPowerBootSelected = entry.IsPowerBoot;
             // Version 3 entries skip the board change handling below.
             if (entry.Version == 3) {
                 RebuildTabStrip();
