@@ -227,7 +227,7 @@ public class CurrentScopeTests
         var page = Halaman(Probe());
         // RUN as the page's tick starts it: once samples flow, the sweep's zero is the supply switch-on.
         Tulis(page, "LastHostSeconds", 5.0);
-        Tulis(page, "IsStopRequested", true);
+        Tulis(page, "IsStartPending", true);
         Panggil(page, "UpdateSweepProgress");
         var arus = Enumerable.Range(0, 110).Select(i => i < 8 ? 0.4 : i < 20 ? 60.0 + i : i < 45 ? 180.0 + (i % 5) * 20 : i < 70 ? 95.0 : 140.0 + (i % 3) * 30).ToArray();
         Panggil(page, "ProcessSamples", Arus(5.005, arus));
@@ -342,7 +342,7 @@ public class CurrentScopeTests
             Assert.True(host.Tunggu("VONIS CEPAT TERSIMPAN", dari), host.Teks[dari..]);
         }
         // The next start empties the cache of opened captures the first time it opens one (once per process).
-        Tulis(null!, "SharedLabel", null);
+        Tulis(null!, "CacheFolder", null);
         using (var host = BukaRekaman(csv))
         {
             int dari = host.Ketik("tap JURNAL");
@@ -359,7 +359,7 @@ public class CurrentScopeTests
             .Add(new CurrentScopePage.CaptureTrace { Nama = "a.csv", XValues = xs, YValues = xs.Select(x => 40 + x * 100).ToArray() });
         // Nothing live: the statistics and the sparkline both read the capture.
         Panggil(page, "UpdateStatistics");
-        Assert.Equal(50, Baca<int>(page, "LastVerdictIndex"));
+        Assert.Equal(50, Baca<int>(page, "StatSampleCount"));
         Assert.EndsWith(", 89", (string)Panggil(page, "BuildSparkline")!);
     }
 

@@ -103,7 +103,7 @@ public class PohonRailTests
         var pad = papan.Components["U1"].Pads[0];
         Panggil(page, "SelectPad", pad, null, true);
         Assert.Contains("VBAT", Medan<Label>(page, "statusLabel").Text);
-        Assert.Equal("U1", Medan<Label>(page, "footerLabelB").Text);
+        Assert.Equal("U1", Medan<Label>(page, "selectionNameLabel").Text);
         Assert.Single(Medan<IList>(page, "pinRows"));
         Assert.Same(papan.Nets.Values.First(n => n.Name == "VBAT").Pads, Medan<BoardDrawable>(page, "gambar").PadKedip);
     }
@@ -200,8 +200,8 @@ public class PohonRailTests
         Assert.Same(papan, tab.BoardPainter.Board);
 
         // A typed part of a net name offers the net, its row showing the name.
-        Medan<Entry>(page, "flagEntry").Text = "vb";
-        var daftar = Medan<CollectionView>(page, "flagList");
+        Medan<Entry>(page, "netSearchEntry").Text = "vb";
+        var daftar = Medan<CollectionView>(page, "netSearchList");
         var baris = (Label)daftar.ItemTemplate.CreateContent();
         baris.BindingContext = daftar.ItemsSource.Cast<object>().Single();
         Assert.Equal("VBAT", baris.Text);

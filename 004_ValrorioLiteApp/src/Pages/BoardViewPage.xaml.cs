@@ -27,7 +27,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
     private BoardData? boardData;
     private bool isBoardReady;
-    private double scaleValue, zoomBase;
+    private double lastPanTotalX, lastPanTotalY;
     private bool isRedrawQueued;
 
     // ADC & alat ukur: kotak mengambang berisi salah satu dari keduanya bergiliran, ditarik lewat kepala,
@@ -49,13 +49,13 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     private double panOffsetX, panOffsetY;
     private IDispatcherTimer? refreshTimer;
     private const double ZoomFactor = 1.3924;
-    private bool isDirty;
-    private double zoomLevel;
-    private bool isBusy;
+    private bool isWheelHandlerAttached;
+    private double dragStartWidth;
+    private bool isNoticePending;
     private const double MaxDrawWidth = 800;
-    private bool isSelectionLocked;
+    private bool isHelpTabShown;
     private KnowledgeTab? knowledgeTab;
-    private bool isDrawingHidden;
+    private bool isWidthDragged;
     private const double PreviewScale = BoardScale;
     private bool isPreviewVisible;
     private const double PanelHeight = 120;
@@ -66,17 +66,17 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     private ImageEditorPage? imageEditor;
     private bool ctrlDown;
     private ComponentInfo? selectedComponent;
-    private bool isComponentHighlighted, isNetHighlighted;
+    private bool isComponentHighlighted, areDragHandlersAttached;
     private const string BackgroundAssetKey = "boardview.latar";
     private const string NetSetKey = "VALRORIO-PRO-NETSET";
     private const int TabCount = 2;
-    private bool isInputHandled;
-    private bool isLayoutPending;
+    private bool isNetSelectionLocked;
+    private bool isLockedByNetList;
     private bool isOnScreen;
     private bool isSyncing;
     private bool isTracking;
     private bool isLayoutDirty;
-    private bool isSaved;
+    private bool isPanStartPending;
     private IDispatcherTimer? blinkTimer;
     private int pendingIndex;
     private int retryCount;
@@ -92,12 +92,12 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     private int activeToolIndex = -1;
     private string lastNetText = "";
     private string lastStatus = "";
-    private string lastTitle = "";
-    private string lastHint = "";
+    private string schematicBrand = "";
+    private string schematicType = "";
     private bool isAutoFit = true;
     private string searchText = "";
     private readonly Dictionary<NetInfo, (NetInfo, int)> netPairs = new();
-    private string selectedNetName = "";
+    private string boardHash = "";
     private List<HistoryEntry> netHistory = new();
     private readonly Dictionary<string, BarisNet> lineByName = new(StringComparer.Ordinal);
     private readonly Dictionary<string, ComponentInfo> componentByName = new(StringComparer.Ordinal);
@@ -124,10 +124,10 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         boardDrawable.MintaGambarUlang = Redraw;
         SizeChanged += OnRefreshRequested;
         SubscribeHandlerChanged();
-        SubscribeViewerStateApply();
-        SubscribeHandlerRebind();
+        SubscribeDragHandlers();
+        SubscribePointerHandlers();
         SubscribeWebHandlerChanged();
-        PilihanPapan.Kini.Berubah += OnPanelOpenedAsync;
+        PilihanPapan.Kini.Berubah += OnBoardPickedAsync;
         RemoveFromParent(pathBorder);
         RemoveFromParent(netPanelBorder);
         PilihanSolusi.Berubah += OnDeferredRefresh;
@@ -305,7 +305,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
             Text = "✕", FontSize = 12, Padding = new Thickness(8, 2),
             MinimumWidthRequest = 32, BackgroundColor = Theme.Current.AccentDeep, TextColor = Theme.Current.TextPrimary
         };
-        close.Clicked += OnTabSwitched2;
+        close.Clicked += OnToolCloseClicked;
 
         var head = new Grid                   // kepala: seret dan tombol silang
         {
@@ -321,7 +321,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         head.Add(statusLabel, 0);
         head.Add(close, 1);
         var seret = new PanGestureRecognizer();
-        seret.PanUpdated += OnPanUpdated2;
+        seret.PanUpdated += OnToolPanelDragged;
         head.GestureRecognizers.Add(seret);
 
         pageHost = new ContentView

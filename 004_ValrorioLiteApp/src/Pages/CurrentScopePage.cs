@@ -51,25 +51,25 @@ namespace Valrorio.Lite.App.Pages
         {
             if (ZoomLabel == null) return;
             double lebar = LebarTampil;
-            double tamp = ViewRight - ViewLeft;
+            double visibleSpan = ViewRight - ViewLeft;
             double mula = ViewLeft;
-            string gesern = Bahasa.Translate("GESER ") + (PanFraction * 100).ToString("0",CultureInfo.InvariantCulture) + "%";
-            string sud;
+            string panText = Bahasa.Translate("GESER ") + (PanFraction * 100).ToString("0",CultureInfo.InvariantCulture) + "%";
+            string labelText;
             // A small tolerance treats a view that is within rounding of the full width as
             // unzoomed.
-            if (tamp >= lebar - 1e-9)
-                sud = gesern + Bahasa.Translate("  ·  DURASI ") + FormatSeconds(lebar);
+            if (visibleSpan >= lebar - 1e-9)
+                labelText = panText + Bahasa.Translate("  ·  DURASI ") + FormatSeconds(lebar);
             else
-                sud = gesern +
+                labelText = panText +
                       Bahasa.Translate("  ·  PANJANG ") + FormatSeconds(lebar) +
-                      Bahasa.Translate("  ·  TAMPAK ") + FormatSeconds(tamp) +
+                      Bahasa.Translate("  ·  TAMPAK ") + FormatSeconds(visibleSpan) +
                       Bahasa.Translate("  ·  MULAI ") + FormatSeconds(mula);
             // Identical text is not set again, which avoids needless label updates on every
             // redraw.
-            if (string.Equals(sud, StatusMessage, StringComparison.Ordinal))
+            if (string.Equals(labelText, StatusMessage, StringComparison.Ordinal))
                 return;
-            StatusMessage = sud;
-            ZoomLabel.Text = sud;
+            StatusMessage = labelText;
+            ZoomLabel.Text = labelText;
         }
 
         private static string FormatSeconds(double detik)
@@ -145,7 +145,7 @@ namespace Valrorio.Lite.App.Pages
             if (ZoomFactor < 1.0) ZoomFactor = 1.0;
             // Scrolling only means something when the view is stretched past the full width.
             TimeSlider.IsEnabled = ZoomFactor > 1.0001;
-            HintLabel.Text = Bahasa.Translate("REGANG ") + ZoomFactor.ToString("0.0",CultureInfo.InvariantCulture) + "x";
+            StretchLabel.Text = Bahasa.Translate("REGANG ") + ZoomFactor.ToString("0.0",CultureInfo.InvariantCulture) + "x";
             RefreshSweepPlot();
             RefreshCurrentPlot();
         }
@@ -163,14 +163,14 @@ namespace Valrorio.Lite.App.Pages
             DisplayScale = ScaleSelector.Value;
             // A scale of 0 or below would freeze playback, so 1 is used instead.
             if (DisplayScale <= 0) DisplayScale = 1;
-            if (IsLayoutReady)
+            if (IsPlaying)
                 SetStatusMessage(Bahasa.Translate("SKALA WAKTU ") + ScaleSelector.Value.ToString("0.##",CultureInfo.InvariantCulture) + "x");
         }
 
         private void OnPlayClicked(object sender, EventArgs e)
         {
-            // IsLayoutReady serves as the "playing" flag here, so a second click acts as stop.
-            if (IsLayoutReady)
+            // While playing, a second click acts as stop.
+            if (IsPlaying)
             {
                 StopPlayback("DIHENTIKAN");
                 return;
@@ -186,10 +186,10 @@ namespace Valrorio.Lite.App.Pages
             // A slider left at the end is rewound, so PLAY restarts instead of stopping on the
             // first tick.
             if (TimeSlider.Value >= 0.999) TimeSlider.Value = 0;
-            IsLayoutReady = true;
-            RunButton.Text = "STOP";
-            RunButton.BackgroundColor = Theme.Current.AccentDeep;
-            RunButton.TextColor = Theme.Current.TextPrimary;
+            IsPlaying = true;
+            PlayButton.Text = "STOP";
+            PlayButton.BackgroundColor = Theme.Current.AccentDeep;
+            PlayButton.TextColor = Theme.Current.TextPrimary;
             TimeSlider.IsEnabled = false;
             // The timer and its Tick handler are created only once, so repeated PLAY clicks never
             // attach the handler twice.
@@ -206,7 +206,7 @@ namespace Valrorio.Lite.App.Pages
 
         private void OnPlaybackTick(object sender, EventArgs e)
         {
-            if (!IsLayoutReady) return;
+            if (!IsPlaying) return;
             // The pannable range is the full window minus the visible zoomed window. When it is
             // zero, everything is already on screen and there is nothing to play through.
             double rentang = BaseWindowSeconds - ZoomWindowSeconds;
@@ -234,13 +234,13 @@ namespace Valrorio.Lite.App.Pages
         {
             // Returning early when not playing makes repeated stops harmless and keeps the button
             // from being restyled twice.
-            if (!IsLayoutReady) return;
-            IsLayoutReady = false;
+            if (!IsPlaying) return;
+            IsPlaying = false;
             if (PaintTimer != null)
                 PaintTimer.Stop();
-            RunButton.Text = "PLAY";
-            RunButton.BackgroundColor = Theme.Current.Control;
-            RunButton.TextColor = Theme.Current.TextPrimary;
+            PlayButton.Text = "PLAY";
+            PlayButton.BackgroundColor = Theme.Current.Control;
+            PlayButton.TextColor = Theme.Current.TextPrimary;
             TimeSlider.IsEnabled = ZoomFactor > 1.0001;
             if (!string.IsNullOrEmpty(warta))
                 SetStatusMessage(warta);
@@ -381,9 +381,9 @@ namespace Valrorio.Lite.App.Pages
 
         private void OnRemoveRecordingClicked(object o, EventArgs e)
         {
-            Button sandal = o as Button;
-            if (sandal == null) return;
-            string jalur = sandal.CommandParameter as string;
+            Button button = o as Button;
+            if (button == null) return;
+            string jalur = button.CommandParameter as string;
             if (string.IsNullOrEmpty(jalur)) return;
             for (int jt = 0; jt < Traces.Count; jt++)
             {
@@ -417,7 +417,7 @@ namespace Valrorio.Lite.App.Pages
                             RenderSegments(jejak, kiri, kanan);
                             // Phase anchors go only on the active trace, and not when the last
                             // result is a short pattern, where boot phases do not apply.
-                            if (IsLoadingProfile && jejak == ActiveTrace && (LastAnalysisResult == null || !PmicDiagram.BootReport.IsShortPattern(LastAnalysisResult.Pola))) PlotPhaseAnchors(jejak);
+                            if (IsPhaseMode && jejak == ActiveTrace && (LastAnalysisResult == null || !PmicDiagram.BootReport.IsShortPattern(LastAnalysisResult.Pola))) PlotPhaseAnchors(jejak);
                         }
                         else
                         {
@@ -482,20 +482,20 @@ namespace Valrorio.Lite.App.Pages
 
         private void RenderSegments(CaptureTrace item, double kiri, double kanan)
         {
-            int gatot = item.XValues.Length;
-            for (int xjz = 0; xjz < item.Traces.Length; xjz++)
+            int pointCount = item.XValues.Length;
+            for (int bandIndex = 0; bandIndex < item.Traces.Length; bandIndex++)
             {
-                var zeit = item.Traces[xjz];
+                var band = item.Traces[bandIndex];
                 // Time is a band's start and Level its end, as BuildSegmentRanges fills them. Both
                 // are clipped to the visible window.
-                double mula = zeit.Time < kiri ? kiri : zeit.Time;
-                double akhir = zeit.Level > kanan ? kanan : zeit.Level;
+                double mula = band.Time < kiri ? kiri : band.Time;
+                double akhir = band.Level > kanan ? kanan : band.Level;
                 if (akhir <= mula) continue;
-                int idxMula = FirstIndexAtOrAbove(item.XValues, gatot, mula);
-                int idxAkhir = FirstIndexAtOrAbove(item.XValues, gatot, akhir);
+                int idxMula = FirstIndexAtOrAbove(item.XValues, pointCount, mula);
+                int idxAkhir = FirstIndexAtOrAbove(item.XValues, pointCount, akhir);
                 // One sample past the end is included, so neighbouring bands join without a gap.
                 // The start is not widened here.
-                if (idxAkhir < gatot) idxAkhir++;
+                if (idxAkhir < pointCount) idxAkhir++;
                 int panj = idxAkhir - idxMula;
                 if (panj < 2) continue;
                 double[] xs;
@@ -509,10 +509,10 @@ namespace Valrorio.Lite.App.Pages
                 }
                 else DecimateForPlot(item.XValues, item.YValues, idxMula, panj, out xs, out ys);
                 Scatter garis = MainPlot.Plot.Add.Scatter(xs, ys);
-                garis.Color = zeit.Tint;
+                garis.Color = band.Tint;
                 // The band that matches FirstTraceIndex is drawn thicker, so the highlighted phase
                 // stands out.
-                garis.LineWidth = (IsLoadingProfile && FirstTraceIndex >= 0 && zeit.Caption == PhaseLabel(FirstTraceIndex))
+                garis.LineWidth = (IsPhaseMode && FirstTraceIndex >= 0 && band.Caption == PhaseLabel(FirstTraceIndex))
                     ? 2.5f : 1.5f;
                 garis.MarkerSize = 0;
             }
@@ -603,7 +603,7 @@ namespace Valrorio.Lite.App.Pages
         {
             // The static path is cached, so the folder is emptied only on the first successful
             // call in the process. After a failure it stays null and the next call tries again.
-            if (SharedLabel != null) return SharedLabel;
+            if (CacheFolder != null) return CacheFolder;
             try
             {
                 string folder = Path.Combine(FileSystem.CacheDirectory, "rekaman-dibuka");
@@ -614,13 +614,13 @@ namespace Valrorio.Lite.App.Pages
                         try { File.Delete(berkas); } catch { }
                 else
                     Directory.CreateDirectory(folder);
-                SharedLabel = folder;
+                CacheFolder = folder;
             }
             catch
             {
-                SharedLabel = null;
+                CacheFolder = null;
             }
-            return SharedLabel;
+            return CacheFolder;
         }
 
         private static string SaveCaptureBytes(string nama, byte[] isi)
@@ -633,7 +633,7 @@ namespace Valrorio.Lite.App.Pages
                 // The counter prefix keeps two opened files with the same name from overwriting
                 // each other. For example, the 7th save of "a.csv" becomes "007-a.csv". The
                 // counter is bumped even if the write then fails.
-                SharedCounter++;
+                CaptureFileCounter++;
                 string namaAman = nama == null ? "rekaman" : nama;
                 char[] terlarang = Path.GetInvalidFileNameChars();
                 // Characters that the file system rejects are replaced with '_', so a name taken
@@ -641,7 +641,7 @@ namespace Valrorio.Lite.App.Pages
                 for (int x = 0; x < terlarang.Length; x++)
                     namaAman = namaAman.Replace(terlarang[x], '_');
                 string jalur = Path.Combine(folder,
-                    SharedCounter.ToString("D3", CultureInfo.InvariantCulture) + "-" + namaAman);
+                    CaptureFileCounter.ToString("D3", CultureInfo.InvariantCulture) + "-" + namaAman);
                 File.WriteAllBytes(jalur, isi);
                 return jalur;
             }
@@ -662,13 +662,13 @@ namespace Valrorio.Lite.App.Pages
 
         private void MaybeScheduleAnalysis()
         {
-            if (IsBannerShown) return;
+            if (IsAnalysisScheduled) return;
             if (ToneMode != "none") return;
             if (IsSequenceActive) return;
-            // At least two samples are needed before analysis is scheduled. IsBannerShown keeps it
+            // At least two samples are needed before analysis is scheduled. IsAnalysisScheduled keeps it
             // to one scheduling.
             if (RecordedCountA < 2) return;
-            IsBannerShown = true;
+            IsAnalysisScheduled = true;
             Dispatcher.Dispatch(StartAnalysis);
         }
 
@@ -690,7 +690,7 @@ namespace Valrorio.Lite.App.Pages
             Array.Copy(CurrentTimes, waktu, RecordedCountA);
             Array.Copy(CurrentValues, arus, RecordedCountA);
             return JalankanAnalisa.DariLarik(waktu, arus,
-                "RECORDING ON SCREEN");
+                RecordingBannerText);
         }
 
         private static JalankanAnalisa.Hasil AnalyzeRecordingFile(CaptureTrace jejak)
@@ -777,12 +777,12 @@ namespace Valrorio.Lite.App.Pages
             // This warning does not stop the rows. All six phases are still listed below.
             if (!hasil.Fase.Usable || hasil.Fase.ReachedPhase < 0)
                 ResultStack.Children.Add(CreateInfoLabel(Bahasa.Translate("penanda terlalu sedikit untuk menomori fase")));
-            string[] beds = PmicDiagram.BootReport.PhaseStatusesFor(hasil.Fase);
+            string[] statuses = PmicDiagram.BootReport.PhaseStatusesFor(hasil.Fase);
             string[] names = BootPhaseMap.PhaseNamesFor(hasil.Meta == null ? "" : hasil.Meta.Platform);
             // Exactly six rows are built. Both the name array and the status array must hold at
             // least six entries.
             for (int i = 0; i < 6; i++)
-                ResultStack.Children.Add(BuildPhaseRow(hasil, i, names[i], beds[i]));
+                ResultStack.Children.Add(BuildPhaseRow(hasil, i, names[i], statuses[i]));
             RefreshPhaseHighlights();
         }
 

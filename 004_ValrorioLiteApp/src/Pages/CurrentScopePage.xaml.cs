@@ -61,7 +61,7 @@ public partial class CurrentScopePage : ContentPage
 
     bool IsTriggerPending;
 
-    bool IsRunRequested;
+    bool HasSweepStarted;
 
     bool IsSweepComplete;
 
@@ -105,7 +105,7 @@ public partial class CurrentScopePage : ContentPage
 
     bool IsSequenceActive;
 
-    bool IsStopRequested;
+    bool IsStartPending;
 
     DateTime StartedAt;
 
@@ -163,7 +163,7 @@ public partial class CurrentScopePage : ContentPage
 
     double ManualScale;
 
-    TiraiSibuk TraceView;
+    TiraiSibuk BusyOverlay;
 
     int TickCounter;
 
@@ -173,7 +173,7 @@ public partial class CurrentScopePage : ContentPage
 
     int SweepStepCount;
 
-    bool IsRecordingOnScreen;
+    bool IsSaving;
 
     const int MaxHistory = 60;
 
@@ -191,7 +191,7 @@ public partial class CurrentScopePage : ContentPage
 
     const int ItemSpacing = 24;
 
-    string ShownTitle;
+    string LastAiAnswer;
 
     const int FastBufferCapacity = 1600;
 
@@ -207,7 +207,7 @@ public partial class CurrentScopePage : ContentPage
 
     IDispatcherTimer PaintTimer;
 
-    bool IsLayoutReady;
+    bool IsPlaying;
 
     KnowledgeTab HandleView;
 
@@ -227,39 +227,39 @@ public partial class CurrentScopePage : ContentPage
 
     const double ReportWidth = 560d;
 
-    static string SharedLabel;
+    static string CacheFolder;
 
-    static int SharedCounter;
+    static int CaptureFileCounter;
 
     const string RecordingBannerText = "RECORDING ON SCREEN";
 
-    bool IsBannerShown;
+    bool IsAnalysisScheduled;
 
     JalankanAnalisa.Hasil LastAnalysisResult;
 
     const double LabelFontSize = 12d;
 
-    bool IsSavingReport;
+    bool AreSegmentsShown;
 
-    bool IsLoadingProfile;
+    bool IsPhaseMode;
 
     CaptureTrace ActiveTrace;
 
-    double TraceStrokeWidth;
+    double ActiveTraceOffset;
 
     const string VerdictReleaseKey = "vonis-lepas";
 
-    int LastVerdictIndex;
+    int StatSampleCount;
 
-    double MetricOne;
+    double StatDuration;
 
-    double MetricTwo;
+    double StatPeak;
 
-    double MetricThree;
+    double StatAverage;
 
-    double MetricFour;
+    double StatMin;
 
-    double MetricFive;
+    double StatRms;
 
     const int HistoryLimit = 200;
 
@@ -283,21 +283,21 @@ public partial class CurrentScopePage : ContentPage
 
     Grid LegendGrid;
 
-    Label VoltageLabel;
+    Label SamplesValueLabel;
 
-    Label CurrentLabel;
+    Label DurationValueLabel;
 
-    Label StatusLabel;
+    Label PeakValueLabel;
 
-    Label PeakLabel;
+    Label AverageValueLabel;
 
-    Label AverageLabel;
+    Label MinValueLabel;
 
-    Label TimeLabel;
+    Label RmsValueLabel;
 
-    Label TriggerLabel;
+    Label NowValueLabel;
 
-    Label HintLabel;
+    Label StretchLabel;
 
     Slider ZoomSlider;
 
@@ -305,7 +305,7 @@ public partial class CurrentScopePage : ContentPage
 
     Slider TimeSlider;
 
-    Button RunButton;
+    Button PlayButton;
 
     DomainUpDown ScaleSelector;
 
@@ -389,9 +389,9 @@ public partial class CurrentScopePage : ContentPage
 
     Label ProbeLabel;
 
-    Button ResetButton;
+    Button SegmentModeButton;
 
-    Button ZeroButton;
+    Button PhaseModeButton;
 
     VerticalStackLayout ModeStack;
 
@@ -401,9 +401,9 @@ public partial class CurrentScopePage : ContentPage
 
     Label NoteLabel;
 
-    Label FooterLabel;
+    Label SegmentsToggleLabel;
 
-    VerticalStackLayout FooterStack;
+    VerticalStackLayout SegmentStack;
 
 
 
@@ -761,13 +761,13 @@ public partial class CurrentScopePage : ContentPage
         IsPageVisible = true;
 
         // The overlay is added to the plot host only once, on the first appearance.
-        if (TraceView == null && PlotHost != null)
+        if (BusyOverlay == null && PlotHost != null)
 
         {
 
-            TraceView = new TiraiSibuk("CurrentScope.Plot");
+            BusyOverlay = new TiraiSibuk("CurrentScope.Plot");
 
-            PlotHost.Add(TraceView);
+            PlotHost.Add(BusyOverlay);
 
         }
 
@@ -1195,7 +1195,7 @@ public partial class CurrentScopePage : ContentPage
 
         CurrentPhase = CaptureLevel.Medium;
 
-        if (IsRunRequested && !IsSequenceActive) RunToggleButton.Text = "RUN";
+        if (HasSweepStarted && !IsSequenceActive) RunToggleButton.Text = "RUN";
 
         // The stored tone plays only when ToneMode is "none".
         if (ToneMode == "none") Probe.PlayTone(Tones.Stored());

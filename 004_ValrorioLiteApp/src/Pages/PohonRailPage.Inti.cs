@@ -34,14 +34,14 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private readonly List<NetInfo> NetInfoList = new();
     private readonly List<LoadEntry> groups = new();
     private LoadEntry activePage;
-    private int viewMode, activeMode, activeSource, activeIndex, savedMode, loadCount, loadGeneration, loadGeneration2, petaBootCount, pinVersion, blinkCount, previewIndexX = -1, previewIndexY = -1, guideIndex;
+    private int viewMode, activeMode, activeSource, activeIndex, savedMode, loadCount, loadGeneration, pageLoadGeneration, petaBootCount, pinVersion, blinkCount, previewIndexX = -1, previewIndexY = -1, guideIndex;
     private double sidebarWidth, offsetX, offsetY, guideOffsetX, guideOffsetY, detailScale = 0.4;
-    private bool isReady, isBusy, isCollapsed, isCompactMode, isDirty, isFlagged, isGuideActive, isGuideBusy, isGuideDragging, isGuideLineMode,
-        isGuideVisible, isHandlingNavigation, isManifestReady, isOptionsLoaded, isPinBusy, isPmicBusy, isPmicLoaded, isPmicReady, isPointerHooked,
+    private bool isLeftPanelOpen, isPowerBootSelected, isNetTableOpen, isCompactMode, isPreparingRails, cachedHasMultipleNets, isGuideActive, isGuideBusy, isGuideDragging, isGuideLineMode,
+        isGuideVisible, isHandlingNavigation, isManifestReady, isOptionsLoaded, isPinBusy, isPinPanelToggling, isPmicLoaded, isSyncingSourceTab, isPointerHooked,
         isRefreshing, isSearchVisible, isSelecting, isSplitterDragging, isTextDirty, isWindowReady, groupOpen, guideVisible, detailOpen, detailsOpen,
         hasFitted, catalogLoading, viewPlaced;
-    private string currentFilter = "", currentSort = "", currentPath, flagQuery, lastBoardKey, ellipsisText = "", filterNet = "", chipFilter = "", chipSort = "",
-        pmicFilter = "", guideFilter = "", guideSearch = "", guideSort = "", guideQuery = "", guideTitle = "", guideCaption = "", guideName = "", guideAlign = "", padRequestKey, pendingNet2;
+    private string currentFilter = "", currentSort = "", currentPath, hasMultipleNetsKey, lastBoardKey, ellipsisText = "", filterNet = "", diagramNet = "", diagramComponent = "",
+        pmicFilter = "", guideFilter = "", guideSearch = "", guideSort = "", guideQuery = "", guideTitle = "", guideCaption = "", guideName = "", guideAlign = "", padRequestKey, pendingSelection;
     private DateTime lastUpdated;
     private static readonly TimeSpan refreshInterval = TimeSpan.FromSeconds(30);
     private object selectedItem, lastCatalog;
@@ -68,7 +68,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private readonly List<ItemEntry> guideItemList = new();
     private readonly ObservableCollection<PinKonektivitasItem> pinRows = new();
     private readonly List<PinKonektivitasItem> allPins = new();
-    private readonly List<NetInfo> flagNetInfos = new();
+    private readonly List<NetInfo> netSearchResults = new();
     private readonly SemaphoreSlim loadGate = new(1, 1);
     private static readonly Regex connectorPattern = new("(?i)(konektor|connector|\\bbtb\\b|\\bfpc\\b)");
     private static readonly Regex rowSuffixPattern = new("\\s*\\(\\d+\\)$");
@@ -80,38 +80,38 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private BerkasGuide.Jalur selectedGuidePath;
     private BerkasGuide.Titik selectedGuidePoint;
     private BerkasGuide.Isi selectedGuideSheet;
-    private GuideCache.GuideBundle boardImage2;
+    private GuideCache.GuideBundle guideBundle;
     // Nothing in this build assigns the analyzer host; every use is guarded by a null check.
     private dynamic analyzerHost;
-    private ContentPage thirdPage;
-    private PasiveMethodPage firstPage;
-    private ActiveMethodPage secondPage;
+    private ContentPage meterPage;
+    private PasiveMethodPage diodeMeterPage;
+    private ActiveMethodPage voltMeterPage;
     private Window detachedWindow;
-    private IDispatcherTimer animationTimer, blinkTimer, blinkTimer2, diagramTimer, previewTimer;
-    private global::PmicDiagram.PmicPanel icSelector, pmicPanelB, pmicPanelC;
-    private global::PmicDiagram.PmicDiagramPage modulSelector;
-    private RfBlockView blokSelector;
+    private IDispatcherTimer animationTimer, blinkTimer, flowTimer, diagramTimer, previewTimer;
+    private global::PmicDiagram.PmicPanel pmicPanel, rfPmicPanel, uiPmicPanel;
+    private global::PmicDiagram.PmicDiagramPage moduleDiagram;
+    private RfBlockView rfBlockView;
     #endregion
 
     #region Tampilan
     private readonly Label statusLabel = new(), netnameLabel = new(), messageLabel = new(), titleLabel = new(), progressLabel = new(), imageHintLabel = new(),
         guideLabel = new(), guideTitleLabel = new(), guideSubtitleLabel = new();
-    private Label footerLabelA, footerLabelB, toolbarLabel, previewLabel, componentLabel, statusHint, loadingLabel, loadingLabel2;
+    private Label selectionKindLabel, selectionNameLabel, pinMessageLabel, previewLabel, componentLabel, statusHint, loadingLabel, loadingMessageLabel;
     private readonly Picker brandPicker = new(), filterPicker = new();
     private Picker categoryPicker;
     private readonly Image boardImage = new();
     private readonly Border imageBorder = new();
-    private Border tabBorderA, tabBorderB, tabBorderC, tabBorderD, tabBorderE, borderLeft, borderRight, componentBorder, infoPanel, diagnosisView, pmicContentView, panelView;
+    private Border infoCard, blockCard, schematicCard, netCategoryCard, powerFlowCard, borderLeft, borderRight, componentBorder, infoPanel, diagnosisView, pmicContentView, panelView;
     private readonly Button actionButton = new(), backButton = new();
-    private Button actionButton2, buttonA, buttonB, buttonC;
+    private Button allNetsButton, powerTabButton, transceiverTabButton, uiTabButton;
     private Button[] chipButtons;
     private readonly CollectionView componentList = new(), guideList = new();
-    private CollectionView pinList, flagList;
+    private CollectionView pinList, netSearchList;
     private readonly ProgressBar loadProgress = new(), guideProgress = new();
     private ProgressBar loadingProgress, loadingBar;
     private ActivityIndicator loadingIndicator;
-    private readonly Grid boardHost = new(), boardHost2 = new(), busyOverlay = new(), contentGrid = new(), plotHeaderGrid = new(), guideGrid = new(), guideHeaderGrid = new(), sidePanel = new();
-    private Grid mainGrid, mainGrid2, footerHostGrid, guideRootGrid, guideLeftGrid, guideRightGrid, guideView, toolbarGrid, leftPanel, previewGrid, pmicView, detailGridC, detailGridD, detailGridE,
+    private readonly Grid boardHost = new(), boardContainer = new(), busyOverlay = new(), contentGrid = new(), plotHeaderGrid = new(), guideGrid = new(), guideHeaderGrid = new(), sidePanel = new();
+    private Grid mainGrid, boardSchematicGrid, footerHostGrid, guideRootGrid, guideLeftGrid, guideRightGrid, guideView, pinMessageOverlay, leftPanel, previewGrid, pmicView, contentPanelGrid, diagramHostGrid, stagePanelGrid,
         blockMapGrid, loadingGrid, panelGridC;
     private readonly GraphicsView guideCanvas = new();
     private readonly GuideDrawable guideDrawable = new();
@@ -119,16 +119,16 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private HorizontalStackLayout componentStack, scrollStack, detailStack;
     private VerticalStackLayout contentStack, currentView;
     private readonly Entry guideSearchEntry = new();
-    private Entry flagEntry;
-    private ColumnDefinition leftColumn, rightColumn, measureColumn, footerLeftColumn, footerRightColumn, guideSideColumn, guideColumn, detailColumn, detailColumnA, contentColumn, rightColumn2;
+    private Entry netSearchEntry;
+    private ColumnDefinition leftColumn, gripColumn, measureColumn, footerLeftColumn, footerRightColumn, guideSideColumn, guideColumn, detailColumn, stageColumn, contentColumn, schematicColumn;
     private RowDefinition detailRow, manifestRow;
     private ContentView previewContent, detailContentView, detailHost;
     private Button schematicToggle;
-    private View previewView, viewE, viewF, viewG, viewH, boardCanvas, boardContent, boardLayout, contentHost, measurePanel, sideSplitter, statusPanel,
-        handlePanelView, collapsedPanel;
+    private View previewView, powerSectionView, rfSectionView, uiSectionView, sourceTabBar, boardCanvas, boardContent, boardLayout, contentHost, measurePanel, sideSplitter, statusPanel,
+        handlePanelView, boardDivider;
     private ScrollView pinnedScroller, chipScroll;
     private WebView infoWebView;
-    private KnowledgeTab currentKnowledgeTab, activeKnowledgeTab, knowledgeTabA, knowledgeTabB, knowledgeTabC, knowledgeTabD, knowledgeTabE, guideKnowledgeTab, pmicKnowledgeTab;
+    private KnowledgeTab railTab, netTableTab, infoTab, blockCardTab, schematicTab, netCategoryTab, powerFlowTab, guideKnowledgeTab, pmicKnowledgeTab;
     private int generation;
     private bool waveDijeda;
     private View waveContent;
@@ -144,13 +144,13 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     public sealed class BoardInfo
     {
         public string Brand = "", Series = "", Subtype = "", Variant = "", Package = "", Layer = "", Footprint = "", Stackup = "", Connector = "",
-            Model3 = "", Region = "", Technology = "", Notes = "";
+            Title = "", Region = "", Technology = "", Notes = "";
         // Identitas entri riwayat: PushHistoryEntry mencocokkan entri baru dengan yang sudah ada lewat kunci ini.
         public string Kunci => Brand + "|" + Series + "|" + Version + "|" + Technology;
         // Version 1 = boardview 2 layer, 2 = guide (foto), 3 = multilayer.
         public int Version = 1, Index, Mode;
         public float Scale, OffsetX, OffsetY;
-        public bool NeedsRedraw, HasBoard, FlowEnabled, GuideVisible;
+        public bool WasOpened, IsPowerBoot, IsMirrored, HasSavedView;
         public GraphicsView Canvas;
         public BoardDrawable BoardPainter;
         public GuideDrawable GuidePainter;
@@ -294,8 +294,8 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         componentList.ItemsSource = netRows;
         componentList.ItemTemplate = new DataTemplate(CreateMeasurementRow);
         componentList.SelectionMode = SelectionMode.None;
-        actionButton.Clicked += (_, _) => SetNetTableOpen(!isCollapsed);
-        backButton.Clicked += (_, _) => SetLeftPanelOpen(!isReady);
+        actionButton.Clicked += (_, _) => SetNetTableOpen(!isNetTableOpen);
+        backButton.Clicked += (_, _) => SetLeftPanelOpen(!isLeftPanelOpen);
         actionButton.Text = "«"; backButton.Text = "»";
 
         // Panel kiri: judul, tab papan, pemilih (mode dasar), pohon; tabel ukur di bawah pembagi.
@@ -319,45 +319,45 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         detailContentView = new ContentView { IsVisible = true };
         contentGrid.Add(boardHost);
         contentGrid.IsVisible = false;
-        var guide = BuildGuidePanel2();
-        boardHost2.Add(contentGrid);
-        boardHost2.Add(guide);
-        boardHost2.Add(detailContentView);
-        boardHost2.Add(busyOverlay);
-        boardHost2.Add(BuildToolbar());
+        var guide = BuildGuidePanel();
+        boardContainer.Add(contentGrid);
+        boardContainer.Add(guide);
+        boardContainer.Add(detailContentView);
+        boardContainer.Add(busyOverlay);
+        boardContainer.Add(BuildToolbar());
         statusPanel = new Border { Content = statusLabel, BackgroundColor = Theme.Current.Surface, StrokeThickness = 0, VerticalOptions = LayoutOptions.End, HorizontalOptions = LayoutOptions.Start, Margin = new Thickness(8) };
-        boardHost2.Add(statusPanel);
-        BuildRailRow(boardHost2);
-        boardContent = contentGrid; boardLayout = boardHost2;
-        if (!allowBasicTs) BuildLayout(boardHost2);
+        boardContainer.Add(statusPanel);
+        BuildRailRow(boardContainer);
+        boardContent = contentGrid; boardLayout = boardContainer;
+        if (!allowBasicTs) BuildLayout(boardContainer);
         // Info pilihan di kiri: kelompok SELECTION ikut panel kiri di bawah tab papan.
         if (InfoDiKiri && footerHostGrid != null) pohon.Insert(2, footerHostGrid);
-        boardHost2.Add(BuildRailPanel());
+        boardContainer.Add(BuildRailPanel());
         var papanDanSkema = new Grid();
-        detailColumnA = new ColumnDefinition(new GridLength(0)); contentColumn = new ColumnDefinition(GridLength.Star); rightColumn2 = new ColumnDefinition(new GridLength(0));
-        papanDanSkema.ColumnDefinitions.Add(detailColumnA); papanDanSkema.ColumnDefinitions.Add(contentColumn); papanDanSkema.ColumnDefinitions.Add(rightColumn2);
-        detailGridE = new Grid { IsVisible = false, BackgroundColor = Theme.Current.Surface };
-        detailGridE.Add(new ScrollView { Content = stageStack });
-        collapsedPanel = new BoxView { Color = Theme.Current.SurfaceStroke, WidthRequest = 1, HorizontalOptions = LayoutOptions.End, IsVisible = false };
+        stageColumn = new ColumnDefinition(new GridLength(0)); contentColumn = new ColumnDefinition(GridLength.Star); schematicColumn = new ColumnDefinition(new GridLength(0));
+        papanDanSkema.ColumnDefinitions.Add(stageColumn); papanDanSkema.ColumnDefinitions.Add(contentColumn); papanDanSkema.ColumnDefinitions.Add(schematicColumn);
+        stagePanelGrid = new Grid { IsVisible = false, BackgroundColor = Theme.Current.Surface };
+        stagePanelGrid.Add(new ScrollView { Content = stageStack });
+        boardDivider = new BoxView { Color = Theme.Current.SurfaceStroke, WidthRequest = 1, HorizontalOptions = LayoutOptions.End, IsVisible = false };
         infoWebView = new WebView { IsVisible = true };
         blockMapGrid = new Grid { IsVisible = false, Children = { infoWebView } };
-        papanDanSkema.Add(detailGridE, 0, 0);
-        papanDanSkema.Add(boardHost2, 1, 0);
-        papanDanSkema.Add(collapsedPanel, 1, 0);
+        papanDanSkema.Add(stagePanelGrid, 0, 0);
+        papanDanSkema.Add(boardContainer, 1, 0);
+        papanDanSkema.Add(boardDivider, 1, 0);
         papanDanSkema.Add(BuildContentPanel(), 2, 0);
         papanDanSkema.Add(blockMapGrid, 2, 0);
-        mainGrid2 = papanDanSkema;
+        boardSchematicGrid = papanDanSkema;
 
         // Kolom: panel kiri | pegangan | isi | uraian pin | diagnosa | wave | tabel net.
         mainGrid = akar;
-        leftColumn = new ColumnDefinition(new GridLength(0)); rightColumn = new ColumnDefinition(new GridLength(0));
+        leftColumn = new ColumnDefinition(new GridLength(0)); gripColumn = new ColumnDefinition(new GridLength(0));
         detailColumn = new ColumnDefinition(new GridLength(0)); guideColumn = new ColumnDefinition(new GridLength(0));
         footerRightColumn = null; measureColumn = new ColumnDefinition(new GridLength(0));
         var waveColumn = new ColumnDefinition(new GridLength(0));
-        foreach (var c in new[] { leftColumn, rightColumn, new ColumnDefinition(GridLength.Star), detailColumn, guideColumn, waveColumn, measureColumn }) akar.ColumnDefinitions.Add(c);
+        foreach (var c in new[] { leftColumn, gripColumn, new ColumnDefinition(GridLength.Star), detailColumn, guideColumn, waveColumn, measureColumn }) akar.ColumnDefinitions.Add(c);
         akar.Add(kiri, 0, 0);
         akar.Add(BuildResizeHandle(), 1, 0);
-        akar.Add(mainGrid2, 2, 0);
+        akar.Add(boardSchematicGrid, 2, 0);
         akar.Add(BuildDetailPanel(), 3, 0);
         akar.Add(BuildSidePanel(), 4, 0);
         waveHost.IsVisible = false;
@@ -367,7 +367,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         akar.Add(BuildNetTable(), 2, 0);
         sideSplitter = new BoxView { IsVisible = false };
         plotHeaderGrid.IsVisible = false;
-        isReady = true; SetLeftPanelOpen(true);
+        isLeftPanelOpen = true; SetLeftPanelOpen(true);
         SetMode(allowBoardview ? 1 : 0);
     }
 
@@ -399,9 +399,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private bool IsSubBoardMode() => selectedBoard != null && selectedBoard.Series.Length > 0 && KategoriPapan.Sama(KatalogPapan.Kategori(selectedBoard.Brand, selectedBoard.Series), "SubBoard");
     private bool HasSubBoardPoints() => IsSubBoardMode() && boardData != null && boardData.Pads.Count > 0;
     private Grid GetBoardHost() => boardHost;
-    private Grid GetBoardContainer() => boardHost2;
+    private Grid GetBoardContainer() => boardContainer;
     private Grid GetBoardLayout() => contentGrid;
-    private Grid GetBoardPanel() => mainGrid2;
+    private Grid GetBoardPanel() => boardSchematicGrid;
     #endregion
 
     #region Pohon papan
@@ -565,22 +565,22 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
     private void UpdateHint() => netnameLabel.Text = BuildSelectionHint();
 
-    private void OnToggleTapped(object sender, TappedEventArgs e) => SetLeftPanelOpen(!isReady);
-    private void ToggleOverlayOpen() => SetLeftPanelOpen(!isReady);
-    private void ToggleCollapsed()
+    private void OnToggleTapped(object sender, TappedEventArgs e) => SetLeftPanelOpen(!isLeftPanelOpen);
+    private void ToggleLeftPanel() => SetLeftPanelOpen(!isLeftPanelOpen);
+    private void ToggleNetTable()
     {
-        SetNetTableOpen(!isCollapsed);
+        SetNetTableOpen(!isNetTableOpen);
         // NetInfoList diisi ulang tiap berkas rail dibuka, jadi tabel diikat ulang saat dibuka.
-        if (isCollapsed && measurePanel is CollectionView tabel) { tabel.ItemsSource = null; tabel.ItemsSource = NetInfoList; }
+        if (isNetTableOpen && measurePanel is CollectionView tabel) { tabel.ItemsSource = null; tabel.ItemsSource = NetInfoList; }
     }
-    private void ToggleGroupOpen() => SetPanelOpen3(!groupOpen);
-    private void ToggleLegend() => SetPanelOpen(!isGuideVisible);
-    private void ToggleSidebar() => SetPanelOpen2(!detailOpen);
+    private void ToggleGroupOpen() => SetGroupPanelOpen(!groupOpen);
+    private void ToggleLegend() => SetGuidePanelOpen(!isGuideVisible);
+    private void TogglePinPanel() => SetPinPanelOpen(!detailOpen);
     private void ToggleSidePane() => SetSidePaneVisible(!guideVisible);
-    private void ShowPanelTabOne() => ShowBlockAsync(0);
-    private void ShowPanelTabTwo() => ShowBlockAsync(1);
-    private void ShowPanelTabThree() => ShowBlockAsync(2);
-    private void ShowPanelTabFour() => ShowBlockAsync(3);
+    private void ShowBlockMode() => ShowBlockAsync(0);
+    private void ShowSchematicMode() => ShowBlockAsync(1);
+    private void ShowNetCategoryMode() => ShowBlockAsync(2);
+    private void ShowPowerFlowMode() => ShowBlockAsync(3);
     private void SelectFirstTab(object sender, EventArgs e) => OnTabSelected(0);
     private void SelectSecondTab(object sender, EventArgs e) => OnTabSelected(1);
     private void SelectThirdTab(object sender, EventArgs e) => OnTabSelected(2);
@@ -594,7 +594,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         gambar.ShowKomponen = !componentLabel.IsVisible;
         kanvas.Invalidate();
     }
-    private void SetBusyState(object sender, EventArgs e)
+    private void OnAllNetsClicked(object sender, EventArgs e)
     {
         // "Semua jalur": semua pad net komponen terpilih disorot.
         if (currentComponent == null) return;
@@ -602,9 +602,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         foreach (var p in currentComponent.Pads) if (p.Net != null && !nets.Contains(p.Net.Name)) nets.Add(p.Net.Name);
         ShowHighlightedNets(currentComponent.Name, nets, currentComponent.Name);
     }
-    private void SetActionsEnabled(bool on) { if (actionButton2 != null) actionButton2.IsEnabled = on; if (componentStack != null) componentStack.IsVisible = on; }
+    private void SetActionsEnabled(bool on) { if (allNetsButton != null) allNetsButton.IsEnabled = on; if (componentStack != null) componentStack.IsVisible = on; }
     private void StopHintAndRefresh(object sender, EventArgs e) { animationTimer?.Stop(); RebuildBoardTree(); }
-    private void OnSearchTextChanged2(object sender, TextChangedEventArgs e) => RebuildItemList();
+    private void OnGuideSearchTextChanged(object sender, TextChangedEventArgs e) => RebuildItemList();
     private void OnCategoryChanged(object sender, EventArgs e)
     {
         if (isPinBusy || categoryPicker.SelectedIndex < 0) return;
@@ -621,7 +621,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     }
     private void SelectNetFromList(object sender, SelectionChangedEventArgs e)
     {
-        if (e.CurrentSelection.Count > 0 && e.CurrentSelection[0] is NetInfo n) SelectNet2(n);
+        if (e.CurrentSelection.Count > 0 && e.CurrentSelection[0] is NetInfo n) SelectSearchedNet(n);
     }
     #endregion
 
@@ -730,12 +730,11 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         UpdateAnimationTimer();
     }
 
-    private IImage ResolveBoardImage(string berkas) => LoadCachedImage(boardImage2 ?? (selectedBoard == null ? null : GuideCache.FindBundle(selectedBoard.Brand, selectedBoard.Series)), berkas);
+    private IImage ResolveBoardImage(string berkas) => LoadCachedImage(guideBundle ?? (selectedBoard == null ? null : GuideCache.FindBundle(selectedBoard.Brand, selectedBoard.Series)), berkas);
 
-    private void InvalidatePanelMeasure() { mainGrid?.InvalidateMeasure(); mainGrid2?.InvalidateMeasure(); }
+    private void InvalidatePanelMeasure() { mainGrid?.InvalidateMeasure(); boardSchematicGrid?.InvalidateMeasure(); }
 
     private static int ToByteValue(float v) => (int)Math.Round(Math.Clamp(v, 0f, 1f) * 255f);
-    private static string ToHexColor2(Color c) => ToHexColor(c);
     private static string QuoteForScript(string s) => System.Text.Json.JsonSerializer.Serialize(s ?? "");
 
     private static Grid CreateColumnGrid()
@@ -772,15 +771,15 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         UpdateTabHighlight();
     }
 
-    private void RememberPendingSelection(string net, string komp) => pendingNet2 = (net ?? "") + "|" + (komp ?? "");
+    private void RememberPendingSelection(string net, string komp) => pendingSelection = (net ?? "") + "|" + (komp ?? "");
 
     private void RestorePendingSelection()
     {
-        if (string.IsNullOrEmpty(pendingNet2)) return;
-        int bar = pendingNet2.IndexOf('|');
-        string net = pendingNet2.Substring(0, bar), komp = pendingNet2.Substring(bar + 1);
-        pendingNet2 = null;
-        PersistSelectionAsync(net, komp);
+        if (string.IsNullOrEmpty(pendingSelection)) return;
+        int bar = pendingSelection.IndexOf('|');
+        string net = pendingSelection.Substring(0, bar), komp = pendingSelection.Substring(bar + 1);
+        pendingSelection = null;
+        ShowNetInDiagramAsync(net, komp);
     }
 
     private LoadEntry FindGroupOf(MapItem item)
@@ -827,7 +826,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         ApplyPanelLayout();
         if (b != null && !HasRailData(b.Brand, b.Series))
         {
-            try { await LoadPageAsync(b.Brand, b.Series, ReportProgress2).ConfigureAwait(true); } catch (Exception) { }
+            try { await LoadPageAsync(b.Brand, b.Series, ReportPageLoadProgress).ConfigureAwait(true); } catch (Exception) { }
             if (b != selectedBoard) return;
         }
         UpdatePowerBootView();
@@ -838,7 +837,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
     private async Task PrepareRailsAsync(string brand, string type, Action<double, string> progres)
     {
-        if (!HasRailData(brand, type)) await LoadPageAsync(brand, type, progres ?? ReportProgress2).ConfigureAwait(true);
+        if (!HasRailData(brand, type)) await LoadPageAsync(brand, type, progres ?? ReportPageLoadProgress).ConfigureAwait(true);
     }
 
     private void RefreshFilters() => ShowComplaintList();
@@ -881,7 +880,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     }
     private void UpdateTabColors()
     {
-        KnowledgeTab[] tab = { knowledgeTabB, knowledgeTabC, knowledgeTabD, knowledgeTabE };
+        KnowledgeTab[] tab = { blockCardTab, schematicTab, netCategoryTab, powerFlowTab };
         for (int i = 0; i < tab.Length; i++) if (tab[i] != null) tab[i].On = activeMode == i;
     }
     /// <summary>Seret pembagi pohon/tabel: tinggi baris pohon mengikuti posisi penunjuk di grid.</summary>
@@ -932,7 +931,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     {
         if (boardData == null || string.IsNullOrEmpty(nama)) return;
         foreach (NetInfo n in boardData.Nets.Values)
-            if (n != null && string.Equals(n.Name, nama, StringComparison.OrdinalIgnoreCase)) { SelectNet2(n); return; }
+            if (n != null && string.Equals(n.Name, nama, StringComparison.OrdinalIgnoreCase)) { SelectSearchedNet(n); return; }
         UpdateNetPanel(nama);
     }
 
@@ -957,7 +956,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private void SelectRow(BarisUkur row)
     {
         SelectMeasurementRow(row, true);
-        if (!string.IsNullOrEmpty(row.Net)) PersistSelectionAsync(row.Net, row.Komponen);
+        if (!string.IsNullOrEmpty(row.Net)) ShowNetInDiagramAsync(row.Net, row.Komponen);
     }
 
     private void ShowComponent(Pad pad)
@@ -965,8 +964,8 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         var k = pad?.Component;
         currentComponent = k;
         if (k == null) { SetActionsEnabled(false); return; }
-        footerLabelA.Text = "COMPONENT";
-        footerLabelB.Text = k.Name;
+        selectionKindLabel.Text = "COMPONENT";
+        selectionNameLabel.Text = k.Name;
         isPinBusy = true;
         try
         {
@@ -991,10 +990,10 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private void ShowNetInfo(string net)
     {
         if (string.IsNullOrEmpty(net)) return;
-        footerLabelA.Text = "NET";
-        footerLabelB.Text = net;
+        selectionKindLabel.Text = "NET";
+        selectionNameLabel.Text = net;
         UpdateNetPanel(net);
-        SetPanelOpen3(true);
+        SetGroupPanelOpen(true);
     }
 
     /// <summary>Keterangan net di panel info: arti dari kamus netname, acuan rail, dan jumlah pad.</summary>
@@ -1045,14 +1044,14 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         stageStack.Add(new Label { Text = (b.Brand + " " + b.Series).Trim(), FontSize = 13, FontAttributes = FontAttributes.Bold, TextColor = Theme.Current.TextPrimary });
         string stage = null;
         int indeks = 0;
-        foreach (var item in GetRailItems2(b.Brand, b.Series))
+        foreach (var item in GetRailItems(b.Brand, b.Series))
         {
             if (filterNet.Length > 0 && item.Nama.IndexOf(filterNet, StringComparison.OrdinalIgnoreCase) < 0) continue;
             if (!string.Equals(stage, item.Stage, StringComparison.Ordinal))
             {
                 stage = item.Stage;
                 var kepala = new Label { Text = (expandedStages.Contains(stage) ? "▸ " : "▾ ") + stage, FontSize = 12, FontAttributes = FontAttributes.Bold, TextColor = Theme.Current.TextDim, Margin = new Thickness(0, 6, 0, 0) };
-                var lipat = new ItemToggleHandler { Owner = this, Item2 = stage };
+                var lipat = new ItemToggleHandler { Owner = this, Stage = stage };
                 var t = new TapGestureRecognizer(); t.Tapped += lipat.OnTapped; kepala.GestureRecognizers.Add(t);
                 stageStack.Add(kepala);
             }

@@ -79,8 +79,8 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
     }
     View BuildResizeHandle()
     {
-        const double tbk = 36;
-        var pegangan = new BoxView { Color = Theme.Current.TextGhost, WidthRequest = 2, HeightRequest = tbk, CornerRadius = 1, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center, InputTransparent = true };
+        const double gripHeight = 36;
+        var pegangan = new BoxView { Color = Theme.Current.TextGhost, WidthRequest = 2, HeightRequest = gripHeight, CornerRadius = 1, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center, InputTransparent = true };
         var grip = new Grid { BackgroundColor = Theme.Current.Surface };
         grip.Add(pegangan);
         ToolTipProperties.SetText(grip, Localize("Seret untuk mengubah lebar panel kiri", "Drag to resize the left panel"));
@@ -100,7 +100,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
         isSplitterDragging = true; bool arm = false; double startX = 0, startW = 0;
         native.PointerPressed += (_, e) =>
         {
-            if (!isReady) return;
+            if (!isLeftPanelOpen) return;
             arm = true;
             startX = e.GetCurrentPoint(native).Position.X; startW = LebarPanelKiri;
             // Capturing the pointer keeps move and release events arriving while the drag leaves
@@ -119,7 +119,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
             arm = false;
             // The width is saved only on release, under the key for the current module, so a drag
             // writes one preference rather than one per move.
-            if (isReady) Preferences.Default.Set(KunciLebarKiri, LebarPanelKiri);
+            if (isLeftPanelOpen) Preferences.Default.Set(KunciLebarKiri, LebarPanelKiri);
             try { native.ReleasePointerCapture(e.Pointer); } catch { }
             e.Handled = true;
         };
@@ -132,18 +132,18 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
         // The width is rounded to whole pixels before clamping. The call does nothing when the
         // width is unchanged or the left panel is closed.
         px = ClampLeftPanelWidth(Math.Round(px));
-        if (px == sidebarWidth || !isReady) return;
+        if (px == sidebarWidth || !isLeftPanelOpen) return;
         sidebarWidth = px;
         if (leftColumn is not null) leftColumn.Width = new GridLength(px);
         if (contentHost is not null) contentHost.WidthRequest = px;
     }
     View BuildBoardListTab()
     {
-        currentKnowledgeTab = new Valrorio.Lite.App.Multilayer.KnowledgeTab
+        railTab = new Valrorio.Lite.App.Multilayer.KnowledgeTab
             {
                 Teks = "Board List",
                 Ikon = "list",
-                On = isReady,
+                On = isLeftPanelOpen,
                 HorizontalOptions = LayoutOptions.Fill,
                 VerticalOptions = LayoutOptions.Fill
             };
@@ -156,7 +156,7 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
             Stroke = new SolidColorBrush(Theme.Current.SurfaceStroke),
             StrokeThickness = 1,
             StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = new CornerRadius(0, 8, 0, 8) },
-            Content = currentKnowledgeTab
+            Content = railTab
         };
         var tap = new TapGestureRecognizer();
         tap.Tapped += OnToggleTapped;
@@ -178,31 +178,31 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
         {
             var stack = new VerticalStackLayout { Spacing = 6, Margin = new Thickness(0, 52, 0, 0), HorizontalOptions = LayoutOptions.Start, VerticalOptions = LayoutOptions.Start };
             stack.Add(BuildBoardListTab());
-            if (InfoDiKiri && tabBorderA is not null) stack.Add(tabBorderA);
-            if (tabBorderD is not null) stack.Add(tabBorderD);
-            stack.Add(BuildHandlePanel2());
+            if (InfoDiKiri && infoCard is not null) stack.Add(infoCard);
+            if (netCategoryCard is not null) stack.Add(netCategoryCard);
+            stack.Add(BuildPinPanelHandle());
             stack.Add(BuildHandlePanel());
             stack.Add(BuildDiagnosisPanel());
             currentView = stack;
             return stack;
         }
-        return Valrorio.Lite.App.Controls.HandlePanel.Buat("Rail", isReady, true, ToggleOverlayOpen, out currentKnowledgeTab, "list", 126);
+        return Valrorio.Lite.App.Controls.HandlePanel.Buat("Rail", isLeftPanelOpen, true, ToggleLeftPanel, out railTab, "list", 126);
     }
     View BuildNetTable()
     {
-        panelView = Valrorio.Lite.App.Controls.HandlePanel.Buat("Net Table", isCollapsed, false, ToggleCollapsed, out activeKnowledgeTab, "list", 126);
+        panelView = Valrorio.Lite.App.Controls.HandlePanel.Buat("Net Table", isNetTableOpen, false, ToggleNetTable, out netTableTab, "list", 126);
         panelView.VerticalOptions = LayoutOptions.Start;
         panelView.Margin = new Thickness(0, 138, 0, 0);
         return panelView;
     }
     void SetNetTableOpen(bool on)
     {
-        isCollapsed = on;
+        isNetTableOpen = on;
         if (measureColumn is not null) measureColumn.Width = new GridLength(on ? 260 : 0);
         if (measurePanel is not null) measurePanel.IsVisible = on;
         RequestLayoutRefresh();
         actionButton.Text = on ? "»" : "«";
-        if (activeKnowledgeTab is not null) activeKnowledgeTab.On = on;
+        if (netTableTab is not null) netTableTab.On = on;
     }
     void RequestLayoutRefresh()
     {
@@ -214,30 +214,30 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
     // Pasang/lepas layout tiga-kolom (panel kiri | garis | konten).
     void SetLeftPanelOpen(bool on)
     {
-        isReady = on;
+        isLeftPanelOpen = on;
         if (leftColumn is not null) leftColumn.Width = new GridLength(on ? LebarPanelKiri : 0);
         if (contentHost is not null) contentHost.IsVisible = on;
         // The 7 px column holds the resize grip between the panel and the content.
-        if (rightColumn is not null) rightColumn.Width = new GridLength(on ? 7 : 0);
+        if (gripColumn is not null) gripColumn.Width = new GridLength(on ? 7 : 0);
         if (leftPanel is not null) leftPanel.IsVisible = on;
         RequestLayoutRefresh();
         backButton.Text = on ? "«" : "»";
-        if (currentKnowledgeTab is not null) currentKnowledgeTab.On = on;
+        if (railTab is not null) railTab.On = on;
     }
     void SetMode(int m)
     {
         viewMode = m;
         // Mode 3 behaves like mode 1 only while MlAktif is set.
-        var cb = m == 3 && MlAktif;
-        if (contentGrid is not null) contentGrid.IsVisible = m == 1 || cb;
+        var multilayerAsBoard = m == 3 && MlAktif;
+        if (contentGrid is not null) contentGrid.IsVisible = m == 1 || multilayerAsBoard;
         if (plotHeaderGrid is not null) plotHeaderGrid.IsVisible = m == 0;
         if (borderLeft is not null) borderLeft.IsVisible = m == 1;
         UpdateViewerContent(m);
         RefreshPanelVisibility();
         // In boardview, showing the board closes the left panel.
-        if (allowBoardview && (m == 1 || cb) && isReady) SetLeftPanelOpen(false);
+        if (allowBoardview && (m == 1 || multilayerAsBoard) && isLeftPanelOpen) SetLeftPanelOpen(false);
         guideTopStack.IsVisible = m == 2;
-        UpdateViewerVisibility(); UpdatePanelVisibility(); UpdateVisibility2();
+        UpdateViewerVisibility(); UpdatePanelVisibility(); UpdateGuideModeVisibility();
         // The board is loaded only for mode 1, not for mode 3.
         if (m == 1) LoadSelectedBoard();
         UpdateFlowTimer(); RefreshPinDescription();
@@ -262,22 +262,22 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
     /// </summary>
     public bool JedaSiap()
     {
-        var j = thirdPage as Services.IJedaSiap;
+        var j = meterPage as Services.IJedaSiap;
         return j == null || j.JedaSiap();
     }
     public string JedaMenunggu()
     {
-        var j = thirdPage as Services.IJedaSiap;
+        var j = meterPage as Services.IJedaSiap;
         return j != null ? j.JedaMenunggu() : "";
     }
     public int PeriodeDituntutUs()
     {
-        var j = thirdPage as Services.IJedaSiap;
+        var j = meterPage as Services.IJedaSiap;
         return j != null ? j.PeriodeDituntutUs() : 0;
     }
     public bool TegakkanKonfigurasi()
     {
-        var j = thirdPage as Services.IJedaSiap;
+        var j = meterPage as Services.IJedaSiap;
         return j != null && j.TegakkanKonfigurasi();
     }
     void BuildPopup()
@@ -325,10 +325,10 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
             Content = col,
             IsVisible = false
         };
-        boardHost2.Add(infoPanel);
+        boardContainer.Add(infoPanel);
     }
     void HidePopup()
-    { StopHoverTimer(); if (infoPanel is not null) infoPanel.IsVisible = false; if (thirdPage is null) { ResumeScope(); return; } NotifyDisappearing(thirdPage); if (previewContent is not null) previewContent.Content = null; if (previewView is not null) { thirdPage.Content = previewView; previewView = null; } thirdPage = null; ResumeScope(); }
+    { StopHoverTimer(); if (infoPanel is not null) infoPanel.IsVisible = false; if (meterPage is null) { ResumeScope(); return; } NotifyDisappearing(meterPage); if (previewContent is not null) previewContent.Content = null; if (previewView is not null) { meterPage.Content = previewView; previewView = null; } meterPage = null; ResumeScope(); }
     void SubscribeContentHeight(Microsoft.Maui.Controls.ContentPage p)
     {
         if (p is not (MemoryMeterPage m)) return;
@@ -373,11 +373,11 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
     {
         if (infoPanel is null || !infoPanel.IsVisible) return;
         var np = Valrorio.Lite.App.Analysis.SetNetPapan.Di(0);
-        var papnL = netRef is null ? "" : netRef.Net;
-        var nlL = np is null ? "" : np.Nama;
+        var shownNet = netRef is null ? "" : netRef.Net;
+        var panelNet = np is null ? "" : np.Nama;
         // Nothing is rebuilt while the shown net, file, brand and type all still match the current
         // selection.
-        if (papnL == nlL
+        if (shownNet == panelNet
             && Valrorio.Lite.App.Analysis.PilihanSolusi.Berkas == pendingNet
             && Valrorio.Lite.App.Analysis.SetNetPapan.Merek == Valrorio.Lite.App.Analysis.PilihanPapan.Kini.Merek
             && Valrorio.Lite.App.Analysis.SetNetPapan.Tipe == Valrorio.Lite.App.Analysis.PilihanPapan.Kini.Tipe) return;
@@ -449,17 +449,17 @@ public sealed partial class PohonRailPage : ContentPage, Controls.ITuanRumahJend
     void AdvanceToNextRow()
     {
         // Continuity mode and a NaN result both stop the advance. The last row never advances.
-        if (thirdPage is MemoryMeterPage m && m.Continuity) return;
+        if (meterPage is MemoryMeterPage m && m.Continuity) return;
         if (infoPanel is null || !infoPanel.IsVisible) return;
         if (netRef is null) return;
         var np = Valrorio.Lite.App.Analysis.SetNetPapan.Di(0);
         if (np is null || double.IsNaN(np.Hasil)) return;
         var i = netRows.IndexOf(netRef);
         if (i < 0 || i + 1 >= netRows.Count) return;
-        var berr = netRows[i + 1];
-        SelectMeasurementRow(berr, false);
+        var nextRow = netRows[i + 1];
+        SelectMeasurementRow(nextRow, false);
         // Scroll failures are ignored; the selection has already moved.
-        try { componentList.ScrollTo(berr, null, ScrollToPosition.MakeVisible, false); } catch (Exception) { }
+        try { componentList.ScrollTo(nextRow, null, ScrollToPosition.MakeVisible, false); } catch (Exception) { }
     }
     void RefreshAllRows() { for (int i = 0; i < netRows.Count; i++) EvaluateMeasurement(netRows[i]); }
 }

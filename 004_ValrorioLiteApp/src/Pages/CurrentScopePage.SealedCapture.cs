@@ -66,15 +66,15 @@ public partial class CurrentScopePage : ContentPage
     /// </summary>
     private async Task<IDisposable> OpenSessionAsync(string busyMessage)
     {
-        if (TraceView == null)
+        if (BusyOverlay == null)
         {
             return null;
         }
-        TraceView.Mulai(busyMessage);
+        BusyOverlay.Mulai(busyMessage);
         // The short delay gives the UI a chance to draw the busy message before the synchronous
         // file write blocks the thread.
         await Task.Delay(48);
-        return new BusyIndicatorScope(TraceView);
+        return new BusyIndicatorScope(BusyOverlay);
     }
 
     /// <summary>
@@ -123,7 +123,7 @@ public partial class CurrentScopePage : ContentPage
             stringBuilder.Append("2. Attach capture.png from:\n   ").Append(captureFolder).Append("\n");
             stringBuilder.Append("3. Salin jawaban AI-nya.\n");
             stringBuilder.Append("4. Come back here and press \"Save Answer\".\n\n");
-            stringBuilder.Append("IMPORTANT: an AI answer is a GUESS, not a verdict. Verify every guess by measurement before replacing any component.");
+            stringBuilder.Append(GuessWarningText);
             if (!await DisplayAlert("Waiting for the AI answer", stringBuilder.ToString(), "Save Answer", "Later"))
             {
                 return;
@@ -158,7 +158,7 @@ public partial class CurrentScopePage : ContentPage
             try
             {
                 WriteAnalysisMarkdown(clipboardText, captureFolder);
-                ShownTitle = clipboardText;
+                LastAiAnswer = clipboardText;
             }
             catch (Exception e)
             {

@@ -66,7 +66,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         gambar.PatokNomorWarna(null);
         gambar.PatokDalamSeri(null);
         gambar.NetSolo = -1;
-        SelectNet((NetInfo)null);
+        SelectNet(null);
         // hasFitted is cleared so the next canvas size change fits the new board if it was not
         // fitted already.
         hasFitted = false;
@@ -135,7 +135,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// <summary>
     /// Sesuaikan zoom supaya seluruh papan pas di kanvas.
     /// </summary>
-    private void FitBoardToView2()
+    private void FitWholeBoardToView()
     {
         // Before layout the canvas has no size, so fitting is skipped. hasFitted stays false and
         // OnCanvasSizeChanged tries again.
@@ -231,7 +231,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         board.BoardPainter.Board = boardData;
         board.BoardPainter.NetSolo = -1;
         hasFitted = false;
-        FitBoardToView2();
+        FitWholeBoardToView();
         board.Canvas.Invalidate();
     }
 
@@ -264,7 +264,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     {
         if (boardData != null && !hasFitted)
         {
-            FitBoardToView2();
+            FitWholeBoardToView();
             kanvas.Invalidate();
         }
     }
@@ -373,9 +373,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // The net offer pops up only for a real tap and only while there is no footer host.
         if (tapArgs != null && footerHostGrid == null)
         {
-            InfoNet.TawarkanDi(boardHost2, tapArgs, null, net.Name, BuildNetContext(), new Action<string>(SelectNetByName));
+            InfoNet.TawarkanDi(boardContainer, tapArgs, null, net.Name, BuildNetContext(), new Action<string>(SelectNetByName));
         }
-        PersistSelectionAsync(net.Name, pad.Component == null ? "" : pad.Component.Name);
+        ShowNetInDiagramAsync(net.Name, pad.Component == null ? "" : pad.Component.Name);
         if (showComponent)
         {
             ShowComponent(pad);
@@ -529,31 +529,31 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// </summary>
     private View BuildDetailPanel()
     {
-        icSelector = new PmicPanel();
-        blokSelector = new RfBlockView();
-        modulSelector = new PmicDiagramPage();
-        icSelector.SelectionChanged = new Action<string, string>(OnSelectionRequested);
-        icSelector.ContextProvider = new Func<KamusNet.Konteks>(BuildNetContext);
-        icSelector.MessageRaised = new Action<string>(OnNetRequested);
-        icSelector.GridFactory = new Func<Grid>(GetBoardHost);
-        icSelector.GroupSelected = new Action<string, IList<string>>(HighlightNets);
-        viewE = icSelector.BuildLayout();
-        blokSelector.NetSelected = new Action<string, string>(OnSelectionRequested);
-        blokSelector.ContextProvider = new Func<KamusNet.Konteks>(BuildNetContext);
-        blokSelector.MessageRaised = new Action<string>(OnNetRequested);
-        blokSelector.ContentFactory = new Func<Grid>(GetBoardContainer);
-        blokSelector.GroupNetsSelected = new Action<string, IList<string>>(HighlightNets);
-        pmicPanelB = CreateSectionBuilder("rf");
-        viewF = StackSectionViews(pmicPanelB.BuildLayout(), blokSelector.BuildContent());
-        modulSelector.SelectionChanged = new Action<string, string>(OnSelectionRequested);
-        modulSelector.ContextProvider = new Func<KamusNet.Konteks>(BuildNetContext);
-        modulSelector.ItemRequested = new Action<string>(OnNetRequested);
-        modulSelector.ContentFactory = new Func<Grid>(GetBoardPanel);
-        modulSelector.GroupSelected = new Action<string, IList<string>>(HighlightNets);
-        pmicPanelC = CreateSectionBuilder("ui");
-        viewG = StackSectionViews(pmicPanelC.BuildLayout(), modulSelector.BuildPage());
-        viewH = BuildTabBar();
-        toolbarLabel = new Label
+        pmicPanel = new PmicPanel();
+        rfBlockView = new RfBlockView();
+        moduleDiagram = new PmicDiagramPage();
+        pmicPanel.SelectionChanged = new Action<string, string>(OnSelectionRequested);
+        pmicPanel.ContextProvider = new Func<KamusNet.Konteks>(BuildNetContext);
+        pmicPanel.MessageRaised = new Action<string>(OnNetRequested);
+        pmicPanel.GridFactory = new Func<Grid>(GetBoardHost);
+        pmicPanel.GroupSelected = new Action<string, IList<string>>(HighlightNets);
+        powerSectionView = pmicPanel.BuildLayout();
+        rfBlockView.NetSelected = new Action<string, string>(OnSelectionRequested);
+        rfBlockView.ContextProvider = new Func<KamusNet.Konteks>(BuildNetContext);
+        rfBlockView.MessageRaised = new Action<string>(OnNetRequested);
+        rfBlockView.ContentFactory = new Func<Grid>(GetBoardContainer);
+        rfBlockView.GroupNetsSelected = new Action<string, IList<string>>(HighlightNets);
+        rfPmicPanel = CreateSectionBuilder("rf");
+        rfSectionView = StackSectionViews(rfPmicPanel.BuildLayout(), rfBlockView.BuildContent());
+        moduleDiagram.SelectionChanged = new Action<string, string>(OnSelectionRequested);
+        moduleDiagram.ContextProvider = new Func<KamusNet.Konteks>(BuildNetContext);
+        moduleDiagram.ItemRequested = new Action<string>(OnNetRequested);
+        moduleDiagram.ContentFactory = new Func<Grid>(GetBoardPanel);
+        moduleDiagram.GroupSelected = new Action<string, IList<string>>(HighlightNets);
+        uiPmicPanel = CreateSectionBuilder("ui");
+        uiSectionView = StackSectionViews(uiPmicPanel.BuildLayout(), moduleDiagram.BuildPage());
+        sourceTabBar = BuildTabBar();
+        pinMessageLabel = new Label
         {
             Text = Bahasa.Translate("Pilih tipe di pohon untuk membuka uraian pin."),
             FontSize = 12.0,
@@ -563,12 +563,12 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             VerticalOptions = LayoutOptions.Center,
             Margin = new Thickness(12.0)
         };
-        toolbarGrid = new Grid
+        pinMessageOverlay = new Grid
         {
             BackgroundColor = Theme.Current.PageBg,
             ZIndex = 2
         };
-        toolbarGrid.Add(toolbarLabel);
+        pinMessageOverlay.Add(pinMessageLabel);
         Grid grid = new Grid
         {
             BackgroundColor = Theme.Current.PageBg,
@@ -576,15 +576,15 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         };
         grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         grid.RowDefinitions.Add(new RowDefinition(GridLength.Star));
-        GridExtensions.Add(grid, viewH, 0, 0);
-        GridExtensions.Add(grid, viewE, 0, 1);
-        GridExtensions.Add(grid, viewF, 0, 1);
-        GridExtensions.Add(grid, viewG, 0, 1);
+        GridExtensions.Add(grid, sourceTabBar, 0, 0);
+        GridExtensions.Add(grid, powerSectionView, 0, 1);
+        GridExtensions.Add(grid, rfSectionView, 0, 1);
+        GridExtensions.Add(grid, uiSectionView, 0, 1);
         // The message overlay is added last, with ZIndex 2, and spans both rows, so it covers the
         // tabs and every section while shown.
-        GridExtensions.Add(grid, toolbarGrid, 0, 0);
-        Grid.SetRowSpan(toolbarGrid, 2);
-        UpdateTabVisibility2();
+        GridExtensions.Add(grid, pinMessageOverlay, 0, 0);
+        Grid.SetRowSpan(pinMessageOverlay, 2);
+        UpdateSourceTabs();
         pmicView = grid;
         grid.IsVisible = detailOpen;
         return grid;
@@ -625,9 +625,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// <summary>
     /// Gagang untuk membuka/menutup panel uraian pin.
     /// </summary>
-    private View BuildHandlePanel2()
+    private View BuildPinPanelHandle()
     {
-        pmicContentView = HandlePanel.Buat("Architecture", detailOpen, true, new Action(ToggleSidebar), out pmicKnowledgeTab, "list", 134.0);
+        pmicContentView = HandlePanel.Buat("Architecture", detailOpen, true, new Action(TogglePinPanel), out pmicKnowledgeTab, "list", 134.0);
         pmicContentView.IsVisible = false;
         return pmicContentView;
     }
@@ -635,13 +635,13 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// <summary>
     /// Buka/tutup panel uraian pin. Saat dibuka, panel panduan ditutup dan mode kembali ke awal.
     /// </summary>
-    private void SetPanelOpen2(bool open)
+    private void SetPinPanelOpen(bool open)
     {
         // The busy flag stops SetSidePaneVisible from opening this panel again while it is already
         // being opened. Closing skips the flag check, so ClosePanelSafely can still close it.
-        if (open && !isPmicBusy)
+        if (open && !isPinPanelToggling)
         {
-            isPmicBusy = true;
+            isPinPanelToggling = true;
             try
             {
                 if (guideVisible)
@@ -655,7 +655,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             }
             finally
             {
-                isPmicBusy = false;
+                isPinPanelToggling = false;
             }
         }
         detailOpen = open;
@@ -685,18 +685,18 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// </summary>
     private void ClosePanelSafely()
     {
-        // This shares the busy flag with SetPanelOpen2, so a close that comes back in while
+        // This shares the busy flag with SetPinPanelOpen, so a close that comes back in while
         // closing returns early.
-        if (isPmicBusy)
+        if (isPinPanelToggling)
         {
             return;
         }
-        isPmicBusy = true;
+        isPinPanelToggling = true;
         try
         {
             if (detailOpen)
             {
-                SetPanelOpen2(false);
+                SetPinPanelOpen(false);
             }
             if (guideVisible)
             {
@@ -705,7 +705,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         }
         finally
         {
-            isPmicBusy = false;
+            isPinPanelToggling = false;
         }
     }
 
@@ -714,18 +714,18 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// </summary>
     private View BuildTabBar()
     {
-        buttonA = CreateTabButton("Power & SoC");
-        buttonB = CreateTabButton("Transceiver");
-        buttonC = CreateTabButton("UI & Camera");
-        buttonA.Clicked += new EventHandler(SelectFirstTab);
-        buttonB.Clicked += new EventHandler(SelectSecondTab);
-        buttonC.Clicked += new EventHandler(SelectThirdTab);
+        powerTabButton = CreateTabButton("Power & SoC");
+        transceiverTabButton = CreateTabButton("Transceiver");
+        uiTabButton = CreateTabButton("UI & Camera");
+        powerTabButton.Clicked += new EventHandler(SelectFirstTab);
+        transceiverTabButton.Clicked += new EventHandler(SelectSecondTab);
+        uiTabButton.Clicked += new EventHandler(SelectThirdTab);
         HorizontalStackLayout horizontalStackLayout = new HorizontalStackLayout();
         horizontalStackLayout.Spacing = 6.0;
         horizontalStackLayout.Padding = new Thickness(10.0, 8.0, 10.0, 0.0);
-        horizontalStackLayout.Add(buttonA);
-        horizontalStackLayout.Add(buttonB);
-        horizontalStackLayout.Add(buttonC);
+        horizontalStackLayout.Add(powerTabButton);
+        horizontalStackLayout.Add(transceiverTabButton);
+        horizontalStackLayout.Add(uiTabButton);
         return horizontalStackLayout;
     }
 
@@ -754,7 +754,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             return;
         }
         activeSource = index;
-        UpdateTabVisibility2();
+        UpdateSourceTabs();
         NotifyTabSelected(index);
     }
 
@@ -765,18 +765,18 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     {
         // The flag marks an outward notification in progress. If the outside navigation calls
         // SyncTabSelection back, that call returns early instead of echoing the change.
-        if (isPmicReady)
+        if (isSyncingSourceTab)
         {
             return;
         }
-        isPmicReady = true;
+        isSyncingSourceTab = true;
         try
         {
-            OnTabSelected2(index);
+            SelectSourceTab(index);
         }
         finally
         {
-            isPmicReady = false;
+            isSyncingSourceTab = false;
         }
     }
 
@@ -784,45 +784,45 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     {
         // This ignores updates that come back from NotifyTabSelected, calls made before the panel
         // is built, and calls that change nothing.
-        if (isPmicReady || icSelector == null || activeSource == index)
+        if (isSyncingSourceTab || pmicPanel == null || activeSource == index)
         {
             return;
         }
-        isPmicReady = true;
+        isSyncingSourceTab = true;
         try
         {
             activeSource = index;
-            UpdateTabVisibility2();
+            UpdateSourceTabs();
         }
         finally
         {
-            isPmicReady = false;
+            isSyncingSourceTab = false;
         }
     }
 
-    private void UpdateTabVisibility2()
+    private void UpdateSourceTabs()
     {
         // The tab bar and sections are usable only while the message overlay is hidden.
-        bool ready = toolbarGrid != null && !toolbarGrid.IsVisible;
-        if (viewH != null)
+        bool ready = pinMessageOverlay != null && !pinMessageOverlay.IsVisible;
+        if (sourceTabBar != null)
         {
-            viewH.IsVisible = ready;
+            sourceTabBar.IsVisible = ready;
         }
-        // The power view (viewE) is never toggled here. It stays in the shared row, and the
+        // The power view (powerSectionView) is never toggled here. It stays in the shared row, and the
         // later-added RF and UI views cover it when they are made opaque.
-        SetViewVisibleState(viewF, ready && activeSource == 1);
-        SetViewVisibleState(viewG, ready && activeSource == 2);
-        if (buttonA != null)
+        SetViewVisibleState(rfSectionView, ready && activeSource == 1);
+        SetViewVisibleState(uiSectionView, ready && activeSource == 2);
+        if (powerTabButton != null)
         {
-            SetTabButtonState(buttonA, activeSource == 0);
+            SetTabButtonState(powerTabButton, activeSource == 0);
         }
-        if (buttonB != null)
+        if (transceiverTabButton != null)
         {
-            SetTabButtonState(buttonB, activeSource == 1);
+            SetTabButtonState(transceiverTabButton, activeSource == 1);
         }
-        if (buttonC != null)
+        if (uiTabButton != null)
         {
-            SetTabButtonState(buttonC, activeSource == 2);
+            SetTabButtonState(uiTabButton, activeSource == 2);
         }
     }
 
@@ -850,7 +850,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     /// </summary>
     private void RefreshPinDescription()
     {
-        if (!allowBoardview || icSelector == null)
+        if (!allowBoardview || pmicPanel == null)
         {
             return;
         }
@@ -897,9 +897,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             ShowPinMessage(Bahasa.Translate("Tipe ini belum punya berkas uraian pin."));
             return;
         }
-        toolbarLabel.Text = Bahasa.Translate("Menyusun halaman…");
-        toolbarGrid.IsVisible = true;
-        UpdateTabVisibility2();
+        pinMessageLabel.Text = Bahasa.Translate("Menyusun halaman…");
+        pinMessageOverlay.IsVisible = true;
+        UpdateSourceTabs();
         BuildPinPageAsync(version, pmicText, editText, rfText);
     }
 
@@ -1012,14 +1012,14 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // All five views are cleared so none keeps showing the previous type's pins under the
         // message.
         parsedPmic = null;
-        icSelector.LoadBoard((BerkasPmic.BoardDocument)null);
-        blokSelector.LoadBlock((BerkasRf.Isi)null, "");
-        modulSelector.LoadDiagram((BerkasPmic.BoardDocument)null);
-        pmicPanelB.LoadBoard((BerkasPmic.BoardDocument)null);
-        pmicPanelC.LoadBoard((BerkasPmic.BoardDocument)null);
-        toolbarLabel.Text = message;
-        toolbarGrid.IsVisible = true;
-        UpdateTabVisibility2();
+        pmicPanel.LoadBoard((BerkasPmic.BoardDocument)null);
+        rfBlockView.LoadBlock((BerkasRf.Isi)null, "");
+        moduleDiagram.LoadDiagram((BerkasPmic.BoardDocument)null);
+        rfPmicPanel.LoadBoard((BerkasPmic.BoardDocument)null);
+        uiPmicPanel.LoadBoard((BerkasPmic.BoardDocument)null);
+        pinMessageLabel.Text = message;
+        pinMessageOverlay.IsVisible = true;
+        UpdateSourceTabs();
     }
 
     /// <summary>
@@ -1046,7 +1046,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             if (!string.IsNullOrEmpty(netName))
             {
                 SelectNetOrComponent(toLayerView, netName, reference);
-                PersistSelectionAsync(netName, reference ?? "");
+                ShowNetInDiagramAsync(netName, reference ?? "");
                 return;
             }
             if (string.IsNullOrEmpty(reference))
@@ -1065,7 +1065,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             {
                 SelectNetByName(reference);
             }
-            PersistSelectionAsync("", reference);
+            ShowNetInDiagramAsync("", reference);
         }
         catch (Exception)
         {

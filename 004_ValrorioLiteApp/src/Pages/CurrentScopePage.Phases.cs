@@ -10,11 +10,11 @@ public partial class CurrentScopePage : ContentPage
 {
     private void RebuildSegmentList(JalankanAnalisa.Hasil hasil)
     {
-        if (FooterStack == null)
+        if (SegmentStack == null)
         {
             return;
         }
-        FooterStack.Children.Clear();
+        SegmentStack.Children.Clear();
         LegendGrids.Clear();
         // The selection is cleared because the old row positions no longer match the rebuilt list.
         LastTraceIndex = -1;
@@ -28,10 +28,10 @@ public partial class CurrentScopePage : ContentPage
         }
         if (jumlahSegmen == 0)
         {
-            FooterStack.Children.Add(CreateInfoLabel(Bahasa.Translate("belum ada rekaman yang dianalisa")));
+            SegmentStack.Children.Add(CreateInfoLabel(Bahasa.Translate("belum ada rekaman yang dianalisa")));
             return;
         }
-        FooterStack.Children.Add(CreateInfoLabel(
+        SegmentStack.Children.Add(CreateInfoLabel(
             "#".PadLeft(3) + "  " + WaveSegment.DescribeHeader()));
         for (int indeks = 0; indeks < jumlahSegmen; indeks++)
         {
@@ -62,7 +62,7 @@ public partial class CurrentScopePage : ContentPage
             // LegendGrids is indexed in the same order as the segments, which lets
             // RefreshSegmentHighlights compare the row index with LastTraceIndex.
             LegendGrids.Add(row);
-            FooterStack.Children.Add(row);
+            SegmentStack.Children.Add(row);
         }
         RefreshSegmentHighlights();
     }
@@ -116,7 +116,7 @@ public partial class CurrentScopePage : ContentPage
         double[] rentangWaktu = GetPhaseRangeSeconds(hasil, phase);
         string potongWaktu = rentangWaktu == null
             ? ""
-            : "  " + FormatSeconds2(rentangWaktu[0]) + "–" + FormatSeconds2(rentangWaktu[1]) + " s";
+            : "  " + FormatSecondsLocalized(rentangWaktu[0]) + "–" + FormatSecondsLocalized(rentangWaktu[1]) + " s";
         var tafsirLabel = new Label
         {
             Text = "    " + PmicDiagram.BootReport.StatusLabel(tafsir) + potongWaktu,
@@ -167,7 +167,7 @@ public partial class CurrentScopePage : ContentPage
         }
     }
 
-    private static string FormatSeconds2(double detik)
+    private static string FormatSecondsLocalized(double detik)
     {
         string angka = detik.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
         return Bahasa.Inggris ? angka : angka.Replace(".", ",");
@@ -217,13 +217,13 @@ public partial class CurrentScopePage : ContentPage
             {
                 continue;
             }
-            // The sample times are offset by TraceStrokeWidth here, in SelectSegment and in
+            // The sample times are offset by ActiveTraceOffset here, in SelectSegment and in
             // ToPlotTime alike, so phase, segment and cursor windows all land on the same plot
             // axis.
             double dari = GetTimeAtIndex(hasil, hasil.Sidik.Segments[span.FirstSegment].StartIndex)
-                - TraceStrokeWidth;
+                - ActiveTraceOffset;
             double sampai = GetTimeAtIndex(hasil, hasil.Sidik.Segments[span.LastSegment].EndIndex)
-                - TraceStrokeWidth;
+                - ActiveTraceOffset;
             terkecil = double.IsNaN(terkecil) ? dari : Math.Min(terkecil, dari);
             terbesar = double.IsNaN(terbesar) ? sampai : Math.Max(terbesar, sampai);
         }
@@ -273,8 +273,8 @@ public partial class CurrentScopePage : ContentPage
         RefreshSegmentHighlights();
         WaveSegment segmen = hasil.Sidik.Segments[indeks];
         ZoomToRange(
-            GetTimeAtIndex(hasil, segmen.StartIndex) - TraceStrokeWidth,
-            GetTimeAtIndex(hasil, segmen.EndIndex) - TraceStrokeWidth,
+            GetTimeAtIndex(hasil, segmen.StartIndex) - ActiveTraceOffset,
+            GetTimeAtIndex(hasil, segmen.EndIndex) - ActiveTraceOffset,
             3.0);
     }
 
@@ -396,14 +396,14 @@ public partial class CurrentScopePage : ContentPage
 
     private void OnSegmentsToggled(object sender, EventArgs e)
     {
-        IsSavingReport = !IsSavingReport;
-        if (FooterStack != null)
+        AreSegmentsShown = !AreSegmentsShown;
+        if (SegmentStack != null)
         {
-            FooterStack.IsVisible = IsSavingReport;
+            SegmentStack.IsVisible = AreSegmentsShown;
         }
-        if (FooterLabel != null)
+        if (SegmentsToggleLabel != null)
         {
-            FooterLabel.Text = IsSavingReport ? "▾" : "▸";
+            SegmentsToggleLabel.Text = AreSegmentsShown ? "▾" : "▸";
         }
     }
 
@@ -413,7 +413,7 @@ public partial class CurrentScopePage : ContentPage
         {
             return double.NaN;
         }
-        return hasil.Waktu[0] + detik - TraceStrokeWidth;
+        return hasil.Waktu[0] + detik - ActiveTraceOffset;
     }
 
     private void SetActivePhase(int indeks)
@@ -516,7 +516,7 @@ public partial class CurrentScopePage : ContentPage
 
     private void SetVerdictMode(bool tampilkanSemuaPola)
     {
-        IsLoadingProfile = tampilkanSemuaPola;
+        IsPhaseMode = tampilkanSemuaPola;
         UpdateVerdictButtons();
         JalankanAnalisa.Hasil hasil = LastAnalysisResult;
         // When there is no result, or no recording was offset, the plot is refreshed here;
@@ -529,8 +529,8 @@ public partial class CurrentScopePage : ContentPage
 
     private void UpdateVerdictButtons()
     {
-        SetButtonActive(ResetButton, !IsLoadingProfile);
-        SetButtonActive(ZeroButton, IsLoadingProfile);
+        SetButtonActive(SegmentModeButton, !IsPhaseMode);
+        SetButtonActive(PhaseModeButton, IsPhaseMode);
     }
 
     private static void SetButtonActive(Button tombol, bool aktif)
@@ -546,7 +546,7 @@ public partial class CurrentScopePage : ContentPage
     private PhaseBand[] GetBandsForMode(JalankanAnalisa.Hasil hasil)
     {
         // The segment ranges are used unless the full phase view has been switched on.
-        if (!IsLoadingProfile)
+        if (!IsPhaseMode)
         {
             return BuildSegmentRanges(hasil);
         }
@@ -697,10 +697,10 @@ public partial class CurrentScopePage : ContentPage
         }
         // When the result has no folder, verdicts go into a fixed folder under the app data
         // directory, which is created if it does not exist.
-        string kangkung = Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory,
-                                                "vonis-lepas");
-        Directory.CreateDirectory(kangkung);
-        return kangkung;
+        string verdictFolder = Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory,
+                                                VerdictReleaseKey);
+        Directory.CreateDirectory(verdictFolder);
+        return verdictFolder;
     }
 
     /// <summary>
@@ -851,9 +851,9 @@ public partial class CurrentScopePage : ContentPage
         // A verdict is preset only when exactly one candidate exists. With several candidates the
         // handler receives null.
         konteksJepit.Verdict = konteks.Verdicts.Count == 1 ? konteks.Verdicts[0] : null;
-        var bahagia = CreateButton(Bahasa.Translate("Ya, tautkan →"), true);
-        bahagia.Clicked += konteksJepit.OnClicked;
-        baris.Add(bahagia, 1, 0);
+        var yesButton = CreateButton(Bahasa.Translate("Ya, tautkan →"), true);
+        yesButton.Clicked += konteksJepit.OnClicked;
+        baris.Add(yesButton, 1, 0);
         return WrapWithAccentBar(baris);
     }
 

@@ -395,7 +395,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         }
     }
 
-    private View BuildGuidePanel2()
+    private View BuildGuidePanel()
     {
         SetupGuideCanvas(guideDrawable, guideCanvas);
         guideHeaderGrid.IsClippedToBounds = true;
@@ -460,7 +460,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         guideSearchEntry.Margin = new Thickness(8.0, 0.0, 8.0, 4.0);
         guideSearchEntry.TextColor = Theme.Current.TextPrimary;
         guideSearchEntry.BackgroundColor = Theme.Current.Control;
-        guideSearchEntry.TextChanged += OnSearchTextChanged2;
+        guideSearchEntry.TextChanged += OnGuideSearchTextChanged;
         guideList.ItemsSource = guideItems;
         guideList.ItemTemplate = new DataTemplate((Func<View>)BuildRowTemplate);
         // Selection is off because taps go through the recognizer in the row template.
@@ -596,60 +596,60 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         Grid source = (toGuide ? guideLeftGrid : guideRootGrid);
         Grid target = (toGuide ? guideRootGrid : guideLeftGrid);
         source.Remove(footerHostGrid);
-        if (tabBorderA != null)
+        if (infoCard != null)
         {
-            source.Remove(tabBorderA);
+            source.Remove(infoCard);
         }
 
         target.Add(footerHostGrid, 1, 0);
-        if (tabBorderA != null)
+        if (infoCard != null)
         {
-            target.Add(tabBorderA, 0, 0);
+            target.Add(infoCard, 0, 0);
         }
 
         UpdateLayoutWidth();
     }
 
-    private void UpdateVisibility2()
+    private void UpdateGuideModeVisibility()
     {
         // View mode 2 is the guide mode; the guide panels and the component panels are shown in
         // turn.
-        bool flag = viewMode == 2;
+        bool isGuideMode = viewMode == 2;
         if (guideRootGrid != null)
         {
-            guideRootGrid.IsVisible = flag;
+            guideRootGrid.IsVisible = isGuideMode;
         }
 
         if (guideRightGrid != null)
         {
-            guideRightGrid.IsVisible = flag;
+            guideRightGrid.IsVisible = isGuideMode;
         }
 
         if (panelGridC != null)
         {
-            panelGridC.IsVisible = !flag;
+            panelGridC.IsVisible = !isGuideMode;
         }
 
-        componentList.IsVisible = !flag;
+        componentList.IsVisible = !isGuideMode;
         if (allowBoardview && !allowExplore)
         {
             if (panelView != null)
             {
-                panelView.IsVisible = flag;
+                panelView.IsVisible = isGuideMode;
             }
 
-            // The net table is toggled only when isCollapsed differs from the mode flag, so
+            // The net table is toggled only when isNetTableOpen differs from the mode flag, so
             // repeated calls do not flip it again.
-            if (measurePanel != null && isCollapsed != flag)
+            if (measurePanel != null && isNetTableOpen != isGuideMode)
             {
-                SetNetTableOpen(flag);
+                SetNetTableOpen(isGuideMode);
             }
 
-            SwitchCanvasParent(flag);
+            SwitchCanvasParent(isGuideMode);
             UpdateVisibility();
         }
 
-        if (!flag)
+        if (!isGuideMode)
         {
             // Leaving guide mode clears guideSort, so no page row keeps its selected colors.
             guideSort = "";

@@ -100,7 +100,7 @@ namespace Valrorio.Lite.App.Pages
                 item.DiagramView = new WebView();
                 item.DiagramView.Navigated += context.OnNavigated;
                 item.DiagramView.Navigating += OnValrorioLinkNavigating;
-                detailGridD.Add(item.DiagramView);
+                diagramHostGrid.Add(item.DiagramView);
             }
             // Only the chosen section's view is shown; sections without a view yet are skipped.
             for (int i = 0; i < block.Sections.Count; i++)
@@ -112,8 +112,8 @@ namespace Valrorio.Lite.App.Pages
             if (item.IsExpanded)
             {
                 SetLoadingState(false, "");
-                if (!string.IsNullOrEmpty(chipFilter) || !string.IsNullOrEmpty(chipSort))
-                    OpenNetTabAsync(item, chipFilter, chipSort);
+                if (!string.IsNullOrEmpty(diagramNet) || !string.IsNullOrEmpty(diagramComponent))
+                    OpenNetTabAsync(item, diagramNet, diagramComponent);
                 return;
             }
             try
@@ -121,7 +121,7 @@ namespace Valrorio.Lite.App.Pages
                 SetLoadingState(true, Bahasa.Translate("Menyiapkan peta blok…"));
                 if (!HasRailData(block.GroupKey, block.GroupNote))
                 {
-                    await LoadPageAsync(block.GroupKey, block.GroupNote, ReportProgress2).ConfigureAwait(true);
+                    await LoadPageAsync(block.GroupKey, block.GroupNote, ReportPageLoadProgress).ConfigureAwait(true);
                     // The page or section changed during loading, so this result must not touch
                     // the view.
                     if (block != activePage || block.ActiveSection != item)
@@ -167,7 +167,7 @@ namespace Valrorio.Lite.App.Pages
                 item.DiagramView = new WebView();
                 item.DiagramView.Navigated += context.OnNavigated;
                 item.DiagramView.Navigating += OnKataNavigating;
-                detailGridD.Add(item.DiagramView);
+                diagramHostGrid.Add(item.DiagramView);
             }
             for (int i = 0; i < block.Sections.Count; i++)
             {
@@ -186,7 +186,7 @@ namespace Valrorio.Lite.App.Pages
                 SetLoadingState(true, Bahasa.Translate("Menyiapkan skema…"));
                 if (!IsBoardOpen(block.GroupKey, block.GroupNote))
                 {
-                    await LoadPageAsync(block.GroupKey, block.GroupNote, ReportProgress2).ConfigureAwait(true);
+                    await LoadPageAsync(block.GroupKey, block.GroupNote, ReportPageLoadProgress).ConfigureAwait(true);
                     if (block != activePage || block.ActiveSection != item)
                         return;
                     // The load can finish without opening the board, so it is checked again.
@@ -227,19 +227,19 @@ namespace Valrorio.Lite.App.Pages
         }
 
         // Menyorot net (dan komponen) di diagram yang sedang terbuka.
-        async void PersistSelectionAsync(string net, string komp)
+        async void ShowNetInDiagramAsync(string net, string komp)
         {
             // Skipped while a navigation is being handled, so highlighting does not re-enter it.
             if (isHandlingNavigation)
                 return;
-            if (detailGridC == null || !detailGridC.IsVisible)
+            if (contentPanelGrid == null || !contentPanelGrid.IsVisible)
                 return;
             // Stored even when nothing is shown, so a later open can reapply it.
-            chipFilter = net ?? "";
-            chipSort = komp ?? "";
+            diagramNet = net ?? "";
+            diagramComponent = komp ?? "";
             if (activePage != null && activePage.ActiveSection != null && activePage.ActiveSection.IsBusy)
             {
-                OpenNetTabAsync(activePage.ActiveSection, chipFilter, chipSort);
+                OpenNetTabAsync(activePage.ActiveSection, diagramNet, diagramComponent);
                 return;
             }
             if (activePage == null || activePage.ActiveSection == null || activePage.ActiveSection.DiagramView == null || !activePage.ActiveSection.IsVisible)
@@ -247,7 +247,7 @@ namespace Valrorio.Lite.App.Pages
                 RememberPendingSelection(net, komp);
                 return;
             }
-            pendingNet2 = null;
+            pendingSelection = null;
             // Outside schematics the part is the search target with no separate part. Net "VBAT"
             // with part "U2" searches "U2"; in a schematic it searches "VBAT" within "U2".
             bool notSchematic = GetFileName(activePage.ActiveSection.HeaderText).IndexOf("schem", StringComparison.OrdinalIgnoreCase) < 0;
@@ -304,7 +304,7 @@ namespace Valrorio.Lite.App.Pages
                 RebuildPinnedItems();
             // The highlight is reapplied once the default section is loaded.
             if (netRef != null && !string.IsNullOrEmpty(netRef.Net))
-                PersistSelectionAsync(netRef.Net, netRef.Komponen);
+                ShowNetInDiagramAsync(netRef.Net, netRef.Komponen);
         }
 
         // Ganti mode pada panel yang dilepas.
@@ -330,7 +330,7 @@ namespace Valrorio.Lite.App.Pages
                 else
                     RebuildPinnedItems();
                 if (netRef != null && !string.IsNullOrEmpty(netRef.Net))
-                    PersistSelectionAsync(netRef.Net, netRef.Komponen);
+                    ShowNetInDiagramAsync(netRef.Net, netRef.Komponen);
             }
             catch (Exception)
             {

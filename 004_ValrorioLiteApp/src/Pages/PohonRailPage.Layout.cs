@@ -22,7 +22,7 @@ public sealed partial class PohonRailPage : ContentPage,
         footerLeftColumn = new ColumnDefinition { Width = new GridLength(0) };
         host.ColumnDefinitions.Add(footerLeftColumn);
 
-        footerLabelA = new Label
+        selectionKindLabel = new Label
         {
             Text = "SELECTION",
             FontSize = 11,
@@ -30,7 +30,7 @@ public sealed partial class PohonRailPage : ContentPage,
             CharacterSpacing = 1,
             TextColor = Theme.ThemeColors.TextDim
         };
-        footerLabelB = new Label
+        selectionNameLabel = new Label
         {
             Text = Bahasa.Translate("Belum ada pad terpilih"),
             FontFamily = "Consolas",
@@ -50,8 +50,8 @@ public sealed partial class PohonRailPage : ContentPage,
         WarnaPemilih.Pasang(categoryPicker);
 
         VerticalStackLayout selectionStack = new VerticalStackLayout { Spacing = 4 };
-        selectionStack.Add(footerLabelA);
-        selectionStack.Add(footerLabelB);
+        selectionStack.Add(selectionKindLabel);
+        selectionStack.Add(selectionNameLabel);
         selectionStack.Add(categoryPicker);
 
         Grid pinHeader = new Grid
@@ -104,7 +104,7 @@ public sealed partial class PohonRailPage : ContentPage,
         detailRow = new RowDefinition { Height = GridLength.Star };
         footerHostGrid.RowDefinitions.Add(detailRow);
         footerHostGrid.Add(selectionStack, 0, 0);
-        actionButton2 = new Button
+        allNetsButton = new Button
         {
             Text = "Semua jalur",
             FontSize = 11,
@@ -112,7 +112,7 @@ public sealed partial class PohonRailPage : ContentPage,
             IsEnabled = false,
             HorizontalOptions = LayoutOptions.End
         };
-        actionButton2.Clicked += SetBusyState;
+        allNetsButton.Clicked += OnAllNetsClicked;
         componentLabel = new Label
         {
             Text = "✓",
@@ -158,7 +158,7 @@ public sealed partial class PohonRailPage : ContentPage,
             VerticalOptions = LayoutOptions.Start,
             Margin = new Thickness(0, 2, 0, 0)
         };
-        actionStack.Add(actionButton2);
+        actionStack.Add(allNetsButton);
         actionStack.Add(componentStack);
         // Shares cell (0,0) with the selection stack; End/Start alignment places the actions over
         // its top-right corner.
@@ -172,42 +172,42 @@ public sealed partial class PohonRailPage : ContentPage,
             host.Add(footerHostGrid, 1, 0);
         }
 
-        tabBorderA = CreateInfoCard(
+        infoCard = CreateInfoCard(
             "Information",
-            out knowledgeTabA,
+            out infoTab,
             ToggleGroupOpen,
             126,
             "info",
             InfoDiKiri);
-        tabBorderA.VerticalOptions = LayoutOptions.Start;
+        infoCard.VerticalOptions = LayoutOptions.Start;
         if (!InfoDiKiri)
         {
-            tabBorderA.Margin = new Thickness(0, 8, 0, 0);
-            host.Add(tabBorderA, 0, 0);
+            infoCard.Margin = new Thickness(0, 8, 0, 0);
+            host.Add(infoCard, 0, 0);
         }
 
-        tabBorderB = CreateInfoCard(
+        blockCard = CreateInfoCard(
             "Architecture Block",
-            out knowledgeTabB,
-            ShowPanelTabOne,
+            out blockCardTab,
+            ShowBlockMode,
             152,
             "block");
-        tabBorderC = CreateInfoCard(
+        schematicCard = CreateInfoCard(
             "Schematic",
-            out knowledgeTabC,
-            ShowPanelTabTwo,
+            out schematicTab,
+            ShowSchematicMode,
             134,
             "schematic");
-        tabBorderE = CreateInfoCard(
+        powerFlowCard = CreateInfoCard(
             "Power Sequence Flow",
-            out knowledgeTabE,
-            ShowPanelTabFour,
+            out powerFlowTab,
+            ShowPowerFlowMode,
             165,
             "power");
-        tabBorderD = CreateInfoCard(
+        netCategoryCard = CreateInfoCard(
             "Net Category",
-            out knowledgeTabD,
-            ShowPanelTabThree,
+            out netCategoryTab,
+            ShowNetCategoryMode,
             134,
             "guide",
             true);
@@ -222,10 +222,10 @@ public sealed partial class PohonRailPage : ContentPage,
         // With the info card on the right, the tab stack starts below it: 8 + 126 + 4 = 138.
         tabStack.Margin = InfoDiKiri
             ? new Thickness(0, 8, 0, 0)
-            : new Thickness(0, tabBorderA.Margin.Top + tabBorderA.HeightRequest + 4, 0, 0);
-        tabStack.Add(tabBorderE);
-        tabStack.Add(tabBorderB);
-        tabStack.Add(tabBorderC);
+            : new Thickness(0, infoCard.Margin.Top + infoCard.HeightRequest + 4, 0, 0);
+        tabStack.Add(powerFlowCard);
+        tabStack.Add(blockCard);
+        tabStack.Add(schematicCard);
         host.Add(tabStack, 0, 0);
 
         // Every card is built hidden, so this first pass decides which appear for the open board.
@@ -329,14 +329,14 @@ public sealed partial class PohonRailPage : ContentPage,
         {
             return true;
         }
-        // The answer is memoised per boardKey in flagQuery and isFlagged, so the net scan runs
-        // once per board rather than on every visibility refresh.
+        // The answer is memoised per boardKey, so the net scan runs once per board rather than on
+        // every visibility refresh.
         if (string.Equals(
-            flagQuery,
+            hasMultipleNetsKey,
             boardKey,
             StringComparison.OrdinalIgnoreCase))
         {
-            return isFlagged;
+            return cachedHasMultipleNets;
         }
 
         int count = 0;
@@ -358,9 +358,9 @@ public sealed partial class PohonRailPage : ContentPage,
                 break;
             }
         }
-        flagQuery = boardKey;
-        isFlagged = count >= 3;
-        return isFlagged;
+        hasMultipleNetsKey = boardKey;
+        cachedHasMultipleNets = count >= 3;
+        return cachedHasMultipleNets;
     }
 
     private static bool IsRealNetName(string name)
@@ -429,14 +429,14 @@ public sealed partial class PohonRailPage : ContentPage,
             && !allowExplore
             && viewMode == 2
             && isGuideLineMode;
-        if (tabBorderA != null)
+        if (infoCard != null)
         {
-            tabBorderA.IsVisible = (boardMode || allowBasicTs || guideMode)
+            infoCard.IsVisible = (boardMode || allowBasicTs || guideMode)
                 && HasMultipleNets();
         }
-        if (knowledgeTabA != null)
+        if (infoTab != null)
         {
-            knowledgeTabA.On = groupOpen;
+            infoTab.On = groupOpen;
         }
         UpdateLayoutWidth();
         if (handlePanelView != null)
@@ -444,7 +444,7 @@ public sealed partial class PohonRailPage : ContentPage,
             handlePanelView.IsVisible = (boardMode
                 && hasPads
                 && !allowExplore
-                && isBusy);
+                && isPowerBootSelected);
         }
         if (pmicContentView != null)
         {
@@ -454,7 +454,7 @@ public sealed partial class PohonRailPage : ContentPage,
         {
             diagnosisView.IsVisible = (boardMode
                 && !allowExplore
-                && !isBusy);
+                && !isPowerBootSelected);
         }
         if (guideKnowledgeTab != null)
         {
@@ -468,63 +468,63 @@ public sealed partial class PohonRailPage : ContentPage,
         if (PanelDilepas)
         {
             bool showCategory = (boardMode && hasPoints && HasSelection() && allowExplore);
-            if (tabBorderB != null)
+            if (blockCard != null)
             {
-                tabBorderB.IsVisible = false;
+                blockCard.IsVisible = false;
             }
-            if (tabBorderC != null)
+            if (schematicCard != null)
             {
-                tabBorderC.IsVisible = false;
+                schematicCard.IsVisible = false;
             }
-            if (tabBorderE != null)
+            if (powerFlowCard != null)
             {
-                tabBorderE.IsVisible = false;
+                powerFlowCard.IsVisible = false;
             }
-            if (tabBorderD != null)
+            if (netCategoryCard != null)
             {
-                tabBorderD.IsVisible = showCategory;
+                netCategoryCard.IsVisible = showCategory;
             }
-            if (knowledgeTabD != null)
+            if (netCategoryTab != null)
             {
-                knowledgeTabD.On = (showCategory && isWindowReady);
+                netCategoryTab.On = (showCategory && isWindowReady);
             }
             return;
         }
 
-        if (tabBorderB != null)
+        if (blockCard != null)
         {
-            tabBorderB.IsVisible = (blockMode && hasPads && allowExplore);
+            blockCard.IsVisible = (blockMode && hasPads && allowExplore);
         }
-        if (tabBorderC != null)
+        if (schematicCard != null)
         {
-            tabBorderC.IsVisible = (blockMode && HasSchematicFile());
+            schematicCard.IsVisible = (blockMode && HasSchematicFile());
         }
-        if (tabBorderD != null)
+        if (netCategoryCard != null)
         {
-            tabBorderD.IsVisible = (boardMode && hasPoints && allowExplore);
+            netCategoryCard.IsVisible = (boardMode && hasPoints && allowExplore);
         }
-        if (tabBorderE != null)
+        if (powerFlowCard != null)
         {
-            tabBorderE.IsVisible = (blockMode && hasPads && (allowExplore || isBusy));
+            powerFlowCard.IsVisible = (blockMode && hasPads && (allowExplore || isPowerBootSelected));
         }
 
         // Each tab's highlight follows activeMode (0 block, 1 schematic, 2 category, 3 power) and
         // is cleared in compact mode.
-        if (knowledgeTabB != null)
+        if (blockCardTab != null)
         {
-            knowledgeTabB.On = (expanded && activeMode == 0);
+            blockCardTab.On = (expanded && activeMode == 0);
         }
-        if (knowledgeTabC != null)
+        if (schematicTab != null)
         {
-            knowledgeTabC.On = (expanded && activeMode == 1);
+            schematicTab.On = (expanded && activeMode == 1);
         }
-        if (knowledgeTabD != null)
+        if (netCategoryTab != null)
         {
-            knowledgeTabD.On = (expanded && activeMode == 2);
+            netCategoryTab.On = (expanded && activeMode == 2);
         }
-        if (knowledgeTabE != null)
+        if (powerFlowTab != null)
         {
-            knowledgeTabE.On = (expanded && activeMode == 3);
+            powerFlowTab.On = (expanded && activeMode == 3);
         }
 
         // A panel whose view has just been hidden while it is still open gets closed. This is an
@@ -539,18 +539,18 @@ public sealed partial class PohonRailPage : ContentPage,
             && diagnosisView.IsVisible == false
             && isGuideVisible)
         {
-            this.SetPanelOpen(false);
+            this.SetGuidePanelOpen(false);
         }
         else if (pmicContentView is not null
             && pmicContentView.IsVisible == false
             && detailOpen)
         {
-            this.SetPanelOpen2(false);
+            this.SetPinPanelOpen(false);
         }
 
         // Hidden power sequence tab while mode 3 is still active in the expanded block view.
-        if (tabBorderE is not null
-            && tabBorderE.IsVisible == false
+        if (powerFlowCard is not null
+            && powerFlowCard.IsVisible == false
             && !isCompactMode
             && activeMode == 3
             && viewMode == 1)
@@ -561,7 +561,7 @@ public sealed partial class PohonRailPage : ContentPage,
 
     private View BuildNetSearch()
     {
-        flagEntry = new Entry
+        netSearchEntry = new Entry
         {
             Placeholder = Bahasa.Translate("Cari netname…"),
             FontSize = 12,
@@ -571,9 +571,9 @@ public sealed partial class PohonRailPage : ContentPage,
             BackgroundColor = Theme.ThemeColors.PageBg,
             ClearButtonVisibility = ClearButtonVisibility.WhileEditing
         };
-        flagEntry.TextChanged += OnSearchTextChanged3;
-        flagEntry.Completed += OnSearchCompleted;
-        flagList = new CollectionView
+        netSearchEntry.TextChanged += OnNetSearchTextChanged;
+        netSearchEntry.Completed += OnSearchCompleted;
+        netSearchList = new CollectionView
         {
             SelectionMode = SelectionMode.Single,
             MaximumHeightRequest = 180,
@@ -590,19 +590,19 @@ public sealed partial class PohonRailPage : ContentPage,
                 return optionLabel;
             })
         };
-        flagList.SelectionChanged += SelectNetFromList;
+        netSearchList.SelectionChanged += SelectNetFromList;
         VerticalStackLayout searchStack = new VerticalStackLayout { Spacing = 2 };
-        searchStack.Add(flagEntry);
-        searchStack.Add(flagList);
+        searchStack.Add(netSearchEntry);
+        searchStack.Add(netSearchList);
         return searchStack;
     }
 
-    private void OnSearchTextChanged3(
+    private void OnNetSearchTextChanged(
         object sender,
         TextChangedEventArgs e)
     {
         string query = (e.NewTextValue ?? "").Trim();
-        flagNetInfos.Clear();
+        netSearchResults.Clear();
         if (boardData != null
             && query.Length > 0)
         {
@@ -648,45 +648,45 @@ public sealed partial class PohonRailPage : ContentPage,
                 });
             for (int i = 0; i < candidates.Count && i < 30; i++)
             {
-                flagNetInfos.Add(candidates[i].Net);
+                netSearchResults.Add(candidates[i].Net);
             }
         }
-        flagList.SelectedItem = null;
+        netSearchList.SelectedItem = null;
         // Setting the source to null and then to a new copy makes the list rebind even when the
-        // count is unchanged. The copy is not altered when flagNetInfos is cleared on the next
+        // count is unchanged. The copy is not altered when netSearchResults is cleared on the next
         // keystroke.
-        flagList.ItemsSource = null;
-        flagList.ItemsSource = flagNetInfos.Count > 0
-            ? new List<NetInfo>(flagNetInfos)
+        netSearchList.ItemsSource = null;
+        netSearchList.ItemsSource = netSearchResults.Count > 0
+            ? new List<NetInfo>(netSearchResults)
             : null;
-        flagList.IsVisible = flagNetInfos.Count > 0;
+        netSearchList.IsVisible = netSearchResults.Count > 0;
     }
 
     private void OnSearchCompleted(
         object sender,
         EventArgs e)
     {
-        string query = (flagEntry.Text ?? "").Trim();
+        string query = (netSearchEntry.Text ?? "").Trim();
         if (query.Length == 0)
         {
             return;
         }
         // Enter picks the top-ranked match. With no match, the typed text goes to the net panel as
         // it is.
-        if (flagNetInfos.Count > 0)
+        if (netSearchResults.Count > 0)
         {
-            this.SelectNet2(flagNetInfos[0]);
+            this.SelectSearchedNet(netSearchResults[0]);
             return;
         }
 
-        flagList.IsVisible = false;
+        netSearchList.IsVisible = false;
         UpdateNetPanel(query);
     }
 
-    private void SelectNet2(NetInfo net)
+    private void SelectSearchedNet(NetInfo net)
     {
-        flagList.IsVisible = false;
-        flagEntry.Unfocus();
+        netSearchList.IsVisible = false;
+        netSearchEntry.Unfocus();
         Pad firstPad = null;
         // Only the first pad the net enumerates is selected and fitted to view. A net with no pads
         // updates the net panel alone.
@@ -702,11 +702,11 @@ public sealed partial class PohonRailPage : ContentPage,
         }
 
         this.SelectPad(firstPad, null, false);
-        this.FitBoardToView();
-        // These run after SelectPad and FitBoardToView, so the net's name and the empty pin list
+        this.FitSelectedNetsToView();
+        // These run after SelectPad and FitSelectedNetsToView, so the net's name and the empty pin list
         // replace whatever the selection left in the footer.
-        footerLabelA.Text = "NET";
-        footerLabelB.Text = net.Name;
+        selectionKindLabel.Text = "NET";
+        selectionNameLabel.Text = net.Name;
         currentComponent = null;
         this.SetActionsEnabled(false);
         // isPinBusy stays set while the bound pin collections are cleared and is reset in finally
@@ -725,14 +725,14 @@ public sealed partial class PohonRailPage : ContentPage,
         UpdateNetPanel(net.Name);
     }
 
-    private void SetPanelOpen3(bool open)
+    private void SetGroupPanelOpen(bool open)
     {
         // groupOpen must be set before UpdateLayoutWidth, which reads it.
         groupOpen = open;
         UpdateLayoutWidth();
-        if (knowledgeTabA != null)
+        if (infoTab != null)
         {
-            knowledgeTabA.On = open;
+            infoTab.On = open;
         }
     }
 
@@ -792,8 +792,8 @@ public sealed partial class PohonRailPage : ContentPage,
         {
             return;
         }
-        footerLabelA.Text = "SELECTION";
-        footerLabelB.Text = Bahasa.Translate("Belum ada pad terpilih");
+        selectionKindLabel.Text = "SELECTION";
+        selectionNameLabel.Text = Bahasa.Translate("Belum ada pad terpilih");
         currentComponent = null;
         this.SetActionsEnabled(false);
         isPinBusy = true;

@@ -26,7 +26,7 @@ namespace Valrorio.Lite.App.Pages
 
             // Cleared on every click that gets this far; only a type row whose key starts with the
             // power_boot prefix sets it again.
-            isBusy = false;
+            isPowerBootSelected = false;
 
             // Handlers run in order and the first one that returns true consumes the click.
             // TryExpandOption may swap b for a type row and force tekan, so every later branch
@@ -49,7 +49,7 @@ namespace Valrorio.Lite.App.Pages
             if (b.Jenis == JenisBaris.Tipe)
             {
                 isGuideLineMode = false;
-                isBusy = b.Kunci != null
+                isPowerBootSelected = b.Kunci != null
                     && b.Kunci.StartsWith("T|power_boot|", StringComparison.Ordinal);
                 UpdateHint();
 
@@ -236,17 +236,17 @@ namespace Valrorio.Lite.App.Pages
                 return true;
             }
 
-            var pers = KatalogSolusi.PersenNamaNet(m, t);
-            return pers >= 0 && pers < 10;
+            var percent = KatalogSolusi.PersenNamaNet(m, t);
+            return percent >= 0 && percent < 10;
         }
 
         private static void ApplyNetMatch(Baris b, string m, string t)
         {
-            var ber = IsCloseNetMatch(m, t);
-            b.Lencana = ber ? 32 : 0;
+            var isClose = IsCloseNetMatch(m, t);
+            b.Lencana = isClose ? 32 : 0;
             // A negative percentage renders as an empty string, so a board flagged for having no
             // net names can show the badge with no number.
-            b.PersenNet = ber ? FormatPercent(KatalogSolusi.PersenNamaNet(m, t)) : "";
+            b.PersenNet = isClose ? FormatPercent(KatalogSolusi.PersenNamaNet(m, t)) : "";
         }
 
         private static string FormatPercent(int p) =>
@@ -679,7 +679,7 @@ namespace Valrorio.Lite.App.Pages
             info.Brand = merek;
             info.Series = tipe;
             info.Version = 3;
-            info.Model3 = tipe + " · " + judul;
+            info.Title = tipe + " · " + judul;
             info.Subtype = model;
             // AddBoardRows compares this ML| Technology to mark the option active.
             info.Technology = MultilayerKey(model);
@@ -931,7 +931,7 @@ namespace Valrorio.Lite.App.Pages
             }
 
             HighlightSeriesNets(null);
-            SelectNet((NetInfo)null);
+            SelectNet(null);
             OnPopupRefreshRequested();
             // The count covers every row in the list, since all are deselected.
             statusLabel.Text = netRows.Count + Bahasa.Translate(" netname tersorot");
@@ -1008,7 +1008,7 @@ namespace Valrorio.Lite.App.Pages
             else
             {
                 HighlightSeriesNets(null);
-                SelectNet((NetInfo)null);
+                SelectNet(null);
             }
 
             OnPopupRefreshRequested();
@@ -1068,7 +1068,7 @@ namespace Valrorio.Lite.App.Pages
         /// Zooms so the pads of all selected nets fill 80% of the tighter axis. Example: a 1000×600
         /// canvas with pads spanning 200×50 gives min(800/200, 480/50) = 4.
         /// </summary>
-        private void FitBoardToView()
+        private void FitSelectedNetsToView()
         {
             var nets = gambar.NetTerpilih;
             if (nets == null || nets.Count == 0)
@@ -1126,7 +1126,7 @@ namespace Valrorio.Lite.App.Pages
         }
 
         /// <summary>
-        /// Same fit as FitBoardToView but with a 50% share. Example: one pad on a 1000×600 canvas
+        /// Same fit as FitSelectedNetsToView but with a 50% share. Example: one pad on a 1000×600 canvas
         /// gives min(500, 300) = 300.
         /// </summary>
         private void FitComponentToView(ComponentInfo komponen)

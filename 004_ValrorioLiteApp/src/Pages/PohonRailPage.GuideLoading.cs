@@ -66,13 +66,13 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             return;
         }
         this.parsedPmic = pmic;
-        this.icSelector.LoadBoard(pmic);
-        this.blokSelector.Load(rf, "");
-        this.modulSelector.LoadDiagram(pmic);
-        this.pmicPanelB.LoadBoard(pmic);
-        this.pmicPanelC.LoadBoard(pmic);
-        this.toolbarGrid.IsVisible = false;
-        this.UpdateTabVisibility2();
+        this.pmicPanel.LoadBoard(pmic);
+        this.rfBlockView.Load(rf, "");
+        this.moduleDiagram.LoadDiagram(pmic);
+        this.rfPmicPanel.LoadBoard(pmic);
+        this.uiPmicPanel.LoadBoard(pmic);
+        this.pinMessageOverlay.IsVisible = false;
+        this.UpdateSourceTabs();
     }
 
     /// <summary>
@@ -125,9 +125,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         if (string.Equals(kunci, this.boardKey, StringComparison.Ordinal)) {
             return;
         }
-        // While isDirty the load is deferred: isSelecting is set and the overlay shows the last
+        // While isPreparingRails the load is deferred: isSelecting is set and the overlay shows the last
         // status.
-        if (this.isDirty) {
+        if (this.isPreparingRails) {
             this.isSelecting = true;
             if (!this.busyOverlay.IsVisible) {
                 this.progressLabel.Text = string.IsNullOrEmpty(this.statusLabel.Text) ? Bahasa.Translate("Menyiapkan…") : this.statusLabel.Text;
@@ -233,7 +233,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         MeasureBoardImage(papan.Brand, papan.Series, bundel, guide);
         this.selectedGuideSheet = guide;
         this.guideName = bundel.Source;
-        this.boardImage2 = bundel;
+        this.guideBundle = bundel;
         this.selectedGuidePage = halaman;
         this.guideIndex = papan.Index;
         // Guide mode is active only when the board has neither a stackup nor a footprint.
@@ -246,11 +246,11 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         this.selectedGuidePath = null;
         this.guideQuery = papan.Series;
         this.guideSort = papan.Layer;
-        this.guideTitleLabel.Text = papan.Connector.Length > 0 ? papan.Connector : papan.Model3;
+        this.guideTitleLabel.Text = papan.Connector.Length > 0 ? papan.Connector : papan.Title;
         this.guideSubtitleLabel.Text = GetModeHelpText(halaman);
-        // NeedsRedraw marks a board already opened: images are arranged and fitted to the canvas
+        // WasOpened marks a board already opened: images are arranged and fitted to the canvas
         // only on the first open.
-        if (!papan.NeedsRedraw) {
+        if (!papan.WasOpened) {
             this.ArrangeGuideImages();
         }
         this.RebuildFilterButtons();
@@ -264,8 +264,8 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         this.RebuildItemList();
         this.SetMode(2);
         this.RefreshGuideSelection();
-        if (!papan.NeedsRedraw) {
-            papan.NeedsRedraw = true;
+        if (!papan.WasOpened) {
+            papan.WasOpened = true;
             this.gambarGuide.Paskan((float)this.kanvasGuide.Width, (float)this.kanvasGuide.Height);
             this.FitConnectorGuide();
         }

@@ -39,8 +39,8 @@ public partial class CurrentScopePage : ContentPage
         // previous trace is reused.
         LastAnalysisResult = hasil;
         ActiveTrace = recording;
-        // Without a recording (live result), the stroke width falls back to 0.
-        TraceStrokeWidth = recording == null ? 0d : recording.Offset;
+        // Without a recording (live result), the offset falls back to 0.
+        ActiveTraceOffset = recording == null ? 0d : recording.Offset;
         LastSampleTime = double.NaN;
         FirstTraceIndex = -1;
         HasilAnalisa.Setel(hasil.NamaRekaman, hasil.Observasi, hasil.Analisis, hasil.Keadaan);
@@ -51,22 +51,22 @@ public partial class CurrentScopePage : ContentPage
         // Only the bands for the analysed mode are coloured; the capture id is passed as null when
         // the result carries no metadata. A return of 0 means no trace was coloured, which drives
         // both the plot refresh and the status suffix below.
-        int num = ApplyOffsetToRecordings(GetBandsForMode(hasil), hasil.NamaRekaman, hasil.Meta == null ? null : hasil.Meta.CaptureId);
+        int colouredCount = ApplyOffsetToRecordings(GetBandsForMode(hasil), hasil.NamaRekaman, hasil.Meta == null ? null : hasil.Meta.CaptureId);
         ShowResult(hasil);
-        if (num == 0)
+        if (colouredCount == 0)
         {
             RefreshSweepPlot();
         }
-        string text4 = Bahasa.Translate("DIANALISA — ") + hasil.NamaRekaman;
+        string statusText = Bahasa.Translate("DIANALISA — ") + hasil.NamaRekaman;
         if (hasil.Fase == null)
         {
-            text4 += Bahasa.Translate("  ·  lapisan boot tidak dijalankan");
+            statusText += Bahasa.Translate("  ·  lapisan boot tidak dijalankan");
         }
-        if (num == 0)
+        if (colouredCount == 0)
         {
-            text4 += Bahasa.Translate("  ·  jejaknya tidak diwarnai");
+            statusText += Bahasa.Translate("  ·  jejaknya tidak diwarnai");
         }
-        SetStatusMessage(text4);
+        SetStatusMessage(statusText);
         // The verdict panel refresh is best effort: any exception is swallowed so that it cannot
         // undo a status message that has already been shown.
         try
@@ -92,7 +92,7 @@ public partial class CurrentScopePage : ContentPage
         sb.Append("2. Open ChatGPT or Claude, then paste the prompt.\n");
         sb.Append("3. Attach capture.png from the folder above.\n");
         sb.Append("4. Copy the AI answer, then press \"Save Answer\".\n\n");
-        sb.Append("IMPORTANT: an AI answer is a GUESS, not a verdict. Verify every guess by measurement before replacing any component.");
+        sb.Append(GuessWarningText);
         // Closing the dialog returns without copying or saving, so the case stays on disk but no
         // answer is recorded.
         if (!await DisplayAlert("AI prompt ready", sb.ToString(), "Copy Prompt", "Close"))

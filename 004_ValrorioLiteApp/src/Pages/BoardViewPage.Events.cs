@@ -39,13 +39,13 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
 
     void OnRefreshRequested(object? sender, EventArgs e) => UpdatePanelWidth();
 
-    void OnTabSwitched2(object? sender, EventArgs e)
+    void OnToolCloseClicked(object? sender, EventArgs e)
     {
         Valrorio.App.Services.Bunyi.TabBerpindah();
         DeactivateTool();
     }
 
-    void OnPanUpdated2(object? sender, Microsoft.Maui.Controls.PanUpdatedEventArgs e)
+    void OnToolPanelDragged(object? sender, Microsoft.Maui.Controls.PanUpdatedEventArgs e)
     {
         if (panTarget == null) return;
         if (e.StatusType == Microsoft.Maui.GestureStatus.Started)
@@ -72,23 +72,22 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     void AttachWheelHandler(object? sender, EventArgs e)
     {
         var tracker = new WheelTracker { Owner = this, Target = boardCanvas.Handler?.PlatformView as UIElement };
-        // The isDirty flag makes the wheel handler attach only once, even if this runs again on
-        // every handler change; a fresh tracker built on a later call is dropped without being
-        // subscribed.
-        if (tracker.Target != null && !isDirty)
+        // The wheel handler attaches only once, even if this runs again on every handler change;
+        // a fresh tracker built on a later call is dropped without being subscribed.
+        if (tracker.Target != null && !isWheelHandlerAttached)
         {
-            isDirty = true;
+            isWheelHandlerAttached = true;
             tracker.Target.PointerWheelChanged += tracker.OnPointerWheelChanged;
         }
     }
 
     internal static string ToDisplayText(string text) => NormalizeLookupKey(text);
 
-    void RaiseRefresh() => OnPanelToggled(this, EventArgs.Empty);
+    void OnSchematicHandleTapped() => ToggleSchematicPanel(this, EventArgs.Empty);
 
-    void OnPageClosing(object? sender, EventArgs e) => RotateTick();
+    void OnAnimationTick(object? sender, EventArgs e) => RotateTick();
 
-    void ResetEditorState(object? sender, EventArgs e)
+    void OnEditorWindowDestroying(object? sender, EventArgs e)
     {
         hostWindow = null;
         imageEditor = null;
@@ -125,7 +124,7 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
         // consumes the key; with only the toolbar open the key is left unhandled.
         if (e.Key == Windows.System.VirtualKey.Escape)
         {
-            if (controlBorder.IsVisible) HideFloatingToolbar();
+            if (menuBorder.IsVisible) HideFloatingToolbar();
             if (searchEntry.IsVisible)
             {
                 SetSearchBoxVisible(false);
@@ -144,10 +143,10 @@ public partial class BoardViewPage : ContentPage, ITuanRumahJendela, IJedaSiap
     {
         var tracker = new DragTracker { Owner = this, Surface = boardCanvas.Handler?.PlatformView as UIElement };
         if (tracker.Surface == null) return;
-        // The isNetHighlighted flag guards against subscribing the drag handlers more than once;
-        // when it is already set, the new tracker is discarded.
-        if (isNetHighlighted) return;
-        isNetHighlighted = true;
+        // The drag handlers are subscribed only once; when they already are, the new tracker is
+        // discarded.
+        if (areDragHandlersAttached) return;
+        areDragHandlersAttached = true;
         tracker.IsDragging = false;
         tracker.LastX = 0;
         tracker.LastY = 0;

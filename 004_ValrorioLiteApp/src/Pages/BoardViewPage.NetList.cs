@@ -60,8 +60,8 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
         boardDrawable.SelectedPad = null;
         boardDrawable.SelectedComponent = null;
 
-        isInputHandled = true;
-        isLayoutPending = true;
+        isNetSelectionLocked = true;
+        isLockedByNetList = true;
         UpdateButtonStyle();
 
         FitSelectedNetsInView();
@@ -182,8 +182,8 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
         boardDrawable.SelectedPad = null;
         boardDrawable.SelectedComponent = null;
 
-        isInputHandled = true;
-        isLayoutPending = true;
+        isNetSelectionLocked = true;
+        isLockedByNetList = true;
 
         UpdateButtonStyle();
         BlinkNetPads(entry.Net);
@@ -200,10 +200,10 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
 
     void ClearSelection(bool resetResults)
     {
-        // isInputHandled off lets pad, part and net taps change the selection again instead of
+        // isNetSelectionLocked off lets pad, part and net taps change the selection again instead of
         // only recentring.
-        isInputHandled = false;
-        isLayoutPending = false;
+        isNetSelectionLocked = false;
+        isLockedByNetList = false;
         UpdateButtonStyle();
 
         BlinkPad(null);
@@ -239,10 +239,10 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
     {
         if (closeNetButton is null) return;
 
-        closeNetButton.BackgroundColor = isInputHandled ? dangerColor : Theme.Current.AccentDeep;
-        closeNetButton.TextColor = isInputHandled ? dangerTextColor : Theme.Current.TextPrimary;
+        closeNetButton.BackgroundColor = isNetSelectionLocked ? dangerColor : Theme.Current.AccentDeep;
+        closeNetButton.TextColor = isNetSelectionLocked ? dangerTextColor : Theme.Current.TextPrimary;
         if (netListBorder is not null)
-            netListBorder.IsVisible = isInputHandled && TambahNetBoleh;
+            netListBorder.IsVisible = isNetSelectionLocked && TambahNetBoleh;
     }
 
     void FitSelectedNetsInView()
@@ -283,7 +283,7 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
         boardDrawable.CenterOn((minX + maxX) / 2, (minY + maxY) / 2, w, h);
     }
 
-    void OnPanUpdated3(object sender, PanUpdatedEventArgs e)
+    void OnBoardPanUpdated(object sender, PanUpdatedEventArgs e)
     {
         // While a part is highlighted, panning is ignored.
         if (isComponentHighlighted) return;
@@ -291,38 +291,37 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
         switch (e.StatusType)
         {
             case GestureStatus.Started:
-                scaleValue = 0;
-                zoomBase = 0;
-                // isSaved marks the first Running event, which only records the start totals so
+                lastPanTotalX = 0;
+                lastPanTotalY = 0;
+                // isPanStartPending marks the first Running event, which only records the start totals so
                 // the first move does not jump by the whole accumulated offset.
-                isSaved = true;
+                isPanStartPending = true;
 
                 break;
 
             case GestureStatus.Running:
-                if (isSaved)
+                if (isPanStartPending)
                 {
-                    isSaved = false;
-                    scaleValue = e.TotalX;
-                    zoomBase = e.TotalY;
+                    isPanStartPending = false;
+                    lastPanTotalX = e.TotalX;
+                    lastPanTotalY = e.TotalY;
 
                     break;
                 }
 
                 // Applies only the change since the previous event because TotalX/TotalY are
-                // cumulative over the gesture. The fields named scaleValue and zoomBase hold those
-                // last totals here.
-                boardDrawable.OffsetX += (float)(e.TotalX - scaleValue);
-                boardDrawable.OffsetY += (float)(e.TotalY - zoomBase);
-                scaleValue = e.TotalX;
-                zoomBase = e.TotalY;
+                // cumulative over the gesture.
+                boardDrawable.OffsetX += (float)(e.TotalX - lastPanTotalX);
+                boardDrawable.OffsetY += (float)(e.TotalY - lastPanTotalY);
+                lastPanTotalX = e.TotalX;
+                lastPanTotalY = e.TotalY;
                 QueueRedraw();
 
                 break;
 
             case GestureStatus.Completed:
             case GestureStatus.Canceled:
-                isSaved = false;
+                isPanStartPending = false;
 
                 break;
         }
@@ -359,7 +358,7 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
     void SelectPad(Pad pad, bool pusatkanKamera = false)
     {
         // While input is locked to the chosen nets, a pad pick only recentres the view.
-        if (isInputHandled)
+        if (isNetSelectionLocked)
         {
             CenterViewOn(pad.X, pad.Y);
 
@@ -633,7 +632,7 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
         // Trimmed; a blank query hides the results panel.
         if (boardData is null || cari.Length < 1)
         {
-            sidePanelBorder.IsVisible = false;
+            searchResultsBorder.IsVisible = false;
 
             return;
         }
@@ -661,7 +660,7 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
         }
 
         componentList.ItemsSource = hasil;
-        sidePanelBorder.IsVisible = hasil.Count > 0;
+        searchResultsBorder.IsVisible = hasil.Count > 0;
     }
 
     void OnSearchSubmitted(object sender, EventArgs e)
@@ -690,7 +689,7 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
             return;
         }
 
-        sidePanelBorder.IsVisible = false;
+        searchResultsBorder.IsVisible = false;
         searchEntry.Unfocus();
 
         if (pilih.Component is not null)
@@ -703,7 +702,7 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
     {
         if (choice.Pads.Count == 0) return;
 
-        if (isInputHandled)
+        if (isNetSelectionLocked)
         {
             CenterViewOn(choice.CenterX, choice.CenterY);
 
@@ -730,7 +729,7 @@ public partial class BoardViewPage : ITuanRumahJendela, IJedaSiap
     {
         if (net.Pads.Count == 0) return;
 
-        if (isInputHandled)
+        if (isNetSelectionLocked)
         {
             CenterViewOn((net.Pads.Min(p => p.X) + net.Pads.Max(p => p.X)) / 2, (net.Pads.Min(p => p.Y) + net.Pads.Max(p => p.Y)) / 2);
 

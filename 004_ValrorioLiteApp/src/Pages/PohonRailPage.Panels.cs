@@ -56,7 +56,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
     private void ApplyPanelLayout()
     {
-        if (this.mainGrid2 == null)
+        if (this.boardSchematicGrid == null)
         {
             return;
         }
@@ -66,7 +66,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // visibility and the title change.
         if (this.PanelDilepas)
         {
-            this.detailGridC.IsVisible = !showBlockMap;
+            this.contentPanelGrid.IsVisible = !showBlockMap;
             if (this.blockMapGrid != null)
             {
                 this.blockMapGrid.IsVisible = showBlockMap;
@@ -77,25 +77,25 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         }
         if (showDetail)
         {
-            this.detailColumnA.Width = new GridLength(260);
+            this.stageColumn.Width = new GridLength(260);
             this.contentColumn.Width = new GridLength(1, GridUnitType.Star);
-            this.rightColumn2.Width = new GridLength(0);
+            this.schematicColumn.Width = new GridLength(0);
         }
         else
         {
-            this.detailColumnA.Width = new GridLength(0);
+            this.stageColumn.Width = new GridLength(0);
             // The board and schematic split by detailScale. For example, 0.4 gives the content
             // column 0.6* and the right column 0.4*.
             this.contentColumn.Width = new GridLength(1 - this.detailScale, GridUnitType.Star);
-            this.rightColumn2.Width = new GridLength(this.detailScale, GridUnitType.Star);
+            this.schematicColumn.Width = new GridLength(this.detailScale, GridUnitType.Star);
         }
         // The rail margin tracks the 260-pixel detail column so the rail does not sit under it.
         this.UpdateRailMargin(showDetail ? 260 : 0);
-        this.collapsedPanel.IsVisible = !showDetail;
-        this.detailGridC.IsVisible = !showDetail && !showBlockMap;
-        if (this.detailGridE != null)
+        this.boardDivider.IsVisible = !showDetail;
+        this.contentPanelGrid.IsVisible = !showDetail && !showBlockMap;
+        if (this.stagePanelGrid != null)
         {
-            this.detailGridE.IsVisible = showDetail;
+            this.stagePanelGrid.IsVisible = showDetail;
         }
         if (this.blockMapGrid != null)
         {
@@ -105,19 +105,19 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
     private void HideAllPanels()
     {
-        if (this.mainGrid2 == null)
+        if (this.boardSchematicGrid == null)
         {
             return;
         }
         // The content column is not touched, so it takes the freed width.
-        this.detailColumnA.Width = new GridLength(0);
-        this.rightColumn2.Width = new GridLength(0);
+        this.stageColumn.Width = new GridLength(0);
+        this.schematicColumn.Width = new GridLength(0);
         this.UpdateRailMargin(0);
-        this.collapsedPanel.IsVisible = false;
-        this.detailGridC.IsVisible = false;
-        if (this.detailGridE != null)
+        this.boardDivider.IsVisible = false;
+        this.contentPanelGrid.IsVisible = false;
+        if (this.stagePanelGrid != null)
         {
-            this.detailGridE.IsVisible = false;
+            this.stagePanelGrid.IsVisible = false;
         }
         if (this.blockMapGrid != null)
         {
@@ -287,7 +287,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         // The current net is saved only when switching out of compact mode and a net is set.
         if (!this.isCompactMode && this.netRef != null && !string.IsNullOrEmpty(this.netRef.Net))
         {
-            this.PersistSelectionAsync(this.netRef.Net, this.netRef.Komponen);
+            this.ShowNetInDiagramAsync(this.netRef.Net, this.netRef.Komponen);
         }
     }
 
@@ -326,7 +326,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
     private void UpdatePanelState()
     {
-        if (this.mainGrid2 == null)
+        if (this.boardSchematicGrid == null)
         {
             return;
         }
@@ -442,7 +442,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             Content = this.detailStack,
             BackgroundColor = Theme.Current.ControlQuiet,
         };
-        this.detailGridD = new Grid
+        this.diagramHostGrid = new Grid
         {
             BackgroundColor = Theme.Current.PageBg,
             IsClippedToBounds = true,
@@ -453,7 +453,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             HeightRequest = 3,
             WidthRequest = 260,
         };
-        this.loadingLabel2 = new Label
+        this.loadingMessageLabel = new Label
         {
             FontSize = 11,
             TextColor = Theme.Current.TextMuted,
@@ -474,7 +474,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             VerticalOptions = LayoutOptions.Center,
         };
         loadingStack.Add(this.loadingIndicator);
-        loadingStack.Add(this.loadingLabel2);
+        loadingStack.Add(this.loadingMessageLabel);
         loadingStack.Add(this.loadingProgress);
         this.loadingGrid = new Grid
         {
@@ -508,21 +508,21 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             this.chipButtons[i] = button;
             this.scrollStack.Add(button);
         }
-        this.detailGridC = new Grid
+        this.contentPanelGrid = new Grid
         {
             IsClippedToBounds = true,
             IsVisible = false,
         };
-        this.detailGridC.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-        this.detailGridC.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-        this.detailGridC.RowDefinitions.Add(new RowDefinition(GridLength.Star));
-        this.detailGridC.Add(this.pinnedScroller, 0, 0);
-        this.detailGridC.Add(this.scrollStack, 0, 1);
-        this.detailGridC.Add(this.detailGridD, 0, 2);
+        this.contentPanelGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        this.contentPanelGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        this.contentPanelGrid.RowDefinitions.Add(new RowDefinition(GridLength.Star));
+        this.contentPanelGrid.Add(this.pinnedScroller, 0, 0);
+        this.contentPanelGrid.Add(this.scrollStack, 0, 1);
+        this.contentPanelGrid.Add(this.diagramHostGrid, 0, 2);
         // The overlay shares row 2 with the diagram grid and is added after it, so it draws on
         // top.
-        this.detailGridC.Add(this.loadingGrid, 0, 2);
-        return this.detailGridC;
+        this.contentPanelGrid.Add(this.loadingGrid, 0, 2);
+        return this.contentPanelGrid;
     }
 
     private void UpdateTabVisibility()
@@ -557,7 +557,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         }
     }
 
-    private void OnTabSelected2(int index)
+    private void SelectSourceTab(int index)
     {
         this.SyncTabSelection(index);
         if (this.activePage == null || this.activePage.ActiveSection == null || !this.activePage.ActiveSection.IsBusy)
@@ -592,14 +592,14 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
     private string BuildBlockMapHtml()
     {
-        return "<html><body style='background:" + ToHexColor2(Theme.Current.PageBg)
-            + ";color:" + ToHexColor2(Theme.Current.TextSecondary)
+        return "<html><body style='background:" + ToHexColor(Theme.Current.PageBg)
+            + ";color:" + ToHexColor(Theme.Current.TextSecondary)
             + ";font-family:Consolas,monospace;padding:18px;font-size:13px'>"
             + Bahasa.Translate("Tipe ini belum punya data peta blok (.pmic.json).")
             + "</body></html>";
     }
 
-    private void ReportProgress2(double progress, string message)
+    private void ReportPageLoadProgress(double progress, string message)
     {
         var state = new ProgressState { Owner = this, Progress = progress, Message = message };
         // Progress and message are captured in the state object, so the UI thread applies the
@@ -629,9 +629,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
             this.loadingProgress.IsVisible = true;
             this.loadingProgress.Progress = 0;
         }
-        if (this.loadingLabel2 != null)
+        if (this.loadingMessageLabel != null)
         {
-            this.loadingLabel2.Text = message;
+            this.loadingMessageLabel.Text = message;
         }
     }
 
@@ -733,9 +733,9 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
                 catch (Exception)
                 {
                 }
-                if (this.detailGridD != null)
+                if (this.diagramHostGrid != null)
                 {
-                    this.detailGridD.Remove(view);
+                    this.diagramHostGrid.Remove(view);
                 }
             }
             if (this.detailStack != null && entry.Sections[i].SectionBorder != null)
@@ -752,7 +752,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
     private void CloseAllPages()
     {
         // The generation changes on every close-all, before any page is cleared.
-        this.loadGeneration2++;
+        this.pageLoadGeneration++;
         for (int i = this.groups.Count - 1; i >= 0; i--)
         {
             this.ClearPageContent(this.groups[i]);
@@ -763,16 +763,16 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         {
             this.detailStack.Clear();
         }
-        if (this.detailGridD != null)
+        if (this.diagramHostGrid != null)
         {
-            this.detailGridD.Clear();
+            this.diagramHostGrid.Clear();
         }
     }
 
     private MapItem AddTextItem(LoadEntry entry, string header)
     {
-        var action = new AsyncItemAction { Owner = this, Item3 = new MapItem() };
-        action.Item3.HeaderText = header;
+        var action = new AsyncItemAction { Owner = this, Section = new MapItem() };
+        action.Section.HeaderText = header;
         var label = new Label
         {
             Text = GetFileName(header),
@@ -790,24 +790,24 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         var tap = new TapGestureRecognizer();
         tap.Tapped += action.OnTapped;
         border.GestureRecognizers.Add(tap);
-        action.Item3.SectionBorder = border;
-        entry.Sections.Add(action.Item3);
+        action.Section.SectionBorder = border;
+        entry.Sections.Add(action.Section);
         // The chip goes into the strip at once only for the active page. Other pages get theirs
         // when RebuildPinnedItems runs on activation.
-        if (entry == this.activePage && this.detailStack != null && this.IsItemVisible(action.Item3))
+        if (entry == this.activePage && this.detailStack != null && this.IsItemVisible(action.Section))
         {
             this.detailStack.Add(border);
         }
-        return action.Item3;
+        return action.Section;
     }
 
     private MapItem AddBlockMapItem(LoadEntry entry)
     {
-        var action = new AsyncPageAction { Owner = this, Item4 = new MapItem() };
-        action.Item4.IsBusy = true;
+        var action = new AsyncPageAction { Owner = this, Section = new MapItem() };
+        action.Section.IsBusy = true;
         // The starting tab comes from activeSource only in wide layout. Otherwise it is tab 0.
-        action.Item4.RowIndex = this.allowBoardview ? this.activeSource : 0;
-        action.Item4.HeaderText = "\0blok";
+        action.Section.RowIndex = this.allowBoardview ? this.activeSource : 0;
+        action.Section.HeaderText = "\0blok";
         var label = new Label
         {
             Text = "Phone Architecture",
@@ -825,13 +825,13 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         var tap = new TapGestureRecognizer();
         tap.Tapped += action.OnTapped;
         border.GestureRecognizers.Add(tap);
-        action.Item4.SectionBorder = border;
-        entry.Sections.Add(action.Item4);
-        if (entry == this.activePage && this.detailStack != null && this.IsItemVisible(action.Item4))
+        action.Section.SectionBorder = border;
+        entry.Sections.Add(action.Section);
+        if (entry == this.activePage && this.detailStack != null && this.IsItemVisible(action.Section))
         {
             this.detailStack.Add(border);
         }
-        return action.Item4;
+        return action.Section;
     }
 
     private static string GetFileName(string path)

@@ -82,9 +82,9 @@ public partial class BoardViewPage : IJedaSiap, ITuanRumahJendela
             }
 
             lastNetText = hasilNama;
-            SetStatusMessage(merek, tipe);
+            QueueSchematicNotice(merek, tipe);
 
-            if (searchBorder.IsVisible)
+            if (schematicBorder.IsVisible)
                 await RefreshViewAsync();
 
             return true;
@@ -104,13 +104,13 @@ public partial class BoardViewPage : IJedaSiap, ITuanRumahJendela
 
     async Task FlushPendingNoticeAsync()
     {
-        if (!isBusy)
+        if (!isNoticePending)
             return;
 
         // The flag is cleared before awaiting, so a re-entrant call cannot show the same notice
         // twice.
-        isBusy = false;
-        await ShowSchematicMovedNotice(lastTitle, lastHint);
+        isNoticePending = false;
+        await ShowSchematicMovedNotice(schematicBrand, schematicType);
     }
 
     async Task LoadBoardAsync()
@@ -128,7 +128,7 @@ public partial class BoardViewPage : IJedaSiap, ITuanRumahJendela
             SetPanelVisible(false);
             detailBorder.IsVisible = false;
             componentByName.Clear();
-            if (isLayoutPending)
+            if (isLockedByNetList)
                 ClearSelection(false);
             boardCanvas.Invalidate();
             return;

@@ -54,13 +54,13 @@ public partial class CurrentScopePage : ContentPage
 
         ZoomSlider = new Slider(0, 1, 0);
         TimeSlider = new Slider(0, 1, 0) { IsEnabled = false };
-        HintLabel = SmallLabel(Bahasa.Translate("REGANG ") + "1.0x", LabelFontSize);
+        StretchLabel = SmallLabel(Bahasa.Translate("REGANG ") + "1.0x", LabelFontSize);
         ZoomLabel = SmallLabel("", LabelFontSize);
         var geser = new Grid { ColumnSpacing = 8, Padding = new Thickness(6, 0) };
         geser.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         geser.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         geser.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
-        geser.Add(HintLabel, 0, 0);
+        geser.Add(StretchLabel, 0, 0);
         geser.Add(ZoomSlider, 1, 0);
         geser.Add(TimeSlider, 2, 0);
         CaptureLabel = SmallLabel("", LabelFontSize);
@@ -104,7 +104,7 @@ public partial class CurrentScopePage : ContentPage
         TimeSelector = new DomainUpDown();
         ZoomSelector = new DomainUpDown();
         ScaleSelector = new DomainUpDown();
-        RunButton = CreateButton("PLAY", false);
+        PlayButton = CreateButton("PLAY", false);
         ManualScaleCheck = new KotakCentang { Teks = Bahasa.Translate("SKALA TETAP") };
         SaveButton = CreateButton("SAVE", false);
         ExportButton = CreateButton("EXPORT CSV", false);
@@ -114,28 +114,28 @@ public partial class CurrentScopePage : ContentPage
         buka.Clicked += OnOpenCsvClicked;
         AutoScaleCheck = new KotakCentang { Teks = Bahasa.Translate("TAMPILKAN SEMUA") };
         TraceList = new CollectionView { ItemTemplate = new DataTemplate(BuildContent), HeightRequest = 110 };
-        ResetButton = CreateButton(Bahasa.Translate("SEGMEN"), true);
-        ZeroButton = CreateButton(Bahasa.Translate("FASE"), false);
+        SegmentModeButton = CreateButton(Bahasa.Translate("SEGMEN"), true);
+        PhaseModeButton = CreateButton(Bahasa.Translate("FASE"), false);
         LegendLabel = SmallLabel("▾", LabelFontSize);
         ResultStack = new VerticalStackLayout { Spacing = 2 };
         NoteLabel = SmallLabel(Bahasa.Translate("SEGMEN"), LabelFontSize);
-        FooterLabel = SmallLabel("▸", LabelFontSize);
-        FooterStack = new VerticalStackLayout { Spacing = 1, IsVisible = false };
+        SegmentsToggleLabel = SmallLabel("▸", LabelFontSize);
+        SegmentStack = new VerticalStackLayout { Spacing = 1, IsVisible = false };
         ModeStack = new VerticalStackLayout { Spacing = 4, IsVisible = false };
 
         // SAMPLES to RMS pair with the labels ShowStatistics fills; NOW shows the live reading.
-        TriggerLabel = SmallLabel("---", LabelFontSize);
-        VoltageLabel = SmallLabel("---", LabelFontSize);
-        CurrentLabel = SmallLabel("---", LabelFontSize);
-        StatusLabel = SmallLabel("---", LabelFontSize);
-        PeakLabel = SmallLabel("---", LabelFontSize);
-        AverageLabel = SmallLabel("---", LabelFontSize);
-        TimeLabel = SmallLabel("---", LabelFontSize);
+        NowValueLabel = SmallLabel("---", LabelFontSize);
+        SamplesValueLabel = SmallLabel("---", LabelFontSize);
+        DurationValueLabel = SmallLabel("---", LabelFontSize);
+        PeakValueLabel = SmallLabel("---", LabelFontSize);
+        AverageValueLabel = SmallLabel("---", LabelFontSize);
+        MinValueLabel = SmallLabel("---", LabelFontSize);
+        RmsValueLabel = SmallLabel("---", LabelFontSize);
         LegendGrid = new Grid { ColumnSpacing = 6 };
         LegendGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         LegendGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         string[] nama = { StatLabels[0], StatLabels[1], StatLabels[2], StatLabels[3], StatLabels[5], StatLabels[4], StatLabels[6] };
-        Label[] nilai = { TriggerLabel, VoltageLabel, CurrentLabel, StatusLabel, PeakLabel, AverageLabel, TimeLabel };
+        Label[] nilai = { NowValueLabel, SamplesValueLabel, DurationValueLabel, PeakValueLabel, AverageValueLabel, MinValueLabel, RmsValueLabel };
         for (int i = 0; i < nama.Length; i++)
         {
             LegendGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
@@ -157,7 +157,7 @@ public partial class CurrentScopePage : ContentPage
         tapRingkasan.Tapped += OnSummaryToggled;
         ringkasan.GestureRecognizers.Add(tapRingkasan);
         var segmen = new HorizontalStackLayout { Spacing = 4 };
-        segmen.Add(FooterLabel);
+        segmen.Add(SegmentsToggleLabel);
         segmen.Add(NoteLabel);
         var tapSegmen = new TapGestureRecognizer();
         tapSegmen.Tapped += OnSegmentsToggled;
@@ -167,9 +167,9 @@ public partial class CurrentScopePage : ContentPage
         foreach (View v in new View[]
         {
             RunToggleButton, ModeToggle, TimeSelector, ZoomSelector, ManualScaleCheck, LegendGrid,
-            Row(SaveButton, ExportButton), Row(buka, ClearButton), Row(RunButton, ScaleSelector),
+            Row(SaveButton, ExportButton), Row(buka, ClearButton), Row(PlayButton, ScaleSelector),
             AutoScaleCheck, TraceList, Row(ReportButton, ai), Row(vonis, jurnal), ModeStack,
-            Row(ResetButton, ZeroButton), ringkasan, ResultStack, segmen, FooterStack,
+            Row(SegmentModeButton, PhaseModeButton), ringkasan, ResultStack, segmen, SegmentStack,
         })
             LeftStack.Add(v);
         return LeftStack;
@@ -224,13 +224,13 @@ public partial class CurrentScopePage : ContentPage
         TraceList.IsVisible = false;
         ZoomSlider.ValueChanged += OnStretchSliderChanged;
         TimeSlider.ValueChanged += OnScrollSliderChanged;
-        RunButton.Clicked += OnPlayClicked;
+        PlayButton.Clicked += OnPlayClicked;
         SaveButton.Clicked += OnSaveClicked;
         ExportButton.Clicked += OnExportCsvClicked;
         ClearButton.Clicked += OnClearClicked;
         ReportButton.Clicked += OnOpenResultClicked;
-        ResetButton.Clicked += OnVerdictModeOff;
-        ZeroButton.Clicked += OnVerdictModeOn;
+        SegmentModeButton.Clicked += OnVerdictModeOff;
+        PhaseModeButton.Clicked += OnVerdictModeOn;
         UpdateVerdictButtons();
     }
 
@@ -282,7 +282,7 @@ public partial class CurrentScopePage : ContentPage
         ApplyIndicator(CurrentBar, ProbeLabel, tersambung, IsOverload ? Theme.Current.Danger : Theme.Current.Accent);
         if (ProbeLabel != null) ProbeLabel.Text = !tersambung ? Bahasa.Translate("PROBE TERPUTUS") : IsOverload ? Bahasa.Translate("ARUS LEBIH") : "PROBE";
         if (ModeLabel != null) ModeLabel.Text = StatusText();
-        if (TriggerLabel != null) TriggerLabel.Text = double.IsNaN(LastCurrentMa) ? "---" : FormatCurrent(LastCurrentMa);
+        if (NowValueLabel != null) NowValueLabel.Text = double.IsNaN(LastCurrentMa) ? "---" : FormatCurrent(LastCurrentMa);
     }
 
     /// <summary>
@@ -425,13 +425,13 @@ public partial class CurrentScopePage : ContentPage
     /// </summary>
     static void DecimateForPlot(double[] xs, double[] ys, int awal, int panj, out double[] dx, out double[] dy)
     {
-        int ember = MaxPlotPoints / 2;
+        int bucketCount = MaxPlotPoints / 2;
         var hx = new List<double>(MaxPlotPoints);
         var hy = new List<double>(MaxPlotPoints);
-        for (int b = 0; b < ember; b++)
+        for (int b = 0; b < bucketCount; b++)
         {
-            int a = awal + (int)((long)panj * b / ember);
-            int z = awal + (int)((long)panj * (b + 1) / ember);
+            int a = awal + (int)((long)panj * b / bucketCount);
+            int z = awal + (int)((long)panj * (b + 1) / bucketCount);
             if (z <= a) continue;
             int iMin = a, iMax = a;
             for (int i = a + 1; i < z; i++)

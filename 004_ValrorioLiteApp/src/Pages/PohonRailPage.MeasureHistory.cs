@@ -95,7 +95,7 @@ namespace Valrorio.Lite.App.Pages {
                 return ;
             // Uses the same arguments as in SelectMeasurementRow, so the first hop shown in the
             // status line belongs to the highlighted path.
-            global::System.Collections.Generic.List<global::Valrorio.Lite.App.BoardViewer.JalurSeri.Sambungan> sambungans = global::Valrorio.Lite.App.BoardViewer.JalurSeri.Lanjutan(boardData, net, (string) "resistor,induktor,filter,kapasitor", 24, false);
+            global::System.Collections.Generic.List<global::Valrorio.Lite.App.BoardViewer.JalurSeri.Sambungan> sambungans = global::Valrorio.Lite.App.BoardViewer.JalurSeri.Lanjutan(boardData, net, "resistor,induktor,filter,kapasitor", 24, false);
             for (int i = 0; i < sambungans.Count; i++) {
                 global::Valrorio.Lite.App.Pages.PohonRailPage.NetMatchHelper netMatch = new global::Valrorio.Lite.App.Pages.PohonRailPage.NetMatchHelper();
                 netMatch.TargetNet = sambungans[i].Net;
@@ -149,22 +149,22 @@ namespace Valrorio.Lite.App.Pages {
             bool aliranNyala = (viewMode == 1 && boardDrawable.AdaAliran);
             boardDrawable.AliranNyala = aliranNyala;
             if (!aliranNyala) {
-                if (blinkTimer2 != null && blinkTimer2.IsRunning)
-                    blinkTimer2.Stop();
+                if (flowTimer != null && flowTimer.IsRunning)
+                    flowTimer.Stop();
                 // Resetting the phase and redrawing leaves the board drawn without animation.
                 boardDrawable.FaseAliran = 0f;
                 kanvas?.Invalidate();
             } else {
                 // The timer is created once and reused, so OnFlowTick is subscribed only once. 33
                 // ms gives about 30 ticks per second.
-                if (blinkTimer2 == null) {
-                    blinkTimer2 = base.Dispatcher.CreateTimer();
-                    blinkTimer2.Interval = global::System.TimeSpan.FromMilliseconds(
+                if (flowTimer == null) {
+                    flowTimer = base.Dispatcher.CreateTimer();
+                    flowTimer.Interval = global::System.TimeSpan.FromMilliseconds(
     33.0);
-                    blinkTimer2.Tick += OnFlowTick;
+                    flowTimer.Tick += OnFlowTick;
                 }
-                if (!blinkTimer2.IsRunning)
-                    blinkTimer2.Start();
+                if (!flowTimer.IsRunning)
+                    flowTimer.Start();
             }
         }
 
@@ -330,9 +330,9 @@ namespace Valrorio.Lite.App.Pages {
             else {
                 SelectMeasurementRow(barisUkur, true);
                 if (allowBasicTs && !string.IsNullOrEmpty(barisUkur.Net))
-                    PersistSelectionAsync(barisUkur.Net, barisUkur.Komponen);
+                    ShowNetInDiagramAsync(barisUkur.Net, barisUkur.Komponen);
                 if (!string.IsNullOrEmpty(barisUkur.Net))
-                    global::Valrorio.Lite.App.Controls.InfoNet.TawarkanDi(boardHost2, e, view, barisUkur.Net, BuildNetContext(), SelectNetByName);
+                    global::Valrorio.Lite.App.Controls.InfoNet.TawarkanDi(boardContainer, e, view, barisUkur.Net, BuildNetContext(), SelectNetByName);
             }
         }
 
@@ -358,15 +358,15 @@ namespace Valrorio.Lite.App.Pages {
             // highlighting every listed net.
             if (row.Info == null || row.Nomor < 0) {
                 statusLabel.Text = row.Net + global::Valrorio.Lite.App.Bahasa.Translate(" — tidak ada di papan ini");
-                HighlightSeriesNets((global::Valrorio.Lite.App.Pages.PohonRailPage.BarisUkur)null);
-                SelectNet((global::Valrorio.Lite.App.BoardViewer.NetInfo)null);
+                HighlightSeriesNets(null);
+                SelectNet(null);
                 kanvas.Invalidate();
             } else {
                 HighlightSeriesNets(row);
                 SelectNet(row.Info);
                 if (fit)
-                    FitBoardToView();
-                global::System.Collections.Generic.List<global::Valrorio.Lite.App.BoardViewer.JalurSeri.Sambungan> sambungans = global::Valrorio.Lite.App.BoardViewer.JalurSeri.Lanjutan(boardData, row.Info, (string) "resistor,induktor,filter,kapasitor", 24, false);
+                    FitSelectedNetsToView();
+                global::System.Collections.Generic.List<global::Valrorio.Lite.App.BoardViewer.JalurSeri.Sambungan> sambungans = global::Valrorio.Lite.App.BoardViewer.JalurSeri.Lanjutan(boardData, row.Info, "resistor,induktor,filter,kapasitor", 24, false);
                 // Status text is "net — pad count pad", then the component and the first series
                 // hop when present.
                 statusLabel.Text = row.Net + " — " + row.Info.Pads.Count.ToString() + " pad" + ((row.Komponen.Length > 0) ? ("  ·  " + row.Komponen) : "") + ((sambungans.Count > 0) ? ("  ·  → " + sambungans[0].Net.Name) : "");
@@ -401,13 +401,13 @@ namespace Valrorio.Lite.App.Pages {
             entry.Brand = brand;
             entry.Series = series;
             entry.Version = 1;
-            entry.Model3 = title;
+            entry.Title = title;
             entry.Variant = variant;
             // In basic troubleshooting mode the title becomes the series with a fixed suffix and
             // Technology is the bare "B|" prefix without the variant.
             entry.Technology = "B|" + variant;
             if (allowBasicTs) {
-                entry.Model3 = series + " · TROUBLESHOOTING";
+                entry.Title = series + " · TROUBLESHOOTING";
                 entry.Technology = "B|";
             }
             PushHistoryEntry(entry);
@@ -424,7 +424,7 @@ namespace Valrorio.Lite.App.Pages {
             entry.Brand = brand;
             entry.Series = series;
             entry.Version = 1;
-            entry.Model3 = title;
+            entry.Title = title;
             entry.Technology = "S|" + title;
             PushHistoryEntry(entry);
         }
@@ -434,12 +434,12 @@ namespace Valrorio.Lite.App.Pages {
             entry.Brand = brand;
             entry.Series = series;
             entry.Version = 2;
-            entry.Model3 = title;
+            entry.Title = title;
             entry.Layer = layer;
             entry.Connector = title;
             entry.Technology = layer;
             if (allowBasicTs) {
-                entry.Model3 = series + " · GUIDELINE";
+                entry.Title = series + " · GUIDELINE";
                 entry.Technology = "G|";
             } else if (allowBoardview && !allowExplore) {
                 entry.Technology = "G|";
@@ -483,17 +483,16 @@ namespace Valrorio.Lite.App.Pages {
             } else if ((allowBasicTs || (allowBoardview && !allowExplore)) && entry.Version == 2 && !global::System.String.Equals(existing.Layer, entry.Layer, global::System.StringComparison.Ordinal)) {
                 existing.Layer = entry.Layer;
                 existing.Connector = entry.Connector;
-                existing.Model3 = entry.Model3;
+                existing.Title = entry.Title;
                 existing.Region = "";
                 existing.Package = "";
                 existing.Index = 0;
                 existing.Footprint = "";
                 existing.Stackup = "";
-                existing.NeedsRedraw = false;
+                existing.WasOpened = false;
             }
-            // Records whether a board is currently loaded, which ActivateHistoryEntry restores
-            // into isBusy.
-            existing.HasBoard = isBusy;
+            // Records isPowerBootSelected, which ActivateHistoryEntry restores.
+            existing.IsPowerBoot = isPowerBootSelected;
             ActivateHistoryEntry(existing);
         }
 
@@ -502,8 +501,8 @@ namespace Valrorio.Lite.App.Pages {
                 return;
             // Each entry's canvas is detached before the list is cleared; PruneHistory then sees
             // an empty history and empties every cache.
-            for (int num = pinnedModels.Count - 1; num >= 0; num--)
-                DetachPanelCanvas(pinnedModels[num]);
+            for (int i = pinnedModels.Count - 1; i >= 0; i--)
+                DetachPanelCanvas(pinnedModels[i]);
             pinnedModels.Clear();
             selectedBoard = null;
             CloseAllPages();
@@ -518,12 +517,12 @@ namespace Valrorio.Lite.App.Pages {
         }
 
         private void RemoveHistoryEntry(global::Valrorio.Lite.App.Pages.PohonRailPage.BoardInfo entry) {
-            int num = pinnedModels.IndexOf(entry);
-            if (num < 0)
+            int index = pinnedModels.IndexOf(entry);
+            if (index < 0)
                 return;
             bool wasSelected = (entry == selectedBoard);
             DetachPanelCanvas(entry);
-            pinnedModels.RemoveAt(num);
+            pinnedModels.RemoveAt(index);
             // Removing an entry that is not selected leaves the current view unchanged.
             if (!wasSelected) {
                 PruneHistory();
@@ -542,7 +541,7 @@ namespace Valrorio.Lite.App.Pages {
             } else {
                 // Activates the entry now at the removed position, or the last one if the removed
                 // entry was last. Removing index 3 of 4 activates index Math.Min(3, 2) = 2.
-                ActivateHistoryEntry(pinnedModels[global::System.Math.Min(num, pinnedModels.Count - 1)]);
+                ActivateHistoryEntry(pinnedModels[global::System.Math.Min(index, pinnedModels.Count - 1)]);
             }
         }
 
@@ -556,23 +555,23 @@ namespace Valrorio.Lite.App.Pages {
                 selectedBoard.OffsetX = gambar.OffsetX;
                 selectedBoard.OffsetY = gambar.OffsetY;
                 selectedBoard.Mode = gambar.Putaran;
-                // Mode holds the rotation and FlowEnabled the mirror flag; RestoreViewState reads
-                // them back the same way. GuideVisible marks that a view was saved.
-                selectedBoard.FlowEnabled = gambar.Mirror;
-                selectedBoard.GuideVisible = true;
+                // Mode holds the rotation and IsMirrored the mirror flag; RestoreViewState reads
+                // them back the same way. HasSavedView marks that a view was saved.
+                selectedBoard.IsMirrored = gambar.Mirror;
+                selectedBoard.HasSavedView = true;
             }
         }
 
         private void RestoreViewState() {
             // An entry with no saved view, or a scale of zero or less, resets rotation and mirror
             // and fits the board instead.
-            if (selectedBoard == null || !selectedBoard.GuideVisible || selectedBoard.Scale <= 0f) {
+            if (selectedBoard == null || !selectedBoard.HasSavedView || selectedBoard.Scale <= 0f) {
                 gambar.Putaran = 0;
                 gambar.Mirror = false;
-                FitBoardToView2();
+                FitWholeBoardToView();
             } else {
                 gambar.Putaran = selectedBoard.Mode;
-                gambar.Mirror = selectedBoard.FlowEnabled;
+                gambar.Mirror = selectedBoard.IsMirrored;
                 gambar.Scale = selectedBoard.Scale;
                 gambar.OffsetX = selectedBoard.OffsetX;
                 gambar.OffsetY = selectedBoard.OffsetY;
@@ -584,14 +583,14 @@ namespace Valrorio.Lite.App.Pages {
             // Must run before selectedBoard is replaced, because SaveViewState writes the current
             // view into selectedBoard.
             SaveViewState();
-            SelectNet((global::Valrorio.Lite.App.BoardViewer.NetInfo)null);
+            SelectNet(null);
             selectedBoard = entry;
             if (entry == null) {
                 SetMode(0);
                 RebuildTabStrip();
                 return;
             }
-            isBusy = entry.HasBoard;
+            isPowerBootSelected = entry.IsPowerBoot;
             // Version 3 entries skip the board change handling below.
             if (entry.Version == 3) {
                 RebuildTabStrip();
@@ -699,8 +698,8 @@ namespace Valrorio.Lite.App.Pages {
                 isSelecting = true;
             if (TryOpenCachedBoard(brand, type))
                 return;
-            // A cache miss while isDirty is set opens nothing.
-            if (isDirty)
+            // A cache miss while isPreparingRails is set opens nothing.
+            if (isPreparingRails)
                 return;
             RefreshBoard(brand, type);
         }
