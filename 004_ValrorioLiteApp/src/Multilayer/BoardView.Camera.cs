@@ -178,8 +178,8 @@ var animation = new ExplodeAnimation { Owner = this };
 if (ExplodedFlag == value) return;
 ExplodedFlag = value;
 if (Is3DActive) ShowVias = !value;
-animation.TargetGap = LayerSpacing;
-animation.StartGap = value ? 5f : 0.06f;
+animation.StartGap = LayerSpacing;
+animation.TargetGap = value ? 5f : 0.06f;
 ExplodeAnimating = true;
 animation.Stopwatch = Stopwatch.StartNew();
 // Each start takes a new stamp, so a running step can tell it has been superseded.
@@ -476,12 +476,12 @@ return GetCachedPicture($"T{layer}|{drawer.Antialias}", ckey, drawer.DrawOutline
 
 SKPicture BuildPadPicture(bool top, byte alpha)
 {
-var job = new PadPictureJob { Owner = this, BottomSide = top, Alpha = alpha };
+var job = new PadPictureJob { Owner = this, TopSide = top, Alpha = alpha };
 job.Antialias = !Moving;
 job.LayerScale = PowerOfTwoZoom();
 job.Scale = PowerOfTwoPitchScale();
 string ckey = $"{job.Alpha}|{Side}|{job.LayerScale}|{job.Scale}|{lineScale}";
-return GetCachedPicture((job.BottomSide ? "PT|" : "PB|") + job.Antialias.ToString(), ckey, job.DrawPadShapes);
+return GetCachedPicture((job.TopSide ? "PT|" : "PB|") + job.Antialias.ToString(), ckey, job.DrawPadShapes);
 }
 
 /// <summary>

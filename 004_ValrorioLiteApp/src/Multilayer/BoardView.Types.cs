@@ -574,12 +574,12 @@ public sealed partial class BoardView : ContentView
             // A newer animation changes the token, and this callback then stops without touching
             // the gap so it does not fight the new one.
             if (ExpectedStamp != Owner.AnimationToken) return false;
-            // If the view is unloaded partway through, the gap returns to its starting value and
-            // the timer stops.
+            // If the view is unloaded partway through, the gap jumps to its target value and the
+            // timer stops.
             if (!Owner.IsLoaded)
             {
                 Owner.ExplodeAnimating = false;
-                Owner.LayerGap = StartGap;
+                Owner.LayerGap = TargetGap;
                 return false;
             }
 
@@ -593,11 +593,11 @@ public sealed partial class BoardView : ContentView
             // redraw already sees the animation finished.
             if (progress >= 1f) Owner.ExplodeAnimating = false;
             // Interpolates geometrically between the gaps rather than linearly, so each frame
-            // scales the gap by the same factor; with a start gap of 10 and a target of 40,
-            // halfway through the ease the gap is 40 * (0.25)^0.5 = 20. A zero target gap makes
-            // the ratio infinite and a zero start gap pins the gap at zero, so both gaps must be
+            // scales the gap by the same factor; with a start gap of 40 and a target of 10,
+            // halfway through the ease the gap is 40 * (0.25)^0.5 = 20. A zero start gap makes
+            // the ratio infinite and a zero target gap pins the gap at zero, so both gaps must be
             // nonzero.
-            Owner.LayerGap = TargetGap * MathF.Pow(StartGap / TargetGap, eased);
+            Owner.LayerGap = StartGap * MathF.Pow(TargetGap / StartGap, eased);
             Owner.NeedsRedraw = true;
             // Returning false ends the timer callback once the final frame has been applied.
             return progress < 1f;
@@ -683,7 +683,7 @@ public sealed partial class BoardView : ContentView
     {
         public BoardView Owner;
         public float LayerScale, Scale;
-        public bool Antialias, BottomSide;
+        public bool Antialias, TopSide;
         public byte Alpha;
 
         internal void DrawPadShapes(SKCanvas canvas)
@@ -697,7 +697,7 @@ public sealed partial class BoardView : ContentView
             {
                 // Skips pads whose owning part sits on the side this job does not draw, and pads
                 // of parts that IsComponentVisible reports true for.
-                if ((pad.Owner.Side == BoardSide.Bottom) == BottomSide || Owner.IsComponentVisible(pad.Owner)) continue;
+                if ((pad.Owner.Side == BoardSide.Bottom) == TopSide || Owner.IsComponentVisible(pad.Owner)) continue;
 
                 paint.Color = (pad.IsGnd ? silverColor : sandColor).WithAlpha(Alpha);
                 FoldMap map = default;
