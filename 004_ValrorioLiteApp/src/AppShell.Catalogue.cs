@@ -351,9 +351,9 @@ public partial class AppShell
         UpdatePlaceholder(currentRoute);
     }
 
-    private void OnShellNavigated3(object? sender, ShellNavigatedEventArgs e)
+    private void ShowNavigationInDemoLabel(object? sender, ShellNavigatedEventArgs e)
     {
-        lastRoute2 = e?.Current?.Location?.ToString() ?? "(none)";
+        lastNavigatedLocation = e?.Current?.Location?.ToString() ?? "(none)";
         manualIndex++;
         UpdateDemoLabel(sender, EventArgs.Empty);
     }

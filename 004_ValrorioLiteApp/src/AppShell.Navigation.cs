@@ -292,7 +292,7 @@ namespace Valrorio.Lite.App
             label.Text = (lastMessage ?? "");
             label.TextColor = Microsoft.Maui.Graphics.Color.FromArgb("#F2FFFFFF");
             var progress = new ProgressBar();
-            progress.Progress = (isOpening2 ? 0.06 : 0.0);
+            progress.Progress = (isOpening ? 0.06 : 0.0);
             progress.WidthRequest = 220.0;
             progress.HorizontalOptions = LayoutOptions.Center;
             progress.ProgressColor = Theme.Current.Accent;
@@ -304,7 +304,7 @@ namespace Valrorio.Lite.App
             stack.Children.Add(label);
             stack.Children.Add(progress);
             var overlay = new Grid();
-            overlay.IsVisible = isOpening2;
+            overlay.IsVisible = isOpening;
             overlay.BackgroundColor = Microsoft.Maui.Graphics.Color.FromRgba(0.0, 0.0, 0.0, 0.45);
             overlay.Children.Add(stack);
             // This recogniser has no handler. It is there so the scrim catches taps instead of
@@ -362,11 +362,11 @@ namespace Valrorio.Lite.App
             {
                 return;
             }
-            if (isOpening2)
+            if (isOpening)
             {
                 return;
             }
-            isOpening2 = true;
+            isOpening = true;
             isSharedPaused = false;
             lastStatus = route;
             lastMessage = "Opening " + (string.IsNullOrEmpty(title) ? route : title) + "…";
@@ -397,7 +397,7 @@ namespace Valrorio.Lite.App
         /// </summary>
         private static void MarkOpeningLoaded(string route)
         {
-            if (!isOpening2 || isSharedPaused)
+            if (!isOpening || isSharedPaused)
             {
                 return;
             }
@@ -463,7 +463,7 @@ namespace Valrorio.Lite.App
                 progressTimer.Stop();
             }
             SetProgressState(visible: false, (string)null);
-            isOpening2 = false;
+            isOpening = false;
             isSharedPaused = false;
             lastMessage = null;
             lastStatus = null;
@@ -648,11 +648,11 @@ namespace Valrorio.Lite.App
 
         private void EnsureRailPage()
         {
-            if (!isOpening)
+            if (!railPageAdded)
             {
                 var required = services.GetRequiredService<Valrorio.Lite.App.Pages.PohonRailPage>();
                 RegisterPage(required, "Rail Check", "Rail\nCheck", "Rail", "pohonrail", CreateIcon("\ue639"), "Rail Check — the 34 rail items by stage, and what has been measured");
-                isOpening = true;
+                railPageAdded = true;
             }
         }
 

@@ -10,7 +10,7 @@ public partial class AppShell : Shell
 {
     void HideOverlayOnTap(object sender, TappedEventArgs e) => ShowDevicePanel(null);
 
-    void OnShellNavigated2(object sender, ShellNavigatedEventArgs e) => RefreshFlyout();
+    void RefreshFlyoutOnNavigated(object sender, ShellNavigatedEventArgs e) => RefreshFlyout();
 
     void NavigateToHome()
     {

@@ -443,7 +443,7 @@ public partial class AppShell : Shell
 
     private void StartSession(ProbeService probe, int periodUs, string route, Func<bool> check, string waitingText)
     {
-        probeService2 = probe;
+        sessionProbe = probe;
         // A zero or negative period is stored as 0, and TryRequestReadPeriod then refuses to
         // request it.
         attemptCount = periodUs > 0 ? periodUs : 0;
@@ -472,7 +472,7 @@ public partial class AppShell : Shell
 
     private void OnTick(object sender, EventArgs e)
     {
-        var probe = probeService2;
+        var probe = sessionProbe;
         if (gate.Sedang)
         {
             bool connected = probe != null && probe.IsConnected;
@@ -504,7 +504,7 @@ public partial class AppShell : Shell
 
     private bool TryRequestReadPeriod()
     {
-        var probe = probeService2;
+        var probe = sessionProbe;
         if (probe == null || attemptCount <= 0) return false;
         // When canProceed is set, it replaces the request to the probe entirely.
         var enforce = canProceed;

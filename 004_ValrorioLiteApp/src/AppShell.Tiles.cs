@@ -475,13 +475,13 @@ public partial class AppShell : Shell
         // The first Navigated event is swallowed, so the initial navigation plays no tab tone.
         // Every later tab change does.
         if (!this.firstNavigationDone) { this.firstNavigationDone = true; return; }
-        ProbeService? p = this.probeService2;
+        ProbeService? p = this.sessionProbe;
         // With a probe connected, the tone plays on the probe and the local sound is skipped.
         if (p != null) { p.PlayTone(Tones.TabChanged()); return; }
         Bunyi.TabBerpindah();
     }
 
-    private void OnShellNavigated4(object? sender, ShellNavigatedEventArgs e)
+    private void SendTabOnNavigated(object? sender, ShellNavigatedEventArgs e)
     {
         // No tab is pushed to the probe while a step is active.
         if (this.isStepActive) return;
@@ -491,7 +491,7 @@ public partial class AppShell : Shell
         // locations.
         if (tab == 0) return;
 
-        ProbeService? p = this.probeService2;
+        ProbeService? p = this.sessionProbe;
         if (p == null) return;
         // currentStep is set before sending. SyncUiTabFromProbe returns while currentStep is
         // nonzero, so the probe's tab is not pulled back while this shell is driving it.
@@ -518,7 +518,7 @@ public partial class AppShell : Shell
     {
         RetryNavigationRunner runner = new RetryNavigationRunner();
         runner.Shell = this;
-        Valrorio.App.Services.ProbeService? p = this.probeService2;
+        Valrorio.App.Services.ProbeService? p = this.sessionProbe;
         if (p == null) return;
         // The probe's tab is followed only when this shell has no step of its own recorded and
         // none is active.
@@ -554,7 +554,7 @@ public partial class AppShell : Shell
         }
         // The banner lists the selected item route, the last route and the manual index, each
         // route cut to at most 12 characters.
-        this.demoLabel.Text = (DemoMode.Active ? "DEMO\n" : string.Empty) + "sel\n" + ShortenRoute(rute_) + "\nroute\n" + ShortenRoute(this.lastRoute2) + "\nnav " + this.manualIndex;
+        this.demoLabel.Text = (DemoMode.Active ? "DEMO\n" : string.Empty) + "sel\n" + ShortenRoute(rute_) + "\nroute\n" + ShortenRoute(this.lastNavigatedLocation) + "\nnav " + this.manualIndex;
     }
 
     private static string ShortenRoute(string r)

@@ -20,7 +20,7 @@ namespace Valrorio.Lite.App
         private double radialSize = 1d;
         private readonly System.Collections.Generic.List<object[]> faultMappingTiles = new System.Collections.Generic.List<object[]>();
         private readonly System.Collections.Generic.List<object[]> actionItems = new System.Collections.Generic.List<object[]>();
-        private string lastRoute2 = "(none)";
+        private string lastNavigatedLocation = "(none)";
         private bool railPinned = true;
         private readonly System.Collections.Generic.List<Microsoft.Maui.Controls.Button> buttons = new System.Collections.Generic.List<Microsoft.Maui.Controls.Button>();
         private readonly System.Collections.Generic.List<Microsoft.Maui.Controls.View> menuViews = new System.Collections.Generic.List<Microsoft.Maui.Controls.View>();
@@ -53,16 +53,16 @@ namespace Valrorio.Lite.App
             this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.OnDemoBannerNavigated);
             this.FlyoutFooter = this.BuildRailHeader();
             this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(AppShell.OnShellNavigated);
-            this.probeService2 = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<Valrorio.App.Services.ProbeService>(services);
+            this.sessionProbe = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<Valrorio.App.Services.ProbeService>(services);
             this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.OnNavigated);
             this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.OnTabChangedTone);
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.OnShellNavigated4);
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.OnShellNavigated3);
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.OnShellNavigated2);
-            if (this.probeService2 != null) {
+            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.SendTabOnNavigated);
+            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.ShowNavigationInDemoLabel);
+            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.RefreshFlyoutOnNavigated);
+            if (this.sessionProbe != null) {
                 // The probe service is optional. Without it, the UI tab is not synced from the
                 // probe.
-                this.probeService2.UiTabChanged += new System.EventHandler(this.SyncUiTabFromProbe);
+                this.sessionProbe.UiTabChanged += new System.EventHandler(this.SyncUiTabFromProbe);
             }
             if (App.PintasKeDiagram) {
                 // Delayed so that the shell has finished its initial navigation before it jumps to

@@ -58,7 +58,7 @@ namespace Valrorio.Lite.App
         private const double PanelMaxWidth = 350.0;
         private const bool IsVerbose = false;
         private BoxView? dimmerBox;
-        private ProbeService? probeService2;
+        private ProbeService? sessionProbe;
         private IDispatcherTimer? pollTimer;
         private int frameBaseline;
         private int attemptCount;
@@ -77,7 +77,7 @@ namespace Valrorio.Lite.App
         private static string? currentRoute;
         private readonly IServiceProvider? services;
         private bool faultPagesRegistered;
-        private bool isOpening;
+        private bool railPageAdded;
         private bool isClosing;
         private bool detailHpPageRegistered;
         private bool currentScopePageRegistered;
@@ -99,7 +99,7 @@ namespace Valrorio.Lite.App
         private static IDispatcherTimer? progressTimer;
         private static int sharedCounter;
         private static DateTime lastActivity;
-        private static bool isOpening2;
+        private static bool isOpening;
         private static bool isSharedPaused;
         private static string? lastMessage;
         private static string? lastStatus;
