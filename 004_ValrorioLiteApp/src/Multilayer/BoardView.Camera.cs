@@ -205,7 +205,7 @@ int n = System.Math.Max(Board.CopperLayers.Count, 1);
 // includes the top and bottom layer heights.
 float zTop = bounds == null ? LayerOffset(0, n) : 0f;
 float zBottom = bounds == null ? LayerOffset(n - 1, n) : 0f;
-float yaw = Yaw3 * MathF.PI / 180f, pitch = ViewPitch * MathF.PI / 180f;
+float yaw = EffectiveYaw * MathF.PI / 180f, pitch = ViewPitch * MathF.PI / 180f;
 float cy = MathF.Cos(yaw), sy = MathF.Sin(yaw), cp = MathF.Cos(pitch), sp = MathF.Sin(pitch);
 float minX = float.MaxValue, maxX = float.MinValue, minY = float.MaxValue, maxY = float.MinValue;
 foreach (float x in new[] { r.Left, r.Right })

@@ -15,7 +15,7 @@ public sealed partial class BoardView : ContentView
     System.Array.Clear(TimingTotals);
     LastTimestamp = System.Diagnostics.Stopwatch.GetTimestamp();
     if (NeedsRedraw) { RecomputeProjection(null); NeedsRedraw = false; }
-    float yaw = Yaw3 * MathF.PI / 180f;
+    float yaw = EffectiveYaw * MathF.PI / 180f;
     float tilt = ViewPitch * MathF.PI / 180f;
     CosYaw = MathF.Cos(yaw);  SinYaw = MathF.Sin(yaw);
     CosPitch = MathF.Cos(tilt); SinPitch = MathF.Sin(tilt);

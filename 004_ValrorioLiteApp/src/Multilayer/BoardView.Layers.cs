@@ -435,7 +435,7 @@ public sealed partial class BoardView : ContentView
                 }
                 break;
             case SKTouchAction.Released:
-                if (lastTouch != null && !DragStarted && sceneDirty) HandleTap2(e.Location);
+                if (lastTouch != null && !DragStarted && sceneDirty) HandleTap3D(e.Location);
                 if (lastTouch != null && DragStarted) InvalidateSurface();
                 lastTouch = null;
                 break;
@@ -461,7 +461,7 @@ public sealed partial class BoardView : ContentView
         e.Handled = true;
     }
 
-    private void HandleTap2(SKPoint point)
+    private void HandleTap3D(SKPoint point)
     {
         if (Board == null) return;
         if (ToggleSoloAt(point)) return;

@@ -586,7 +586,7 @@ namespace Valrorio.Lite.App.Multilayer;
         /// <summary>
         /// E.g. ViewYaw 30 with one quarter turn gives −60.
         /// </summary>
-        private float Yaw3 => ViewYaw - 90f * QuarterTurns;
+        private float EffectiveYaw => ViewYaw - 90f * QuarterTurns;
 
         /// <summary>Rotates the board a quarter turn.</summary>
         public void RotateBoard()

@@ -560,7 +560,7 @@ public partial class MultilayerView : ContentView
         string q = (e.NewTextValue ?? "").Trim();
         if (_board is null || q.Length == 0)
         {
-            _hasil2 = new List<SearchHit>();
+            _hasilRefDes = new List<SearchHit>();
             _hitsBox.IsVisible = false;
             return;
         }
@@ -569,23 +569,23 @@ public partial class MultilayerView : ContentView
         // Components with an empty RefDes are skipped, so they can never be found by search.
         foreach (var c in _board.Components)
             if (c.RefDes.Length > 0 && c.RefDes.Contains(q, StringComparison.OrdinalIgnoreCase))
-                hits.Add(new() { Text = c.RefDes, Detail = $"component · {c.Pads.Count} pins", Component = c, Score = CompareMatch2(c.RefDes, q) });
+                hits.Add(new() { Text = c.RefDes, Detail = $"component · {c.Pads.Count} pins", Component = c, Score = CompareMatch(c.RefDes, q) });
         foreach (var (net, pads) in _board.Nets)
             if (net.Contains(q, StringComparison.OrdinalIgnoreCase))
-                hits.Add(new() { Text = net, Detail = $"net · {pads.Count} pins", Net = net, Score = CompareMatch2(net, q) });
+                hits.Add(new() { Text = net, Detail = $"net · {pads.Count} pins", Net = net, Score = CompareMatch(net, q) });
 
         // Components and nets share one ranking, capped at 40. An equal score and length keep list
         // order, so components come before nets.
-        _hasil2 = hits.OrderBy(h => h.Score).ThenBy(h => h.Text.Length).Take(40).ToList();
+        _hasilRefDes = hits.OrderBy(h => h.Score).ThenBy(h => h.Text.Length).Take(40).ToList();
         _suggestHits.SelectedItem = null;
-        _suggestHits.ItemsSource = _hasil2;
-        _hitsBox.IsVisible = _hasil2.Count > 0;
+        _suggestHits.ItemsSource = _hasilRefDes;
+        _hitsBox.IsVisible = _hasilRefDes.Count > 0;
     }
 
     /// <summary>Enter takes the top result of the live list.</summary>
     void OnRefDesSubmitted(object? sender, EventArgs e)
     {
-        if (_hasil2.Count > 0) ActivateSearchHit(_hasil2[0]);
+        if (_hasilRefDes.Count > 0) ActivateSearchHit(_hasilRefDes[0]);
     }
 
     void OnRefDesHitSelected(object sender, SelectionChangedEventArgs e)

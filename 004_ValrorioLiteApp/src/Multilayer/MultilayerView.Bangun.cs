@@ -94,7 +94,7 @@ public partial class MultilayerView : ContentView
     CollectionView netListView;
     readonly ContentView netPanelKiri = new() { IsVisible = false };
     string? _netPanelKiriLast;
-    List<SearchHit> _hasil = new(), _hasil2 = new();
+    List<SearchHit> _hasil = new(), _hasilRefDes = new();
     bool _bolehJalur;
 
     // ----- warna -----
@@ -248,7 +248,7 @@ public partial class MultilayerView : ContentView
         boardView.PadClicked += OnPadPicked;
         boardView.ViaSelected += SelectVia;
         boardView.ComponentTapped += SelectComponent;
-        boardView.EmptyAreaClicked += ClearSelection2;
+        boardView.EmptyAreaClicked += ClearSelectionAndHighlights;
         boardView.SoloChanged += ApplyBodyVisibility;
         boardView.ViewPresetCleared += ShowCustomLabel;
         boardView.ViewSnap += RestoreLastView;

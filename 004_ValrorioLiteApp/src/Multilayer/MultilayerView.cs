@@ -85,7 +85,7 @@ namespace Valrorio.Lite.App.Multilayer
         /// Hides the detail panel, clears the list selection and the net highlights, then restyles
         /// the net layers so no highlight from the old selection stays drawn.
         /// </summary>
-        private void ClearSelection2()
+        private void ClearSelectionAndHighlights()
         {
             this.detailBorder.IsVisible = false;
             this.layerList.SelectedItem = null;
@@ -106,25 +106,6 @@ namespace Valrorio.Lite.App.Multilayer
         {
             // The equality test must come first, because an exact match also passes StartsWith and
             // would otherwise rank 1.
-            if (!(n.Equals(o, global::System.StringComparison.OrdinalIgnoreCase)))
-            {
-                if (!(n.StartsWith(o, global::System.StringComparison.OrdinalIgnoreCase)))
-                {
-                    return 2;
-                }
-                return 1;
-            }
-            return 0;
-        }
-
-        /// <summary>
-        /// Ranks n against o exactly as CompareMatch does, with the same 0, 1 and 2 values.
-        /// </summary>
-        internal static int CompareMatch2(
-        string n,
-        string o
-        )
-        {
             if (!(n.Equals(o, global::System.StringComparison.OrdinalIgnoreCase)))
             {
                 if (!(n.StartsWith(o, global::System.StringComparison.OrdinalIgnoreCase)))
