@@ -165,43 +165,43 @@ namespace PmicDiagram
                 float rowY = top + (float)(i * RowHeight);
                 if (pin.NetName != null)
                 {
-                    string text = (string.IsNullOrEmpty(pin.Subtitle) ? (pin.Note ?? "") : (pin.Subtitle + " · " + pin.Note));
+                    string info = (string.IsNullOrEmpty(pin.Subtitle) ? (pin.Note ?? "") : (pin.Subtitle + " · " + pin.Note));
                     output.Append("<rect x=\"").Append(PmicRenderer.FormatNumber(x)).Append("\" y=\"").Append(PmicRenderer.FormatNumber(rowY)).Append("\" width=\"").Append(PmicRenderer.FormatNumber(width)).Append("\" height=\"").Append(11)
                         .Append("\" rx=\"3\" fill=\"var(--leaf)\" stroke=\"var(--leafS)\" class=\"lf\" data-nt=\"")
                         .Append(PmicRenderer.EscapeXml(pin.NetName))
                         .Append("\" data-info=\"")
-                        .Append(PmicRenderer.EscapeXml(text))
+                        .Append(PmicRenderer.EscapeXml(info))
                         .Append("\"");
-                    string text2 = OwnerFromId(box.Id);
-                    if (text2 != null)
-                        output.Append(" data-ow=\"").Append(PmicRenderer.EscapeXml(text2)).Append("\"");
+                    string owner = OwnerFromId(box.Id);
+                    if (owner != null)
+                        output.Append(" data-ow=\"").Append(PmicRenderer.EscapeXml(owner)).Append("\"");
                     output.Append("/>");
-                    string text3 = pin.AltName ?? pin.NetName;
+                    string rectKey = pin.AltName ?? pin.NetName;
                     // The first row with a given name keeps its rectangle. Later duplicates still
                     // draw but do not move the wire anchor.
-                    if (!box.PinRects.ContainsKey(text3))
-                        box.PinRects[text3] = new RectF(x, rowY, width, 11f);
+                    if (!box.PinRects.ContainsKey(rectKey))
+                        box.PinRects[rectKey] = new RectF(x, rowY, width, 11f);
                     if (!box.NetNames.Contains(pin.NetName))
                         box.NetNames.Add(pin.NetName);
                 }
-                string text4 = ((!pin.IsDimmed) ? "var(--ink)" : "var(--sub)");
-                string text5 = (showSubtitles ? (pin.Subtitle ?? "") : "");
-                if (text5.Length > 0)
-                    text5 = PmicRenderer.Truncate(text5, Math.Max(6, maxChars / 2));
+                string labelColor = ((!pin.IsDimmed) ? "var(--ink)" : "var(--sub)");
+                string subtitle = (showSubtitles ? (pin.Subtitle ?? "") : "");
+                if (subtitle.Length > 0)
+                    subtitle = PmicRenderer.Truncate(subtitle, Math.Max(6, maxChars / 2));
                 // With a subtitle, the label loses the subtitle length plus 2 separator
                 // characters, but keeps at least 8.
-                int val = ((text5.Length > 0) ? Math.Max(8, maxChars - text5.Length - 2) : maxChars);
+                int labelChars = ((subtitle.Length > 0) ? Math.Max(8, maxChars - subtitle.Length - 2) : maxChars);
                 if (alignRight)
                 {
-                    PmicRenderer.AppendText(output, x + width - 4f, rowY + 8.5f, PmicRenderer.Truncate(pin.Label, val), text4, 7.5f, "600", "end", 0f, false);
-                    if (text5.Length > 0)
-                        PmicRenderer.AppendText(output, x + 4f, rowY + 8.5f, text5, "var(--sub)", 6.8f, "700", "start", 0f, false);
+                    PmicRenderer.AppendText(output, x + width - 4f, rowY + 8.5f, PmicRenderer.Truncate(pin.Label, labelChars), labelColor, 7.5f, "600", "end", 0f, false);
+                    if (subtitle.Length > 0)
+                        PmicRenderer.AppendText(output, x + 4f, rowY + 8.5f, subtitle, "var(--sub)", 6.8f, "700", "start", 0f, false);
                 }
                 else
                 {
-                    PmicRenderer.AppendText(output, x + 4f, rowY + 8.5f, PmicRenderer.Truncate(pin.Label, val), text4, 7.5f, "600", "start", 0f, false);
-                    if (text5.Length > 0)
-                        PmicRenderer.AppendText(output, x + width - 4f, rowY + 8.5f, text5, "var(--sub)", 6.8f, "700", "end", 0f, false);
+                    PmicRenderer.AppendText(output, x + 4f, rowY + 8.5f, PmicRenderer.Truncate(pin.Label, labelChars), labelColor, 7.5f, "600", "start", 0f, false);
+                    if (subtitle.Length > 0)
+                        PmicRenderer.AppendText(output, x + width - 4f, rowY + 8.5f, subtitle, "var(--sub)", 6.8f, "700", "end", 0f, false);
                 }
             }
         }
@@ -243,7 +243,7 @@ namespace PmicDiagram
 
         private void AppendWirePath(string path, string color, string net, string info, bool hasArrow, bool isThick = false, bool twoWay = false, bool hidden = false)
         {
-            bool flag = hasArrow && !isThick;
+            bool arrowed = hasArrow && !isThick;
             WireBuffer.Append("<path d=\"").Append(path).Append("\" fill=\"none\" stroke=\"")
                 .Append(color)
                 .Append("\" stroke-width=\"")
@@ -251,7 +251,7 @@ namespace PmicDiagram
                 .Append("\" opacity=\"")
                 .Append(hidden ? "0" : (isThick ? ".55" : ".75"))
                 .Append("\" class=\"")
-                .Append(flag ? (twoWay ? "wr dua" : "wr") : "wr tanpa")
+                .Append(arrowed ? (twoWay ? "wr dua" : "wr") : "wr tanpa")
                 .Append("\" data-net=\"")
                 .Append(PmicRenderer.EscapeXml(net ?? ""))
                 .Append("\"");
@@ -263,35 +263,35 @@ namespace PmicDiagram
             WireBuffer.Append(" data-info=\"").Append(PmicRenderer.EscapeXml(info ?? "")).Append("\"");
             // The marker id is "m" followed by the color without its first character. When
             // ShowArrows is set, drawn path heads replace the markers.
-            if (flag && !ShowArrows)
+            if (arrowed && !ShowArrows)
                 WireBuffer.Append(" marker-end=\"url(#m").Append(color.Substring(1)).Append(")\"");
-            if (flag & twoWay && !ShowArrows)
+            if (arrowed & twoWay && !ShowArrows)
                 WireBuffer.Append(" marker-start=\"url(#m").Append(color.Substring(1)).Append(")\"");
             WireBuffer.Append("/>");
         }
 
         private static void AppendArrowHead(StringBuilder output, (float X, float Y) ujung, (float X, float Y) dari, string color)
         {
-            float num = ujung.X - dari.X;
-            float num2 = ujung.Y - dari.Y;
-            float num3 = (float)Math.Sqrt(num * num + num2 * num2);
-            if (!(num3 < 0.01f))
+            float dx = ujung.X - dari.X;
+            float dy = ujung.Y - dari.Y;
+            float length = (float)Math.Sqrt(dx * dx + dy * dy);
+            if (!(length < 0.01f))
             {
-                float num4 = num / num3;
-                float num5 = num2 / num3;
-                float num6 = ujung.X - 9f * num4;
-                float num7 = ujung.Y - 9f * num5;
+                float ux = dx / length;
+                float uy = dy / length;
+                float baseX = ujung.X - 9f * ux;
+                float baseY = ujung.Y - 9f * uy;
                 // The head reaches 9 units back from the tip with a half-width of 5, and its tip
                 // is drawn 1 unit past the end point. Zero-length segments draw nothing.
-                output.Append("<path d=\"M").Append(FormatNumber(num6 + 5f * num5)).Append(' ').Append(FormatNumber(num7 - 5f * num4))
+                output.Append("<path d=\"M").Append(FormatNumber(baseX + 5f * uy)).Append(' ').Append(FormatNumber(baseY - 5f * ux))
                     .Append(" L")
-                    .Append(FormatNumber(ujung.X + num4))
+                    .Append(FormatNumber(ujung.X + ux))
                     .Append(' ')
-                    .Append(FormatNumber(ujung.Y + num5))
+                    .Append(FormatNumber(ujung.Y + uy))
                     .Append(" L")
-                    .Append(FormatNumber(num6 - 5f * num5))
+                    .Append(FormatNumber(baseX - 5f * uy))
                     .Append(' ')
-                    .Append(FormatNumber(num7 + 5f * num4))
+                    .Append(FormatNumber(baseY + 5f * ux))
                     .Append(" Z\" fill=\"")
                     .Append(color)
                     .Append("\" opacity=\".75\" pointer-events=\"none\"/>");
