@@ -384,19 +384,19 @@ public static class CurrentCsv
         
         using (StreamReader reader = new StreamReader(data, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: 4096, leaveOpen: true))
         {
-            string text;
-            while ((text = reader.ReadLine()) != null)
+            string line;
+            while ((line = reader.ReadLine()) != null)
             {
                 // Empty lines and lines starting with '#' are comments, as in the demo sample
                 // files.
-                if (text.Length == 0 || text[0] == '#')
+                if (line.Length == 0 || line[0] == '#')
                 {
                     continue;
                 }
                 // Plain comma split with no quote handling; a quoted cell containing a comma
                 // shifts later columns.
-                string[] array = text.Split(',');
-                if (array.Length < 2)
+                string[] cells = line.Split(',');
+                if (cells.Length < 2)
                 {
                     continue;
                 }
@@ -404,10 +404,10 @@ public static class CurrentCsv
                 {
                     // Only the first non-numeric row can be a header. An unrecognized header stops
                     // reading entirely, so that error is reported rather than a positional guess.
-                    if (!headerSeen && !HasNumericCell(array))
+                    if (!headerSeen && !HasNumericCell(cells))
                     {
-                        headerSeen = true; recognized = text.Trim();
-                        map = ColumnMap.FromHeader(array);
+                        headerSeen = true; recognized = line.Trim();
+                        map = ColumnMap.FromHeader(cells);
                         if (map != null)
                         {
                             continue;
@@ -416,18 +416,18 @@ public static class CurrentCsv
                     }
                     // The first numeric row decides the positional layout and is then read as data
                     // below.
-                    map = ColumnMap.Positional(array.Length);
+                    map = ColumnMap.Positional(cells.Length);
                     if (map == null)
                     {
                         break;
                     }
                 }
-                if (map.ValueCurrent >= 0 && result.TimeCurrent.Count < maxPoints && map.TimeCurrent < array.Length && map.ValueCurrent < array.Length && TryNumber(array[map.TimeCurrent], out var v) && TryNumber(array[map.ValueCurrent], out var v2))
+                if (map.ValueCurrent >= 0 && result.TimeCurrent.Count < maxPoints && map.TimeCurrent < cells.Length && map.ValueCurrent < cells.Length && TryNumber(cells[map.TimeCurrent], out var v) && TryNumber(cells[map.ValueCurrent], out var v2))
                 {
                     result.TimeCurrent.Add(v * map.TimeScaleAt(map.TimeCurrent));
                     result.Current.Add(v2 * map.CurrentScale);
                 }
-                if (map.ValueVolt >= 0 && result.TimeVolt.Count < maxPoints && map.TimeVolt < array.Length && map.ValueVolt < array.Length && TryNumber(array[map.TimeVolt], out v) && TryNumber(array[map.ValueVolt], out v2))
+                if (map.ValueVolt >= 0 && result.TimeVolt.Count < maxPoints && map.TimeVolt < cells.Length && map.ValueVolt < cells.Length && TryNumber(cells[map.TimeVolt], out v) && TryNumber(cells[map.ValueVolt], out v2))
                 {
                     result.TimeVolt.Add(v * map.TimeScaleAt(map.TimeVolt));
                     result.Volt.Add(v2 * map.VoltScale);
@@ -435,7 +435,7 @@ public static class CurrentCsv
                 for (int i = 0; i < map.Aux.Count; i++)
                 {
                     AuxColumn col = map.Aux[i];
-                    if (col.TimeIndex >= array.Length || col.ValueIndex >= array.Length || !TryNumber(array[col.TimeIndex], out v) || !TryNumber(array[col.ValueIndex], out v2))
+                    if (col.TimeIndex >= cells.Length || col.ValueIndex >= cells.Length || !TryNumber(cells[col.TimeIndex], out v) || !TryNumber(cells[col.ValueIndex], out v2))
                     {
                         continue;
                     }
@@ -474,12 +474,12 @@ public static class CurrentCsv
         }
         // At least one series has 2 or more points here, so indexing [0] on whichever is non-empty
         // is in range.
-        double num = ((result.TimeCurrent.Count > 0) ? result.TimeCurrent[0] : result.TimeVolt[0]);
-        if (result.TimeVolt.Count > 0 && result.TimeVolt[0] < num)
+        double origin = ((result.TimeCurrent.Count > 0) ? result.TimeCurrent[0] : result.TimeVolt[0]);
+        if (result.TimeVolt.Count > 0 && result.TimeVolt[0] < origin)
         {
-            num = result.TimeVolt[0];
+            origin = result.TimeVolt[0];
         }
-        result.Origin = num;
+        result.Origin = origin;
         result.Layout = map.Description;
         result.Ok = true;
         return result;
@@ -517,15 +517,15 @@ public static class CurrentCsv
         {
             return false;
         }
-        string text2 = text.Trim();
-        if (text2.Length >= 2 && text2[0] == '"' && text2[text2.Length - 1] == '"')
+        string trimmed = text.Trim();
+        if (trimmed.Length >= 2 && trimmed[0] == '"' && trimmed[trimmed.Length - 1] == '"')
         {
-            text2 = text2.Substring(1, text2.Length - 2).Trim();
+            trimmed = trimmed.Substring(1, trimmed.Length - 2).Trim();
         }
-        if (text2.Length == 0)
+        if (trimmed.Length == 0)
         {
             return false;
         }
-        return double.TryParse(text2, NumberStyles.Float, CultureInfo.InvariantCulture, out value) && !double.IsNaN(value) && !double.IsInfinity(value);
+        return double.TryParse(trimmed, NumberStyles.Float, CultureInfo.InvariantCulture, out value) && !double.IsNaN(value) && !double.IsInfinity(value);
     }
 }
