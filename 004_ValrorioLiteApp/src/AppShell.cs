@@ -182,7 +182,7 @@ namespace Valrorio.Lite.App
             Microsoft.Maui.Controls.VerticalStackLayout header = new Microsoft.Maui.Controls.VerticalStackLayout();
             header.Spacing = 0d;
             header.Add(this.BuildDemoBanner());
-            return (Microsoft.Maui.Controls.View)(object)header;
+            return header;
         }
         /// <summary>
         /// Builds the selector card inside a scroll view. The menu button sits in an Auto row under
@@ -198,26 +198,25 @@ namespace Valrorio.Lite.App
             Microsoft.Maui.Controls.BoxView firstDivider = new Microsoft.Maui.Controls.BoxView();
             firstDivider.HeightRequest = 1d;
             firstDivider.Color = Theme.Current.Divider;
-            selectors.Add((Microsoft.Maui.IView)firstDivider);
+            selectors.Add(firstDivider);
             this.contentView = this.BuildSelectorRow("SERIES", out this.detailLabel, out this.noteLabel, new System.EventHandler(this.OnSelectionChangedAsync));
             selectors.Add(this.contentView);
             selectors.Add(this.BuildSelectorRow("TYPE", out this.seriesLabel, out this.revisionLabel, new System.EventHandler(this.OnSettingsChangedAsync)));
             Microsoft.Maui.Controls.BoxView secondDivider = new Microsoft.Maui.Controls.BoxView();
             secondDivider.HeightRequest = 1d;
             secondDivider.Color = Theme.Current.Divider;
-            selectors.Add((Microsoft.Maui.IView)secondDivider);
+            selectors.Add(secondDivider);
             Microsoft.Maui.Controls.BoxView thirdDivider = new Microsoft.Maui.Controls.BoxView();
             thirdDivider.HeightRequest = 1d;
             thirdDivider.Color = Theme.Current.Divider;
-            selectors.Add((Microsoft.Maui.IView)thirdDivider);
-            selectors.Add((Microsoft.Maui.IView)this.BuildFaultMappingView());
+            selectors.Add(thirdDivider);
+            selectors.Add(this.BuildFaultMappingView());
             this.boardPanel = this.BuildWorkModePage();
             this.blockDiagramPanel = this.BuildInstrumentPage();
-            Microsoft.Maui.Controls.VerticalStackLayout verticalStackLayout2 = new Microsoft.Maui.Controls.VerticalStackLayout();
-            verticalStackLayout2.Spacing = 0d;
-            verticalStackLayout2.BackgroundColor = Theme.Current.Control;
-            verticalStackLayout2.Margin = new Microsoft.Maui.Thickness(10d, 0d, 10d, 8d);
-            Microsoft.Maui.Controls.VerticalStackLayout panels = verticalStackLayout2;
+            Microsoft.Maui.Controls.VerticalStackLayout panels = new Microsoft.Maui.Controls.VerticalStackLayout();
+            panels.Spacing = 0d;
+            panels.BackgroundColor = Theme.Current.Control;
+            panels.Margin = new Microsoft.Maui.Thickness(10d, 0d, 10d, 8d);
             panels.Add(this.boardPanel);
             panels.Add(this.blockDiagramPanel);
             // Runs after both panels have been added to the layout, so their initial visibility
@@ -230,20 +229,20 @@ namespace Valrorio.Lite.App
             // The detail section starts hidden. It is kept in a static field so it can be shown or
             // filled from outside this method.
             AppShell.detailSection = detail;
-            panels.Add((Microsoft.Maui.IView)detail);
-            selectors.Add((Microsoft.Maui.IView)panels);
+            panels.Add(detail);
+            selectors.Add(panels);
             Microsoft.Maui.Controls.Border card = new Microsoft.Maui.Controls.Border();
             card.Stroke = (Microsoft.Maui.Controls.Brush)Theme.Current.SurfaceStroke;
             card.StrokeThickness = 1d;
             card.BackgroundColor = Theme.Current.Surface;
             card.Padding = new Microsoft.Maui.Thickness(0d);
             card.Margin = new Microsoft.Maui.Thickness(6d, 10d, 6d, 0d);
-            card.StrokeShape = (Microsoft.Maui.Graphics.IShape)new Microsoft.Maui.Controls.Shapes.RoundRectangle
+            card.StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle
             {
                 CornerRadius = new Microsoft.Maui.CornerRadius(6.0)
             };
-            card.Content = (Microsoft.Maui.Controls.View)selectors;
-            verticalStackLayout.Add((Microsoft.Maui.IView)card);
+            card.Content = selectors;
+            verticalStackLayout.Add(card);
             Microsoft.Maui.Controls.ScrollView scrollView = new Microsoft.Maui.Controls.ScrollView();
             scrollView.Content = verticalStackLayout;
             Microsoft.Maui.Controls.Grid grid = new Microsoft.Maui.Controls.Grid();
@@ -255,8 +254,8 @@ namespace Valrorio.Lite.App
             {
                 Height = Microsoft.Maui.GridLength.Auto
             });
-            grid.Add((Microsoft.Maui.IView)scrollView, 0, 0);
-            grid.Add((Microsoft.Maui.IView)this.CreateMenuButton(), 0, 1);
+            grid.Add(scrollView, 0, 0);
+            grid.Add(this.CreateMenuButton(), 0, 1);
             return grid;
         }
         private void RegisterFaultPages() {
@@ -451,7 +450,7 @@ namespace Valrorio.Lite.App
                 sectionBorder.StrokeThickness = 1d;
                 sectionBorder.Stroke = (Microsoft.Maui.Controls.Brush)(flag ? Theme.Current.AccentStroke : Theme.Current.SurfaceStroke);
                 sectionBorder.BackgroundColor = flag ? Theme.Current.Selected : Theme.Current.ControlQuiet;
-                sectionBorder.StrokeShape = (Microsoft.Maui.Graphics.IShape)new Microsoft.Maui.Controls.Shapes.RoundRectangle
+                sectionBorder.StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle
                 {
                     CornerRadius = new Microsoft.Maui.CornerRadius(4.0)
                 };
@@ -466,23 +465,22 @@ namespace Valrorio.Lite.App
                     VerticalTextAlignment = Microsoft.Maui.TextAlignment.Center,
                     TextColor = (flag ? Theme.Current.Accent : Theme.Current.TextGhost)
                 };
-                Microsoft.Maui.Controls.Border border = sectionBorder;
                 if (!flag) {
                     // Each tile gets its own MenuItemState, so every handler keeps its own route
                     // and label rather than the loop's last values.
                     local.Argument = AppShell.SectionLabels[i];
                     Microsoft.Maui.Controls.TapGestureRecognizer item = new Microsoft.Maui.Controls.TapGestureRecognizer();
                     item.Tapped += new System.EventHandler<Microsoft.Maui.Controls.TappedEventArgs>(local.OpenRoute);
-                    border.GestureRecognizers.Add((Microsoft.Maui.Controls.IGestureRecognizer)item);
+                    sectionBorder.GestureRecognizers.Add(item);
                 }
-                verticalStackLayout.Add((Microsoft.Maui.IView)border);
+                verticalStackLayout.Add(sectionBorder);
             }
-            verticalStackLayout.Add((Microsoft.Maui.IView)CreateDivider());
-            verticalStackLayout.Add((Microsoft.Maui.IView)BuildToggle("SHORT\nKILLER", false, (System.Action)null));
-            verticalStackLayout.Add((Microsoft.Maui.IView)BuildToggle("RFFE", false, (System.Action)null));
-            verticalStackLayout.Add((Microsoft.Maui.IView)BuildToggle("I2C", false, (System.Action)null));
-            verticalStackLayout.Add((Microsoft.Maui.IView)CreateDivider());
-            verticalStackLayout.Add((Microsoft.Maui.IView)this.CreateUsbIndicator());
+            verticalStackLayout.Add(CreateDivider());
+            verticalStackLayout.Add(BuildToggle("SHORT\nKILLER", false, null));
+            verticalStackLayout.Add(BuildToggle("RFFE", false, null));
+            verticalStackLayout.Add(BuildToggle("I2C", false, null));
+            verticalStackLayout.Add(CreateDivider());
+            verticalStackLayout.Add(this.CreateUsbIndicator());
             Microsoft.Maui.Controls.Label menuLabel = new Microsoft.Maui.Controls.Label();
             menuLabel.Text = "◀\nMENU";
             menuLabel.FontSize = 9d;
@@ -491,23 +489,21 @@ namespace Valrorio.Lite.App
             menuLabel.HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center;
             menuLabel.VerticalTextAlignment = Microsoft.Maui.TextAlignment.Center;
             menuLabel.TextColor = Theme.Current.TextSecondary;
-            Microsoft.Maui.Controls.Label text = menuLabel;
             Microsoft.Maui.Controls.Border menuBorder = new Microsoft.Maui.Controls.Border();
             menuBorder.HeightRequest = 38d;
             menuBorder.Padding = new Microsoft.Maui.Thickness(0d);
             menuBorder.StrokeThickness = 1d;
             menuBorder.Stroke = (Microsoft.Maui.Controls.Brush)Theme.Current.SurfaceStroke;
             menuBorder.BackgroundColor = Theme.Current.ControlQuiet;
-            menuBorder.StrokeShape = (Microsoft.Maui.Graphics.IShape)new Microsoft.Maui.Controls.Shapes.RoundRectangle
+            menuBorder.StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle
             {
                 CornerRadius = new Microsoft.Maui.CornerRadius(4.0)
             };
-            menuBorder.Content = (Microsoft.Maui.Controls.View)text;
-            Microsoft.Maui.Controls.Border border2 = menuBorder;
+            menuBorder.Content = menuLabel;
             Microsoft.Maui.Controls.TapGestureRecognizer item2 = new Microsoft.Maui.Controls.TapGestureRecognizer();
             item2.Tapped += new System.EventHandler<Microsoft.Maui.Controls.TappedEventArgs>(AppShell.ClickHandlerCache.Instance.GoBackToChoices);
-            border2.GestureRecognizers.Add((Microsoft.Maui.Controls.IGestureRecognizer)item2);
-            verticalStackLayout.Add((Microsoft.Maui.IView)border2);
+            menuBorder.GestureRecognizers.Add(item2);
+            verticalStackLayout.Add(menuBorder);
             Microsoft.Maui.Controls.Grid layoutGrid = new Microsoft.Maui.Controls.Grid();
             layoutGrid.ColumnSpacing = 1d;
             layoutGrid.BackgroundColor = Theme.Current.SurfaceStroke;
@@ -515,12 +511,11 @@ namespace Valrorio.Lite.App
             layoutGrid.ColumnDefinitions.Add(v);
             layoutGrid.ColumnDefinitions.Add(new Microsoft.Maui.Controls.ColumnDefinition(Microsoft.Maui.GridLength.Star));
             Microsoft.Maui.Controls.ScrollView railScroll = new Microsoft.Maui.Controls.ScrollView();
-            railScroll.Content = (Microsoft.Maui.Controls.View)verticalStackLayout;
+            railScroll.Content = verticalStackLayout;
             railScroll.Orientation = Microsoft.Maui.ScrollOrientation.Vertical;
             railScroll.VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill;
             railScroll.HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill;
             railScroll.BackgroundColor = Theme.Current.Surface;
-            Microsoft.Maui.Controls.ScrollView scrollView = railScroll;
             Microsoft.Maui.Controls.Label label = new Microsoft.Maui.Controls.Label();
             // The arrow shows the rail state at build time, from the static isMenuOpen flag.
             label.Text = (AppShell.isMenuOpen ? "▶" : "◀");
@@ -528,17 +523,15 @@ namespace Valrorio.Lite.App
             label.HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center;
             label.VerticalTextAlignment = Microsoft.Maui.TextAlignment.Center;
             label.TextColor = Theme.Current.TextFaint;
-            Microsoft.Maui.Controls.Label label2 = label;
             Microsoft.Maui.Controls.Border toggleBorder = new Microsoft.Maui.Controls.Border();
             toggleBorder.HeightRequest = 20d;
             toggleBorder.Padding = new Microsoft.Maui.Thickness(0d);
             toggleBorder.StrokeThickness = 0d;
             toggleBorder.BackgroundColor = Theme.Current.Surface;
-            toggleBorder.Content = (Microsoft.Maui.Controls.View)label2;
-            Microsoft.Maui.Controls.Border border3 = toggleBorder;
+            toggleBorder.Content = label;
             Microsoft.Maui.Controls.TapGestureRecognizer item3 = new Microsoft.Maui.Controls.TapGestureRecognizer();
             item3.Tapped += new System.EventHandler<Microsoft.Maui.Controls.TappedEventArgs>(AppShell.ClickHandlerCache.Instance.ToggleRelVisibility);
-            border3.GestureRecognizers.Add((Microsoft.Maui.Controls.IGestureRecognizer)item3);
+            toggleBorder.GestureRecognizers.Add(item3);
             Microsoft.Maui.Controls.Grid railGrid = new Microsoft.Maui.Controls.Grid();
             railGrid.BackgroundColor = Theme.Current.Surface;
             railGrid.RowDefinitions.Add(new Microsoft.Maui.Controls.RowDefinition
@@ -549,21 +542,20 @@ namespace Valrorio.Lite.App
             {
                 Height = Microsoft.Maui.GridLength.Star
             });
-            Microsoft.Maui.Controls.Grid grid = railGrid;
-            grid.Add((Microsoft.Maui.IView)border3, 0, 0);
-            grid.Add((Microsoft.Maui.IView)scrollView, 0, 1);
-            layoutGrid.Add((Microsoft.Maui.IView)grid, 0, 0);
+            railGrid.Add(toggleBorder, 0, 0);
+            railGrid.Add(railScroll, 0, 1);
+            layoutGrid.Add(railGrid, 0, 0);
             layoutGrid.Add(view, 1, 0);
             // Records the rail grid, its column definition, the layout grid, the scroll view and
             // the arrow label, so later layout changes can reach every wrapped page. The column
             // definition is kept so its width can be changed afterwards.
             AppShell.HistoryRows.Add(new object[]
             {
-                grid,
+                railGrid,
                 v,
                 layoutGrid,
-                scrollView,
-                label2
+                railScroll,
+                label
             });
             if (string.Equals(s, "scope", System.StringComparison.Ordinal)) {
                 AppShell.currentGrid = layoutGrid;
@@ -571,7 +563,7 @@ namespace Valrorio.Lite.App
             // Runs after the row is recorded, so the new page takes the current rail layout at
             // once.
             ApplySidebarLayout();
-            contentPage.Content = (Microsoft.Maui.Controls.View)layoutGrid;
+            contentPage.Content = layoutGrid;
             // The page is marked as wrapped only after its content has been replaced.
             this.addedPages.Add(page);
         }
