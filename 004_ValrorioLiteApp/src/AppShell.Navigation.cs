@@ -104,19 +104,18 @@ namespace Valrorio.Lite.App
                 CornerRadius = new CornerRadius(4.0)
             };
             frame.Content = label;
-            var toggle = frame;
             if (!enabled || onTap == null)
             {
-                toggle.InputTransparent = true;
-                return toggle;
+                frame.InputTransparent = true;
+                return frame;
             }
             var tap = new TapGestureRecognizer();
             tap.Tapped += delegate
             {
                 onTap();
             };
-            toggle.GestureRecognizers.Add(tap);
-            return toggle;
+            frame.GestureRecognizers.Add(tap);
+            return frame;
         }
 
         /// <summary>
@@ -506,18 +505,17 @@ namespace Valrorio.Lite.App
                 CornerRadius = new CornerRadius(4.0)
             };
             border.Content = verticalStackLayout;
-            var border2 = border;
             var tapGestureRecognizer = new TapGestureRecognizer();
             tapGestureRecognizer.Tapped += this.CloseHelpOverlay;
-            border2.GestureRecognizers.Add(tapGestureRecognizer);
+            border.GestureRecognizers.Add(tapGestureRecognizer);
             gridRows.Add(new object[]
             {
-                border2,
+                border,
                 image,
                 label
             });
             RefreshUsbIndicators();
-            return border2;
+            return border;
         }
 
         private void RefreshUsbIndicators()
@@ -636,12 +634,10 @@ namespace Valrorio.Lite.App
                     HorizontalTextAlignment = TextAlignment.Center
                 });
                 verticalStackLayout.Children.Add(CreateMenuButton());
-                var verticalStackLayout2 = verticalStackLayout;
                 var contentPage = new ContentPage();
                 contentPage.BackgroundColor = Theme.Current.PageBg;
-                contentPage.Content = verticalStackLayout2;
-                var page = contentPage;
-                RegisterPage(page, "E-LEARNING", "E-LEARNING", "E-LEARNING", "elearning", CreateIcon("\ue6e7"), Bahasa.Translate("Materi belajar teknisi"));
+                contentPage.Content = verticalStackLayout;
+                RegisterPage(contentPage, "E-LEARNING", "E-LEARNING", "E-LEARNING", "elearning", CreateIcon("\ue6e7"), Bahasa.Translate("Materi belajar teknisi"));
                 elearningPageAdded = true;
             }
         }
