@@ -524,29 +524,29 @@ namespace Valrorio.Lite.App
             {
                 return;
             }
-            var aLATTersambung = AlatTersambung;
+            var connected = AlatTersambung;
             var sesiAlatSiap = SesiAlatSiap;
             // There are three states. Not connected shows quiet "USB". Connected but the session
             // not ready shows warning "AUTH". Connected and the session ready shows accent "LINK".
-            var color = ((!aLATTersambung) ? Theme.Current.ControlQuiet : (sesiAlatSiap ? Theme.Current.Accent : Theme.Current.WarnAccent));
-            var color2 = (aLATTersambung ? Theme.Current.PageBg : Theme.Current.TextSecondary);
-            var color3 = ((!aLATTersambung) ? Theme.Current.SurfaceStroke : (sesiAlatSiap ? Theme.Current.AccentStroke : Theme.Current.WarnAccent));
+            var fillColor = ((!connected) ? Theme.Current.ControlQuiet : (sesiAlatSiap ? Theme.Current.Accent : Theme.Current.WarnAccent));
+            var textColor = (connected ? Theme.Current.PageBg : Theme.Current.TextSecondary);
+            var strokeColor = ((!connected) ? Theme.Current.SurfaceStroke : (sesiAlatSiap ? Theme.Current.AccentStroke : Theme.Current.WarnAccent));
             for (var i = 0; i < gridRows.Count; i++)
             {
-                var obj = gridRows[i];
-                var border = (Border)obj[0];
-                var image = (Image)obj[1];
-                var label = (Label)obj[2];
-                border.BackgroundColor = color;
-                border.Stroke = color3;
-                label.TextColor = color2;
-                label.Text = (aLATTersambung ? (sesiAlatSiap ? "LINK" : "AUTH") : "USB");
+                var row = gridRows[i];
+                var border = (Border)row[0];
+                var image = (Image)row[1];
+                var label = (Label)row[2];
+                border.BackgroundColor = fillColor;
+                border.Stroke = strokeColor;
+                label.TextColor = textColor;
+                label.Text = (connected ? (sesiAlatSiap ? "LINK" : "AUTH") : "USB");
                 image.Source = new FontImageSource
                 {
                     FontFamily = "FluentUI",
                     Glyph = "\uEDD0",
                     Size = 20.0,
-                    Color = color2
+                    Color = textColor
                 };
             }
         }

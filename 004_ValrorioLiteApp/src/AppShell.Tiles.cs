@@ -485,8 +485,8 @@ public partial class AppShell : Shell
     {
         // No tab is pushed to the probe while a step is active.
         if (this.isStepActive) return;
-        string rute_ = (e != null && e.Current != null && e.Current.Location != null) ? e.Current.Location.ToString() : string.Empty;
-        int tab = AppShell.TabIndexFromRoute(rute_);
+        string location = (e != null && e.Current != null && e.Current.Location != null) ? e.Current.Location.ToString() : string.Empty;
+        int tab = AppShell.TabIndexFromRoute(location);
         // Routes that match no instrument give tab 0 and are not sent. This includes empty or null
         // locations.
         if (tab == 0) return;
@@ -541,20 +541,20 @@ public partial class AppShell : Shell
     private void UpdateDemoLabel(object? sender, EventArgs args)
     {
         if (this.demoLabel == null) return;
-        string rute_;
+        string selectedRoute;
         try
         {
             // Reading CurrentItem is guarded so that a failure shows as "ERROR" plus the exception
             // type name in the banner, not as a crash.
-            rute_ = base.CurrentItem != null ? base.CurrentItem.Route ?? "(no route)" : "(null)";
+            selectedRoute = base.CurrentItem != null ? base.CurrentItem.Route ?? "(no route)" : "(null)";
         }
         catch (Exception ex)
         {
-            rute_ = "ERROR " + ex.GetType().Name;
+            selectedRoute = "ERROR " + ex.GetType().Name;
         }
         // The banner lists the selected item route, the last route and the manual index, each
         // route cut to at most 12 characters.
-        this.demoLabel.Text = (DemoMode.Active ? "DEMO\n" : string.Empty) + "sel\n" + ShortenRoute(rute_) + "\nroute\n" + ShortenRoute(this.lastNavigatedLocation) + "\nnav " + this.manualIndex;
+        this.demoLabel.Text = (DemoMode.Active ? "DEMO\n" : string.Empty) + "sel\n" + ShortenRoute(selectedRoute) + "\nroute\n" + ShortenRoute(this.lastNavigatedLocation) + "\nnav " + this.manualIndex;
     }
 
     private static string ShortenRoute(string r)

@@ -439,17 +439,17 @@ namespace Valrorio.Lite.App
             verticalStackLayout.BackgroundColor = Theme.Current.Surface;
             verticalStackLayout.WidthRequest = 100d;
             for (int i = 0; i < AppShell.SectionKeys.Length; i++) {
-                AppShell.MenuItemState local = new AppShell.MenuItemState();
-                local.Route = AppShell.SectionKeys[i];
+                AppShell.MenuItemState menuItem = new AppShell.MenuItemState();
+                menuItem.Route = AppShell.SectionKeys[i];
                 // The section that matches this page is drawn highlighted and gets no tap handler,
                 // so tapping the current section does nothing.
-                bool flag = string.Equals(local.Route, s, System.StringComparison.Ordinal);
+                bool isCurrent = string.Equals(menuItem.Route, s, System.StringComparison.Ordinal);
                 Microsoft.Maui.Controls.Border sectionBorder = new Microsoft.Maui.Controls.Border();
                 sectionBorder.HeightRequest = 34d;
                 sectionBorder.Padding = new Microsoft.Maui.Thickness(0d);
                 sectionBorder.StrokeThickness = 1d;
-                sectionBorder.Stroke = (Microsoft.Maui.Controls.Brush)(flag ? Theme.Current.AccentStroke : Theme.Current.SurfaceStroke);
-                sectionBorder.BackgroundColor = flag ? Theme.Current.Selected : Theme.Current.ControlQuiet;
+                sectionBorder.Stroke = (Microsoft.Maui.Controls.Brush)(isCurrent ? Theme.Current.AccentStroke : Theme.Current.SurfaceStroke);
+                sectionBorder.BackgroundColor = isCurrent ? Theme.Current.Selected : Theme.Current.ControlQuiet;
                 sectionBorder.StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle
                 {
                     CornerRadius = new Microsoft.Maui.CornerRadius(4.0)
@@ -463,14 +463,14 @@ namespace Valrorio.Lite.App
                     LineBreakMode = Microsoft.Maui.LineBreakMode.NoWrap,
                     HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center,
                     VerticalTextAlignment = Microsoft.Maui.TextAlignment.Center,
-                    TextColor = (flag ? Theme.Current.Accent : Theme.Current.TextGhost)
+                    TextColor = (isCurrent ? Theme.Current.Accent : Theme.Current.TextGhost)
                 };
-                if (!flag) {
+                if (!isCurrent) {
                     // Each tile gets its own MenuItemState, so every handler keeps its own route
                     // and label rather than the loop's last values.
-                    local.Argument = AppShell.SectionLabels[i];
+                    menuItem.Argument = AppShell.SectionLabels[i];
                     Microsoft.Maui.Controls.TapGestureRecognizer item = new Microsoft.Maui.Controls.TapGestureRecognizer();
-                    item.Tapped += new System.EventHandler<Microsoft.Maui.Controls.TappedEventArgs>(local.OpenRoute);
+                    item.Tapped += new System.EventHandler<Microsoft.Maui.Controls.TappedEventArgs>(menuItem.OpenRoute);
                     sectionBorder.GestureRecognizers.Add(item);
                 }
                 verticalStackLayout.Add(sectionBorder);
