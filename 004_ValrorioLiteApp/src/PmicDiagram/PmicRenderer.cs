@@ -107,26 +107,26 @@ internal static class PmicRenderer
     public static string RenderBoard(BerkasPmic.BoardDocument doc, string tab)
     {
         if (doc == null) return BuildErrorPage(Bahasa.Translate("Berkas PMIC tidak terbaca."));
-        var rows = PmicDiagramBuilder2.CollectRows(doc, tab);
+        var rows = PmicRowDiagramBuilder.CollectRows(doc, tab);
         if (rows.Count == 0) return BuildErrorPage(Bahasa.Translate("Papan ini belum punya baris PMIC untuk tab ini."));
         var diagram = new BoardDiagram();
         var chips = DiagramLayout.IndexIcByRef(doc);
         float x = 160f;
         // Satu kolom per golongan kelas, dari sumber daya ke beban.
-        foreach (var kolom in rows.GroupBy(r => PmicDiagramBuilder2.ColumnOf(BerkasPmic.Baru(chips.TryGetValue(r.Ic, out var c) ? c.Kelas : null))).OrderBy(g => g.Key))
+        foreach (var kolom in rows.GroupBy(r => PmicRowDiagramBuilder.ColumnOf(BerkasPmic.Baru(chips.TryGetValue(r.Ic, out var c) ? c.Kelas : null))).OrderBy(g => g.Key))
         {
-            PmicDiagramBuilder2.DrawSocBlocks(diagram, doc, kolom.ToList(), x, 90f, 340f);
+            PmicRowDiagramBuilder.DrawSocBlocks(diagram, doc, kolom.ToList(), x, 90f, 340f);
             x += 340f + 140f;
         }
-        PmicDiagramBuilder2.DrawConnections(diagram, doc, rows);
+        PmicRowDiagramBuilder.DrawConnections(diagram, doc, rows);
         int ics = rows.Select(r => r.Ic).Distinct(StringComparer.Ordinal).Count();
         string title = (doc.Tipe ?? "") + " · " + tab.ToUpperInvariant() + " · " + ics + " IC · " + rows.Count + " " + Bahasa.Translate("baris");
-        return BuildPage(title, diagram.RenderSvg(PmicDiagramBuilder2.ColorPalette));
+        return BuildPage(title, diagram.RenderSvg(PmicRowDiagramBuilder.ColorPalette));
     }
 }
 
 /// <summary>Kartu IC dari baris .pmic.json satu tab, disusun per kolom kelas, dan kabel antarnet.</summary>
-internal static class PmicDiagramBuilder2
+internal static class PmicRowDiagramBuilder
 {
     /// <summary>Warna kabel: daya, kendali, clock, data, lain.</summary>
     public static readonly string[] ColorPalette = { "#FF7A7A", "#FFA8DC", "#C3C9D4", "#8CC6FF", "#E2E6EE" };
@@ -274,11 +274,11 @@ internal static class PmicDiagramBuilder
             diagram.AddWire(from, from.GetPinCenterY(net), box, box.GetPinCenterY(net), warna, net, dari + " → " + (ui.Jenis ?? ""), true,
                 null, false, 1, null, null, net, null);
         }
-        foreach (var d in ui.Daya ?? new List<BerkasPmic.UiDaya>()) if (d != null) Kabel(d.Dari, d.Net, PmicDiagramBuilder2.ColorPalette[0]);
-        foreach (var s in ui.Kendali ?? new List<BerkasPmic.UiSinyal>()) if (s != null) Kabel(s.Dari, s.Net, PmicDiagramBuilder2.ColorPalette[1]);
+        foreach (var d in ui.Daya ?? new List<BerkasPmic.UiDaya>()) if (d != null) Kabel(d.Dari, d.Net, PmicRowDiagramBuilder.ColorPalette[0]);
+        foreach (var s in ui.Kendali ?? new List<BerkasPmic.UiSinyal>()) if (s != null) Kabel(s.Dari, s.Net, PmicRowDiagramBuilder.ColorPalette[1]);
         foreach (var b in ui.Data ?? new List<BerkasPmic.UiBus>())
-            if (b?.Net != null) foreach (var n in b.Net) Kabel(b.Dari, n, PmicDiagramBuilder2.ColorPalette[3]);
-        foreach (var j in ui.Jalur ?? new List<BerkasPmic.UiJalur>()) if (j != null) Kabel(j.Ic ?? j.Asal, j.Net, PmicDiagramBuilder2.ColorPalette[4]);
+            if (b?.Net != null) foreach (var n in b.Net) Kabel(b.Dari, n, PmicRowDiagramBuilder.ColorPalette[3]);
+        foreach (var j in ui.Jalur ?? new List<BerkasPmic.UiJalur>()) if (j != null) Kabel(j.Ic ?? j.Asal, j.Net, PmicRowDiagramBuilder.ColorPalette[4]);
     }
 
     /// <summary>Peta UI umum: IC SoC/PMIC kolom kiri, kartu modul (bukan tab rf) di kanan.</summary>
@@ -288,7 +288,7 @@ internal static class PmicDiagramBuilder
         if (uis.Count == 0) return PmicRenderer.BuildErrorPage(Bahasa.Translate("Papan ini belum punya uraian antarmuka. Bangun ulang .pmic.json-nya."));
         var diagram = new BoardDiagram();
         // Baris tab ui, ditambah baris IC asal (Dari/Asal) yang netnya dipakai blok.
-        var rows = PmicDiagramBuilder2.CollectRows(document, "ui");
+        var rows = PmicRowDiagramBuilder.CollectRows(document, "ui");
         var asal = new HashSet<string>(StringComparer.Ordinal);
         var net = new HashSet<string>(StringComparer.Ordinal);
         foreach (var ui in uis)
@@ -298,20 +298,20 @@ internal static class PmicDiagramBuilder
             foreach (var b in ui.Data ?? new List<BerkasPmic.UiBus>()) { if (b?.Dari != null) asal.Add(b.Dari); foreach (var n in b?.Net ?? new List<string>()) net.Add(n); }
             foreach (var j in ui.Jalur ?? new List<BerkasPmic.UiJalur>()) { if (j?.Asal != null) asal.Add(j.Asal); if (j?.Net != null) net.Add(j.Net); }
         }
-        rows.AddRange(PmicDiagramBuilder2.CollectRows(document, "soc").Where(r => asal.Contains(r.Ic) && net.Contains(r.Net)));
+        rows.AddRange(PmicRowDiagramBuilder.CollectRows(document, "soc").Where(r => asal.Contains(r.Ic) && net.Contains(r.Net)));
         float x = 160f;
         if (rows.Count > 0)
         {
-            PmicDiagramBuilder2.DrawSocBlocks(diagram, document, rows, x, 90f, 340f);
+            PmicRowDiagramBuilder.DrawSocBlocks(diagram, document, rows, x, 90f, 340f);
             x = diagram.MaxRight + 160f;
         }
         float y = 90f;
         foreach (var ui in uis) y += DrawBlock(diagram, ui, x, y).Height + 22f;
-        PmicDiagramBuilder2.DrawConnections(diagram, document, rows);
+        PmicRowDiagramBuilder.DrawConnections(diagram, document, rows);
         foreach (var ui in uis)
             if (diagram.BoxesByName.TryGetValue(GetBlockId(ui), out var box)) DrawTraces(diagram, ui, box);
         return PmicRenderer.BuildPage((document.Tipe ?? "") + " · UI · " + uis.Count + " " + Bahasa.Translate("blok"),
-            diagram.RenderSvg(PmicDiagramBuilder2.ColorPalette));
+            diagram.RenderSvg(PmicRowDiagramBuilder.ColorPalette));
     }
 }
 

@@ -46,7 +46,7 @@ internal static class RfDiagramBuilder
         List<BerkasPmic.BlockUi> uis = pmic?.Ui?.Where(u => u != null && u.Tab == "rf").ToList()
             ?? new List<BerkasPmic.BlockUi>();
         if (blocks.Count == 0 && uis.Count == 0
-            && PmicDiagramBuilder2.CollectRows(pmic, "rf").Count == 0)
+            && PmicRowDiagramBuilder.CollectRows(pmic, "rf").Count == 0)
         {
             return PmicRenderer.BuildErrorPage(Bahasa.Translate("Papan ini belum punya uraian RF."));
         }
@@ -57,7 +57,7 @@ internal static class RfDiagramBuilder
         BoardDiagram diagram = BuildLayout(rf, pmic, blocks, uis, heights, sides, out string title);
         return PmicRenderer.BuildPage(title, diagram.RenderSvg(
             new[] { TxColor, RxColor, NeutralColor, IqColor }
-                .Concat(PmicDiagramBuilder2.ColorPalette)));
+                .Concat(PmicRowDiagramBuilder.ColorPalette)));
     }
 
     /// <summary>
@@ -82,7 +82,7 @@ internal static class RfDiagramBuilder
 
         string? basebandRef = rf?.Baseband?.Ref;
         BerkasRf.Blok? baseband = string.IsNullOrEmpty(basebandRef) ? null : blocks.FirstOrDefault(b => b.Ref == basebandRef);
-        List<PmicDiagramBuilder2.ConnectionRow> rows = PmicDiagramBuilder2.CollectRows(pmic, "rf");
+        List<PmicRowDiagramBuilder.ConnectionRow> rows = PmicRowDiagramBuilder.CollectRows(pmic, "rf");
         HashSet<string> placed = new HashSet<string>(StringComparer.Ordinal);
 
         List<BerkasRf.Blok> pmicBlocks = blocks
@@ -92,7 +92,7 @@ internal static class RfDiagramBuilder
         // 40 below where those rows end. When there are no rows, the blocks start at the default
         // top of 90.
         float supplyY = rows.Count > 0
-            ? PmicDiagramBuilder2.DrawSocBlocks(diagram, pmic, rows, x, 90f, BlockWidth) + 40f
+            ? PmicRowDiagramBuilder.DrawSocBlocks(diagram, pmic, rows, x, 90f, BlockWidth) + 40f
             : 90f;
 
         if (chips.Count > 0 || pmicBlocks.Count > 0)
@@ -225,7 +225,7 @@ internal static class RfDiagramBuilder
         // Links are drawn only after every box exists, because FindNode can only return boxes that
         // have already been added.
         DrawLinks(diagram, blocks, basebandRef);
-        PmicDiagramBuilder2.DrawConnections(diagram, pmic, rows);
+        PmicRowDiagramBuilder.DrawConnections(diagram, pmic, rows);
         foreach (BerkasPmic.BlockUi ui in uis)
         {
             if (diagram.BoxesByName.TryGetValue(PmicDiagramBuilder.GetBlockId(ui), out BoardDiagram.ComponentBox? box))
