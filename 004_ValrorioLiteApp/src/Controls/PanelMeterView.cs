@@ -68,16 +68,16 @@ public sealed class PanelMeterView : GraphicsView
         // Every property change copies all values into the drawable, so each Draw works from one
         // consistent set.
         v._drawable.CurrentValue = v.Value;
-        v._drawable.Minimum2 = v.Minimum;
-        v._drawable.Maximum2 = v.Maximum;
-        v._drawable.Caption2 = v.Caption;
-        v._drawable.Unit2 = v.Unit;
+        v._drawable.Minimum = v.Minimum;
+        v._drawable.Maximum = v.Maximum;
+        v._drawable.Caption = v.Caption;
+        v._drawable.Unit = v.Unit;
         v._drawable.DecimalPlaces = v.Decimals;
-        v._drawable.UnitScale2 = v.UnitScale;
-        v._drawable.Accent2 = v.Accent;
-        v._drawable.ShowTickLabels2 = v.ShowTickLabels;
-        v._drawable.TickDivisions2 = v.TickDivisions;
-        v._drawable.Glossy2 = v.Glossy;
+        v._drawable.UnitScale = v.UnitScale;
+        v._drawable.Accent = v.Accent;
+        v._drawable.ShowTickLabels = v.ShowTickLabels;
+        v._drawable.TickDivisions = v.TickDivisions;
+        v._drawable.Glossy = v.Glossy;
         v.Invalidate();
     }
 
@@ -143,20 +143,20 @@ public sealed class PanelMeterView : GraphicsView
         private const int MinorPerMajor = 5;
 
         public double CurrentValue;
-        public double Minimum2;
+        public double Minimum;
         /// <summary>
         /// This mirrors the MaximumProperty default so the first draw before any binding shows a
         /// 0..1 range.
         /// </summary>
-        public double Maximum2 = 1d;
-        public string Caption2 = string.Empty;
-        public string Unit2 = string.Empty;
+        public double Maximum = 1d;
+        public string Caption = string.Empty;
+        public string Unit = string.Empty;
         public int DecimalPlaces = 3;
-        public double UnitScale2 = 1d;
-        public Color Accent2 = Theme.Current.Accent;
-        public bool ShowTickLabels2 = true;
-        public int TickDivisions2 = 4;
-        public bool Glossy2;
+        public double UnitScale = 1d;
+        public Color Accent = Theme.Current.Accent;
+        public bool ShowTickLabels = true;
+        public int TickDivisions = 4;
+        public bool Glossy;
 
         // Dial palette from the current theme.
         private static Color FaceTop => Theme.Current.GaugeFaceHigh;
@@ -237,7 +237,7 @@ public sealed class PanelMeterView : GraphicsView
             canvas.StrokeSize = 1f;
             canvas.DrawRoundedRectangle(inner, shellRadius);
 
-            if (!Glossy2)
+            if (!Glossy)
                 return;
 
             // Optional glossy highlight on the upper part of the face.
@@ -294,7 +294,7 @@ public sealed class PanelMeterView : GraphicsView
             // The width is estimated from character count, and only the font shrinks, never the
             // radius. Example: the label "100000" has 6 chars against a budget of 4.5, so the font
             // is scaled by 4.5/6 = 0.75.
-            float labelWidth = Math.Max(LabelText(ToDisplay(Minimum2)).Length, LabelText(ToDisplay(Maximum2)).Length)
+            float labelWidth = Math.Max(LabelText(ToDisplay(Minimum)).Length, LabelText(ToDisplay(Maximum)).Length)
                                * labelFontSize * CharWidthFactor;
             if (labelWidth > maxLabelWidth && labelWidth > 0f)
                 labelFontSize = labelFontSize * maxLabelWidth / labelWidth;
@@ -316,7 +316,7 @@ public sealed class PanelMeterView : GraphicsView
         {
             // A division count below 1 is treated as 1. This keeps the divisions by minorCount and
             // divisions away from zero.
-            int divisions = TickDivisions2 < 1 ? 1 : TickDivisions2;
+            int divisions = TickDivisions < 1 ? 1 : TickDivisions;
             int minorCount = divisions * MinorPerMajor;
 
             float majorLength = f.Height * TickMajorFactor;   // major tick length (px, across arc)
@@ -361,12 +361,12 @@ public sealed class PanelMeterView : GraphicsView
             }
             canvas.Alpha = 1f;
 
-            if (!ShowTickLabels2)
+            if (!ShowTickLabels)
                 return;
 
             // With a zero span every label shows the minimum.
-            bool spanIsZero = Math.Abs(Maximum2 - Minimum2) < 1e-9;
-            // Multiplying by 0 collapses every label to Minimum2 when the range is empty.
+            bool spanIsZero = Math.Abs(Maximum - Minimum) < 1e-9;
+            // Multiplying by 0 collapses every label to Minimum when the range is empty.
             float labelSpan = spanIsZero ? 0f : 1f;
 
             canvas.FontSize = labelFontSize;
@@ -375,7 +375,7 @@ public sealed class PanelMeterView : GraphicsView
             {
                 float phase = -ArcSweepDegrees * 0.5f + ArcSweepDegrees * i / divisions;
                 double slotFraction = divisions == 0 ? 0d : (double)i / divisions;
-                double sourceValue = Minimum2 + (Maximum2 - Minimum2) * slotFraction * labelSpan;
+                double sourceValue = Minimum + (Maximum - Minimum) * slotFraction * labelSpan;
                 double displayValue = ToDisplay(sourceValue);
 
                 PointAt(centerX, centerY, labelRadius, phase, out float labelX, out float labelY);
@@ -414,7 +414,7 @@ public sealed class PanelMeterView : GraphicsView
             // A negative radius places the base on the opposite side of the pivot, so the shaft
             // passes through the pivot centre.
             PointAt(centerX, centerY, -outerRadius * 0.14f, livePhase, out float baseX, out float baseY);
-            canvas.StrokeColor = Accent2;
+            canvas.StrokeColor = Accent;
             // The stroke width scales with the arc but never drops below 1.4 px, keeping the
             // needle visible on small views.
             canvas.StrokeSize = Math.Max(1.4f, outerRadius * 0.036f);
@@ -426,7 +426,7 @@ public sealed class PanelMeterView : GraphicsView
             // The pivot is filled with the page background so it hides the needle base beneath it.
             canvas.FillColor = Theme.Current.PageBg;
             canvas.FillCircle(centerX, centerY, pivotRadius);
-            canvas.StrokeColor = Accent2;
+            canvas.StrokeColor = Accent;
             canvas.StrokeSize = 1f;
             canvas.DrawCircle(centerX, centerY, pivotRadius);
         }
@@ -465,7 +465,7 @@ public sealed class PanelMeterView : GraphicsView
             canvas.DrawLine(marginX + smallTickGap * 4f, tickMidY, marginX + smallTickLength, tickMidY);
 
             string valueText = Readout();
-            string unitText = Unit2 ?? string.Empty;
+            string unitText = Unit ?? string.Empty;
             // The value and the unit are measured at their own font sizes because they are drawn
             // at different sizes.
             float valueWidth = MeasureText(valueText, captionSize);
@@ -491,9 +491,9 @@ public sealed class PanelMeterView : GraphicsView
                 HorizontalAlignment.Left, VerticalAlignment.Bottom);
 
             // Caption, or "min-max" when no caption is set.
-            string footerText = string.IsNullOrEmpty(Caption2)
-                ? $"{FormatValue(ToDisplay(Minimum2))}-{FormatValue(ToDisplay(Maximum2))}"
-                : Caption2;
+            string footerText = string.IsNullOrEmpty(Caption)
+                ? $"{FormatValue(ToDisplay(Minimum))}-{FormatValue(ToDisplay(Maximum))}"
+                : Caption;
             canvas.FontSize = footerFontSize;
             canvas.FontColor = InkQuiet;
             canvas.DrawString(footerText,
@@ -504,12 +504,12 @@ public sealed class PanelMeterView : GraphicsView
         /// <summary>Normalized value in the range [0,1] (needle 0–100% sweep).</summary>
         private float NormalizedValue()
         {
-            double span = Maximum2 - Minimum2;
+            double span = Maximum - Minimum;
             // A NaN or infinite value, or an empty range, parks the needle at the minimum end.
             if (double.IsNaN(CurrentValue) || double.IsInfinity(CurrentValue) || Math.Abs(span) < 1e-12)
                 return 0f;
 
-            double fraction = (CurrentValue - Minimum2) / span;
+            double fraction = (CurrentValue - Minimum) / span;
             // Out-of-range values pin the needle to the nearest arc end, so it never swings past
             // the scale.
             if (fraction < 0d)
@@ -542,7 +542,7 @@ public sealed class PanelMeterView : GraphicsView
         /// <summary>Divide by the display unit scale; a zero or non-finite scale leaves the value unchanged.</summary>
         private double ToDisplay(double source)
         {
-            double scale = UnitScale2;
+            double scale = UnitScale;
             // A zero, NaN or infinite scale leaves the value unscaled instead of producing
             // infinities or NaN.
             return double.IsNaN(scale) || double.IsInfinity(scale) || Math.Abs(scale) < 1e-12 ? source : source / scale;
