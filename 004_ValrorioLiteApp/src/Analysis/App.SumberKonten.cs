@@ -571,15 +571,15 @@ namespace Valrorio.Lite.App.Analysis
 				{
 					Directory.Delete(path, true);
 				}
-				string path2 = Path.Combine(FileSystem.CacheDirectory, "pdfcache");
-				if (Directory.Exists(path2))
+				string pdfCacheDir = Path.Combine(FileSystem.CacheDirectory, "pdfcache");
+				if (Directory.Exists(pdfCacheDir))
 				{
-					Directory.Delete(path2, true);
+					Directory.Delete(pdfCacheDir, true);
 				}
-				string path3 = Path.Combine(FileSystem.CacheDirectory, "pdfviewer");
-				if (Directory.Exists(path3))
+				string pdfViewerDir = Path.Combine(FileSystem.CacheDirectory, "pdfviewer");
+				if (Directory.Exists(pdfViewerDir))
 				{
-					Directory.Delete(path3, true);
+					Directory.Delete(pdfViewerDir, true);
 				}
 			}
 			catch (Exception)

@@ -57,10 +57,10 @@ public static class BoardLoader
         foreach (var row in BacaBarisCsv(komponenCsv))
         {
             if (row.Length < 1 || string.IsNullOrWhiteSpace(row[0])) continue;
-            string name2 = row[0].Trim();
+            string refDes = row[0].Trim();
             // The declared pin count is the fourth column; shorter rows get 0.
             int declared = row.Length > 3 ? ToInt(row[3]) : 0;
-            b.Components[name2] = new ComponentInfo { Name = name2, DeclaredPinCount = declared };
+            b.Components[refDes] = new ComponentInfo { Name = refDes, DeclaredPinCount = declared };
         }
 
         foreach (var row in BacaBarisCsv(padsCsv))

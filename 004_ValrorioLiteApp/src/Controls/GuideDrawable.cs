@@ -739,10 +739,10 @@ public sealed class GuideDrawable : IDrawable
 
             float dx = KeLayarX(x) - sx;
             float dy = KeLayarY(y) - sy;
-            float jarak2 = dx * dx + dy * dy;
-            if (jarak2 <= batas)
+            float jarakKuadrat = dx * dx + dy * dy;
+            if (jarakKuadrat <= batas)
             {
-                batas = jarak2;
+                batas = jarakKuadrat;
                 terdekat = i;
             }
         }

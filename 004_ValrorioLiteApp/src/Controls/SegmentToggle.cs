@@ -12,8 +12,8 @@ namespace Valrorio.Lite.App.Controls
         private readonly Button _first = new();
         private readonly Button _second = new();
         private bool _secondSelected;
-        private string _glyph1 = "";
-        private string _glyph2 = "";
+        private string _firstGlyph = "";
+        private string _secondGlyph = "";
 
         public event EventHandler Changed;
 
@@ -88,8 +88,8 @@ namespace Valrorio.Lite.App.Controls
             _caption.Text = caption;
             // Null glyphs become empty strings so Paint's length checks never throw; an empty
             // glyph means that side gets no image.
-            _glyph1 = glifPertama ?? "";
-            _glyph2 = glifKedua ?? "";
+            _firstGlyph = glifPertama ?? "";
+            _secondGlyph = glifKedua ?? "";
             _first.Text = teksPertama;
             _second.Text = teksKedua;
             StyleIcon(_first);
@@ -142,8 +142,8 @@ namespace Valrorio.Lite.App.Controls
             // The icon is rebuilt on every repaint because a FontImageSource carries a fixed
             // color; without this the glyph would keep the previous side's color after the
             // selection flips. An empty glyph leaves any existing image untouched.
-            if (_glyph1.Length > 0) _first.ImageSource = FluentGlyph(_glyph1, _first.TextColor);
-            if (_glyph2.Length > 0) _second.ImageSource = FluentGlyph(_glyph2, _second.TextColor);
+            if (_firstGlyph.Length > 0) _first.ImageSource = FluentGlyph(_firstGlyph, _first.TextColor);
+            if (_secondGlyph.Length > 0) _second.ImageSource = FluentGlyph(_secondGlyph, _second.TextColor);
         }
 
         private static ImageSource FluentGlyph(string glifUnicode, Color warna) => new FontImageSource

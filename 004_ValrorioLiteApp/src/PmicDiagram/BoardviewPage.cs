@@ -497,7 +497,7 @@ addEventListener('resize',function(){terap();});
 
         // ── tata baris; diulang bila ada badan entitas yang menimpa kawat ──
         var pita = new SortedDictionary<int, int>();
-        var geometri = new Dictionary<string, List<Span2>>(StringComparer.Ordinal);
+        var geometri = new Dictionary<string, List<BodySpan>>(StringComparer.Ordinal);
         var memBanding = new List<int>();
         int tBawah = 0, klBawah = 0, tAkhir = 0;
         // Layout runs at most three passes. A pass that finds a wire crossing a foreign body
@@ -598,11 +598,11 @@ addEventListener('resize',function(){terap();});
                 serpih.Add(cur);
                 // entitas bermasukan: badan diperpanjang untuk teks masukannya
                 int tambah = string.IsNullOrEmpty(entitas[kv.Key].Masuk) ? 0 : 12;
-                var blok = new List<Span2>();
+                var blok = new List<BodySpan>();
                 // Body spans from 32 above its first row to 14 below its last, plus 12 when it
                 // carries input text. Example: rows at 100 and 160 with input text give Top 68 and
                 // Bottom 186.
-                foreach (var sp in serpih) blok.Add(new Span2 { Top = sp[0] - 32, Bottom = sp[sp.Count - 1] + 14 + tambah });
+                foreach (var sp in serpih) blok.Add(new BodySpan { Top = sp[0] - 32, Bottom = sp[sp.Count - 1] + 14 + tambah });
                 geometri[kv.Key] = blok;
             }
             bool perluUlang = false;
@@ -985,7 +985,7 @@ addEventListener('resize',function(){terap();});
     };
 
     // apakah rentang x teks menimpa badan entitas pada baris y
-    private static bool Mengenai(Dictionary<string, List<Span2>> blok, Dictionary<string, PetaBoot.Entitas> entitas,
+    private static bool Mengenai(Dictionary<string, List<BodySpan>> blok, Dictionary<string, PetaBoot.Entitas> entitas,
         int xKiri, int xKanan, int y)
     {
         foreach (var kv in blok)
@@ -1344,7 +1344,7 @@ addEventListener('resize',function(){terap();});
     /// Vertical extent of one piece of an entity body in SVG units; an entity whose rows are
     /// interrupted by another entity in the same column gets several of these.
     /// </summary>
-    private sealed class Span2
+    private sealed class BodySpan
     {
         public int Top;
         public int Bottom;

@@ -24,7 +24,7 @@ namespace PmicDiagram
         /// </summary>
         const double SlackSeconds = 0.05;
         /// <summary>
-        /// Relative distance from the nearest bound up to which Vs2 says "slightly". With a high
+        /// Relative distance from the nearest bound up to which VsTanda says "slightly". With a high
         /// bound of 273, a value of 330 is 0.21 away, which is slightly above; 350 is 0.28 away,
         /// which is above.
         /// </summary>
@@ -711,18 +711,18 @@ if(D.mode==='analisis'&&TB){
             {
                 double busyStart = start.AtMilliseconds / 1000.0;
                 double busySeg = d.AverageCurrent(busyStart, plateauStart);
-                // Reference bands are fixed numbers compared by Vs2. The first string is escaped
-                // and the Vs2 markup is appended after it, so the tick stays HTML.
+                // Reference bands are fixed numbers compared by VsTanda. The first string is escaped
+                // and the VsTanda markup is appended after it, so the tick stays HTML.
                 if (!double.IsNaN(busySeg))
                     list.Add(Cell(Bahasa.Translate("Masa sibuk preloader"), HitungNatural(busySeg),
                         Bhs(string.Format(Bahasa.Translate("rata-rata {0}–{1} s · rekaman VALRORIO {2}"),
-                            Hitung(busyStart, 2), Hitung(plateauStart, 2), "216–273 mA")) + " " + Vs2(busySeg, 216, 273)));
+                            Hitung(busyStart, 2), Hitung(plateauStart, 2), "216–273 mA")) + " " + VsTanda(busySeg, 216, 273)));
             }
 
             if (!double.IsNaN(lk.ArasMa))
                 list.Add(Cell(Bahasa.Translate("Dataran tenang"), HitungNatural(lk.ArasMa),
                     Bhs(string.Format(Bahasa.Translate("{0}–{1} s · rekaman VALRORIO {2}"),
-                        Hitung(plateauStart, 2), Hitung(plateauEnd, 2), "145–220 mA")) + " " + Vs2(lk.ArasMa, 145, 220)));
+                        Hitung(plateauStart, 2), Hitung(plateauEnd, 2), "145–220 mA")) + " " + VsTanda(lk.ArasMa, 145, 220)));
         }
 
         static void AddBootScreen(WaveContext d, List<object> list)
@@ -744,7 +744,7 @@ if(D.mode==='analisis'&&TB){
             list.Add(Cell(Bahasa.Translate("Undakan logo"), "+" + Hitung(elevation, 0) + " mA",
                 Bhs(string.Format(Bahasa.Translate("dari dataran awal {0} ke dataran logo {1}, di {2} s · rekaman VALRORIO {3}"),
                         HitungNatural(logo.ArasSebelumMa), HitungNatural(logo.ArasMa),
-                        Hitung(logoAt, 2), "+85–150 mA")) + " " + Vs2(elevation, 85, 150)));
+                        Hitung(logoAt, 2), "+85–150 mA")) + " " + VsTanda(elevation, 85, 150)));
 
             PhaseAnchor kernel = d.FindAnchor("5");
             // Averages from the logo to the kernel anchor, or to the end of the recording when
@@ -754,7 +754,7 @@ if(D.mode==='analisis'&&TB){
             if (!double.IsNaN(segment))
                 list.Add(Cell(Bahasa.Translate("Sesudah logo"), HitungNatural(segment),
                     Bhs(string.Format(Bahasa.Translate("rata-rata {0}–{1} s · rekaman VALRORIO {2}"),
-                        Hitung(logoAt, 2), Hitung(boundary, 2), "276–423 mA")) + " " + Vs2(segment, 276, 423)));
+                        Hitung(logoAt, 2), Hitung(boundary, 2), "276–423 mA")) + " " + VsTanda(segment, 276, 423)));
         }
 
         /// <summary>
@@ -866,7 +866,7 @@ if(D.mode==='analisis'&&TB){
         }
 
         /// <summary>Tanda apakah nilai terukur masuk rentang rekaman acuan.</summary>
-        static string Vs2(double value, double low, double high)
+        static string VsTanda(double value, double low, double high)
         {
             // Returns ready-made HTML, or an empty string for NaN.
             if (double.IsNaN(value)) return "";

@@ -99,16 +99,16 @@ public static class DataAssets
                 }
                 for (int j = 0; j < FileRujukanBawaan.Length; j++)
                 {
-                    string target2 = Path.Combine(dest, FileRujukanBawaan[j]);
-                    if (!File.Exists(target2))
+                    string targetRujukan = Path.Combine(dest, FileRujukanBawaan[j]);
+                    if (!File.Exists(targetRujukan))
                     {
-                        string galat2 = await SalinDariPaketAsync(FileRujukanBawaan[j], target2).ConfigureAwait(false);
-                        if (galat2.Length > 0)
+                        string galatRujukan = await SalinDariPaketAsync(FileRujukanBawaan[j], targetRujukan).ConfigureAwait(false);
+                        if (galatRujukan.Length > 0)
                         {
                             gagal++;
                             if (gagalPertama.Length == 0)
                             {
-                                gagalPertama = galat2;
+                                gagalPertama = galatRujukan;
                             }
                         }
                     }
