@@ -795,14 +795,14 @@ namespace Valrorio.Lite.App.Analysis {
                         if (u.Fungsi == "Reference" && !x) continue;
                         if (unconnectedNet.IsMatch(v)) continue;
                         if (!x && IdOf(ConceptOf(v, u)) == "bypass") continue;
-                        if (!h.TryGetValue(v, out var y)) { y = new RailNode { Net2 = v, Row = u }; h[v] = y; i.Add(y); }
+                        if (!h.TryGetValue(v, out var y)) { y = new RailNode { Net = v, Row = u }; h[v] = y; i.Add(y); }
                         if (!y.Sources.Contains(s.Value)) y.Sources.Add(s.Value);
                         }
                 foreach (var aa in i) {
-                    var ab = RailOf(aa.Net2);
+                    var ab = RailOf(aa.Net);
                     string ac = !string.IsNullOrEmpty(aa.Row.Dari) ? aa.Row.Dari : ab?.Dari;
                     aa.Owner = EntityKey(ac);
-                    aa.Concept = ConceptOf(aa.Net2, aa.Row);
+                    aa.Concept = ConceptOf(aa.Net, aa.Row);
                     string ad = ab != null && !string.IsNullOrEmpty(ab.Aktif) ? ab.Aktif : aa.Row.Aktif ?? "";
                     // Forced means the rail is not needed for boot: conditional activity or a
                     // concept with no boot fault. Forced rails are drawn dimmed.
@@ -850,12 +850,12 @@ namespace Valrorio.Lite.App.Analysis {
                     string ar = am.Row.Seri != null && am.Row.Seri.Count >= 2 ? Localize("lewat ", "via ") + am.Row.Seri[0] + Localize(" dari ", " from ") + am.Row.Seri[1] : "";
                     string urut = am.Tier == 0 ? "datasheet" : "umum";
                     // No known producer: the station is flagged as not yet resolved.
-                    if (an == null) AddStation(4, am.Net2, null, ao == "SOC" ? "SOC" : null, 'v', am.Row, am.Concept, Localize("penghasil ?", "source ?"), mem: aq, belum: true, memKe: ap);
-                    else if (ao != "SOC") AddStation(4, am.Net2, an, null, 'v', am.Row, am.Concept, juga: ar, mem: true, redup: am.IsForced, memKe: ap, urut: urut);
-                    else AddStation(4, am.Net2, an, "SOC", 'v', am.Row, am.Concept, juga: ar, mem: aq, redup: am.IsForced, belum: am.Concept == null, memKe: ap, urut: urut);
+                    if (an == null) AddStation(4, am.Net, null, ao == "SOC" ? "SOC" : null, 'v', am.Row, am.Concept, Localize("penghasil ?", "source ?"), mem: aq, belum: true, memKe: ap);
+                    else if (ao != "SOC") AddStation(4, am.Net, an, null, 'v', am.Row, am.Concept, juga: ar, mem: true, redup: am.IsForced, memKe: ap, urut: urut);
+                    else AddStation(4, am.Net, an, "SOC", 'v', am.Row, am.Concept, juga: ar, mem: aq, redup: am.IsForced, belum: am.Concept == null, memKe: ap, urut: urut);
                     }
                 var o = new Dictionary<string, List<string>>(StringComparer.Ordinal);
-                foreach (var au in i) o[au.Net2] = au.Sources;
+                foreach (var au in i) o[au.Net] = au.Sources;
                 return o;
                 }
 
@@ -913,7 +913,7 @@ namespace Valrorio.Lite.App.Analysis {
                     }
                 }
 
-            private sealed class RailNode { public string Net2; public BerkasPmic.Baris Row; public List<string> Sources = new(); public string Owner; public KamusNet.Konsep Concept; public bool IsForced; public bool IsUnresolved; public int Tier; public double Priority; public int Rank; public bool IsBuck; }
+            private sealed class RailNode { public string Net; public BerkasPmic.Baris Row; public List<string> Sources = new(); public string Owner; public KamusNet.Konsep Concept; public bool IsForced; public bool IsUnresolved; public int Tier; public double Priority; public int Rank; public bool IsBuck; }
             private static class SortComparers {
                 internal static int CompareStation(KeyValuePair<int, Stasiun> g, KeyValuePair<int, Stasiun> h) { int i = g.Value.Tahap.CompareTo(h.Value.Tahap); return i == 0 ? g.Key.CompareTo(h.Key) : i; }
                 internal static int CompareNode(RailNode g, RailNode h) {
@@ -931,7 +931,7 @@ namespace Valrorio.Lite.App.Analysis {
                     if (i != 0) return i;
                     i = g.Rank.CompareTo(h.Rank);
                     if (i != 0) return i;
-                    return string.CompareOrdinal(g.Net2, h.Net2);
+                    return string.CompareOrdinal(g.Net, h.Net);
                     }
                 }
 

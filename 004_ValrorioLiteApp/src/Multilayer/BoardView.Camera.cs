@@ -30,7 +30,7 @@ break;
 case SKTouchAction.Moved:
 {
 var (mmx, mmy) = ScreenToBoard(e.Location.X, e.Location.Y);
-CursorMoved2?.Invoke(mmx, mmy);
+CursorMoved?.Invoke(mmx, mmy);
 if (TouchStartPoint is { } from && e.InContact)
 {
 float dx = e.Location.X - from.X, dy = e.Location.Y - from.Y;

@@ -114,7 +114,7 @@ public sealed partial class BoardView : ContentView
     public event Action<Via>? ViaSelected;
     public event Action? EmptyAreaClicked;
     /// <summary>Kursor di papan (mm) selagi bergerak di 2D.</summary>
-    public event Action<float, float>? CursorMoved2;
+    public event Action<float, float>? CursorMoved;
     public event Action? ViewPresetCleared;
     public event Action? ViewSnap;
     public event Action<Component>? ComponentTapped
