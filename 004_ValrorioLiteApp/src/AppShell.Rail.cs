@@ -375,7 +375,7 @@ public partial class AppShell : Shell
         // be closed.
         bool locked = !BolehMasuk;
         bool open = railPinned || locked;
-        FlyoutWidth = open ? 350 : 0;
+        FlyoutWidth = open ? UiMode.RailWidth : 0;
         Form form = FindForm(currentRoute);
         // A page registered as a Form decides for itself whether it uses the rail; otherwise the
         // shell's flyout behaviour decides.

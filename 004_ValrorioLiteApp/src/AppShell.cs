@@ -37,7 +37,7 @@ namespace Valrorio.Lite.App
             }
             this.services = services;
             this.FlyoutBehavior = Microsoft.Maui.FlyoutBehavior.Disabled;
-            this.FlyoutWidth = 350d;
+            this.FlyoutWidth = UiMode.RailWidth;
             this.FlyoutHeader = this.BuildFlyoutHeader();
             // Clears the inspector view's complaint whenever the board selection changes, if that
             // view exists.
@@ -143,8 +143,8 @@ namespace Valrorio.Lite.App
                 return;
             }
             // Default size for screens not named below: 800 x 360.
-            int width = 800;
-            int height = 360;
+            int width = UiMode.WindowWidth;
+            int height = UiMode.WindowHeight;
             // Large screens get 1280 x 720. For example, "//troubleshoot" matches here, which sets
             // a 1280 x 720 minimum and content size and then maximizes the window.
             if (AppShell.ContainsIgnoreCase(route, "scope") || AppShell.ContainsIgnoreCase(route, "inspector")
@@ -154,8 +154,8 @@ namespace Valrorio.Lite.App
                 || AppShell.ContainsIgnoreCase(route, LayarSkema) || AppShell.ContainsIgnoreCase(route, "officialbook")
                 || AppShell.ContainsIgnoreCase(route, LayarDetail) || AppShell.ContainsIgnoreCase(route, "pinic")
                 || AppShell.ContainsIgnoreCase(route, "syaratboot") || AppShell.ContainsIgnoreCase(route, "troubleshoot")) {
-                width = 1280;
-                height = 720;
+                width = UiMode.ScopeWindowWidth;
+                height = UiMode.ScopeWindowHeight;
             }
             // This group only sets the content size and returns early, so it skips the minimum
             // size and the maximize. "inspector" and "bootstage" are also in the list above, so

@@ -26,7 +26,7 @@ public static partial class Bahasa
     {
         // Any preference read failure falls back to Indonesian, so a missing or unreadable store
         // never blocks startup; only the stored value 1 selects English.
-        get { try { if (Preferences.Default.Get("valrorio.bahasa", 0) == 1) return BahasaKind.Inggris; } catch (Exception) { } return BahasaKind.Indonesia; }
+        get { try { if (Preferences.Default.Get(LanguageKey, 0) == 1) return BahasaKind.Inggris; } catch (Exception) { } return BahasaKind.Indonesia; }
     }
 
     /// <summary>
@@ -35,7 +35,7 @@ public static partial class Bahasa
     /// </summary>
     public static void Pakai(BahasaKind kind)
     {
-        try { Preferences.Default.Set("valrorio.bahasa", (int)kind); } catch (Exception) { }
+        try { Preferences.Default.Set(LanguageKey, (int)kind); } catch (Exception) { }
         Kini = kind;
     }
 

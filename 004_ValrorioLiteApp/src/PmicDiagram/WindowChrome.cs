@@ -221,7 +221,7 @@ namespace PmicDiagram
             if (node is FrameworkElement element && element.Name == elementName)
             {
                 // 32 is the fixed height given to both header elements.
-                element.Height = 32;
+                element.Height = UiMode.WindowsHeaderHeight;
 
                 WinUIPanel? panel = element as WinUIPanel;
 
