@@ -241,48 +241,48 @@ namespace Valrorio.Lite.App.Analysis {
             private readonly string usbRef = "";
             private readonly string batteryRef = "";
             private string crystalName = "";
-            public MapBuilder(BerkasPmic.BoardDocument g) {
-                doc = g;
-                foreach (var i in g.Baris) {
-                    if (i is null) continue;
-                    var j = i.Netname ?? "";
-                    if (!rowsByNet.TryGetValue(j, out var k)) rowsByNet[j] = k = new List<BerkasPmic.Baris>();
-                    k.Add(i);
+            public MapBuilder(BerkasPmic.BoardDocument document) {
+                doc = document;
+                foreach (var row in document.Baris) {
+                    if (row is null) continue;
+                    var net = row.Netname ?? "";
+                    if (!rowsByNet.TryGetValue(net, out var rows)) rowsByNet[net] = rows = new List<BerkasPmic.Baris>();
+                    rows.Add(row);
                     }
-                if (g.Rail is not null)
-                    foreach (var m in g.Rail)
-                        if (m is not null && !string.IsNullOrEmpty(m.Net)) railsByNet[m.Net] = m;
-                foreach (var o in g.Ic) {
-                    if (o is null || string.IsNullOrEmpty(o.Ref)) continue;
-                    classByRef[o.Ref] = o.Kelas ?? "";
-                    partByRef[o.Ref] = o.Part ?? "";
+                if (document.Rail is not null)
+                    foreach (var rail in document.Rail)
+                        if (rail is not null && !string.IsNullOrEmpty(rail.Net)) railsByNet[rail.Net] = rail;
+                foreach (var ic in document.Ic) {
+                    if (ic is null || string.IsNullOrEmpty(ic.Ref)) continue;
+                    classByRef[ic.Ref] = ic.Kelas ?? "";
+                    partByRef[ic.Ref] = ic.Part ?? "";
                     // The first IC whose class is an anchor class for the stage set becomes the
                     // processor; later matches are ignored. Same rule for the first "Main PMIC".
-                    if (socRef is null && IsAnchorClass(g.SetTahap, o.Kelas)) socRef = o.Ref;
-                    if (pmicRef is null && o.Kelas == "Main PMIC") pmicRef = o.Ref;
+                    if (socRef is null && IsAnchorClass(document.SetTahap, ic.Kelas)) socRef = ic.Ref;
+                    if (pmicRef is null && ic.Kelas == "Main PMIC") pmicRef = ic.Ref;
                     }
-                if (g.Regulator is not null)
-                    foreach (var q in g.Regulator)
-                        if (q is not null && !string.IsNullOrEmpty(q.Ref)) regulatorsByRef[q.Ref] = q;
-                if (g.Memori is not null) {
-                    flashRef = g.Memori.Flash is not null && !string.IsNullOrEmpty(g.Memori.Flash.Ic) ? g.Memori.Flash.Ic : null;
-                    ramRef = g.Memori.Ram is not null && !string.IsNullOrEmpty(g.Memori.Ram.Ic) ? g.Memori.Ram.Ic : null;
+                if (document.Regulator is not null)
+                    foreach (var regulator in document.Regulator)
+                        if (regulator is not null && !string.IsNullOrEmpty(regulator.Ref)) regulatorsByRef[regulator.Ref] = regulator;
+                if (document.Memori is not null) {
+                    flashRef = document.Memori.Flash is not null && !string.IsNullOrEmpty(document.Memori.Flash.Ic) ? document.Memori.Flash.Ic : null;
+                    ramRef = document.Memori.Ram is not null && !string.IsNullOrEmpty(document.Memori.Ram.Ic) ? document.Memori.Ram.Ic : null;
                     }
-                if (g.Sumber is not null)
-                    foreach (var s in g.Sumber) {
-                        if (s is null || s.Net is null) continue;
-                        var jt = string.Equals(s.Jenis, "USB", StringComparison.OrdinalIgnoreCase) ? "USB" : "BAT";
-                        foreach (var nm in s.Net)
-                            if (!string.IsNullOrEmpty(nm) && !sourceKind.ContainsKey(nm)) { sourceKind[nm] = jt; sourceNets.Add(nm); }
+                if (document.Sumber is not null)
+                    foreach (var sumber in document.Sumber) {
+                        if (sumber is null || sumber.Net is null) continue;
+                        var kind = string.Equals(sumber.Jenis, "USB", StringComparison.OrdinalIgnoreCase) ? "USB" : "BAT";
+                        foreach (var net in sumber.Net)
+                            if (!string.IsNullOrEmpty(net) && !sourceKind.ContainsKey(net)) { sourceKind[net] = kind; sourceNets.Add(net); }
                         }
-                if (g.Luar is not null) {
-                    if (g.Luar.Usb is not null && g.Luar.Usb.Count > 0 && g.Luar.Usb[0] is not null) usbRef = g.Luar.Usb[0].Ref ?? "";
-                    if (g.Luar.Baterai is not null) {
-                        if (g.Luar.Baterai.Count > 0 && g.Luar.Baterai[0] is not null) batteryRef = g.Luar.Baterai[0].Ref ?? "";
-                        foreach (var t in g.Luar.Baterai)
-                            if (t is not null && t.Pad is not null)
-                                foreach (var p in t.Pad)
-                                    if (p is not null && !string.IsNullOrEmpty(p.Net)) batteryPads.Add(p.Net);
+                if (document.Luar is not null) {
+                    if (document.Luar.Usb is not null && document.Luar.Usb.Count > 0 && document.Luar.Usb[0] is not null) usbRef = document.Luar.Usb[0].Ref ?? "";
+                    if (document.Luar.Baterai is not null) {
+                        if (document.Luar.Baterai.Count > 0 && document.Luar.Baterai[0] is not null) batteryRef = document.Luar.Baterai[0].Ref ?? "";
+                        foreach (var baterai in document.Luar.Baterai)
+                            if (baterai is not null && baterai.Pad is not null)
+                                foreach (var pad in baterai.Pad)
+                                    if (pad is not null && !string.IsNullOrEmpty(pad.Net)) batteryPads.Add(pad.Net);
                         }
                     }
                 // The map exposes the pin lookup so views can find the pin of a net on an entity
@@ -295,35 +295,35 @@ namespace Valrorio.Lite.App.Analysis {
             /// ends. An IC of class SoC that is not the chosen processor also gets null, so there
             /// is only one SOC entity.
             /// </summary>
-            private string EntityKey(string g) {
-                if (string.IsNullOrEmpty(g)) return null;
-                if (g == "usb") return "USB";
-                if (g == "battery") return "BAT";
-                if (g == socRef) return "SOC";
+            private string EntityKey(string icRef) {
+                if (string.IsNullOrEmpty(icRef)) return null;
+                if (icRef == "usb") return "USB";
+                if (icRef == "battery") return "BAT";
+                if (icRef == socRef) return "SOC";
                 // A ref that is both flash and RAM yields one MEM entity; EnsureEntity then names
                 // it "RAM + FLASH".
-                if (g == flashRef || g == ramRef) return "MEM:" + g;
-                if (!classByRef.TryGetValue(g, out var kelas) || !classColumn.TryGetValue(kelas, out var kind)) return null;
+                if (icRef == flashRef || icRef == ramRef) return "MEM:" + icRef;
+                if (!classByRef.TryGetValue(icRef, out var kelas) || !classColumn.TryGetValue(kelas, out var kind)) return null;
                 if (kind == "SOC") return null;
-                return kind + ":" + g;
+                return kind + ":" + icRef;
                 }
 
-            private static string KindOf(string g) {
-                int h = g.IndexOf(':');
-                return h >= 0 ? g.Substring(0, h) : g;
+            private static string KindOf(string key) {
+                int colon = key.IndexOf(':');
+                return colon >= 0 ? key.Substring(0, colon) : key;
                 }
 
-            private static string RefOf(string g) {
-                int h = g.IndexOf(':');
-                return h >= 0 ? g.Substring(h + 1) : g;
+            private static string RefOf(string key) {
+                int colon = key.IndexOf(':');
+                return colon >= 0 ? key.Substring(colon + 1) : key;
                 }
 
             /// <summary>
             /// Columns run left to right from external sources (0) to the processor (5); memory and
             /// unknown kinds land in column 6.
             /// </summary>
-            private static int Column(string g) {
-                switch (KindOf(g)) {
+            private static int Column(string key) {
+                switch (KindOf(key)) {
                     case "USB": case "BAT": case "KEY": case "XTAL": return 0;
                     case "OVP": return 1;
                     case "IFPM": return 2;
@@ -334,122 +334,122 @@ namespace Valrorio.Lite.App.Analysis {
                     }
                 }
 
-            private void EnsureEntity(string g) {
-                if (result.Entitas.ContainsKey(g)) return;
-                var h = new Entitas { Kunci = g, Kolom = Column(g) };
-                string kind = KindOf(g);
-                string j = RefOf(g);
-                partByRef.TryGetValue(j, out var part);
+            private void EnsureEntity(string key) {
+                if (result.Entitas.ContainsKey(key)) return;
+                var entity = new Entitas { Kunci = key, Kolom = Column(key) };
+                string kind = KindOf(key);
+                string icRef = RefOf(key);
+                partByRef.TryGetValue(icRef, out var part);
                 part ??= "";
                 switch (kind) {
                     case "SOC":
-                        h.Nama = "SoC";
-                        h.Sub = socRef + (doc.Chipset != null && !string.IsNullOrEmpty(doc.Chipset.Nama) ? " · " + doc.Chipset.Nama : "");
+                        entity.Nama = "SoC";
+                        entity.Sub = socRef + (doc.Chipset != null && !string.IsNullOrEmpty(doc.Chipset.Nama) ? " · " + doc.Chipset.Nama : "");
                         break;
                     case "USB":
-                        h.Nama = "USB";
-                        h.Sub = usbRef;
+                        entity.Nama = "USB";
+                        entity.Sub = usbRef;
                         break;
                     case "BAT":
-                        h.Nama = Localize("BATERAI", "BATTERY");
-                        h.Sub = batteryRef;
+                        entity.Nama = Localize("BATERAI", "BATTERY");
+                        entity.Sub = batteryRef;
                         break;
                     case "KEY":
-                        h.Nama = Localize("TOMBOL", "KEYS");
-                        h.Sub = "power · volume";
+                        entity.Nama = Localize("TOMBOL", "KEYS");
+                        entity.Sub = "power · volume";
                         break;
                     case "XTAL":
-                        h.Nama = Localize("KRISTAL", "CRYSTAL");
-                        h.Sub = crystalName;
+                        entity.Nama = Localize("KRISTAL", "CRYSTAL");
+                        entity.Sub = crystalName;
                         break;
                     case "MEM": {
-                        string flashName = j == flashRef && doc.Memori != null && doc.Memori.Flash != null ? doc.Memori.Flash.Nama : null;
-                        string ramName = j == ramRef && doc.Memori != null && doc.Memori.Ram != null ? doc.Memori.Ram.Nama : null;
-                        classByRef.TryGetValue(j, out var kelas);
+                        string flashName = icRef == flashRef && doc.Memori != null && doc.Memori.Flash != null ? doc.Memori.Flash.Nama : null;
+                        string ramName = icRef == ramRef && doc.Memori != null && doc.Memori.Ram != null ? doc.Memori.Ram.Nama : null;
+                        classByRef.TryGetValue(icRef, out var kelas);
                         // When neither memory slot names this ref, its IC class decides; with no
                         // matching class the name falls back to "RAM".
-                        bool isFlash = j == flashRef || j != ramRef && kelas == "Flash";
-                        bool isRam = j == ramRef || j != flashRef && kelas == "RAM";
-                        h.Nama = isFlash && isRam ? "RAM + FLASH" : isFlash ? "FLASH" : "RAM";
+                        bool isFlash = icRef == flashRef || icRef != ramRef && kelas == "Flash";
+                        bool isRam = icRef == ramRef || icRef != flashRef && kelas == "RAM";
+                        entity.Nama = isFlash && isRam ? "RAM + FLASH" : isFlash ? "FLASH" : "RAM";
                         var names = new List<string>();
                         if (!string.IsNullOrEmpty(flashName)) names.Add(flashName);
                         if (!string.IsNullOrEmpty(ramName)) names.Add(ramName);
-                        h.Sub = j + (names.Count > 0 ? " · " + string.Join(" + ", names) : "");
+                        entity.Sub = icRef + (names.Count > 0 ? " · " + string.Join(" + ", names) : "");
                         break;
                         }
                     case "SUB":
                     case "PMIC":
-                        h.Nama = j == pmicRef ? "MAIN PMIC" : "SUB PMIC";
-                        h.Sub = j + (part.Length > 0 ? " · " + part : "");
+                        entity.Nama = icRef == pmicRef ? "MAIN PMIC" : "SUB PMIC";
+                        entity.Sub = icRef + (part.Length > 0 ? " · " + part : "");
                         break;
                     case "IFPM":
-                        h.Nama = "SOURCE POWER / IF PM";
-                        h.Sub = j + (part.Length > 0 ? " · " + part : "");
+                        entity.Nama = "SOURCE POWER / IF PM";
+                        entity.Sub = icRef + (part.Length > 0 ? " · " + part : "");
                         break;
                     case "OVP": {
-                        classByRef.TryGetValue(j, out var kelas);
-                        h.Nama = kelas == "OVP / Load Switch" ? "OVP" : "USB CONTROLLER";
-                        h.Sub = j;
+                        classByRef.TryGetValue(icRef, out var kelas);
+                        entity.Nama = kelas == "OVP / Load Switch" ? "OVP" : "USB CONTROLLER";
+                        entity.Sub = icRef;
                         break;
                         }
                     default: {
-                        regulatorsByRef.TryGetValue(j, out var reg);
-                        h.Nama = j;
+                        regulatorsByRef.TryGetValue(icRef, out var reg);
+                        entity.Nama = icRef;
                         string jenis = reg != null ? (string.IsNullOrEmpty(reg.Jenis) ? reg.Tipe ?? "" : reg.Jenis) : "";
-                        h.Sub = (jenis.Length > 0 ? jenis : "regulator").ToLowerInvariant();
+                        entity.Sub = (jenis.Length > 0 ? jenis : "regulator").ToLowerInvariant();
                         break;
                         }
                     }
-                result.Entitas[g] = h;
+                result.Entitas[key] = entity;
                 }
 
-            private List<BerkasPmic.Baris> RowsOnNet(string g, string h) {
-                var i = new List<BerkasPmic.Baris>();
-                if (g == null || !rowsByNet.TryGetValue(g, out var j)) return i;
+            private List<BerkasPmic.Baris> RowsOnNet(string net, string ic) {
+                var rows = new List<BerkasPmic.Baris>();
+                if (net == null || !rowsByNet.TryGetValue(net, out var netRows)) return rows;
                 // A null IC filter returns every row on the net.
-                foreach (var l in j) if (h == null || l.Ic == h) i.Add(l);
-                return i;
+                foreach (var row in netRows) if (ic == null || row.Ic == ic) rows.Add(row);
+                return rows;
                 }
 
             /// <summary>
             /// A null group matches all groups; no function list matches all functions.
             /// </summary>
-            private List<BerkasPmic.Baris> PinsOf(string g, string h, params string[] fungsi) {
-                var i = new List<BerkasPmic.Baris>();
-                foreach (var k in doc.Baris) {
-                    if (k == null || k.Ic != g) continue;
-                    if (h != null && k.Kelompok != h) continue;
-                    if (fungsi == null || fungsi.Length == 0 || Array.IndexOf(fungsi, k.Fungsi) >= 0) i.Add(k);
+            private List<BerkasPmic.Baris> PinsOf(string ic, string kelompok, params string[] fungsi) {
+                var pins = new List<BerkasPmic.Baris>();
+                foreach (var row in doc.Baris) {
+                    if (row == null || row.Ic != ic) continue;
+                    if (kelompok != null && row.Kelompok != kelompok) continue;
+                    if (fungsi == null || fungsi.Length == 0 || Array.IndexOf(fungsi, row.Fungsi) >= 0) pins.Add(row);
                     }
-                return i;
+                return pins;
                 }
 
-            private BerkasPmic.Rail RailOf(string g)
-                => g != null && railsByNet.TryGetValue(g, out var h) ? h : null;
+            private BerkasPmic.Rail RailOf(string net)
+                => net != null && railsByNet.TryGetValue(net, out var rail) ? rail : null;
 
-            private static string FirstOf(List<string> g)
-                => g == null || g.Count <= 0 || g[0] == null ? "" : g[0];
+            private static string FirstOf(List<string> list)
+                => list == null || list.Count <= 0 || list[0] == null ? "" : list[0];
 
-            private static string PinHead(string g) {
-                if (string.IsNullOrEmpty(g)) return "";
-                int h = g.IndexOf(" / ", StringComparison.Ordinal);
-                return h >= 0 ? g.Substring(0, h) : g;
+            private static string PinHead(string pin) {
+                if (string.IsNullOrEmpty(pin)) return "";
+                int slash = pin.IndexOf(" / ", StringComparison.Ordinal);
+                return slash >= 0 ? pin.Substring(0, slash) : pin;
                 }
 
-            private KamusNet.Konsep ConceptOf(string g, BerkasPmic.Baris h) {
-                string i = g ?? "";
+            private KamusNet.Konsep ConceptOf(string net, BerkasPmic.Baris row) {
+                string key = net ?? "";
                 // Anonymous nets give no name to look up, so the pin name before " / " is used as
                 // the lookup key instead.
-                if (anonymousNet.IsMatch(i) && h != null && !string.IsNullOrEmpty(h.Pin)) i = PinHead(h.Pin);
-                return KamusNet.Cari(i, h?.Fungsi, h?.Jenis, out KamusNet.Asal _);
+                if (anonymousNet.IsMatch(key) && row != null && !string.IsNullOrEmpty(row.Pin)) key = PinHead(row.Pin);
+                return KamusNet.Cari(key, row?.Fungsi, row?.Jenis, out KamusNet.Asal _);
                 }
 
-            private static string IdOf(KamusNet.Konsep g)
-                => g?.Id ?? "";
+            private static string IdOf(KamusNet.Konsep konsep)
+                => konsep?.Id ?? "";
 
-            private static bool IsBootCritical(KamusNet.Konsep g) {
-                if (g == null || g.Keluhan == null) return false;
-                foreach (var i in g.Keluhan) if (i != null && bootFaults.Contains(i)) return true;
+            private static bool IsBootCritical(KamusNet.Konsep konsep) {
+                if (konsep == null || konsep.Keluhan == null) return false;
+                foreach (var keluhan in konsep.Keluhan) if (keluhan != null && bootFaults.Contains(keluhan)) return true;
                 return false;
                 }
 
@@ -457,36 +457,36 @@ namespace Valrorio.Lite.App.Analysis {
             /// A concept counts only if it is tied to a boot fault and is neither a generic signal
             /// class nor the reference concept.
             /// </summary>
-            private static bool IsRelevant(KamusNet.Konsep g)
-                => g != null && !genericSignals.Contains(IdOf(g)) && IdOf(g) != "referensi" && IsBootCritical(g);
+            private static bool IsRelevant(KamusNet.Konsep konsep)
+                => konsep != null && !genericSignals.Contains(IdOf(konsep)) && IdOf(konsep) != "referensi" && IsBootCritical(konsep);
 
-            private static bool IsIgnoredNet(string g)
-                => string.IsNullOrEmpty(g) || unconnectedNet.IsMatch(g) || calibrationNet.IsMatch(g) || peripheralNet.IsMatch(g);
+            private static bool IsIgnoredNet(string net)
+                => string.IsNullOrEmpty(net) || unconnectedNet.IsMatch(net) || calibrationNet.IsMatch(net) || peripheralNet.IsMatch(net);
 
-            private List<BerkasPmic.Baris> Neighbours(BerkasPmic.Baris g) {
-                var h = new List<BerkasPmic.Baris>();
-                foreach (var j in RowsOnNet(g.Netname, null)) if (j.Ic != g.Ic) h.Add(j);
+            private List<BerkasPmic.Baris> Neighbours(BerkasPmic.Baris row) {
+                var neighbours = new List<BerkasPmic.Baris>();
+                foreach (var other in RowsOnNet(row.Netname, null)) if (other.Ic != row.Ic) neighbours.Add(other);
                 // A row with a series part (Seri[0]) also reaches the net beyond it (Seri[1]), so
                 // rows there count as neighbours too.
-                if (g.Seri != null && g.Seri.Count >= 2)
-                    foreach (var k in RowsOnNet(g.Seri[1], null)) if (k.Ic != g.Ic) h.Add(k);
-                return h;
+                if (row.Seri != null && row.Seri.Count >= 2)
+                    foreach (var beyond in RowsOnNet(row.Seri[1], null)) if (beyond.Ic != row.Ic) neighbours.Add(beyond);
+                return neighbours;
                 }
 
-            private static string ViaNote(BerkasPmic.Baris g, string h) {
-                if (g != null && g.Seri != null && g.Seri.Count >= 2) return "← " + g.Seri[1] + Localize(" lewat ", " via ") + g.Seri[0];
-                return h;
+            private static string ViaNote(BerkasPmic.Baris row, string fallback) {
+                if (row != null && row.Seri != null && row.Seri.Count >= 2) return "← " + row.Seri[1] + Localize(" lewat ", " via ") + row.Seri[0];
+                return fallback;
                 }
 
-            private static string EndsNote(BerkasPmic.Baris g, int h) {
-                if (g == null || g.Ujung == null || g.Ujung.Count == 0) return "← ?";
-                var i = new List<string>();
-                for (int j = 0; j < g.Ujung.Count && j < h; j++) i.Add(g.Ujung[j]);
-                return "← " + string.Join(" / ", i);
+            private static string EndsNote(BerkasPmic.Baris row, int max) {
+                if (row == null || row.Ujung == null || row.Ujung.Count == 0) return "← ?";
+                var ends = new List<string>();
+                for (int index = 0; index < row.Ujung.Count && index < max; index++) ends.Add(row.Ujung[index]);
+                return "← " + string.Join(" / ", ends);
                 }
 
-            private static char KindChar(string g) {
-                switch (g ?? "") {
+            private static char KindChar(string kelompok) {
+                switch (kelompok ?? "") {
                     case "POWER": return 'v';
                     case "DATA": return 'd';
                     case "CLOCK": return 'c';
@@ -494,14 +494,14 @@ namespace Valrorio.Lite.App.Analysis {
                     }
                 }
 
-            private string PinAt(string g, string h) {
-                if (string.IsNullOrEmpty(h)) return "";
-                string i = KindOf(h);
+            private string PinAt(string net, string entityKey) {
+                if (string.IsNullOrEmpty(entityKey)) return "";
+                string kind = KindOf(entityKey);
                 // External sources, keys and the crystal have no IC rows, so they have no pin to
                 // report.
-                if (i == "USB" || i == "BAT" || i == "KEY" || i == "XTAL") return "";
-                string j = i == "SOC" ? socRef : RefOf(h);
-                foreach (var l in RowsOnNet(g, j)) if (!string.IsNullOrEmpty(l.Pin)) return l.Pin;
+                if (kind == "USB" || kind == "BAT" || kind == "KEY" || kind == "XTAL") return "";
+                string icRef = kind == "SOC" ? socRef : RefOf(entityKey);
+                foreach (var row in RowsOnNet(net, icRef)) if (!string.IsNullOrEmpty(row.Pin)) return row.Pin;
                 return "";
                 }
 
