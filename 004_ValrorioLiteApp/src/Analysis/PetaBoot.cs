@@ -37,13 +37,13 @@ namespace Valrorio.Lite.App.Analysis {
             // Null is returned when the document lacks ICs or rows, or when no IC matches an
             // anchor class; callers must handle a null map.
             if (isi is null || isi.Ic is null || isi.Baris is null) return null;
-            var b = new MapBuilder(isi);
-            if (b.socRef is null) return null;
-            var h = b.Build();
+            var builder = new MapBuilder(isi);
+            if (builder.socRef is null) return null;
+            var hasil = builder.Build();
             // The stage set is copied after building so an absent set becomes an empty string,
             // never null.
-            if (h != null) h.Set = isi.SetTahap ?? "";
-            return h;
+            if (hasil != null) hasil.Set = isi.SetTahap ?? "";
+            return hasil;
             }
 
         private static readonly HashSet<string> bootFaults = SetOf("mati_total", "bootloop", "hidup_mati");
@@ -71,8 +71,8 @@ namespace Valrorio.Lite.App.Analysis {
             return false;
             }
 
-        internal static string Localize(string e, string f)
-            => Bahasa.Inggris ? f : e;
+        internal static string Localize(string indonesia, string english)
+            => Bahasa.Inggris ? english : indonesia;
 
         private static readonly Dictionary<string, int> conceptPriority = new(StringComparer.Ordinal) {
             { "rtc", 1 }, { "bypass", 2 }, { "referensi", 3 }, { "rail-xo", 5 }, { "mtk-vs", 10 }, { "pmic-masuk", 11 }, { "rail-core-soc", 20 },
@@ -91,8 +91,8 @@ namespace Valrorio.Lite.App.Analysis {
         /// Maps a legacy stage number (1..7) onto the five ladder steps; e.g. stages 2 and 3 both
         /// land on index 1. Anything else gives -1 and is ignored by the caller.
         /// </summary>
-        private static int LadderIndex(int e) {
-            switch (e) {
+        private static int LadderIndex(int tahapLama) {
+            switch (tahapLama) {
                 case 1: return 0;
                 case 2 or 3: return 1;
                 case 4: return 2;
@@ -107,68 +107,68 @@ namespace Valrorio.Lite.App.Analysis {
         /// hit the same target, the one with the higher RailPeta.Pangkat wins, so order of input
         /// does not matter.
         /// </summary>
-        public static Sorotan Terjemahkan(Hasil h, KeadaanDiagram k) {
-            var s = new Sorotan();
-            if (h is null || k is null) return s;
-            var b = new Dictionary<string, BlockState>(StringComparer.Ordinal);
-            var q = new Dictionary<string, BlockState>(StringComparer.Ordinal);
-            var c = LoadRailGroups();
-            if (k.Peran != null)
-                foreach (var en in k.Peran) {
-                    if (string.IsNullOrEmpty(en.Key) || !IsMarked(en.Value)) continue;
+        public static Sorotan Terjemahkan(Hasil hasil, KeadaanDiagram keadaan) {
+            var sorotan = new Sorotan();
+            if (hasil is null || keadaan is null) return sorotan;
+            var markByConcept = new Dictionary<string, BlockState>(StringComparer.Ordinal);
+            var markByGroup = new Dictionary<string, BlockState>(StringComparer.Ordinal);
+            var groups = LoadRailGroups();
+            if (keadaan.Peran != null)
+                foreach (var entry in keadaan.Peran) {
+                    if (string.IsNullOrEmpty(entry.Key) || !IsMarked(entry.Value)) continue;
                     // Keys may be new rail ids or legacy keys; legacy keys are converted first,
                     // and keys that map to no known rail group fall back to the legacy ladder
                     // position.
-                    var e = RailPeta.AdalahRail(en.Key) ? en.Key : RailPeta.RailDariLama(en.Key);
-                    if (!string.IsNullOrEmpty(e) && c.TryGetValue(e, out var a)) {
-                        // q keeps the strongest mark per rail group, used later for groups with no
+                    var railId = RailPeta.AdalahRail(entry.Key) ? entry.Key : RailPeta.RailDariLama(entry.Key);
+                    if (!string.IsNullOrEmpty(railId) && groups.TryGetValue(railId, out var group)) {
+                        // markByGroup keeps the strongest mark per rail group, used later for groups with no
                         // wired station on this board.
-                        if (!q.TryGetValue(e, out var aw) || RailPeta.Pangkat(en.Value) > RailPeta.Pangkat(aw)) q[e] = en.Value;
+                        if (!markByGroup.TryGetValue(railId, out var current) || RailPeta.Pangkat(entry.Value) > RailPeta.Pangkat(current)) markByGroup[railId] = entry.Value;
                         // Every concept in the group takes the mark, so one rail finding lights
                         // all stations whose concept belongs to that group.
-                        foreach (var g in a.Members) if (!b.TryGetValue(g, out var j) || RailPeta.Pangkat(en.Value) > RailPeta.Pangkat(j)) b[g] = en.Value;
+                        foreach (var member in group.Members) if (!markByConcept.TryGetValue(member, out var existing) || RailPeta.Pangkat(entry.Value) > RailPeta.Pangkat(existing)) markByConcept[member] = entry.Value;
                         }
-                    else { var p = LadderIndex(RailPeta.TanggaLama(en.Key)); if (p >= 0 && RailPeta.Pangkat(en.Value) > RailPeta.Pangkat(s.Tangga[p])) s.Tangga[p] = en.Value; }
+                    else { var ladderIndex = LadderIndex(RailPeta.TanggaLama(entry.Key)); if (ladderIndex >= 0 && RailPeta.Pangkat(entry.Value) > RailPeta.Pangkat(sorotan.Tangga[ladderIndex])) sorotan.Tangga[ladderIndex] = entry.Value; }
                     }
-            if (k.Tangga != null)
+            if (keadaan.Tangga != null)
                 for (int i = 0; i < ladderSteps.Length; i++)
-                    if (k.Tangga.TryGetValue(RantaiBoot.IdTangga(ladderSteps[i]), out var bs) && IsMarked(bs) && RailPeta.Pangkat(bs) > RailPeta.Pangkat(s.Tangga[i])) s.Tangga[i] = bs;
+                    if (keadaan.Tangga.TryGetValue(RantaiBoot.IdTangga(ladderSteps[i]), out var state) && IsMarked(state) && RailPeta.Pangkat(state) > RailPeta.Pangkat(sorotan.Tangga[i])) sorotan.Tangga[i] = state;
             // Ladder slots that ended with no marked state are normalised to Unknown so HasAny
             // treats them as empty.
-            for (int i = 0; i < s.Tangga.Length; i++) if (!IsMarked(s.Tangga[i])) s.Tangga[i] = BlockState.Unknown;
-            foreach (var st in h.Stasiun) {
-                if (!string.IsNullOrEmpty(st.Konsep) && b.TryGetValue(st.Konsep, out var a)) {
-                    s.Stasiun[st.No] = a;
+            for (int i = 0; i < sorotan.Tangga.Length; i++) if (!IsMarked(sorotan.Tangga[i])) sorotan.Tangga[i] = BlockState.Unknown;
+            foreach (var station in hasil.Stasiun) {
+                if (!string.IsNullOrEmpty(station.Konsep) && markByConcept.TryGetValue(station.Konsep, out var state)) {
+                    sorotan.Stasiun[station.No] = state;
                     // Any marked state other than Suspect or Imbas is counted as proven. Pertama
                     // records the first suspect station by number, which relies on stations being
                     // visited in ascending No.
-                    if (a == BlockState.Suspect) { s.Tersangka++; if (s.Pertama == 0) s.Pertama = st.No; } else if (a == BlockState.Imbas) s.Imbas++; else s.Terbukti++;
+                    if (state == BlockState.Suspect) { sorotan.Tersangka++; if (sorotan.Pertama == 0) sorotan.Pertama = station.No; } else if (state == BlockState.Imbas) sorotan.Imbas++; else sorotan.Terbukti++;
                     }
                 }
-            var z = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var st in h.Stasiun) if (!string.IsNullOrEmpty(st.Konsep)) z.Add(st.Konsep);
+            var wiredConcepts = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var station in hasil.Stasiun) if (!string.IsNullOrEmpty(station.Konsep)) wiredConcepts.Add(station.Konsep);
             // A marked group whose members appear on no station is shown at stage level and listed
             // as unwired, so the finding is not silently lost. Proven groups are left out of this
             // list.
-            foreach (var r in q) {
-                var g = c[r.Key];
-                bool o = false;
-                foreach (var m in g.Members) if (z.Contains(m)) { o = true; break; }
-                if (o || r.Value == BlockState.Proven) continue;
-                var l = TahapKategori.Petakan(h.Set, g.Level);
+            foreach (var mark in markByGroup) {
+                var group = groups[mark.Key];
+                bool wired = false;
+                foreach (var member in group.Members) if (wiredConcepts.Contains(member)) { wired = true; break; }
+                if (wired || mark.Value == BlockState.Proven) continue;
+                var tahap = TahapKategori.Petakan(hasil.Set, group.Level);
                 // Group levels use the phone numbering and are mapped into the active stage set
                 // before being stored.
-                if (!s.Tahap.TryGetValue(l, out var j) || RailPeta.Pangkat(r.Value) > RailPeta.Pangkat(j)) s.Tahap[l] = r.Value;
-                var rm = RailPeta.Untuk(r.Key);
-                s.TanpaKawat.Add(rm != null && !string.IsNullOrEmpty(rm.Pendek) ? rm.Pendek : r.Key);
+                if (!sorotan.Tahap.TryGetValue(tahap, out var existing) || RailPeta.Pangkat(mark.Value) > RailPeta.Pangkat(existing)) sorotan.Tahap[tahap] = mark.Value;
+                var rail = RailPeta.Untuk(mark.Key);
+                sorotan.TanpaKawat.Add(rail != null && !string.IsNullOrEmpty(rail.Pendek) ? rail.Pendek : mark.Key);
                 }
-            foreach (var td in s.Tahap)
-                if (td.Value == BlockState.Suspect && (s.TahapPertama == 0 || td.Key < s.TahapPertama)) s.TahapPertama = td.Key;
-            return s;
+            foreach (var stage in sorotan.Tahap)
+                if (stage.Value == BlockState.Suspect && (sorotan.TahapPertama == 0 || stage.Key < sorotan.TahapPertama)) sorotan.TahapPertama = stage.Key;
+            return sorotan;
             }
 
-        private static bool IsMarked(BlockState e) {
-            switch (e) {
+        private static bool IsMarked(BlockState state) {
+            switch (state) {
                 case BlockState.Suspect or BlockState.Imbas or BlockState.Proven: return true;
                 default: return false;
                 }
@@ -183,7 +183,7 @@ namespace Valrorio.Lite.App.Analysis {
             if (cache is not null) return cache;
             cache = new Dictionary<string, RailGroup>(StringComparer.Ordinal);
             // Registering the same rail id twice overwrites the earlier group.
-            void Register(string f, int g, int h, string[] i) => cache[RailPeta.IdRail(f, g)] = new RailGroup { Level = h, Members = i };
+            void Register(string kategori, int nomor, int level, string[] members) => cache[RailPeta.IdRail(kategori, nomor)] = new RailGroup { Level = level, Members = members };
             Register("Charger", 1, 1, new[] { "vbus", "ovp", "pmid-otg" });
             Register("Charger", 2, 1, new[] { "deteksi-charger" });
             Register("Charger", 3, 1, new[] { "usb-cc" });
