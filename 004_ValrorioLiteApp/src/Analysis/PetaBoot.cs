@@ -548,47 +548,47 @@ namespace Valrorio.Lite.App.Analysis {
                 }
 
             private void SortByStage() {
-                string g = doc.SetTahap ?? "";
+                string set = doc.SetTahap ?? "";
                 // With the phone stage set, stage numbers are already final and insertion order is
                 // kept.
-                if (TahapKategori.SamaPonsel(g)) return;
-                var h = new List<KeyValuePair<int, Stasiun>>();
+                if (TahapKategori.SamaPonsel(set)) return;
+                var ordered = new List<KeyValuePair<int, Stasiun>>();
                 for (int i = 0; i < result.Stasiun.Count; i++) {
-                    var j = result.Stasiun[i];
-                    j.Tahap = TahapKategori.Petakan(g, j.Tahap);
-                    h.Add(new KeyValuePair<int, Stasiun>(i, j));
+                    var station = result.Stasiun[i];
+                    station.Tahap = TahapKategori.Petakan(set, station.Tahap);
+                    ordered.Add(new KeyValuePair<int, Stasiun>(i, station));
                     }
                 // Stable order: stations with equal mapped stage keep their insertion order
                 // through the original index key.
-                h.Sort(SortComparers.CompareStation);
+                ordered.Sort(SortComparers.CompareStation);
                 result.Stasiun.Clear();
-                foreach (var l in h) result.Stasiun.Add(l.Value);
+                foreach (var entry in ordered) result.Stasiun.Add(entry.Value);
                 }
 
             public Hasil Build() {
-                var g = new List<string>(); var h = new List<string>();
-                foreach (var m in doc.Ic) { if (m is null || string.IsNullOrEmpty(m.Ref)) continue; if (m.Kelas != null && classColumn.TryGetValue(m.Kelas, out var n) && n == "OVP") g.Add(m.Ref); if (m.Kelas == "Source Power / IF PM") h.Add(m.Ref); }
+                var ovpRefs = new List<string>(); var ifpmRefs = new List<string>();
+                foreach (var ic in doc.Ic) { if (ic is null || string.IsNullOrEmpty(ic.Ref)) continue; if (ic.Kelas != null && classColumn.TryGetValue(ic.Kelas, out var column) && column == "OVP") ovpRefs.Add(ic.Ref); if (ic.Kelas == "Source Power / IF PM") ifpmRefs.Add(ic.Ref); }
                 // Memory placed inside the processor ref is not treated separately; a ref named as
                 // both flash and RAM is added once.
-                var i = new List<string>(); if (flashRef != null && flashRef != socRef) i.Add(flashRef); if (ramRef != null && ramRef != socRef && ramRef != flashRef) i.Add(ramRef);
-                var j = pmicRef is null ? null : "PMIC:" + pmicRef;
-                AddSources(g, h, j);
-                if (j != null) { AddPmicOutputs(j, i); AddPowerControls(j); }
-                var k = AddSocRails(i);
-                AddClocks(j);
+                var memoryRefs = new List<string>(); if (flashRef != null && flashRef != socRef) memoryRefs.Add(flashRef); if (ramRef != null && ramRef != socRef && ramRef != flashRef) memoryRefs.Add(ramRef);
+                var pmicKey = pmicRef is null ? null : "PMIC:" + pmicRef;
+                AddSources(ovpRefs, ifpmRefs, pmicKey);
+                if (pmicKey != null) { AddPmicOutputs(pmicKey, memoryRefs); AddPowerControls(pmicKey); }
+                var railSources = AddSocRails(memoryRefs);
+                AddClocks(pmicKey);
                 AddSocSignals();
                 AddMemoryBrackets();
                 SortByStage();
                 // Numbers are assigned only after sorting, so No follows display order from 1.
-                for (int o = 0; o < result.Stasiun.Count; o++) result.Stasiun[o].No = o + 1;
+                for (int index = 0; index < result.Stasiun.Count; index++) result.Stasiun[index].No = index + 1;
                 // Counts rails feeding the processor and rails feeding at least one memory part,
                 // each rail counted once per side.
-                foreach (var q in k) { if (q.Value.Contains("SOC")) result.MasukSoc++; foreach (var ab in q.Value) if (ab.StartsWith("MEM:", StringComparison.Ordinal)) { result.MasukMem++; break; } }
-                foreach (var w in result.Stasiun) { if (w.Belum) result.Belum++; if (w.Redup) result.Redup++; if (w.Urut == "datasheet") result.UrutDatasheet++; if (w.Urut == "umum") result.UrutUmum++; }
+                foreach (var rail in railSources) { if (rail.Value.Contains("SOC")) result.MasukSoc++; foreach (var source in rail.Value) if (source.StartsWith("MEM:", StringComparison.Ordinal)) { result.MasukMem++; break; } }
+                foreach (var station in result.Stasiun) { if (station.Belum) result.Belum++; if (station.Redup) result.Redup++; if (station.Urut == "datasheet") result.UrutDatasheet++; if (station.Urut == "umum") result.UrutUmum++; }
                 return result;
                 }
 
-            private void AddSources(List<string> g, List<string> h, string i) {
+            private void AddSources(List<string> ovpRefs, List<string> ifpmRefs, string pmicKey) {
                 foreach (var l in sourceNets) {
                     if (sourceKind[l] != "USB") continue;
                     foreach (var n in RowsOnNet(l, null)) {
@@ -599,7 +599,7 @@ namespace Valrorio.Lite.App.Analysis {
                         if (KindOf(p) == "OVP" || KindOf(p) == "IFPM") { AddStation(1, l, "USB", p, 'v', n); break; }
                         }
                     }
-                foreach (var c in g)
+                foreach (var c in ovpRefs)
                     foreach (var n in PinsOf(c, "POWER", "Output")) {
                         string e = n.Netname ?? "";
                         string fb = FindUpstream(e, c, "IFPM");
@@ -609,7 +609,7 @@ namespace Valrorio.Lite.App.Analysis {
                         if (fb is not null) { var bf = SeriesRow(e, RefOf(fb)); if (bf is not null) via = (string.IsNullOrEmpty(bf.Pin) ? bf.Netname : bf.Pin) + Localize(" (lewat ", " (via ") + bf.Seri[0] + ")"; }
                         AddStation(1, e, "OVP:" + c, fb, 'v', n, pinDst: via);
                         }
-                foreach (var d in h) {
+                foreach (var d in ifpmRefs) {
                     var ad = "IFPM:" + d;
                     foreach (var n in PinsOf(d, "POWER", "Input")) {
                         string e = n.Netname ?? "";
@@ -665,7 +665,7 @@ namespace Valrorio.Lite.App.Analysis {
                     foreach (var n in PinsOf(d, "POWER", "Output")) {
                         string e = n.Netname ?? "";
                         // The system rail is only placed when a main PMIC exists to carry it to.
-                        if (IsIgnoredNet(e) || i == null) continue;
+                        if (IsIgnoredNet(e) || pmicKey == null) continue;
                         var k = ConceptOf(e, n);
                         if (IdOf(k) == "rail-sistem" || n.Jenis == "System Rail" && systemRailNet.IsMatch(e)) {
                             var lk = new SortedSet<string>(StringComparer.Ordinal);
@@ -674,13 +674,13 @@ namespace Valrorio.Lite.App.Analysis {
                             // Lists at most four other ICs on the rail in ordinal order, with "…"
                             // when there are more.
                             if (lk.Count > 0) { var ks = new List<string>(); foreach (var v in lk) { if (ks.Count == 4) break; ks.Add(v); } fn = Localize("juga ke ", "also to ") + string.Join(" · ", ks) + (lk.Count > 4 ? " …" : ""); }
-                            if (RowsOnNet(e, pmicRef).Count > 0) AddStation(1, e, ad, i, 'v', n, k, juga: fn);
+                            if (RowsOnNet(e, pmicRef).Count > 0) AddStation(1, e, ad, pmicKey, 'v', n, k, juga: fn);
                             else AddStation(1, e, ad, null, 'v', n, k, juga: fn);
                             }
                         }
                     }
                 // Without a main PMIC the remaining source stations have no target.
-                if (i is null) return;
+                if (pmicKey is null) return;
 
                 foreach (var n in PinsOf(pmicRef, "POWER", "Input", "Battery", "Feedback & sense")) {
                     string e = n.Netname ?? "";
@@ -688,21 +688,21 @@ namespace Valrorio.Lite.App.Analysis {
                     var k = ConceptOf(e, n);
                     string a = IdOf(k);
                     if (a != "rail-sistem" && a != "pmic-masuk" && a != "vbus" && a != "baterai" && a != "sense-baterai" && !sourceKind.ContainsKey(e)) continue;
-                    if (sourceKind.ContainsKey(e)) { AddStation(1, e, sourceKind[e], i, 'v', n, k); continue; }
-                    if (batteryPads.Contains(e)) { AddStation(1, e, "BAT", i, 'v', n, k); continue; }
+                    if (sourceKind.ContainsKey(e)) { AddStation(1, e, sourceKind[e], pmicKey, 'v', n, k); continue; }
+                    if (batteryPads.Contains(e)) { AddStation(1, e, "BAT", pmicKey, 'v', n, k); continue; }
                     var rl = RailOf(e);
                     var puna = EntityKey(rl?.Dari);
                     // A source is drawn only from columns left of the PMIC (0..2); others become a
                     // note.
-                    if (puna != null && puna != i && Column(puna) < 3) AddStation(1, e, puna, i, 'v', n, k);
-                    else AddStation(1, e, null, i, 'v', n, k, ViaNote(n, "← ?"));
+                    if (puna != null && puna != pmicKey && Column(puna) < 3) AddStation(1, e, puna, pmicKey, 'v', n, k);
+                    else AddStation(1, e, null, pmicKey, 'v', n, k, ViaNote(n, "← ?"));
                     }
                 foreach (var n in PinsOf(pmicRef, "ENABLE & CONTROL")) {
                     string e = n.Netname ?? "";
                     var k = ConceptOf(e, n);
-                    if (IdOf(k) == "id-baterai" || batteryPads.Contains(e)) { AddStation(1, e, "BAT", i, 'k', n, k); continue; }
+                    if (IdOf(k) == "id-baterai" || batteryPads.Contains(e)) { AddStation(1, e, "BAT", pmicKey, 'k', n, k); continue; }
                     if (IdOf(k) != "charger-kendali" || n.Arah == "out") continue;
-                    AddStation(1, e, null, i, 'k', n, k, ViaNote(n, EndsNote(n, 2)));
+                    AddStation(1, e, null, pmicKey, 'k', n, k, ViaNote(n, EndsNote(n, 2)));
                     }
                 var dc = new List<BerkasPmic.Baris>();
                 foreach (var n in PinsOf(pmicRef, "DATA")) if (IdOf(ConceptOf(n.Netname, n)) == "deteksi-charger") dc.Add(n);
@@ -711,70 +711,70 @@ namespace Valrorio.Lite.App.Analysis {
                     // All charger-detect nets are claimed but only the first two are named in the
                     // label; the station key gets "#dc" to stay distinct.
                     foreach (var n in dc) { if (l2.Count < 2) l2.Add(n.Netname); usedNets.Add(n.Netname ?? ""); }
-                    AddStation(1, dc[0].Netname + "#dc", i, null, 'd', dc[0], tpCatatan: "↔ SoC", label: string.Join(" / ", l2), ulang: true);
+                    AddStation(1, dc[0].Netname + "#dc", pmicKey, null, 'd', dc[0], tpCatatan: "↔ SoC", label: string.Join(" / ", l2), ulang: true);
                     }
                 }
 
-            private BerkasPmic.Baris SeriesRow(string g, string h) {
-                foreach (var l in rowsByNet.Values)
-                    foreach (var n in l)
-                        if (n.Ic == h && n.Seri != null && n.Seri.Count >= 2 && n.Seri[1] == g)
-                            return n;
+            private BerkasPmic.Baris SeriesRow(string net, string ic) {
+                foreach (var rows in rowsByNet.Values)
+                    foreach (var row in rows)
+                        if (row.Ic == ic && row.Seri != null && row.Seri.Count >= 2 && row.Seri[1] == net)
+                            return row;
                 return null;
                 }
 
-            private string FindUpstream(string g, string h, string i) {
-                foreach (var s in rowsByNet.Values)
-                    foreach (var l in s) {
-                        if (l.Seri is null || l.Seri.Count < 2 || l.Seri[1] != g || l.Ic == h) continue;
-                        var m = EntityKey(l.Ic);
-                        if (m != null && KindOf(m) == i) return m;
+            private string FindUpstream(string net, string ic, string kind) {
+                foreach (var rows in rowsByNet.Values)
+                    foreach (var row in rows) {
+                        if (row.Seri is null || row.Seri.Count < 2 || row.Seri[1] != net || row.Ic == ic) continue;
+                        var key = EntityKey(row.Ic);
+                        if (key != null && KindOf(key) == kind) return key;
                         }
-                foreach (var n in RowsOnNet(g, null)) { var o = EntityKey(n.Ic); if (n.Ic != h && o != null && KindOf(o) == i) return o; }
-                foreach (var n in RowsOnNet(g, null)) { var o = EntityKey(n.Ic); if (n.Ic != h && o != null) return o; }
+                foreach (var row in RowsOnNet(net, null)) { var key = EntityKey(row.Ic); if (row.Ic != ic && key != null && KindOf(key) == kind) return key; }
+                foreach (var row in RowsOnNet(net, null)) { var key = EntityKey(row.Ic); if (row.Ic != ic && key != null) return key; }
                 return null;
                 }
 
-            private void AddPmicOutputs(string g, List<string> h) {
-                foreach (var j in PinsOf(pmicRef, "POWER", "Output", "Bypass / internal LDO", "Reference")) {
-                    string k = j.Netname ?? "";
-                    if (usedNets.Contains(k) || IsIgnoredNet(k)) continue;
-                    var l = RailOf(k);
-                    var m = l?.Ke ?? new List<string>();
+            private void AddPmicOutputs(string pmicKey, List<string> memoryRefs) {
+                foreach (var row in PinsOf(pmicRef, "POWER", "Output", "Bypass / internal LDO", "Reference")) {
+                    string net = row.Netname ?? "";
+                    if (usedNets.Contains(net) || IsIgnoredNet(net)) continue;
+                    var rail = RailOf(net);
+                    var targets = rail?.Ke ?? new List<string>();
                     // Rails feeding the processor or memory are left for the rail phase.
-                    if (m.Contains(socRef)) continue;
-                    bool n = false; foreach (var r in h) if (m.Contains(r)) { n = true; break; }
-                    if (n) continue;
-                    var o = ConceptOf(k, j);
-                    var oa = IdOf(o);
+                    if (targets.Contains(socRef)) continue;
+                    bool feedsMemory = false; foreach (var memoryRef in memoryRefs) if (targets.Contains(memoryRef)) { feedsMemory = true; break; }
+                    if (feedsMemory) continue;
+                    var konsep = ConceptOf(net, row);
+                    var konsepId = IdOf(konsep);
                     // Only always-on outputs and the RTC, bypass, reference and always-on
                     // regulator concepts belong in this early stage; the rail's Aktif overrides
                     // the row's when set.
-                    if ((l is not null && !string.IsNullOrEmpty(l.Aktif) ? l.Aktif : j.Aktif) != "Always On" && oa != "rtc" && oa != "bypass" && oa != "referensi" && oa != "rail-ldo-always-on" && oa != "rail-buck-always-on") continue;
-                    if (j.Arah == "in") AddStation(2, k, null, g, 'v', j, o, EndsNote(j, 1));
-                    else AddStation(2, k, g, null, 'v', j, o);
+                    if ((rail is not null && !string.IsNullOrEmpty(rail.Aktif) ? rail.Aktif : row.Aktif) != "Always On" && konsepId != "rtc" && konsepId != "bypass" && konsepId != "referensi" && konsepId != "rail-ldo-always-on" && konsepId != "rail-buck-always-on") continue;
+                    if (row.Arah == "in") AddStation(2, net, null, pmicKey, 'v', row, konsep, EndsNote(row, 1));
+                    else AddStation(2, net, pmicKey, null, 'v', row, konsep);
                     }
                 }
 
-            private void AddPowerControls(string g) {
-                foreach (var n in PinsOf(pmicRef, "ENABLE & CONTROL")) {
-                    string e = n.Netname ?? "";
-                    if (usedNets.Contains(e) || n.Arah == "out") continue;
-                    var k = ConceptOf(e, n);
-                    var a = IdOf(k);
+            private void AddPowerControls(string pmicKey) {
+                foreach (var row in PinsOf(pmicRef, "ENABLE & CONTROL")) {
+                    string net = row.Netname ?? "";
+                    if (usedNets.Contains(net) || row.Arah == "out") continue;
+                    var konsep = ConceptOf(net, row);
+                    var konsepId = IdOf(konsep);
                     // A power-on control counts as a key input only when it does not reach the
                     // processor.
-                    bool lk = a == "kendali-power-on" && !TouchesSoc(n);
-                    if (!keyConcepts.Contains(a) && !lk) continue;
+                    bool isPowerOnControl = konsepId == "kendali-power-on" && !TouchesSoc(row);
+                    if (!keyConcepts.Contains(konsepId) && !isPowerOnControl) continue;
                     // Without a key-like name in pin plus net, the source is unknown and a
                     // test-point note is shown instead of a KEY link.
-                    if (lk && !powerKeyName.IsMatch(n.Pin + e)) AddStation(3, e, null, g, 'k', n, k, EndsNote(n, 1));
-                    else AddStation(3, e, "KEY", g, 'k', n, k);
+                    if (isPowerOnControl && !powerKeyName.IsMatch(row.Pin + net)) AddStation(3, net, null, pmicKey, 'k', row, konsep, EndsNote(row, 1));
+                    else AddStation(3, net, "KEY", pmicKey, 'k', row, konsep);
                     }
                 }
 
-            private bool TouchesSoc(BerkasPmic.Baris g) {
-                foreach (var j in Neighbours(g)) if (j.Ic == socRef) return true;
+            private bool TouchesSoc(BerkasPmic.Baris row) {
+                foreach (var neighbour in Neighbours(row)) if (neighbour.Ic == socRef) return true;
                 return false;
                 }
 
