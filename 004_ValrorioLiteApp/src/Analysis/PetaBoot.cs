@@ -778,85 +778,85 @@ namespace Valrorio.Lite.App.Analysis {
                 return false;
                 }
 
-            private Dictionary<string, List<string>> AddSocRails(List<string> g) {
-                var h = new Dictionary<string, RailNode>(StringComparer.Ordinal);
-                var i = new List<RailNode>();
-                var j = new List<KeyValuePair<string, string>> { new(socRef, "SOC") };
-                foreach (var q in g) j.Add(new KeyValuePair<string, string>(q, "MEM:" + q));
-                foreach (var s in j)
-                    foreach (var u in PinsOf(s.Key, "POWER", "Input", "Reference")) {
-                        string v = u.Netname ?? "";
-                        var w = RailOf(v);
+            private Dictionary<string, List<string>> AddSocRails(List<string> memoryRefs) {
+                var nodeByNet = new Dictionary<string, RailNode>(StringComparer.Ordinal);
+                var nodes = new List<RailNode>();
+                var consumers = new List<KeyValuePair<string, string>> { new(socRef, "SOC") };
+                foreach (var memoryRef in memoryRefs) consumers.Add(new KeyValuePair<string, string>(memoryRef, "MEM:" + memoryRef));
+                foreach (var consumer in consumers)
+                    foreach (var row in PinsOf(consumer.Key, "POWER", "Input", "Reference")) {
+                        string net = row.Netname ?? "";
+                        var rail = RailOf(net);
                         // A rail is known to have a producer if the row or the rail record names
                         // one.
-                        bool x = !string.IsNullOrEmpty(u.Dari) || w != null && !string.IsNullOrEmpty(w.Dari);
+                        bool hasProducer = !string.IsNullOrEmpty(row.Dari) || rail != null && !string.IsNullOrEmpty(rail.Dari);
                         // Reference pins with no producer are only internal references and are
                         // skipped.
-                        if (u.Fungsi == "Reference" && !x) continue;
-                        if (unconnectedNet.IsMatch(v)) continue;
-                        if (!x && IdOf(ConceptOf(v, u)) == "bypass") continue;
-                        if (!h.TryGetValue(v, out var y)) { y = new RailNode { Net = v, Row = u }; h[v] = y; i.Add(y); }
-                        if (!y.Sources.Contains(s.Value)) y.Sources.Add(s.Value);
+                        if (row.Fungsi == "Reference" && !hasProducer) continue;
+                        if (unconnectedNet.IsMatch(net)) continue;
+                        if (!hasProducer && IdOf(ConceptOf(net, row)) == "bypass") continue;
+                        if (!nodeByNet.TryGetValue(net, out var railNode)) { railNode = new RailNode { Net = net, Row = row }; nodeByNet[net] = railNode; nodes.Add(railNode); }
+                        if (!railNode.Sources.Contains(consumer.Value)) railNode.Sources.Add(consumer.Value);
                         }
-                foreach (var aa in i) {
-                    var ab = RailOf(aa.Net);
-                    string ac = !string.IsNullOrEmpty(aa.Row.Dari) ? aa.Row.Dari : ab?.Dari;
-                    aa.Owner = EntityKey(ac);
-                    aa.Concept = ConceptOf(aa.Net, aa.Row);
-                    string ad = ab != null && !string.IsNullOrEmpty(ab.Aktif) ? ab.Aktif : aa.Row.Aktif ?? "";
+                foreach (var railNode in nodes) {
+                    var rail = RailOf(railNode.Net);
+                    string producer = !string.IsNullOrEmpty(railNode.Row.Dari) ? railNode.Row.Dari : rail?.Dari;
+                    railNode.Owner = EntityKey(producer);
+                    railNode.Concept = ConceptOf(railNode.Net, railNode.Row);
+                    string aktif = rail != null && !string.IsNullOrEmpty(rail.Aktif) ? rail.Aktif : railNode.Row.Aktif ?? "";
                     // Forced means the rail is not needed for boot: conditional activity or a
                     // concept with no boot fault. Forced rails are drawn dimmed.
-                    aa.IsForced = ad == "On Demand" || ad == "RF Active" || ad == "Charging" || aa.Concept != null && !IsBootCritical(aa.Concept);
-                    aa.IsUnresolved = aa.Owner == null || aa.Concept == null;
-                    aa.IsBuck = ab != null && !string.IsNullOrEmpty(ab.Jenis) && ab.Jenis.IndexOf("buck", StringComparison.OrdinalIgnoreCase) >= 0;
+                    railNode.IsForced = aktif == "On Demand" || aktif == "RF Active" || aktif == "Charging" || railNode.Concept != null && !IsBootCritical(railNode.Concept);
+                    railNode.IsUnresolved = railNode.Owner == null || railNode.Concept == null;
+                    railNode.IsBuck = rail != null && !string.IsNullOrEmpty(rail.Jenis) && rail.Jenis.IndexOf("buck", StringComparison.OrdinalIgnoreCase) >= 0;
                     // A rail order from the datasheet beats the concept priority table; unknown
                     // concepts get priority 60, after every table entry.
-                    if (ab?.Urutan is double urutan) { aa.Tier = 0; aa.Priority = urutan; }
-                    else { aa.Tier = 1; aa.Priority = conceptPriority.TryGetValue(IdOf(aa.Concept), out var af) ? af : 60; }
+                    if (rail?.Urutan is double urutan) { railNode.Tier = 0; railNode.Priority = urutan; }
+                    else { railNode.Tier = 1; railNode.Priority = conceptPriority.TryGetValue(IdOf(railNode.Concept), out var priority) ? priority : 60; }
                     // Datasheet-ordered rails all take rank 0 so only their order value sorts
                     // them.
-                    aa.Rank = aa.Tier == 0 ? 0 : ad == "Always On" ? 0 : ad == "Boot" ? 1 : 2;
+                    railNode.Rank = railNode.Tier == 0 ? 0 : aktif == "Always On" ? 0 : aktif == "Boot" ? 1 : 2;
                     }
-                i.Sort(SortComparers.CompareNode);
-                string k = pmicRef == null ? "" : "PMIC:" + pmicRef;
-                var l = new Dictionary<string, List<RailNode>>(StringComparer.Ordinal);
-                var m = new List<object>();
-                foreach (var ag in i) {
+                nodes.Sort(SortComparers.CompareNode);
+                string pmicKey = pmicRef == null ? "" : "PMIC:" + pmicRef;
+                var groupedByOwner = new Dictionary<string, List<RailNode>>(StringComparer.Ordinal);
+                var order = new List<object>();
+                foreach (var railNode in nodes) {
                     // Rails from the main PMIC, forced or unresolved rails stay in sorted
                     // position; others are grouped under their owner at the owner's first
                     // appearance, so one regulator's rails sit together.
-                    string ah = ag.Owner != null && ag.Owner != k && !ag.IsForced && !ag.IsUnresolved ? ag.Owner : null;
-                    if (ah == null) { m.Add(ag); continue; }
-                    if (!l.TryGetValue(ah, out var ai)) { ai = new List<RailNode>(); l[ah] = ai; m.Add(ah); }
-                    ai.Add(ag);
+                    string owner = railNode.Owner != null && railNode.Owner != pmicKey && !railNode.IsForced && !railNode.IsUnresolved ? railNode.Owner : null;
+                    if (owner == null) { order.Add(railNode); continue; }
+                    if (!groupedByOwner.TryGetValue(owner, out var group)) { group = new List<RailNode>(); groupedByOwner[owner] = group; order.Add(owner); }
+                    group.Add(railNode);
                     }
-                var n = new List<RailNode>();
-                foreach (var ak in m) {
-                    if (ak is string al) n.AddRange(l[al]);
-                    else if (ak is RailNode node) n.Add(node);
+                var ordered = new List<RailNode>();
+                foreach (var item in order) {
+                    if (item is string ownerKey) ordered.AddRange(groupedByOwner[ownerKey]);
+                    else if (item is RailNode node) ordered.Add(node);
                     }
-                foreach (var am in n) {
-                    string an = am.Owner;
+                foreach (var railNode in ordered) {
+                    string owner = railNode.Owner;
                     // Each external or companion regulator is expanded once, before its first
                     // rail, so its inputs and enables appear ahead of its outputs.
-                    if (an != null && an != k && KindOf(an) != "SOC" && Column(an) >= 2 && Column(an) <= 4 && !expanded.Contains(an)) { expanded.Add(an); ExpandRegulator(an); }
+                    if (owner != null && owner != pmicKey && KindOf(owner) != "SOC" && Column(owner) >= 2 && Column(owner) <= 4 && !expanded.Contains(owner)) { expanded.Add(owner); ExpandRegulator(owner); }
                     // A rail feeding the processor is drawn to it; otherwise to the first
                     // consumer, which is memory here.
-                    string ao = am.Sources.Contains("SOC") ? "SOC" : am.Sources[0];
-                    string ap = "";
-                    foreach (var at in am.Sources) if (at.StartsWith("MEM:", StringComparison.Ordinal)) { ap = at; break; }
-                    if (ap.Length > 0) EnsureEntity(ap);
-                    bool aq = ap.Length > 0;
-                    string ar = am.Row.Seri != null && am.Row.Seri.Count >= 2 ? Localize("lewat ", "via ") + am.Row.Seri[0] + Localize(" dari ", " from ") + am.Row.Seri[1] : "";
-                    string urut = am.Tier == 0 ? "datasheet" : "umum";
+                    string target = railNode.Sources.Contains("SOC") ? "SOC" : railNode.Sources[0];
+                    string memKey = "";
+                    foreach (var source in railNode.Sources) if (source.StartsWith("MEM:", StringComparison.Ordinal)) { memKey = source; break; }
+                    if (memKey.Length > 0) EnsureEntity(memKey);
+                    bool feedsMemory = memKey.Length > 0;
+                    string via = railNode.Row.Seri != null && railNode.Row.Seri.Count >= 2 ? Localize("lewat ", "via ") + railNode.Row.Seri[0] + Localize(" dari ", " from ") + railNode.Row.Seri[1] : "";
+                    string urut = railNode.Tier == 0 ? "datasheet" : "umum";
                     // No known producer: the station is flagged as not yet resolved.
-                    if (an == null) AddStation(4, am.Net, null, ao == "SOC" ? "SOC" : null, 'v', am.Row, am.Concept, Localize("penghasil ?", "source ?"), mem: aq, belum: true, memKe: ap);
-                    else if (ao != "SOC") AddStation(4, am.Net, an, null, 'v', am.Row, am.Concept, juga: ar, mem: true, redup: am.IsForced, memKe: ap, urut: urut);
-                    else AddStation(4, am.Net, an, "SOC", 'v', am.Row, am.Concept, juga: ar, mem: aq, redup: am.IsForced, belum: am.Concept == null, memKe: ap, urut: urut);
+                    if (owner == null) AddStation(4, railNode.Net, null, target == "SOC" ? "SOC" : null, 'v', railNode.Row, railNode.Concept, Localize("penghasil ?", "source ?"), mem: feedsMemory, belum: true, memKe: memKey);
+                    else if (target != "SOC") AddStation(4, railNode.Net, owner, null, 'v', railNode.Row, railNode.Concept, juga: via, mem: true, redup: railNode.IsForced, memKe: memKey, urut: urut);
+                    else AddStation(4, railNode.Net, owner, "SOC", 'v', railNode.Row, railNode.Concept, juga: via, mem: feedsMemory, redup: railNode.IsForced, belum: railNode.Concept == null, memKe: memKey, urut: urut);
                     }
-                var o = new Dictionary<string, List<string>>(StringComparer.Ordinal);
-                foreach (var au in i) o[au.Net] = au.Sources;
-                return o;
+                var sourcesByNet = new Dictionary<string, List<string>>(StringComparer.Ordinal);
+                foreach (var railNode in nodes) sourcesByNet[railNode.Net] = railNode.Sources;
+                return sourcesByNet;
                 }
 
             /// <summary>
