@@ -863,223 +863,223 @@ namespace Valrorio.Lite.App.Analysis {
             /// Recursive: an upstream EXT or SUB regulator is expanded before the current one, and
             /// the expanded set stops cycles.
             /// </summary>
-            private void ExpandRegulator(string g) {
-                string h = RefOf(g);
-                var i = new List<string>();
-                foreach (var k in PinsOf(h, "POWER", "Input")) {
-                    string l = k.Netname ?? "";
-                    var m = RailOf(l);
-                    string n = EntityKey(m?.Dari);
+            private void ExpandRegulator(string key) {
+                string icRef = RefOf(key);
+                var pendingInputs = new List<string>();
+                foreach (var row in PinsOf(icRef, "POWER", "Input")) {
+                    string net = row.Netname ?? "";
+                    var rail = RailOf(net);
+                    string producer = EntityKey(rail?.Dari);
                     // Inputs that are system rails, have no known producer, loop to itself or are
                     // already placed are only listed in the entity's input note.
-                    if (systemRailNet.IsMatch(l) || n == null || n == g || usedNets.Contains(l)) {
-                        if (!i.Contains(l)) i.Add(l);
+                    if (systemRailNet.IsMatch(net) || producer == null || producer == key || usedNets.Contains(net)) {
+                        if (!pendingInputs.Contains(net)) pendingInputs.Add(net);
                         continue;
                         }
-                    if ((KindOf(n) == "EXT" || KindOf(n) == "SUB") && !expanded.Contains(n)) { expanded.Add(n); ExpandRegulator(n); }
-                    if (Column(n) < Column(g)) AddStation(4, l, n, g, 'v', k);
-                    else if (Column(n) == Column(g)) AddStation(4, l, n, null, 'v', k, tpCatatan: "→ " + h);
-                    else if (!i.Contains(l)) i.Add(l);
+                    if ((KindOf(producer) == "EXT" || KindOf(producer) == "SUB") && !expanded.Contains(producer)) { expanded.Add(producer); ExpandRegulator(producer); }
+                    if (Column(producer) < Column(key)) AddStation(4, net, producer, key, 'v', row);
+                    else if (Column(producer) == Column(key)) AddStation(4, net, producer, null, 'v', row, tpCatatan: "→ " + icRef);
+                    else if (!pendingInputs.Contains(net)) pendingInputs.Add(net);
                     }
-                if (i.Count > 0) {
-                    EnsureEntity(g);
+                if (pendingInputs.Count > 0) {
+                    EnsureEntity(key);
                     // The input note shows at most three nets.
-                    var o = i.Count > 3 ? i.GetRange(0, 3) : i;
-                    result.Entitas[g].Masuk = Localize("masuk: ", "in: ") + string.Join(" · ", o);
+                    var shown = pendingInputs.Count > 3 ? pendingInputs.GetRange(0, 3) : pendingInputs;
+                    result.Entitas[key].Masuk = Localize("masuk: ", "in: ") + string.Join(" · ", shown);
                     }
-                foreach (var p in PinsOf(h, "ENABLE & CONTROL", "Enable", "Mode / select")) {
-                    string q = p.Netname ?? "";
-                    if (usedNets.Contains(q)) continue;
-                    var r = new List<BerkasPmic.Baris>();
-                    foreach (var y in Neighbours(p)) if (y.Ic != h) r.Add(y);
-                    var s = new List<BerkasPmic.Baris>();
+                foreach (var pin in PinsOf(icRef, "ENABLE & CONTROL", "Enable", "Mode / select")) {
+                    string net = pin.Netname ?? "";
+                    if (usedNets.Contains(net)) continue;
+                    var neighbours = new List<BerkasPmic.Baris>();
+                    foreach (var neighbour in Neighbours(pin)) if (neighbour.Ic != icRef) neighbours.Add(neighbour);
+                    var candidates = new List<BerkasPmic.Baris>();
                     // Candidates are ordered by proximity rank 0, then 1, then 2, keeping
                     // neighbour order within a rank; the first becomes the driver.
-                    for (int z = 0; z < 3; z++)
-                        foreach (var aa in r) if (ProximityRank(aa) == z) s.Add(aa);
-                    string t = s.Count > 0 ? EntityKey(s[0].Ic) : null;
-                    var u = new SortedSet<string>(StringComparer.Ordinal);
-                    foreach (var ab in r) {
-                        var ac = EntityKey(ab.Ic);
-                        if (ac != null && (KindOf(ac) == "EXT" || KindOf(ac) == "SUB")) u.Add(ab.Ic);
+                    for (int rank = 0; rank < 3; rank++)
+                        foreach (var candidate in neighbours) if (ProximityRank(candidate) == rank) candidates.Add(candidate);
+                    string driver = candidates.Count > 0 ? EntityKey(candidates[0].Ic) : null;
+                    var regulatorsAlso = new SortedSet<string>(StringComparer.Ordinal);
+                    foreach (var neighbour in neighbours) {
+                        var neighbourKey = EntityKey(neighbour.Ic);
+                        if (neighbourKey != null && (KindOf(neighbourKey) == "EXT" || KindOf(neighbourKey) == "SUB")) regulatorsAlso.Add(neighbour.Ic);
                         }
-                    string v = u.Count > 0 ? Localize("juga ke ", "also to ") + string.Join(" · ", u) : "";
-                    var w = ConceptOf(q, p);
+                    string also = regulatorsAlso.Count > 0 ? Localize("juga ke ", "also to ") + string.Join(" · ", regulatorsAlso) : "";
+                    var konsep = ConceptOf(net, pin);
                     // Regulators driving other regulators' enables are noted under "also to"
                     // rather than drawn as the source.
-                    if (t != null && t != g && t != "SOC" && KindOf(t) != "EXT" && KindOf(t) != "SUB") AddStation(4, q, t, g, 'k', p, w, juga: v);
-                    else if (t == "SOC") AddStation(4, q, null, g, 'k', p, w, ("← SoC " + s[0].Pin).Trim(), v);
-                    else AddStation(4, q, null, g, 'k', p, w, EndsNote(p, 1), v);
+                    if (driver != null && driver != key && driver != "SOC" && KindOf(driver) != "EXT" && KindOf(driver) != "SUB") AddStation(4, net, driver, key, 'k', pin, konsep, juga: also);
+                    else if (driver == "SOC") AddStation(4, net, null, key, 'k', pin, konsep, ("← SoC " + candidates[0].Pin).Trim(), also);
+                    else AddStation(4, net, null, key, 'k', pin, konsep, EndsNote(pin, 1), also);
                     }
                 }
 
             private sealed class RailNode { public string Net; public BerkasPmic.Baris Row; public List<string> Sources = new(); public string Owner; public KamusNet.Konsep Concept; public bool IsForced; public bool IsUnresolved; public int Tier; public double Priority; public int Rank; public bool IsBuck; }
             private static class SortComparers {
-                internal static int CompareStation(KeyValuePair<int, Stasiun> g, KeyValuePair<int, Stasiun> h) { int i = g.Value.Tahap.CompareTo(h.Value.Tahap); return i == 0 ? g.Key.CompareTo(h.Key) : i; }
-                internal static int CompareNode(RailNode g, RailNode h) {
+                internal static int CompareStation(KeyValuePair<int, Stasiun> left, KeyValuePair<int, Stasiun> right) { int order = left.Value.Tahap.CompareTo(right.Value.Tahap); return order == 0 ? left.Key.CompareTo(right.Key) : order; }
+                internal static int CompareNode(RailNode left, RailNode right) {
                     // Sort order: buck rails first, then not forced, resolved, datasheet tier,
                     // priority, rank, and finally net name so the order is total and repeatable.
-                    int i = (!g.IsBuck).CompareTo(!h.IsBuck);
-                    if (i != 0) return i;
-                    i = g.IsForced.CompareTo(h.IsForced);
-                    if (i != 0) return i;
-                    i = g.IsUnresolved.CompareTo(h.IsUnresolved);
-                    if (i != 0) return i;
-                    i = g.Tier.CompareTo(h.Tier);
-                    if (i != 0) return i;
-                    i = g.Priority.CompareTo(h.Priority);
-                    if (i != 0) return i;
-                    i = g.Rank.CompareTo(h.Rank);
-                    if (i != 0) return i;
-                    return string.CompareOrdinal(g.Net, h.Net);
+                    int order = (!left.IsBuck).CompareTo(!right.IsBuck);
+                    if (order != 0) return order;
+                    order = left.IsForced.CompareTo(right.IsForced);
+                    if (order != 0) return order;
+                    order = left.IsUnresolved.CompareTo(right.IsUnresolved);
+                    if (order != 0) return order;
+                    order = left.Tier.CompareTo(right.Tier);
+                    if (order != 0) return order;
+                    order = left.Priority.CompareTo(right.Priority);
+                    if (order != 0) return order;
+                    order = left.Rank.CompareTo(right.Rank);
+                    if (order != 0) return order;
+                    return string.CompareOrdinal(left.Net, right.Net);
                     }
                 }
 
             /// <summary>
             /// 0 for a driving pin, 1 for processor and PMIC-side parts, 2 for all others.
             /// </summary>
-            private int ProximityRank(BerkasPmic.Baris g) {
-                if (g.Arah == "out") return 0;
-                string kb = EntityKey(g.Ic) ?? "";
-                return kb == "SOC" || kb.StartsWith("PMIC:", StringComparison.Ordinal) || kb.StartsWith("SUB:", StringComparison.Ordinal) || kb.StartsWith("IFPM:", StringComparison.Ordinal) ? 1 : 2;
+            private int ProximityRank(BerkasPmic.Baris row) {
+                if (row.Arah == "out") return 0;
+                string key = EntityKey(row.Ic) ?? "";
+                return key == "SOC" || key.StartsWith("PMIC:", StringComparison.Ordinal) || key.StartsWith("SUB:", StringComparison.Ordinal) || key.StartsWith("IFPM:", StringComparison.Ordinal) ? 1 : 2;
                 }
 
-            private void AddClocks(string g) {
-                if (g != null) {
-                    foreach (var j in PinsOf(pmicRef, "POWER", "Output"))
-                        if (IdOf(ConceptOf(j.Netname, j)) == "rail-xo" && !usedNets.Contains(j.Netname ?? "")) AddStation(5, j.Netname ?? "", g, null, 'v', j);
-                    var h = new List<BerkasPmic.Baris>();
-                    foreach (var k in PinsOf(pmicRef, "CLOCK")) {
-                        if (k.Ujung == null) continue;
-                        foreach (var m in k.Ujung)
-                            if (m != null && crystalDesignator.IsMatch(m)) { if (h.Count == 0) crystalName = m; h.Add(k); break; }
+            private void AddClocks(string pmicKey) {
+                if (pmicKey != null) {
+                    foreach (var row in PinsOf(pmicRef, "POWER", "Output"))
+                        if (IdOf(ConceptOf(row.Netname, row)) == "rail-xo" && !usedNets.Contains(row.Netname ?? "")) AddStation(5, row.Netname ?? "", pmicKey, null, 'v', row);
+                    var crystalPins = new List<BerkasPmic.Baris>();
+                    foreach (var pin in PinsOf(pmicRef, "CLOCK")) {
+                        if (pin.Ujung == null) continue;
+                        foreach (var end in pin.Ujung)
+                            if (end != null && crystalDesignator.IsMatch(end)) { if (crystalPins.Count == 0) crystalName = end; crystalPins.Add(pin); break; }
                         }
-                    if (h.Count > 0) {
-                        var n = new List<string>();
-                        foreach (var o in h) { if (n.Count < 2) n.Add(o.Netname); usedNets.Add(o.Netname ?? ""); }
-                        AddStation(5, h[0].Netname + "#x", "XTAL", g, 'c', h[0], label: string.Join(" / ", n), arah: 'b', ulang: true);
+                    if (crystalPins.Count > 0) {
+                        var names = new List<string>();
+                        foreach (var crystalPin in crystalPins) { if (names.Count < 2) names.Add(crystalPin.Netname); usedNets.Add(crystalPin.Netname ?? ""); }
+                        AddStation(5, crystalPins[0].Netname + "#x", "XTAL", pmicKey, 'c', crystalPins[0], label: string.Join(" / ", names), arah: 'b', ulang: true);
                         }
                     }
-                foreach (var p in PinsOf(socRef, "CLOCK")) {
-                    string q = p.Netname ?? "";
-                    if (usedNets.Contains(q) || IsIgnoredNet(q)) continue;
-                    var r = ConceptOf(q, p);
-                    if (!IsRelevant(r)) continue;
+                foreach (var socPin in PinsOf(socRef, "CLOCK")) {
+                    string net = socPin.Netname ?? "";
+                    if (usedNets.Contains(net) || IsIgnoredNet(net)) continue;
+                    var konsep = ConceptOf(net, socPin);
+                    if (!IsRelevant(konsep)) continue;
                     // Output clocks from the processor are skipped except clock requests, which
                     // are boot inputs to the PMIC side.
-                    if (p.Arah == "out" && IdOf(r) != "clock-request") continue;
-                    AddSocPin(5, p, 'c', r);
+                    if (socPin.Arah == "out" && IdOf(konsep) != "clock-request") continue;
+                    AddSocPin(5, socPin, 'c', konsep);
                     }
                 }
 
             private void AddSocSignals() {
-                var g = new Dictionary<string, List<BerkasPmic.Baris>>(StringComparer.Ordinal);
-                var h = new List<string>();
-                foreach (var j in PinsOf(socRef, null)) {
-                    if (j.Kelompok != "ENABLE & CONTROL" && j.Kelompok != "DATA") continue;
-                    string k = j.Netname ?? "";
-                    if (usedNets.Contains(k) || IsIgnoredNet(k)) continue;
-                    var l = ConceptOf(k, j);
-                    string m = IdOf(l);
+                var pinsByConcept = new Dictionary<string, List<BerkasPmic.Baris>>(StringComparer.Ordinal);
+                var conceptOrder = new List<string>();
+                foreach (var pin in PinsOf(socRef, null)) {
+                    if (pin.Kelompok != "ENABLE & CONTROL" && pin.Kelompok != "DATA") continue;
+                    string net = pin.Netname ?? "";
+                    if (usedNets.Contains(net) || IsIgnoredNet(net)) continue;
+                    var konsep = ConceptOf(net, pin);
+                    string konsepId = IdOf(konsep);
                     // Memory-bracket concepts are left for the last phase and external enable for
                     // regulator expansion.
-                    if (!IsRelevant(l) || memoryBracketConcepts.Contains(m) || m == "ext-pmic-en") continue;
-                    if (busConcepts.Contains(m) || strapConcepts.Contains(m)) {
-                        if (!g.TryGetValue(m, out var n)) { n = new List<BerkasPmic.Baris>(); g[m] = n; h.Add(m); }
-                        n.Add(j);
+                    if (!IsRelevant(konsep) || memoryBracketConcepts.Contains(konsepId) || konsepId == "ext-pmic-en") continue;
+                    if (busConcepts.Contains(konsepId) || strapConcepts.Contains(konsepId)) {
+                        if (!pinsByConcept.TryGetValue(konsepId, out var pins)) { pins = new List<BerkasPmic.Baris>(); pinsByConcept[konsepId] = pins; conceptOrder.Add(konsepId); }
+                        pins.Add(pin);
                         }
-                    else AddSocPin(6, j, KindChar(j.Kelompok), l);
+                    else AddSocPin(6, pin, KindChar(pin.Kelompok), konsep);
                     }
-                foreach (var p in h) AddBus(6, p, g[p]);
+                foreach (var concept in conceptOrder) AddBus(6, concept, pinsByConcept[concept]);
                 }
 
             private void AddMemoryBrackets() {
-                var g = new Dictionary<string, List<BerkasPmic.Baris>>(StringComparer.Ordinal);
-                var h = new List<string>();
-                foreach (var j in PinsOf(socRef, null)) {
-                    string k = j.Netname ?? "";
-                    if (usedNets.Contains(k) || unconnectedNet.IsMatch(k) || calibrationNet.IsMatch(k)) continue;
-                    var l = ConceptOf(k, j);
-                    string m = IdOf(l);
-                    if (!memoryBracketConcepts.Contains(m)) continue;
-                    if (m.StartsWith("bus-", StringComparison.Ordinal)) {
-                        if (!g.TryGetValue(m, out var o)) { o = new List<BerkasPmic.Baris>(); g[m] = o; h.Add(m); }
-                        o.Add(j);
+                var pinsByConcept = new Dictionary<string, List<BerkasPmic.Baris>>(StringComparer.Ordinal);
+                var conceptOrder = new List<string>();
+                foreach (var pin in PinsOf(socRef, null)) {
+                    string net = pin.Netname ?? "";
+                    if (usedNets.Contains(net) || unconnectedNet.IsMatch(net) || calibrationNet.IsMatch(net)) continue;
+                    var konsep = ConceptOf(net, pin);
+                    string konsepId = IdOf(konsep);
+                    if (!memoryBracketConcepts.Contains(konsepId)) continue;
+                    if (konsepId.StartsWith("bus-", StringComparison.Ordinal)) {
+                        if (!pinsByConcept.TryGetValue(konsepId, out var pins)) { pins = new List<BerkasPmic.Baris>(); pinsByConcept[konsepId] = pins; conceptOrder.Add(konsepId); }
+                        pins.Add(pin);
                         }
                     else {
                         // The reset pin is drawn to the first memory part among its neighbours, or
                         // to nothing when none is found.
-                        string n = null;
-                        foreach (var q in Neighbours(j)) {
-                            var r = EntityKey(q.Ic);
-                            if (r != null && r.StartsWith("MEM:", StringComparison.Ordinal)) { n = r; break; }
+                        string memoryKey = null;
+                        foreach (var neighbour in Neighbours(pin)) {
+                            var neighbourKey = EntityKey(neighbour.Ic);
+                            if (neighbourKey != null && neighbourKey.StartsWith("MEM:", StringComparison.Ordinal)) { memoryKey = neighbourKey; break; }
                             }
-                        AddStation(7, k, "SOC", n, 'k', j, l);
+                        AddStation(7, net, "SOC", memoryKey, 'k', pin, konsep);
                         }
                     }
-                foreach (var t in h) AddBus(7, t, g[t]);
+                foreach (var concept in conceptOrder) AddBus(7, concept, pinsByConcept[concept]);
                 }
 
-            private void AddSocPin(int g, BerkasPmic.Baris h, char i, KamusNet.Konsep j) {
-                string k = h.Netname ?? "";
-                string l = null;
+            private void AddSocPin(int tahap, BerkasPmic.Baris pin, char jenis, KamusNet.Konsep konsep) {
+                string net = pin.Netname ?? "";
+                string farEnd = null;
                 // The first neighbour with a drawable entity is taken as the far end.
-                foreach (var n in Neighbours(h)) { l = EntityKey(n.Ic); if (l != null) break; }
-                if (l == null || l == "SOC") {
-                    if (h.Arah == "out") { AddStation(g, k, "SOC", null, i, h, j); return; }
-                    AddStation(g, k, null, "SOC", i, h, j, ViaNote(h, EndsNote(h, 2)));
+                foreach (var neighbour in Neighbours(pin)) { farEnd = EntityKey(neighbour.Ic); if (farEnd != null) break; }
+                if (farEnd == null || farEnd == "SOC") {
+                    if (pin.Arah == "out") { AddStation(tahap, net, "SOC", null, jenis, pin, konsep); return; }
+                    AddStation(tahap, net, null, "SOC", jenis, pin, konsep, ViaNote(pin, EndsNote(pin, 2)));
                     return;
                     }
                 // The arrow points left when the far end sits left of the processor.
-                if (h.Arah == "out") { AddStation(g, k, "SOC", l, i, h, j, arah: Column(l) < 5 ? 'l' : 'r'); return; }
-                if (h.Arah == "in") { AddStation(g, k, l, "SOC", i, h, j); return; }
-                AddStation(g, k, l, "SOC", i, h, j, arah: 'b');
+                if (pin.Arah == "out") { AddStation(tahap, net, "SOC", farEnd, jenis, pin, konsep, arah: Column(farEnd) < 5 ? 'l' : 'r'); return; }
+                if (pin.Arah == "in") { AddStation(tahap, net, farEnd, "SOC", jenis, pin, konsep); return; }
+                AddStation(tahap, net, farEnd, "SOC", jenis, pin, konsep, arah: 'b');
                 }
 
-            private void AddBus(int g, string h, List<BerkasPmic.Baris> i) {
-                var j = KamusNet.Per(h);
+            private void AddBus(int tahap, string konsepId, List<BerkasPmic.Baris> pins) {
+                var konsep = KamusNet.Per(konsepId);
                 // One or two strap pins are drawn as single pins instead of a grouped bus.
-                if (strapConcepts.Contains(h) && i.Count <= 2) {
-                    foreach (var t in i) AddSocPin(g, t, KindChar(t.Kelompok), j);
+                if (strapConcepts.Contains(konsepId) && pins.Count <= 2) {
+                    foreach (var pin in pins) AddSocPin(tahap, pin, KindChar(pin.Kelompok), konsep);
                     return;
                     }
-                var k = new List<string>();
-                foreach (var u in i)
-                    foreach (var w in Neighbours(u)) {
-                        var x = EntityKey(w.Ic);
-                        if (x != null && x != "SOC") k.Add(x);
+                var neighbourKeys = new List<string>();
+                foreach (var pin in pins)
+                    foreach (var neighbour in Neighbours(pin)) {
+                        var neighbourKey = EntityKey(neighbour.Ic);
+                        if (neighbourKey != null && neighbourKey != "SOC") neighbourKeys.Add(neighbourKey);
                         }
-                string l = pmicRef == null ? "" : "PMIC:" + pmicRef;
-                string m = null;
+                string pmicKey = pmicRef == null ? "" : "PMIC:" + pmicRef;
+                string target = null;
                 // A bus touching the main PMIC is drawn to it, else to the first memory part, else
                 // to the first other entity.
-                if (k.Contains(l)) m = l;
+                if (neighbourKeys.Contains(pmicKey)) target = pmicKey;
                 else {
-                    foreach (var z in k) if (z.StartsWith("MEM:", StringComparison.Ordinal)) { m = z; break; }
-                    if (m == null && k.Count > 0) m = k[0];
+                    foreach (var key in neighbourKeys) if (key.StartsWith("MEM:", StringComparison.Ordinal)) { target = key; break; }
+                    if (target == null && neighbourKeys.Count > 0) target = neighbourKeys[0];
                     }
                 // Strap groups never link to an entity; they end in a strap note.
-                if (strapConcepts.Contains(h)) m = null;
-                var n = new List<string>();
-                foreach (var aa in i) { n.Add(aa.Netname ?? ""); usedNets.Add(aa.Netname ?? ""); }
-                string o;
-                switch (h) {
-                    case "bus-dram": o = "bus LPDDR"; break;
-                    case "bus-storage": o = "bus Flash"; break;
-                    case "bus-pmic": o = "bus PMIC"; break;
-                    case "bus-pcie": o = "bus PCIe"; break;
-                    case "boot-mode": o = Localize("mode boot", "boot mode"); break;
-                    case "hw-id": o = Localize("ID papan", "board ID"); break;
-                    default: o = h; break;
+                if (strapConcepts.Contains(konsepId)) target = null;
+                var netNames = new List<string>();
+                foreach (var member in pins) { netNames.Add(member.Netname ?? ""); usedNets.Add(member.Netname ?? ""); }
+                string busLabel;
+                switch (konsepId) {
+                    case "bus-dram": busLabel = "bus LPDDR"; break;
+                    case "bus-storage": busLabel = "bus Flash"; break;
+                    case "bus-pmic": busLabel = "bus PMIC"; break;
+                    case "bus-pcie": busLabel = "bus PCIe"; break;
+                    case "boot-mode": busLabel = Localize("mode boot", "boot mode"); break;
+                    case "hw-id": busLabel = Localize("ID papan", "board ID"); break;
+                    default: busLabel = konsepId; break;
                     }
                 // More than two members show a count, e.g. "bus LPDDR ×12"; up to two show their
                 // net names.
-                string p = i.Count > 2 ? o + " ×" + i.Count.ToString(CultureInfo.InvariantCulture) : string.Join(" / ", n);
-                char q = busConcepts.Contains(h) ? 'd' : 'k';
-                string r = i[0].Netname + "#bus";
-                if (m != null && Column(m) < 5) { AddStation(g, r, m, "SOC", q, i[0], j, label: p, arah: 'b', ulang: true, anggota: n); return; }
-                if (m != null) { AddStation(g, r, "SOC", m, q, i[0], j, label: p, arah: 'b', ulang: true, anggota: n); return; }
-                AddStation(g, r, null, "SOC", q, i[0], j, Localize("← strap / resistor", "← strap / resistor"), label: p, ulang: true, anggota: n);
+                string label = pins.Count > 2 ? busLabel + " ×" + pins.Count.ToString(CultureInfo.InvariantCulture) : string.Join(" / ", netNames);
+                char jenis = busConcepts.Contains(konsepId) ? 'd' : 'k';
+                string stationKey = pins[0].Netname + "#bus";
+                if (target != null && Column(target) < 5) { AddStation(tahap, stationKey, target, "SOC", jenis, pins[0], konsep, label: label, arah: 'b', ulang: true, anggota: netNames); return; }
+                if (target != null) { AddStation(tahap, stationKey, "SOC", target, jenis, pins[0], konsep, label: label, arah: 'b', ulang: true, anggota: netNames); return; }
+                AddStation(tahap, stationKey, null, "SOC", jenis, pins[0], konsep, Localize("← strap / resistor", "← strap / resistor"), label: label, ulang: true, anggota: netNames);
                 }
             }
         }
