@@ -589,129 +589,129 @@ namespace Valrorio.Lite.App.Analysis {
                 }
 
             private void AddSources(List<string> ovpRefs, List<string> ifpmRefs, string pmicKey) {
-                foreach (var l in sourceNets) {
-                    if (sourceKind[l] != "USB") continue;
-                    foreach (var n in RowsOnNet(l, null)) {
-                        var p = EntityKey(n.Ic);
-                        if (p is null) continue;
+                foreach (var sourceNet in sourceNets) {
+                    if (sourceKind[sourceNet] != "USB") continue;
+                    foreach (var row in RowsOnNet(sourceNet, null)) {
+                        var entityKey = EntityKey(row.Ic);
+                        if (entityKey is null) continue;
                         // Only the first row on a USB source net that belongs to an OVP or IF PM
                         // part creates the station.
-                        if (KindOf(p) == "OVP" || KindOf(p) == "IFPM") { AddStation(1, l, "USB", p, 'v', n); break; }
+                        if (KindOf(entityKey) == "OVP" || KindOf(entityKey) == "IFPM") { AddStation(1, sourceNet, "USB", entityKey, 'v', row); break; }
                         }
                     }
-                foreach (var c in ovpRefs)
-                    foreach (var n in PinsOf(c, "POWER", "Output")) {
-                        string e = n.Netname ?? "";
-                        string fb = FindUpstream(e, c, "IFPM");
+                foreach (var ovpRef in ovpRefs)
+                    foreach (var row in PinsOf(ovpRef, "POWER", "Output")) {
+                        string net = row.Netname ?? "";
+                        string upstream = FindUpstream(net, ovpRef, "IFPM");
                         string via = "";
                         // When the protection output reaches the IF PM through a series part, the
                         // note shows the IF PM pin (or net if no pin) and that part.
-                        if (fb is not null) { var bf = SeriesRow(e, RefOf(fb)); if (bf is not null) via = (string.IsNullOrEmpty(bf.Pin) ? bf.Netname : bf.Pin) + Localize(" (lewat ", " (via ") + bf.Seri[0] + ")"; }
-                        AddStation(1, e, "OVP:" + c, fb, 'v', n, pinDst: via);
+                        if (upstream is not null) { var seriesRow = SeriesRow(net, RefOf(upstream)); if (seriesRow is not null) via = (string.IsNullOrEmpty(seriesRow.Pin) ? seriesRow.Netname : seriesRow.Pin) + Localize(" (lewat ", " (via ") + seriesRow.Seri[0] + ")"; }
+                        AddStation(1, net, "OVP:" + ovpRef, upstream, 'v', row, pinDst: via);
                         }
-                foreach (var d in ifpmRefs) {
-                    var ad = "IFPM:" + d;
-                    foreach (var n in PinsOf(d, "POWER", "Input")) {
-                        string e = n.Netname ?? "";
+                foreach (var ifpmRef in ifpmRefs) {
+                    var ifpmKey = "IFPM:" + ifpmRef;
+                    foreach (var row in PinsOf(ifpmRef, "POWER", "Input")) {
+                        string net = row.Netname ?? "";
                         // System rails are skipped here because they are placed as outputs further
                         // down.
-                        if (usedNets.Contains(e) || systemRailNet.IsMatch(e) || unconnectedNet.IsMatch(e)) continue;
-                        var rm = RailOf(e);
-                        string fb = EntityKey(rm?.Dari);
-                        bool fa = n.Seri != null && n.Seri.Count >= 2;
-                        var k = ConceptOf(e, n);
+                        if (usedNets.Contains(net) || systemRailNet.IsMatch(net) || unconnectedNet.IsMatch(net)) continue;
+                        var rail = RailOf(net);
+                        string upstream = EntityKey(rail?.Dari);
+                        bool hasSeries = row.Seri != null && row.Seri.Count >= 2;
+                        var konsep = ConceptOf(net, row);
                         // An input with no known source, no series part and no source concept is
                         // dropped as noise.
-                        if (fb is null && !fa && !sourceRailConcepts.Contains(IdOf(k))) continue;
+                        if (upstream is null && !hasSeries && !sourceRailConcepts.Contains(IdOf(konsep))) continue;
                         // Only a source to the left is drawn as a link; other sources are written
                         // as a note to keep arrows left-to-right.
-                        if (fb != null && fb != ad && Column(fb) < Column(ad)) AddStation(1, e, fb, ad, 'v', n);
-                        else if (fb != null && fb != ad) AddStation(1, e, null, ad, 'v', n, catatan: ("← " + RefOf(fb) + " " + PinAt(e, fb)).Trim());
-                        else AddStation(1, e, null, ad, 'v', n, catatan: ViaNote(n, "← ?"));
+                        if (upstream != null && upstream != ifpmKey && Column(upstream) < Column(ifpmKey)) AddStation(1, net, upstream, ifpmKey, 'v', row);
+                        else if (upstream != null && upstream != ifpmKey) AddStation(1, net, null, ifpmKey, 'v', row, catatan: ("← " + RefOf(upstream) + " " + PinAt(net, upstream)).Trim());
+                        else AddStation(1, net, null, ifpmKey, 'v', row, catatan: ViaNote(row, "← ?"));
                         }
-                    foreach (var n in PinsOf(d, "POWER", "Output", "Switching node", "Bypass / internal LDO")) {
-                        string e = n.Netname ?? "";
-                        if (usedNets.Contains(e) || IsIgnoredNet(e)) continue;
-                        var k = ConceptOf(e, n);
-                        if (!ifpmOutputConcepts.Contains(IdOf(k)) || n.Aktif == "On Demand" || n.Jenis == "System Rail") continue;
-                        string cat = n.Seri != null && n.Seri.Count >= 2 ? n.Seri[0] + " → " + n.Seri[1] : "";
-                        AddStation(1, e, ad, null, 'v', n, k, tpCatatan: cat);
+                    foreach (var row in PinsOf(ifpmRef, "POWER", "Output", "Switching node", "Bypass / internal LDO")) {
+                        string net = row.Netname ?? "";
+                        if (usedNets.Contains(net) || IsIgnoredNet(net)) continue;
+                        var konsep = ConceptOf(net, row);
+                        if (!ifpmOutputConcepts.Contains(IdOf(konsep)) || row.Aktif == "On Demand" || row.Jenis == "System Rail") continue;
+                        string cat = row.Seri != null && row.Seri.Count >= 2 ? row.Seri[0] + " → " + row.Seri[1] : "";
+                        AddStation(1, net, ifpmKey, null, 'v', row, konsep, tpCatatan: cat);
                         }
-                    foreach (var n in PinsOf(d, null)) {
-                        if (n.Kelompok != "ENABLE & CONTROL" && n.Kelompok != "POWER") continue;
-                        if (n.Kelompok == "POWER" && n.Fungsi != "Feedback & sense") continue;
-                        string e = n.Netname ?? "";
-                        if (usedNets.Contains(e) || unconnectedNet.IsMatch(e)) continue;
-                        var k = ConceptOf(e, n); string a = IdOf(k);
-                        if (!chargerControlConcepts.Contains(a) && !keyConcepts.Contains(a)) continue;
+                    foreach (var row in PinsOf(ifpmRef, null)) {
+                        if (row.Kelompok != "ENABLE & CONTROL" && row.Kelompok != "POWER") continue;
+                        if (row.Kelompok == "POWER" && row.Fungsi != "Feedback & sense") continue;
+                        string net = row.Netname ?? "";
+                        if (usedNets.Contains(net) || unconnectedNet.IsMatch(net)) continue;
+                        var konsep = ConceptOf(net, row); string konsepId = IdOf(konsep);
+                        if (!chargerControlConcepts.Contains(konsepId) && !keyConcepts.Contains(konsepId)) continue;
                         // Pins the IF PM drives out are not power-up inputs and are skipped.
-                        if (n.Arah == "out") continue;
-                        if (keyConcepts.Contains(a)) { AddStation(1, e, "KEY", ad, 'k', n, k); continue; }
-                        if (batteryPads.Contains(e) || a == "suhu-baterai" || a == "id-baterai" || a == "sense-baterai") { AddStation(1, e, "BAT", ad, KindChar(n.Kelompok), n, k); continue; }
-                        BerkasPmic.Baris ao = null;
-                        foreach (var iw in Neighbours(n)) if (iw.Arah == "out") { ao = iw; break; }
-                        string kn = ao is null ? null : EntityKey(ao.Ic);
+                        if (row.Arah == "out") continue;
+                        if (keyConcepts.Contains(konsepId)) { AddStation(1, net, "KEY", ifpmKey, 'k', row, konsep); continue; }
+                        if (batteryPads.Contains(net) || konsepId == "suhu-baterai" || konsepId == "id-baterai" || konsepId == "sense-baterai") { AddStation(1, net, "BAT", ifpmKey, KindChar(row.Kelompok), row, konsep); continue; }
+                        BerkasPmic.Baris driver = null;
+                        foreach (var neighbour in Neighbours(row)) if (neighbour.Arah == "out") { driver = neighbour; break; }
+                        string driverKey = driver is null ? null : EntityKey(driver.Ic);
                         // Note priority: series part, then the driving neighbour's IC and pin,
                         // then the first test point.
-                        string ro = n.Seri != null && n.Seri.Count >= 2 ? ViaNote(n, "") : ao != null ? ("← " + ao.Ic + " " + ao.Pin).Trim() : EndsNote(n, 1);
-                        if (kn is null || kn == "SOC" || kn == ad) AddStation(1, e, null, ad, KindChar(n.Kelompok), n, k, ro);
-                        else AddStation(1, e, kn, ad, KindChar(n.Kelompok), n, k);
+                        string note = row.Seri != null && row.Seri.Count >= 2 ? ViaNote(row, "") : driver != null ? ("← " + driver.Ic + " " + driver.Pin).Trim() : EndsNote(row, 1);
+                        if (driverKey is null || driverKey == "SOC" || driverKey == ifpmKey) AddStation(1, net, null, ifpmKey, KindChar(row.Kelompok), row, konsep, note);
+                        else AddStation(1, net, driverKey, ifpmKey, KindChar(row.Kelompok), row, konsep);
                         }
-                    foreach (var e in sourceNets) {
-                        if (sourceKind[e] != "BAT") continue;
-                        var pv = RowsOnNet(e, d);
-                        if (pv.Count > 0) AddStation(1, e, "BAT", ad, 'v', pv[0]);
+                    foreach (var net in sourceNets) {
+                        if (sourceKind[net] != "BAT") continue;
+                        var rows = RowsOnNet(net, ifpmRef);
+                        if (rows.Count > 0) AddStation(1, net, "BAT", ifpmKey, 'v', rows[0]);
                         }
-                    foreach (var n in PinsOf(d, "POWER", "Output")) {
-                        string e = n.Netname ?? "";
+                    foreach (var row in PinsOf(ifpmRef, "POWER", "Output")) {
+                        string net = row.Netname ?? "";
                         // The system rail is only placed when a main PMIC exists to carry it to.
-                        if (IsIgnoredNet(e) || pmicKey == null) continue;
-                        var k = ConceptOf(e, n);
-                        if (IdOf(k) == "rail-sistem" || n.Jenis == "System Rail" && systemRailNet.IsMatch(e)) {
-                            var lk = new SortedSet<string>(StringComparer.Ordinal);
-                            foreach (var lw in RowsOnNet(e, null)) { if (lw.Ic != d && lw.Ic != pmicRef && !string.IsNullOrEmpty(lw.Ic)) lk.Add(lw.Ic); }
-                            string fn = "";
+                        if (IsIgnoredNet(net) || pmicKey == null) continue;
+                        var konsep = ConceptOf(net, row);
+                        if (IdOf(konsep) == "rail-sistem" || row.Jenis == "System Rail" && systemRailNet.IsMatch(net)) {
+                            var otherIcs = new SortedSet<string>(StringComparer.Ordinal);
+                            foreach (var railRow in RowsOnNet(net, null)) { if (railRow.Ic != ifpmRef && railRow.Ic != pmicRef && !string.IsNullOrEmpty(railRow.Ic)) otherIcs.Add(railRow.Ic); }
+                            string also = "";
                             // Lists at most four other ICs on the rail in ordinal order, with "…"
                             // when there are more.
-                            if (lk.Count > 0) { var ks = new List<string>(); foreach (var v in lk) { if (ks.Count == 4) break; ks.Add(v); } fn = Localize("juga ke ", "also to ") + string.Join(" · ", ks) + (lk.Count > 4 ? " …" : ""); }
-                            if (RowsOnNet(e, pmicRef).Count > 0) AddStation(1, e, ad, pmicKey, 'v', n, k, juga: fn);
-                            else AddStation(1, e, ad, null, 'v', n, k, juga: fn);
+                            if (otherIcs.Count > 0) { var shown = new List<string>(); foreach (var ic in otherIcs) { if (shown.Count == 4) break; shown.Add(ic); } also = Localize("juga ke ", "also to ") + string.Join(" · ", shown) + (otherIcs.Count > 4 ? " …" : ""); }
+                            if (RowsOnNet(net, pmicRef).Count > 0) AddStation(1, net, ifpmKey, pmicKey, 'v', row, konsep, juga: also);
+                            else AddStation(1, net, ifpmKey, null, 'v', row, konsep, juga: also);
                             }
                         }
                     }
                 // Without a main PMIC the remaining source stations have no target.
                 if (pmicKey is null) return;
 
-                foreach (var n in PinsOf(pmicRef, "POWER", "Input", "Battery", "Feedback & sense")) {
-                    string e = n.Netname ?? "";
-                    if (usedNets.Contains(e)) continue;
-                    var k = ConceptOf(e, n);
-                    string a = IdOf(k);
-                    if (a != "rail-sistem" && a != "pmic-masuk" && a != "vbus" && a != "baterai" && a != "sense-baterai" && !sourceKind.ContainsKey(e)) continue;
-                    if (sourceKind.ContainsKey(e)) { AddStation(1, e, sourceKind[e], pmicKey, 'v', n, k); continue; }
-                    if (batteryPads.Contains(e)) { AddStation(1, e, "BAT", pmicKey, 'v', n, k); continue; }
-                    var rl = RailOf(e);
-                    var puna = EntityKey(rl?.Dari);
+                foreach (var row in PinsOf(pmicRef, "POWER", "Input", "Battery", "Feedback & sense")) {
+                    string net = row.Netname ?? "";
+                    if (usedNets.Contains(net)) continue;
+                    var konsep = ConceptOf(net, row);
+                    string konsepId = IdOf(konsep);
+                    if (konsepId != "rail-sistem" && konsepId != "pmic-masuk" && konsepId != "vbus" && konsepId != "baterai" && konsepId != "sense-baterai" && !sourceKind.ContainsKey(net)) continue;
+                    if (sourceKind.ContainsKey(net)) { AddStation(1, net, sourceKind[net], pmicKey, 'v', row, konsep); continue; }
+                    if (batteryPads.Contains(net)) { AddStation(1, net, "BAT", pmicKey, 'v', row, konsep); continue; }
+                    var rail = RailOf(net);
+                    var producer = EntityKey(rail?.Dari);
                     // A source is drawn only from columns left of the PMIC (0..2); others become a
                     // note.
-                    if (puna != null && puna != pmicKey && Column(puna) < 3) AddStation(1, e, puna, pmicKey, 'v', n, k);
-                    else AddStation(1, e, null, pmicKey, 'v', n, k, ViaNote(n, "← ?"));
+                    if (producer != null && producer != pmicKey && Column(producer) < 3) AddStation(1, net, producer, pmicKey, 'v', row, konsep);
+                    else AddStation(1, net, null, pmicKey, 'v', row, konsep, ViaNote(row, "← ?"));
                     }
-                foreach (var n in PinsOf(pmicRef, "ENABLE & CONTROL")) {
-                    string e = n.Netname ?? "";
-                    var k = ConceptOf(e, n);
-                    if (IdOf(k) == "id-baterai" || batteryPads.Contains(e)) { AddStation(1, e, "BAT", pmicKey, 'k', n, k); continue; }
-                    if (IdOf(k) != "charger-kendali" || n.Arah == "out") continue;
-                    AddStation(1, e, null, pmicKey, 'k', n, k, ViaNote(n, EndsNote(n, 2)));
+                foreach (var row in PinsOf(pmicRef, "ENABLE & CONTROL")) {
+                    string net = row.Netname ?? "";
+                    var konsep = ConceptOf(net, row);
+                    if (IdOf(konsep) == "id-baterai" || batteryPads.Contains(net)) { AddStation(1, net, "BAT", pmicKey, 'k', row, konsep); continue; }
+                    if (IdOf(konsep) != "charger-kendali" || row.Arah == "out") continue;
+                    AddStation(1, net, null, pmicKey, 'k', row, konsep, ViaNote(row, EndsNote(row, 2)));
                     }
-                var dc = new List<BerkasPmic.Baris>();
-                foreach (var n in PinsOf(pmicRef, "DATA")) if (IdOf(ConceptOf(n.Netname, n)) == "deteksi-charger") dc.Add(n);
-                if (dc.Count > 0) {
-                    var l2 = new List<string>();
+                var chargerDetect = new List<BerkasPmic.Baris>();
+                foreach (var row in PinsOf(pmicRef, "DATA")) if (IdOf(ConceptOf(row.Netname, row)) == "deteksi-charger") chargerDetect.Add(row);
+                if (chargerDetect.Count > 0) {
+                    var names = new List<string>();
                     // All charger-detect nets are claimed but only the first two are named in the
                     // label; the station key gets "#dc" to stay distinct.
-                    foreach (var n in dc) { if (l2.Count < 2) l2.Add(n.Netname); usedNets.Add(n.Netname ?? ""); }
-                    AddStation(1, dc[0].Netname + "#dc", pmicKey, null, 'd', dc[0], tpCatatan: "↔ SoC", label: string.Join(" / ", l2), ulang: true);
+                    foreach (var row in chargerDetect) { if (names.Count < 2) names.Add(row.Netname); usedNets.Add(row.Netname ?? ""); }
+                    AddStation(1, chargerDetect[0].Netname + "#dc", pmicKey, null, 'd', chargerDetect[0], tpCatatan: "↔ SoC", label: string.Join(" / ", names), ulang: true);
                     }
                 }
 
