@@ -25,7 +25,7 @@ namespace Valrorio.Lite.App.Analysis {
             /// The stage count is at least the count defined for the stage set, and grows if any
             /// station carries a higher stage after mapping.
             /// </summary>
-            public int JumlahTahap { get { int e = TahapKategori.Jumlah(Set); foreach (var g in Stasiun) if (g != null && g.Tahap > e) e = g.Tahap; return e; } }
+            public int JumlahTahap { get { int jumlah = TahapKategori.Jumlah(Set); foreach (var stasiun in Stasiun) if (stasiun != null && stasiun.Tahap > jumlah) jumlah = stasiun.Tahap; return jumlah; } }
             public readonly Dictionary<string, Entitas> Entitas = new(StringComparer.Ordinal);
             public readonly List<Stasiun> Stasiun = new();
             public int MasukSoc, MasukMem, Belum, Redup, UrutDatasheet, UrutUmum;
@@ -66,8 +66,8 @@ namespace Valrorio.Lite.App.Analysis {
 
         private static bool IsAnchorClass(string set, string kelas) {
             if (string.IsNullOrEmpty(kelas)) return false;
-            foreach (var j in TahapKategori.Jangkar(set))
-                if (string.Equals(j, kelas, StringComparison.OrdinalIgnoreCase)) return true;
+            foreach (var jangkar in TahapKategori.Jangkar(set))
+                if (string.Equals(jangkar, kelas, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
             }
 
