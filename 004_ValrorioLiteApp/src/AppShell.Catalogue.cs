@@ -737,7 +737,7 @@ public partial class AppShell
 
         internal void ToggleRelVisibility(object? sender, TappedEventArgs e)
         {
-            isMenuOpen = !isMenuOpen;
+            isRailCollapsed = !isRailCollapsed;
             ApplySidebarLayout();
         }
     }

@@ -256,23 +256,23 @@ namespace Valrorio.Lite.App
             // The rail shows on every page the shell wraps in it: the scope and the routes its Form
             // also owns (the instruments, inspector, picotool and bootstage).
             var visible = FindForm(currentRoute)?.Rute == ScopeScreen;
-            // Column width is 0 when the route's page has no rail, 18 when the menu is open, and
+            // Column width is 0 when the route's page has no rail, 18 when the rail is collapsed, and
             // 100 otherwise.
-            var width = ((!visible) ? 0.0 : (isMenuOpen ? 18.0 : 100.0));
+            var width = ((!visible) ? 0.0 : (isRailCollapsed ? 18.0 : 100.0));
             for (var i = 0; i < HistoryRows.Count; i++)
             {
                 var row = HistoryRows[i];
                 ((View)row[0]).IsVisible = visible;
                 ((ColumnDefinition)row[1]).Width = new GridLength(width);
                 // Rows may be shorter than 5 entries. Index 3 is an optional view that shows only
-                // while the menu is closed, and index 4 is an optional arrow label.
+                // while the rail is not collapsed, and index 4 is an optional arrow label.
                 if (row.Length > 3 && row[3] is View view && view != null)
                 {
-                    view.IsVisible = visible && !isMenuOpen;
+                    view.IsVisible = visible && !isRailCollapsed;
                 }
                 if (row.Length > 4 && row[4] is Label label && label != null)
                 {
-                    label.Text = (isMenuOpen ? "▶" : "◀");
+                    label.Text = (isRailCollapsed ? "▶" : "◀");
                 }
                 ((Grid)row[2]).ColumnSpacing = ((!visible) ? 0 : 1);
             }

@@ -272,20 +272,20 @@ namespace Valrorio.Lite.App
         private void RegisterSchematicsPage() {
             // This flag makes registration happen once, in the same way as the other Register
             // methods.
-            if (this.isClosing) {
+            if (this.schematicsPageRegistered) {
                 return;
             }
             this.RegisterPage(Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<Valrorio.Lite.App.Pages.PustakaSkemaPage>(this.services), "Schematics", "Schem\natics", "SCH", LayarSkema, CreateIcon("\uF3AD"), "Schematics — every board that has a schematic, including those without a boardview");
-            this.isClosing = true;
+            this.schematicsPageRegistered = true;
         }
         private void RegisterOfficialBookPage() {
             // One-shot guard. Unlike the others, this page is created directly rather than
             // resolved from the container.
-            if (this.isChecked) {
+            if (this.officialBookPageRegistered) {
                 return;
             }
             this.RegisterPage(new Valrorio.Lite.App.Pages.PustakaBukuPage(), "Official Book", "Official\nBook", "BOOK", "officialbook", CreateIcon("\uF8FE"), "Official Book — service manual & block diagram PDFs");
-            this.isChecked = true;
+            this.officialBookPageRegistered = true;
         }
         private void RegisterDetailHpPage() {
             if (this.detailHpPageRegistered) {
@@ -517,8 +517,8 @@ namespace Valrorio.Lite.App
             railScroll.HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill;
             railScroll.BackgroundColor = Theme.Current.Surface;
             Microsoft.Maui.Controls.Label label = new Microsoft.Maui.Controls.Label();
-            // The arrow shows the rail state at build time, from the static isMenuOpen flag.
-            label.Text = (AppShell.isMenuOpen ? "▶" : "◀");
+            // The arrow shows the rail state at build time, from the static isRailCollapsed flag.
+            label.Text = (AppShell.isRailCollapsed ? "▶" : "◀");
             label.FontSize = 11d;
             label.HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center;
             label.VerticalTextAlignment = Microsoft.Maui.TextAlignment.Center;
