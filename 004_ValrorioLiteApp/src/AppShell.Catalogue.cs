@@ -416,10 +416,10 @@ public partial class AppShell
         var p = PilihanPapan.Kini;
         if (brandLabel != null) brandLabel.Text = p.Merek.Length > 0 ? p.Merek : NotSelectedText;
         if (brandCheck != null) brandCheck.Text = p.Merek.Length > 0 ? "✓" : "";
-        if (detailLabel != null) detailLabel.Text = string.IsNullOrEmpty(SearchText) ? AllSeriesLabel : SearchText;
-        if (noteLabel != null) noteLabel.Text = "";
-        if (seriesLabel != null) seriesLabel.Text = p.Tipe.Length > 0 ? p.Tipe : NotSelectedText;
-        if (revisionLabel != null) revisionLabel.Text = p.LuarKatalog && p.AdaPapan ? "manual" : (p.AdaPapanKatalog ? "✓" : "");
+        if (seriesLabel != null) seriesLabel.Text = string.IsNullOrEmpty(SeriesFilter) ? AllSeriesLabel : SeriesFilter;
+        if (seriesCheck != null) seriesCheck.Text = "";
+        if (typeLabel != null) typeLabel.Text = p.Tipe.Length > 0 ? p.Tipe : NotSelectedText;
+        if (typeCheck != null) typeCheck.Text = p.LuarKatalog && p.AdaPapan ? "manual" : (p.AdaPapanKatalog ? "✓" : "");
     }
 
     private void UpdateDiagramVisibility()
@@ -441,7 +441,7 @@ public partial class AppShell
     }
 
     /// <summary>BRAND: pick from the catalogue's brands.</summary>
-    private async void OnShellLoaded(object? sender, EventArgs e)
+    private async void PickBrandAsync(object? sender, EventArgs e)
     {
         try
         {
@@ -449,7 +449,7 @@ public partial class AppShell
             if (merek.Count == 0) { await ShowNoBoardListAlert(); return; }
             string? pilih = await PilihDaftarPage.MintaAsync("BRAND", merek, PilihanPapan.Kini.Merek, InitialsOf, false);
             if (string.IsNullOrEmpty(pilih) || pilih == PilihanPapan.Kini.Merek) return;
-            SearchText = null;
+            SeriesFilter = null;
             PilihanPapan.Kini.Pasang(pilih, "", false);
             RefreshSelectorLabels();
         }
@@ -460,13 +460,13 @@ public partial class AppShell
     {
         var hasil = new List<string>();
         foreach (var t in KatalogPapan.TipeMilikPmic(merek))
-            if (string.IsNullOrEmpty(SearchText) || string.Equals(KatalogPapan.Kategori(merek, t), SearchText, StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrEmpty(SeriesFilter) || string.Equals(KatalogPapan.Kategori(merek, t), SeriesFilter, StringComparison.OrdinalIgnoreCase))
                 hasil.Add(t);
         return hasil;
     }
 
     /// <summary>SERIES: narrows the TYPE list to one series of the brand.</summary>
-    private async void OnSelectionChangedAsync(object? sender, EventArgs e)
+    private async void PickSeriesAsync(object? sender, EventArgs e)
     {
         try
         {
@@ -478,16 +478,16 @@ public partial class AppShell
                 string k = KatalogPapan.Kategori(merek, t);
                 if (!string.IsNullOrEmpty(k) && !seri.Contains(k)) seri.Add(k);
             }
-            string? pilih = await PilihDaftarPage.MintaAsync("SERIES", seri, string.IsNullOrEmpty(SearchText) ? AllSeriesLabel : SearchText);
+            string? pilih = await PilihDaftarPage.MintaAsync("SERIES", seri, string.IsNullOrEmpty(SeriesFilter) ? AllSeriesLabel : SeriesFilter);
             if (pilih == null) return;
-            SearchText = pilih == AllSeriesLabel ? null : pilih;
+            SeriesFilter = pilih == AllSeriesLabel ? null : pilih;
             RefreshSelectorLabels();
         }
         catch (Exception) { }
     }
 
     /// <summary>TYPE: pick a board of the brand (and series), with its quality marks.</summary>
-    private async void OnSettingsChangedAsync(object? sender, EventArgs e)
+    private async void PickTypeAsync(object? sender, EventArgs e)
     {
         try
         {

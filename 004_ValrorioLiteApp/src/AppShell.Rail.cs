@@ -446,11 +446,11 @@ public partial class AppShell : Shell
         sessionProbe = probe;
         // A zero or negative period is stored as 0, and TryRequestReadPeriod then refuses to
         // request it.
-        attemptCount = periodUs > 0 ? periodUs : 0;
+        readPeriodUs = periodUs > 0 ? periodUs : 0;
         // The frame count at start is the baseline, so the gate is only told frames arrived once
         // the count rises above it.
         frameBaseline = ReadFrameCount(probe);
-        gate.Mulai(route, attemptCount, check, waitingText);
+        gate.Mulai(route, readPeriodUs, check, waitingText);
         SetPollingActive(true);
         for (int i = 0; i < indicators.Count; i++)
         {
@@ -505,11 +505,11 @@ public partial class AppShell : Shell
     private bool TryRequestReadPeriod()
     {
         var probe = sessionProbe;
-        if (probe == null || attemptCount <= 0) return false;
+        if (probe == null || readPeriodUs <= 0) return false;
         // When canProceed is set, it replaces the request to the probe entirely.
         var enforce = canProceed;
         if (enforce != null) return enforce();
-        return probe.RequestReadPeriod(attemptCount);
+        return probe.RequestReadPeriod(readPeriodUs);
     }
 
     private static int ReadFrameCount(ProbeService probe)

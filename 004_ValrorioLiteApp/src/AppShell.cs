@@ -194,14 +194,14 @@ namespace Valrorio.Lite.App
             verticalStackLayout.Padding = new Microsoft.Maui.Thickness(0d, 0d, 0d, 10d);
             Microsoft.Maui.Controls.VerticalStackLayout selectors = new Microsoft.Maui.Controls.VerticalStackLayout();
             selectors.Spacing = 0d;
-            selectors.Add(this.BuildSelectorRow("BRAND", out this.brandLabel, out this.brandCheck, new System.EventHandler(this.OnShellLoaded)));
+            selectors.Add(this.BuildSelectorRow("BRAND", out this.brandLabel, out this.brandCheck, new System.EventHandler(this.PickBrandAsync)));
             Microsoft.Maui.Controls.BoxView firstDivider = new Microsoft.Maui.Controls.BoxView();
             firstDivider.HeightRequest = 1d;
             firstDivider.Color = Theme.Current.Divider;
             selectors.Add(firstDivider);
-            this.contentView = this.BuildSelectorRow("SERIES", out this.detailLabel, out this.noteLabel, new System.EventHandler(this.OnSelectionChangedAsync));
-            selectors.Add(this.contentView);
-            selectors.Add(this.BuildSelectorRow("TYPE", out this.seriesLabel, out this.revisionLabel, new System.EventHandler(this.OnSettingsChangedAsync)));
+            this.seriesRow = this.BuildSelectorRow("SERIES", out this.seriesLabel, out this.seriesCheck, new System.EventHandler(this.PickSeriesAsync));
+            selectors.Add(this.seriesRow);
+            selectors.Add(this.BuildSelectorRow("TYPE", out this.typeLabel, out this.typeCheck, new System.EventHandler(this.PickTypeAsync)));
             Microsoft.Maui.Controls.BoxView secondDivider = new Microsoft.Maui.Controls.BoxView();
             secondDivider.HeightRequest = 1d;
             secondDivider.Color = Theme.Current.Divider;
