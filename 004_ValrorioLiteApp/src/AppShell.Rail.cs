@@ -218,7 +218,7 @@ public partial class AppShell : Shell
         railPinned = !railPinned;
         try
         {
-            Preferences.Default.Set("rel.tampil", railPinned);
+            Preferences.Default.Set(ShowRailKey, railPinned);
         }
         catch
         {

@@ -72,7 +72,7 @@ namespace Valrorio.Lite.App
             try {
                 // Whether the rail is pinned is read from preferences and defaults to shown. A
                 // failed read also falls back to shown.
-                this.railPinned = Microsoft.Maui.Storage.Preferences.Default.Get("rel.tampil", true, (string)null);
+                this.railPinned = Microsoft.Maui.Storage.Preferences.Default.Get(ShowRailKey, true);
             }
             catch {
                 this.railPinned = true;

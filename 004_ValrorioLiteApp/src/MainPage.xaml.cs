@@ -177,7 +177,7 @@ namespace Valrorio.Lite.App
         private static ContentView? detailSection;
         private const string MenuGlyph = "\uE8B1";
         private const string CloseGlyph = "\uE8B6";
-        private const string ShowRelationKey = "rel.tampil";
+        private const string ShowRailKey = "rel.tampil";
         private static AppShell? instance;
         private const string AutoHideRelationKey = "rel.autosembunyi";
         private const bool IsAutoHideEnabled = false;
