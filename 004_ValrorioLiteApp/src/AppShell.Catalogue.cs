@@ -31,8 +31,8 @@ public partial class AppShell
     {
         currentRoute = "";
         pageGrids = new Dictionary<Page, Grid>();
-        HistoryRows = new List<object[]>();
-        CachedRows = new List<object[]>();
+        RailRows = new List<object[]>();
+        ProgressOverlays = new List<object[]>();
         LocalizedText = new Dictionary<string, string>(StringComparer.Ordinal);
         IconCache = new Dictionary<string, ImageSource>(StringComparer.Ordinal);
         GlyphCache = new Dictionary<string, string>(StringComparer.Ordinal);

@@ -172,13 +172,13 @@ public partial class AppShell : Shell
     private async void OpenSectionAsync(BannerTile request)
     {
         var navigation = new DeferredNavigation { Shell = this };
-        // isLeftVisible acts as a reentrancy guard; a second tap while one is open is ignored.
-        if (isLeftVisible)
+        // isSectionOpening acts as a reentrancy guard; a second tap while one is open is ignored.
+        if (isSectionOpening)
         {
             return;
         }
 
-        isLeftVisible = true;
+        isSectionOpening = true;
         // Stays true until navigation is handed to the dispatcher, so the finally block clears the
         // guard on every other exit.
         var locked = true;
@@ -249,7 +249,7 @@ public partial class AppShell : Shell
                 // released here instead.
                 if (!Dispatcher.Dispatch(navigation.Run))
                 {
-                    isLeftVisible = false;
+                    isSectionOpening = false;
                 }
             }
             catch (Exception)
@@ -260,7 +260,7 @@ public partial class AppShell : Shell
         {
             if (locked)
             {
-                isLeftVisible = false;
+                isSectionOpening = false;
             }
         }
     }

@@ -111,8 +111,8 @@ namespace Valrorio.Lite.App
 				}
 				finally
 				{
-					// The left panel is marked hidden even when navigation throws.
-					Shell.isLeftVisible = false;
+					// The guard is cleared even when navigation throws.
+					Shell.isSectionOpening = false;
 				}
 			}
 		}

@@ -259,9 +259,9 @@ namespace Valrorio.Lite.App
             // Column width is 0 when the route's page has no rail, 18 when the rail is collapsed, and
             // 100 otherwise.
             var width = ((!visible) ? 0.0 : (isRailCollapsed ? 18.0 : 100.0));
-            for (var i = 0; i < HistoryRows.Count; i++)
+            for (var i = 0; i < RailRows.Count; i++)
             {
-                var row = HistoryRows[i];
+                var row = RailRows[i];
                 ((View)row[0]).IsVisible = visible;
                 ((ColumnDefinition)row[1]).Width = new GridLength(width);
                 // Rows may be shorter than 5 entries. Index 3 is an optional view that shows only
@@ -288,7 +288,7 @@ namespace Valrorio.Lite.App
             label.LineBreakMode = LineBreakMode.TailTruncation;
             label.HorizontalTextAlignment = TextAlignment.Center;
             label.HorizontalOptions = LayoutOptions.Center;
-            label.Text = (lastMessage ?? "");
+            label.Text = (openingMessage ?? "");
             label.TextColor = Microsoft.Maui.Graphics.Color.FromArgb("#F2FFFFFF");
             var progress = new ProgressBar();
             progress.Progress = (isOpening ? 0.06 : 0.0);
@@ -309,7 +309,7 @@ namespace Valrorio.Lite.App
             // This recogniser has no handler. It is there so the scrim catches taps instead of
             // letting them reach the page below.
             overlay.GestureRecognizers.Add(new TapGestureRecognizer());
-            CachedRows.Add(new object[]
+            ProgressOverlays.Add(new object[]
             {
                 overlay,
                 label,
@@ -324,9 +324,9 @@ namespace Valrorio.Lite.App
         /// </summary>
         private static void SetProgressState(bool visible, string message)
         {
-            for (var i = 0; i < CachedRows.Count; i++)
+            for (var i = 0; i < ProgressOverlays.Count; i++)
             {
-                var row = CachedRows[i];
+                var row = ProgressOverlays[i];
                 var overlay = (Grid)row[0];
                 var label = (Label)row[1];
                 var progress = (ProgressBar)row[2];
@@ -344,9 +344,9 @@ namespace Valrorio.Lite.App
 
         private static void SetProgressValue(double value)
         {
-            for (var i = 0; i < CachedRows.Count; i++)
+            for (var i = 0; i < ProgressOverlays.Count; i++)
             {
-                ((ProgressBar)CachedRows[i][2]).Progress = value;
+                ((ProgressBar)ProgressOverlays[i][2]).Progress = value;
             }
         }
 
@@ -366,12 +366,12 @@ namespace Valrorio.Lite.App
                 return;
             }
             isOpening = true;
-            isSharedPaused = false;
-            lastStatus = route;
-            lastMessage = "Opening " + (string.IsNullOrEmpty(title) ? route : title) + "…";
+            isOpeningLoaded = false;
+            openingRoute = route;
+            openingMessage = "Opening " + (string.IsNullOrEmpty(title) ? route : title) + "…";
             try
             {
-                SetProgressState(true, lastMessage);
+                SetProgressState(true, openingMessage);
                 // The timer is started now and again after the dispatcher's queued work. The
                 // second start sets the tick counter back to zero, so the 2-second timeout counts
                 // from when the UI thread frees up.
@@ -396,21 +396,21 @@ namespace Valrorio.Lite.App
         /// </summary>
         private static void MarkOpeningLoaded(string route)
         {
-            if (!isOpening || isSharedPaused)
+            if (!isOpening || isOpeningLoaded)
             {
                 return;
             }
-            if (!string.IsNullOrEmpty(lastStatus) && (string.IsNullOrEmpty(route) || route.IndexOf(lastStatus, StringComparison.OrdinalIgnoreCase) < 0))
+            if (!string.IsNullOrEmpty(openingRoute) && (string.IsNullOrEmpty(route) || route.IndexOf(openingRoute, StringComparison.OrdinalIgnoreCase) < 0))
             {
                 return;
             }
-            isSharedPaused = true;
-            lastActivity = DateTime.UtcNow;
+            isOpeningLoaded = true;
+            loadedAt = DateTime.UtcNow;
         }
 
         private static void StartProgressTimer(AppShell shell)
         {
-            sharedCounter = 0;
+            timeoutTicks = 0;
             SetProgressValue(0.06);
             // One timer is created and reused. Its tick handler is attached only once.
             if (progressTimer == null)
@@ -429,10 +429,10 @@ namespace Valrorio.Lite.App
         {
             // Before the load is marked, ticks only count toward a timeout: 50 ticks of 40 ms make
             // 2000 ms, and then the overlay is dropped.
-            if (!isSharedPaused)
+            if (!isOpeningLoaded)
             {
-                sharedCounter++;
-                if (sharedCounter * 40 >= 2000)
+                timeoutTicks++;
+                if (timeoutTicks * 40 >= 2000)
                 {
                     ResetOpening();
                 }
@@ -441,7 +441,7 @@ namespace Valrorio.Lite.App
             // After the load is marked, progress equals the elapsed seconds. For example, 0.5 s
             // shows 0.5, anything under 0.06 is held at 0.06, and at 1 s the bar is filled and the
             // overlay hidden.
-            var elapsed = (DateTime.UtcNow - lastActivity).TotalMilliseconds / 1000.0;
+            var elapsed = (DateTime.UtcNow - loadedAt).TotalMilliseconds / 1000.0;
             if (elapsed >= 1.0)
             {
                 SetProgressValue(1.0);
@@ -463,9 +463,9 @@ namespace Valrorio.Lite.App
             }
             SetProgressState(visible: false, (string)null);
             isOpening = false;
-            isSharedPaused = false;
-            lastMessage = null;
-            lastStatus = null;
+            isOpeningLoaded = false;
+            openingMessage = null;
+            openingRoute = null;
         }
 
         /// <summary>
@@ -566,10 +566,10 @@ namespace Valrorio.Lite.App
 
         private void EnsureKamusPage()
         {
-            if (!isSelectedTab)
+            if (!kamusPageAdded)
             {
                 RegisterPage(new Valrorio.Lite.App.Pages.KamusNetnamePage(), "Kamus Netname", "Kamus\nNetname", "KAMUS", "kamusnetname", CreateIcon("\ue18a"), Bahasa.Translate("Kamus Netname — arti netname, gejala, dan langkah ukurnya"));
-                isSelectedTab = true;
+                kamusPageAdded = true;
             }
         }
 
@@ -593,10 +593,10 @@ namespace Valrorio.Lite.App
 
         private void EnsurePinPage()
         {
-            if (!isEnabledOverride)
+            if (!pinPageAdded)
             {
                 RegisterPage(new Valrorio.Lite.App.Pages.PinIcPage(), "IC Pin", "IC\nPin", "Pin", "pinic", CreateIcon("\uf35c"), Bahasa.Translate("IC Pin — pin dan nilai dioda per tipe IC"));
-                isEnabledOverride = true;
+                pinPageAdded = true;
             }
         }
 

@@ -549,7 +549,7 @@ namespace Valrorio.Lite.App
             // Records the rail grid, its column definition, the layout grid, the scroll view and
             // the arrow label, so later layout changes can reach every wrapped page. The column
             // definition is kept so its width can be changed afterwards.
-            AppShell.HistoryRows.Add(new object[]
+            AppShell.RailRows.Add(new object[]
             {
                 railGrid,
                 v,
