@@ -469,7 +469,7 @@ namespace Valrorio.Lite.App
         }
 
         /// <summary>
-        /// Each indicator is recorded in gridRows so every copy can be recoloured together. It is
+        /// Each indicator is recorded in usbIndicatorRows so every copy can be recoloured together. It is
         /// refreshed immediately, so it starts out showing the current link state.
         /// </summary>
         private View CreateUsbIndicator()
@@ -508,7 +508,7 @@ namespace Valrorio.Lite.App
             var tapGestureRecognizer = new TapGestureRecognizer();
             tapGestureRecognizer.Tapped += this.CloseHelpOverlay;
             border.GestureRecognizers.Add(tapGestureRecognizer);
-            gridRows.Add(new object[]
+            usbIndicatorRows.Add(new object[]
             {
                 border,
                 image,
@@ -520,7 +520,7 @@ namespace Valrorio.Lite.App
 
         private void RefreshUsbIndicators()
         {
-            if (gridRows.Count == 0)
+            if (usbIndicatorRows.Count == 0)
             {
                 return;
             }
@@ -531,9 +531,9 @@ namespace Valrorio.Lite.App
             var fillColor = ((!connected) ? Theme.Current.ControlQuiet : (sesiAlatSiap ? Theme.Current.Accent : Theme.Current.WarnAccent));
             var textColor = (connected ? Theme.Current.PageBg : Theme.Current.TextSecondary);
             var strokeColor = ((!connected) ? Theme.Current.SurfaceStroke : (sesiAlatSiap ? Theme.Current.AccentStroke : Theme.Current.WarnAccent));
-            for (var i = 0; i < gridRows.Count; i++)
+            for (var i = 0; i < usbIndicatorRows.Count; i++)
             {
-                var row = gridRows[i];
+                var row = usbIndicatorRows[i];
                 var border = (Border)row[0];
                 var image = (Image)row[1];
                 var label = (Label)row[2];

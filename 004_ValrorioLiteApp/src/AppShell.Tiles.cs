@@ -217,15 +217,15 @@ public partial class AppShell : Shell
 
         ToolTipProperties.SetText(wrapper, tooltip);
 
-        this.pendingItems.Add(new object[] { handler.ModeIndex, wrapper, labelView, ikonView, unicodeChar, mintu });
+        this.workModeTiles.Add(new object[] { handler.ModeIndex, wrapper, labelView, ikonView, unicodeChar, mintu });
         return wrapper;
     }
 
     private void RefreshWorkModeTiles()
     {
-        for (int i = 0; i < this.pendingItems.Count; i++)
+        for (int i = 0; i < this.workModeTiles.Count; i++)
         {
-            var c = this.pendingItems[i];
+            var c = this.workModeTiles[i];
             int mode = (int)c[0];
             var penampung = (Grid)c[1];
             var labelView = (Label)c[2];
@@ -335,7 +335,7 @@ public partial class AppShell : Shell
 
         ToolTipProperties.SetText(wrapper, tooltip);
 
-        this.actionItems.Add(new object[] { handler.FaultIndex, wrapper, labelView, ikonView, unicodeChar, mintu });
+        this.instrumentTiles.Add(new object[] { handler.FaultIndex, wrapper, labelView, ikonView, unicodeChar, mintu });
         return wrapper;
     }
 
@@ -351,9 +351,9 @@ public partial class AppShell : Shell
 
     private void RefreshInstrumentTiles()
     {
-        for (int i = 0; i < this.actionItems.Count; i++)
+        for (int i = 0; i < this.instrumentTiles.Count; i++)
         {
-            var c = this.actionItems[i];
+            var c = this.instrumentTiles[i];
             int alat = (int)c[0];
             var penampung = (Grid)c[1];
             var labelView = (Label)c[2];
