@@ -152,7 +152,7 @@ public sealed partial class BoardView : ContentView
     readonly Stopwatch animationStopwatch = Stopwatch.StartNew();
     float animationProgress;
     double frameBudget;
-    int gridCols, gridRows, gridStep;
+    int snapshotPad, snapshotWidth, snapshotHeight;
     float lastScale, lastOffsetX, lastOffsetY;
     float panOffsetX, panOffsetY, zoomScale;
     readonly Dictionary<string, CachedPicture> ImageCache = new();

@@ -296,11 +296,10 @@ namespace Valrorio.Lite.App.Multilayer;
                 lastScale = PadScale;
                 lastOffsetX = x0;
                 lastOffsetY = y0;
-                // gridCols keeps pad; gridRows and gridStep keep the view width and height the
-                // image was made for.
-                gridCols = pad;
-                gridRows = ow;
-                gridStep = oh;
+                // The snapshot keeps its pad and the view width and height it was made for.
+                snapshotPad = pad;
+                snapshotWidth = ow;
+                snapshotHeight = oh;
             }
             catch (Exception)
             {
@@ -337,9 +336,9 @@ namespace Valrorio.Lite.App.Multilayer;
             var canvas = e.Surface.Canvas;
             // Fastest drag path: shift the padded snapshot. Valid only in 2D, at the same view
             // size, scale within 0.01%, and a pan change of at most pad pixels on each axis.
-            if (!Is3DActive && Dragging && layerImage != null && Board != null && gridRows == w && gridStep == h
-                && Math.Abs(PadScale - lastScale) < 0.0001f * PadScale && Math.Abs(PanX - lastOffsetX) <= gridCols
-                && Math.Abs(PanY - lastOffsetY) <= gridCols)
+            if (!Is3DActive && Dragging && layerImage != null && Board != null && snapshotWidth == w && snapshotHeight == h
+                && Math.Abs(PadScale - lastScale) < 0.0001f * PadScale && Math.Abs(PanX - lastOffsetX) <= snapshotPad
+                && Math.Abs(PanY - lastOffsetY) <= snapshotPad)
             {
                 // Set here because RenderFrame, which normally sets them, is skipped.
                 viewWidth = w;
@@ -348,7 +347,7 @@ namespace Valrorio.Lite.App.Multilayer;
                 DrawGrid(canvas);
                 // E.g. pad 400 and a pan of 50 px right since capture draws the image at x = 50 −
                 // 400 = −350.
-                canvas.DrawImage(layerImage, PanX - lastOffsetX - gridCols, PanY - lastOffsetY - gridCols);
+                canvas.DrawImage(layerImage, PanX - lastOffsetX - snapshotPad, PanY - lastOffsetY - snapshotPad);
                 return;
             }
             // Second drag path: stretch the last full frame, only when frames are slow (budget
