@@ -154,7 +154,7 @@ public sealed partial class BoardView : ContentView
     double frameBudget;
     int snapshotPad, snapshotWidth, snapshotHeight;
     float lastScale, lastOffsetX, lastOffsetY;
-    float panOffsetX, panOffsetY, zoomScale;
+    float boardImageScale, boardImagePanX, boardImagePanY;
     readonly Dictionary<string, CachedPicture> ImageCache = new();
     readonly Dictionary<string, SKPath> netGeometryCache = new();
     List<BoardRegion>? hitTargets;

@@ -353,17 +353,17 @@ namespace Valrorio.Lite.App.Multilayer;
             // Second drag path: stretch the last full frame, only when frames are slow (budget
             // over 30 ms), the last full render was under 120 ms ago, and the scale matches.
             if (!Is3DActive && Dragging && boardImage != null && boardImage.Width == w && boardImage.Height == h && Board != null
-                && Math.Abs(PadScale - panOffsetX) < 0.0001f * PadScale && frameBudget > 30 && animationStopwatch.ElapsedMilliseconds < 120)
+                && Math.Abs(PadScale - boardImageScale) < 0.0001f * PadScale && frameBudget > 30 && animationStopwatch.ElapsedMilliseconds < 120)
             {
                 viewWidth = w;
                 viewHeight = h;
                 canvas.Clear(pageBackgroundColor);
                 DrawGrid(canvas);
-                // panOffsetX holds the scale and panOffsetY, zoomScale the pan at capture time.
-                float scale = PadScale / panOffsetX;
+                // boardImageScale, boardImagePanX and boardImagePanY keep the scale and pan the last full frame was captured at.
+                float scale = PadScale / boardImageScale;
                 // Maps an old frame pixel x to PanX + (x − old pan)·scale; at equal scale, a pan
                 // moving from 100 to 130 draws the image 30 px right.
-                var mat = new SKMatrix { ScaleX = scale, ScaleY = scale, TransX = PanX - panOffsetY * scale, TransY = PanY - zoomScale * scale, Persp2 = 1 };
+                var mat = new SKMatrix { ScaleX = scale, ScaleY = scale, TransX = PanX - boardImagePanX * scale, TransY = PanY - boardImagePanY * scale, Persp2 = 1 };
                 canvas.Save();
                 canvas.Concat(in mat);
                 canvas.DrawImage(boardImage, 0, 0, new SKSamplingOptions(SKFilterMode.Linear));
@@ -384,9 +384,9 @@ namespace Valrorio.Lite.App.Multilayer;
                     {
                         boardImage?.Dispose();
                         boardImage = GrabSnapshot(e.Surface);
-                        panOffsetX = PadScale;
-                        panOffsetY = PanX;
-                        zoomScale = PanY;
+                        boardImageScale = PadScale;
+                        boardImagePanX = PanX;
+                        boardImagePanY = PanY;
                         ScheduleSnapshot();
                     }
                 }
@@ -407,9 +407,9 @@ namespace Valrorio.Lite.App.Multilayer;
                 {
                     boardImage?.Dispose();
                     boardImage = GrabSnapshot(e.Surface);
-                    panOffsetX = PadScale;
-                    panOffsetY = PanX;
-                    zoomScale = PanY;
+                    boardImageScale = PadScale;
+                    boardImagePanX = PanX;
+                    boardImagePanY = PanY;
                 }
                 // No padded snapshot while moving; it is scheduled after the first full frame once
                 // motion stops.
