@@ -164,8 +164,8 @@ public sealed partial class BoardView : ContentView
       canvas.DrawLine(ProjectFoldedPoint(vq.X, vq.Y, LayerOffsetOf(vq.From)), ProjectFoldedPoint(vq.X, vq.Y, LayerOffsetOf(vq.To)), line); }
     DrawLayerLabels(canvas, overlay, font, solid, line, net_paint);
     AccumulateTiming(6);
-    for (int sk = 0; sk < rowOffsets.Length; sk++)
-      rowOffsets[sk] = rowOffsets[sk] is not 0 ? rowOffsets[sk] * 0.85f + TimingTotals[sk] * 0.15f : TimingTotals[sk];
+    for (int sk = 0; sk < smoothedTimings.Length; sk++)
+      smoothedTimings[sk] = smoothedTimings[sk] is not 0 ? smoothedTimings[sk] * 0.85f + TimingTotals[sk] * 0.15f : TimingTotals[sk];
     onLayoutDone?.Invoke();
   }
 

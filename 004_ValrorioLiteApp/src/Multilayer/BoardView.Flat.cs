@@ -662,16 +662,15 @@ public sealed partial class BoardView : ContentView
         lastTouch = null;
         DragStarted = true;
         PanLocked = false;
-        // The drag fields hold pinch state here. dragStartX is the starting finger distance,
-        // dragStartY the starting angle in radians, dragDeltaX the starting scale and dragDeltaY
-        // the starting yaw. The distance is floored at 1 px so the ratio in UpdatePinchZoom never
-        // divides by zero when both fingers land on the same point.
-        dragStartX = Math.Max(SKPoint.Distance(first, second), 1f);
-        dragStartY = MathF.Atan2(second.Y - first.Y, second.X - first.X);
+        // The pinch starts from the finger distance, the angle in radians, the scale and the yaw.
+        // The distance is floored at 1 px so the ratio in UpdatePinchZoom never divides by zero
+        // when both fingers land on the same point.
+        pinchStartDistance = Math.Max(SKPoint.Distance(first, second), 1f);
+        pinchStartAngle = MathF.Atan2(second.Y - first.Y, second.X - first.X);
         dragStartPoint = new SKPoint((first.X + second.X) / 2f, (first.Y + second.Y) / 2f);
-        dragDeltaX = Is3DActive ? ZoomScale : PadScale;
+        pinchStartScale = Is3DActive ? ZoomScale : PadScale;
         dragLastPoint = Is3DActive ? new SKPoint(OffsetX, OffsetY) : new SKPoint(PanX, PanY);
-        dragDeltaY = ViewYaw;
+        pinchStartYaw = ViewYaw;
         // The board point under the starting midpoint is stored so the 2D zoom can keep that point
         // under the fingers.
         pivotOffset = ScreenToBoard(dragStartPoint.X, dragStartPoint.Y);
@@ -680,27 +679,27 @@ public sealed partial class BoardView : ContentView
     private void UpdatePinchZoom()
     {
         var (first, second) = GetTouchPair();
-        float ratio = Math.Max(SKPoint.Distance(first, second), 1f) / dragStartX;
+        float ratio = Math.Max(SKPoint.Distance(first, second), 1f) / pinchStartDistance;
         var center = new SKPoint((first.X + second.X) / 2f, (first.Y + second.Y) / 2f);
         // Zoom is clamped to 0.02–2000 times lineScale, whatever the fingers' spread.
-        float scale = Math.Clamp(dragDeltaX * ratio, 0.02f * lineScale, 2000f * lineScale);
+        float scale = Math.Clamp(pinchStartScale * ratio, 0.02f * lineScale, 2000f * lineScale);
 
         if (Is3DActive)
         {
-            float factor = scale / dragDeltaX;
+            float factor = scale / pinchStartScale;
             ZoomScale = scale;
             // Scales the offset from the starting midpoint, so the content under the fingers
             // follows the new midpoint. Example: start midpoint 100, offset 40, factor 2, new
             // midpoint 120 gives 120 - 60*2 = 0.
             OffsetX = center.X - (dragStartPoint.X - dragLastPoint.X) * factor;
             OffsetY = center.Y - (dragStartPoint.Y - dragLastPoint.Y) * factor;
-            float twist = (MathF.Atan2(second.Y - first.Y, second.X - first.X) - dragStartY) * 180f / MathF.PI;
+            float twist = (MathF.Atan2(second.Y - first.Y, second.X - first.X) - pinchStartAngle) * 180f / MathF.PI;
             // A 3° dead zone, so a plain pinch with slight finger drift does not rotate the view.
             // The twist is always measured from the starting angle, so it does not build up across
             // moves.
             if (Math.Abs(twist) > 3f)
             {
-                ViewYaw = dragDeltaY - twist;
+                ViewYaw = pinchStartYaw - twist;
                 if (LastView.HasValue)
                 {
                     LastView = null;

@@ -173,7 +173,7 @@ public sealed partial class BoardView : ContentView
     readonly SKPath tracePath = new();
     readonly List<(SKRect, int)> layerHitRects = new();
     readonly float[] TimingTotals = new float[7];
-    readonly float[] rowOffsets = new float[7];
+    readonly float[] smoothedTimings = new float[7];
     long LastTimestamp;
 
     // ===== Kamera 2D =====
@@ -185,7 +185,7 @@ public sealed partial class BoardView : ContentView
     float StretchX = 1f, StretchY = 1f;
     int QuarterTurns;
     bool PanLocked, dragActive;
-    int hoverColumn, hoverRow;
+    int lastFitWidth, lastFitHeight;
     Thickness contentPadding;
     SKRect? visibleBounds, pendingBounds;
     bool gridVisible;
@@ -215,7 +215,7 @@ public sealed partial class BoardView : ContentView
     SKPoint PanOrigin, anchorPoint, dragStartPoint, dragLastPoint;
     bool DragStarted, pointerDown, sceneDirty, sceneReady;
     readonly Dictionary<long, SKPoint> pointCache = new();
-    float dragStartX, dragStartY, dragDeltaX, dragDeltaY, rotationYaw, rotationPitch;
+    float pinchStartDistance, pinchStartAngle, pinchStartScale, pinchStartYaw, rotationYaw, rotationPitch;
     (float, float) pivotOffset;
     long lastFrameTicks, pressTicks;
 

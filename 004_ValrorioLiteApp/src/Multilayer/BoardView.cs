@@ -759,17 +759,16 @@ namespace Valrorio.Lite.App.Multilayer;
             lineScale = Width > 0 ? (float)(viewWidth / Width) : 1f;
             if (PanLocked && !Is3DActive)
             {
-                // hoverColumn and hoverRow hold the size of the last fit; any change while
-                // PanLocked refits.
-                if (w != hoverColumn || h != hoverRow)
+                // Any change of the size of the last fit while PanLocked refits.
+                if (w != lastFitWidth || h != lastFitHeight)
                     dragActive = true;
             }
             if (dragActive)
             {
                 FitToContent();
                 dragActive = false;
-                hoverColumn = w;
-                hoverRow = h;
+                lastFitWidth = w;
+                lastFitHeight = h;
             }
             // A zoom target is applied once, then cleared.
             if (visibleBounds is SKRect target)
@@ -870,8 +869,8 @@ namespace Valrorio.Lite.App.Multilayer;
                 stroke.StrokeWidth = lineScale;
             }
             AccumulateTiming(6);
-            for (int i = 0; i < rowOffsets.Length; i++)
-                rowOffsets[i] = rowOffsets[i] == 0f ? TimingTotals[i] : rowOffsets[i] * 0.85f + TimingTotals[i] * 0.15f;
+            for (int i = 0; i < smoothedTimings.Length; i++)
+                smoothedTimings[i] = smoothedTimings[i] == 0f ? TimingTotals[i] : smoothedTimings[i] * 0.85f + TimingTotals[i] * 0.15f;
         }
 
         private bool Dragging => DragStarted && (TouchStartPoint.HasValue || lastTouch.HasValue);
