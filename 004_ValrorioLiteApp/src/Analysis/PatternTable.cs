@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Valrorio.Lite.App.Analysis;
 
 /// <summary>
-/// The boot-trace library, scored by measurable predicates (plan.lite.md §2.4).
+/// The boot-trace library, scored by measurable predicates.
 ///
 /// Every pattern carries a WEIGHT per measurable; the score is the weighted
 /// fraction of the available conditions that matched.
@@ -40,7 +40,7 @@ public static class PatternTable
     /// </summary>
     public const string TableRunBoot = "RUN_BOOT";
 
-    /// <summary>The single extension point (code.final.md §3). A new pattern is one entry
+    /// <summary>The single extension point. A new pattern is one entry
     /// this method picks up and one row in the scenario manifest — no confirmation
     /// panels, no new queries.</summary>
     public static PatternResult Match(
@@ -79,7 +79,7 @@ public static class PatternTable
         else
         {
             // Without a pad channel nothing measured whether the key was pressed, so
-            // P1 keeps its original shape (K16-class: no comparison is a plain miss —
+            // P1 keeps its original shape (no comparison is a plain miss —
             // "if the pad never rose, we don't know", not "the board is dead").
             Add(result, P1(sig, w));
         }
@@ -238,7 +238,7 @@ public static class PatternTable
             : !k.PressReachedPad, Volts(k.RestVolts) + " at rest -> " + Volts(k.PressVolts) + " while held");
     }
 
-    /// <summary>Did the pad rise once the rail was connected (plan.upload.md §3.5)?</summary>
+    /// <summary>Did the pad rise once the rail was connected?</summary>
     private static void PadRosePredicate(PatternHit h, WaveSignature sig, double weight, bool rose)
     {
         var k = sig.Key;
@@ -259,8 +259,8 @@ public static class PatternTable
     }
 
     /// <summary>P1 with the pad's word in it: the rail is connected and everything
-    /// downstream of it is missing, INCLUDING the thing that holds the pad up (§3.5).
-    /// This is the tool's own tree — not a reading of the board's ROM (§1.5). The
+    /// downstream of it is missing, INCLUDING the thing that holds the pad up.
+    /// This is the tool's own tree — not a reading of the board's ROM. The
     /// pad is what separates it from P1, which says nothing about whether the
     /// always-on domain woke.</summary>
     private static PatternHit P1A(WaveSignature sig, PatternWeights w)
@@ -274,7 +274,7 @@ public static class PatternTable
         return h;
     }
 
-    /// <summary>"The instrument did not press" (plan.upload.md §5.5 finding 3). The
+    /// <summary>"The instrument did not press". The
     /// channels disagree about the hold, so the hold belongs to the instrument.
     /// The antecedent is live even when it is true of the instrument — a tool
     /// reading nothing is not a board reading nothing, and the finding that
@@ -328,7 +328,7 @@ public static class PatternTable
     }
 
     /// <summary>
-    /// Dead-short REGULATED rail (short on VDD_SYS) — plan.upload.md §2.4, Section C
+    /// Dead-short REGULATED rail (short on VDD_SYS) — Section C
     /// of Diagnose Power Issues on iPhone/iPad.
     ///
     /// This is the mirror of P2. P2 says the main RAIL sagged: the battery voltage
@@ -394,7 +394,7 @@ public static class PatternTable
     /// expects no edge at all (BOOT_NO_INRUSH, IDLE) does not get a predicate it could
     /// not honestly pass — it gets a "not applicable" row, which still shows the reader
     /// the check existed. Under RUN_BOOT the edge is the PMIC surge instead, because
-    /// that is what actually draws it there (plan.upload.md §3.6).
+    /// that is what actually draws it there.
     /// </summary>
     private static void EdgePredicate(PatternHit h, EdgeKind table, bool present, WaveSignature sig, double wI, double wS)
     {
@@ -567,7 +567,7 @@ public static class PatternTable
     }
 
     /// <summary>Names a measurement that could not be trusted. Always displayed
-    /// prominently and always present (code.critical.md §24.6).</summary>
+    /// prominently and always present.</summary>
     private static PatternHit P10(WaveSignature sig, PatternWeights w)
     {
         var h = NewHit("P10", "Not readable", "Measure again with a larger shunt.");
@@ -642,8 +642,7 @@ public static class PatternTable
             up.Add("P2");
             // P3 too: a leak or soft short is a common cause behind a dead board.
             up.Add("P3");
-            // P11 too: a dead-short regulator (VDD_SYS) reads as a dead board as well
-            // (plan.upload.md §2.4).
+            // P11 too: a dead-short regulator (VDD_SYS) reads as a dead board as well.
             up.Add("P11");
             down.Add("P7");
         }
@@ -727,7 +726,7 @@ public static class PatternTable
         if (r.Shown.Count == 0)
         {
             // "No pattern matched" is itself a result, and it comes with the value
-            // the Signature exists for (code.critical.md §24.6).
+            // the Signature exists for.
             r.NoMatchNote =
                 "This shape does not match any known pattern above " + F2(w.ScoreFloor) +
                 ". The Signature below is still complete and still measured — only the interpretation is missing.";
@@ -742,7 +741,7 @@ public static class PatternTable
         }
 
         // The adjacent patterns, or one rank will be quoted as definitive while the
-        // very next one scores alongside it (plan.rev1.md §2.4).
+        // very next one scores alongside it.
         SetSeparators(r);
     }
 
@@ -852,7 +851,7 @@ public static class PatternTable
 
     /// <summary>
     /// For each shown hit, name the ADJACENT shown pattern and the real predicate
-    /// that separates them (plan.rev1.md §2.4 — two known cases, bootloop vs hard
+    /// that separates them (two known cases, bootloop vs hard
     /// short at 0.50/0.50 and dead vs soft leak at 0.33/0.33). A twin is never the
     /// separator: telling the reader "what separates it from X" while the two are
     /// collapsed into ONE entry would break BR7's visibility rule.
