@@ -70,7 +70,7 @@ public static class PatternTable
 
         // The two branches exclude each other. A file gets either plain P1 or the P1A/P1B/P1C
         // family, never both, so the two cannot compete in one ranking.
-        if (sig.Key != null && sig.Key.Usable)       // one list decides whether the pad rose — K2
+        if (sig.Key != null && sig.Key.Usable)       // one list decides whether the pad rose
         {
             Add(result, P1A(sig, w));     // nothing held the pad up
             Add(result, P1B(sig, w));     // the pad shows the instrument did not press
@@ -84,7 +84,7 @@ public static class PatternTable
             Add(result, P1(sig, w));
         }
         Add(result, P2(sig, w));                 // shorted parts — not mode-dependent
-        Add(result, P3(sig, w, table));          // K14: was boot-only, so a battery recording matched nothing at all
+        Add(result, P3(sig, w, table));          // was boot-only, so a battery recording matched nothing at all
         Add(result, P11(sig, w));                // dead-short regulator — not mode-dependent
 
         // Under IDLE none of P4 to P8 is added at all. They are not shown as failing; they are
@@ -202,7 +202,7 @@ public static class PatternTable
         return h;
     }
 
-    /// <summary>THE @K2 LEVER as a pattern. The key sense is the one channel that
+    /// <summary>THE KEY-SENSE LEVER as a pattern. The key sense is the one channel that
     /// states what the instrument ASKED for — so a file whose finding is "the key
     /// press never reached the pad" carries its own maker on P1, and the retest list
     /// stops reading as a list of suspected parts (field report, 1.10.1).</summary>
@@ -336,7 +336,7 @@ public static class PatternTable
     /// current-limits and short-protects, and the input rail holds. What the sensor
     /// sees instead is a burst and then nothing: "Over-current protection triggered",
     /// switching off in tens of milliseconds at roughly 4 A. That is what BootFail.csv
-    /// held before the bootability tests existed (K12).
+    /// held before the bootability tests existed.
     ///
     /// The signature is the short-protection shape — the same one MatchResult.Shape
     /// calls hard/shortbreath: a saturated spike whose median stays low — combined
@@ -481,7 +481,7 @@ public static class PatternTable
             double.IsNaN(sig.AmplitudeRatio) ? "not enough events" : F2(sig.AmplitudeRatio) + "×");
         // A retry is not in the buffer unless boot survived to guard it. This does not
         // require an inrush: survival depends on the guard alone, so a file whose clock
-        // never caught the onset (save-file K3) still carries the retries — requiring
+        // never caught the onset still carries the retries — requiring
         // the surge again would tell the maintainer to do exactly what already happened.
         Pred(h, "attempt_structure", w.P5AttemptStructure, "each attempt has internal structure",
             sig.Segments.Count >= sig.EventCount * 3 && sig.EventCount > 0,
@@ -508,7 +508,7 @@ public static class PatternTable
                 sig.FinalRippleMilliAmps < w.FinalActivityRippleMilliAmps,
                 "±" + F2(sig.FinalRippleMilliAmps) + " mA");
         else
-            // Without the current channel the ripple was never fit at all (K18) — a real
+            // Without the current channel the ripple was never fit at all — a real
             // value here would be a default wearing a measurement's name. Said as one,
             // in the same words the pattern's own predicate uses.
             Unmeasured(h, "final_quiet", w.P6FinalQuiet, "final plateau is dead quiet",
@@ -528,7 +528,7 @@ public static class PatternTable
             Pred(h, "final_active", w.P7FinalActive, "final state still active",
                 sig.FinalRippleMilliAmps >= w.FinalActivityRippleMilliAmps, "±" + F2(sig.FinalRippleMilliAmps) + " mA");
         else
-            // High draw, but proof that it is LIVE was refused by the meter (K18) — saying
+            // High draw, but proof that it is LIVE was refused by the meter — saying
             // "yes" from the amplitude alone would reconstruct the very thing this batch
             // took out of the schema.
             Unmeasured(h, "final_active", w.P7FinalActive, "final state still active",
@@ -631,14 +631,13 @@ public static class PatternTable
         {
             up.Add("P1");
             // P1A and P1B explain WHICH failure the dead case was, and either
-            // one misranked beneath P3 is a measured complaint (TC-K08).
+            // one misranked beneath P3 is a measured complaint.
             // P1C too: a dead board cannot also be a PMIC that would not answer.
             up.Add("P1A");
             up.Add("P1B");
             up.Add("P1C");
-            // The same family of complaint: current that never arrives (K12
-            // calls it the same thing — shorted parts and a dead battery look
-            // alike).
+            // The same family of complaint: current that never arrives (shorted parts
+            // and a dead battery look alike).
             up.Add("P2");
             // P3 too: a leak or soft short is a common cause behind a dead board.
             up.Add("P3");
@@ -940,7 +939,7 @@ public static class PatternTable
     /// Excluded from the denominator (Add) — an event shape cannot fail for want of
     /// a level it was built without, and a recording that began with power already
     /// present has no inrush at all, so scoring either as a miss would cost every
-    /// such pattern its only chance (K13).
+    /// such pattern its only chance.
     /// </summary>
     private static void Unmeasured(PatternHit h, string id, double weight, string text, string why)
     {
