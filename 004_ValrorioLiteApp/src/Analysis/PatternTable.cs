@@ -434,7 +434,7 @@ public static class PatternTable
             sig.FinalVersusIdleMilliAmps > 3 * sig.SigmaMilliAmps ||
                 // A leak so small the run never draws something machine-wide high,
                 // but this is a prolonged charging recording: its idle IS the draw,
-                // and never reaching the idle plateau is the finding (TC-C06).
+                // and never reaching the idle plateau is the finding.
                 sig.IdleMilliAmps > w.DeadIdleMilliAmps * 5,
             Fmt(sig.IdleMilliAmps) + " mA idle");
         // The drift tolerance is a fraction of the first level, with a floor of 1 mA. Example: a
