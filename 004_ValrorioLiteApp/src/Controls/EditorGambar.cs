@@ -248,8 +248,8 @@ namespace Valrorio.Lite.App.Controls
         /// <summary>
         /// With no owning page, alerts are skipped and a confirmation counts as "no".
         /// </summary>
-        private Task MessageBox(string song, string text)            => Tuan?.DisplayAlert(song, text, "OK") ?? Task.CompletedTask;
-        private Task<bool> ConfirmBox(string song, string text, string yes, string no) => Tuan?.DisplayAlert(song, text, yes, no) ?? Task.FromResult(false);
+        private Task MessageBox(string title, string text)            => Tuan?.DisplayAlert(title, text, "OK") ?? Task.CompletedTask;
+        private Task<bool> ConfirmBox(string title, string text, string yes, string no) => Tuan?.DisplayAlert(title, text, yes, no) ?? Task.FromResult(false);
         private Task<string?> AskingBox(string title, string text, string a, string b, string init = "")
             // The eighth argument is the initial value, so the Save prompt opens with the suggested name already in the box.
             => Tuan?.DisplayPromptAsync(title, text, a, b, null, -1, null, init) ?? Task.FromResult((string?)null);
