@@ -3,9 +3,9 @@ namespace Valrorio.Lite.App.Multilayer
 {
     public partial class MultilayerView : global::Microsoft.Maui.Controls.ContentView
     {
-        private void SelectComponent(Component n)
+        private void SelectComponent(Component component)
         {
-            this.SelectComponent(n, false);
+            this.SelectComponent(component, false);
             this.UpdateInfoNetPanel(null);
         }
 
@@ -23,9 +23,9 @@ namespace Valrorio.Lite.App.Multilayer
             this.customLabel.Text = "Custom";
         }
 
-        private void SetViewMode(View3D n)
+        private void SetViewMode(View3D view)
         {
-            this.ApplyView3D(n);
+            this.ApplyView3D(view);
         }
 
         private void ResetToIsometric()
@@ -33,7 +33,7 @@ namespace Valrorio.Lite.App.Multilayer
             this.ApplyView3D(View3D.Isometric);
         }
 
-        private void PositionTagDock(object n, global::System.EventArgs o)
+        private void PositionTagDock(object sender, global::System.EventArgs e)
         {
             this.RefreshSelectionInfo();
             var _boardView = this.boardView;
@@ -46,24 +46,24 @@ namespace Valrorio.Lite.App.Multilayer
             this.RefreshHoverState();
         }
 
-        private void OnSelectionChanged(object n, global::System.EventArgs o)
+        private void OnSelectionChanged(object sender, global::System.EventArgs e)
         {
             this.RefreshSelectionInfo();
         }
 
-        private void OnPageAppearing(object n, global::System.EventArgs o)
+        private void OnPageAppearing(object sender, global::System.EventArgs e)
         {
             this.RefreshSelectionInfo();
         }
 
-        private void OnVisibleChanged(object n, global::System.EventArgs o)
+        private void OnVisibleChanged(object sender, global::System.EventArgs e)
         {
             this.RefreshHoverState();
         }
 
-        private void OnPropertyChanged(object n, global::System.ComponentModel.PropertyChangedEventArgs o)
+        private void OnPropertyChanged(object sender, global::System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (o.PropertyName == "IsVisible") 
+            if (e.PropertyName == "IsVisible") 
             {
                 this.RefreshHoverState();
             }
@@ -74,9 +74,9 @@ namespace Valrorio.Lite.App.Multilayer
             var _n = this.boardView.LastView;
             // The view label is only updated when the last view is a View3D preset; the controls
             // are synced in either case.
-            if (_n is View3D n0) 
+            if (_n is View3D lastView) 
             {
-                this.UpdateViewLabel(n0);
+                this.UpdateViewLabel(lastView);
             }
             this.SyncControls();
         }
@@ -95,20 +95,20 @@ namespace Valrorio.Lite.App.Multilayer
         }
 
         /// <summary>
-        /// Ranks how well n matches the query o, ignoring case: 0 for an exact match, 1 when n
-        /// starts with o, 2 otherwise. Lower ranks sort first, so "R12" searched as "r12" ranks 0,
+        /// Ranks how well name matches query, ignoring case: 0 for an exact match, 1 when name
+        /// starts with query, 2 otherwise. Lower ranks sort first, so "R12" searched as "r12" ranks 0,
         /// "R120" ranks 1 and "CR12" ranks 2. An empty query ranks 1 for every non-empty name.
         /// </summary>
         internal static int CompareMatch(
-        string n,
-        string o
+        string name,
+        string query
         )
         {
             // The equality test must come first, because an exact match also passes StartsWith and
             // would otherwise rank 1.
-            if (!(n.Equals(o, global::System.StringComparison.OrdinalIgnoreCase)))
+            if (!(name.Equals(query, global::System.StringComparison.OrdinalIgnoreCase)))
             {
-                if (!(n.StartsWith(o, global::System.StringComparison.OrdinalIgnoreCase)))
+                if (!(name.StartsWith(query, global::System.StringComparison.OrdinalIgnoreCase)))
                 {
                     return 2;
                 }
