@@ -36,12 +36,10 @@ namespace Valrorio.Lite.App.Multilayer
         private void PositionTagDock(object sender, global::System.EventArgs e)
         {
             this.RefreshSelectionInfo();
-            var _boardView = this.boardView;
-            var _layerStack = this.layerStack;
             // The tag is placed 8 units below the bottom edge of the layer panel and aligned with
             // its left margin, so it reads the panel's margin and height at the moment the event
             // fires.
-            _boardView.TagDock = new global::Microsoft.Maui.Graphics.Point(_layerStack.Margin.Left, _layerStack.Margin.Top + _layerStack.Height + 8);
+            this.boardView.TagDock = new global::Microsoft.Maui.Graphics.Point(this.layerStack.Margin.Left, this.layerStack.Margin.Top + this.layerStack.Height + 8);
             this.boardView.InvalidateSurface();
             this.RefreshHoverState();
         }
@@ -71,10 +69,9 @@ namespace Valrorio.Lite.App.Multilayer
 
         private void RestoreLastView()
         {
-            var _n = this.boardView.LastView;
             // The view label is only updated when the last view is a View3D preset; the controls
             // are synced in either case.
-            if (_n is View3D lastView) 
+            if (this.boardView.LastView is View3D lastView) 
             {
                 this.UpdateViewLabel(lastView);
             }
