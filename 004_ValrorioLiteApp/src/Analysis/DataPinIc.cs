@@ -307,25 +307,25 @@ namespace Valrorio.Lite.App.Analysis
             catch (Exception ex) { _ = ex; return null; }
         }
 
-        private static KemasanIc UraiKemasan(JsonElement c)
+        private static KemasanIc UraiKemasan(JsonElement obj)
         {
-            KemasanIc d = new KemasanIc
+            KemasanIc kemasan = new KemasanIc
             {
-                Sumber = AmbilString(c, "source"),
-                JumlahPin = AmbilInt(c, "pin_count"),
-                Bulat = string.Equals(AmbilString(c, "shape"), "ball", StringComparison.OrdinalIgnoreCase),
-                Pin1 = AmbilString(c, "pin1"),
+                Sumber = AmbilString(obj, "source"),
+                JumlahPin = AmbilInt(obj, "pin_count"),
+                Bulat = string.Equals(AmbilString(obj, "shape"), "ball", StringComparison.OrdinalIgnoreCase),
+                Pin1 = AmbilString(obj, "pin1"),
             };
-            double e = AmbilDouble(c, "ratio", 1d);
+            double rasio = AmbilDouble(obj, "ratio", 1d);
             // A ratio that is missing, zero or negative falls back to 1.
-            d.Rasio = e > 0 ? e : 1d;
-            if (c.TryGetProperty("ref", out JsonElement rj))
+            kemasan.Rasio = rasio > 0 ? rasio : 1d;
+            if (obj.TryGetProperty("ref", out JsonElement rj))
             {
-                if (rj.ValueKind == JsonValueKind.String) { d.Ref = rj.GetString(); }
-                else if (rj.ValueKind == JsonValueKind.Array) { d.Ref = string.Join(",", AmbilDaftarString(c, "ref")); }
+                if (rj.ValueKind == JsonValueKind.String) { kemasan.Ref = rj.GetString(); }
+                else if (rj.ValueKind == JsonValueKind.Array) { kemasan.Ref = string.Join(",", AmbilDaftarString(obj, "ref")); }
             }
             List<PinIc> pinPinIc = new List<PinIc>();
-            if (c.TryGetProperty("pins", out JsonElement pj) && pj.ValueKind == JsonValueKind.Array)
+            if (obj.TryGetProperty("pins", out JsonElement pj) && pj.ValueKind == JsonValueKind.Array)
             {
                 foreach (JsonElement p in pj.EnumerateArray())
                 {
@@ -352,8 +352,8 @@ namespace Valrorio.Lite.App.Analysis
                     pinPinIc.Add(pin);
                 }
             }
-            d.Pins = pinPinIc.ToArray();
-            return d;
+            kemasan.Pins = pinPinIc.ToArray();
+            return kemasan;
         }
 
         /// <summary>Normalisasi kunci: buang nonhuruf/angka, UPPERCASE.</summary>
@@ -382,12 +382,12 @@ namespace Valrorio.Lite.App.Analysis
         }
 
         /// <summary>Tipe/alias yang cocok kunci; daftar pin via <see cref="PinCocok"/>.</summary>
-        private static bool CocokTipeAlias(EntriIc c, string d)
+        private static bool CocokTipeAlias(EntriIc entri, string kunci)
         {
-            if (c.KunciTipe.Contains(d, StringComparison.Ordinal)) { return true; }
-            for (int i = 0; i < c.KunciAlias.Length; i++)
+            if (entri.KunciTipe.Contains(kunci, StringComparison.Ordinal)) { return true; }
+            for (int i = 0; i < entri.KunciAlias.Length; i++)
             {
-                if (c.KunciAlias[i].Contains(d, StringComparison.Ordinal)) { return true; }
+                if (entri.KunciAlias[i].Contains(kunci, StringComparison.Ordinal)) { return true; }
             }
             return false;
         }
@@ -422,73 +422,73 @@ namespace Valrorio.Lite.App.Analysis
             PecahPin(b ?? "", out string bh, out long bn);
             // Letter-part length is compared first, so every one-letter row comes before any
             // two-letter row.
-            int c = ah.Length.CompareTo(bh.Length);
-            if (c == 0) { c = string.Compare(ah, bh, StringComparison.OrdinalIgnoreCase); }
-            if (c == 0) { c = an.CompareTo(bn); }
-            return c;
+            int urutan = ah.Length.CompareTo(bh.Length);
+            if (urutan == 0) { urutan = string.Compare(ah, bh, StringComparison.OrdinalIgnoreCase); }
+            if (urutan == 0) { urutan = an.CompareTo(bn); }
+            return urutan;
         }
 
-        private static void PecahPin(string c, out string d, out long e)
+        private static void PecahPin(string nama, out string huruf, out long angka)
         {
-            int f = 0;
-            while (f < c.Length && ((c[f] >= 'A' && c[f] <= 'Z') || (c[f] >= 'a' && c[f] <= 'z'))) { f++; }
-            int g = f;
-            while (g < c.Length && c[g] >= '0' && c[g] <= '9') { g++; }
+            int akhirHuruf = 0;
+            while (akhirHuruf < nama.Length && ((nama[akhirHuruf] >= 'A' && nama[akhirHuruf] <= 'Z') || (nama[akhirHuruf] >= 'a' && nama[akhirHuruf] <= 'z'))) { akhirHuruf++; }
+            int akhirAngka = akhirHuruf;
+            while (akhirAngka < nama.Length && nama[akhirAngka] >= '0' && nama[akhirAngka] <= '9') { akhirAngka++; }
             // A name that is not letters followed by digits, such as "A1B" or "1A", is used whole
             // as the letter part with number 0.
-            if (g != c.Length)
+            if (akhirAngka != nama.Length)
             {
-                d = c;
-                e = 0;
+                huruf = nama;
+                angka = 0;
                 return;
             }
-            d = c.Substring(0, f);
+            huruf = nama.Substring(0, akhirHuruf);
             // A name with only letters gets number 0, and so does a digit run too long for a long.
-            e = g == f || !long.TryParse(c.Substring(f), out e) ? 0 : e;
+            angka = akhirAngka == akhirHuruf || !long.TryParse(nama.Substring(akhirHuruf), out angka) ? 0 : angka;
         }
 
         /// <summary>Lewati BOM UTF-8 (3 byte) bila ada sebelum diparse.</summary>
-        private static byte[] BuangBom(byte[] c)
+        private static byte[] BuangBom(byte[] isi)
         {
             // Only a UTF-8 BOM is removed. The input array itself is returned unchanged when there
             // is none.
-            if (c.Length >= 3 && c[0] == 0xEF && c[1] == 0xBB && c[2] == 0xBF)
+            if (isi.Length >= 3 && isi[0] == 0xEF && isi[1] == 0xBB && isi[2] == 0xBF)
             {
-                byte[] d = new byte[c.Length - 3];
-                Buffer.BlockCopy(c, 3, d, 0, d.Length);
-                return d;
+                byte[] tanpaBom = new byte[isi.Length - 3];
+                Buffer.BlockCopy(isi, 3, tanpaBom, 0, tanpaBom.Length);
+                return tanpaBom;
             }
-            return c;
+            return isi;
         }
 
-        private static string AmbilString(JsonElement c, string d)
+        private static string AmbilString(JsonElement obj, string nama)
         {
             // A missing key, a non-string value or a JSON null all give "", so callers can check
             // Length without testing for null.
-            return c.TryGetProperty(d, out JsonElement e) && e.ValueKind == JsonValueKind.String ? e.GetString() ?? "" : "";
+            return obj.TryGetProperty(nama, out JsonElement nilai) && nilai.ValueKind == JsonValueKind.String ? nilai.GetString() ?? "" : "";
         }
 
-        private static string[] AmbilDaftarString(JsonElement c, string d)
+        private static string[] AmbilDaftarString(JsonElement obj, string nama)
         {
-            if (!c.TryGetProperty(d, out JsonElement e) || e.ValueKind != JsonValueKind.Array) { return Array.Empty<string>(); }
+            if (!obj.TryGetProperty(nama, out JsonElement nilai) || nilai.ValueKind != JsonValueKind.Array) { return Array.Empty<string>(); }
             List<string> hasil = new List<string>();
-            foreach (JsonElement i in e.EnumerateArray())
+            foreach (JsonElement item in nilai.EnumerateArray())
             {
-                if (i.ValueKind == JsonValueKind.String) { hasil.Add(i.GetString()); }
+                if (item.ValueKind == JsonValueKind.String) { hasil.Add(item.GetString()); }
             }
             return hasil.ToArray();
         }
 
-        private static int AmbilInt(JsonElement c, string d)
+        private static int AmbilInt(JsonElement obj, string nama)
         {
             // Non-numbers, fractions and values outside the int range all give 0.
-            return c.TryGetProperty(d, out JsonElement e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out int f) ? f : 0;
+            return obj.TryGetProperty(nama, out JsonElement nilai) && nilai.ValueKind == JsonValueKind.Number && nilai.TryGetInt32(out int angka) ? angka : 0;
         }
 
-        private static double AmbilDouble(JsonElement c, string d, double e)
+        private static double AmbilDouble(JsonElement obj, string nama, double bawaan)
         {
             // Any JSON number is accepted. A missing key or non-number gives the caller's default.
-            return c.TryGetProperty(d, out JsonElement f) && f.ValueKind == JsonValueKind.Number ? f.GetDouble() : e;
+            return obj.TryGetProperty(nama, out JsonElement nilai) && nilai.ValueKind == JsonValueKind.Number ? nilai.GetDouble() : bawaan;
         }
     }
 }
