@@ -199,10 +199,10 @@ public sealed class SkemaLihat : Grid
         catch (Exception) { }
     }
 
-    private SchemaGroup? FindGroup(string e)
+    private SchemaGroup? FindGroup(string key)
     {
         for (int i = 0; i < groups.Count; i++)
-            if (string.Equals(groups[i].Key, e, StringComparison.OrdinalIgnoreCase)) return groups[i];
+            if (string.Equals(groups[i].Key, key, StringComparison.OrdinalIgnoreCase)) return groups[i];
         return null;
     }
 
@@ -274,13 +274,13 @@ public sealed class SkemaLihat : Grid
     }
 
     // Nama berkas tanpa foldernya dan tanpa akhiran .pdf.
-    private static string TabTitle(string r)
+    private static string TabTitle(string path)
     {
-        if (string.IsNullOrEmpty(r)) return "";
-        int garis = r.LastIndexOf('/');
+        if (string.IsNullOrEmpty(path)) return "";
+        int garis = path.LastIndexOf('/');
         // The part after the last '/' is kept. If the path ends in '/', the whole string is kept
         // instead.
-        var nama = garis >= 0 && garis + 1 < r.Length ? r.Substring(garis + 1) : r;
+        var nama = garis >= 0 && garis + 1 < path.Length ? path.Substring(garis + 1) : path;
         // For example, "docs/Main Schematic.pdf" becomes "Main Schematic".
         if (nama.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) nama = nama.Substring(0, nama.Length - 4);
         return nama;
@@ -424,28 +424,28 @@ public sealed class SkemaLihat : Grid
         catch (Exception) { }
     }
 
-    private void SetBusy(bool e, string f)
+    private void SetBusy(bool busy, string message)
     {
-        busyLayer.IsVisible = e;
+        busyLayer.IsVisible = busy;
         // The label text changes only when the layer is shown, so hiding keeps the last text.
-        if (e) busyLabel.Text = f;
+        if (busy) busyLabel.Text = message;
     }
 
-    private void ShowMessage(string e) { messageLabel.Text = e ?? ""; messageLabel.IsVisible = messageLabel.Text.Length > 0; }
+    private void ShowMessage(string message) { messageLabel.Text = message ?? ""; messageLabel.IsVisible = messageLabel.Text.Length > 0; }
 
     /// <summary>String sebagai literal JavaScript.</summary>
-    private static string ToJsLiteral(string e)
+    private static string ToJsLiteral(string text)
     {
-        e = e ?? "";
-        var o = new StringBuilder("'");
-        for (int i = 0; i < e.Length; i++)
+        text = text ?? "";
+        var sb = new StringBuilder("'");
+        for (int i = 0; i < text.Length; i++)
         {
-            var c = e[i];
-            if (c == '\'' || c == '\\') o.Append('\\').Append(c);
-            else if (c < 32) o.Append("\\u").Append(((int)c).ToString("X4"));
-            else o.Append(c);
+            var ch = text[i];
+            if (ch == '\'' || ch == '\\') sb.Append('\\').Append(ch);
+            else if (ch < 32) sb.Append("\\u").Append(((int)ch).ToString("X4"));
+            else sb.Append(ch);
         }
-        return o.Append('\'').ToString();
+        return sb.Append('\'').ToString();
     }
 
     /// <summary>
