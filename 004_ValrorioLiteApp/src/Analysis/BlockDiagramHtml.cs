@@ -415,19 +415,13 @@ public static class BlockDiagramHtml
     /// prints as "33".
     /// </summary>
     static string W(Microsoft.Maui.Graphics.Color c)
-        => string.Format(CultureInfo.InvariantCulture, "#{0:X2}{1:X2}{2:X2}", FloatToByte(c.Red), FloatToByte(c.Green), FloatToByte(c.Blue));
+        => string.Format(CultureInfo.InvariantCulture, "#{0:X2}{1:X2}{2:X2}", UnitChannelToByte(c.Red), UnitChannelToByte(c.Green), UnitChannelToByte(c.Blue));
 
     /// <summary>
     /// A channel outside 0..1 is clamped, so 1.2 gives 255 rather than 306, and the CSS value stays
     /// valid.
     /// </summary>
     internal static int UnitChannelToByte(float c) => Math.Clamp((int)Math.Round(c * 255f), 0, 255);
-
-    /// <summary>
-    /// This uses the same rounding and clamping as UnitChannelToByte, so the hex and rgba forms of
-    /// one colour agree.
-    /// </summary>
-    internal static int FloatToByte(float c) => Math.Clamp((int)Math.Round(c * 255f), 0, 255);
 
     /// <summary>
     /// The state fills use !important so they win over the fill attributes written into the SVG.
