@@ -232,7 +232,7 @@ namespace Valrorio.Lite.App
             panels.Add(detail);
             selectors.Add(panels);
             Microsoft.Maui.Controls.Border card = new Microsoft.Maui.Controls.Border();
-            card.Stroke = (Microsoft.Maui.Controls.Brush)Theme.Current.SurfaceStroke;
+            card.Stroke = Theme.Current.SurfaceStroke;
             card.StrokeThickness = 1d;
             card.BackgroundColor = Theme.Current.Surface;
             card.Padding = new Microsoft.Maui.Thickness(0d);
@@ -448,7 +448,7 @@ namespace Valrorio.Lite.App
                 sectionBorder.HeightRequest = 34d;
                 sectionBorder.Padding = new Microsoft.Maui.Thickness(0d);
                 sectionBorder.StrokeThickness = 1d;
-                sectionBorder.Stroke = (Microsoft.Maui.Controls.Brush)(isCurrent ? Theme.Current.AccentStroke : Theme.Current.SurfaceStroke);
+                sectionBorder.Stroke = isCurrent ? Theme.Current.AccentStroke : Theme.Current.SurfaceStroke;
                 sectionBorder.BackgroundColor = isCurrent ? Theme.Current.Selected : Theme.Current.ControlQuiet;
                 sectionBorder.StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle
                 {
@@ -493,7 +493,7 @@ namespace Valrorio.Lite.App
             menuBorder.HeightRequest = 38d;
             menuBorder.Padding = new Microsoft.Maui.Thickness(0d);
             menuBorder.StrokeThickness = 1d;
-            menuBorder.Stroke = (Microsoft.Maui.Controls.Brush)Theme.Current.SurfaceStroke;
+            menuBorder.Stroke = Theme.Current.SurfaceStroke;
             menuBorder.BackgroundColor = Theme.Current.ControlQuiet;
             menuBorder.StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle
             {
