@@ -45,24 +45,24 @@ namespace Valrorio.Lite.App
                 Valrorio.Lite.App.Views.PhoneInspectorView.Kini?.PasangKeluhan(null);
             };
             Valrorio.Lite.App.Analysis.PilihanKeluhan.Fault.Pasang(1);
-            Valrorio.Lite.App.Analysis.PilihanPapan.Kini.Berubah += new System.EventHandler(this.OnSelectionChanged);
-            Valrorio.Lite.App.Analysis.PilihanSolusi.Berubah += new System.EventHandler(this.OnSelectionChanged);
+            Valrorio.Lite.App.Analysis.PilihanPapan.Kini.Berubah += this.OnSelectionChanged;
+            Valrorio.Lite.App.Analysis.PilihanSolusi.Berubah += this.OnSelectionChanged;
             this.RefreshSelectorLabels();
             // Navigated handlers run in the order they are added. Both the window resize and the
             // other per-route handlers below depend on this sequence.
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.OnDemoBannerNavigated);
+            this.Navigated += this.OnDemoBannerNavigated;
             this.FlyoutFooter = this.BuildRailHeader();
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(AppShell.OnShellNavigated);
+            this.Navigated += AppShell.OnShellNavigated;
             this.sessionProbe = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<Valrorio.App.Services.ProbeService>(services);
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.OnNavigated);
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.OnTabChangedTone);
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.SendTabOnNavigated);
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.ShowNavigationInDemoLabel);
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.RefreshFlyoutOnNavigated);
+            this.Navigated += this.OnNavigated;
+            this.Navigated += this.OnTabChangedTone;
+            this.Navigated += this.SendTabOnNavigated;
+            this.Navigated += this.ShowNavigationInDemoLabel;
+            this.Navigated += this.RefreshFlyoutOnNavigated;
             if (this.sessionProbe != null) {
                 // The probe service is optional. Without it, the UI tab is not synced from the
                 // probe.
-                this.sessionProbe.UiTabChanged += new System.EventHandler(this.SyncUiTabFromProbe);
+                this.sessionProbe.UiTabChanged += this.SyncUiTabFromProbe;
             }
             if (App.PintasKeDiagram) {
                 // Delayed so that the shell has finished its initial navigation before it jumps to
@@ -194,14 +194,14 @@ namespace Valrorio.Lite.App
             verticalStackLayout.Padding = new Microsoft.Maui.Thickness(0d, 0d, 0d, 10d);
             Microsoft.Maui.Controls.VerticalStackLayout selectors = new Microsoft.Maui.Controls.VerticalStackLayout();
             selectors.Spacing = 0d;
-            selectors.Add(this.BuildSelectorRow("BRAND", out this.brandLabel, out this.brandCheck, new System.EventHandler(this.PickBrandAsync)));
+            selectors.Add(this.BuildSelectorRow("BRAND", out this.brandLabel, out this.brandCheck, this.PickBrandAsync));
             Microsoft.Maui.Controls.BoxView firstDivider = new Microsoft.Maui.Controls.BoxView();
             firstDivider.HeightRequest = 1d;
             firstDivider.Color = Theme.Current.Divider;
             selectors.Add(firstDivider);
-            this.seriesRow = this.BuildSelectorRow("SERIES", out this.seriesLabel, out this.seriesCheck, new System.EventHandler(this.PickSeriesAsync));
+            this.seriesRow = this.BuildSelectorRow("SERIES", out this.seriesLabel, out this.seriesCheck, this.PickSeriesAsync);
             selectors.Add(this.seriesRow);
-            selectors.Add(this.BuildSelectorRow("TYPE", out this.typeLabel, out this.typeCheck, new System.EventHandler(this.PickTypeAsync)));
+            selectors.Add(this.BuildSelectorRow("TYPE", out this.typeLabel, out this.typeCheck, this.PickTypeAsync));
             Microsoft.Maui.Controls.BoxView secondDivider = new Microsoft.Maui.Controls.BoxView();
             secondDivider.HeightRequest = 1d;
             secondDivider.Color = Theme.Current.Divider;
@@ -470,7 +470,7 @@ namespace Valrorio.Lite.App
                     // and label rather than the loop's last values.
                     menuItem.Argument = AppShell.SectionLabels[i];
                     Microsoft.Maui.Controls.TapGestureRecognizer item = new Microsoft.Maui.Controls.TapGestureRecognizer();
-                    item.Tapped += new System.EventHandler<Microsoft.Maui.Controls.TappedEventArgs>(menuItem.OpenRoute);
+                    item.Tapped += menuItem.OpenRoute;
                     sectionBorder.GestureRecognizers.Add(item);
                 }
                 verticalStackLayout.Add(sectionBorder);
@@ -501,7 +501,7 @@ namespace Valrorio.Lite.App
             };
             menuBorder.Content = menuLabel;
             Microsoft.Maui.Controls.TapGestureRecognizer item2 = new Microsoft.Maui.Controls.TapGestureRecognizer();
-            item2.Tapped += new System.EventHandler<Microsoft.Maui.Controls.TappedEventArgs>(AppShell.ClickHandlerCache.Instance.GoBackToChoices);
+            item2.Tapped += AppShell.ClickHandlerCache.Instance.GoBackToChoices;
             menuBorder.GestureRecognizers.Add(item2);
             verticalStackLayout.Add(menuBorder);
             Microsoft.Maui.Controls.Grid layoutGrid = new Microsoft.Maui.Controls.Grid();
@@ -530,7 +530,7 @@ namespace Valrorio.Lite.App
             toggleBorder.BackgroundColor = Theme.Current.Surface;
             toggleBorder.Content = label;
             Microsoft.Maui.Controls.TapGestureRecognizer item3 = new Microsoft.Maui.Controls.TapGestureRecognizer();
-            item3.Tapped += new System.EventHandler<Microsoft.Maui.Controls.TappedEventArgs>(AppShell.ClickHandlerCache.Instance.ToggleRelVisibility);
+            item3.Tapped += AppShell.ClickHandlerCache.Instance.ToggleRelVisibility;
             toggleBorder.GestureRecognizers.Add(item3);
             Microsoft.Maui.Controls.Grid railGrid = new Microsoft.Maui.Controls.Grid();
             railGrid.BackgroundColor = Theme.Current.Surface;
