@@ -469,9 +469,9 @@ namespace Valrorio.Lite.App
                     // Each tile gets its own MenuItemState, so every handler keeps its own route
                     // and label rather than the loop's last values.
                     menuItem.Argument = AppShell.SectionLabels[i];
-                    Microsoft.Maui.Controls.TapGestureRecognizer item = new Microsoft.Maui.Controls.TapGestureRecognizer();
-                    item.Tapped += menuItem.OpenRoute;
-                    sectionBorder.GestureRecognizers.Add(item);
+                    Microsoft.Maui.Controls.TapGestureRecognizer sectionTap = new Microsoft.Maui.Controls.TapGestureRecognizer();
+                    sectionTap.Tapped += menuItem.OpenRoute;
+                    sectionBorder.GestureRecognizers.Add(sectionTap);
                 }
                 verticalStackLayout.Add(sectionBorder);
             }
@@ -500,9 +500,9 @@ namespace Valrorio.Lite.App
                 CornerRadius = new Microsoft.Maui.CornerRadius(4.0)
             };
             menuBorder.Content = menuLabel;
-            Microsoft.Maui.Controls.TapGestureRecognizer item2 = new Microsoft.Maui.Controls.TapGestureRecognizer();
-            item2.Tapped += AppShell.ClickHandlerCache.Instance.GoBackToChoices;
-            menuBorder.GestureRecognizers.Add(item2);
+            Microsoft.Maui.Controls.TapGestureRecognizer menuTap = new Microsoft.Maui.Controls.TapGestureRecognizer();
+            menuTap.Tapped += AppShell.ClickHandlerCache.Instance.GoBackToChoices;
+            menuBorder.GestureRecognizers.Add(menuTap);
             verticalStackLayout.Add(menuBorder);
             Microsoft.Maui.Controls.Grid layoutGrid = new Microsoft.Maui.Controls.Grid();
             layoutGrid.ColumnSpacing = 1d;
@@ -529,9 +529,9 @@ namespace Valrorio.Lite.App
             toggleBorder.StrokeThickness = 0d;
             toggleBorder.BackgroundColor = Theme.Current.Surface;
             toggleBorder.Content = label;
-            Microsoft.Maui.Controls.TapGestureRecognizer item3 = new Microsoft.Maui.Controls.TapGestureRecognizer();
-            item3.Tapped += AppShell.ClickHandlerCache.Instance.ToggleRelVisibility;
-            toggleBorder.GestureRecognizers.Add(item3);
+            Microsoft.Maui.Controls.TapGestureRecognizer toggleTap = new Microsoft.Maui.Controls.TapGestureRecognizer();
+            toggleTap.Tapped += AppShell.ClickHandlerCache.Instance.ToggleRelVisibility;
+            toggleBorder.GestureRecognizers.Add(toggleTap);
             Microsoft.Maui.Controls.Grid railGrid = new Microsoft.Maui.Controls.Grid();
             railGrid.BackgroundColor = Theme.Current.Surface;
             railGrid.RowDefinitions.Add(new Microsoft.Maui.Controls.RowDefinition
