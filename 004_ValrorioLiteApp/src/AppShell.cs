@@ -414,7 +414,7 @@ namespace Valrorio.Lite.App
         /// Wraps a content page in a two-column grid: a 100-wide section rail on the left and the
         /// page's own content on the right. Pages that are not ContentPage are left untouched.
         /// </summary>
-        private void AddPageToShell(Microsoft.Maui.Controls.Page page, string s) {
+        private void AddPageToShell(Microsoft.Maui.Controls.Page page, string route) {
             Microsoft.Maui.Controls.ContentPage contentPage = page as Microsoft.Maui.Controls.ContentPage;
             if (contentPage == null) {
                 return;
@@ -428,8 +428,8 @@ namespace Valrorio.Lite.App
             // A page with no content gets a placeholder view instead. For "scope", that
             // placeholder is also kept in a static field.
             if (view == null) {
-                view = CreateUnavailableView(s);
-                if (string.Equals(s, "scope", System.StringComparison.Ordinal)) {
+                view = CreateUnavailableView(route);
+                if (string.Equals(route, "scope", System.StringComparison.Ordinal)) {
                     AppShell.currentView = view;
                 }
             }
@@ -443,7 +443,7 @@ namespace Valrorio.Lite.App
                 menuItem.Route = AppShell.SectionKeys[i];
                 // The section that matches this page is drawn highlighted and gets no tap handler,
                 // so tapping the current section does nothing.
-                bool isCurrent = string.Equals(menuItem.Route, s, System.StringComparison.Ordinal);
+                bool isCurrent = string.Equals(menuItem.Route, route, System.StringComparison.Ordinal);
                 Microsoft.Maui.Controls.Border sectionBorder = new Microsoft.Maui.Controls.Border();
                 sectionBorder.HeightRequest = 34d;
                 sectionBorder.Padding = new Microsoft.Maui.Thickness(0d);
@@ -507,8 +507,8 @@ namespace Valrorio.Lite.App
             Microsoft.Maui.Controls.Grid layoutGrid = new Microsoft.Maui.Controls.Grid();
             layoutGrid.ColumnSpacing = 1d;
             layoutGrid.BackgroundColor = Theme.Current.SurfaceStroke;
-            Microsoft.Maui.Controls.ColumnDefinition v = new Microsoft.Maui.Controls.ColumnDefinition(new Microsoft.Maui.GridLength(100d));
-            layoutGrid.ColumnDefinitions.Add(v);
+            Microsoft.Maui.Controls.ColumnDefinition railColumn = new Microsoft.Maui.Controls.ColumnDefinition(new Microsoft.Maui.GridLength(100d));
+            layoutGrid.ColumnDefinitions.Add(railColumn);
             layoutGrid.ColumnDefinitions.Add(new Microsoft.Maui.Controls.ColumnDefinition(Microsoft.Maui.GridLength.Star));
             Microsoft.Maui.Controls.ScrollView railScroll = new Microsoft.Maui.Controls.ScrollView();
             railScroll.Content = verticalStackLayout;
@@ -552,12 +552,12 @@ namespace Valrorio.Lite.App
             AppShell.RailRows.Add(new object[]
             {
                 railGrid,
-                v,
+                railColumn,
                 layoutGrid,
                 railScroll,
                 label
             });
-            if (string.Equals(s, "scope", System.StringComparison.Ordinal)) {
+            if (string.Equals(route, "scope", System.StringComparison.Ordinal)) {
                 AppShell.currentGrid = layoutGrid;
             }
             // Runs after the row is recorded, so the new page takes the current rail layout at
