@@ -133,9 +133,9 @@ public static class DataAssets
                 // Set even when some copies failed, so files already present remain usable.
                 FolderData = dest;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                Keluhan = "The database seed could not be prepared: " + ex2.GetType().Name + ": " + ex2.Message;
+                Keluhan = "The database seed could not be prepared: " + ex.GetType().Name + ": " + ex.Message;
             }
         }
         finally
@@ -186,9 +186,9 @@ public static class DataAssets
             File.Move(temp, target);
             return "";
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            return nama + " could not be written: " + ex2.GetType().Name + ": " + ex2.Message;
+            return nama + " could not be written: " + ex.GetType().Name + ": " + ex.Message;
         }
     }
 
