@@ -89,8 +89,7 @@ public partial class AppShell : Shell
 
     void SwapContentView(object sender, TappedEventArgs e)
     {
-        // The cast to object makes this a plain reference null check.
-        if ((object)ContentHost == null) return;
+        if (ContentHost == null) return;
         ContentHost.Content = BuildRadialView();
     }
 
