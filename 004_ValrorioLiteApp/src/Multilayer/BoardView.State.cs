@@ -164,7 +164,7 @@ public sealed partial class BoardView : ContentView
     SKRect? pressBounds, CachedBoardBounds, CachedFullBounds;
     HashSet<int> hiddenEdgeLoops = new();
     Dictionary<int, int> layerIndexMap = new();
-    int lastLayerA = int.MinValue, lastLayerB = int.MinValue, lastLayerC = int.MinValue;
+    int firstCopperLayer = int.MinValue, lastCopperLayer = int.MinValue, shieldLayerId = int.MinValue;
     (List<Pad>, bool, bool, SideFilter, List<BoardRegion>?) cachedScene;
     List<Pad> visiblePadList = new();
     (BodyOutline, float)[] nodeRefs = Array.Empty<(BodyOutline, float)>();
@@ -262,7 +262,7 @@ public sealed partial class BoardView : ContentView
     /// <summary>Warna lapisan: lapisan perisai abu-abu, lapisan tembaga dari palet menurut urutannya.</summary>
     private SKColor ApplyRenderMode(int layer, int index)
     {
-        if (layer == lastLayerC) return lightGreyColor;
+        if (layer == shieldLayerId) return lightGreyColor;
         return LayerPalette[((index % LayerPalette.Length) + LayerPalette.Length) % LayerPalette.Length];
     }
 

@@ -463,9 +463,9 @@ namespace Valrorio.Lite.App.Multilayer;
                 .ToDictionary(pair => pair.layer, pair => pair.index);
             List<int> copper = board.CopperLayers;
             // First and last copper layer; an empty list gives int.MinValue for both.
-            lastLayerA = copper.Count > 0 ? copper[0] : int.MinValue;
-            lastLayerB = copper.Count > 0 ? copper[copper.Count - 1] : int.MinValue;
-            lastLayerC = board.ShieldLayer ?? int.MinValue;
+            firstCopperLayer = copper.Count > 0 ? copper[0] : int.MinValue;
+            lastCopperLayer = copper.Count > 0 ? copper[copper.Count - 1] : int.MinValue;
+            shieldLayerId = board.ShieldLayer ?? int.MinValue;
             // The fit is deferred to the next RenderFrame, where the view size is known; PanLocked
             // keeps refitting on resizes.
             dragActive = true;
