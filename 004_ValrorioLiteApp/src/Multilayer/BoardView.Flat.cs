@@ -77,9 +77,9 @@ public sealed partial class BoardView : ContentView
 
     private SKRect GetBoardBounds()
     {
-        // After the first call the bounds come from pressBounds, and the board geometry is not
+        // After the first call the bounds come from flatBoardBounds, and the board geometry is not
         // read again here.
-        if (pressBounds is { } cached)
+        if (flatBoardBounds is { } cached)
             return cached;
 
         var board = Board;
@@ -111,7 +111,7 @@ public sealed partial class BoardView : ContentView
         var bounds = minX > maxX
             ? new SKRect(-10f, -10f, 10f, 10f)
             : new SKRect(minX - 5f, minY - 5f, maxX + 5f, maxY + 5f);
-        pressBounds = bounds;
+        flatBoardBounds = bounds;
         return bounds;
     }
 
@@ -600,8 +600,8 @@ public sealed partial class BoardView : ContentView
         switch (e.ActionType)
         {
             case SKTouchAction.Pressed:
-                pointCache[e.Id] = e.Location;
-                if (pointCache.Count == 2)
+                activeTouches[e.Id] = e.Location;
+                if (activeTouches.Count == 2)
                 {
                     BeginPinchZoom();
                     return true;
@@ -611,10 +611,10 @@ public sealed partial class BoardView : ContentView
                 return pointerDown;
 
             case SKTouchAction.Moved:
-                if (!pointCache.ContainsKey(e.Id))
+                if (!activeTouches.ContainsKey(e.Id))
                     return pointerDown;
-                pointCache[e.Id] = e.Location;
-                if (pointerDown && pointCache.Count >= 2)
+                activeTouches[e.Id] = e.Location;
+                if (pointerDown && activeTouches.Count >= 2)
                 {
                     UpdatePinchZoom();
                     return true;
@@ -623,12 +623,12 @@ public sealed partial class BoardView : ContentView
 
             case SKTouchAction.Released:
             case SKTouchAction.Cancelled:
-                pointCache.Remove(e.Id);
+                activeTouches.Remove(e.Id);
                 if (!pointerDown)
                     return false;
                 // Lifting either finger of a pair ends the gesture. A third finger being lifted
                 // keeps it going while two remain.
-                if (pointCache.Count < 2)
+                if (activeTouches.Count < 2)
                 {
                     pointerDown = false;
                     TouchStartPoint = null;
@@ -646,7 +646,7 @@ public sealed partial class BoardView : ContentView
     {
         // Takes the first two entries in the dictionary's enumeration order. Callers reach this
         // only when at least two touches are stored, so both MoveNext calls find a point.
-        using var points = pointCache.Values.GetEnumerator();
+        using var points = activeTouches.Values.GetEnumerator();
         points.MoveNext();
         var first = points.Current;
         points.MoveNext();

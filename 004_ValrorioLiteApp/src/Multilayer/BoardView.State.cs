@@ -144,7 +144,7 @@ public sealed partial class BoardView : ContentView
     SKCanvasView? canvasView;
     SKSurface? surface;
     bool gpuActive, gpuProbed;
-    int frameCounter;
+    int watchdogGeneration;
     object? renderLock;
     bool surfaceDirty;
     SKImage? cachedImage, boardImage, layerImage;
@@ -161,7 +161,7 @@ public sealed partial class BoardView : ContentView
     Dictionary<Component, BoardRegion>? componentTargets;
     List<ComponentItem>? componentLayouts;
     HashSet<Pad> pickablePads = new();
-    SKRect? pressBounds, CachedBoardBounds, CachedFullBounds;
+    SKRect? flatBoardBounds, CachedBoardBounds, CachedFullBounds;
     HashSet<int> hiddenEdgeLoops = new();
     Dictionary<int, int> layerIndexMap = new();
     int firstCopperLayer = int.MinValue, lastCopperLayer = int.MinValue, shieldLayerId = int.MinValue;
@@ -214,7 +214,7 @@ public sealed partial class BoardView : ContentView
     SKPoint? TouchStartPoint, lastTouch;
     SKPoint PanOrigin, anchorPoint, dragStartPoint, dragLastPoint;
     bool DragStarted, pointerDown, sceneDirty, sceneReady;
-    readonly Dictionary<long, SKPoint> pointCache = new();
+    readonly Dictionary<long, SKPoint> activeTouches = new();
     float pinchStartDistance, pinchStartAngle, pinchStartScale, pinchStartYaw, rotationYaw, rotationPitch;
     (float, float) pivotOffset;
     long lastFrameTicks, pressTicks;

@@ -364,7 +364,7 @@ public sealed partial class BoardView : ContentView
         {
             // Stops retrying once another frame has arrived since this retry was scheduled, once
             // the GL view is gone, or once the GPU has delivered a frame.
-            if (ExpectedGeneration != Owner.frameCounter || Owner.glView is null || Owner.gpuActive) return false;
+            if (ExpectedGeneration != Owner.watchdogGeneration || Owner.glView is null || Owner.gpuActive) return false;
             if (!Owner.IsLoaded) return false;
             // While the view is hidden or has no width, no frame can be expected, so the retry
             // stays scheduled without spending an attempt.

@@ -147,9 +147,9 @@ namespace Valrorio.Lite.App.Multilayer;
         {
             var retry = new FrameRetry();
             retry.Owner = this;
-            // Each arming takes a new generation from frameCounter, tying the check to this
+            // Each arming takes a new generation from watchdogGeneration, tying the check to this
             // canvas.
-            retry.ExpectedGeneration = ++frameCounter;
+            retry.ExpectedGeneration = ++watchdogGeneration;
             retry.RetryCount = 0;
             Microsoft.Maui.Dispatching.DispatcherExtensions.StartTimer(Dispatcher, TimeSpan.FromSeconds(1), retry.TryRequestFrame);
         }
@@ -452,7 +452,7 @@ namespace Valrorio.Lite.App.Multilayer;
             netGeometryCache.Clear();
             renderLock = null;
             CachedFullBounds = null;
-            pressBounds = null;
+            flatBoardBounds = null;
             pickablePads = new HashSet<Pad>();
             CachedBoardBounds = null;
             hiddenEdgeLoops = board.Folds.Select(f => f.Loop).ToHashSet();
