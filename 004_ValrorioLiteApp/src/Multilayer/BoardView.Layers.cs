@@ -559,17 +559,17 @@ public sealed partial class BoardView : ContentView
         return true;
     }
 
-    private bool RequestRedraw()
+    private bool ComposeSnapshotWhenIdle()
     {
         if (Is3DActive || Board == null)
         {
-            hasPending = false;
+            snapshotPending = false;
             return false;
         }
         // While moving or within 150 ms of the last animation tick the redraw stays pending and
         // the timer continues.
         if (Moving || animationStopwatch.ElapsedMilliseconds < 150) return true;
-        hasPending = false;
+        snapshotPending = false;
         if (layerImage == null && IsEffectivelyVisible()) ComposeSnapshot();
         return false;
     }

@@ -148,7 +148,7 @@ public sealed partial class BoardView : ContentView
     object? renderLock;
     bool surfaceDirty;
     SKImage? cachedImage, boardImage, layerImage;
-    bool needsRedraw, animating, hasPending, interactionActive;
+    bool needsRedraw, animating, snapshotPending, interactionActive;
     readonly Stopwatch animationStopwatch = Stopwatch.StartNew();
     float animationProgress;
     double frameBudget;

@@ -256,10 +256,10 @@ namespace Valrorio.Lite.App.Multilayer;
             // already pending.
             DisableSnapshot();
             // At most one pending timer; further calls only drop the image.
-            if (hasPending)
+            if (snapshotPending)
                 return;
-            hasPending = true;
-            Microsoft.Maui.Dispatching.DispatcherExtensions.StartTimer(Dispatcher, TimeSpan.FromMilliseconds(100), RequestRedraw);
+            snapshotPending = true;
+            Microsoft.Maui.Dispatching.DispatcherExtensions.StartTimer(Dispatcher, TimeSpan.FromMilliseconds(100), ComposeSnapshotWhenIdle);
         }
 
         /// <summary>
