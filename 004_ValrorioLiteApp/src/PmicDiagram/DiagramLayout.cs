@@ -539,7 +539,7 @@ namespace PmicDiagram
 
     private Dictionary<ValueTuple<string, string>, List<int>> CollectPinSides(Dictionary<string, int> blockIndexes)
     {
-      Dictionary<ValueTuple<string, string>, List<int>> dictionary = new Dictionary<ValueTuple<string, string>, List<int>>();
+      Dictionary<ValueTuple<string, string>, List<int>> sidesByPin = new Dictionary<ValueTuple<string, string>, List<int>>();
 
       foreach (Connection conn in Connections)
       {
@@ -550,21 +550,21 @@ namespace PmicDiagram
           // Each connection records opposite sides at its two ends. Same-column and unplaced
           // connections are ignored.
           int side = ((toCol > fromCol) ? 1 : (-1));
-          List<int>? list;
-          if (!dictionary.TryGetValue(new ValueTuple<string, string>(conn.FromBlock!, conn.FromPin!), out list))
+          List<int>? fromSides;
+          if (!sidesByPin.TryGetValue(new ValueTuple<string, string>(conn.FromBlock!, conn.FromPin!), out fromSides))
           {
-            dictionary[new ValueTuple<string, string>(conn.FromBlock!, conn.FromPin!)] = (list = new List<int>());
+            sidesByPin[new ValueTuple<string, string>(conn.FromBlock!, conn.FromPin!)] = (fromSides = new List<int>());
           }
-          list.Add(side);
-          List<int>? list2;
-          if (!dictionary.TryGetValue(new ValueTuple<string, string>(conn.ToBlock!, conn.ToPin!), out list2))
+          fromSides.Add(side);
+          List<int>? toSides;
+          if (!sidesByPin.TryGetValue(new ValueTuple<string, string>(conn.ToBlock!, conn.ToPin!), out toSides))
           {
-            dictionary[new ValueTuple<string, string>(conn.ToBlock!, conn.ToPin!)] = (list2 = new List<int>());
+            sidesByPin[new ValueTuple<string, string>(conn.ToBlock!, conn.ToPin!)] = (toSides = new List<int>());
           }
-          list2.Add(-side);
+          toSides.Add(-side);
         }
       }
-      return dictionary;
+      return sidesByPin;
     }
   }
 }
