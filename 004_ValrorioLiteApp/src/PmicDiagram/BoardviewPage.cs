@@ -715,13 +715,13 @@ addEventListener('resize',function(){terap();});
         }
 
         // blok fungsi di dalam IC, gaya gambar datasheet; satu blok per badan dan baris
-        var serpih2 = new HashSet<string>(StringComparer.Ordinal);
+        var serpihTergambar = new HashSet<string>(StringComparer.Ordinal);
         void digambarSerpih(string bus, int yy, PetaBoot.Stasiun stasiun, bool sisiSumber)
         {
             if (bus == null || !entitas.ContainsKey(bus) || !Blok(entitas[bus].Kolom)) return;
             // At most one block per entity and y, so two rows sharing a y on the same entity do
             // not stack blocks.
-            if (!serpih2.Add(bus + "|" + yy.ToString(CultureInfo.InvariantCulture))) return;
+            if (!serpihTergambar.Add(bus + "|" + yy.ToString(CultureInfo.InvariantCulture))) return;
             // Blocks are inset by SisiBlok on both sides, leaving the box edges free for pin
             // labels; in a 330-wide column a block is 118 wide.
             int kolX = X(bus), kolW = W(bus) - 2 * SisiBlok;
