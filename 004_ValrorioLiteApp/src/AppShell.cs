@@ -10,17 +10,17 @@ namespace Valrorio.Lite.App
         private readonly System.Collections.Generic.List<Valrorio.Lite.App.Controls.CincinJeda> indicators = new System.Collections.Generic.List<Valrorio.Lite.App.Controls.CincinJeda>();
         private readonly System.Collections.Generic.List<Microsoft.Maui.Controls.View> pageViews = new System.Collections.Generic.List<Microsoft.Maui.Controls.View>();
         private readonly System.Collections.Generic.List<Microsoft.Maui.Controls.BoxView> boxViews = new System.Collections.Generic.List<Microsoft.Maui.Controls.BoxView>();
-        private readonly System.Collections.Generic.List<object[]> pendingItems = new System.Collections.Generic.List<object[]>();
+        private readonly System.Collections.Generic.List<object[]> workModeTiles = new System.Collections.Generic.List<object[]>();
         private readonly System.Collections.Generic.List<object[]> itemBindings = new System.Collections.Generic.List<object[]>();
         private readonly System.Collections.Generic.HashSet<string> addedRoutes = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
         private readonly System.Collections.Generic.HashSet<Microsoft.Maui.Controls.Page> navigatedPages = new System.Collections.Generic.HashSet<Microsoft.Maui.Controls.Page>();
         private readonly System.Collections.Generic.HashSet<Microsoft.Maui.Controls.Page> addedPages = new System.Collections.Generic.HashSet<Microsoft.Maui.Controls.Page>();
-        private readonly System.Collections.Generic.List<object[]> gridRows = new System.Collections.Generic.List<object[]>();
+        private readonly System.Collections.Generic.List<object[]> usbIndicatorRows = new System.Collections.Generic.List<object[]>();
         private string accountLine = "";
         private double radialSize = 1d;
         private readonly System.Collections.Generic.List<object[]> faultMappingTiles = new System.Collections.Generic.List<object[]>();
-        private readonly System.Collections.Generic.List<object[]> actionItems = new System.Collections.Generic.List<object[]>();
-        private string lastRoute2 = "(none)";
+        private readonly System.Collections.Generic.List<object[]> instrumentTiles = new System.Collections.Generic.List<object[]>();
+        private string lastNavigatedLocation = "(none)";
         private bool railPinned = true;
         private readonly System.Collections.Generic.List<Microsoft.Maui.Controls.Button> buttons = new System.Collections.Generic.List<Microsoft.Maui.Controls.Button>();
         private readonly System.Collections.Generic.List<Microsoft.Maui.Controls.View> menuViews = new System.Collections.Generic.List<Microsoft.Maui.Controls.View>();
@@ -37,7 +37,7 @@ namespace Valrorio.Lite.App
             }
             this.services = services;
             this.FlyoutBehavior = Microsoft.Maui.FlyoutBehavior.Disabled;
-            this.FlyoutWidth = 350d;
+            this.FlyoutWidth = UiMode.RailWidth;
             this.FlyoutHeader = this.BuildFlyoutHeader();
             // Clears the inspector view's complaint whenever the board selection changes, if that
             // view exists.
@@ -45,24 +45,24 @@ namespace Valrorio.Lite.App
                 Valrorio.Lite.App.Views.PhoneInspectorView.Kini?.PasangKeluhan(null);
             };
             Valrorio.Lite.App.Analysis.PilihanKeluhan.Fault.Pasang(1);
-            Valrorio.Lite.App.Analysis.PilihanPapan.Kini.Berubah += new System.EventHandler(this.OnSelectionChanged);
-            Valrorio.Lite.App.Analysis.PilihanSolusi.Berubah += new System.EventHandler(this.OnSelectionChanged);
+            Valrorio.Lite.App.Analysis.PilihanPapan.Kini.Berubah += this.OnSelectionChanged;
+            Valrorio.Lite.App.Analysis.PilihanSolusi.Berubah += this.OnSelectionChanged;
             this.RefreshSelectorLabels();
             // Navigated handlers run in the order they are added. Both the window resize and the
             // other per-route handlers below depend on this sequence.
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.OnDemoBannerNavigated);
+            this.Navigated += this.OnDemoBannerNavigated;
             this.FlyoutFooter = this.BuildRailHeader();
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(AppShell.OnShellNavigated);
-            this.probeService2 = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<Valrorio.App.Services.ProbeService>(services);
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.OnNavigated);
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.OnTabChangedTone);
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.OnShellNavigated4);
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.OnShellNavigated3);
-            this.Navigated += new System.EventHandler<Microsoft.Maui.Controls.ShellNavigatedEventArgs>(this.OnShellNavigated2);
-            if (this.probeService2 != null) {
+            this.Navigated += AppShell.OnShellNavigated;
+            this.sessionProbe = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<Valrorio.App.Services.ProbeService>(services);
+            this.Navigated += this.OnNavigated;
+            this.Navigated += this.OnTabChangedTone;
+            this.Navigated += this.SendTabOnNavigated;
+            this.Navigated += this.ShowNavigationInDemoLabel;
+            this.Navigated += this.RefreshFlyoutOnNavigated;
+            if (this.sessionProbe != null) {
                 // The probe service is optional. Without it, the UI tab is not synced from the
                 // probe.
-                this.probeService2.UiTabChanged += new System.EventHandler(this.SyncUiTabFromProbe);
+                this.sessionProbe.UiTabChanged += this.SyncUiTabFromProbe;
             }
             if (App.PintasKeDiagram) {
                 // Delayed so that the shell has finished its initial navigation before it jumps to
@@ -72,7 +72,7 @@ namespace Valrorio.Lite.App
             try {
                 // Whether the rail is pinned is read from preferences and defaults to shown. A
                 // failed read also falls back to shown.
-                this.railPinned = Microsoft.Maui.Storage.Preferences.Default.Get("rel.tampil", true, (string)null);
+                this.railPinned = Microsoft.Maui.Storage.Preferences.Default.Get(ShowRailKey, true);
             }
             catch {
                 this.railPinned = true;
@@ -143,8 +143,8 @@ namespace Valrorio.Lite.App
                 return;
             }
             // Default size for screens not named below: 800 x 360.
-            int width = 800;
-            int height = 360;
+            int width = UiMode.WindowWidth;
+            int height = UiMode.WindowHeight;
             // Large screens get 1280 x 720. For example, "//troubleshoot" matches here, which sets
             // a 1280 x 720 minimum and content size and then maximizes the window.
             if (AppShell.ContainsIgnoreCase(route, "scope") || AppShell.ContainsIgnoreCase(route, "inspector")
@@ -154,8 +154,8 @@ namespace Valrorio.Lite.App
                 || AppShell.ContainsIgnoreCase(route, LayarSkema) || AppShell.ContainsIgnoreCase(route, "officialbook")
                 || AppShell.ContainsIgnoreCase(route, LayarDetail) || AppShell.ContainsIgnoreCase(route, "pinic")
                 || AppShell.ContainsIgnoreCase(route, "syaratboot") || AppShell.ContainsIgnoreCase(route, "troubleshoot")) {
-                width = 1280;
-                height = 720;
+                width = UiMode.ScopeWindowWidth;
+                height = UiMode.ScopeWindowHeight;
             }
             // This group only sets the content size and returns early, so it skips the minimum
             // size and the maximize. "inspector" and "bootstage" are also in the list above, so
@@ -182,7 +182,7 @@ namespace Valrorio.Lite.App
             Microsoft.Maui.Controls.VerticalStackLayout header = new Microsoft.Maui.Controls.VerticalStackLayout();
             header.Spacing = 0d;
             header.Add(this.BuildDemoBanner());
-            return (Microsoft.Maui.Controls.View)(object)header;
+            return header;
         }
         /// <summary>
         /// Builds the selector card inside a scroll view. The menu button sits in an Auto row under
@@ -194,30 +194,29 @@ namespace Valrorio.Lite.App
             verticalStackLayout.Padding = new Microsoft.Maui.Thickness(0d, 0d, 0d, 10d);
             Microsoft.Maui.Controls.VerticalStackLayout selectors = new Microsoft.Maui.Controls.VerticalStackLayout();
             selectors.Spacing = 0d;
-            selectors.Add(this.BuildSelectorRow("BRAND", out this.brandLabel, out this.brandCheck, new System.EventHandler(this.OnShellLoaded)));
+            selectors.Add(this.BuildSelectorRow("BRAND", out this.brandLabel, out this.brandCheck, this.PickBrandAsync));
             Microsoft.Maui.Controls.BoxView firstDivider = new Microsoft.Maui.Controls.BoxView();
             firstDivider.HeightRequest = 1d;
             firstDivider.Color = Theme.Current.Divider;
-            selectors.Add((Microsoft.Maui.IView)firstDivider);
-            this.contentView = this.BuildSelectorRow("SERIES", out this.detailLabel, out this.noteLabel, new System.EventHandler(this.OnSelectionChangedAsync));
-            selectors.Add(this.contentView);
-            selectors.Add(this.BuildSelectorRow("TYPE", out this.seriesLabel, out this.revisionLabel, new System.EventHandler(this.OnSettingsChangedAsync)));
+            selectors.Add(firstDivider);
+            this.seriesRow = this.BuildSelectorRow("SERIES", out this.seriesLabel, out this.seriesCheck, this.PickSeriesAsync);
+            selectors.Add(this.seriesRow);
+            selectors.Add(this.BuildSelectorRow("TYPE", out this.typeLabel, out this.typeCheck, this.PickTypeAsync));
             Microsoft.Maui.Controls.BoxView secondDivider = new Microsoft.Maui.Controls.BoxView();
             secondDivider.HeightRequest = 1d;
             secondDivider.Color = Theme.Current.Divider;
-            selectors.Add((Microsoft.Maui.IView)secondDivider);
+            selectors.Add(secondDivider);
             Microsoft.Maui.Controls.BoxView thirdDivider = new Microsoft.Maui.Controls.BoxView();
             thirdDivider.HeightRequest = 1d;
             thirdDivider.Color = Theme.Current.Divider;
-            selectors.Add((Microsoft.Maui.IView)thirdDivider);
-            selectors.Add((Microsoft.Maui.IView)this.BuildFaultMappingView());
+            selectors.Add(thirdDivider);
+            selectors.Add(this.BuildFaultMappingView());
             this.boardPanel = this.BuildWorkModePage();
             this.blockDiagramPanel = this.BuildInstrumentPage();
-            Microsoft.Maui.Controls.VerticalStackLayout verticalStackLayout2 = new Microsoft.Maui.Controls.VerticalStackLayout();
-            verticalStackLayout2.Spacing = 0d;
-            verticalStackLayout2.BackgroundColor = Theme.Current.Control;
-            verticalStackLayout2.Margin = new Microsoft.Maui.Thickness(10d, 0d, 10d, 8d);
-            Microsoft.Maui.Controls.VerticalStackLayout panels = verticalStackLayout2;
+            Microsoft.Maui.Controls.VerticalStackLayout panels = new Microsoft.Maui.Controls.VerticalStackLayout();
+            panels.Spacing = 0d;
+            panels.BackgroundColor = Theme.Current.Control;
+            panels.Margin = new Microsoft.Maui.Thickness(10d, 0d, 10d, 8d);
             panels.Add(this.boardPanel);
             panels.Add(this.blockDiagramPanel);
             // Runs after both panels have been added to the layout, so their initial visibility
@@ -230,20 +229,20 @@ namespace Valrorio.Lite.App
             // The detail section starts hidden. It is kept in a static field so it can be shown or
             // filled from outside this method.
             AppShell.detailSection = detail;
-            panels.Add((Microsoft.Maui.IView)detail);
-            selectors.Add((Microsoft.Maui.IView)panels);
+            panels.Add(detail);
+            selectors.Add(panels);
             Microsoft.Maui.Controls.Border card = new Microsoft.Maui.Controls.Border();
-            card.Stroke = (Microsoft.Maui.Controls.Brush)Theme.Current.SurfaceStroke;
+            card.Stroke = Theme.Current.SurfaceStroke;
             card.StrokeThickness = 1d;
             card.BackgroundColor = Theme.Current.Surface;
             card.Padding = new Microsoft.Maui.Thickness(0d);
             card.Margin = new Microsoft.Maui.Thickness(6d, 10d, 6d, 0d);
-            card.StrokeShape = (Microsoft.Maui.Graphics.IShape)new Microsoft.Maui.Controls.Shapes.RoundRectangle
+            card.StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle
             {
                 CornerRadius = new Microsoft.Maui.CornerRadius(6.0)
             };
-            card.Content = (Microsoft.Maui.Controls.View)selectors;
-            verticalStackLayout.Add((Microsoft.Maui.IView)card);
+            card.Content = selectors;
+            verticalStackLayout.Add(card);
             Microsoft.Maui.Controls.ScrollView scrollView = new Microsoft.Maui.Controls.ScrollView();
             scrollView.Content = verticalStackLayout;
             Microsoft.Maui.Controls.Grid grid = new Microsoft.Maui.Controls.Grid();
@@ -255,8 +254,8 @@ namespace Valrorio.Lite.App
             {
                 Height = Microsoft.Maui.GridLength.Auto
             });
-            grid.Add((Microsoft.Maui.IView)scrollView, 0, 0);
-            grid.Add((Microsoft.Maui.IView)this.CreateMenuButton(), 0, 1);
+            grid.Add(scrollView, 0, 0);
+            grid.Add(this.CreateMenuButton(), 0, 1);
             return grid;
         }
         private void RegisterFaultPages() {
@@ -273,20 +272,20 @@ namespace Valrorio.Lite.App
         private void RegisterSchematicsPage() {
             // This flag makes registration happen once, in the same way as the other Register
             // methods.
-            if (this.isClosing) {
+            if (this.schematicsPageRegistered) {
                 return;
             }
             this.RegisterPage(Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<Valrorio.Lite.App.Pages.PustakaSkemaPage>(this.services), "Schematics", "Schem\natics", "SCH", LayarSkema, CreateIcon("\uF3AD"), "Schematics — every board that has a schematic, including those without a boardview");
-            this.isClosing = true;
+            this.schematicsPageRegistered = true;
         }
         private void RegisterOfficialBookPage() {
             // One-shot guard. Unlike the others, this page is created directly rather than
             // resolved from the container.
-            if (this.isChecked) {
+            if (this.officialBookPageRegistered) {
                 return;
             }
             this.RegisterPage(new Valrorio.Lite.App.Pages.PustakaBukuPage(), "Official Book", "Official\nBook", "BOOK", "officialbook", CreateIcon("\uF8FE"), "Official Book — service manual & block diagram PDFs");
-            this.isChecked = true;
+            this.officialBookPageRegistered = true;
         }
         private void RegisterDetailHpPage() {
             if (this.detailHpPageRegistered) {
@@ -415,7 +414,7 @@ namespace Valrorio.Lite.App
         /// Wraps a content page in a two-column grid: a 100-wide section rail on the left and the
         /// page's own content on the right. Pages that are not ContentPage are left untouched.
         /// </summary>
-        private void AddPageToShell(Microsoft.Maui.Controls.Page page, string s) {
+        private void AddPageToShell(Microsoft.Maui.Controls.Page page, string route) {
             Microsoft.Maui.Controls.ContentPage contentPage = page as Microsoft.Maui.Controls.ContentPage;
             if (contentPage == null) {
                 return;
@@ -429,8 +428,8 @@ namespace Valrorio.Lite.App
             // A page with no content gets a placeholder view instead. For "scope", that
             // placeholder is also kept in a static field.
             if (view == null) {
-                view = CreateUnavailableView(s);
-                if (string.Equals(s, "scope", System.StringComparison.Ordinal)) {
+                view = CreateUnavailableView(route);
+                if (string.Equals(route, "scope", System.StringComparison.Ordinal)) {
                     AppShell.currentView = view;
                 }
             }
@@ -440,18 +439,18 @@ namespace Valrorio.Lite.App
             verticalStackLayout.BackgroundColor = Theme.Current.Surface;
             verticalStackLayout.WidthRequest = 100d;
             for (int i = 0; i < AppShell.SectionKeys.Length; i++) {
-                AppShell.MenuItemState local = new AppShell.MenuItemState();
-                local.Route = AppShell.SectionKeys[i];
+                AppShell.MenuItemState menuItem = new AppShell.MenuItemState();
+                menuItem.Route = AppShell.SectionKeys[i];
                 // The section that matches this page is drawn highlighted and gets no tap handler,
                 // so tapping the current section does nothing.
-                bool flag = string.Equals(local.Route, s, System.StringComparison.Ordinal);
+                bool isCurrent = string.Equals(menuItem.Route, route, System.StringComparison.Ordinal);
                 Microsoft.Maui.Controls.Border sectionBorder = new Microsoft.Maui.Controls.Border();
                 sectionBorder.HeightRequest = 34d;
                 sectionBorder.Padding = new Microsoft.Maui.Thickness(0d);
                 sectionBorder.StrokeThickness = 1d;
-                sectionBorder.Stroke = (Microsoft.Maui.Controls.Brush)(flag ? Theme.Current.AccentStroke : Theme.Current.SurfaceStroke);
-                sectionBorder.BackgroundColor = flag ? Theme.Current.Selected : Theme.Current.ControlQuiet;
-                sectionBorder.StrokeShape = (Microsoft.Maui.Graphics.IShape)new Microsoft.Maui.Controls.Shapes.RoundRectangle
+                sectionBorder.Stroke = isCurrent ? Theme.Current.AccentStroke : Theme.Current.SurfaceStroke;
+                sectionBorder.BackgroundColor = isCurrent ? Theme.Current.Selected : Theme.Current.ControlQuiet;
+                sectionBorder.StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle
                 {
                     CornerRadius = new Microsoft.Maui.CornerRadius(4.0)
                 };
@@ -464,25 +463,24 @@ namespace Valrorio.Lite.App
                     LineBreakMode = Microsoft.Maui.LineBreakMode.NoWrap,
                     HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center,
                     VerticalTextAlignment = Microsoft.Maui.TextAlignment.Center,
-                    TextColor = (flag ? Theme.Current.Accent : Theme.Current.TextGhost)
+                    TextColor = (isCurrent ? Theme.Current.Accent : Theme.Current.TextGhost)
                 };
-                Microsoft.Maui.Controls.Border border = sectionBorder;
-                if (!flag) {
+                if (!isCurrent) {
                     // Each tile gets its own MenuItemState, so every handler keeps its own route
                     // and label rather than the loop's last values.
-                    local.Argument = AppShell.SectionLabels[i];
-                    Microsoft.Maui.Controls.TapGestureRecognizer item = new Microsoft.Maui.Controls.TapGestureRecognizer();
-                    item.Tapped += new System.EventHandler<Microsoft.Maui.Controls.TappedEventArgs>(local.OpenRoute);
-                    border.GestureRecognizers.Add((Microsoft.Maui.Controls.IGestureRecognizer)item);
+                    menuItem.Argument = AppShell.SectionLabels[i];
+                    Microsoft.Maui.Controls.TapGestureRecognizer sectionTap = new Microsoft.Maui.Controls.TapGestureRecognizer();
+                    sectionTap.Tapped += menuItem.OpenRoute;
+                    sectionBorder.GestureRecognizers.Add(sectionTap);
                 }
-                verticalStackLayout.Add((Microsoft.Maui.IView)border);
+                verticalStackLayout.Add(sectionBorder);
             }
-            verticalStackLayout.Add((Microsoft.Maui.IView)CreateDivider());
-            verticalStackLayout.Add((Microsoft.Maui.IView)BuildToggle("SHORT\nKILLER", false, (System.Action)null));
-            verticalStackLayout.Add((Microsoft.Maui.IView)BuildToggle("RFFE", false, (System.Action)null));
-            verticalStackLayout.Add((Microsoft.Maui.IView)BuildToggle("I2C", false, (System.Action)null));
-            verticalStackLayout.Add((Microsoft.Maui.IView)CreateDivider());
-            verticalStackLayout.Add((Microsoft.Maui.IView)this.CreateUsbIndicator());
+            verticalStackLayout.Add(CreateDivider());
+            verticalStackLayout.Add(BuildToggle("SHORT\nKILLER", false, null));
+            verticalStackLayout.Add(BuildToggle("RFFE", false, null));
+            verticalStackLayout.Add(BuildToggle("I2C", false, null));
+            verticalStackLayout.Add(CreateDivider());
+            verticalStackLayout.Add(this.CreateUsbIndicator());
             Microsoft.Maui.Controls.Label menuLabel = new Microsoft.Maui.Controls.Label();
             menuLabel.Text = "◀\nMENU";
             menuLabel.FontSize = 9d;
@@ -491,54 +489,49 @@ namespace Valrorio.Lite.App
             menuLabel.HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center;
             menuLabel.VerticalTextAlignment = Microsoft.Maui.TextAlignment.Center;
             menuLabel.TextColor = Theme.Current.TextSecondary;
-            Microsoft.Maui.Controls.Label text = menuLabel;
             Microsoft.Maui.Controls.Border menuBorder = new Microsoft.Maui.Controls.Border();
             menuBorder.HeightRequest = 38d;
             menuBorder.Padding = new Microsoft.Maui.Thickness(0d);
             menuBorder.StrokeThickness = 1d;
-            menuBorder.Stroke = (Microsoft.Maui.Controls.Brush)Theme.Current.SurfaceStroke;
+            menuBorder.Stroke = Theme.Current.SurfaceStroke;
             menuBorder.BackgroundColor = Theme.Current.ControlQuiet;
-            menuBorder.StrokeShape = (Microsoft.Maui.Graphics.IShape)new Microsoft.Maui.Controls.Shapes.RoundRectangle
+            menuBorder.StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle
             {
                 CornerRadius = new Microsoft.Maui.CornerRadius(4.0)
             };
-            menuBorder.Content = (Microsoft.Maui.Controls.View)text;
-            Microsoft.Maui.Controls.Border border2 = menuBorder;
-            Microsoft.Maui.Controls.TapGestureRecognizer item2 = new Microsoft.Maui.Controls.TapGestureRecognizer();
-            item2.Tapped += new System.EventHandler<Microsoft.Maui.Controls.TappedEventArgs>(AppShell.ClickHandlerCache.Instance.GoBackToChoices);
-            border2.GestureRecognizers.Add((Microsoft.Maui.Controls.IGestureRecognizer)item2);
-            verticalStackLayout.Add((Microsoft.Maui.IView)border2);
+            menuBorder.Content = menuLabel;
+            Microsoft.Maui.Controls.TapGestureRecognizer menuTap = new Microsoft.Maui.Controls.TapGestureRecognizer();
+            menuTap.Tapped += AppShell.ClickHandlerCache.Instance.GoBackToChoices;
+            menuBorder.GestureRecognizers.Add(menuTap);
+            verticalStackLayout.Add(menuBorder);
             Microsoft.Maui.Controls.Grid layoutGrid = new Microsoft.Maui.Controls.Grid();
             layoutGrid.ColumnSpacing = 1d;
             layoutGrid.BackgroundColor = Theme.Current.SurfaceStroke;
-            Microsoft.Maui.Controls.ColumnDefinition v = new Microsoft.Maui.Controls.ColumnDefinition(new Microsoft.Maui.GridLength(100d));
-            layoutGrid.ColumnDefinitions.Add(v);
+            Microsoft.Maui.Controls.ColumnDefinition railColumn = new Microsoft.Maui.Controls.ColumnDefinition(new Microsoft.Maui.GridLength(100d));
+            layoutGrid.ColumnDefinitions.Add(railColumn);
             layoutGrid.ColumnDefinitions.Add(new Microsoft.Maui.Controls.ColumnDefinition(Microsoft.Maui.GridLength.Star));
             Microsoft.Maui.Controls.ScrollView railScroll = new Microsoft.Maui.Controls.ScrollView();
-            railScroll.Content = (Microsoft.Maui.Controls.View)verticalStackLayout;
+            railScroll.Content = verticalStackLayout;
             railScroll.Orientation = Microsoft.Maui.ScrollOrientation.Vertical;
             railScroll.VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill;
             railScroll.HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill;
             railScroll.BackgroundColor = Theme.Current.Surface;
-            Microsoft.Maui.Controls.ScrollView scrollView = railScroll;
             Microsoft.Maui.Controls.Label label = new Microsoft.Maui.Controls.Label();
-            // The arrow shows the rail state at build time, from the static isMenuOpen flag.
-            label.Text = (AppShell.isMenuOpen ? "▶" : "◀");
+            // The arrow shows the rail state at build time, from the static isRailCollapsed flag.
+            label.Text = (AppShell.isRailCollapsed ? "▶" : "◀");
             label.FontSize = 11d;
             label.HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center;
             label.VerticalTextAlignment = Microsoft.Maui.TextAlignment.Center;
             label.TextColor = Theme.Current.TextFaint;
-            Microsoft.Maui.Controls.Label label2 = label;
             Microsoft.Maui.Controls.Border toggleBorder = new Microsoft.Maui.Controls.Border();
             toggleBorder.HeightRequest = 20d;
             toggleBorder.Padding = new Microsoft.Maui.Thickness(0d);
             toggleBorder.StrokeThickness = 0d;
             toggleBorder.BackgroundColor = Theme.Current.Surface;
-            toggleBorder.Content = (Microsoft.Maui.Controls.View)label2;
-            Microsoft.Maui.Controls.Border border3 = toggleBorder;
-            Microsoft.Maui.Controls.TapGestureRecognizer item3 = new Microsoft.Maui.Controls.TapGestureRecognizer();
-            item3.Tapped += new System.EventHandler<Microsoft.Maui.Controls.TappedEventArgs>(AppShell.ClickHandlerCache.Instance.ToggleRelVisibility);
-            border3.GestureRecognizers.Add((Microsoft.Maui.Controls.IGestureRecognizer)item3);
+            toggleBorder.Content = label;
+            Microsoft.Maui.Controls.TapGestureRecognizer toggleTap = new Microsoft.Maui.Controls.TapGestureRecognizer();
+            toggleTap.Tapped += AppShell.ClickHandlerCache.Instance.ToggleRelVisibility;
+            toggleBorder.GestureRecognizers.Add(toggleTap);
             Microsoft.Maui.Controls.Grid railGrid = new Microsoft.Maui.Controls.Grid();
             railGrid.BackgroundColor = Theme.Current.Surface;
             railGrid.RowDefinitions.Add(new Microsoft.Maui.Controls.RowDefinition
@@ -549,29 +542,28 @@ namespace Valrorio.Lite.App
             {
                 Height = Microsoft.Maui.GridLength.Star
             });
-            Microsoft.Maui.Controls.Grid grid = railGrid;
-            grid.Add((Microsoft.Maui.IView)border3, 0, 0);
-            grid.Add((Microsoft.Maui.IView)scrollView, 0, 1);
-            layoutGrid.Add((Microsoft.Maui.IView)grid, 0, 0);
+            railGrid.Add(toggleBorder, 0, 0);
+            railGrid.Add(railScroll, 0, 1);
+            layoutGrid.Add(railGrid, 0, 0);
             layoutGrid.Add(view, 1, 0);
             // Records the rail grid, its column definition, the layout grid, the scroll view and
             // the arrow label, so later layout changes can reach every wrapped page. The column
             // definition is kept so its width can be changed afterwards.
-            AppShell.HistoryRows.Add(new object[]
+            AppShell.RailRows.Add(new object[]
             {
-                grid,
-                v,
+                railGrid,
+                railColumn,
                 layoutGrid,
-                scrollView,
-                label2
+                railScroll,
+                label
             });
-            if (string.Equals(s, "scope", System.StringComparison.Ordinal)) {
+            if (string.Equals(route, "scope", System.StringComparison.Ordinal)) {
                 AppShell.currentGrid = layoutGrid;
             }
             // Runs after the row is recorded, so the new page takes the current rail layout at
             // once.
             ApplySidebarLayout();
-            contentPage.Content = (Microsoft.Maui.Controls.View)layoutGrid;
+            contentPage.Content = layoutGrid;
             // The page is marked as wrapped only after its content has been replaced.
             this.addedPages.Add(page);
         }

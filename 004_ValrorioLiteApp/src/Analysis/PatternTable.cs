@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Valrorio.Lite.App.Analysis;
 
 /// <summary>
-/// The boot-trace library, scored by measurable predicates (plan.lite.md §2.4).
+/// The boot-trace library, scored by measurable predicates.
 ///
 /// Every pattern carries a WEIGHT per measurable; the score is the weighted
 /// fraction of the available conditions that matched.
@@ -40,7 +40,7 @@ public static class PatternTable
     /// </summary>
     public const string TableRunBoot = "RUN_BOOT";
 
-    /// <summary>The single extension point (code.final.md §3). A new pattern is one entry
+    /// <summary>The single extension point. A new pattern is one entry
     /// this method picks up and one row in the scenario manifest — no confirmation
     /// panels, no new queries.</summary>
     public static PatternResult Match(
@@ -70,7 +70,7 @@ public static class PatternTable
 
         // The two branches exclude each other. A file gets either plain P1 or the P1A/P1B/P1C
         // family, never both, so the two cannot compete in one ranking.
-        if (sig.Key != null && sig.Key.Usable)       // one list decides whether the pad rose — K2
+        if (sig.Key != null && sig.Key.Usable)       // one list decides whether the pad rose
         {
             Add(result, P1A(sig, w));     // nothing held the pad up
             Add(result, P1B(sig, w));     // the pad shows the instrument did not press
@@ -79,12 +79,12 @@ public static class PatternTable
         else
         {
             // Without a pad channel nothing measured whether the key was pressed, so
-            // P1 keeps its original shape (K16-class: no comparison is a plain miss —
+            // P1 keeps its original shape (no comparison is a plain miss —
             // "if the pad never rose, we don't know", not "the board is dead").
             Add(result, P1(sig, w));
         }
         Add(result, P2(sig, w));                 // shorted parts — not mode-dependent
-        Add(result, P3(sig, w, table));          // K14: was boot-only, so a battery recording matched nothing at all
+        Add(result, P3(sig, w, table));          // was boot-only, so a battery recording matched nothing at all
         Add(result, P11(sig, w));                // dead-short regulator — not mode-dependent
 
         // Under IDLE none of P4 to P8 is added at all. They are not shown as failing; they are
@@ -202,7 +202,7 @@ public static class PatternTable
         return h;
     }
 
-    /// <summary>THE @K2 LEVER as a pattern. The key sense is the one channel that
+    /// <summary>THE KEY-SENSE LEVER as a pattern. The key sense is the one channel that
     /// states what the instrument ASKED for — so a file whose finding is "the key
     /// press never reached the pad" carries its own maker on P1, and the retest list
     /// stops reading as a list of suspected parts (field report, 1.10.1).</summary>
@@ -238,7 +238,7 @@ public static class PatternTable
             : !k.PressReachedPad, Volts(k.RestVolts) + " at rest -> " + Volts(k.PressVolts) + " while held");
     }
 
-    /// <summary>Did the pad rise once the rail was connected (plan.upload.md §3.5)?</summary>
+    /// <summary>Did the pad rise once the rail was connected?</summary>
     private static void PadRosePredicate(PatternHit h, WaveSignature sig, double weight, bool rose)
     {
         var k = sig.Key;
@@ -259,8 +259,8 @@ public static class PatternTable
     }
 
     /// <summary>P1 with the pad's word in it: the rail is connected and everything
-    /// downstream of it is missing, INCLUDING the thing that holds the pad up (§3.5).
-    /// This is the tool's own tree — not a reading of the board's ROM (§1.5). The
+    /// downstream of it is missing, INCLUDING the thing that holds the pad up.
+    /// This is the tool's own tree — not a reading of the board's ROM. The
     /// pad is what separates it from P1, which says nothing about whether the
     /// always-on domain woke.</summary>
     private static PatternHit P1A(WaveSignature sig, PatternWeights w)
@@ -274,7 +274,7 @@ public static class PatternTable
         return h;
     }
 
-    /// <summary>"The instrument did not press" (plan.upload.md §5.5 finding 3). The
+    /// <summary>"The instrument did not press". The
     /// channels disagree about the hold, so the hold belongs to the instrument.
     /// The antecedent is live even when it is true of the instrument — a tool
     /// reading nothing is not a board reading nothing, and the finding that
@@ -328,7 +328,7 @@ public static class PatternTable
     }
 
     /// <summary>
-    /// Dead-short REGULATED rail (short on VDD_SYS) — plan.upload.md §2.4, Section C
+    /// Dead-short REGULATED rail (short on VDD_SYS) — Section C
     /// of Diagnose Power Issues on iPhone/iPad.
     ///
     /// This is the mirror of P2. P2 says the main RAIL sagged: the battery voltage
@@ -336,7 +336,7 @@ public static class PatternTable
     /// current-limits and short-protects, and the input rail holds. What the sensor
     /// sees instead is a burst and then nothing: "Over-current protection triggered",
     /// switching off in tens of milliseconds at roughly 4 A. That is what BootFail.csv
-    /// held before the bootability tests existed (K12).
+    /// held before the bootability tests existed.
     ///
     /// The signature is the short-protection shape — the same one MatchResult.Shape
     /// calls hard/shortbreath: a saturated spike whose median stays low — combined
@@ -394,7 +394,7 @@ public static class PatternTable
     /// expects no edge at all (BOOT_NO_INRUSH, IDLE) does not get a predicate it could
     /// not honestly pass — it gets a "not applicable" row, which still shows the reader
     /// the check existed. Under RUN_BOOT the edge is the PMIC surge instead, because
-    /// that is what actually draws it there (plan.upload.md §3.6).
+    /// that is what actually draws it there.
     /// </summary>
     private static void EdgePredicate(PatternHit h, EdgeKind table, bool present, WaveSignature sig, double wI, double wS)
     {
@@ -434,7 +434,7 @@ public static class PatternTable
             sig.FinalVersusIdleMilliAmps > 3 * sig.SigmaMilliAmps ||
                 // A leak so small the run never draws something machine-wide high,
                 // but this is a prolonged charging recording: its idle IS the draw,
-                // and never reaching the idle plateau is the finding (TC-C06).
+                // and never reaching the idle plateau is the finding.
                 sig.IdleMilliAmps > w.DeadIdleMilliAmps * 5,
             Fmt(sig.IdleMilliAmps) + " mA idle");
         // The drift tolerance is a fraction of the first level, with a floor of 1 mA. Example: a
@@ -481,7 +481,7 @@ public static class PatternTable
             double.IsNaN(sig.AmplitudeRatio) ? "not enough events" : F2(sig.AmplitudeRatio) + "×");
         // A retry is not in the buffer unless boot survived to guard it. This does not
         // require an inrush: survival depends on the guard alone, so a file whose clock
-        // never caught the onset (save-file K3) still carries the retries — requiring
+        // never caught the onset still carries the retries — requiring
         // the surge again would tell the maintainer to do exactly what already happened.
         Pred(h, "attempt_structure", w.P5AttemptStructure, "each attempt has internal structure",
             sig.Segments.Count >= sig.EventCount * 3 && sig.EventCount > 0,
@@ -508,7 +508,7 @@ public static class PatternTable
                 sig.FinalRippleMilliAmps < w.FinalActivityRippleMilliAmps,
                 "±" + F2(sig.FinalRippleMilliAmps) + " mA");
         else
-            // Without the current channel the ripple was never fit at all (K18) — a real
+            // Without the current channel the ripple was never fit at all — a real
             // value here would be a default wearing a measurement's name. Said as one,
             // in the same words the pattern's own predicate uses.
             Unmeasured(h, "final_quiet", w.P6FinalQuiet, "final plateau is dead quiet",
@@ -528,7 +528,7 @@ public static class PatternTable
             Pred(h, "final_active", w.P7FinalActive, "final state still active",
                 sig.FinalRippleMilliAmps >= w.FinalActivityRippleMilliAmps, "±" + F2(sig.FinalRippleMilliAmps) + " mA");
         else
-            // High draw, but proof that it is LIVE was refused by the meter (K18) — saying
+            // High draw, but proof that it is LIVE was refused by the meter — saying
             // "yes" from the amplitude alone would reconstruct the very thing this batch
             // took out of the schema.
             Unmeasured(h, "final_active", w.P7FinalActive, "final state still active",
@@ -567,7 +567,7 @@ public static class PatternTable
     }
 
     /// <summary>Names a measurement that could not be trusted. Always displayed
-    /// prominently and always present (code.critical.md §24.6).</summary>
+    /// prominently and always present.</summary>
     private static PatternHit P10(WaveSignature sig, PatternWeights w)
     {
         var h = NewHit("P10", "Not readable", "Measure again with a larger shunt.");
@@ -631,19 +631,17 @@ public static class PatternTable
         {
             up.Add("P1");
             // P1A and P1B explain WHICH failure the dead case was, and either
-            // one misranked beneath P3 is a measured complaint (TC-K08).
+            // one misranked beneath P3 is a measured complaint.
             // P1C too: a dead board cannot also be a PMIC that would not answer.
             up.Add("P1A");
             up.Add("P1B");
             up.Add("P1C");
-            // The same family of complaint: current that never arrives (K12
-            // calls it the same thing — shorted parts and a dead battery look
-            // alike).
+            // The same family of complaint: current that never arrives (shorted parts
+            // and a dead battery look alike).
             up.Add("P2");
             // P3 too: a leak or soft short is a common cause behind a dead board.
             up.Add("P3");
-            // P11 too: a dead-short regulator (VDD_SYS) reads as a dead board as well
-            // (plan.upload.md §2.4).
+            // P11 too: a dead-short regulator (VDD_SYS) reads as a dead board as well.
             up.Add("P11");
             down.Add("P7");
         }
@@ -727,7 +725,7 @@ public static class PatternTable
         if (r.Shown.Count == 0)
         {
             // "No pattern matched" is itself a result, and it comes with the value
-            // the Signature exists for (code.critical.md §24.6).
+            // the Signature exists for.
             r.NoMatchNote =
                 "This shape does not match any known pattern above " + F2(w.ScoreFloor) +
                 ". The Signature below is still complete and still measured — only the interpretation is missing.";
@@ -742,7 +740,7 @@ public static class PatternTable
         }
 
         // The adjacent patterns, or one rank will be quoted as definitive while the
-        // very next one scores alongside it (plan.rev1.md §2.4).
+        // very next one scores alongside it.
         SetSeparators(r);
     }
 
@@ -852,7 +850,7 @@ public static class PatternTable
 
     /// <summary>
     /// For each shown hit, name the ADJACENT shown pattern and the real predicate
-    /// that separates them (plan.rev1.md §2.4 — two known cases, bootloop vs hard
+    /// that separates them (two known cases, bootloop vs hard
     /// short at 0.50/0.50 and dead vs soft leak at 0.33/0.33). A twin is never the
     /// separator: telling the reader "what separates it from X" while the two are
     /// collapsed into ONE entry would break BR7's visibility rule.
@@ -941,7 +939,7 @@ public static class PatternTable
     /// Excluded from the denominator (Add) — an event shape cannot fail for want of
     /// a level it was built without, and a recording that began with power already
     /// present has no inrush at all, so scoring either as a miss would cost every
-    /// such pattern its only chance (K13).
+    /// such pattern its only chance.
     /// </summary>
     private static void Unmeasured(PatternHit h, string id, double weight, string text, string why)
     {

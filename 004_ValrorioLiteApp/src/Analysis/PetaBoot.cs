@@ -25,7 +25,7 @@ namespace Valrorio.Lite.App.Analysis {
             /// The stage count is at least the count defined for the stage set, and grows if any
             /// station carries a higher stage after mapping.
             /// </summary>
-            public int JumlahTahap { get { int e = TahapKategori.Jumlah(Set); foreach (var g in Stasiun) if (g != null && g.Tahap > e) e = g.Tahap; return e; } }
+            public int JumlahTahap { get { int jumlah = TahapKategori.Jumlah(Set); foreach (var stasiun in Stasiun) if (stasiun != null && stasiun.Tahap > jumlah) jumlah = stasiun.Tahap; return jumlah; } }
             public readonly Dictionary<string, Entitas> Entitas = new(StringComparer.Ordinal);
             public readonly List<Stasiun> Stasiun = new();
             public int MasukSoc, MasukMem, Belum, Redup, UrutDatasheet, UrutUmum;
@@ -37,13 +37,13 @@ namespace Valrorio.Lite.App.Analysis {
             // Null is returned when the document lacks ICs or rows, or when no IC matches an
             // anchor class; callers must handle a null map.
             if (isi is null || isi.Ic is null || isi.Baris is null) return null;
-            var b = new MapBuilder(isi);
-            if (b.socRef is null) return null;
-            var h = b.Build();
+            var builder = new MapBuilder(isi);
+            if (builder.socRef is null) return null;
+            var hasil = builder.Build();
             // The stage set is copied after building so an absent set becomes an empty string,
             // never null.
-            if (h != null) h.Set = isi.SetTahap ?? "";
-            return h;
+            if (hasil != null) hasil.Set = isi.SetTahap ?? "";
+            return hasil;
             }
 
         private static readonly HashSet<string> bootFaults = SetOf("mati_total", "bootloop", "hidup_mati");
@@ -66,13 +66,13 @@ namespace Valrorio.Lite.App.Analysis {
 
         private static bool IsAnchorClass(string set, string kelas) {
             if (string.IsNullOrEmpty(kelas)) return false;
-            foreach (var j in TahapKategori.Jangkar(set))
-                if (string.Equals(j, kelas, StringComparison.OrdinalIgnoreCase)) return true;
+            foreach (var jangkar in TahapKategori.Jangkar(set))
+                if (string.Equals(jangkar, kelas, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
             }
 
-        internal static string Localize(string e, string f)
-            => Bahasa.Inggris ? f : e;
+        internal static string Localize(string indonesia, string english)
+            => Bahasa.Inggris ? english : indonesia;
 
         private static readonly Dictionary<string, int> conceptPriority = new(StringComparer.Ordinal) {
             { "rtc", 1 }, { "bypass", 2 }, { "referensi", 3 }, { "rail-xo", 5 }, { "mtk-vs", 10 }, { "pmic-masuk", 11 }, { "rail-core-soc", 20 },
@@ -91,8 +91,8 @@ namespace Valrorio.Lite.App.Analysis {
         /// Maps a legacy stage number (1..7) onto the five ladder steps; e.g. stages 2 and 3 both
         /// land on index 1. Anything else gives -1 and is ignored by the caller.
         /// </summary>
-        private static int LadderIndex(int e) {
-            switch (e) {
+        private static int LadderIndex(int tahapLama) {
+            switch (tahapLama) {
                 case 1: return 0;
                 case 2 or 3: return 1;
                 case 4: return 2;
@@ -107,68 +107,68 @@ namespace Valrorio.Lite.App.Analysis {
         /// hit the same target, the one with the higher RailPeta.Pangkat wins, so order of input
         /// does not matter.
         /// </summary>
-        public static Sorotan Terjemahkan(Hasil h, KeadaanDiagram k) {
-            var s = new Sorotan();
-            if (h is null || k is null) return s;
-            var b = new Dictionary<string, BlockState>(StringComparer.Ordinal);
-            var q = new Dictionary<string, BlockState>(StringComparer.Ordinal);
-            var c = LoadRailGroups();
-            if (k.Peran != null)
-                foreach (var en in k.Peran) {
-                    if (string.IsNullOrEmpty(en.Key) || !IsMarked(en.Value)) continue;
+        public static Sorotan Terjemahkan(Hasil hasil, KeadaanDiagram keadaan) {
+            var sorotan = new Sorotan();
+            if (hasil is null || keadaan is null) return sorotan;
+            var markByConcept = new Dictionary<string, BlockState>(StringComparer.Ordinal);
+            var markByGroup = new Dictionary<string, BlockState>(StringComparer.Ordinal);
+            var groups = LoadRailGroups();
+            if (keadaan.Peran != null)
+                foreach (var entry in keadaan.Peran) {
+                    if (string.IsNullOrEmpty(entry.Key) || !IsMarked(entry.Value)) continue;
                     // Keys may be new rail ids or legacy keys; legacy keys are converted first,
                     // and keys that map to no known rail group fall back to the legacy ladder
                     // position.
-                    var e = RailPeta.AdalahRail(en.Key) ? en.Key : RailPeta.RailDariLama(en.Key);
-                    if (!string.IsNullOrEmpty(e) && c.TryGetValue(e, out var a)) {
-                        // q keeps the strongest mark per rail group, used later for groups with no
+                    var railId = RailPeta.AdalahRail(entry.Key) ? entry.Key : RailPeta.RailDariLama(entry.Key);
+                    if (!string.IsNullOrEmpty(railId) && groups.TryGetValue(railId, out var group)) {
+                        // markByGroup keeps the strongest mark per rail group, used later for groups with no
                         // wired station on this board.
-                        if (!q.TryGetValue(e, out var aw) || RailPeta.Pangkat(en.Value) > RailPeta.Pangkat(aw)) q[e] = en.Value;
+                        if (!markByGroup.TryGetValue(railId, out var current) || RailPeta.Pangkat(entry.Value) > RailPeta.Pangkat(current)) markByGroup[railId] = entry.Value;
                         // Every concept in the group takes the mark, so one rail finding lights
                         // all stations whose concept belongs to that group.
-                        foreach (var g in a.Members) if (!b.TryGetValue(g, out var j) || RailPeta.Pangkat(en.Value) > RailPeta.Pangkat(j)) b[g] = en.Value;
+                        foreach (var member in group.Members) if (!markByConcept.TryGetValue(member, out var existing) || RailPeta.Pangkat(entry.Value) > RailPeta.Pangkat(existing)) markByConcept[member] = entry.Value;
                         }
-                    else { var p = LadderIndex(RailPeta.TanggaLama(en.Key)); if (p >= 0 && RailPeta.Pangkat(en.Value) > RailPeta.Pangkat(s.Tangga[p])) s.Tangga[p] = en.Value; }
+                    else { var ladderIndex = LadderIndex(RailPeta.TanggaLama(entry.Key)); if (ladderIndex >= 0 && RailPeta.Pangkat(entry.Value) > RailPeta.Pangkat(sorotan.Tangga[ladderIndex])) sorotan.Tangga[ladderIndex] = entry.Value; }
                     }
-            if (k.Tangga != null)
+            if (keadaan.Tangga != null)
                 for (int i = 0; i < ladderSteps.Length; i++)
-                    if (k.Tangga.TryGetValue(RantaiBoot.IdTangga(ladderSteps[i]), out var bs) && IsMarked(bs) && RailPeta.Pangkat(bs) > RailPeta.Pangkat(s.Tangga[i])) s.Tangga[i] = bs;
+                    if (keadaan.Tangga.TryGetValue(RantaiBoot.IdTangga(ladderSteps[i]), out var state) && IsMarked(state) && RailPeta.Pangkat(state) > RailPeta.Pangkat(sorotan.Tangga[i])) sorotan.Tangga[i] = state;
             // Ladder slots that ended with no marked state are normalised to Unknown so HasAny
             // treats them as empty.
-            for (int i = 0; i < s.Tangga.Length; i++) if (!IsMarked(s.Tangga[i])) s.Tangga[i] = BlockState.Unknown;
-            foreach (var st in h.Stasiun) {
-                if (!string.IsNullOrEmpty(st.Konsep) && b.TryGetValue(st.Konsep, out var a)) {
-                    s.Stasiun[st.No] = a;
+            for (int i = 0; i < sorotan.Tangga.Length; i++) if (!IsMarked(sorotan.Tangga[i])) sorotan.Tangga[i] = BlockState.Unknown;
+            foreach (var station in hasil.Stasiun) {
+                if (!string.IsNullOrEmpty(station.Konsep) && markByConcept.TryGetValue(station.Konsep, out var state)) {
+                    sorotan.Stasiun[station.No] = state;
                     // Any marked state other than Suspect or Imbas is counted as proven. Pertama
                     // records the first suspect station by number, which relies on stations being
                     // visited in ascending No.
-                    if (a == BlockState.Suspect) { s.Tersangka++; if (s.Pertama == 0) s.Pertama = st.No; } else if (a == BlockState.Imbas) s.Imbas++; else s.Terbukti++;
+                    if (state == BlockState.Suspect) { sorotan.Tersangka++; if (sorotan.Pertama == 0) sorotan.Pertama = station.No; } else if (state == BlockState.Imbas) sorotan.Imbas++; else sorotan.Terbukti++;
                     }
                 }
-            var z = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var st in h.Stasiun) if (!string.IsNullOrEmpty(st.Konsep)) z.Add(st.Konsep);
+            var wiredConcepts = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var station in hasil.Stasiun) if (!string.IsNullOrEmpty(station.Konsep)) wiredConcepts.Add(station.Konsep);
             // A marked group whose members appear on no station is shown at stage level and listed
             // as unwired, so the finding is not silently lost. Proven groups are left out of this
             // list.
-            foreach (var r in q) {
-                var g = c[r.Key];
-                bool o = false;
-                foreach (var m in g.Members) if (z.Contains(m)) { o = true; break; }
-                if (o || r.Value == BlockState.Proven) continue;
-                var l = TahapKategori.Petakan(h.Set, g.Level);
+            foreach (var mark in markByGroup) {
+                var group = groups[mark.Key];
+                bool wired = false;
+                foreach (var member in group.Members) if (wiredConcepts.Contains(member)) { wired = true; break; }
+                if (wired || mark.Value == BlockState.Proven) continue;
+                var tahap = TahapKategori.Petakan(hasil.Set, group.Level);
                 // Group levels use the phone numbering and are mapped into the active stage set
                 // before being stored.
-                if (!s.Tahap.TryGetValue(l, out var j) || RailPeta.Pangkat(r.Value) > RailPeta.Pangkat(j)) s.Tahap[l] = r.Value;
-                var rm = RailPeta.Untuk(r.Key);
-                s.TanpaKawat.Add(rm != null && !string.IsNullOrEmpty(rm.Pendek) ? rm.Pendek : r.Key);
+                if (!sorotan.Tahap.TryGetValue(tahap, out var existing) || RailPeta.Pangkat(mark.Value) > RailPeta.Pangkat(existing)) sorotan.Tahap[tahap] = mark.Value;
+                var rail = RailPeta.Untuk(mark.Key);
+                sorotan.TanpaKawat.Add(rail != null && !string.IsNullOrEmpty(rail.Pendek) ? rail.Pendek : mark.Key);
                 }
-            foreach (var td in s.Tahap)
-                if (td.Value == BlockState.Suspect && (s.TahapPertama == 0 || td.Key < s.TahapPertama)) s.TahapPertama = td.Key;
-            return s;
+            foreach (var stage in sorotan.Tahap)
+                if (stage.Value == BlockState.Suspect && (sorotan.TahapPertama == 0 || stage.Key < sorotan.TahapPertama)) sorotan.TahapPertama = stage.Key;
+            return sorotan;
             }
 
-        private static bool IsMarked(BlockState e) {
-            switch (e) {
+        private static bool IsMarked(BlockState state) {
+            switch (state) {
                 case BlockState.Suspect or BlockState.Imbas or BlockState.Proven: return true;
                 default: return false;
                 }
@@ -183,7 +183,7 @@ namespace Valrorio.Lite.App.Analysis {
             if (cache is not null) return cache;
             cache = new Dictionary<string, RailGroup>(StringComparer.Ordinal);
             // Registering the same rail id twice overwrites the earlier group.
-            void Register(string f, int g, int h, string[] i) => cache[RailPeta.IdRail(f, g)] = new RailGroup { Level = h, Members = i };
+            void Register(string kategori, int nomor, int level, string[] members) => cache[RailPeta.IdRail(kategori, nomor)] = new RailGroup { Level = level, Members = members };
             Register("Charger", 1, 1, new[] { "vbus", "ovp", "pmid-otg" });
             Register("Charger", 2, 1, new[] { "deteksi-charger" });
             Register("Charger", 3, 1, new[] { "usb-cc" });
@@ -241,48 +241,48 @@ namespace Valrorio.Lite.App.Analysis {
             private readonly string usbRef = "";
             private readonly string batteryRef = "";
             private string crystalName = "";
-            public MapBuilder(BerkasPmic.BoardDocument g) {
-                doc = g;
-                foreach (var i in g.Baris) {
-                    if (i is null) continue;
-                    var j = i.Netname ?? "";
-                    if (!rowsByNet.TryGetValue(j, out var k)) rowsByNet[j] = k = new List<BerkasPmic.Baris>();
-                    k.Add(i);
+            public MapBuilder(BerkasPmic.BoardDocument document) {
+                doc = document;
+                foreach (var row in document.Baris) {
+                    if (row is null) continue;
+                    var net = row.Netname ?? "";
+                    if (!rowsByNet.TryGetValue(net, out var rows)) rowsByNet[net] = rows = new List<BerkasPmic.Baris>();
+                    rows.Add(row);
                     }
-                if (g.Rail is not null)
-                    foreach (var m in g.Rail)
-                        if (m is not null && !string.IsNullOrEmpty(m.Net)) railsByNet[m.Net] = m;
-                foreach (var o in g.Ic) {
-                    if (o is null || string.IsNullOrEmpty(o.Ref)) continue;
-                    classByRef[o.Ref] = o.Kelas ?? "";
-                    partByRef[o.Ref] = o.Part ?? "";
+                if (document.Rail is not null)
+                    foreach (var rail in document.Rail)
+                        if (rail is not null && !string.IsNullOrEmpty(rail.Net)) railsByNet[rail.Net] = rail;
+                foreach (var ic in document.Ic) {
+                    if (ic is null || string.IsNullOrEmpty(ic.Ref)) continue;
+                    classByRef[ic.Ref] = ic.Kelas ?? "";
+                    partByRef[ic.Ref] = ic.Part ?? "";
                     // The first IC whose class is an anchor class for the stage set becomes the
                     // processor; later matches are ignored. Same rule for the first "Main PMIC".
-                    if (socRef is null && IsAnchorClass(g.SetTahap, o.Kelas)) socRef = o.Ref;
-                    if (pmicRef is null && o.Kelas == "Main PMIC") pmicRef = o.Ref;
+                    if (socRef is null && IsAnchorClass(document.SetTahap, ic.Kelas)) socRef = ic.Ref;
+                    if (pmicRef is null && ic.Kelas == "Main PMIC") pmicRef = ic.Ref;
                     }
-                if (g.Regulator is not null)
-                    foreach (var q in g.Regulator)
-                        if (q is not null && !string.IsNullOrEmpty(q.Ref)) regulatorsByRef[q.Ref] = q;
-                if (g.Memori is not null) {
-                    flashRef = g.Memori.Flash is not null && !string.IsNullOrEmpty(g.Memori.Flash.Ic) ? g.Memori.Flash.Ic : null;
-                    ramRef = g.Memori.Ram is not null && !string.IsNullOrEmpty(g.Memori.Ram.Ic) ? g.Memori.Ram.Ic : null;
+                if (document.Regulator is not null)
+                    foreach (var regulator in document.Regulator)
+                        if (regulator is not null && !string.IsNullOrEmpty(regulator.Ref)) regulatorsByRef[regulator.Ref] = regulator;
+                if (document.Memori is not null) {
+                    flashRef = document.Memori.Flash is not null && !string.IsNullOrEmpty(document.Memori.Flash.Ic) ? document.Memori.Flash.Ic : null;
+                    ramRef = document.Memori.Ram is not null && !string.IsNullOrEmpty(document.Memori.Ram.Ic) ? document.Memori.Ram.Ic : null;
                     }
-                if (g.Sumber is not null)
-                    foreach (var s in g.Sumber) {
-                        if (s is null || s.Net is null) continue;
-                        var jt = string.Equals(s.Jenis, "USB", StringComparison.OrdinalIgnoreCase) ? "USB" : "BAT";
-                        foreach (var nm in s.Net)
-                            if (!string.IsNullOrEmpty(nm) && !sourceKind.ContainsKey(nm)) { sourceKind[nm] = jt; sourceNets.Add(nm); }
+                if (document.Sumber is not null)
+                    foreach (var sumber in document.Sumber) {
+                        if (sumber is null || sumber.Net is null) continue;
+                        var kind = string.Equals(sumber.Jenis, "USB", StringComparison.OrdinalIgnoreCase) ? "USB" : "BAT";
+                        foreach (var net in sumber.Net)
+                            if (!string.IsNullOrEmpty(net) && !sourceKind.ContainsKey(net)) { sourceKind[net] = kind; sourceNets.Add(net); }
                         }
-                if (g.Luar is not null) {
-                    if (g.Luar.Usb is not null && g.Luar.Usb.Count > 0 && g.Luar.Usb[0] is not null) usbRef = g.Luar.Usb[0].Ref ?? "";
-                    if (g.Luar.Baterai is not null) {
-                        if (g.Luar.Baterai.Count > 0 && g.Luar.Baterai[0] is not null) batteryRef = g.Luar.Baterai[0].Ref ?? "";
-                        foreach (var t in g.Luar.Baterai)
-                            if (t is not null && t.Pad is not null)
-                                foreach (var p in t.Pad)
-                                    if (p is not null && !string.IsNullOrEmpty(p.Net)) batteryPads.Add(p.Net);
+                if (document.Luar is not null) {
+                    if (document.Luar.Usb is not null && document.Luar.Usb.Count > 0 && document.Luar.Usb[0] is not null) usbRef = document.Luar.Usb[0].Ref ?? "";
+                    if (document.Luar.Baterai is not null) {
+                        if (document.Luar.Baterai.Count > 0 && document.Luar.Baterai[0] is not null) batteryRef = document.Luar.Baterai[0].Ref ?? "";
+                        foreach (var baterai in document.Luar.Baterai)
+                            if (baterai is not null && baterai.Pad is not null)
+                                foreach (var pad in baterai.Pad)
+                                    if (pad is not null && !string.IsNullOrEmpty(pad.Net)) batteryPads.Add(pad.Net);
                         }
                     }
                 // The map exposes the pin lookup so views can find the pin of a net on an entity
@@ -295,35 +295,35 @@ namespace Valrorio.Lite.App.Analysis {
             /// ends. An IC of class SoC that is not the chosen processor also gets null, so there
             /// is only one SOC entity.
             /// </summary>
-            private string EntityKey(string g) {
-                if (string.IsNullOrEmpty(g)) return null;
-                if (g == "usb") return "USB";
-                if (g == "battery") return "BAT";
-                if (g == socRef) return "SOC";
+            private string EntityKey(string icRef) {
+                if (string.IsNullOrEmpty(icRef)) return null;
+                if (icRef == "usb") return "USB";
+                if (icRef == "battery") return "BAT";
+                if (icRef == socRef) return "SOC";
                 // A ref that is both flash and RAM yields one MEM entity; EnsureEntity then names
                 // it "RAM + FLASH".
-                if (g == flashRef || g == ramRef) return "MEM:" + g;
-                if (!classByRef.TryGetValue(g, out var kelas) || !classColumn.TryGetValue(kelas, out var kind)) return null;
+                if (icRef == flashRef || icRef == ramRef) return "MEM:" + icRef;
+                if (!classByRef.TryGetValue(icRef, out var kelas) || !classColumn.TryGetValue(kelas, out var kind)) return null;
                 if (kind == "SOC") return null;
-                return kind + ":" + g;
+                return kind + ":" + icRef;
                 }
 
-            private static string KindOf(string g) {
-                int h = g.IndexOf(':');
-                return h >= 0 ? g.Substring(0, h) : g;
+            private static string KindOf(string key) {
+                int colon = key.IndexOf(':');
+                return colon >= 0 ? key.Substring(0, colon) : key;
                 }
 
-            private static string RefOf(string g) {
-                int h = g.IndexOf(':');
-                return h >= 0 ? g.Substring(h + 1) : g;
+            private static string RefOf(string key) {
+                int colon = key.IndexOf(':');
+                return colon >= 0 ? key.Substring(colon + 1) : key;
                 }
 
             /// <summary>
             /// Columns run left to right from external sources (0) to the processor (5); memory and
             /// unknown kinds land in column 6.
             /// </summary>
-            private static int Column(string g) {
-                switch (KindOf(g)) {
+            private static int Column(string key) {
+                switch (KindOf(key)) {
                     case "USB": case "BAT": case "KEY": case "XTAL": return 0;
                     case "OVP": return 1;
                     case "IFPM": return 2;
@@ -334,122 +334,122 @@ namespace Valrorio.Lite.App.Analysis {
                     }
                 }
 
-            private void EnsureEntity(string g) {
-                if (result.Entitas.ContainsKey(g)) return;
-                var h = new Entitas { Kunci = g, Kolom = Column(g) };
-                string kind = KindOf(g);
-                string j = RefOf(g);
-                partByRef.TryGetValue(j, out var part);
+            private void EnsureEntity(string key) {
+                if (result.Entitas.ContainsKey(key)) return;
+                var entity = new Entitas { Kunci = key, Kolom = Column(key) };
+                string kind = KindOf(key);
+                string icRef = RefOf(key);
+                partByRef.TryGetValue(icRef, out var part);
                 part ??= "";
                 switch (kind) {
                     case "SOC":
-                        h.Nama = "SoC";
-                        h.Sub = socRef + (doc.Chipset != null && !string.IsNullOrEmpty(doc.Chipset.Nama) ? " · " + doc.Chipset.Nama : "");
+                        entity.Nama = "SoC";
+                        entity.Sub = socRef + (doc.Chipset != null && !string.IsNullOrEmpty(doc.Chipset.Nama) ? " · " + doc.Chipset.Nama : "");
                         break;
                     case "USB":
-                        h.Nama = "USB";
-                        h.Sub = usbRef;
+                        entity.Nama = "USB";
+                        entity.Sub = usbRef;
                         break;
                     case "BAT":
-                        h.Nama = Localize("BATERAI", "BATTERY");
-                        h.Sub = batteryRef;
+                        entity.Nama = Localize("BATERAI", "BATTERY");
+                        entity.Sub = batteryRef;
                         break;
                     case "KEY":
-                        h.Nama = Localize("TOMBOL", "KEYS");
-                        h.Sub = "power · volume";
+                        entity.Nama = Localize("TOMBOL", "KEYS");
+                        entity.Sub = "power · volume";
                         break;
                     case "XTAL":
-                        h.Nama = Localize("KRISTAL", "CRYSTAL");
-                        h.Sub = crystalName;
+                        entity.Nama = Localize("KRISTAL", "CRYSTAL");
+                        entity.Sub = crystalName;
                         break;
                     case "MEM": {
-                        string flashName = j == flashRef && doc.Memori != null && doc.Memori.Flash != null ? doc.Memori.Flash.Nama : null;
-                        string ramName = j == ramRef && doc.Memori != null && doc.Memori.Ram != null ? doc.Memori.Ram.Nama : null;
-                        classByRef.TryGetValue(j, out var kelas);
+                        string flashName = icRef == flashRef && doc.Memori != null && doc.Memori.Flash != null ? doc.Memori.Flash.Nama : null;
+                        string ramName = icRef == ramRef && doc.Memori != null && doc.Memori.Ram != null ? doc.Memori.Ram.Nama : null;
+                        classByRef.TryGetValue(icRef, out var kelas);
                         // When neither memory slot names this ref, its IC class decides; with no
                         // matching class the name falls back to "RAM".
-                        bool isFlash = j == flashRef || j != ramRef && kelas == "Flash";
-                        bool isRam = j == ramRef || j != flashRef && kelas == "RAM";
-                        h.Nama = isFlash && isRam ? "RAM + FLASH" : isFlash ? "FLASH" : "RAM";
+                        bool isFlash = icRef == flashRef || icRef != ramRef && kelas == "Flash";
+                        bool isRam = icRef == ramRef || icRef != flashRef && kelas == "RAM";
+                        entity.Nama = isFlash && isRam ? "RAM + FLASH" : isFlash ? "FLASH" : "RAM";
                         var names = new List<string>();
                         if (!string.IsNullOrEmpty(flashName)) names.Add(flashName);
                         if (!string.IsNullOrEmpty(ramName)) names.Add(ramName);
-                        h.Sub = j + (names.Count > 0 ? " · " + string.Join(" + ", names) : "");
+                        entity.Sub = icRef + (names.Count > 0 ? " · " + string.Join(" + ", names) : "");
                         break;
                         }
                     case "SUB":
                     case "PMIC":
-                        h.Nama = j == pmicRef ? "MAIN PMIC" : "SUB PMIC";
-                        h.Sub = j + (part.Length > 0 ? " · " + part : "");
+                        entity.Nama = icRef == pmicRef ? "MAIN PMIC" : "SUB PMIC";
+                        entity.Sub = icRef + (part.Length > 0 ? " · " + part : "");
                         break;
                     case "IFPM":
-                        h.Nama = "SOURCE POWER / IF PM";
-                        h.Sub = j + (part.Length > 0 ? " · " + part : "");
+                        entity.Nama = "SOURCE POWER / IF PM";
+                        entity.Sub = icRef + (part.Length > 0 ? " · " + part : "");
                         break;
                     case "OVP": {
-                        classByRef.TryGetValue(j, out var kelas);
-                        h.Nama = kelas == "OVP / Load Switch" ? "OVP" : "USB CONTROLLER";
-                        h.Sub = j;
+                        classByRef.TryGetValue(icRef, out var kelas);
+                        entity.Nama = kelas == "OVP / Load Switch" ? "OVP" : "USB CONTROLLER";
+                        entity.Sub = icRef;
                         break;
                         }
                     default: {
-                        regulatorsByRef.TryGetValue(j, out var reg);
-                        h.Nama = j;
+                        regulatorsByRef.TryGetValue(icRef, out var reg);
+                        entity.Nama = icRef;
                         string jenis = reg != null ? (string.IsNullOrEmpty(reg.Jenis) ? reg.Tipe ?? "" : reg.Jenis) : "";
-                        h.Sub = (jenis.Length > 0 ? jenis : "regulator").ToLowerInvariant();
+                        entity.Sub = (jenis.Length > 0 ? jenis : "regulator").ToLowerInvariant();
                         break;
                         }
                     }
-                result.Entitas[g] = h;
+                result.Entitas[key] = entity;
                 }
 
-            private List<BerkasPmic.Baris> RowsOnNet(string g, string h) {
-                var i = new List<BerkasPmic.Baris>();
-                if (g == null || !rowsByNet.TryGetValue(g, out var j)) return i;
+            private List<BerkasPmic.Baris> RowsOnNet(string net, string ic) {
+                var rows = new List<BerkasPmic.Baris>();
+                if (net == null || !rowsByNet.TryGetValue(net, out var netRows)) return rows;
                 // A null IC filter returns every row on the net.
-                foreach (var l in j) if (h == null || l.Ic == h) i.Add(l);
-                return i;
+                foreach (var row in netRows) if (ic == null || row.Ic == ic) rows.Add(row);
+                return rows;
                 }
 
             /// <summary>
             /// A null group matches all groups; no function list matches all functions.
             /// </summary>
-            private List<BerkasPmic.Baris> PinsOf(string g, string h, params string[] fungsi) {
-                var i = new List<BerkasPmic.Baris>();
-                foreach (var k in doc.Baris) {
-                    if (k == null || k.Ic != g) continue;
-                    if (h != null && k.Kelompok != h) continue;
-                    if (fungsi == null || fungsi.Length == 0 || Array.IndexOf(fungsi, k.Fungsi) >= 0) i.Add(k);
+            private List<BerkasPmic.Baris> PinsOf(string ic, string kelompok, params string[] fungsi) {
+                var pins = new List<BerkasPmic.Baris>();
+                foreach (var row in doc.Baris) {
+                    if (row == null || row.Ic != ic) continue;
+                    if (kelompok != null && row.Kelompok != kelompok) continue;
+                    if (fungsi == null || fungsi.Length == 0 || Array.IndexOf(fungsi, row.Fungsi) >= 0) pins.Add(row);
                     }
-                return i;
+                return pins;
                 }
 
-            private BerkasPmic.Rail RailOf(string g)
-                => g != null && railsByNet.TryGetValue(g, out var h) ? h : null;
+            private BerkasPmic.Rail RailOf(string net)
+                => net != null && railsByNet.TryGetValue(net, out var rail) ? rail : null;
 
-            private static string FirstOf(List<string> g)
-                => g == null || g.Count <= 0 || g[0] == null ? "" : g[0];
+            private static string FirstOf(List<string> list)
+                => list == null || list.Count <= 0 || list[0] == null ? "" : list[0];
 
-            private static string PinHead(string g) {
-                if (string.IsNullOrEmpty(g)) return "";
-                int h = g.IndexOf(" / ", StringComparison.Ordinal);
-                return h >= 0 ? g.Substring(0, h) : g;
+            private static string PinHead(string pin) {
+                if (string.IsNullOrEmpty(pin)) return "";
+                int slash = pin.IndexOf(" / ", StringComparison.Ordinal);
+                return slash >= 0 ? pin.Substring(0, slash) : pin;
                 }
 
-            private KamusNet.Konsep ConceptOf(string g, BerkasPmic.Baris h) {
-                string i = g ?? "";
+            private KamusNet.Konsep ConceptOf(string net, BerkasPmic.Baris row) {
+                string key = net ?? "";
                 // Anonymous nets give no name to look up, so the pin name before " / " is used as
                 // the lookup key instead.
-                if (anonymousNet.IsMatch(i) && h != null && !string.IsNullOrEmpty(h.Pin)) i = PinHead(h.Pin);
-                return KamusNet.Cari(i, h?.Fungsi, h?.Jenis, out KamusNet.Asal _);
+                if (anonymousNet.IsMatch(key) && row != null && !string.IsNullOrEmpty(row.Pin)) key = PinHead(row.Pin);
+                return KamusNet.Cari(key, row?.Fungsi, row?.Jenis, out KamusNet.Asal _);
                 }
 
-            private static string IdOf(KamusNet.Konsep g)
-                => g?.Id ?? "";
+            private static string IdOf(KamusNet.Konsep konsep)
+                => konsep?.Id ?? "";
 
-            private static bool IsBootCritical(KamusNet.Konsep g) {
-                if (g == null || g.Keluhan == null) return false;
-                foreach (var i in g.Keluhan) if (i != null && bootFaults.Contains(i)) return true;
+            private static bool IsBootCritical(KamusNet.Konsep konsep) {
+                if (konsep == null || konsep.Keluhan == null) return false;
+                foreach (var keluhan in konsep.Keluhan) if (keluhan != null && bootFaults.Contains(keluhan)) return true;
                 return false;
                 }
 
@@ -457,36 +457,36 @@ namespace Valrorio.Lite.App.Analysis {
             /// A concept counts only if it is tied to a boot fault and is neither a generic signal
             /// class nor the reference concept.
             /// </summary>
-            private static bool IsRelevant(KamusNet.Konsep g)
-                => g != null && !genericSignals.Contains(IdOf(g)) && IdOf(g) != "referensi" && IsBootCritical(g);
+            private static bool IsRelevant(KamusNet.Konsep konsep)
+                => konsep != null && !genericSignals.Contains(IdOf(konsep)) && IdOf(konsep) != "referensi" && IsBootCritical(konsep);
 
-            private static bool IsIgnoredNet(string g)
-                => string.IsNullOrEmpty(g) || unconnectedNet.IsMatch(g) || calibrationNet.IsMatch(g) || peripheralNet.IsMatch(g);
+            private static bool IsIgnoredNet(string net)
+                => string.IsNullOrEmpty(net) || unconnectedNet.IsMatch(net) || calibrationNet.IsMatch(net) || peripheralNet.IsMatch(net);
 
-            private List<BerkasPmic.Baris> Neighbours(BerkasPmic.Baris g) {
-                var h = new List<BerkasPmic.Baris>();
-                foreach (var j in RowsOnNet(g.Netname, null)) if (j.Ic != g.Ic) h.Add(j);
+            private List<BerkasPmic.Baris> Neighbours(BerkasPmic.Baris row) {
+                var neighbours = new List<BerkasPmic.Baris>();
+                foreach (var other in RowsOnNet(row.Netname, null)) if (other.Ic != row.Ic) neighbours.Add(other);
                 // A row with a series part (Seri[0]) also reaches the net beyond it (Seri[1]), so
                 // rows there count as neighbours too.
-                if (g.Seri != null && g.Seri.Count >= 2)
-                    foreach (var k in RowsOnNet(g.Seri[1], null)) if (k.Ic != g.Ic) h.Add(k);
-                return h;
+                if (row.Seri != null && row.Seri.Count >= 2)
+                    foreach (var beyond in RowsOnNet(row.Seri[1], null)) if (beyond.Ic != row.Ic) neighbours.Add(beyond);
+                return neighbours;
                 }
 
-            private static string ViaNote(BerkasPmic.Baris g, string h) {
-                if (g != null && g.Seri != null && g.Seri.Count >= 2) return "← " + g.Seri[1] + Localize(" lewat ", " via ") + g.Seri[0];
-                return h;
+            private static string ViaNote(BerkasPmic.Baris row, string fallback) {
+                if (row != null && row.Seri != null && row.Seri.Count >= 2) return "← " + row.Seri[1] + Localize(" lewat ", " via ") + row.Seri[0];
+                return fallback;
                 }
 
-            private static string EndsNote(BerkasPmic.Baris g, int h) {
-                if (g == null || g.Ujung == null || g.Ujung.Count == 0) return "← ?";
-                var i = new List<string>();
-                for (int j = 0; j < g.Ujung.Count && j < h; j++) i.Add(g.Ujung[j]);
-                return "← " + string.Join(" / ", i);
+            private static string EndsNote(BerkasPmic.Baris row, int max) {
+                if (row == null || row.Ujung == null || row.Ujung.Count == 0) return "← ?";
+                var ends = new List<string>();
+                for (int index = 0; index < row.Ujung.Count && index < max; index++) ends.Add(row.Ujung[index]);
+                return "← " + string.Join(" / ", ends);
                 }
 
-            private static char KindChar(string g) {
-                switch (g ?? "") {
+            private static char KindChar(string kelompok) {
+                switch (kelompok ?? "") {
                     case "POWER": return 'v';
                     case "DATA": return 'd';
                     case "CLOCK": return 'c';
@@ -494,14 +494,14 @@ namespace Valrorio.Lite.App.Analysis {
                     }
                 }
 
-            private string PinAt(string g, string h) {
-                if (string.IsNullOrEmpty(h)) return "";
-                string i = KindOf(h);
+            private string PinAt(string net, string entityKey) {
+                if (string.IsNullOrEmpty(entityKey)) return "";
+                string kind = KindOf(entityKey);
                 // External sources, keys and the crystal have no IC rows, so they have no pin to
                 // report.
-                if (i == "USB" || i == "BAT" || i == "KEY" || i == "XTAL") return "";
-                string j = i == "SOC" ? socRef : RefOf(h);
-                foreach (var l in RowsOnNet(g, j)) if (!string.IsNullOrEmpty(l.Pin)) return l.Pin;
+                if (kind == "USB" || kind == "BAT" || kind == "KEY" || kind == "XTAL") return "";
+                string icRef = kind == "SOC" ? socRef : RefOf(entityKey);
+                foreach (var row in RowsOnNet(net, icRef)) if (!string.IsNullOrEmpty(row.Pin)) return row.Pin;
                 return "";
                 }
 
@@ -548,538 +548,538 @@ namespace Valrorio.Lite.App.Analysis {
                 }
 
             private void SortByStage() {
-                string g = doc.SetTahap ?? "";
+                string set = doc.SetTahap ?? "";
                 // With the phone stage set, stage numbers are already final and insertion order is
                 // kept.
-                if (TahapKategori.SamaPonsel(g)) return;
-                var h = new List<KeyValuePair<int, Stasiun>>();
+                if (TahapKategori.SamaPonsel(set)) return;
+                var ordered = new List<KeyValuePair<int, Stasiun>>();
                 for (int i = 0; i < result.Stasiun.Count; i++) {
-                    var j = result.Stasiun[i];
-                    j.Tahap = TahapKategori.Petakan(g, j.Tahap);
-                    h.Add(new KeyValuePair<int, Stasiun>(i, j));
+                    var station = result.Stasiun[i];
+                    station.Tahap = TahapKategori.Petakan(set, station.Tahap);
+                    ordered.Add(new KeyValuePair<int, Stasiun>(i, station));
                     }
                 // Stable order: stations with equal mapped stage keep their insertion order
                 // through the original index key.
-                h.Sort(SortComparers.CompareStation);
+                ordered.Sort(SortComparers.CompareStation);
                 result.Stasiun.Clear();
-                foreach (var l in h) result.Stasiun.Add(l.Value);
+                foreach (var entry in ordered) result.Stasiun.Add(entry.Value);
                 }
 
             public Hasil Build() {
-                var g = new List<string>(); var h = new List<string>();
-                foreach (var m in doc.Ic) { if (m is null || string.IsNullOrEmpty(m.Ref)) continue; if (m.Kelas != null && classColumn.TryGetValue(m.Kelas, out var n) && n == "OVP") g.Add(m.Ref); if (m.Kelas == "Source Power / IF PM") h.Add(m.Ref); }
+                var ovpRefs = new List<string>(); var ifpmRefs = new List<string>();
+                foreach (var ic in doc.Ic) { if (ic is null || string.IsNullOrEmpty(ic.Ref)) continue; if (ic.Kelas != null && classColumn.TryGetValue(ic.Kelas, out var column) && column == "OVP") ovpRefs.Add(ic.Ref); if (ic.Kelas == "Source Power / IF PM") ifpmRefs.Add(ic.Ref); }
                 // Memory placed inside the processor ref is not treated separately; a ref named as
                 // both flash and RAM is added once.
-                var i = new List<string>(); if (flashRef != null && flashRef != socRef) i.Add(flashRef); if (ramRef != null && ramRef != socRef && ramRef != flashRef) i.Add(ramRef);
-                var j = pmicRef is null ? null : "PMIC:" + pmicRef;
-                AddSources(g, h, j);
-                if (j != null) { AddPmicOutputs(j, i); AddPowerControls(j); }
-                var k = AddSocRails(i);
-                AddClocks(j);
+                var memoryRefs = new List<string>(); if (flashRef != null && flashRef != socRef) memoryRefs.Add(flashRef); if (ramRef != null && ramRef != socRef && ramRef != flashRef) memoryRefs.Add(ramRef);
+                var pmicKey = pmicRef is null ? null : "PMIC:" + pmicRef;
+                AddSources(ovpRefs, ifpmRefs, pmicKey);
+                if (pmicKey != null) { AddPmicOutputs(pmicKey, memoryRefs); AddPowerControls(pmicKey); }
+                var railSources = AddSocRails(memoryRefs);
+                AddClocks(pmicKey);
                 AddSocSignals();
                 AddMemoryBrackets();
                 SortByStage();
                 // Numbers are assigned only after sorting, so No follows display order from 1.
-                for (int o = 0; o < result.Stasiun.Count; o++) result.Stasiun[o].No = o + 1;
+                for (int index = 0; index < result.Stasiun.Count; index++) result.Stasiun[index].No = index + 1;
                 // Counts rails feeding the processor and rails feeding at least one memory part,
                 // each rail counted once per side.
-                foreach (var q in k) { if (q.Value.Contains("SOC")) result.MasukSoc++; foreach (var ab in q.Value) if (ab.StartsWith("MEM:", StringComparison.Ordinal)) { result.MasukMem++; break; } }
-                foreach (var w in result.Stasiun) { if (w.Belum) result.Belum++; if (w.Redup) result.Redup++; if (w.Urut == "datasheet") result.UrutDatasheet++; if (w.Urut == "umum") result.UrutUmum++; }
+                foreach (var rail in railSources) { if (rail.Value.Contains("SOC")) result.MasukSoc++; foreach (var source in rail.Value) if (source.StartsWith("MEM:", StringComparison.Ordinal)) { result.MasukMem++; break; } }
+                foreach (var station in result.Stasiun) { if (station.Belum) result.Belum++; if (station.Redup) result.Redup++; if (station.Urut == "datasheet") result.UrutDatasheet++; if (station.Urut == "umum") result.UrutUmum++; }
                 return result;
                 }
 
-            private void AddSources(List<string> g, List<string> h, string i) {
-                foreach (var l in sourceNets) {
-                    if (sourceKind[l] != "USB") continue;
-                    foreach (var n in RowsOnNet(l, null)) {
-                        var p = EntityKey(n.Ic);
-                        if (p is null) continue;
+            private void AddSources(List<string> ovpRefs, List<string> ifpmRefs, string pmicKey) {
+                foreach (var sourceNet in sourceNets) {
+                    if (sourceKind[sourceNet] != "USB") continue;
+                    foreach (var row in RowsOnNet(sourceNet, null)) {
+                        var entityKey = EntityKey(row.Ic);
+                        if (entityKey is null) continue;
                         // Only the first row on a USB source net that belongs to an OVP or IF PM
                         // part creates the station.
-                        if (KindOf(p) == "OVP" || KindOf(p) == "IFPM") { AddStation(1, l, "USB", p, 'v', n); break; }
+                        if (KindOf(entityKey) == "OVP" || KindOf(entityKey) == "IFPM") { AddStation(1, sourceNet, "USB", entityKey, 'v', row); break; }
                         }
                     }
-                foreach (var c in g)
-                    foreach (var n in PinsOf(c, "POWER", "Output")) {
-                        string e = n.Netname ?? "";
-                        string fb = FindUpstream(e, c, "IFPM");
+                foreach (var ovpRef in ovpRefs)
+                    foreach (var row in PinsOf(ovpRef, "POWER", "Output")) {
+                        string net = row.Netname ?? "";
+                        string upstream = FindUpstream(net, ovpRef, "IFPM");
                         string via = "";
                         // When the protection output reaches the IF PM through a series part, the
                         // note shows the IF PM pin (or net if no pin) and that part.
-                        if (fb is not null) { var bf = SeriesRow(e, RefOf(fb)); if (bf is not null) via = (string.IsNullOrEmpty(bf.Pin) ? bf.Netname : bf.Pin) + Localize(" (lewat ", " (via ") + bf.Seri[0] + ")"; }
-                        AddStation(1, e, "OVP:" + c, fb, 'v', n, pinDst: via);
+                        if (upstream is not null) { var seriesRow = SeriesRow(net, RefOf(upstream)); if (seriesRow is not null) via = (string.IsNullOrEmpty(seriesRow.Pin) ? seriesRow.Netname : seriesRow.Pin) + Localize(" (lewat ", " (via ") + seriesRow.Seri[0] + ")"; }
+                        AddStation(1, net, "OVP:" + ovpRef, upstream, 'v', row, pinDst: via);
                         }
-                foreach (var d in h) {
-                    var ad = "IFPM:" + d;
-                    foreach (var n in PinsOf(d, "POWER", "Input")) {
-                        string e = n.Netname ?? "";
+                foreach (var ifpmRef in ifpmRefs) {
+                    var ifpmKey = "IFPM:" + ifpmRef;
+                    foreach (var row in PinsOf(ifpmRef, "POWER", "Input")) {
+                        string net = row.Netname ?? "";
                         // System rails are skipped here because they are placed as outputs further
                         // down.
-                        if (usedNets.Contains(e) || systemRailNet.IsMatch(e) || unconnectedNet.IsMatch(e)) continue;
-                        var rm = RailOf(e);
-                        string fb = EntityKey(rm?.Dari);
-                        bool fa = n.Seri != null && n.Seri.Count >= 2;
-                        var k = ConceptOf(e, n);
+                        if (usedNets.Contains(net) || systemRailNet.IsMatch(net) || unconnectedNet.IsMatch(net)) continue;
+                        var rail = RailOf(net);
+                        string upstream = EntityKey(rail?.Dari);
+                        bool hasSeries = row.Seri != null && row.Seri.Count >= 2;
+                        var konsep = ConceptOf(net, row);
                         // An input with no known source, no series part and no source concept is
                         // dropped as noise.
-                        if (fb is null && !fa && !sourceRailConcepts.Contains(IdOf(k))) continue;
+                        if (upstream is null && !hasSeries && !sourceRailConcepts.Contains(IdOf(konsep))) continue;
                         // Only a source to the left is drawn as a link; other sources are written
                         // as a note to keep arrows left-to-right.
-                        if (fb != null && fb != ad && Column(fb) < Column(ad)) AddStation(1, e, fb, ad, 'v', n);
-                        else if (fb != null && fb != ad) AddStation(1, e, null, ad, 'v', n, catatan: ("← " + RefOf(fb) + " " + PinAt(e, fb)).Trim());
-                        else AddStation(1, e, null, ad, 'v', n, catatan: ViaNote(n, "← ?"));
+                        if (upstream != null && upstream != ifpmKey && Column(upstream) < Column(ifpmKey)) AddStation(1, net, upstream, ifpmKey, 'v', row);
+                        else if (upstream != null && upstream != ifpmKey) AddStation(1, net, null, ifpmKey, 'v', row, catatan: ("← " + RefOf(upstream) + " " + PinAt(net, upstream)).Trim());
+                        else AddStation(1, net, null, ifpmKey, 'v', row, catatan: ViaNote(row, "← ?"));
                         }
-                    foreach (var n in PinsOf(d, "POWER", "Output", "Switching node", "Bypass / internal LDO")) {
-                        string e = n.Netname ?? "";
-                        if (usedNets.Contains(e) || IsIgnoredNet(e)) continue;
-                        var k = ConceptOf(e, n);
-                        if (!ifpmOutputConcepts.Contains(IdOf(k)) || n.Aktif == "On Demand" || n.Jenis == "System Rail") continue;
-                        string cat = n.Seri != null && n.Seri.Count >= 2 ? n.Seri[0] + " → " + n.Seri[1] : "";
-                        AddStation(1, e, ad, null, 'v', n, k, tpCatatan: cat);
+                    foreach (var row in PinsOf(ifpmRef, "POWER", "Output", "Switching node", "Bypass / internal LDO")) {
+                        string net = row.Netname ?? "";
+                        if (usedNets.Contains(net) || IsIgnoredNet(net)) continue;
+                        var konsep = ConceptOf(net, row);
+                        if (!ifpmOutputConcepts.Contains(IdOf(konsep)) || row.Aktif == "On Demand" || row.Jenis == "System Rail") continue;
+                        string cat = row.Seri != null && row.Seri.Count >= 2 ? row.Seri[0] + " → " + row.Seri[1] : "";
+                        AddStation(1, net, ifpmKey, null, 'v', row, konsep, tpCatatan: cat);
                         }
-                    foreach (var n in PinsOf(d, null)) {
-                        if (n.Kelompok != "ENABLE & CONTROL" && n.Kelompok != "POWER") continue;
-                        if (n.Kelompok == "POWER" && n.Fungsi != "Feedback & sense") continue;
-                        string e = n.Netname ?? "";
-                        if (usedNets.Contains(e) || unconnectedNet.IsMatch(e)) continue;
-                        var k = ConceptOf(e, n); string a = IdOf(k);
-                        if (!chargerControlConcepts.Contains(a) && !keyConcepts.Contains(a)) continue;
+                    foreach (var row in PinsOf(ifpmRef, null)) {
+                        if (row.Kelompok != "ENABLE & CONTROL" && row.Kelompok != "POWER") continue;
+                        if (row.Kelompok == "POWER" && row.Fungsi != "Feedback & sense") continue;
+                        string net = row.Netname ?? "";
+                        if (usedNets.Contains(net) || unconnectedNet.IsMatch(net)) continue;
+                        var konsep = ConceptOf(net, row); string konsepId = IdOf(konsep);
+                        if (!chargerControlConcepts.Contains(konsepId) && !keyConcepts.Contains(konsepId)) continue;
                         // Pins the IF PM drives out are not power-up inputs and are skipped.
-                        if (n.Arah == "out") continue;
-                        if (keyConcepts.Contains(a)) { AddStation(1, e, "KEY", ad, 'k', n, k); continue; }
-                        if (batteryPads.Contains(e) || a == "suhu-baterai" || a == "id-baterai" || a == "sense-baterai") { AddStation(1, e, "BAT", ad, KindChar(n.Kelompok), n, k); continue; }
-                        BerkasPmic.Baris ao = null;
-                        foreach (var iw in Neighbours(n)) if (iw.Arah == "out") { ao = iw; break; }
-                        string kn = ao is null ? null : EntityKey(ao.Ic);
+                        if (row.Arah == "out") continue;
+                        if (keyConcepts.Contains(konsepId)) { AddStation(1, net, "KEY", ifpmKey, 'k', row, konsep); continue; }
+                        if (batteryPads.Contains(net) || konsepId == "suhu-baterai" || konsepId == "id-baterai" || konsepId == "sense-baterai") { AddStation(1, net, "BAT", ifpmKey, KindChar(row.Kelompok), row, konsep); continue; }
+                        BerkasPmic.Baris driver = null;
+                        foreach (var neighbour in Neighbours(row)) if (neighbour.Arah == "out") { driver = neighbour; break; }
+                        string driverKey = driver is null ? null : EntityKey(driver.Ic);
                         // Note priority: series part, then the driving neighbour's IC and pin,
                         // then the first test point.
-                        string ro = n.Seri != null && n.Seri.Count >= 2 ? ViaNote(n, "") : ao != null ? ("← " + ao.Ic + " " + ao.Pin).Trim() : EndsNote(n, 1);
-                        if (kn is null || kn == "SOC" || kn == ad) AddStation(1, e, null, ad, KindChar(n.Kelompok), n, k, ro);
-                        else AddStation(1, e, kn, ad, KindChar(n.Kelompok), n, k);
+                        string note = row.Seri != null && row.Seri.Count >= 2 ? ViaNote(row, "") : driver != null ? ("← " + driver.Ic + " " + driver.Pin).Trim() : EndsNote(row, 1);
+                        if (driverKey is null || driverKey == "SOC" || driverKey == ifpmKey) AddStation(1, net, null, ifpmKey, KindChar(row.Kelompok), row, konsep, note);
+                        else AddStation(1, net, driverKey, ifpmKey, KindChar(row.Kelompok), row, konsep);
                         }
-                    foreach (var e in sourceNets) {
-                        if (sourceKind[e] != "BAT") continue;
-                        var pv = RowsOnNet(e, d);
-                        if (pv.Count > 0) AddStation(1, e, "BAT", ad, 'v', pv[0]);
+                    foreach (var net in sourceNets) {
+                        if (sourceKind[net] != "BAT") continue;
+                        var rows = RowsOnNet(net, ifpmRef);
+                        if (rows.Count > 0) AddStation(1, net, "BAT", ifpmKey, 'v', rows[0]);
                         }
-                    foreach (var n in PinsOf(d, "POWER", "Output")) {
-                        string e = n.Netname ?? "";
+                    foreach (var row in PinsOf(ifpmRef, "POWER", "Output")) {
+                        string net = row.Netname ?? "";
                         // The system rail is only placed when a main PMIC exists to carry it to.
-                        if (IsIgnoredNet(e) || i == null) continue;
-                        var k = ConceptOf(e, n);
-                        if (IdOf(k) == "rail-sistem" || n.Jenis == "System Rail" && systemRailNet.IsMatch(e)) {
-                            var lk = new SortedSet<string>(StringComparer.Ordinal);
-                            foreach (var lw in RowsOnNet(e, null)) { if (lw.Ic != d && lw.Ic != pmicRef && !string.IsNullOrEmpty(lw.Ic)) lk.Add(lw.Ic); }
-                            string fn = "";
+                        if (IsIgnoredNet(net) || pmicKey == null) continue;
+                        var konsep = ConceptOf(net, row);
+                        if (IdOf(konsep) == "rail-sistem" || row.Jenis == "System Rail" && systemRailNet.IsMatch(net)) {
+                            var otherIcs = new SortedSet<string>(StringComparer.Ordinal);
+                            foreach (var railRow in RowsOnNet(net, null)) { if (railRow.Ic != ifpmRef && railRow.Ic != pmicRef && !string.IsNullOrEmpty(railRow.Ic)) otherIcs.Add(railRow.Ic); }
+                            string also = "";
                             // Lists at most four other ICs on the rail in ordinal order, with "…"
                             // when there are more.
-                            if (lk.Count > 0) { var ks = new List<string>(); foreach (var v in lk) { if (ks.Count == 4) break; ks.Add(v); } fn = Localize("juga ke ", "also to ") + string.Join(" · ", ks) + (lk.Count > 4 ? " …" : ""); }
-                            if (RowsOnNet(e, pmicRef).Count > 0) AddStation(1, e, ad, i, 'v', n, k, juga: fn);
-                            else AddStation(1, e, ad, null, 'v', n, k, juga: fn);
+                            if (otherIcs.Count > 0) { var shown = new List<string>(); foreach (var ic in otherIcs) { if (shown.Count == 4) break; shown.Add(ic); } also = Localize("juga ke ", "also to ") + string.Join(" · ", shown) + (otherIcs.Count > 4 ? " …" : ""); }
+                            if (RowsOnNet(net, pmicRef).Count > 0) AddStation(1, net, ifpmKey, pmicKey, 'v', row, konsep, juga: also);
+                            else AddStation(1, net, ifpmKey, null, 'v', row, konsep, juga: also);
                             }
                         }
                     }
                 // Without a main PMIC the remaining source stations have no target.
-                if (i is null) return;
+                if (pmicKey is null) return;
 
-                foreach (var n in PinsOf(pmicRef, "POWER", "Input", "Battery", "Feedback & sense")) {
-                    string e = n.Netname ?? "";
-                    if (usedNets.Contains(e)) continue;
-                    var k = ConceptOf(e, n);
-                    string a = IdOf(k);
-                    if (a != "rail-sistem" && a != "pmic-masuk" && a != "vbus" && a != "baterai" && a != "sense-baterai" && !sourceKind.ContainsKey(e)) continue;
-                    if (sourceKind.ContainsKey(e)) { AddStation(1, e, sourceKind[e], i, 'v', n, k); continue; }
-                    if (batteryPads.Contains(e)) { AddStation(1, e, "BAT", i, 'v', n, k); continue; }
-                    var rl = RailOf(e);
-                    var puna = EntityKey(rl?.Dari);
+                foreach (var row in PinsOf(pmicRef, "POWER", "Input", "Battery", "Feedback & sense")) {
+                    string net = row.Netname ?? "";
+                    if (usedNets.Contains(net)) continue;
+                    var konsep = ConceptOf(net, row);
+                    string konsepId = IdOf(konsep);
+                    if (konsepId != "rail-sistem" && konsepId != "pmic-masuk" && konsepId != "vbus" && konsepId != "baterai" && konsepId != "sense-baterai" && !sourceKind.ContainsKey(net)) continue;
+                    if (sourceKind.ContainsKey(net)) { AddStation(1, net, sourceKind[net], pmicKey, 'v', row, konsep); continue; }
+                    if (batteryPads.Contains(net)) { AddStation(1, net, "BAT", pmicKey, 'v', row, konsep); continue; }
+                    var rail = RailOf(net);
+                    var producer = EntityKey(rail?.Dari);
                     // A source is drawn only from columns left of the PMIC (0..2); others become a
                     // note.
-                    if (puna != null && puna != i && Column(puna) < 3) AddStation(1, e, puna, i, 'v', n, k);
-                    else AddStation(1, e, null, i, 'v', n, k, ViaNote(n, "← ?"));
+                    if (producer != null && producer != pmicKey && Column(producer) < 3) AddStation(1, net, producer, pmicKey, 'v', row, konsep);
+                    else AddStation(1, net, null, pmicKey, 'v', row, konsep, ViaNote(row, "← ?"));
                     }
-                foreach (var n in PinsOf(pmicRef, "ENABLE & CONTROL")) {
-                    string e = n.Netname ?? "";
-                    var k = ConceptOf(e, n);
-                    if (IdOf(k) == "id-baterai" || batteryPads.Contains(e)) { AddStation(1, e, "BAT", i, 'k', n, k); continue; }
-                    if (IdOf(k) != "charger-kendali" || n.Arah == "out") continue;
-                    AddStation(1, e, null, i, 'k', n, k, ViaNote(n, EndsNote(n, 2)));
+                foreach (var row in PinsOf(pmicRef, "ENABLE & CONTROL")) {
+                    string net = row.Netname ?? "";
+                    var konsep = ConceptOf(net, row);
+                    if (IdOf(konsep) == "id-baterai" || batteryPads.Contains(net)) { AddStation(1, net, "BAT", pmicKey, 'k', row, konsep); continue; }
+                    if (IdOf(konsep) != "charger-kendali" || row.Arah == "out") continue;
+                    AddStation(1, net, null, pmicKey, 'k', row, konsep, ViaNote(row, EndsNote(row, 2)));
                     }
-                var dc = new List<BerkasPmic.Baris>();
-                foreach (var n in PinsOf(pmicRef, "DATA")) if (IdOf(ConceptOf(n.Netname, n)) == "deteksi-charger") dc.Add(n);
-                if (dc.Count > 0) {
-                    var l2 = new List<string>();
+                var chargerDetect = new List<BerkasPmic.Baris>();
+                foreach (var row in PinsOf(pmicRef, "DATA")) if (IdOf(ConceptOf(row.Netname, row)) == "deteksi-charger") chargerDetect.Add(row);
+                if (chargerDetect.Count > 0) {
+                    var names = new List<string>();
                     // All charger-detect nets are claimed but only the first two are named in the
                     // label; the station key gets "#dc" to stay distinct.
-                    foreach (var n in dc) { if (l2.Count < 2) l2.Add(n.Netname); usedNets.Add(n.Netname ?? ""); }
-                    AddStation(1, dc[0].Netname + "#dc", i, null, 'd', dc[0], tpCatatan: "↔ SoC", label: string.Join(" / ", l2), ulang: true);
+                    foreach (var row in chargerDetect) { if (names.Count < 2) names.Add(row.Netname); usedNets.Add(row.Netname ?? ""); }
+                    AddStation(1, chargerDetect[0].Netname + "#dc", pmicKey, null, 'd', chargerDetect[0], tpCatatan: "↔ SoC", label: string.Join(" / ", names), ulang: true);
                     }
                 }
 
-            private BerkasPmic.Baris SeriesRow(string g, string h) {
-                foreach (var l in rowsByNet.Values)
-                    foreach (var n in l)
-                        if (n.Ic == h && n.Seri != null && n.Seri.Count >= 2 && n.Seri[1] == g)
-                            return n;
+            private BerkasPmic.Baris SeriesRow(string net, string ic) {
+                foreach (var rows in rowsByNet.Values)
+                    foreach (var row in rows)
+                        if (row.Ic == ic && row.Seri != null && row.Seri.Count >= 2 && row.Seri[1] == net)
+                            return row;
                 return null;
                 }
 
-            private string FindUpstream(string g, string h, string i) {
-                foreach (var s in rowsByNet.Values)
-                    foreach (var l in s) {
-                        if (l.Seri is null || l.Seri.Count < 2 || l.Seri[1] != g || l.Ic == h) continue;
-                        var m = EntityKey(l.Ic);
-                        if (m != null && KindOf(m) == i) return m;
+            private string FindUpstream(string net, string ic, string kind) {
+                foreach (var rows in rowsByNet.Values)
+                    foreach (var row in rows) {
+                        if (row.Seri is null || row.Seri.Count < 2 || row.Seri[1] != net || row.Ic == ic) continue;
+                        var key = EntityKey(row.Ic);
+                        if (key != null && KindOf(key) == kind) return key;
                         }
-                foreach (var n in RowsOnNet(g, null)) { var o = EntityKey(n.Ic); if (n.Ic != h && o != null && KindOf(o) == i) return o; }
-                foreach (var n in RowsOnNet(g, null)) { var o = EntityKey(n.Ic); if (n.Ic != h && o != null) return o; }
+                foreach (var row in RowsOnNet(net, null)) { var key = EntityKey(row.Ic); if (row.Ic != ic && key != null && KindOf(key) == kind) return key; }
+                foreach (var row in RowsOnNet(net, null)) { var key = EntityKey(row.Ic); if (row.Ic != ic && key != null) return key; }
                 return null;
                 }
 
-            private void AddPmicOutputs(string g, List<string> h) {
-                foreach (var j in PinsOf(pmicRef, "POWER", "Output", "Bypass / internal LDO", "Reference")) {
-                    string k = j.Netname ?? "";
-                    if (usedNets.Contains(k) || IsIgnoredNet(k)) continue;
-                    var l = RailOf(k);
-                    var m = l?.Ke ?? new List<string>();
+            private void AddPmicOutputs(string pmicKey, List<string> memoryRefs) {
+                foreach (var row in PinsOf(pmicRef, "POWER", "Output", "Bypass / internal LDO", "Reference")) {
+                    string net = row.Netname ?? "";
+                    if (usedNets.Contains(net) || IsIgnoredNet(net)) continue;
+                    var rail = RailOf(net);
+                    var targets = rail?.Ke ?? new List<string>();
                     // Rails feeding the processor or memory are left for the rail phase.
-                    if (m.Contains(socRef)) continue;
-                    bool n = false; foreach (var r in h) if (m.Contains(r)) { n = true; break; }
-                    if (n) continue;
-                    var o = ConceptOf(k, j);
-                    var oa = IdOf(o);
+                    if (targets.Contains(socRef)) continue;
+                    bool feedsMemory = false; foreach (var memoryRef in memoryRefs) if (targets.Contains(memoryRef)) { feedsMemory = true; break; }
+                    if (feedsMemory) continue;
+                    var konsep = ConceptOf(net, row);
+                    var konsepId = IdOf(konsep);
                     // Only always-on outputs and the RTC, bypass, reference and always-on
                     // regulator concepts belong in this early stage; the rail's Aktif overrides
                     // the row's when set.
-                    if ((l is not null && !string.IsNullOrEmpty(l.Aktif) ? l.Aktif : j.Aktif) != "Always On" && oa != "rtc" && oa != "bypass" && oa != "referensi" && oa != "rail-ldo-always-on" && oa != "rail-buck-always-on") continue;
-                    if (j.Arah == "in") AddStation(2, k, null, g, 'v', j, o, EndsNote(j, 1));
-                    else AddStation(2, k, g, null, 'v', j, o);
+                    if ((rail is not null && !string.IsNullOrEmpty(rail.Aktif) ? rail.Aktif : row.Aktif) != "Always On" && konsepId != "rtc" && konsepId != "bypass" && konsepId != "referensi" && konsepId != "rail-ldo-always-on" && konsepId != "rail-buck-always-on") continue;
+                    if (row.Arah == "in") AddStation(2, net, null, pmicKey, 'v', row, konsep, EndsNote(row, 1));
+                    else AddStation(2, net, pmicKey, null, 'v', row, konsep);
                     }
                 }
 
-            private void AddPowerControls(string g) {
-                foreach (var n in PinsOf(pmicRef, "ENABLE & CONTROL")) {
-                    string e = n.Netname ?? "";
-                    if (usedNets.Contains(e) || n.Arah == "out") continue;
-                    var k = ConceptOf(e, n);
-                    var a = IdOf(k);
+            private void AddPowerControls(string pmicKey) {
+                foreach (var row in PinsOf(pmicRef, "ENABLE & CONTROL")) {
+                    string net = row.Netname ?? "";
+                    if (usedNets.Contains(net) || row.Arah == "out") continue;
+                    var konsep = ConceptOf(net, row);
+                    var konsepId = IdOf(konsep);
                     // A power-on control counts as a key input only when it does not reach the
                     // processor.
-                    bool lk = a == "kendali-power-on" && !TouchesSoc(n);
-                    if (!keyConcepts.Contains(a) && !lk) continue;
+                    bool isPowerOnControl = konsepId == "kendali-power-on" && !TouchesSoc(row);
+                    if (!keyConcepts.Contains(konsepId) && !isPowerOnControl) continue;
                     // Without a key-like name in pin plus net, the source is unknown and a
                     // test-point note is shown instead of a KEY link.
-                    if (lk && !powerKeyName.IsMatch(n.Pin + e)) AddStation(3, e, null, g, 'k', n, k, EndsNote(n, 1));
-                    else AddStation(3, e, "KEY", g, 'k', n, k);
+                    if (isPowerOnControl && !powerKeyName.IsMatch(row.Pin + net)) AddStation(3, net, null, pmicKey, 'k', row, konsep, EndsNote(row, 1));
+                    else AddStation(3, net, "KEY", pmicKey, 'k', row, konsep);
                     }
                 }
 
-            private bool TouchesSoc(BerkasPmic.Baris g) {
-                foreach (var j in Neighbours(g)) if (j.Ic == socRef) return true;
+            private bool TouchesSoc(BerkasPmic.Baris row) {
+                foreach (var neighbour in Neighbours(row)) if (neighbour.Ic == socRef) return true;
                 return false;
                 }
 
-            private Dictionary<string, List<string>> AddSocRails(List<string> g) {
-                var h = new Dictionary<string, RailNode>(StringComparer.Ordinal);
-                var i = new List<RailNode>();
-                var j = new List<KeyValuePair<string, string>> { new(socRef, "SOC") };
-                foreach (var q in g) j.Add(new KeyValuePair<string, string>(q, "MEM:" + q));
-                foreach (var s in j)
-                    foreach (var u in PinsOf(s.Key, "POWER", "Input", "Reference")) {
-                        string v = u.Netname ?? "";
-                        var w = RailOf(v);
+            private Dictionary<string, List<string>> AddSocRails(List<string> memoryRefs) {
+                var nodeByNet = new Dictionary<string, RailNode>(StringComparer.Ordinal);
+                var nodes = new List<RailNode>();
+                var consumers = new List<KeyValuePair<string, string>> { new(socRef, "SOC") };
+                foreach (var memoryRef in memoryRefs) consumers.Add(new KeyValuePair<string, string>(memoryRef, "MEM:" + memoryRef));
+                foreach (var consumer in consumers)
+                    foreach (var row in PinsOf(consumer.Key, "POWER", "Input", "Reference")) {
+                        string net = row.Netname ?? "";
+                        var rail = RailOf(net);
                         // A rail is known to have a producer if the row or the rail record names
                         // one.
-                        bool x = !string.IsNullOrEmpty(u.Dari) || w != null && !string.IsNullOrEmpty(w.Dari);
+                        bool hasProducer = !string.IsNullOrEmpty(row.Dari) || rail != null && !string.IsNullOrEmpty(rail.Dari);
                         // Reference pins with no producer are only internal references and are
                         // skipped.
-                        if (u.Fungsi == "Reference" && !x) continue;
-                        if (unconnectedNet.IsMatch(v)) continue;
-                        if (!x && IdOf(ConceptOf(v, u)) == "bypass") continue;
-                        if (!h.TryGetValue(v, out var y)) { y = new RailNode { Net2 = v, Row = u }; h[v] = y; i.Add(y); }
-                        if (!y.Sources.Contains(s.Value)) y.Sources.Add(s.Value);
+                        if (row.Fungsi == "Reference" && !hasProducer) continue;
+                        if (unconnectedNet.IsMatch(net)) continue;
+                        if (!hasProducer && IdOf(ConceptOf(net, row)) == "bypass") continue;
+                        if (!nodeByNet.TryGetValue(net, out var railNode)) { railNode = new RailNode { Net = net, Row = row }; nodeByNet[net] = railNode; nodes.Add(railNode); }
+                        if (!railNode.Sources.Contains(consumer.Value)) railNode.Sources.Add(consumer.Value);
                         }
-                foreach (var aa in i) {
-                    var ab = RailOf(aa.Net2);
-                    string ac = !string.IsNullOrEmpty(aa.Row.Dari) ? aa.Row.Dari : ab?.Dari;
-                    aa.Owner = EntityKey(ac);
-                    aa.Concept = ConceptOf(aa.Net2, aa.Row);
-                    string ad = ab != null && !string.IsNullOrEmpty(ab.Aktif) ? ab.Aktif : aa.Row.Aktif ?? "";
+                foreach (var railNode in nodes) {
+                    var rail = RailOf(railNode.Net);
+                    string producer = !string.IsNullOrEmpty(railNode.Row.Dari) ? railNode.Row.Dari : rail?.Dari;
+                    railNode.Owner = EntityKey(producer);
+                    railNode.Concept = ConceptOf(railNode.Net, railNode.Row);
+                    string aktif = rail != null && !string.IsNullOrEmpty(rail.Aktif) ? rail.Aktif : railNode.Row.Aktif ?? "";
                     // Forced means the rail is not needed for boot: conditional activity or a
                     // concept with no boot fault. Forced rails are drawn dimmed.
-                    aa.IsForced = ad == "On Demand" || ad == "RF Active" || ad == "Charging" || aa.Concept != null && !IsBootCritical(aa.Concept);
-                    aa.IsUnresolved = aa.Owner == null || aa.Concept == null;
-                    aa.IsBuck = ab != null && !string.IsNullOrEmpty(ab.Jenis) && ab.Jenis.IndexOf("buck", StringComparison.OrdinalIgnoreCase) >= 0;
+                    railNode.IsForced = aktif == "On Demand" || aktif == "RF Active" || aktif == "Charging" || railNode.Concept != null && !IsBootCritical(railNode.Concept);
+                    railNode.IsUnresolved = railNode.Owner == null || railNode.Concept == null;
+                    railNode.IsBuck = rail != null && !string.IsNullOrEmpty(rail.Jenis) && rail.Jenis.IndexOf("buck", StringComparison.OrdinalIgnoreCase) >= 0;
                     // A rail order from the datasheet beats the concept priority table; unknown
                     // concepts get priority 60, after every table entry.
-                    if (ab?.Urutan is double urutan) { aa.Tier = 0; aa.Priority = urutan; }
-                    else { aa.Tier = 1; aa.Priority = conceptPriority.TryGetValue(IdOf(aa.Concept), out var af) ? af : 60; }
+                    if (rail?.Urutan is double urutan) { railNode.Tier = 0; railNode.Priority = urutan; }
+                    else { railNode.Tier = 1; railNode.Priority = conceptPriority.TryGetValue(IdOf(railNode.Concept), out var priority) ? priority : 60; }
                     // Datasheet-ordered rails all take rank 0 so only their order value sorts
                     // them.
-                    aa.Rank = aa.Tier == 0 ? 0 : ad == "Always On" ? 0 : ad == "Boot" ? 1 : 2;
+                    railNode.Rank = railNode.Tier == 0 ? 0 : aktif == "Always On" ? 0 : aktif == "Boot" ? 1 : 2;
                     }
-                i.Sort(SortComparers.CompareNode);
-                string k = pmicRef == null ? "" : "PMIC:" + pmicRef;
-                var l = new Dictionary<string, List<RailNode>>(StringComparer.Ordinal);
-                var m = new List<object>();
-                foreach (var ag in i) {
+                nodes.Sort(SortComparers.CompareNode);
+                string pmicKey = pmicRef == null ? "" : "PMIC:" + pmicRef;
+                var groupedByOwner = new Dictionary<string, List<RailNode>>(StringComparer.Ordinal);
+                var order = new List<object>();
+                foreach (var railNode in nodes) {
                     // Rails from the main PMIC, forced or unresolved rails stay in sorted
                     // position; others are grouped under their owner at the owner's first
                     // appearance, so one regulator's rails sit together.
-                    string ah = ag.Owner != null && ag.Owner != k && !ag.IsForced && !ag.IsUnresolved ? ag.Owner : null;
-                    if (ah == null) { m.Add(ag); continue; }
-                    if (!l.TryGetValue(ah, out var ai)) { ai = new List<RailNode>(); l[ah] = ai; m.Add(ah); }
-                    ai.Add(ag);
+                    string owner = railNode.Owner != null && railNode.Owner != pmicKey && !railNode.IsForced && !railNode.IsUnresolved ? railNode.Owner : null;
+                    if (owner == null) { order.Add(railNode); continue; }
+                    if (!groupedByOwner.TryGetValue(owner, out var group)) { group = new List<RailNode>(); groupedByOwner[owner] = group; order.Add(owner); }
+                    group.Add(railNode);
                     }
-                var n = new List<RailNode>();
-                foreach (var ak in m) {
-                    if (ak is string al) n.AddRange(l[al]);
-                    else if (ak is RailNode node) n.Add(node);
+                var ordered = new List<RailNode>();
+                foreach (var item in order) {
+                    if (item is string ownerKey) ordered.AddRange(groupedByOwner[ownerKey]);
+                    else if (item is RailNode node) ordered.Add(node);
                     }
-                foreach (var am in n) {
-                    string an = am.Owner;
+                foreach (var railNode in ordered) {
+                    string owner = railNode.Owner;
                     // Each external or companion regulator is expanded once, before its first
                     // rail, so its inputs and enables appear ahead of its outputs.
-                    if (an != null && an != k && KindOf(an) != "SOC" && Column(an) >= 2 && Column(an) <= 4 && !expanded.Contains(an)) { expanded.Add(an); ExpandRegulator(an); }
+                    if (owner != null && owner != pmicKey && KindOf(owner) != "SOC" && Column(owner) >= 2 && Column(owner) <= 4 && !expanded.Contains(owner)) { expanded.Add(owner); ExpandRegulator(owner); }
                     // A rail feeding the processor is drawn to it; otherwise to the first
                     // consumer, which is memory here.
-                    string ao = am.Sources.Contains("SOC") ? "SOC" : am.Sources[0];
-                    string ap = "";
-                    foreach (var at in am.Sources) if (at.StartsWith("MEM:", StringComparison.Ordinal)) { ap = at; break; }
-                    if (ap.Length > 0) EnsureEntity(ap);
-                    bool aq = ap.Length > 0;
-                    string ar = am.Row.Seri != null && am.Row.Seri.Count >= 2 ? Localize("lewat ", "via ") + am.Row.Seri[0] + Localize(" dari ", " from ") + am.Row.Seri[1] : "";
-                    string urut = am.Tier == 0 ? "datasheet" : "umum";
+                    string target = railNode.Sources.Contains("SOC") ? "SOC" : railNode.Sources[0];
+                    string memKey = "";
+                    foreach (var source in railNode.Sources) if (source.StartsWith("MEM:", StringComparison.Ordinal)) { memKey = source; break; }
+                    if (memKey.Length > 0) EnsureEntity(memKey);
+                    bool feedsMemory = memKey.Length > 0;
+                    string via = railNode.Row.Seri != null && railNode.Row.Seri.Count >= 2 ? Localize("lewat ", "via ") + railNode.Row.Seri[0] + Localize(" dari ", " from ") + railNode.Row.Seri[1] : "";
+                    string urut = railNode.Tier == 0 ? "datasheet" : "umum";
                     // No known producer: the station is flagged as not yet resolved.
-                    if (an == null) AddStation(4, am.Net2, null, ao == "SOC" ? "SOC" : null, 'v', am.Row, am.Concept, Localize("penghasil ?", "source ?"), mem: aq, belum: true, memKe: ap);
-                    else if (ao != "SOC") AddStation(4, am.Net2, an, null, 'v', am.Row, am.Concept, juga: ar, mem: true, redup: am.IsForced, memKe: ap, urut: urut);
-                    else AddStation(4, am.Net2, an, "SOC", 'v', am.Row, am.Concept, juga: ar, mem: aq, redup: am.IsForced, belum: am.Concept == null, memKe: ap, urut: urut);
+                    if (owner == null) AddStation(4, railNode.Net, null, target == "SOC" ? "SOC" : null, 'v', railNode.Row, railNode.Concept, Localize("penghasil ?", "source ?"), mem: feedsMemory, belum: true, memKe: memKey);
+                    else if (target != "SOC") AddStation(4, railNode.Net, owner, null, 'v', railNode.Row, railNode.Concept, juga: via, mem: true, redup: railNode.IsForced, memKe: memKey, urut: urut);
+                    else AddStation(4, railNode.Net, owner, "SOC", 'v', railNode.Row, railNode.Concept, juga: via, mem: feedsMemory, redup: railNode.IsForced, belum: railNode.Concept == null, memKe: memKey, urut: urut);
                     }
-                var o = new Dictionary<string, List<string>>(StringComparer.Ordinal);
-                foreach (var au in i) o[au.Net2] = au.Sources;
-                return o;
+                var sourcesByNet = new Dictionary<string, List<string>>(StringComparer.Ordinal);
+                foreach (var railNode in nodes) sourcesByNet[railNode.Net] = railNode.Sources;
+                return sourcesByNet;
                 }
 
             /// <summary>
             /// Recursive: an upstream EXT or SUB regulator is expanded before the current one, and
             /// the expanded set stops cycles.
             /// </summary>
-            private void ExpandRegulator(string g) {
-                string h = RefOf(g);
-                var i = new List<string>();
-                foreach (var k in PinsOf(h, "POWER", "Input")) {
-                    string l = k.Netname ?? "";
-                    var m = RailOf(l);
-                    string n = EntityKey(m?.Dari);
+            private void ExpandRegulator(string key) {
+                string icRef = RefOf(key);
+                var pendingInputs = new List<string>();
+                foreach (var row in PinsOf(icRef, "POWER", "Input")) {
+                    string net = row.Netname ?? "";
+                    var rail = RailOf(net);
+                    string producer = EntityKey(rail?.Dari);
                     // Inputs that are system rails, have no known producer, loop to itself or are
                     // already placed are only listed in the entity's input note.
-                    if (systemRailNet.IsMatch(l) || n == null || n == g || usedNets.Contains(l)) {
-                        if (!i.Contains(l)) i.Add(l);
+                    if (systemRailNet.IsMatch(net) || producer == null || producer == key || usedNets.Contains(net)) {
+                        if (!pendingInputs.Contains(net)) pendingInputs.Add(net);
                         continue;
                         }
-                    if ((KindOf(n) == "EXT" || KindOf(n) == "SUB") && !expanded.Contains(n)) { expanded.Add(n); ExpandRegulator(n); }
-                    if (Column(n) < Column(g)) AddStation(4, l, n, g, 'v', k);
-                    else if (Column(n) == Column(g)) AddStation(4, l, n, null, 'v', k, tpCatatan: "→ " + h);
-                    else if (!i.Contains(l)) i.Add(l);
+                    if ((KindOf(producer) == "EXT" || KindOf(producer) == "SUB") && !expanded.Contains(producer)) { expanded.Add(producer); ExpandRegulator(producer); }
+                    if (Column(producer) < Column(key)) AddStation(4, net, producer, key, 'v', row);
+                    else if (Column(producer) == Column(key)) AddStation(4, net, producer, null, 'v', row, tpCatatan: "→ " + icRef);
+                    else if (!pendingInputs.Contains(net)) pendingInputs.Add(net);
                     }
-                if (i.Count > 0) {
-                    EnsureEntity(g);
+                if (pendingInputs.Count > 0) {
+                    EnsureEntity(key);
                     // The input note shows at most three nets.
-                    var o = i.Count > 3 ? i.GetRange(0, 3) : i;
-                    result.Entitas[g].Masuk = Localize("masuk: ", "in: ") + string.Join(" · ", o);
+                    var shown = pendingInputs.Count > 3 ? pendingInputs.GetRange(0, 3) : pendingInputs;
+                    result.Entitas[key].Masuk = Localize("masuk: ", "in: ") + string.Join(" · ", shown);
                     }
-                foreach (var p in PinsOf(h, "ENABLE & CONTROL", "Enable", "Mode / select")) {
-                    string q = p.Netname ?? "";
-                    if (usedNets.Contains(q)) continue;
-                    var r = new List<BerkasPmic.Baris>();
-                    foreach (var y in Neighbours(p)) if (y.Ic != h) r.Add(y);
-                    var s = new List<BerkasPmic.Baris>();
+                foreach (var pin in PinsOf(icRef, "ENABLE & CONTROL", "Enable", "Mode / select")) {
+                    string net = pin.Netname ?? "";
+                    if (usedNets.Contains(net)) continue;
+                    var neighbours = new List<BerkasPmic.Baris>();
+                    foreach (var neighbour in Neighbours(pin)) if (neighbour.Ic != icRef) neighbours.Add(neighbour);
+                    var candidates = new List<BerkasPmic.Baris>();
                     // Candidates are ordered by proximity rank 0, then 1, then 2, keeping
                     // neighbour order within a rank; the first becomes the driver.
-                    for (int z = 0; z < 3; z++)
-                        foreach (var aa in r) if (ProximityRank(aa) == z) s.Add(aa);
-                    string t = s.Count > 0 ? EntityKey(s[0].Ic) : null;
-                    var u = new SortedSet<string>(StringComparer.Ordinal);
-                    foreach (var ab in r) {
-                        var ac = EntityKey(ab.Ic);
-                        if (ac != null && (KindOf(ac) == "EXT" || KindOf(ac) == "SUB")) u.Add(ab.Ic);
+                    for (int rank = 0; rank < 3; rank++)
+                        foreach (var candidate in neighbours) if (ProximityRank(candidate) == rank) candidates.Add(candidate);
+                    string driver = candidates.Count > 0 ? EntityKey(candidates[0].Ic) : null;
+                    var regulatorsAlso = new SortedSet<string>(StringComparer.Ordinal);
+                    foreach (var neighbour in neighbours) {
+                        var neighbourKey = EntityKey(neighbour.Ic);
+                        if (neighbourKey != null && (KindOf(neighbourKey) == "EXT" || KindOf(neighbourKey) == "SUB")) regulatorsAlso.Add(neighbour.Ic);
                         }
-                    string v = u.Count > 0 ? Localize("juga ke ", "also to ") + string.Join(" · ", u) : "";
-                    var w = ConceptOf(q, p);
+                    string also = regulatorsAlso.Count > 0 ? Localize("juga ke ", "also to ") + string.Join(" · ", regulatorsAlso) : "";
+                    var konsep = ConceptOf(net, pin);
                     // Regulators driving other regulators' enables are noted under "also to"
                     // rather than drawn as the source.
-                    if (t != null && t != g && t != "SOC" && KindOf(t) != "EXT" && KindOf(t) != "SUB") AddStation(4, q, t, g, 'k', p, w, juga: v);
-                    else if (t == "SOC") AddStation(4, q, null, g, 'k', p, w, ("← SoC " + s[0].Pin).Trim(), v);
-                    else AddStation(4, q, null, g, 'k', p, w, EndsNote(p, 1), v);
+                    if (driver != null && driver != key && driver != "SOC" && KindOf(driver) != "EXT" && KindOf(driver) != "SUB") AddStation(4, net, driver, key, 'k', pin, konsep, juga: also);
+                    else if (driver == "SOC") AddStation(4, net, null, key, 'k', pin, konsep, ("← SoC " + candidates[0].Pin).Trim(), also);
+                    else AddStation(4, net, null, key, 'k', pin, konsep, EndsNote(pin, 1), also);
                     }
                 }
 
-            private sealed class RailNode { public string Net2; public BerkasPmic.Baris Row; public List<string> Sources = new(); public string Owner; public KamusNet.Konsep Concept; public bool IsForced; public bool IsUnresolved; public int Tier; public double Priority; public int Rank; public bool IsBuck; }
+            private sealed class RailNode { public string Net; public BerkasPmic.Baris Row; public List<string> Sources = new(); public string Owner; public KamusNet.Konsep Concept; public bool IsForced; public bool IsUnresolved; public int Tier; public double Priority; public int Rank; public bool IsBuck; }
             private static class SortComparers {
-                internal static int CompareStation(KeyValuePair<int, Stasiun> g, KeyValuePair<int, Stasiun> h) { int i = g.Value.Tahap.CompareTo(h.Value.Tahap); return i == 0 ? g.Key.CompareTo(h.Key) : i; }
-                internal static int CompareNode(RailNode g, RailNode h) {
+                internal static int CompareStation(KeyValuePair<int, Stasiun> left, KeyValuePair<int, Stasiun> right) { int order = left.Value.Tahap.CompareTo(right.Value.Tahap); return order == 0 ? left.Key.CompareTo(right.Key) : order; }
+                internal static int CompareNode(RailNode left, RailNode right) {
                     // Sort order: buck rails first, then not forced, resolved, datasheet tier,
                     // priority, rank, and finally net name so the order is total and repeatable.
-                    int i = (!g.IsBuck).CompareTo(!h.IsBuck);
-                    if (i != 0) return i;
-                    i = g.IsForced.CompareTo(h.IsForced);
-                    if (i != 0) return i;
-                    i = g.IsUnresolved.CompareTo(h.IsUnresolved);
-                    if (i != 0) return i;
-                    i = g.Tier.CompareTo(h.Tier);
-                    if (i != 0) return i;
-                    i = g.Priority.CompareTo(h.Priority);
-                    if (i != 0) return i;
-                    i = g.Rank.CompareTo(h.Rank);
-                    if (i != 0) return i;
-                    return string.CompareOrdinal(g.Net2, h.Net2);
+                    int order = (!left.IsBuck).CompareTo(!right.IsBuck);
+                    if (order != 0) return order;
+                    order = left.IsForced.CompareTo(right.IsForced);
+                    if (order != 0) return order;
+                    order = left.IsUnresolved.CompareTo(right.IsUnresolved);
+                    if (order != 0) return order;
+                    order = left.Tier.CompareTo(right.Tier);
+                    if (order != 0) return order;
+                    order = left.Priority.CompareTo(right.Priority);
+                    if (order != 0) return order;
+                    order = left.Rank.CompareTo(right.Rank);
+                    if (order != 0) return order;
+                    return string.CompareOrdinal(left.Net, right.Net);
                     }
                 }
 
             /// <summary>
             /// 0 for a driving pin, 1 for processor and PMIC-side parts, 2 for all others.
             /// </summary>
-            private int ProximityRank(BerkasPmic.Baris g) {
-                if (g.Arah == "out") return 0;
-                string kb = EntityKey(g.Ic) ?? "";
-                return kb == "SOC" || kb.StartsWith("PMIC:", StringComparison.Ordinal) || kb.StartsWith("SUB:", StringComparison.Ordinal) || kb.StartsWith("IFPM:", StringComparison.Ordinal) ? 1 : 2;
+            private int ProximityRank(BerkasPmic.Baris row) {
+                if (row.Arah == "out") return 0;
+                string key = EntityKey(row.Ic) ?? "";
+                return key == "SOC" || key.StartsWith("PMIC:", StringComparison.Ordinal) || key.StartsWith("SUB:", StringComparison.Ordinal) || key.StartsWith("IFPM:", StringComparison.Ordinal) ? 1 : 2;
                 }
 
-            private void AddClocks(string g) {
-                if (g != null) {
-                    foreach (var j in PinsOf(pmicRef, "POWER", "Output"))
-                        if (IdOf(ConceptOf(j.Netname, j)) == "rail-xo" && !usedNets.Contains(j.Netname ?? "")) AddStation(5, j.Netname ?? "", g, null, 'v', j);
-                    var h = new List<BerkasPmic.Baris>();
-                    foreach (var k in PinsOf(pmicRef, "CLOCK")) {
-                        if (k.Ujung == null) continue;
-                        foreach (var m in k.Ujung)
-                            if (m != null && crystalDesignator.IsMatch(m)) { if (h.Count == 0) crystalName = m; h.Add(k); break; }
+            private void AddClocks(string pmicKey) {
+                if (pmicKey != null) {
+                    foreach (var row in PinsOf(pmicRef, "POWER", "Output"))
+                        if (IdOf(ConceptOf(row.Netname, row)) == "rail-xo" && !usedNets.Contains(row.Netname ?? "")) AddStation(5, row.Netname ?? "", pmicKey, null, 'v', row);
+                    var crystalPins = new List<BerkasPmic.Baris>();
+                    foreach (var pin in PinsOf(pmicRef, "CLOCK")) {
+                        if (pin.Ujung == null) continue;
+                        foreach (var end in pin.Ujung)
+                            if (end != null && crystalDesignator.IsMatch(end)) { if (crystalPins.Count == 0) crystalName = end; crystalPins.Add(pin); break; }
                         }
-                    if (h.Count > 0) {
-                        var n = new List<string>();
-                        foreach (var o in h) { if (n.Count < 2) n.Add(o.Netname); usedNets.Add(o.Netname ?? ""); }
-                        AddStation(5, h[0].Netname + "#x", "XTAL", g, 'c', h[0], label: string.Join(" / ", n), arah: 'b', ulang: true);
+                    if (crystalPins.Count > 0) {
+                        var names = new List<string>();
+                        foreach (var crystalPin in crystalPins) { if (names.Count < 2) names.Add(crystalPin.Netname); usedNets.Add(crystalPin.Netname ?? ""); }
+                        AddStation(5, crystalPins[0].Netname + "#x", "XTAL", pmicKey, 'c', crystalPins[0], label: string.Join(" / ", names), arah: 'b', ulang: true);
                         }
                     }
-                foreach (var p in PinsOf(socRef, "CLOCK")) {
-                    string q = p.Netname ?? "";
-                    if (usedNets.Contains(q) || IsIgnoredNet(q)) continue;
-                    var r = ConceptOf(q, p);
-                    if (!IsRelevant(r)) continue;
+                foreach (var socPin in PinsOf(socRef, "CLOCK")) {
+                    string net = socPin.Netname ?? "";
+                    if (usedNets.Contains(net) || IsIgnoredNet(net)) continue;
+                    var konsep = ConceptOf(net, socPin);
+                    if (!IsRelevant(konsep)) continue;
                     // Output clocks from the processor are skipped except clock requests, which
                     // are boot inputs to the PMIC side.
-                    if (p.Arah == "out" && IdOf(r) != "clock-request") continue;
-                    AddSocPin(5, p, 'c', r);
+                    if (socPin.Arah == "out" && IdOf(konsep) != "clock-request") continue;
+                    AddSocPin(5, socPin, 'c', konsep);
                     }
                 }
 
             private void AddSocSignals() {
-                var g = new Dictionary<string, List<BerkasPmic.Baris>>(StringComparer.Ordinal);
-                var h = new List<string>();
-                foreach (var j in PinsOf(socRef, null)) {
-                    if (j.Kelompok != "ENABLE & CONTROL" && j.Kelompok != "DATA") continue;
-                    string k = j.Netname ?? "";
-                    if (usedNets.Contains(k) || IsIgnoredNet(k)) continue;
-                    var l = ConceptOf(k, j);
-                    string m = IdOf(l);
+                var pinsByConcept = new Dictionary<string, List<BerkasPmic.Baris>>(StringComparer.Ordinal);
+                var conceptOrder = new List<string>();
+                foreach (var pin in PinsOf(socRef, null)) {
+                    if (pin.Kelompok != "ENABLE & CONTROL" && pin.Kelompok != "DATA") continue;
+                    string net = pin.Netname ?? "";
+                    if (usedNets.Contains(net) || IsIgnoredNet(net)) continue;
+                    var konsep = ConceptOf(net, pin);
+                    string konsepId = IdOf(konsep);
                     // Memory-bracket concepts are left for the last phase and external enable for
                     // regulator expansion.
-                    if (!IsRelevant(l) || memoryBracketConcepts.Contains(m) || m == "ext-pmic-en") continue;
-                    if (busConcepts.Contains(m) || strapConcepts.Contains(m)) {
-                        if (!g.TryGetValue(m, out var n)) { n = new List<BerkasPmic.Baris>(); g[m] = n; h.Add(m); }
-                        n.Add(j);
+                    if (!IsRelevant(konsep) || memoryBracketConcepts.Contains(konsepId) || konsepId == "ext-pmic-en") continue;
+                    if (busConcepts.Contains(konsepId) || strapConcepts.Contains(konsepId)) {
+                        if (!pinsByConcept.TryGetValue(konsepId, out var pins)) { pins = new List<BerkasPmic.Baris>(); pinsByConcept[konsepId] = pins; conceptOrder.Add(konsepId); }
+                        pins.Add(pin);
                         }
-                    else AddSocPin(6, j, KindChar(j.Kelompok), l);
+                    else AddSocPin(6, pin, KindChar(pin.Kelompok), konsep);
                     }
-                foreach (var p in h) AddBus(6, p, g[p]);
+                foreach (var concept in conceptOrder) AddBus(6, concept, pinsByConcept[concept]);
                 }
 
             private void AddMemoryBrackets() {
-                var g = new Dictionary<string, List<BerkasPmic.Baris>>(StringComparer.Ordinal);
-                var h = new List<string>();
-                foreach (var j in PinsOf(socRef, null)) {
-                    string k = j.Netname ?? "";
-                    if (usedNets.Contains(k) || unconnectedNet.IsMatch(k) || calibrationNet.IsMatch(k)) continue;
-                    var l = ConceptOf(k, j);
-                    string m = IdOf(l);
-                    if (!memoryBracketConcepts.Contains(m)) continue;
-                    if (m.StartsWith("bus-", StringComparison.Ordinal)) {
-                        if (!g.TryGetValue(m, out var o)) { o = new List<BerkasPmic.Baris>(); g[m] = o; h.Add(m); }
-                        o.Add(j);
+                var pinsByConcept = new Dictionary<string, List<BerkasPmic.Baris>>(StringComparer.Ordinal);
+                var conceptOrder = new List<string>();
+                foreach (var pin in PinsOf(socRef, null)) {
+                    string net = pin.Netname ?? "";
+                    if (usedNets.Contains(net) || unconnectedNet.IsMatch(net) || calibrationNet.IsMatch(net)) continue;
+                    var konsep = ConceptOf(net, pin);
+                    string konsepId = IdOf(konsep);
+                    if (!memoryBracketConcepts.Contains(konsepId)) continue;
+                    if (konsepId.StartsWith("bus-", StringComparison.Ordinal)) {
+                        if (!pinsByConcept.TryGetValue(konsepId, out var pins)) { pins = new List<BerkasPmic.Baris>(); pinsByConcept[konsepId] = pins; conceptOrder.Add(konsepId); }
+                        pins.Add(pin);
                         }
                     else {
                         // The reset pin is drawn to the first memory part among its neighbours, or
                         // to nothing when none is found.
-                        string n = null;
-                        foreach (var q in Neighbours(j)) {
-                            var r = EntityKey(q.Ic);
-                            if (r != null && r.StartsWith("MEM:", StringComparison.Ordinal)) { n = r; break; }
+                        string memoryKey = null;
+                        foreach (var neighbour in Neighbours(pin)) {
+                            var neighbourKey = EntityKey(neighbour.Ic);
+                            if (neighbourKey != null && neighbourKey.StartsWith("MEM:", StringComparison.Ordinal)) { memoryKey = neighbourKey; break; }
                             }
-                        AddStation(7, k, "SOC", n, 'k', j, l);
+                        AddStation(7, net, "SOC", memoryKey, 'k', pin, konsep);
                         }
                     }
-                foreach (var t in h) AddBus(7, t, g[t]);
+                foreach (var concept in conceptOrder) AddBus(7, concept, pinsByConcept[concept]);
                 }
 
-            private void AddSocPin(int g, BerkasPmic.Baris h, char i, KamusNet.Konsep j) {
-                string k = h.Netname ?? "";
-                string l = null;
+            private void AddSocPin(int tahap, BerkasPmic.Baris pin, char jenis, KamusNet.Konsep konsep) {
+                string net = pin.Netname ?? "";
+                string farEnd = null;
                 // The first neighbour with a drawable entity is taken as the far end.
-                foreach (var n in Neighbours(h)) { l = EntityKey(n.Ic); if (l != null) break; }
-                if (l == null || l == "SOC") {
-                    if (h.Arah == "out") { AddStation(g, k, "SOC", null, i, h, j); return; }
-                    AddStation(g, k, null, "SOC", i, h, j, ViaNote(h, EndsNote(h, 2)));
+                foreach (var neighbour in Neighbours(pin)) { farEnd = EntityKey(neighbour.Ic); if (farEnd != null) break; }
+                if (farEnd == null || farEnd == "SOC") {
+                    if (pin.Arah == "out") { AddStation(tahap, net, "SOC", null, jenis, pin, konsep); return; }
+                    AddStation(tahap, net, null, "SOC", jenis, pin, konsep, ViaNote(pin, EndsNote(pin, 2)));
                     return;
                     }
                 // The arrow points left when the far end sits left of the processor.
-                if (h.Arah == "out") { AddStation(g, k, "SOC", l, i, h, j, arah: Column(l) < 5 ? 'l' : 'r'); return; }
-                if (h.Arah == "in") { AddStation(g, k, l, "SOC", i, h, j); return; }
-                AddStation(g, k, l, "SOC", i, h, j, arah: 'b');
+                if (pin.Arah == "out") { AddStation(tahap, net, "SOC", farEnd, jenis, pin, konsep, arah: Column(farEnd) < 5 ? 'l' : 'r'); return; }
+                if (pin.Arah == "in") { AddStation(tahap, net, farEnd, "SOC", jenis, pin, konsep); return; }
+                AddStation(tahap, net, farEnd, "SOC", jenis, pin, konsep, arah: 'b');
                 }
 
-            private void AddBus(int g, string h, List<BerkasPmic.Baris> i) {
-                var j = KamusNet.Per(h);
+            private void AddBus(int tahap, string konsepId, List<BerkasPmic.Baris> pins) {
+                var konsep = KamusNet.Per(konsepId);
                 // One or two strap pins are drawn as single pins instead of a grouped bus.
-                if (strapConcepts.Contains(h) && i.Count <= 2) {
-                    foreach (var t in i) AddSocPin(g, t, KindChar(t.Kelompok), j);
+                if (strapConcepts.Contains(konsepId) && pins.Count <= 2) {
+                    foreach (var pin in pins) AddSocPin(tahap, pin, KindChar(pin.Kelompok), konsep);
                     return;
                     }
-                var k = new List<string>();
-                foreach (var u in i)
-                    foreach (var w in Neighbours(u)) {
-                        var x = EntityKey(w.Ic);
-                        if (x != null && x != "SOC") k.Add(x);
+                var neighbourKeys = new List<string>();
+                foreach (var pin in pins)
+                    foreach (var neighbour in Neighbours(pin)) {
+                        var neighbourKey = EntityKey(neighbour.Ic);
+                        if (neighbourKey != null && neighbourKey != "SOC") neighbourKeys.Add(neighbourKey);
                         }
-                string l = pmicRef == null ? "" : "PMIC:" + pmicRef;
-                string m = null;
+                string pmicKey = pmicRef == null ? "" : "PMIC:" + pmicRef;
+                string target = null;
                 // A bus touching the main PMIC is drawn to it, else to the first memory part, else
                 // to the first other entity.
-                if (k.Contains(l)) m = l;
+                if (neighbourKeys.Contains(pmicKey)) target = pmicKey;
                 else {
-                    foreach (var z in k) if (z.StartsWith("MEM:", StringComparison.Ordinal)) { m = z; break; }
-                    if (m == null && k.Count > 0) m = k[0];
+                    foreach (var key in neighbourKeys) if (key.StartsWith("MEM:", StringComparison.Ordinal)) { target = key; break; }
+                    if (target == null && neighbourKeys.Count > 0) target = neighbourKeys[0];
                     }
                 // Strap groups never link to an entity; they end in a strap note.
-                if (strapConcepts.Contains(h)) m = null;
-                var n = new List<string>();
-                foreach (var aa in i) { n.Add(aa.Netname ?? ""); usedNets.Add(aa.Netname ?? ""); }
-                string o;
-                switch (h) {
-                    case "bus-dram": o = "bus LPDDR"; break;
-                    case "bus-storage": o = "bus Flash"; break;
-                    case "bus-pmic": o = "bus PMIC"; break;
-                    case "bus-pcie": o = "bus PCIe"; break;
-                    case "boot-mode": o = Localize("mode boot", "boot mode"); break;
-                    case "hw-id": o = Localize("ID papan", "board ID"); break;
-                    default: o = h; break;
+                if (strapConcepts.Contains(konsepId)) target = null;
+                var netNames = new List<string>();
+                foreach (var member in pins) { netNames.Add(member.Netname ?? ""); usedNets.Add(member.Netname ?? ""); }
+                string busLabel;
+                switch (konsepId) {
+                    case "bus-dram": busLabel = "bus LPDDR"; break;
+                    case "bus-storage": busLabel = "bus Flash"; break;
+                    case "bus-pmic": busLabel = "bus PMIC"; break;
+                    case "bus-pcie": busLabel = "bus PCIe"; break;
+                    case "boot-mode": busLabel = Localize("mode boot", "boot mode"); break;
+                    case "hw-id": busLabel = Localize("ID papan", "board ID"); break;
+                    default: busLabel = konsepId; break;
                     }
                 // More than two members show a count, e.g. "bus LPDDR ×12"; up to two show their
                 // net names.
-                string p = i.Count > 2 ? o + " ×" + i.Count.ToString(CultureInfo.InvariantCulture) : string.Join(" / ", n);
-                char q = busConcepts.Contains(h) ? 'd' : 'k';
-                string r = i[0].Netname + "#bus";
-                if (m != null && Column(m) < 5) { AddStation(g, r, m, "SOC", q, i[0], j, label: p, arah: 'b', ulang: true, anggota: n); return; }
-                if (m != null) { AddStation(g, r, "SOC", m, q, i[0], j, label: p, arah: 'b', ulang: true, anggota: n); return; }
-                AddStation(g, r, null, "SOC", q, i[0], j, Localize("← strap / resistor", "← strap / resistor"), label: p, ulang: true, anggota: n);
+                string label = pins.Count > 2 ? busLabel + " ×" + pins.Count.ToString(CultureInfo.InvariantCulture) : string.Join(" / ", netNames);
+                char jenis = busConcepts.Contains(konsepId) ? 'd' : 'k';
+                string stationKey = pins[0].Netname + "#bus";
+                if (target != null && Column(target) < 5) { AddStation(tahap, stationKey, target, "SOC", jenis, pins[0], konsep, label: label, arah: 'b', ulang: true, anggota: netNames); return; }
+                if (target != null) { AddStation(tahap, stationKey, "SOC", target, jenis, pins[0], konsep, label: label, arah: 'b', ulang: true, anggota: netNames); return; }
+                AddStation(tahap, stationKey, null, "SOC", jenis, pins[0], konsep, Localize("← strap / resistor", "← strap / resistor"), label: label, ulang: true, anggota: netNames);
                 }
             }
         }

@@ -114,7 +114,7 @@ public sealed partial class BoardView : ContentView
     public event Action<Via>? ViaSelected;
     public event Action? EmptyAreaClicked;
     /// <summary>Kursor di papan (mm) selagi bergerak di 2D.</summary>
-    public event Action<float, float>? CursorMoved2;
+    public event Action<float, float>? CursorMoved;
     public event Action? ViewPresetCleared;
     public event Action? ViewSnap;
     public event Action<Component>? ComponentTapped
@@ -144,27 +144,27 @@ public sealed partial class BoardView : ContentView
     SKCanvasView? canvasView;
     SKSurface? surface;
     bool gpuActive, gpuProbed;
-    int frameCounter;
+    int watchdogGeneration;
     object? renderLock;
     bool surfaceDirty;
     SKImage? cachedImage, boardImage, layerImage;
-    bool needsRedraw, animating, hasPending, interactionActive;
+    bool needsRedraw, animating, snapshotPending, interactionActive;
     readonly Stopwatch animationStopwatch = Stopwatch.StartNew();
     float animationProgress;
     double frameBudget;
-    int gridCols, gridRows, gridStep;
+    int snapshotPad, snapshotWidth, snapshotHeight;
     float lastScale, lastOffsetX, lastOffsetY;
-    float panOffsetX, panOffsetY, zoomScale;
+    float boardImageScale, boardImagePanX, boardImagePanY;
     readonly Dictionary<string, CachedPicture> ImageCache = new();
     readonly Dictionary<string, SKPath> netGeometryCache = new();
     List<BoardRegion>? hitTargets;
     Dictionary<Component, BoardRegion>? componentTargets;
     List<ComponentItem>? componentLayouts;
     HashSet<Pad> pickablePads = new();
-    SKRect? pressBounds, CachedBoardBounds, CachedFullBounds;
+    SKRect? flatBoardBounds, CachedBoardBounds, CachedFullBounds;
     HashSet<int> hiddenEdgeLoops = new();
     Dictionary<int, int> layerIndexMap = new();
-    int lastLayerA = int.MinValue, lastLayerB = int.MinValue, lastLayerC = int.MinValue;
+    int firstCopperLayer = int.MinValue, lastCopperLayer = int.MinValue, shieldLayerId = int.MinValue;
     (List<Pad>, bool, bool, SideFilter, List<BoardRegion>?) cachedScene;
     List<Pad> visiblePadList = new();
     (BodyOutline, float)[] nodeRefs = Array.Empty<(BodyOutline, float)>();
@@ -173,7 +173,7 @@ public sealed partial class BoardView : ContentView
     readonly SKPath tracePath = new();
     readonly List<(SKRect, int)> layerHitRects = new();
     readonly float[] TimingTotals = new float[7];
-    readonly float[] rowOffsets = new float[7];
+    readonly float[] smoothedTimings = new float[7];
     long LastTimestamp;
 
     // ===== Kamera 2D =====
@@ -185,7 +185,7 @@ public sealed partial class BoardView : ContentView
     float StretchX = 1f, StretchY = 1f;
     int QuarterTurns;
     bool PanLocked, dragActive;
-    int hoverColumn, hoverRow;
+    int lastFitWidth, lastFitHeight;
     Thickness contentPadding;
     SKRect? visibleBounds, pendingBounds;
     bool gridVisible;
@@ -214,8 +214,8 @@ public sealed partial class BoardView : ContentView
     SKPoint? TouchStartPoint, lastTouch;
     SKPoint PanOrigin, anchorPoint, dragStartPoint, dragLastPoint;
     bool DragStarted, pointerDown, sceneDirty, sceneReady;
-    readonly Dictionary<long, SKPoint> pointCache = new();
-    float dragStartX, dragStartY, dragDeltaX, dragDeltaY, rotationYaw, rotationPitch;
+    readonly Dictionary<long, SKPoint> activeTouches = new();
+    float pinchStartDistance, pinchStartAngle, pinchStartScale, pinchStartYaw, rotationYaw, rotationPitch;
     (float, float) pivotOffset;
     long lastFrameTicks, pressTicks;
 
@@ -262,7 +262,7 @@ public sealed partial class BoardView : ContentView
     /// <summary>Warna lapisan: lapisan perisai abu-abu, lapisan tembaga dari palet menurut urutannya.</summary>
     private SKColor ApplyRenderMode(int layer, int index)
     {
-        if (layer == lastLayerC) return lightGreyColor;
+        if (layer == shieldLayerId) return lightGreyColor;
         return LayerPalette[((index % LayerPalette.Length) + LayerPalette.Length) % LayerPalette.Length];
     }
 

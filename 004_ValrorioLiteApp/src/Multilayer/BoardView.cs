@@ -147,9 +147,9 @@ namespace Valrorio.Lite.App.Multilayer;
         {
             var retry = new FrameRetry();
             retry.Owner = this;
-            // Each arming takes a new generation from frameCounter, tying the check to this
+            // Each arming takes a new generation from watchdogGeneration, tying the check to this
             // canvas.
-            retry.ExpectedGeneration = ++frameCounter;
+            retry.ExpectedGeneration = ++watchdogGeneration;
             retry.RetryCount = 0;
             Microsoft.Maui.Dispatching.DispatcherExtensions.StartTimer(Dispatcher, TimeSpan.FromSeconds(1), retry.TryRequestFrame);
         }
@@ -256,10 +256,10 @@ namespace Valrorio.Lite.App.Multilayer;
             // already pending.
             DisableSnapshot();
             // At most one pending timer; further calls only drop the image.
-            if (hasPending)
+            if (snapshotPending)
                 return;
-            hasPending = true;
-            Microsoft.Maui.Dispatching.DispatcherExtensions.StartTimer(Dispatcher, TimeSpan.FromMilliseconds(100), RequestRedraw);
+            snapshotPending = true;
+            Microsoft.Maui.Dispatching.DispatcherExtensions.StartTimer(Dispatcher, TimeSpan.FromMilliseconds(100), ComposeSnapshotWhenIdle);
         }
 
         /// <summary>
@@ -296,11 +296,10 @@ namespace Valrorio.Lite.App.Multilayer;
                 lastScale = PadScale;
                 lastOffsetX = x0;
                 lastOffsetY = y0;
-                // gridCols keeps pad; gridRows and gridStep keep the view width and height the
-                // image was made for.
-                gridCols = pad;
-                gridRows = ow;
-                gridStep = oh;
+                // The snapshot keeps its pad and the view width and height it was made for.
+                snapshotPad = pad;
+                snapshotWidth = ow;
+                snapshotHeight = oh;
             }
             catch (Exception)
             {
@@ -337,9 +336,9 @@ namespace Valrorio.Lite.App.Multilayer;
             var canvas = e.Surface.Canvas;
             // Fastest drag path: shift the padded snapshot. Valid only in 2D, at the same view
             // size, scale within 0.01%, and a pan change of at most pad pixels on each axis.
-            if (!Is3DActive && Dragging && layerImage != null && Board != null && gridRows == w && gridStep == h
-                && Math.Abs(PadScale - lastScale) < 0.0001f * PadScale && Math.Abs(PanX - lastOffsetX) <= gridCols
-                && Math.Abs(PanY - lastOffsetY) <= gridCols)
+            if (!Is3DActive && Dragging && layerImage != null && Board != null && snapshotWidth == w && snapshotHeight == h
+                && Math.Abs(PadScale - lastScale) < 0.0001f * PadScale && Math.Abs(PanX - lastOffsetX) <= snapshotPad
+                && Math.Abs(PanY - lastOffsetY) <= snapshotPad)
             {
                 // Set here because RenderFrame, which normally sets them, is skipped.
                 viewWidth = w;
@@ -348,23 +347,23 @@ namespace Valrorio.Lite.App.Multilayer;
                 DrawGrid(canvas);
                 // E.g. pad 400 and a pan of 50 px right since capture draws the image at x = 50 −
                 // 400 = −350.
-                canvas.DrawImage(layerImage, PanX - lastOffsetX - gridCols, PanY - lastOffsetY - gridCols);
+                canvas.DrawImage(layerImage, PanX - lastOffsetX - snapshotPad, PanY - lastOffsetY - snapshotPad);
                 return;
             }
             // Second drag path: stretch the last full frame, only when frames are slow (budget
             // over 30 ms), the last full render was under 120 ms ago, and the scale matches.
             if (!Is3DActive && Dragging && boardImage != null && boardImage.Width == w && boardImage.Height == h && Board != null
-                && Math.Abs(PadScale - panOffsetX) < 0.0001f * PadScale && frameBudget > 30 && animationStopwatch.ElapsedMilliseconds < 120)
+                && Math.Abs(PadScale - boardImageScale) < 0.0001f * PadScale && frameBudget > 30 && animationStopwatch.ElapsedMilliseconds < 120)
             {
                 viewWidth = w;
                 viewHeight = h;
                 canvas.Clear(pageBackgroundColor);
                 DrawGrid(canvas);
-                // panOffsetX holds the scale and panOffsetY, zoomScale the pan at capture time.
-                float scale = PadScale / panOffsetX;
+                // boardImageScale, boardImagePanX and boardImagePanY keep the scale and pan the last full frame was captured at.
+                float scale = PadScale / boardImageScale;
                 // Maps an old frame pixel x to PanX + (x − old pan)·scale; at equal scale, a pan
                 // moving from 100 to 130 draws the image 30 px right.
-                var mat = new SKMatrix { ScaleX = scale, ScaleY = scale, TransX = PanX - panOffsetY * scale, TransY = PanY - zoomScale * scale, Persp2 = 1 };
+                var mat = new SKMatrix { ScaleX = scale, ScaleY = scale, TransX = PanX - boardImagePanX * scale, TransY = PanY - boardImagePanY * scale, Persp2 = 1 };
                 canvas.Save();
                 canvas.Concat(in mat);
                 canvas.DrawImage(boardImage, 0, 0, new SKSamplingOptions(SKFilterMode.Linear));
@@ -385,9 +384,9 @@ namespace Valrorio.Lite.App.Multilayer;
                     {
                         boardImage?.Dispose();
                         boardImage = GrabSnapshot(e.Surface);
-                        panOffsetX = PadScale;
-                        panOffsetY = PanX;
-                        zoomScale = PanY;
+                        boardImageScale = PadScale;
+                        boardImagePanX = PanX;
+                        boardImagePanY = PanY;
                         ScheduleSnapshot();
                     }
                 }
@@ -408,9 +407,9 @@ namespace Valrorio.Lite.App.Multilayer;
                 {
                     boardImage?.Dispose();
                     boardImage = GrabSnapshot(e.Surface);
-                    panOffsetX = PadScale;
-                    panOffsetY = PanX;
-                    zoomScale = PanY;
+                    boardImageScale = PadScale;
+                    boardImagePanX = PanX;
+                    boardImagePanY = PanY;
                 }
                 // No padded snapshot while moving; it is scheduled after the first full frame once
                 // motion stops.
@@ -453,7 +452,7 @@ namespace Valrorio.Lite.App.Multilayer;
             netGeometryCache.Clear();
             renderLock = null;
             CachedFullBounds = null;
-            pressBounds = null;
+            flatBoardBounds = null;
             pickablePads = new HashSet<Pad>();
             CachedBoardBounds = null;
             hiddenEdgeLoops = board.Folds.Select(f => f.Loop).ToHashSet();
@@ -464,9 +463,9 @@ namespace Valrorio.Lite.App.Multilayer;
                 .ToDictionary(pair => pair.layer, pair => pair.index);
             List<int> copper = board.CopperLayers;
             // First and last copper layer; an empty list gives int.MinValue for both.
-            lastLayerA = copper.Count > 0 ? copper[0] : int.MinValue;
-            lastLayerB = copper.Count > 0 ? copper[copper.Count - 1] : int.MinValue;
-            lastLayerC = board.ShieldLayer ?? int.MinValue;
+            firstCopperLayer = copper.Count > 0 ? copper[0] : int.MinValue;
+            lastCopperLayer = copper.Count > 0 ? copper[copper.Count - 1] : int.MinValue;
+            shieldLayerId = board.ShieldLayer ?? int.MinValue;
             // The fit is deferred to the next RenderFrame, where the view size is known; PanLocked
             // keeps refitting on resizes.
             dragActive = true;
@@ -586,7 +585,7 @@ namespace Valrorio.Lite.App.Multilayer;
         /// <summary>
         /// E.g. ViewYaw 30 with one quarter turn gives −60.
         /// </summary>
-        private float Yaw3 => ViewYaw - 90f * QuarterTurns;
+        private float EffectiveYaw => ViewYaw - 90f * QuarterTurns;
 
         /// <summary>Rotates the board a quarter turn.</summary>
         public void RotateBoard()
@@ -760,17 +759,16 @@ namespace Valrorio.Lite.App.Multilayer;
             lineScale = Width > 0 ? (float)(viewWidth / Width) : 1f;
             if (PanLocked && !Is3DActive)
             {
-                // hoverColumn and hoverRow hold the size of the last fit; any change while
-                // PanLocked refits.
-                if (w != hoverColumn || h != hoverRow)
+                // Any change of the size of the last fit while PanLocked refits.
+                if (w != lastFitWidth || h != lastFitHeight)
                     dragActive = true;
             }
             if (dragActive)
             {
                 FitToContent();
                 dragActive = false;
-                hoverColumn = w;
-                hoverRow = h;
+                lastFitWidth = w;
+                lastFitHeight = h;
             }
             // A zoom target is applied once, then cleared.
             if (visibleBounds is SKRect target)
@@ -871,8 +869,8 @@ namespace Valrorio.Lite.App.Multilayer;
                 stroke.StrokeWidth = lineScale;
             }
             AccumulateTiming(6);
-            for (int i = 0; i < rowOffsets.Length; i++)
-                rowOffsets[i] = rowOffsets[i] == 0f ? TimingTotals[i] : rowOffsets[i] * 0.85f + TimingTotals[i] * 0.15f;
+            for (int i = 0; i < smoothedTimings.Length; i++)
+                smoothedTimings[i] = smoothedTimings[i] == 0f ? TimingTotals[i] : smoothedTimings[i] * 0.85f + TimingTotals[i] * 0.15f;
         }
 
         private bool Dragging => DragStarted && (TouchStartPoint.HasValue || lastTouch.HasValue);

@@ -99,16 +99,16 @@ public static class DataAssets
                 }
                 for (int j = 0; j < FileRujukanBawaan.Length; j++)
                 {
-                    string target2 = Path.Combine(dest, FileRujukanBawaan[j]);
-                    if (!File.Exists(target2))
+                    string targetRujukan = Path.Combine(dest, FileRujukanBawaan[j]);
+                    if (!File.Exists(targetRujukan))
                     {
-                        string galat2 = await SalinDariPaketAsync(FileRujukanBawaan[j], target2).ConfigureAwait(false);
-                        if (galat2.Length > 0)
+                        string galatRujukan = await SalinDariPaketAsync(FileRujukanBawaan[j], targetRujukan).ConfigureAwait(false);
+                        if (galatRujukan.Length > 0)
                         {
                             gagal++;
                             if (gagalPertama.Length == 0)
                             {
-                                gagalPertama = galat2;
+                                gagalPertama = galatRujukan;
                             }
                         }
                     }
@@ -133,9 +133,9 @@ public static class DataAssets
                 // Set even when some copies failed, so files already present remain usable.
                 FolderData = dest;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                Keluhan = "The database seed could not be prepared: " + ex2.GetType().Name + ": " + ex2.Message;
+                Keluhan = "The database seed could not be prepared: " + ex.GetType().Name + ": " + ex.Message;
             }
         }
         finally
@@ -186,9 +186,9 @@ public static class DataAssets
             File.Move(temp, target);
             return "";
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            return nama + " could not be written: " + ex2.GetType().Name + ": " + ex2.Message;
+            return nama + " could not be written: " + ex.GetType().Name + ": " + ex.Message;
         }
     }
 

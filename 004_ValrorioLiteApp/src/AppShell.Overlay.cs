@@ -10,7 +10,7 @@ public partial class AppShell : Shell
 {
     void HideOverlayOnTap(object sender, TappedEventArgs e) => ShowDevicePanel(null);
 
-    void OnShellNavigated2(object sender, ShellNavigatedEventArgs e) => RefreshFlyout();
+    void RefreshFlyoutOnNavigated(object sender, ShellNavigatedEventArgs e) => RefreshFlyout();
 
     void NavigateToHome()
     {
@@ -89,8 +89,7 @@ public partial class AppShell : Shell
 
     void SwapContentView(object sender, TappedEventArgs e)
     {
-        // The cast to object makes this a plain reference null check.
-        if ((object)ContentHost == null) return;
+        if (ContentHost == null) return;
         ContentHost.Content = BuildRadialView();
     }
 

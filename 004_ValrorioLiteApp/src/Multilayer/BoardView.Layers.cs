@@ -435,7 +435,7 @@ public sealed partial class BoardView : ContentView
                 }
                 break;
             case SKTouchAction.Released:
-                if (lastTouch != null && !DragStarted && sceneDirty) HandleTap2(e.Location);
+                if (lastTouch != null && !DragStarted && sceneDirty) HandleTap3D(e.Location);
                 if (lastTouch != null && DragStarted) InvalidateSurface();
                 lastTouch = null;
                 break;
@@ -461,7 +461,7 @@ public sealed partial class BoardView : ContentView
         e.Handled = true;
     }
 
-    private void HandleTap2(SKPoint point)
+    private void HandleTap3D(SKPoint point)
     {
         if (Board == null) return;
         if (ToggleSoloAt(point)) return;
@@ -559,17 +559,17 @@ public sealed partial class BoardView : ContentView
         return true;
     }
 
-    private bool RequestRedraw()
+    private bool ComposeSnapshotWhenIdle()
     {
         if (Is3DActive || Board == null)
         {
-            hasPending = false;
+            snapshotPending = false;
             return false;
         }
         // While moving or within 150 ms of the last animation tick the redraw stays pending and
         // the timer continues.
         if (Moving || animationStopwatch.ElapsedMilliseconds < 150) return true;
-        hasPending = false;
+        snapshotPending = false;
         if (layerImage == null && IsEffectivelyVisible()) ComposeSnapshot();
         return false;
     }

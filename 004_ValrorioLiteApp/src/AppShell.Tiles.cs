@@ -217,15 +217,15 @@ public partial class AppShell : Shell
 
         ToolTipProperties.SetText(wrapper, tooltip);
 
-        this.pendingItems.Add(new object[] { handler.ModeIndex, wrapper, labelView, ikonView, unicodeChar, mintu });
+        this.workModeTiles.Add(new object[] { handler.ModeIndex, wrapper, labelView, ikonView, unicodeChar, mintu });
         return wrapper;
     }
 
     private void RefreshWorkModeTiles()
     {
-        for (int i = 0; i < this.pendingItems.Count; i++)
+        for (int i = 0; i < this.workModeTiles.Count; i++)
         {
-            var c = this.pendingItems[i];
+            var c = this.workModeTiles[i];
             int mode = (int)c[0];
             var penampung = (Grid)c[1];
             var labelView = (Label)c[2];
@@ -335,7 +335,7 @@ public partial class AppShell : Shell
 
         ToolTipProperties.SetText(wrapper, tooltip);
 
-        this.actionItems.Add(new object[] { handler.FaultIndex, wrapper, labelView, ikonView, unicodeChar, mintu });
+        this.instrumentTiles.Add(new object[] { handler.FaultIndex, wrapper, labelView, ikonView, unicodeChar, mintu });
         return wrapper;
     }
 
@@ -351,9 +351,9 @@ public partial class AppShell : Shell
 
     private void RefreshInstrumentTiles()
     {
-        for (int i = 0; i < this.actionItems.Count; i++)
+        for (int i = 0; i < this.instrumentTiles.Count; i++)
         {
-            var c = this.actionItems[i];
+            var c = this.instrumentTiles[i];
             int alat = (int)c[0];
             var penampung = (Grid)c[1];
             var labelView = (Label)c[2];
@@ -475,23 +475,23 @@ public partial class AppShell : Shell
         // The first Navigated event is swallowed, so the initial navigation plays no tab tone.
         // Every later tab change does.
         if (!this.firstNavigationDone) { this.firstNavigationDone = true; return; }
-        ProbeService? p = this.probeService2;
+        ProbeService? p = this.sessionProbe;
         // With a probe connected, the tone plays on the probe and the local sound is skipped.
         if (p != null) { p.PlayTone(Tones.TabChanged()); return; }
         Bunyi.TabBerpindah();
     }
 
-    private void OnShellNavigated4(object? sender, ShellNavigatedEventArgs e)
+    private void SendTabOnNavigated(object? sender, ShellNavigatedEventArgs e)
     {
         // No tab is pushed to the probe while a step is active.
         if (this.isStepActive) return;
-        string rute_ = (e != null && e.Current != null && e.Current.Location != null) ? e.Current.Location.ToString() : string.Empty;
-        int tab = AppShell.TabIndexFromRoute(rute_);
+        string location = (e != null && e.Current != null && e.Current.Location != null) ? e.Current.Location.ToString() : string.Empty;
+        int tab = AppShell.TabIndexFromRoute(location);
         // Routes that match no instrument give tab 0 and are not sent. This includes empty or null
         // locations.
         if (tab == 0) return;
 
-        ProbeService? p = this.probeService2;
+        ProbeService? p = this.sessionProbe;
         if (p == null) return;
         // currentStep is set before sending. SyncUiTabFromProbe returns while currentStep is
         // nonzero, so the probe's tab is not pulled back while this shell is driving it.
@@ -518,7 +518,7 @@ public partial class AppShell : Shell
     {
         RetryNavigationRunner runner = new RetryNavigationRunner();
         runner.Shell = this;
-        Valrorio.App.Services.ProbeService? p = this.probeService2;
+        Valrorio.App.Services.ProbeService? p = this.sessionProbe;
         if (p == null) return;
         // The probe's tab is followed only when this shell has no step of its own recorded and
         // none is active.
@@ -541,20 +541,20 @@ public partial class AppShell : Shell
     private void UpdateDemoLabel(object? sender, EventArgs args)
     {
         if (this.demoLabel == null) return;
-        string rute_;
+        string selectedRoute;
         try
         {
             // Reading CurrentItem is guarded so that a failure shows as "ERROR" plus the exception
             // type name in the banner, not as a crash.
-            rute_ = base.CurrentItem != null ? base.CurrentItem.Route ?? "(no route)" : "(null)";
+            selectedRoute = base.CurrentItem != null ? base.CurrentItem.Route ?? "(no route)" : "(null)";
         }
         catch (Exception ex)
         {
-            rute_ = "ERROR " + ex.GetType().Name;
+            selectedRoute = "ERROR " + ex.GetType().Name;
         }
         // The banner lists the selected item route, the last route and the manual index, each
         // route cut to at most 12 characters.
-        this.demoLabel.Text = (DemoMode.Active ? "DEMO\n" : string.Empty) + "sel\n" + ShortenRoute(rute_) + "\nroute\n" + ShortenRoute(this.lastRoute2) + "\nnav " + this.manualIndex;
+        this.demoLabel.Text = (DemoMode.Active ? "DEMO\n" : string.Empty) + "sel\n" + ShortenRoute(selectedRoute) + "\nroute\n" + ShortenRoute(this.lastNavigatedLocation) + "\nnav " + this.manualIndex;
     }
 
     private static string ShortenRoute(string r)

@@ -218,7 +218,7 @@ public partial class AppShell : Shell
         railPinned = !railPinned;
         try
         {
-            Preferences.Default.Set("rel.tampil", railPinned);
+            Preferences.Default.Set(ShowRailKey, railPinned);
         }
         catch
         {
@@ -375,7 +375,7 @@ public partial class AppShell : Shell
         // be closed.
         bool locked = !BolehMasuk;
         bool open = railPinned || locked;
-        FlyoutWidth = open ? 350 : 0;
+        FlyoutWidth = open ? UiMode.RailWidth : 0;
         Form form = FindForm(currentRoute);
         // A page registered as a Form decides for itself whether it uses the rail; otherwise the
         // shell's flyout behaviour decides.
@@ -443,14 +443,14 @@ public partial class AppShell : Shell
 
     private void StartSession(ProbeService probe, int periodUs, string route, Func<bool> check, string waitingText)
     {
-        probeService2 = probe;
+        sessionProbe = probe;
         // A zero or negative period is stored as 0, and TryRequestReadPeriod then refuses to
         // request it.
-        attemptCount = periodUs > 0 ? periodUs : 0;
+        readPeriodUs = periodUs > 0 ? periodUs : 0;
         // The frame count at start is the baseline, so the gate is only told frames arrived once
         // the count rises above it.
         frameBaseline = ReadFrameCount(probe);
-        gate.Mulai(route, attemptCount, check, waitingText);
+        gate.Mulai(route, readPeriodUs, check, waitingText);
         SetPollingActive(true);
         for (int i = 0; i < indicators.Count; i++)
         {
@@ -472,7 +472,7 @@ public partial class AppShell : Shell
 
     private void OnTick(object sender, EventArgs e)
     {
-        var probe = probeService2;
+        var probe = sessionProbe;
         if (gate.Sedang)
         {
             bool connected = probe != null && probe.IsConnected;
@@ -504,12 +504,12 @@ public partial class AppShell : Shell
 
     private bool TryRequestReadPeriod()
     {
-        var probe = probeService2;
-        if (probe == null || attemptCount <= 0) return false;
+        var probe = sessionProbe;
+        if (probe == null || readPeriodUs <= 0) return false;
         // When canProceed is set, it replaces the request to the probe entirely.
         var enforce = canProceed;
         if (enforce != null) return enforce();
-        return probe.RequestReadPeriod(attemptCount);
+        return probe.RequestReadPeriod(readPeriodUs);
     }
 
     private static int ReadFrameCount(ProbeService probe)

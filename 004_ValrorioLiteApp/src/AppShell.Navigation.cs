@@ -104,19 +104,18 @@ namespace Valrorio.Lite.App
                 CornerRadius = new CornerRadius(4.0)
             };
             frame.Content = label;
-            var toggle = frame;
             if (!enabled || onTap == null)
             {
-                toggle.InputTransparent = true;
-                return toggle;
+                frame.InputTransparent = true;
+                return frame;
             }
             var tap = new TapGestureRecognizer();
             tap.Tapped += delegate
             {
                 onTap();
             };
-            toggle.GestureRecognizers.Add(tap);
-            return toggle;
+            frame.GestureRecognizers.Add(tap);
+            return frame;
         }
 
         /// <summary>
@@ -257,23 +256,23 @@ namespace Valrorio.Lite.App
             // The rail shows on every page the shell wraps in it: the scope and the routes its Form
             // also owns (the instruments, inspector, picotool and bootstage).
             var visible = FindForm(currentRoute)?.Rute == ScopeScreen;
-            // Column width is 0 when the route's page has no rail, 18 when the menu is open, and
+            // Column width is 0 when the route's page has no rail, 18 when the rail is collapsed, and
             // 100 otherwise.
-            var width = ((!visible) ? 0.0 : (isMenuOpen ? 18.0 : 100.0));
-            for (var i = 0; i < HistoryRows.Count; i++)
+            var width = ((!visible) ? 0.0 : (isRailCollapsed ? 18.0 : 100.0));
+            for (var i = 0; i < RailRows.Count; i++)
             {
-                var row = HistoryRows[i];
+                var row = RailRows[i];
                 ((View)row[0]).IsVisible = visible;
                 ((ColumnDefinition)row[1]).Width = new GridLength(width);
                 // Rows may be shorter than 5 entries. Index 3 is an optional view that shows only
-                // while the menu is closed, and index 4 is an optional arrow label.
+                // while the rail is not collapsed, and index 4 is an optional arrow label.
                 if (row.Length > 3 && row[3] is View view && view != null)
                 {
-                    view.IsVisible = visible && !isMenuOpen;
+                    view.IsVisible = visible && !isRailCollapsed;
                 }
                 if (row.Length > 4 && row[4] is Label label && label != null)
                 {
-                    label.Text = (isMenuOpen ? "▶" : "◀");
+                    label.Text = (isRailCollapsed ? "▶" : "◀");
                 }
                 ((Grid)row[2]).ColumnSpacing = ((!visible) ? 0 : 1);
             }
@@ -289,10 +288,10 @@ namespace Valrorio.Lite.App
             label.LineBreakMode = LineBreakMode.TailTruncation;
             label.HorizontalTextAlignment = TextAlignment.Center;
             label.HorizontalOptions = LayoutOptions.Center;
-            label.Text = (lastMessage ?? "");
+            label.Text = (openingMessage ?? "");
             label.TextColor = Microsoft.Maui.Graphics.Color.FromArgb("#F2FFFFFF");
             var progress = new ProgressBar();
-            progress.Progress = (isOpening2 ? 0.06 : 0.0);
+            progress.Progress = (isOpening ? 0.06 : 0.0);
             progress.WidthRequest = 220.0;
             progress.HorizontalOptions = LayoutOptions.Center;
             progress.ProgressColor = Theme.Current.Accent;
@@ -304,13 +303,13 @@ namespace Valrorio.Lite.App
             stack.Children.Add(label);
             stack.Children.Add(progress);
             var overlay = new Grid();
-            overlay.IsVisible = isOpening2;
+            overlay.IsVisible = isOpening;
             overlay.BackgroundColor = Microsoft.Maui.Graphics.Color.FromRgba(0.0, 0.0, 0.0, 0.45);
             overlay.Children.Add(stack);
             // This recogniser has no handler. It is there so the scrim catches taps instead of
             // letting them reach the page below.
             overlay.GestureRecognizers.Add(new TapGestureRecognizer());
-            CachedRows.Add(new object[]
+            ProgressOverlays.Add(new object[]
             {
                 overlay,
                 label,
@@ -325,9 +324,9 @@ namespace Valrorio.Lite.App
         /// </summary>
         private static void SetProgressState(bool visible, string message)
         {
-            for (var i = 0; i < CachedRows.Count; i++)
+            for (var i = 0; i < ProgressOverlays.Count; i++)
             {
-                var row = CachedRows[i];
+                var row = ProgressOverlays[i];
                 var overlay = (Grid)row[0];
                 var label = (Label)row[1];
                 var progress = (ProgressBar)row[2];
@@ -345,9 +344,9 @@ namespace Valrorio.Lite.App
 
         private static void SetProgressValue(double value)
         {
-            for (var i = 0; i < CachedRows.Count; i++)
+            for (var i = 0; i < ProgressOverlays.Count; i++)
             {
-                ((ProgressBar)CachedRows[i][2]).Progress = value;
+                ((ProgressBar)ProgressOverlays[i][2]).Progress = value;
             }
         }
 
@@ -362,17 +361,17 @@ namespace Valrorio.Lite.App
             {
                 return;
             }
-            if (isOpening2)
+            if (isOpening)
             {
                 return;
             }
-            isOpening2 = true;
-            isSharedPaused = false;
-            lastStatus = route;
-            lastMessage = "Opening " + (string.IsNullOrEmpty(title) ? route : title) + "…";
+            isOpening = true;
+            isOpeningLoaded = false;
+            openingRoute = route;
+            openingMessage = "Opening " + (string.IsNullOrEmpty(title) ? route : title) + "…";
             try
             {
-                SetProgressState(true, lastMessage);
+                SetProgressState(true, openingMessage);
                 // The timer is started now and again after the dispatcher's queued work. The
                 // second start sets the tick counter back to zero, so the 2-second timeout counts
                 // from when the UI thread frees up.
@@ -397,21 +396,21 @@ namespace Valrorio.Lite.App
         /// </summary>
         private static void MarkOpeningLoaded(string route)
         {
-            if (!isOpening2 || isSharedPaused)
+            if (!isOpening || isOpeningLoaded)
             {
                 return;
             }
-            if (!string.IsNullOrEmpty(lastStatus) && (string.IsNullOrEmpty(route) || route.IndexOf(lastStatus, StringComparison.OrdinalIgnoreCase) < 0))
+            if (!string.IsNullOrEmpty(openingRoute) && (string.IsNullOrEmpty(route) || route.IndexOf(openingRoute, StringComparison.OrdinalIgnoreCase) < 0))
             {
                 return;
             }
-            isSharedPaused = true;
-            lastActivity = DateTime.UtcNow;
+            isOpeningLoaded = true;
+            loadedAt = DateTime.UtcNow;
         }
 
         private static void StartProgressTimer(AppShell shell)
         {
-            sharedCounter = 0;
+            timeoutTicks = 0;
             SetProgressValue(0.06);
             // One timer is created and reused. Its tick handler is attached only once.
             if (progressTimer == null)
@@ -430,10 +429,10 @@ namespace Valrorio.Lite.App
         {
             // Before the load is marked, ticks only count toward a timeout: 50 ticks of 40 ms make
             // 2000 ms, and then the overlay is dropped.
-            if (!isSharedPaused)
+            if (!isOpeningLoaded)
             {
-                sharedCounter++;
-                if (sharedCounter * 40 >= 2000)
+                timeoutTicks++;
+                if (timeoutTicks * 40 >= 2000)
                 {
                     ResetOpening();
                 }
@@ -442,7 +441,7 @@ namespace Valrorio.Lite.App
             // After the load is marked, progress equals the elapsed seconds. For example, 0.5 s
             // shows 0.5, anything under 0.06 is held at 0.06, and at 1 s the bar is filled and the
             // overlay hidden.
-            var elapsed = (DateTime.UtcNow - lastActivity).TotalMilliseconds / 1000.0;
+            var elapsed = (DateTime.UtcNow - loadedAt).TotalMilliseconds / 1000.0;
             if (elapsed >= 1.0)
             {
                 SetProgressValue(1.0);
@@ -463,14 +462,14 @@ namespace Valrorio.Lite.App
                 progressTimer.Stop();
             }
             SetProgressState(visible: false, (string)null);
-            isOpening2 = false;
-            isSharedPaused = false;
-            lastMessage = null;
-            lastStatus = null;
+            isOpening = false;
+            isOpeningLoaded = false;
+            openingMessage = null;
+            openingRoute = null;
         }
 
         /// <summary>
-        /// Each indicator is recorded in gridRows so every copy can be recoloured together. It is
+        /// Each indicator is recorded in usbIndicatorRows so every copy can be recoloured together. It is
         /// refreshed immediately, so it starts out showing the current link state.
         /// </summary>
         private View CreateUsbIndicator()
@@ -506,49 +505,48 @@ namespace Valrorio.Lite.App
                 CornerRadius = new CornerRadius(4.0)
             };
             border.Content = verticalStackLayout;
-            var border2 = border;
             var tapGestureRecognizer = new TapGestureRecognizer();
             tapGestureRecognizer.Tapped += this.CloseHelpOverlay;
-            border2.GestureRecognizers.Add(tapGestureRecognizer);
-            gridRows.Add(new object[]
+            border.GestureRecognizers.Add(tapGestureRecognizer);
+            usbIndicatorRows.Add(new object[]
             {
-                border2,
+                border,
                 image,
                 label
             });
             RefreshUsbIndicators();
-            return border2;
+            return border;
         }
 
         private void RefreshUsbIndicators()
         {
-            if (gridRows.Count == 0)
+            if (usbIndicatorRows.Count == 0)
             {
                 return;
             }
-            var aLATTersambung = AlatTersambung;
+            var connected = AlatTersambung;
             var sesiAlatSiap = SesiAlatSiap;
             // There are three states. Not connected shows quiet "USB". Connected but the session
             // not ready shows warning "AUTH". Connected and the session ready shows accent "LINK".
-            var color = ((!aLATTersambung) ? Theme.Current.ControlQuiet : (sesiAlatSiap ? Theme.Current.Accent : Theme.Current.WarnAccent));
-            var color2 = (aLATTersambung ? Theme.Current.PageBg : Theme.Current.TextSecondary);
-            var color3 = ((!aLATTersambung) ? Theme.Current.SurfaceStroke : (sesiAlatSiap ? Theme.Current.AccentStroke : Theme.Current.WarnAccent));
-            for (var i = 0; i < gridRows.Count; i++)
+            var fillColor = ((!connected) ? Theme.Current.ControlQuiet : (sesiAlatSiap ? Theme.Current.Accent : Theme.Current.WarnAccent));
+            var textColor = (connected ? Theme.Current.PageBg : Theme.Current.TextSecondary);
+            var strokeColor = ((!connected) ? Theme.Current.SurfaceStroke : (sesiAlatSiap ? Theme.Current.AccentStroke : Theme.Current.WarnAccent));
+            for (var i = 0; i < usbIndicatorRows.Count; i++)
             {
-                var obj = gridRows[i];
-                var border = (Border)obj[0];
-                var image = (Image)obj[1];
-                var label = (Label)obj[2];
-                border.BackgroundColor = color;
-                border.Stroke = color3;
-                label.TextColor = color2;
-                label.Text = (aLATTersambung ? (sesiAlatSiap ? "LINK" : "AUTH") : "USB");
+                var row = usbIndicatorRows[i];
+                var border = (Border)row[0];
+                var image = (Image)row[1];
+                var label = (Label)row[2];
+                border.BackgroundColor = fillColor;
+                border.Stroke = strokeColor;
+                label.TextColor = textColor;
+                label.Text = (connected ? (sesiAlatSiap ? "LINK" : "AUTH") : "USB");
                 image.Source = new FontImageSource
                 {
                     FontFamily = "FluentUI",
                     Glyph = "\uEDD0",
                     Size = 20.0,
-                    Color = color2
+                    Color = textColor
                 };
             }
         }
@@ -568,10 +566,10 @@ namespace Valrorio.Lite.App
 
         private void EnsureKamusPage()
         {
-            if (!isSelectedTab)
+            if (!kamusPageAdded)
             {
                 RegisterPage(new Valrorio.Lite.App.Pages.KamusNetnamePage(), "Kamus Netname", "Kamus\nNetname", "KAMUS", "kamusnetname", CreateIcon("\ue18a"), Bahasa.Translate("Kamus Netname — arti netname, gejala, dan langkah ukurnya"));
-                isSelectedTab = true;
+                kamusPageAdded = true;
             }
         }
 
@@ -595,10 +593,10 @@ namespace Valrorio.Lite.App
 
         private void EnsurePinPage()
         {
-            if (!isEnabledOverride)
+            if (!pinPageAdded)
             {
                 RegisterPage(new Valrorio.Lite.App.Pages.PinIcPage(), "IC Pin", "IC\nPin", "Pin", "pinic", CreateIcon("\uf35c"), Bahasa.Translate("IC Pin — pin dan nilai dioda per tipe IC"));
-                isEnabledOverride = true;
+                pinPageAdded = true;
             }
         }
 
@@ -636,23 +634,21 @@ namespace Valrorio.Lite.App
                     HorizontalTextAlignment = TextAlignment.Center
                 });
                 verticalStackLayout.Children.Add(CreateMenuButton());
-                var verticalStackLayout2 = verticalStackLayout;
                 var contentPage = new ContentPage();
                 contentPage.BackgroundColor = Theme.Current.PageBg;
-                contentPage.Content = verticalStackLayout2;
-                var page = contentPage;
-                RegisterPage(page, "E-LEARNING", "E-LEARNING", "E-LEARNING", "elearning", CreateIcon("\ue6e7"), Bahasa.Translate("Materi belajar teknisi"));
+                contentPage.Content = verticalStackLayout;
+                RegisterPage(contentPage, "E-LEARNING", "E-LEARNING", "E-LEARNING", "elearning", CreateIcon("\ue6e7"), Bahasa.Translate("Materi belajar teknisi"));
                 elearningPageAdded = true;
             }
         }
 
         private void EnsureRailPage()
         {
-            if (!isOpening)
+            if (!railPageAdded)
             {
                 var required = services.GetRequiredService<Valrorio.Lite.App.Pages.PohonRailPage>();
                 RegisterPage(required, "Rail Check", "Rail\nCheck", "Rail", "pohonrail", CreateIcon("\ue639"), "Rail Check — the 34 rail items by stage, and what has been measured");
-                isOpening = true;
+                railPageAdded = true;
             }
         }
 

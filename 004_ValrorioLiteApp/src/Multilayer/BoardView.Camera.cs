@@ -30,7 +30,7 @@ break;
 case SKTouchAction.Moved:
 {
 var (mmx, mmy) = ScreenToBoard(e.Location.X, e.Location.Y);
-CursorMoved2?.Invoke(mmx, mmy);
+CursorMoved?.Invoke(mmx, mmy);
 if (TouchStartPoint is { } from && e.InContact)
 {
 float dx = e.Location.X - from.X, dy = e.Location.Y - from.Y;
@@ -178,8 +178,8 @@ var animation = new ExplodeAnimation { Owner = this };
 if (ExplodedFlag == value) return;
 ExplodedFlag = value;
 if (Is3DActive) ShowVias = !value;
-animation.TargetGap = LayerSpacing;
-animation.StartGap = value ? 5f : 0.06f;
+animation.StartGap = LayerSpacing;
+animation.TargetGap = value ? 5f : 0.06f;
 ExplodeAnimating = true;
 animation.Stopwatch = Stopwatch.StartNew();
 // Each start takes a new stamp, so a running step can tell it has been superseded.
@@ -205,7 +205,7 @@ int n = System.Math.Max(Board.CopperLayers.Count, 1);
 // includes the top and bottom layer heights.
 float zTop = bounds == null ? LayerOffset(0, n) : 0f;
 float zBottom = bounds == null ? LayerOffset(n - 1, n) : 0f;
-float yaw = Yaw3 * MathF.PI / 180f, pitch = ViewPitch * MathF.PI / 180f;
+float yaw = EffectiveYaw * MathF.PI / 180f, pitch = ViewPitch * MathF.PI / 180f;
 float cy = MathF.Cos(yaw), sy = MathF.Sin(yaw), cp = MathF.Cos(pitch), sp = MathF.Sin(pitch);
 float minX = float.MaxValue, maxX = float.MinValue, minY = float.MaxValue, maxY = float.MinValue;
 foreach (float x in new[] { r.Left, r.Right })
@@ -476,12 +476,12 @@ return GetCachedPicture($"T{layer}|{drawer.Antialias}", ckey, drawer.DrawOutline
 
 SKPicture BuildPadPicture(bool top, byte alpha)
 {
-var job = new PadPictureJob { Owner = this, BottomSide = top, Alpha = alpha };
+var job = new PadPictureJob { Owner = this, TopSide = top, Alpha = alpha };
 job.Antialias = !Moving;
 job.LayerScale = PowerOfTwoZoom();
 job.Scale = PowerOfTwoPitchScale();
 string ckey = $"{job.Alpha}|{Side}|{job.LayerScale}|{job.Scale}|{lineScale}";
-return GetCachedPicture((job.BottomSide ? "PT|" : "PB|") + job.Antialias.ToString(), ckey, job.DrawPadShapes);
+return GetCachedPicture((job.TopSide ? "PT|" : "PB|") + job.Antialias.ToString(), ckey, job.DrawPadShapes);
 }
 
 /// <summary>
