@@ -72,7 +72,7 @@ public class AnalisaTests
         string svg = PowerMapBuilder.BuildSvg(doc);
         Assert.Contains("<svg", svg);
         Assert.Contains("U2000", svg);
-        string ui = PmicDiagramBuilder3.RenderDiagram(doc);
+        string ui = UiMapDiagramBuilder.RenderDiagram(doc);
         Assert.Contains("</body>", ui);
 
         // Papan bukan "lapis": peta umum per tab; tab tanpa baris memberi halaman pesan.

@@ -405,7 +405,7 @@ public sealed partial class DetailHpPage : ContentPage, ITuanRumahJendela, IJeda
         try
         {
             string html = detailLevel == 1 ? BoardLayoutBuilder.BuildRfSummary(rf, pendingPmicFile)
-                : detailLevel == 2 ? PmicDiagramBuilder3.RenderDiagram(pendingPmicFile)
+                : detailLevel == 2 ? UiMapDiagramBuilder.RenderDiagram(pendingPmicFile)
                 : PowerMapBuilder.IsLapisWithSoc(pendingPmicFile) ? PowerMapBuilder.BuildSvg(pendingPmicFile)
                 : PmicRenderer.RenderBoard(pendingPmicFile, "soc");
             html = InjectTabScript(html);

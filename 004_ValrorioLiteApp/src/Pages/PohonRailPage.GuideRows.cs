@@ -158,20 +158,20 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
 
             // The "GH|" prefix keeps page keys apart from root keys built by BuildRowKey, which
             // always begin with "A|".
-            Baris row = this.GetOrCreateRow("GH|" + brand + "|" + type + "|" + entry.Id2);
-            // A page shows as selected only when its Id2 matches guideSort exactly and its type
+            Baris row = this.GetOrCreateRow("GH|" + brand + "|" + type + "|" + entry.Id);
+            // A page shows as selected only when its Id matches guideSort exactly and its type
             // matches guideQuery in any letter case.
-            bool selected = string.Equals(guideSort, entry.Id2, StringComparison.Ordinal) && string.Equals(guideQuery, type, StringComparison.OrdinalIgnoreCase);
+            bool selected = string.Equals(guideSort, entry.Id, StringComparison.Ordinal) && string.Equals(guideQuery, type, StringComparison.OrdinalIgnoreCase);
             row.Jenis = JenisBaris.Halaman;
             // Page rows sit one level deeper than their GUIDELINE root at the same depth.
             row.Tingkat = 3 - GeserTingkat + depth;
             row.Merek = brand;
             row.Tipe = type;
-            row.Berkas = entry.Id2;
+            row.Berkas = entry.Id;
             row.Teks = FriendlyPageTitle(title);
             // The two escapes form one surrogate pair, so nets pages get a single glyph from
             // outside the Basic Multilingual Plane.
-            row.Glif = string.Equals(entry.Kind2, "nets", StringComparison.Ordinal) ? "\uDB80\uDDD0" : "\uF782";
+            row.Glif = string.Equals(entry.Kind, "nets", StringComparison.Ordinal) ? "\uDB80\uDDD0" : "\uF782";
             row.Ket = "";
             row.Ada = true;
             row.PunyaAnak = false;

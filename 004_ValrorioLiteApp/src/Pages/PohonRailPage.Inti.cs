@@ -857,7 +857,7 @@ public sealed partial class PohonRailPage : ContentPage, ITuanRumahJendela, IJed
         var bundel = GuideCache.FindBundle(merek, tipe);
         if (bundel?.Entries == null || bundel.Entries.Count == 0 || !allowBoardview) return;
         var e = bundel.Entries[0];
-        OpenPageRow(merek, tipe, e.Id2, e.Title);
+        OpenPageRow(merek, tipe, e.Id, e.Title);
     }
 
     private void SelectBoardTarget(string key, string title) => AddBoardHistory(PilihanPapan.Kini.Merek, PilihanPapan.Kini.Tipe, key, title);

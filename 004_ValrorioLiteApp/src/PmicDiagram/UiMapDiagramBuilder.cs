@@ -7,7 +7,7 @@ using static Valrorio.Lite.App.Analysis.BerkasPmic;
 
 namespace PmicDiagram;
 
-internal static partial class PmicDiagramBuilder3
+internal static partial class UiMapDiagramBuilder
 {
     private static bool HasText(string text) => !string.IsNullOrEmpty(text);
 

@@ -1,5 +1,5 @@
 // Stand-in for the update server (004 Services/UpdateServer.Url "/onion/versi", AutoUpdater) and the
-// update-list addresses (AppShell.4 / MainPage "/onion/update-list"). Serves the files in
+// update-list addresses (AppShell.Contexts / MainPage "/onion/update-list"). Serves the files in
 // content/pembaruan/ as they are; it signs nothing, so the app's release check keeps its own key.
 using System.Text;
 using Microsoft.AspNetCore.Builder;

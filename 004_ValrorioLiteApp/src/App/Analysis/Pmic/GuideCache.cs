@@ -15,9 +15,9 @@ public static class GuideCache
     /// <summary>Satu halaman panduan: id, judul, jenis ("points" / "nets").</summary>
     public sealed class GuideEntry
     {
-        public string Id2 = "";
+        public string Id = "";
         public string Title = "";
-        public string Kind2 = "";
+        public string Kind = "";
     }
 
     /// <summary>Paket panduan satu papan; Entries null sampai LoadEntriesAsync selesai.</summary>
@@ -72,7 +72,7 @@ public static class GuideCache
         var entries = new List<GuideEntry>();
         if (isi != null)
             foreach (var h in isi.Halaman.Values)
-                entries.Add(new GuideEntry { Id2 = h.Id, Title = h.Nama, Kind2 = h.Jenis });
+                entries.Add(new GuideEntry { Id = h.Id, Title = h.Nama, Kind = h.Jenis });
         bundle.Entries = entries;
     }
 }
