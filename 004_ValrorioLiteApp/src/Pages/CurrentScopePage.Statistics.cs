@@ -66,11 +66,11 @@ public partial class CurrentScopePage : ContentPage
     return "";
   }
 
-  private void UpdateStatistics()
+  /// <summary>The samples the statistics and the sparkline describe.</summary>
+  private void GetVisibleSource(out double[] pXs, out double[] pYs, out int off, out int len)
   {
-    int off, len;
-    double[] pXs = CurrentTimes;
-    double[] pYs = CurrentValues;
+    pXs = CurrentTimes;
+    pYs = CurrentValues;
     // The live recording is used first; a selected capture is read only when nothing live is
     // visible.
     GetVisibleRange(CurrentTimes, RecordedCountA, out off, out len);
@@ -90,6 +90,11 @@ public partial class CurrentScopePage : ContentPage
           out len);
       }
     }
+  }
+
+  private void UpdateStatistics()
+  {
+    GetVisibleSource(out double[] pXs, out double[] pYs, out int off, out int len);
 
     double hi = double.NegativeInfinity;
     double lo = double.PositiveInfinity;
@@ -281,25 +286,7 @@ public partial class CurrentScopePage : ContentPage
 
   private string BuildSparkline()
   {
-    int off, len;
-    double[] pYs = CurrentValues;
-    // The same source as UpdateStatistics: live first, then the selected capture.
-    GetVisibleRange(CurrentTimes, RecordedCountA, out off, out len);
-
-    if (len < 1)
-    {
-      CaptureTrace c = GetSelectedCapture();
-
-      if (c is not null && c.XValues is not null && c.YValues is not null)
-      {
-        pYs = c.YValues;
-        GetVisibleRange(
-          c.XValues,
-          Math.Min(c.XValues.Length, c.YValues.Length),
-          out off,
-          out len);
-      }
-    }
+    GetVisibleSource(out _, out double[] pYs, out int off, out int len);
 
     if (len < 1)
     {

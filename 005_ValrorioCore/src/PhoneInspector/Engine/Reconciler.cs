@@ -35,17 +35,16 @@ namespace Valrorio.Core.PhoneInspector.Engine
             var hasDiff = groups.Count > 1;
             Evidence<T>? winning = null;
             Dictionary<T, List<string>> variants = new();
+            var order = new[] { Confidence.High, Confidence.Medium, Confidence.Low, Confidence.Unknown };
             if (!hasDiff)
             {
                 // All values are equal, so the winner takes the best confidence and the sources of
                 // every item.
-                var order = new[] { Confidence.High, Confidence.Medium, Confidence.Low, Confidence.Unknown };
                 winning = new Evidence<T>(groups[0].Key, Availability.Known, all.OrderBy(a => Array.IndexOf(order, a.Confidence)).First().Confidence, all.SelectMany(a => a.Sources).ToList(), DateTimeOffset.UtcNow);
             }
             else
             {
                 // Pemenang: grup terbesar; seri → confidence tertinggi
-                var order = new[] { Confidence.High, Confidence.Medium, Confidence.Low, Confidence.Unknown };
                 // The largest group wins; on a tie, the group holding the best confidence wins.
                 // Example: two Low readings beat one High.
                 var ranked = groups.OrderByDescending(g => g.Count())
