@@ -163,6 +163,24 @@ public class PapanTests
         Assert.Equal(new[] { pad }, host.DiUi(() => dipilih.ToArray()));
     }
 
+    [Fact]
+    public void Multilayer_AFolderWhoseLoadFailed_LoadsWhenTriedAgain()
+    {
+        using var host = new SesiHost();
+        string a = Directory.CreateTempSubdirectory().FullName, b = Directory.CreateTempSubdirectory().FullName;
+        foreach (var f in Directory.GetFiles(Contoh())) File.Copy(f, Path.Combine(a, Path.GetFileName(f)));
+        var view = host.DiUi(() => new MultilayerView());
+        var buka = typeof(MultilayerView).GetMethod("ResolvePinsPathAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        void Buka(string folder) => host.DiUi(() => (Task)buka.Invoke(view, new object[] { folder })!).Wait();
+        Buka(a);
+        // The second folder has no pins.csv yet: its load fails and the first board stays.
+        Buka(b);
+        Assert.Equal(a, host.DiUi(() => view.PapanTerpasang));
+        foreach (var f in Directory.GetFiles(Contoh())) File.Copy(f, Path.Combine(b, Path.GetFileName(f)));
+        Buka(b);
+        Assert.Equal(b, host.DiUi(() => view.PapanTerpasang));
+    }
+
     /// <summary>Dispatcher that holds repaints back, so the test paints the canvas itself.</summary>
     sealed class Diam : IDispatcher, IDispatcherProvider
     {

@@ -102,10 +102,9 @@ public partial class MultilayerView : ContentView
         if (string.Equals(path, currentBoardPath, StringComparison.OrdinalIgnoreCase) && boardData != null) return;
         // A folder is taken to mean the pins.csv file inside it.
         if (Directory.Exists(path)) path = Path.Combine(path, "pins.csv");
-        await LoadBoardAsync(path);
         // A pins.csv path is remembered by its folder, so a later call with the folder matches the
-        // check above. This runs even when loading failed.
-        currentBoardPath = !path.EndsWith("pins.csv", StringComparison.OrdinalIgnoreCase)
+        // check above. A failed load records nothing, so the same path can be tried again.
+        if (await LoadBoardAsync(path)) currentBoardPath = !path.EndsWith("pins.csv", StringComparison.OrdinalIgnoreCase)
             ? path
             : Path.GetDirectoryName(path) ?? path;
     }
@@ -130,7 +129,7 @@ public partial class MultilayerView : ContentView
         }
     }
 
-    private async Task LoadBoardAsync(string path)
+    private async Task<bool> LoadBoardAsync(string path)
     {
         try
         {
@@ -138,10 +137,12 @@ public partial class MultilayerView : ContentView
             BoardData board = await Task.Run(() => BoardData.Load(path));
             ApplyBoard(board);
             Kabar("");
+            return true;
         }
         catch (Exception ex)
         {
             Gagal(ex.Message);
+            return false;
         }
     }
 }
