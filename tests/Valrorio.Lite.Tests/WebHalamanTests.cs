@@ -104,6 +104,15 @@ public class WebHalamanTests
         Assert.True(host.Tunggu("[button: BUKA TANPA BUKU]", 0), host.Teks);
         int dari = host.Ketik("tap BUKA TANPA BUKU");
         Assert.True(host.Tunggu("edukasi.html", dari), host.Teks[dari..]);
+        // A book whose package does not come down, with no copy of it here, is prepared again on the next tap.
+        string buku = new Uri(Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, "edukasi-paket", "tak-ada", "index.html")).AbsoluteUri;
+        for (int kali = 0; kali < 2; kali++)
+        {
+            dari = host.Ketik("go " + buku);
+            host.Ketik("show");
+            Assert.True(host.Tunggu("belum bisa dibuka", dari), host.Teks[dari..]);
+            Assert.DoesNotContain(": " + buku, host.Teks[dari..]);
+        }
         dari = host.Ketik("go valrorio://menu");
         Assert.True(host.Tunggu("[tile: PHONE TOOLS", dari), host.Teks[dari..]);
     }

@@ -578,9 +578,6 @@ public sealed class EdukasiPage : ContentPage
         try
         {
             var (ok, sebab) = await SiapkanBukuIniAsync(buku, (p, t) => Beritakan(p, t)).ConfigureAwait(false);
-            // The book is marked before the result is checked, so later navigation to it on this
-            // page is not intercepted again, even after a failure.
-            _materiTerbuka.Add(buku);
             if (!ok)
             {
                 MainThread.BeginInvokeOnMainThread(() =>
@@ -592,6 +589,9 @@ public sealed class EdukasiPage : ContentPage
                 });
                 return;
             }
+            // Only a prepared book is marked, so after a failure the next tap on it prepares it
+            // again; later navigation to a prepared book on this page is not intercepted again.
+            _materiTerbuka.Add(buku);
             MainThread.BeginInvokeOnMainThread(() => MuatKe(url));
         }
         catch (Exception ex)
