@@ -1012,7 +1012,7 @@ public sealed partial class DetailHpPage
         // part.
         pendingTitle = pad.Component != null ? pad.Component.Name : "";
         SetHighlight(1, net.Name, null);
-        ResolveRefAsync(pendingTitle, net.Name);
+        ResolveRefAsync(net.Name, pendingTitle);
         CheckNetSelectionChanged();
         boardView.Invalidate();
     }
